@@ -1,0 +1,21 @@
+using System.Numerics;
+using Ellatix.Concurrency.Statistics;
+
+namespace Ellatix.Concurrency.Jobs;
+
+/// <summary>
+/// Keeps running average, maximum and last value of added samples, using a moving average for the
+/// mean.
+/// </summary>
+public class Sampler<TNumber> where TNumber :
+    INumber<TNumber>,
+    IAdditionOperators<TNumber, TNumber, TNumber>,
+    ISubtractionOperators<TNumber, TNumber, TNumber>,
+    IMinMaxValue<TNumber>,
+    INumberBase<TNumber>
+{
+    private readonly MovingAverage<TNumber> _movingAverage;
+    public TNumber Average { get; private set; }
+    public TNumber Max { get; private set; }
+    public TNumber Last { get; private set; }
+}

@@ -1,0 +1,15 @@
+using System.Runtime.InteropServices;
+
+namespace Ellatix.FmodApi;
+
+/// <summary>
+/// Output plugin callback. A device is being released for 3D information.
+/// </summary>
+/// <param name="outputState">Structure containing utility functions such as memory allocation and logging as well as plugin data.</param>
+/// <param name="object3d">Handle for 3D object previously used in object3d callbacks.</param>
+/// <returns>The result.</returns>
+[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+public unsafe delegate Result OutputObject3dFreeCallback(
+    OutputState* outputState,
+    nint object3d
+);

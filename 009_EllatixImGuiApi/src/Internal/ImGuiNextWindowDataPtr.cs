@@ -1,0 +1,12 @@
+using System.Runtime.CompilerServices;
+using Ellatix.Dev;
+
+namespace Ellatix.ImGuiApi.Internal;
+
+public partial struct ImGuiNextWindowDataPtr : INullable
+{
+    /// <summary>
+    /// True when the wrapped address is zero; no field is read.
+    /// </summary>
+    public unsafe bool IsNull() => (nint)Ptr == 0;
+}

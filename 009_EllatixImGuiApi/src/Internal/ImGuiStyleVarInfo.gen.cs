@@ -1,0 +1,32 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using Ellatix.Core;
+using Ellatix.Memory;
+using Ellatix.Numerics;
+using Ellatix.Pointers;
+using Ellatix.Strings;
+
+namespace Ellatix.ImGuiApi.Internal;
+
+/// <summary>
+/// The size and offsets are kept exactly as declared to match the native layout. Do not reorder or
+/// resize these fields by hand.
+/// </summary>
+[StructLayout(LayoutKind.Explicit, Size = 4), System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "InconsistentNaming")]
+public struct ImGuiStyleVarInfo
+{
+    [FieldOffset(0)] public uint Count;
+    [FieldOffset(1)] public ImGuiDataType DataType;
+    [FieldOffset(2)] public uint Offset;
+
+    /// <summary>
+    /// The default data type is S8, and Count and Offset start at 0.
+    /// </summary>
+    public ImGuiStyleVarInfo()
+    {
+        Count = 0u;
+        DataType = ImGuiDataType.S8;
+        Offset = 0u;
+    }
+}

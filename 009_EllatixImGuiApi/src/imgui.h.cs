@@ -1,0 +1,10 @@
+namespace Ellatix.ImGuiApi;
+
+public static unsafe class Interop
+{
+    /// <summary>
+    /// Name handed to the native loader for P/Invoke; it must match the shipped native library file
+    /// name without its platform prefix or extension.
+    /// </summary>
+    private const string LibraryName = "imgui";
+}

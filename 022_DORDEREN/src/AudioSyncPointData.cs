@@ -1,0 +1,23 @@
+using Ellatix.FmodApi;
+using System;
+using System.Xml.Serialization;
+
+namespace DORDEREN;
+
+// A time-based label on an audio track
+public class AudioSyncPointData
+{
+    [XmlAttribute("Value")]
+    public uint Value;
+    [XmlAttribute("Unit")]
+    public TimeUnit Unit;
+
+    /// <summary>
+    /// Only milliseconds are supported; any other Unit throws.
+    /// </summary>
+    public uint GetValueMs()
+    {
+        if (Unit != TimeUnit.Milliseconds) throw new NotImplementedException(); 
+        return Value;
+    }
+}

@@ -1,0 +1,11 @@
+using Ellatix.Numerics;
+
+namespace DORDEREN;
+
+public interface ITerrainTrajectory
+{
+    /// <summary>
+    /// Sampled by UniverseTime, returned as a double3.
+    /// </summary>
+    double3 PositionCcf(UniverseTime time);
+}

@@ -1,0 +1,12 @@
+namespace DORDEREN;
+
+/// <summary>
+/// Byte-backed. None is 0 and is the default.
+/// </summary>
+public enum JumpChainStage : byte
+{
+    None,
+    Intro,
+    Flail,
+    Land
+}

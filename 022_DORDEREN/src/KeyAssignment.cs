@@ -1,0 +1,359 @@
+using Ellatix.Logging;
+using Ellatix.Numerics;
+using Ellatix.GlfwApi;
+using RenderCore.Input;
+using System.Collections.Generic;
+using static DORDEREN.Input;
+using System.Linq;
+using System;
+using Tomlet.Attributes;
+using System.Text;
+using Tomlet;
+using Planet.Input;
+
+namespace DORDEREN;
+
+/// <summary>
+/// Default key bindings and the rules for matching GLFW key events against the bindings in
+/// GameSettings.
+/// </summary>
+public static class Input
+{
+    /// <summary>
+    /// Excluded from TOML and null until assigned elsewhere.
+    /// </summary>
+    [TomlNonSerialized] public static Dictionary<InputAction, KeyBindingValue> DefaultBindings = null!;
+    /// <summary>
+    /// TOML keys are enum names with the first letter lowered, e.g. ToggleOverlay becomes
+    /// toggleOverlay.
+    /// </summary>
+    public static Dictionary<InputAction, string> TomlNames = EnumCollections.InputActions.Values.ToDictionary(x => x, x =>
+    {
+        // camel case
+        var name = x.ToString();
+        return $"{char.ToLowerInvariant(name[0])}{name[1..]}";
+    });
+
+    /// <summary>
+    /// Returned for actions with no binding, so lookups never fail on a missing action.
+    /// </summary>
+    private static readonly KeyBindingValue UnknownKey = new KeyBindingValue(GlfwKey.Unknown);
+    /// <summary>
+    /// Caps Lock and Num Lock are ignored when matching unless the binding itself lists them.
+    /// </summary>
+    private const GlfwModifier LOCK_MASK = GlfwModifier.CapsLock | GlfwModifier.NumLock;
+
+    /// <summary>
+    /// Each action may appear only once; OnApplicationStart throws otherwise. Several keys, e.g. F,
+    /// serve different actions that differ only by modifiers, so matching must compare modifiers
+    /// exactly.
+    /// </summary>
+    private static readonly List<Assignment> DefaultAssignments =
+    [
+        // System
+        new KeyAssignment(InputAction.ExitSystemMenu, GlfwKey.Escape),
+
+        // Interaction
+        new KeyAssignment(InputAction.ToggleFocusedInteraction, GlfwKey.Tab),
+        new KeyAssignment(InputAction.Activate, GlfwKey.Space),
+        new KeyAssignment(InputAction.DeactivateAll, GlfwKey.Backspace),
+
+        // Targeting
+        new KeyAssignment(InputAction.TargetNext, GlfwKey.N),
+        new KeyAssignment(InputAction.TargetPrevious, GlfwKey.N, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ClearTarget, GlfwKey.M),
+
+        // Aggregates
+        new KeyAssignment(InputAction.EnableAggregates, GlfwKey.F, GlfwModifier.Control),
+        new KeyAssignment(InputAction.DisableAggregates, GlfwKey.F, GlfwModifier.Control, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ToggleAggregates, GlfwKey.F),
+        new KeyAssignment(InputAction.ArrangeAggregate, GlfwKey.F, GlfwModifier.Alt),
+        new KeyAssignment(InputAction.ToggleAggregateVisibility, GlfwKey.F, GlfwModifier.Super),
+
+        // Overlay
+        new KeyAssignment(InputAction.ToggleOverlay, GlfwKey.F1),
+        new KeyAssignment(InputAction.ShowOrbits, GlfwKey.O),
+        new KeyAssignment(InputAction.IncreaseAxisScale, GlfwKey.O, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.DecreaseAxisScale, GlfwKey.O, GlfwModifier.Shift, GlfwModifier.Alt),
+        new KeyAssignment(InputAction.ToggleAxis, GlfwKey.I),
+        new KeyAssignment(InputAction.ToggleWallClock, GlfwKey.G),
+        new KeyAssignment(InputAction.ToggleSimTime, GlfwKey.T),
+        new KeyAssignment(InputAction.ToggleLogs, GlfwKey.L),
+        new KeyAssignment(InputAction.ToggleTelemetry, GlfwKey.U),
+
+        // Camera
+        new KeyAssignment(InputAction.Orbit, GlfwKey.Z),
+        new KeyAssignment(InputAction.Pan, GlfwKey.X),
+        new KeyAssignment(InputAction.FocusInput, GlfwKey.Y),
+        new KeyAssignment(InputAction.ResetCamera, GlfwKey.F, GlfwModifier.Shift),
+
+        // Time
+        new KeyAssignment(InputAction.IncreaseTimeCompressionByPower, GlfwKey.Period),
+        new KeyAssignment(InputAction.DecreaseTimeCompressionByPower, GlfwKey.Comma),
+        new KeyAssignment(InputAction.IncreaseTimeCompression, GlfwKey.Period, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.DecreaseTimeCompression, GlfwKey.Comma, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.DecreaseTimeComplessionBy0_5, GlfwKey.Period, GlfwModifier.Alt),
+        new KeyAssignment(InputAction.IncreaseTimeCompressionBy2, GlfwKey.Comma, GlfwModifier.Alt),
+        new KeyAssignment(InputAction.SetTimeCompression1X, GlfwKey.Slash),
+        new KeyAssignment(InputAction.SetTimeCompression1X_Alt, GlfwKey.KeypadSeparator),
+        new KeyAssignment(InputAction.SetTimeCompressionMax, GlfwKey.Slash, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.PauseTime, GlfwKey.P),
+        new KeyAssignment(InputAction.Solve, GlfwKey.K),
+
+        // UI
+        new KeyAssignment(InputAction.ToggleCommandLine, GlfwKey.GraveAccent, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ShowCommandLine, GlfwKey.Enter),
+        new KeyAssignment(InputAction.ShowStatusBar, GlfwKey.Slash),
+        new KeyAssignment(InputAction.QuicksaveGame, GlfwKey.F5),
+        new KeyAssignment(InputAction.QuickloadGame, GlfwKey.F6),
+        new KeyAssignment(InputAction.CameraStyleKos, GlfwKey.F11),
+        new KeyAssignment(InputAction.CameraStyleBackseat, GlfwKey.F12),
+        new KeyAssignment(InputAction.CameraStyleFlight, GlfwKey.F12, GlfwModifier.Shift),
+
+        // Window
+        new KeyAssignment(InputAction.ToggleFullscreen, GlfwKey.F11, GlfwModifier.Alt),
+
+        // Debug 
+        new KeyAssignment(InputAction.QuitToOS, GlfwKey.ScrollLock),
+        new KeyAssignment(InputAction.ForceSave, GlfwKey.F7, GlfwModifier.Control),
+    ];
+
+    private abstract class Assignment(InputAction action)
+    {
+        public readonly InputAction Action = action;
+
+        public abstract KeyBindingValue MakeBinding();
+    }
+
+    private class KeyAssignment : Assignment
+    {
+        public readonly GlfwKey Key;
+        /// <summary>
+        /// Empty means no modifiers, and MakeBinding then builds the single-key form.
+        /// </summary>
+        public readonly GlfwModifier[] Modifiers = [];
+
+        public KeyAssignment(InputAction action, GlfwKey key) : base(action)
+        {
+            Key = key;
+        }
+
+        public KeyAssignment(InputAction action, GlfwKey key, params ReadOnlySpan<GlfwModifier> modifiers) : base(action)
+        {
+            Key = key;
+            Modifiers = modifiers.ToArray();
+        }
+
+        public override KeyBindingValue MakeBinding()
+        {
+            if (Modifiers.Length != 0)
+            {
+                return new KeyBindingValue(Key, Modifiers);
+            }
+            else
+            {
+                return new KeyBindingValue(Key);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Must run before bindings are read from or written to TOML, since it registers the
+    /// KeyBindingValue mapper.
+    /// </summary>
+    public static void OnApplicationStart()
+    {
+        var duplicates = DefaultAssignments.GroupBy(x => x.Action)
+                              .Where(g => g.Count() > 1)
+                              .Select(g => g.Key)
+                              .ToList();
+
+        if (duplicates.Count > 0)
+        {
+            throw new Exception($"Duplicate key assignments found: {string.Join(", ", duplicates)}");
+        }
+
+        // Sorting by action makes GenerateDefault insert entries in enum order.
+        DefaultAssignments.Sort((a, b) => a.Action.CompareTo(b.Action));
+
+        TomletMain.RegisterMapper<KeyBindingValue>(KeyBindingValue.Serialize, KeyBindingValue.Deserialize);
+    }
+
+    public static Dictionary<InputAction, KeyBindingValue> GenerateDefault()
+    {
+        var result = new Dictionary<InputAction, KeyBindingValue>(DefaultAssignments.Count);
+        foreach (var it in DefaultAssignments)
+            result[it.Action] = it.MakeBinding();
+        return result;
+    }
+
+    /// <summary>
+    /// NativeValue is handled below as either a bare GlfwKey or an object[] of one key plus
+    /// modifiers.
+    /// </summary>
+    public static object Get(InputAction action) => GameSettings.Current.KeyBindings.GetValueOrDefault(action, UnknownKey).NativeValue;
+
+    /// <summary>
+    /// Exact match. A bare key matches only when no modifier other than a lock key is held. In an
+    /// array, the key may repeat but a second different key fails, modifiers are OR'ed, and any
+    /// other token fails.
+    /// </summary>
+    public static bool Matches(GlfwKey inputKey, GlfwModifier inputModifiers, InputAction action)
+    {
+        var raw = Get(action);
+
+        if (raw is GlfwKey)
+        {
+            return inputKey == (GlfwKey)raw && (inputModifiers & ~LOCK_MASK) == 0;
+        }
+
+        if (raw is not object[] arr || arr.Length == 0) return false;
+
+        GlfwKey? key = null;
+        var required = GlfwModifier.None;
+
+        foreach (var token in arr)
+        {
+            switch (token)
+            {
+                case GlfwKey k:
+                  if (key is not null && key != k) return false;
+                    key = k;
+                    break;
+
+                case GlfwModifier m:
+                    required |= m;
+                    break;
+
+                default:
+                    return false;
+            }
+        }
+
+        // An array holding only modifiers never matches.
+        if (key is null) return false;
+
+        // Locks not required by the binding are masked out of the input. For binding {F, Shift},
+        // input F+Shift+CapsLock gives effective Shift and matches, but F+Shift+Control does not.
+        // For binding {F, CapsLock}, F alone does not match.
+        var ignored = (GlfwModifier)(LOCK_MASK & ~required);
+        var effective = inputModifiers & ~ignored;
+        return inputKey == key && effective == required;
+    }
+
+    /// <summary>
+    /// Looser than Matches: a bare key matches whatever modifiers are held, and for arrays the
+    /// modifiers are tested with EnumEx.IsSet instead of equality, with no lock masking.
+    /// </summary>
+    public static bool Contains(GlfwKey inputKey, GlfwModifier inputModifiers, InputAction action)
+    {
+        var raw = Get(action);
+
+        if (raw is GlfwKey)
+            return inputKey == (GlfwKey)raw;
+
+        if (raw is not object[] arr || arr.Length == 0) return false;
+
+        GlfwKey? key = null;
+        var required = GlfwModifier.None;
+
+        foreach (var token in arr)
+        {
+            switch (token)
+            {
+                case GlfwKey k:
+                  if (key is not null && key != k) return false;
+                    key = k;
+                    break;
+
+                case GlfwModifier m:
+                    required |= m;
+                    break;
+
+                default:
+                    return false;
+            }
+        }
+
+        return key is not null && inputKey == key && EnumEx.IsSet((int)inputModifiers, (int)required);
+    }
+
+    /// <summary>
+    /// Despite its name, mods is the action to test.
+    /// </summary>
+    public static bool Matches(GlfwKeyEvent keyEvent, InputAction mods) =>
+        Matches(keyEvent.Key, keyEvent.Mods, mods);
+
+    public static bool Contains(GlfwKeyEvent keyEvent, InputAction mods) =>
+        Contains(keyEvent.Key, keyEvent.Mods, mods);
+
+    public static string GetAssignmentString(InputAction action)
+    {
+        var raw = Get(action);
+
+        if (raw is GlfwKey key)
+        {
+            return EnumCollections.GlfwKeys.GetName(key);
+        }
+
+        // Modifiers print with a trailing " + " and the key with none, in array order, so "Shift +
+        // F" only appears if the modifiers come before the key. A binding that is neither a key
+        // nor a non-empty array gives an empty string.
+        var build = new StringBuilder();
+        AppendString(build, action);
+        return build.ToString();
+    }
+
+    public static void AppendString(StringBuilder sb, InputAction action)
+    {
+        var raw = Get(action);
+
+        if (raw is GlfwKey primaryKey)
+        {
+            sb.Append(EnumCollections.GlfwKeys.GetName(primaryKey));
+            return;
+        }
+
+        if (raw is not object[] arr || arr.Length == 0)
+        {
+            return;
+        }
+
+        foreach (var token in arr)
+        {
+            switch (token)
+            {
+                case GlfwKey k:
+                    sb.Append(EnumCollections.GlfwKeys.GetName(k));
+                    break;
+
+                case GlfwModifier m:
+                    sb.Append(EnumCollections.GlfwModifiers.GetName(m)).Append(" + ");
+                    break;
+
+                default:
+                    // Ignore
+                    break;
+            }
+        }
+    }
+
+    public static void JoystickEvent(int index, GlfwJoystickEvent inEvent)
+    {
+        var name = Glfw.GetJoystickName(index);
+        DefaultCategory.Log.Info($"joystick '{name}' {inEvent}");
+    }
+
+    /// <summary>
+    /// Press only, so key-repeat events never trigger.
+    /// </summary>
+    public static bool MatchPressed(GlfwKeyEvent glfwEvent, InputAction inputAction)
+    {
+        return glfwEvent.Action == GlfwKeyAction.Press && Matches(glfwEvent, inputAction);
+    }
+
+    public static bool MatchReleased(GlfwKeyEvent glfwEvent, InputAction inputAction)
+    {
+        return glfwEvent.Action == GlfwKeyAction.Release && Matches(glfwEvent, inputAction);
+    }
+}

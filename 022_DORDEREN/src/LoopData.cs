@@ -1,0 +1,39 @@
+using System.Xml.Serialization;
+using Ellatix.Conversions;
+using Ellatix.Conversions.Extensions;
+using Ellatix.FmodApi;
+using Ellatix.Logging;
+
+namespace DORDEREN;
+
+/// <summary>
+/// Loop region read from XML. LoopBounds stays default until Apply runs.
+/// </summary>
+public class LoopData
+{
+    [XmlElement("Start")]
+    public AudioSyncPointData LoopStart;
+
+    [XmlElement("End")]
+    public AudioSyncPointData LoopEnd;
+    
+    public LoopBounds LoopBounds;
+
+    public void Apply(Sound sound)
+    {
+        // Recomputed for each sound, because ms and byte units depend on that sound's rate and
+        // format.
+        LoopBounds = new LoopBounds(this, sound);
+            
+        Fmod.SetLoopPoints(
+            sound,
+            LoopBounds.LoopStartPcm,
+            TimeUnit.PCM,
+            LoopBounds.LoopEndPcm,
+            TimeUnit.PCM);
+    }
+
+    
+    [XmlAttribute("RandomStartTime")]
+    public bool RandomStartTime = false;
+}

@@ -1,0 +1,480 @@
+using System.Xml.Serialization;
+using Ellatix.GLFW;
+using Ellatix.Numerics;
+using DORDEREN.Rendering;
+using Tomlet;
+using Tomlet.Attributes;
+using static Ellatix.Logging.DefaultCategory;
+
+namespace DORDEREN;
+
+public class Mod : ILibraryData, IListable
+{
+    /// <summary>
+    /// Bits are combined, so a mod can report several kinds loaded at once.
+    /// </summary>
+    [Flags]
+    public enum LoadFlag : byte
+    {
+        LoadTextures = 1 << 0,
+        LoadMeshes = 1 << 1,
+        LoadShaders = 1 << 2
+    }
+
+    [TomlNonSerialized]
+    public LoadFlag Loaded { get; private set; }
+
+    [TomlNonSerialized]
+    public KeyHash Hash { get; private set; }
+
+    public string Id { get; set; } = string.Empty;
+
+    [TomlField("name")]
+    public string Name = string.Empty;
+
+    [TomlNonSerialized]
+    public string DirectoryPath { get; set; } = string.Empty;
+
+    [TomlField("textureSizeCaps")]
+    public ushort[] TextureSizeCaps = [];
+
+    [TomlField("supportedShadowMaps")]
+    public ushort[] SupportedShadowMaps = [];
+
+    [TomlField("supportedThumbnailSizes")]
+    public ushort[] SupportedThumbnailSizes = [];
+
+    [TomlField("supportedCloudQuality")]
+    public List<UshortOption> SupportedCloudQuality = [];
+
+    [TomlField("supportedOceanSimQuality")]
+    public List<UshortOption> SupportedOceanSimQuality = [];
+
+    [TomlField("supportedExhaustQuality")]
+    public List<UshortOption> SupportedExhaustQuality = [];
+
+    [TomlField("supportedKittenFurQuality")]
+    public List<UshortOption> SupportedKittenFurQuality = [];
+
+    [TomlField("supportedShadowSlots")]
+    public List<UshortOption> SupportedShadowSlots = [];
+
+    [TomlField("simulationSpeeds")]
+    public double[] SimulationSpeeds = [];
+
+    [TomlField("planetMeshes")]
+    string[] PlanetMeshCollections = [];
+
+    [TomlField("planetRandomHeightmapCollections")]
+    string[] PlanetRandomHeightmapCollections = [];
+
+    [TomlField("systems")]
+    public string[] SystemTemplates = [];
+
+    [TomlField("assets")]
+    string[] Assets = [];
+
+    [TomlField("starBinaries")]
+    string[] StarBinaries = [];
+
+    [TomlField("fonts")]
+    string[] Fonts = [];
+
+    [TomlField("console"), TomlDoNotInlineObject]
+    public ConsoleSettings Console = new();
+
+    public bool Preload = false;
+
+    public static readonly Mod Empty = new();
+
+    public List<AssetBundle> AssetBundles = [];
+
+    public bool IsReference() => false;
+
+    public void OnDataLoad(Mod mod)
+    {
+        // Hash is computed once from Id. Changing Id afterwards leaves a stale hash.
+        Hash = KeyHash.Make(Id.AsSpan());
+    }
+
+    /// <summary>
+    /// Creates a mod from a manifest file with a user-specified mod id.
+    /// </summary>
+    /// <param name="id">Mod identifier, usually same as directory name</param>
+    /// <param name="manifestPath">Path to manifest.toml</param>
+    /// <returns>Mod</returns>
+    public static Mod MakeUsing(string id, string manifestPath)
+    {
+        // Id is assigned before OnDataLoad because the hash is derived from it. DirectoryPath is
+        // set last, from the manifest's own folder.
+        var mod = TomletMain.To<Mod>(File.ReadAllText(manifestPath));
+        mod.Id = id;
+        mod.OnDataLoad(mod);
+        // GetDirectoryName returns null for a root path. The empty fallback then makes every entry
+        // resolve relative to the working directory.
+        mod.DirectoryPath = Path.GetDirectoryName(manifestPath) ?? "";
+        mod.DirectoryPath = Core.Files.Paths.Filepath.CorrectSeparators(mod.DirectoryPath);
+        return mod;
+    }
+
+    public void Register(AssetBundle assetBundle) => AssetBundles.Add(assetBundle);
+
+    public void RegisterTo<T>(SerializedCollection<T> collection) where T : Mod => collection.Register((T)this);
+
+    /// <summary>
+    /// An empty Id is invalid, which includes the shared Empty instance.
+    /// </summary>
+    public bool IsValid() => !string.IsNullOrEmpty(Id);
+
+    public void LoadSystems()
+    {
+        foreach (var asset in SystemTemplates)
+        {
+            // When a default system is chosen, only the template whose manifest entry equals its
+            // XmlName is loaded. Without a default, every template loads.
+            if (SystemLibrary.Default != null && asset != SystemLibrary.Default.XmlName)
+                continue;
+
+            var location = Path.Combine(DirectoryPath, asset);
+            if (XmlLoader.Load<SystemTemplate>(location, this) is not { } t)
+                continue;
+
+            Log.Debug($"loaded system '{t.Id}'");
+            t.RegisterTo(SystemLibrary.Lookup);
+        }
+    }
+
+    public void LoadAssetBundles()
+    {
+        foreach (var scene in Assets)
+        {
+            var location = Path.Combine(DirectoryPath, scene);
+            if (XmlLoader.Load<AssetBundle>(location, this) is not { } t)
+                continue;
+            
+            Register(t);
+        }
+    }
+
+    /// <summary>
+    /// This parses the same files as LoadAssetBundles but registers no bundle. It only prepares the
+    /// editor tag definitions they contain.
+    /// </summary>
+    public void LoadEditorTagDefinitions()
+    {
+        foreach (var scene in Assets)
+        {
+            var location = Path.Combine(DirectoryPath, scene);
+            if (XmlLoader.Load<AssetBundle>(location, this) is not { } t)
+                continue;
+
+            foreach (var asset in t.Assets)
+            {
+                if (asset is EditorTagDefinition tags)
+                    tags.OnDataLoad(this);
+            }
+        }
+    }
+
+    public int GetStarCount()
+    {
+        var count = 0;
+
+        foreach (var binary in StarBinaries)
+        {
+            Log.Info($"loading star binary '{binary}'");
+            var location = Path.Combine(DirectoryPath, binary);
+            if (!File.Exists(location))
+            {
+                Log.Error($"error star binary '{location}' not found");
+                continue;
+            }
+
+            using var fs = File.OpenRead(location);
+            using var reader = new BinaryReader(fs);
+            // Only the leading Int32 count is read here. A missing file adds nothing to the total.
+            var starCount = reader.ReadInt32();
+            count += starCount;
+        }
+
+        return count;
+    }
+
+    public void LoadStarBinaries(InstancedStarTechnique starTechnique)
+    {
+        foreach (var binary in StarBinaries)
+        {
+            Log.Info($"loading star binary '{binary}'");
+            var location = Path.Combine(DirectoryPath, binary);
+            if (!File.Exists(location))
+            {
+                Log.Error($"error star binary '{location}' not found");
+                continue;
+            }
+
+            using var fs = File.OpenRead(location);
+            using var reader = new BinaryReader(fs);
+            // File layout is an Int32 count, then 16 bytes per star: three floats of direction, a
+            // magnitude byte and three RGB bytes. For example, 1000 stars take 4 + 16000 bytes.
+            var starCount = reader.ReadInt32();
+            Log.Debug($"loading {starCount} star binaries from '{location}'");
+            for (var i = 0; i < starCount; i++)
+            {
+                var direction = new float3(reader.ReadSingle(),
+                    reader.ReadSingle(), reader.ReadSingle());
+                // Only the direction matters, so a stored vector of any length gives the same
+                // position.
+                direction = float3.Normalize(direction);
+                var magnitude = reader.ReadByte();
+                // The file holds no alpha, so every star is fully opaque.
+                var color = new byte4(reader.ReadByte(),
+                    reader.ReadByte(), reader.ReadByte(), 255);
+                // The file holds no size, so every star is drawn at the same size.
+                var starSize = 19.5f;
+                starTechnique.AddInstance(Program.MainViewport, direction, magnitude,
+                    color, starSize);
+            }
+        }
+    }
+
+    public void LoadFonts()
+    {
+        foreach (var font in Fonts)
+        {
+            var filepath = Path.Combine(DirectoryPath, font);
+            if (!File.Exists(filepath))
+            {
+                Log.Error($"error font '{filepath}' not found");
+                continue;
+            }
+
+            FontManager.RegisterFont(filepath);
+        }
+    }
+
+    public void LoadSettings()
+    {
+        foreach (var shadowMapSetting in SupportedShadowMaps)
+            GameSettings.RegisterShadowMapSetting(shadowMapSetting);
+
+        foreach (var textureCap in TextureSizeCaps)
+            GameSettings.RegisterTextureCapSetting(textureCap);
+
+        foreach (var thumbnailSize in SupportedThumbnailSizes)
+            GameSettings.RegisterThumbnailSizeSetting(thumbnailSize);
+
+        foreach (var speed in SimulationSpeeds)
+            Universe.RegisterSimulationSpeed(speed);
+    }
+
+    public void LoadPlanetMeshes()
+    {
+        foreach (var c in PlanetMeshCollections)
+        {
+            var location = Path.Combine(DirectoryPath, c);
+            if (XmlLoader.Load<PlanetMeshCollection>(location, this) is not { } collection)
+            {
+                continue;
+            }
+
+            Log.Debug($"loaded planet mesh collection '{collection.Id}'");
+            collection.OnDataLoad(this);
+            collection.RegisterTo(PlanetMeshLibrary.Lookup);
+        }
+    }
+
+    public void LoadPlanetRandomHeightmaps()
+    {
+        foreach (var c in PlanetRandomHeightmapCollections)
+        {
+            var location = Path.Combine(DirectoryPath, c);
+            if (XmlLoader.Load<RandomHeightmapCollection>(location, this) is not { } collection)
+            {
+                continue;
+            }
+
+            Log.Debug($"loaded planet heightmap collection '{collection.Id}'");
+            collection.RegisterTo(PlanetRandomHeightmapLibrary.Lookup);
+        }
+    }
+
+    public string GetPath(string localPath) =>
+        Core.Files.Paths.Filepath.CorrectSeparators(Path.Combine(DirectoryPath, localPath));
+
+    public void ToConsole() => Log.Debug($"mod '{Id}'");
+    public TableString.Row ToRow() => TableString.Row.Create(Id, Name);
+    public void PrepareSystems()
+    {
+        foreach (var asset in SystemTemplates)
+        {
+            var location = Path.Combine(DirectoryPath, asset);
+            if (XmlLoader.Load<SystemInfo>(location, this) is not { } t)
+            {
+                continue;
+            }
+
+            // The raw manifest entry is kept, not the combined path, so LoadSystems can match it
+            // against the entry string.
+            t.XmlName = asset;
+            Log.Debug($"found system '{t.Id}'");
+            SelectSystem.Register(t);
+        }
+    }
+}
+
+/// <summary>
+/// Represents any file. Subclasses represent different kinds, such
+/// as images and asset bundles. Depending on kind, the computed size
+/// and last-modified dates may differ. E.g.: image size is uncompressed
+/// bitmap size with mipmaps, and asset bundle is as-is size.
+/// </summary>
+public class FileReference : SerializedId, ILoader, IKeyed
+{
+    public FileReference()
+    {
+    }
+
+    /// <summary>
+    ///     The path to the file referenced, relative to its <see cref="Mod" /> AssetDirectory. 
+    /// </summary>
+    [XmlAttribute("Path")]
+    public string LocalPath = string.Empty;
+
+    [XmlIgnore] public int LookupIndex { get; set; } = 0;
+    [XmlIgnore] private bool _isReference = false;
+
+    [XmlIgnore] public long Size = 0;
+
+    public virtual long GetSize()
+    {
+        var fileInfo = new FileInfo(ModPath);
+        if (fileInfo.Exists)
+        {
+            // Size is refreshed only when the file exists. A missing file returns 0 and leaves the
+            // previous Size untouched.
+            Size = fileInfo.Length;
+            return Size;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// This throws when the reference has no owning mod, so it must not be read before the mod is
+    /// assigned.
+    /// </summary>
+    public string ModPath => Mod?.GetPath(LocalPath) ??
+        throw new NullReferenceException($"Mod is null for '{LocalPath}'");
+
+    /// <summary>
+    /// Path.Combine discards the prefix when ModPath is rooted.
+    /// </summary>
+    public string ContentPath => Path.Combine("Content", ModPath);
+
+    public override void OnDataLoad(Mod mod)
+    {
+        base.OnDataLoad(mod);
+        // Files that cannot be referenced take their resolved path as Id, so the same file in the
+        // same mod always gets the same key.
+        if (!IsReferenceable)
+        {
+            Id = ModPath;
+            SetHash();
+        }
+
+        // A preloading mod returns before reference detection and lazy-loader registration, so
+        // _isReference stays false.
+        if (mod.Preload)
+            return;
+
+        // An empty path marks an entry that names a file defined elsewhere. Get later resolves it
+        // by Id.
+        _isReference = string.IsNullOrEmpty(LocalPath);
+        if (_isReference)
+        {
+            // since we don't have a path, we're a reference
+            return;
+        }
+
+        // lazy load
+        ModLibrary.RegisterLoader(this);
+    }
+
+    public override bool IsReference() => _isReference;
+
+    public override SerializedId Populate()
+    {
+        throw new NotImplementedException();
+    }
+
+    public void Load()
+    {
+        // make sure only we do this
+        // note that files may also come from unpack files...
+        if (!ModLibrary.Register(this))
+        {
+            // Another instance already holds this key. This one becomes a reference, so Get
+            // returns the registered instance instead.
+            _isReference = true;
+            return;
+        }
+
+        // The pop sits in finally, so the loading task stack stays balanced even when DoLoad
+        // fails.
+        Loading.Task(LocalPath);
+        try
+        {
+            DoLoad();
+        }
+        catch (FileNotFoundException)
+        {
+            Log.Error($"mod file '{Id}' [mod: {Mod?.Id ?? "??"}] not found at '{ModPath}'");
+        }
+        catch (DirectoryNotFoundException)
+        {
+            Log.Error($"directory '{Id}' [mod: {Mod?.Id ?? "??"}] not found at '{ModPath}'");
+        }
+        catch (UnauthorizedAccessException)
+        {
+            Log.Error($"access denied to file '{Id}' [mod: {Mod?.Id ?? "??"}] at '{ModPath}'");
+        }
+        catch (Exception x)
+        {
+            Log.Error(x);
+        }
+        finally
+        {
+            Loading.PopTask(LocalPath);
+        }
+    }
+
+    public T Get<T>() where T : FileReference, IKeyed => _isReference ? ModLibrary.Get<T>(Id) : (T)this;
+    public virtual FileReference Get() => IsReference() ? ModLibrary.Get<ShaderReference>(Id) : this;
+
+    /// <summary>
+    ///     This is where stuff happens. Must be sub-classed.
+    /// </summary>
+    internal virtual void DoLoad() { }
+
+    public virtual bool IsLoaded()
+    {
+        return false;
+    }
+
+    public override TableString.Row ToRow() =>
+        TableString.Row.Create("file", GetRealId(), ModPath);
+}
+
+/// <summary>
+/// The element name chooses the concrete type added to Rects. Each type must be assignable to
+/// GaugeRectReference, and child order is kept.
+/// </summary>
+public class GaugeShaderReference : ShaderReference
+{
+    // support (child) element kind here...
+    [XmlElement(ElementName = "Digit", Type = typeof(GaugeDigitReference))]
+    [XmlElement(ElementName = "Label", Type = typeof(GaugeLabelReference))]
+    [XmlElement(ElementName = "Button", Type = typeof(GaugeButtonReference))]
+    [XmlElement(ElementName = "Box", Type = typeof(GaugeBoxReference))]
+    [XmlElement(ElementName = "Rect", Type = typeof(GaugeRectReference))]
+    public List<GaugeRectReference> Rects = [];
+}

@@ -1,0 +1,57 @@
+using System;
+using DORDEREN.Rendering.Lighting;
+
+namespace DORDEREN;
+
+// Casts PartModel depth into the shadow maps of the casting lights. The per-light draws are built in the update phase.
+public class PartModelShadowCasterProvider(Viewport viewport) : IShadowCasterProvider
+{
+    private readonly Viewport _viewport = viewport;
+    private bool _hasDraws;
+    private bool _pipelineBound;
+
+    public string DebugName => "PartModel";
+
+    public ProfilerTag ShadowTag => Profiler.GpuTag.LightShadowPartModel;
+
+    public bool HasDraws => _hasDraws;
+
+    /// <summary>
+    /// Per-light draws are built here during the update phase, ahead of drawing.
+    /// </summary>
+    public bool PreparesInUpdatePhase => true;
+
+    // Prepare = per-light shadow draw building
+    public CpuPhaseTimer TimerPrepare { get; } = new(60);
+
+    // Draw = per-light shadow depth drawing
+    public CpuPhaseTimer TimerDraw { get; } = new(60);
+
+    public bool PrepareShadowCasters(ReadOnlySpan<Light> inCastingLights, int inFrameIndex)
+    {
+        TimerPrepare.Start();
+
+        _pipelineBound = false;
+
+        // Stored so that HasDraws reports the last prepare's result without building again.
+        _hasDraws = PartModelRenderer.DepthData.BuildShadowDraws(_viewport, inCastingLights, inFrameIndex);
+
+        TimerPrepare.Stop(false);
+
+        return _hasDraws;
+    }
+
+    public void FinishShadowCasters()
+    {
+        TimerDraw.FinishFrame();
+    }
+
+    /// <summary>
+    /// Both timers are reset together, so their worst-case figures cover the same span.
+    /// </summary>
+    public void ResetWorstTimer()
+    {
+        TimerDraw.ResetWorst();
+        TimerPrepare.ResetWorst();
+    }
+}

@@ -1,0 +1,10 @@
+namespace DORDEREN;
+
+/// <summary>
+/// Vacuum is 0 and is the default.
+/// </summary>
+public enum PerformanceEnvironment
+{
+    Vacuum,
+    Atmospheric
+}

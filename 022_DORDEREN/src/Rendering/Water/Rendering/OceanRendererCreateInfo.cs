@@ -1,0 +1,101 @@
+using System;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Ellatix;
+using Ellatix.Memory;
+using Ellatix.Numerics;
+using Ellatix.VulkanApi;
+using Ellatix.VulkanApi.Abstractions;
+using DORDEREN.Rendering.Lighting;
+using DORDEREN.Rendering.Water.Rendering.ShaderStructs;
+using RenderCore;
+using static Ellatix.ByteSize;
+
+namespace DORDEREN.Rendering.Water.Rendering;
+
+public partial class OceanRenderer
+{
+    /// <summary>
+    /// One culling set per frame in flight, all using one layout.
+    /// </summary>
+    private void CreateCullingDescriptors(Core.Renderer renderer, Device device)
+    {
+        const VkDescriptorPoolCreateFlags poolFlags = VkDescriptorPoolCreateFlags.FreeDescriptorSet | VkDescriptorPoolCreateFlags.AllowOverallocationPools; // We'll be freeing frame resources so we need to be able to free descriptor sets
+
+        var maxCommonStorageBuffers = 1;
+        var maxVertexSampledBuffers = 1;
+        var maxIndexBuffers = 1;
+
+        _cullingDescriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
+        {
+            Bindings = [
+                new VkDescriptorSetLayoutBinding
+                {
+                    // Binding numbers must match the culling compute shader.
+                    Binding = 0,
+                    DescriptorType = VkDescriptorType.UniformBuffer,
+                    DescriptorCount = 1,
+                    StageFlags = VkShaderStageFlags.Compute,
+                },
+                new VkDescriptorSetLayoutBinding
+                {
+                    Binding = 1,
+                    DescriptorType = VkDescriptorType.StorageBuffer,
+                    DescriptorCount = maxVertexSampledBuffers,
+                    StageFlags = VkShaderStageFlags.Compute,
+                },
+                new VkDescriptorSetLayoutBinding
+                {
+                    Binding = 2,
+                    DescriptorType = VkDescriptorType.StorageBuffer,
+                    DescriptorCount = maxIndexBuffers,
+                    StageFlags = VkShaderStageFlags.Compute,
+                },
+                new VkDescriptorSetLayoutBinding
+                {
+                    Binding = 3,
+                    DescriptorType = VkDescriptorType.StorageBuffer,
+                    DescriptorCount = maxCommonStorageBuffers,
+                    StageFlags = VkShaderStageFlags.Compute,
+                },
+            ]
+        });
+
+        var maxSets = _frameCount;
+
+        var poolSize = new VkDescriptorPoolSize[]
+        {
+            new()
+            {
+                DescriptorCount = maxSets * Of<VkDrawIndexedIndirectCommand>(),
+                Type = VkDescriptorType.StorageBuffer
+            },
+            new()
+            {
+                DescriptorCount = maxSets * maxVertexSampledBuffers * Of<int4>(),
+                Type = VkDescriptorType.StorageBuffer
+            },
+            new()
+            {
+                DescriptorCount = maxSets * maxIndexBuffers * Of<int4>(),
+                Type = VkDescriptorType.StorageBuffer
+            },
+            new()
+            {
+                DescriptorCount = maxSets * maxCommonStorageBuffers * Of<int4>(),
+                Type = VkDescriptorType.StorageBuffer
+            }
+        };
+
+        _cullingDescriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo()
+        {
+            MaxSets = maxSets,
+            Flags = poolFlags,
+            Sizes = poolSize
+        });
+
+        // One copy of the same layout per frame, so each frame gets its own set.
+        Span<VkDescriptorSetLayout> descriptorSetLayouts = [.. Enumerable.Range(0, _frameCount).Select(i => _cullingDescriptorSetLayout)];
+        _cullingDescriptorSet = _cullingDescriptorPool.AllocateSets(descriptorSetLayouts);
+    }
+}

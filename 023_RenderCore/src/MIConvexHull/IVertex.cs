@@ -1,0 +1,9 @@
+using System.Runtime.CompilerServices;
+
+namespace MIConvexHull
+{
+    public interface IVertex
+    {
+        double[] Position { get; }
+    }
+}

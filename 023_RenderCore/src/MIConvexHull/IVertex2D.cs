@@ -1,0 +1,10 @@
+using System.Runtime.CompilerServices;
+
+namespace MIConvexHull
+{
+    public interface IVertex2D
+    {
+        double X { get; }
+        double Y { get; }
+    }
+}

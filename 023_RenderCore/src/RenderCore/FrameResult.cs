@@ -1,0 +1,10 @@
+namespace RenderCore;
+
+/// <summary>
+/// Success is first, so an unset FrameResult reads as Success.
+/// </summary>
+public enum FrameResult
+{
+    Success,
+    NeedsResize,
+};

@@ -1,0 +1,8 @@
+using Ellatix.VulkanApi;
+
+namespace RenderCore;
+
+public interface IDescriptorSetLayoutWrapper
+{
+    public VkDescriptorSetLayout DescriptorSetLayout { get; }
+}

@@ -1,0 +1,9 @@
+namespace Core;
+
+/// <summary>
+/// Receives the same delta in seconds that App.OnFrame gets.
+/// </summary>
+public interface IReceivesFrameUpdate
+{
+	void OnFrame(double inDeltaTime);
+}
