@@ -296,7 +296,7 @@ public class GenericTexture : ITexture
         /// <param name="extent">Extent of the texture in texels.</param>
         public static GenericTexture RGB8UNorm(int2 extent)
         {
-            CreateInfo info = MakeInfo(TextureFormat.R8G8B8UNorm, extent);
+            CreateInfo info = MakeInfo(TextureFormat.R8G8B8_UNorm, extent);
             // The size is a tight width * height * block size, with no row padding.
             ByteSize size = info.Extent.X * info.Extent.Y * info.Format.Descriptor().BlockSizeInBytes;
             return new GenericTexture(info, size);
@@ -308,7 +308,7 @@ public class GenericTexture : ITexture
         /// <param name="extent">Extent of the texture in texels.</param>
         public static GenericTexture RGBA8UNorm(int2 extent)
         {
-            CreateInfo info = MakeInfo(TextureFormat.R8G8B8A8UNorm, extent);
+            CreateInfo info = MakeInfo(TextureFormat.R8G8B8A8_UNorm, extent);
             ByteSize size = info.Extent.X * info.Extent.Y * info.Format.Descriptor().BlockSizeInBytes;
             return new GenericTexture(info, size);
         }

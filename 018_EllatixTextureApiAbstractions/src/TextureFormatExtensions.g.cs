@@ -16,7 +16,7 @@ public static class TextureFormatExtensions
 
         switch (format)
         {
-            case TextureFormat.R4G4UnormPack8:
+            case TextureFormat.R4G4_UNorm_Pack8:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 8U;
                 blockWidth = 1U;
@@ -25,7 +25,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.A8Unorm:
+            case TextureFormat.A8_UNormKHR:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 8U;
                 blockWidth = 1U;
@@ -34,14 +34,14 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R4G4B4A4UnormPack16:
-            case TextureFormat.B4G4R4A4UnormPack16:
-            case TextureFormat.R5G6B5UnormPack16:
-            case TextureFormat.B5G6R5UnormPack16:
-            case TextureFormat.R5G5B5A1UnormPack16:
-            case TextureFormat.B5G5R5A1UnormPack16:
-            case TextureFormat.A1R5G5B5UnormPack16:
-            case TextureFormat.A1B5G5R5UnormPack16:
+            case TextureFormat.R4G4B4A4_UNorm_Pack16:
+            case TextureFormat.B4G4R4A4_UNorm_Pack16:
+            case TextureFormat.R5G6B5_UNorm_Pack16:
+            case TextureFormat.B5G6R5_UNorm_Pack16:
+            case TextureFormat.R5G5B5A1_UNorm_Pack16:
+            case TextureFormat.B5G5R5A1_UNorm_Pack16:
+            case TextureFormat.A1R5G5B5_UNorm_Pack16:
+            case TextureFormat.A1B5G5R5_UNorm_Pack16KHR:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 16U;
                 blockWidth = 1U;
@@ -50,13 +50,13 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R8Unorm:
-            case TextureFormat.R8Snorm:
-            case TextureFormat.R8Uscaled:
-            case TextureFormat.R8Sscaled:
-            case TextureFormat.R8Uint:
-            case TextureFormat.R8Sint:
-            case TextureFormat.R8Srgb:
+            case TextureFormat.R8_UNorm:
+            case TextureFormat.R8_SNorm:
+            case TextureFormat.R8_UScaled:
+            case TextureFormat.R8_SScaled:
+            case TextureFormat.R8_UInt:
+            case TextureFormat.R8_SInt:
+            case TextureFormat.R8_SRGB:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 8U;
                 blockWidth = 1U;
@@ -65,13 +65,13 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R8G8Unorm:
-            case TextureFormat.R8G8Snorm:
-            case TextureFormat.R8G8Uscaled:
-            case TextureFormat.R8G8Sscaled:
-            case TextureFormat.R8G8Uint:
-            case TextureFormat.R8G8Sint:
-            case TextureFormat.R8G8Srgb:
+            case TextureFormat.R8G8_UNorm:
+            case TextureFormat.R8G8_SNorm:
+            case TextureFormat.R8G8_UScaled:
+            case TextureFormat.R8G8_SScaled:
+            case TextureFormat.R8G8_UInt:
+            case TextureFormat.R8G8_SInt:
+            case TextureFormat.R8G8_SRGB:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 16U;
                 blockWidth = 1U;
@@ -80,20 +80,20 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R8G8B8Unorm:
-            case TextureFormat.R8G8B8Snorm:
-            case TextureFormat.R8G8B8Uscaled:
-            case TextureFormat.R8G8B8Sscaled:
-            case TextureFormat.R8G8B8Uint:
-            case TextureFormat.R8G8B8Sint:
-            case TextureFormat.R8G8B8Srgb:
-            case TextureFormat.B8G8R8Unorm:
-            case TextureFormat.B8G8R8Snorm:
-            case TextureFormat.B8G8R8Uscaled:
-            case TextureFormat.B8G8R8Sscaled:
-            case TextureFormat.B8G8R8Uint:
-            case TextureFormat.B8G8R8Sint:
-            case TextureFormat.B8G8R8Srgb:
+            case TextureFormat.R8G8B8_UNorm:
+            case TextureFormat.R8G8B8_SNorm:
+            case TextureFormat.R8G8B8_UScaled:
+            case TextureFormat.R8G8B8_SScaled:
+            case TextureFormat.R8G8B8_UInt:
+            case TextureFormat.R8G8B8_SInt:
+            case TextureFormat.R8G8B8_SRGB:
+            case TextureFormat.B8G8R8_UNorm:
+            case TextureFormat.B8G8R8_SNorm:
+            case TextureFormat.B8G8R8_UScaled:
+            case TextureFormat.B8G8R8_SScaled:
+            case TextureFormat.B8G8R8_UInt:
+            case TextureFormat.B8G8R8_SInt:
+            case TextureFormat.B8G8R8_SRGB:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 24U;
                 blockWidth = 1U;
@@ -102,20 +102,20 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R8G8B8A8Unorm:
-            case TextureFormat.R8G8B8A8Snorm:
-            case TextureFormat.R8G8B8A8Uscaled:
-            case TextureFormat.R8G8B8A8Sscaled:
-            case TextureFormat.R8G8B8A8Uint:
-            case TextureFormat.R8G8B8A8Sint:
-            case TextureFormat.R8G8B8A8Srgb:
-            case TextureFormat.B8G8R8A8Unorm:
-            case TextureFormat.B8G8R8A8Snorm:
-            case TextureFormat.B8G8R8A8Uscaled:
-            case TextureFormat.B8G8R8A8Sscaled:
-            case TextureFormat.B8G8R8A8Uint:
-            case TextureFormat.B8G8R8A8Sint:
-            case TextureFormat.B8G8R8A8Srgb:
+            case TextureFormat.R8G8B8A8_UNorm:
+            case TextureFormat.R8G8B8A8_SNorm:
+            case TextureFormat.R8G8B8A8_UScaled:
+            case TextureFormat.R8G8B8A8_SScaled:
+            case TextureFormat.R8G8B8A8_UInt:
+            case TextureFormat.R8G8B8A8_SInt:
+            case TextureFormat.R8G8B8A8_SRGB:
+            case TextureFormat.B8G8R8A8_UNorm:
+            case TextureFormat.B8G8R8A8_SNorm:
+            case TextureFormat.B8G8R8A8_UScaled:
+            case TextureFormat.B8G8R8A8_SScaled:
+            case TextureFormat.B8G8R8A8_UInt:
+            case TextureFormat.B8G8R8A8_SInt:
+            case TextureFormat.B8G8R8A8_SRGB:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -124,13 +124,13 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.A8B8G8R8UnormPack32:
-            case TextureFormat.A8B8G8R8SnormPack32:
-            case TextureFormat.A8B8G8R8UscaledPack32:
-            case TextureFormat.A8B8G8R8SscaledPack32:
-            case TextureFormat.A8B8G8R8UintPack32:
-            case TextureFormat.A8B8G8R8SintPack32:
-            case TextureFormat.A8B8G8R8SrgbPack32:
+            case TextureFormat.A8B8G8R8_UNorm_Pack32:
+            case TextureFormat.A8B8G8R8_SNorm_Pack32:
+            case TextureFormat.A8B8G8R8_UScaled_Pack32:
+            case TextureFormat.A8B8G8R8_SScaled_Pack32:
+            case TextureFormat.A8B8G8R8_UInt_Pack32:
+            case TextureFormat.A8B8G8R8_SInt_Pack32:
+            case TextureFormat.A8B8G8R8_SRGB_Pack32:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -139,18 +139,18 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.A2R10G10B10UnormPack32:
-            case TextureFormat.A2R10G10B10SnormPack32:
-            case TextureFormat.A2R10G10B10UscaledPack32:
-            case TextureFormat.A2R10G10B10SscaledPack32:
-            case TextureFormat.A2R10G10B10UintPack32:
-            case TextureFormat.A2R10G10B10SintPack32:
-            case TextureFormat.A2B10G10R10UnormPack32:
-            case TextureFormat.A2B10G10R10SnormPack32:
-            case TextureFormat.A2B10G10R10UscaledPack32:
-            case TextureFormat.A2B10G10R10SscaledPack32:
-            case TextureFormat.A2B10G10R10UintPack32:
-            case TextureFormat.A2B10G10R10SintPack32:
+            case TextureFormat.A2R10G10B10_UNorm_Pack32:
+            case TextureFormat.A2R10G10B10_SNorm_Pack32:
+            case TextureFormat.A2R10G10B10_UScaled_Pack32:
+            case TextureFormat.A2R10G10B10_SScaled_Pack32:
+            case TextureFormat.A2R10G10B10_UInt_Pack32:
+            case TextureFormat.A2R10G10B10_SInt_Pack32:
+            case TextureFormat.A2B10G10R10_UNorm_Pack32:
+            case TextureFormat.A2B10G10R10_SNorm_Pack32:
+            case TextureFormat.A2B10G10R10_UScaled_Pack32:
+            case TextureFormat.A2B10G10R10_SScaled_Pack32:
+            case TextureFormat.A2B10G10R10_UInt_Pack32:
+            case TextureFormat.A2B10G10R10_SInt_Pack32:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -159,13 +159,13 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R16Unorm:
-            case TextureFormat.R16Snorm:
-            case TextureFormat.R16Uscaled:
-            case TextureFormat.R16Sscaled:
-            case TextureFormat.R16Uint:
-            case TextureFormat.R16Sint:
-            case TextureFormat.R16Sfloat:
+            case TextureFormat.R16_UNorm:
+            case TextureFormat.R16_SNorm:
+            case TextureFormat.R16_UScaled:
+            case TextureFormat.R16_SScaled:
+            case TextureFormat.R16_UInt:
+            case TextureFormat.R16_SInt:
+            case TextureFormat.R16_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 16U;
                 blockWidth = 1U;
@@ -174,14 +174,14 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R16G16Unorm:
-            case TextureFormat.R16G16Snorm:
-            case TextureFormat.R16G16Uscaled:
-            case TextureFormat.R16G16Sscaled:
-            case TextureFormat.R16G16Uint:
-            case TextureFormat.R16G16Sint:
-            case TextureFormat.R16G16Sfloat:
-            case TextureFormat.R16G16Sfixed5NV:
+            case TextureFormat.R16G16_UNorm:
+            case TextureFormat.R16G16_SNorm:
+            case TextureFormat.R16G16_UScaled:
+            case TextureFormat.R16G16_SScaled:
+            case TextureFormat.R16G16_UInt:
+            case TextureFormat.R16G16_SInt:
+            case TextureFormat.R16G16_SFloat:
+            case TextureFormat.R16G16S105NV:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -190,13 +190,13 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R16G16B16Unorm:
-            case TextureFormat.R16G16B16Snorm:
-            case TextureFormat.R16G16B16Uscaled:
-            case TextureFormat.R16G16B16Sscaled:
-            case TextureFormat.R16G16B16Uint:
-            case TextureFormat.R16G16B16Sint:
-            case TextureFormat.R16G16B16Sfloat:
+            case TextureFormat.R16G16B16_UNorm:
+            case TextureFormat.R16G16B16_SNorm:
+            case TextureFormat.R16G16B16_UScaled:
+            case TextureFormat.R16G16B16_SScaled:
+            case TextureFormat.R16G16B16_UInt:
+            case TextureFormat.R16G16B16_SInt:
+            case TextureFormat.R16G16B16_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 48U;
                 blockWidth = 1U;
@@ -205,13 +205,13 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R16G16B16A16Unorm:
-            case TextureFormat.R16G16B16A16Snorm:
-            case TextureFormat.R16G16B16A16Uscaled:
-            case TextureFormat.R16G16B16A16Sscaled:
-            case TextureFormat.R16G16B16A16Uint:
-            case TextureFormat.R16G16B16A16Sint:
-            case TextureFormat.R16G16B16A16Sfloat:
+            case TextureFormat.R16G16B16A16_UNorm:
+            case TextureFormat.R16G16B16A16_SNorm:
+            case TextureFormat.R16G16B16A16_UScaled:
+            case TextureFormat.R16G16B16A16_SScaled:
+            case TextureFormat.R16G16B16A16_UInt:
+            case TextureFormat.R16G16B16A16_SInt:
+            case TextureFormat.R16G16B16A16_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 64U;
                 blockWidth = 1U;
@@ -220,9 +220,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R32Uint:
-            case TextureFormat.R32Sint:
-            case TextureFormat.R32Sfloat:
+            case TextureFormat.R32_UInt:
+            case TextureFormat.R32_SInt:
+            case TextureFormat.R32_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -231,9 +231,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R32G32Uint:
-            case TextureFormat.R32G32Sint:
-            case TextureFormat.R32G32Sfloat:
+            case TextureFormat.R32G32_UInt:
+            case TextureFormat.R32G32_SInt:
+            case TextureFormat.R32G32_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 64U;
                 blockWidth = 1U;
@@ -242,9 +242,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R32G32B32Uint:
-            case TextureFormat.R32G32B32Sint:
-            case TextureFormat.R32G32B32Sfloat:
+            case TextureFormat.R32G32B32_UInt:
+            case TextureFormat.R32G32B32_SInt:
+            case TextureFormat.R32G32B32_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 96U;
                 blockWidth = 1U;
@@ -253,9 +253,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R32G32B32A32Uint:
-            case TextureFormat.R32G32B32A32Sint:
-            case TextureFormat.R32G32B32A32Sfloat:
+            case TextureFormat.R32G32B32A32_UInt:
+            case TextureFormat.R32G32B32A32_SInt:
+            case TextureFormat.R32G32B32A32_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 128U;
                 blockWidth = 1U;
@@ -264,9 +264,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R64G64Uint:
-            case TextureFormat.R64G64Sint:
-            case TextureFormat.R64G64Sfloat:
+            case TextureFormat.R64G64_UInt:
+            case TextureFormat.R64G64_SInt:
+            case TextureFormat.R64G64_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 128U;
                 blockWidth = 1U;
@@ -275,9 +275,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R64Uint:
-            case TextureFormat.R64Sint:
-            case TextureFormat.R64Sfloat:
+            case TextureFormat.R64_UInt:
+            case TextureFormat.R64_SInt:
+            case TextureFormat.R64_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 64U;
                 blockWidth = 1U;
@@ -286,9 +286,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R64G64B64Uint:
-            case TextureFormat.R64G64B64Sint:
-            case TextureFormat.R64G64B64Sfloat:
+            case TextureFormat.R64G64B64_UInt:
+            case TextureFormat.R64G64B64_SInt:
+            case TextureFormat.R64G64B64_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 192U;
                 blockWidth = 1U;
@@ -297,9 +297,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R64G64B64A64Uint:
-            case TextureFormat.R64G64B64A64Sint:
-            case TextureFormat.R64G64B64A64Sfloat:
+            case TextureFormat.R64G64B64A64_UInt:
+            case TextureFormat.R64G64B64A64_SInt:
+            case TextureFormat.R64G64B64A64_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 256U;
                 blockWidth = 1U;
@@ -308,8 +308,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.B10G11R11UfloatPack32:
-            case TextureFormat.E5B9G9R9UfloatPack32:
+            case TextureFormat.B10G11R11_UFloat_Pack32:
+            case TextureFormat.E5B9G9R9_UFloat_Pack32:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -318,7 +318,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.D16Unorm:
+            case TextureFormat.D16_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.DepthBit;
                 blockSizeInBits = 16U;
                 blockWidth = 1U;
@@ -327,7 +327,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.X8D24UnormPack32:
+            case TextureFormat.X8D24_UNorm_Pack32:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit | FormatDescriptor.DescriptorFlags.DepthBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -336,7 +336,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.D32Sfloat:
+            case TextureFormat.D32_SFloat:
                 flags = FormatDescriptor.DescriptorFlags.DepthBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -345,7 +345,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.S8Uint:
+            case TextureFormat.S8_UInt:
                 flags = FormatDescriptor.DescriptorFlags.StencilBit;
                 blockSizeInBits = 8U;
                 blockWidth = 1U;
@@ -354,7 +354,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.D16UnormS8Uint:
+            case TextureFormat.D16_UNormS8_UInt:
                 flags = FormatDescriptor.DescriptorFlags.DepthBit | FormatDescriptor.DescriptorFlags.StencilBit;
                 blockSizeInBits = 24U;
                 blockWidth = 1U;
@@ -363,7 +363,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.D24UnormS8Uint:
+            case TextureFormat.D24_UNormS8_UInt:
                 flags = FormatDescriptor.DescriptorFlags.DepthBit | FormatDescriptor.DescriptorFlags.StencilBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -372,7 +372,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.D32SfloatS8Uint:
+            case TextureFormat.D32_SFloatS8_UInt:
                 flags = FormatDescriptor.DescriptorFlags.DepthBit | FormatDescriptor.DescriptorFlags.StencilBit;
                 blockSizeInBits = 64U;
                 blockWidth = 1U;
@@ -381,12 +381,12 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.BC1RgbUnormBlock:
-            case TextureFormat.BC1RgbSrgbBlock:
-            case TextureFormat.BC1RgbaUnormBlock:
-            case TextureFormat.BC1RgbaSrgbBlock:
-            case TextureFormat.BC4UnormBlock:
-            case TextureFormat.BC4SnormBlock:
+            case TextureFormat.BC1Rgb_UNorm_Block:
+            case TextureFormat.BC1Rgb_SRGB_Block:
+            case TextureFormat.BC1Rgba_UNorm_Block:
+            case TextureFormat.BC1Rgba_SRGB_Block:
+            case TextureFormat.BC4_UNorm_Block:
+            case TextureFormat.BC4_SNorm_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 4U;
@@ -395,16 +395,16 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.BC2UnormBlock:
-            case TextureFormat.BC2SrgbBlock:
-            case TextureFormat.BC3UnormBlock:
-            case TextureFormat.BC3SrgbBlock:
-            case TextureFormat.BC5UnormBlock:
-            case TextureFormat.BC5SnormBlock:
-            case TextureFormat.BC6HUfloatBlock:
-            case TextureFormat.BC6HSfloatBlock:
-            case TextureFormat.BC7UnormBlock:
-            case TextureFormat.BC7SrgbBlock:
+            case TextureFormat.BC2_UNorm_Block:
+            case TextureFormat.BC2_SRGB_Block:
+            case TextureFormat.BC3_UNorm_Block:
+            case TextureFormat.BC3_SRGB_Block:
+            case TextureFormat.BC5_UNorm_Block:
+            case TextureFormat.BC5_SNorm_Block:
+            case TextureFormat.BC6HUFloat_Block:
+            case TextureFormat.BC6H_SFloat_Block:
+            case TextureFormat.BC7_UNorm_Block:
+            case TextureFormat.BC7_SRGB_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 4U;
@@ -413,10 +413,10 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.ETC2R8G8B8UnormBlock:
-            case TextureFormat.ETC2R8G8B8SrgbBlock:
-            case TextureFormat.ETC2R8G8B8A1UnormBlock:
-            case TextureFormat.ETC2R8G8B8A1SrgbBlock:
+            case TextureFormat.ETC2R8G8B8_UNorm_Block:
+            case TextureFormat.ETC2R8G8B8_SRGB_Block:
+            case TextureFormat.ETC2R8G8B8A1_UNorm_Block:
+            case TextureFormat.ETC2R8G8B8A1_SRGB_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 4U;
@@ -425,8 +425,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.EacR11UnormBlock:
-            case TextureFormat.EacR11SnormBlock:
+            case TextureFormat.EACR11_UNorm_Block:
+            case TextureFormat.EACR11_SNorm_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 4U;
@@ -435,10 +435,10 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.ETC2R8G8B8A8UnormBlock:
-            case TextureFormat.ETC2R8G8B8A8SrgbBlock:
-            case TextureFormat.EacR11G11UnormBlock:
-            case TextureFormat.EacR11G11SnormBlock:
+            case TextureFormat.ETC2R8G8B8A8_UNorm_Block:
+            case TextureFormat.ETC2R8G8B8A8_SRGB_Block:
+            case TextureFormat.EACR11G11_UNorm_Block:
+            case TextureFormat.EACR11G11_SNorm_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 4U;
@@ -447,8 +447,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Pvrtc12BppUnormBlockIMG:
-            case TextureFormat.Pvrtc12BppSrgbBlockIMG:
+            case TextureFormat.Pvrtc12Bpp_UNorm_BlockIMG:
+            case TextureFormat.Pvrtc12Bpp_SRGB_BlockIMG:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 8U;
@@ -457,16 +457,16 @@ public static class TextureFormatExtensions
                 minBlockX = 2U;
                 minBlockY = 2U;
                 break;
-            case TextureFormat.Pvrtc22BppUnormBlockIMG:
-            case TextureFormat.Pvrtc22BppSrgbBlockIMG:
+            case TextureFormat.Pvrtc22Bpp_UNorm_BlockIMG:
+            case TextureFormat.Pvrtc22Bpp_SRGB_BlockIMG:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 8U;
                 blockHeight = 4U;
                 blockDepth = 1U;
                 break;
-            case TextureFormat.Pvrtc14BppUnormBlockIMG:
-            case TextureFormat.Pvrtc14BppSrgbBlockIMG:
+            case TextureFormat.Pvrtc14Bpp_UNorm_BlockIMG:
+            case TextureFormat.Pvrtc14Bpp_SRGB_BlockIMG:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 4U;
@@ -475,17 +475,17 @@ public static class TextureFormatExtensions
                 minBlockX = 2U;
                 minBlockY = 2U;
                 break;
-            case TextureFormat.Pvrtc24BppUnormBlockIMG:
-            case TextureFormat.Pvrtc24BppSrgbBlockIMG:
+            case TextureFormat.Pvrtc24Bpp_UNorm_BlockIMG:
+            case TextureFormat.Pvrtc24Bpp_SRGB_BlockIMG:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 4U;
                 blockHeight = 4U;
                 blockDepth = 1U;
                 break;
-            case TextureFormat.Astc4X4UnormBlock:
-            case TextureFormat.Astc4X4SrgbBlock:
-            case TextureFormat.Astc4X4SFloatBlockEXT:
+            case TextureFormat.ASTC4X4_UNorm_Block:
+            case TextureFormat.ASTC4X4_SRGB_Block:
+            case TextureFormat.ASTC4X4_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 4U;
@@ -494,9 +494,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc5X4UnormBlock:
-            case TextureFormat.Astc5X4SrgbBlock:
-            case TextureFormat.Astc5X4SFloatBlockEXT:
+            case TextureFormat.ASTC5X4_UNorm_Block:
+            case TextureFormat.ASTC5X4_SRGB_Block:
+            case TextureFormat.ASTC5X4_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 5U;
@@ -505,9 +505,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc5X5UnormBlock:
-            case TextureFormat.Astc5X5SrgbBlock:
-            case TextureFormat.Astc5X5SFloatBlockEXT:
+            case TextureFormat.ASTC5X5_UNorm_Block:
+            case TextureFormat.ASTC5X5_SRGB_Block:
+            case TextureFormat.ASTC5X5_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 5U;
@@ -516,9 +516,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc6X5UnormBlock:
-            case TextureFormat.Astc6X5SrgbBlock:
-            case TextureFormat.Astc6X5SFloatBlockEXT:
+            case TextureFormat.ASTC6X5_UNorm_Block:
+            case TextureFormat.ASTC6X5_SRGB_Block:
+            case TextureFormat.ASTC6X5_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 6U;
@@ -527,9 +527,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc6X6UnormBlock:
-            case TextureFormat.Astc6X6SrgbBlock:
-            case TextureFormat.Astc6X6SFloatBlockEXT:
+            case TextureFormat.ASTC6X6_UNorm_Block:
+            case TextureFormat.ASTC6X6_SRGB_Block:
+            case TextureFormat.ASTC6X6_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 6U;
@@ -538,9 +538,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc8X5UnormBlock:
-            case TextureFormat.Astc8X5SrgbBlock:
-            case TextureFormat.Astc8X5SFloatBlockEXT:
+            case TextureFormat.ASTC8X5_UNorm_Block:
+            case TextureFormat.ASTC8X5_SRGB_Block:
+            case TextureFormat.ASTC8X5_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 8U;
@@ -549,9 +549,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc8X6UnormBlock:
-            case TextureFormat.Astc8X6SrgbBlock:
-            case TextureFormat.Astc8X6SFloatBlockEXT:
+            case TextureFormat.ASTC8X6_UNorm_Block:
+            case TextureFormat.ASTC8X6_SRGB_Block:
+            case TextureFormat.ASTC8X6_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 8U;
@@ -560,9 +560,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc8X8UnormBlock:
-            case TextureFormat.Astc8X8SrgbBlock:
-            case TextureFormat.Astc8X8SFloatBlockEXT:
+            case TextureFormat.ASTC8X8_UNorm_Block:
+            case TextureFormat.ASTC8X8_SRGB_Block:
+            case TextureFormat.ASTC8X8_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 8U;
@@ -571,9 +571,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc10X5UnormBlock:
-            case TextureFormat.Astc10X5SrgbBlock:
-            case TextureFormat.Astc10X5SFloatBlockEXT:
+            case TextureFormat.ASTC10X5_UNorm_Block:
+            case TextureFormat.ASTC10X5_SRGB_Block:
+            case TextureFormat.ASTC10X5_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 10U;
@@ -582,9 +582,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc10X6UnormBlock:
-            case TextureFormat.Astc10X6SrgbBlock:
-            case TextureFormat.Astc10X6SFloatBlockEXT:
+            case TextureFormat.ASTC10X6_UNorm_Block:
+            case TextureFormat.ASTC10X6_SRGB_Block:
+            case TextureFormat.ASTC10X6_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 10U;
@@ -593,9 +593,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc10X8UnormBlock:
-            case TextureFormat.Astc10X8SrgbBlock:
-            case TextureFormat.Astc10X8SFloatBlockEXT:
+            case TextureFormat.ASTC10X8_UNorm_Block:
+            case TextureFormat.ASTC10X8_SRGB_Block:
+            case TextureFormat.ASTC10X8_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 10U;
@@ -604,9 +604,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc10X10UnormBlock:
-            case TextureFormat.Astc10X10SrgbBlock:
-            case TextureFormat.Astc10X10SFloatBlockEXT:
+            case TextureFormat.ASTC10X10_UNorm_Block:
+            case TextureFormat.ASTC10X10_SRGB_Block:
+            case TextureFormat.ASTC10X10_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 10U;
@@ -615,9 +615,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc12X10UnormBlock:
-            case TextureFormat.Astc12X10SrgbBlock:
-            case TextureFormat.Astc12X10SFloatBlockEXT:
+            case TextureFormat.ASTC12X10_UNorm_Block:
+            case TextureFormat.ASTC12X10_SRGB_Block:
+            case TextureFormat.ASTC12X10_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 12U;
@@ -626,9 +626,9 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.Astc12X12UnormBlock:
-            case TextureFormat.Astc12X12SrgbBlock:
-            case TextureFormat.Astc12X12SFloatBlockEXT:
+            case TextureFormat.ASTC12X12_UNorm_Block:
+            case TextureFormat.ASTC12X12_SRGB_Block:
+            case TextureFormat.ASTC12X12_SFloat_Block:
                 flags = FormatDescriptor.DescriptorFlags.CompressedBit;
                 blockSizeInBits = 128U;
                 blockWidth = 12U;
@@ -637,8 +637,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G8B8G8R8422Unorm:
-            case TextureFormat.B8G8R8G8422Unorm:
+            case TextureFormat.G8B8G8R8422_UNorm:
+            case TextureFormat.B8G8R8G8422_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 32U;
                 blockWidth = 2U;
@@ -647,8 +647,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G8B8R83Plane420Unorm:
-            case TextureFormat.G8B8R82Plane420Unorm:
+            case TextureFormat.G8B8R83_Plane420_UNorm:
+            case TextureFormat.G8B8R82_Plane420_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 24U;
                 blockWidth = 1U;
@@ -657,8 +657,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G8B8R83Plane422Unorm:
-            case TextureFormat.G8B8R82Plane422Unorm:
+            case TextureFormat.G8B8R83_Plane422_UNorm:
+            case TextureFormat.G8B8R82_Plane422_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 24U;
                 blockWidth = 1U;
@@ -667,8 +667,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G8B8R83Plane444Unorm:
-            case TextureFormat.G8B8R82Plane444Unorm:
+            case TextureFormat.G8B8R83_Plane444_UNorm:
+            case TextureFormat.G8B8R82_Plane444_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 24U;
                 blockWidth = 1U;
@@ -677,7 +677,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R10X6G10X6B10X6A10X6Unorm4Pack16:
+            case TextureFormat.R10X6G10X6B10X6A10X6_UNorm4_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 1U;
@@ -686,8 +686,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G10X6B10X6G10X6R10X6422Unorm4Pack16:
-            case TextureFormat.B10X6G10X6R10X6G10X6422Unorm4Pack16:
+            case TextureFormat.G10X6B10X6G10X6R10X6422_UNorm4_Pack16:
+            case TextureFormat.B10X6G10X6R10X6G10X6422_UNorm4_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 2U;
@@ -696,12 +696,12 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G10X6B10X6R10X63Plane420Unorm3Pack16:
-            case TextureFormat.G10X6B10X6R10X62Plane420Unorm3Pack16:
-            case TextureFormat.G10X6B10X6R10X63Plane422Unorm3Pack16:
-            case TextureFormat.G10X6B10X6R10X62Plane422Unorm3Pack16:
-            case TextureFormat.G10X6B10X6R10X63Plane444Unorm3Pack16:
-            case TextureFormat.G10X6B10X6R10X62Plane444Unorm3Pack16:
+            case TextureFormat.G10X6B10X6R10X63_Plane420_UNorm3_Pack16:
+            case TextureFormat.G10X6B10X6R10X62_Plane420_UNorm3_Pack16:
+            case TextureFormat.G10X6B10X6R10X63_Plane422_UNorm3_Pack16:
+            case TextureFormat.G10X6B10X6R10X62_Plane422_UNorm3_Pack16:
+            case TextureFormat.G10X6B10X6R10X63_Plane444_UNorm3_Pack16:
+            case TextureFormat.G10X6B10X6R10X62_Plane444_UNorm3_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit | FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 48U;
                 blockWidth = 1U;
@@ -710,7 +710,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R12X4G12X4B12X4A12X4Unorm4Pack16:
+            case TextureFormat.R12X4G12X4B12X4A12X4_UNorm4_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 1U;
@@ -719,8 +719,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G12X4B12X4G12X4R12X4422Unorm4Pack16:
-            case TextureFormat.B12X4G12X4R12X4G12X4422Unorm4Pack16:
+            case TextureFormat.G12X4B12X4G12X4R12X4422_UNorm4_Pack16:
+            case TextureFormat.B12X4G12X4R12X4G12X4422_UNorm4_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 64U;
                 blockWidth = 2U;
@@ -729,12 +729,12 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G12X4B12X4R12X43Plane420Unorm3Pack16:
-            case TextureFormat.G12X4B12X4R12X42Plane420Unorm3Pack16:
-            case TextureFormat.G12X4B12X4R12X43Plane422Unorm3Pack16:
-            case TextureFormat.G12X4B12X4R12X42Plane422Unorm3Pack16:
-            case TextureFormat.G12X4B12X4R12X43Plane444Unorm3Pack16:
-            case TextureFormat.G12X4B12X4R12X42Plane444Unorm3Pack16:
+            case TextureFormat.G12X4B12X4R12X43_Plane420_UNorm3_Pack16:
+            case TextureFormat.G12X4B12X4R12X42_Plane420_UNorm3_Pack16:
+            case TextureFormat.G12X4B12X4R12X43_Plane422_UNorm3_Pack16:
+            case TextureFormat.G12X4B12X4R12X42_Plane422_UNorm3_Pack16:
+            case TextureFormat.G12X4B12X4R12X43_Plane444_UNorm3_Pack16:
+            case TextureFormat.G12X4B12X4R12X42_Plane444_UNorm3_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit | FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 48U;
                 blockWidth = 1U;
@@ -743,8 +743,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G16B16G16R16422Unorm:
-            case TextureFormat.B16G16R16G16422Unorm:
+            case TextureFormat.G16B16G16R16422_UNorm:
+            case TextureFormat.B16G16R16G16422_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.None;
                 blockSizeInBits = 64U;
                 blockWidth = 2U;
@@ -753,11 +753,11 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G16B16R163Plane420Unorm:
-            case TextureFormat.G16B16R162Plane420Unorm:
-            case TextureFormat.G16B16R163Plane422Unorm:
-            case TextureFormat.G16B16R162Plane422Unorm:
-            case TextureFormat.G16B16R162Plane444Unorm:
+            case TextureFormat.G16B16R163_Plane420_UNorm:
+            case TextureFormat.G16B16R162_Plane420_UNorm:
+            case TextureFormat.G16B16R163_Plane422_UNorm:
+            case TextureFormat.G16B16R162_Plane422_UNorm:
+            case TextureFormat.G16B16R162_Plane444_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 48U;
                 blockWidth = 1U;
@@ -766,10 +766,10 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R10X6UnormPack16:
-            case TextureFormat.R12X4UnormPack16:
-            case TextureFormat.A4R4G4B4UnormPack16:
-            case TextureFormat.A4B4G4R4UnormPack16:
+            case TextureFormat.R10X6_UNorm_Pack16:
+            case TextureFormat.R12X4_UNorm_Pack16:
+            case TextureFormat.A4R4G4B4_UNorm_Pack16:
+            case TextureFormat.A4B4G4R4_UNorm_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 16U;
                 blockWidth = 1U;
@@ -778,8 +778,8 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.R10X6G10X6Unorm2Pack16:
-            case TextureFormat.R12X4G12X4Unorm2Pack16:
+            case TextureFormat.R10X6G10X6_UNorm2_Pack16:
+            case TextureFormat.R12X4G12X4_UNorm2_Pack16:
                 flags = FormatDescriptor.DescriptorFlags.PackedBit;
                 blockSizeInBits = 32U;
                 blockWidth = 1U;
@@ -788,7 +788,7 @@ public static class TextureFormatExtensions
                 minBlockX = 1U;
                 minBlockY = 1U;
                 break;
-            case TextureFormat.G16B16R163Plane444Unorm:
+            case TextureFormat.G16B16R163_Plane444_UNorm:
                 flags = FormatDescriptor.DescriptorFlags.PlanarBit;
                 blockSizeInBits = 48U;
                 blockWidth = 1U;

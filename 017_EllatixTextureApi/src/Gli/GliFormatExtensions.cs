@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Ellatix.GliApi.Gli;
+using static Ellatix.GliApi.Gli;
 
 namespace Ellatix.TextureApi.Gli;
 

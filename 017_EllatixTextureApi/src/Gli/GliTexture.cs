@@ -1,5 +1,5 @@
 using Ellatix.GliApi;
-using Ellatix.GliApi.Gli;
+using static Ellatix.GliApi.Gli;
 using Ellatix.TextureApi;
 using CommunityToolkit.HighPerformance;
 using Ellatix.Pointers;
@@ -28,7 +28,7 @@ public class GliTexture : ITexture
         var size = _impl.ImageSize(level) / Extent.Z;
         // A 3D texture has a single face, so the slice is found by offsetting from face 0 by whole
         // slices.
-        if (_impl.Target == Target.Target3D)
+        if (_impl.Target == Target.Target3d)
         {
             return new Span<byte>(
                 (void*)(_impl.ImageData(level, layer, 0) + (nint)(size * faceOrSlice)),

@@ -1,4 +1,4 @@
-using Ellatix.GliApi.Gli;
+using static Ellatix.GliApi.Gli;
 using Ellatix.Pointers.Extensions;
 
 namespace Ellatix.TextureApi.Gli;

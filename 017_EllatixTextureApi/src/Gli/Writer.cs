@@ -1,4 +1,4 @@
-using Ellatix.GliApi.Gli;
+using static Ellatix.GliApi.Gli;
 
 namespace Ellatix.TextureApi.Gli;
 
@@ -47,7 +47,7 @@ public static class Writer
             layers: descriptor.LayerCount,
             faces: descriptor.FaceCount,
             levels: descriptor.MipmapCount,
-            swizzle: Swizzles.Identity);
+            swizzles: Swizzles.Identity);
 
         // Data shorter than the texture leaves the remaining storage as allocated.
         descriptor.Data.CopyTo(new Span<byte>((void*)texture.Data, descriptor.Data.Length));

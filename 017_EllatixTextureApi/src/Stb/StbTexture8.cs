@@ -4,7 +4,7 @@ namespace Ellatix.TextureApi.Stb;
 
 public class StbTexture8 : StbTexture
 {
-    private readonly StbImage8 _image;
+    private StbImage8 _image;
 
     internal StbTexture8(StbImage8 image)
         : base(new CreateInfo { Extent = new(image.Width, image.Height), Channels = image.Channels, BytesPerChannel = 1 })
@@ -22,4 +22,12 @@ public class StbTexture8 : StbTexture
     };
 
     protected override unsafe byte* GetDataPointer() => _image.Data;
+
+    protected override void FreeNativeResources()
+    {
+        if (!_image.IsNotNull()) return;
+
+        _image.Dispose();
+        _image = default;
+    }
 }
