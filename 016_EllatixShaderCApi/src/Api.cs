@@ -65,7 +65,7 @@ public enum CompilationStatus : uint
     /// <summary>
     /// Error stage reported from the compiler.
     /// </summary>
-    CompilationError = 2,
+    Error = 2,
 
     /// <summary>
     /// Unexpected error.
@@ -242,11 +242,11 @@ public enum EnvVersion : uint
     /// is (1 &lt;&lt; 22) | (2 &lt;&lt; 12) = 4202496. These are passed as the version argument of
     /// SetTargetEnv.
     /// </summary>
-    Vulkan_1_0 = (1u << 22),
-    Vulkan_1_1 = (1u << 22) | (1u << 12),
-    Vulkan_1_2 = (1u << 22) | (2u << 12),
-    Vulkan_1_3 = (1u << 22) | (3u << 12),
-    Vulkan_1_4 = (1u << 22) | (4u << 12),
+    Vulkan10 = (1u << 22),
+    Vulkan11 = (1u << 22) | (1u << 12),
+    Vulkan12 = (1u << 22) | (2u << 12),
+    Vulkan13 = (1u << 22) | (3u << 12),
+    Vulkan14 = (1u << 22) | (4u << 12),
 
     /// <summary>
     /// The OpenGL version is written as major*100 + minor*10, so 4.5 is 450, not a packed value
@@ -363,7 +363,7 @@ public readonly partial struct CompileOptions
     /// </summary>
     public void Dispose() => PInvoke.shaderc_compile_options_release(this);
 
-    public unsafe void AddMacroDefinition(ReadOnlySpan<byte> name, ReadOnlySpan<byte> value)
+    public unsafe void AddMacroDefinition(ReadOnlySpan<byte> name, ReadOnlySpan<byte> value = default)
     {
         // Pinning GetPinnableReference on an empty span yields a null pointer, so an empty name or
         // value reaches the native side as null with length zero.
@@ -477,7 +477,7 @@ public static class CompilerExtensions
         {
             CompilationStatus.Success => result,
             CompilationStatus.InvalidStage => throw new ShaderInvalidStageException(in result),
-            CompilationStatus.CompilationError => throw new ShaderCompilationException(in result),
+            CompilationStatus.Error => throw new ShaderCompilationException(in result),
             CompilationStatus.InternalError => throw new ShaderInternalException(in result),
             CompilationStatus.NullResultObject => throw new ShaderNullResultObjectException(in result),
             CompilationStatus.InvalidAssembly => throw new ShaderInvalidAssemblyException(in result),

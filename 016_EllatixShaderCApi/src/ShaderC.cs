@@ -24,7 +24,7 @@ public static class ShaderC
     static ShaderC()
     {
         Assembly assembly = typeof(ShaderC).Assembly;
-        nint nativeDll = NativeLibrary.Load(OperatingSystem.IsMacOS() ? "shaderc_shared.1" : "shaderc_shared", assembly, DllImportSearchPath.AssemblyDirectory);
+        nint nativeDll = NativeLibrary.Load(OperatingSystem.IsMacOS() ? "shaderc_shared.1" : OperatingSystem.IsLinux() ? "libshaderc.so.1" : "shaderc_shared", assembly, DllImportSearchPath.AssemblyDirectory);
         NativeLibrary.SetDllImportResolver(assembly, (libraryName, _, _) => nativeDll);
     }
 
@@ -137,7 +137,7 @@ public static class ShaderC
                 'e' => e.SequenceEqual("tese") ? ShaderKind.TessEvaluationShader : null,
                 'h' => e.SequenceEqual("mesh") ? ShaderKind.MeshShader : null,
                 'k' => e.SequenceEqual("task") ? ShaderKind.TaskShader : null,
-                'n' => e.SequenceEqual("rgen") ? ShaderKind.RayGenShader : null,
+                'n' => e.SequenceEqual("rgen") ? ShaderKind.RaygenShader : null,
                 _ => null,
             },
             5 => e[1] switch
@@ -145,7 +145,7 @@ public static class ShaderC
                 'm' => e.SequenceEqual("rmiss") ? ShaderKind.MissShader : null,
                 'c' => e.SequenceEqual("rchit") ? ShaderKind.ClosestHitShader :
                        e.SequenceEqual("rcall") ? ShaderKind.CallableShader : null,
-                'a' => e.SequenceEqual("rahit") ? ShaderKind.AnyHitShader : null,
+                'a' => e.SequenceEqual("rahit") ? ShaderKind.AnyhitShader : null,
                 _ => null,
             },
             _ => null,
