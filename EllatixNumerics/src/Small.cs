@@ -1,0 +1,91 @@
+namespace Ellatix.Numerics;
+
+/// <summary>Four ints in a row (x, y, z, w, 16 bytes).</summary>
+public struct int4
+{
+    public int X;
+    public int Y;
+    public int Z;
+    public int W;
+
+    public int4(int x, int y, int z, int w)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+        W = w;
+    }
+}
+
+/// <summary>Two uints in a row (x, y, 8 bytes).</summary>
+public struct uint2
+{
+    public uint X;
+    public uint Y;
+
+    public uint2(uint x, uint y)
+    {
+        X = x;
+        Y = y;
+    }
+}
+
+/// <summary>Four uints in a row (x, y, z, w, 16 bytes).</summary>
+public struct uint4
+{
+    public uint X;
+    public uint Y;
+    public uint Z;
+    public uint W;
+
+    public uint4(uint x, uint y, uint z, uint w)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+        W = w;
+    }
+
+    public static uint4 Zero => default;
+}
+
+/// <summary>Two shorts in a row (x, y, 4 bytes).</summary>
+public struct short2
+{
+    public short X;
+    public short Y;
+
+    public short2(short x, short y)
+    {
+        X = x;
+        Y = y;
+    }
+}
+
+/// <summary>Three bytes in a row (x, y, z, 3 bytes); as a colour red, green, blue.</summary>
+public struct byte3
+{
+    public byte X;
+    public byte Y;
+    public byte Z;
+
+    public byte3(byte x, byte y, byte z)
+    {
+        X = x;
+        Y = y;
+        Z = z;
+    }
+}
+
+/// <summary>Two floats Min and Max corners of a rectangle (16 bytes).</summary>
+public struct floatRect
+{
+    public float2 Min;
+    public float2 Max;
+
+    public floatRect(float2 min, float2 max)
+    {
+        Min = min;
+        Max = max;
+    }
+}
