@@ -15,6 +15,11 @@ public struct int4
         Z = z;
         W = w;
     }
+
+    public int R { readonly get => X; set => X = value; }
+    public int G { readonly get => Y; set => Y = value; }
+    public int B { readonly get => Z; set => Z = value; }
+    public int A { readonly get => W; set => W = value; }
 }
 
 /// <summary>Two uints in a row (x, y, 8 bytes).</summary>
@@ -75,6 +80,12 @@ public struct byte3
         Y = y;
         Z = z;
     }
+
+    /// <summary>A colour written 0xRRGGBB.</summary>
+    public static byte3 HexColor(uint rgb) => new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+
+    /// <summary>Reads the colour as normalized floats (0..255 to 0..1).</summary>
+    public readonly float3 Unpack() => new float3(X, Y, Z) / 255f;
 }
 
 /// <summary>Two floats Min and Max corners of a rectangle (16 bytes).</summary>

@@ -1,4 +1,5 @@
-using Ellatix.Numerics.Pack;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
 
 namespace Ellatix.Numerics;
 
@@ -37,19 +38,21 @@ public struct byte4 : IEquatable<byte4>
     public static bool operator !=(byte4 a, byte4 b) => !(a == b);
 
     /// <summary>The colour as 0xAARRGGBB: red in bits 16–23, green in 8–15, blue in 0–7.</summary>
-    public static explicit operator uint(byte4 value) => (uint)value.W << 24 | (uint)value.X << 16 | (uint)value.Y << 8 | value.Z;
+    public static implicit operator uint(byte4 value) => (uint)value.W << 24 | (uint)value.X << 16 | (uint)value.Y << 8 | value.Z;
+
+    /// <summary>The four bytes as a span over this colour.</summary>
+    [UnscopedRef]
+    public Span<byte> AsSpan() => MemoryMarshal.CreateSpan(ref X, 4);
 
     public static byte4 Rgb(byte r, byte g, byte b) => new(r, g, b, 255);
     public static byte4 Grayscale(byte value, byte alpha = 255) => new(value, value, value, alpha);
 
     /// <summary>Packs a normalized colour: each component clamped to [0, 1], times 255, rounded.</summary>
-    public static byte4 Pack(in float4 value, Float mode = Float.Normalized) =>
-        new(ToByte(value.X), ToByte(value.Y), ToByte(value.Z), ToByte(value.W));
+    public static byte4 Pack(in float4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.Normalized) =>
+        new(PackUtils.Float.ToByte(value.X, mode), PackUtils.Float.ToByte(value.Y, mode), PackUtils.Float.ToByte(value.Z, mode), PackUtils.Float.ToByte(value.W, mode));
 
     /// <inheritdoc cref="Pack(in float4, Float)"/>
-    public static byte4 Pack(in double4 value, Float mode = Float.Normalized) => Pack((float4)value, mode);
-
-    private static byte ToByte(float value) => (byte)MathF.Round(Math.Clamp(value, 0f, 1f) * 255f);
+    public static byte4 Pack(in double4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.Normalized) => Pack((float4)value, mode);
 
     public readonly bool Equals(byte4 other) => this == other;
     public override readonly bool Equals(object obj) => obj is byte4 other && this == other;

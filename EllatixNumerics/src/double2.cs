@@ -49,7 +49,7 @@ public struct double2 : IEquatable<double2>
     public static bool operator ==(double2 a, double2 b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(double2 a, double2 b) => !(a == b);
 
-    public static explicit operator double2(float2 value) => new(value.X, value.Y);
+    public static implicit operator double2(float2 value) => new(value.X, value.Y);
 
     public readonly void Deconstruct(out double x, out double y) => (x, y) = (X, Y);
 

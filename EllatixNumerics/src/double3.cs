@@ -63,12 +63,15 @@ public struct double3 : IEquatable<double3>
     public static bool operator ==(double3 a, double3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(double3 a, double3 b) => !(a == b);
 
-    public static explicit operator double3(float3 value) => new(value.X, value.Y, value.Z);
+    public readonly void Deconstruct(out double x, out double y, out double z) => (x, y, z) = (X, Y, Z);
+
+    public static implicit operator double3(float3 value) => new(value.X, value.Y, value.Z);
 
     public readonly double LengthSquared() => X * X + Y * Y + Z * Z;
     public readonly double Length() => Math.Sqrt(LengthSquared());
 
     public static double Dot(double3 a, double3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+    public readonly double Dot(double3 other) => Dot(this, other);
 
     /// <summary>Right-handed cross product: Cross(UnitX, UnitY) is UnitZ.</summary>
     public static double3 Cross(double3 a, double3 b) => new(
@@ -117,10 +120,18 @@ public struct double3 : IEquatable<double3>
     }
 
     /// <summary>Widens a float vector to doubles (exact).</summary>
-    public static double3 Unpack(in float3 value, Ellatix.Numerics.Unpack.Float mode = default) => (double3)value;
+    public static double3 Unpack(in float3 value, Ellatix.Numerics.Unpack.Float mode = Ellatix.Numerics.Unpack.Float.Default) => (double3)value;
+
+    public static double3 Unpack(in int3 value) => new(value.X, value.Y, value.Z);
 
     /// <summary>Narrows to floats, each component rounded to the nearest float.</summary>
     public readonly float3 Pack() => (float3)this;
+
+    /// <inheritdoc cref="Pack()"/>
+    public static float3 Pack(in double3 value) => (float3)value;
+
+    /// <inheritdoc cref="Pack()"/>
+    public readonly float3 ToFloat() => (float3)this;
 
     public readonly bool Equals(double3 other) => this == other;
     public override readonly bool Equals(object obj) => obj is double3 other && this == other;

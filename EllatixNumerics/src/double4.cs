@@ -1,4 +1,3 @@
-using Ellatix.Numerics.Pack;
 
 namespace Ellatix.Numerics;
 
@@ -41,7 +40,7 @@ public struct double4 : IEquatable<double4>
     public static bool operator ==(double4 a, double4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
     public static bool operator !=(double4 a, double4 b) => !(a == b);
 
-    public static explicit operator double4(float4 value) => new(value.X, value.Y, value.Z, value.W);
+    public static implicit operator double4(float4 value) => new(value.X, value.Y, value.Z, value.W);
 
     public static double4 Lerp(double4 a, double4 b, double t) => a + (b - a) * t;
 
@@ -53,7 +52,10 @@ public struct double4 : IEquatable<double4>
     public static double4 Transform(double4 value, doubleQuat rotation) => new(double3.Transform(value.XYZ, rotation), value.W);
 
     /// <summary>Narrows to floats, each component rounded to the nearest float.</summary>
-    public readonly float4 ToFloat4(Float mode = Float.None) => (float4)this;
+    public readonly float4 ToFloat4(Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float4)this;
+
+    /// <inheritdoc cref="ToFloat4"/>
+    public readonly float4 Pack() => (float4)this;
 
     public readonly bool Equals(double4 other) => this == other;
     public override readonly bool Equals(object obj) => obj is double4 other && this == other;

@@ -23,15 +23,16 @@ public struct double4x4 : IEquatable<double4x4>
     }
 
     public double4x4(
-        double m11, double m12, double m13, double m14,
-        double m21, double m22, double m23, double m24,
-        double m31, double m32, double m33, double m34,
-        double m41, double m42, double m43, double m44)
+        double m00, double m01, double m02, double m03,
+        double m10, double m11, double m12, double m13,
+        double m20, double m21, double m22, double m23,
+        double m30, double m31, double m32, double m33)
     {
-        X = new double4(m11, m12, m13, m14);
-        Y = new double4(m21, m22, m23, m24);
-        Z = new double4(m31, m32, m33, m34);
-        W = new double4(m41, m42, m43, m44);
+        // Parameters are named m(row)(column) from zero: m00 is M11, m32 is M43.
+        X = new double4(m00, m01, m02, m03);
+        Y = new double4(m10, m11, m12, m13);
+        Z = new double4(m20, m21, m22, m23);
+        W = new double4(m30, m31, m32, m33);
     }
 
     public static double4x4 Identity => new(

@@ -49,6 +49,7 @@ public struct doubleQuat : IEquatable<doubleQuat>
     public static double Dot(doubleQuat a, doubleQuat b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z + a.W * b.W;
 
     public static doubleQuat Multiply(doubleQuat a, doubleQuat b) => a * b;
+    public static doubleQuat Multiply(doubleQuat q, double s) => q * s;
 
     /// <summary>Rotation <paramref name="first"/>, then <paramref name="second"/>.</summary>
     public static doubleQuat Concatenate(doubleQuat first, doubleQuat second) => second * first;

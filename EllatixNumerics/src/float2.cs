@@ -1,4 +1,3 @@
-using Ellatix.Numerics.Pack;
 
 namespace Ellatix.Numerics;
 
@@ -20,10 +19,16 @@ public struct float2 : IEquatable<float2>
     {
     }
 
+    public float2(int2 value) : this(value.X, value.Y)
+    {
+    }
+
     public static float2 Zero => default;
     public static float2 One => new(1f);
     public static float2 UnitX => new(1f, 0f);
     public static float2 UnitY => new(0f, 1f);
+
+    public float2 XY { readonly get => this; set => this = value; }
 
     public float this[int index]
     {
@@ -85,7 +90,7 @@ public struct float2 : IEquatable<float2>
     public static float2 Transform(float2 position, in float3x2 matrix) => position.X * matrix.X + position.Y * matrix.Y + matrix.Z;
 
     /// <summary>Narrows a double vector to floats, each component rounded to the nearest float.</summary>
-    public static float2 Pack(in double2 value, Float mode = Float.None) => (float2)value;
+    public static float2 Pack(in double2 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float2)value;
 
     /// <summary>Converts whole numbers (sizes, pixel positions) to floats.</summary>
     public static float2 Unpack(in int2 value) => new(value.X, value.Y);

@@ -1,4 +1,5 @@
-using Ellatix.Numerics.Pack;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
 
 namespace Ellatix.Numerics;
 
@@ -36,6 +37,9 @@ public struct float3 : IEquatable<float3>
     public float G { readonly get => Y; set => Y = value; }
     public float B { readonly get => Z; set => Z = value; }
 
+    public float3 XYZ { readonly get => this; set => this = value; }
+    public float3 RGB { readonly get => this; set => this = value; }
+
     public float2 XY { readonly get => new(X, Y); set => (X, Y) = (value.X, value.Y); }
 
     public float this[int index]
@@ -64,6 +68,12 @@ public struct float3 : IEquatable<float3>
     public static bool operator ==(float3 a, float3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(float3 a, float3 b) => !(a == b);
 
+    public readonly void Deconstruct(out float x, out float y, out float z) => (x, y, z) = (X, Y, Z);
+
+    /// <summary>The three components as a span over this vector.</summary>
+    [UnscopedRef]
+    public Span<float> AsSpan() => MemoryMarshal.CreateSpan(ref X, 3);
+
     public static explicit operator float3(double3 value) => new((float)value.X, (float)value.Y, (float)value.Z);
 
     public readonly float LengthSquared() => X * X + Y * Y + Z * Z;
@@ -80,7 +90,10 @@ public struct float3 : IEquatable<float3>
     /// <summary>A zero vector has no direction and gives NaN components.</summary>
     public static float3 Normalize(float3 value) => value / value.Length();
 
-    /// <summary>Like <see cref="Normalize"/>, but a zero vector stays zero.</summary>
+    /// <inheritdoc cref="Normalize(float3)"/>
+    public readonly float3 Normalize() => Normalize(this);
+
+    /// <summary>Like <see cref="Normalize(float3)"/>, but a zero vector stays zero.</summary>
     public static float3 NormalizeOrZero(float3 value)
     {
         var length = value.Length();
@@ -121,7 +134,19 @@ public struct float3 : IEquatable<float3>
     public static float3 Grayscale(float value) => new(value);
 
     /// <summary>Narrows a double vector to floats, each component rounded to the nearest float.</summary>
-    public static float3 Pack(in double3 value, Float mode = Float.None) => (float3)value;
+    public static float3 Pack(in double3 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float3)value;
+
+    /// <summary>Narrows each double vector of <paramref name="source"/> into <paramref name="destination"/>.</summary>
+    public static void PackSpan(ref ReadOnlySpan<double3> source, Span<float3> destination)
+    {
+        for (var i = 0; i < source.Length; i++)
+        {
+            destination[i] = (float3)source[i];
+        }
+    }
+
+    /// <summary>Widens to doubles (exact).</summary>
+    public readonly double3 Unpack() => this;
 
     public readonly bool Equals(float3 other) => this == other;
     public override readonly bool Equals(object obj) => obj is float3 other && this == other;

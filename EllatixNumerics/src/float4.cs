@@ -1,4 +1,5 @@
-using Ellatix.Numerics.Pack;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
 
 namespace Ellatix.Numerics;
 
@@ -29,6 +30,10 @@ public struct float4 : IEquatable<float4>
     {
     }
 
+    public float4(float2 xy, float z, float w) : this(xy.X, xy.Y, z, w)
+    {
+    }
+
     public float4(float2 xy, float2 zw) : this(xy.X, xy.Y, zw.X, zw.Y)
     {
     }
@@ -45,6 +50,7 @@ public struct float4 : IEquatable<float4>
     public float2 ZW { readonly get => new(Z, W); set => (Z, W) = (value.X, value.Y); }
     public float3 XYZ { readonly get => new(X, Y, Z); set => (X, Y, Z) = (value.X, value.Y, value.Z); }
     public float3 YZW { readonly get => new(Y, Z, W); set => (Y, Z, W) = (value.X, value.Y, value.Z); }
+    public float4 RGBA { readonly get => this; set => this = value; }
     public float3 RGB { readonly get => XYZ; set => XYZ = value; }
 
     public float this[int index]
@@ -66,12 +72,17 @@ public struct float4 : IEquatable<float4>
     public static float4 operator +(float4 a, float4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
     public static float4 operator -(float4 a, float4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
     public static float4 operator *(float4 a, float4 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z, a.W * b.W);
+    public static float4 operator /(float4 a, float4 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z, a.W / b.W);
     public static float4 operator *(float4 a, float s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
     public static float4 operator *(float s, float4 a) => a * s;
     public static float4 operator /(float4 a, float s) => new(a.X / s, a.Y / s, a.Z / s, a.W / s);
     public static float4 operator -(float4 a) => new(-a.X, -a.Y, -a.Z, -a.W);
     public static bool operator ==(float4 a, float4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
     public static bool operator !=(float4 a, float4 b) => !(a == b);
+
+    /// <summary>The four components as a span over this vector.</summary>
+    [UnscopedRef]
+    public Span<float> AsSpan() => MemoryMarshal.CreateSpan(ref X, 4);
 
     public static explicit operator float4(double4 value) => new((float)value.X, (float)value.Y, (float)value.Z, (float)value.W);
 
@@ -101,10 +112,13 @@ public struct float4 : IEquatable<float4>
     public static float4 Grayscale(float value, float alpha = 1f) => new(value, value, value, alpha);
 
     /// <summary>Narrows a double vector to floats, each component rounded to the nearest float.</summary>
-    public static float4 Pack(in double4 value, Float mode = Float.None) => (float4)value;
+    public static float4 Pack(in double4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float4)value;
 
     /// <summary>Reads a byte colour as normalized floats (0..255 to 0..1).</summary>
     public static float4 Unpack(in byte4 value) => new float4(value.X, value.Y, value.Z, value.W) / 255f;
+
+    /// <summary>Widens to doubles (exact).</summary>
+    public readonly double4 Unpack() => this;
 
     public readonly bool Equals(float4 other) => this == other;
     public override readonly bool Equals(object obj) => obj is float4 other && this == other;

@@ -1,4 +1,3 @@
-using Ellatix.Numerics.Pack;
 
 namespace Ellatix.Numerics;
 
@@ -30,15 +29,16 @@ public struct float4x4 : IEquatable<float4x4>
     }
 
     public float4x4(
-        float m11, float m12, float m13, float m14,
-        float m21, float m22, float m23, float m24,
-        float m31, float m32, float m33, float m34,
-        float m41, float m42, float m43, float m44)
+        float m00, float m01, float m02, float m03,
+        float m10, float m11, float m12, float m13,
+        float m20, float m21, float m22, float m23,
+        float m30, float m31, float m32, float m33)
     {
-        X = new float4(m11, m12, m13, m14);
-        Y = new float4(m21, m22, m23, m24);
-        Z = new float4(m31, m32, m33, m34);
-        W = new float4(m41, m42, m43, m44);
+        // Parameters are named m(row)(column) from zero: m00 is M11, m32 is M43.
+        X = new float4(m00, m01, m02, m03);
+        Y = new float4(m10, m11, m12, m13);
+        Z = new float4(m20, m21, m22, m23);
+        W = new float4(m30, m31, m32, m33);
     }
 
     public static float4x4 Identity => new(
@@ -335,8 +335,12 @@ public struct float4x4 : IEquatable<float4x4>
         return true;
     }
 
+    /// <inheritdoc cref="Decompose(in float4x4, out float3, out floatQuat, out float3)"/>
+    public readonly bool Decompose(out float3 scale, out floatQuat rotation, out float3 translation) =>
+        Decompose(this, out scale, out rotation, out translation);
+
     /// <summary>Narrows a double matrix to floats, each element rounded to the nearest float.</summary>
-    public static float4x4 Pack(in double4x4 value, Float mode = Float.None) => (float4x4)value;
+    public static float4x4 Pack(in double4x4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float4x4)value;
 
     public readonly bool Equals(float4x4 other) => this == other;
     public override readonly bool Equals(object obj) => obj is float4x4 other && this == other;

@@ -1,4 +1,3 @@
-using Ellatix.Numerics.Pack;
 
 namespace Ellatix.Numerics;
 
@@ -155,7 +154,10 @@ public struct floatQuat : IEquatable<floatQuat>
     }
 
     /// <summary>Narrows a double quaternion to floats, each component rounded to the nearest float.</summary>
-    public static floatQuat Pack(in doubleQuat value, Float mode = Float.None) => (floatQuat)value;
+    public static floatQuat Pack(in doubleQuat value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (floatQuat)value;
+
+    /// <summary>Widens to doubles (exact).</summary>
+    public readonly doubleQuat Unpack() => (doubleQuat)this;
 
     public readonly bool Equals(floatQuat other) => this == other;
     public override readonly bool Equals(object obj) => obj is floatQuat other && this == other;

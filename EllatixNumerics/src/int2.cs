@@ -32,6 +32,9 @@ public struct int2 : IEquatable<int2>
 
     public static int2 Min(int2 a, int2 b) => new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y));
 
+    /// <summary>Converts to floats.</summary>
+    public readonly float2 Unpack() => new(this);
+
     public readonly bool Equals(int2 other) => this == other;
     public override readonly bool Equals(object obj) => obj is int2 other && this == other;
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);

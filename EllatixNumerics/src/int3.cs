@@ -16,6 +16,10 @@ public struct int3 : IEquatable<int3>
         Z = z;
     }
 
+    public int3(int2 xy, int z) : this(xy.X, xy.Y, z)
+    {
+    }
+
     public int3(int value) : this(value, value, value)
     {
     }
