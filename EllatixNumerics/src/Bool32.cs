@@ -6,9 +6,9 @@ namespace Ellatix;
 /// </summary>
 public readonly struct Bool32 : IEquatable<Bool32>
 {
-    public readonly uint Value;
+    private readonly uint Value;
 
-    public Bool32(bool value) => Value = value ? 1u : 0u;
+    private Bool32(bool value) => Value = value ? 1u : 0u;
 
     public static readonly Bool32 True = new(true);
     public static readonly Bool32 False = new(false);

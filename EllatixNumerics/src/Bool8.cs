@@ -5,12 +5,9 @@ namespace Ellatix;
 /// </summary>
 public readonly struct Bool8 : IEquatable<Bool8>
 {
-    public readonly byte Value;
+    private readonly byte Value;
 
-    public Bool8(bool value) => Value = value ? (byte)1 : (byte)0;
-
-    public static readonly Bool8 True = new(true);
-    public static readonly Bool8 False = new(false);
+    private Bool8(bool value) => Value = value ? (byte)1 : (byte)0;
 
     public static implicit operator bool(Bool8 value) => value.Value != 0;
     public static implicit operator Bool8(bool value) => new(value);

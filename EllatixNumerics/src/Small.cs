@@ -59,12 +59,6 @@ public struct short2
 {
     public short X;
     public short Y;
-
-    public short2(short x, short y)
-    {
-        X = x;
-        Y = y;
-    }
 }
 
 /// <summary>Three bytes in a row (x, y, z, 3 bytes); as a colour red, green, blue.</summary>
@@ -93,10 +87,4 @@ public struct floatRect
 {
     public float2 Min;
     public float2 Max;
-
-    public floatRect(float2 min, float2 max)
-    {
-        Min = min;
-        Max = max;
-    }
 }

@@ -6,7 +6,7 @@ namespace Ellatix.Numerics;
 /// <summary>
 /// Four bytes in a row (x, y, z, w, 4 bytes); as a colour red, green, blue and alpha, 0..255.
 /// </summary>
-public struct byte4 : IEquatable<byte4>
+public struct byte4
 {
     public byte X;
     public byte Y;
@@ -34,9 +34,6 @@ public struct byte4 : IEquatable<byte4>
 
     public byte3 XYZ { readonly get => new(X, Y, Z); set => (X, Y, Z) = (value.X, value.Y, value.Z); }
 
-    public static bool operator ==(byte4 a, byte4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(byte4 a, byte4 b) => !(a == b);
-
     /// <summary>The colour as 0xAARRGGBB: red in bits 16–23, green in 8–15, blue in 0–7.</summary>
     public static implicit operator uint(byte4 value) => (uint)value.W << 24 | (uint)value.X << 16 | (uint)value.Y << 8 | value.Z;
 
@@ -54,8 +51,5 @@ public struct byte4 : IEquatable<byte4>
     /// <inheritdoc cref="Pack(in float4, Float)"/>
     public static byte4 Pack(in double4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.Normalized) => Pack((float4)value, mode);
 
-    public readonly bool Equals(byte4 other) => this == other;
-    public override readonly bool Equals(object obj) => obj is byte4 other && this == other;
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
     public override readonly string ToString() => $"<{X}, {Y}, {Z}, {W}>";
 }

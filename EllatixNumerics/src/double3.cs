@@ -32,8 +32,6 @@ public struct double3 : IEquatable<double3>
     public static double3 UnitZ => new(0.0, 0.0, 1.0);
 
     public double R { readonly get => X; set => X = value; }
-    public double G { readonly get => Y; set => Y = value; }
-    public double B { readonly get => Z; set => Z = value; }
 
     public double2 XY { readonly get => new(X, Y); set => (X, Y) = (value.X, value.Y); }
 
@@ -55,7 +53,6 @@ public struct double3 : IEquatable<double3>
     public static double3 operator +(double3 a, double3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static double3 operator -(double3 a, double3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static double3 operator *(double3 a, double3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
-    public static double3 operator /(double3 a, double3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
     public static double3 operator *(double3 a, double s) => new(a.X * s, a.Y * s, a.Z * s);
     public static double3 operator *(double s, double3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static double3 operator /(double3 a, double s) => new(a.X / s, a.Y / s, a.Z / s);
@@ -96,7 +93,6 @@ public struct double3 : IEquatable<double3>
 
     public static double3 Min(double3 a, double3 b) => new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
     public static double3 Max(double3 a, double3 b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
-    public static double3 Clamp(double3 value, double3 min, double3 max) => Min(Max(value, min), max);
     public static double3 Abs(double3 value) => new(Math.Abs(value.X), Math.Abs(value.Y), Math.Abs(value.Z));
 
     /// <summary>The point as a row vector times the matrix, translation (row W) included.</summary>

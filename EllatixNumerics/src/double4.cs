@@ -4,7 +4,7 @@ namespace Ellatix.Numerics;
 /// <summary>
 /// Four doubles laid out in a row (x, y, z, w, 32 bytes).
 /// </summary>
-public struct double4 : IEquatable<double4>
+public struct double4
 {
     public double X;
     public double Y;
@@ -37,8 +37,6 @@ public struct double4 : IEquatable<double4>
     public static double4 operator *(double4 a, double s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
     public static double4 operator *(double s, double4 a) => a * s;
     public static double4 operator /(double4 a, double s) => new(a.X / s, a.Y / s, a.Z / s, a.W / s);
-    public static bool operator ==(double4 a, double4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(double4 a, double4 b) => !(a == b);
 
     public static implicit operator double4(float4 value) => new(value.X, value.Y, value.Z, value.W);
 
@@ -57,8 +55,5 @@ public struct double4 : IEquatable<double4>
     /// <inheritdoc cref="ToFloat4"/>
     public readonly float4 Pack() => (float4)this;
 
-    public readonly bool Equals(double4 other) => this == other;
-    public override readonly bool Equals(object obj) => obj is double4 other && this == other;
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
     public override readonly string ToString() => $"<{X}, {Y}, {Z}, {W}>";
 }

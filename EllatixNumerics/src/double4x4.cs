@@ -7,7 +7,7 @@ namespace Ellatix.Numerics;
 /// <remarks>
 /// The conventions of <see cref="float4x4"/>: row vectors times the matrix, translation in row W.
 /// </remarks>
-public struct double4x4 : IEquatable<double4x4>
+public struct double4x4
 {
     public double4 X;
     public double4 Y;
@@ -63,11 +63,6 @@ public struct double4x4 : IEquatable<double4x4>
     public static double4x4 operator *(double4x4 a, double4x4 b) => new(
         Multiply(a.X, b), Multiply(a.Y, b), Multiply(a.Z, b), Multiply(a.W, b));
 
-    public static double4x4 operator +(double4x4 a, double4x4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-    public static double4x4 operator -(double4x4 a, double4x4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
-    public static double4x4 operator *(double4x4 m, double s) => new(m.X * s, m.Y * s, m.Z * s, m.W * s);
-    public static bool operator ==(double4x4 a, double4x4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(double4x4 a, double4x4 b) => !(a == b);
 
     public static explicit operator double4x4(float4x4 m) => new((double4)m.X, (double4)m.Y, (double4)m.Z, (double4)m.W);
 
@@ -185,8 +180,5 @@ public struct double4x4 : IEquatable<double4x4>
     /// <inheritdoc cref="Pack"/>
     public readonly float4x4 PackFloat4x4() => (float4x4)this;
 
-    public readonly bool Equals(double4x4 other) => this == other;
-    public override readonly bool Equals(object obj) => obj is double4x4 other && this == other;
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
     public override readonly string ToString() => $"{{ {X} {Y} {Z} {W} }}";
 }

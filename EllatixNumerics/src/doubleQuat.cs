@@ -37,7 +37,6 @@ public struct doubleQuat : IEquatable<doubleQuat>
     public static doubleQuat operator *(doubleQuat q, double s) => new(q.X * s, q.Y * s, q.Z * s, q.W * s);
     public static doubleQuat operator +(doubleQuat a, doubleQuat b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
     public static double3 operator *(doubleQuat q, double3 v) => double3.Transform(v, q);
-    public static doubleQuat operator -(doubleQuat q) => new(-q.X, -q.Y, -q.Z, -q.W);
     public static bool operator ==(doubleQuat a, doubleQuat b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
     public static bool operator !=(doubleQuat a, doubleQuat b) => !(a == b);
 
@@ -45,8 +44,6 @@ public struct doubleQuat : IEquatable<doubleQuat>
 
     public readonly double LengthSquared() => X * X + Y * Y + Z * Z + W * W;
     public readonly double Length() => Math.Sqrt(LengthSquared());
-
-    public static double Dot(doubleQuat a, doubleQuat b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z + a.W * b.W;
 
     public static doubleQuat Multiply(doubleQuat a, doubleQuat b) => a * b;
     public static doubleQuat Multiply(doubleQuat q, double s) => q * s;
@@ -59,10 +56,7 @@ public struct doubleQuat : IEquatable<doubleQuat>
     /// <summary>The conjugate divided by the squared length; for a unit quaternion the reverse rotation.</summary>
     public static doubleQuat Inverse(doubleQuat q) => Conjugate(q) * (1.0 / q.LengthSquared());
 
-    /// <summary>A zero quaternion gives NaN components.</summary>
-    public static doubleQuat Normalize(doubleQuat q) => q * (1.0 / q.Length());
-
-    /// <summary>Like <see cref="Normalize"/>, but a zero quaternion stays zero.</summary>
+    /// <summary>The unit quaternion in the same direction; a zero quaternion stays zero.</summary>
     public static doubleQuat NormalizeOrZero(doubleQuat q)
     {
         var length = q.Length();
@@ -117,42 +111,6 @@ public struct doubleQuat : IEquatable<doubleQuat>
             var inv = 0.5 / s;
             return new doubleQuat((m.M31 + m.M13) * inv, (m.M32 + m.M23) * inv, 0.5 * s, (m.M12 - m.M21) * inv);
         }
-    }
-
-    /// <summary>Straight blend along the shorter way round, normalized.</summary>
-    public static doubleQuat Lerp(doubleQuat a, doubleQuat b, double t)
-    {
-        if (Dot(a, b) < 0.0)
-        {
-            b = -b;
-        }
-        return Normalize(a * (1.0 - t) + b * t);
-    }
-
-    /// <summary>Constant-speed blend along the shorter arc; nearly equal inputs fall back to a straight blend.</summary>
-    public static doubleQuat Slerp(doubleQuat a, doubleQuat b, double t)
-    {
-        var cos = Dot(a, b);
-        if (cos < 0.0)
-        {
-            cos = -cos;
-            b = -b;
-        }
-
-        double wa, wb;
-        if (cos > 1.0 - 1e-9)
-        {
-            wa = 1.0 - t;
-            wb = t;
-        }
-        else
-        {
-            var angle = Math.Acos(cos);
-            var inv = 1.0 / Math.Sin(angle);
-            wa = Math.Sin((1.0 - t) * angle) * inv;
-            wb = Math.Sin(t * angle) * inv;
-        }
-        return a * wa + b * wb;
     }
 
     /// <summary>Rotates the vector by this unit quaternion.</summary>

@@ -30,20 +30,6 @@ public struct float2 : IEquatable<float2>
 
     public float2 XY { readonly get => this; set => this = value; }
 
-    public float this[int index]
-    {
-        readonly get => index switch { 0 => X, 1 => Y, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
-        set
-        {
-            switch (index)
-            {
-                case 0: X = value; break;
-                case 1: Y = value; break;
-                default: throw new ArgumentOutOfRangeException(nameof(index));
-            }
-        }
-    }
-
     public static float2 operator +(float2 a, float2 b) => new(a.X + b.X, a.Y + b.Y);
     public static float2 operator -(float2 a, float2 b) => new(a.X - b.X, a.Y - b.Y);
     public static float2 operator *(float2 a, float2 b) => new(a.X * b.X, a.Y * b.Y);
@@ -51,7 +37,6 @@ public struct float2 : IEquatable<float2>
     public static float2 operator *(float2 a, float s) => new(a.X * s, a.Y * s);
     public static float2 operator *(float s, float2 a) => new(a.X * s, a.Y * s);
     public static float2 operator /(float2 a, float s) => new(a.X / s, a.Y / s);
-    public static float2 operator -(float2 a) => new(-a.X, -a.Y);
     public static bool operator ==(float2 a, float2 b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(float2 a, float2 b) => !(a == b);
 
@@ -80,11 +65,6 @@ public struct float2 : IEquatable<float2>
     public static float2 Max(float2 a, float2 b) => new(MathF.Max(a.X, b.X), MathF.Max(a.Y, b.Y));
     public static float2 Clamp(float2 value, float2 min, float2 max) => Min(Max(value, min), max);
     public static float2 Floor(float2 value) => new(MathF.Floor(value.X), MathF.Floor(value.Y));
-
-    /// <summary>The point as a row vector times the matrix, translation (row W) included.</summary>
-    public static float2 Transform(float2 position, in float4x4 matrix) => new(
-        position.X * matrix.X.X + position.Y * matrix.Y.X + matrix.W.X,
-        position.X * matrix.X.Y + position.Y * matrix.Y.Y + matrix.W.Y);
 
     /// <summary>The point as a row vector times the 2D affine matrix, translation (row Z) included.</summary>
     public static float2 Transform(float2 position, in float3x2 matrix) => position.X * matrix.X + position.Y * matrix.Y + matrix.Z;

@@ -60,15 +60,12 @@ public struct float3 : IEquatable<float3>
     public static float3 operator +(float3 a, float3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static float3 operator -(float3 a, float3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static float3 operator *(float3 a, float3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
-    public static float3 operator /(float3 a, float3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
     public static float3 operator *(float3 a, float s) => new(a.X * s, a.Y * s, a.Z * s);
     public static float3 operator *(float s, float3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static float3 operator /(float3 a, float s) => new(a.X / s, a.Y / s, a.Z / s);
     public static float3 operator -(float3 a) => new(-a.X, -a.Y, -a.Z);
     public static bool operator ==(float3 a, float3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(float3 a, float3 b) => !(a == b);
-
-    public readonly void Deconstruct(out float x, out float y, out float z) => (x, y, z) = (X, Y, Z);
 
     /// <summary>The three components as a span over this vector.</summary>
     [UnscopedRef]

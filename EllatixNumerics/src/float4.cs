@@ -76,7 +76,6 @@ public struct float4 : IEquatable<float4>
     public static float4 operator *(float4 a, float s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
     public static float4 operator *(float s, float4 a) => a * s;
     public static float4 operator /(float4 a, float s) => new(a.X / s, a.Y / s, a.Z / s, a.W / s);
-    public static float4 operator -(float4 a) => new(-a.X, -a.Y, -a.Z, -a.W);
     public static bool operator ==(float4 a, float4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
     public static bool operator !=(float4 a, float4 b) => !(a == b);
 

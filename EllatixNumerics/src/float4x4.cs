@@ -13,7 +13,7 @@ namespace Ellatix.Numerics;
 /// [-near, -far] to clip depth [0, 1] (Vulkan's range) with clip Y up: the renderer negates M22
 /// itself for Vulkan's downward Y.
 /// </remarks>
-public struct float4x4 : IEquatable<float4x4>
+public struct float4x4
 {
     public float4 X;
     public float4 Y;
@@ -99,11 +99,7 @@ public struct float4x4 : IEquatable<float4x4>
     /// <summary>The vector transformed by the matrix, as <see cref="float4.Transform"/>.</summary>
     public static float4 operator *(float4x4 m, float4 v) => float4.Transform(v, m);
 
-    public static float4x4 operator +(float4x4 a, float4x4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-    public static float4x4 operator -(float4x4 a, float4x4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
     public static float4x4 operator *(float4x4 m, float s) => new(m.X * s, m.Y * s, m.Z * s, m.W * s);
-    public static bool operator ==(float4x4 a, float4x4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(float4x4 a, float4x4 b) => !(a == b);
 
     public static explicit operator float4x4(double4x4 m) => new((float4)m.X, (float4)m.Y, (float4)m.Z, (float4)m.W);
 
@@ -342,8 +338,5 @@ public struct float4x4 : IEquatable<float4x4>
     /// <summary>Narrows a double matrix to floats, each element rounded to the nearest float.</summary>
     public static float4x4 Pack(in double4x4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float4x4)value;
 
-    public readonly bool Equals(float4x4 other) => this == other;
-    public override readonly bool Equals(object obj) => obj is float4x4 other && this == other;
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
     public override readonly string ToString() => $"{{ {X} {Y} {Z} {W} }}";
 }

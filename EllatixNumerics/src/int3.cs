@@ -42,7 +42,6 @@ public struct int3 : IEquatable<int3>
         }
     }
 
-    public static int3 operator +(int3 a, int3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static int3 operator -(int3 a, int3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static bool operator ==(int3 a, int3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(int3 a, int3 b) => !(a == b);
