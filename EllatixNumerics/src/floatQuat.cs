@@ -1,4 +1,3 @@
-
 namespace Ellatix.Numerics;
 
 /// <summary>
