@@ -20,7 +20,7 @@ public class PtrOwner<TValueType> : IDisposable, INullable where TValueType : un
         Value = value;
     }
 
-    public PtrOwner(Ptr<TValueType> ptr)
+    public PtrOwner(in Ptr<TValueType> ptr)
     {
         Ptr = ptr;
     }

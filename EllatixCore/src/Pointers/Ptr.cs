@@ -65,6 +65,7 @@ public readonly unsafe struct Ptr<T> : INullable, IEquatable<Ptr<T>>
 
     public static implicit operator Ptr<T>(T* value) => new(value);
     public static implicit operator T*(Ptr<T> ptr) => ptr._value;
+    public static implicit operator void*(Ptr<T> ptr) => ptr._value;
     public static implicit operator Ptr(Ptr<T> ptr) => ptr._value;
     public static explicit operator Ptr<T>(Ptr ptr) => (T*)(void*)ptr;
     public static implicit operator nint(Ptr<T> ptr) => (nint)ptr._value;

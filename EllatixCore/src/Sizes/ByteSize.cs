@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using Ellatix.Collections;
 
 namespace Ellatix;
 
@@ -22,6 +23,8 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public static ByteSize Of<T>() => new((nuint)Unsafe.SizeOf<T>());
     public static ByteSize Of<T>(ElementCount count) => new((nuint)Unsafe.SizeOf<T>() * count.Value);
     public static ByteSize Of<T>(ReadOnlySpan<T> span) => Of<T>((ElementCount)span.Length);
+    public static ByteSize Of<T>(INativeList<T> list) where T : unmanaged => list.Stride * list.Count;
+    public static ByteSize Of(NativeStrideList list) => list.Stride * list.Count;
     public static ByteSize Of(long bytes) => new((nuint)bytes);
     public static ByteSize Of(ulong bytes) => new((nuint)bytes);
 
@@ -55,6 +58,8 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public static ByteSize operator %(ByteSize a, ByteSize b) => new(a.Bytes % b.Bytes);
     public static ByteSize operator *(ByteSize a, int b) => new(a.Bytes * (nuint)b);
     public static ByteSize operator *(int a, ByteSize b) => new((nuint)a * b.Bytes);
+    public static ByteSize operator *(ByteSize a, ElementCount b) => new(a.Bytes * b.Value);
+    public static ByteSize operator *(ElementCount a, ByteSize b) => new(a.Value * b.Bytes);
     public static ByteSize operator /(ByteSize a, int b) => new(a.Bytes / (nuint)b);
     public static ByteSize operator +(ByteSize a, int b) => new(a.Bytes + (nuint)b);
     public static ByteSize operator -(ByteSize a, int b) => new(a.Bytes - (nuint)b);

@@ -17,7 +17,7 @@ public readonly struct ByteSize32 : IEquatable<ByteSize32>
     public override int GetHashCode() => Bytes.GetHashCode();
     public override string ToString() => $"{Bytes} B";
 
-    public static explicit operator ByteSize32(ByteSize size) => new(checked((uint)size.Bytes));
+    public static implicit operator ByteSize32(ByteSize size) => new(checked((uint)size.Bytes));
     public static implicit operator ByteSize(ByteSize32 size) => new(size.Bytes);
     public static implicit operator uint(ByteSize32 size) => size.Bytes;
     public static implicit operator ByteSize32(uint bytes) => new(bytes);

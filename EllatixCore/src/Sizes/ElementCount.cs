@@ -17,8 +17,19 @@ public readonly struct ElementCount : IEquatable<ElementCount>
     public override int GetHashCode() => Value.GetHashCode();
     public override string ToString() => Value.ToString();
 
+    public static ElementCount operator +(ElementCount a, ElementCount b) => new(a.Value + b.Value);
+    public static ElementCount operator -(ElementCount a, ElementCount b) => new(a.Value - b.Value);
+    public static ElementCount operator *(ElementCount a, ElementCount b) => new(a.Value * b.Value);
+    public static ElementCount operator /(ElementCount a, ElementCount b) => new(a.Value / b.Value);
+    public static bool operator ==(ElementCount a, ElementCount b) => a.Value == b.Value;
+    public static bool operator !=(ElementCount a, ElementCount b) => a.Value != b.Value;
+    public static bool operator <(ElementCount a, ElementCount b) => a.Value < b.Value;
+    public static bool operator >(ElementCount a, ElementCount b) => a.Value > b.Value;
+    public static bool operator <=(ElementCount a, ElementCount b) => a.Value <= b.Value;
+    public static bool operator >=(ElementCount a, ElementCount b) => a.Value >= b.Value;
+
     public static implicit operator nuint(ElementCount count) => count.Value;
-    public static explicit operator int(ElementCount count) => checked((int)count.Value);
+    public static implicit operator int(ElementCount count) => checked((int)count.Value);
     public static implicit operator ElementCount(int value) => new(checked((nuint)value));
-    public static implicit operator ElementCount(nuint value) => new(value);
+    public static explicit operator ElementCount(nuint value) => new(value);
 }
