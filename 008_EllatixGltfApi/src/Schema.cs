@@ -53,7 +53,7 @@ public class Node
     public int? Mesh { get; set; }
     public int? Skin { get; set; }
 
-    [JsonIgnore] public float4x4 Matrix { get => MatrixValue ?? float4x4.Identity; set => MatrixValue = value == float4x4.Identity ? null : value; }
+    [JsonIgnore] public float4x4 Matrix { get => MatrixValue ?? float4x4.Identity; set => MatrixValue = value.Equals(float4x4.Identity) ? null : value; }
     [JsonIgnore] public float3 Translation { get => TranslationValue ?? default; set => TranslationValue = value == default(float3) ? null : value; }
     [JsonIgnore] public floatQuat Rotation { get => RotationValue ?? floatQuat.Identity; set => RotationValue = value == floatQuat.Identity ? null : value; }
     [JsonIgnore] public float3 Scale { get => ScaleValue ?? new float3(1f); set => ScaleValue = value == new float3(1f) ? null : value; }

@@ -17,7 +17,7 @@ namespace Ellatix.ShaderCApi;
 /// <summary>
 /// Provides methods to compile and assemble glslang GLSL/HLSL into SPIR-V binaries in runtime.
 /// </summary>
-public static class ShaderC
+public static partial class ShaderC
 {
     private const string DLL = "shaderc";
 

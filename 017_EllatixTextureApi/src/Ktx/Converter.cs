@@ -1,7 +1,5 @@
 using Ellatix.Extensions;
 using Ellatix.KtxApi;
-using Ellatix.ByteSize.Extensions;
-using Ellatix.ByteSize.Primitives;
 using Ellatix.Numerics.Extensions;
 
 namespace Ellatix.TextureApi.Ktx;

@@ -1,5 +1,3 @@
-using Ellatix.ByteSize.Extensions;
-using Ellatix.ByteSize.Primitives;
 using Ellatix.Extensions;
 using Ellatix.KtxApi;
 using Ellatix.KtxApi.Abstractions;
