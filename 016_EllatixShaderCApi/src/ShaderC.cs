@@ -24,7 +24,11 @@ public static partial class ShaderC
     static ShaderC()
     {
         Assembly assembly = typeof(ShaderC).Assembly;
-        nint nativeDll = NativeLibrary.Load(OperatingSystem.IsMacOS() ? "shaderc_shared.1" : OperatingSystem.IsLinux() ? "libshaderc.so.1" : "shaderc_shared", assembly, DllImportSearchPath.AssemblyDirectory);
+        // Debian's libshaderc.so.1 lacks the glslang and SPIRV-Tools it uses; libshaderc_glslang.so
+        // (stubs/shaderc-glslang) brings them and loads libshaderc.so.1 along.
+        if (OperatingSystem.IsLinux()) NativeLibrary.Load("shaderc_glslang", assembly, DllImportSearchPath.AssemblyDirectory);
+        nint nativeDll = OperatingSystem.IsLinux() ? NativeLibrary.Load("libshaderc.so.1")
+            : NativeLibrary.Load(OperatingSystem.IsMacOS() ? "shaderc_shared.1" : "shaderc_shared", assembly, DllImportSearchPath.AssemblyDirectory);
         NativeLibrary.SetDllImportResolver(assembly, (libraryName, _, _) => nativeDll);
     }
 
