@@ -18,4 +18,28 @@ public class Sampler<TNumber> where TNumber :
     public TNumber Average { get; private set; }
     public TNumber Max { get; private set; }
     public TNumber Last { get; private set; }
+
+    public Sampler(uint windowSampleCount = 60)
+    {
+        _movingAverage = new MovingAverage<TNumber>(windowSampleCount);
+        Reset();
+    }
+
+    public void Add(TNumber value)
+    {
+        Last = value;
+        Max = TNumber.Max(Max, value);
+        Average = _movingAverage.Update(value);
+    }
+
+    /// <summary>
+    /// Max restarts from MinValue, so the first sample after a reset becomes the maximum.
+    /// </summary>
+    public void Reset()
+    {
+        _movingAverage.Reset();
+        Average = TNumber.Zero;
+        Max = TNumber.MinValue;
+        Last = TNumber.Zero;
+    }
 }

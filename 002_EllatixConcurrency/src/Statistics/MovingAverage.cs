@@ -19,4 +19,43 @@ public class MovingAverage<TNumber> where TNumber :
     private TNumber _sum;
 
     public uint SampleCount => _currentWindowSampleCount;
+
+    public MovingAverage(uint maxWindowSampleCount)
+    {
+        ArgumentOutOfRangeException.ThrowIfZero(maxWindowSampleCount);
+        _maxWindowSampleCount = maxWindowSampleCount;
+        _values = new TNumber[maxWindowSampleCount];
+        _sum = TNumber.Zero;
+    }
+
+    /// <summary>
+    /// The mean of the samples in the window; zero before the first sample.
+    /// </summary>
+    public TNumber Average => _currentWindowSampleCount == 0
+        ? TNumber.Zero
+        : _sum / TNumber.CreateChecked(_currentWindowSampleCount);
+
+    /// <summary>
+    /// Adds a sample, dropping the oldest once the window is full, and returns the new mean.
+    /// </summary>
+    public TNumber Update(TNumber value)
+    {
+        if (_currentWindowSampleCount == _maxWindowSampleCount)
+            _sum -= _values[_index];
+        else
+            _currentWindowSampleCount++;
+
+        _values[_index] = value;
+        _sum += value;
+        _index = (_index + 1) % _maxWindowSampleCount;
+        return Average;
+    }
+
+    public void Reset()
+    {
+        Array.Clear(_values);
+        _currentWindowSampleCount = 0;
+        _index = 0;
+        _sum = TNumber.Zero;
+    }
 }

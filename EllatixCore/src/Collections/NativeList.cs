@@ -20,7 +20,7 @@ public unsafe class NativeList<T> : INativeList<T>, IEnumerable<T>, IDisposable 
 
     public NativeList(ElementCount capacity)
     {
-        Capacity = capacity;
+        EnsureCapacity(capacity);
     }
 
     public NativeList(ReadOnlySpan<T> items) : this((ElementCount)items.Length)
