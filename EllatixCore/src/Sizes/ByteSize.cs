@@ -35,12 +35,6 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public static ByteSize Min(ByteSize a, ByteSize b) => a.Bytes <= b.Bytes ? a : b;
 
     /// <summary>
-    /// Rounds up to the next multiple of alignment; an alignment of zero leaves the size as it is.
-    /// </summary>
-    public ByteSize AlignTo(ByteSize alignment)
-        => alignment.Bytes == 0 ? this : new((Bytes + alignment.Bytes - 1) / alignment.Bytes * alignment.Bytes);
-
-    /// <summary>
     /// How many whole T fit in this size.
     /// </summary>
     public ElementCount ToElementCount<T>() => new(Bytes / (nuint)Unsafe.SizeOf<T>());
@@ -82,4 +76,13 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public static explicit operator ByteSize(int bytes) => new((nuint)bytes);
     public static explicit operator ByteSize(uint bytes) => new(bytes);
     public static explicit operator ByteSize(long bytes) => new((nuint)bytes);
+}
+
+public static class ByteSizeExtensions
+{
+    /// <summary>
+    /// Rounds up to the next multiple of alignment; an alignment of zero leaves the size as it is.
+    /// </summary>
+    public static ByteSize AlignTo(this ByteSize size, ByteSize alignment)
+        => alignment.Bytes == 0 ? size : new((size.Bytes + alignment.Bytes - 1) / alignment.Bytes * alignment.Bytes);
 }

@@ -63,4 +63,6 @@ public ref struct SpanBuilder
     }
 
     public readonly override string ToString() => Written.ToString();
+
+    public static implicit operator ReadOnlySpan<char>(SpanBuilder builder) => builder.Written;
 }
