@@ -77,6 +77,8 @@ public readonly unsafe struct KtxTextureHandle : INullable, IDisposable
 
     public bool IsNull() => Texture == null;
 
+    public bool IsNotNull() => Texture != null;
+
     public ClassId ClassId => Texture->ClassId;
     public KtxTextureProtected* Protected => Texture->Protected;
     public bool IsArray => Texture->IsArray;

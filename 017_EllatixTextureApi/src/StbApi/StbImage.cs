@@ -15,6 +15,8 @@ public readonly unsafe struct StbImage8(byte* data, int width, int height, int c
 
     public bool IsNull() => Data == null;
 
+    public bool IsNotNull() => Data != null;
+
     public void Dispose() => Stb.PInvoke.stbi_image_free(Data);
 }
 
@@ -30,6 +32,8 @@ public readonly unsafe struct StbImage16(ushort* data, int width, int height, in
 
     public bool IsNull() => Data == null;
 
+    public bool IsNotNull() => Data != null;
+
     public void Dispose() => Stb.PInvoke.stbi_image_free(Data);
 }
 
@@ -44,6 +48,8 @@ public readonly unsafe struct StbImageF(float* data, int width, int height, int 
     public int Channels { get; } = channels;
 
     public bool IsNull() => Data == null;
+
+    public bool IsNotNull() => Data != null;
 
     public void Dispose() => Stb.PInvoke.stbi_image_free(Data);
 }
