@@ -21,7 +21,7 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public double Megabytes => Bytes / (1024.0 * 1024.0);
 
     public static ByteSize Of<T>() => new((nuint)Unsafe.SizeOf<T>());
-    public static ByteSize Of<T>(ElementCount count) => new((nuint)Unsafe.SizeOf<T>() * count.Value);
+    public static ByteSize Of<T>(ElementCount Elements) => new((nuint)Unsafe.SizeOf<T>() * Elements.Value);
     public static ByteSize Of<T>(ReadOnlySpan<T> span) => Of<T>((ElementCount)span.Length);
     public static ByteSize Of<T>(INativeList<T> list) where T : unmanaged => list.Stride * list.Count;
     public static ByteSize Of(NativeStrideList list) => list.Stride * list.Count;
