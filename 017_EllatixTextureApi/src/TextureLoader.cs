@@ -1,4 +1,3 @@
-using Ellatix.Core;
 
 namespace Ellatix.TextureApi;
 

@@ -1,6 +1,4 @@
-using Ellatix.Extensions;
 using Ellatix.KtxApi;
-using Ellatix.Numerics.Extensions;
 
 namespace Ellatix.TextureApi.Ktx;
 

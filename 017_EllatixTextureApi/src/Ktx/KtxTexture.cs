@@ -1,4 +1,3 @@
-using Ellatix.Extensions;
 using Ellatix.KtxApi;
 using Ellatix.KtxApi.Abstractions;
 

@@ -1,4 +1,3 @@
-using Ellatix.Extensions;
 using Ellatix.Pointers.Extensions;
 using Ellatix.StbApi;
 

@@ -1,6 +1,5 @@
 namespace Ellatix.TextureApi.Stb;
 
-using Ellatix.Core;
 using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.StbApi;

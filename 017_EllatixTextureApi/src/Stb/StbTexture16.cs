@@ -1,4 +1,3 @@
-using Ellatix.Core;
 using Ellatix.StbApi;
 
 namespace Ellatix.TextureApi.Stb;

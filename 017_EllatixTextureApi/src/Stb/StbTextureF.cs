@@ -1,4 +1,3 @@
-using Ellatix.Core;
 using Ellatix.StbApi;
 using Ellatix.Numerics;
 
