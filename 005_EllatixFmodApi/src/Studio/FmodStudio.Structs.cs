@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using Ellatix.FmodApi.Core;
 
 namespace Ellatix.FmodApi.Studio;
 

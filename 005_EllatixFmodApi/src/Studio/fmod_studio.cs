@@ -36,4 +36,22 @@ namespace Ellatix.FmodApi.Studio
         }
         public static implicit operator CommandReplayCreateInstanceCallbackPtr(CommandReplayCreateInstanceCallback @delegate) => new CommandReplayCreateInstanceCallbackPtr(@delegate);
     }
+    public struct EventCallbackPtr
+    {
+        nint _ptr;
+        public EventCallbackPtr(EventCallback @delegate)
+        {
+            _ptr = @delegate == null ? 0 : Marshal.GetFunctionPointerForDelegate<EventCallback>(@delegate);
+        }
+        public static implicit operator EventCallbackPtr(EventCallback @delegate) => new EventCallbackPtr(@delegate);
+    }
+    public struct StudioSystemCallbackPtr
+    {
+        nint _ptr;
+        public StudioSystemCallbackPtr(StudioSystemCallback @delegate)
+        {
+            _ptr = @delegate == null ? 0 : Marshal.GetFunctionPointerForDelegate<StudioSystemCallback>(@delegate);
+        }
+        public static implicit operator StudioSystemCallbackPtr(StudioSystemCallback @delegate) => new StudioSystemCallbackPtr(@delegate);
+    }
 }
