@@ -436,6 +436,7 @@ int FMOD5_ChannelGroup_AddDSP(ChannelGroup *group, int index, Object *dsp)
 
 int FMOD5_ChannelGroup_GetDSPClock(ChannelGroup *group, unsigned long long *dspClock, unsigned long long *parentClock)
 {
+    *dspClock = *parentClock = 0;
     HANDLE(ChannelGroup, g, group, KIND_GROUP);
     *dspClock = *parentClock = g->base.system->clock;
     return OK;
