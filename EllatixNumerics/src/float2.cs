@@ -1,5 +1,3 @@
-using Ellatix.Numerics.Pack;
-
 namespace Ellatix.Numerics;
 
 /// <summary>
@@ -20,24 +18,16 @@ public struct float2 : IEquatable<float2>
     {
     }
 
+    public float2(int2 value) : this(value.X, value.Y)
+    {
+    }
+
     public static float2 Zero => default;
     public static float2 One => new(1f);
     public static float2 UnitX => new(1f, 0f);
     public static float2 UnitY => new(0f, 1f);
 
-    public float this[int index]
-    {
-        readonly get => index switch { 0 => X, 1 => Y, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
-        set
-        {
-            switch (index)
-            {
-                case 0: X = value; break;
-                case 1: Y = value; break;
-                default: throw new ArgumentOutOfRangeException(nameof(index));
-            }
-        }
-    }
+    public float2 XY { readonly get => this; set => this = value; }
 
     public static float2 operator +(float2 a, float2 b) => new(a.X + b.X, a.Y + b.Y);
     public static float2 operator -(float2 a, float2 b) => new(a.X - b.X, a.Y - b.Y);
@@ -46,7 +36,6 @@ public struct float2 : IEquatable<float2>
     public static float2 operator *(float2 a, float s) => new(a.X * s, a.Y * s);
     public static float2 operator *(float s, float2 a) => new(a.X * s, a.Y * s);
     public static float2 operator /(float2 a, float s) => new(a.X / s, a.Y / s);
-    public static float2 operator -(float2 a) => new(-a.X, -a.Y);
     public static bool operator ==(float2 a, float2 b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(float2 a, float2 b) => !(a == b);
 
@@ -76,16 +65,11 @@ public struct float2 : IEquatable<float2>
     public static float2 Clamp(float2 value, float2 min, float2 max) => Min(Max(value, min), max);
     public static float2 Floor(float2 value) => new(MathF.Floor(value.X), MathF.Floor(value.Y));
 
-    /// <summary>The point as a row vector times the matrix, translation (row W) included.</summary>
-    public static float2 Transform(float2 position, in float4x4 matrix) => new(
-        position.X * matrix.X.X + position.Y * matrix.Y.X + matrix.W.X,
-        position.X * matrix.X.Y + position.Y * matrix.Y.Y + matrix.W.Y);
-
     /// <summary>The point as a row vector times the 2D affine matrix, translation (row Z) included.</summary>
     public static float2 Transform(float2 position, in float3x2 matrix) => position.X * matrix.X + position.Y * matrix.Y + matrix.Z;
 
     /// <summary>Narrows a double vector to floats, each component rounded to the nearest float.</summary>
-    public static float2 Pack(in double2 value, Float mode = Float.None) => (float2)value;
+    public static float2 Pack(in double2 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float2)value;
 
     /// <summary>Converts whole numbers (sizes, pixel positions) to floats.</summary>
     public static float2 Unpack(in int2 value) => new(value.X, value.Y);
