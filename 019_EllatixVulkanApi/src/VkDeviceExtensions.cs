@@ -1,5 +1,4 @@
 using System;
-using Ellatix.VulkanApi.Abstractions;
 
 namespace Ellatix.VulkanApi
 {
