@@ -1,0 +1,104 @@
+using System.Runtime.CompilerServices;
+
+namespace Ellatix.VulkanApi;
+
+/// <summary>
+/// A logical device made on a physical device, with its device-level function table loaded
+/// through vkGetDeviceProcAddr. Queues and command buffers made from it share the table.
+/// </summary>
+public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable>, IDisposable
+{
+    private readonly VkAllocator? _vkAllocator;
+
+    public Device(PhysicalDevice physicalDevice, CreateInfo createInfo) : base(default, new StrongBox<VkDevice.FunctionTable>())
+    {
+        PhysicalDevice = physicalDevice;
+        _vkAllocator = createInfo.Allocator;
+
+        var extensions = Utf8Strings.Alloc(createInfo.Extensions);
+        try
+        {
+            fixed (VkDeviceQueueCreateInfo* queues = createInfo.QueueCreateInfos)
+            {
+                var info = new VkDeviceCreateInfo
+                {
+                    Next = createInfo.Next,
+                    QueueCreateInfoCount = createInfo.QueueCreateInfos.Length,
+                    QueueCreateInfos = queues,
+                    EnabledExtensionCount = createInfo.Extensions?.Count ?? 0,
+                    EnabledExtensionNames = extensions,
+                    EnabledFeatures = createInfo.Features
+                };
+                VkDevice handle;
+                var create = (delegate* unmanaged<VkPhysicalDevice, VkDeviceCreateInfo*, VkAllocationCallbacks*, VkDevice*, VkResult>)
+                    physicalDevice.Functions.vkCreateDevice.Value;
+                var result = create(physicalDevice.Handle, &info, _vkAllocator.AsPointer(), &handle);
+                if (result != VkResult.Success)
+                {
+                    throw new InvalidOperationException($"vkCreateDevice failed: {result}");
+                }
+
+                Handle = handle;
+            }
+        }
+        finally
+        {
+            Utf8Strings.Free(extensions, createInfo.Extensions?.Count ?? 0);
+        }
+
+        var getDeviceProcAddr = (delegate* unmanaged<VkDevice, byte*, nint>)VulkanLoader.GetInstanceProc(physicalDevice.Instance.Handle, "vkGetDeviceProcAddr");
+        var device = Handle;
+        VulkanLoader.Load(ref Functions, name => VulkanLoader.GetDeviceProc(device, getDeviceProcAddr, name));
+    }
+
+    public PhysicalDevice PhysicalDevice { get; }
+
+    public Queue GetQueue(int queueFamilyIndex, int queueIndex)
+    {
+        VkQueue queue;
+        ((delegate* unmanaged<VkDevice, int, int, VkQueue*, void>)Functions.vkGetDeviceQueue.Value)(Handle, queueFamilyIndex, queueIndex, &queue);
+        return new Queue(this, queue);
+    }
+
+    public void WaitIdle() => ((delegate* unmanaged<VkDevice, VkResult>)Functions.vkDeviceWaitIdle.Value)(Handle);
+
+    public virtual void Dispose()
+    {
+        ((delegate* unmanaged<VkDevice, VkAllocationCallbacks*, void>)Functions.vkDestroyDevice.Value)(Handle, _vkAllocator.AsPointer());
+    }
+
+    public ref struct CreateInfo
+    {
+        public HashSet<string> Extensions;
+        public Ptr<VkPhysicalDeviceFeatures> Features;
+        public ReadOnlySpan<VkDeviceQueueCreateInfo> QueueCreateInfos;
+        public Ptr Next;
+        public VkAllocator? Allocator;
+    }
+}
+
+/// <summary>
+/// A queue of a device, calling through the device's function table.
+/// </summary>
+public sealed class Queue : VulkanHandleWrapper<VkQueue, VkDevice.FunctionTable>
+{
+    public Queue(Device device, VkQueue handle) : base(handle, device.FunctionsBox)
+    {
+        Device = device;
+    }
+
+    public Device Device { get; }
+}
+
+/// <summary>
+/// A command buffer of a device, calling through the device's function table.
+/// </summary>
+public sealed class CommandBuffer : VulkanHandleWrapper<VkCommandBuffer, VkDevice.FunctionTable>
+{
+    public CommandBuffer(Device device, VkCommandBuffer handle) : base(handle, device.FunctionsBox)
+    {
+        Device = device;
+    }
+
+    public Device Device { get; }
+}
