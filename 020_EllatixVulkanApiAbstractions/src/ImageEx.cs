@@ -1,8 +1,8 @@
 using Ellatix.Pointers.Extensions;
 using Ellatix.Vulkan;
 using static Ellatix.Vulkan.VK;
-using Image = Ellatix.Vulkan.VkImage;
-using ImageCreateInfo = Ellatix.Vulkan.VkImageCreateInfo;
+using Image = Ellatix.VulkanApi.VkImage;
+using ImageCreateInfo = Ellatix.VulkanApi.VkImageCreateInfo;
 
 namespace Ellatix.VulkanApi.Abstractions;
 

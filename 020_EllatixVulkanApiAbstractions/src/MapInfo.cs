@@ -8,6 +8,10 @@ namespace Ellatix.VulkanApi.Abstractions;
 [DebuggerDisplay("Offset: {Offset}, Size: {Size}")]
 public struct MapRegion
 {
+    public MapRegion()
+    {
+    }
+
     public ByteSize Offset { get; init; } = ByteSize.Zero;
     public ByteSize Size { get; init; } = VK.WHOLE_SIZE;
 }

@@ -7,7 +7,7 @@ public static class MappableExtensions
 {
     public static MappedMemory Map<T>(this T mappable) where T : IMappable
     {
-        return mappable.Map(new IMappable.MapInfo());
+        return mappable.Map(new IMappable.MapInfo { Region = new MapRegion() });
     }
 
     public static unsafe MappedMemory Map<T>(this T mappable, IMappable.MapInfo mapInfo) where T : IMappable
