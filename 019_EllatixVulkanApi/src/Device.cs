@@ -31,7 +31,7 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
                 };
                 VkDevice handle;
                 var create = (delegate* unmanaged<VkPhysicalDevice, VkDeviceCreateInfo*, VkAllocationCallbacks*, VkDevice*, VkResult>)
-                    physicalDevice.Functions.vkCreateDevice.Value;
+                    physicalDevice.Functions.vkCreateDevice.Invoke;
                 var result = create(physicalDevice.Handle, &info, _vkAllocator.AsPointer(), &handle);
                 if (result != VkResult.Success)
                 {
@@ -56,15 +56,15 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
     public Queue GetQueue(int queueFamilyIndex, int queueIndex)
     {
         VkQueue queue;
-        ((delegate* unmanaged<VkDevice, int, int, VkQueue*, void>)Functions.vkGetDeviceQueue.Value)(Handle, queueFamilyIndex, queueIndex, &queue);
+        ((delegate* unmanaged<VkDevice, int, int, VkQueue*, void>)Functions.vkGetDeviceQueue.Invoke)(Handle, queueFamilyIndex, queueIndex, &queue);
         return new Queue(this, queue);
     }
 
-    public void WaitIdle() => ((delegate* unmanaged<VkDevice, VkResult>)Functions.vkDeviceWaitIdle.Value)(Handle);
+    public void WaitIdle() => ((delegate* unmanaged<VkDevice, VkResult>)Functions.vkDeviceWaitIdle.Invoke)(Handle);
 
     public virtual void Dispose()
     {
-        ((delegate* unmanaged<VkDevice, VkAllocationCallbacks*, void>)Functions.vkDestroyDevice.Value)(Handle, _vkAllocator.AsPointer());
+        ((delegate* unmanaged<VkDevice, VkAllocationCallbacks*, void>)Functions.vkDestroyDevice.Invoke)(Handle, _vkAllocator.AsPointer());
     }
 
     public ref struct CreateInfo

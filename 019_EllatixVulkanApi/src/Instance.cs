@@ -33,7 +33,7 @@ public sealed unsafe class Instance : VulkanHandleWrapper<VkInstance, VkInstance
 
     public void Dispose()
     {
-        ((delegate* unmanaged<VkInstance, VkAllocationCallbacks*, void>)Functions.vkDestroyInstance.Value)(Handle, _allocator.AsPointer());
+        ((delegate* unmanaged<VkInstance, VkAllocationCallbacks*, void>)Functions.vkDestroyInstance.Invoke)(Handle, _allocator.AsPointer());
     }
 
     public ref struct CreateInfo

@@ -155,18 +155,18 @@ public class VmaAllocator : IVmaAllocator, IImageAllocator, IAllocator, IBufferA
     }
 
     /// <summary>
-    /// PreferDevice maps to AutoPreferDevice. PreferHost maps to Auto with random host access. Any
+    /// PreferGpu maps to AutoPreferDevice. PreferCpu maps to Auto with random host access. Any
     /// other preference becomes plain Auto with no flags.
     /// </summary>
     private static VmaAllocationCreateInfo ConvertInfo(in AllocationInfo.CreateInfo allocationCreateInfo)
     {
         var flags = VmaAllocationCreateFlags.None;
         var memUsage = VmaMemoryUsage.Auto;
-        if (allocationCreateInfo.Preference == MemoryPreference.PreferDevice)
+        if (allocationCreateInfo.Preference == MemoryPreference.PreferGpu)
         {
             memUsage = VmaMemoryUsage.AutoPreferDevice;
         }
-        else if (allocationCreateInfo.Preference == MemoryPreference.PreferHost)
+        else if (allocationCreateInfo.Preference == MemoryPreference.PreferCpu)
         {
             memUsage = VmaMemoryUsage.Auto;
             flags |= VmaAllocationCreateFlags.HostAccessRandomBit;
@@ -174,7 +174,7 @@ public class VmaAllocator : IVmaAllocator, IImageAllocator, IAllocator, IBufferA
 
         // With Auto usages, VMA needs a host-access flag to pick mappable memory. Requiring either
         // host bit therefore adds it.
-        if ((allocationCreateInfo.RequiredProperties & (MemoryProperties.HostVisible | MemoryProperties.HostCoherent)) != 0)
+        if ((allocationCreateInfo.RequiredProperties & (VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent)) != 0)
         {
             flags |= VmaAllocationCreateFlags.HostAccessRandomBit;
         }
