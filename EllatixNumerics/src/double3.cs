@@ -1,4 +1,3 @@
-
 namespace Ellatix.Numerics;
 
 /// <summary>
@@ -32,8 +31,6 @@ public struct double3 : IEquatable<double3>
     public static double3 UnitZ => new(0.0, 0.0, 1.0);
 
     public double R { readonly get => X; set => X = value; }
-    public double G { readonly get => Y; set => Y = value; }
-    public double B { readonly get => Z; set => Z = value; }
 
     public double2 XY { readonly get => new(X, Y); set => (X, Y) = (value.X, value.Y); }
 
@@ -55,7 +52,6 @@ public struct double3 : IEquatable<double3>
     public static double3 operator +(double3 a, double3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static double3 operator -(double3 a, double3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static double3 operator *(double3 a, double3 b) => new(a.X * b.X, a.Y * b.Y, a.Z * b.Z);
-    public static double3 operator /(double3 a, double3 b) => new(a.X / b.X, a.Y / b.Y, a.Z / b.Z);
     public static double3 operator *(double3 a, double s) => new(a.X * s, a.Y * s, a.Z * s);
     public static double3 operator *(double s, double3 a) => new(a.X * s, a.Y * s, a.Z * s);
     public static double3 operator /(double3 a, double s) => new(a.X / s, a.Y / s, a.Z / s);
@@ -63,12 +59,15 @@ public struct double3 : IEquatable<double3>
     public static bool operator ==(double3 a, double3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(double3 a, double3 b) => !(a == b);
 
-    public static explicit operator double3(float3 value) => new(value.X, value.Y, value.Z);
+    public readonly void Deconstruct(out double x, out double y, out double z) => (x, y, z) = (X, Y, Z);
+
+    public static implicit operator double3(float3 value) => new(value.X, value.Y, value.Z);
 
     public readonly double LengthSquared() => X * X + Y * Y + Z * Z;
     public readonly double Length() => Math.Sqrt(LengthSquared());
 
     public static double Dot(double3 a, double3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
+    public readonly double Dot(double3 other) => Dot(this, other);
 
     /// <summary>Right-handed cross product: Cross(UnitX, UnitY) is UnitZ.</summary>
     public static double3 Cross(double3 a, double3 b) => new(
@@ -93,7 +92,6 @@ public struct double3 : IEquatable<double3>
 
     public static double3 Min(double3 a, double3 b) => new(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
     public static double3 Max(double3 a, double3 b) => new(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
-    public static double3 Clamp(double3 value, double3 min, double3 max) => Min(Max(value, min), max);
     public static double3 Abs(double3 value) => new(Math.Abs(value.X), Math.Abs(value.Y), Math.Abs(value.Z));
 
     /// <summary>The point as a row vector times the matrix, translation (row W) included.</summary>
@@ -117,10 +115,18 @@ public struct double3 : IEquatable<double3>
     }
 
     /// <summary>Widens a float vector to doubles (exact).</summary>
-    public static double3 Unpack(in float3 value, Ellatix.Numerics.Unpack.Float mode = default) => (double3)value;
+    public static double3 Unpack(in float3 value, Ellatix.Numerics.Unpack.Float mode = Ellatix.Numerics.Unpack.Float.Default) => (double3)value;
+
+    public static double3 Unpack(in int3 value) => new(value.X, value.Y, value.Z);
 
     /// <summary>Narrows to floats, each component rounded to the nearest float.</summary>
     public readonly float3 Pack() => (float3)this;
+
+    /// <inheritdoc cref="Pack()"/>
+    public static float3 Pack(in double3 value) => (float3)value;
+
+    /// <inheritdoc cref="Pack()"/>
+    public readonly float3 ToFloat() => (float3)this;
 
     public readonly bool Equals(double3 other) => this == other;
     public override readonly bool Equals(object obj) => obj is double3 other && this == other;

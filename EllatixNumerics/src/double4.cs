@@ -1,11 +1,9 @@
-using Ellatix.Numerics.Pack;
-
 namespace Ellatix.Numerics;
 
 /// <summary>
 /// Four doubles laid out in a row (x, y, z, w, 32 bytes).
 /// </summary>
-public struct double4 : IEquatable<double4>
+public struct double4
 {
     public double X;
     public double Y;
@@ -38,10 +36,8 @@ public struct double4 : IEquatable<double4>
     public static double4 operator *(double4 a, double s) => new(a.X * s, a.Y * s, a.Z * s, a.W * s);
     public static double4 operator *(double s, double4 a) => a * s;
     public static double4 operator /(double4 a, double s) => new(a.X / s, a.Y / s, a.Z / s, a.W / s);
-    public static bool operator ==(double4 a, double4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(double4 a, double4 b) => !(a == b);
 
-    public static explicit operator double4(float4 value) => new(value.X, value.Y, value.Z, value.W);
+    public static implicit operator double4(float4 value) => new(value.X, value.Y, value.Z, value.W);
 
     public static double4 Lerp(double4 a, double4 b, double t) => a + (b - a) * t;
 
@@ -53,10 +49,10 @@ public struct double4 : IEquatable<double4>
     public static double4 Transform(double4 value, doubleQuat rotation) => new(double3.Transform(value.XYZ, rotation), value.W);
 
     /// <summary>Narrows to floats, each component rounded to the nearest float.</summary>
-    public readonly float4 ToFloat4(Float mode = Float.None) => (float4)this;
+    public readonly float4 ToFloat4(Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float4)this;
 
-    public readonly bool Equals(double4 other) => this == other;
-    public override readonly bool Equals(object obj) => obj is double4 other && this == other;
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
+    /// <inheritdoc cref="ToFloat4"/>
+    public readonly float4 Pack() => (float4)this;
+
     public override readonly string ToString() => $"<{X}, {Y}, {Z}, {W}>";
 }

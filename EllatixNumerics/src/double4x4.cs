@@ -1,4 +1,3 @@
-
 namespace Ellatix.Numerics;
 
 /// <summary>
@@ -7,7 +6,7 @@ namespace Ellatix.Numerics;
 /// <remarks>
 /// The conventions of <see cref="float4x4"/>: row vectors times the matrix, translation in row W.
 /// </remarks>
-public struct double4x4 : IEquatable<double4x4>
+public struct double4x4
 {
     public double4 X;
     public double4 Y;
@@ -23,15 +22,16 @@ public struct double4x4 : IEquatable<double4x4>
     }
 
     public double4x4(
-        double m11, double m12, double m13, double m14,
-        double m21, double m22, double m23, double m24,
-        double m31, double m32, double m33, double m34,
-        double m41, double m42, double m43, double m44)
+        double m00, double m01, double m02, double m03,
+        double m10, double m11, double m12, double m13,
+        double m20, double m21, double m22, double m23,
+        double m30, double m31, double m32, double m33)
     {
-        X = new double4(m11, m12, m13, m14);
-        Y = new double4(m21, m22, m23, m24);
-        Z = new double4(m31, m32, m33, m34);
-        W = new double4(m41, m42, m43, m44);
+        // Parameters are named m(row)(column) from zero: m00 is M11, m32 is M43.
+        X = new double4(m00, m01, m02, m03);
+        Y = new double4(m10, m11, m12, m13);
+        Z = new double4(m20, m21, m22, m23);
+        W = new double4(m30, m31, m32, m33);
     }
 
     public static double4x4 Identity => new(
@@ -62,11 +62,6 @@ public struct double4x4 : IEquatable<double4x4>
     public static double4x4 operator *(double4x4 a, double4x4 b) => new(
         Multiply(a.X, b), Multiply(a.Y, b), Multiply(a.Z, b), Multiply(a.W, b));
 
-    public static double4x4 operator +(double4x4 a, double4x4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-    public static double4x4 operator -(double4x4 a, double4x4 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
-    public static double4x4 operator *(double4x4 m, double s) => new(m.X * s, m.Y * s, m.Z * s, m.W * s);
-    public static bool operator ==(double4x4 a, double4x4 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W;
-    public static bool operator !=(double4x4 a, double4x4 b) => !(a == b);
 
     public static explicit operator double4x4(float4x4 m) => new((double4)m.X, (double4)m.Y, (double4)m.Z, (double4)m.W);
 
@@ -184,8 +179,5 @@ public struct double4x4 : IEquatable<double4x4>
     /// <inheritdoc cref="Pack"/>
     public readonly float4x4 PackFloat4x4() => (float4x4)this;
 
-    public readonly bool Equals(double4x4 other) => this == other;
-    public override readonly bool Equals(object obj) => obj is double4x4 other && this == other;
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z, W);
     public override readonly string ToString() => $"{{ {X} {Y} {Z} {W} }}";
 }
