@@ -1,14 +1,9 @@
 using System;
 using System.Runtime.CompilerServices;
-using Ellatix.NumericsExtensions;
 using Ellatix.Numerics;
-using Ellatix.Text;
-using Ellatix.Text.Interpolation;
 using Ellatix.Collections;
 using Ellatix.Memory;
-using Ellatix.Dev;
 using Ellatix.Logging;
-using Ellatix.Alignment;
 namespace Ellatix.VulkanApi;
 public static unsafe partial class VkInstanceExtensions
 {
