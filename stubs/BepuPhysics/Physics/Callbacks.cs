@@ -20,15 +20,15 @@ namespace BepuPhysics.Collidables
     /// <summary>A body or static handle with its mobility packed in the top two bits.</summary>
     public readonly record struct CollidableReference
     {
-        private readonly uint _packed;
+        public readonly uint Packed;
 
-        internal CollidableReference(CollidableMobility mobility, BodyHandle handle) => _packed = ((uint)mobility << 30) | (uint)handle.Value;
+        internal CollidableReference(CollidableMobility mobility, BodyHandle handle) => Packed = ((uint)mobility << 30) | (uint)handle.Value;
 
-        internal CollidableReference(StaticHandle handle) => _packed = ((uint)CollidableMobility.Static << 30) | (uint)handle.Value;
+        internal CollidableReference(StaticHandle handle) => Packed = ((uint)CollidableMobility.Static << 30) | (uint)handle.Value;
 
-        public CollidableMobility Mobility => (CollidableMobility)(_packed >> 30);
-        public BodyHandle BodyHandle => new((int)(_packed & 0x3FFFFFFF));
-        public StaticHandle StaticHandle => new((int)(_packed & 0x3FFFFFFF));
+        public CollidableMobility Mobility => (CollidableMobility)(Packed >> 30);
+        public BodyHandle BodyHandle => new((int)(Packed & 0x3FFFFFFF));
+        public StaticHandle StaticHandle => new((int)(Packed & 0x3FFFFFFF));
     }
 }
 
@@ -57,24 +57,36 @@ namespace BepuPhysics.CollisionDetection
         float GetDepth(int contactIndex);
     }
 
-    /// <summary>The contact of one convex pair; this stand-in makes at most one.</summary>
+    /// <summary>Up to four contacts of one convex pair, sharing one normal.</summary>
     public struct ConvexContactManifold : IContactManifold<ConvexContactManifold>
     {
+        internal const int CAPACITY = 4;
         public int Count;
         public Vector3 Normal;
-        internal Vector3 Offset;
-        internal float Depth;
+        internal ConvexContacts Items;
 
         readonly int IContactManifold<ConvexContactManifold>.Count => Count;
-        public readonly Vector3 GetOffset(int contactIndex) => Offset;
+        public readonly Vector3 GetOffset(int contactIndex) => Items[contactIndex].Offset;
         public readonly Vector3 GetNormal(int contactIndex) => Normal;
-        public readonly float GetDepth(int contactIndex) => Depth;
+        public readonly float GetDepth(int contactIndex) => Items[contactIndex].Depth;
+
+        internal struct ConvexContact
+        {
+            public Vector3 Offset;
+            public float Depth;
+        }
+
+        [InlineArray(CAPACITY)]
+        internal struct ConvexContacts
+        {
+            private ConvexContact _first;
+        }
     }
 
-    /// <summary>The contacts of a compound or mesh pair, one per child pair, the deepest four kept.</summary>
+    /// <summary>The contacts of a compound or mesh pair's child pairs, the deepest eight kept.</summary>
     internal struct NonconvexContactManifold : IContactManifold<NonconvexContactManifold>
     {
-        internal const int CAPACITY = 4;
+        internal const int CAPACITY = 8;
         public int Count;
         internal Contacts Items;
 
@@ -85,6 +97,14 @@ namespace BepuPhysics.CollisionDetection
 
         internal void Add(in ConvexContactManifold convex)
         {
+            for (var i = 0; i < convex.Count; i++)
+            {
+                Add(convex.GetOffset(i), convex.Normal, convex.GetDepth(i));
+            }
+        }
+
+        private void Add(Vector3 offset, Vector3 normal, float depth)
+        {
             var slot = Count;
             if (Count == CAPACITY)
             {
@@ -94,7 +114,7 @@ namespace BepuPhysics.CollisionDetection
                     slot = Items[i].Depth < Items[slot].Depth ? i : slot;
                 }
 
-                if (Items[slot].Depth >= convex.Depth)
+                if (Items[slot].Depth >= depth)
                 {
                     return;
                 }
@@ -104,7 +124,7 @@ namespace BepuPhysics.CollisionDetection
                 Count++;
             }
 
-            Items[slot] = new NonconvexContact { Offset = convex.Offset, Normal = convex.Normal, Depth = convex.Depth };
+            Items[slot] = new NonconvexContact { Offset = offset, Normal = normal, Depth = depth };
         }
 
         internal struct NonconvexContact

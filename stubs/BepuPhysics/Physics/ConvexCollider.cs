@@ -17,9 +17,9 @@ internal static class ConvexCollider
     [ThreadStatic] private static Dictionary<(int, int), bool>? _horizon;
 
     /// <summary>
-    /// One contact midway between the surfaces, its offset taken from <paramref name="origin"/>,
-    /// its normal pointing from B to A. Shape A is grown by <paramref name="margin"/> so that
-    /// shapes closer than it get a contact of negative depth.
+    /// Contacts midway between the surfaces, offsets taken from <paramref name="origin"/>, the
+    /// normal pointing from B to A. Shape A is grown by <paramref name="margin"/> so that shapes
+    /// closer than it get contacts of negative depth.
     /// </summary>
     public static void Collide(IConvexShape shapeA, in RigidPose poseA, IConvexShape shapeB, in RigidPose poseB, float margin, Vector3 origin,
         out ConvexContactManifold manifold)
@@ -35,10 +35,86 @@ internal static class ConvexCollider
         // The normal points from A into B; A's grown surface point and B's surface point are depth apart along it.
         var surfaceA = pointA - normal * margin;
         var surfaceB = pointA - normal * depth;
-        manifold.Count = 1;
         manifold.Normal = -normal;
-        manifold.Depth = depth - margin;
-        manifold.Offset = (surfaceA + surfaceB) * 0.5f - origin;
+        Span<Vector3> positions = stackalloc Vector3[9];
+        Span<float> depths = stackalloc float[9];
+        positions[0] = (surfaceA + surfaceB) * 0.5f;
+        depths[0] = depth - margin;
+        var candidates = 1;
+
+        // Tilting the normal finds each shape's surface points around the contact (a face's corners,
+        // say). Those within the margin of the other shape's surface plane, and not beyond its
+        // sides, widen the single point into a patch.
+        var tangentX = Vector3.Normalize(Vector3.Cross(normal, MathF.Abs(normal.X) < 0.9f ? Vector3.UnitX : Vector3.UnitY));
+        var tangentY = Vector3.Cross(normal, tangentX);
+        for (var k = 0; k < 4; k++)
+        {
+            var angle = 0.4f + k * MathF.PI / 2;
+            var tilt = MathF.Cos(angle) * tangentX + MathF.Sin(angle) * tangentY;
+            var onA = pair.SupportA(normal + tilt);
+            var depthA = Vector3.Dot(onA - surfaceB, normal);
+            if (depthA > -margin && Within(pair, false, surfaceB, onA, normal))
+            {
+                positions[candidates] = onA - normal * (depthA * 0.5f);
+                depths[candidates++] = depthA;
+            }
+
+            var onB = pair.SupportB(tilt - normal);
+            var depthB = Vector3.Dot(surfaceA - onB, normal);
+            if (depthB > -margin && Within(pair, true, surfaceA, onB, normal))
+            {
+                positions[candidates] = onB + normal * (depthB * 0.5f);
+                depths[candidates++] = depthB;
+            }
+        }
+
+        // The deepest point first, then each time the candidate farthest from those already taken.
+        Span<bool> taken = stackalloc bool[candidates];
+        taken[0] = true;
+        manifold.Items[0] = new ConvexContactManifold.ConvexContact { Offset = positions[0] - origin, Depth = depths[0] };
+        for (manifold.Count = 1; manifold.Count < ConvexContactManifold.CAPACITY; manifold.Count++)
+        {
+            var best = -1;
+            var bestDistance = 1e-6f;
+            for (var i = 1; i < candidates; i++)
+            {
+                var distance = float.MaxValue;
+                for (var j = 0; j < manifold.Count; j++)
+                {
+                    distance = MathF.Min(distance, Vector3.DistanceSquared(positions[i], manifold.Items[j].Offset + origin));
+                }
+
+                if (!taken[i] && distance > bestDistance)
+                {
+                    best = i;
+                    bestDistance = distance;
+                }
+            }
+
+            if (best < 0)
+            {
+                break;
+            }
+
+            taken[best] = true;
+            manifold.Items[manifold.Count] = new ConvexContactManifold.ConvexContact { Offset = positions[best] - origin, Depth = depths[best] };
+        }
+    }
+
+    /// <summary>Whether a point lies, across the normal, within the reach of A (or B) from its surface point.</summary>
+    private static bool Within(in Pair pair, bool ofA, Vector3 surface, Vector3 point, Vector3 normal)
+    {
+        var across = point - surface;
+        across -= normal * Vector3.Dot(across, normal);
+        var length = across.Length();
+        if (length < 1e-6f)
+        {
+            return true;
+        }
+
+        var direction = across / length;
+        var reach = Vector3.Dot((ofA ? pair.SupportA(direction) : pair.SupportB(direction)) - surface, direction);
+        return reach >= length * 0.999f;
     }
 
     /// <summary>GJK: true with a tetrahedron around the origin when the grown shapes overlap.</summary>
@@ -277,9 +353,13 @@ internal static class ConvexCollider
 
         public SupportPoint Support(Vector3 direction)
         {
-            var a = PoseA.Transform(shapeA.Support(Vector3.Transform(direction, Quaternion.Conjugate(PoseA.Orientation)))) + margin * Shapes.Direction(direction);
-            var b = PoseB.Transform(shapeB.Support(Vector3.Transform(-direction, Quaternion.Conjugate(PoseB.Orientation))));
-            return new SupportPoint(a - b, a);
+            var a = SupportA(direction) + margin * Shapes.Direction(direction);
+            return new SupportPoint(a - SupportB(-direction), a);
         }
+
+        /// <summary>A's farthest point along a world direction, without the margin.</summary>
+        public Vector3 SupportA(Vector3 direction) => PoseA.Transform(shapeA.Support(Vector3.Transform(direction, Quaternion.Conjugate(PoseA.Orientation))));
+
+        public Vector3 SupportB(Vector3 direction) => PoseB.Transform(shapeB.Support(Vector3.Transform(direction, Quaternion.Conjugate(PoseB.Orientation))));
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for BepuPhysics' narrow phase and contact constraints (BepuPhysics is served by no
 // package registry): only the members the game calls. Every pair whose bounds overlap is tested
-// child by child; each convex child pair gives at most one contact, found with GJK and EPA on the
-// shapes' support points.
+// child by child; each convex child pair gives one normal, found with GJK and EPA on the
+// shapes' support points, then widened to a patch of up to four contacts.
 using System.Numerics;
 using BepuPhysics.Collidables;
 using BepuPhysics.CollisionDetection;
@@ -93,12 +93,15 @@ namespace BepuPhysics.CollisionDetection
                     return;
                 }
 
-                contact.Add(manifold.Offset, manifold.Normal, manifold.Depth);
+                for (var i = 0; i < manifold.Count; i++)
+                {
+                    contact.Add(manifold.GetOffset(i), manifold.Normal, manifold.GetDepth(i));
+                }
             }
             else
             {
-                Gather(sideA.Shape, sideA.Pose, sideB.Bounds, _childrenA);
-                Gather(sideB.Shape, sideB.Pose, sideA.Bounds, _childrenB);
+                Gather(sideA.Shape, sideA.Pose, sideB.Bounds, margin, _childrenA);
+                Gather(sideB.Shape, sideB.Pose, sideA.Bounds, margin, _childrenB);
                 NonconvexContactManifold manifold = default;
                 foreach (var childA in _childrenA)
                 {
@@ -134,8 +137,8 @@ namespace BepuPhysics.CollisionDetection
             mapping[pair] = new ConstraintCache { ConstraintHandle = contact.Handle };
         }
 
-        /// <summary>The convex pieces of a shape at a pose whose bounds overlap the other side's bounds.</summary>
-        private void Gather(TypedIndex shape, in RigidPose pose, in BoundingBox other, List<Child> children)
+        /// <summary>The convex pieces of a shape at a pose whose bounds, grown by the margin, overlap the other side's bounds.</summary>
+        private void Gather(TypedIndex shape, in RigidPose pose, in BoundingBox other, float margin, List<Child> children)
         {
             children.Clear();
             var shapes = _simulation.Shapes;
@@ -145,56 +148,58 @@ namespace BepuPhysics.CollisionDetection
                     var compoundChildren = shapes.GetShape<Compound>(shape.Index).Children;
                     for (var i = 0; i < compoundChildren.Length; i++)
                     {
-                        AddChild(i, compoundChildren[i].ShapeIndex, pose.Compose(compoundChildren[i].LocalPose), other, children);
+                        AddChild(i, compoundChildren[i].ShapeIndex, pose.Compose(compoundChildren[i].LocalPose), other, margin, children);
                     }
 
                     break;
                 case 7:
                     ref var bigCompound = ref shapes.GetShape<BigCompound>(shape.Index);
-                    ToLocalBounds(other, pose, out var min, out var max);
+                    ToLocalBounds(other, pose, margin, out var min, out var max);
                     _leaves.Clear();
                     bigCompound.Tree.GetOverlaps(min, max, _leaves);
                     foreach (var leaf in _leaves)
                     {
-                        AddChild(leaf, bigCompound.Children[leaf].ShapeIndex, pose.Compose(bigCompound.Children[leaf].LocalPose), other, children);
+                        AddChild(leaf, bigCompound.Children[leaf].ShapeIndex, pose.Compose(bigCompound.Children[leaf].LocalPose), other, margin, children);
                     }
 
                     break;
                 case 8:
                     ref var mesh = ref shapes.GetShape<Mesh>(shape.Index);
-                    ToLocalBounds(other, pose, out min, out max);
+                    ToLocalBounds(other, pose, margin, out min, out max);
                     for (var i = 0; i < mesh.Triangles.Length; i++)
                     {
                         var triangle = mesh.GetTriangle(i);
                         if (Shapes.Overlaps(Vector3.Min(triangle.A, Vector3.Min(triangle.B, triangle.C)), Vector3.Max(triangle.A, Vector3.Max(triangle.B, triangle.C)), min, max))
                         {
                             Shapes.ConvexBounds(triangle, pose, out var triangleMin, out var triangleMax);
-                            children.Add(new Child(i, triangle, pose, triangleMin, triangleMax));
+                            children.Add(new Child(i, triangle, pose, triangleMin - new Vector3(margin), triangleMax + new Vector3(margin)));
                         }
                     }
 
                     break;
                 default:
-                    AddChild(0, shape, pose, other, children);
+                    AddChild(0, shape, pose, other, margin, children);
                     break;
             }
         }
 
-        private void AddChild(int index, TypedIndex shape, in RigidPose pose, in BoundingBox other, List<Child> children)
+        private void AddChild(int index, TypedIndex shape, in RigidPose pose, in BoundingBox other, float margin, List<Child> children)
         {
             _simulation.Shapes.ConvexBounds(shape, pose, out var min, out var max);
+            min -= new Vector3(margin);
+            max += new Vector3(margin);
             if (Shapes.Overlaps(min, max, other.Min, other.Max))
             {
                 children.Add(new Child(index, Convex(shape), pose, min, max));
             }
         }
 
-        /// <summary>The bounds, in a pose's local frame, of a world box.</summary>
-        private static void ToLocalBounds(in BoundingBox world, in RigidPose pose, out Vector3 min, out Vector3 max)
+        /// <summary>The bounds, in a pose's local frame, of a world box grown by the margin.</summary>
+        private static void ToLocalBounds(in BoundingBox world, in RigidPose pose, float margin, out Vector3 min, out Vector3 max)
         {
             var inverse = Quaternion.Conjugate(pose.Orientation);
             var center = Vector3.Transform((world.Min + world.Max) * 0.5f - pose.Position, inverse);
-            var half = (world.Max - world.Min) * 0.5f;
+            var half = (world.Max - world.Min) * 0.5f + new Vector3(margin);
             var extent = Vector3.Abs(Vector3.Transform(new Vector3(half.X, 0, 0), inverse)) +
                          Vector3.Abs(Vector3.Transform(new Vector3(0, half.Y, 0), inverse)) +
                          Vector3.Abs(Vector3.Transform(new Vector3(0, 0, half.Z), inverse));

@@ -79,8 +79,7 @@ public sealed class Solver
             }
         }
 
-        Contacts.RemoveAll(contact => contact.A == body || (contact.BIsBody && contact.B == body));
-        ReplaceContacts(Contacts);
+        ReplaceContacts(Contacts.FindAll(contact => contact.A != body && !(contact.BIsBody && contact.B == body)));
     }
 
     /// <summary>Swaps in this step's contacts and points the bodies' constraint lists at them.</summary>
