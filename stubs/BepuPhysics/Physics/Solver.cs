@@ -46,7 +46,6 @@ public sealed class Solver
     {
         var constraint = _distances[handle.Value];
         description.GetDistanceLimits(out constraint.Minimum, out constraint.Maximum, out constraint.Spring);
-        _distances[handle.Value] = constraint;
     }
 
     /// <summary>The size of the impulse the constraint applied in the last substep.</summary>
@@ -135,11 +134,9 @@ public sealed class Solver
                     out _inverseInertiaWorld[i]);
             }
 
-            foreach (var key in _distances.Keys)
+            foreach (var distance in _distances.Values)
             {
-                var distance = _distances[key];
                 distance.Prepare(_simulation.Bodies, h);
-                _distances[key] = distance;
             }
 
             foreach (var contact in Contacts)
@@ -149,11 +146,9 @@ public sealed class Solver
 
             for (var iteration = 0; iteration < Math.Max(1, _velocityIterationCount); iteration++)
             {
-                foreach (var key in _distances.Keys)
+                foreach (var distance in _distances.Values)
                 {
-                    var distance = _distances[key];
                     distance.Solve(_simulation.Bodies);
-                    _distances[key] = distance;
                 }
 
                 foreach (var contact in Contacts)
@@ -260,7 +255,7 @@ public sealed class Solver
     }
 
     /// <summary>Two body centres kept at a distance, or within a range when the limits differ.</summary>
-    private struct DistanceConstraint
+    private sealed class DistanceConstraint
     {
         public BodyHandle A;
         public BodyHandle B;
