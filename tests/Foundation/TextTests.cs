@@ -7,7 +7,7 @@ namespace Tests.Foundation;
 
 public static partial class TextTests
 {
-    [LibraryImport("libc", EntryPoint = "strlen")]
+    [LibraryImport("libc.so.6", EntryPoint = "strlen")]
     private static partial nuint StrLen(RefString8 text);
 
     [Fact]
