@@ -79,13 +79,15 @@ public static partial class Glfw
     /// </summary>
     static unsafe Glfw()
     {
-        // On Windows the file is named "glfw3", elsewhere "glfw". Only the assembly's own
-        // directory is searched.
-        var glfwNative = NativeLibrary.Load(OperatingSystem.IsWindows() ? "glfw3" : Dll, typeof(Glfw).Assembly, DllImportSearchPath.AssemblyDirectory);
+        // On Windows the file is named "glfw3", elsewhere "glfw". The assembly's own directory is
+        // searched first; then the system's libglfw.so.3, the only name Debian's libglfw3 ships.
+        if (!NativeLibrary.TryLoad(OperatingSystem.IsWindows() ? "glfw3" : Dll, typeof(Glfw).Assembly, DllImportSearchPath.AssemblyDirectory, out var glfwNative))
+            glfwNative = NativeLibrary.Load("libglfw.so.3");
+        HasGetWindowTitle = NativeLibrary.TryGetExport(glfwNative, "glfwGetWindowTitle", out _);
         
         // The library name is ignored, so every DllImport in this assembly resolves to this
         // already loaded handle.
-        NativeLibrary.SetDllImportResolver(typeof(Glfw).Assembly, (libraryName, _, _) => // From AssemblyDirectory
+        NativeLibrary.SetDllImportResolver(typeof(Glfw).Assembly, (libraryName, _, _) =>
         {
             return glfwNative;
         });
@@ -371,7 +373,7 @@ public static partial class Glfw
     }
     
     /// <inheritdoc cref="PInvoke.GetPrimaryMonitor"/>
-    public static GlfwMonitor? PrimaryMonitor => PInvoke.GetPrimaryMonitor();
+    public static GlfwMonitor PrimaryMonitor => PInvoke.GetPrimaryMonitor();
     
     /// <inheritdoc cref="PInvoke.GetPlatform"/>
     public static GlfwPlatform GetPlatform() => (GlfwPlatform) PInvoke.GetPlatform();

@@ -302,9 +302,9 @@ public static unsafe partial class Glfw
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static string GetWindowTitle(GlfwWindow window)
         {
-            // The returned string is owned by GLFW.
+            // The returned string is owned by GLFW. GLFW 3.3 lacks the function.
             Log.Trace("GetWindowTitle");
-            return _GetWindowTitle(window);
+            return HasGetWindowTitle ? _GetWindowTitle(window) : TitleOf(window);
         }
 
         /// <inheritdoc cref="glfwSetWindowTitle"/>

@@ -30,7 +30,7 @@ public static class OSMesaExtensions
     {
         // The buffer comes back as a raw pointer, and nothing is copied or freed here. Rely on the
         // out values only when the call returns true.
-        return Glfw.PInvoke.GetOSMesaColorBuffer(window, out width, out height, out format, out buffer);
+        return Glfw.PInvoke.GetOSMesaColorBuffer(window, out width, out height, out format, out buffer) == 1;
     }
 
     /// <summary>
@@ -46,6 +46,6 @@ public static class OSMesaExtensions
     {
         // bytesPerValue gives the size of one depth sample, which is needed to step through
         // buffer.
-        return Glfw.PInvoke.GetOSMesaDepthBuffer(window, out width, out height, out bytesPerValue, out buffer);
+        return Glfw.PInvoke.GetOSMesaDepthBuffer(window, out width, out height, out bytesPerValue, out buffer) == 1;
     }
 }
