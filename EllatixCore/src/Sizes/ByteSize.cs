@@ -21,7 +21,7 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public double Megabytes => Bytes / (1024.0 * 1024.0);
 
     public static ByteSize Of<T>() => new((nuint)Unsafe.SizeOf<T>());
-    public static ByteSize Of<T>(ElementCount count) => new((nuint)Unsafe.SizeOf<T>() * count.Value);
+    public static ByteSize Of<T>(ElementCount Elements) => new((nuint)Unsafe.SizeOf<T>() * Elements.Value);
     public static ByteSize Of<T>(ReadOnlySpan<T> span) => Of<T>((ElementCount)span.Length);
     public static ByteSize Of<T>(INativeList<T> list) where T : unmanaged => list.Stride * list.Count;
     public static ByteSize Of(NativeStrideList list) => list.Stride * list.Count;
@@ -33,12 +33,6 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
 
     public static ByteSize Max(ByteSize a, ByteSize b) => a.Bytes >= b.Bytes ? a : b;
     public static ByteSize Min(ByteSize a, ByteSize b) => a.Bytes <= b.Bytes ? a : b;
-
-    /// <summary>
-    /// Rounds up to the next multiple of alignment; an alignment of zero leaves the size as it is.
-    /// </summary>
-    public ByteSize AlignTo(ByteSize alignment)
-        => alignment.Bytes == 0 ? this : new((Bytes + alignment.Bytes - 1) / alignment.Bytes * alignment.Bytes);
 
     /// <summary>
     /// How many whole T fit in this size.
@@ -81,5 +75,15 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public static implicit operator ByteSize(ulong bytes) => new((nuint)bytes);
     public static explicit operator ByteSize(int bytes) => new((nuint)bytes);
     public static explicit operator ByteSize(uint bytes) => new(bytes);
+    public static explicit operator ByteSize(double bytes) => new((nuint)bytes);
     public static explicit operator ByteSize(long bytes) => new((nuint)bytes);
+}
+
+public static class ByteSizeExtensions
+{
+    /// <summary>
+    /// Rounds up to the next multiple of alignment; an alignment of zero leaves the size as it is.
+    /// </summary>
+    public static ByteSize AlignTo(this ByteSize size, ByteSize alignment)
+        => alignment.Bytes == 0 ? size : new((size.Bytes + alignment.Bytes - 1) / alignment.Bytes * alignment.Bytes);
 }
