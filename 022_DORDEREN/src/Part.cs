@@ -317,8 +317,8 @@ namespace DORDEREN
 
         public List<Connector> Connectors = new();
         public List<Connection> Connections = new();
-        public ModuleList Modules = new(isSubtreeList: true);
-        public ModuleList SubtreeModules = new(isSubtreeList: false);
+        public ModuleList Modules = new(keepModuleIdIndex: true);
+        public ModuleList SubtreeModules = new(keepModuleIdIndex: false);
 
         /// <summary>
         /// True when the template carries the Interstage editor tag; aligned connectors use this to

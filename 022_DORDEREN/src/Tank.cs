@@ -141,7 +141,7 @@ public partial class Tank : Module<Tank>, IDisposable, ISubstanceStore, IRescale
         {
             // Off tanks and tanks with closed part windows are ignored. In tanks count as
             // receivers whatever their contents.
-            if (tank.TransferMode == TankTransferMode.Off || !tank.Parent.FullPart.IsPartWindowOpen)
+            if (tank.TransferMode == TankTransferMode.None || !tank.Parent.FullPart.IsPartWindowOpen)
                 continue;
 
             if (tank.TransferMode == TankTransferMode.In)

@@ -5,6 +5,17 @@ using MathNet.Numerics;
 
 namespace DORDEREN;
 
+/// <summary>
+/// A tank's structure mass in assembly space, and the volume and per-unit-mass inertia of what it
+/// stores.
+/// </summary>
+public struct TankProperties
+{
+    public required OffsetMassProperties Structure;
+    public required float StorageVolume;
+    public required BepuUtilities.Symmetric3x3 StorageMassSpecificInertia;
+}
+
 public struct TankGeometry
 {
     public required MassGeometry Structure;

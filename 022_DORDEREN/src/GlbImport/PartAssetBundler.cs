@@ -205,8 +205,8 @@ public static partial class PartAssetBundler
 					Id = model,
 					Mesh = part,
 					Material = material,
-					RayTracing = flags.RayTraceProxy ? PartModelModule.RaytracingMode.Proxy
-						: flags.RayTrace ? PartModelModule.RaytracingMode.Enabled : PartModelModule.RaytracingMode.Disabled
+					RayTracing = flags.RayTraceProxy ? PartModelModule.RaytracingMode.ShadowProxy
+						: flags.RayTrace ? PartModelModule.RaytracingMode.Enabled : PartModelModule.RaytracingMode.None
 				});
 		}
 

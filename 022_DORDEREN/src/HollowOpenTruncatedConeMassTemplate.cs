@@ -1,0 +1,38 @@
+using System.Xml.Serialization;
+
+namespace DORDEREN;
+
+public class HollowOpenTruncatedConeMassTemplate : AsmbRevolvedMassTemplate
+{
+    [XmlElement] public DistanceReference Height = new();
+    [XmlElement] public DistanceReference BaseRadius = new();
+    [XmlElement] public DistanceReference TopRadius = new();
+    [XmlElement] public DistanceReference WallThickness = new();
+
+    public override bool IsValid()
+    {
+        return base.IsValid()
+               && Height.IsValid()
+               && BaseRadius.IsValid()
+               && TopRadius.IsValid()
+               && WallThickness.IsValid();
+    }
+
+    public override void OnDataLoad(Mod mod)
+    {
+        base.OnDataLoad(mod);
+        Height.OnDataLoad(mod);
+        BaseRadius.OnDataLoad(mod);
+        TopRadius.OnDataLoad(mod);
+        WallThickness.OnDataLoad(mod);
+    }
+
+    protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
+    {
+        var height = (float)(double)(double)Height;
+        var baseRadius = (float)(double)(double)BaseRadius;
+        var topRadius = (float)(double)(double)TopRadius;
+        var wallThickness = (float)(double)(double)WallThickness;
+        return MassGeometry.ComputeHollowOpenTruncatedCone(height, baseRadius, topRadius, wallThickness, sweepAngle);
+    }
+}
