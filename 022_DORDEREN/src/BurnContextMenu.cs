@@ -124,7 +124,7 @@ public static partial class BurnContextMenu
     // Opens the menu on a right-button release that stayed close to where the right click started.
     public static void TryOpen(GlfwMouseButton button, GlfwButtonAction action)
     {
-        if (button != GlfwMouseButton.RIGHT || action != GlfwButtonAction.RELEASE || !_rightClickValid)
+        if (button != GlfwMouseButton.Right || action != GlfwButtonAction.Release || !_rightClickValid)
             return;
         // Cleared before any early return, so one right press can open at most one menu.
         _rightClickValid = false;

@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Ellatix.GlfwApi;
 using Ellatix.Numerics;
-using DORDEREN.Programs;
 using RenderCore;
 using RenderCore.Input;
 using static Ellatix.Logging.DefaultCategory;
@@ -1076,7 +1075,7 @@ namespace DORDEREN
         {
             (GlfwWindow window, GlfwKeyAction action, GlfwKey key, GlfwModifier mods) = keyEvent;
 
-            if (action == GlfwKeyAction.Pressed || action == GlfwKeyAction.Repeat)
+            if (action == GlfwKeyAction.Press || action == GlfwKeyAction.Repeat)
             {
                 if (Input.Contains(keyEvent, InputAction.FieldOfViewIncrease))
                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Ellatix.Glfw;
 using Ellatix.ImGui;
 using Ellatix.Numerics;
 using RenderCore.Animation;

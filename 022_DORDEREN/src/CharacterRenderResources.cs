@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using Ellatix.Glfw;
 using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi;

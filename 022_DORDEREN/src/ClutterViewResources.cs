@@ -2,7 +2,6 @@ using Ellatix;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Programs;
 using DORDEREN.Rendering.Buffers;
 using RenderCore;
 using RenderCore.Pipelines;

@@ -1,5 +1,5 @@
 using Ellatix.Numerics;
-using Ellatix.Numerics.Color;
+using Preset = Ellatix.Numerics.Color.Preset;
 
 namespace DORDEREN;
 

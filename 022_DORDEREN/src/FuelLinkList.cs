@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Numerics;
-using Ellatix.Glfw;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;

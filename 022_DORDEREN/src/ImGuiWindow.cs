@@ -227,7 +227,7 @@ public abstract unsafe class ImGuiWindow : IDisposable
         var windowBg = style.Colors[(int)ImGuiCol.WindowBg];
 
         GlfwCursorMode mode = Program.GetCursorMode();
-        bool cursorCaptured = mode is GlfwCursorMode.CaptureCursor or GlfwCursorMode.FreeAndHideCursor;
+        bool cursorCaptured = mode is GlfwCursorMode.Disabled or GlfwCursorMode.Hidden;
 
         if (cursorCaptured)
             _hovered = false;
@@ -352,7 +352,7 @@ public abstract unsafe class ImGuiWindow : IDisposable
         }
 
         GlfwCursorMode mode = Program.GetCursorMode();
-        bool cursorCaptured = mode is GlfwCursorMode.CaptureCursor or GlfwCursorMode.FreeAndHideCursor;
+        bool cursorCaptured = mode is GlfwCursorMode.Disabled or GlfwCursorMode.Hidden;
         if (cursorCaptured)
             _hovered = false;
 

@@ -14,7 +14,7 @@ public sealed class KeySource : IControlSource {
     /// Maps a modifier key to its own modifier flag; any other key maps to None.
     /// </summary>
     public GlfwModifier SelfModifier => Key switch {
-        GlfwKey.LeftControl or GlfwKey.RightControl => GlfwModifier.Ctrl,
+        GlfwKey.LeftControl or GlfwKey.RightControl => GlfwModifier.Control,
         GlfwKey.LeftAlt or GlfwKey.RightAlt => GlfwModifier.Alt,
         GlfwKey.LeftShift or GlfwKey.RightShift => GlfwModifier.Shift,
         GlfwKey.LeftSuper or GlfwKey.RightSuper => GlfwModifier.Super,

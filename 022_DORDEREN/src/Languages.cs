@@ -96,7 +96,7 @@ public static class Languages
     [TerminalAction("generatelanguage", "makes a language file for the provided language locale code")]
     public static void GenerateLanguage(string locale)
     {
-        var countBefore = LStrings.LStringInstances.Count;
+        var countBefore = Ellatix.Localization.LStrings.LStringInstances.Count;
         Log.Info($"generating language file for '{locale}' locale using '{countBefore}' strings");
         // Throws for an unknown locale before any file is deleted or written.
         var culture = System.Globalization.CultureInfo.GetCultureInfo(locale);
@@ -116,7 +116,7 @@ public static class Languages
         {
             writer.AddString("Font", string.Empty, null);
             writer.AddString(Language.NAME_DEFINE, culture.DisplayName, null);
-            foreach (var (_, data) in LStrings.LStringInstances)
+            foreach (var (_, data) in Ellatix.Localization.LStrings.LStringInstances)
             {
                 // The template is written as both value and comment, so untranslated entries fall
                 // back to the source text and the comment records it.

@@ -60,9 +60,9 @@ public static class CommandBufferEx
 
 public static class ConsoleWindowEx
 {
-    public static GlfwKey ToggleKey = GlfwKey.BACKSLASH;
+    public static GlfwKey ToggleKey = GlfwKey.Backslash;
     public static GlfwModifier ToggleKeyMod = GlfwModifier.None;
-    public static GlfwKey SubmitKey = GlfwKey.ENTER;
+    public static GlfwKey SubmitKey = GlfwKey.Enter;
 
     // Do not use console.onkeypress event, function key presses are not detected correctly.
     public static bool OnKey(this ConsoleWindow console, GlfwWindow window, GlfwKey key, int scanCode,
@@ -89,8 +89,8 @@ public static class ConsoleWindowEx
         }
 
         if (key == SubmitKey) return console.HandleInputAction(ConsoleWindow.Actions.Submit);
-        if (key == GlfwKey.UP) return console.HandleInputAction(ConsoleWindow.Actions.Up);
-        if (key == GlfwKey.DOWN) return console.HandleInputAction(ConsoleWindow.Actions.Down);
+        if (key == GlfwKey.Up) return console.HandleInputAction(ConsoleWindow.Actions.Up);
+        if (key == GlfwKey.Down) return console.HandleInputAction(ConsoleWindow.Actions.Down);
         return false;
     }
 }

@@ -5,7 +5,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.Marshalling;
 using Ellatix.Logging;
-using DORDEREN.Programs.Utils;
 
 namespace DORDEREN;
 

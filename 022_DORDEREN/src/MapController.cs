@@ -387,7 +387,7 @@ public class MapController(Camera camera, string name) : Controller(camera, name
     public override GlfwCursorMode GetCursorMode()
     {
         // The cursor is disabled while rotating, so a drag is not stopped by the window edge.
-        return RotateMouseDragging ? GlfwCursorMode.CursorDisabled : GlfwCursorMode.CursorNormal;
+        return RotateMouseDragging ? GlfwCursorMode.Disabled : GlfwCursorMode.Normal;
     }
 
     public override bool OnKey(GlfwKeyEvent keyEvent)

@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using Ellatix.ImGuiApi;
 using Ellatix.Concurrency.Jobs;
-using Planet.Input;
+using Ellatix.GlfwApi;
 
 namespace DORDEREN;
 
@@ -11,7 +11,7 @@ public class NearestOrbitPointJob : IJob
     {
         // The nearest point is only recomputed while the UI is drawn and the cursor is in normal
         // mode.
-        if (Program.DrawUI && Program.GetCursorMode() == CursorMode.Normal)
+        if (Program.DrawUI && Program.GetCursorMode() == GlfwCursorMode.Normal)
         {
             Universe.CurrentSystem?.SetNearestOrbitPoint();
         }

@@ -1,6 +1,5 @@
 using Ellatix.Collections;
 using Ellatix.Concurrency;
-using Ellatix.Glfw;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;

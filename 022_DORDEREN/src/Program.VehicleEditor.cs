@@ -1,7 +1,6 @@
 using System.Buffers;
 using Ellatix.Collections;
 using Ellatix.Dispatching;
-using Ellatix.Glfw;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Mathematics;

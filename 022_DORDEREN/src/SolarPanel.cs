@@ -1,7 +1,6 @@
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Programs;
 using System;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;

@@ -4,7 +4,6 @@ using Ellatix.Numerics;
 using System;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using DORDEREN.Programs;
 using System.Collections.Generic;
 
 namespace DORDEREN;

@@ -14,7 +14,6 @@ using Ellatix.VulkanApi.Vma;
 using Ellatix.Numerics;
 using MathNet.Numerics;
 using Ellatix.VulkanApi.Abstractions.Presets;
-using Ellatix.Glfw;
 
 
 namespace DORDEREN

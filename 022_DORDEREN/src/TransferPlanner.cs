@@ -6,7 +6,6 @@ using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Ellatix.Glfw;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;

@@ -5,7 +5,6 @@ using Ellatix.VulkanApi.Abstractions;
 using Core;
 using RenderCore;
 using RenderCore.Mesh;
-using Program = Core.Program;
 
 namespace DORDEREN;
 

@@ -4239,7 +4239,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
     {
         // The highlight is cleared outside the normal cursor and map mode, and while a modal is
         // open.
-        if (Program.GetCursorMode() != HostedCursorMode.Normal || inViewport.Mode != ViewportMode.Map || Program.IsModalOpen())
+        if (Program.GetCursorMode() != GlfwCursorMode.Normal || inViewport.Mode != ViewportMode.Map || Program.IsModalOpen())
         {
             if (Highlighted != null)
             {

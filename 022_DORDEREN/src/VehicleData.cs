@@ -1,5 +1,4 @@
 using Ellatix.Numerics;
-using DORDEREN.Programs;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 namespace DORDEREN;

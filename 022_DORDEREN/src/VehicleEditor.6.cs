@@ -4,7 +4,6 @@ using System.Linq;
 using System.Numerics;
 using Ellatix.Logging;
 using Ellatix.Core.StringIds;
-using Ellatix.Glfw;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;

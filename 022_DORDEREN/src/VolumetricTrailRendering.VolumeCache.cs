@@ -8,7 +8,6 @@ using Ellatix.ShaderCApi;
 using Ellatix.Strings;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Programs;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;

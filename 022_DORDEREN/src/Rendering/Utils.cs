@@ -1,5 +1,4 @@
 using Ellatix;
-using Ellatix.Glfw;
 using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Memory;

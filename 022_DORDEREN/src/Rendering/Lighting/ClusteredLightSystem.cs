@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Ellatix;
 using Ellatix.Collections;
-using Ellatix.Glfw;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.Numerics;

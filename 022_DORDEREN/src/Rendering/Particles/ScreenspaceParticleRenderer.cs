@@ -5,9 +5,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
-using DORDEREN.Programs;
 using RenderCore;
-using Program = DORDEREN.Programs.Program;
 
 namespace DORDEREN.Rendering.Particles;
 

@@ -5,10 +5,8 @@ using Ellatix;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Programs;
 using RenderCore;
 using Ellatix.ShaderCApi;
-using Ellatix.Glfw;
 
 namespace DORDEREN.Rendering.Raytracing;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Ellatix;
 using Ellatix.Core.Memory;
-using Ellatix.Glfw;
 using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.ShaderCApi;

@@ -1,7 +1,6 @@
 using DORDEREN.Interfaces;
 using DORDEREN.Library;
 using DORDEREN.Rendering.Visual;
-using Ellatix.Glfw;
 using Ellatix.Numerics;
 using System.Runtime.CompilerServices;
 using Ellatix.VulkanApi;
@@ -10,7 +9,6 @@ using Ellatix.VulkanApi.VkBuilder;
 using DORDEREN.Rendering.Sun;
 using DORDEREN.Rendering.Planet;
 using DORDEREN.Rendering.Atmosphere;
-using DORDEREN.Programs;
 using Ellatix.Monitor;
 using DORDEREN.Rendering.Managers;
 using Ellatix.ImGui;

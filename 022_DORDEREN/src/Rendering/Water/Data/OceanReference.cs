@@ -1,12 +1,10 @@
 using System;
 using System.Xml.Serialization;
 using Ellatix.Collections;
-using Ellatix.Glfw;
 using Ellatix.Logging;
 using Ellatix.Localization;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using DORDEREN.Programs.Profiling;
 
 namespace DORDEREN.Rendering.Water.Data;
 
