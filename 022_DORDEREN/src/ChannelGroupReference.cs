@@ -65,7 +65,7 @@ public class ChannelGroupReference : SerializedId, IKeyed
         var parentId = string.IsNullOrEmpty(ParentId) ? "Master" : ParentId;
         if (String.Equals(Id, parentId)) return this;
         ParentChannelGroup = ModLibrary.Get<ChannelGroupReference>(parentId).ChannelGroup;
-        Ellatix.FmodApi.Fmod.AddGroup(ParentChannelGroup!, ChannelGroup, true);
+        Ellatix.FmodApi.Fmod.AddGroup(ParentChannelGroup!.Value, ChannelGroup, true);
         // Walks the chain from last to first and appends each DSP at the current DSP count, so
         // DspChain[0] ends up at the highest index.
         for (var i = DspChain.Count - 1; i >= 0; --i)

@@ -50,7 +50,7 @@ public class DigitalReverb : DspReference
 
     public override void OnDataLoad(Mod mod)
     {
-        FmodDsp = Fmod.CreateDspByType(GameAudio.System, Ellatix.FmodApi.DspType.SFXReverb);
+        FmodDsp = Fmod.CreateDspByType(GameAudio.System, Ellatix.FmodApi.DspType.SfxReverb);
         base.OnDataLoad(mod);
         ModLibrary.Register(this);
     }

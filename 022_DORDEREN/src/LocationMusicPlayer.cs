@@ -55,7 +55,7 @@ public static class LocationMusicPlayer
         {
             var getDspClockResult = Fmod.TryGetDspClock(CurrentChannel.Channel, out ulong dspClock, out ulong dspBufferLengthSamples);
 
-            if (getDspClockResult == Result.OK)
+            if (getDspClockResult == Result.Ok)
             {
                 Fmod.GetSoftwareFormat(GameAudio.System, out int sampleRateOutput, out SpeakerMode speakerModeOutput, out int rawSpeakersOutput);
                 // Buffered audio in ms. For example, 19200 samples at 48000 Hz with two speakers
@@ -77,7 +77,7 @@ public static class LocationMusicPlayer
                 // At 48000 Hz stereo a block is about 341 ms, so two blocks allow about 683 ms.
                 double worstCaseLoadPoints = blockLength * 2;
 
-                Fmod.TryGetLength(musicFileReference.FmodSound, out uint trackLengthMs);
+                Fmod.TryGetLength(musicFileReference.FmodSound, out uint trackLengthMs, TimeUnit.Ms);
 
                 double nextSyncPointMs1 = trackLengthMs;  // Fallback when no sync point lies far enough ahead
                 
@@ -109,7 +109,7 @@ public static class LocationMusicPlayer
                 Fmod.AddFadePoint(PreviousChannel.Channel, GameAudio.MsToSamples(nextSyncPointMs1), 0.0f);
                 
                 // Prepare on stopping current music
-                Fmod.TrySetDelay(PreviousChannel.Channel, 0, GameAudio.MsToSamples(nextSyncPointMs1));
+                Fmod.TrySetDelay(PreviousChannel.Channel, 0, GameAudio.MsToSamples(nextSyncPointMs1), false);
 
                 // Prepare to start next song
                 expectedStartTime = GameAudio.MsToSamples(nextSyncPointMs1 - sampleToMs - fadeTimeMs / 4); 

@@ -15,7 +15,7 @@ public readonly struct LoopBounds
     {
         // A missing start means sample 0.
         uint start = 0u;
-        var startUnit = TimeUnit.PCM;
+        var startUnit = TimeUnit.Pcm;
         if (loopData.LoopStart is not null)
         {
             start = loopData.LoopStart.Value;
@@ -32,14 +32,14 @@ public readonly struct LoopBounds
         else
         {
             // A missing end means the full length of the sound.
-            end = Fmod.GetLength(sound);
-            endUnit =  TimeUnit.PCM;
+            end = Fmod.GetLength(sound, TimeUnit.Pcm);
+            endUnit =  TimeUnit.Pcm;
         }
 
         // A unit that cannot be converted falls back to the whole sound: start 0, end at full
         // length.
         if (!TryGetPcm(sound, start, startUnit, out LoopStartPcm)) LoopStartPcm = 0;
-        if (!TryGetPcm(sound, end, endUnit, out LoopEndPcm)) LoopEndPcm = Fmod.GetLength(sound);
+        if (!TryGetPcm(sound, end, endUnit, out LoopEndPcm)) LoopEndPcm = Fmod.GetLength(sound, TimeUnit.Pcm);
     }
 
     /// <summary>
@@ -55,17 +55,17 @@ public readonly struct LoopBounds
     {
         switch (unit)
         {
-            case TimeUnit.PCM:
+            case TimeUnit.Pcm:
                 pcm = value;
                 return true;
 
-            case TimeUnit.MS:
+            case TimeUnit.Ms:
                 Fmod.GetDefaults(sound, out var frequency, out _);
                 // Example: 500 ms at 48000 Hz gives 24000 samples.
                 pcm = (uint)(value * frequency / MS_PER_SECOND);
                 return true;
 
-            case TimeUnit.PCMBytes:
+            case TimeUnit.PcmBytes:
                 Fmod.GetFormat(
                     sound,
                     out _,
@@ -97,7 +97,7 @@ public readonly struct LoopBounds
     public bool TryGetPositionInBounds(out uint position, out TimeUnit unit)
     {
         position = 0;
-        unit = TimeUnit.PCM;
+        unit = TimeUnit.Pcm;
         if (!IsValid) return false;
 
         // The upper bound is exclusive, so the position is in [start, end), always in PCM.

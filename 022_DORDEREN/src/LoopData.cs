@@ -28,9 +28,9 @@ public class LoopData
         Fmod.SetLoopPoints(
             sound,
             LoopBounds.LoopStartPcm,
-            TimeUnit.PCM,
+            TimeUnit.Pcm,
             LoopBounds.LoopEndPcm,
-            TimeUnit.PCM);
+            TimeUnit.Pcm);
     }
 
     

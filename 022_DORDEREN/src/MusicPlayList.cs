@@ -49,7 +49,7 @@ public class MusicPlayList : SoundReference
             Fmod.TryGetDspClock(channelGroup, out var _, out var dspTime);
             // The start is scheduled delaySamples past the group's current DSP clock, which lets
             // it follow the previous track without a gap. A delay of 0 starts it at once.
-            Fmod.TrySetDelay(fmodChannel, dspTime + delaySamples, 0);
+            Fmod.TrySetDelay(fmodChannel, dspTime + delaySamples, 0, false);
             
             // If this fails for some reason the channel doesn't get registered
             // and we lose this reference and it *will* leak but what are you gonna do.

@@ -31,7 +31,7 @@ public class SoundFileReference : FileReference, IKeyed
     /// </summary>
     Mode BuildModeFlags()
     {
-        var mode = IsTwoD ? Mode.TwoD : Mode.ThreeD;
+        var mode = IsTwoD ? Mode._2d : Mode._3d;
 
         if (LoopData is not null) mode |= Mode.LoopNormal;
         else mode |= Mode.LoopOff;

@@ -53,7 +53,7 @@ public class SoundReference : SoundBehavior
     {
         var soundFile = GetNextSound();
         var channelOut = default(Channel);
-        var channelGroup = ChannelGroup;
+        var channelGroup = ChannelGroup ?? default;
 
         iChannel = null;
 

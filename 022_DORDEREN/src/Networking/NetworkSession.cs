@@ -75,7 +75,7 @@ public sealed class NetworkSession
         var result = RakPeerInterface.Startup(Instance, options.MaxNumberOfRemotePlayers,
             [new SocketDescriptor(options.HostIp, options.Port, AddressFamily.InterNetwork)], Utility.NetworkThreadPriority());
 
-        if (result != StartupResult.RAKNET_STARTED) return StartNetworkResult.FailedToInitialiseNetworkSubsystem;
+        if (result != StartupResult.RaknetStarted) return StartNetworkResult.FailedToInitialiseNetworkSubsystem;
 
         RakPeerInterface.SetMaximumIncomingConnections(Instance, options.MaxNumberOfRemotePlayers);
         _messageLoopTimer.Start();
@@ -95,7 +95,7 @@ public sealed class NetworkSession
         EnsureInitialised();
         // A client allows one connection, the server, and binds to no fixed local port.
         var result = RakPeerInterface.Startup(Instance, 1, [new SocketDescriptor(AddressFamily.InterNetwork)], Utility.NetworkThreadPriority());
-        if (result != StartupResult.RAKNET_STARTED)
+        if (result != StartupResult.RaknetStarted)
             return StartNetworkResult.FailedToInitialiseNetworkSubsystem;
 
         ClientId = ClientId.FromGuid(RakPeerInterface.GetMyGUID(Instance));
@@ -111,7 +111,7 @@ public sealed class NetworkSession
             options.TimeoutMillis);
 
         // Shut down so the instance created above does not outlive a failed attempt.
-        if (connectionResult != ConnectionAttemptResult.STARTED)
+        if (connectionResult != ConnectionAttemptResult.ConnectionAttemptStarted)
         {
             Shutdown();
             return StartNetworkResult.FailedToConnect;
@@ -145,7 +145,7 @@ public sealed class NetworkSession
         // Blocks up to 500 ms so peers can be sent the disconnection notice before the instance is
         // disposed.
         RakPeerInterface.Shutdown(Instance, 500, default,
-            PacketPriority.LOW_PRIORITY);
+            PacketPriority.LowPriority);
         Instance.Dispose();
         _isRakNetInitialised = false;
         _messageLoopTimer.Reset();
@@ -177,8 +177,8 @@ public sealed class NetworkSession
     /// </summary>
     public bool BroadcastToAll(ReadOnlySpan<byte> messageData)
     {
-        return RakPeerInterface.Send(Instance, messageData, PacketPriority.HIGH_PRIORITY,
-            PacketReliability.RELIABLE_ORDERED, orderingChannel: 0,
+        return RakPeerInterface.Send(Instance, messageData, PacketPriority.HighPriority,
+            PacketReliability.ReliableOrdered, orderingChannel: 0,
             new AddressOrGUID(RakNetGUID.UNASSIGNED_RAKNET_GUID), true) != 0;
     }
 
@@ -195,8 +195,8 @@ public sealed class NetworkSession
         }
 
         // With broadcast set, the given address is the one system left out.
-        return RakPeerInterface.Send(Instance, messageData, PacketPriority.HIGH_PRIORITY,
-            PacketReliability.RELIABLE_ORDERED, 0,
+        return RakPeerInterface.Send(Instance, messageData, PacketPriority.HighPriority,
+            PacketReliability.ReliableOrdered, 0,
             excludePeer.Address,
             true) != 0;
     }
@@ -228,8 +228,8 @@ public sealed class NetworkSession
 
     private void SendToPeer(ReadOnlySpan<byte> messageData, ConnectedPeer peer)
     {
-        var result = RakPeerInterface.Send(Instance, messageData, PacketPriority.HIGH_PRIORITY,
-            PacketReliability.RELIABLE_ORDERED, 0,
+        var result = RakPeerInterface.Send(Instance, messageData, PacketPriority.HighPriority,
+            PacketReliability.ReliableOrdered, 0,
             peer.Address,
             false) != 0;
 
@@ -294,6 +294,15 @@ public sealed class NetworkSession
         }
     }
 
+    private unsafe void ProcessAllWaitingPackets()
+    {
+        for (var packet = RakPeerInterface.Receive(Instance); packet != null; packet = RakPeerInterface.Receive(Instance))
+        {
+            ProcessRakNetPacket(packet);
+            RakPeerInterface.DeallocatePacket(Instance, packet);
+        }
+    }
+
     private unsafe void ProcessRakNetPacket(Packet* packet)
     {
         // The first byte of a packet is its message ID.
@@ -301,19 +310,19 @@ public sealed class NetworkSession
 
         switch (messageType)
         {
-            case DefaultMessageIDTypes.DISCONNECTION_NOTIFICATION:
-            case DefaultMessageIDTypes.REMOTE_DISCONNECTION_NOTIFICATION:
+            case DefaultMessageIDTypes.DisconnectionNotification:
+            case DefaultMessageIDTypes.RemoteDisconnectionNotification:
                 {
                     PeerDisconnected(packet);
                     break;
                 }
-            case DefaultMessageIDTypes.NEW_INCOMING_CONNECTION:
-            case DefaultMessageIDTypes.REMOTE_NEW_INCOMING_CONNECTION:
+            case DefaultMessageIDTypes.NewIncomingConnection:
+            case DefaultMessageIDTypes.RemoteNewIncomingConnection:
                 {
                     PeerConnected(packet);
                     break;
                 }
-            case DefaultMessageIDTypes.CONNECTION_REQUEST_ACCEPTED:
+            case DefaultMessageIDTypes.ConnectionRequestAccepted:
                 {
                     // The server accepting this client is recorded but the handler is not told of
                     // it.
