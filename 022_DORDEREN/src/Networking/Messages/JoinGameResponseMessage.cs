@@ -48,12 +48,12 @@ public partial class JoinGameResponseMessage : GameMessage
 
     [MemoryPackConstructor]
     protected JoinGameResponseMessage()
-        : base(GameMessageId.JOIN_GAME_RESPONSE)
+        : base(GameMessageId.JoinGameResponse)
     {
     }
 
     public JoinGameResponseMessage(bool accepted, string message, UniverseData universeData)
-        : base(GameMessageId.JOIN_GAME_RESPONSE)
+        : base(GameMessageId.JoinGameResponse)
     {
         Accepted = accepted;
         Message = message;

@@ -16,7 +16,7 @@ public partial class PlayersUpdateMessage : GameMessage
     }
 
     public PlayersUpdateMessage(List<KeyValuePair<ClientId, PlayerInfo>> newPlayers)
-        : base(GameMessageId.PLAYERS_UPDATE)
+        : base(GameMessageId.PlayerStatusChanged)
     {
         NewPlayerInfo = newPlayers;
     }

@@ -1,0 +1,8 @@
+namespace DORDEREN;
+
+public enum TextAlignment
+{
+    Left,
+    Center,
+    Right
+}
