@@ -67,7 +67,7 @@ public static class Mem
         return block;
     }
 
-    public static Span<T> AllocAndCopy<T>(Span<T> values) where T : unmanaged => AllocAndCopy((ReadOnlySpan<T>)values);
+    public static Span<T> AllocAndCopy<T>(this Span<T> values) where T : unmanaged => AllocAndCopy((ReadOnlySpan<T>)values);
 
     public static unsafe void Copy<T>(ReadOnlySpan<T> source, Span<T> destination) where T : unmanaged
     {

@@ -76,6 +76,7 @@ public readonly struct ByteSize : IEquatable<ByteSize>, IComparable<ByteSize>
     public static explicit operator ByteSize(int bytes) => new((nuint)bytes);
     public static explicit operator ByteSize(uint bytes) => new(bytes);
     public static explicit operator ByteSize(double bytes) => new((nuint)bytes);
+    public static explicit operator ByteSize(float bytes) => new((nuint)bytes);
     public static explicit operator ByteSize(long bytes) => new((nuint)bytes);
 }
 
