@@ -313,7 +313,7 @@ namespace DORDEREN
             _prefetchShapesVersion = shapesVersion;
             _prefetchEntryHash = hash;
 
-            Shapes shapes = ConstraintSim.ReadOnlyShapes;
+            BepuPhysics.Collidables.Shapes shapes = ConstraintSim.ReadOnlyShapes;
             for (int i = 0; i < scratch.BaseCount; i++)
             {
                 TypedIndex source = scratch.BaseEntries[i].SourceShape;
@@ -364,7 +364,7 @@ namespace DORDEREN
         }
 
         /// <summary>Mirrors a DORDEREN primitive into the solver registry only when radii/extents differ.</summary>
-        TypedIndex SyncPrimitive(Shapes shapes, TypedIndex source, TypedIndex cachedLocal, bool hasCached)
+        TypedIndex SyncPrimitive(BepuPhysics.Collidables.Shapes shapes, TypedIndex source, TypedIndex cachedLocal, bool hasCached)
         {
             if (source.Type == Box.TypeId)
             {

@@ -365,7 +365,7 @@ public class ConvexHullColliderTemplate : MeshColliderTemplate
         BepuUtilities.Matrix3x3.CreateScale(new System.Numerics.Vector3((float)scale), out var matrix);
         BepuPhysics.Collidables.ConvexHull transformed = default;
         BepuPhysics.Collidables.ConvexHullHelper.CreateTransformedCopy(
-            ref _baseHull, ref matrix, unlock.BufferPool, ref transformed);
+            ref _baseHull, ref matrix, unlock.BufferPool, out transformed);
         handle = unlock.Shapes.Add(in transformed);
     }
 }

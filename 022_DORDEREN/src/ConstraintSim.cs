@@ -121,7 +121,7 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
     public void Dispose()
     {
         // Drop the pool's global-Shapes slots before disposing it; the next Simulation borrows GlobalShapes, so they must not be freed here.
-        Simulation.Shapes = new Shapes(BufferPool, 0);
+        Simulation.Shapes = new BepuPhysics.Collidables.Shapes(BufferPool, 0);
         BufferPool.Clear();
         BufferPool = null!;
         Simulation = null!;
@@ -130,8 +130,8 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
     }
 
     // The shape registry shared by every ConstraintSim.
-    public static Shapes ReadOnlyShapes => GlobalShapes;
-    internal static Shapes MutableShapes => GlobalShapes;
+    public static BepuPhysics.Collidables.Shapes ReadOnlyShapes => GlobalShapes;
+    internal static BepuPhysics.Collidables.Shapes MutableShapes => GlobalShapes;
     internal static BufferPool MutableShapesBufferPool => GlobalShapesBufferPool;
 
     public static void BeginVehicleUpdate()
@@ -221,7 +221,7 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
     }
 
     private static BufferPool GlobalShapesBufferPool { get; } = new(16384, 16);
-    private static Shapes GlobalShapes { get; } = new(GlobalShapesBufferPool, 128);
+    private static BepuPhysics.Collidables.Shapes GlobalShapes { get; } = new(GlobalShapesBufferPool, 128);
 
     public void RemoveVehicle(VehicleUpdateState vehicleState)
     {

@@ -56,7 +56,7 @@ public static class Float3Ex
     public static System.Numerics.Vector3 ToBepu(this float3 self) => new System.Numerics.Vector3(self.X, self.Y, self.Z);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static float3 FromBepu(System.Numerics.Vector3 val) => new float3(val.X, val.Y, val.Z);
+    public static float3 FromBepu(this System.Numerics.Vector3 val) => new float3(val.X, val.Y, val.Z);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static float3 Transform(this float3 position, float4x4 matrix)

@@ -9,7 +9,7 @@ using System.Runtime.CompilerServices;
 public static class FloatQuatEx
 {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static floatQuat FromBepu(System.Numerics.Quaternion val) => new floatQuat(val.X, val.Y, val.Z, val.W);
+    public static floatQuat FromBepu(this System.Numerics.Quaternion val) => new floatQuat(val.X, val.Y, val.Z, val.W);
 
     /// <summary>
     /// Computed in double, then narrowed to float.

@@ -431,7 +431,7 @@ namespace DORDEREN
 			ref CompoundChild child = ref compound.Children[contact.SubShapeIdx];
 			// Bounds are taken at the identity pose, giving the child's own box; the normal is
 			// then rotated into that frame.
-			sim.Simulation.Shapes.UpdateBounds(RigidPose.Identity, child.ShapeIndex, out BoundingBox bounds);
+			sim.Simulation.Shapes.UpdateBounds(RigidPose.Identity, child.ShapeIndex, out BepuUtilities.BoundingBox bounds);
 			double3 halfExtents = Double3Ex.FromBepu((bounds.Max - bounds.Min) * 0.5f);
 			float normalLength = contact.NormalPhys.Length();
 			// A zero normal cannot be projected.

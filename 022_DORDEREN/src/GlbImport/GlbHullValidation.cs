@@ -32,7 +32,7 @@ public static class GlbHullValidation
     /// <param name="meshes">All meshes of the collider's glb.</param>
     /// <param name="meshIndex">The collider's mesh within <paramref name="meshes"/>.</param>
     /// <param name="colliderId">The collider's name, for the messages.</param>
-    public static void Report(string setPrefix, GltfLoader loader, Mesh[] meshes, int meshIndex, string colliderId, float3 nodeScale)
+    public static void Report(string setPrefix, GltfLoader loader, Ellatix.GltfApi.Mesh[] meshes, int meshIndex, string colliderId, float3 nodeScale)
     {
         // An out-of-range index, a mesh with no primitives or one without positions reports
         // nothing.
