@@ -18,6 +18,51 @@ public struct BepuHandles : IDisposable
     public Span<Part> ColliderParts => this.ColliderPartsBuffer.Span.Slice(0, this.NumColliderParts);
 
     /// <summary>
+    /// The contact map: per collider child the dense index of its part, the distinct parts in
+    /// first-seen order, and per part its accumulated contact impulse per area.
+    /// </summary>
+    public CommunityToolkit.HighPerformance.Buffers.MemoryOwner<int> ColliderContactBuffer;
+    public CommunityToolkit.HighPerformance.Buffers.MemoryOwner<Part> ContactPartsBuffer;
+    public CommunityToolkit.HighPerformance.Buffers.MemoryOwner<double> ContactAccumulatorsBuffer;
+    public int NumContactParts;
+    public Span<Part> ContactParts => this.ContactPartsBuffer.Span.Slice(0, this.NumContactParts);
+    public Span<double> ContactAccumulators => this.ContactAccumulatorsBuffer.Span.Slice(0, this.NumContactParts);
+
+    /// <summary>
+    /// The dense part index of a collider child. False for a child out of range or without a part.
+    /// </summary>
+    public readonly bool TryGetContactPartIndex(int subShapeIdx, out int partIndex)
+    {
+        partIndex = (uint)subShapeIdx < (uint)this.NumColliderParts ? this.ColliderContactBuffer.Span[subShapeIdx] : -1;
+        return partIndex >= 0;
+    }
+
+    /// <summary>
+    /// Lets every part's accumulated contact decay over the frame.
+    /// </summary>
+    public void DecayContactAccumulators(double frameSeconds)
+    {
+        var accumulators = this.ContactAccumulators;
+        for (var i = 0; i < accumulators.Length; i++)
+        {
+            accumulators[i] = PartStructuralLimits.AccumulateContact(accumulators[i], 0.0, frameSeconds);
+        }
+    }
+
+    /// <summary>
+    /// Renumbers the collider parts onto dense contact indices, with fresh accumulators.
+    /// </summary>
+    public void RebuildContactMap()
+    {
+        ContactMapBufferPool.Release(ref this.ColliderContactBuffer, ref this.ContactPartsBuffer, ref this.ContactAccumulatorsBuffer);
+        ContactMapBufferPool.Rent(this.NumColliderParts, out this.ColliderContactBuffer, out this.ContactPartsBuffer,
+            out this.ContactAccumulatorsBuffer);
+        this.NumContactParts = PartStructuralLimits.BuildDenseOwnerIndex<Part>(this.ColliderParts, this.ColliderContactBuffer.Span,
+            this.ContactPartsBuffer.Span);
+        this.ContactAccumulators.Clear();
+    }
+
+    /// <summary>
     /// The cached sim-native BigCompound shape used by this body's terrain patch. Populated on every successful surface
     /// rebuild and reused across ticks while the body stays in contact; cleared (and its shape disposed) on liftoff,
     /// reinit, and body dispose.
@@ -55,6 +100,10 @@ public struct BepuHandles : IDisposable
         // An empty owner gives an empty ColliderParts span and a buffer that Dispose can release.
         this.ColliderPartsBuffer = CommunityToolkit.HighPerformance.Buffers.MemoryOwner<Part>.Empty;
         this.NumColliderParts = 0;
+        this.ColliderContactBuffer = CommunityToolkit.HighPerformance.Buffers.MemoryOwner<int>.Empty;
+        this.ContactPartsBuffer = CommunityToolkit.HighPerformance.Buffers.MemoryOwner<Part>.Empty;
+        this.ContactAccumulatorsBuffer = CommunityToolkit.HighPerformance.Buffers.MemoryOwner<double>.Empty;
+        this.NumContactParts = 0;
     }
 
     public void Dispose()
@@ -71,6 +120,8 @@ public struct BepuHandles : IDisposable
 
         this.ColliderPartsBuffer.Dispose();
         this.NumColliderParts = 0;
+        ContactMapBufferPool.Release(ref this.ColliderContactBuffer, ref this.ContactPartsBuffer, ref this.ContactAccumulatorsBuffer);
+        this.NumContactParts = 0;
     }
 
     /// <summary>

@@ -216,6 +216,7 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
         // and only the second relock frees the registry.
         if (--_shapesUnlockDepth == 0)
         {
+            Interlocked.Increment(ref _shapesVersion);
             Volatile.Write(ref _shapesState, 0);
         }
     }

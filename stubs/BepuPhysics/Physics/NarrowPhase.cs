@@ -321,6 +321,29 @@ namespace BepuPhysics
             }
         }
 
+        /// <summary>
+        /// The last substep's impulses in the layout of a contact constraint: two tangent entries
+        /// (the summed friction impulse's length, then 0), one normal entry per contact, and a twist
+        /// entry (0).
+        /// </summary>
+        public void EnumerateImpulses<TEnumerator>(ref TEnumerator enumerator) where TEnumerator : IForEach<float>
+        {
+            var friction = Vector3.Zero;
+            for (var i = 0; i < _count; i++)
+            {
+                friction += _frictionImpulse[i];
+            }
+
+            enumerator.LoopBody(friction.Length());
+            enumerator.LoopBody(0f);
+            for (var i = 0; i < _count; i++)
+            {
+                enumerator.LoopBody(_normalImpulse[i]);
+            }
+
+            enumerator.LoopBody(0f);
+        }
+
         /// <summary>Moves each contact's depth by how far the bodies separate over the substep.</summary>
         public void AdvanceDepths(Solver solver, float h)
         {

@@ -62,6 +62,25 @@ public sealed class Solver
         return _distances.TryGetValue(handle.Value, out var distance) ? MathF.Abs(distance.Impulse) : 0;
     }
 
+    /// <summary>Hands each of the constraint's last-substep impulses to the enumerator.</summary>
+    public void EnumerateAccumulatedImpulses<TEnumerator>(ConstraintHandle constraintHandle, ref TEnumerator enumerator)
+        where TEnumerator : IForEach<float>
+    {
+        foreach (var contact in Contacts)
+        {
+            if (contact.Handle == constraintHandle)
+            {
+                contact.EnumerateImpulses(ref enumerator);
+                return;
+            }
+        }
+
+        if (_distances.TryGetValue(constraintHandle.Value, out var distance))
+        {
+            enumerator.LoopBody(distance.Impulse);
+        }
+    }
+
     public void Clear()
     {
         _distances.Clear();

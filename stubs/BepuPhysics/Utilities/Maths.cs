@@ -5,6 +5,12 @@ using System.Runtime.CompilerServices;
 
 namespace BepuUtilities;
 
+/// <summary>A loop body called once per element.</summary>
+public interface IForEach<T>
+{
+    void LoopBody(T i);
+}
+
 /// <summary>A symmetric 3x3 matrix stored as its lower triangle.</summary>
 public struct Symmetric3x3
 {
