@@ -21,7 +21,7 @@ public static class BubbleFrameEx
 /// <summary>
 /// Encapsulates all times that we use to compute Massspace transforms.
 /// </summary>
-public struct BubbleOrigin
+public partial struct BubbleOrigin
 {
     public const double ORIGIN_FLOAT_DISTANCE_TOLERANCE = 2_097.152; // 2^21
     private const double DESIRED_LENGTH_PRECISION = 0.0005;

@@ -15,7 +15,7 @@ namespace DORDEREN;
 /// Bundles references to the four parts of a vehicle's state so that callers and static helpers
 /// operate on the same storage.
 /// </summary>
-public ref struct PhysicsStates
+public ref partial struct PhysicsStates
 {
     public required ref BubbleOrigin Origin;
     public required ref KinematicStates Kinematic;

@@ -8,6 +8,44 @@ namespace DORDEREN;
 
 public partial class Vehicle
 {
+    public ref readonly VehicleProperties Props => ref _props;
+    public ref readonly KinematicStates KinematicStates => ref _kinematicStates;
+    public ref readonly PhysicsEnvironment PhysicsEnvironment => ref _environment;
+    public ref readonly BubbleOrigin BubbleOrigin => ref _bubbleOrigin;
+    public KinematicMeasurements KinematicMeasurements => _kinematicMeasurements;
+    public StructuralLoad StructuralLoad => _structuralLoad;
+    public NavBallData NavBallData => _navBallData;
+
+    public double3 CenterOfMassAsmb => _props.CenterOfMassAsmb;
+    public OffsetMassProperties TotalMassPropsAsmb => _props.TotalMassPropsAsmb;
+    public OffsetMassProperties TotalMassPropsInvAsmb => _props.TotalMassPropsInvAsmb;
+
+    /// <summary>
+    /// Writable view of the vehicle's committed physics states.
+    /// </summary>
+    private PhysicsStates GetPhysicsStatesMutable() => new()
+    {
+        Origin = ref _bubbleOrigin,
+        Kinematic = ref _kinematicStates,
+        Props = ref _props,
+        Environment = ref _environment,
+    };
+
+    /// <summary>
+    /// Moves the vehicle's own origin onto the vehicle, so it no longer depends on a bubble's
+    /// origin.
+    /// </summary>
+    private void ResetKinematicOrigin()
+    {
+        var origin = _bubbleOrigin;
+        origin.SnapToLeader(GetPhysicsStates(), out var positionShift, out var velocityShift);
+        GetPhysicsStatesMutable().SnapOrigin(in origin, in positionShift, in velocityShift);
+        foreach (var emitter in _vehicleEmitters)
+        {
+            emitter.TryGet()?.UpdateParticles(positionShift, velocityShift);
+        }
+    }
+
     /// <summary>
     /// Builds the collider compound, one child per collider module placed about the centre of
     /// mass, and records each child's part and the contact map over those parts.

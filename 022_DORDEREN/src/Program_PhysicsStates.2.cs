@@ -1,0 +1,133 @@
+using System.Runtime.CompilerServices;
+using Ellatix.Logging;
+using Ellatix.Numerics;
+
+namespace DORDEREN;
+
+public ref partial struct PhysicsStates
+{
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public readonly ReadOnlyPhysicsStates AsReadOnly() => new(in Origin, in Kinematic, in Props, in Environment);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public readonly void SetClosestParent(IParentBody closestParent) => Environment.SetClosestParent(closestParent);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public readonly BubbleFrame GetDesiredBubFrame() => GetDesiredBubFrame(in Origin, in Environment);
+
+    /// <summary>
+    /// Takes the origin advanced to a later time. The physics states are relative to the origin's
+    /// own motion, so they carry over as they are; only a change of frame re-expresses them, at
+    /// the new origin's time.
+    /// </summary>
+    public readonly void UpdateToPropagatedOrigin(in BubbleOrigin origin)
+    {
+        if (origin.BubFrame != Origin.BubFrame)
+        {
+            double3 position, velocity, angularVelocity, originPosition, originVelocity;
+            doubleQuat body2Bub;
+            if (origin.BubFrame == BubbleFrame.Cci)
+                CcfStatesToCci(in Origin, in Kinematic, origin.Time, out position, out velocity, out body2Bub,
+                    out angularVelocity, out originPosition, out originVelocity);
+            else
+                CciStatesToCcf(in Origin, in Kinematic, origin.Time, out position, out velocity, out body2Bub,
+                    out angularVelocity, out originPosition, out originVelocity);
+
+            // The vehicle keeps its place relative to the converted old origin, which the new
+            // origin may not sit on.
+            Kinematic.PositionPhys = position - origin.PositionBub;
+            Kinematic.VelocityPhys = velocity - origin.VelocityBub;
+            Kinematic.Body2Phys = body2Bub;
+            Kinematic.AngularVelocityPhys = angularVelocity;
+        }
+
+        Origin = origin;
+    }
+
+    /// <summary>
+    /// Takes an origin that was moved in place, with the shift that moves the physics states along
+    /// with it.
+    /// </summary>
+    public readonly void SnapOrigin(in BubbleOrigin origin, in double3 positionDeltaBub, in double3 velocityDeltaBub)
+    {
+        Origin = origin;
+        Kinematic.PositionPhys += positionDeltaBub;
+        Kinematic.VelocityPhys += velocityDeltaBub;
+    }
+
+    /// <summary>
+    /// Re-expresses the physics states against another origin of the same body, frame and time,
+    /// returning the shift applied to them. An origin that differs in any of those is refused.
+    /// </summary>
+    public readonly bool TryUpdateKinematicOrigin(in BubbleOrigin newOrigin, string id, out double3 positionDeltaBub,
+        out double3 velocityDeltaBub)
+    {
+        if (!ReferenceEquals(newOrigin.Parent, Origin.Parent) || newOrigin.BubFrame != Origin.BubFrame || newOrigin.Time != Origin.Time)
+        {
+            DefaultCategory.Log.Error($"Vehicle '{id}' cannot move to an origin of another body, frame or time");
+            positionDeltaBub = double3.Zero;
+            velocityDeltaBub = double3.Zero;
+            return false;
+        }
+
+        positionDeltaBub = Origin.PositionBub - newOrigin.PositionBub;
+        velocityDeltaBub = Origin.VelocityBub - newOrigin.VelocityBub;
+        SnapOrigin(in newOrigin, in positionDeltaBub, in velocityDeltaBub);
+        return true;
+    }
+
+    /// <summary>
+    /// Counts how long the vehicle has stayed below the sleep energy threshold.
+    /// </summary>
+    public readonly void UpdateActivity(double dt)
+    {
+        Props.MotionlessTime = Kinematic.SleepEnergy < ConstraintSim.MOTIONLESS_ENERGY_THRESHOLD
+            ? Props.MotionlessTime + (float)dt
+            : 0f;
+    }
+}
+
+public readonly ref partial struct ReadOnlyPhysicsStates
+{
+    public ReadOnlyPhysicsStates(in BubbleOrigin origin, in KinematicStates kinematic, in VehicleProperties props,
+        in PhysicsEnvironment environment)
+    {
+        Origin = ref origin;
+        Kinematic = ref kinematic;
+        Props = ref props;
+        Environment = ref environment;
+    }
+
+    public UniverseTime Time => Origin.Time;
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public double3 GetPositionBub() => PhysicsStates.GetPositionBub(in Origin, in Kinematic);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public double3 GetVelocityBub() => PhysicsStates.GetVelocityBub(in Origin, in Kinematic);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public double3 GetBodyRates() => PhysicsStates.GetBodyRates(in Origin, in Kinematic, in Environment);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public doubleQuat GetBody2Cce() => PhysicsStates.GetBody2Cce(in Origin, in Kinematic);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public void GetStatesCci(out double3 positionCci, out double3 velocityCci, out doubleQuat body2Cci) =>
+        PhysicsStates.GetStatesCci(in Origin, in Kinematic, out positionCci, out velocityCci, out body2Cci);
+}
+
+public partial struct BubbleOrigin
+{
+    /// <summary>
+    /// Moves the origin onto the leader's position, and in CCI onto its velocity too (a CCF origin
+    /// keeps zero velocity). The shifts are what the physics states must add to stay in place.
+    /// </summary>
+    public void SnapToLeader(ReadOnlyPhysicsStates leader, out double3 positionShift, out double3 velocityShift)
+    {
+        positionShift = -leader.Kinematic.PositionPhys;
+        velocityShift = BubFrame.IsCci() ? -leader.Kinematic.VelocityPhys : double3.Zero;
+        PositionBub -= positionShift;
+        VelocityBub -= velocityShift;
+    }
+}
