@@ -8,7 +8,7 @@ namespace Ellatix.VulkanApi;
 /// </summary>
 public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable>, IDisposable
 {
-    private readonly VkAllocator? _vkAllocator;
+    protected readonly VkAllocator? _vkAllocator;
 
     public Device(PhysicalDevice physicalDevice, CreateInfo createInfo) : base(default, new StrongBox<VkDevice.FunctionTable>())
     {
@@ -57,7 +57,34 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
     {
         VkQueue queue;
         ((delegate* unmanaged<VkDevice, int, int, VkQueue*, void>)Functions.vkGetDeviceQueue.Invoke)(Handle, queueFamilyIndex, queueIndex, &queue);
-        return new Queue(this, queue);
+        return new Queue(this, queue) { QueueFamilyIndex = queueFamilyIndex };
+    }
+
+    /// <summary>
+    /// Allocates count command buffers of the given level from the pool.
+    /// </summary>
+    public List<CommandBuffer> AllocateCommandBuffers(VkCommandPool commandPool, VkCommandBufferLevel level, int count)
+    {
+        var handles = new VkCommandBuffer[count];
+        this.AllocateCommandBuffersInternal(new VkCommandBufferAllocateInfo { CommandPool = commandPool, Level = level, CommandBufferCount = count }, handles);
+        var commandBuffers = new List<CommandBuffer>(count);
+        foreach (var handle in handles)
+        {
+            commandBuffers.Add(new CommandBuffer(this, handle));
+        }
+
+        return commandBuffers;
+    }
+
+    public void FreeCommandBuffers(VkCommandPool commandPool, ReadOnlySpan<CommandBuffer> commandBuffers)
+    {
+        var handles = stackalloc VkCommandBuffer[commandBuffers.Length];
+        for (var i = 0; i < commandBuffers.Length; i++)
+        {
+            handles[i] = commandBuffers[i].Handle;
+        }
+
+        ((delegate* unmanaged<VkDevice, VkCommandPool, int, VkCommandBuffer*, void>)Functions.vkFreeCommandBuffers.Invoke)(Handle, commandPool, commandBuffers.Length, handles);
     }
 
     public void WaitIdle() => ((delegate* unmanaged<VkDevice, VkResult>)Functions.vkDeviceWaitIdle.Invoke)(Handle);
@@ -88,17 +115,25 @@ public sealed class Queue : VulkanHandleWrapper<VkQueue, VkDevice.FunctionTable>
     }
 
     public Device Device { get; }
+
+    public int QueueFamilyIndex { get; init; }
 }
 
 /// <summary>
-/// A command buffer of a device, calling through the device's function table.
+/// A command buffer of a device, calling through the device's function table. It is a value, so a
+/// default one is the null command buffer.
 /// </summary>
-public sealed class CommandBuffer : VulkanHandleWrapper<VkCommandBuffer, VkDevice.FunctionTable>
+public readonly struct CommandBuffer(Device device, VkCommandBuffer handle) : IVulkanHandle, INullable
 {
-    public CommandBuffer(Device device, VkCommandBuffer handle) : base(handle, device.FunctionsBox)
-    {
-        Device = device;
-    }
+    public Device Device { get; } = device;
 
-    public Device Device { get; }
+    public VkCommandBuffer Handle { get; } = handle;
+
+    public VkObjectType VkObjectType => Handle.VkObjectType;
+
+    public nint VkHandle => Handle.VkHandle;
+
+    public bool IsNull() => Handle.IsNull();
+
+    public static implicit operator VkCommandBuffer(CommandBuffer commandBuffer) => commandBuffer.Handle;
 }

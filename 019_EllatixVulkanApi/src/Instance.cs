@@ -8,11 +8,13 @@ namespace Ellatix.VulkanApi;
 public sealed unsafe class Instance : VulkanHandleWrapper<VkInstance, VkInstance.FunctionTable>, IDisposable
 {
     private readonly VkAllocator? _allocator;
+    private readonly HashSet<string> _enabledExtensions;
     private PhysicalDevice[]? _physicalDevices;
 
-    internal Instance(VkInstance handle, VkAllocator? allocator) : base(handle, new StrongBox<VkInstance.FunctionTable>())
+    internal Instance(VkInstance handle, VkAllocator? allocator, HashSet<string>? enabledExtensions) : base(handle, new StrongBox<VkInstance.FunctionTable>())
     {
         _allocator = allocator;
+        _enabledExtensions = enabledExtensions is null ? [] : [.. enabledExtensions];
         VulkanLoader.Load(ref Functions, name => VulkanLoader.GetInstanceProc(handle, name));
     }
 
@@ -30,6 +32,8 @@ public sealed unsafe class Instance : VulkanHandleWrapper<VkInstance, VkInstance
             return _physicalDevices;
         }
     }
+
+    public bool IsExtensionEnabled(string name) => _enabledExtensions.Contains(name);
 
     public void Dispose()
     {

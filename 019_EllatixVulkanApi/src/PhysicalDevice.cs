@@ -36,7 +36,7 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
     /// The index of a memory type allowed by typeBits that has every required property, choosing
     /// the one with the most preferred properties; -1 when none qualifies.
     /// </summary>
-    public int FindMemoryType(uint typeBits, VkMemoryPropertyFlags required, VkMemoryPropertyFlags preferred)
+    public int FindMemoryType(uint typeBits, VkMemoryPropertyFlags required, VkMemoryPropertyFlags preferred = VkMemoryPropertyFlags.None)
     {
         var memory = this.GetMemoryProperties();
         var best = -1;

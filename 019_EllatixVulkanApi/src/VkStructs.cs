@@ -62,11 +62,11 @@ public unsafe struct VkBufferCreateInfo()
     public int* QueueFamilyIndices;
 }
 
-public struct VkExtent3D
+public struct VkExtent3D(int width, int height, int depth)
 {
-    public int Width;
-    public int Height;
-    public int Depth;
+    public int Width = width;
+    public int Height = height;
+    public int Depth = depth;
 }
 
 public unsafe struct VkImageCreateInfo()

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Ellatix.Logging;
 
 namespace Ellatix.VulkanApi;
 
@@ -7,6 +8,8 @@ namespace Ellatix.VulkanApi;
 /// </summary>
 public static unsafe class Vulkan
 {
+    public static readonly LogCategory Log = LogCategory.Make(nameof(Vulkan));
+
     private static delegate* unmanaged<VkInstanceCreateInfo*, VkAllocationCallbacks*, VkInstance*, VkResult> CreateInstanceCommand =>
         (delegate* unmanaged<VkInstanceCreateInfo*, VkAllocationCallbacks*, VkInstance*, VkResult>)VulkanLoader.GetInstanceProc(default, "vkCreateInstance");
 
@@ -40,7 +43,7 @@ public static unsafe class Vulkan
                 throw new InvalidOperationException($"vkCreateInstance failed: {result}");
             }
 
-            return new Instance(handle, allocator);
+            return new Instance(handle, allocator, createInfo.EnabledExtensions);
         }
         finally
         {

@@ -65,6 +65,44 @@ public class DescriptorPoolEx : VulkanHandleWrapper<VkDescriptorPool, VkEmptyTab
     }
 
     /// <summary>
+    /// Allocates one set for each layout, in order, after the pool's counts are checked and
+    /// deducted for all of them.
+    /// </summary>
+    internal unsafe void AllocateDescriptorSets(Span<DescriptorSetLayoutEx> layouts, Span<VkDescriptorSet> outDescriptorSets)
+    {
+        TryAllocateFromLayouts(layouts);
+
+        var setLayouts = stackalloc VkDescriptorSetLayout[layouts.Length];
+        for (var i = 0; i < layouts.Length; i++)
+        {
+            setLayouts[i] = layouts[i].Handle;
+        }
+
+        var allocateInfo = new VkDescriptorSetAllocateInfo
+        {
+            DescriptorPool = Handle,
+            DescriptorSetCount = layouts.Length,
+            SetLayouts = setLayouts
+        };
+
+        Device.AllocateDescriptorSets(allocateInfo, outDescriptorSets);
+        for (var i = 0; i < layouts.Length; i++)
+        {
+            MappedDescriptorSets.Add(outDescriptorSets[i], layouts[i]);
+        }
+    }
+
+    /// <summary>
+    /// Allocates as many sets of the one layout as the span holds.
+    /// </summary>
+    internal void AllocateDescriptorSets(DescriptorSetLayoutEx layout, Span<VkDescriptorSet> outDescriptorSets)
+    {
+        var layouts = new DescriptorSetLayoutEx[outDescriptorSets.Length];
+        Array.Fill(layouts, layout);
+        AllocateDescriptorSets(layouts, outDescriptorSets);
+    }
+
+    /// <summary>
     /// This basically Rusts it so you can be sure that the pool is allocated correctly before allocating.
     /// </summary>
     protected void TryAllocateFromLayouts(Span<DescriptorSetLayoutEx> layouts, int multiplier = 1)

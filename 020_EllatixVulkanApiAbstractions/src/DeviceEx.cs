@@ -210,6 +210,18 @@ public class DeviceEx : Device, IImageAllocator, IAllocator, IBufferAllocator
         return (Ptr)memoryPtr;
     }
 
+    /// <summary>
+    /// Drops one use of the buffer's mapped region; the memory is unmapped when the last use ends.
+    /// </summary>
+    unsafe void IAllocator.UnmapMemory(in AllocationMapInfo allocationMapInfo)
+    {
+        var handle = (BufferAllocationHandle*)allocationMapInfo.AllocationInfo.AllocHandle;
+        if (--handle->RefCount == 0)
+        {
+            this.UnmapMemory(allocationMapInfo.AllocationInfo.Memory);
+        }
+    }
+
     Device IAllocator.GetDevice() => this;
 
     public VkAllocator VkAllocator => _vkAllocator;
@@ -224,7 +236,7 @@ public class DeviceEx : Device, IImageAllocator, IAllocator, IBufferAllocator
         GC.SuppressFinalize(this);
     }
 
-    public ref struct CreateInfo
+    public unsafe ref struct CreateInfo
     {
         public HashSet<string> Extensions = new HashSet<string>();
         public Ptr<VkPhysicalDeviceFeatures> Features = null;

@@ -23,7 +23,7 @@ public static class DeviceExtensions
     {
         // Any sample count other than E1 counts as multisampled and needs a single-sample resolve
         // target.
-        var isMsaa = sampleCount != VkSampleCountFlags.E1;
+        var isMsaa = sampleCount != VkSampleCountFlags.Count1;
 
         VkAttachmentDescription? colorAttachment = null;
         VkAttachmentDescription? depthAttachment = null;
@@ -78,7 +78,7 @@ public static class DeviceExtensions
                 resolveAttachment = new VkAttachmentDescription
                 {
                     Format = resolvedFormat,
-                    Samples = VkSampleCountFlags.E1,
+                    Samples = VkSampleCountFlags.Count1,
                     LoadOp = VkAttachmentLoadOp.DontCare,
                     StoreOp = VkAttachmentStoreOp.Store,
                     StencilLoadOp = VkAttachmentLoadOp.DontCare,

@@ -12,36 +12,36 @@ public class FrameResources : IDisposable
 	/// Index of the frame corresponding to each set of color and depth attachments.
 	public int FrameIndex = 0;
 
-	public VkFramebuffer Framebuffer = VkFramebuffer.Null;
+	public VkFramebuffer Framebuffer = VkFramebuffer.NullHandle;
 
 	/// Image to store the color data, for presenting and resolving to other images.
-	public VkImage ColorImage = VkImage.Null;
+	public VkImage ColorImage = VkImage.NullHandle;
 
 	/// <summary>
 	/// When false, the color image and its memory belong to another owner, and Dispose destroys
 	/// only the view.
 	/// </summary>
 	public bool OwnsColorImage = false;
-	public VkDeviceMemory ColorImageMemory = VkDeviceMemory.Null;
+	public VkDeviceMemory ColorImageMemory = VkDeviceMemory.NullHandle;
 
 	/// Image view to read the color image.
-	public VkImageView ColorImageView = VkImageView.Null;
+	public VkImageView ColorImageView = VkImageView.NullHandle;
 
 	/// Image to store the depth buffer.
-	public VkImage DepthImage = VkImage.Null;
+	public VkImage DepthImage = VkImage.NullHandle;
 
-	public VkDeviceMemory DepthImageMemory = VkDeviceMemory.Null;
+	public VkDeviceMemory DepthImageMemory = VkDeviceMemory.NullHandle;
 
 	/// Image view to read the depth image.
-	public VkImageView DepthImageView = VkImageView.Null;
+	public VkImageView DepthImageView = VkImageView.NullHandle;
 
 	/// Intermediate image to store multisampled data.
-	public VkImage MultisampledImage = VkImage.Null;
+	public VkImage MultisampledImage = VkImage.NullHandle;
 
-	public VkDeviceMemory MultisampledImageMemory = VkDeviceMemory.Null;
+	public VkDeviceMemory MultisampledImageMemory = VkDeviceMemory.NullHandle;
 
 	/// Image view to read the multisampled image.
-	public VkImageView MultisampledImageView = VkImageView.Null;
+	public VkImageView MultisampledImageView = VkImageView.NullHandle;
 
 	/// Allocator to use with Vulkan objects within this structure.
 	public required VkAllocator Allocator;

@@ -1,4 +1,3 @@
-using Ellatix.Diagnostics;
 using Ellatix.Vulkan;
 
 namespace Ellatix.VulkanApi.Abstractions;

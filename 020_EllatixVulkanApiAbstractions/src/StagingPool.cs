@@ -164,13 +164,13 @@ public class StagingPool : IDisposable
     internal StagingPool(IBufferAllocator inAllocator, Queue inQueue, int inInitialCommandBufferCount, VkCommandBufferLevel inLevel)
     {
         _stagingBuffers = [];
-        _device = inAllocator.Device;
+        _device = inAllocator.GetDevice();
         _allocator = inAllocator;
         _queue = inQueue;
         _level = inLevel;
         _commandPool = _device.CreateCommandPool(new VkCommandPoolCreateInfo
         {
-            Flags = VkCommandPoolCreateFlags.TransientCommandBuffers,
+            Flags = VkCommandPoolCreateFlags.Transient,
             QueueFamilyIndex = (uint)_queue.QueueFamilyIndex,
         });
         _commandBuffers = _device.AllocateCommandBuffers(_commandPool, _level, (int)inInitialCommandBufferCount);

@@ -414,24 +414,24 @@ public class VertexInput
         });
         FormatMap[typeof(sbyte2)] = AttributeInfo.Make<sbyte2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R8g8Sint,
+            DefaultFormat = VkFormat.R8G8Sint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R8g8Snorm,
-            ScaledFormat = VkFormat.R8g8Sscaled,
+            NormalizedFormat = VkFormat.R8G8Snorm,
+            ScaledFormat = VkFormat.R8G8Sscaled,
         });
         FormatMap[typeof(sbyte3)] = AttributeInfo.Make<sbyte3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R8g8b8Sint,
+            DefaultFormat = VkFormat.R8G8B8Sint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R8g8b8Snorm,
-            ScaledFormat = VkFormat.R8g8b8Sscaled,
+            NormalizedFormat = VkFormat.R8G8B8Snorm,
+            ScaledFormat = VkFormat.R8G8B8Sscaled,
         });
         FormatMap[typeof(sbyte4)] = AttributeInfo.Make<sbyte4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R8g8b8a8Sint,
+            DefaultFormat = VkFormat.R8G8B8A8Sint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R8g8b8a8Snorm,
-            ScaledFormat = VkFormat.R8g8b8a8Sscaled,
+            NormalizedFormat = VkFormat.R8G8B8A8Snorm,
+            ScaledFormat = VkFormat.R8G8B8A8Sscaled,
         });
 
         FormatMap[typeof(byte)] = AttributeInfo.Make<byte>(new CreateAttributeInfo
@@ -443,24 +443,24 @@ public class VertexInput
         });
         FormatMap[typeof(byte2)] = AttributeInfo.Make<byte2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R8g8Uint,
+            DefaultFormat = VkFormat.R8G8Uint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R8g8Unorm,
-            ScaledFormat = VkFormat.R8g8Uscaled,
+            NormalizedFormat = VkFormat.R8G8Unorm,
+            ScaledFormat = VkFormat.R8G8Uscaled,
         });
         FormatMap[typeof(byte3)] = AttributeInfo.Make<byte3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R8g8b8Uint,
+            DefaultFormat = VkFormat.R8G8B8Uint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R8g8b8Unorm,
-            ScaledFormat = VkFormat.R8g8b8Uscaled,
+            NormalizedFormat = VkFormat.R8G8B8Unorm,
+            ScaledFormat = VkFormat.R8G8B8Uscaled,
         });
         FormatMap[typeof(byte4)] = AttributeInfo.Make<byte4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R8g8b8a8Uint,
+            DefaultFormat = VkFormat.R8G8B8A8Uint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R8g8b8a8Unorm,
-            ScaledFormat = VkFormat.R8g8b8a8Uscaled,
+            NormalizedFormat = VkFormat.R8G8B8A8Unorm,
+            ScaledFormat = VkFormat.R8G8B8A8Uscaled,
         });
 
         FormatMap[typeof(short)] = AttributeInfo.Make<short>(new CreateAttributeInfo
@@ -472,25 +472,25 @@ public class VertexInput
         });
         FormatMap[typeof(short2)] = AttributeInfo.Make<short2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R16g16Sint,
+            DefaultFormat = VkFormat.R16G16Sint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R16g16Snorm,
-            ScaledFormat = VkFormat.R16g16Sscaled,
+            NormalizedFormat = VkFormat.R16G16Snorm,
+            ScaledFormat = VkFormat.R16G16Sscaled,
         });
 
         FormatMap[typeof(short3)] = AttributeInfo.Make<short3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R16g16b16Sint,
+            DefaultFormat = VkFormat.R16G16B16Sint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R16g16b16Snorm,
-            ScaledFormat = VkFormat.R16g16b16Sscaled,
+            NormalizedFormat = VkFormat.R16G16B16Snorm,
+            ScaledFormat = VkFormat.R16G16B16Sscaled,
         });
         FormatMap[typeof(short4)] = AttributeInfo.Make<short4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R16g16b16a16Sint,
+            DefaultFormat = VkFormat.R16G16B16A16Sint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R16g16b16a16Snorm,
-            ScaledFormat = VkFormat.R16g16b16a16Sscaled,
+            NormalizedFormat = VkFormat.R16G16B16A16Snorm,
+            ScaledFormat = VkFormat.R16G16B16A16Sscaled,
         });
 
         FormatMap[typeof(ushort)] = AttributeInfo.Make<ushort>(new CreateAttributeInfo
@@ -502,24 +502,24 @@ public class VertexInput
         });
         FormatMap[typeof(ushort2)] = AttributeInfo.Make<ushort2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R16g16Uint,
+            DefaultFormat = VkFormat.R16G16Uint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R16g16Unorm,
-            ScaledFormat = VkFormat.R16g16Uscaled,
+            NormalizedFormat = VkFormat.R16G16Unorm,
+            ScaledFormat = VkFormat.R16G16Uscaled,
         });
         FormatMap[typeof(ushort3)] = AttributeInfo.Make<ushort3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R16g16b16Uint,
+            DefaultFormat = VkFormat.R16G16B16Uint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R16g16b16Unorm,
-            ScaledFormat = VkFormat.R16g16b16Uscaled,
+            NormalizedFormat = VkFormat.R16G16B16Unorm,
+            ScaledFormat = VkFormat.R16G16B16Uscaled,
         });
         FormatMap[typeof(ushort4)] = AttributeInfo.Make<ushort4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R16g16b16a16Uint,
+            DefaultFormat = VkFormat.R16G16B16A16Uint,
             LayoutCount = 1,
-            NormalizedFormat = VkFormat.R16g16b16a16Unorm,
-            ScaledFormat = VkFormat.R16g16b16a16Uscaled,
+            NormalizedFormat = VkFormat.R16G16B16A16Unorm,
+            ScaledFormat = VkFormat.R16G16B16A16Uscaled,
         });
 
         FormatMap[typeof(int)] = AttributeInfo.Make<int>(new CreateAttributeInfo
@@ -531,21 +531,21 @@ public class VertexInput
         });
         FormatMap[typeof(int2)] = AttributeInfo.Make<int2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32Sint,
+            DefaultFormat = VkFormat.R32G32Sint,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
         });
         FormatMap[typeof(int3)] = AttributeInfo.Make<int3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32Sint,
+            DefaultFormat = VkFormat.R32G32B32Sint,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
         });
         FormatMap[typeof(int4)] = AttributeInfo.Make<int4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32a32Sint,
+            DefaultFormat = VkFormat.R32G32B32A32Sint,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
@@ -560,21 +560,21 @@ public class VertexInput
         });
         FormatMap[typeof(uint2)] = AttributeInfo.Make<uint2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32Uint,
+            DefaultFormat = VkFormat.R32G32Uint,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
         });
         FormatMap[typeof(uint3)] = AttributeInfo.Make<uint3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32Uint,
+            DefaultFormat = VkFormat.R32G32B32Uint,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
         });
         FormatMap[typeof(uint4)] = AttributeInfo.Make<uint4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32a32Uint,
+            DefaultFormat = VkFormat.R32G32B32A32Uint,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
@@ -589,21 +589,21 @@ public class VertexInput
         });
         FormatMap[typeof(float2)] = AttributeInfo.Make<float2>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32Sfloat,
+            DefaultFormat = VkFormat.R32G32Sfloat,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
         });
         FormatMap[typeof(float3)] = AttributeInfo.Make<float3>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32Sfloat,
+            DefaultFormat = VkFormat.R32G32B32Sfloat,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
         });
         FormatMap[typeof(float4)] = AttributeInfo.Make<float4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32a32Sfloat,
+            DefaultFormat = VkFormat.R32G32B32A32Sfloat,
             LayoutCount = 1,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,
@@ -612,7 +612,7 @@ public class VertexInput
         // so its total size is 4 * 16 bytes and it takes four consecutive locations.
         FormatMap[typeof(float4x4)] = AttributeInfo.Make<float4>(new CreateAttributeInfo
         {
-            DefaultFormat = VkFormat.R32g32b32a32Sfloat,
+            DefaultFormat = VkFormat.R32G32B32A32Sfloat,
             LayoutCount = 4,
             NormalizedFormat = VkFormat.Undefined,
             ScaledFormat = VkFormat.Undefined,

@@ -65,10 +65,10 @@ public static class Presets
         public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendNone = new(new VkPipelineColorBlendAttachmentState
         {
             BlendEnable = false,
-            ColorWriteMask = VkColorComponentFlags.VK_COLOR_COMPONENT_R_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_G_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_B_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_A_BIT,
+            ColorWriteMask = VkColorComponentFlags.R |
+                             VkColorComponentFlags.G |
+                             VkColorComponentFlags.B |
+                             VkColorComponentFlags.A,
         });
 
         /// <summary>
@@ -78,16 +78,16 @@ public static class Presets
         public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendColorAlpha = new(new VkPipelineColorBlendAttachmentState
         {
             BlendEnable = true,
-            SrcColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_SRC_ALPHA,
-            DstColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE_MINUS_SRC_ALPHA,
-            ColorBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            SrcAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE,
-            DstAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ZERO,
-            AlphaBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            ColorWriteMask = VkColorComponentFlags.VK_COLOR_COMPONENT_R_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_G_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_B_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_A_BIT,
+            SrcColorBlendFactor = VkBlendFactor.SrcAlpha,
+            DstColorBlendFactor = VkBlendFactor.OneMinusSrcAlpha,
+            ColorBlendOp = VkBlendOp.Add,
+            SrcAlphaBlendFactor = VkBlendFactor.One,
+            DstAlphaBlendFactor = VkBlendFactor.Zero,
+            AlphaBlendOp = VkBlendOp.Add,
+            ColorWriteMask = VkColorComponentFlags.R |
+                             VkColorComponentFlags.G |
+                             VkColorComponentFlags.B |
+                             VkColorComponentFlags.A,
         });
 
         /// <summary>
@@ -97,16 +97,16 @@ public static class Presets
         public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendColorAdditive = new(new VkPipelineColorBlendAttachmentState
         {
             BlendEnable = true,
-            SrcColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE,
-            DstColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_DST_ALPHA,
-            ColorBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            SrcAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE,
-            DstAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ZERO,
-            AlphaBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            ColorWriteMask = VkColorComponentFlags.VK_COLOR_COMPONENT_R_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_G_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_B_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_A_BIT,
+            SrcColorBlendFactor = VkBlendFactor.One,
+            DstColorBlendFactor = VkBlendFactor.DstAlpha,
+            ColorBlendOp = VkBlendOp.Add,
+            SrcAlphaBlendFactor = VkBlendFactor.One,
+            DstAlphaBlendFactor = VkBlendFactor.Zero,
+            AlphaBlendOp = VkBlendOp.Add,
+            ColorWriteMask = VkColorComponentFlags.R |
+                             VkColorComponentFlags.G |
+                             VkColorComponentFlags.B |
+                             VkColorComponentFlags.A,
         });
 
         /// <summary>
@@ -116,16 +116,16 @@ public static class Presets
         public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendColorSoftAdditive = new(new VkPipelineColorBlendAttachmentState
         {
             BlendEnable = true,
-            SrcColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE_MINUS_DST_COLOR,
-            DstColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_DST_ALPHA,
-            ColorBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            SrcAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE,
-            DstAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ZERO,
-            AlphaBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            ColorWriteMask = VkColorComponentFlags.VK_COLOR_COMPONENT_R_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_G_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_B_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_A_BIT,
+            SrcColorBlendFactor = VkBlendFactor.OneMinusDstColor,
+            DstColorBlendFactor = VkBlendFactor.DstAlpha,
+            ColorBlendOp = VkBlendOp.Add,
+            SrcAlphaBlendFactor = VkBlendFactor.One,
+            DstAlphaBlendFactor = VkBlendFactor.Zero,
+            AlphaBlendOp = VkBlendOp.Add,
+            ColorWriteMask = VkColorComponentFlags.R |
+                             VkColorComponentFlags.G |
+                             VkColorComponentFlags.B |
+                             VkColorComponentFlags.A,
         });
 
         /// <summary>
@@ -135,16 +135,16 @@ public static class Presets
         public static readonly PtrOwner<VkPipelineColorBlendAttachmentState> BlendColorMultiplicative = new(new VkPipelineColorBlendAttachmentState
         {
             BlendEnable = true,
-            SrcColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_DST_COLOR,
-            DstColorBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ZERO,
-            ColorBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            SrcAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ONE,
-            DstAlphaBlendFactor = VkBlendFactor.VK_BLEND_FACTOR_ZERO,
-            AlphaBlendOp = VkBlendOp.VK_BLEND_OP_ADD,
-            ColorWriteMask = VkColorComponentFlags.VK_COLOR_COMPONENT_R_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_G_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_B_BIT |
-                             VkColorComponentFlags.VK_COLOR_COMPONENT_A_BIT,
+            SrcColorBlendFactor = VkBlendFactor.DstColor,
+            DstColorBlendFactor = VkBlendFactor.Zero,
+            ColorBlendOp = VkBlendOp.Add,
+            SrcAlphaBlendFactor = VkBlendFactor.One,
+            DstAlphaBlendFactor = VkBlendFactor.Zero,
+            AlphaBlendOp = VkBlendOp.Add,
+            ColorWriteMask = VkColorComponentFlags.R |
+                             VkColorComponentFlags.G |
+                             VkColorComponentFlags.B |
+                             VkColorComponentFlags.A,
         });
     }
 
@@ -157,7 +157,7 @@ public static class Presets
         {
             DepthTestEnable = true,
             DepthWriteEnable = true,
-            DepthCompareOp = VkCompareOp.VK_COMPARE_OP_LESS_OR_EQUAL,
+            DepthCompareOp = VkCompareOp.LessOrEqual,
             DepthBoundsTestEnable = false,
             StencilTestEnable = false,
         });
@@ -166,7 +166,7 @@ public static class Presets
         {
             DepthTestEnable = true,
             DepthWriteEnable = false,
-            DepthCompareOp = VkCompareOp.VK_COMPARE_OP_LESS_OR_EQUAL,
+            DepthCompareOp = VkCompareOp.LessOrEqual,
             DepthBoundsTestEnable = false,
             StencilTestEnable = false,
         });
@@ -179,7 +179,7 @@ public static class Presets
         {
             DepthTestEnable = true,
             DepthWriteEnable = true,
-            DepthCompareOp = VkCompareOp.VK_COMPARE_OP_LESS_OR_EQUAL,
+            DepthCompareOp = VkCompareOp.LessOrEqual,
             DepthBoundsTestEnable = false,
             StencilTestEnable = true,
             Front = new(),
@@ -190,7 +190,7 @@ public static class Presets
         {
             DepthTestEnable = false,
             DepthWriteEnable = false,
-            DepthCompareOp = VkCompareOp.VK_COMPARE_OP_LESS_OR_EQUAL,
+            DepthCompareOp = VkCompareOp.LessOrEqual,
             DepthBoundsTestEnable = false,
             StencilTestEnable = true,
             Front = new(),
@@ -210,27 +210,27 @@ public static class Presets
     {
         public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> PointList = new(new VkPipelineInputAssemblyStateCreateInfo
         {
-            Topology = VkPrimitiveTopology.VK_PRIMITIVE_TOPOLOGY_POINT_LIST
+            Topology = VkPrimitiveTopology.PointList
         });
 
         public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> TriangleList = new(new VkPipelineInputAssemblyStateCreateInfo
         {
-            Topology = VkPrimitiveTopology.VK_PRIMITIVE_TOPOLOGY_TRIANGLE_LIST
+            Topology = VkPrimitiveTopology.TriangleList
         });
 
         public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> TriangleStrip = new(new VkPipelineInputAssemblyStateCreateInfo
         {
-            Topology = VkPrimitiveTopology.VK_PRIMITIVE_TOPOLOGY_TRIANGLE_STRIP
+            Topology = VkPrimitiveTopology.TriangleStrip
         });
 
         public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> LineList = new(new VkPipelineInputAssemblyStateCreateInfo
         {
-            Topology = VkPrimitiveTopology.VK_PRIMITIVE_TOPOLOGY_LINE_LIST
+            Topology = VkPrimitiveTopology.LineList
         });
 
         public static PtrOwner<VkPipelineInputAssemblyStateCreateInfo> LineStrip = new(new VkPipelineInputAssemblyStateCreateInfo
         {
-            Topology = VkPrimitiveTopology.VK_PRIMITIVE_TOPOLOGY_LINE_STRIP
+            Topology = VkPrimitiveTopology.LineStrip
         });
 
         /// <summary>
@@ -238,7 +238,7 @@ public static class Presets
         /// </summary>
         public static readonly PtrOwner<VkPipelineInputAssemblyStateCreateInfo> PatchList = new(new VkPipelineInputAssemblyStateCreateInfo
         {
-            Topology = VkPrimitiveTopology.VK_PRIMITIVE_TOPOLOGY_PATCH_LIST
+            Topology = VkPrimitiveTopology.PatchList
         });
     }
 
@@ -249,7 +249,7 @@ public static class Presets
         /// </summary>
         public static readonly PtrOwner<VkPipelineMultisampleStateCreateInfo> None = new(new VkPipelineMultisampleStateCreateInfo
         {
-            RasterizationSamples = VkSampleCountFlags.VK_SAMPLE_COUNT_1_BIT
+            RasterizationSamples = VkSampleCountFlags.Count1
         });
     }
 
@@ -260,10 +260,10 @@ public static class Presets
         /// </summary>
         public static readonly PtrOwner<VkComponentMapping> Default = new(new VkComponentMapping
         {
-            R = VkComponentSwizzle.VK_COMPONENT_SWIZZLE_R,
-            G = VkComponentSwizzle.VK_COMPONENT_SWIZZLE_G,
-            B = VkComponentSwizzle.VK_COMPONENT_SWIZZLE_B,
-            A = VkComponentSwizzle.VK_COMPONENT_SWIZZLE_A
+            R = VkComponentSwizzle.R,
+            G = VkComponentSwizzle.G,
+            B = VkComponentSwizzle.B,
+            A = VkComponentSwizzle.A
         });
     }
 
@@ -304,17 +304,17 @@ public static class Presets
             };
         }
 
-        public static VkPipelineShaderStageCreateInfo Vertex(VkShaderModule shaderModule) => Make(VkShaderStageFlags.VK_SHADER_STAGE_VERTEX_BIT, shaderModule);
+        public static VkPipelineShaderStageCreateInfo Vertex(VkShaderModule shaderModule) => Make(VkShaderStageFlags.Vertex, shaderModule);
 
-        public static VkPipelineShaderStageCreateInfo Fragment(VkShaderModule shaderModule) => Make(VkShaderStageFlags.VK_SHADER_STAGE_FRAGMENT_BIT, shaderModule);
+        public static VkPipelineShaderStageCreateInfo Fragment(VkShaderModule shaderModule) => Make(VkShaderStageFlags.Fragment, shaderModule);
 
-        public static VkPipelineShaderStageCreateInfo Geometry(VkShaderModule shaderModule) => Make(VkShaderStageFlags.VK_SHADER_STAGE_GEOMETRY_BIT, shaderModule);
+        public static VkPipelineShaderStageCreateInfo Geometry(VkShaderModule shaderModule) => Make(VkShaderStageFlags.Geometry, shaderModule);
 
-        public static VkPipelineShaderStageCreateInfo Evaluation(VkShaderModule shaderModule) => Make(VkShaderStageFlags.VK_SHADER_STAGE_TESSELLATION_EVALUATION_BIT, shaderModule);
+        public static VkPipelineShaderStageCreateInfo Evaluation(VkShaderModule shaderModule) => Make(VkShaderStageFlags.TessellationEvaluation, shaderModule);
 
-        public static VkPipelineShaderStageCreateInfo Control(VkShaderModule shaderModule) => Make(VkShaderStageFlags.VK_SHADER_STAGE_TESSELLATION_CONTROL_BIT, shaderModule);
+        public static VkPipelineShaderStageCreateInfo Control(VkShaderModule shaderModule) => Make(VkShaderStageFlags.TessellationControl, shaderModule);
 
-        public static VkPipelineShaderStageCreateInfo Compute(VkShaderModule shaderModule) => Make(VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT, shaderModule);
+        public static VkPipelineShaderStageCreateInfo Compute(VkShaderModule shaderModule) => Make(VkShaderStageFlags.Compute, shaderModule);
     }
 
     public struct Sampler
@@ -324,20 +324,20 @@ public static class Presets
         /// </summary>
         public static VkSamplerCreateInfo SamplerLinearClamped => new()
         {
-            MagFilter = VkFilter.VK_FILTER_LINEAR,
-            MinFilter = VkFilter.VK_FILTER_LINEAR,
-            MipmapMode = VkSamplerMipmapMode.VK_SAMPLER_MIPMAP_MODE_LINEAR,
-            AddressModeU = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_CLAMP_TO_EDGE,
-            AddressModeV = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_CLAMP_TO_EDGE,
-            AddressModeW = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_CLAMP_TO_EDGE,
+            MagFilter = VkFilter.Linear,
+            MinFilter = VkFilter.Linear,
+            MipmapMode = VkSamplerMipmapMode.Linear,
+            AddressModeU = VkSamplerAddressMode.ClampToEdge,
+            AddressModeV = VkSamplerAddressMode.ClampToEdge,
+            AddressModeW = VkSamplerAddressMode.ClampToEdge,
             MipLodBias = 0,
             AnisotropyEnable = false,
             MaxAnisotropy = 0,
             CompareEnable = false,
-            CompareOp = VkCompareOp.VK_COMPARE_OP_NEVER,
+            CompareOp = VkCompareOp.Never,
             MinLod = 0,
             MaxLod = 1000,
-            BorderColor = VkBorderColor.VK_BORDER_COLOR_FLOAT_OPAQUE_BLACK,
+            BorderColor = VkBorderColor.FloatOpaqueBlack,
             UnnormalizedCoordinates = false,
         };
 
@@ -346,20 +346,20 @@ public static class Presets
         /// </summary>
         public static VkSamplerCreateInfo SamplerLinearRepeat => new()
         {
-            MagFilter = VkFilter.VK_FILTER_LINEAR,
-            MinFilter = VkFilter.VK_FILTER_LINEAR,
-            MipmapMode = VkSamplerMipmapMode.VK_SAMPLER_MIPMAP_MODE_LINEAR,
-            AddressModeU = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_REPEAT,
-            AddressModeV = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_REPEAT,
-            AddressModeW = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_REPEAT,
+            MagFilter = VkFilter.Linear,
+            MinFilter = VkFilter.Linear,
+            MipmapMode = VkSamplerMipmapMode.Linear,
+            AddressModeU = VkSamplerAddressMode.Repeat,
+            AddressModeV = VkSamplerAddressMode.Repeat,
+            AddressModeW = VkSamplerAddressMode.Repeat,
             MipLodBias = 0,
             AnisotropyEnable = false,
             MaxAnisotropy = 0,
             CompareEnable = false,
-            CompareOp = VkCompareOp.VK_COMPARE_OP_NEVER,
+            CompareOp = VkCompareOp.Never,
             MinLod = 0,
             MaxLod = 1000,
-            BorderColor = VkBorderColor.VK_BORDER_COLOR_FLOAT_OPAQUE_BLACK,
+            BorderColor = VkBorderColor.FloatOpaqueBlack,
             UnnormalizedCoordinates = false,
         };
 
@@ -368,20 +368,20 @@ public static class Presets
         /// </summary>
         public static VkSamplerCreateInfo SamplerPointClamped => new VkSamplerCreateInfo()
         {
-            MagFilter = VkFilter.VK_FILTER_NEAREST,
-            MinFilter = VkFilter.VK_FILTER_NEAREST,
-            MipmapMode = VkSamplerMipmapMode.VK_SAMPLER_MIPMAP_MODE_NEAREST,
-            AddressModeU = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_CLAMP_TO_EDGE,
-            AddressModeV = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_CLAMP_TO_EDGE,
-            AddressModeW = VkSamplerAddressMode.VK_SAMPLER_ADDRESS_MODE_CLAMP_TO_EDGE,
+            MagFilter = VkFilter.Nearest,
+            MinFilter = VkFilter.Nearest,
+            MipmapMode = VkSamplerMipmapMode.Nearest,
+            AddressModeU = VkSamplerAddressMode.ClampToEdge,
+            AddressModeV = VkSamplerAddressMode.ClampToEdge,
+            AddressModeW = VkSamplerAddressMode.ClampToEdge,
             MipLodBias = 0,
             AnisotropyEnable = false,
             MaxAnisotropy = 0,
             CompareEnable = false,
-            CompareOp = VkCompareOp.VK_COMPARE_OP_NEVER,
+            CompareOp = VkCompareOp.Never,
             MinLod = 0,
             MaxLod = 1000,
-            BorderColor = VkBorderColor.VK_BORDER_COLOR_FLOAT_OPAQUE_BLACK,
+            BorderColor = VkBorderColor.FloatOpaqueBlack,
             UnnormalizedCoordinates = false,
         };
     }
@@ -396,19 +396,19 @@ public static class Presets
             /// </summary>
             public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullBack = new(new VkPipelineRasterizationStateCreateInfo
             {
-                CullMode = VkCullModeFlags.VK_CULL_MODE_BACK_BIT,
+                CullMode = VkCullModeFlags.Back,
                 LineWidth = 1.0f
             });
 
             public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullFront = new(new VkPipelineRasterizationStateCreateInfo
             {
-                CullMode = VkCullModeFlags.VK_CULL_MODE_FRONT_BIT,
+                CullMode = VkCullModeFlags.Front,
                 LineWidth = 1.0f
             });
 
             public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullNone = new(new VkPipelineRasterizationStateCreateInfo
             {
-                CullMode = VkCullModeFlags.VK_CULL_MODE_NONE,
+                CullMode = VkCullModeFlags.None,
                 LineWidth = 1.0f
             });
         }
@@ -420,22 +420,22 @@ public static class Presets
             /// </summary>
             public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullBack = new(new VkPipelineRasterizationStateCreateInfo
             {
-                CullMode = VkCullModeFlags.VK_CULL_MODE_BACK_BIT,
-                PolygonMode = VkPolygonMode.VK_POLYGON_MODE_LINE,
+                CullMode = VkCullModeFlags.Back,
+                PolygonMode = VkPolygonMode.Line,
                 LineWidth = 1.0f
             });
 
             public static PtrOwner<VkPipelineRasterizationStateCreateInfo> CullFront = new(new VkPipelineRasterizationStateCreateInfo
             {
-                CullMode = VkCullModeFlags.VK_CULL_MODE_FRONT_BIT,
-                PolygonMode = VkPolygonMode.VK_POLYGON_MODE_LINE,
+                CullMode = VkCullModeFlags.Front,
+                PolygonMode = VkPolygonMode.Line,
                 LineWidth = 1.0f
             });
 
             public static readonly PtrOwner<VkPipelineRasterizationStateCreateInfo> CullNone = new(new VkPipelineRasterizationStateCreateInfo
             {
-                CullMode = VkCullModeFlags.VK_CULL_MODE_NONE,
-                PolygonMode = VkPolygonMode.VK_POLYGON_MODE_LINE,
+                CullMode = VkCullModeFlags.None,
+                PolygonMode = VkPolygonMode.Line,
                 LineWidth = 1.0f
             });
         }

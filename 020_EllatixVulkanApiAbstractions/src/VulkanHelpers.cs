@@ -118,7 +118,7 @@ public static class VulkanHelpers
         {
             // Pairs with the portability enumeration extension that AddPlatformRequiredExtensions
             // adds. Without this flag, portability devices are not listed.
-            flags |= VkInstanceCreateFlags.VK_INSTANCE_CREATE_ENUMERATE_PORTABILITY_BIT_KHR;
+            flags |= VkInstanceCreateFlags.EnumeratePortabilityKHR;
         }
 
         return flags;
@@ -171,13 +171,13 @@ public static class VulkanHelpers
 
             // Error is checked before warning, so a mask that carries both bits is logged once, at
             // the highest severity.
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_ERROR_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Error))
             {
                 Vulkan.Log.Error(message);
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_WARNING_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Warning))
             {
                 Vulkan.Log.Warning(message);
                 return Bool32.False;
@@ -199,13 +199,13 @@ public static class VulkanHelpers
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_ERROR_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Error))
             {
                 Vulkan.Log.Error(message);
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_WARNING_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Warning))
             {
                 Vulkan.Log.Warning(message);
                 return Bool32.False;
@@ -215,13 +215,13 @@ public static class VulkanHelpers
             // carries no user data.
             if (pUserData != null && *(bool*)pUserData) // Check if verbose logging is enabled
             {
-                if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_INFO_BIT_EXT))
+                if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Info))
                 {
                     Vulkan.Log.Info(message);
                     return Bool32.False;
                 }
 
-                if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_VERBOSE_BIT_EXT))
+                if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Verbose))
                 {
                     Vulkan.Log.Debug(message);
                     return Bool32.False;
@@ -243,25 +243,25 @@ public static class VulkanHelpers
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_ERROR_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Error))
             {
                 Vulkan.Log.Error(message);
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_WARNING_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Warning))
             {
                 Vulkan.Log.Warning(message);
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_INFO_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Info))
             {
                 Vulkan.Log.Info(message);
                 return Bool32.False;
             }
 
-            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_VERBOSE_BIT_EXT))
+            if (messageSeverity.HasFlag(VkDebugUtilsMessageSeverityFlagsEXT.Verbose))
             {
                 Vulkan.Log.Debug(message);
                 return Bool32.False;
@@ -276,14 +276,14 @@ public static class VulkanHelpers
     {
         return new VkDebugUtilsMessengerCreateInfoEXT
         {
-            MessageSeverity = VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_VERBOSE_BIT_EXT |
-                              VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_INFO_BIT_EXT |
-                              VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_WARNING_BIT_EXT |
-                              VkDebugUtilsMessageSeverityFlagsEXT.VK_DEBUG_UTILS_MESSAGE_SEVERITY_ERROR_BIT_EXT,
+            MessageSeverity = VkDebugUtilsMessageSeverityFlagsEXT.Verbose |
+                              VkDebugUtilsMessageSeverityFlagsEXT.Info |
+                              VkDebugUtilsMessageSeverityFlagsEXT.Warning |
+                              VkDebugUtilsMessageSeverityFlagsEXT.Error,
 
-            MessageType = VkDebugUtilsMessageTypeFlagsEXT.VK_DEBUG_UTILS_MESSAGE_TYPE_GENERAL_BIT_EXT |
-                          VkDebugUtilsMessageTypeFlagsEXT.VK_DEBUG_UTILS_MESSAGE_TYPE_VALIDATION_BIT_EXT |
-                          VkDebugUtilsMessageTypeFlagsEXT.VK_DEBUG_UTILS_MESSAGE_TYPE_PERFORMANCE_BIT_EXT,
+            MessageType = VkDebugUtilsMessageTypeFlagsEXT.General |
+                          VkDebugUtilsMessageTypeFlagsEXT.Validation |
+                          VkDebugUtilsMessageTypeFlagsEXT.Performance,
 
             PfnUserCallback = callback,
             UserData = (bool*)DefaultCallbackUserData,
