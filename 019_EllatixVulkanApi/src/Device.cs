@@ -35,7 +35,7 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
                 var result = create(physicalDevice.Handle, &info, _vkAllocator.AsPointer(), &handle);
                 if (result != VkResult.Success)
                 {
-                    throw new InvalidOperationException($"vkCreateDevice failed: {result}");
+                    throw new VkResultError(result, "vkCreateDevice");
                 }
 
                 Handle = handle;
@@ -53,7 +53,7 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
 
     public PhysicalDevice PhysicalDevice { get; }
 
-    public Queue GetQueue(int queueFamilyIndex, int queueIndex)
+    public Queue GetQueue(int queueFamilyIndex, int queueIndex = 0)
     {
         VkQueue queue;
         ((delegate* unmanaged<VkDevice, int, int, VkQueue*, void>)Functions.vkGetDeviceQueue.Invoke)(Handle, queueFamilyIndex, queueIndex, &queue);
@@ -76,7 +76,7 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
         return commandBuffers;
     }
 
-    public void FreeCommandBuffers(VkCommandPool commandPool, ReadOnlySpan<CommandBuffer> commandBuffers)
+    public void FreeCommandBuffers(VkCommandPool commandPool, params ReadOnlySpan<CommandBuffer> commandBuffers)
     {
         var handles = stackalloc VkCommandBuffer[commandBuffers.Length];
         for (var i = 0; i < commandBuffers.Length; i++)

@@ -408,6 +408,7 @@ global using VkDestroySamplerYcbcrConversionKHR = Ellatix.VulkanApi.PfnVkVoidFun
 global using VkDestroySemaphore = Ellatix.VulkanApi.PfnVkVoidFunction;
 global using VkDestroyShaderEXT = Ellatix.VulkanApi.PfnVkVoidFunction;
 global using VkDestroyShaderModule = Ellatix.VulkanApi.PfnVkVoidFunction;
+global using VkDestroySurfaceKHR = Ellatix.VulkanApi.PfnVkVoidFunction;
 global using VkDestroySwapchainKHR = Ellatix.VulkanApi.PfnVkVoidFunction;
 global using VkDestroyTensorARM = Ellatix.VulkanApi.PfnVkVoidFunction;
 global using VkDestroyTensorViewARM = Ellatix.VulkanApi.PfnVkVoidFunction;

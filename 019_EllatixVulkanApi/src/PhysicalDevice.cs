@@ -66,7 +66,7 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
         this.GetQueueFamilyProperties_Write(families);
         for (var i = 0; i < families.Length; i++)
         {
-            if ((families[i].queueFlags & flag) == flag)
+            if ((families[i].QueueFlags & flag) == flag)
             {
                 return i;
             }

@@ -6,4 +6,6 @@ namespace Ellatix.Vulkan;
 public static class VK
 {
     public const ulong WHOLE_SIZE = ulong.MaxValue;
+    public const int QUEUE_FAMILY_IGNORED = -1;
+    public const uint SHADER_UNUSED_KHR = uint.MaxValue;
 }

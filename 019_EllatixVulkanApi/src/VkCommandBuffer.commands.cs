@@ -54,7 +54,7 @@ public static unsafe partial class VkDeviceExtensions
     public static void DrawIndirect(this CommandBuffer commandBuffer, VkBuffer buffer, ByteSize offset, int drawCount, ByteSize32 stride) =>
         ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, int, uint, void>)commandBuffer.Device.Functions.vkCmdDrawIndirect.Invoke)(commandBuffer.Handle, buffer, offset, drawCount, stride);
 
-    public static void BindDescriptorSets(this CommandBuffer commandBuffer, VkPipelineBindPoint pipelineBindPoint, VkPipelineLayout layout, int firstSet, ReadOnlySpan<VkDescriptorSet> descriptorSets, ReadOnlySpan<ByteSize32> dynamicOffsets)
+    public static void BindDescriptorSets(this CommandBuffer commandBuffer, VkPipelineBindPoint pipelineBindPoint, VkPipelineLayout layout, int firstSet, ReadOnlySpan<VkDescriptorSet> descriptorSets, ReadOnlySpan<ByteSize32> dynamicOffsets = default)
     {
         fixed (VkDescriptorSet* pDescriptorSets = descriptorSets)
         fixed (ByteSize32* pDynamicOffsets = dynamicOffsets)
@@ -65,4 +65,157 @@ public static unsafe partial class VkDeviceExtensions
 
     public static void PushConstants(this CommandBuffer commandBuffer, VkPipelineLayout layout, VkShaderStageFlags stageFlags, ByteSize32 offset, ByteSize32 size, void* values) =>
         ((delegate* unmanaged<VkCommandBuffer, VkPipelineLayout, VkShaderStageFlags, uint, uint, void*, void>)commandBuffer.Device.Functions.vkCmdPushConstants.Invoke)(commandBuffer.Handle, layout, stageFlags, offset, size, values);
+
+    public static void BeginRenderPass(this CommandBuffer commandBuffer, in VkRenderPassBeginInfo renderPassBegin, VkSubpassContents contents)
+    {
+        fixed (VkRenderPassBeginInfo* pRenderPassBegin = &renderPassBegin)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkRenderPassBeginInfo*, VkSubpassContents, void>)commandBuffer.Device.Functions.vkCmdBeginRenderPass.Invoke)(commandBuffer.Handle, pRenderPassBegin, contents);
+        }
+    }
+
+    public static void EndRenderPass(this CommandBuffer commandBuffer) =>
+        ((delegate* unmanaged<VkCommandBuffer, void>)commandBuffer.Device.Functions.vkCmdEndRenderPass.Invoke)(commandBuffer.Handle);
+
+    public static void BeginRendering(this CommandBuffer commandBuffer, in VkRenderingInfo renderingInfo)
+    {
+        fixed (VkRenderingInfo* pRenderingInfo = &renderingInfo)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkRenderingInfo*, void>)commandBuffer.Device.Functions.vkCmdBeginRendering.Invoke)(commandBuffer.Handle, pRenderingInfo);
+        }
+    }
+
+    public static void EndRendering(this CommandBuffer commandBuffer) =>
+        ((delegate* unmanaged<VkCommandBuffer, void>)commandBuffer.Device.Functions.vkCmdEndRendering.Invoke)(commandBuffer.Handle);
+
+    public static void BindPipeline(this CommandBuffer commandBuffer, VkPipelineBindPoint pipelineBindPoint, VkPipeline pipeline) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkPipelineBindPoint, VkPipeline, void>)commandBuffer.Device.Functions.vkCmdBindPipeline.Invoke)(commandBuffer.Handle, pipelineBindPoint, pipeline);
+
+    public static void SetViewport(this CommandBuffer commandBuffer, int firstViewport, params ReadOnlySpan<VkViewport> viewports)
+    {
+        fixed (VkViewport* pViewports = viewports)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, int, int, VkViewport*, void>)commandBuffer.Device.Functions.vkCmdSetViewport.Invoke)(commandBuffer.Handle, firstViewport, viewports.Length, pViewports);
+        }
+    }
+
+    public static void SetScissor(this CommandBuffer commandBuffer, int firstScissor, params ReadOnlySpan<VkRect2D> scissors)
+    {
+        fixed (VkRect2D* pScissors = scissors)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, int, int, VkRect2D*, void>)commandBuffer.Device.Functions.vkCmdSetScissor.Invoke)(commandBuffer.Handle, firstScissor, scissors.Length, pScissors);
+        }
+    }
+
+    public static void SetDepthBias(this CommandBuffer commandBuffer, float depthBiasConstantFactor, float depthBiasClamp, float depthBiasSlopeFactor) =>
+        ((delegate* unmanaged<VkCommandBuffer, float, float, float, void>)commandBuffer.Device.Functions.vkCmdSetDepthBias.Invoke)(commandBuffer.Handle, depthBiasConstantFactor, depthBiasClamp, depthBiasSlopeFactor);
+
+    public static void Draw(this CommandBuffer commandBuffer, int vertexCount, int instanceCount = 1, int firstVertex = 0, int firstInstance = 0) =>
+        ((delegate* unmanaged<VkCommandBuffer, int, int, int, int, void>)commandBuffer.Device.Functions.vkCmdDraw.Invoke)(commandBuffer.Handle, vertexCount, instanceCount, firstVertex, firstInstance);
+
+    public static void DrawIndexed(this CommandBuffer commandBuffer, int indexCount, int instanceCount = 1, int firstIndex = 0, int vertexOffset = 0, int firstInstance = 0) =>
+        ((delegate* unmanaged<VkCommandBuffer, int, int, int, int, int, void>)commandBuffer.Device.Functions.vkCmdDrawIndexed.Invoke)(commandBuffer.Handle, indexCount, instanceCount, firstIndex, vertexOffset, firstInstance);
+
+    public static void DrawIndexedIndirect(this CommandBuffer commandBuffer, VkBuffer buffer, ByteSize offset, int drawCount, ByteSize32 stride) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, int, uint, void>)commandBuffer.Device.Functions.vkCmdDrawIndexedIndirect.Invoke)(commandBuffer.Handle, buffer, offset, drawCount, stride);
+
+    public static void Dispatch(this CommandBuffer commandBuffer, int groupCountX, int groupCountY, int groupCountZ) =>
+        ((delegate* unmanaged<VkCommandBuffer, int, int, int, void>)commandBuffer.Device.Functions.vkCmdDispatch.Invoke)(commandBuffer.Handle, groupCountX, groupCountY, groupCountZ);
+
+    public static void DispatchIndirect(this CommandBuffer commandBuffer, VkBuffer buffer, ByteSize offset) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, void>)commandBuffer.Device.Functions.vkCmdDispatchIndirect.Invoke)(commandBuffer.Handle, buffer, offset);
+
+    public static void FillBuffer(this CommandBuffer commandBuffer, VkBuffer dstBuffer, ByteSize dstOffset, ulong size, uint data) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, ulong, uint, void>)commandBuffer.Device.Functions.vkCmdFillBuffer.Invoke)(commandBuffer.Handle, dstBuffer, dstOffset, size, data);
+
+    public static void CopyBufferToImage(this CommandBuffer commandBuffer, VkBuffer srcBuffer, VkImage dstImage, VkImageLayout dstImageLayout, params ReadOnlySpan<VkBufferImageCopy> regions)
+    {
+        fixed (VkBufferImageCopy* pRegions = regions)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkBuffer, VkImage, VkImageLayout, int, VkBufferImageCopy*, void>)commandBuffer.Device.Functions.vkCmdCopyBufferToImage.Invoke)(commandBuffer.Handle, srcBuffer, dstImage, dstImageLayout, regions.Length, pRegions);
+        }
+    }
+
+    public static void CopyImageToBuffer(this CommandBuffer commandBuffer, VkImage srcImage, VkImageLayout srcImageLayout, VkBuffer dstBuffer, params ReadOnlySpan<VkBufferImageCopy> regions)
+    {
+        fixed (VkBufferImageCopy* pRegions = regions)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkImage, VkImageLayout, VkBuffer, int, VkBufferImageCopy*, void>)commandBuffer.Device.Functions.vkCmdCopyImageToBuffer.Invoke)(commandBuffer.Handle, srcImage, srcImageLayout, dstBuffer, regions.Length, pRegions);
+        }
+    }
+
+    public static void CopyImage(this CommandBuffer commandBuffer, VkImage srcImage, VkImageLayout srcImageLayout, VkImage dstImage, VkImageLayout dstImageLayout, params ReadOnlySpan<VkImageCopy> regions)
+    {
+        fixed (VkImageCopy* pRegions = regions)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkImage, VkImageLayout, VkImage, VkImageLayout, int, VkImageCopy*, void>)commandBuffer.Device.Functions.vkCmdCopyImage.Invoke)(commandBuffer.Handle, srcImage, srcImageLayout, dstImage, dstImageLayout, regions.Length, pRegions);
+        }
+    }
+
+    public static void BlitImage(this CommandBuffer commandBuffer, VkImage srcImage, VkImageLayout srcImageLayout, VkImage dstImage, VkImageLayout dstImageLayout, ReadOnlySpan<VkImageBlit> regions, VkFilter filter)
+    {
+        fixed (VkImageBlit* pRegions = regions)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkImage, VkImageLayout, VkImage, VkImageLayout, int, VkImageBlit*, VkFilter, void>)commandBuffer.Device.Functions.vkCmdBlitImage.Invoke)(commandBuffer.Handle, srcImage, srcImageLayout, dstImage, dstImageLayout, regions.Length, pRegions, filter);
+        }
+    }
+
+    public static void ResolveImage(this CommandBuffer commandBuffer, VkImage srcImage, VkImageLayout srcImageLayout, VkImage dstImage, VkImageLayout dstImageLayout, params ReadOnlySpan<VkImageResolve> regions)
+    {
+        fixed (VkImageResolve* pRegions = regions)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkImage, VkImageLayout, VkImage, VkImageLayout, int, VkImageResolve*, void>)commandBuffer.Device.Functions.vkCmdResolveImage.Invoke)(commandBuffer.Handle, srcImage, srcImageLayout, dstImage, dstImageLayout, regions.Length, pRegions);
+        }
+    }
+
+    public static void ClearColorImage(this CommandBuffer commandBuffer, VkImage image, VkImageLayout imageLayout, VkClearColorValue* color, params ReadOnlySpan<VkImageSubresourceRange> ranges)
+    {
+        fixed (VkImageSubresourceRange* pRanges = ranges)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkImage, VkImageLayout, VkClearColorValue*, int, VkImageSubresourceRange*, void>)commandBuffer.Device.Functions.vkCmdClearColorImage.Invoke)(commandBuffer.Handle, image, imageLayout, color, ranges.Length, pRanges);
+        }
+    }
+
+    public static void ClearDepthStencilImage(this CommandBuffer commandBuffer, VkImage image, VkImageLayout imageLayout, VkClearDepthStencilValue* depthStencil, params ReadOnlySpan<VkImageSubresourceRange> ranges)
+    {
+        fixed (VkImageSubresourceRange* pRanges = ranges)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkImage, VkImageLayout, VkClearDepthStencilValue*, int, VkImageSubresourceRange*, void>)commandBuffer.Device.Functions.vkCmdClearDepthStencilImage.Invoke)(commandBuffer.Handle, image, imageLayout, depthStencil, ranges.Length, pRanges);
+        }
+    }
+
+    public static void PipelineBarrier(this CommandBuffer commandBuffer, VkPipelineStageFlags srcStageMask, VkPipelineStageFlags dstStageMask, VkDependencyFlags dependencyFlags = VkDependencyFlags.None,
+        ReadOnlySpan<VkMemoryBarrier> memoryBarriers = default, ReadOnlySpan<VkBufferMemoryBarrier> bufferMemoryBarriers = default, params ReadOnlySpan<VkImageMemoryBarrier> imageMemoryBarriers)
+    {
+        fixed (VkMemoryBarrier* pMemoryBarriers = memoryBarriers)
+        fixed (VkBufferMemoryBarrier* pBufferMemoryBarriers = bufferMemoryBarriers)
+        fixed (VkImageMemoryBarrier* pImageMemoryBarriers = imageMemoryBarriers)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkPipelineStageFlags, VkPipelineStageFlags, VkDependencyFlags, int, VkMemoryBarrier*, int, VkBufferMemoryBarrier*, int, VkImageMemoryBarrier*, void>)commandBuffer.Device.Functions.vkCmdPipelineBarrier.Invoke)(
+                commandBuffer.Handle, srcStageMask, dstStageMask, dependencyFlags, memoryBarriers.Length, pMemoryBarriers, bufferMemoryBarriers.Length, pBufferMemoryBarriers, imageMemoryBarriers.Length, pImageMemoryBarriers);
+        }
+    }
+
+    public static void PipelineBarrier2(this CommandBuffer commandBuffer, in VkDependencyInfo dependencyInfo)
+    {
+        fixed (VkDependencyInfo* pDependencyInfo = &dependencyInfo)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkDependencyInfo*, void>)commandBuffer.Device.Functions.vkCmdPipelineBarrier2.Invoke)(commandBuffer.Handle, pDependencyInfo);
+        }
+    }
+
+    public static void ResetQueryPool(this CommandBuffer commandBuffer, VkQueryPool queryPool, int firstQuery, int queryCount) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkQueryPool, int, int, void>)commandBuffer.Device.Functions.vkCmdResetQueryPool.Invoke)(commandBuffer.Handle, queryPool, firstQuery, queryCount);
+
+    public static void WriteTimestamp(this CommandBuffer commandBuffer, VkPipelineStageFlags pipelineStage, VkQueryPool queryPool, int query) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkPipelineStageFlags, VkQueryPool, int, void>)commandBuffer.Device.Functions.vkCmdWriteTimestamp.Invoke)(commandBuffer.Handle, pipelineStage, queryPool, query);
+
+    public static void BuildAccelerationStructuresKHR(this CommandBuffer commandBuffer, ReadOnlySpan<VkAccelerationStructureBuildGeometryInfoKHR> infos, ReadOnlySpan<Ptr<VkAccelerationStructureBuildRangeInfoKHR>> buildRangeInfos)
+    {
+        fixed (VkAccelerationStructureBuildGeometryInfoKHR* pInfos = infos)
+        fixed (Ptr<VkAccelerationStructureBuildRangeInfoKHR>* ppBuildRangeInfos = buildRangeInfos)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, int, VkAccelerationStructureBuildGeometryInfoKHR*, Ptr<VkAccelerationStructureBuildRangeInfoKHR>*, void>)commandBuffer.Device.Functions.vkCmdBuildAccelerationStructuresKHR.Invoke)(commandBuffer.Handle, infos.Length, pInfos, ppBuildRangeInfos);
+        }
+    }
 }

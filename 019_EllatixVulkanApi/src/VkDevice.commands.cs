@@ -6,12 +6,18 @@ namespace Ellatix.VulkanApi;
 /// </summary>
 public static unsafe partial class VkDeviceExtensions
 {
-    private static void Check(VkResult result, string command)
+    /// <summary>
+    /// Throws for the error codes (the negative ones); success codes such as Timeout or
+    /// SuboptimalKHR are the caller's to read.
+    /// </summary>
+    private static VkResult Check(VkResult result, string command)
     {
-        if (result != VkResult.Success)
+        if (result < 0)
         {
-            throw new InvalidOperationException($"{command} failed: {result}");
+            throw new VkResultError(result, command);
         }
+
+        return result;
     }
 
     public static VkBuffer CreateBuffer(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, in VkBufferCreateInfo createInfo, VkAllocator? allocator = null)
@@ -56,10 +62,10 @@ public static unsafe partial class VkDeviceExtensions
     public static void FreeMemory(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkDeviceMemory memory, VkAllocator? allocator = null) =>
         ((delegate* unmanaged<VkDevice, VkDeviceMemory, VkAllocationCallbacks*, void>)handle.Functions.vkFreeMemory.Invoke)(handle.Handle, memory, allocator.AsPointer());
 
-    public static void BindBufferMemory(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkBuffer buffer, VkDeviceMemory memory, ByteSize offset) =>
+    public static void BindBufferMemory(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkBuffer buffer, VkDeviceMemory memory, ByteSize offset = default) =>
         Check(((delegate* unmanaged<VkDevice, VkBuffer, VkDeviceMemory, ulong, VkResult>)handle.Functions.vkBindBufferMemory.Invoke)(handle.Handle, buffer, memory, offset), "vkBindBufferMemory");
 
-    public static void BindImageMemory(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkImage image, VkDeviceMemory memory, ByteSize offset) =>
+    public static void BindImageMemory(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkImage image, VkDeviceMemory memory, ByteSize offset = default) =>
         Check(((delegate* unmanaged<VkDevice, VkImage, VkDeviceMemory, ulong, VkResult>)handle.Functions.vkBindImageMemory.Invoke)(handle.Handle, image, memory, offset), "vkBindImageMemory");
 
     /// <summary>

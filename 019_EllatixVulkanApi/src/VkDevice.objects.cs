@@ -194,18 +194,18 @@ public static unsafe partial class VkDeviceExtensions
     }
 
     /// <summary>
-    /// Waits for all (or any) of the fences; a negative timeout waits without limit. Success and
-    /// Timeout are returned as the driver reports them.
+    /// Waits for all (or any) of the fences, at most timeout nanoseconds (ulong.MaxValue: without
+    /// limit). Success and Timeout are returned as the driver reports them.
     /// </summary>
-    public static VkResult WaitForFences(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, ReadOnlySpan<VkFence> fences, bool waitAll, nint timeout)
+    public static VkResult WaitForFences(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, ReadOnlySpan<VkFence> fences, bool waitAll, ulong timeout)
     {
         fixed (VkFence* pFences = fences)
         {
-            return ((delegate* unmanaged<VkDevice, int, VkFence*, Bool32, ulong, VkResult>)handle.Functions.vkWaitForFences.Invoke)(handle.Handle, fences.Length, pFences, waitAll, (ulong)timeout);
+            return Check(((delegate* unmanaged<VkDevice, int, VkFence*, Bool32, ulong, VkResult>)handle.Functions.vkWaitForFences.Invoke)(handle.Handle, fences.Length, pFences, waitAll, timeout), "vkWaitForFences");
         }
     }
 
-    public static void ResetFences(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, ReadOnlySpan<VkFence> fences)
+    public static void ResetFences(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, params ReadOnlySpan<VkFence> fences)
     {
         fixed (VkFence* pFences = fences)
         {
@@ -254,4 +254,141 @@ public static unsafe partial class VkDeviceExtensions
 
     public static void WaitIdle(this VulkanHandleWrapper<VkQueue, VkDevice.FunctionTable> handle) =>
         Check(((delegate* unmanaged<VkQueue, VkResult>)handle.Functions.vkQueueWaitIdle.Invoke)(handle.Handle), "vkQueueWaitIdle");
+
+    public static VkQueryPool CreateQueryPool(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, in VkQueryPoolCreateInfo createInfo, VkAllocator? allocator = null)
+    {
+        VkQueryPool queryPool;
+        fixed (VkQueryPoolCreateInfo* pCreateInfo = &createInfo)
+        {
+            Check(((delegate* unmanaged<VkDevice, VkQueryPoolCreateInfo*, VkAllocationCallbacks*, VkQueryPool*, VkResult>)handle.Functions.vkCreateQueryPool.Invoke)(handle.Handle, pCreateInfo, allocator.AsPointer(), &queryPool), "vkCreateQueryPool");
+        }
+
+        return queryPool;
+    }
+
+    public static void DestroyQueryPool(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkQueryPool queryPool, VkAllocator? allocator = null) =>
+        ((delegate* unmanaged<VkDevice, VkQueryPool, VkAllocationCallbacks*, void>)handle.Functions.vkDestroyQueryPool.Invoke)(handle.Handle, queryPool, allocator.AsPointer());
+
+    public static VkAccelerationStructureKHR CreateAccelerationStructureKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, in VkAccelerationStructureCreateInfoKHR createInfo, VkAllocator? allocator = null)
+    {
+        VkAccelerationStructureKHR accelerationStructureKHR;
+        fixed (VkAccelerationStructureCreateInfoKHR* pCreateInfo = &createInfo)
+        {
+            Check(((delegate* unmanaged<VkDevice, VkAccelerationStructureCreateInfoKHR*, VkAllocationCallbacks*, VkAccelerationStructureKHR*, VkResult>)handle.Functions.vkCreateAccelerationStructureKHR.Invoke)(handle.Handle, pCreateInfo, allocator.AsPointer(), &accelerationStructureKHR), "vkCreateAccelerationStructureKHR");
+        }
+
+        return accelerationStructureKHR;
+    }
+
+    public static void DestroyAccelerationStructureKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkAccelerationStructureKHR accelerationStructureKHR, VkAllocator? allocator = null) =>
+        ((delegate* unmanaged<VkDevice, VkAccelerationStructureKHR, VkAllocationCallbacks*, void>)handle.Functions.vkDestroyAccelerationStructureKHR.Invoke)(handle.Handle, accelerationStructureKHR, allocator.AsPointer());
+
+    public static VkSwapchainKHR CreateSwapchainKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, in VkSwapchainCreateInfoKHR createInfo, VkAllocator? allocator = null)
+    {
+        VkSwapchainKHR swapchainKHR;
+        fixed (VkSwapchainCreateInfoKHR* pCreateInfo = &createInfo)
+        {
+            Check(((delegate* unmanaged<VkDevice, VkSwapchainCreateInfoKHR*, VkAllocationCallbacks*, VkSwapchainKHR*, VkResult>)handle.Functions.vkCreateSwapchainKHR.Invoke)(handle.Handle, pCreateInfo, allocator.AsPointer(), &swapchainKHR), "vkCreateSwapchainKHR");
+        }
+
+        return swapchainKHR;
+    }
+
+    public static void DestroySwapchainKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkSwapchainKHR swapchainKHR, VkAllocator? allocator = null) =>
+        ((delegate* unmanaged<VkDevice, VkSwapchainKHR, VkAllocationCallbacks*, void>)handle.Functions.vkDestroySwapchainKHR.Invoke)(handle.Handle, swapchainKHR, allocator.AsPointer());
+
+    /// <summary>
+    /// Reads results of count queries into data, stride bytes apart; NotReady comes back as is.
+    /// </summary>
+    public static VkResult GetQueryPoolResults(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkQueryPool queryPool, int firstQuery, int queryCount, Span<byte> data, ulong stride, VkQueryResultFlags flags)
+    {
+        fixed (byte* pData = data)
+        {
+            return Check(((delegate* unmanaged<VkDevice, VkQueryPool, int, int, nuint, void*, ulong, VkQueryResultFlags, VkResult>)handle.Functions.vkGetQueryPoolResults.Invoke)(handle.Handle, queryPool, firstQuery, queryCount, (nuint)data.Length, pData, stride, flags), "vkGetQueryPoolResults");
+        }
+    }
+
+    public static void UpdateDescriptorSets(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, ReadOnlySpan<VkWriteDescriptorSet> descriptorWrites, ReadOnlySpan<VkCopyDescriptorSet> descriptorCopies = default)
+    {
+        fixed (VkWriteDescriptorSet* pDescriptorWrites = descriptorWrites)
+        fixed (VkCopyDescriptorSet* pDescriptorCopies = descriptorCopies)
+        {
+            ((delegate* unmanaged<VkDevice, int, VkWriteDescriptorSet*, int, VkCopyDescriptorSet*, void>)handle.Functions.vkUpdateDescriptorSets.Invoke)(handle.Handle, descriptorWrites.Length, pDescriptorWrites, descriptorCopies.Length, pDescriptorCopies);
+        }
+    }
+
+    public static VkDeviceAddress GetBufferDeviceAddress(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, in VkBufferDeviceAddressInfo info)
+    {
+        fixed (VkBufferDeviceAddressInfo* pInfo = &info)
+        {
+            return ((delegate* unmanaged<VkDevice, VkBufferDeviceAddressInfo*, VkDeviceAddress>)handle.Functions.vkGetBufferDeviceAddress.Invoke)(handle.Handle, pInfo);
+        }
+    }
+
+    /// <summary>
+    /// Acquires the next presentable image; a negative timeout waits without limit. Error codes
+    /// throw, SuboptimalKHR, Timeout and NotReady are returned.
+    /// </summary>
+    public static VkResult AcquireNextImageKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkSwapchainKHR swapchain, long timeout, VkSemaphore semaphore, VkFence fence, out int imageIndex)
+    {
+        int index;
+        var result = Check(((delegate* unmanaged<VkDevice, VkSwapchainKHR, ulong, VkSemaphore, VkFence, int*, VkResult>)handle.Functions.vkAcquireNextImageKHR.Invoke)(handle.Handle, swapchain, (ulong)timeout, semaphore, fence, &index), "vkAcquireNextImageKHR");
+        imageIndex = index;
+        return result;
+    }
+
+    public static VkResult PresentKHR(this VulkanHandleWrapper<VkQueue, VkDevice.FunctionTable> handle, in VkPresentInfoKHR presentInfo)
+    {
+        fixed (VkPresentInfoKHR* pPresentInfo = &presentInfo)
+        {
+            return Check(((delegate* unmanaged<VkQueue, VkPresentInfoKHR*, VkResult>)handle.Functions.vkQueuePresentKHR.Invoke)(handle.Handle, pPresentInfo), "vkQueuePresentKHR");
+        }
+    }
+
+    public static void SetHdrMetadataEXT(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, ReadOnlySpan<VkSwapchainKHR> swapchains, ReadOnlySpan<VkHdrMetadataEXT> metadata)
+    {
+        fixed (VkSwapchainKHR* pSwapchains = swapchains)
+        fixed (VkHdrMetadataEXT* pMetadata = metadata)
+        {
+            ((delegate* unmanaged<VkDevice, int, VkSwapchainKHR*, VkHdrMetadataEXT*, void>)handle.Functions.vkSetHdrMetadataEXT.Invoke)(handle.Handle, swapchains.Length, pSwapchains, pMetadata);
+        }
+    }
+
+    public static void GetAccelerationStructureBuildSizesKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkAccelerationStructureBuildTypeKHR buildType, in VkAccelerationStructureBuildGeometryInfoKHR buildInfo, ReadOnlySpan<int> maxPrimitiveCounts, ref VkAccelerationStructureBuildSizesInfoKHR sizeInfo)
+    {
+        fixed (VkAccelerationStructureBuildGeometryInfoKHR* pBuildInfo = &buildInfo)
+        fixed (int* pMaxPrimitiveCounts = maxPrimitiveCounts)
+        fixed (VkAccelerationStructureBuildSizesInfoKHR* pSizeInfo = &sizeInfo)
+        {
+            ((delegate* unmanaged<VkDevice, VkAccelerationStructureBuildTypeKHR, VkAccelerationStructureBuildGeometryInfoKHR*, int*, VkAccelerationStructureBuildSizesInfoKHR*, void>)handle.Functions.vkGetAccelerationStructureBuildSizesKHR.Invoke)(handle.Handle, buildType, pBuildInfo, pMaxPrimitiveCounts, pSizeInfo);
+        }
+    }
+
+    public static VkDeviceAddress GetAccelerationStructureDeviceAddressKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, in VkAccelerationStructureDeviceAddressInfoKHR info)
+    {
+        fixed (VkAccelerationStructureDeviceAddressInfoKHR* pInfo = &info)
+        {
+            return ((delegate* unmanaged<VkDevice, VkAccelerationStructureDeviceAddressInfoKHR*, VkDeviceAddress>)handle.Functions.vkGetAccelerationStructureDeviceAddressKHR.Invoke)(handle.Handle, pInfo);
+        }
+    }
+
+    public static void CreateRayTracingPipelinesKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkDeferredOperationKHR deferredOperation, VkPipelineCache pipelineCache, ReadOnlySpan<VkRayTracingPipelineCreateInfoKHR> createInfos, Span<VkPipeline> pipelines, VkAllocator? allocator = null)
+    {
+        fixed (VkRayTracingPipelineCreateInfoKHR* pCreateInfos = createInfos)
+        fixed (VkPipeline* pPipelines = pipelines)
+        {
+            Check(((delegate* unmanaged<VkDevice, VkDeferredOperationKHR, VkPipelineCache, int, VkRayTracingPipelineCreateInfoKHR*, VkAllocationCallbacks*, VkPipeline*, VkResult>)handle.Functions.vkCreateRayTracingPipelinesKHR.Invoke)(handle.Handle, deferredOperation, pipelineCache, createInfos.Length, pCreateInfos, allocator.AsPointer(), pPipelines), "vkCreateRayTracingPipelinesKHR");
+        }
+    }
+
+    /// <summary>
+    /// Writes the shader handles of groupCount groups from firstGroup into data.
+    /// </summary>
+    public static void GetRayTracingShaderGroupHandlesKHR(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkPipeline pipeline, int firstGroup, int groupCount, Span<byte> data)
+    {
+        fixed (byte* pData = data)
+        {
+            Check(((delegate* unmanaged<VkDevice, VkPipeline, int, int, nuint, void*, VkResult>)handle.Functions.vkGetRayTracingShaderGroupHandlesKHR.Invoke)(handle.Handle, pipeline, firstGroup, groupCount, (nuint)data.Length, pData), "vkGetRayTracingShaderGroupHandlesKHR");
+        }
+    }
 }

@@ -9,6 +9,7 @@ public readonly partial struct VkInstance
     public struct FunctionTable
     {
         public VkDestroyInstance vkDestroyInstance;
+        public VkDestroySurfaceKHR vkDestroySurfaceKHR;
         public VkCreateDevice vkCreateDevice;
         public VkGetDeviceProcAddr vkGetDeviceProcAddr;
         public VkEnumerateDeviceExtensionProperties vkEnumerateDeviceExtensionProperties;

@@ -44,3 +44,47 @@ public unsafe struct VkDescriptorSetAllocateInfo()
     public int DescriptorSetCount;
     public VkDescriptorSetLayout* SetLayouts;
 }
+
+public unsafe struct VkWriteDescriptorSet()
+{
+    public VkStructureType SType = VkStructureType.WriteDescriptorSet;
+    public void* Next;
+    public VkDescriptorSet DstSet;
+    public int DstBinding;
+    public int DstArrayElement;
+    public int DescriptorCount;
+    public VkDescriptorType DescriptorType;
+    public VkDescriptorImageInfo* ImageInfo;
+    public VkDescriptorBufferInfo* BufferInfo;
+    public VkBufferView* TexelBufferView;
+}
+
+public struct VkDescriptorBufferInfo
+{
+    public VkBuffer Buffer;
+    public ulong Offset;
+    public ulong Range;
+}
+
+public struct VkDescriptorImageInfo
+{
+    public VkSampler Sampler;
+    public VkImageView ImageView;
+    public VkImageLayout ImageLayout;
+}
+
+public unsafe struct VkDescriptorSetLayoutBindingFlagsCreateInfo()
+{
+    public VkStructureType SType = VkStructureType.DescriptorSetLayoutBindingFlagsCreateInfo;
+    public void* Next;
+    public int BindingCount;
+    public VkDescriptorBindingFlags* BindingFlags;
+}
+
+public unsafe struct VkWriteDescriptorSetAccelerationStructureKHR()
+{
+    public VkStructureType SType = VkStructureType.WriteDescriptorSetAccelerationStructureKHR;
+    public void* Next;
+    public int AccelerationStructureCount;
+    public VkAccelerationStructureKHR* AccelerationStructures;
+}

@@ -290,3 +290,14 @@ public struct VkOffset3D(int x, int y, int z)
     public int Y = y;
     public int Z = z;
 }
+
+public unsafe struct VkPipelineRenderingCreateInfo()
+{
+    public VkStructureType SType = VkStructureType.PipelineRenderingCreateInfo;
+    public void* Next;
+    public uint ViewMask;
+    public int ColorAttachmentCount;
+    public VkFormat* ColorAttachmentFormats;
+    public VkFormat DepthAttachmentFormat;
+    public VkFormat StencilAttachmentFormat;
+}

@@ -40,7 +40,7 @@ public static unsafe class Vulkan
             var result = CreateInstanceCommand(&info, allocator.AsPointer(), &handle);
             if (result != VkResult.Success)
             {
-                throw new InvalidOperationException($"vkCreateInstance failed: {result}");
+                throw new VkResultError(result, "vkCreateInstance");
             }
 
             return new Instance(handle, allocator, createInfo.EnabledExtensions);

@@ -9,7 +9,7 @@ namespace Ellatix.VulkanApi.Abstractions;
 [SuppressMessage("ReSharper", "RedundantOverflowCheckingContext")]
 public static class DescriptorPoolExExtensions
 {
-    public static DescriptorPoolEx CreateDescriptorPool(this Device device, DescriptorPoolEx.CreateInfo createInfo, VkAllocator allocator)
+    public static DescriptorPoolEx CreateDescriptorPool(this Device device, DescriptorPoolEx.CreateInfo createInfo, VkAllocator allocator = null)
     {
         return new DescriptorPoolEx(device, createInfo, allocator);
     }

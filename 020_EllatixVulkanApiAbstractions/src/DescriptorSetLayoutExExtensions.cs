@@ -6,7 +6,7 @@ public static class DescriptorSetLayoutExExtensions
     /// Device-style entry point, so layouts are created with their descriptor totals recorded.
     /// </summary>
     public static DescriptorSetLayoutEx CreateDescriptorSetLayout(this Device device, DescriptorSetLayoutEx.CreateInfo createInfo,
-        VkAllocator allocator)
+        VkAllocator allocator = null)
     {
         return new DescriptorSetLayoutEx(device, createInfo, allocator);
     }

@@ -201,7 +201,7 @@ public static class DeviceExtensions
         this Device inDevice,
         ReadOnlySpan<VkDescriptorSetLayout> setLayouts,
         ReadOnlySpan<VkPushConstantRange> pushConstantRanges,
-        VkAllocator allocator)
+        VkAllocator allocator = null)
     {
         fixed (VkDescriptorSetLayout* setLayoutPtr = &setLayouts.GetPinnableReference())
         fixed (VkPushConstantRange* pushConstantRangePtr = &pushConstantRanges.GetPinnableReference())
@@ -222,7 +222,7 @@ public static class DeviceExtensions
         this Device inDevice,
         VkPipelineCache inPipelineCache,
         VkGraphicsPipelineCreateInfo inCreateInfo,
-        VkAllocator allocator)
+        VkAllocator allocator = null)
     {
         var ret = new VkPipeline();
         // Creates exactly one pipeline, passing a one-element span that points at the local ret.
@@ -261,7 +261,7 @@ public static class DeviceExtensions
         }
     }
 
-    public static VkDeviceMemory AllocateMemory(this Device inDevice, PhysicalDevice inPhysicalDevice, VkBuffer inBuffer, VkMemoryPropertyFlags inRequiredProperties, VkAllocator allocator)
+    public static VkDeviceMemory AllocateMemory(this Device inDevice, PhysicalDevice inPhysicalDevice, VkBuffer inBuffer, VkMemoryPropertyFlags inRequiredProperties, VkAllocator allocator = null)
     {
         var memRequirements = inDevice.GetBufferMemoryRequirements(inBuffer);
         // Picks a memory type allowed by the buffer's requirements that also has all the required
@@ -275,7 +275,7 @@ public static class DeviceExtensions
         return inDevice.AllocateMemory(ref allocateInfo, allocator);
     }
 
-    public static VkDeviceMemory AllocateMemory(this Device inDevice, PhysicalDevice inPhysicalDevice, VkImage inImage, VkMemoryPropertyFlags inRequiredProperties, VkAllocator allocator)
+    public static VkDeviceMemory AllocateMemory(this Device inDevice, PhysicalDevice inPhysicalDevice, VkImage inImage, VkMemoryPropertyFlags inRequiredProperties, VkAllocator allocator = null)
     {
         var memRequirements = inDevice.GetImageMemoryRequirements(inImage);
         var memType = inPhysicalDevice.FindMemoryType(memRequirements.MemoryTypeBits, inRequiredProperties);
@@ -329,13 +329,13 @@ public static class DeviceExtensions
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void BindDescriptorSet(this CommandBuffer inCommandBuffer, VkPipelineBindPoint inPipelineBindPoint, VkPipelineLayout inLayout, int inSet, VkDescriptorSet inDescriptorSet, Span<ByteSize32> inDynamicOffsets)
+    public static void BindDescriptorSet(this CommandBuffer inCommandBuffer, VkPipelineBindPoint inPipelineBindPoint, VkPipelineLayout inLayout, int inSet, VkDescriptorSet inDescriptorSet, Span<ByteSize32> inDynamicOffsets = default)
     {
         inCommandBuffer.BindDescriptorSets(inPipelineBindPoint, inLayout, inSet, new ReadOnlySpan<VkDescriptorSet>(in inDescriptorSet), inDynamicOffsets);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static VkFence CreateFence(this Device inDevice, VkFenceCreateFlags inCreateFlags, VkAllocator allocator)
+    public static VkFence CreateFence(this Device inDevice, VkFenceCreateFlags inCreateFlags = VkFenceCreateFlags.None, VkAllocator allocator = null)
     {
         var createInfo = new VkFenceCreateInfo { Flags = inCreateFlags };
         return inDevice.CreateFence(ref createInfo, allocator);
@@ -345,8 +345,8 @@ public static class DeviceExtensions
     /// Waits for the single fence, with waitAll set to true; inTimeout is passed through as given.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static VkResult WaitForFence(this Device inDevice, VkFence inFence, nint inTimeout)
+    public static VkResult WaitForFence(this Device inDevice, VkFence inFence, nint inTimeout = -1)
     {
-        return inDevice.WaitForFences(new ReadOnlySpan<VkFence>(in inFence), true, inTimeout);
+        return inDevice.WaitForFences(new ReadOnlySpan<VkFence>(in inFence), true, (ulong)inTimeout);
     }
 }

@@ -73,7 +73,7 @@ public readonly struct ImageEx : IDisposable
     /// <summary>
     /// Creates an <see cref="ImageViewEx"/> for this image.
     /// </summary>
-    public ImageViewEx CreateImageView(VkImageViewType imageViewType, VkImageSubresourceRange subresourceRange, VkAllocator allocator)
+    public ImageViewEx CreateImageView(VkImageViewType imageViewType, VkImageSubresourceRange subresourceRange, VkAllocator allocator = null)
     {
         // The view is created on the device of the image's allocator. The separate VkAllocator is
         // kept by the view for destruction.

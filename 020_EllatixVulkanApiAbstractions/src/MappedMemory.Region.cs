@@ -14,4 +14,9 @@ public readonly partial struct MappedMemory
         var map = _allocationMapInfo with { Region = new MapRegion { Offset = Region.Offset + region.Offset, Size = size } };
         return new MappedMemory(in map, MapPtr.Offset(region.Offset));
     }
+
+    /// <summary>
+    /// The start of the mapped region as a T, read and written in place.
+    /// </summary>
+    public ref T As<T>() where T : unmanaged => ref AsSpan<T>()[0];
 }

@@ -9,7 +9,7 @@ namespace Ellatix.VulkanApi.Abstractions;
 /// </summary>
 public class ShaderStages : IDisposable
 {
-    public ShaderStages(Device inDevice, Span<VkPipelineShaderStageCreateInfo> inStages, VkAllocator allocator)
+    public ShaderStages(Device inDevice, Span<VkPipelineShaderStageCreateInfo> inStages, VkAllocator allocator = null)
     {
         _device = inDevice;
         _allocator = allocator;

@@ -107,7 +107,7 @@ public class StagingPool : IDisposable
         // All fences must be signaled, since waitAll is true; any result other than Success,
         // including a timeout, leaves the offsets untouched so a later call retries the same
         // fences.
-        var result = _device.WaitForFences(fences.AsSpan(), true, waitTimeout);
+        var result = _device.WaitForFences(fences.AsSpan(), true, (ulong)waitTimeout);
         if (result == VkResult.Success)
         {
             // Command buffers are freed only after their fences signal, because freeing them while

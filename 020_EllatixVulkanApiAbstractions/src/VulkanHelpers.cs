@@ -301,10 +301,10 @@ public static class VulkanHelpers
     /// </summary>
     public enum Api : int
     {
-        VERSION_1_0 = 4194304,
-        VERSION_1_1 = 4198400,
-        VERSION_1_2 = 4202496,
-        VERSION_1_3 = 4206592,
-        VERSION_1_4 = 4210688,
+        V1_0 = 4194304,
+        V1_1 = 4198400,
+        V1_2 = 4202496,
+        V1_3 = 4206592,
+        V1_4 = 4210688,
     }
 }

@@ -12,4 +12,20 @@ public static partial class CommandBufferExtensions
             inCommandBuffer.PushConstants(inLayout, inStageFlags, inOffset, ByteSize.Of<T>(inData), data);
         }
     }
+
+    /// <summary>
+    /// Sets viewport 0 alone.
+    /// </summary>
+    public static void SetViewport(this CommandBuffer inCommandBuffer, VkViewport inViewport)
+    {
+        inCommandBuffer.SetViewport(0, inViewport);
+    }
+
+    /// <summary>
+    /// Sets scissor 0 alone.
+    /// </summary>
+    public static void SetScissor(this CommandBuffer inCommandBuffer, VkRect2D inScissor)
+    {
+        inCommandBuffer.SetScissor(0, inScissor);
+    }
 }
