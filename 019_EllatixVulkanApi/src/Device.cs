@@ -57,7 +57,7 @@ public unsafe class Device : VulkanHandleWrapper<VkDevice, VkDevice.FunctionTabl
     {
         VkQueue queue;
         ((delegate* unmanaged<VkDevice, int, int, VkQueue*, void>)Functions.vkGetDeviceQueue.Invoke)(Handle, queueFamilyIndex, queueIndex, &queue);
-        return new Queue(this, queue) { QueueFamilyIndex = queueFamilyIndex };
+        return new Queue(this, queue) { Family = queueFamilyIndex, Index = queueIndex };
     }
 
     /// <summary>
@@ -116,7 +116,15 @@ public sealed class Queue : VulkanHandleWrapper<VkQueue, VkDevice.FunctionTable>
 
     public Device Device { get; }
 
-    public int QueueFamilyIndex { get; init; }
+    /// <summary>
+    /// The queue family the queue belongs to.
+    /// </summary>
+    public int Family { get; init; }
+
+    /// <summary>
+    /// The queue's index within its family.
+    /// </summary>
+    public int Index { get; init; }
 }
 
 /// <summary>

@@ -41,9 +41,9 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
         var memory = this.GetMemoryProperties();
         var best = -1;
         var bestScore = -1;
-        for (var i = 0; i < memory.memoryTypeCount; i++)
+        for (var i = 0; i < memory.MemoryTypeCount; i++)
         {
-            var flags = memory.memoryTypes[i].propertyFlags;
+            var flags = memory.MemoryTypes[i].PropertyFlags;
             if ((typeBits & (1u << i)) == 0 || (flags & required) != required)
             {
                 continue;

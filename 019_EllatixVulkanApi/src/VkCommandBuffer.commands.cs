@@ -125,8 +125,8 @@ public static unsafe partial class VkDeviceExtensions
     public static void DispatchIndirect(this CommandBuffer commandBuffer, VkBuffer buffer, ByteSize offset) =>
         ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, void>)commandBuffer.Device.Functions.vkCmdDispatchIndirect.Invoke)(commandBuffer.Handle, buffer, offset);
 
-    public static void FillBuffer(this CommandBuffer commandBuffer, VkBuffer dstBuffer, ByteSize dstOffset, ulong size, uint data) =>
-        ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, ulong, uint, void>)commandBuffer.Device.Functions.vkCmdFillBuffer.Invoke)(commandBuffer.Handle, dstBuffer, dstOffset, size, data);
+    public static void FillBuffer(this CommandBuffer commandBuffer, VkBuffer dstBuffer, ByteSize dstOffset, ulong size, int data) =>
+        ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, ulong, int, void>)commandBuffer.Device.Functions.vkCmdFillBuffer.Invoke)(commandBuffer.Handle, dstBuffer, dstOffset, size, data);
 
     public static void CopyBufferToImage(this CommandBuffer commandBuffer, VkBuffer srcBuffer, VkImage dstImage, VkImageLayout dstImageLayout, params ReadOnlySpan<VkBufferImageCopy> regions)
     {

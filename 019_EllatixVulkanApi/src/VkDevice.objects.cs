@@ -160,21 +160,21 @@ public static unsafe partial class VkDeviceExtensions
     public static void DestroyFramebuffer(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkFramebuffer framebuffer, VkAllocator? allocator = null) =>
         ((delegate* unmanaged<VkDevice, VkFramebuffer, VkAllocationCallbacks*, void>)handle.Functions.vkDestroyFramebuffer.Invoke)(handle.Handle, framebuffer, allocator.AsPointer());
 
-    public static void CreateGraphicsPipelines(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkPipelineCache pipelineCache, ReadOnlySpan<VkGraphicsPipelineCreateInfo> createInfos, VkAllocator? allocator, Span<VkPipeline> pipelines)
+    public static VkResult CreateGraphicsPipelines(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkPipelineCache pipelineCache, ReadOnlySpan<VkGraphicsPipelineCreateInfo> createInfos, VkAllocator? allocator, Span<VkPipeline> pipelines)
     {
         fixed (VkGraphicsPipelineCreateInfo* pCreateInfos = createInfos)
         fixed (VkPipeline* pPipelines = pipelines)
         {
-            Check(((delegate* unmanaged<VkDevice, VkPipelineCache, int, VkGraphicsPipelineCreateInfo*, VkAllocationCallbacks*, VkPipeline*, VkResult>)handle.Functions.vkCreateGraphicsPipelines.Invoke)(handle.Handle, pipelineCache, createInfos.Length, pCreateInfos, allocator.AsPointer(), pPipelines), "vkCreateGraphicsPipelines");
+            return Check(((delegate* unmanaged<VkDevice, VkPipelineCache, int, VkGraphicsPipelineCreateInfo*, VkAllocationCallbacks*, VkPipeline*, VkResult>)handle.Functions.vkCreateGraphicsPipelines.Invoke)(handle.Handle, pipelineCache, createInfos.Length, pCreateInfos, allocator.AsPointer(), pPipelines), "vkCreateGraphicsPipelines");
         }
     }
 
-    public static void CreateComputePipelines(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkPipelineCache pipelineCache, ReadOnlySpan<VkComputePipelineCreateInfo> createInfos, VkAllocator? allocator, Span<VkPipeline> pipelines)
+    public static VkResult CreateComputePipelines(this VulkanHandleWrapper<VkDevice, VkDevice.FunctionTable> handle, VkPipelineCache pipelineCache, ReadOnlySpan<VkComputePipelineCreateInfo> createInfos, VkAllocator? allocator, Span<VkPipeline> pipelines)
     {
         fixed (VkComputePipelineCreateInfo* pCreateInfos = createInfos)
         fixed (VkPipeline* pPipelines = pipelines)
         {
-            Check(((delegate* unmanaged<VkDevice, VkPipelineCache, int, VkComputePipelineCreateInfo*, VkAllocationCallbacks*, VkPipeline*, VkResult>)handle.Functions.vkCreateComputePipelines.Invoke)(handle.Handle, pipelineCache, createInfos.Length, pCreateInfos, allocator.AsPointer(), pPipelines), "vkCreateComputePipelines");
+            return Check(((delegate* unmanaged<VkDevice, VkPipelineCache, int, VkComputePipelineCreateInfo*, VkAllocationCallbacks*, VkPipeline*, VkResult>)handle.Functions.vkCreateComputePipelines.Invoke)(handle.Handle, pipelineCache, createInfos.Length, pCreateInfos, allocator.AsPointer(), pPipelines), "vkCreateComputePipelines");
         }
     }
 

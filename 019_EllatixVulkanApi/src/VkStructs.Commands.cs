@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using Ellatix.Numerics;
 
 namespace Ellatix.VulkanApi;
 
@@ -10,7 +11,7 @@ public unsafe struct VkCommandPoolCreateInfo()
     public VkStructureType SType = VkStructureType.CommandPoolCreateInfo;
     public void* Next;
     public VkCommandPoolCreateFlags Flags;
-    public uint QueueFamilyIndex;
+    public int QueueFamilyIndex;
 }
 
 public unsafe struct VkCommandBufferAllocateInfo()
@@ -42,11 +43,11 @@ public unsafe struct VkCommandBufferInheritanceInfo()
     public VkQueryPipelineStatisticFlags PipelineStatistics;
 }
 
-public struct VkBufferCopy
+public struct VkBufferCopy(ulong srcOffset, ulong dstOffset, ulong size)
 {
-    public ulong SrcOffset;
-    public ulong DstOffset;
-    public ulong Size;
+    public ulong SrcOffset = srcOffset;
+    public ulong DstOffset = dstOffset;
+    public ulong Size = size;
 }
 
 public unsafe struct VkSubmitInfo()
@@ -271,12 +272,12 @@ public struct VkExtent2D(int width, int height)
     public int Height = height;
 }
 
-[StructLayout(LayoutKind.Explicit)]
-public unsafe struct VkClearColorValue
+/// <summary>
+/// A clear color; callers clear float formats, the one member they set.
+/// </summary>
+public struct VkClearColorValue
 {
-    [FieldOffset(0)] public fixed float Float32[4];
-    [FieldOffset(0)] public fixed int Int32[4];
-    [FieldOffset(0)] public fixed uint Uint32[4];
+    public float4 Float32;
 }
 
 public struct VkClearDepthStencilValue
@@ -323,7 +324,7 @@ public unsafe struct VkRenderingInfo()
     public VkRenderingFlags Flags;
     public VkRect2D RenderArea;
     public int LayerCount;
-    public uint ViewMask;
+    public int ViewMask;
     public int ColorAttachmentCount;
     public VkRenderingAttachmentInfo* ColorAttachments;
     public VkRenderingAttachmentInfo* DepthAttachment;

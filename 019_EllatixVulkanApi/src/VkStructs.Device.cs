@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace Ellatix.VulkanApi;
 
 // Physical device features, properties and limits, queue families and device addresses, in VkStructs.cs's form.
@@ -398,4 +400,36 @@ public unsafe struct VkBufferDeviceAddressInfo()
     public VkStructureType SType = VkStructureType.BufferDeviceAddressInfo;
     public void* Next;
     public VkBuffer Buffer;
+}
+
+public struct VkPhysicalDeviceMemoryProperties
+{
+    public int MemoryTypeCount;
+    public MemoryTypeArray MemoryTypes;
+    public int MemoryHeapCount;
+    public MemoryHeapArray MemoryHeaps;
+
+    [InlineArray(32)]
+    public struct MemoryTypeArray
+    {
+        private VkMemoryType _element0;
+    }
+
+    [InlineArray(16)]
+    public struct MemoryHeapArray
+    {
+        private VkMemoryHeap _element0;
+    }
+}
+
+public struct VkMemoryType
+{
+    public VkMemoryPropertyFlags PropertyFlags;
+    public int HeapIndex;
+}
+
+public struct VkMemoryHeap
+{
+    public ulong Size;
+    public VkMemoryHeapFlags Flags;
 }

@@ -16,8 +16,8 @@ public unsafe struct VkPipelineLayoutCreateInfo()
 public struct VkPushConstantRange
 {
     public VkShaderStageFlags StageFlags;
-    public uint Offset;
-    public uint Size;
+    public ByteSize32 Offset;
+    public ByteSize32 Size;
 }
 
 public unsafe struct VkGraphicsPipelineCreateInfo()
@@ -69,15 +69,15 @@ public unsafe struct VkSpecializationInfo
 {
     public int MapEntryCount;
     public VkSpecializationMapEntry* MapEntries;
-    public nuint DataSize;
+    public ByteSize DataSize;
     public void* Data;
 }
 
 public struct VkSpecializationMapEntry
 {
-    public uint ConstantID;
-    public uint Offset;
-    public nuint Size;
+    public int ConstantID;
+    public ByteSize32 Offset;
+    public ByteSize Size;
 }
 
 public unsafe struct VkPipelineVertexInputStateCreateInfo()
@@ -295,7 +295,7 @@ public unsafe struct VkPipelineRenderingCreateInfo()
 {
     public VkStructureType SType = VkStructureType.PipelineRenderingCreateInfo;
     public void* Next;
-    public uint ViewMask;
+    public int ViewMask;
     public int ColorAttachmentCount;
     public VkFormat* ColorAttachmentFormats;
     public VkFormat DepthAttachmentFormat;

@@ -23,9 +23,9 @@ public unsafe struct VkAccelerationStructureBuildGeometryInfoKHR()
 public struct VkAccelerationStructureBuildRangeInfoKHR
 {
     public int PrimitiveCount;
-    public uint PrimitiveOffset;
+    public int PrimitiveOffset;
     public int FirstVertex;
-    public uint TransformOffset;
+    public int TransformOffset;
 }
 
 public unsafe struct VkAccelerationStructureBuildSizesInfoKHR()

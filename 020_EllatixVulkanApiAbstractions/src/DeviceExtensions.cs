@@ -200,7 +200,7 @@ public static class DeviceExtensions
     public static unsafe VkPipelineLayout CreatePipelineLayout(
         this Device inDevice,
         ReadOnlySpan<VkDescriptorSetLayout> setLayouts,
-        ReadOnlySpan<VkPushConstantRange> pushConstantRanges,
+        ReadOnlySpan<VkPushConstantRange> pushConstantRanges = default,
         VkAllocator allocator = null)
     {
         fixed (VkDescriptorSetLayout* setLayoutPtr = &setLayouts.GetPinnableReference())

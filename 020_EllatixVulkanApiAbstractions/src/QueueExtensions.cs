@@ -8,7 +8,7 @@ public static class QueueExtensions
     /// Submits one batch. waitDstStageMask must have one entry for each wait semaphore, since only
     /// the semaphore count is passed.
     /// </summary>
-    public static unsafe void Submit(this Queue queue, Span<VkSemaphore> waitSemaphores, Span<VkPipelineStageFlags> waitDstStageMask, Span<CommandBuffer> commandBuffers, Span<VkSemaphore> signalSemaphores, VkFence fence)
+    public static unsafe void Submit(this Queue queue, Span<VkSemaphore> waitSemaphores, Span<VkPipelineStageFlags> waitDstStageMask, Span<CommandBuffer> commandBuffers, Span<VkSemaphore> signalSemaphores, VkFence fence = default)
     {
         // Handles are copied into stack memory because CommandBuffer wraps each handle with its
         // device and is not laid out as a raw handle array.

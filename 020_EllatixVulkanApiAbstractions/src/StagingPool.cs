@@ -171,7 +171,7 @@ public class StagingPool : IDisposable
         _commandPool = _device.CreateCommandPool(new VkCommandPoolCreateInfo
         {
             Flags = VkCommandPoolCreateFlags.Transient,
-            QueueFamilyIndex = (uint)_queue.QueueFamilyIndex,
+            QueueFamilyIndex = _queue.Family,
         });
         _commandBuffers = _device.AllocateCommandBuffers(_commandPool, _level, (int)inInitialCommandBufferCount);
         _fences = [];

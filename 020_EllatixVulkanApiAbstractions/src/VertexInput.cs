@@ -136,7 +136,7 @@ public class VertexInput
         return this;
     }
 
-    public VertexInput AddAttributeBinding<T>(int location, int binding, VkVertexInputRate vertexInputRate, Behavior mode = Behavior.None)
+    public VertexInput AddAttributeBinding<T>(int location, int binding, VkVertexInputRate vertexInputRate = VkVertexInputRate.Vertex, Behavior mode = Behavior.None)
     {
         // The binding stride always uses Behavior.None, while the attributes use mode, so a mode
         // other than None can make the offsets disagree with the stride.
