@@ -88,3 +88,33 @@ public struct floatRect
     public float2 Min;
     public float2 Max;
 }
+
+/// <summary>Two sbytes in a row (x, y, 2 bytes): a vertex attribute format.</summary>
+public struct sbyte2 { public sbyte X, Y; }
+
+/// <summary>Three sbytes in a row (x, y, z, 3 bytes): a vertex attribute format.</summary>
+public struct sbyte3 { public sbyte X, Y, Z; }
+
+/// <summary>Four sbytes in a row (x, y, z, w, 4 bytes): a vertex attribute format.</summary>
+public struct sbyte4 { public sbyte X, Y, Z, W; }
+
+/// <summary>Two bytes in a row (x, y, 2 bytes): a vertex attribute format.</summary>
+public struct byte2 { public byte X, Y; }
+
+/// <summary>Three shorts in a row (x, y, z, 6 bytes): a vertex attribute format.</summary>
+public struct short3 { public short X, Y, Z; }
+
+/// <summary>Four shorts in a row (x, y, z, w, 8 bytes): a vertex attribute format.</summary>
+public struct short4 { public short X, Y, Z, W; }
+
+/// <summary>Two ushorts in a row (x, y, 4 bytes): a vertex attribute format.</summary>
+public struct ushort2 { public ushort X, Y; }
+
+/// <summary>Three ushorts in a row (x, y, z, 6 bytes): a vertex attribute format.</summary>
+public struct ushort3 { public ushort X, Y, Z; }
+
+/// <summary>Four ushorts in a row (x, y, z, w, 8 bytes): a vertex attribute format.</summary>
+public struct ushort4 { public ushort X, Y, Z, W; }
+
+/// <summary>Three uints in a row (x, y, z, 12 bytes): a vertex attribute format.</summary>
+public struct uint3 { public uint X, Y, Z; }
