@@ -1,3 +1,5 @@
+using Ellatix.Numerics;
+
 namespace Ellatix.VulkanApi;
 
 // Debug labels, object names, the debug messenger and instance layers, in VkStructs.cs's form.
@@ -7,7 +9,7 @@ public unsafe struct VkDebugUtilsLabelEXT()
     public VkStructureType SType = VkStructureType.DebugUtilsLabelEXT;
     public void* Next;
     public byte* LabelName;
-    public fixed float Color[4];
+    public float4 Color;
 }
 
 public unsafe struct VkDebugUtilsObjectNameInfoEXT()

@@ -211,7 +211,7 @@ public unsafe struct VkPhysicalDeviceProperties
     public VkVersion ApiVersion;
     public uint DriverVersion;
     public uint VendorID;
-    public uint DeviceID;
+    public int DeviceID;
     public VkPhysicalDeviceType DeviceType;
     public fixed byte DeviceName[256];
     public fixed byte PipelineCacheUUID[16];
@@ -355,13 +355,13 @@ public unsafe struct VkPhysicalDeviceRayTracingPipelinePropertiesKHR()
 {
     public VkStructureType SType = VkStructureType.PhysicalDeviceRayTracingPipelinePropertiesKHR;
     public void* Next;
-    public uint ShaderGroupHandleSize;
+    public ByteSize32 ShaderGroupHandleSize;
     public int MaxRayRecursionDepth;
     public uint MaxShaderGroupStride;
     public int ShaderGroupBaseAlignment;
     public uint ShaderGroupHandleCaptureReplaySize;
     public int MaxRayDispatchInvocationCount;
-    public int ShaderGroupHandleAlignment;
+    public uint ShaderGroupHandleAlignment;
     public uint MaxRayHitAttributeSize;
 }
 

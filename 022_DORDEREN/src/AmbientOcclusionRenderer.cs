@@ -7,7 +7,6 @@ using Ellatix.Numerics;
 using Ellatix.ShaderC;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.Vma.Allocator;
 using RenderCore;
 using RenderCore.Pipelines;
 using RenderCore.Systems;
@@ -226,7 +225,7 @@ public static partial class AmbientOcclusionRenderer
                     Binding = 0,
                     DescriptorType = VkDescriptorType.CombinedImageSampler,
                     DescriptorCount = 1,
-                    StageFlags = VkShaderStageFlags.ShaderStageFragmentBit,
+                    StageFlags = VkShaderStageFlags.Fragment,
                 },
             ],
         });
@@ -298,11 +297,11 @@ public static partial class AmbientOcclusionRenderer
 
         // Create textures
         // The arrays should be in the same order as the shader expects
-        _deinterleavedDepth = new SimpleVkTexture("Cacao_DeinterleavedDepth", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R16Sfloat, mipLevels: 4, arrays: 4, false, VkImageUsageFlags.ImageUsageStorage | VkImageUsageFlags.ImageUsageSampled | VkImageUsageFlags.ImageUsageTransferDst | VkImageUsageFlags.ImageUsageTransferSrc);
-        _deinterleavedNormals = new SimpleVkTexture("Cacao_DeinterleavedNormals", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8B8A8Snorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.ImageUsageStorage | VkImageUsageFlags.ImageUsageSampled | VkImageUsageFlags.ImageUsageTransferDst | VkImageUsageFlags.ImageUsageTransferSrc);
-        _ssaoPing = new SimpleVkTexture("Cacao_SsaoPing", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.ImageUsageStorage | VkImageUsageFlags.ImageUsageSampled | VkImageUsageFlags.ImageUsageTransferDst | VkImageUsageFlags.ImageUsageTransferSrc);
-        _ssaoPong = new SimpleVkTexture("Cacao_SsaoPong", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.ImageUsageStorage | VkImageUsageFlags.ImageUsageSampled | VkImageUsageFlags.ImageUsageTransferDst | VkImageUsageFlags.ImageUsageTransferSrc);
-        AmbientOcclusionOutput = new SimpleVkTexture("Cacao_AoOutput", vmaAlloc, width, height, 1, VkFormat.R8Unorm, mipLevels: 1, arrays: 1, false, VkImageUsageFlags.ImageUsageStorage | VkImageUsageFlags.ImageUsageSampled | VkImageUsageFlags.ImageUsageTransferDst | VkImageUsageFlags.ImageUsageTransferSrc);
+        _deinterleavedDepth = new SimpleVkTexture("Cacao_DeinterleavedDepth", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R16Sfloat, mipLevels: 4, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _deinterleavedNormals = new SimpleVkTexture("Cacao_DeinterleavedNormals", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8B8A8Snorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _ssaoPing = new SimpleVkTexture("Cacao_SsaoPing", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _ssaoPong = new SimpleVkTexture("Cacao_SsaoPong", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        AmbientOcclusionOutput = new SimpleVkTexture("Cacao_AoOutput", vmaAlloc, width, height, 1, VkFormat.R8Unorm, mipLevels: 1, arrays: 1, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
 
         // Create per-mip image views for the depth's 4 mip levels
         for (int mip = 0; mip < 4; mip++)
@@ -515,7 +514,7 @@ public static partial class AmbientOcclusionRenderer
         return device.CreateImageView(new()
         {
             Image = tex.Image,
-            ViewType = VkImageViewType.Type2DArray,
+            ViewType = VkImageViewType.Image2DArray,
             Format = tex.Format,
             SubresourceRange = new VkImageSubresourceRange
             {
@@ -531,7 +530,7 @@ public static partial class AmbientOcclusionRenderer
     private static void CreateDepthsPipeline(DeviceEx device, DescriptorPoolEx pool, ITransientBuffer transientBuffer, VkImageView depthView)
     {
         _prepareDepthsPipeline = new(device);
-        _prepareDepthsPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_prepare_native_depths_and_mips_pass.comp", VkShaderStageFlags.ShaderStageComputeBit);
+        _prepareDepthsPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_prepare_native_depths_and_mips_pass.comp", VkShaderStageFlags.Compute);
 
         // Source depth
         _prepareDepthsPipeline.SetTexture(0, depthView, default, VkDescriptorType.SampledImage, VkImageLayout.DepthStencilReadOnlyOptimal);
@@ -541,7 +540,7 @@ public static partial class AmbientOcclusionRenderer
 
         // The output images
         // imageStore1, imageStore2, imageStore3, imageStore4
-        _prepareDepthsPipeline.DescriptorLayoutCreator.SetBinding(2000, VkDescriptorType.StorageImage, VkShaderStageFlags.ShaderStageComputeBit, 4);
+        _prepareDepthsPipeline.DescriptorLayoutCreator.SetBinding(2000, VkDescriptorType.StorageImage, VkShaderStageFlags.Compute, 4);
 
         // Bind the 4 depth mip views as array elements of the storage binding
         var currentAvailableGlobalBinding = _prepareDepthsPipeline.DescriptorSetCreator.Writes.Count;
@@ -565,7 +564,7 @@ public static partial class AmbientOcclusionRenderer
     private static void CreateNormalsPipeline(DeviceEx device, DescriptorPoolEx pool, ITransientBuffer transientBuffer, VkImageView normalView)
     {
         _prepareNormalsPipeline = new(device);
-        _prepareNormalsPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_prepare_native_normals_pass.comp", VkShaderStageFlags.ShaderStageComputeBit);
+        _prepareNormalsPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_prepare_native_normals_pass.comp", VkShaderStageFlags.Compute);
 
         _prepareNormalsPipeline.SetTexture(1, normalView, default, VkDescriptorType.SampledImage, VkImageLayout.ShaderReadOnlyOptimal);
         BindAllSamplers(_prepareNormalsPipeline);
@@ -597,7 +596,7 @@ public static partial class AmbientOcclusionRenderer
 
         var pipeline = new SimpleComputePipeline(device);
         pipeline.CompileOptions = compileOptions;
-        pipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_generate_pass.comp", VkShaderStageFlags.ShaderStageComputeBit);
+        pipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_generate_pass.comp", VkShaderStageFlags.Compute);
 
         // deinterleaved depth
         pipeline.SetTexture(0, _depthImageView, default, VkDescriptorType.SampledImage, VkImageLayout.General);
@@ -637,7 +636,7 @@ public static partial class AmbientOcclusionRenderer
 
         _edgeSensitiveBlurPipeline = new(device);
         _edgeSensitiveBlurPipeline.CompileOptions = compileOptions;
-        _edgeSensitiveBlurPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_edge_sensitive_blur_pass.comp", VkShaderStageFlags.ShaderStageComputeBit);
+        _edgeSensitiveBlurPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_edge_sensitive_blur_pass.comp", VkShaderStageFlags.Compute);
 
         // Read: ping buffer  
         _edgeSensitiveBlurPipeline.SetTexture(0, _pingImageView, default, VkDescriptorType.SampledImage, VkImageLayout.General);
@@ -657,7 +656,7 @@ public static partial class AmbientOcclusionRenderer
     {
 
         _applyPipeline = new(device);
-        _applyPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_apply_pass.comp", VkShaderStageFlags.ShaderStageComputeBit);
+        _applyPipeline.SetShaderFromFile(device, "Content/Core/Shaders/PostProcess/Cacao/ffx_cacao_apply_pass.comp", VkShaderStageFlags.Compute);
 
         // Read: pong buffer (SSAO)
         _applyPipeline.SetTexture(0, _pongImageView, default, VkDescriptorType.SampledImage, VkImageLayout.General);

@@ -1,4 +1,3 @@
-global using static Ellatix.VulkanApi.VulkanStatic;
 
 using System;
 using System.Collections.Generic;

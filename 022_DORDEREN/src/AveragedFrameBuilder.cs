@@ -5,7 +5,7 @@ namespace DORDEREN;
 
 /**
  * <summary>
- * Builds one synthesized, time-averaged <see cref="CpuFrame"/> over the most recent
+ * Builds one synthesized, time-averaged <see cref="ProfilerFrame"/> over the most recent
  * window of pose-ended-in profiler frames. Every sample keeps its structural
  * parent path from the newest frame; only timing and allocation counts are averaged.
  * Only one averaged frame is returned to the dashboard. Call from the main thread, once per displayed frame.
@@ -13,7 +13,7 @@ namespace DORDEREN;
  */
 public sealed class AveragedFrameBuilder
 {
-	private readonly CpuFrame _frame = new(-1);
+	private readonly ProfilerFrame _frame = new(-1);
 	private uint[] _ticks = Array.Empty<uint>();
 	private uint[] _alloc = Array.Empty<uint>();
 	private uint[] _start = Array.Empty<uint>();
@@ -26,7 +26,7 @@ public sealed class AveragedFrameBuilder
 	/// </summary>
 	public int SourceFrameCount { get; private set; }
 
-	public CpuFrame? Build(IProfilerSource source, int endRingIndex, float seconds)
+	public ProfilerFrame? Build(IProfilerSource source, int endRingIndex, float seconds)
 	{
 		SourceFrameCount = 0;
 
@@ -117,7 +117,7 @@ public sealed class AveragedFrameBuilder
 			// is truncated. count below uses the truncated size.
 			if (!_frame.IsValid)
 			{
-				CpuFrame.GrowFrameSize();
+				ProfilerFrame.GrowFrameSize();
 				break;
 			}
 

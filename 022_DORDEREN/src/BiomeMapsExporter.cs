@@ -680,10 +680,10 @@ public partial class BiomeMapsExporter
         var commandBuffer = _renderer.Device.AllocateCommandBuffer(new VkCommandBufferAllocateInfo()
         {
 	        CommandPool = _renderer.GraphicsAndComputeCommandPool,
-	        Level = VkCommandBufferLevel.PRIMARY,
+	        Level = VkCommandBufferLevel.Primary,
         });
 
-        commandBuffer.Begin(VkCommandBufferUsageFlags.ONE_TIME_SUBMIT);
+        commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
         var kernelSize = _mapKernelSize;
         ComputeKernelSizes(commandBuffer, colors, kernelSize);
         FilterIdMap(commandBuffer);
@@ -714,9 +714,9 @@ public partial class BiomeMapsExporter
 			_pushConstData.KernelSize = kernelSize;
 			// RegionCount carries the number of distinct map colours, not the number of regions.
 			_pushConstData.RegionCount = _biomeColorMapping.Count;
-			commandBuffer.BindDescriptorSets(VkPipelineBindPoint.COMPUTE, _pipelineLayout, 0, [_descriptorSet]);
-			commandBuffer.BindPipeline(VkPipelineBindPoint.COMPUTE, _kernelSizesPipeline);
-			commandBuffer.PushConstants(_pipelineLayout, VkShaderStageFlags.COMPUTE, 0, _pushConstData);
+			commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, _pipelineLayout, 0, [_descriptorSet]);
+			commandBuffer.BindPipeline(VkPipelineBindPoint.Compute, _kernelSizesPipeline);
+			commandBuffer.PushConstants(_pipelineLayout, VkShaderStageFlags.Compute, 0, _pushConstData);
 
 			// 8×8 groups, so width and height are expected to be multiples of 8. A 2048×1024 map
 			// gives 256×128 groups.
@@ -730,8 +730,8 @@ public partial class BiomeMapsExporter
 	        // Barrier before the filter passes read the kernel sizes
 	        VkBufferMemoryBarrier outputKernelBarrier = new VkBufferMemoryBarrier
 	        {
-		        SrcAccessMask = VkAccessFlags.SHADER_WRITE,
-		        DstAccessMask = VkAccessFlags.SHADER_READ,
+		        SrcAccessMask = VkAccessFlags.ShaderWrite,
+		        DstAccessMask = VkAccessFlags.ShaderRead,
 		        Buffer = _outputKernelSizesBuffer.VkBuffer,
 		        Offset = ByteSize.Zero,
 		        Size = VK.WHOLE_SIZE,
@@ -739,7 +739,7 @@ public partial class BiomeMapsExporter
 
 	        // The filter passes later in this command buffer read the kernel sizes, so these
 	        // compute writes must be visible to compute reads first.
-	        commandBuffer.PipelineBarrier(VkPipelineStageFlags.COMPUTE_SHADER, VkPipelineStageFlags.COMPUTE_SHADER, bufferMemoryBarriers: [outputKernelBarrier]);
+	        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: [outputKernelBarrier]);
 		}
     }
 
@@ -749,9 +749,9 @@ public partial class BiomeMapsExporter
         _pushConstData.BiomeMapHeight = _biomeMapHeight;
         _pushConstData.KernelSize = 1;
         _pushConstData.RegionCount = _biomeColorMapping.Count;
-        commandBuffer.BindDescriptorSets(VkPipelineBindPoint.COMPUTE, _pipelineLayout, 0, [_descriptorSet]);
-        commandBuffer.BindPipeline(VkPipelineBindPoint.COMPUTE, _maxFilterPipeline);
-        commandBuffer.PushConstants(_pipelineLayout, VkShaderStageFlags.COMPUTE, 0, _pushConstData);
+        commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, _pipelineLayout, 0, [_descriptorSet]);
+        commandBuffer.BindPipeline(VkPipelineBindPoint.Compute, _maxFilterPipeline);
+        commandBuffer.PushConstants(_pipelineLayout, VkShaderStageFlags.Compute, 0, _pushConstData);
 
         var gxb = 8;
         var gyb = 8;
@@ -763,15 +763,15 @@ public partial class BiomeMapsExporter
         // Acquire barrier before downloading results
         VkBufferMemoryBarrier outputKernelBarrier = new VkBufferMemoryBarrier
         {
-	        SrcAccessMask = VkAccessFlags.SHADER_WRITE,
-	        DstAccessMask = VkAccessFlags.HOST_READ,
+	        SrcAccessMask = VkAccessFlags.ShaderWrite,
+	        DstAccessMask = VkAccessFlags.HostRead,
 	        Buffer = _outputIdColorsBuffer.VkBuffer,
 	        Offset = ByteSize.Zero,
 	        Size = VK.WHOLE_SIZE,
         };
 
         // Makes the ID buffer writes visible to host reads once the fence in ReadbackData signals.
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.COMPUTE_SHADER, VkPipelineStageFlags.HOST, bufferMemoryBarriers:[outputKernelBarrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.Host, bufferMemoryBarriers:[outputKernelBarrier]);
     }
 
     private void FilterControlMap(CommandBuffer commandBuffer)
@@ -780,9 +780,9 @@ public partial class BiomeMapsExporter
         _pushConstData.BiomeMapHeight = _biomeMapHeight;
         _pushConstData.KernelSize = 1;
         _pushConstData.RegionCount = _biomeColorMapping.Count;
-        commandBuffer.BindDescriptorSets(VkPipelineBindPoint.COMPUTE, _pipelineLayout, 0, [_descriptorSet]);
-        commandBuffer.BindPipeline(VkPipelineBindPoint.COMPUTE, _boxBlurPipeline);
-        commandBuffer.PushConstants(_pipelineLayout, VkShaderStageFlags.COMPUTE, 0, _pushConstData);
+        commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Compute, _pipelineLayout, 0, [_descriptorSet]);
+        commandBuffer.BindPipeline(VkPipelineBindPoint.Compute, _boxBlurPipeline);
+        commandBuffer.PushConstants(_pipelineLayout, VkShaderStageFlags.Compute, 0, _pushConstData);
 
         var gxb = 8;
         var gyb = 8;
@@ -794,14 +794,14 @@ public partial class BiomeMapsExporter
         // Acquire barrier before downloading results
         VkBufferMemoryBarrier outputKernelBarrier = new VkBufferMemoryBarrier
         {
-	        SrcAccessMask = VkAccessFlags.SHADER_WRITE,
-	        DstAccessMask = VkAccessFlags.HOST_READ,
+	        SrcAccessMask = VkAccessFlags.ShaderWrite,
+	        DstAccessMask = VkAccessFlags.HostRead,
 	        Buffer = _outputControlColorsBuffer.VkBuffer,
 	        Offset = ByteSize.Zero,
 	        Size = VK.WHOLE_SIZE,
         };
 
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.COMPUTE_SHADER, VkPipelineStageFlags.HOST, bufferMemoryBarriers: [outputKernelBarrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.Host, bufferMemoryBarriers: [outputKernelBarrier]);
     }
 
     private (byte4[], byte4[], byte4[]) ReadbackData(CommandBuffer commandBuffer)
@@ -816,7 +816,7 @@ public partial class BiomeMapsExporter
 
         var fence = ((DORDERENDeviceContextEx)_renderer).Device.CreateFence(new VkFenceCreateInfo());
         _renderer.GraphicsAndCompute.Submit([], [], [commandBuffer], [], fence);
-        ((DORDERENDeviceContextEx)_renderer).Device.WaitForFences([fence], true, -1);
+        ((DORDERENDeviceContextEx)_renderer).Device.WaitForFences([fence], true, ulong.MaxValue);
 
         ((DORDERENDeviceContextEx)_renderer).Device.DestroyFence(fence);
 

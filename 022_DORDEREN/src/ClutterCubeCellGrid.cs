@@ -108,26 +108,26 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
 
     private BufferEx[] _planetMatricesUbos = [];
     private BufferEx[] _generateCellDataBuffers = [];
-    private BufferEx? _generateCellsToUnloadBuffer;
+    private BufferEx _generateCellsToUnloadBuffer;
 
-    public BufferEx? CellObjectCountsBuffer = null;
-    public BufferEx? OutCcfPositionsBuffer = null;
-    public BufferEx? ReadbackCcfPositionsBuffer = null;
-    public BufferEx? CcfDirectionsBuffer = null;
-    public BufferEx? HeightAndGradientsBuffer = null;
+    public BufferEx CellObjectCountsBuffer;
+    public BufferEx OutCcfPositionsBuffer;
+    public BufferEx ReadbackCcfPositionsBuffer;
+    public BufferEx CcfDirectionsBuffer;
+    public BufferEx HeightAndGradientsBuffer;
 
-    public BufferEx? OutEgoTransformsBuffer = null;
-    public BufferEx? OutInstanceColorsBuffer = null;
-    public BufferEx? LodFadeDataBuffer = null;
-    public BufferEx? LodParamsBuffer = null;
+    public BufferEx OutEgoTransformsBuffer;
+    public BufferEx OutInstanceColorsBuffer;
+    public BufferEx LodFadeDataBuffer;
+    public BufferEx LodParamsBuffer;
 
-    public BufferEx? ObjectBoundingSpheresBuffer = null;
+    public BufferEx ObjectBoundingSpheresBuffer;
 
-    public BufferEx? EcotypeInfoBuffer = null;
-    public BufferEx? ExclusionsBuffer = null;
-    public BufferEx?[] CellAnchorEgoBuffers = [];
+    public BufferEx EcotypeInfoBuffer;
+    public BufferEx ExclusionsBuffer;
+    public BufferEx[] CellAnchorEgoBuffers = [];
     private MappedMemory[] _cellAnchorEgoMemory = [];
-    public BufferEx? PrimitiveIdsBuffer = null;
+    public BufferEx PrimitiveIdsBuffer;
 
     private MappedMemory?[] _generateUboMemory = [];
     public MappedMemory?[] GenerateCellDataMemory = [];
@@ -406,7 +406,7 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
         };
         generateWrites[13] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.AccelerationStructure,
+            DescriptorType = VkDescriptorType.AccelerationStructureKHR,
             DescriptorCount = 1,
             DstSet = GenerateDescriptorSets[frameIndex],
             DstBinding = 13,
@@ -819,7 +819,7 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
         in float4x4 ccfToEgoMatrix, in float4x4 cce2CcfMatrix,
         int frameIndex)
     {
-        ref var planetMatrices = ref _generateUboMemory[frameIndex]!.As<PlanetMatricesUbo>();
+        ref var planetMatrices = ref _generateUboMemory[frameIndex]!.Value.As<PlanetMatricesUbo>();
 
         // Write to UBO
         planetMatrices.MeshRotationCcf = float4x4.Pack(localMeshRotationCcf);
@@ -861,7 +861,7 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
         var buffers = new BufferEx[renderer.MaxFramesInFlight];
         for (var i = 0; i < renderer.MaxFramesInFlight; i++)
         {
-            buffers[i] = renderer.Device.Allocator.CreateBuffer(createInfo);
+            buffers[i] = renderer.Allocator.CreateBuffer(createInfo);
 #if DEBUG
             buffers[i].SetName(name);
 #endif
@@ -880,21 +880,21 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
     {
         ByteSize total = ByteSize.Zero;
         foreach (var buffer in _planetMatricesUbos)
-            if (buffer is not null) total += buffer.BufferSize;
+            if (buffer.IsNotNull()) total += buffer.BufferSize;
         foreach (var buffer in _generateCellDataBuffers)
-            if (buffer is not null) total += buffer.BufferSize;
-        if (_generateCellsToUnloadBuffer is not null) total += _generateCellsToUnloadBuffer.BufferSize;
-        if (CellObjectCountsBuffer is not null) total += CellObjectCountsBuffer.BufferSize;
-        if (OutCcfPositionsBuffer is not null) total += OutCcfPositionsBuffer.BufferSize;
-        if (CcfDirectionsBuffer is not null) total += CcfDirectionsBuffer.BufferSize;
-        if (HeightAndGradientsBuffer is not null) total += HeightAndGradientsBuffer.BufferSize;
-        if (OutEgoTransformsBuffer is not null) total += OutEgoTransformsBuffer.BufferSize;
-        if (OutInstanceColorsBuffer is not null) total += OutInstanceColorsBuffer.BufferSize;
-        if (LodParamsBuffer is not null) total += LodParamsBuffer.BufferSize;
-        if (ObjectBoundingSpheresBuffer is not null) total += ObjectBoundingSpheresBuffer.BufferSize;
-        if (EcotypeInfoBuffer is not null) total += EcotypeInfoBuffer.BufferSize;
-        if (LodFadeDataBuffer is not null) total += LodFadeDataBuffer.BufferSize;
-        if (ExclusionsBuffer is not null) total += ExclusionsBuffer.BufferSize;
+            if (buffer.IsNotNull()) total += buffer.BufferSize;
+        if (_generateCellsToUnloadBuffer.IsNotNull()) total += _generateCellsToUnloadBuffer.BufferSize;
+        if (CellObjectCountsBuffer.IsNotNull()) total += CellObjectCountsBuffer.BufferSize;
+        if (OutCcfPositionsBuffer.IsNotNull()) total += OutCcfPositionsBuffer.BufferSize;
+        if (CcfDirectionsBuffer.IsNotNull()) total += CcfDirectionsBuffer.BufferSize;
+        if (HeightAndGradientsBuffer.IsNotNull()) total += HeightAndGradientsBuffer.BufferSize;
+        if (OutEgoTransformsBuffer.IsNotNull()) total += OutEgoTransformsBuffer.BufferSize;
+        if (OutInstanceColorsBuffer.IsNotNull()) total += OutInstanceColorsBuffer.BufferSize;
+        if (LodParamsBuffer.IsNotNull()) total += LodParamsBuffer.BufferSize;
+        if (ObjectBoundingSpheresBuffer.IsNotNull()) total += ObjectBoundingSpheresBuffer.BufferSize;
+        if (EcotypeInfoBuffer.IsNotNull()) total += EcotypeInfoBuffer.BufferSize;
+        if (LodFadeDataBuffer.IsNotNull()) total += LodFadeDataBuffer.BufferSize;
+        if (ExclusionsBuffer.IsNotNull()) total += ExclusionsBuffer.BufferSize;
         return total;
     }
 
@@ -902,9 +902,9 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
     {
         if (!RenderDataInitialized) return;
 
-        foreach (var generateUboMemory in _generateUboMemory) generateUboMemory!.Unmap();
-        foreach (var generateCellsMemory in GenerateCellDataMemory) generateCellsMemory!.Unmap();
-        GenerateCellsToUnloadMemory!.Unmap();
+        foreach (var generateUboMemory in _generateUboMemory) generateUboMemory!.Value.Unmap();
+        foreach (var generateCellsMemory in GenerateCellDataMemory) generateCellsMemory!.Value.Unmap();
+        GenerateCellsToUnloadMemory!.Value.Unmap();
         OutCcfPositionsBuffer!.Dispose();
         CcfDirectionsBuffer!.Dispose();
         HeightAndGradientsBuffer!.Dispose();

@@ -671,7 +671,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // Without an attachment, the count is 0 and the attachments pointer is null. Otherwise
         // there is one attachment whose write mask is None, which gives alpha-to-coverage a target
         // while writing no colour.
-        depthPipeline.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1u : 0u;
+        depthPipeline.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1 : 0;
         depthPipeline.CreationSettings.ColorBlendState.Value.LogicOpEnable = false;
         depthPipeline.CreationSettings.ColorBlendState.Value.LogicOp = VkLogicOp.Copy;
         depthPipeline.CreationSettings.ColorBlendState.Value.BlendConstants = new float4(0, 0, 0, 0);
@@ -708,7 +708,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // This makes the transfer write visible to compute-shader reads that follow in the same
         // command buffer.
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(ecotypeInfoBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -732,7 +732,7 @@ public class ClutterEcotypeRenderData : IDisposable
         });
 
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(lodParamsBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -756,7 +756,7 @@ public class ClutterEcotypeRenderData : IDisposable
         });
 
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(boundingSpheresBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -778,7 +778,7 @@ public class ClutterEcotypeRenderData : IDisposable
         });
 
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(MaterialIdsBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -834,7 +834,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         VkBufferMemoryBarrier objectDataBarrier = Utils.CreateBarrier(_primitiveDataBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
         VkBufferMemoryBarrier indirectionBarrier = Utils.CreateBarrier(_primitiveIndirectionBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: [objectDataBarrier, indirectionBarrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: [objectDataBarrier, indirectionBarrier]);
 
         objectMappedMemory.Unmap();
         indirectionMappedMemory.Unmap();
@@ -1122,7 +1122,7 @@ public class ClutterEcotypeRenderData : IDisposable
             SimpleGraphicsPipeline shadowDepthRenderer = _opaqueShadowDepthRenderers[pipelineId];
 
             depthPrePassRenderer.CreationSettings.AlphaToCoverageEnable = hasAlphaToCoverage;
-            depthPrePassRenderer.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1u : 0u;
+            depthPrePassRenderer.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1 : 0;
             depthPrePassRenderer.CreationSettings.ColorBlendState.Value.Attachments = hasColorAttachment ? _depthBlendState : null;
 
             shadowDepthRenderer.CreationSettings.AlphaToCoverageEnable = false;

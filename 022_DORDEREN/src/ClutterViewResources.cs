@@ -13,7 +13,6 @@ using DORDEREN.Rendering;
 using System.Buffers;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Ellatix.VulkanApi.Extensions;
 using UniformArray = DORDEREN.Rendering.Buffers.UniformArray;
 using Utils = DORDEREN.Rendering.Utils;
 
@@ -106,63 +105,63 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         SelectionBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter Selection Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT,   // shader stores only
+            BufferUsage = VkBufferUsageFlags.StorageBuffer,   // shader stores only
             BufferSize = ByteSize.Of<InstanceCullData>(_instanceCapacity),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
         
         LodCountsBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter LOD Counts Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_TRANSFER_DST_BIT |
-                          VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT,
+            BufferUsage = VkBufferUsageFlags.TransferDst |
+                          VkBufferUsageFlags.StorageBuffer,
             BufferSize = ByteSize.Of<uint>(counterCount),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
 
         LodOffsetsBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter LOD Offsets Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT,   // shader stores only
+            BufferUsage = VkBufferUsageFlags.StorageBuffer,   // shader stores only
             BufferSize = ByteSize.Of<uint>(counterCount),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
         
         LodCountersBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter LOD Counters Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_TRANSFER_DST_BIT |
-                          VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT,
+            BufferUsage = VkBufferUsageFlags.TransferDst |
+                          VkBufferUsageFlags.StorageBuffer,
             BufferSize = ByteSize.Of<uint>(counterCount),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
         
         ReorderedTransformsIndicesBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter Reordered Transform Indices Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_VERTEX_BUFFER_BIT |
-                          VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT,
+            BufferUsage = VkBufferUsageFlags.VertexBuffer |
+                          VkBufferUsageFlags.StorageBuffer,
             BufferSize = ByteSize.Of<uint>(reorderedCapacity),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
         
         ReorderedLodFadeProgressBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter Reordered LOD Fade Progress Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_VERTEX_BUFFER_BIT |
-                          VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT,
+            BufferUsage = VkBufferUsageFlags.VertexBuffer |
+                          VkBufferUsageFlags.StorageBuffer,
             BufferSize = ByteSize.Of<float>(reorderedCapacity),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
         
         IndirectDrawBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = "Clutter Indirect Draw Buffer",
-            BufferUsage = VkBufferUsageFlags.VK_BUFFER_USAGE_INDIRECT_BUFFER_BIT |
-                          VkBufferUsageFlags.VK_BUFFER_USAGE_STORAGE_BUFFER_BIT |
-                          VkBufferUsageFlags.VK_BUFFER_USAGE_TRANSFER_DST_BIT,
+            BufferUsage = VkBufferUsageFlags.IndirectBuffer |
+                          VkBufferUsageFlags.StorageBuffer |
+                          VkBufferUsageFlags.TransferDst,
             BufferSize = ByteSize.Of<VkDrawIndexedIndirectCommand>(indirectCommandCapacity),
-            AllocRequiredProperties = VkMemoryPropertyFlags.VK_MEMORY_PROPERTY_DEVICE_LOCAL_BIT
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
         });
     }
 
@@ -191,13 +190,13 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         // This makes the transfer write visible to indirect-command reads before any indirect draw
         // that reads this buffer.
         commandBuffer.PipelineBarrier(
-            srcStageMask: VkPipelineStageFlags.VK_PIPELINE_STAGE_TRANSFER_BIT,
-            dstStageMask: VkPipelineStageFlags.VK_PIPELINE_STAGE_DRAW_INDIRECT_BIT,
+            srcStageMask: VkPipelineStageFlags.Transfer,
+            dstStageMask: VkPipelineStageFlags.DrawIndirect,
             imageMemoryBarriers: [],
             bufferMemoryBarriers: [Rendering.Utils.CreateBarrier(
                 IndirectDrawBuffer.VkBuffer,
-                VkAccessFlags.VK_ACCESS_TRANSFER_WRITE_BIT,
-                VkAccessFlags.VK_ACCESS_INDIRECT_COMMAND_READ_BIT)]);
+                VkAccessFlags.TransferWrite,
+                VkAccessFlags.IndirectCommandRead)]);
         // The copy runs only when the command buffer executes, so unmapping after recording still
         // copies the data written above.
         mapped.Unmap();
@@ -216,8 +215,8 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         {
             MaxSets = maxFramesInFlight,
             PoolSizes = [
-                new VkDescriptorPoolSize { Type = VkDescriptorType.VK_DESCRIPTOR_TYPE_UNIFORM_BUFFER, DescriptorCount = 2 * maxFramesInFlight },
-                new VkDescriptorPoolSize { Type = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER, DescriptorCount = 9 * maxFramesInFlight },
+                new VkDescriptorPoolSize { Type = VkDescriptorType.UniformBuffer, DescriptorCount = 2 * maxFramesInFlight },
+                new VkDescriptorPoolSize { Type = VkDescriptorType.StorageBuffer, DescriptorCount = 9 * maxFramesInFlight },
             ]
         });
         
@@ -327,7 +326,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         Span<VkWriteDescriptorSet> descriptorWrites = stackalloc VkWriteDescriptorSet[11];
         descriptorWrites[0] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 0,
@@ -335,7 +334,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[1] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_UNIFORM_BUFFER,
+            DescriptorType = VkDescriptorType.UniformBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 1,
@@ -343,7 +342,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[2] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_UNIFORM_BUFFER,
+            DescriptorType = VkDescriptorType.UniformBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 2,
@@ -351,7 +350,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[3] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 3,
@@ -359,7 +358,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[4] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 4,
@@ -367,7 +366,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[5] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 5,
@@ -375,7 +374,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[6] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 6,
@@ -383,7 +382,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[7] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 7,
@@ -391,7 +390,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[8] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 8,
@@ -399,7 +398,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[9] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 9,
@@ -407,7 +406,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         };
         descriptorWrites[10] = new VkWriteDescriptorSet
         {
-            DescriptorType = VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER,
+            DescriptorType = VkDescriptorType.StorageBuffer,
             DescriptorCount = 1,
             DstSet = descriptorSet,
             DstBinding = 10,
@@ -434,11 +433,11 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
             _prefixSumPipeline.CompileOptions.Value.AddMacroDefinition("SHADOW_VIEW"u8, ReadOnlySpan<byte>.Empty);
         Utils.SetShaderFromMod(_prefixSumPipeline, device, "PrefixSumComp");
         // Set indices must match the binding numbers in the named shader.
-        _prefixSumPipeline.SetBuffer<ClutterCubeCellGrid.EcotypeData>(0, grid.EcotypeInfoBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_UNIFORM_BUFFER);
-        _prefixSumPipeline.SetBuffer<byte>(1, LodCountsBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _prefixSumPipeline.SetBuffer<byte>(2, LodOffsetsBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
+        _prefixSumPipeline.SetBuffer<ClutterCubeCellGrid.EcotypeData>(0, grid.EcotypeInfoBuffer, ByteSize.Zero, VkDescriptorType.UniformBuffer);
+        _prefixSumPipeline.SetBuffer<byte>(1, LodCountsBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _prefixSumPipeline.SetBuffer<byte>(2, LodOffsetsBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
         // All three pipelines share the ClutterViewPushConstant layout at offset zero.
-        _prefixSumPipeline.SetPushConstant<ClutterViewPushConstant>(VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT, ByteSize.Zero);
+        _prefixSumPipeline.SetPushConstant<ClutterViewPushConstant>(VkShaderStageFlags.Compute, ByteSize.Zero);
         _prefixSumPipeline.CreateLayoutsAndSets(globalPool);
         _prefixSumPipeline.RecreatePipeline(_renderer.RenderContext);
 
@@ -450,13 +449,13 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         Utils.SetShaderFromMod(_reorderPipeline, device, "ReorderInstancesComp");
         // The reorder pass reads SelectionBuffer and LodOffsetsBuffer, and writes through
         // LodCountersBuffer into the reordered buffers.
-        _reorderPipeline.SetBuffer<ClutterCubeCellGrid.EcotypeData>(0, grid.EcotypeInfoBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_UNIFORM_BUFFER);
-        _reorderPipeline.SetBuffer<byte>(1, SelectionBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _reorderPipeline.SetBuffer<byte>(2, LodOffsetsBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _reorderPipeline.SetBuffer<byte>(3, LodCountersBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _reorderPipeline.SetBuffer<byte>(4, ReorderedTransformsIndicesBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _reorderPipeline.SetBuffer<byte>(5, ReorderedLodFadeProgressBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _reorderPipeline.SetPushConstant<ClutterViewPushConstant>(VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT, ByteSize.Zero);
+        _reorderPipeline.SetBuffer<ClutterCubeCellGrid.EcotypeData>(0, grid.EcotypeInfoBuffer, ByteSize.Zero, VkDescriptorType.UniformBuffer);
+        _reorderPipeline.SetBuffer<byte>(1, SelectionBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _reorderPipeline.SetBuffer<byte>(2, LodOffsetsBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _reorderPipeline.SetBuffer<byte>(3, LodCountersBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _reorderPipeline.SetBuffer<byte>(4, ReorderedTransformsIndicesBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _reorderPipeline.SetBuffer<byte>(5, ReorderedLodFadeProgressBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _reorderPipeline.SetPushConstant<ClutterViewPushConstant>(VkShaderStageFlags.Compute, ByteSize.Zero);
         _reorderPipeline.CreateLayoutsAndSets(globalPool);
         _reorderPipeline.RecreatePipeline(_renderer.RenderContext);
 
@@ -466,15 +465,15 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         if (this.ViewType == ClutterViewType.SunShadow)
             _indirectDrawCommandsPipeline.CompileOptions.Value.AddMacroDefinition("SHADOW_VIEW"u8, ReadOnlySpan<byte>.Empty);
         Utils.SetShaderFromMod(_indirectDrawCommandsPipeline, device, "BuildIndirectDrawCommandsComp");
-        _indirectDrawCommandsPipeline.SetBuffer<ClutterCubeCellGrid.EcotypeData>(0, grid.EcotypeInfoBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_UNIFORM_BUFFER);
-        _indirectDrawCommandsPipeline.SetBuffer<byte>(1, LodCountsBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _indirectDrawCommandsPipeline.SetBuffer<byte>(2, LodOffsetsBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _indirectDrawCommandsPipeline.SetBuffer<byte>(3, primitiveDataBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _indirectDrawCommandsPipeline.SetBuffer<byte>(4, primitiveIndirectionBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
+        _indirectDrawCommandsPipeline.SetBuffer<ClutterCubeCellGrid.EcotypeData>(0, grid.EcotypeInfoBuffer, ByteSize.Zero, VkDescriptorType.UniformBuffer);
+        _indirectDrawCommandsPipeline.SetBuffer<byte>(1, LodCountsBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _indirectDrawCommandsPipeline.SetBuffer<byte>(2, LodOffsetsBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _indirectDrawCommandsPipeline.SetBuffer<byte>(3, primitiveDataBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _indirectDrawCommandsPipeline.SetBuffer<byte>(4, primitiveIndirectionBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
         // The compute pass writes into IndirectDrawBuffer after BuildIndirectDrawBuffer has seeded
         // it with the replicated command block.
-        _indirectDrawCommandsPipeline.SetBuffer<byte>(5, IndirectDrawBuffer, ByteSize.Zero, VkDescriptorType.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER);
-        _indirectDrawCommandsPipeline.SetPushConstant<ClutterViewPushConstant>(VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT, ByteSize.Zero);
+        _indirectDrawCommandsPipeline.SetBuffer<byte>(5, IndirectDrawBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
+        _indirectDrawCommandsPipeline.SetPushConstant<ClutterViewPushConstant>(VkShaderStageFlags.Compute, ByteSize.Zero);
         _indirectDrawCommandsPipeline.CreateLayoutsAndSets(globalPool);
         _indirectDrawCommandsPipeline.RecreatePipeline(_renderer.RenderContext);
     }
@@ -486,7 +485,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
     public void PushPrefixSumConstant(CommandBuffer commandBuffer, int cascadeId)
     {
         commandBuffer.PushConstants(_prefixSumPipeline.PipelineLayout,
-            VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT,
+            VkShaderStageFlags.Compute,
             ByteSize.Zero,
             new ClutterViewPushConstant
             {
@@ -503,7 +502,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
     public void PushReorderConstant(CommandBuffer commandBuffer, int cascadeId)
     {
         commandBuffer.PushConstants(_reorderPipeline.PipelineLayout,
-            VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT,
+            VkShaderStageFlags.Compute,
             ByteSize.Zero,
             new ClutterViewPushConstant
             {
@@ -516,7 +515,7 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
     public void PushIndirectDrawConstant(CommandBuffer commandBuffer, int cascadeId)
     {
         commandBuffer.PushConstants(_indirectDrawCommandsPipeline.PipelineLayout,
-            VkShaderStageFlags.VK_SHADER_STAGE_COMPUTE_BIT,
+            VkShaderStageFlags.Compute,
             ByteSize.Zero,
             new ClutterViewPushConstant
             {

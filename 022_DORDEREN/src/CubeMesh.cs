@@ -341,7 +341,7 @@ public class CubeMesh : SerializedId
             if (accelerationStructureType == AccelerationStructureType.AccelerationStructure)
             {
                 // Supplement mesh usage for acceleration structures and use different allocator.
-                extraMeshUsage |= (VkBufferUsageFlags.AccelerationStructureBuildInputReadOnly | VkBufferUsageFlags.ShaderDeviceAddress);
+                extraMeshUsage |= (VkBufferUsageFlags.AccelerationStructureBuildInputReadOnlyKHR | VkBufferUsageFlags.ShaderDeviceAddress);
                 meshAllocator = accelerationStructureAllocator;
             }
 

@@ -87,7 +87,7 @@ public class DeviceMeshInterleaved
         public static void Rebuild()
         {
             var renderer = Program.GetRenderer();
-            var neededUsage = VkBufferUsageFlags.AccelerationStructureBuildInputReadOnly |
+            var neededUsage = VkBufferUsageFlags.AccelerationStructureBuildInputReadOnlyKHR |
                               VkBufferUsageFlags.ShaderDeviceAddress |
                               VkBufferUsageFlags.StorageBuffer;
 

@@ -6,7 +6,6 @@ using RenderCore;
 using DORDEREN.Rendering;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Abstractions.Commands;
 using Ellatix.ShaderCApi;
 
 namespace DORDEREN;
@@ -62,7 +61,7 @@ public class ExhaustBlurMipGenerator : IDisposable
             _colorCopyPerMipViews[mip] = _renderer.Device.CreateImageView(new()
             {
                 Image = colorCopyTarget.ColorImage.Image,
-                ViewType = VkImageViewType.Type2d,
+                ViewType = VkImageViewType.Image2D,
                 Format = VolumetricExhaustRenderer.ColorFormat,
                 SubresourceRange = new VkImageSubresourceRange()
                 {
@@ -76,7 +75,7 @@ public class ExhaustBlurMipGenerator : IDisposable
 
         // The extent is halved and truncated: 1920x1081 gives temp mips of 960x540, 480x270 and
         // 240x135.
-        _tempTarget = new RenderTarget(_renderer, "Exhaust Blur Mip Temp", new VkExtent2D() { Width = (uint)width / 2, Height = (uint)height / 2 }, VolumetricExhaustRenderer.ColorFormat, mipMapCount: BlurPassCount);
+        _tempTarget = new RenderTarget(_renderer, "Exhaust Blur Mip Temp", new VkExtent2D() { Width = width / 2, Height = height / 2 }, VolumetricExhaustRenderer.ColorFormat, mipMapCount: BlurPassCount);
         // Waits until the image is in the storage read/write state, since every descriptor below
         // expects General layout.
         Utils.PrimeRenderImageAndWait(_renderer, _tempTarget.ColorImage, ImageBarrierInfo.Presets.StorageReadWriteC);
@@ -86,7 +85,7 @@ public class ExhaustBlurMipGenerator : IDisposable
             _tempPerMipViews[blurPass] = _renderer.Device.CreateImageView(new()
             {
                 Image = _tempTarget.ColorImage.Image,
-                ViewType = VkImageViewType.Type2d,
+                ViewType = VkImageViewType.Image2D,
                 Format = VolumetricExhaustRenderer.ColorFormat,
                 SubresourceRange = new VkImageSubresourceRange()
                 {

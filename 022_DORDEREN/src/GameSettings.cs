@@ -1542,7 +1542,7 @@ public partial class GameSettings
     /// <summary>
     /// Only sample counts above one count as multisampling; Disabled and Cmaa2 both map to one.
     /// </summary>
-    static bool IsMultisampleMethod(AntiAliasing method) => ToSampleCount(method) != VkSampleCountFlags._1;
+    static bool IsMultisampleMethod(AntiAliasing method) => ToSampleCount(method) != VkSampleCountFlags.Count1;
 
     /// <summary>
     /// On devices without multisampling support, a stored multisample method is swapped for CMAA2
@@ -1807,10 +1807,10 @@ public partial class GameSettings
 
     static VkSampleCountFlags ToSampleCount(AntiAliasing method) => method switch
     {
-        AntiAliasing.MultisampleX2 => VkSampleCountFlags._2,
-        AntiAliasing.MultisampleX4 => VkSampleCountFlags._4,
-        AntiAliasing.MultisampleX8 => VkSampleCountFlags._8,
-        _ => VkSampleCountFlags._1,
+        AntiAliasing.MultisampleX2 => VkSampleCountFlags.Count2,
+        AntiAliasing.MultisampleX4 => VkSampleCountFlags.Count4,
+        AntiAliasing.MultisampleX8 => VkSampleCountFlags.Count8,
+        _ => VkSampleCountFlags.Count1,
     };
 
     /// <summary>

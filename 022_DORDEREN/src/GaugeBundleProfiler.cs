@@ -135,7 +135,7 @@ public class GaugeBundleProfiler : IDisposable
         var result = _renderer.Device.GetQueryPoolResults(
             _pool, firstSlot, slotCount, bytes,
             stride: 8UL,
-            flags: VkQueryResultFlags.Query64Bit);
+            flags: VkQueryResultFlags.Bit64);
 
         // On any other result, such as NotReady, this sample is dropped. The caller resets the
         // slab right afterwards anyway.

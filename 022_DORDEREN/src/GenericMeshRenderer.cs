@@ -364,11 +364,11 @@ public static class GenericMeshRenderer
             Stages = shaderStageSpan.AsPointer(),
             DynamicState = renderer.DynamicStateInfo,
             ViewportState = renderer.ViewportState,
-            VertexInputState = new VertexInput(bindingCount: 1, attributeCount: 3)
+            VertexInputState = new VertexInput(bindingCapacity: 1, attributeCapacity: 3)
                 .AddBinding(
                     binding: 0,
                     stride: ByteSize.Of<float3>(2) + ByteSize.Of<float2>(),
-                    inputRate: VkVertexInputRate.Vertex)
+                    vertexInputRate: VkVertexInputRate.Vertex)
                 .AddAttribute(
                     location: 0,
                     binding: 0,
@@ -442,11 +442,11 @@ public static class GenericMeshRenderer
             Stages = shaderStageSpan.AsPointer(),
             DynamicState = renderer.DynamicStateInfo,
             ViewportState = renderer.ViewportState,
-            VertexInputState = new VertexInput(bindingCount: 1, attributeCount: 3)
+            VertexInputState = new VertexInput(bindingCapacity: 1, attributeCapacity: 3)
                 .AddBinding(
                     binding: 0,
                     stride: ByteSize.Of<float3>(2) + ByteSize.Of<float2>(),
-                    inputRate: VkVertexInputRate.Vertex)
+                    vertexInputRate: VkVertexInputRate.Vertex)
                 .AddAttribute(
                     location: 0,
                     binding: 0,

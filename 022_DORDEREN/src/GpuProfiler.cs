@@ -100,7 +100,7 @@ public sealed class GpuProfiler : IProfilerSource, IDisposable
 
         // Frame start timestamp at the top of the pipe.
         _current.Pool.Reset(commandBuffer);
-        _current.Pool.Write(commandBuffer, VkPipelineStageFlags.TopOfPipeBit);
+        _current.Pool.Write(commandBuffer, VkPipelineStageFlags.TopOfPipe);
 
         _depthStack.Clear();
         _depthStack.Push(0);
@@ -129,7 +129,7 @@ public sealed class GpuProfiler : IProfilerSource, IDisposable
             return;
         }
 
-        var beginQ = slot.Pool.Write(commandBuffer, VkPipelineStageFlags.TopOfPipeBit);
+        var beginQ = slot.Pool.Write(commandBuffer, VkPipelineStageFlags.TopOfPipe);
         // A negative index means no query was written, so the zone is dropped just like one over
         // the limits.
         if (beginQ < 0)
@@ -169,7 +169,7 @@ public sealed class GpuProfiler : IProfilerSource, IDisposable
         if (popped == DROPPED)
             return;
 
-        _current.Records[popped - 1].EndQuery = _current.Pool.Write(commandBuffer, VkPipelineStageFlags.BottomOfPipeBit);
+        _current.Records[popped - 1].EndQuery = _current.Pool.Write(commandBuffer, VkPipelineStageFlags.BottomOfPipe);
     }
 
     public void EndFrame(CommandBuffer commandBuffer)
@@ -193,7 +193,7 @@ public sealed class GpuProfiler : IProfilerSource, IDisposable
         }
         // The frame end is written even when zones are still open; those zones keep EndQuery at
         // -1.
-        _current.EndQuery = _current.Pool.Write(commandBuffer, VkPipelineStageFlags.BottomOfPipeBit);
+        _current.EndQuery = _current.Pool.Write(commandBuffer, VkPipelineStageFlags.BottomOfPipe);
         _pending.Enqueue(_head);
         _current = null;
         _frameStarted = false;

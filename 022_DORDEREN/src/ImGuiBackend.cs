@@ -18,7 +18,7 @@ public static class ImGuiBackend
     /// <summary>
     /// Must match the sample count of MainRenderPass's attachments, which this backend draws into.
     /// </summary>
-    const VkSampleCountFlags SAMPLE_COUNT = VkSampleCountFlags.VK_SAMPLE_COUNT_1_BIT;
+    const VkSampleCountFlags SAMPLE_COUNT = VkSampleCountFlags.Count1;
 
     const int DESCRIPTOR_POOL_SIZE = 1000;
 

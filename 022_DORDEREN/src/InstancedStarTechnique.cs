@@ -25,7 +25,7 @@ public class InstancedStarTechnique : InstancedRenderTechnique<SpriteInstance>
     /// Binding 0 advances per instance, so each star reads one SpriteInstance and all vertices of a
     /// star share it.
     /// </summary>
-    protected override VertexInput MakeVertexInput() => new VertexInput(instanceCount: 1, 5)
+    protected override VertexInput MakeVertexInput() => new VertexInput(bindingCapacity: 1, 5)
         .AddBindingWithAttributes<SpriteInstance>(0, 0, VkVertexInputRate.Instance);
 
     public override void Render(CommandBuffer inCommandBuffer, Viewport viewport, int inFrameIndex)

@@ -73,7 +73,7 @@ public class KawaseBloomRenderer : IDisposable
 
     public void CreateRenderingTarget(int2 resolution, int index)
     {
-        _renderingTargets[index] = RenderImage.CreateColorStorage(_renderer, $"Kawase Blur RenderTarget - pass number {index}", new VkExtent2D(resolution.X, resolution.Y), VkFormat.R16G16B16A16SFloat, 1);
+        _renderingTargets[index] = RenderImage.CreateColorStorage(_renderer, $"Kawase Blur RenderTarget - pass number {index}", new VkExtent2D(resolution.X, resolution.Y), VkFormat.R16G16B16A16Sfloat, 1);
 	}
 
 	public void Init()

@@ -4,7 +4,6 @@ using CommunityToolkit.HighPerformance;
 using RenderCore.Systems;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Extensions;
 using Core;
 using RenderCore;
 using Ellatix.Core.Memory;

@@ -8,7 +8,6 @@ using DORDEREN.Rendering.Raytracing;
 using RenderCore.Pipelines;
 using RenderCore.Systems;
 using Ellatix.VulkanApi;
-using Ellatix.VulkanApi.Extensions;
 
 namespace DORDEREN;
 

@@ -24,7 +24,7 @@ public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
     protected override VertexInput MakeVertexInput() => null;
     protected override void OnRebuildFrameResources() => BuildPipeline();
 
-    public void RenderMilkyWay(VulkanApi.CommandBuffer inCommandBuffer, Viewport viewport, int inFrameIndex)
+    public void RenderMilkyWay(CommandBuffer inCommandBuffer, Viewport viewport, int inFrameIndex)
     {
         using var _ = inCommandBuffer.TagRegion(Profiler.GpuTag.MilkyWay);
         {

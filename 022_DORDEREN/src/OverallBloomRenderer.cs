@@ -161,7 +161,7 @@ public class OverallBloomRenderer: IDisposable
     /// Order is threshold before global and Gaussian before Kawase. A barrier on the color image
     /// follows each pass, so the next pass reads the previous one's result.
     /// </summary>
-    public void Render(VulkanApi.CommandBuffer commandBuffer, Viewport viewport, int frameIndex)
+    public void Render(CommandBuffer commandBuffer, Viewport viewport, int frameIndex)
     {    
         using var _ = commandBuffer.TagRegion(Profiler.GpuTag.OverallBloom);
         {

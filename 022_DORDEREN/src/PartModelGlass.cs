@@ -293,7 +293,7 @@ namespace DORDEREN
                             DstSet = PerInstanceDescriptorSets[i],
                             BufferInfo = &descriptorBufferInfo
                         };
-                        renderer.Device.UpdateDescriptorSets(writeSet);
+                        renderer.Device.UpdateDescriptorSets([writeSet]);
                     }
 
                     PerDrawLastFrameUpdated = new ulong[renderer.MaxFramesInFlight];
@@ -365,7 +365,7 @@ namespace DORDEREN
                             DstSet = PerInstanceDescriptorSets[frameIndex],
                             BufferInfo = &descriptorBufferInfo
                         };
-                        Program.GetRenderer().Device.UpdateDescriptorSets(writeSet);
+                        Program.GetRenderer().Device.UpdateDescriptorSets([writeSet]);
                         PerInstanceLastFrameUpdated[frameIndex] = Program.GetRenderer().FrameCount;
                     }
 
@@ -382,7 +382,7 @@ namespace DORDEREN
                             DstSet = PerDrawDescriptorSets[frameIndex],
                             BufferInfo = &descriptorBufferInfo
                         };
-                        Program.GetRenderer().Device.UpdateDescriptorSets(writeSet);
+                        Program.GetRenderer().Device.UpdateDescriptorSets([writeSet]);
                         PerDrawLastFrameUpdated[frameIndex] = Program.GetRenderer().FrameCount;
                     }
                 }

@@ -129,7 +129,7 @@ namespace DORDEREN
                     Binding = 0,
                     DescriptorType = VkDescriptorType.StorageBuffer,
                     DescriptorCount = 1,
-                    StageFlags = VkShaderStageFlags.VertexBit
+                    StageFlags = VkShaderStageFlags.Vertex
                 };
                 // Per-instance data is a single storage buffer that only the vertex stage reads.
                 storageLayoutCreateInfo.Bindings = [storageBuffer];
@@ -147,14 +147,14 @@ namespace DORDEREN
                         Binding = 0,
                         DescriptorType = VkDescriptorType.StorageBuffer,
                         DescriptorCount = 1,
-                        StageFlags = VkShaderStageFlags.FragmentBit
+                        StageFlags = VkShaderStageFlags.Fragment
                     },
                     new VkDescriptorSetLayoutBinding
                     {
                         Binding = 1,
                         DescriptorType = VkDescriptorType.Sampler,
                         DescriptorCount = 1,
-                        StageFlags = VkShaderStageFlags.FragmentBit
+                        StageFlags = VkShaderStageFlags.Fragment
                     }
                 };
                 storageLayoutCreateInfo.Bindings = descriptorSetBindings;
@@ -165,7 +165,7 @@ namespace DORDEREN
                 // same stage flags at offset zero, so the pushed data must stay within this range.
                 VkPushConstantRange pcRange = new VkPushConstantRange
                 {
-                    StageFlags = VkShaderStageFlags.FragmentBit,
+                    StageFlags = VkShaderStageFlags.Fragment,
                     Offset = (ByteSize32)ByteSize.Zero,
                     Size = (ByteSize32)ByteSize.Of<PBRPushConstants.Data>()
                 };
@@ -483,7 +483,7 @@ namespace DORDEREN
                     isVab,
                     false
                     );
-                inCommandBuffer.PushConstants(PipelineLayout, VkShaderStageFlags.FragmentBit, ByteSize.Zero, pcData);
+                inCommandBuffer.PushConstants(PipelineLayout, VkShaderStageFlags.Fragment, ByteSize.Zero, pcData);
 
                 PartModel.Shared.WriteCommandsColor(inCommandBuffer, viewport, frameIndex);
 
@@ -527,7 +527,7 @@ namespace DORDEREN
                     Binding = 0,
                     DescriptorType = VkDescriptorType.StorageBuffer,
                     DescriptorCount = 1,
-                    StageFlags = VkShaderStageFlags.VertexBit
+                    StageFlags = VkShaderStageFlags.Vertex
                 };
                 storageLayoutCreateInfo.Bindings = [storageBuffer];
 
@@ -535,7 +535,7 @@ namespace DORDEREN
 
                 VkPushConstantRange pcRange = new VkPushConstantRange
                 {
-                    StageFlags = VkShaderStageFlags.VertexBit,
+                    StageFlags = VkShaderStageFlags.Vertex,
                     Offset = (ByteSize32)ByteSize.Zero,
                     Size = (ByteSize32)ByteSize.Of<int>()
                 };
@@ -682,7 +682,7 @@ namespace DORDEREN
                     [CsmSystem.DescriptorSet], [(ByteSize32)CsmSystem.DescriptorDynamicOffset.Value]);
                 // The cascade index is pushed as a 4-byte vertex-stage value, matching the
                 // int-sized range in CsmPipelineLayout.
-                inCmdBuffer.PushConstants(CsmPipelineLayout, VkShaderStageFlags.VertexBit, ByteSize.Zero, inCascade);
+                inCmdBuffer.PushConstants(CsmPipelineLayout, VkShaderStageFlags.Vertex, ByteSize.Zero, inCascade);
 
                 PartModel.Shared.WriteCommandsDepth(inCmdBuffer, CsmPipelineLayout, viewport, inFrameIndex);
                 PartModelDynamic.Shared.WriteCommandsDepth(inCmdBuffer, CsmPipelineLayout, viewport, inFrameIndex);

@@ -77,7 +77,7 @@ public static class PartSelectedRenderer
             ImageUsage = VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled | VkImageUsageFlags.Storage,
             ImageFormat = VkFormat.R8Unorm,
             ImageMipLevels = 1,
-            ImageSamples = VkSampleCountFlags.Count1_Bit,
+            ImageSamples = VkSampleCountFlags.Count1,
             ImageSharingMode = VkSharingMode.Exclusive,
             ImageTiling = VkImageTiling.Optimal,
         };
@@ -102,7 +102,7 @@ public static class PartSelectedRenderer
             VkCommandPoolCreateInfo poolInfo = new VkCommandPoolCreateInfo()
             {
                 Flags = VkCommandPoolCreateFlags.None,
-                QueueFamilyIndex = renderer.Graphics.Index,
+                QueueFamilyIndex = renderer.Graphics.Family,
             };
 
             var commandPool = renderer.Device.CreateCommandPool(poolInfo);
@@ -124,8 +124,8 @@ public static class PartSelectedRenderer
                     DstAccessMask = 0,
                     OldLayout = VkImageLayout.Undefined,
                     NewLayout = VkImageLayout.General,
-                    SrcQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
-                    DstQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
+                    SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+                    DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
                     Image = SelectedImageView.Image.VkImage,
                     SubresourceRange = subresourceRange,
                 }
@@ -253,8 +253,8 @@ public static class PartSelectedRenderer
                 OldLayout = VkImageLayout.General,
                 NewLayout = VkImageLayout.General,
 
-                SrcQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
-                DstQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
+                SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+                DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
 
                 Image = SelectedImageView.Image.VkImage,
                 SubresourceRange = new VkImageSubresourceRange
@@ -309,8 +309,8 @@ public static class PartSelectedRenderer
             DstAccessMask = VkAccessFlags.TransferWrite,
             OldLayout = VkImageLayout.General,
             NewLayout = VkImageLayout.General,
-            SrcQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
-            DstQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
+            SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+            DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
             Image = SelectedImageView.Image.VkImage,
             SubresourceRange = subresourceRange,
         };
@@ -337,8 +337,8 @@ public static class PartSelectedRenderer
             DstAccessMask = VkAccessFlags.ShaderRead | VkAccessFlags.ShaderWrite,
             OldLayout = VkImageLayout.General,
             NewLayout = VkImageLayout.General,
-            SrcQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
-            DstQueueFamilyIndex = Vk.VK_QUEUE_FAMILY_IGNORED,
+            SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+            DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
             Image = SelectedImageView.Image.VkImage,
             SubresourceRange = subresourceRange,
         };

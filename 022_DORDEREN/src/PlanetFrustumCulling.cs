@@ -33,7 +33,7 @@ public class PlanetFrustumCulling : IDisposable
         _indirectDrawIndexedArgumentBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo()
             {
                 Name = "PlanetFrustumCulling.IndirectDrawIndexedArgumentBuffer",
-                BufferUsage = VkBufferUsageFlags.Indirect | VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDst,
+                BufferUsage = VkBufferUsageFlags.IndirectBuffer | VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDst,
                 BufferSize = ByteSize.Of<VkDrawIndexedIndirectCommand>(),
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
             }
@@ -153,7 +153,7 @@ public class PlanetFrustumCulling : IDisposable
         );
 
         //fill indirect argument buffer with 0
-        commandBuffer.FillBuffer(_indirectDrawIndexedArgumentBuffer.VkBuffer, ByteSize.Zero, ByteSize.Of<int>());
+        commandBuffer.FillBuffer(_indirectDrawIndexedArgumentBuffer.VkBuffer, ByteSize.Zero, ByteSize.Of<int>(), 0);
 
         //indirect barrier
         VkBufferMemoryBarrier cullingComputeToComputeBarrier = new VkBufferMemoryBarrier()

@@ -204,14 +204,14 @@ public class PlanetMapExporter
             PlanetMapLayout.Equirectangular, new PlanetMapLayoutInfo()
             {
                 LayerCount = 1,
-                ViewType = VkImageViewType.Type2D,
+                ViewType = VkImageViewType.Image2D,
             }
         },
         {
             PlanetMapLayout.Cubemap, new PlanetMapLayoutInfo()
             {
                 LayerCount = 1,
-                ViewType = VkImageViewType.TypeCube
+                ViewType = VkImageViewType.ImageCube
             }
         }
     };
@@ -1386,7 +1386,7 @@ public class PlanetMapExporter
     private static void CreateTexture(Renderer renderer, string name, int width, int height, VkFormat format, PlanetMapLayoutInfo layoutInfo, out SimpleVkTexture texture, out VkImageView imageView, out VkImageView[] imGuiImageViews)
     {
         var imageLayers = layoutInfo.LayerCount;
-        var useCube = layoutInfo.ViewType == VkImageViewType.TypeCube ? true : false;
+        var useCube = layoutInfo.ViewType == VkImageViewType.ImageCube ? true : false;
 
         var tex = new SimpleVkTexture(
             "Terrain - Planet Map Exporter - Out texture",
@@ -1405,7 +1405,7 @@ public class PlanetMapExporter
         var imageViewCI = new VkImageViewCreateInfo()
         {
             Image = tex.Image,
-            ViewType = VkImageViewType.Type2DArray,
+            ViewType = VkImageViewType.Image2DArray,
             Format = tex.Format,
             SubresourceRange = new VkImageSubresourceRange()
             {
@@ -1425,7 +1425,7 @@ public class PlanetMapExporter
         imageViewCI = new VkImageViewCreateInfo()
         {
             Image = tex.Image,
-            ViewType = VkImageViewType.Type2D,
+            ViewType = VkImageViewType.Image2D,
             Format = tex.Format,
             SubresourceRange = new VkImageSubresourceRange()
             {
@@ -1435,7 +1435,7 @@ public class PlanetMapExporter
                 LayerCount = 1,
                 BaseArrayLayer = 0
             },
-            Components = format == VkFormat.R32Sfloat ? new VkComponentMapping() { R = VkComponentSwizzle.Red, G = VkComponentSwizzle.Red, B = VkComponentSwizzle.Red, A = VkComponentSwizzle.One } : Presets.Components.Default.Value
+            Components = format == VkFormat.R32Sfloat ? new VkComponentMapping() { R = VkComponentSwizzle.R, G = VkComponentSwizzle.R, B = VkComponentSwizzle.R, A = VkComponentSwizzle.One } : Presets.Components.Default.Value
         };
 
         imGuiImageViews = new VkImageView[imageLayers];

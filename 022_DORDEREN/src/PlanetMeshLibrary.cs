@@ -152,7 +152,7 @@ public static class PlanetMeshLibrary
             width: 1,
             height: 1,
             depth: 1,
-            format: VkFormat.B8G8R8A8_Unorm,
+            format: VkFormat.B8G8R8A8Unorm,
             baseMipLevel: 1,
             layers: 1,
             cube: false,

@@ -39,7 +39,7 @@ public class PrePassData(string debugName) : IDisposable
             renderer,
             _debugName,
             new VkExtent2D(renderer.Extent.Width, renderer.Extent.Height),
-            VkFormat.R16G16B16A16_SFLOAT,
+            VkFormat.R16G16B16A16Sfloat,
             renderer.DepthFormat,
             1,
             samples

@@ -307,7 +307,7 @@ public class ProceduralModifiersRenderData
         var lutImageViewCreateInfo = new VkImageViewCreateInfo
         {
             Image = curveLut.Image,
-            ViewType = VkImageViewType.Type2d,
+            ViewType = VkImageViewType.Image2D,
             Format = curveLut.Format,
 
             SubresourceRange = new VkImageSubresourceRange

@@ -91,7 +91,7 @@ public static partial class ProfilerPlots
     /// </summary>
     public static int DrawFrameHistory(IProfilerSource source, ProfilerViewState state)
     {
-        CpuFrame[] frames = source.Frames;
+        ProfilerFrame[] frames = source.Frames;
         int frameCount = frames.Length;
         if (frameCount == 0)
         {
@@ -114,7 +114,7 @@ public static partial class ProfilerPlots
         {
             // This walks the ring oldest to newest, so slot frameCount - 1 is the current frame.
             // With 4 frames and current 1, the order is 2, 3, 0, 1.
-            CpuFrame frame = frames[(current + 1 + i) % frameCount];
+            ProfilerFrame frame = frames[(current + 1 + i) % frameCount];
             double value = 0;
             if (frame.IsValid)
             {
@@ -216,14 +216,14 @@ public static partial class ProfilerPlots
     /// </summary>
     public static void DrawHistogram(IProfilerSource source, ProfilerViewState state, float height)
     {
-        CpuFrame[] frames = source.Frames;
+        ProfilerFrame[] frames = source.Frames;
         // This reuses the Values buffer filled by DrawFrameHistory. Frames are taken in ring
         // order, which a histogram does not care about.
         state.EnsureCapacity(frames.Length);
         bool timeMetric = state.Metric == ProfilerMetric.Time;
 
         int count = 0;
-        foreach (CpuFrame frame in frames)
+        foreach (ProfilerFrame frame in frames)
         {
             if (!frame.IsValid)
             {
@@ -275,7 +275,7 @@ public static partial class ProfilerPlots
     /// </summary>
     static int BuildPoints(IProfilerSource source, ProfilerViewState state, int frameCount, int current)
     {
-        CpuFrame[] frames = source.Frames;
+        ProfilerFrame[] frames = source.Frames;
         var averaging = state.IsAveraging;
         // The window is measured in Stopwatch ticks and compared against WallTimestamp
         // differences, so the two must share units.

@@ -292,7 +292,7 @@ namespace DORDEREN
         /// Picks the pinned frame while paused, and otherwise the last complete frame. Returns null
         /// on an empty ring or when no frame has completed.
         /// </summary>
-        static CpuFrame GetFrameToDisplay(SourceView view)
+        static ProfilerFrame GetFrameToDisplay(SourceView view)
         {
             var frames = view.Source.Frames;
             int count = frames.Length;

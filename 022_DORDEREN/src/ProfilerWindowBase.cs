@@ -197,7 +197,7 @@ namespace DORDEREN
         /// The selection wins only while paused and pointing at a valid slot. A non-negative
         /// LastCompleteFrameIndex is taken to be in range.
         /// </summary>
-        protected static CpuFrame GetDisplayFrame(IProfilerSource profiler, bool paused, int selectedFrameIndex)
+        protected static ProfilerFrame GetDisplayFrame(IProfilerSource profiler, bool paused, int selectedFrameIndex)
         {
             var frames = profiler.Frames;
 

@@ -115,9 +115,9 @@ namespace DORDEREN
 
                 VertexInputState = (VkPipelineVertexInputStateCreateInfo*)new VertexInput(1, 3)
                 .AddBinding(0, ByteSize.Of<float3>(2) + ByteSize.Of<float2>(), VkVertexInputRate.Vertex)
-                .AddAttribute(0, 0, VkFormat.R32G32B32_SFLOAT, new ByteSize(0)) // POSITION
-                .AddAttribute(1, 0, VkFormat.R32G32B32_SFLOAT, ByteSize.Of<float3>()) // NORMAL
-                .AddAttribute(2, 0, VkFormat.R32G32_SFLOAT, ByteSize.Of<float3>() + ByteSize.Of<float3>()), // TEXCOORD
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat, new ByteSize(0)) // POSITION
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>()) // NORMAL
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>() + ByteSize.Of<float3>()), // TEXCOORD
 
                 InputAssemblyState = &inputAssemblyState,
                 RasterizationState = &rasterizationState,

@@ -279,7 +279,7 @@ namespace DORDEREN
                     {
                         _renderer.ExtentOverride = _captureExtent;
                         // The sample count is forced to 1 for the rebuilt high-resolution targets.
-                        GameSettings.SampleCountOverride = VkSampleCountFlags._1;
+                        GameSettings.SampleCountOverride = VkSampleCountFlags.Count1;
                         Program.Instance.RebuildRenderer(true);
                     }
 

@@ -13,6 +13,7 @@ using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.PBR.PushConstants;
 using RenderCore;
 using static Ellatix.VulkanApi.Abstractions.Presets;
+using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
 
 namespace DORDEREN;
 

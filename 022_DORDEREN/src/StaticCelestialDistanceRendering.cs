@@ -13,7 +13,6 @@ using Ellatix.Pointers;
 using Ellatix.VulkanApi.Vma;
 using Ellatix.Numerics;
 using MathNet.Numerics;
-using Ellatix.VulkanApi.Abstractions.Presets;
 
 
 namespace DORDEREN

@@ -197,7 +197,7 @@ public class StaticObjectModel
             }
 
             commandBuffer.BindDescriptorSets(
-                VkPipelineBindPoint.PipelineBindPointGraphics,
+                VkPipelineBindPoint.Graphics,
                 pipelineLayout, 2,
                 [
                     vpData.PerDrawDescriptorSets[frameIndex],

@@ -120,9 +120,9 @@ public class SunbloomRenderer
             // Both targets take the viewport's current extent, so a size change needs
             // RebuildFrameResources to recreate them.
             _sunBloomMainRenderTarget[viewport.Index] = new Rendering.RenderTarget(Program.GetRenderer(), $"Sunbloom Main Viewport {viewport.Index}", new VkExtent2D(viewport.Width, viewport.Height),
-VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags._1, true);
+VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags.Count1, true);
             _occlusionRenderTarget[viewport.Index] = new Rendering.RenderTarget(Program.GetRenderer(), $"Sunbloom Occlusion Viewport {viewport.Index}", new VkExtent2D(viewport.Width, viewport.Height),
-VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags._1, true);
+VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags.Count1, true);
         }
 
         // The pipeline layout puts the global bindings at set 0, so these bindings are set 1 in
@@ -179,7 +179,7 @@ VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags._1, true)
             // With MSAA on, the main viewport samples the transparencies MSAA colour target
             // instead of its offscreen colour image. If that target is null, the offscreen image
             // is kept.
-            if (viewport.Index == Program.MainViewport.Index && GameSettings.GetSampleCount() != VkSampleCountFlags._1)
+            if (viewport.Index == Program.MainViewport.Index && GameSettings.GetSampleCount() != VkSampleCountFlags.Count1)
             {
                 boundImageView = Program.Instance.GetTransparenciesMsaaColorTarget()?.ColorImage.ImageView ?? boundImageView;
             }
@@ -268,7 +268,7 @@ VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined, 1, VkSampleCountFlags._1, true)
         // scene itself uses MSAA.
         VkPipelineMultisampleStateCreateInfo msaaState = new()
         {
-            RasterizationSamples = VkSampleCountFlags._1
+            RasterizationSamples = VkSampleCountFlags.Count1
         };
 
         // The pass writes two colour attachments with no blending. The counts here, in the blend

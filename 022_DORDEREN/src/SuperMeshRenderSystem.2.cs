@@ -301,7 +301,7 @@ public partial class SuperMeshRenderSystem : IDisposable, IMeshRendererProvider,
         pipelineWrapper.ClearSpecializationConstants();
         // Specialization constant ID 10 in the fragment stage receives the CSM filter setting as
         // an int.
-        pipelineWrapper.SetSpecializationConstant(VkShaderStageFlags.FragmentBit, 10, (int)GameSettings.GetCascadedShadowMapFilter());
+        pipelineWrapper.SetSpecializationConstant(VkShaderStageFlags.Fragment, 10, (int)GameSettings.GetCascadedShadowMapFilter());
     }
 
     /// <summary>

@@ -72,7 +72,7 @@ public sealed class TimestampPool : IDisposable
             Count,
             MemoryMarshal.AsBytes(results),
             ByteSize.Of<ulong>(),
-            VkQueryResultFlags.Resolve64);
+            VkQueryResultFlags.Bit64);
 
         if (result != VkResult.Success)
             return false;

@@ -345,13 +345,13 @@ namespace DORDEREN
 
             // Both pork chop textures are 292×292 RGBA8 with one mip level and one layer.
             _porkChopDvTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop DV color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1, mipMaps: false);
-            var device = renderer.Device.NewReference();
+            var device = renderer.Device;
             _imageDvView = device.CreateImageView(new VkImageViewCreateInfo
             {
-                Image = _porkChopDvTexture.Image.NewReference(),
+                Image = _porkChopDvTexture.Image,
                 ViewType = VkImageViewType.Image2D,
                 Format = VkFormat.R8G8B8A8Unorm,
-                Components = VkComponentMapping.Presets.Default.Value,
+                Components = Presets.Components.Default.Value,
                 SubresourceRange = new VkImageSubresourceRange()
                 {
                     AspectMask = VkImageAspectFlags.Color,
@@ -361,16 +361,16 @@ namespace DORDEREN
             });
 
             // The image must be in ShaderReadOnlyOptimal layout whenever ImGui samples it.
-            _imageDvPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler.NewReference(), imageView: _imageDvView.NewReference(), imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
+            _imageDvPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler, imageView: _imageDvView, imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
 
             _porkChopCombinedTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop combined color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1, mipMaps: false);
-            var device2 = renderer.Device.NewReference();
+            var device2 = renderer.Device;
             _imageCombinedView = device2.CreateImageView(new VkImageViewCreateInfo
             {
-                Image = _porkChopCombinedTexture.Image.NewReference(),
+                Image = _porkChopCombinedTexture.Image,
                 ViewType = VkImageViewType.Image2D,
                 Format = VkFormat.R8G8B8A8Unorm,
-                Components = VkComponentMapping.Presets.Default.Value,
+                Components = Presets.Components.Default.Value,
                 SubresourceRange = new VkImageSubresourceRange()
                 {
                     AspectMask = VkImageAspectFlags.Color,
@@ -379,7 +379,7 @@ namespace DORDEREN
                 }
             });
 
-            _imageCombinedPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler.NewReference(), imageView: _imageCombinedView.NewReference(), imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
+            _imageCombinedPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler, imageView: _imageCombinedView, imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
 
             // Marks SetupData as done.
             _dataSet = true;

@@ -86,7 +86,7 @@ public static class TransientAnimationLut
         var animationLutView = renderer.Device.CreateImageView(new()
         {
             Image = animationLookUpTable.Image,
-            ViewType = VkImageViewType.Type2d,
+            ViewType = VkImageViewType.Image2D,
             Format = animationLookUpTable.Format,
             SubresourceRange = new VkImageSubresourceRange()
             {

@@ -133,7 +133,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
             Binding = 0,
             DescriptorType = VkDescriptorType.CombinedImageSampler,
             DescriptorCount = 1,
-            StageFlags = VkShaderStageFlags.FragmentBit | VkShaderStageFlags.ComputeBit
+            StageFlags = VkShaderStageFlags.Fragment | VkShaderStageFlags.Compute
         };
 
         MaskSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
@@ -163,7 +163,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
             Binding = 0,
             DescriptorType = VkDescriptorType.CombinedImageSampler,
             DescriptorCount = 1,
-            StageFlags = VkShaderStageFlags.FragmentBit
+            StageFlags = VkShaderStageFlags.Fragment
         };
 
         _replayTextureSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
@@ -173,7 +173,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
 
         VkPushConstantRange pushRange = new()
         {
-            StageFlags = VkShaderStageFlags.VertexBit,
+            StageFlags = VkShaderStageFlags.Vertex,
             Offset = 0,
             Size = ByteSize.Of<ReplayPushConstants>()
         };
@@ -507,9 +507,9 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
             _vertexBuffers[frameIndex] = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
             {
                 Name = $"{NAME} Vertex Buffer {frameIndex}",
-                BufferUsage = VkBufferUsageFlags.VertexBufferBit,
+                BufferUsage = VkBufferUsageFlags.VertexBuffer,
                 BufferSize = allocationSize,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisibleBit | VkMemoryPropertyFlags.HostCoherentBit
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
             });
 
             _vertexMemory[frameIndex] = _vertexBuffers[frameIndex].Map();
@@ -529,9 +529,9 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
             _indexBuffers[frameIndex] = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
             {
                 Name = $"{NAME} Index Buffer {frameIndex}",
-                BufferUsage = VkBufferUsageFlags.IndexBufferBit,
+                BufferUsage = VkBufferUsageFlags.IndexBuffer,
                 BufferSize = allocationSize,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisibleBit | VkMemoryPropertyFlags.HostCoherentBit
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
             });
 
             _indexMemory[frameIndex] = _indexBuffers[frameIndex].Map();
@@ -562,7 +562,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
         // Maps ImGui display coordinates to NDC as pos * 2 / size - 1 - displayPos * 2 / size.
         // With a 1920-wide display at x origin 0, x = 0 gives -1, x = 960 gives 0 and x = 1920
         // gives 1.
-        commandBuffer.PushConstants(_replayPipelineLayout, VkShaderStageFlags.VertexBit, new ReplayPushConstants
+        commandBuffer.PushConstants(_replayPipelineLayout, VkShaderStageFlags.Vertex, new ReplayPushConstants
         {
             Scale = new float2(2.0f / drawData.DisplaySize.X, 2.0f / drawData.DisplaySize.Y),
             Translate = new float2(
@@ -697,7 +697,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
                     continue;
                 }
 
-                commandBuffer.PushConstants(_rectPipelineLayout, VkShaderStageFlags.VertexBit, new RectPushConstants
+                commandBuffer.PushConstants(_rectPipelineLayout, VkShaderStageFlags.Vertex, new RectPushConstants
                 {
                     MinNdc = clipMin / framebufferSize * 2.0f - new float2(1.0f),
                     MaxNdc = clipMax / framebufferSize * 2.0f - new float2(1.0f)

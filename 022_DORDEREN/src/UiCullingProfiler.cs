@@ -149,7 +149,7 @@ public class UiCullingProfiler : IDisposable
             SlotsPerFrame,
             MemoryMarshal.AsBytes(results),
             sizeof(ulong),
-            VkQueryResultFlags._64);
+            VkQueryResultFlags.Bit64);
 
         if (result != VkResult.Success)
             return; // slot still unavailable -> keep previous averages this round

@@ -156,7 +156,7 @@ public class UnlitMeshRenderTechnique : RenderTechnique
             ImageInfo = &imageInfo
         };
 
-        _renderer.Device.UpdateDescriptorSets(writeSet);
+        _renderer.Device.UpdateDescriptorSets([writeSet]);
 
         // Push constants: one float4x4 transform
         VkPushConstantRange pushConstant = new()
@@ -180,14 +180,14 @@ public class UnlitMeshRenderTechnique : RenderTechnique
     {
         // Positions and texcoords come from separate buffers 0 and 1. Render binds streams with
         // the same buffer indices.
-        return new VertexInput(bufferCount: 2, attributeCount: 5)
+        return new VertexInput(bindingCapacity: 2, attributeCapacity: 5)
             .AddAttributeBinding<float3>(
-                locationBinding: 0,
-                bufferBinding: 0,
+                location: 0,
+                binding: 0,
                 VkVertexInputRate.Vertex)
             .AddAttributeBinding<float2>(
-                locationBinding: 1,
-                bufferBinding: 1,
+                location: 1,
+                binding: 1,
                 VkVertexInputRate.Vertex);
     }
 

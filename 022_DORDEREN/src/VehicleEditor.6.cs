@@ -11,7 +11,6 @@ using Ellatix.ImGuiApi.Internal;
 using Ellatix.Localization;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using Ellatix.VulkanApi.Extensions;
 using CommunityToolkit.HighPerformance;
 using static Ellatix.Logging.DefaultCategory;
 

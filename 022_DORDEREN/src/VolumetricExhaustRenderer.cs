@@ -41,7 +41,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
     private static readonly int[] MaxPassPerPixelInstances = [10, 40, int.MaxValue];
 
     /// <summary>Exhaust colour attachment format.</summary>
-    public static readonly VkFormat ColorFormat = VkFormat.R16G16B16A16Float;
+    public static readonly VkFormat ColorFormat = VkFormat.R16G16B16A16Sfloat;
     /// <summary>Pre-pass target format.</summary>
     public static readonly VkFormat PrePassFormat = VkFormat.R8Unorm;
 
@@ -264,7 +264,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
         _prePassResolution = new int2(width / 4, height / 4);
         _prePassTarget = RenderImage.CreateColorStorage(_renderer, "Volumetric Exhaust Pre Pass", new VkExtent2D(_prePassResolution.X, _prePassResolution.Y), PrePassFormat, 1, 1);
 
-        _transientLutTarget = RenderImage.CreateColorStorage(_renderer, "Volumetric Exhaust Transient LUT", new VkExtent2D(TRANSIENT_LUT_WIDTH, TRANSIENT_LUT_HEIGHT), VkFormat.R16G16B16A16Float, 1, 1);
+        _transientLutTarget = RenderImage.CreateColorStorage(_renderer, "Volumetric Exhaust Transient LUT", new VkExtent2D(TRANSIENT_LUT_WIDTH, TRANSIENT_LUT_HEIGHT), VkFormat.R16G16B16A16Sfloat, 1, 1);
 
         // Transition the new targets up-front so later passes find them in a known layout.
         uploadCommandBuffer.Begin();
@@ -378,7 +378,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
         int surfaceWidth = _renderer.Extent.Width;
         int surfaceHeight = _renderer.Extent.Height;
         // Specialization constant 0 is 1 whenever the configured sample count is above one sample.
-        int useSelfShadowing = GameSettings.GetSampleCount() != VkSampleCountFlags.VK_SAMPLE_COUNT_1_BIT ? 1 : 0;
+        int useSelfShadowing = GameSettings.GetSampleCount() != VkSampleCountFlags.Count1 ? 1 : 0;
         var selfShadowingConstant = new VkSpecializationMapEntry
         {
             ConstantID = 0,
@@ -1501,7 +1501,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
     {
         VkPipelineInputAssemblyStateCreateInfo inputAssemblyState = new() { Topology = inTopology };
         VkPipelineRasterizationStateCreateInfo rasterizationState = new() { CullMode = inCullMode, FrontFace = inFrontFace, PolygonMode = inPolygonMode, LineWidth = 1f };
-        VkPipelineMultisampleStateCreateInfo multisampleState = new() { RasterizationSamples = VkSampleCountFlags.VK_SAMPLE_COUNT_1_BIT };
+        VkPipelineMultisampleStateCreateInfo multisampleState = new() { RasterizationSamples = VkSampleCountFlags.Count1 };
 
         VkPipelineVertexInputStateCreateInfo* vertexInputState = (VkPipelineVertexInputStateCreateInfo*)Presets.VertexInput.None.Ptr;
         VertexInput vertexInput = MakeVertexInput();
@@ -1536,7 +1536,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
                 ColorAttachmentCount = inColorFormats.Length,
                 ColorAttachmentFormats = colorFormatsPtr,
                 DepthAttachmentFormat = inDepthFormat,
-                StencilAttachmentFormat = VkFormat.VK_FORMAT_UNDEFINED,
+                StencilAttachmentFormat = VkFormat.Undefined,
                 ViewMask = 0,
             };
             pipelineInfo.Next = &pipelineRenderingCreateInfo;

@@ -607,7 +607,7 @@ public class VolumetricTrailRenderer : IDisposable
             _renderer,
             "Raymarched Segment Worley Noise 3D",
             new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION),
-            VkFormat.R8_UNORM,
+            VkFormat.R8Unorm,
             _noiseMipLevels);
 
         // This temporary buffer holds one uint2. It is filled by a staging copy that is waited on,
@@ -635,7 +635,7 @@ public class VolumetricTrailRenderer : IDisposable
             _renderer,
             "Raymarched Segment Worley Noise Initial",
             new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION),
-            VkFormat.R32_SFLOAT);
+            VkFormat.R32Sfloat);
 
         var generateWorleyNoisePipeline = new ComputePipelineWrapper(
             [worleyNoiseTarget],
@@ -733,13 +733,13 @@ public class VolumetricTrailRenderer : IDisposable
         {
             new()
             {
-                ConstantID = (uint)RaymarchSpecializationConstant.NoiseAntiTiling,
+                ConstantID = (int)RaymarchSpecializationConstant.NoiseAntiTiling,
                 Offset = (ByteSize32)((int)RaymarchSpecializationConstant.NoiseAntiTiling * specializationDataSize),
                 Size = (ByteSize64)specializationDataSize
             },
             new()
             {
-                ConstantID = (uint)RaymarchSpecializationConstant.DebugMode,
+                ConstantID = (int)RaymarchSpecializationConstant.DebugMode,
                 Offset = (ByteSize32)((int)RaymarchSpecializationConstant.DebugMode * specializationDataSize),
                 Size = (ByteSize64)specializationDataSize
             }

@@ -42,12 +42,12 @@ public class VolumetricTrailVolumeCache : IDisposable
 
     private static readonly VkFormat[] VolumeCacheAtlasFormats =
     [
-        VkFormat.R16G16B16A16_SFLOAT,
-        VkFormat.R16G16B16A16_SFLOAT,
-        VkFormat.R8G8B8A8_UNORM,
-        VkFormat.R8G8B8A8_UNORM,
-        VkFormat.R16G16B16A16_SFLOAT,
-        VkFormat.R16_SFLOAT
+        VkFormat.R16G16B16A16Sfloat,
+        VkFormat.R16G16B16A16Sfloat,
+        VkFormat.R8G8B8A8Unorm,
+        VkFormat.R8G8B8A8Unorm,
+        VkFormat.R16G16B16A16Sfloat,
+        VkFormat.R16Sfloat
     ];
 
     private readonly Core.Renderer _renderer;

@@ -823,7 +823,7 @@ public class VolumetricTrailShadowCascades
         var viewInfo = new VkImageViewCreateInfo
         {
             Image = latest.Image,
-            ViewType = VkImageViewType.Type2D,
+            ViewType = VkImageViewType.Image2D,
             Format = format,
             SubresourceRange = latest.GetSingleLayerRange(cascadeIndex)
         };
@@ -972,7 +972,7 @@ public class VolumetricTrailShadowCascades
         };
         var multisampleState = new VkPipelineMultisampleStateCreateInfo
         {
-            RasterizationSamples = VkSampleCountFlags.Type1
+            RasterizationSamples = VkSampleCountFlags.Count1
         };
         var createInfo = new VkGraphicsPipelineCreateInfo
         {

@@ -708,7 +708,7 @@ public sealed class CelestialTextureStreamer : IDisposable
             BaseArrayLayer = 0,
             LayerCount = 6
         };
-        ImageViewEx view = map.FullImage.ImageEx.CreateImageView(VkImageViewType.Cube, range);
+        ImageViewEx view = map.FullImage.ImageEx.CreateImageView(VkImageViewType.ImageCube, range);
 
         // The old view and handle go to the retire queue before the new ones are published. The
         // ContentVersion bump lets GetHeightContentVersion callers notice the swap.

@@ -133,17 +133,17 @@ public readonly struct ImageBarrierInfo(VkImageLayout layout, VkAccessFlags2 acc
 		/// tracing pipelines enabled.
 		/// </summary>
 		public static readonly ImageBarrierInfo StorageRayTracingWrite =
-			new(VkImageLayout.General, accessMask: VkAccessFlags2.ShaderWrite, stageMask: VkPipelineStageFlags2.RayTracingShader);
+			new(VkImageLayout.General, accessMask: VkAccessFlags2.ShaderWrite, stageMask: VkPipelineStageFlags2.RayTracingShaderKHR);
 
 		public static readonly ImageBarrierInfo StorageRayTracingRead =
-			new(VkImageLayout.General, accessMask: VkAccessFlags2.ShaderRead, stageMask: VkPipelineStageFlags2.RayTracingShader);
+			new(VkImageLayout.General, accessMask: VkAccessFlags2.ShaderRead, stageMask: VkPipelineStageFlags2.RayTracingShaderKHR);
 
 		/// <summary>
 		/// Presentation is ordered by semaphores, not by this barrier. The destination therefore
 		/// waits on nothing: no access, BottomOfPipe.
 		/// </summary>
 		public static readonly ImageBarrierInfo Present =
-			new(VkImageLayout.PresentSrc, accessMask: VkAccessFlags2.None, stageMask: VkPipelineStageFlags2.BottomOfPipe);
+			new(VkImageLayout.PresentSrcKHR, accessMask: VkAccessFlags2.None, stageMask: VkPipelineStageFlags2.BottomOfPipe);
 	}
 }
 }

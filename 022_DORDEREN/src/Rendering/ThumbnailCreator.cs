@@ -5,7 +5,6 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering.Thumbnails;
-using VkDevice = Ellatix.VulkanApi.VkDevice;
 using System.Collections.Generic;
 
 namespace DORDEREN.Rendering 
@@ -36,8 +35,8 @@ namespace DORDEREN.Rendering
             // asked to wait on a fence.
             VkCommandPoolCreateInfo createInfo = new()
             {
-                QueueFamilyIndex = _renderer.Graphics.Index,
-                Flags = VkCommandPoolCreateFlags.CreateReset | VkCommandPoolCreateFlags.CreateTransient,
+                QueueFamilyIndex = _renderer.Graphics.Family,
+                Flags = VkCommandPoolCreateFlags.ResetCommandBuffer | VkCommandPoolCreateFlags.Transient,
             };
             _commandPool = _renderer.Device.CreateCommandPool(ref createInfo, null);
         }
@@ -206,7 +205,7 @@ namespace DORDEREN.Rendering
 			var createInfo = new ImageEx.CreateInfo
 			{
 				Name = inName,
-				AllocPreference = Ellatix.VulkanApi.Abstractions.MemoryPreference.Gpu,
+				AllocPreference = Ellatix.VulkanApi.Abstractions.MemoryPreference.PreferGpu,
 				ImageArrayLayers = 1,
 				ImageInitialLayout = VkImageLayout.Undefined,
 				ImageType = VkImageType.Image2D,
@@ -216,14 +215,14 @@ namespace DORDEREN.Rendering
 					Height = ThumbnailRenderer.SIZE,
 					Depth = 1,
 				},
-				ImageUsage = VkImageUsageFlags.Color | VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,
+				ImageUsage = VkImageUsageFlags.ColorAttachment | VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,
 				ImageFormat = ThumbnailRenderer.ColorFormat,
 				ImageMipLevels = 1,
 				ImageSamples = VkSampleCountFlags.Count1,
 				ImageSharingMode = VkSharingMode.Exclusive,
 				ImageTiling = VkImageTiling.Optimal,
 			};
-	        thumbnailReference.CreateImageView(inName, inRenderer, createInfo, VkImageViewType.Type2D,
+	        thumbnailReference.CreateImageView(inName, inRenderer, createInfo, VkImageViewType.Image2D,
 		        ColorSubresourceRange);
 
 			return thumbnailReference;

@@ -18,11 +18,11 @@ public static class Utils
         // Any format not listed throws, and so does GetImageByteSize for such an image.
         return format switch
         {
-            VkFormat.R8UNorm => 8,
-            VkFormat.R16SFloat or VkFormat.D16UNorm => 16,
-            VkFormat.R8g8b8a8UNorm or VkFormat.R16g16SFloat or VkFormat.R32SFloat or VkFormat.B10g11r11UFloatPack32 or VkFormat.D32SFloat => 32,
-            VkFormat.R32g32SFloat or VkFormat.R16g16b16a16SFloat => 64,
-            VkFormat.R32g32b32a32SFloat => 128,
+            VkFormat.R8Unorm => 8,
+            VkFormat.R16Sfloat or VkFormat.D16Unorm => 16,
+            VkFormat.R8G8B8A8Unorm or VkFormat.R16G16Sfloat or VkFormat.R32Sfloat or VkFormat.B10G11R11UfloatPack32 or VkFormat.D32Sfloat => 32,
+            VkFormat.R32G32Sfloat or VkFormat.R16G16B16A16Sfloat => 64,
+            VkFormat.R32G32B32A32Sfloat => 128,
             _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Unmapped texel format."),
         };
     }

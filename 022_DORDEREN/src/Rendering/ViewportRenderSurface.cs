@@ -149,7 +149,7 @@ internal sealed class ViewportRenderSurface : IDisposable
         try
         {
             VkFormat colorFormat = Program.Instance.ColorFormat;
-            var extent = new VkExtent2D((uint)inSize.X, (uint)inSize.Y);
+            var extent = new VkExtent2D(inSize.X, inSize.Y);
             _offscreenTarget = new RenderTarget(
                 _renderer,
                 inDebugName + " Offscreen Target",
@@ -165,7 +165,7 @@ internal sealed class ViewportRenderSurface : IDisposable
                 colorFormat,
                 VkFormat.Undefined,
                 1,
-                VkSampleCountFlags._1);
+                VkSampleCountFlags.Count1);
             // Registration comes last, because it reads the main target's color image, which must
             // exist by then.
             RegisterImGuiTexture();
@@ -203,8 +203,8 @@ internal sealed class ViewportRenderSurface : IDisposable
             throw new ArgumentOutOfRangeException(nameof(inNewSize), inNewSize, "Viewport dimensions must both be positive.");
         }
 
-        _offscreenTarget!.Rebuild((uint)inNewSize.X, (uint)inNewSize.Y, inSamples);
-        _mainTarget!.Rebuild((uint)inNewSize.X, (uint)inNewSize.Y);
+        _offscreenTarget!.Rebuild(inNewSize.X, inNewSize.Y, inSamples);
+        _mainTarget!.Rebuild(inNewSize.X, inNewSize.Y);
         // A rebuild may replace the color image. The ImGui binding is renewed only when the image
         // generation changed.
         RefreshImGuiTexture();

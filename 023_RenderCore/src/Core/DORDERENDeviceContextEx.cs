@@ -318,7 +318,7 @@ namespace Core
                 VkPhysicalDeviceSynchronization2Features sync2 = default;
                 VkPhysicalDeviceDynamicRenderingFeatures dynRendering = default;
                 void* firstApiFeature = &shaderDrawParameters;
-                if (inApiVersion >= VulkanHelpers.Api.v1_3)
+                if (inApiVersion >= VulkanHelpers.Api.V1_3)
                 {
                     vulkan13 = new VkPhysicalDeviceVulkan13Features
                     {
@@ -437,11 +437,11 @@ namespace Core
 
                 // Create allocator
 
-                var flags = VmaAllocatorCreateFlags.BufferDeviceAddress;
+                var flags = VmaAllocatorCreateFlags.BufferDeviceAddressBit;
                 // BufferDeviceAddress is always set. The budget flag is set only when
                 // VK_EXT_memory_budget was enabled.
                 if (memoryBudgetSupported)
-                    flags |= VmaAllocatorCreateFlags.EXTMemoryBudget;
+                    flags |= VmaAllocatorCreateFlags.ExtMemoryBudgetBit;
 
                 var createInfo = new VmaAllocatorCreateInfo
                 {

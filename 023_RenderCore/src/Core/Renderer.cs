@@ -11,7 +11,6 @@ using Ellatix.GlfwApi;
 using Ellatix.VulkanApi.Abstractions;
 using Render;
 using RenderCore;
-using static Ellatix.VulkanApi.Api;
 
 namespace Core;
 
@@ -69,7 +68,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		Window = window;
 		PresentMode = presentMode;
 		DepthFormat = depthFormat;
-		_swapchainSampleCount = VkSampleCountFlags.E1;
+		_swapchainSampleCount = VkSampleCountFlags.Count1;
 		CreateGraphicsAndComputeQueue();
 		var device = Device;
 
@@ -167,7 +166,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			VkImageViewCreateInfo imageViewCreateInfo = new()
 			{
 				Image = image,
-				ViewType = VkImageViewType.E2D,
+				ViewType = VkImageViewType.Image2D,
 				Format = ColorFormat,
 				SubresourceRange = subSource,
 			};
@@ -357,12 +356,12 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		for (var i = 0; i < SwapchainImageCount; i++)
 		{
 			var frameResource = _frameResources[i];
-			if (this._swapchainSampleCount > VkSampleCountFlags.E1)
+			if (this._swapchainSampleCount > VkSampleCountFlags.Count1)
 			{
 				VkImageCreateInfo createInfo = new()
 				{
 					Flags = VkImageCreateFlags.None,
-					ImageType = VkImageType.E2D,
+					ImageType = VkImageType.Image2D,
 					Format = ColorFormat,
 					Extent = fullImageExtent,
 					MipLevels = 1,
@@ -383,7 +382,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 				VkImageViewCreateInfo imageViewCreateInfo = new()
 				{
 					Image = frameResource.MultisampledImage,
-					ViewType = VkImageViewType.E2D,
+					ViewType = VkImageViewType.Image2D,
 					Format = ColorFormat,
 					SubresourceRange = subresourceRange
 				};
@@ -406,7 +405,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			}
 
 			var attachmentCount = 0;
-			if (this._swapchainSampleCount > VkSampleCountFlags.E1)
+			if (this._swapchainSampleCount > VkSampleCountFlags.Count1)
 			{
 				// Attachment order must match the render pass: multisampled colour at 0,
 				// single-sample resolve target after it; without multisampling the swapchain view
@@ -473,7 +472,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		// keeps its previous value, which on the first build is the default struct.
 		foreach (var format in availableFormats)
 		{
-			if (format.Format != VkFormat.B8G8R8A8Unorm || format.ColorSpace != VkColorSpaceKHR.SrgbNonlinear)
+			if (format.Format != VkFormat.B8G8R8A8Unorm || format.ColorSpace != VkColorSpaceKHR.SrgbNonLinear)
 			{
 				continue;
 			}
@@ -550,7 +549,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 
 	private VkRenderPass CreateMainRenderPass()
 	{
-		var multiSample = _swapchainSampleCount != VkSampleCountFlags.E1;
+		var multiSample = _swapchainSampleCount != VkSampleCountFlags.Count1;
 		VkAttachmentDescription colorAttachmentDescription = new()
 		{
 			Format = ColorFormat,
@@ -578,7 +577,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			colorAttachmentResolveDescription = new()
 			{
 				Format = ColorFormat,
-				Samples = VkSampleCountFlags.E1,
+				Samples = VkSampleCountFlags.Count1,
 				LoadOp = VkAttachmentLoadOp.DontCare,
 				StoreOp = VkAttachmentStoreOp.Store,
 				StencilLoadOp = VkAttachmentLoadOp.DontCare,

@@ -288,7 +288,7 @@ public sealed class TimestampPool(Device device, float timestampPeriodNanos, int
     private readonly Device _device = device;
     private readonly VkQueryPool _pool = device.CreateQueryPool(new VkQueryPoolCreateInfo {
         QueryType = VkQueryType.Timestamp,
-        QueryCount = (uint)capacity,
+        QueryCount = capacity,
     });
     private readonly ulong[] _results = new ulong[capacity];
     /// <summary>
@@ -332,7 +332,7 @@ public sealed class TimestampPool(Device device, float timestampPeriodNanos, int
         // caller's buffer is left as it was.
         if (_device.GetQueryPoolResults(_pool, 0, Count,
                 MemoryMarshal.AsBytes(results), ByteSize.Of<ulong>(),
-                VkQueryResultFlags.Query64) != VkResult.Success)
+                VkQueryResultFlags.Bit64) != VkResult.Success)
             return false;
 
         var base_ = results[0];

@@ -98,14 +98,14 @@ public static partial class HdrOutput {
 		if (_instanceSupported) {
 			foreach (var surfaceFormat in surfaceFormats) {
 				switch (surfaceFormat.Format) {
-					case VkFormat.A2R10G10B10UnormPack32 when surfaceFormat.ColorSpace == VkColorSpaceKHR.HdR10St2084Ext:
-					case VkFormat.A2B10G10R10UnormPack32 when surfaceFormat.ColorSpace == VkColorSpaceKHR.HdR10St2084Ext:
+					case VkFormat.A2R10G10B10UnormPack32 when surfaceFormat.ColorSpace == VkColorSpaceKHR.Hdr10St2084EXT:
+					case VkFormat.A2B10G10R10UnormPack32 when surfaceFormat.ColorSpace == VkColorSpaceKHR.Hdr10St2084EXT:
 						// Among HDR10 formats A2B10G10R10 wins if offered; otherwise the first
 						// A2R10G10B10 entry seen is kept.
 						if (_hdr10SurfaceFormat is null || surfaceFormat.Format == VkFormat.A2B10G10R10UnormPack32)
 							_hdr10SurfaceFormat = surfaceFormat;
 						break;
-					case VkFormat.R16G16B16A16Sfloat when surfaceFormat.ColorSpace == VkColorSpaceKHR.ExtendedSrgbNonlinearExt:
+					case VkFormat.R16G16B16A16Sfloat when surfaceFormat.ColorSpace == VkColorSpaceKHR.ExtendedSrgbNonLinearEXT:
 						_scrgbSurfaceFormat ??= surfaceFormat;
 						break;
 				}

@@ -95,8 +95,8 @@ public class LayeredTexture : IDisposable
             DstAccessMask = VkAccessFlags.TransferWrite,
             OldLayout = VkImageLayout.Undefined,
             NewLayout = VkImageLayout.TransferDstOptimal,
-            SrcQueueFamilyIndex = Ellatix.VulkanApi.Consts.VK_QUEUE_FAMILY_IGNORED,
-            DstQueueFamilyIndex = Ellatix.VulkanApi.Consts.VK_QUEUE_FAMILY_IGNORED,
+            SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+            DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
             Image = Image,
             SubresourceRange = subResourceRange
         });
@@ -133,8 +133,8 @@ public class LayeredTexture : IDisposable
             DstAccessMask = VkAccessFlags.ShaderRead,
             OldLayout = VkImageLayout.TransferDstOptimal,
             NewLayout = VkImageLayout.ShaderReadOnlyOptimal,
-            SrcQueueFamilyIndex = Ellatix.VulkanApi.Consts.VK_QUEUE_FAMILY_IGNORED,
-            DstQueueFamilyIndex = Ellatix.VulkanApi.Consts.VK_QUEUE_FAMILY_IGNORED,
+            SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+            DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
             Image = Image,
             SubresourceRange = subResourceRange
         });

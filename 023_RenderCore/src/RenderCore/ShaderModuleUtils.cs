@@ -4,8 +4,7 @@ using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
 using Ellatix.Strings;
 using Ellatix.VulkanApi;
-using Ellatix.VulkanApi.Abstractions.Presets;
-using Ellatix.VulkanApi.Abstractions.VulkanHelpers;
+using static Ellatix.VulkanApi.Abstractions.VulkanHelpers;
 
 namespace RenderCore;
 
@@ -160,11 +159,11 @@ public static partial class ShaderModuleUtils
             VkShaderStageFlags.Geometry => ShaderKind.GeometryShader,
             VkShaderStageFlags.TessellationControl => ShaderKind.TessControlShader,
             VkShaderStageFlags.TessellationEvaluation => ShaderKind.TessEvaluationShader,
-            VkShaderStageFlags.RaygenNV => ShaderKind.RaygenShader,
-            VkShaderStageFlags.ClosestHitNV => ShaderKind.ClosestHitShader,
-            VkShaderStageFlags.MissNV => ShaderKind.MissShader,
-            VkShaderStageFlags.AnyHitNV => ShaderKind.AnyhitShader,
-            VkShaderStageFlags.IntersectionNV => ShaderKind.IntersectionShader,
+            VkShaderStageFlags.RaygenKHR => ShaderKind.RaygenShader,
+            VkShaderStageFlags.ClosestHitKHR => ShaderKind.ClosestHitShader,
+            VkShaderStageFlags.MissKHR => ShaderKind.MissShader,
+            VkShaderStageFlags.AnyHitKHR => ShaderKind.AnyhitShader,
+            VkShaderStageFlags.IntersectionKHR => ShaderKind.IntersectionShader,
             _ => throw new ArgumentOutOfRangeException($"Unsupported shader stage: {shaderStage}")
         };
     }
@@ -182,11 +181,11 @@ public static partial class ShaderModuleUtils
             ".geom" => VkShaderStageFlags.Geometry,
             ".tesc" => VkShaderStageFlags.TessellationControl,
             ".tese" => VkShaderStageFlags.TessellationEvaluation,
-            ".rgen" => VkShaderStageFlags.RaygenNV,
-            ".rchit" => VkShaderStageFlags.ClosestHitNV,
-            ".rmiss" => VkShaderStageFlags.MissNV,
-            ".rahit" => VkShaderStageFlags.AnyHitNV,
-            ".rint" => VkShaderStageFlags.IntersectionNV,
+            ".rgen" => VkShaderStageFlags.RaygenKHR,
+            ".rchit" => VkShaderStageFlags.ClosestHitKHR,
+            ".rmiss" => VkShaderStageFlags.MissKHR,
+            ".rahit" => VkShaderStageFlags.AnyHitKHR,
+            ".rint" => VkShaderStageFlags.IntersectionKHR,
             _ => throw new ArgumentOutOfRangeException("Unsupported shader extension: " + Path.GetExtension(filePath))
         };
 

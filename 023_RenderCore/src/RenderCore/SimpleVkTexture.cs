@@ -37,7 +37,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
             VkFormat.D32Sfloat => VkImageAspectFlags.Depth,
             VkFormat.D24UnormS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
             VkFormat.D16UnormS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
-            VkFormat.D32SFloatS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
+            VkFormat.D32SfloatS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
             _ => VkImageAspectFlags.Color,
         };
     }
@@ -120,7 +120,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
             ImageExtent = extent,
             ImageType = type,
             ImageFormat = VkUtils.ToVkFormat(texture.Format),
-            ImageSamples = VkSampleCountFlags.Sample1,
+            ImageSamples = VkSampleCountFlags.Count1,
             ImageArrayLayers = layerNum,
             ImageMipLevels = maxMipLevels,
             ImageUsage = VkImageUsageFlags.TransferSrc |
@@ -150,7 +150,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     public SimpleVkTexture(string name, IImageAllocator allocator, int width, int height, int depth, VkFormat format,
         int mipLevels, int arrayLayers = 1, bool cubeMap = false,
         VkImageUsageFlags flags = VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,
-        VkImageSubresourceRange? range = null, VkSampleCountFlags samples = VkSampleCountFlags.Sample1)
+        VkImageSubresourceRange? range = null, VkSampleCountFlags samples = VkSampleCountFlags.Count1)
     {
         if (string.IsNullOrEmpty(name))
             throw new ArgumentException("Name must not be null or empty");
@@ -260,7 +260,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
             ImageExtent = descriptor.Extent,
             ImageType = type,
             ImageFormat = descriptor.Format,
-            ImageSamples = VkSampleCountFlags.Sample1,
+            ImageSamples = VkSampleCountFlags.Count1,
             ImageArrayLayers = layerNum,
             ImageMipLevels = descriptor.MipLevels,
             ImageUsage = VkImageUsageFlags.TransferSrc |
@@ -449,15 +449,15 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     {
         layerNum = descriptor.ArrayLayers;
 
-        var type = VkImageType.Image2d;
+        var type = VkImageType.Image2D;
         var viewType = descriptor.ArrayLayers > 1
-            ? VkImageViewType.Image2dArray
-            : VkImageViewType.Image2d;
+            ? VkImageViewType.Image2DArray
+            : VkImageViewType.Image2D;
 
         if (descriptor.Depth > 1)
         {
-            viewType = VkImageViewType.Image3d;
-            type = VkImageType.Image3d;
+            viewType = VkImageViewType.Image3D;
+            type = VkImageType.Image3D;
         }
 
         createFlags = VkImageCreateFlags.None;

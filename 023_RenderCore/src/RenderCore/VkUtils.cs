@@ -13,7 +13,7 @@ namespace RenderCore;
 
 public static class VkUtils
 {
-    public const VulkanHelpers.Api ApiVersion = VulkanHelpers.Api.V14;
+    public const VulkanHelpers.Api ApiVersion = VulkanHelpers.Api.V1_4;
     
     /// <summary>
     /// This conversion only reinterprets the value, so TextureFormat values must match VkFormat
@@ -52,7 +52,7 @@ public static class VkUtils
         {
             if (image.Image.AllocationInfo.Allocator is { } allocator)
             {
-                allocator.FreeAllocation(ref image.Image.AllocationInfo);
+                allocator.FreeAllocation(in image.Image.AllocationInfo);
                 image.ImageView.Dispose();
             }
         }
@@ -302,7 +302,7 @@ public static class VkUtils
         {
             // One region is made per layer and mip level, so ArrayLayers * mipCounts entries go on
             // the stack. A very large image array with many mips could exhaust the stack.
-            Span<VkBufferImageCopy> bufferCopyRegions = stackalloc VkBufferImageCopy[(uint)targetImage.ArrayLayers * (uint)mipCounts];
+            Span<VkBufferImageCopy> bufferCopyRegions = stackalloc VkBufferImageCopy[targetImage.ArrayLayers * mipCounts];
             int i = 0;
             ByteSize offset = ByteSize.Zero;
             for (int layer = 0; layer < targetImage.ArrayLayers; layer++)
@@ -498,7 +498,7 @@ public static class VkUtils
             commandBuffer.BlitImage(
                 image, VkImageLayout.TransferSrcOptimal,
                 image, VkImageLayout.TransferDstOptimal,
-                regions: blit,
+                regions: [blit],
                 filter: VkFilter.Linear
             );
 

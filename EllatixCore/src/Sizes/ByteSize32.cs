@@ -22,3 +22,10 @@ public readonly struct ByteSize32 : IEquatable<ByteSize32>
     public static implicit operator uint(ByteSize32 size) => size.Bytes;
     public static implicit operator ByteSize32(uint bytes) => new(bytes);
 }
+
+public static class ByteSize32Extensions
+{
+    /// <inheritdoc cref="ByteSizeExtensions.AlignTo"/>
+    public static ByteSize32 AlignTo(this ByteSize32 size, ByteSize32 alignment)
+        => alignment.Bytes == 0 ? size : new((size.Bytes + alignment.Bytes - 1) / alignment.Bytes * alignment.Bytes);
+}

@@ -105,7 +105,7 @@ public class AuroraRenderer
                 _renderer,
                 $"Atmosphere Aurora Map Viewport {inViewport.ShaderSlot}",
                 mapExtent,
-                VkFormat.R16g16b16a16Sfloat),
+                VkFormat.R16G16B16A16Sfloat),
         };
 
         CreateEmission(inViewport, targets);
@@ -146,12 +146,12 @@ public class AuroraRenderer
             _renderer,
             $"Atmosphere Aurora Emission Flip Viewport {shaderSlot}",
             emissionExtent,
-            VkFormat.R16g16b16a16Sfloat);
+            VkFormat.R16G16B16A16Sfloat);
         inTargets.EmissionFlop = RenderImage.CreateColorStorage(
             _renderer,
             $"Atmosphere Aurora Emission Flop Viewport {shaderSlot}",
             emissionExtent,
-            VkFormat.R16g16b16a16Sfloat);
+            VkFormat.R16G16B16A16Sfloat);
     }
 
     /// <summary>

@@ -575,7 +575,7 @@ namespace DORDEREN.Atmosphere.Rendering
             var shapeLookUpView = ((Core.DORDERENDeviceContextEx)renderer).Device.CreateImageView(new VkImageViewCreateInfo
             {
                 Image = shapeLookUpTexture.Image,
-                ViewType = VkImageViewType.Image2d,
+                ViewType = VkImageViewType.Image2D,
                 Format = shapeLookUpTexture.Format,
                 SubresourceRange = new VkImageSubresourceRange
                 {
@@ -789,7 +789,7 @@ namespace DORDEREN.Atmosphere.Rendering
             var shapeLookUpView = ((Core.DORDERENDeviceContextEx)renderer).Device.CreateImageView(new VkImageViewCreateInfo
             {
                 Image = shapeLookUpTexture.Image,
-                ViewType = VkImageViewType.Image2d,
+                ViewType = VkImageViewType.Image2D,
                 Format = shapeLookUpTexture.Format,
                 SubresourceRange = new VkImageSubresourceRange
                 {

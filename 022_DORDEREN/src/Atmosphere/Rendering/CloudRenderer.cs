@@ -497,7 +497,7 @@ namespace DORDEREN.Atmosphere.Rendering
             using var seedBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
             {
                 Name = "GenerateWorleyNoiseStorageBuffer",
-                BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDestination,
+                BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDst,
                 BufferSize = ByteSize.Of<uint2>(),
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
             });
@@ -518,7 +518,7 @@ namespace DORDEREN.Atmosphere.Rendering
             }
 
             // Create a temporary image for FBM noise generation.
-            using var inputImage = RenderImage.CreateVolumeStorage(_renderer, "Cloud Renderer Worley Noise Initial",  new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION), VkFormat.R32_Sfloat);
+            using var inputImage = RenderImage.CreateVolumeStorage(_renderer, "Cloud Renderer Worley Noise Initial",  new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION), VkFormat.R32Sfloat);
 
             // Create temporary worley noise generation compute shader + pipeline wrapper.
             var generateWorleyNoiseCs = ModLibrary.Get<ShaderReference>("GenerateWorleyNoiseCompute");

@@ -143,7 +143,7 @@ public partial class CloudShadowVolume : IDisposable
             "ShadowVolume.ShadowVolumeResamplingFlip",
             _pointClampSampler,
             _linearClampSampler,
-            VkShaderStageFlags.ComputeBit
+            VkShaderStageFlags.Compute
         );
 
         // Used when flip is current: it writes the flop images from the flip images.
@@ -160,7 +160,7 @@ public partial class CloudShadowVolume : IDisposable
             "ShadowVolume.ShadowVolumeResamplingFlop",
             _pointClampSampler,
             _linearClampSampler,
-            VkShaderStageFlags.ComputeBit
+            VkShaderStageFlags.Compute
         );
     }
 
@@ -245,7 +245,7 @@ public partial class CloudShadowVolume : IDisposable
                 $"ShadowVolume.{ambientString}{flipString}",
                 _pointClampSampler,
                 _linearClampSampler,
-                VkShaderStageFlags.ComputeBit,
+                VkShaderStageFlags.Compute,
                 [],
                 [],
                 specializationInfo
@@ -272,7 +272,7 @@ public partial class CloudShadowVolume : IDisposable
         var volumeFormat = VkFormat.R16Sfloat;
 
         // It is not always the best idea to use 256 x 256 x 32 when the current viewport is small or far from planet
-        VkExtent3D volumeExtent = new(SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_HORIZONTAL_RESOLUTION, (uint)SHADOW_VOLUME_VERTICAL_RESOLUTION);
+        VkExtent3D volumeExtent = new(SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_VERTICAL_RESOLUTION);
         _shadowVolumeFlip = RenderImage.CreateVolumeStorage(_renderer, "Cloud Shadow Volume Shadow Flip", volumeExtent, volumeFormat);
         _shadowVolumeFlop = RenderImage.CreateVolumeStorage(_renderer, "Cloud Shadow Volume Shadow Flop", volumeExtent, volumeFormat);
         _ambientVolumeFlip = RenderImage.CreateVolumeStorage(_renderer, "Cloud Shadow Volume Ambient Flip", volumeExtent, volumeFormat);

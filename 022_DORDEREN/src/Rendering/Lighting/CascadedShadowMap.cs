@@ -6,8 +6,6 @@ using Ellatix.Memory;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Extensions;
-using Ellatix.VulkanApi.Pages;
 using RenderCore;
 using RenderCore.Systems;
 namespace DORDEREN.Rendering.Lighting;

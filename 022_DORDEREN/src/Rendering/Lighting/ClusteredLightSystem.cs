@@ -12,7 +12,6 @@ using RenderCore;
 using RenderCore.Pipelines;
 using RenderCore.Systems;
 using static Utils;
-using Vk = Ellatix.VulkanApi;
 using static Ellatix.VulkanApi.Abstractions.CommandBufferExtensions;
 using static Ellatix.VulkanApi.Abstractions.DescriptorPoolExExtensions;
 using static Ellatix.VulkanApi.Abstractions.DeviceExtensions;
@@ -365,7 +364,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
     private const int LIGHT_PRE_PASS_LOCAL_SIZE_Y = 8;
 
     // Must be a float format (not UNORM) or HDR clamps at 1.0.
-    private const Vk.VkFormat IRRADIANCE_FORMAT = Vk.VkFormat.B10g11r11UfloatPack32;
+    private const VkFormat IRRADIANCE_FORMAT = VkFormat.B10G11R11UfloatPack32;
     /// <summary>
     /// Full framebuffer resolution; Rebuild resizes both and drops their ImGui textures.
     /// </summary>
@@ -391,17 +390,17 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
     // The shared descriptor set with the irradiance images for the lit passes.
     public DescriptorSetLayoutEx DescriptorSetLayout { get; init; }
-    public Vk.VkDescriptorSet DescriptorSet { get; init; }
+    public VkDescriptorSet DescriptorSet { get; init; }
 
     /// <summary>
     /// Set for secondary cmd buffers: both bindings point at the dummy irradiance image so it's safe to bind.
     /// </summary>
-    public Vk.VkDescriptorSet SecondaryDescriptorSet { get; private set; }
+    public VkDescriptorSet SecondaryDescriptorSet { get; private set; }
 
     /// <summary>
     /// Same layout as the main set.
     /// </summary>
-    public Vk.VkDescriptorSetLayout SecondaryDescriptorSetLayout => (Vk.VkDescriptorSetLayout)DescriptorSetLayout;
+    public VkDescriptorSetLayout SecondaryDescriptorSetLayout => (VkDescriptorSetLayout)DescriptorSetLayout;
 
     #endregion
 
@@ -528,7 +527,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
                 Name = $"ClusteredLightSystem.FineDispatchReadback[{frame}]",
                 BufferSize = ByteSize.Of<uint>(1),
                 BufferUsage = VkBufferUsageFlags.TransferDst,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | Vk.VkMemoryPropertyFlags.HostCoherent,
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent,
             });
             _fineDispatchReadbackMapped[frame] = _fineDispatchReadbackBuffers[frame].Map();
         }
@@ -539,8 +538,8 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         {
             Name = "ClusteredLightSystem.EvalStats",
             BufferSize = ByteSize.Of<uint>(EVAL_STAT_COUNT),
-            BufferUsage = VkBufferUsageFlags.StorageBuffer | Vk.VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.TransferSrc,
-            AllocRequiredProperties = Vk.VkMemoryPropertyFlags.DeviceLocal,
+            BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.TransferSrc,
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
 
         _evalStatsReadbackBuffers = new BufferEx[_framesInFlight];
@@ -552,14 +551,14 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
                 Name = $"ClusteredLightSystem.EvalStatsReadback[{frame}]",
                 BufferSize = ByteSize.Of<uint>(EVAL_STAT_COUNT),
                 BufferUsage = VkBufferUsageFlags.TransferDst,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | Vk.VkMemoryPropertyFlags.HostCoherent,
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent,
             });
             _evalStatsReadbackMapped[frame] = _evalStatsReadbackBuffers[frame].Map();
         }
 
         _depthDownsamplePipeline = new SimpleComputePipeline(device);
         Utils.SetShaderFromMod(_depthDownsamplePipeline, device, "LightDepthDownsample");
-        _depthDownsamplePipeline.SetPushConstant<DepthDownsamplePushConstants>(Vk.VkShaderStageFlags.Compute);
+        _depthDownsamplePipeline.SetPushConstant<DepthDownsamplePushConstants>(VkShaderStageFlags.Compute);
         _depthDownsamplePipeline.SetTextureSrc(0, Program.Instance.PrePassRenderer.OpaquePrePassData.DepthTextureForSampling, _textureSystem.SamplerPointClamp, VkDescriptorType.CombinedImageSampler,
                                                VkImageLayout.DepthStencilReadOnlyOptimal);
         _depthDownsamplePipeline.SetBuffer<float>(1, _tileDepthBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
@@ -569,8 +568,8 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
         _coarseRasterPipeline = new SimpleComputePipeline(device);
         Utils.SetShaderFromMod(_coarseRasterPipeline, device, "LightCoarseCluster");
-        _coarseRasterPipeline.SetPushConstant<CoarseRasterPushConstants>(Vk.VkShaderStageFlags.Compute);
-        _coarseRasterPipeline.ExternalSets = new Vk.VkDescriptorSetLayout[] { (Vk.VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout };
+        _coarseRasterPipeline.SetPushConstant<CoarseRasterPushConstants>(VkShaderStageFlags.Compute);
+        _coarseRasterPipeline.ExternalSets = new VkDescriptorSetLayout[] { (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout };
         // Dynamic binding: the range covers one light block, and the offset comes from
         // LightDataDynamicOffset at dispatch time.
         _coarseRasterPipeline.SetTransientBuffer(0, _transientBuffer, lightStride, VkDescriptorType.StorageBufferDynamic);
@@ -582,7 +581,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
         _fineRasterCompactPipeline = new SimpleComputePipeline(device);
         Utils.SetShaderFromMod(_fineRasterCompactPipeline, device, "LightFineClusterCompact");
-        _fineRasterCompactPipeline.SetPushConstant<FineRasterCompactPushConstants>(Vk.VkShaderStageFlags.Compute);
+        _fineRasterCompactPipeline.SetPushConstant<FineRasterCompactPushConstants>(VkShaderStageFlags.Compute);
 
         // No light list and no global set needed for this pass.
         _fineRasterCompactPipeline.SetBuffer<uint>(0, _coarseTileMaskBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
@@ -594,8 +593,8 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
         _fineRasterPipeline = new SimpleComputePipeline(device);
         Utils.SetShaderFromMod(_fineRasterPipeline, device, "LightFineCluster");
-        _fineRasterPipeline.SetPushConstant<FineRasterPushConstants>(Vk.VkShaderStageFlags.Compute);
-        _fineRasterPipeline.ExternalSets = new Vk.VkDescriptorSetLayout[] { (Vk.VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout };
+        _fineRasterPipeline.SetPushConstant<FineRasterPushConstants>(VkShaderStageFlags.Compute);
+        _fineRasterPipeline.ExternalSets = new VkDescriptorSetLayout[] { (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout };
         _fineRasterPipeline.SetTransientBuffer(0, _transientBuffer, lightStride, VkDescriptorType.StorageBufferDynamic);
         _fineRasterPipeline.SetBuffer<uint>(1, _coarseTileMaskBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
         _fineRasterPipeline.SetBuffer<uint>(2, _fineTileMaskBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
@@ -607,7 +606,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
         _bitfieldResolvePipeline = new SimpleComputePipeline(device);
         Utils.SetShaderFromMod(_bitfieldResolvePipeline, device, "LightBitfieldResolve");
-        _bitfieldResolvePipeline.SetPushConstant<BitfieldResolvePushConstants>(Vk.VkShaderStageFlags.Compute);
+        _bitfieldResolvePipeline.SetPushConstant<BitfieldResolvePushConstants>(VkShaderStageFlags.Compute);
         _bitfieldResolvePipeline.SetBuffer<uint>(0, _coarseTileMaskBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
         _bitfieldResolvePipeline.SetBuffer<uint>(1, _fineTileMaskBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
         _bitfieldResolvePipeline.SetBuffer<uint>(2, _coarseListBuffer, ByteSize.Zero, VkDescriptorType.StorageBuffer);
@@ -624,7 +623,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         
         _lightPrePassPipeline = new SimpleComputePipeline(device);
         Utils.SetShaderFromMod(_lightPrePassPipeline, device, "LightPrePass");
-        _lightPrePassPipeline.ExternalSets = new Vk.VkDescriptorSetLayout[] { (Vk.VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout, _textureSystem.Layout };
+        _lightPrePassPipeline.ExternalSets = new VkDescriptorSetLayout[] { (VkDescriptorSetLayout)GlobalShaderBindings.DescriptorSetLayout, _textureSystem.Layout };
 
         // Pre pass depth and normal inputs
         _lightPrePassPipeline.SetTextureSrc(0, Program.Instance.PrePassRenderer.OpaquePrePassData.DepthTextureForSampling, _textureSystem.SamplerPointClamp, 
@@ -663,9 +662,9 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             bindings[i] = new VkDescriptorSetLayoutBinding
             {
                 Binding = i,
-                DescriptorType = Vk.VkDescriptorType.CombinedImageSampler,
+                DescriptorType = VkDescriptorType.CombinedImageSampler,
                 DescriptorCount = 1,
-                StageFlags = Vk.VkShaderStageFlags.Fragment,
+                StageFlags = VkShaderStageFlags.Fragment,
             };
 
         // The layout matches the two combined image sampler bindings written by
@@ -687,7 +686,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
     /// Number of tiles and aggregate cluster counts for the given extent, used for sizing the cluster buffers.
     /// </summary>
     private static void ComputeClusterBudget(
-        Vk.VkExtent2D inExtent,
+        VkExtent2D inExtent,
         out int outCoarseClusters, out int outFineClusters, out int outFineTiles, out int outCoarseTiles)
     {
         // Ceiling division, so a partial tile at the edge still counts. At 1920x1080 this gives
@@ -708,7 +707,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
     /// <summary>
     /// Allocates all buffers needed by the cluster compute passes at the specified extent.
     /// </summary>
-    private void CreateClusterBuffers(Vk.VkExtent2D inExtent)
+    private void CreateClusterBuffers(VkExtent2D inExtent)
     {
         var device = _renderSystem.DeviceContext.Device;
         var allocator = _renderSystem.DeviceContext.Allocator;
@@ -744,15 +743,15 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         {
             Name = "ClusteredLightSystem.FineDispatch",
             BufferSize = ByteSize.Of<uint>(_fineResolveListOffset + _builtFineClusters),
-            BufferUsage = VkBufferUsageFlags.StorageBuffer | Vk.VkBufferUsageFlags.IndirectBuffer | Vk.VkBufferUsageFlags.TransferDst | Vk.VkBufferUsageFlags.TransferSrc,
-            AllocRequiredProperties = Vk.VkMemoryPropertyFlags.DeviceLocal,
+            BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.IndirectBuffer | VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.TransferSrc,
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
     }
 
     /// <summary>
     /// Destroys and recreates all cluster buffers for a new extent, then rebinds them.
     /// </summary>
-    private void ResizeClusterBuffers(Vk.VkExtent2D inExtent)
+    private void ResizeClusterBuffers(VkExtent2D inExtent)
     {
         // The old buffers are destroyed, not reused, so the GPU must be done with them when this
         // runs.
@@ -802,13 +801,13 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
     /// <summary>
     /// A single region of device local storage.
     /// </summary>
-    public static BufferEx CreateDeviceBuffer(IBufferAllocator inAllocator, Vk.Device inDevice, ByteSize inSize, ReadOnlySpan<byte> inName) => 
+    public static BufferEx CreateDeviceBuffer(IBufferAllocator inAllocator, Device inDevice, ByteSize inSize, ReadOnlySpan<byte> inName) => 
         inAllocator.CreateBuffer(new BufferEx.CreateInfo
        {
            Name = System.Text.Encoding.UTF8.GetString(inName),
            BufferSize = inSize,
            BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDst,
-           AllocRequiredProperties = Vk.VkMemoryPropertyFlags.DeviceLocal,
+           AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
        });
 
     #endregion
@@ -824,12 +823,12 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         var hdrExtent = renderer.Extent;
 
         _diffuseIrradianceImage = RenderImage.CreateColorStorage(renderer, "LightPrePass.DiffuseIrradiance",
-                                                                 new Vk.VkExtent2D(hdrExtent.Width,
+                                                                 new VkExtent2D(hdrExtent.Width,
                                                                                    hdrExtent.Height),
                                                                  IRRADIANCE_FORMAT);
 
         _specularIrradianceImage = RenderImage.CreateColorStorage(renderer, "LightPrePass.SpecularIrradiance",
-                                                                  new Vk.VkExtent2D(hdrExtent.Width,
+                                                                  new VkExtent2D(hdrExtent.Width,
                                                                                     hdrExtent.Height),
                                                                   IRRADIANCE_FORMAT);
     }
@@ -856,12 +855,12 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             _imguiDiffuseIrradiance = ImGuiBackend.Vulkan.AddTexture(
                 Program.LinearClampedSampler,
                 _diffuseIrradianceImage.ImageView,
-                Vk.VkImageLayout.ShaderReadOnlyOptimal);
+                VkImageLayout.ShaderReadOnlyOptimal);
         if (_imguiSpecularIrradiance._TexID == ImTextureID.Invalid)
             _imguiSpecularIrradiance = ImGuiBackend.Vulkan.AddTexture(
                 Program.LinearClampedSampler,
                 _specularIrradianceImage.ImageView,
-                Vk.VkImageLayout.ShaderReadOnlyOptimal);
+                VkImageLayout.ShaderReadOnlyOptimal);
     }
 
     private void DestroyIrradianceImGuiTextures()
@@ -890,13 +889,13 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         {
             ImageView = _diffuseIrradianceImage.ImageView,
             Sampler = _textureSystem.SamplerPointClamp,
-            ImageLayout = Vk.VkImageLayout.ShaderReadOnlyOptimal,
+            ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
         };
         VkDescriptorImageInfo specular = new()
         {
             ImageView = _specularIrradianceImage.ImageView,
             Sampler = _textureSystem.SamplerPointClamp,
-            ImageLayout = Vk.VkImageLayout.ShaderReadOnlyOptimal,
+            ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
         };
         Span<VkWriteDescriptorSet> writes = stackalloc VkWriteDescriptorSet[2];
         writes[0] = new VkWriteDescriptorSet
@@ -971,7 +970,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         {
             ImageView = _dummyIrradianceImage.ImageView,
             Sampler = _textureSystem.SamplerPointClamp,
-            ImageLayout = Vk.VkImageLayout.ShaderReadOnlyOptimal,
+            ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
         };
         Span<VkWriteDescriptorSet> writes = stackalloc VkWriteDescriptorSet[2];
         writes[0] = new VkWriteDescriptorSet
@@ -999,9 +998,9 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
     #endregion
 
-    public void BindSecondaryDescriptorSet(CommandBuffer inCmdBuffer, Vk.VkPipelineLayout inLayout, int inBinding)
+    public void BindSecondaryDescriptorSet(CommandBuffer inCmdBuffer, VkPipelineLayout inLayout, int inBinding)
     {
-        inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Graphics, inLayout, inBinding, SecondaryDescriptorSet);
+        inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Graphics, inLayout, inBinding, SecondaryDescriptorSet);
     }
 
     public void Dispose()
@@ -1763,9 +1762,9 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
                 LogZScale = _logZScale,
                 LogZBias = _logZBias,
             };
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _depthDownsamplePipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _depthDownsamplePipeline.PipelineLayout, 0, _depthDownsamplePipeline.DescriptorSet);
-            inCmdBuffer.PushConstants(_depthDownsamplePipeline.PipelineLayout, Vk.VkShaderStageFlags.Compute, ByteSize.Zero, depthPc);
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _depthDownsamplePipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _depthDownsamplePipeline.PipelineLayout, 0, _depthDownsamplePipeline.DescriptorSet);
+            inCmdBuffer.PushConstants(_depthDownsamplePipeline.PipelineLayout, VkShaderStageFlags.Compute, ByteSize.Zero, depthPc);
             // One workgroup per fine tile.
             inCmdBuffer.Dispatch((int)_fineTilesX, (int)_fineTilesY, 1);
         }
@@ -1798,12 +1797,12 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             };
             var lightDataOffset = (ByteSize32)LightDataDynamicOffset;
             var globalOffset = (ByteSize32)GlobalShaderBindings.DynamicOffset(inViewport.Index);
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _coarseRasterPipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _coarseRasterPipeline.PipelineLayout, 0, _coarseRasterPipeline.DescriptorSet,
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _coarseRasterPipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _coarseRasterPipeline.PipelineLayout, 0, _coarseRasterPipeline.DescriptorSet,
                                           new Span<ByteSize32>(ref lightDataOffset));
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _coarseRasterPipeline.PipelineLayout, 1, GlobalShaderBindings.DescriptorSet,
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _coarseRasterPipeline.PipelineLayout, 1, GlobalShaderBindings.DescriptorSet,
                                           new Span<ByteSize32>(ref globalOffset));
-            inCmdBuffer.PushConstants(_coarseRasterPipeline.PipelineLayout, Vk.VkShaderStageFlags.Compute, ByteSize.Zero, coarsePc);
+            inCmdBuffer.PushConstants(_coarseRasterPipeline.PipelineLayout, VkShaderStageFlags.Compute, ByteSize.Zero, coarsePc);
             // One workgroup per coarse tile.
             inCmdBuffer.Dispatch((int)_coarseTilesX, (int)_coarseTilesY, 1);
         }
@@ -1835,9 +1834,9 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
                 ResolveListOffset = (uint)_fineResolveListOffset,
                 MaxResolveClusters = (uint)_builtFineClusters,
             };
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _fineRasterCompactPipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _fineRasterCompactPipeline.PipelineLayout, 0, _fineRasterCompactPipeline.DescriptorSet);
-            inCmdBuffer.PushConstants(_fineRasterCompactPipeline.PipelineLayout, Vk.VkShaderStageFlags.Compute, ByteSize.Zero, fineCompactPc);
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _fineRasterCompactPipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _fineRasterCompactPipeline.PipelineLayout, 0, _fineRasterCompactPipeline.DescriptorSet);
+            inCmdBuffer.PushConstants(_fineRasterCompactPipeline.PipelineLayout, VkShaderStageFlags.Compute, ByteSize.Zero, fineCompactPc);
             // One workgroup per coarse tile; a 256 pixel coarse tile spans 8x8 fine tiles of 32
             // pixels.
             inCmdBuffer.Dispatch((int)_coarseTilesX, (int)_coarseTilesY, 1);
@@ -1873,12 +1872,12 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             };
             var lightDataOffset = (ByteSize32)LightDataDynamicOffset;
             var globalOffset = (ByteSize32)GlobalShaderBindings.DynamicOffset(inViewport.Index);
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _fineRasterPipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _fineRasterPipeline.PipelineLayout, 0, _fineRasterPipeline.DescriptorSet,
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _fineRasterPipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _fineRasterPipeline.PipelineLayout, 0, _fineRasterPipeline.DescriptorSet,
                                           new Span<ByteSize32>(ref lightDataOffset));
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _fineRasterPipeline.PipelineLayout, 1, GlobalShaderBindings.DescriptorSet,
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _fineRasterPipeline.PipelineLayout, 1, GlobalShaderBindings.DescriptorSet,
                                           new Span<ByteSize32>(ref globalOffset));
-            inCmdBuffer.PushConstants(_fineRasterPipeline.PipelineLayout, Vk.VkShaderStageFlags.Compute, ByteSize.Zero, fineRasterPc);
+            inCmdBuffer.PushConstants(_fineRasterPipeline.PipelineLayout, VkShaderStageFlags.Compute, ByteSize.Zero, fineRasterPc);
             // X comes from the compact pass; Y and Z keep the 1 written by the fill.
             inCmdBuffer.DispatchIndirect(_fineDispatchBuffer.VkBuffer, ByteSize.Zero);
         }
@@ -1913,10 +1912,10 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
                 ResolveFine = 0u,
             };
             var zBinOffset = (ByteSize32)ZBinRangeDynamicOffset;
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _bitfieldResolvePipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _bitfieldResolvePipeline.PipelineLayout, 0, _bitfieldResolvePipeline.DescriptorSet,
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _bitfieldResolvePipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _bitfieldResolvePipeline.PipelineLayout, 0, _bitfieldResolvePipeline.DescriptorSet,
                                           new Span<ByteSize32>(ref zBinOffset));
-            inCmdBuffer.PushConstants(_bitfieldResolvePipeline.PipelineLayout, Vk.VkShaderStageFlags.Compute, ByteSize.Zero, resolvePc);
+            inCmdBuffer.PushConstants(_bitfieldResolvePipeline.PipelineLayout, VkShaderStageFlags.Compute, ByteSize.Zero, resolvePc);
             // One workgroup per coarse cluster.
             inCmdBuffer.Dispatch((int)_coarseTotalClusters, 1, 1);
 
@@ -1924,7 +1923,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             resolvePc.ResolveFine = 1u;
             // No barrier separates the two resolve dispatches, so the fine resolve must not depend
             // on anything the coarse resolve writes in this frame.
-            inCmdBuffer.PushConstants(_bitfieldResolvePipeline.PipelineLayout, Vk.VkShaderStageFlags.Compute, ByteSize.Zero, resolvePc);
+            inCmdBuffer.PushConstants(_bitfieldResolvePipeline.PipelineLayout, VkShaderStageFlags.Compute, ByteSize.Zero, resolvePc);
             inCmdBuffer.DispatchIndirect(_fineDispatchBuffer.VkBuffer, ByteSize.Of<uint>(_fineResolveDispatchOffset));
         }
 
@@ -1958,12 +1957,12 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
             Span<ByteSize32> prePassOffsets = [(ByteSize32)SettingsDynamicOffset, (ByteSize32)LightDataDynamicOffset, (ByteSize32)ShadowDataDynamicOffset];
             var globalOffset = (ByteSize32)GlobalShaderBindings.DynamicOffset(inViewport.Index);
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _lightPrePassPipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _lightPrePassPipeline.PipelineLayout, 0, _lightPrePassPipeline.DescriptorSet,
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _lightPrePassPipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _lightPrePassPipeline.PipelineLayout, 0, _lightPrePassPipeline.DescriptorSet,
                                           prePassOffsets);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _lightPrePassPipeline.PipelineLayout, 1, GlobalShaderBindings.DescriptorSet,
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _lightPrePassPipeline.PipelineLayout, 1, GlobalShaderBindings.DescriptorSet,
                                           new Span<ByteSize32>(ref globalOffset));
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _lightPrePassPipeline.PipelineLayout, 2, _textureSystem.DescriptorSet,
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _lightPrePassPipeline.PipelineLayout, 2, _textureSystem.DescriptorSet,
                                           Span<ByteSize32>.Empty);
             // Ceiling division by the shader local size; 1920x1080 gives 120x135 groups.
             var irradianceGroupsX = (int)((screenWidth + LIGHT_PRE_PASS_LOCAL_SIZE_X - 1) / LIGHT_PRE_PASS_LOCAL_SIZE_X);
@@ -2028,8 +2027,8 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             batch.SubmitAndFlush(inCmdBuffer);
 
             var settingsOffset = (ByteSize32)SettingsDynamicOffset;
-            inCmdBuffer.BindPipeline(Vk.VkPipelineBindPoint.Compute, _evalStatsPipeline.Pipeline);
-            inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Compute, _evalStatsPipeline.PipelineLayout,
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Compute, _evalStatsPipeline.Pipeline);
+            inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Compute, _evalStatsPipeline.PipelineLayout,
                                           0, _evalStatsPipeline.DescriptorSet, new Span<ByteSize32>(ref settingsOffset));
 
             var evalGroupsX = (int)((inScreenW + LIGHT_PRE_PASS_LOCAL_SIZE_X - 1) / LIGHT_PRE_PASS_LOCAL_SIZE_X);
@@ -2066,20 +2065,20 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
 
         var clearValue = new VkClearColorValue { Float32 = float4.Zero };
         var range = inImage.GetFullRange();
-        inCmdBuffer.ClearColorImage(inImage.Image, Vk.VkImageLayout.TransferDstOptimal, &clearValue, new ReadOnlySpan<VkImageSubresourceRange>(in range));
+        inCmdBuffer.ClearColorImage(inImage.Image, VkImageLayout.TransferDstOptimal, &clearValue, new ReadOnlySpan<VkImageSubresourceRange>(in range));
         batch.Add(inImage, ImageBarrierInfo.Presets.SampledReadF);
         batch.SubmitAndFlush(inCmdBuffer);
     }
 
-    Vk.VkDescriptorSetLayout IDescriptorSetLayoutWrapper.DescriptorSetLayout => (Vk.VkDescriptorSetLayout)DescriptorSetLayout;
-    Vk.VkDescriptorSet IDescriptorSetWrapper.DescriptorSet => DescriptorSet;
+    VkDescriptorSetLayout IDescriptorSetLayoutWrapper.DescriptorSetLayout => (VkDescriptorSetLayout)DescriptorSetLayout;
+    VkDescriptorSet IDescriptorSetWrapper.DescriptorSet => DescriptorSet;
     /// <summary>
     /// The shared set has no dynamic bindings, only the two combined image samplers.
     /// </summary>
     ByteSize? IDescriptorSetWrapper.DescriptorDynamicOffset => null;
 
-    public void BindDescriptorSet(CommandBuffer inCmdBuffer, Vk.VkPipelineLayout inLayout, int inBinding) =>
-        inCmdBuffer.BindDescriptorSet(Vk.VkPipelineBindPoint.Graphics, inLayout, inBinding, DescriptorSet);
+    public void BindDescriptorSet(CommandBuffer inCmdBuffer, VkPipelineLayout inLayout, int inBinding) =>
+        inCmdBuffer.BindDescriptorSet(VkPipelineBindPoint.Graphics, inLayout, inBinding, DescriptorSet);
 
     #region Testing and debug UI
 

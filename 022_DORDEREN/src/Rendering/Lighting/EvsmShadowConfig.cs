@@ -29,7 +29,7 @@ public sealed class EvsmShadowConfig : IShadowTechniqueConfig
     public VkFormat? DepthFormat => VkFormat.D32Sfloat;
 
     /// <inheritdoc />
-    public VkFormat? ColorFormat => VkFormat.R32g32b32a32Sfloat;
+    public VkFormat? ColorFormat => VkFormat.R32G32B32A32Sfloat;
 
     /// <inheritdoc />
     public VkImageUsageFlags ExtraColorUsageFlags => VkImageUsageFlags.Storage;

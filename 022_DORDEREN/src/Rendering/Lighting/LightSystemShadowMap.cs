@@ -5,6 +5,7 @@ using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi.Abstractions;
 using static Ellatix.VulkanApi.Abstractions.Presets;
+using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
 using RenderCore;
 using RenderCore.Systems;
 using CommunityToolkit.HighPerformance;
@@ -134,8 +135,8 @@ public class LightSystemShadowMap : IDisposable
         CreatePipelineLayout(DepthPassSetLayout, out DepthPassPipelineLayout);
 
         // One float3 position per vertex is the only input the depth pass reads.
-        var depthPassVertexInput = new VertexInput(bindings: 1, attributes: 1)
-            .AddAttributeBinding<float3>(location: 0, binding: 0, inputRate: VkVertexInputRate.Vertex);
+        var depthPassVertexInput = new VertexInput(bindingCapacity: 1, attributeCapacity: 1)
+            .AddAttributeBinding<float3>(location: 0, binding: 0, vertexInputRate: VkVertexInputRate.Vertex);
 
         var shaderRef = ModLibrary.Get<ShaderReference>("ShadowPass");
         var shaderStages = new VkPipelineShaderStageCreateInfo

@@ -22,7 +22,7 @@ public sealed class MsmShadowConfig : IShadowTechniqueConfig
     public VkFormat? DepthFormat => VkFormat.D32Sfloat;
 
     /// <inheritdoc />
-    public VkFormat? ColorFormat => UseHalfPrecision ? VkFormat.R16g16b16a16Sfloat : VkFormat.R32g32b32a32Sfloat;
+    public VkFormat? ColorFormat => UseHalfPrecision ? VkFormat.R16G16B16A16Sfloat : VkFormat.R32G32B32A32Sfloat;
 
     /// <inheritdoc />
     public VkImageUsageFlags ExtraColorUsageFlags => VkImageUsageFlags.Storage;

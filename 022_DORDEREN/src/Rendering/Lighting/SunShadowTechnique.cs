@@ -11,10 +11,6 @@ using RenderCore.Systems;
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
-using VkDescriptorType = Ellatix.VulkanApi.VkDescriptorType;
-using VkFormat = Ellatix.VulkanApi.VkFormat;
-using VkImageLayout = Ellatix.VulkanApi.VkImageLayout;
-using VkWriteDescriptorSet = Ellatix.VulkanApi.VkWriteDescriptorSet;
 
 namespace DORDEREN.Rendering.Lighting;
 

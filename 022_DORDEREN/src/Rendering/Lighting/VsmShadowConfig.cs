@@ -15,7 +15,7 @@ public sealed class VsmShadowConfig : IShadowTechniqueConfig
     public VkFormat? DepthFormat { get; init; } = VkFormat.D32Sfloat;
 
     /// <inheritdoc />
-    public VkFormat? ColorFormat { get; init; } = VkFormat.R32g32Sfloat;
+    public VkFormat? ColorFormat { get; init; } = VkFormat.R32G32Sfloat;
 
     /// <inheritdoc />
     public VkImageUsageFlags ExtraColorUsageFlags => VkImageUsageFlags.Storage;

@@ -85,8 +85,8 @@ public partial class ParticleDataBuffer<TUpdate, TRender> : IDisposable
         // write the current frame's copy while earlier frames may still be in use on the GPU.
         var frames = Program.GetRenderer().MaxFramesInFlight;
 
-        const MemoryPreference StoragePreference = MemoryPreference.PreferSpeed;
-        const VkMemoryPropertyFlags StorageRequired = VkMemoryPropertyFlags.DeviceLocalBit;
+        const MemoryPreference StoragePreference = MemoryPreference.PreferGpu;
+        const VkMemoryPropertyFlags StorageRequired = VkMemoryPropertyFlags.DeviceLocal;
 
         // There is a single state buffer, kept across frames. It is device-local and not written
         // from the CPU, so new particles reach it by transfer from the staging buffers.
@@ -94,7 +94,7 @@ public partial class ParticleDataBuffer<TUpdate, TRender> : IDisposable
         {
             Name = $"{nameof(ParticleStateBuffer)}",
             BufferSize = ByteSize.Of<TUpdate>(AllocatedParticleCount),
-            BufferUsage = VkBufferUsageFlags.TransferDstBit | VkBufferUsageFlags.StorageBufferBit,
+            BufferUsage = VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.StorageBuffer,
             AllocPreference = StoragePreference,
             AllocRequiredProperties = StorageRequired
         });
@@ -108,7 +108,7 @@ public partial class ParticleDataBuffer<TUpdate, TRender> : IDisposable
             {
                 Name = $"ParticleRenderBuffer[{i}]",
                 BufferSize = ByteSize.Of<TRender>(AllocatedParticleCount),
-                BufferUsage = VkBufferUsageFlags.StorageBufferBit,
+                BufferUsage = VkBufferUsageFlags.StorageBuffer,
                 AllocPreference = StoragePreference,
                 AllocRequiredProperties = StorageRequired,
             });
@@ -123,9 +123,9 @@ public partial class ParticleDataBuffer<TUpdate, TRender> : IDisposable
             {
                 Name = $"ParticleEmitterParamsBuffer[{i}]",
                 BufferSize = ByteSize.Of<GpuEmitterParams>(emitterCapacity),
-                BufferUsage = VkBufferUsageFlags.StorageBufferBit,
-                AllocPreference = MemoryPreference.PreferSpeed,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisibleBit | VkMemoryPropertyFlags.HostCoherentBit
+                BufferUsage = VkBufferUsageFlags.StorageBuffer,
+                AllocPreference = MemoryPreference.PreferGpu,
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
             });
             // Mapped once and kept mapped. Host-coherent memory needs no explicit flush after CPU
             // writes.
@@ -141,9 +141,9 @@ public partial class ParticleDataBuffer<TUpdate, TRender> : IDisposable
             {
                 Name = $"ParticleStateStagingBuffer[{i}]",
                 BufferSize = ByteSize.Of<TUpdate>(AllocatedParticleCount),
-                BufferUsage = VkBufferUsageFlags.TransferSrcBit,
-                AllocPreference = MemoryPreference.PreferSpeed,
-                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisibleBit | VkMemoryPropertyFlags.HostCoherentBit,
+                BufferUsage = VkBufferUsageFlags.TransferSrc,
+                AllocPreference = MemoryPreference.PreferGpu,
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent,
             });
             // Staging matches the state buffer's size, so a spawn is written at the same byte
             // offset it is copied to, and copy regions use equal source and destination offsets.

@@ -6,7 +6,6 @@ using RenderCore;
 using CommunityToolkit.HighPerformance;
 using DORDEREN.Rendering.Atmospheres;
 using DORDEREN.Rendering.Particles.MeshBuffers;
-using static Ellatix.VulkanApi.VulkanApi;
 
 namespace DORDEREN.Rendering.Particles;
 

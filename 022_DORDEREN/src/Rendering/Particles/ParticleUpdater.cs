@@ -66,7 +66,7 @@ public partial class ParticleUpdater<TUpdate, TRender> : IParticleUpdater<TUpdat
                 Name = $"{pipelineName}ParticleActiveSlotsBuffer[{i}]",
                 BufferSize = ByteSize.Of<uint>(pool.Capacity),
                 BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.Fast,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent,
             });
             // The memory is host-coherent, so writes through this map need no explicit flush.
@@ -77,7 +77,7 @@ public partial class ParticleUpdater<TUpdate, TRender> : IParticleUpdater<TUpdat
         Span<VkDescriptorPoolSize> poolSizes = stackalloc VkDescriptorPoolSize[1 + extraPoolSizes.Length];
         poolSizes[0] = new VkDescriptorPoolSize {
             Type = VkDescriptorType.StorageBuffer,
-            DescriptorCount = (uint)(4 * framesInFlight)
+            DescriptorCount = 4 * framesInFlight
         };
         for (var i = 0; i < extraPoolSizes.Length; ++i) {
             poolSizes[1 + i] = extraPoolSizes[i];

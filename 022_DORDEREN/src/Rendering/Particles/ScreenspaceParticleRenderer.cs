@@ -84,7 +84,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
     private readonly VkPushConstantRange _raymarchPushConstantRange;
 
     private readonly BufferEx _gatherBuffer;
-    private BufferEx _tileBuffer = null!;
+    private BufferEx _tileBuffer;
 
     private readonly BufferEx[] _rangeBuffers;
     private readonly MappedMemory[] _rangeMaps;
@@ -162,7 +162,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             Name = "ScreenspaceVolumetricParticles.GatherBuffer",
             BufferSize = ByteSize.Of<uint>((4 + _dataBuffer.AllocatedParticleCount * GATHER_ENTRY_SIZE_UINTS)),
             BufferUsage = VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.StorageBuffer,
-            AllocPreference = MemoryPreference.Device,
+            AllocPreference = MemoryPreference.PreferGpu,
             AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
 
@@ -182,7 +182,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
                 BufferSize = ByteSize.Of<uint>(RANGE_BUFFER_HEADER_UINTS) +
                              ByteSize.Of<GpuEmitterRange>(dataBuffer.Capacity),
                 BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.Device,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible |
                                           VkMemoryPropertyFlags.HostCoherent,
             });

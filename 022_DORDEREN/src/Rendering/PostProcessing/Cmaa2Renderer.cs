@@ -7,7 +7,6 @@ using DORDEREN.Rendering.Core;
 using DORDEREN.Rendering.Pipelines;
 using RenderCore;
 using RenderCore.Pipelines;
-using static Ellatix.VulkanApi.VulkanNative;
 
 namespace DORDEREN.Rendering.PostProcessing;
 
@@ -121,7 +120,7 @@ public class Cmaa2Renderer : IDisposable
             VkFormat.R8G8B8A8Unorm,
             VkFormat.Undefined,
             1,
-            VkSampleCountFlags.Sample1,
+            VkSampleCountFlags.Count1,
             true);
 
         _workingEdges = RenderImage.CreateColorStorage(

@@ -32,7 +32,7 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 			ref VkPipelineRenderingCreateInfo value = ref _renderingCreateInfoPtr.Value;
 			VkPipelineRenderingCreateInfo vkPipelineRenderingCreateInfo = new VkPipelineRenderingCreateInfo
 			{
-				ColorAttachmentCount = 1u,
+				ColorAttachmentCount = 1,
 				ColorAttachmentFormats = _colorFormatPtr,
 				DepthAttachmentFormat = VkFormat.Undefined,
 				StencilAttachmentFormat = VkFormat.Undefined,
@@ -158,8 +158,8 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 		// changed. Rewriting them every frame would be wasted work.
 		if (_sceneTargetChanged || _renderer.HdrUiImageGeneration != _boundUiGeneration)
 		{
-			_pipeline.SetTexture(0u, sceneTarget.ColorImage.ImageView, _sampler, VkDescriptorType.CombinedImageSampler, VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags.Fragment);
-			_pipeline.SetTexture(1u, _renderer.HdrUiImageView, _sampler, VkDescriptorType.CombinedImageSampler, VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags.Fragment);
+			_pipeline.SetTexture(0, sceneTarget.ColorImage.ImageView, _sampler, VkDescriptorType.CombinedImageSampler, VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags.Fragment);
+			_pipeline.SetTexture(1, _renderer.HdrUiImageView, _sampler, VkDescriptorType.CombinedImageSampler, VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags.Fragment);
 			_pipeline.RecreateDescriptorSet(_descriptorPool);
 			_sceneTargetChanged = false;
 			_boundUiGeneration = _renderer.HdrUiImageGeneration;
@@ -167,8 +167,8 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 		VkImageSubresourceRange subresourceRange = new VkImageSubresourceRange
 		{
 			AspectMask = VkImageAspectFlags.Color,
-			LevelCount = 1u,
-			LayerCount = 1u
+			LevelCount = 1,
+			LayerCount = 1
 		};
 		// Makes the UI image's color writes visible to this fragment shader. The swapchain image
 		// moves from Undefined, discarding old contents, since the full-screen quad overwrites
@@ -181,8 +181,8 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 			SubresourceRange = subresourceRange,
 			SrcAccessMask = VkAccessFlags.ColorAttachmentWrite,
 			DstAccessMask = VkAccessFlags.ShaderRead,
-			SrcQueueFamilyIndex = uint.MaxValue,
-			DstQueueFamilyIndex = uint.MaxValue
+			SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+			DstQueueFamilyIndex = Vk.QueueFamilyIgnored
 		}, new VkImageMemoryBarrier
 		{
 			OldLayout = VkImageLayout.Undefined,
@@ -191,8 +191,8 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 			SubresourceRange = subresourceRange,
 			SrcAccessMask = VkAccessFlags.None,
 			DstAccessMask = VkAccessFlags.ColorAttachmentWrite,
-			SrcQueueFamilyIndex = uint.MaxValue,
-			DstQueueFamilyIndex = uint.MaxValue
+			SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+			DstQueueFamilyIndex = Vk.QueueFamilyIgnored
 		}]);
 		VkExtent2D swapchainExtent = _renderer.SwapchainExtent;
 		ref VkRenderingAttachmentInfo value = ref _colorInfoPtr.Value;
@@ -207,8 +207,8 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 		VkRenderingInfo renderingInfo = new VkRenderingInfo
 		{
 			RenderArea = new VkRect2D(swapchainExtent),
-			LayerCount = 1u,
-			ColorAttachmentCount = 1u,
+			LayerCount = 1,
+			ColorAttachmentCount = 1,
 			ColorAttachments = _colorInfoPtr
 		};
 		commandBuffer.BeginRendering(ref renderingInfo);
@@ -227,19 +227,19 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 		};
 		commandBuffer.PushConstants(_pipeline.PipelineLayout, VkShaderStageFlags.Fragment, ByteSize.Zero, pushConstants);
 		// Four vertices with no vertex buffer: the vertex shader builds the screen quad itself.
-		commandBuffer.Draw(4u);
+		commandBuffer.Draw(4);
 		commandBuffer.EndRendering();
 		// Moves the swapchain image to the present layout after the composite has been written.
 		commandBuffer.PipelineBarrier(VkPipelineStageFlags.ColorAttachmentOutput, VkPipelineStageFlags.BottomOfPipe, VkDependencyFlags.None, default(ReadOnlySpan<VkMemoryBarrier>), default(ReadOnlySpan<VkBufferMemoryBarrier>), [new VkImageMemoryBarrier
 		{
 			OldLayout = VkImageLayout.ColorAttachmentOptimal,
-			NewLayout = VkImageLayout.PresentSrcKhr,
+			NewLayout = VkImageLayout.PresentSrcKHR,
 			Image = frame.ColorImage,
 			SubresourceRange = subresourceRange,
 			SrcAccessMask = VkAccessFlags.ColorAttachmentWrite,
 			DstAccessMask = VkAccessFlags.None,
-			SrcQueueFamilyIndex = uint.MaxValue,
-			DstQueueFamilyIndex = uint.MaxValue
+			SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+			DstQueueFamilyIndex = Vk.QueueFamilyIgnored
 		}]);
 	}
 
@@ -263,7 +263,7 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 		if (_sceneTarget == null)
 		{
 			// The target uses a 16-bit float format so HDR values above 1 survive until present.
-			_sceneTarget = new RenderTarget(_renderer, "HDR Scene", swapchainExtent, VkFormat.R16G16B16A16SFloat, VkFormat.Undefined);
+			_sceneTarget = new RenderTarget(_renderer, "HDR Scene", swapchainExtent, VkFormat.R16G16B16A16Sfloat, VkFormat.Undefined);
 			_sceneTargetChanged = true;
 		}
 		else if (_sceneTarget.Extent.Width != swapchainExtent.Width || _sceneTarget.Extent.Height != swapchainExtent.Height)

@@ -327,7 +327,7 @@ public static class AccelerationStructureUtils
             BufferUsage = VkBufferUsageFlags.AccelerationStructureStorageKHR | VkBufferUsageFlags.ShaderDeviceAddress,
             AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
             BufferSize = (ByteSize)buildSizesInfo.AccelerationStructureSize,
-            AllocPreference = MemoryPreference.HighPriorityDeviceLocal,
+            AllocPreference = MemoryPreference.PreferGpu,
         });
     }
     
@@ -356,7 +356,7 @@ public static class AccelerationStructureUtils
                 Name = "RayQuery.ScratchBuffer",
                 BufferSize = size,
                 BufferUsage = VkBufferUsageFlags.ShaderDeviceAddress | VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.HighPriorityDeviceLocal,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
             })
         };

@@ -269,7 +269,7 @@ namespace DORDEREN.Rendering.Raytracing
             // Set 2 is the per-draw set (buffer at binding 0, sampler at binding 1) and set 3 is
             // the per-instance set. The order must match the layouts used in the constructor.
             inCommandBuffer.BindDescriptorSets(
-                Ellatix.VulkanApi.VkPipelineBindPoint.Graphics,
+                VkPipelineBindPoint.Graphics,
                 raytraceRenderer.RasterizerOpaque.PipelineLayout, 2, [
                     PerDrawDescriptorSets[inFrameIndex],
                     PerInstanceDescriptorSets[inFrameIndex]], []);
@@ -291,7 +291,7 @@ namespace DORDEREN.Rendering.Raytracing
             // The sets were allocated with RasterizerOpaque layouts, so the pre-pass layout must
             // be compatible with them at sets 2 and 3.
             inCommandBuffer.BindDescriptorSets(
-                Ellatix.VulkanApi.VkPipelineBindPoint.Graphics,
+                VkPipelineBindPoint.Graphics,
                 raytraceRenderer.RasterizerPrePassOpaque.PipelineLayout, 2, [
                     PerDrawDescriptorSets[inFrameIndex],
                     PerInstanceDescriptorSets[inFrameIndex]], []);

@@ -44,12 +44,12 @@ public class RaytraceAllocator(IBufferAllocator sourceAllocator) : IBufferAlloca
     {
         // The parameters are read-only `in` values, so a copy is modified.
         var createInfo = bufferCreateInfo;
-        createInfo.Usage |= Ellatix.VulkanApi.VkBufferUsageFlags.StorageBuffer;
-        createInfo.Usage |= Ellatix.VulkanApi.VkBufferUsageFlags.ShaderDeviceAddress;
-        createInfo.Usage |= Ellatix.VulkanApi.VkBufferUsageFlags.AccelerationStructureBuildInputReadOnlyKhr;
+        createInfo.Usage |= VkBufferUsageFlags.StorageBuffer;
+        createInfo.Usage |= VkBufferUsageFlags.ShaderDeviceAddress;
+        createInfo.Usage |= VkBufferUsageFlags.AccelerationStructureBuildInputReadOnlyKHR;
         var flags = new Ellatix.VulkanApi.VkMemoryAllocateFlagsInfo()
         {
-            Flags = Ellatix.VulkanApi.VkMemoryAllocateFlags.DeviceAddress
+            Flags = VkMemoryAllocateFlags.DeviceAddress
         };
 
         AllocationInfo.CreateInfo allocInfo = allocateCreateInfo;
@@ -111,10 +111,10 @@ public class RaytraceBlasSystem<TVertex>(IGlobalRenderSystem vkCtx, MeshIndirect
     /// VertexPosBuffer or IndexBuffer afterwards.
     /// </summary>
     protected readonly Ellatix.VulkanApi.VkDeviceAddress VertexBufferAddress =
-        DeviceEx.GetBufferDeviceAddress(vkCtx.DeviceContext.Device, new() { Buffer = meshSystem.VertexPosBuffer });
+        VkDeviceExtensions.GetBufferDeviceAddress(vkCtx.DeviceContext.Device, new() { Buffer = meshSystem.VertexPosBuffer });
 
     protected readonly Ellatix.VulkanApi.VkDeviceAddress IndexBufferAddress =
-        DeviceEx.GetBufferDeviceAddress(vkCtx.DeviceContext.Device, new() { Buffer = meshSystem.IndexBuffer });
+        VkDeviceExtensions.GetBufferDeviceAddress(vkCtx.DeviceContext.Device, new() { Buffer = meshSystem.IndexBuffer });
 
     /// <summary>
     /// Loads or reuses the mesh, then builds over its range inside the shared buffers with a stride
@@ -144,7 +144,7 @@ public class RaytraceBlasSystem<TVertex>(IGlobalRenderSystem vkCtx, MeshIndirect
         Core.AssetName name,
         Ellatix.VulkanApi.VkDeviceAddress vertexBufferDeviceAddress,
         Ellatix.VulkanApi.VkDeviceAddress indexBufferDeviceAddress,
-        Ellatix.VulkanApi.VkIndexType indexType,
+        VkIndexType indexType,
         ByteSize vertexStride,
         MeshOffsetData meshOffsetData)
     {

@@ -2,7 +2,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Lib;
 using RenderCore;
-using Buffer = Ellatix.VulkanApi.Abstractions.Buffer;
 
 namespace DORDEREN.Rendering.Raytracing;
 
@@ -75,7 +74,7 @@ public static class RaytraceBlasUtils
                 Name = $"{name}-Scratch",
                 BufferSize = (ByteSize)sizesInfo.BuildScratchSize,
                 BufferUsage = VkBufferUsageFlags.ShaderDeviceAddress | VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.ForceDevice,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
             } );
 

@@ -77,16 +77,16 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
         bindings[0] = new VkDescriptorSetLayoutBinding
         {
             Binding = 0,
-            DescriptorType = VkDescriptorType.AccelerationStructureKhr,
+            DescriptorType = VkDescriptorType.AccelerationStructureKHR,
             DescriptorCount = MaxFramesInFlight,
-            StageFlags = VkShaderStageFlags.RaygenBitKhr | VkShaderStageFlags.AnyHitBitKhr | VkShaderStageFlags.ClosestHitBitKhr,
+            StageFlags = VkShaderStageFlags.RaygenKHR | VkShaderStageFlags.AnyHitKHR | VkShaderStageFlags.ClosestHitKHR,
         };
         bindings[1] = new VkDescriptorSetLayoutBinding
         {
             Binding = 1,
             DescriptorType = VkDescriptorType.UniformBufferDynamic,
             DescriptorCount = 1,
-            StageFlags = VkShaderStageFlags.RaygenBitKhr | VkShaderStageFlags.AnyHitBitKhr | VkShaderStageFlags.ClosestHitBitKhr | VkShaderStageFlags.MissBitKhr,
+            StageFlags = VkShaderStageFlags.RaygenKHR | VkShaderStageFlags.AnyHitKHR | VkShaderStageFlags.ClosestHitKHR | VkShaderStageFlags.MissKHR,
         };
         DescriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
         {
@@ -183,9 +183,9 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
             // structure are not allowed.
             var buildInfo = new VkAccelerationStructureBuildGeometryInfoKHR
             {
-                Type = VkAccelerationStructureTypeKHR.TopLevelKhr,
-                Flags = VkBuildAccelerationStructureFlagsKHR.AllowUpdateBitKhr | VkBuildAccelerationStructureFlagsKHR.PreferFastTraceBitKhr,
-                Mode = VkBuildAccelerationStructureModeKHR.BuildKhr,
+                Type = VkAccelerationStructureTypeKHR.TopLevel,
+                Flags = VkBuildAccelerationStructureFlagsKHR.AllowUpdate | VkBuildAccelerationStructureFlagsKHR.PreferFastTrace,
+                Mode = VkBuildAccelerationStructureModeKHR.Build,
                 DstAccelerationStructure = tlasStructure.Handle,
                 GeometryCount = 1,
                 Geometries = GeomInfo,
@@ -205,9 +205,9 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
             // Source and destination are the same handle, so the structure is refitted in place.
             var updateInfo = new VkAccelerationStructureBuildGeometryInfoKHR
             {
-                Type = VkAccelerationStructureTypeKHR.TopLevelKhr,
-                Flags = VkBuildAccelerationStructureFlagsKHR.AllowUpdateBitKhr | VkBuildAccelerationStructureFlagsKHR.PreferFastTraceBitKhr,
-                Mode = VkBuildAccelerationStructureModeKHR.UpdateKhr,
+                Type = VkAccelerationStructureTypeKHR.TopLevel,
+                Flags = VkBuildAccelerationStructureFlagsKHR.AllowUpdate | VkBuildAccelerationStructureFlagsKHR.PreferFastTrace,
+                Mode = VkBuildAccelerationStructureModeKHR.Update,
                 SrcAccelerationStructure = tlasStructure.Handle,
                 DstAccelerationStructure = tlasStructure.Handle,
                 GeometryCount = 1,
@@ -231,10 +231,10 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
         // update that reads the structure.
         var memoryBarrier = new VkMemoryBarrier2
         {
-            SrcStageMask = VkPipelineStageFlags2.AccelerationStructureBuildBit,
-            SrcAccessMask = VkAccessFlags2.AccelerationStructureWriteBitKhr,
-            DstStageMask = VkPipelineStageFlags2.RayTracingShaderBitKhr | VkPipelineStageFlags2.AccelerationStructureBuildBit,
-            DstAccessMask = VkAccessFlags2.AccelerationStructureReadBitKhr | VkAccessFlags2.AccelerationStructureWriteBitKhr
+            SrcStageMask = VkPipelineStageFlags2.AccelerationStructureBuildKHR,
+            SrcAccessMask = VkAccessFlags2.AccelerationStructureWriteKHR,
+            DstStageMask = VkPipelineStageFlags2.RayTracingShaderKHR | VkPipelineStageFlags2.AccelerationStructureBuildKHR,
+            DstAccessMask = VkAccessFlags2.AccelerationStructureReadKHR | VkAccessFlags2.AccelerationStructureWriteKHR
         };
         var depInfo = new VkDependencyInfo
         {

@@ -128,7 +128,7 @@ public class RaytracingRenderer : IDisposable
                 },
                 new VkDescriptorPoolSize
                 {
-                    Type = VkDescriptorType.AccelerationStructureKhr,
+                    Type = VkDescriptorType.AccelerationStructureKHR,
                     DescriptorCount = 4
                 }
             ]
@@ -152,22 +152,22 @@ public class RaytracingRenderer : IDisposable
         var device = renderSystem.DeviceContext.Device;
 
         OpaqueDirectLightingImage = new FullScreenImage(device, renderSystem.Globals.Allocator,
-            Program.MainViewport, VkFormat.R16G16B16A16SFloat, 
+            Program.MainViewport, VkFormat.R16G16B16A16Sfloat, 
             "RaytracingDirectLightingImage",
             sizeScalingOpaqueRemapped);
         
         OpaqueIndirectLightingImage = new FullScreenImage(device, renderSystem.Globals.Allocator,
-            Program.MainViewport, VkFormat.R16G16B16A16SFloat, 
+            Program.MainViewport, VkFormat.R16G16B16A16Sfloat, 
             "RaytracingIndirectLightingImage",
             sizeScalingOpaqueIndirect);
         
         OpaqueReflectionImage = new FullScreenImage(device, renderSystem.Globals.Allocator,
-            Program.MainViewport, VkFormat.R16G16B16A16SFloat, 
+            Program.MainViewport, VkFormat.R16G16B16A16Sfloat, 
             "RaytracingReflectionImage",
             sizeScalingOpaqueReflct);
         
         TranslucentReflectionImage = new FullScreenImage(device, renderSystem.Globals.Allocator,
-            Program.MainViewport, VkFormat.R16G16B16A16SFloat, 
+            Program.MainViewport, VkFormat.R16G16B16A16Sfloat, 
             "TranslucentRaytracingReflectionImage",
             sizeScalingTranslucentReflect);
 
@@ -479,7 +479,7 @@ public class RaytracingRenderer : IDisposable
         var viewport = Program.MainViewport;
         
         DirectLightingBlurScratchFrameBuffer = new FullScreenImage(device, allocator, viewport,
-            VkFormat.R16G16B16A16SFloat, "DirectLightingBlurScratchFrameBuffer",
+            VkFormat.R16G16B16A16Sfloat, "DirectLightingBlurScratchFrameBuffer",
             downScale);
         
         var options = ShaderModuleUtils.CloneDefaultCompileOptions();
@@ -511,7 +511,7 @@ public class RaytracingRenderer : IDisposable
         var allocator = RenderSystem.Globals.Allocator;
         var viewport = Program.MainViewport;
         InDirectLightingDenoiseScratchFrameBuffer = new FullScreenImage(device, allocator, viewport,
-            VkFormat.R16G16B16A16SFloat, "InDirectLightingDenoiseScratchFrameBuffer",
+            VkFormat.R16G16B16A16Sfloat, "InDirectLightingDenoiseScratchFrameBuffer",
             downScale);
 
         var computeShader = ModLibrary.Get<ShaderReference>("RaytraceDenoiseCompute");
@@ -572,7 +572,7 @@ public class RaytracingRenderer : IDisposable
 
         // The MSAA macro is defined only when the sample count is above one, so the shader variant
         // follows the current anti-aliasing setting.
-        if (GameSettings.GetSampleCount() > VkSampleCountFlags.Sample1)
+        if (GameSettings.GetSampleCount() > VkSampleCountFlags.Count1)
         {
             options.AddMacroDefinition("MSAA"u8, "1"u8);
         }
@@ -933,9 +933,9 @@ public class RaytracingRenderer : IDisposable
 
             var vertexInput = new VertexInput(1, 3)
                 .AddBinding(0, ByteSize.Of<float3>(2) + ByteSize.Of<float2>())
-                .AddAttribute(0, 0, VkFormat.R32G32B32SFloat, ByteSize.Zero)
-                .AddAttribute(1, 0, VkFormat.R32G32B32SFloat, ByteSize.Of<float3>())
-                .AddAttribute(2, 0, VkFormat.R32G32SFloat, ByteSize.Of<float3>(2));
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat, ByteSize.Zero)
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>())
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>(2));
 
             VkGraphicsPipelineCreateInfo pipelineCi = new VkGraphicsPipelineCreateInfo
             {
@@ -1144,9 +1144,9 @@ public class RaytracingRenderer : IDisposable
 
             var vertexInput = new VertexInput(1, 3)
                 .AddBinding(0, ByteSize.Of<float3>(2) + ByteSize.Of<float2>())
-                .AddAttribute(0, 0, VkFormat.R32G32B32SFloat, ByteSize.Zero)
-                .AddAttribute(1, 0, VkFormat.R32G32B32SFloat, ByteSize.Of<float3>())
-                .AddAttribute(2, 0, VkFormat.R32G32SFloat, ByteSize.Of<float3>(2));
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat, ByteSize.Zero)
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>())
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>(2));
 
             VkGraphicsPipelineCreateInfo pipelineCi = new VkGraphicsPipelineCreateInfo
             {
@@ -1461,9 +1461,9 @@ public class RaytracingRenderer : IDisposable
 
             var vertexInput = new VertexInput(1, 3)
                 .AddBinding(0, ByteSize.Of<float3>(2) + ByteSize.Of<float2>())
-                .AddAttribute(0, 0, VkFormat.R32G32B32SFloat, ByteSize.Zero)
-                .AddAttribute(1, 0, VkFormat.R32G32B32SFloat, ByteSize.Of<float3>())
-                .AddAttribute(2, 0, VkFormat.R32G32SFloat, ByteSize.Of<float3>(2));
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat, ByteSize.Zero)
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>())
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>(2));
 
             VkGraphicsPipelineCreateInfo pipelineCi = new VkGraphicsPipelineCreateInfo
             {
@@ -1634,9 +1634,9 @@ public class RaytracingRenderer : IDisposable
 
             var vertexInput = new VertexInput(1, 3)
                 .AddBinding(0, ByteSize.Of<float3>(2) + ByteSize.Of<float2>())
-                .AddAttribute(0, 0, VkFormat.R32G32B32SFloat, ByteSize.Zero)
-                .AddAttribute(1, 0, VkFormat.R32G32B32SFloat, ByteSize.Of<float3>())
-                .AddAttribute(2, 0, VkFormat.R32G32SFloat, ByteSize.Of<float3>(2));
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat, ByteSize.Zero)
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>())
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>(2));
 
             VkGraphicsPipelineCreateInfo pipelineCi = new VkGraphicsPipelineCreateInfo
             {

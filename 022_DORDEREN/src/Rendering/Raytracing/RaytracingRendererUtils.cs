@@ -45,7 +45,7 @@ public static partial class RaytracingRendererUtils {
                 Name = name,
                 BufferSize = buildSizeInfo.AccelerationStructureSize,
                 BufferUsage = VkBufferUsageFlags.ShaderDeviceAddress | VkBufferUsageFlags.AccelerationStructureStorageKHR,
-                AllocPreference = MemoryPreference.LowestMemory,
+                AllocPreference = MemoryPreference.None,
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
             });
 

@@ -5,7 +5,6 @@ using Ellatix.Numerics;
 using System.Runtime.CompilerServices;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.VkBuilder;
 using DORDEREN.Rendering.Sun;
 using DORDEREN.Rendering.Planet;
 using DORDEREN.Rendering.Atmosphere;

@@ -57,7 +57,7 @@ public sealed unsafe class ThumbnailDynamic : IDisposable
         var device = inRenderer.Device;
         _commandPool = device.CreateCommandPool(new VkCommandPoolCreateInfo
         {
-            QueueFamilyIndex = inRenderer.Graphics.Index,
+            QueueFamilyIndex = inRenderer.Graphics.Family,
             Flags = VkCommandPoolCreateFlags.ResetCommandBuffer | VkCommandPoolCreateFlags.Transient
         });
         _commandBuffer = device.AllocateCommandBuffer(new VkCommandBufferAllocateInfo { CommandPool = _commandPool, Level = VkCommandBufferLevel.Primary });

@@ -39,7 +39,7 @@ public sealed class ThumbnailRenderResources : IDisposable
             {
                 RequiredProperties = VkMemoryPropertyFlags.DeviceLocal
             },
-            ImageType = VkImageType.Image2d,
+            ImageType = VkImageType.Image2D,
             ImageFormat = ThumbnailRenderer.DepthFormat,
             ImageExtent = new VkExtent3D(inSize, inSize, 1),
             ImageMipLevels = 1,
@@ -51,7 +51,7 @@ public sealed class ThumbnailRenderResources : IDisposable
             ImageInitialLayout = VkImageLayout.Undefined
         });
 
-        DepthImageView = DepthImage.CreateImageView(VkImageViewType.Image2d, new VkImageSubresourceRange
+        DepthImageView = DepthImage.CreateImageView(VkImageViewType.Image2D, new VkImageSubresourceRange
         {
             AspectMask = VkImageAspectFlags.Depth,
             BaseMipLevel = 0,

@@ -242,14 +242,14 @@ public class SimpleVkMeshAtlas : IDisposable
             });
             // Makes the transfer write visible to vertex fetch and to later transfers into the
             // same buffer before they read or overwrite it.
-            commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer | VkPipelineStageFlags.VertexInput, bufferMemoryBarriers:new VkBufferMemoryBarrier
+            commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer | VkPipelineStageFlags.VertexInput, bufferMemoryBarriers:[new VkBufferMemoryBarrier
             {
                 Buffer = vertexBuffer.VkBuffer,
                 Size = subMeshInfo.VertexCount * data.Stride,
                 Offset = subMeshInfo.VertexOffset * data.Stride,
                 SrcAccessMask = VkAccessFlags.TransferWrite,
                 DstAccessMask = VkAccessFlags.TransferWrite | VkAccessFlags.VertexAttributeRead
-            });
+            }]);
         }
         //Index buffer
         else
@@ -301,14 +301,14 @@ public class SimpleVkMeshAtlas : IDisposable
                 DstOffset = subMeshInfo.IndexOffset * IndexBufferStride,
                 Size = subMeshInfo.IndexCount * IndexBufferStride
             });
-            commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer | VkPipelineStageFlags.VertexInput, bufferMemoryBarriers:new VkBufferMemoryBarrier
+            commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer | VkPipelineStageFlags.VertexInput, bufferMemoryBarriers:[new VkBufferMemoryBarrier
             {
                 Buffer = indexBuffer.VkBuffer,
                 Size = subMeshInfo.IndexCount * IndexBufferStride,
                 Offset = subMeshInfo.IndexOffset * IndexBufferStride,
                 SrcAccessMask = VkAccessFlags.TransferWrite,
                 DstAccessMask = VkAccessFlags.TransferWrite | VkAccessFlags.IndexRead
-            });
+            }]);
         } 
         commandBuffer.End();
     }

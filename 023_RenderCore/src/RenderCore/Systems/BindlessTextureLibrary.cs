@@ -13,8 +13,6 @@ using DORDEREN;
 using Planet;
 using SimplePipelines;
 using static Ellatix.VulkanApi.Abstractions.CommandBufferExtensions;
-using static Ellatix.VulkanApi.Abstractions.PipelineBarrierUtils;
-using static Ellatix.VulkanApi.Abstractions.Presets.ImageSubresourceRange;
 using static Ellatix.VulkanApi.Abstractions.Presets.Sampler;
 using static Ellatix.VulkanApi.VkDeviceExtensions;
 using static Ellatix.VulkanApi.VkInstanceExtensions;

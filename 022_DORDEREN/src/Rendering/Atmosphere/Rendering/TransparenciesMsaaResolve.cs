@@ -123,7 +123,7 @@ public partial class TransparenciesMsaaResolve : IDisposable
 	{
 		// The sample count is re-read from settings on every rebuild. DisposeResources branches on
 		// the value stored here, so it must only change right before resources are created.
-		_msaaEnabled = GameSettings.GetSampleCount() != VkSampleCountFlags.Sample1;
+		_msaaEnabled = GameSettings.GetSampleCount() != VkSampleCountFlags.Count1;
 
 		// Create with a default height and width, render target will be resized elsewhere.
 		CreateRenderTargets(_msaaEnabled);
@@ -203,14 +203,14 @@ public partial class TransparenciesMsaaResolve : IDisposable
 	private void CreateRenderTargets(bool msaaEnabled)
 	{
 		var colorFormat = Program.Instance.ColorFormat;
-		var transmittanceFormat = VkFormat.B10G11R11UFloatPack32;
+		var transmittanceFormat = VkFormat.B10G11R11UfloatPack32;
 		var depthFormat = VkFormat.Undefined;
 		// With MSAA off the targets are never sampled, so a 4x4 placeholder keeps the allocation
 		// small.
 		var scaleResolution = msaaEnabled ? _renderer.Extent : new VkExtent2D(4, 4);
 
-		_transparenciesMsaaColor = new(_renderer, "Transparencies MSAA Color", scaleResolution, colorFormat, depthFormat, 1, VkSampleCountFlags.Sample1, true);
-		_transparenciesMsaaTransmittance = new(_renderer, "Transparencies MSAA Transmittance", scaleResolution, transmittanceFormat, depthFormat, 1, VkSampleCountFlags.Sample1, true);
+		_transparenciesMsaaColor = new(_renderer, "Transparencies MSAA Color", scaleResolution, colorFormat, depthFormat, 1, VkSampleCountFlags.Count1, true);
+		_transparenciesMsaaTransmittance = new(_renderer, "Transparencies MSAA Transmittance", scaleResolution, transmittanceFormat, depthFormat, 1, VkSampleCountFlags.Count1, true);
 
 		// Execute all layout transition barriers: MSAA images need storage layout for compute shader.
 		CommandBuffer commandBufferBarrier = _renderer.Device.AllocateCommandBuffer(new()

@@ -41,7 +41,7 @@ public partial class ParticleMeshBuffer
         if (_meshBufferType == MeshBufferType.Position) {
             VertexInput = new VertexInput(1, 1)
                 .AddBinding(0, ByteSize.Of<float3>(), VkVertexInputRate.Vertex)
-                .AddAttribute(0, 0, VkFormat.Float32x3);
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat);
 
             _vertexBuffer = allocator.CreateBuffer(new BufferEx.CreateInfo {
                 Name = "PositionParticleMeshVertexBuffer",
@@ -54,9 +54,9 @@ public partial class ParticleMeshBuffer
             // Interleaved stride of 32 bytes: position at offset 0, normal at 12, UV at 24.
             VertexInput = new VertexInput(1, 3)
                 .AddBinding(0, ByteSize.Of<PositionNormalUvVertex>(), VkVertexInputRate.Vertex)
-                .AddAttribute(0, 0, VkFormat.Float32x3)
-                .AddAttribute(1, 0, VkFormat.Float32x3, ByteSize.Of<float3>())
-                .AddAttribute(2, 0, VkFormat.Float32x2, ByteSize.Of<float3>(2));
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat)
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>())
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>(2));
 
             _vertexBuffer = allocator.CreateBuffer(new BufferEx.CreateInfo {
                 Name = "PositionNormalUvParticleMeshVertexBuffer",

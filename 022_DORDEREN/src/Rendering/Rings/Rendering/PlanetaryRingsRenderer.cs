@@ -100,7 +100,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         var viewCreateInfo = new VkImageViewCreateInfo
         {
             Image = tex.Image,
-            ViewType = VkImageViewType.ImageViewType2D,
+            ViewType = VkImageViewType.Image2D,
             Format = tex.Format,
             SubresourceRange = new VkImageSubresourceRange
             {
@@ -137,7 +137,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                     noiseTexture.UploadData( pool, cmd, byteData );
                     // Mips are generated here from the uploaded top level, which is why
                     // mipMapGenerateOnLoad is false and the image allows TransferSrc.
-                    VkUtils.GenerateMipmaps( cmd, ref noiseTexture.ImageEx.AllocationInfo );
+                    VkUtils.GenerateMipmaps( cmd, in noiseTexture.ImageEx.AllocationInfo );
                     cmd.End();
     }
 
@@ -510,11 +510,11 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // found in PopulatePlanets.
             _cullingPushConstant.MaxMeshLodLevelInstances = _maxMeshCount;
 
-            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.Transfer, memoryBarriers: [], bufferBarriers: [_indirectDispatchClearBarrier]);
+            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.Transfer, memoryBarriers: [], bufferMemoryBarriers: [_indirectDispatchClearBarrier]);
             // This zeroes only bytes 8 to 11, the third 32-bit word of the dispatch command. The
             // first two words are left as they are before chunk culling writes into the buffer.
             inCommandBuffer.FillBuffer(_indirectDispatchArgsBuffer.VkBuffer, ByteSize.Of<int>(2), ByteSize.Of<int>(), 0);
-            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, memoryBarriers: [], bufferBarriers: [_indirectDispatchWriteBarrier]);
+            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, memoryBarriers: [], bufferMemoryBarriers: [_indirectDispatchWriteBarrier]);
 
             
             _chunksCullingPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)], _cullingPushConstant );
@@ -528,14 +528,14 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_indirectDispatchArgsReadBarrier]
+                bufferMemoryBarriers: [_indirectDispatchArgsReadBarrier]
             );
             
             inCommandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: [_chunkPositionsReadBarrier]
+                bufferMemoryBarriers: [_chunkPositionsReadBarrier]
             );
         }
 
@@ -548,7 +548,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.Transfer, 
                 memoryBarriers: [], 
-                bufferBarriers: [_atomicCountersClearBarrier]
+                bufferMemoryBarriers: [_atomicCountersClearBarrier]
             );
             
             // The whole 7-word counter buffer is cleared before every mesh culling pass. Without
@@ -559,7 +559,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.Transfer, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: [_atomicCountersClearToReadWriteBarrier]
+                bufferMemoryBarriers: [_atomicCountersClearToReadWriteBarrier]
             );
             
             _meshesCullingPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)], _cullingPushConstant );
@@ -571,14 +571,14 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: [_atomicCountersReadWriteBarrier]
+                bufferMemoryBarriers: [_atomicCountersReadWriteBarrier]
             );
             
             inCommandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_indirectDispatchArgsReadBarrier]
+                bufferMemoryBarriers: [_indirectDispatchArgsReadBarrier]
             );
             
             _buildDrawCommandsPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)] );
@@ -592,7 +592,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: _lodSortBarriers
+                bufferMemoryBarriers: _lodSortBarriers
             );         
 
             // This barrier is needed again because the build pass has the dispatch args bound as
@@ -601,7 +601,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_indirectDispatchArgsReadBarrier]
+                bufferMemoryBarriers: [_indirectDispatchArgsReadBarrier]
             );
             
             _sortLodsPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)] );
@@ -613,7 +613,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_transformsReadBarrier[0], _transformsReadBarrier[1], _transformsReadBarrier[2], _transformsReadBarrier[3]]
+                bufferMemoryBarriers: [_transformsReadBarrier[0], _transformsReadBarrier[1], _transformsReadBarrier[2], _transformsReadBarrier[3]]
             );
         }
         
@@ -1188,7 +1188,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // RenderMeshes. Binding 0 advances once per instance, and the rest advance once per
             // vertex.
             return new VertexInput( 4, 200 )
-                .AddAttributeBinding<uint>(binding: 0, location: 0, VkVertexInputRate.Instance) // Mesh instance indexes
+                .AddAttributeBinding<uint>(binding: 0, location: 0, vertexInputRate: VkVertexInputRate.Instance) // Mesh instance indexes
                 .AddAttributeBinding<float3>(binding: 1, location: 1)    // verticies
                 .AddAttributeBinding<float3>(binding: 2, location: 2)    // normals
                 .AddAttributeBinding<float2>(binding: 3, location: 3)    // uvs
@@ -1240,7 +1240,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // The only binding advances per instance and there is no per-vertex buffer, so the
             // vertex shader has to produce the impostor shape itself.
             return new VertexInput( 1, 200 )
-                .AddAttributeBinding<float4>(binding: 0, location: 0, VkVertexInputRate.Instance)
+                .AddAttributeBinding<float4>(binding: 0, location: 0, vertexInputRate: VkVertexInputRate.Instance)
                 ;
         }
 

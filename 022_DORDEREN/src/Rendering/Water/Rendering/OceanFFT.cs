@@ -92,8 +92,8 @@ namespace DORDEREN.Rendering.Water.Rendering
         /// log2(16) = 4. One pass of 16 × 16 groups builds at most four mip levels.
         /// </summary>
         static readonly int MipLevelsPerPass = int.Log2(MIP_MAP_GROUP_DIMENSION);
-        const VkFormat _twoChannelFormat = VkFormat.R16G16SFloat;
-        const VkFormat _fourChannelFormat = VkFormat.R16G16B16A16SFloat;
+        const VkFormat _twoChannelFormat = VkFormat.R16G16Sfloat;
+        const VkFormat _fourChannelFormat = VkFormat.R16G16B16A16Sfloat;
 
         #region Displacement Readback
 
@@ -105,7 +105,7 @@ namespace DORDEREN.Rendering.Water.Rendering
         int _displacementStableSlot;
 
         // MaxDisplacementBuffer: 5 float bit-representations read back into _maxDisplacementReadBackMemoryArray.
-        BufferEx _maxDisplacementBuffer = null!;
+        BufferEx _maxDisplacementBuffer;
         public BufferEx MaxDisplacementBuffer => _maxDisplacementBuffer;
         BufferEx[] _maxDisplacementLocalArray = null!;
         BufferEx[] _maxDisplacementReadbackArray = null!;
@@ -767,7 +767,7 @@ namespace DORDEREN.Rendering.Water.Rendering
             var view = renderer.Device.CreateImageView(new VkImageViewCreateInfo
             {
                 Image = tex.Image,
-                ViewType = VkImageViewType.Type2D,
+                ViewType = VkImageViewType.Image2D,
                 Format = tex.Format,
                 SubresourceRange = new VkImageSubresourceRange
                 {

@@ -16,7 +16,7 @@ using DORDEREN.Rendering.Water.Data;
 using DORDEREN.Rendering.Water.Rendering.ShaderStructs;
 using Monitor.Common;
 using RenderCore;
-using static Ellatix.VulkanApi.VK;
+using static Ellatix.Vulkan.VK;
 using static Ellatix.ByteSize;
 using Abstractions = Ellatix.VulkanApi.Abstractions;
 
@@ -327,14 +327,14 @@ public partial class OceanRenderer : IDisposable
 
         float s00, s10, s01, s11;
 
-        if (format == VkFormat.BC1RgbaUnormBlock)
+        if (format == VkFormat.Bc1RgbaUnormBlock)
         {
             s00 = TextureAsset.DecodeBc1Single(data, width, height, x0, y0);
             s10 = TextureAsset.DecodeBc1Single(data, width, height, x1, y0);
             s01 = TextureAsset.DecodeBc1Single(data, width, height, x0, y1);
             s11 = TextureAsset.DecodeBc1Single(data, width, height, x1, y1);
         }
-        else if (format == VkFormat.BC4UnormBlock)
+        else if (format == VkFormat.Bc4UnormBlock)
         {
             s00 = TextureAsset.DecodeBc4UnormSingle(data, width, height, x0, y0);
             s10 = TextureAsset.DecodeBc4UnormSingle(data, width, height, x1, y0);
@@ -636,8 +636,8 @@ public partial class OceanRenderer : IDisposable
             };
 
             inCommandBuffer.PipelineBarrier(
-                srcStage: VkPipelineStageFlags.Transfer,
-                dstStage: VkPipelineStageFlags.ComputeShader,
+                srcStageMask: VkPipelineStageFlags.Transfer,
+                dstStageMask: VkPipelineStageFlags.ComputeShader,
                 memoryBarriers: [],
                 bufferMemoryBarriers: [fillToComputeBarrier],
                 imageMemoryBarriers: []);
@@ -709,15 +709,15 @@ public partial class OceanRenderer : IDisposable
             };
 
             inCommandBuffer.PipelineBarrier(
-                srcStage: VkPipelineStageFlags.ComputeShader,
-                dstStage: VkPipelineStageFlags.VertexInput,
+                srcStageMask: VkPipelineStageFlags.ComputeShader,
+                dstStageMask: VkPipelineStageFlags.VertexInput,
                 memoryBarriers: [],
                 bufferMemoryBarriers: [cullingToVertexShaderBarrier],
                 imageMemoryBarriers: []);
 
             inCommandBuffer.PipelineBarrier(
-                srcStage: VkPipelineStageFlags.ComputeShader,
-                dstStage: VkPipelineStageFlags.DrawIndirect,
+                srcStageMask: VkPipelineStageFlags.ComputeShader,
+                dstStageMask: VkPipelineStageFlags.DrawIndirect,
                 memoryBarriers: [],
                 bufferMemoryBarriers: [cullingToIndirectBarrier],
                 imageMemoryBarriers: []);

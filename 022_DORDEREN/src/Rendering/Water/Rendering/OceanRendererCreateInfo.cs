@@ -20,7 +20,7 @@ public partial class OceanRenderer
     /// </summary>
     private void CreateCullingDescriptors(Core.Renderer renderer, Device device)
     {
-        const VkDescriptorPoolCreateFlags poolFlags = VkDescriptorPoolCreateFlags.FreeDescriptorSet | VkDescriptorPoolCreateFlags.AllowOverallocationPools; // We'll be freeing frame resources so we need to be able to free descriptor sets
+        const VkDescriptorPoolCreateFlags poolFlags = VkDescriptorPoolCreateFlags.FreeDescriptorSet | VkDescriptorPoolCreateFlags.AllowOverallocationPoolsNV; // We'll be freeing frame resources so we need to be able to free descriptor sets
 
         var maxCommonStorageBuffers = 1;
         var maxVertexSampledBuffers = 1;
@@ -67,22 +67,22 @@ public partial class OceanRenderer
         {
             new()
             {
-                DescriptorCount = maxSets * Of<VkDrawIndexedIndirectCommand>(),
+                DescriptorCount = maxSets,
                 Type = VkDescriptorType.StorageBuffer
             },
             new()
             {
-                DescriptorCount = maxSets * maxVertexSampledBuffers * Of<int4>(),
+                DescriptorCount = maxSets * maxVertexSampledBuffers,
                 Type = VkDescriptorType.StorageBuffer
             },
             new()
             {
-                DescriptorCount = maxSets * maxIndexBuffers * Of<int4>(),
+                DescriptorCount = maxSets * maxIndexBuffers,
                 Type = VkDescriptorType.StorageBuffer
             },
             new()
             {
-                DescriptorCount = maxSets * maxCommonStorageBuffers * Of<int4>(),
+                DescriptorCount = maxSets * maxCommonStorageBuffers,
                 Type = VkDescriptorType.StorageBuffer
             }
         };
@@ -91,11 +91,11 @@ public partial class OceanRenderer
         {
             MaxSets = maxSets,
             Flags = poolFlags,
-            Sizes = poolSize
+            PoolSizes = poolSize
         });
 
         // One copy of the same layout per frame, so each frame gets its own set.
-        Span<VkDescriptorSetLayout> descriptorSetLayouts = [.. Enumerable.Range(0, _frameCount).Select(i => _cullingDescriptorSetLayout)];
-        _cullingDescriptorSet = _cullingDescriptorPool.AllocateSets(descriptorSetLayouts);
+        _cullingDescriptorSet = new VkDescriptorSet[_frameCount];
+        device.AllocateDescriptorSets(_cullingDescriptorPool, _cullingDescriptorSetLayout, _cullingDescriptorSet);
     }
 }

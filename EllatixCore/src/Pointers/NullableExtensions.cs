@@ -1,0 +1,6 @@
+namespace Ellatix.Pointers;
+
+public static class NullableExtensions
+{
+    public static bool IsNotNull<T>(this T value) where T : INullable => !value.IsNull();
+}
