@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Ellatix.Fonts;
 using Ellatix.Text;
 using Ellatix.Input;
 using Ellatix.Numerics;

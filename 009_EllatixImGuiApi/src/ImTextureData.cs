@@ -116,7 +116,7 @@ public unsafe struct ImTextureData
 /// <summary>
 /// Represents a pointer to a <see cref="ImTextureData"/>.
 /// </summary>
-public unsafe struct ImTextureDataPtr(ImTextureData* ptr) : INullable
+public unsafe partial struct ImTextureDataPtr(ImTextureData* ptr) : INullable
 {
     /// <summary>
     /// Points to the underlying data.

@@ -26,6 +26,11 @@ public unsafe struct ImTextureRef
     public ImTextureRef()
     {
     }
+
+    public ImTextureRef(ImTextureID texId)
+    {
+        _TexID = texId;
+    }
 }
 
 /// <summary>

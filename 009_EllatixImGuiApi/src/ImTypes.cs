@@ -836,7 +836,7 @@ public struct ImFont
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImFont" />.
 /// </summary>
-public unsafe struct ImFontPtr : INullable
+public unsafe partial struct ImFontPtr : INullable
 {
     /// <summary>
     /// Raw pointer to a font owned by its atlas; the font is destroyed with the atlas, so this

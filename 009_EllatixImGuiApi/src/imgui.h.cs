@@ -6,5 +6,5 @@ public static unsafe class Interop
     /// Name handed to the native loader for P/Invoke; it must match the shipped native library file
     /// name without its platform prefix or extension.
     /// </summary>
-    private const string LibraryName = "imgui";
+    internal const string LibraryName = "imgui";
 }

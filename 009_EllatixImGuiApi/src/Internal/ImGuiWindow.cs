@@ -17,16 +17,16 @@ public unsafe struct ImGuiWindow
 {
     [FieldOffset(0)] public ImGuiContextPtr Ctx;
     [FieldOffset(8)] public Ellatix.Pointers.Ptr<byte> Name;
-    [FieldOffset(16)] public Ellatix.ImGuiApi.Internal.ImGuiID ID;
-    [FieldOffset(20)] public Ellatix.ImGuiApi.Internal.ImGuiWindowFlags Flags;
-    [FieldOffset(24)] public Ellatix.ImGuiApi.Internal.ImGuiWindowFlags FlagsPreviousFrame;
-    [FieldOffset(28)] public Ellatix.ImGuiApi.Internal.ImGuiChildFlags ChildFlags;
+    [FieldOffset(16)] public ImGuiID ID;
+    [FieldOffset(20)] public ImGuiWindowFlags Flags;
+    [FieldOffset(24)] public ImGuiWindowFlags FlagsPreviousFrame;
+    [FieldOffset(28)] public ImGuiChildFlags ChildFlags;
     /// <summary>
     /// The window class occupies bytes 32 to 63, so the viewport pointer starts at 64.
     /// </summary>
-    [FieldOffset(32)] public Ellatix.ImGuiApi.Internal.ImGuiWindowClass WindowClass;
+    [FieldOffset(32)] public ImGuiWindowClass WindowClass;
     [FieldOffset(64)] public ImGuiViewportPPtr Viewport;
-    [FieldOffset(72)] public Ellatix.ImGuiApi.Internal.ImGuiID ViewportId;
+    [FieldOffset(72)] public ImGuiID ViewportId;
     [FieldOffset(76)] public Ellatix.Numerics.float2 ViewportPos;
     [FieldOffset(84)] public int ViewportAllowPlatformMonitorExtend;
     [FieldOffset(88)] public Ellatix.Numerics.float2 Pos;
@@ -47,10 +47,10 @@ public unsafe struct ImGuiWindow
     [FieldOffset(176)] public float DecoInnerSizeX1;
     [FieldOffset(180)] public float DecoInnerSizeY1;
     [FieldOffset(184)] public int NameBufLen;
-    [FieldOffset(188)] public Ellatix.ImGuiApi.Internal.ImGuiID MoveId;
-    [FieldOffset(192)] public Ellatix.ImGuiApi.Internal.ImGuiID TabId;
-    [FieldOffset(196)] public Ellatix.ImGuiApi.Internal.ImGuiID ChildId;
-    [FieldOffset(200)] public Ellatix.ImGuiApi.Internal.ImGuiID PopupId;
+    [FieldOffset(188)] public ImGuiID MoveId;
+    [FieldOffset(192)] public ImGuiID TabId;
+    [FieldOffset(196)] public ImGuiID ChildId;
+    [FieldOffset(200)] public ImGuiID PopupId;
     [FieldOffset(204)] public Ellatix.Numerics.float2 Scroll;
     [FieldOffset(212)] public Ellatix.Numerics.float2 ScrollMax;
     [FieldOffset(220)] public Ellatix.Numerics.float2 ScrollTarget;
@@ -131,7 +131,7 @@ public unsafe struct ImGuiWindow
     [FieldOffset(732)] public int LastFrameJustFocused;
     [FieldOffset(736)] public float LastTimeActive;
     [FieldOffset(740)] public float ItemWidthDefault;
-    [FieldOffset(744)] public Ellatix.ImGuiApi.Internal.ImGuiStorage StateStorage;
+    [FieldOffset(744)] public ImGuiStorage StateStorage;
     [FieldOffset(760)] public ImVector<ImGuiOldColumns> ColumnsStorage;
     [FieldOffset(776)] public float FontWindowScale;
     [FieldOffset(780)] public float FontWindowScaleParents;
@@ -159,7 +159,7 @@ public unsafe struct ImGuiWindow
     [FieldOffset(1096)] public ImGuiID_2 NavLastIds;
     [FieldOffset(1104)] public floatRect_2 NavRectRel;
     [FieldOffset(1136)] public float2_2 NavPreferredScoringPosRel;
-    [FieldOffset(1152)] public Ellatix.ImGuiApi.Internal.ImGuiID NavRootFocusScopeId;
+    [FieldOffset(1152)] public ImGuiID NavRootFocusScopeId;
     [FieldOffset(1156)] public int MemoryDrawListIdxCapacity;
     [FieldOffset(1160)] public int MemoryDrawListVtxCapacity;
     [FieldOffset(1164)] public Bool8 MemoryCompacted;
@@ -185,7 +185,7 @@ public unsafe struct ImGuiWindow
     /// <summary>
     /// The 4-byte ID ends at 1220, and the remaining bytes up to the 1224 size are tail padding.
     /// </summary>
-    [FieldOffset(1216)] public Ellatix.ImGuiApi.Internal.ImGuiID DockId;
+    [FieldOffset(1216)] public ImGuiID DockId;
 }
 
 public partial struct ImGuiWindowPtr : INullable

@@ -10,7 +10,7 @@ namespace Ellatix.ImGuiApi.Internal;
 [StructLayout(LayoutKind.Explicit, Size = 36)]
 public unsafe struct ImGuiWindowSettings
 {
-    [FieldOffset(0)] public Ellatix.ImGuiApi.Internal.ImGuiID ID;
+    [FieldOffset(0)] public ImGuiID ID;
     /// <summary>
     /// Positions and sizes are stored as short2 here, unlike the float2 fields in the live window
     /// record, so saved values are limited to the 16-bit range.
@@ -18,9 +18,9 @@ public unsafe struct ImGuiWindowSettings
     [FieldOffset(4)] public Ellatix.Numerics.short2 Pos;
     [FieldOffset(8)] public Ellatix.Numerics.short2 Size;
     [FieldOffset(12)] public Ellatix.Numerics.short2 ViewportPos;
-    [FieldOffset(16)] public Ellatix.ImGuiApi.Internal.ImGuiID ViewportId;
-    [FieldOffset(20)] public Ellatix.ImGuiApi.Internal.ImGuiID DockId;
-    [FieldOffset(24)] public Ellatix.ImGuiApi.Internal.ImGuiID ClassId;
+    [FieldOffset(16)] public ImGuiID ViewportId;
+    [FieldOffset(20)] public ImGuiID DockId;
+    [FieldOffset(24)] public ImGuiID ClassId;
     [FieldOffset(28)] public short DockOrder;
     [FieldOffset(30)] public Bool8 Collapsed;
     /// <summary>
