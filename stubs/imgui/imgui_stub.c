@@ -1,0 +1,1194 @@
+/*
+ * Stand-in for the native Dear ImGui library (1.92, docking layout) that
+ * 009_EllatixImGuiApi binds as "imgui"; no package registry serves that build.
+ * It exports only the functions the managed layer calls and keeps the state
+ * its callers read back: the context, IO and style structs at the offsets 009
+ * declares, the ID stack and its hashing, window begin/end nesting, the last
+ * item's rectangle and state, mouse input into clicks and drags, and the frame
+ * counters. It draws nothing: Render hands back valid, empty draw data.
+ */
+#include <math.h>
+#include <stdint.h>
+#include <stdlib.h>
+#include <stdio.h>
+#include <string.h>
+
+#define API __attribute__((visibility("default")))
+
+typedef struct { float x, y; } vec2;
+typedef struct { float x, y, z, w; } vec4;
+typedef uint8_t b8;
+
+/* Sizes and offsets from 009 (ImGuiContext.cs, ImGui_IO.gen.cs, ImGuiStyle.cs, ...). */
+enum {
+    CTX_SIZE = 11320, CTX_IO = 8, CTX_PLATFORM_IO = 3072, CTX_STYLE = 3400,
+    CTX_TIME = 5312, CTX_FRAME_COUNT = 5320, CTX_FRAME_ENDED = 5324, CTX_FRAME_RENDERED = 5332,
+    CTX_WITHIN_FRAME = 5340, CTX_CURRENT_WINDOW = 5504, CTX_HOVERED_WINDOW = 5512,
+    CTX_HOVERED_ID = 5596, CTX_ACTIVE_ID = 5620,
+
+    IO_CONFIG_FLAGS = 0, IO_DISPLAY_SIZE = 8, IO_FB_SCALE = 16, IO_DELTA_TIME = 24, IO_INI_RATE = 28,
+    IO_INI_FILENAME = 32, IO_FONTS = 56, IO_DOUBLE_CLICK_TIME = 108, IO_DOUBLE_CLICK_DIST = 112,
+    IO_DRAG_THRESHOLD = 116, IO_KEY_REPEAT_DELAY = 120, IO_KEY_REPEAT_RATE = 124,
+    IO_WANT_CAPTURE_MOUSE = 184, IO_WANT_CAPTURE_KEYBOARD = 185, IO_WANT_TEXT_INPUT = 186,
+    IO_FRAMERATE = 192, IO_RENDER_WINDOWS = 204, IO_ACTIVE_WINDOWS = 208, IO_MOUSE_DELTA = 212,
+    IO_CTX = 224, IO_MOUSE_POS = 232, IO_MOUSE_DOWN = 240, IO_MOUSE_WHEEL = 248, IO_MOUSE_WHEEL_H = 252,
+    IO_KEY_CTRL = 264, IO_KEY_SHIFT = 265, IO_KEY_ALT = 266, IO_KEY_SUPER = 267, IO_KEY_MODS = 268,
+    IO_KEYS_DATA = 272, IO_MOUSE_POS_PREV = 2756, IO_MOUSE_CLICKED_POS = 2764,
+    IO_MOUSE_CLICKED_TIME = 2808, IO_MOUSE_CLICKED = 2848, IO_MOUSE_DOUBLE_CLICKED = 2853,
+    IO_MOUSE_RELEASED = 2878, IO_MOUSE_DOWN_DURATION = 2940, IO_MOUSE_DOWN_DURATION_PREV = 2960,
+    IO_APP_FOCUS_LOST = 3044, IO_INPUT_QUEUE_CHARS = 3048,
+
+    ST_FONT_SIZE_BASE = 0x00, ST_ALPHA = 0x0C, ST_DISABLED_ALPHA = 0x10, ST_WINDOW_PADDING = 0x14,
+    ST_WINDOW_ROUNDING = 0x1C, ST_WINDOW_BORDER = 0x20, ST_WINDOW_MIN_SIZE = 0x28, ST_WINDOW_TITLE_ALIGN = 0x30,
+    ST_CHILD_BORDER = 0x40, ST_POPUP_BORDER = 0x48, ST_FRAME_PADDING = 0x4C, ST_ITEM_SPACING = 0x5C,
+    ST_ITEM_INNER_SPACING = 0x64, ST_CELL_PADDING = 0x6C, ST_INDENT_SPACING = 0x7C,
+    ST_COLUMNS_MIN_SPACING = 0x80, ST_SCROLLBAR_SIZE = 0x84, ST_GRAB_MIN_SIZE = 0x8C, ST_COLORS = 0x120,
+
+    VP_SIZE = 344, VP_ID = 0, VP_POS = 8, VP_SIZE_F = 16, VP_FB_SCALE = 24, VP_WORK_POS = 32,
+    VP_WORK_SIZE = 40, VP_DPI = 48, VP_PLATFORM_HANDLE = 0x58,
+
+    WIN_SIZE = 1224, WIN_CTX = 0, WIN_NAME = 8, WIN_ID = 16, WIN_FLAGS = 20, WIN_POS = 88, WIN_SIZE_F = 96,
+    WIN_SIZE_FULL = 104, WIN_PADDING = 136, WIN_SCROLL = 204, WIN_SCROLL_MAX = 212,
+
+    DD_SIZE = 72, DD_VALID = 0, DD_DISPLAY_POS = 32, DD_DISPLAY_SIZE = 40, DD_FB_SCALE = 48,
+    DD_OWNER_VIEWPORT = 56, DD_TEXTURES = 64, PIO_TEXTURES = 296,
+    DRAWLIST_SIZE = 224, FONT_SIZE = 96, FONT_LEGACY_SIZE = 28, ATLAS_SIZE = 736,
+
+    COL_TEXT = 0, COL_TEXT_DISABLED = 1, COL_COUNT = 60, KEY_NAMED_BEGIN = 512, KEY_COUNT = 155,
+    WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_MENU_BAR = 1024,
+    TN_DEFAULT_OPEN = 32, TN_NO_TREE_PUSH = 8, TN_LEAF = 256,
+};
+
+#define F(base, off, T) (*(T *)((char *)(base) + (off)))
+
+typedef struct Window {
+    char name[128];
+    uint32_t id;
+    int flags;
+    char *native;            /* the ImGuiWindow block handed out by GetCurrentWindow */
+    vec2 pos, size;
+    vec2 cursor, cursor_start, cursor_max, prev_line_end;
+    float prev_line_height, indent, text_wrap;
+    int same_line, last_active_frame, appearing, skip_items;
+    int columns, column;
+    float column_x[16];
+} Window;
+
+typedef struct { uint32_t key; int value; } Pair;
+
+typedef struct { int kind; int idx; vec4 value; } StackEntry; /* 0 color, 1 float var, 2 vec2 var */
+
+typedef struct Stub {
+    Window windows[128];
+    int window_count;
+    Window *stack[64];
+    int stack_depth;
+    uint32_t id_stack[256];
+    int id_depth;
+    Pair storage[1024];      /* open trees, headers, popups, tabs: id -> state */
+    int storage_count;
+    StackEntry style_stack[128];
+    int style_depth;
+    float item_width_stack[64];
+    int item_width_depth;
+    float next_item_width;
+    int item_flag_stack[64];
+    int item_flag_depth;
+    int disabled_depth;
+    float wrap_stack[64];
+    int wrap_depth;
+    /* the next window's settings */
+    int next_pos_cond, next_size_cond;
+    vec2 next_pos, next_pivot, next_size;
+    /* last item */
+    uint32_t last_id;
+    vec2 last_min, last_max;
+    int last_hovered, last_active, last_clicked, last_deactivated, last_toggled;
+    uint32_t active_id_prev;
+    int any_hovered;
+    char *main_viewport;
+    char *draw_data;
+    char *draw_list;
+    char *font;
+    char *atlas;
+    vec4 color_u32_scratch;
+    int mouse_cursor;
+    char *clipboard;
+} Stub;
+
+static char *g_ctx;
+
+static Stub *S(void) { return (Stub *)(g_ctx + CTX_SIZE); }
+static char *IO(void) { return g_ctx + CTX_IO; }
+static char *ST(void) { return g_ctx + CTX_STYLE; }
+static Window *W(void) { return S()->stack_depth ? S()->stack[S()->stack_depth - 1] : NULL; }
+static vec2 V2(float x, float y) { vec2 v = { x, y }; return v; }
+static float font_size(void) { return F(ST(), ST_FONT_SIZE_BASE, float); }
+
+/* ---- ID hashing: CRC32 of the label seeded by the ID stack top; "###" restarts the hash ---- */
+
+static uint32_t crc32_table[256];
+
+static uint32_t hash_data(const void *data, size_t size, uint32_t seed)
+{
+    if (!crc32_table[1])
+        for (uint32_t i = 0; i < 256; i++) {
+            uint32_t c = i;
+            for (int k = 0; k < 8; k++) c = c & 1 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
+            crc32_table[i] = c;
+        }
+    uint32_t crc = ~seed;
+    const unsigned char *p = data;
+    while (size--) crc = (crc >> 8) ^ crc32_table[(crc ^ *p++) & 0xFF];
+    return ~crc;
+}
+
+static uint32_t hash_str(const char *s, uint32_t seed)
+{
+    if (!s) s = "";
+    const char *restart = strstr(s, "###");
+    if (restart) s = restart;
+    return hash_data(s, strlen(s), seed);
+}
+
+static uint32_t id_seed(void) { return S()->id_depth ? S()->id_stack[S()->id_depth - 1] : 0; }
+static uint32_t get_id(const char *s) { return hash_str(s, id_seed()); }
+static void push_id(uint32_t id) { if (S()->id_depth < 256) S()->id_stack[S()->id_depth++] = id; }
+
+static int *storage(uint32_t key, int initial)
+{
+    Stub *s = S();
+    for (int i = 0; i < s->storage_count; i++)
+        if (s->storage[i].key == key) return &s->storage[i].value;
+    if (s->storage_count == 1024) s->storage_count = 0;
+    s->storage[s->storage_count].key = key;
+    s->storage[s->storage_count].value = initial;
+    return &s->storage[s->storage_count++].value;
+}
+
+/* ---- text ---- */
+
+static const char *label_end(const char *text, const char *end, int hide)
+{
+    if (!text) return text;
+    if (!end) end = text + strlen(text);
+    if (hide)
+        for (const char *p = text; p + 1 < end; p++)
+            if (p[0] == '#' && p[1] == '#') return p;
+    return end;
+}
+
+/* A fixed-pitch font: each code point half the font size wide, lines one font size high. */
+static vec2 text_size(const char *text, const char *end, int hide, float wrap)
+{
+    end = label_end(text, end, hide);
+    float fs = font_size(), w = 0, line = 0;
+    int lines = 1;
+    for (const char *p = text; p && p < end; p++) {
+        if ((*p & 0xC0) == 0x80) continue;
+        if (*p == '\n') { lines++; line = 0; continue; }
+        line += fs * 0.5f;
+        if (wrap > 0 && line > wrap) { lines++; line = fs * 0.5f; }
+        if (line > w) w = line;
+    }
+    return V2(w, lines * fs);
+}
+
+/* ---- input state ---- */
+
+static int mouse_down(int b) { return b >= 0 && b < 5 && F(IO(), IO_MOUSE_DOWN + b, b8); }
+static int mouse_clicked(int b) { return b >= 0 && b < 5 && F(IO(), IO_MOUSE_CLICKED + b, b8); }
+static int mouse_released(int b) { return b >= 0 && b < 5 && F(IO(), IO_MOUSE_RELEASED + b, b8); }
+static vec2 mouse_pos(void) { return F(IO(), IO_MOUSE_POS, vec2); }
+
+static int mouse_in(vec2 min, vec2 max)
+{
+    vec2 m = mouse_pos();
+    return m.x >= min.x && m.y >= min.y && m.x < max.x && m.y < max.y;
+}
+
+static int window_hovered(Window *w)
+{
+    return w && mouse_in(w->pos, V2(w->pos.x + w->size.x, w->pos.y + w->size.y));
+}
+
+/* ---- layout ---- */
+
+static float item_width(void)
+{
+    Stub *s = S();
+    Window *w = W();
+    float width = s->next_item_width ? s->next_item_width
+                : s->item_width_depth ? s->item_width_stack[s->item_width_depth - 1]
+                : w ? w->size.x * 0.65f : 100.0f;
+    if (width < 0 && w) width = fmaxf(1.0f, w->pos.x + w->size.x - F(ST(), ST_WINDOW_PADDING, vec2).x - w->cursor.x + width);
+    return width;
+}
+
+/* Places an item of the given size at the cursor and records it as the last item. */
+static int item_add(uint32_t id, vec2 size)
+{
+    Stub *s = S();
+    Window *w = W();
+    s->next_item_width = 0;
+    s->last_id = id;
+    s->last_clicked = s->last_toggled = 0;
+    if (!w) { s->last_min = s->last_max = V2(0, 0); s->last_hovered = 0; return 0; }
+    vec2 spacing = F(ST(), ST_ITEM_SPACING, vec2);
+    vec2 pos = w->cursor;
+    if (w->same_line) w->same_line = 0;
+    s->last_min = pos;
+    s->last_max = V2(pos.x + size.x, pos.y + size.y);
+    w->prev_line_end = V2(s->last_max.x, pos.y);
+    w->prev_line_height = fmaxf(size.y, w->same_line ? w->prev_line_height : 0);
+    w->cursor = V2(w->pos.x + w->indent + F(ST(), ST_WINDOW_PADDING, vec2).x
+                       + (w->columns > 1 ? w->column_x[w->column] : 0),
+                   pos.y + size.y + spacing.y);
+    if (s->last_max.x > w->cursor_max.x) w->cursor_max.x = s->last_max.x;
+    if (s->last_max.y > w->cursor_max.y) w->cursor_max.y = s->last_max.y;
+    s->last_hovered = !s->disabled_depth && window_hovered(w) && mouse_in(s->last_min, s->last_max);
+    if (s->last_hovered) { F(g_ctx, CTX_HOVERED_ID, uint32_t) = id; s->any_hovered = 1; }
+    s->last_active = id && F(g_ctx, CTX_ACTIVE_ID, uint32_t) == id;
+    s->last_deactivated = id && s->active_id_prev == id && !s->last_active;
+    return 1;
+}
+
+/* Press behaviour: a click on the item makes it active, releasing over it presses it. */
+static int button_behavior(void)
+{
+    Stub *s = S();
+    uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
+    if (!s->last_id) return 0;
+    if (s->last_hovered && mouse_clicked(0)) { *active = s->last_id; s->last_active = 1; }
+    if (*active == s->last_id && !mouse_down(0)) {
+        *active = 0;
+        s->last_active = 0;
+        if (s->last_hovered && mouse_released(0)) { s->last_clicked = 1; return 1; }
+    }
+    return 0;
+}
+
+static vec2 frame_size(const char *label, float width)
+{
+    vec2 pad = F(ST(), ST_FRAME_PADDING, vec2);
+    vec2 ts = text_size(label, NULL, 1, -1);
+    return V2(width > 0 ? width : ts.x + pad.x * 2, font_size() + pad.y * 2);
+}
+
+static int widget(const char *label, vec2 size)
+{
+    uint32_t id = get_id(label);
+    item_add(id, size);
+    return button_behavior();
+}
+
+/* ---- context ---- */
+
+static void style_defaults(char *st)
+{
+    F(st, ST_FONT_SIZE_BASE, float) = 13.0f;
+    F(st, ST_ALPHA, float) = 1.0f;
+    F(st, ST_DISABLED_ALPHA, float) = 0.6f;
+    F(st, ST_WINDOW_PADDING, vec2) = V2(8, 8);
+    F(st, ST_WINDOW_BORDER, float) = 1.0f;
+    F(st, ST_WINDOW_MIN_SIZE, vec2) = V2(32, 32);
+    F(st, ST_WINDOW_TITLE_ALIGN, vec2) = V2(0, 0.5f);
+    F(st, ST_CHILD_BORDER, float) = 1.0f;
+    F(st, ST_POPUP_BORDER, float) = 1.0f;
+    F(st, ST_FRAME_PADDING, vec2) = V2(4, 3);
+    F(st, ST_ITEM_SPACING, vec2) = V2(8, 4);
+    F(st, ST_ITEM_INNER_SPACING, vec2) = V2(4, 4);
+    F(st, ST_CELL_PADDING, vec2) = V2(4, 2);
+    F(st, ST_INDENT_SPACING, float) = 21.0f;
+    F(st, ST_COLUMNS_MIN_SPACING, float) = 6.0f;
+    F(st, ST_SCROLLBAR_SIZE, float) = 14.0f;
+    F(st, ST_GRAB_MIN_SIZE, float) = 12.0f;
+    vec4 *colors = &F(st, ST_COLORS, vec4);
+    for (int i = 0; i < COL_COUNT; i++) colors[i] = (vec4){ 0.26f, 0.59f, 0.98f, 0.4f };
+    colors[COL_TEXT] = (vec4){ 1, 1, 1, 1 };
+    colors[COL_TEXT_DISABLED] = (vec4){ 0.5f, 0.5f, 0.5f, 1 };
+    colors[2] = (vec4){ 0.06f, 0.06f, 0.06f, 0.94f };
+}
+
+API char *igCreateContext(char *shared_font_atlas)
+{
+    char *ctx = calloc(1, CTX_SIZE + sizeof(Stub));
+    char *prev = g_ctx;
+    g_ctx = ctx;
+    Stub *s = S();
+    char *io = IO();
+    F(ctx, 0, b8) = 1; /* Initialized */
+    F(io, IO_DISPLAY_SIZE, vec2) = V2(-1, -1);
+    F(io, IO_FB_SCALE, vec2) = V2(1, 1);
+    F(io, IO_DELTA_TIME, float) = 1.0f / 60.0f;
+    F(io, IO_INI_RATE, float) = 5.0f;
+    F(io, IO_INI_FILENAME, const char *) = "imgui.ini";
+    F(io, IO_DOUBLE_CLICK_TIME, float) = 0.30f;
+    F(io, IO_DOUBLE_CLICK_DIST, float) = 6.0f;
+    F(io, IO_DRAG_THRESHOLD, float) = 6.0f;
+    F(io, IO_KEY_REPEAT_DELAY, float) = 0.275f;
+    F(io, IO_KEY_REPEAT_RATE, float) = 0.050f;
+    F(io, IO_CTX, char *) = ctx;
+    F(io, IO_MOUSE_POS, vec2) = V2(-3.402823e38f, -3.402823e38f);
+    F(io, IO_MOUSE_POS_PREV, vec2) = F(io, IO_MOUSE_POS, vec2);
+    s->atlas = shared_font_atlas ? shared_font_atlas : calloc(1, ATLAS_SIZE);
+    F(io, IO_FONTS, char *) = s->atlas;
+    style_defaults(ST());
+    s->font = calloc(1, FONT_SIZE);
+    F(s->font, FONT_LEGACY_SIZE, float) = 13.0f;
+    s->main_viewport = calloc(1, VP_SIZE);
+    F(s->main_viewport, VP_ID, uint32_t) = 0x11111111u;
+    F(s->main_viewport, VP_FB_SCALE, vec2) = V2(1, 1);
+    F(s->main_viewport, VP_DPI, float) = 1.0f;
+    s->draw_data = calloc(1, DD_SIZE);
+    s->draw_list = calloc(1, DRAWLIST_SIZE);
+    s->mouse_cursor = 0;
+    g_ctx = prev ? prev : ctx;
+    return ctx;
+}
+
+API void igDestroyContext(char *ctx)
+{
+    if (!ctx) ctx = g_ctx;
+    if (!ctx) return;
+    char *prev = g_ctx;
+    g_ctx = ctx;
+    Stub *s = S();
+    for (int i = 0; i < s->window_count; i++) free(s->windows[i].native);
+    free(s->font); free(s->main_viewport); free(s->draw_data); free(s->draw_list); free(s->clipboard);
+    if (F(IO(), IO_FONTS, char *) == s->atlas) free(s->atlas);
+    g_ctx = prev == ctx ? NULL : prev;
+    free(ctx);
+}
+
+API char *igGetCurrentContext(void) { return g_ctx; }
+API void igSetCurrentContext(char *ctx) { g_ctx = ctx; }
+API char *igGetIO(void) { return IO(); }
+API char *igGetPlatformIO(void) { return g_ctx + CTX_PLATFORM_IO; }
+API char *igGetStyle(void) { return ST(); }
+API int igGetFrameCount(void) { return F(g_ctx, CTX_FRAME_COUNT, int); }
+API char *igGetMainViewport(void) { return S()->main_viewport; }
+API char *igGetWindowViewport(void) { return S()->main_viewport; }
+
+API char *igFindViewportByPlatformHandle(void *handle)
+{
+    return F(S()->main_viewport, VP_PLATFORM_HANDLE, void *) == handle ? S()->main_viewport : NULL;
+}
+
+API void igUpdatePlatformWindows(void) {}
+API void igRenderPlatformWindowsDefault(void *platform_arg, void *renderer_arg) { (void)platform_arg; (void)renderer_arg; }
+
+/* ---- frame ---- */
+
+API void igNewFrame(void)
+{
+    Stub *s = S();
+    char *io = IO();
+    float dt = F(io, IO_DELTA_TIME, float);
+    F(g_ctx, CTX_FRAME_COUNT, int)++;
+    F(g_ctx, CTX_TIME, double) += dt;
+    F(g_ctx, CTX_WITHIN_FRAME, b8) = 1;
+    F(io, IO_FRAMERATE, float) = dt > 0 ? 1.0f / dt : 0;
+    double time = F(g_ctx, CTX_TIME, double);
+
+    /* Mouse: clicks, releases, double clicks, durations and the delta since the last frame. */
+    vec2 pos = F(io, IO_MOUSE_POS, vec2), prev = F(io, IO_MOUSE_POS_PREV, vec2);
+    int valid = pos.x > -1e37f && prev.x > -1e37f;
+    F(io, IO_MOUSE_DELTA, vec2) = valid ? V2(pos.x - prev.x, pos.y - prev.y) : V2(0, 0);
+    F(io, IO_MOUSE_POS_PREV, vec2) = pos;
+    for (int b = 0; b < 5; b++) {
+        float *dur = &F(io, IO_MOUSE_DOWN_DURATION + b * 4, float);
+        F(io, IO_MOUSE_DOWN_DURATION_PREV + b * 4, float) = *dur;
+        int down = F(io, IO_MOUSE_DOWN + b, b8);
+        F(io, IO_MOUSE_CLICKED + b, b8) = down && *dur < 0;
+        F(io, IO_MOUSE_RELEASED + b, b8) = !down && *dur >= 0;
+        F(io, IO_MOUSE_DOUBLE_CLICKED + b, b8) = 0;
+        *dur = down ? (*dur < 0 ? 0 : *dur + dt) : -1;
+        if (F(io, IO_MOUSE_CLICKED + b, b8)) {
+            double *last = &F(io, IO_MOUSE_CLICKED_TIME + b * 8, double);
+            F(io, IO_MOUSE_DOUBLE_CLICKED + b, b8) = time - *last < F(io, IO_DOUBLE_CLICK_TIME, float);
+            *last = time;
+            F(io, IO_MOUSE_CLICKED_POS + b * 8, vec2) = pos;
+        }
+    }
+    for (int k = 0; k < KEY_COUNT; k++) {
+        char *key = io + IO_KEYS_DATA + k * 16;
+        float *dur = &F(key, 4, float);
+        F(key, 8, float) = *dur;
+        *dur = F(key, 0, b8) ? (*dur < 0 ? 0 : *dur + dt) : -1;
+    }
+    F(io, IO_KEY_MODS, int) = (F(io, IO_KEY_CTRL, b8) << 12) | (F(io, IO_KEY_SHIFT, b8) << 13)
+                            | (F(io, IO_KEY_ALT, b8) << 14) | (F(io, IO_KEY_SUPER, b8) << 15);
+
+    /* The main viewport covers the display. */
+    vec2 display = F(io, IO_DISPLAY_SIZE, vec2);
+    F(s->main_viewport, VP_SIZE_F, vec2) = display;
+    F(s->main_viewport, VP_WORK_SIZE, vec2) = display;
+    F(s->main_viewport, VP_FB_SCALE, vec2) = F(io, IO_FB_SCALE, vec2);
+
+    s->active_id_prev = F(g_ctx, CTX_ACTIVE_ID, uint32_t);
+    F(g_ctx, CTX_HOVERED_ID, uint32_t) = 0;
+    s->any_hovered = 0;
+    s->stack_depth = s->id_depth = s->style_depth = s->item_width_depth = s->item_flag_depth = 0;
+    s->disabled_depth = s->wrap_depth = 0;
+    F(s->draw_data, DD_VALID, b8) = 0;
+    int capture = 0;
+    for (int i = 0; i < s->window_count; i++)
+        if (s->windows[i].last_active_frame == F(g_ctx, CTX_FRAME_COUNT, int) - 1 && window_hovered(&s->windows[i]))
+            capture = 1;
+    F(io, IO_WANT_CAPTURE_MOUSE, b8) = capture;
+    F(io, IO_WANT_CAPTURE_KEYBOARD, b8) = F(g_ctx, CTX_ACTIVE_ID, uint32_t) != 0;
+}
+
+API void igEndFrame(void)
+{
+    int frame = F(g_ctx, CTX_FRAME_COUNT, int);
+    if (F(g_ctx, CTX_FRAME_ENDED, int) == frame) return;
+    F(g_ctx, CTX_FRAME_ENDED, int) = frame;
+    F(g_ctx, CTX_WITHIN_FRAME, b8) = 0;
+    Stub *s = S();
+    int active = 0;
+    for (int i = 0; i < s->window_count; i++) active += s->windows[i].last_active_frame == frame;
+    F(IO(), IO_ACTIVE_WINDOWS, int) = active;
+    F(IO(), IO_RENDER_WINDOWS, int) = active;
+    /* A click outside every item clears the active item. */
+    if (!mouse_down(0) && !mouse_released(0)) F(g_ctx, CTX_ACTIVE_ID, uint32_t) = 0;
+}
+
+API void igRender(void)
+{
+    igEndFrame();
+    Stub *s = S();
+    char *dd = s->draw_data;
+    memset(dd, 0, DD_SIZE);
+    F(dd, DD_VALID, b8) = 1;
+    F(dd, DD_DISPLAY_POS, vec2) = F(s->main_viewport, VP_POS, vec2);
+    F(dd, DD_DISPLAY_SIZE, vec2) = F(IO(), IO_DISPLAY_SIZE, vec2);
+    F(dd, DD_FB_SCALE, vec2) = F(IO(), IO_FB_SCALE, vec2);
+    F(dd, DD_OWNER_VIEWPORT, char *) = s->main_viewport;
+    F(dd, DD_TEXTURES, char *) = g_ctx + CTX_PLATFORM_IO + PIO_TEXTURES;
+    F(g_ctx, CTX_FRAME_RENDERED, int) = F(g_ctx, CTX_FRAME_COUNT, int);
+}
+
+API char *igGetDrawData(void) { return F(S()->draw_data, DD_VALID, b8) ? S()->draw_data : NULL; }
+
+/* ---- windows ---- */
+
+static Window *find_window(const char *name, int create)
+{
+    Stub *s = S();
+    uint32_t id = hash_str(name, 0);
+    for (int i = 0; i < s->window_count; i++)
+        if (s->windows[i].id == id) return &s->windows[i];
+    if (!create || s->window_count == 128) return NULL;
+    Window *w = &s->windows[s->window_count++];
+    memset(w, 0, sizeof *w);
+    strncpy(w->name, name, sizeof w->name - 1);
+    w->id = id;
+    w->native = calloc(1, WIN_SIZE);
+    w->pos = V2(60, 60);
+    w->size = V2(400, 300);
+    w->last_active_frame = -1;
+    return w;
+}
+
+static void begin_window(Window *w, int flags)
+{
+    Stub *s = S();
+    int frame = F(g_ctx, CTX_FRAME_COUNT, int);
+    w->appearing = w->last_active_frame < frame - 1;
+    w->last_active_frame = frame;
+    w->flags = flags;
+    if (s->next_pos_cond && (s->next_pos_cond & 1 || w->appearing))
+        w->pos = V2(s->next_pos.x - w->size.x * s->next_pivot.x, s->next_pos.y - w->size.y * s->next_pivot.y);
+    if (s->next_size_cond && (s->next_size_cond & 1 || w->appearing))
+        w->size = s->next_size;
+    s->next_pos_cond = s->next_size_cond = 0;
+    vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
+    float title = flags & WF_NO_TITLE_BAR ? 0 : font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2;
+    float menu = flags & WF_MENU_BAR ? font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2 : 0;
+    w->cursor_start = w->cursor = V2(w->pos.x + pad.x, w->pos.y + title + menu + pad.y);
+    w->cursor_max = w->cursor;
+    w->indent = 0;
+    w->columns = 1;
+    w->column = 0;
+    w->same_line = 0;
+    char *n = w->native;
+    F(n, WIN_CTX, char *) = g_ctx;
+    F(n, WIN_NAME, char *) = w->name;
+    F(n, WIN_ID, uint32_t) = w->id;
+    F(n, WIN_FLAGS, int) = flags;
+    F(n, WIN_POS, vec2) = w->pos;
+    F(n, WIN_SIZE_F, vec2) = w->size;
+    F(n, WIN_SIZE_FULL, vec2) = w->size;
+    F(n, WIN_PADDING, vec2) = pad;
+    s->stack[s->stack_depth++] = w;
+    F(g_ctx, CTX_CURRENT_WINDOW, char *) = n;
+    if (window_hovered(w)) F(g_ctx, CTX_HOVERED_WINDOW, char *) = n;
+    push_id(w->id);
+}
+
+static void end_window(void)
+{
+    Stub *s = S();
+    Window *w = W();
+    if (!w) return;
+    if (w->flags & WF_ALWAYS_AUTO_RESIZE) {
+        vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
+        w->size = V2(w->cursor_max.x - w->pos.x + pad.x, w->cursor_max.y - w->pos.y + pad.y);
+        F(w->native, WIN_SIZE_F, vec2) = w->size;
+    }
+    s->stack_depth--;
+    if (s->id_depth) s->id_depth--;
+    Window *parent = W();
+    F(g_ctx, CTX_CURRENT_WINDOW, char *) = parent ? parent->native : NULL;
+}
+
+API b8 igBegin(const char *name, b8 *p_open, int flags)
+{
+    (void)p_open;
+    begin_window(find_window(name, 1), flags);
+    return 1;
+}
+
+API void igEnd(void) { end_window(); }
+
+API b8 igBeginChild(const char *str_id, vec2 size, int child_flags, int window_flags)
+{
+    (void)child_flags;
+    Window *parent = W();
+    char name[160];
+    uint32_t id = get_id(str_id);
+    snprintf(name, sizeof name, "%s/%s_%08X", parent ? parent->name : "", str_id ? str_id : "", id);
+    vec2 avail = parent ? V2(parent->pos.x + parent->size.x - parent->cursor.x, parent->pos.y + parent->size.y - parent->cursor.y) : V2(0, 0);
+    vec2 sz = V2(size.x > 0 ? size.x : avail.x + size.x, size.y > 0 ? size.y : avail.y + size.y);
+    if (parent) { S()->next_pos = parent->cursor; S()->next_pos_cond = 1; S()->next_pivot = V2(0, 0); }
+    S()->next_size = sz;
+    S()->next_size_cond = 1;
+    begin_window(find_window(name, 1), window_flags | WF_NO_TITLE_BAR);
+    return 1;
+}
+
+API void igEndChild(void)
+{
+    Window *child = W();
+    end_window();
+    if (child && W()) item_add(child->id, child->size);
+}
+
+API b8 igIsWindowAppearing(void) { return W() && W()->appearing; }
+
+API b8 igIsWindowHovered(int flags)
+{
+    Stub *s = S();
+    if (flags & 1) { for (int i = s->stack_depth - 1; i >= 0; i--) if (window_hovered(s->stack[i])) return 1; return 0; }
+    return window_hovered(W());
+}
+
+API b8 igIsWindowFocused(int flags) { (void)flags; return W() != NULL && W() == S()->stack[S()->stack_depth - 1]; }
+API char *igGetWindowDrawList(void) { return S()->draw_list; }
+API char *igGetForegroundDrawList(void *viewport) { (void)viewport; return S()->draw_list; }
+API char *igGetBackgroundDrawList(void *viewport) { (void)viewport; return S()->draw_list; }
+API vec2 igGetWindowPos(void) { return W() ? W()->pos : V2(0, 0); }
+API vec2 igGetWindowSize(void) { return W() ? W()->size : V2(0, 0); }
+API char *igGetCurrentWindow(void) { return W() ? W()->native : NULL; }
+
+API void igSetNextWindowPos(vec2 pos, int cond, vec2 pivot) { S()->next_pos = pos; S()->next_pivot = pivot; S()->next_pos_cond = cond ? cond : 1; }
+API void igSetNextWindowSize(vec2 size, int cond) { S()->next_size = size; S()->next_size_cond = cond ? cond : 1; }
+API void igSetNextWindowSizeConstraints(vec2 min, vec2 max, void *cb, void *data) { (void)min; (void)max; (void)cb; (void)data; }
+API void igSetNextWindowClass(void *window_class) { (void)window_class; }
+API void igSetNextWindowViewport(uint32_t id) { (void)id; }
+
+API void igSetWindowPos(vec2 pos, int cond)
+{
+    Window *w = W();
+    if (!w || (cond && !(cond & 1) && !w->appearing)) return;
+    w->cursor.x += pos.x - w->pos.x; w->cursor.y += pos.y - w->pos.y;
+    w->pos = pos;
+    F(w->native, WIN_POS, vec2) = pos;
+}
+
+API void igSetWindowSize(vec2 size, int cond)
+{
+    Window *w = W();
+    if (!w || (cond && !(cond & 1) && !w->appearing)) return;
+    if (size.x > 0) w->size.x = size.x;
+    if (size.y > 0) w->size.y = size.y;
+    F(w->native, WIN_SIZE_F, vec2) = w->size;
+}
+
+API float igGetScrollY(void) { return W() ? F(W()->native, WIN_SCROLL + 4, float) : 0; }
+API float igGetScrollMaxY(void) { return W() ? F(W()->native, WIN_SCROLL_MAX + 4, float) : 0; }
+API void igSetScrollY(float y) { if (W()) F(W()->native, WIN_SCROLL + 4, float) = y; }
+API void igSetNextFrameWantCaptureMouse(b8 v) { F(IO(), IO_WANT_CAPTURE_MOUSE, b8) = v; }
+API void igSetNextFrameWantCaptureKeyboard(b8 v) { F(IO(), IO_WANT_CAPTURE_KEYBOARD, b8) = v; }
+
+/* ---- parameter stacks ---- */
+
+API void igPushFont(char *font, float size)
+{
+    Stub *s = S();
+    (void)font;
+    if (s->style_depth < 128) s->style_stack[s->style_depth++] = (StackEntry){ 3, 0, { font_size(), 0, 0, 0 } };
+    if (size > 0) F(ST(), ST_FONT_SIZE_BASE, float) = size;
+}
+
+static void pop_style(int kind, int count)
+{
+    Stub *s = S();
+    while (count-- > 0 && s->style_depth > 0) {
+        StackEntry *e = &s->style_stack[--s->style_depth];
+        if (e->kind == 0) F(ST(), ST_COLORS + e->idx * 16, vec4) = e->value;
+        else if (e->kind == 1) F(ST(), e->idx, float) = e->value.x;
+        else if (e->kind == 2) F(ST(), e->idx, vec2) = V2(e->value.x, e->value.y);
+        else F(ST(), ST_FONT_SIZE_BASE, float) = e->value.x;
+        (void)kind;
+    }
+}
+
+API void igPopFont(void) { pop_style(3, 1); }
+API char *igGetFont(void) { return S()->font; }
+API float igGetFontSize(void) { return font_size(); }
+
+API void igPushStyleColor_Vec4(int idx, vec4 col)
+{
+    Stub *s = S();
+    if (idx < 0 || idx >= COL_COUNT || s->style_depth == 128) return;
+    s->style_stack[s->style_depth++] = (StackEntry){ 0, idx, F(ST(), ST_COLORS + idx * 16, vec4) };
+    F(ST(), ST_COLORS + idx * 16, vec4) = col;
+}
+
+API void igPushStyleColor_U32(int idx, uint32_t c)
+{
+    vec4 col = { (c & 0xFF) / 255.0f, ((c >> 8) & 0xFF) / 255.0f, ((c >> 16) & 0xFF) / 255.0f, (c >> 24) / 255.0f };
+    igPushStyleColor_Vec4(idx, col);
+}
+
+API void igPopStyleColor(int count) { pop_style(0, count); }
+API vec4 *igGetStyleColorVec4(int idx) { return &F(ST(), ST_COLORS + idx * 16, vec4); }
+
+/* ImGuiStyleVar index -> (style offset, number of floats). */
+static int style_var(int idx, int *floats)
+{
+    static const int table[][3] = {
+        { 0, ST_ALPHA, 1 }, { 2, ST_WINDOW_PADDING, 2 }, { 3, ST_WINDOW_ROUNDING, 1 },
+        { 4, ST_WINDOW_BORDER, 1 }, { 5, ST_WINDOW_MIN_SIZE, 2 }, { 11, ST_FRAME_PADDING, 2 },
+        { 14, ST_ITEM_SPACING, 2 }, { 17, ST_CELL_PADDING, 2 },
+    };
+    for (size_t i = 0; i < sizeof table / sizeof table[0]; i++)
+        if (table[i][0] == idx) { *floats = table[i][2]; return table[i][1]; }
+    return -1;
+}
+
+API void igPushStyleVar_Float(int idx, float val)
+{
+    Stub *s = S();
+    int floats, off = style_var(idx, &floats);
+    if (off < 0 || floats != 1 || s->style_depth == 128) return;
+    s->style_stack[s->style_depth++] = (StackEntry){ 1, off, { F(ST(), off, float), 0, 0, 0 } };
+    F(ST(), off, float) = val;
+}
+
+API void igPushStyleVar_Vec2(int idx, vec2 val)
+{
+    Stub *s = S();
+    int floats, off = style_var(idx, &floats);
+    if (off < 0 || floats != 2 || s->style_depth == 128) return;
+    vec2 old = F(ST(), off, vec2);
+    s->style_stack[s->style_depth++] = (StackEntry){ 2, off, { old.x, old.y, 0, 0 } };
+    F(ST(), off, vec2) = val;
+}
+
+API void igPopStyleVar(int count) { pop_style(1, count); }
+API void igPushItemFlag(int option, b8 enabled) { Stub *s = S(); if (s->item_flag_depth < 64) s->item_flag_stack[s->item_flag_depth++] = enabled ? option : 0; }
+API void igPopItemFlag(void) { if (S()->item_flag_depth) S()->item_flag_depth--; }
+API void igPushItemWidth(float w) { Stub *s = S(); if (s->item_width_depth < 64) s->item_width_stack[s->item_width_depth++] = w; }
+API void igPopItemWidth(void) { if (S()->item_width_depth) S()->item_width_depth--; }
+API void igSetNextItemWidth(float w) { S()->next_item_width = w; }
+API void igPushTextWrapPos(float x) { Stub *s = S(); if (s->wrap_depth < 64) s->wrap_stack[s->wrap_depth++] = x; }
+API void igPopTextWrapPos(void) { if (S()->wrap_depth) S()->wrap_depth--; }
+
+static uint32_t pack_color(vec4 c)
+{
+    float a = c.w * F(ST(), ST_ALPHA, float);
+#define SAT(v) ((uint32_t)(fminf(fmaxf(v, 0.0f), 1.0f) * 255.0f + 0.5f))
+    return SAT(c.x) | SAT(c.y) << 8 | SAT(c.z) << 16 | SAT(a) << 24;
+}
+
+API uint32_t igGetColorU32_Vec4(vec4 col) { return pack_color(col); }
+
+API uint32_t igColorConvertFloat4ToU32(vec4 c)
+{
+    return SAT(c.x) | SAT(c.y) << 8 | SAT(c.z) << 16 | SAT(c.w) << 24;
+}
+
+API void igColorConvertHSVtoRGB(float h, float s, float v, float *r, float *g, float *b)
+{
+    if (s == 0.0f) { *r = *g = *b = v; return; }
+    h = fmodf(h, 1.0f) / (60.0f / 360.0f);
+    int i = (int)h;
+    float f = h - i, p = v * (1 - s), q = v * (1 - s * f), t = v * (1 - s * (1 - f));
+    switch (i) {
+    case 0: *r = v; *g = t; *b = p; break;
+    case 1: *r = q; *g = v; *b = p; break;
+    case 2: *r = p; *g = v; *b = t; break;
+    case 3: *r = p; *g = q; *b = v; break;
+    case 4: *r = t; *g = p; *b = v; break;
+    default: *r = v; *g = p; *b = q; break;
+    }
+}
+
+/* ---- layout ---- */
+
+API void igSeparator(void) { item_add(0, V2(W() ? W()->size.x : 0, 1)); }
+
+API void igSameLine(float offset_from_start_x, float spacing)
+{
+    Window *w = W();
+    if (!w) return;
+    float x = offset_from_start_x != 0
+        ? w->pos.x + F(ST(), ST_WINDOW_PADDING, vec2).x + offset_from_start_x + (spacing < 0 ? 0 : spacing)
+        : w->prev_line_end.x + (spacing < 0 ? F(ST(), ST_ITEM_SPACING, vec2).x : spacing);
+    w->cursor = V2(x, w->prev_line_end.y);
+    w->same_line = 1;
+}
+
+API void igNewLine(void) { if (W()) { W()->cursor.y += font_size() + F(ST(), ST_ITEM_SPACING, vec2).y; } }
+API void igSpacing(void) { item_add(0, V2(0, 0)); }
+API void igDummy(vec2 size) { item_add(0, size); }
+API void igIndent(float w) { Window *win = W(); if (win) { float d = w ? w : F(ST(), ST_INDENT_SPACING, float); win->indent += d; win->cursor.x += d; } }
+API void igUnindent(float w) { Window *win = W(); if (win) { float d = w ? w : F(ST(), ST_INDENT_SPACING, float); win->indent -= d; win->cursor.x -= d; } }
+API void igBeginGroup(void) {}
+API void igEndGroup(void) {}
+API vec2 igGetCursorPos(void) { Window *w = W(); return w ? V2(w->cursor.x - w->pos.x, w->cursor.y - w->pos.y) : V2(0, 0); }
+API void igSetCursorPos(vec2 p) { Window *w = W(); if (w) w->cursor = V2(w->pos.x + p.x, w->pos.y + p.y); }
+API void igSetCursorPosX(float x) { Window *w = W(); if (w) w->cursor.x = w->pos.x + x; }
+API void igSetCursorPosY(float y) { Window *w = W(); if (w) w->cursor.y = w->pos.y + y; }
+API vec2 igGetCursorScreenPos(void) { return W() ? W()->cursor : V2(0, 0); }
+API void igSetCursorScreenPos(vec2 p) { if (W()) W()->cursor = p; }
+
+API vec2 igGetContentRegionAvail(void)
+{
+    Window *w = W();
+    if (!w) return V2(0, 0);
+    vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
+    return V2(fmaxf(0, w->pos.x + w->size.x - pad.x - w->cursor.x), fmaxf(0, w->pos.y + w->size.y - pad.y - w->cursor.y));
+}
+
+API float igGetTextLineHeight(void) { return font_size(); }
+API float igGetTextLineHeightWithSpacing(void) { return font_size() + F(ST(), ST_ITEM_SPACING, vec2).y; }
+API float igGetFrameHeight(void) { return font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2; }
+API vec2 igCalcTextSize(const char *text, const char *end, b8 hide, float wrap) { return text_size(text, end, hide, wrap); }
+
+/* ---- ID stack ---- */
+
+API void igPushID_Str(const char *s) { push_id(get_id(s)); }
+API void igPushID_Int(int i) { push_id(hash_data(&i, sizeof i, id_seed())); }
+API void igPopID(void) { if (S()->id_depth) S()->id_depth--; }
+API uint32_t igGetID_Str(const char *s) { return get_id(s); }
+
+/* ---- text and widgets ---- */
+
+API void igTextUnformatted(const char *text, const char *end)
+{
+    Stub *s = S();
+    float wrap = -1;
+    if (s->wrap_depth && W()) wrap = s->wrap_stack[s->wrap_depth - 1] > 0 ? s->wrap_stack[s->wrap_depth - 1] : W()->size.x - (W()->cursor.x - W()->pos.x);
+    item_add(0, text_size(text, end, 0, wrap));
+}
+
+API void igLabelText(const char *label, const char *text)
+{
+    vec2 a = text_size(text, NULL, 0, -1), b = text_size(label, NULL, 1, -1);
+    item_add(get_id(label), V2(item_width() + F(ST(), ST_ITEM_INNER_SPACING, vec2).x + b.x, fmaxf(a.y, b.y)));
+}
+
+API void igSeparatorText(const char *label) { item_add(0, text_size(label, NULL, 1, -1)); }
+API void igBullet(void) { item_add(0, V2(font_size(), font_size())); }
+API b8 igButton(const char *label, vec2 size) { vec2 f = frame_size(label, 0); return widget(label, V2(size.x > 0 ? size.x : f.x, size.y > 0 ? size.y : f.y)); }
+API b8 igSmallButton(const char *label) { vec2 f = frame_size(label, 0); return widget(label, V2(f.x, font_size())); }
+API b8 igInvisibleButton(const char *id, vec2 size, int flags) { (void)flags; return widget(id, size); }
+API b8 igArrowButton(const char *id, int dir) { (void)dir; return widget(id, V2(igGetFrameHeight(), igGetFrameHeight())); }
+
+API b8 igCheckbox(const char *label, b8 *v)
+{
+    float h = igGetFrameHeight();
+    int pressed = widget(label, V2(h + F(ST(), ST_ITEM_INNER_SPACING, vec2).x + text_size(label, NULL, 1, -1).x, h));
+    if (pressed) *v = !*v;
+    return pressed;
+}
+
+API b8 igCheckboxFlags(const char *label, int *flags, int value)
+{
+    b8 all = (*flags & value) == value;
+    int pressed = igCheckbox(label, &all);
+    if (pressed) *flags = all ? *flags | value : *flags & ~value;
+    return pressed;
+}
+
+API b8 igRadioButton(const char *label, b8 active) { (void)active; return igCheckbox(label, &(b8){ 0 }) ; }
+
+typedef struct { void *data; uint64_t id; } TexRef;
+
+API void igImage(TexRef tex, vec2 size, vec2 uv0, vec2 uv1) { (void)tex; (void)uv0; (void)uv1; item_add(0, size); }
+API void igImageWithBg(TexRef tex, vec2 size, vec2 uv0, vec2 uv1, vec4 bg, vec4 tint) { (void)tex; (void)uv0; (void)uv1; (void)bg; (void)tint; item_add(0, size); }
+API b8 igImageButton(const char *id, TexRef tex, vec2 size, vec2 uv0, vec2 uv1, vec4 bg, vec4 tint) { (void)tex; (void)uv0; (void)uv1; (void)bg; (void)tint; return widget(id, size); }
+
+/* Popups, menus, combos and tree nodes keep their open state per ID. */
+static int toggle_open(uint32_t id, int pressed, int initial)
+{
+    int *open = storage(id, initial);
+    if (pressed) *open = !*open;
+    return *open;
+}
+
+API b8 igBeginCombo(const char *label, const char *preview, int flags)
+{
+    (void)preview; (void)flags;
+    int pressed = widget(label, frame_size(label, item_width()));
+    return toggle_open(S()->last_id, pressed, 0);
+}
+
+API void igEndCombo(void) {}
+
+static int combo_items(const char *label, int *current, int count)
+{
+    int open = igBeginCombo(label, NULL, 0);
+    if (open && *current >= count) *current = count - 1;
+    return 0;
+}
+
+API b8 igCombo_Str_arr(const char *label, int *current, const char **items, int count, int max_h) { (void)items; (void)max_h; return combo_items(label, current, count); }
+API b8 igCombo_Str(const char *label, int *current, const char *items, int max_h)
+{
+    int count = 0;
+    for (const char *p = items; p && *p; p += strlen(p) + 1) count++;
+    (void)max_h;
+    return combo_items(label, current, count);
+}
+API b8 igCombo_FnStrPtr(const char *label, int *current, void *getter, void *user, int count, int max_h) { (void)getter; (void)user; (void)max_h; return combo_items(label, current, count); }
+
+/* Reads and writes one component of a scalar of the given ImGuiDataType as a double. */
+static double get_scalar(int type, const void *p, int i)
+{
+    switch (type) {
+    case 0: return ((const int8_t *)p)[i];   case 1: return ((const uint8_t *)p)[i];
+    case 2: return ((const int16_t *)p)[i];  case 3: return ((const uint16_t *)p)[i];
+    case 4: return ((const int32_t *)p)[i];  case 5: return ((const uint32_t *)p)[i];
+    case 6: return (double)((const int64_t *)p)[i]; case 7: return (double)((const uint64_t *)p)[i];
+    case 8: return ((const float *)p)[i];    default: return ((const double *)p)[i];
+    }
+}
+
+static void set_scalar(int type, void *p, int i, double v)
+{
+    if (type < 8) v = round(v);
+    switch (type) {
+    case 0: ((int8_t *)p)[i] = (int8_t)v; break;   case 1: ((uint8_t *)p)[i] = (uint8_t)v; break;
+    case 2: ((int16_t *)p)[i] = (int16_t)v; break; case 3: ((uint16_t *)p)[i] = (uint16_t)v; break;
+    case 4: ((int32_t *)p)[i] = (int32_t)v; break; case 5: ((uint32_t *)p)[i] = (uint32_t)v; break;
+    case 6: ((int64_t *)p)[i] = (int64_t)v; break; case 7: ((uint64_t *)p)[i] = (uint64_t)v; break;
+    case 8: ((float *)p)[i] = (float)v; break;     default: ((double *)p)[i] = v; break;
+    }
+}
+
+/* One frame per component across the item width; the active component follows the mouse. */
+static int scalar_widget(const char *label, int type, void *data, int components, int drag, float speed, const void *pmin, const void *pmax)
+{
+    Stub *s = S();
+    uint32_t id = get_id(label);
+    float w = item_width();
+    vec2 size = frame_size(label, w);
+    size.x += F(ST(), ST_ITEM_INNER_SPACING, vec2).x + text_size(label, NULL, 1, -1).x;
+    item_add(id, size);
+    uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
+    if (s->last_hovered && mouse_clicked(0)) *active = id;
+    if (*active != id) return 0;
+    if (!mouse_down(0)) { *active = 0; return 0; }
+    s->last_active = 1;
+    float each = w / components;
+    int c = (int)((mouse_pos().x - s->last_min.x) / each);
+    if (c < 0) c = 0;
+    if (c >= components) c = components - 1;
+    double min = pmin ? get_scalar(type, pmin, 0) : 0, max = pmax ? get_scalar(type, pmax, 0) : 0;
+    double old = get_scalar(type, data, c), v = old;
+    if (drag) v += F(IO(), IO_MOUSE_DELTA, vec2).x * (speed ? speed : 1.0f);
+    else if (max > min) v = min + (max - min) * fminf(fmaxf((mouse_pos().x - s->last_min.x - c * each) / each, 0), 1);
+    if (max > min) v = fmin(fmax(v, min), max);
+    set_scalar(type, data, c, v);
+    return get_scalar(type, data, c) != old;
+}
+
+API b8 igDragScalar(const char *l, int t, void *d, float sp, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, 1, 1, sp, mn, mx); }
+API b8 igDragScalarN(const char *l, int t, void *d, int n, float sp, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, n, 1, sp, mn, mx); }
+API b8 igSliderScalar(const char *l, int t, void *d, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, 1, 0, 0, mn, mx); }
+API b8 igSliderScalarN(const char *l, int t, void *d, int n, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, n, 0, 0, mn, mx); }
+API b8 igInputScalar(const char *l, int t, void *d, const void *st, const void *sf, const char *f, int fl) { (void)t; (void)d; (void)st; (void)sf; (void)f; (void)fl; item_add(get_id(l), frame_size(l, item_width())); return 0; }
+API b8 igInputScalarN(const char *l, int t, void *d, int n, const void *st, const void *sf, const char *f, int fl) { (void)n; return igInputScalar(l, t, d, st, sf, f, fl); }
+
+/* Text typed while the field is active (io.InputQueueCharacters) is appended to the buffer. */
+API b8 igInputText(const char *label, char *buf, size_t size, int flags, void *cb, void *user)
+{
+    (void)flags; (void)cb; (void)user;
+    uint32_t id = get_id(label);
+    item_add(id, frame_size(label, item_width()));
+    uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
+    if (S()->last_hovered && mouse_clicked(0)) *active = id;
+    if (*active != id) return 0;
+    S()->last_active = 1;
+    F(IO(), IO_WANT_TEXT_INPUT, b8) = 1;
+    struct { int size, cap; uint32_t *data; } *chars = (void *)(IO() + IO_INPUT_QUEUE_CHARS);
+    size_t len = strlen(buf);
+    int changed = 0;
+    for (int i = 0; i < chars->size; i++)
+        if (chars->data[i] < 0x80 && len + 1 < size) { buf[len++] = (char)chars->data[i]; buf[len] = 0; changed = 1; }
+    chars->size = 0;
+    return changed;
+}
+
+API b8 igColorEdit3(const char *l, float *c, int f) { (void)f; return scalar_widget(l, 8, c, 3, 1, 1.0f / 255, &(float){ 0 }, &(float){ 1 }); }
+API b8 igColorEdit4(const char *l, float *c, int f) { (void)f; return scalar_widget(l, 8, c, 4, 1, 1.0f / 255, &(float){ 0 }, &(float){ 1 }); }
+API b8 igColorPicker3(const char *l, float *c, int f) { return igColorEdit3(l, c, f); }
+API b8 igColorButton(const char *id, vec4 col, int flags, vec2 size) { (void)col; (void)flags; float h = igGetFrameHeight(); return widget(id, V2(size.x > 0 ? size.x : h, size.y > 0 ? size.y : h)); }
+
+API b8 igTreeNodeEx(const char *label, int flags)
+{
+    int pressed = widget(label, V2(item_width(), font_size()));
+    int open = (flags & TN_LEAF) ? 1 : toggle_open(S()->last_id, pressed, (flags & TN_DEFAULT_OPEN) != 0);
+    if (pressed) S()->last_toggled = 1;
+    if (open && !(flags & TN_NO_TREE_PUSH)) { igIndent(0); push_id(S()->last_id); }
+    return open;
+}
+
+API void igTreePop(void) { igUnindent(0); igPopID(); }
+
+API b8 igCollapsingHeader(const char *label, b8 *p_visible, int flags)
+{
+    if (p_visible && !*p_visible) return 0;
+    return igTreeNodeEx(label, flags | TN_NO_TREE_PUSH);
+}
+
+API b8 igSelectable(const char *label, b8 selected, int flags, vec2 size)
+{
+    (void)selected; (void)flags;
+    vec2 t = text_size(label, NULL, 1, -1);
+    return widget(label, V2(size.x > 0 ? size.x : fmaxf(t.x, item_width()), size.y > 0 ? size.y : t.y));
+}
+
+API b8 igBeginMenuBar(void) { return W() && (W()->flags & WF_MENU_BAR); }
+API void igEndMenuBar(void) {}
+API b8 igBeginMenu(const char *label, b8 enabled) { int pressed = enabled && widget(label, text_size(label, NULL, 1, -1)); return toggle_open(S()->last_id, pressed, 0); }
+API void igEndMenu(void) {}
+API b8 igMenuItem(const char *label, const char *shortcut, b8 selected, b8 enabled) { (void)shortcut; (void)selected; return enabled && widget(label, text_size(label, NULL, 1, -1)); }
+
+API b8 igBeginTooltip(void)
+{
+    S()->next_pos = mouse_pos(); S()->next_pivot = V2(0, 0); S()->next_pos_cond = 1;
+    begin_window(find_window("##Tooltip", 1), WF_NO_TITLE_BAR | WF_ALWAYS_AUTO_RESIZE);
+    return 1;
+}
+
+API void igEndTooltip(void) { end_window(); }
+API void igOpenPopup(const char *id, int flags) { (void)flags; *storage(get_id(id), 0) = 1; }
+
+API b8 igBeginPopup(const char *id, int flags)
+{
+    uint32_t pid = get_id(id);
+    if (!*storage(pid, 0)) return 0;
+    char name[32];
+    snprintf(name, sizeof name, "##Popup_%08x", pid);
+    begin_window(find_window(name, 1), flags | WF_NO_TITLE_BAR);
+    return 1;
+}
+
+API b8 igBeginPopupContextItem(const char *id, int flags)
+{
+    Stub *s = S();
+    uint32_t pid = id ? get_id(id) : s->last_id;
+    if (s->last_hovered && mouse_released((flags & 0x1F) ? 1 : 0)) *storage(pid, 0) = 1;
+    if (!*storage(pid, 0)) return 0;
+    char name[32];
+    snprintf(name, sizeof name, "##Popup_%08x", pid);
+    begin_window(find_window(name, 1), WF_NO_TITLE_BAR);
+    return 1;
+}
+
+API void igEndPopup(void) { end_window(); }
+
+API b8 igBeginTabBar(const char *id, int flags) { (void)flags; push_id(get_id(id)); *storage(id_seed() ^ 0x7AB, 0) = 0; return 1; }
+API void igEndTabBar(void) { igPopID(); }
+
+/* The first tab of a bar is selected until another one is clicked. */
+API b8 igBeginTabItem(const char *label, b8 *p_open, int flags)
+{
+    (void)p_open; (void)flags;
+    int pressed = widget(label, frame_size(label, 0));
+    int *selected = storage(id_seed(), 0);
+    int *count = storage(id_seed() ^ 0x7AB, 0);
+    if (pressed || (!*selected && *count == 0)) *selected = (int)S()->last_id;
+    (*count)++;
+    igSameLine(0, -1);
+    return *selected == (int)S()->last_id;
+}
+
+API void igEndTabItem(void) {}
+API void igBeginDisabled(b8 disabled) { if (disabled) S()->disabled_depth++; else S()->disabled_depth += 0; }
+API void igEndDisabled(void) { if (S()->disabled_depth) S()->disabled_depth--; }
+API void igSetItemDefaultFocus(void) {}
+API void igSetKeyboardFocusHere(int offset) { (void)offset; }
+API void igSetNextItemAllowOverlap(void) {}
+
+/* ---- tables and columns: cells laid out left to right, a row per line ---- */
+
+typedef struct { int columns, column, row; float x0, width; } Table;
+static Table g_tables[16];
+static int g_table_depth;
+
+API b8 igBeginTable(const char *id, int columns, int flags, vec2 outer, float inner)
+{
+    (void)flags; (void)inner;
+    if (!W() || columns < 1 || g_table_depth == 16) return 0;
+    Table *t = &g_tables[g_table_depth++];
+    t->columns = columns; t->column = -1; t->row = -1;
+    t->x0 = W()->cursor.x;
+    t->width = (outer.x > 0 ? outer.x : igGetContentRegionAvail().x) / columns;
+    push_id(get_id(id));
+    return 1;
+}
+
+API void igEndTable(void) { if (g_table_depth) { g_table_depth--; igPopID(); if (W()) W()->cursor.x = g_tables[g_table_depth].x0; } }
+API void igTableNextRow(int flags, float h) { (void)flags; (void)h; if (g_table_depth) { Table *t = &g_tables[g_table_depth - 1]; t->row++; t->column = -1; } }
+
+API b8 igTableSetColumnIndex(int n)
+{
+    if (!g_table_depth || !W()) return 0;
+    Table *t = &g_tables[g_table_depth - 1];
+    if (n < 0 || n >= t->columns) return 0;
+    if (t->row < 0) t->row = 0;
+    if (n > t->column && t->column >= 0) { W()->cursor.y = W()->prev_line_end.y; }
+    t->column = n;
+    W()->cursor.x = t->x0 + n * t->width;
+    return 1;
+}
+
+API b8 igTableNextColumn(void)
+{
+    if (!g_table_depth) return 0;
+    Table *t = &g_tables[g_table_depth - 1];
+    if (t->column + 1 >= t->columns) { igTableNextRow(0, 0); }
+    return igTableSetColumnIndex(t->column + 1);
+}
+
+API void igTableSetupColumn(const char *label, int flags, float w, uint32_t user_id) { (void)label; (void)flags; (void)w; (void)user_id; }
+API void igTableSetupScrollFreeze(int cols, int rows) { (void)cols; (void)rows; }
+API void igTableHeadersRow(void) { igTableNextRow(0, 0); }
+API void *igTableGetSortSpecs(void) { return NULL; }
+
+API void igColumns(int count, const char *id, b8 borders)
+{
+    Window *w = W();
+    (void)id; (void)borders;
+    if (!w) return;
+    if (count < 1) count = 1;
+    if (count > 16) count = 16;
+    w->columns = count;
+    w->column = 0;
+    float width = igGetContentRegionAvail().x / count;
+    for (int i = 0; i < count; i++) w->column_x[i] = i * width;
+}
+
+API void igNextColumn(void)
+{
+    Window *w = W();
+    if (!w || w->columns <= 1) return;
+    w->column = (w->column + 1) % w->columns;
+    w->cursor.x = w->pos.x + F(ST(), ST_WINDOW_PADDING, vec2).x + w->indent + w->column_x[w->column];
+    if (w->column) w->cursor.y = w->prev_line_end.y;
+}
+
+API float igGetColumnWidth(int i)
+{
+    Window *w = W();
+    if (!w || w->columns <= 1) return igGetContentRegionAvail().x;
+    if (i < 0) i = w->column;
+    float end = i + 1 < w->columns ? w->column_x[i + 1] : w->size.x - 2 * F(ST(), ST_WINDOW_PADDING, vec2).x;
+    return end - w->column_x[i];
+}
+
+API void igSetColumnWidth(int i, float width)
+{
+    Window *w = W();
+    if (!w || i < 0 || i + 1 >= w->columns) return;
+    float delta = w->column_x[i] + width - w->column_x[i + 1];
+    for (int k = i + 1; k < w->columns; k++) w->column_x[k] += delta;
+}
+
+/* ---- queries ---- */
+
+API b8 igIsItemHovered(int flags) { (void)flags; return S()->last_hovered; }
+API b8 igIsItemActive(void) { return S()->last_active; }
+API b8 igIsItemFocused(void) { return S()->last_active; }
+API b8 igIsItemClicked(int b) { return S()->last_hovered && mouse_clicked(b); }
+API b8 igIsItemDeactivated(void) { return S()->last_deactivated; }
+API b8 igIsItemToggledOpen(void) { return S()->last_toggled; }
+API b8 igIsAnyItemHovered(void) { return S()->any_hovered; }
+API b8 igIsAnyItemActive(void) { return F(g_ctx, CTX_ACTIVE_ID, uint32_t) != 0; }
+API b8 igIsAnyItemFocused(void) { return F(g_ctx, CTX_ACTIVE_ID, uint32_t) != 0; }
+API vec2 igGetItemRectMin(void) { return S()->last_min; }
+API vec2 igGetItemRectMax(void) { return S()->last_max; }
+
+API b8 igIsKeyPressed(int key, b8 repeat)
+{
+    if (key < KEY_NAMED_BEGIN || key >= KEY_NAMED_BEGIN + KEY_COUNT) return 0;
+    char *k = IO() + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16;
+    float t = F(k, 4, float), rate = F(IO(), IO_KEY_REPEAT_RATE, float), delay = F(IO(), IO_KEY_REPEAT_DELAY, float);
+    if (t == 0) return 1;
+    if (!repeat || t <= delay || rate <= 0) return 0;
+    float prev = F(k, 8, float);
+    return (int)((prev - delay) / rate) != (int)((t - delay) / rate);
+}
+
+API b8 igIsMouseDown(int b) { return mouse_down(b); }
+API b8 igIsMouseClicked(int b, b8 repeat) { (void)repeat; return mouse_clicked(b); }
+API b8 igIsMouseDoubleClicked(int b) { return b >= 0 && b < 5 && F(IO(), IO_MOUSE_DOUBLE_CLICKED + b, b8); }
+API b8 igIsMouseHoveringRect(vec2 min, vec2 max, b8 clip) { (void)clip; return mouse_in(min, max); }
+
+static vec2 drag_delta(int b, float threshold)
+{
+    if (!mouse_down(b)) return V2(0, 0);
+    vec2 p = mouse_pos(), c = F(IO(), IO_MOUSE_CLICKED_POS + b * 8, vec2);
+    vec2 d = V2(p.x - c.x, p.y - c.y);
+    if (threshold < 0) threshold = F(IO(), IO_DRAG_THRESHOLD, float);
+    return d.x * d.x + d.y * d.y >= threshold * threshold ? d : V2(0, 0);
+}
+
+API b8 igIsMouseDragging(int b, float threshold) { vec2 d = drag_delta(b, threshold); return d.x != 0 || d.y != 0; }
+API vec2 igGetMousePos(void) { return mouse_pos(); }
+API vec2 igGetMouseDragDelta(int b, float threshold) { return drag_delta(b, threshold); }
+API void igResetMouseDragDelta(int b) { if (b >= 0 && b < 5) F(IO(), IO_MOUSE_CLICKED_POS + b * 8, vec2) = mouse_pos(); }
+API void igSetMouseCursor(int cursor) { S()->mouse_cursor = cursor; }
+API const char *igGetClipboardText(void) { return S()->clipboard ? S()->clipboard : ""; }
+API void igSetClipboardText(const char *text) { free(S()->clipboard); S()->clipboard = strdup(text ? text : ""); }
+
+/* ---- IO input events, applied to the IO state at once ---- */
+
+API void ImGuiIO_AddMousePosEvent(char *io, float x, float y) { F(io, IO_MOUSE_POS, vec2) = V2(x, y); }
+API void ImGuiIO_AddMouseButtonEvent(char *io, int b, b8 down) { if (b >= 0 && b < 5) F(io, IO_MOUSE_DOWN + b, b8) = down; }
+API void ImGuiIO_AddMouseWheelEvent(char *io, float x, float y) { F(io, IO_MOUSE_WHEEL_H, float) += x; F(io, IO_MOUSE_WHEEL, float) += y; }
+API void ImGuiIO_AddFocusEvent(char *io, b8 focused) { F(io, IO_APP_FOCUS_LOST, b8) = !focused; }
+
+API void ImGuiIO_AddKeyEvent(char *io, int key, b8 down)
+{
+    if (key == 1 << 12) F(io, IO_KEY_CTRL, b8) = down;
+    else if (key == 1 << 13) F(io, IO_KEY_SHIFT, b8) = down;
+    else if (key == 1 << 14) F(io, IO_KEY_ALT, b8) = down;
+    else if (key == 1 << 15) F(io, IO_KEY_SUPER, b8) = down;
+    else if (key >= KEY_NAMED_BEGIN && key < KEY_NAMED_BEGIN + KEY_COUNT) F(io + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16, 0, b8) = down;
+}
+
+API void ImGuiIO_AddInputCharacter(char *io, uint32_t c)
+{
+    struct { int size, cap; uint32_t *data; } *v = (void *)(io + IO_INPUT_QUEUE_CHARS);
+    if (v->size == v->cap) { v->cap = v->cap ? v->cap * 2 : 16; v->data = realloc(v->data, v->cap * sizeof *v->data); }
+    v->data[v->size++] = c;
+}
