@@ -577,5 +577,14 @@ public abstract unsafe partial class ImGui
 
         [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiTextFilter_Build")]
         public static partial void ImGuiTextFilter_Build(ImGuiTextFilter* self);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddMousePosEvent")]
+        public static partial void ImGuiIO_AddMousePosEvent(ImGuiIO* self, float x, float y);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddMouseButtonEvent")]
+        public static partial void ImGuiIO_AddMouseButtonEvent(ImGuiIO* self, int button, Bool8 down);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddKeyEvent")]
+        public static partial void ImGuiIO_AddKeyEvent(ImGuiIO* self, ImGuiKey key, Bool8 down);
     }
 }

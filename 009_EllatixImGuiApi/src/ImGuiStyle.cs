@@ -424,7 +424,7 @@ public unsafe struct ImGuiStyle
 /// <summary>
 /// Represents a pointer to a <see cref="ImGuiStyle"/>.
 /// </summary>
-public unsafe struct ImGuiStylePtr(ImGuiStyle* ptr) : INullable
+public unsafe partial struct ImGuiStylePtr(ImGuiStyle* ptr) : INullable
 {
     /// <summary>
     /// Points to the underlying data.

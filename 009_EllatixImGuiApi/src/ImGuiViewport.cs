@@ -128,7 +128,7 @@ public unsafe struct ImGuiViewport
 /// <summary>
 /// Represents a pointer to a <see cref="ImGuiViewport"/>.
 /// </summary>
-public unsafe struct ImGuiViewportPtr(ImGuiViewport* ptr) : INullable
+public unsafe partial struct ImGuiViewportPtr(ImGuiViewport* ptr) : INullable
 {
     /// <summary>
     /// Points to the underlying data.
