@@ -15,6 +15,11 @@ public struct int4
         Z = z;
         W = w;
     }
+
+    public int R { readonly get => X; set => X = value; }
+    public int G { readonly get => Y; set => Y = value; }
+    public int B { readonly get => Z; set => Z = value; }
+    public int A { readonly get => W; set => W = value; }
 }
 
 /// <summary>Two uints in a row (x, y, 8 bytes).</summary>
@@ -54,12 +59,6 @@ public struct short2
 {
     public short X;
     public short Y;
-
-    public short2(short x, short y)
-    {
-        X = x;
-        Y = y;
-    }
 }
 
 /// <summary>Three bytes in a row (x, y, z, 3 bytes); as a colour red, green, blue.</summary>
@@ -75,6 +74,12 @@ public struct byte3
         Y = y;
         Z = z;
     }
+
+    /// <summary>A colour written 0xRRGGBB.</summary>
+    public static byte3 HexColor(uint rgb) => new((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+
+    /// <summary>Reads the colour as normalized floats (0..255 to 0..1).</summary>
+    public readonly float3 Unpack() => new float3(X, Y, Z) / 255f;
 }
 
 /// <summary>Two floats Min and Max corners of a rectangle (16 bytes).</summary>
@@ -82,10 +87,4 @@ public struct floatRect
 {
     public float2 Min;
     public float2 Max;
-
-    public floatRect(float2 min, float2 max)
-    {
-        Min = min;
-        Max = max;
-    }
 }

@@ -16,6 +16,10 @@ public struct int3 : IEquatable<int3>
         Z = z;
     }
 
+    public int3(int2 xy, int z) : this(xy.X, xy.Y, z)
+    {
+    }
+
     public int3(int value) : this(value, value, value)
     {
     }
@@ -38,7 +42,6 @@ public struct int3 : IEquatable<int3>
         }
     }
 
-    public static int3 operator +(int3 a, int3 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static int3 operator -(int3 a, int3 b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
     public static bool operator ==(int3 a, int3 b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
     public static bool operator !=(int3 a, int3 b) => !(a == b);
