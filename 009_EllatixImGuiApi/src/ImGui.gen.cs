@@ -1,8 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Ellatix.Text;
-using Ellatix.Input;
 using Ellatix.Numerics;
 
 namespace Ellatix.ImGuiApi

@@ -1,5 +1,3 @@
-using Ellatix.Core.Strings;
-using Ellatix.Internal;
 using Ellatix.Localization;
 using Ellatix.Logging;
 using Ellatix.Numerics;

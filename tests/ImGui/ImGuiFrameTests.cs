@@ -1,4 +1,5 @@
 using Ellatix.ImGuiApi;
+using Ellatix.Numerics;
 using Xunit;
 
 namespace Tests.ImGui;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Ellatix.Core;
 using Ellatix.ImGuiApi.Internal.InlineArrays;
 
 namespace Ellatix.ImGuiApi.Internal;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Ellatix.Dev;
 
 namespace Ellatix.ImGuiApi.Internal;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Ellatix.Core;
 using Ellatix.Memory;
 using Ellatix.Numerics;
 using Ellatix.Pointers;

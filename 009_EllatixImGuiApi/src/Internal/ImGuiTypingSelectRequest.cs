@@ -4,7 +4,6 @@ using Ellatix.Numerics;
 using Ellatix.Localization;
 using Ellatix.Pointers;
 using Ellatix.ImGuiApi.Internal.InlineArrays;
-using Ellatix.Text;
 
 namespace Ellatix.ImGuiApi.Internal;
 

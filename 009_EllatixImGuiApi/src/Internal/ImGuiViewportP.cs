@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Ellatix.Numerics;
 using Ellatix.Localization;
 using Ellatix.ImGuiApi.Internal.InlineArrays;
-using Ellatix.Text;
 
 namespace Ellatix.ImGuiApi.Internal;
 

@@ -1,6 +1,4 @@
 using System.Runtime.InteropServices;
-using Ellatix.Core.Pointers;
-using Ellatix.Core.Validation;
 using Ellatix.ImGuiApi.Internal.InlineArrays;
 using Ellatix.Pointers;
 using CommunityToolkit.HighPerformance;

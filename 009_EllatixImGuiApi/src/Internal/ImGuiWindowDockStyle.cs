@@ -16,7 +16,7 @@ public unsafe struct ImGuiWindowDockStyle
     [FieldOffset(0)] public uint_8 Colors;
 }
 
-public partial struct ImGuiWindowDockStylePtr : Ellatix.Core.Validation.INullable
+public partial struct ImGuiWindowDockStylePtr : INullable
 {
     private unsafe ImGuiWindowDockStyle* _ptr;
 

@@ -31,7 +31,7 @@ public unsafe struct ImGuiWindowSettings
     [FieldOffset(33)] public Bool8 WantDelete;
 }
 
-public partial struct ImGuiWindowSettingsPtr : Ellatix.Core.Validation.INullable
+public partial struct ImGuiWindowSettingsPtr : INullable
 {
     private unsafe ImGuiWindowSettings* _ptr;
 

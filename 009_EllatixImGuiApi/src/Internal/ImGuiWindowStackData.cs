@@ -27,7 +27,7 @@ public unsafe struct ImGuiWindowStackData
     [FieldOffset(112)] public float DisabledOverrideReenableAlphaBackup;
 }
 
-public partial struct ImGuiWindowStackDataPtr : Ellatix.Core.Validation.INullable
+public partial struct ImGuiWindowStackDataPtr : INullable
 {
     private unsafe ImGuiWindowStackData* _ptr;
 
