@@ -410,17 +410,13 @@ public abstract unsafe partial class ImGui
     }
 
     public static bool Combo(ImString label, ref int current_item, string[] items, int items_count, int popup_max_height_in_items = -1)
-        => Combo(label, ref current_item, new RefString8Array(items.AsSpan(0, items_count)), popup_max_height_in_items);
-
-    public static bool Combo(ImString label, ref int current_item, scoped RefString8Array items, int popup_max_height_in_items = -1)
     {
         // Each name becomes a zero-terminated string of this frame, and the list of their
         // addresses is handed over.
-        var count = items.Items.Length;
-        Span<Ptr<byte>> pointers = count <= 64 ? stackalloc Ptr<byte>[count] : new Ptr<byte>[count];
-        for (var i = 0; i < count; i++)
+        Span<Ptr<byte>> pointers = items_count <= 64 ? stackalloc Ptr<byte>[items_count] : new Ptr<byte>[items_count];
+        for (var i = 0; i < items_count; i++)
         {
-            ImString item = items.Items[i];
+            ImString item = items[i];
             pointers[i] = (byte*)Unsafe.AsPointer(ref item.GetPinnableReference());
         }
         return Combo(label, ref current_item, pointers, popup_max_height_in_items);
