@@ -43,6 +43,8 @@ public struct ImString : INullable
 
     public readonly bool IsNull() => _buffer is null;
 
+    public readonly bool IsUnset => _buffer is null;
+
     /// <summary>
     /// The text without its terminating zero.
     /// </summary>

@@ -2,13 +2,10 @@ using System.ComponentModel;
 using System.Numerics;
 using System.Runtime.InteropServices;
 using Ellatix.Attributes;
-using Ellatix.Dispose;
 using Ellatix.ImGuiApi;
-using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.Numerics;
 using Ellatix.Pointers;
 using Ellatix.Strings;
-using static Ellatix.ImPlotApi.ImPlotApi;
 
 #pragma warning disable CS9107
 #pragma warning disable CA1707

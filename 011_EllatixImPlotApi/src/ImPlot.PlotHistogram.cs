@@ -1,4 +1,3 @@
-using Ellatix.NumericsApi;
 using Ellatix.Pointers;
 using Ellatix.ImGuiApi;
 

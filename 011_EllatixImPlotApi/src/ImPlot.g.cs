@@ -1,10 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Ellatix.Core.NativeApi;
-using Ellatix.NumericsExt;
 using Ellatix.Pointers;
-using Ellatix.Text;
 using Ellatix.ImGuiApi;
 using Ellatix.ImPlotApi;
 

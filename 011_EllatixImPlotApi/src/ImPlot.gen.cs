@@ -6,11 +6,8 @@ using System.Runtime.CompilerServices;
 using System.Numerics;
 using Ellatix.ImGuiApi;
 using Ellatix.Pointers;
-using Ellatix.Core.Numerics;
-using ImVec2 = Ellatix.Numerics.Vector2;
 using ImVec4 = System.Numerics.Vector4;
 using Ellatix.Numerics;
-using ImPlotInputMap = Ellatix.ImPlotApi.ImPlot.ImPlotInputMap;
 
 namespace Ellatix.ImPlotApi
 {

@@ -5,7 +5,6 @@ using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Internal;
 using Ellatix.Numerics;
 using System.Runtime.CompilerServices;
-using Ellatix.Text;
 
 namespace Ellatix.ImPlotApi;
 

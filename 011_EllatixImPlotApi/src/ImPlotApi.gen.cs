@@ -7,13 +7,14 @@ using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Internal;
 using Ellatix.Numerics;
 using Ellatix.Pointers;
-using Ellatix.Text;
 
 namespace Ellatix.ImPlotApi;
 
 [StructLayout(LayoutKind.Explicit, Size = 1584)]
 public unsafe partial struct ImPlotContext
 {
+    public ImPlotContext() { }
+
     /// <summary>
     /// Offsets and the 1584-byte size mirror the native layout and assume 64-bit pointers. A change
     /// to any native member shifts every later offset. Each ImPool spans 40 bytes: Plots sits at 0
@@ -143,6 +144,8 @@ public unsafe partial struct ImPlotContextPtr(ImPlotContext* ptr) : Ellatix.Poin
 [StructLayout(LayoutKind.Explicit, Size = 48)]
 public unsafe partial struct ImPlotInputMap
 {
+    public ImPlotInputMap() { }
+
     /// <summary>
     /// Twelve 4-byte fields fill the 48 bytes. ImGuiMouseButton must stay 4 bytes wide for Pan,
     /// Fit, Select, SelectCancel and Menu to line up.
@@ -197,6 +200,8 @@ public unsafe partial struct ImPlotInputMapPtr(ImPlotInputMap* ptr) : Ellatix.Po
 [StructLayout(LayoutKind.Explicit, Size = 16)]
 public unsafe partial struct ImPlotRange
 {
+    public ImPlotRange() { }
+
     /// <summary>
     /// Min and Max are 8-byte doubles. ImPlotRect relies on this 16-byte size to place Y at 16.
     /// </summary>
@@ -220,6 +225,8 @@ public unsafe partial struct ImPlotRangePtr(ImPlotRange* ptr) : Ellatix.Pointers
 [StructLayout(LayoutKind.Explicit, Size = 32)]
 public unsafe partial struct ImPlotRect
 {
+    public ImPlotRect() { }
+
     [FieldOffset(0)]
     public ImPlotRange X = default;
 
@@ -240,6 +247,8 @@ public unsafe partial struct ImPlotRectPtr(ImPlotRect* ptr) : Ellatix.Pointers.I
 [StructLayout(LayoutKind.Explicit, Size = 516)]
 public unsafe partial struct ImPlotStyle
 {
+    public ImPlotStyle() { }
+
     /// <summary>
     /// Scalars run from 0 to 44, then fourteen 8-byte float2 values fill 44 to 172.
     /// </summary>

@@ -5,7 +5,6 @@ using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Internal;
 using Ellatix.Numerics;
 using Ellatix.Pointers;
-using Ellatix.Text;
 using static Ellatix.ImPlotApi.ImPlot;
 
 namespace Ellatix.ImPlotApi;

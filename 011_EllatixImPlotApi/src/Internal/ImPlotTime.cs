@@ -3,14 +3,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices.Marshalling;
 using System.Numerics;
 using Ellatix.Numerics;
-using Ellatix.Dynamics;
-using Ellatix.Text;
 using Ellatix.Pointers;
 using Ellatix.ImGuiApi;
-using Ellatix.ImGuiApi.Dynamics;
-using Ellatix.Dispose;
-using Ellatix.Static;
-using Ellatix.Comparisons;
 
 namespace Ellatix.ImPlotApi.Internal;
 

@@ -1,0 +1,7 @@
+namespace Ellatix.ImPlotApi;
+
+[Flags]
+public enum ImPlotSubplotFlags
+{
+    None = 0,
+}
