@@ -553,24 +553,24 @@ public abstract unsafe partial class ImPlot
     }
 
     // Sets the line color and weight for the next item only.
-    public static void SetNextLineStyle(in float4? col = null, float weight = -1)
+    public static void SetNextLineStyle(in float4? col = null, float lineWeight = -1)
     {
         // (0,0,0,-1) is ImPlot's automatic color. The negative alpha lets the native side choose
         // the color, and a weight of -1 keeps the style's value. A caller color with alpha -1 is
         // therefore also treated as automatic.
         var col_with_default = col ?? new float4(0, 0, 0, -1);
 
-        PInvoke.SetNextLineStyle(&col_with_default, weight);
+        PInvoke.SetNextLineStyle(&col_with_default, lineWeight);
     }
 
     // Sets the fill color for the next item only.
-    public static void SetNextFillStyle(in float4? col = null, float alphaMod = -1)
+    public static void SetNextFillStyle(in float4? col = null, float fillAlpha = -1)
     {
-        // Same automatic sentinels as SetNextLineStyle. An alphaMod of -1 keeps the style's fill
+        // Same automatic sentinels as SetNextLineStyle. A fillAlpha of -1 keeps the style's fill
         // alpha.
         var col_with_default = col ?? new float4(0, 0, 0, -1);
 
-        PInvoke.SetNextFillStyle(&col_with_default, alphaMod);
+        PInvoke.SetNextFillStyle(&col_with_default, fillAlpha);
     }
 
     // Sets the marker style for the next item only.

@@ -6,6 +6,8 @@ namespace Tests.ImGui;
 
 using ImGui = Ellatix.ImGuiApi.ImGui;
 
+// ImGui keeps one current context per process, so its tests run one at a time.
+[Collection("ImGui")]
 public unsafe class ImGuiFrameTests
 {
     [Fact]
