@@ -17,14 +17,18 @@ namespace Ellatix.ShaderCApi;
 /// <summary>
 /// Provides methods to compile and assemble glslang GLSL/HLSL into SPIR-V binaries in runtime.
 /// </summary>
-public static class ShaderC
+public static partial class ShaderC
 {
     private const string DLL = "shaderc";
 
     static ShaderC()
     {
         Assembly assembly = typeof(ShaderC).Assembly;
-        nint nativeDll = NativeLibrary.Load(OperatingSystem.IsMacOS() ? "shaderc_shared.1" : "shaderc_shared", assembly, DllImportSearchPath.AssemblyDirectory);
+        // Debian's libshaderc.so.1 lacks the glslang and SPIRV-Tools it uses; libshaderc_glslang.so
+        // (stubs/shaderc-glslang) brings them and loads libshaderc.so.1 along.
+        if (OperatingSystem.IsLinux()) NativeLibrary.Load("shaderc_glslang", assembly, DllImportSearchPath.AssemblyDirectory);
+        nint nativeDll = OperatingSystem.IsLinux() ? NativeLibrary.Load("libshaderc.so.1")
+            : NativeLibrary.Load(OperatingSystem.IsMacOS() ? "shaderc_shared.1" : "shaderc_shared", assembly, DllImportSearchPath.AssemblyDirectory);
         NativeLibrary.SetDllImportResolver(assembly, (libraryName, _, _) => nativeDll);
     }
 
@@ -137,7 +141,7 @@ public static class ShaderC
                 'e' => e.SequenceEqual("tese") ? ShaderKind.TessEvaluationShader : null,
                 'h' => e.SequenceEqual("mesh") ? ShaderKind.MeshShader : null,
                 'k' => e.SequenceEqual("task") ? ShaderKind.TaskShader : null,
-                'n' => e.SequenceEqual("rgen") ? ShaderKind.RayGenShader : null,
+                'n' => e.SequenceEqual("rgen") ? ShaderKind.RaygenShader : null,
                 _ => null,
             },
             5 => e[1] switch
@@ -145,7 +149,7 @@ public static class ShaderC
                 'm' => e.SequenceEqual("rmiss") ? ShaderKind.MissShader : null,
                 'c' => e.SequenceEqual("rchit") ? ShaderKind.ClosestHitShader :
                        e.SequenceEqual("rcall") ? ShaderKind.CallableShader : null,
-                'a' => e.SequenceEqual("rahit") ? ShaderKind.AnyHitShader : null,
+                'a' => e.SequenceEqual("rahit") ? ShaderKind.AnyhitShader : null,
                 _ => null,
             },
             _ => null,

@@ -1,8 +1,4 @@
-using Ellatix.Extensions;
 using Ellatix.KtxApi;
-using Ellatix.ByteSize.Extensions;
-using Ellatix.ByteSize.Primitives;
-using Ellatix.Numerics.Extensions;
 
 namespace Ellatix.TextureApi.Ktx;
 
