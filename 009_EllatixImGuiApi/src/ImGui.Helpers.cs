@@ -23,3 +23,8 @@ public static unsafe class ImGuiTextFilterExtensions
             ImGui.PInvoke.ImGuiTextFilter_Build(filterPtr);
     }
 }
+
+public static class ImGuiConfigFlagsExtensions
+{
+    public static bool IsSet(this ImGuiConfigFlags self, ImGuiConfigFlags flag) => (self & flag) == flag;
+}

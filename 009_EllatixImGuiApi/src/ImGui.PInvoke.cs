@@ -401,6 +401,12 @@ public abstract unsafe partial class ImGui
         [LibraryImport(Interop.LibraryName, EntryPoint = "igBeginPopupContextItem")]
         public static partial Bool8 BeginPopupContextItem(byte* str_id, ImGuiPopupFlags popup_flags);
 
+        [LibraryImport(Interop.LibraryName, EntryPoint = "igBeginPopupModal")]
+        public static partial Bool8 BeginPopupModal(byte* name, Bool8* p_open, ImGuiWindowFlags flags);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "igIsPopupOpen_Str")]
+        public static partial Bool8 IsPopupOpen(byte* str_id, ImGuiPopupFlags flags);
+
         [LibraryImport(Interop.LibraryName, EntryPoint = "igEndPopup")]
         public static partial void EndPopup();
 
@@ -586,5 +592,35 @@ public abstract unsafe partial class ImGui
 
         [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddKeyEvent")]
         public static partial void ImGuiIO_AddKeyEvent(ImGuiIO* self, ImGuiKey key, Bool8 down);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddKeyAnalogEvent")]
+        public static partial void ImGuiIO_AddKeyAnalogEvent(ImGuiIO* self, ImGuiKey key, Bool8 down, float v);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddMouseWheelEvent")]
+        public static partial void ImGuiIO_AddMouseWheelEvent(ImGuiIO* self, float wheel_x, float wheel_y);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddFocusEvent")]
+        public static partial void ImGuiIO_AddFocusEvent(ImGuiIO* self, Bool8 focused);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImGuiIO_AddInputCharacter")]
+        public static partial void ImGuiIO_AddInputCharacter(ImGuiIO* self, uint c);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "igGetFontBaked")]
+        public static partial ImFontBaked* GetFontBaked();
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImFont_GetFontBaked")]
+        public static partial ImFontBaked* ImFont_GetFontBaked(ImFont* self, float font_size, float density);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontBaked_FindGlyph")]
+        public static partial ImFontGlyph* ImFontBaked_FindGlyph(ImFontBaked* self, ushort c);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontAtlas_Clear")]
+        public static partial void ImFontAtlas_Clear(ImFontAtlas* self);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "igMemAlloc")]
+        public static partial void* MemAlloc(nuint size);
+
+        [LibraryImport(Interop.LibraryName, EntryPoint = "igMemFree")]
+        public static partial void MemFree(void* ptr);
     }
 }

@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using Ellatix.ImGuiApi.Internal;
+using Ellatix.Localization;
 
 namespace Ellatix.ImGuiApi;
 
@@ -67,7 +68,7 @@ public abstract unsafe partial class ImGui
             return PInvoke.Begin(namePtr, null, flags);
     }
 
-    public static bool Begin(ImString name, ref bool open, ImGuiWindowFlags flags = ImGuiWindowFlags.None)
+    public static bool Begin(in ImString name, ref bool open, ImGuiWindowFlags flags = ImGuiWindowFlags.None)
     {
         Bool8 isOpen = open;
         bool visible;
@@ -79,7 +80,7 @@ public abstract unsafe partial class ImGui
 
     public static void End() => PInvoke.End();
 
-    public static bool BeginChild(ImString str_id, float2? size = null, ImGuiChildFlags child_flags = ImGuiChildFlags.None, ImGuiWindowFlags window_flags = ImGuiWindowFlags.None)
+    public static bool BeginChild(ImString str_id, in float2? size = null, ImGuiChildFlags child_flags = ImGuiChildFlags.None, ImGuiWindowFlags window_flags = ImGuiWindowFlags.None)
         => BeginChild(str_id, size ?? default, child_flags, window_flags);
 
     public static bool BeginChild(ImString str_id, in float2 size, ImGuiChildFlags child_flags = ImGuiChildFlags.None, ImGuiWindowFlags window_flags = ImGuiWindowFlags.None)
@@ -151,6 +152,8 @@ public abstract unsafe partial class ImGui
     public static void PopFont() => PInvoke.PopFont();
 
     public static ImFontPtr GetFont() => PInvoke.GetFont();
+
+    public static ImFontBakedPtr GetFontBaked() => PInvoke.GetFontBaked();
 
     public static float GetFontSize() => PInvoke.GetFontSize();
 
@@ -266,13 +269,15 @@ public abstract unsafe partial class ImGui
 
     #region Text
 
-    public static void Text(ImString text)
+    public static void Text(in ImString text)
     {
         fixed (byte* textPtr = &text.GetPinnableReference())
             PInvoke.TextUnformatted(textPtr, textPtr + text.Length);
     }
 
-    public static void TextColored(in float4 col, ImString text)
+    public static void Text(LString text) => Text(text.Format());
+
+    public static void TextColored(in float4 col, in ImString text)
     {
         PInvoke.PushStyleColor_Vec4(ImGuiCol.Text, col);
         Text(text);
@@ -325,7 +330,7 @@ public abstract unsafe partial class ImGui
 
     #region Widgets
 
-    public static bool Button(ImString label, in float2 size = default)
+    public static bool Button(in ImString label, in float2 size = default)
     {
         fixed (byte* labelPtr = &label.GetPinnableReference())
             return PInvoke.Button(labelPtr, size);
@@ -349,7 +354,7 @@ public abstract unsafe partial class ImGui
             return PInvoke.ArrowButton(idPtr, dir);
     }
 
-    public static bool Checkbox(ImString label, ref bool v)
+    public static bool Checkbox(in ImString label, ref bool v)
     {
         Bool8 value = v;
         bool pressed;
@@ -645,6 +650,18 @@ public abstract unsafe partial class ImGui
             return PInvoke.BeginPopup(idPtr, flags);
     }
 
+    public static bool BeginPopupModal(ImString name, ImGuiWindowFlags flags = ImGuiWindowFlags.None)
+    {
+        fixed (byte* namePtr = &name.GetPinnableReference())
+            return PInvoke.BeginPopupModal(namePtr, null, flags);
+    }
+
+    public static bool IsPopupOpen(ImString str_id, ImGuiPopupFlags flags = ImGuiPopupFlags.None)
+    {
+        fixed (byte* idPtr = &str_id.GetPinnableReference())
+            return PInvoke.IsPopupOpen(idPtr, flags);
+    }
+
     public static bool BeginPopupContextItem(ImString str_id = default, ImGuiPopupFlags popup_flags = ImGuiPopupFlags.MouseButtonRight)
     {
         fixed (byte* idPtr = &str_id.GetPinnableReference())
@@ -683,10 +700,10 @@ public abstract unsafe partial class ImGui
 
     #region Tables and columns
 
-    public static bool BeginTable(ImString str_id, int columns, ImGuiTableFlags flags = ImGuiTableFlags.None, in float2 outer_size = default, float inner_width = 0f)
+    public static bool BeginTable(in ImString str_id, int columns, ImGuiTableFlags flags = ImGuiTableFlags.None, in float2? outer_size = null, float inner_width = 0f)
     {
         fixed (byte* idPtr = &str_id.GetPinnableReference())
-            return PInvoke.BeginTable(idPtr, columns, flags, outer_size, inner_width);
+            return PInvoke.BeginTable(idPtr, columns, flags, outer_size ?? default, inner_width);
     }
 
     public static void EndTable() => PInvoke.EndTable();
@@ -709,10 +726,10 @@ public abstract unsafe partial class ImGui
 
     public static ImGuiTableSortSpecsPtr TableGetSortSpecs() => PInvoke.TableGetSortSpecs();
 
-    public static void Columns(int count = 1, ImString id = default, bool border = true)
+    public static void Columns(int count = 1, ImString id = default, bool borders = true)
     {
         fixed (byte* idPtr = &id.GetPinnableReference())
-            PInvoke.Columns(count, idPtr, border);
+            PInvoke.Columns(count, idPtr, borders);
     }
 
     public static void NextColumn() => PInvoke.NextColumn();

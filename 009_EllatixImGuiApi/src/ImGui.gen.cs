@@ -286,7 +286,7 @@ namespace Ellatix.ImGuiApi
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    public struct ImGuiPlatformIOPtr : INullable
+    public partial struct ImGuiPlatformIOPtr : INullable
     {
         private unsafe ImGuiPlatformIO* _ptr;
         public unsafe ImGuiPlatformIOPtr(ImGuiPlatformIO* ptr) => _ptr = ptr;

@@ -6,7 +6,7 @@ namespace Ellatix.ImGuiApi;
 /// </summary>
 public readonly record struct ImGuiID(uint Value)
 {
-    public static explicit operator ImGuiID(uint value) => new(value);
+    public static implicit operator ImGuiID(uint value) => new(value);
     public static explicit operator ImGuiID(int value) => new((uint)value);
     public static explicit operator uint(ImGuiID id) => id.Value;
 }

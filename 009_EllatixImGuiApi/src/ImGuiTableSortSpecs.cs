@@ -38,7 +38,7 @@ public unsafe struct ImGuiTableSortSpecs
 /// <summary>
 /// Represents a pointer to a <see cref="ImGuiTableSortSpecs"/>.
 /// </summary>
-public unsafe struct ImGuiTableSortSpecsPtr(ImGuiTableSortSpecs* ptr) : INullable
+public unsafe partial struct ImGuiTableSortSpecsPtr(ImGuiTableSortSpecs* ptr) : INullable
 {
     /// <summary>
     /// Points to the underlying data.

@@ -8,15 +8,25 @@ namespace Ellatix.ImGuiApi;
 /// </summary>
 public sealed class ImInputString
 {
-    public ImInputString(int maxLength, string? text = null)
+    public ImInputString(int maxLength, ImString text = default)
     {
-        // One byte more for the terminating zero; text longer than the capacity is cut.
+        // One byte more for the terminating zero.
         Buffer = new byte[maxLength + 1];
-        if (text is not null)
-            Encoding.UTF8.GetBytes(text.AsSpan(0, Math.Min(text.Length, maxLength)), Buffer.AsSpan(0, maxLength));
+        SetValue(text);
     }
 
     public byte[] Buffer { get; }
+
+    /// <summary>
+    /// Replaces the text; text longer than the capacity is cut.
+    /// </summary>
+    public void SetValue(ImString text)
+    {
+        var bytes = text.AsSpan();
+        bytes = bytes[..Math.Min(bytes.Length, Buffer.Length - 1)];
+        Buffer.AsSpan().Clear();
+        bytes.CopyTo(Buffer);
+    }
 
     public override string ToString()
     {

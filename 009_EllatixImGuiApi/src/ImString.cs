@@ -31,6 +31,11 @@ public struct ImString : INullable
         AppendLiteral(text);
     }
 
+    public ImString(ReadOnlySpan<char> text)
+    {
+        AppendLiteral(text);
+    }
+
     /// <summary>
     /// Starts an interpolated string; its parts come through AppendLiteral and AppendFormatted.
     /// </summary>
@@ -98,9 +103,13 @@ public struct ImString : INullable
 
     public static implicit operator ImString(string? text) => new(text);
 
+    public static implicit operator string?(ImString text) => text.IsNull() ? null : text.ToString();
+
     public static implicit operator ImString(ReadOnlySpan<byte> utf8) => new(utf8);
 
-    public static implicit operator ImString(byte[] utf8) => new(utf8);
+    public static implicit operator ImString(ReadOnlySpan<char> text) => new(text);
+
+    public static implicit operator ImString(global::Core.SpanBuilder text) => new(text.Written);
 }
 
 /// <summary>

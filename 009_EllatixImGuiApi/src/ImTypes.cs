@@ -379,7 +379,7 @@ public struct ImDrawData
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImDrawData" />.
 /// </summary>
-public unsafe struct ImDrawDataPtr : INullable
+public unsafe partial struct ImDrawDataPtr : INullable
 {
     /// <summary>
     /// Raw pointer to frame draw data; the struct's contents change on each render, so data read
@@ -1100,7 +1100,7 @@ public struct ImFontAtlas
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImFontAtlas" />.
 /// </summary>
-public unsafe struct ImFontAtlasPtr : INullable
+public unsafe partial struct ImFontAtlasPtr : INullable
 {
     /// <summary>
     /// Raw pointer to a font atlas; the atlas may be shared by several contexts, as its RefCount

@@ -68,7 +68,7 @@ public struct ImFontBaked
 /// Thin nullable view over a native ImFontBaked. The other *Ptr types below follow the same pattern
 /// for their structs.
 /// </summary>
-public struct ImFontBakedPtr : INullable
+public partial struct ImFontBakedPtr : INullable
 {
     /// <summary>
     /// Holds only the address; copying this wrapper never copies or owns the ImFontBaked it points
@@ -286,7 +286,7 @@ public struct ImFontGlyph
     /// </summary>
     [FieldOffset(40)] public int PackId;
 }
-public struct ImFontGlyphPtr : INullable
+public partial struct ImFontGlyphPtr : INullable
 {
     private unsafe ImFontGlyph* _ptr;
 

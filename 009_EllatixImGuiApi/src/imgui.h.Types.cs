@@ -36,7 +36,7 @@ public enum ImTextureFormat
 
 public enum ImTextureStatus
 {
-    OK,
+    Ok,
     Destroyed,
     WantCreate,
     WantUpdates,

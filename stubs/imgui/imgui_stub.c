@@ -40,7 +40,8 @@ enum {
 
     ST_FONT_SIZE_BASE = 0x00, ST_ALPHA = 0x0C, ST_DISABLED_ALPHA = 0x10, ST_WINDOW_PADDING = 0x14,
     ST_WINDOW_ROUNDING = 0x1C, ST_WINDOW_BORDER = 0x20, ST_WINDOW_MIN_SIZE = 0x28, ST_WINDOW_TITLE_ALIGN = 0x30,
-    ST_CHILD_BORDER = 0x40, ST_POPUP_BORDER = 0x48, ST_FRAME_PADDING = 0x4C, ST_ITEM_SPACING = 0x5C,
+    ST_CHILD_BORDER = 0x40, ST_POPUP_BORDER = 0x48, ST_FRAME_PADDING = 0x4C, ST_FRAME_ROUNDING = 0x54,
+    ST_FRAME_BORDER = 0x58, ST_ITEM_SPACING = 0x5C,
     ST_ITEM_INNER_SPACING = 0x64, ST_CELL_PADDING = 0x6C, ST_INDENT_SPACING = 0x7C,
     ST_COLUMNS_MIN_SPACING = 0x80, ST_SCROLLBAR_SIZE = 0x84, ST_GRAB_MIN_SIZE = 0x8C, ST_COLORS = 0x120,
 
@@ -53,6 +54,7 @@ enum {
     DD_SIZE = 72, DD_VALID = 0, DD_DISPLAY_POS = 32, DD_DISPLAY_SIZE = 40, DD_FB_SCALE = 48,
     DD_OWNER_VIEWPORT = 56, DD_TEXTURES = 64, PIO_TEXTURES = 296,
     DRAWLIST_SIZE = 224, FONT_SIZE = 96, FONT_LEGACY_SIZE = 28, ATLAS_SIZE = 736,
+    ATLAS_TEX_IS_BUILT = 82, ATLAS_FONTS = 104,
 
     COL_TEXT = 0, COL_TEXT_DISABLED = 1, COL_COUNT = 60, KEY_NAMED_BEGIN = 512, KEY_COUNT = 155,
     WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_MENU_BAR = 1024,
@@ -94,7 +96,9 @@ typedef struct Stub {
     float next_item_width;
     int item_flag_stack[64];
     int item_flag_depth;
-    int disabled_depth;
+    int disabled_depth;      /* how many of the Begin/EndDisabled entries disable */
+    b8 disabled_stack[64];
+    int disabled_stack_depth;
     float wrap_stack[64];
     int wrap_depth;
     /* the next window's settings */
@@ -114,6 +118,8 @@ typedef struct Stub {
     vec4 color_u32_scratch;
     int mouse_cursor;
     char *clipboard;
+    Window *modal;           /* the last modal popup begun, and the storage key of its open flag */
+    uint32_t modal_id;
 } Stub;
 
 static char *g_ctx;
@@ -361,6 +367,9 @@ API void igDestroyContext(char *ctx)
     free(ctx);
 }
 
+API void *igMemAlloc(size_t size) { return malloc(size); }
+API void igMemFree(void *ptr) { free(ptr); }
+
 API char *igGetCurrentContext(void) { return g_ctx; }
 API void igSetCurrentContext(char *ctx) { g_ctx = ctx; }
 API char *igGetIO(void) { return IO(); }
@@ -430,7 +439,7 @@ API void igNewFrame(void)
     F(g_ctx, CTX_HOVERED_ID, uint32_t) = 0;
     s->any_hovered = 0;
     s->stack_depth = s->id_depth = s->style_depth = s->item_width_depth = s->item_flag_depth = 0;
-    s->disabled_depth = s->wrap_depth = 0;
+    s->disabled_depth = s->disabled_stack_depth = s->wrap_depth = 0;
     F(s->draw_data, DD_VALID, b8) = 0;
     int capture = 0;
     for (int i = 0; i < s->window_count; i++)
@@ -453,6 +462,9 @@ API void igEndFrame(void)
     F(IO(), IO_RENDER_WINDOWS, int) = active;
     /* A click outside every item clears the active item. */
     if (!mouse_down(0) && !mouse_released(0)) F(g_ctx, CTX_ACTIVE_ID, uint32_t) = 0;
+    /* The wheel and typed characters were this frame's input. */
+    F(IO(), IO_MOUSE_WHEEL, float) = F(IO(), IO_MOUSE_WHEEL_H, float) = 0;
+    F(IO(), IO_INPUT_QUEUE_CHARS, int) = 0;
 }
 
 API void igRender(void)
@@ -648,6 +660,17 @@ static void pop_style(int kind, int count)
 
 API void igPopFont(void) { pop_style(3, 1); }
 API char *igGetFont(void) { return S()->font; }
+/* Nothing is rasterized, so no font has a baked size: callers take their fallbacks. */
+API void *igGetFontBaked(void) { return NULL; }
+API void *ImFont_GetFontBaked(char *font, float size, float density) { (void)font; (void)size; (void)density; return NULL; }
+
+API void ImFontAtlas_Clear(char *atlas)
+{
+    struct { int size, cap; void *data; } *fonts = (void *)(atlas + ATLAS_FONTS);
+    free(fonts->data);
+    memset(fonts, 0, sizeof *fonts);
+    F(atlas, ATLAS_TEX_IS_BUILT, b8) = 0;
+}
 API float igGetFontSize(void) { return font_size(); }
 
 API void igPushStyleColor_Vec4(int idx, vec4 col)
@@ -673,7 +696,9 @@ static int style_var(int idx, int *floats)
     static const int table[][3] = {
         { 0, ST_ALPHA, 1 }, { 2, ST_WINDOW_PADDING, 2 }, { 3, ST_WINDOW_ROUNDING, 1 },
         { 4, ST_WINDOW_BORDER, 1 }, { 5, ST_WINDOW_MIN_SIZE, 2 }, { 11, ST_FRAME_PADDING, 2 },
-        { 14, ST_ITEM_SPACING, 2 }, { 17, ST_CELL_PADDING, 2 },
+        { 12, ST_FRAME_ROUNDING, 1 }, { 13, ST_FRAME_BORDER, 1 }, { 14, ST_ITEM_SPACING, 2 }, { 15, ST_ITEM_INNER_SPACING, 2 },
+        { 16, ST_INDENT_SPACING, 1 }, { 17, ST_CELL_PADDING, 2 }, { 18, ST_SCROLLBAR_SIZE, 1 },
+        { 20, ST_GRAB_MIN_SIZE, 1 },
     };
     for (size_t i = 0; i < sizeof table / sizeof table[0]; i++)
         if (table[i][0] == idx) { *floats = table[i][2]; return table[i][1]; }
@@ -1015,6 +1040,29 @@ API b8 igBeginPopupContextItem(const char *id, int flags)
 
 API void igEndPopup(void) { end_window(); }
 
+API b8 igIsPopupOpen_Str(const char *id, int flags) { (void)flags; return *storage(get_id(id), 0) != 0; }
+
+/* A modal is a popup window under its own name; a false *p_open closes it. */
+API b8 igBeginPopupModal(const char *name, b8 *p_open, int flags)
+{
+    Stub *s = S();
+    int *open = storage(get_id(name), 0);
+    if (p_open && !*p_open) *open = 0;
+    if (!*open) return 0;
+    Window *w = find_window(name, 1);
+    begin_window(w, flags);
+    s->modal = w;
+    s->modal_id = get_id(name);
+    return 1;
+}
+
+API char *igGetTopMostPopupModal(void)
+{
+    Stub *s = S();
+    if (!s->modal || s->modal->last_active_frame < F(g_ctx, CTX_FRAME_COUNT, int) - 1 || !*storage(s->modal_id, 0)) return NULL;
+    return s->modal->native;
+}
+
 API b8 igBeginTabBar(const char *id, int flags) { (void)flags; push_id(get_id(id)); *storage(id_seed() ^ 0x7AB, 0) = 0; return 1; }
 API void igEndTabBar(void) { igPopID(); }
 
@@ -1032,8 +1080,20 @@ API b8 igBeginTabItem(const char *label, b8 *p_open, int flags)
 }
 
 API void igEndTabItem(void) {}
-API void igBeginDisabled(b8 disabled) { if (disabled) S()->disabled_depth++; else S()->disabled_depth += 0; }
-API void igEndDisabled(void) { if (S()->disabled_depth) S()->disabled_depth--; }
+/* BeginDisabled(false) still takes an entry that its EndDisabled gives back. */
+API void igBeginDisabled(b8 disabled)
+{
+    Stub *s = S();
+    if (s->disabled_stack_depth == 64) return;
+    s->disabled_stack[s->disabled_stack_depth++] = disabled;
+    s->disabled_depth += disabled != 0;
+}
+
+API void igEndDisabled(void)
+{
+    Stub *s = S();
+    if (s->disabled_stack_depth) s->disabled_depth -= s->disabled_stack[--s->disabled_stack_depth] != 0;
+}
 API void igSetItemDefaultFocus(void) {}
 API void igSetKeyboardFocusHere(int offset) { (void)offset; }
 API void igSetNextItemAllowOverlap(void) {}
@@ -1044,17 +1104,19 @@ typedef struct { int columns, column, row; float x0, width; } Table;
 static Table g_tables[16];
 static int g_table_depth;
 
-API b8 igBeginTable(const char *id, int columns, int flags, vec2 outer, float inner)
+API b8 igBeginTableEx(const char *name, uint32_t id, int columns, int flags, vec2 outer, float inner)
 {
-    (void)flags; (void)inner;
+    (void)name; (void)flags; (void)inner;
     if (!W() || columns < 1 || g_table_depth == 16) return 0;
     Table *t = &g_tables[g_table_depth++];
     t->columns = columns; t->column = -1; t->row = -1;
     t->x0 = W()->cursor.x;
     t->width = (outer.x > 0 ? outer.x : igGetContentRegionAvail().x) / columns;
-    push_id(get_id(id));
+    push_id(id);
     return 1;
 }
+
+API b8 igBeginTable(const char *id, int columns, int flags, vec2 outer, float inner) { return igBeginTableEx(id, get_id(id), columns, flags, outer, inner); }
 
 API void igEndTable(void) { if (g_table_depth) { g_table_depth--; igPopID(); if (W()) W()->cursor.x = g_tables[g_table_depth].x0; } }
 API void igTableNextRow(int flags, float h) { (void)flags; (void)h; if (g_table_depth) { Table *t = &g_tables[g_table_depth - 1]; t->row++; t->column = -1; } }
@@ -1097,6 +1159,16 @@ API void igColumns(int count, const char *id, b8 borders)
     for (int i = 0; i < count; i++) w->column_x[i] = i * width;
 }
 
+API void igEndColumns(void)
+{
+    Window *w = W();
+    if (!w || w->columns <= 1) return;
+    w->columns = 1;
+    w->column = 0;
+    w->cursor.x = w->pos.x + F(ST(), ST_WINDOW_PADDING, vec2).x + w->indent;
+    if (w->cursor_max.y > w->cursor.y) w->cursor.y = w->cursor_max.y + F(ST(), ST_ITEM_SPACING, vec2).y;
+}
+
 API void igNextColumn(void)
 {
     Window *w = W();
@@ -1124,6 +1196,47 @@ API void igSetColumnWidth(int i, float width)
 }
 
 /* ---- queries ---- */
+
+/* ---- draw lists: the stand-in draws nothing, so shapes, text, images and clip rects are dropped ---- */
+
+API void ImDrawList_AddLine(char *dl, vec2 a, vec2 b, uint32_t col, float th) { (void)dl; (void)a; (void)b; (void)col; (void)th; }
+API void ImDrawList_AddRect(char *dl, vec2 a, vec2 b, uint32_t col, float r, int fl, float th) { (void)dl; (void)a; (void)b; (void)col; (void)r; (void)fl; (void)th; }
+API void ImDrawList_AddRectFilled(char *dl, vec2 a, vec2 b, uint32_t col, float r, int fl) { (void)dl; (void)a; (void)b; (void)col; (void)r; (void)fl; }
+API void ImDrawList_AddQuad(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t col, float th) { (void)dl; (void)a; (void)b; (void)c; (void)d; (void)col; (void)th; }
+API void ImDrawList_AddQuadFilled(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t col) { (void)dl; (void)a; (void)b; (void)c; (void)d; (void)col; }
+API void ImDrawList_AddTriangle(char *dl, vec2 a, vec2 b, vec2 c, uint32_t col, float th) { (void)dl; (void)a; (void)b; (void)c; (void)col; (void)th; }
+API void ImDrawList_AddTriangleFilled(char *dl, vec2 a, vec2 b, vec2 c, uint32_t col) { (void)dl; (void)a; (void)b; (void)c; (void)col; }
+API void ImDrawList_AddCircle(char *dl, vec2 c, float r, uint32_t col, int n, float th) { (void)dl; (void)c; (void)r; (void)col; (void)n; (void)th; }
+API void ImDrawList_AddCircleFilled(char *dl, vec2 c, float r, uint32_t col, int n) { (void)dl; (void)c; (void)r; (void)col; (void)n; }
+API void ImDrawList_AddEllipse(char *dl, vec2 c, vec2 r, uint32_t col, float rot, int n, float th) { (void)dl; (void)c; (void)r; (void)col; (void)rot; (void)n; (void)th; }
+API void ImDrawList_AddEllipseFilled(char *dl, vec2 c, vec2 r, uint32_t col, float rot, int n) { (void)dl; (void)c; (void)r; (void)col; (void)rot; (void)n; }
+API void ImDrawList_AddBezierCubic(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t col, float th, int n) { (void)dl; (void)a; (void)b; (void)c; (void)d; (void)col; (void)th; (void)n; }
+API void ImDrawList_AddPolyline(char *dl, const vec2 *pts, int n, uint32_t col, int fl, float th) { (void)dl; (void)pts; (void)n; (void)col; (void)fl; (void)th; }
+API void ImDrawList_AddText_Vec2(char *dl, vec2 pos, uint32_t col, const char *b, const char *e) { (void)dl; (void)pos; (void)col; (void)b; (void)e; }
+API void ImDrawList_AddImage(char *dl, TexRef tex, vec2 a, vec2 b, vec2 uva, vec2 uvb, uint32_t col) { (void)dl; (void)tex; (void)a; (void)b; (void)uva; (void)uvb; (void)col; }
+API void ImDrawList_PushClipRect(char *dl, vec2 a, vec2 b, b8 intersect) { (void)dl; (void)a; (void)b; (void)intersect; }
+API void ImDrawList_PopClipRect(char *dl) { (void)dl; }
+
+/* ---- internal ---- */
+
+API uint32_t igGetActiveID(void) { return F(g_ctx, CTX_ACTIVE_ID, uint32_t); }
+/* The stand-in has no text input that replaces a slider or drag. */
+API b8 igTempInputIsActive(uint32_t id) { (void)id; return 0; }
+/* Nor a focus order: the current window is the focused one. */
+API void igFocusWindow(char *window, int flags) { (void)window; (void)flags; }
+
+/* Corners 0..3 and borders (4 + direction) hash under "#RESIZE" seeded by the window's ID. */
+static uint32_t resize_id(char *window, int n) { return hash_data(&n, sizeof n, hash_str("#RESIZE", F(window, WIN_ID, uint32_t))); }
+API uint32_t igGetWindowResizeCornerID(char *window, int n) { return resize_id(window, n); }
+API uint32_t igGetWindowResizeBorderID(char *window, int dir) { return resize_id(window, dir + 4); }
+
+API void igSeparatorEx(int flags, float thickness)
+{
+    if (!W()) return;
+    item_add(0, flags & 2 ? V2(thickness, font_size()) : V2(W()->size.x, thickness)); /* 2: vertical */
+}
+
+API void igRenderCheckMark(char *draw_list, vec2 pos, uint32_t col, float sz) { (void)draw_list; (void)pos; (void)col; (void)sz; }
 
 API b8 igIsItemHovered(int flags) { (void)flags; return S()->last_hovered; }
 API b8 igIsItemActive(void) { return S()->last_active; }
@@ -1184,6 +1297,12 @@ API void ImGuiIO_AddKeyEvent(char *io, int key, b8 down)
     else if (key == 1 << 14) F(io, IO_KEY_ALT, b8) = down;
     else if (key == 1 << 15) F(io, IO_KEY_SUPER, b8) = down;
     else if (key >= KEY_NAMED_BEGIN && key < KEY_NAMED_BEGIN + KEY_COUNT) F(io + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16, 0, b8) = down;
+}
+
+API void ImGuiIO_AddKeyAnalogEvent(char *io, int key, b8 down, float value)
+{
+    ImGuiIO_AddKeyEvent(io, key, down);
+    if (key >= KEY_NAMED_BEGIN && key < KEY_NAMED_BEGIN + KEY_COUNT) F(io + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16, 12, float) = value;
 }
 
 API void ImGuiIO_AddInputCharacter(char *io, uint32_t c)

@@ -198,6 +198,7 @@ public partial struct ImGuiWindowPtr : INullable
     public unsafe ImGuiWindow* Ptr => _ptr;
 
     public unsafe bool IsNull() => _ptr == null;
+    public unsafe ref ImGuiContextPtr Ctx => ref _ptr->Ctx;
     /// <summary>
     /// Both conversions are implicit, so raw pointers and wrappers pass into each other freely
     /// without any null check.
