@@ -118,6 +118,7 @@ typedef struct Stub {
     vec4 color_u32_scratch;
     int mouse_cursor;
     char *clipboard;
+    int focus_next;          /* SetKeyboardFocusHere asked for the next item */
     Window *modal;           /* the last modal popup begun, and the storage key of its open flag */
     uint32_t modal_id;
 } Stub;
@@ -460,8 +461,8 @@ API void igEndFrame(void)
     for (int i = 0; i < s->window_count; i++) active += s->windows[i].last_active_frame == frame;
     F(IO(), IO_ACTIVE_WINDOWS, int) = active;
     F(IO(), IO_RENDER_WINDOWS, int) = active;
-    /* A click outside every item clears the active item. */
-    if (!mouse_down(0) && !mouse_released(0)) F(g_ctx, CTX_ACTIVE_ID, uint32_t) = 0;
+    /* A click outside every item clears the active item (a text input stays active until then). */
+    if (mouse_clicked(0) && !s->any_hovered) F(g_ctx, CTX_ACTIVE_ID, uint32_t) = 0;
     /* The wheel and typed characters were this frame's input. */
     F(IO(), IO_MOUSE_WHEEL, float) = F(IO(), IO_MOUSE_WHEEL_H, float) = 0;
     F(IO(), IO_INPUT_QUEUE_CHARS, int) = 0;
@@ -958,7 +959,8 @@ API b8 igInputText(const char *label, char *buf, size_t size, int flags, void *c
     uint32_t id = get_id(label);
     item_add(id, frame_size(label, item_width()));
     uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
-    if (S()->last_hovered && mouse_clicked(0)) *active = id;
+    if ((S()->last_hovered && mouse_clicked(0)) || S()->focus_next) *active = id;
+    S()->focus_next = 0;
     if (*active != id) return 0;
     S()->last_active = 1;
     F(IO(), IO_WANT_TEXT_INPUT, b8) = 1;
@@ -1095,7 +1097,8 @@ API void igEndDisabled(void)
     if (s->disabled_stack_depth) s->disabled_depth -= s->disabled_stack[--s->disabled_stack_depth] != 0;
 }
 API void igSetItemDefaultFocus(void) {}
-API void igSetKeyboardFocusHere(int offset) { (void)offset; }
+/* Only the next item (offset 0) is focused: a text input then takes the keyboard. */
+API void igSetKeyboardFocusHere(int offset) { if (offset == 0) S()->focus_next = 1; }
 API void igSetNextItemAllowOverlap(void) {}
 
 /* ---- tables and columns: cells laid out left to right, a row per line ---- */
