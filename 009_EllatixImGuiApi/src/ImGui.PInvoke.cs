@@ -614,6 +614,9 @@ public abstract unsafe partial class ImGui
         [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontBaked_FindGlyph")]
         public static partial ImFontGlyph* ImFontBaked_FindGlyph(ImFontBaked* self, ushort c);
 
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontAtlas_AddFontDefault")]
+        public static partial ImFont* ImFontAtlas_AddFontDefault(ImFontAtlas* self, ImFontConfig* font_cfg);
+
         [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontAtlas_Clear")]
         public static partial void ImFontAtlas_Clear(ImFontAtlas* self);
 

@@ -54,7 +54,7 @@ enum {
     DD_SIZE = 72, DD_VALID = 0, DD_DISPLAY_POS = 32, DD_DISPLAY_SIZE = 40, DD_FB_SCALE = 48,
     DD_OWNER_VIEWPORT = 56, DD_TEXTURES = 64, PIO_TEXTURES = 296,
     DRAWLIST_SIZE = 224, FONT_SIZE = 96, FONT_LEGACY_SIZE = 28, ATLAS_SIZE = 736,
-    ATLAS_TEX_IS_BUILT = 82, ATLAS_FONTS = 104,
+    ATLAS_TEX_IS_BUILT = 82, ATLAS_FONTS = 104, FONT_CONFIG_SIZE_PIXELS = 64,
 
     COL_TEXT = 0, COL_TEXT_DISABLED = 1, COL_COUNT = 60, KEY_NAMED_BEGIN = 512, KEY_COUNT = 155,
     WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_MENU_BAR = 1024,
@@ -665,9 +665,24 @@ API char *igGetFont(void) { return S()->font; }
 API void *igGetFontBaked(void) { return NULL; }
 API void *ImFont_GetFontBaked(char *font, float size, float density) { (void)font; (void)size; (void)density; return NULL; }
 
+typedef struct { int size, cap; char **data; } FontVector;
+
+/* The built-in font: no glyphs are made, the font keeps its size (13 pixels unless configured). */
+API char *ImFontAtlas_AddFontDefault(char *atlas, const char *config)
+{
+    FontVector *fonts = (void *)(atlas + ATLAS_FONTS);
+    char *font = calloc(1, FONT_SIZE);
+    float size = config ? F(config, FONT_CONFIG_SIZE_PIXELS, float) : 0;
+    F(font, FONT_LEGACY_SIZE, float) = size > 0 ? size : 13.0f;
+    if (fonts->size == fonts->cap) { fonts->cap = fonts->cap ? fonts->cap * 2 : 8; fonts->data = realloc(fonts->data, fonts->cap * sizeof *fonts->data); }
+    fonts->data[fonts->size++] = font;
+    return font;
+}
+
 API void ImFontAtlas_Clear(char *atlas)
 {
-    struct { int size, cap; void *data; } *fonts = (void *)(atlas + ATLAS_FONTS);
+    FontVector *fonts = (void *)(atlas + ATLAS_FONTS);
+    for (int i = 0; i < fonts->size; i++) free(fonts->data[i]);
     free(fonts->data);
     memset(fonts, 0, sizeof *fonts);
     F(atlas, ATLAS_TEX_IS_BUILT, b8) = 0;
