@@ -106,11 +106,16 @@ public unsafe partial struct ImGuiPlatformIOPtr
     public ref ImVector<ImGuiPlatformMonitor> Monitors => ref Ptr->Monitors;
 }
 
-public unsafe partial struct ImDrawDataPtr
+public unsafe partial struct ImDrawListPtr
 {
-    public ref float2 DisplaySize => ref Ptr->DisplaySize;
-    public ref float2 FramebufferScale => ref Ptr->FramebufferScale;
-    public ref int TotalVtxCount => ref Ptr->TotalVtxCount;
+    public ref ImVector<ImDrawCmd> CmdBuffer => ref Ptr->CmdBuffer;
+    public ref ImVector<ushort> IdxBuffer => ref Ptr->IdxBuffer;
+    public ref ImVector<ImDrawVert> VtxBuffer => ref Ptr->VtxBuffer;
+}
+
+public unsafe partial struct ImTextureDataPtr
+{
+    public ref ImTextureStatus Status => ref Ptr->Status;
 }
 
 public unsafe partial struct ImGuiTableSortSpecsPtr

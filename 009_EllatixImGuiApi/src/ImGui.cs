@@ -46,7 +46,10 @@ public abstract unsafe partial class ImGui
 
     public static void Render() => PInvoke.Render();
 
-    public static ImDrawDataPtr GetDrawData() => PInvoke.GetDrawData();
+    /// <summary>
+    /// The draw data the last Render made; only valid after a Render.
+    /// </summary>
+    public static ref ImDrawData GetDrawData() => ref *PInvoke.GetDrawData();
 
     public static int GetFrameCount() => PInvoke.GetFrameCount();
 

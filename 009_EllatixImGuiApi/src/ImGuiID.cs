@@ -25,4 +25,6 @@ public readonly record struct ImGuiKeyChord(int Value)
 public readonly record struct ImTextureID(ulong Value)
 {
     public static readonly ImTextureID Invalid = default;
+
+    public static implicit operator nint(ImTextureID id) => (nint)id.Value;
 }

@@ -112,6 +112,13 @@ public struct ImString : INullable
     public static implicit operator ImString(global::Core.SpanBuilder text) => new(text.Written);
 }
 
+public static class ImStringExtensions
+{
+    public static ImString ToImString(this ReadOnlySpan<byte> utf8) => new(utf8);
+
+    public static ImString ToImString(this string? text) => new(text);
+}
+
 /// <summary>
 /// The frame's text arena for <see cref="ImString"/>: zero-terminated texts one after another in
 /// a chunk, a new chunk when the current one is full. Reset makes the room reusable.

@@ -379,7 +379,7 @@ public struct ImDrawData
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImDrawData" />.
 /// </summary>
-public unsafe partial struct ImDrawDataPtr : INullable
+public unsafe struct ImDrawDataPtr : INullable
 {
     /// <summary>
     /// Raw pointer to frame draw data; the struct's contents change on each render, so data read
@@ -546,7 +546,7 @@ public struct ImDrawList
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImDrawList" />.
 /// </summary>
-public unsafe struct ImDrawListPtr : INullable
+public unsafe partial struct ImDrawListPtr : INullable
 {
     /// <summary>
     /// Raw pointer to a draw list; each CmdLists entry in the draw data is one of these, and the

@@ -11,7 +11,7 @@ public unsafe struct ImVector<T> where T : unmanaged
 {
     public int Size;
     public int Capacity;
-    public T* Data;
+    public Ptr<T> Data;
 
     public int Count { readonly get => Size; set => Size = value; }
 

@@ -42,10 +42,10 @@ public unsafe class ImGuiFrameTests
             Assert.Equal(50f, io.Ptr->Framerate, 3);
             Assert.Equal(1, io.Ptr->MetricsActiveWindows);
             Assert.True(ctx.Ptr == io.Ptr->Ctx.Ptr);
-            var drawData = ImGui.GetDrawData();
-            Assert.True(drawData.Ptr->Valid);
-            Assert.Equal(0, drawData.Ptr->CmdListsCount);
-            Assert.Equal(new float2(1280, 720), drawData.Ptr->DisplaySize);
+            ref var drawData = ref ImGui.GetDrawData();
+            Assert.True(drawData.Valid);
+            Assert.Equal(0, drawData.CmdListsCount);
+            Assert.Equal(new float2(1280, 720), drawData.DisplaySize);
         }
         finally
         {
