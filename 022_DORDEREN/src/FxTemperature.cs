@@ -42,6 +42,35 @@ namespace DORDEREN
             fullPart.Modules.Add<FxTemperature>(module);
         }
 
+        /// <summary>
+        /// Each full part's glow follows the hottest firing nozzle of its subtree with the emissivity
+        /// time constant, and the thin film builds while any of them fires until it saturates.
+        /// </summary>
+        public static void UpdateModules(in ModuleUpdateContext context)
+        {
+            if (!TryGetOrCreateFrom(context.Updaters, out var temperatures)
+                || !RocketNozzle.TryGetOrCreateFrom(context.Updaters, out var nozzles))
+                return;
+
+            var nozzleStates = nozzles.GetReadOnlyStates();
+            var dt = (float)context.DeltaTime;
+            foreach (var module in temperatures.Modules)
+            {
+                var firing = 0f;
+                foreach (var nozzle in module.Parent.FullPart.SubtreeModules.Get<RocketNozzle>())
+                {
+                    ref readonly var nozzleState = ref nozzleStates[nozzle.StatesIdx];
+                    if (nozzleState.ThrustTime > 0.0)
+                        firing = float.Max(firing, nozzleState.ThrustFraction);
+                }
+
+                ref var state = ref temperatures.GetNewState(module);
+                state.EmissivityFraction += (firing - state.EmissivityFraction) * (1f - float.Exp(-dt / EMISSIVITY_TIME_CONSTANT));
+                if (firing > 0f)
+                    state.ThinFilmFraction = float.Min(1f, state.ThinFilmFraction + dt / THIN_FILM_SATURATION_TIME);
+            }
+        }
+
         public override void CreateStates(out FxTemperatureState state, out EmptyStruct fxState)
         {
             // The state starts with no emissivity and no thin film.

@@ -36,6 +36,27 @@ public class FxWetness : ModuleStateful<FxWetness, FxWetnessState, EmptyStruct, 
         fullPart.Modules.Add(module);
     }
 
+    /// <summary>
+    /// A vehicle reaching into the ocean is soaked at once; out of it, its parts dry linearly over
+    /// <see cref="WETNESS_DRY_TIME"/>.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var wetnesses) || wetnesses.NumModules <= 0)
+            return;
+
+        ref readonly var environment = ref context.States.Environment;
+        var distanceFromCenter = (context.States.Origin.PositionBub + context.States.Kinematic.PositionPhys).Length();
+        var inWater = environment.OceanRadius > 0.0
+            && distanceFromCenter - context.States.Props.BoundingSphereRadiusBody < environment.OceanRadius;
+        var drying = (float)(context.DeltaTime / WETNESS_DRY_TIME);
+        foreach (var module in wetnesses.Modules)
+        {
+            ref var state = ref wetnesses.GetNewState(module);
+            state.WetnessFraction = inWater ? 1f : float.Max(0f, state.WetnessFraction - drying);
+        }
+    }
+
     public override void CreateStates(out FxWetnessState state, out EmptyStruct fxState)
     {
         // A new part starts fully dry.

@@ -73,6 +73,31 @@ public class Generator :
         }
     }
 
+    /// <summary>
+    /// A generator produces its rating while its part's engine has a core burning.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var generators)
+            || !RocketCore.TryGetOrCreateFrom(context.Updaters, out var cores))
+            return;
+
+        var coreStates = cores.GetReadOnlyStates();
+        foreach (var generator in generators.Modules)
+        {
+            var active = false;
+            if (context.Modules.TryGetById(generator.EngineInstanceId, out EngineController? engine) && engine is not null)
+            {
+                foreach (var core in engine.Cores)
+                    active |= coreStates[core.StatesIdx].Throttle > 0f;
+            }
+
+            ref var state = ref generators.GetNewState(generator);
+            state.Active = active;
+            state.Produced = active ? generator.Produced : new Watts(0f);
+        }
+    }
+
     /// <inheritdoc/>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public override void CreateStates(out GeneratorState state, out EmptyStruct fxState)

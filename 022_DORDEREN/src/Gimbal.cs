@@ -63,6 +63,40 @@ public class Gimbal :
         fxState = default;
     }
 
+    /// <summary>
+    /// Moves every gimbal toward its controller's command.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var gimbals)
+            || !GimbalController.TryGetOrCreateFrom(context.Updaters, out var controllers))
+            return;
+
+        var commands = controllers.GetReadOnlyStates();
+        foreach (var gimbal in gimbals.Modules)
+        {
+            if (gimbal.Controller is not { } controller)
+                continue;
+
+            var commandAngles = gimbal.GetCommand(in commands[controller.StatesIdx]);
+            if (gimbals.GetReadOnlyStates()[gimbal.StatesIdx].NeedsUpdate(commandAngles))
+                gimbal.UpdateState(ref gimbals.GetNewState(gimbal), commandAngles);
+        }
+    }
+
+    /// <summary>
+    /// The gimbal's rotation for its two axis angles: about Y, then about Z.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static doubleQuat ComputeGimbal2Asmb(float angleY, float angleZ) =>
+        doubleQuat.Concatenate(ComputeRotationY(angleY), ComputeRotationZ(angleZ));
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static doubleQuat ComputeRotationY(float angleY) => doubleQuat.CreateFromAxisAngle(double3.UnitY, angleY);
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static doubleQuat ComputeRotationZ(float angleZ) => doubleQuat.CreateFromAxisAngle(double3.UnitZ, angleZ);
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private float2 GetCommand(in GimbalControllerState command)
     {

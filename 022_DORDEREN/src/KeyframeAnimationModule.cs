@@ -111,6 +111,63 @@ public class KeyframeAnimationModule : ModuleStateful<KeyframeAnimationModule, K
     }
     private bool _transformsDirty = true;
 
+    /// <summary>
+    /// Plays every animation toward its goal at real speed, lets its extension follow, and poses
+    /// the subparts while anything moved.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var animations))
+            return;
+
+        var parent = context.States.Environment.ClosestParent;
+        foreach (var module in animations.Modules)
+        {
+            ref var state = ref animations.GetNewState(module);
+            module.Advance(ref state, (float)context.DeltaTime);
+            module.Extension?.Update(module, state.TimeCurrent, parent, context.States, context.DeltaTime);
+            module.ApplyIfDirty(state.TimeCurrent);
+        }
+    }
+
+    /// <summary>
+    /// The editor's own stepping of the animations of a part tree, outside any flight update.
+    /// </summary>
+    public static void EditorUpdateModules(PartTree tree, double deltaTime)
+    {
+        if (!TryGetFrom(tree.States, out var animations))
+            return;
+
+        foreach (var module in animations.Modules)
+        {
+            ref var state = ref animations.GetModuleAndAllMutableStatesForInitialization(module).State;
+            module.Advance(ref state, (float)deltaTime);
+            module.ApplyIfDirty(state.TimeCurrent);
+        }
+    }
+
+    /// <summary>
+    /// Moves the time toward the goal by at most dt, within the clip.
+    /// </summary>
+    private void Advance(ref State state, float dt)
+    {
+        TimeGoal = Math.Clamp(TimeGoal, 0f, Shared.Duration);
+        var time = state.TimeCurrent + Math.Clamp(TimeGoal - state.TimeCurrent, -dt, dt);
+        if (time != state.TimeCurrent)
+            _transformsDirty = true;
+        state.TimeCurrent = time;
+        state.DeploymentState = DeriveDeploymentState(TimeGoal, time);
+    }
+
+    private void ApplyIfDirty(float time)
+    {
+        if (!_transformsDirty && Extension is not { IsAnimating: true })
+            return;
+
+        _transformsDirty = false;
+        ApplyAnimationTransforms(time, Extension?.Rotation);
+    }
+
     public KeyframeAnimationModule(string templateId) : base(templateId) {}
 
     public enum DeploymentState

@@ -122,7 +122,6 @@ public abstract partial class ModuleStateful<TModule, TState, TGlobalState, TFxS
         private TGlobalState _globalState = new();
 
         /// <inheritdoc/>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Span<TModule> Modules => _modules.Modules;
 
         /// <inheritdoc/>
@@ -132,33 +131,26 @@ public abstract partial class ModuleStateful<TModule, TState, TGlobalState, TFxS
         /// <summary>
         /// Span of state data associated with this type of module.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ReadOnlySpan<TState> States => _states.AsSpan();
 
         /// <summary>
         /// Span of effects state data associated with this type of module.
         /// </summary>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public Span<TFxState> FxStates => _fxStates.AsSpan();
 
         /// <inheritdoc/>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public int NumModules => _modules.NumModules;
 
         /// <inheritdoc/>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public IEnumerable<int> ModuleIdxs => Enumerable.Range(0, NumModules);
 
         /// <inheritdoc/>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ModuleAndStateEnumerator ModulesAndStates => new(this);
 
         /// <inheritdoc/>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public ModuleAndAllStatesEnumerator ModulesAndAllStates => new(this);
 
         /// <inheritdoc/>
-        [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public AllStatesEnumerator AllStates => new(this);
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -446,6 +438,12 @@ public abstract partial class ModuleStateful<TModule, TState, TGlobalState, TFxS
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public readonly ModuleAndStateEnumerator GetEnumerator() => this;
+
+            public readonly ModuleAndStateRef Current
+            {
+                [MethodImpl(MethodImplOptions.AggressiveInlining)]
+                get => new() { Module = Modules[ModuleIndex], State = ref States[Modules[ModuleIndex].StatesIdx] };
+            }
         }
 
         /// <summary>
@@ -481,6 +479,17 @@ public abstract partial class ModuleStateful<TModule, TState, TGlobalState, TFxS
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public readonly ModuleAndAllStatesEnumerator GetEnumerator() => this;
+
+            public readonly ModuleAndAllStatesRef Current
+            {
+                [MethodImpl(MethodImplOptions.AggressiveInlining)]
+                get => new()
+                {
+                    Module = Modules[ModuleIndex],
+                    State = ref States[Modules[ModuleIndex].StatesIdx],
+                    FxState = ref FxStates[Modules[ModuleIndex].StatesIdx],
+                };
+            }
         }
 
         public ref struct AllStatesEnumerator
@@ -511,6 +520,12 @@ public abstract partial class ModuleStateful<TModule, TState, TGlobalState, TFxS
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public readonly AllStatesEnumerator GetEnumerator() => this;
+
+            public readonly AllStatesRef Current
+            {
+                [MethodImpl(MethodImplOptions.AggressiveInlining)]
+                get => new() { State = ref States[StateIndex], FxState = ref FxStates[StateIndex] };
+            }
         }
 
         /// <summary>
@@ -776,6 +791,12 @@ public abstract partial class ModuleStateful<TModule, TState, TGlobalState, TFxS
 
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             public readonly ModuleAndNewStateEnumerator GetEnumerator() => this;
+
+            public readonly ModuleAndNewStateRef Current
+            {
+                [MethodImpl(MethodImplOptions.AggressiveInlining)]
+                get => new() { Module = Modules[ModuleIndex], State = ref States[Modules[ModuleIndex].StatesIdx] };
+            }
         }
 
         public ref struct ModuleAndNewStateRef

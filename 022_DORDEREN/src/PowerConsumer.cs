@@ -95,6 +95,22 @@ namespace DORDEREN
             }
         }
 
+        /// <summary>
+        /// A consumer draws its rating unless it is a light switched off.
+        /// </summary>
+        public static void UpdateModules(in ModuleUpdateContext context)
+        {
+            if (!TryGetOrCreateFrom(context.Updaters, out var consumers))
+                return;
+
+            foreach (var consumer in consumers.Modules)
+            {
+                ref var state = ref consumers.GetNewState(consumer);
+                state.Active = !consumer.LightSwitch || consumer.LightIsActive;
+                state.Consumed = state.Active ? consumer.Consumed : new Watts(0f);
+            }
+        }
+
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public override void CreateStates(out PowerConsumerState state, out EmptyStruct fxState)
         {

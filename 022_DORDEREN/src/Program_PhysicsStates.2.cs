@@ -112,6 +112,19 @@ public readonly ref partial struct ReadOnlyPhysicsStates
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public doubleQuat GetBody2Cce() => PhysicsStates.GetBody2Cce(in Origin, in Kinematic);
 
+    /// <summary>
+    /// A point of the vehicle's assembly in the ecliptic frame: about the centre of mass, turned
+    /// by the attitude, placed at the vehicle's position around the origin's body.
+    /// </summary>
+    public double3 VehicleAsmbToEcl(double3 positionVehicleAsmb)
+    {
+        GetStatesCci(out var positionCci, out _, out _);
+        var positionBody = positionVehicleAsmb - Props.CenterOfMassAsmb;
+        return Origin.Parent.GetPositionEcl()
+            + positionCci.Transform(Origin.Parent.GetCci2Cce())
+            + positionBody.Transform(GetBody2Cce());
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void GetStatesCci(out double3 positionCci, out double3 velocityCci, out doubleQuat body2Cci) =>
         PhysicsStates.GetStatesCci(in Origin, in Kinematic, out positionCci, out velocityCci, out body2Cci);

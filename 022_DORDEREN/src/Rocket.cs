@@ -52,6 +52,80 @@ namespace DORDEREN
             }
         }
 
+        /// <summary>
+        /// One step of every engine: each core checks its propellant and follows its active
+        /// controller's command; each nozzle then takes its core's conditions, its gimbal's
+        /// deflection and the ambient pressure. Controllers learn whether their cores have
+        /// propellant.
+        /// </summary>
+        public static void UpdateRockets(in ModuleUpdateContext context)
+        {
+            if (!RocketCore.TryGetOrCreateFrom(context.Updaters, out var cores)
+                || !RocketNozzle.TryGetOrCreateFrom(context.Updaters, out var nozzles)
+                || !Mole.TryGetOrCreateFrom(context.Updaters, out var moles))
+                return;
+
+            EngineController.TryGetOrCreateFrom(context.Updaters, out var engines);
+            ThrusterController.TryGetOrCreateFrom(context.Updaters, out var thrusters);
+            Gimbal.TryGetOrCreateFrom(context.Updaters, out var gimbals);
+            var moleStates = moles.GetReadOnlyStates();
+
+            var anyFiring = false;
+            foreach (var core in cores.Modules)
+            {
+                ref var state = ref cores.GetNewState(core);
+                state.IsPropellantAvailable = core.ComputePropellantAvailable(moleStates, state.IsNonzero());
+                var command = core.Controller switch
+                {
+                    EngineController { IsActive: true } engine when engines is not null =>
+                        engines.GetReadOnlyStates()[engine.StatesIdx].GetCoreCommand(),
+                    ThrusterController { IsActive: true } thruster when thrusters is not null =>
+                        thrusters.GetReadOnlyStates()[thruster.StatesIdx].GetCoreCommand(),
+                    _ => RocketCoreCommand.Zero,
+                };
+                core.UpdateState(context.DeltaTime, ref state, command, moleStates);
+                anyFiring |= state.Throttle > 0f;
+            }
+            cores.GlobalState.IsAnyFiring = anyFiring;
+
+            var coreStates = cores.GetReadOnlyStates();
+            if (engines is not null)
+            {
+                foreach (var engine in engines.Modules)
+                    engines.GetNewState(engine).IsPropellantAvailable = AnyPropellant(engine.Cores, coreStates);
+            }
+            if (thrusters is not null)
+            {
+                foreach (var thruster in thrusters.Modules)
+                    thrusters.GetNewState(thruster).IsPropellantAvailable = AnyPropellant(thruster.Cores, coreStates);
+            }
+
+            var ambientPressure = context.States.Environment.AtmosphericPressure;
+            foreach (var nozzle in nozzles.Modules)
+            {
+                if (nozzle.Rocket is not { } rocket)
+                    continue;
+
+                ref readonly var coreState = ref coreStates[rocket.Core.StatesIdx];
+                doubleQuat? gimbal2Asmb = nozzle.Parent.GimbalAsmb is { } gimbal && gimbals is not null
+                    ? gimbals.GetReadOnlyStates()[gimbal.StatesIdx].Gimbal2Asmb
+                    : null;
+                ref var nozzleState = ref nozzles.GetNewState(nozzle);
+                nozzle.UpdateState(in coreState, gimbal2Asmb, ambientPressure, ref nozzleState);
+                nozzle.UpdatePlumeData(in coreState, ref nozzleState, ambientPressure);
+            }
+        }
+
+        private static bool AnyPropellant(RocketCore[] cores, ReadOnlySpan<RocketCoreState> coreStates)
+        {
+            foreach (var core in cores)
+            {
+                if (coreStates[core.StatesIdx].IsPropellantAvailable)
+                    return true;
+            }
+            return false;
+        }
+
         public static void CreateComponents(Part part, PartTemplate template, PartInstance _instance)
         {
             foreach (var rocketTemplate in template.Rockets)

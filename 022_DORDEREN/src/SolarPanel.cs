@@ -81,6 +81,33 @@ public class SolarPanel : ModuleStateful<SolarPanel, SolarPanelState, EmptyStruc
         if (animators.Length > 0) KeyframeAnimationModule = animators[0];
     }
 
+    /// <summary>
+    /// A deployed panel in sunlight produces its rating times the cosine of the sun's angle. A
+    /// panel without a deploy animation counts as deployed.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var panels) || panels.NumModules <= 0)
+            return;
+
+        KeyframeAnimationModule.TryGetOrCreateFrom(context.Updaters, out var animations);
+        var parent = context.States.Environment.ClosestParent;
+        foreach (var panel in panels.Modules)
+        {
+            var deployed = panel.KeyframeAnimationModule is not { } animation
+                || animations?.GetReadOnlyStates()[animation.StatesIdx].DeploymentState == KeyframeAnimationModule.DeploymentState.Deployed;
+            var occluded = IsOccluded(parent, context.States, panel, out var distanceToSun, out var sunAoA, out var sunEfficiency);
+
+            ref var state = ref panels.GetNewState(panel);
+            state.IsOccluded = occluded;
+            state.DistanceToSun = distanceToSun;
+            state.SunAoA = sunAoA;
+            state.SunEfficiency = sunEfficiency;
+            state.Active = deployed && !occluded;
+            state.Produced = state.Active ? new Watts(panel.Produced.Value() * (float)sunEfficiency) : new Watts(0f);
+        }
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public override void CreateStates(out SolarPanelState state, out EmptyStruct fxState)
     {
@@ -154,7 +181,7 @@ public class SolarPanel : ModuleStateful<SolarPanel, SolarPanelState, EmptyStruc
         ImGuiHelper.DrawTextWidget("Panel Active:", state.Active ? "Yes" : "No");
         ImGuiHelper.DrawTextWidget("Occluded:", state.IsOccluded ? "Yes" : "No");
 
-        var sb = new DORDEREN.Core.SpanBuilder(scratch);
+        var sb = new Core.SpanBuilder(scratch);
         DistanceReference.ToNearest(state.DistanceToSun, ref sb);
         ImGuiHelper.DrawTextWidget("Distance to Sun:", sb);
         ImGuiHelper.DrawTextWidget("Sun AoA:", sunAoA.ToStringDegrees(scratch));
@@ -166,10 +193,10 @@ public class SolarPanel : ModuleStateful<SolarPanel, SolarPanelState, EmptyStruc
         buildSunEfficiency.AppendLiteral("%".AsSpan());
         ImGuiHelper.DrawTextWidget("Sun Efficiency:", buildSunEfficiency);
 
-        sb = new DORDEREN.Core.SpanBuilder(scratch);
+        sb = new Core.SpanBuilder(scratch);
         PowerReference.ToNearest(state.Produced.Value(), ref sb);
         ImGuiHelper.DrawTextWidget("Produced:", sb);
-        sb = new DORDEREN.Core.SpanBuilder(scratch);
+        sb = new Core.SpanBuilder(scratch);
         PowerReference.ToNearest(state.Stored.Value(), ref sb);
         ImGuiHelper.DrawTextWidget("Stored:", sb);
         ImGui.Separator();

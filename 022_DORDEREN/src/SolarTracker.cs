@@ -61,6 +61,31 @@ public class SolarTracker : ModuleStateful<SolarTracker, SolarTrackerState, Empt
         part.Modules.Add(tracker);
     }
 
+    /// <summary>
+    /// In sunlight a tracker turns its angle toward the sun's angle of attack, at most its rate per
+    /// second.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var trackers) || trackers.NumModules <= 0)
+            return;
+
+        var parent = context.States.Environment.ClosestParent;
+        foreach (var tracker in trackers.Modules)
+        {
+            var occluded = IsOccluded(parent, context.States, tracker, out var sunAoA);
+            ref var state = ref trackers.GetNewState(tracker);
+            state.IsOccluded = occluded;
+            state.SunAoA = sunAoA;
+            state.Active = !occluded;
+            if (!occluded)
+            {
+                var step = tracker.RotationPerSecond.ToRadians.Value() * context.DeltaTime;
+                state.CurrentAngle += Math.Clamp(sunAoA - state.CurrentAngle, -step, step);
+            }
+        }
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public override void CreateStates(out SolarTrackerState state, out EmptyStruct fxState)
     {

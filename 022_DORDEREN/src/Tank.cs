@@ -669,3 +669,195 @@ partial class Tank
 }
 
 #endregion
+
+#region Contents
+
+partial class Tank
+{
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+    public bool TryGetMoleAndState(KeyHash substancePhaseHash, ReadOnlySpan<MoleState> moleStates, out ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateList.ModuleAndStateRef mole)
+    {
+        if (!TryGetMole(substancePhaseHash, out var found))
+        {
+            mole = default;
+            return false;
+        }
+
+        mole = new() { Module = found, State = ref moleStates[found.StatesIdx] };
+        return true;
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
+    public bool TryGetMoleAndNewState(KeyHash substancePhaseHash, Span<MoleState> moleStates, out ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateUpdater.ModuleAndNewStateRef mole)
+    {
+        if (!TryGetMole(substancePhaseHash, out var found))
+        {
+            mole = default;
+            return false;
+        }
+
+        mole = new() { Module = found, State = ref moleStates[found.StatesIdx] };
+        return true;
+    }
+
+    /// <summary>Whether every reactant of the mix with a meaningful share has a mole here.</summary>
+    public bool HoldsAllReactants(ReactantMix mix)
+    {
+        foreach (var reactant in mix.Reactants)
+        {
+            if (reactant.MassFraction > MIX_FRACTION_TOLERANCE && !TryGetMole(reactant.SubstancePhase, out _))
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Whether the tank holds exactly the mix's reactants, with no mole of its own besides.</summary>
+    public bool HoldsMix(ReactantMix mix)
+    {
+        if (!HoldsAllReactants(mix))
+            return false;
+
+        foreach (var mole in Moles)
+        {
+            var inMix = false;
+            foreach (var reactant in mix.Reactants)
+                inMix |= reactant.SubstancePhase.Hash == mole.SubstancePhase.Hash;
+            if (!inMix)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>Whether every substance of the mix is held here, in whatever phase.</summary>
+    public bool HoldsMixSubstances(ReactantMix mix)
+    {
+        foreach (var reactant in mix.Reactants)
+        {
+            var held = false;
+            foreach (var mole in Moles)
+                held |= mole.SubstancePhase.Substance.Hash == reactant.SubstancePhase.Substance.Hash;
+            if (!held)
+                return false;
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Replaces the contents with one mole per storable reactant of the mix, each given the share
+    /// of the storage volume its mass fraction takes at its density. New moles start full, or at
+    /// the tank's previous fill when <paramref name="keepFillRatio"/> is set.
+    /// </summary>
+    public void ConfigureFor(ReactantMix mix, bool keepFillRatio)
+    {
+        var tree = Parent.Tree;
+        var fillRatio = keepFillRatio && ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.TryGetFrom(tree.States, out var oldStates)
+            ? FilledFraction(oldStates.States)
+            : 1f;
+        RemoveAllMoles();
+
+        var specificVolumeSum = 0f;
+        foreach (var reactant in mix.Reactants)
+            specificVolumeSum += SpecificVolume(reactant);
+        if (specificVolumeSum <= 0f)
+            return;
+
+        foreach (var reactant in mix.Reactants)
+        {
+            var specificVolume = SpecificVolume(reactant);
+            if (specificVolume <= 0f)
+                continue;
+
+            AddMole(new Mole(reactant.SubstancePhase, reactant.MassFraction, StorageVolume * specificVolume / specificVolumeSum) { Parent = Parent });
+        }
+
+        if (fillRatio < 1f && ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.TryGetFrom(tree.States, out var newStates))
+        {
+            foreach (var mole in Moles)
+                newStates.GetModuleAndAllMutableStatesForInitialization(mole).State.Mass *= fillRatio;
+        }
+
+        static float SpecificVolume(in Reactant reactant) => reactant.SubstancePhase switch
+        {
+            Liquid liquid => reactant.MassFraction / liquid.StorageDensity,
+            Solid solid => reactant.MassFraction / solid.StorageDensity,
+            _ => 0f,
+        };
+    }
+
+    public void RefillAll(ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateList moles)
+    {
+        foreach (var mole in Moles)
+            mole.Refill(ref moles.GetModuleAndAllMutableStatesForInitialization(mole).State);
+    }
+
+    public void DepleteAll(ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateList moles) => Deplete(moles);
+
+    public void Deplete(ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateList moles)
+    {
+        foreach (var mole in Moles)
+            mole.Deplete(ref moles.GetModuleAndAllMutableStatesForInitialization(mole).State);
+    }
+
+    /// <summary>
+    /// One fill bar per mole, in the substance's colour, under the tank's own header.
+    /// </summary>
+    public void DrawStateInfo(ReadOnlySpan<MoleState> moleStates, ulong tankId, ulong partInstanceId, ImGuiTreeNodeFlags sectionFlags)
+    {
+        Span<char> massText = stackalloc char[128];
+        foreach (var mole in Moles)
+        {
+            var state = moleStates[mole.StatesIdx];
+            SpanBuilder sb = new(massText);
+            MassReference.ToNearest(state.Mass, ref sb, 1);
+            ImGuiHelper.ColoredFillBar(mole.FilledFraction(in state), mole.SubstancePhase.Substance.UiColor,
+                mole.SubstancePhase.Name.AsSpan(), sb);
+            mole.DrawStateInfo(in state);
+        }
+    }
+
+    /// <summary>
+    /// Manual transfers while there is power: each Out tank with propellant use enabled hands its
+    /// liquids to the In tanks that hold the same phase, each source moving at most
+    /// <see cref="TRANSFER_RATE"/> of its storage volume per second.
+    /// </summary>
+    public static void UpdateTransfers(in ModuleUpdateContext context)
+    {
+        var tanks = context.Modules.Get<Tank>();
+        if (tanks.IsEmpty || !HasTransferPower(tanks[0].Parent.Tree)
+            || !Mole.TryGetOrCreateFrom(context.Updaters, out var moles))
+            return;
+
+        Span<MoleState> moleStates = default;
+        foreach (var source in tanks)
+        {
+            if (source.TransferMode != TankTransferMode.Out || !source.PropellantUseEnabled || !source.Parent.FullPart.IsPartWindowOpen)
+                continue;
+
+            foreach (var molecule in source.Moles)
+            {
+                if (!molecule.IsLiquid)
+                    continue;
+
+                var budget = molecule.GetStoredMass(source.StorageVolume * TRANSFER_RATE * (float)context.DeltaTime);
+                foreach (var destination in tanks)
+                {
+                    if (budget <= 0f)
+                        break;
+                    if (destination.TransferMode != TankTransferMode.In || !destination.Parent.FullPart.IsPartWindowOpen
+                        || !destination.TryGetMole(molecule.SubstancePhase.Hash, out var target))
+                        continue;
+
+                    if (moleStates.IsEmpty)
+                        moleStates = moles.GetNewStates();
+                    var moved = molecule.ConsumeStored(ref moleStates[molecule.StatesIdx], budget);
+                    var accepted = target.ProduceStored(ref moleStates[target.StatesIdx], moved);
+                    // What the destination could not take goes back to the source.
+                    molecule.ProduceStored(ref moleStates[molecule.StatesIdx], moved - accepted);
+                    budget -= accepted;
+                }
+            }
+        }
+    }
+}
+
+#endregion

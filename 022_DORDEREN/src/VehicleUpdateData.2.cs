@@ -131,7 +131,7 @@ public sealed partial class VehicleUpdateState : IDisposable
         updateData.NewVehicleProperties ??= ReadOnlyVehicle.Props;
         // DangerousGetValueOrNullReference yields a ref to the value stored inside the nullable
         // field, so writes through it change the pending properties in place rather than a copy.
-        return ref NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewVehicleProperties);
+        return ref CommunityToolkit.HighPerformance.NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewVehicleProperties);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -140,7 +140,7 @@ public sealed partial class VehicleUpdateState : IDisposable
         var updateData = UpdateData;
         updateData.NewPhysicsEnvironment ??= ReadOnlyVehicle.PhysicsEnvironment;
         // This follows the same pattern as GetNewProps, applied to the pending environment.
-        return ref NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewPhysicsEnvironment);
+        return ref CommunityToolkit.HighPerformance.NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewPhysicsEnvironment);
     }
 
     public ActionSphere ComputeKinematicActionSpherePhys(double dt) =>

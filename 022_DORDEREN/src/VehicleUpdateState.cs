@@ -15,7 +15,7 @@ public sealed partial class VehicleUpdateState
     public ref readonly VehicleProperties GetReadOnlyProps()
     {
         if (UpdateData.NewVehicleProperties.HasValue)
-            return ref NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewVehicleProperties);
+            return ref CommunityToolkit.HighPerformance.NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewVehicleProperties);
         return ref ReadOnlyVehicle.Props;
     }
 
@@ -26,7 +26,7 @@ public sealed partial class VehicleUpdateState
     public ref readonly PhysicsEnvironment GetReadOnlyEnvironment()
     {
         if (UpdateData.NewPhysicsEnvironment.HasValue)
-            return ref NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewPhysicsEnvironment);
+            return ref CommunityToolkit.HighPerformance.NullableExtensions.DangerousGetValueOrNullReference(ref UpdateData.NewPhysicsEnvironment);
         return ref ReadOnlyVehicle.PhysicsEnvironment;
     }
 
@@ -45,6 +45,16 @@ public sealed partial class VehicleUpdateState
         Props = ref GetNewProps(),
         Environment = ref GetNewEnvironment(),
     };
+
+    private bool AreAnyRocketNozzleStatisticsNonzero()
+    {
+        foreach (ref readonly var state in UpdateData.RocketNozzles.GetReadOnlyStates())
+        {
+            if (state.AverageThrustFraction != 0f || state.DutyCycle != 0f)
+                return true;
+        }
+        return false;
+    }
 
     /// <summary>
     /// Lists the nozzles still firing at this point of the step, with their thrust as a force and
