@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using BepuPhysics;
 using BepuPhysics.Collidables;
 using Ellatix.Numerics;
-using DORDEREN.Utility;
 
 namespace DORDEREN;
 

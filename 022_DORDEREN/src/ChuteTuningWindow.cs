@@ -2,8 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Extensions;
 using Ellatix.Numerics;
-using DORDEREN.Bodies;
-using DORDEREN.Graphics;
 
 namespace DORDEREN;
 

@@ -4,7 +4,6 @@ using Ellatix.ImGuiApi;
 using Ellatix.VulkanApi.Abstractions;
 using Planet.Render.Core.Glow;
 using Planet.Render.Core.ModelEnvironment;
-using DORDEREN.Lang;
 
 
 namespace DORDEREN;

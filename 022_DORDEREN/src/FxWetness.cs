@@ -1,5 +1,4 @@
 using Ellatix.Numerics;
-using DORDEREN.Utilities;
 
 namespace DORDEREN;
 

@@ -2,8 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using DORDEREN.Internal;
-using DORDEREN.Mods;
 
 namespace DORDEREN;
 

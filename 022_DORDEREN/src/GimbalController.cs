@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Ellatix.Numerics;
-using DORDEREN.Internal;
-using DORDEREN.Mods;
 
 namespace DORDEREN;
 

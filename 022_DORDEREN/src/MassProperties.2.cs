@@ -3,7 +3,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
 using BepuUtilities;
-using DORDEREN.Lang;
 
 namespace DORDEREN;
 

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using Ellatix.ImGui;
 using Ellatix.Numerics;
-using DORDEREN.Popups.VehicleConfiguration;
 using static Ellatix.ImGui.ImGuiNET;
 
 namespace DORDEREN;

@@ -11,10 +11,7 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
 using DORDEREN.Rendering;
-using DORDEREN.Rendering.Managers;
-using Planet;
 using DORDEREN.Rendering.Lighting;
-using DORDEREN.Rendering.Buffers;
 
 namespace DORDEREN;
 

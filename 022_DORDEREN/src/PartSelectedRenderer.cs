@@ -1,5 +1,4 @@
 using Ellatix.ImGui;
-using Ellatix.Monitor.Host;
 using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;

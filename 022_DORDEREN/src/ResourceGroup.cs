@@ -9,8 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using DORDEREN.Lang;
-using Planet.Render.Core.Guidance;
 
 
 namespace DORDEREN

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Ellatix.Numerics;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Lang;
 
 namespace DORDEREN;
 

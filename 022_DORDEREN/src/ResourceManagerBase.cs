@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using DORDEREN.UI;
 
 namespace DORDEREN;
 

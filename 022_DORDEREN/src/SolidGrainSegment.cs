@@ -6,7 +6,6 @@ using BepuUtilities;
 using Ellatix.Numerics;
 using Ellatix.ImGuiApi;
 using Core;
-using DORDEREN.Editor;
 
 namespace DORDEREN;
 

@@ -2,7 +2,6 @@ using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using Ellatix.ImGuiApi;
-using DORDEREN.Modding;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
 using DORDEREN.Rendering.Particles;
-using DORDEREN.Utilities;
 using Microsoft.Extensions.Logging;
 using RenderCore;
 using static System.Math;
