@@ -17,7 +17,7 @@ public class AudioSyncPointData
     /// </summary>
     public uint GetValueMs()
     {
-        if (Unit != TimeUnit.Milliseconds) throw new NotImplementedException(); 
+        if (Unit != TimeUnit.Ms) throw new NotImplementedException(); 
         return Value;
     }
 }

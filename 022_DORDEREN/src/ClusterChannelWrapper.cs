@@ -6,14 +6,14 @@ namespace DORDEREN;
 /// One channel standing in for many subscribed channels, placed at their average position. It stops
 /// when the last subscriber leaves.
 /// </summary>
-public class ClusterChannelWrapper(ClusterSound sound, List<IChannel> subscribedChannels) : MultiChannelWrapper(sound)
+public class ClusterChannelWrapper(ClusterSound sound, List<IChannel> subscribedChannels) : MultiChannelWrapper(sound, subscribedChannels)
 {
     /// <summary>
     /// Null here, so a cluster is never itself subscribed to another cluster.
     /// </summary>
     public new ClusterChannelWrapper SubscribedClusterSound => null;
     public ClusterSound ClusterSound => sound;
-    public HashSet<IChannel> SubscribedChannels = new(subscribedChannels);
+    public HashSet<IChannel> SubscribedChannels = new();
     public int SubscribedCount => SubscribedChannels.Count;
     public bool IsStopping { get; private set; }
 

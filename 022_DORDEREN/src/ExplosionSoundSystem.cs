@@ -90,11 +90,11 @@ namespace DORDEREN
             ApplySpatialAudio(channel, localSpatial, intensity);
 
             // Unpause the channel and its cluster sound once the spatial audio is set.
-            channel.SetPaused(paused: false);
+            channel.SetPaused(isPaused: false);
             var subscribedCluster = channel.SubscribedClusterSound;
             if (subscribedCluster != null && subscribedCluster.IsPaused())
             {
-                subscribedCluster.SetPaused(paused: false);
+                subscribedCluster.SetPaused(isPaused: false);
             }
 
             _tracked.Add(new TrackedSound

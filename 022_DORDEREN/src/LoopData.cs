@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using Ellatix.Conversions;
-using Ellatix.Conversions.Extensions;
 using Ellatix.FmodApi;
 using Ellatix.Logging;
 

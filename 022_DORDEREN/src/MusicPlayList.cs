@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using Ellatix.Conversions;
-using Ellatix.Conversions.Extensions;
 using Ellatix.FmodApi;
 using Ellatix.Logging;
 
@@ -31,7 +29,7 @@ public class MusicPlayList : SoundReference
     public void PlayMusic(out ChannelWrapper iChannel, ulong delaySamples = 0)
     {
         var nextSound = GetNextSound();
-        var channelGroup = ChannelGroup;
+        var channelGroup = ChannelGroup ?? default;
         
         // Don't add/instantiate a sound we can't play.
         iChannel = null;

@@ -46,7 +46,7 @@ public static class MusicPlayer
         if (audioCamera.Following is Vehicle vehicle)
         {
             var reference = vehicle.OrbitView.ReferenceFrame;
-            if (reference is CameraReferenceFrame.Planet or CameraReferenceFrame.Heliocentric)
+            if (reference is CameraReferenceFrame.Orbit or CameraReferenceFrame.Parent)
                 isPrimaryVehicle = true;
         }
 

@@ -1,7 +1,5 @@
 using System.Xml.Serialization;
 using BepuPhysics;
-using Ellatix.Conversions;
-using Ellatix.Conversions.Extensions;
 using Ellatix.FmodApi;
 
 namespace DORDEREN;

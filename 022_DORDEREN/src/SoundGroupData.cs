@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Ellatix.Conversions;
 using Ellatix.FmodApi;
 using Ellatix.Logging;
 

@@ -49,7 +49,7 @@ public class SoundReference : SoundBehavior
 
     public override SoundReference Get() => IsReference() ? ModLibrary.Get<SoundReference>(Id) : this;
 
-    public override void Play(SpatialAudio? spatial, float volume, out IChannel? iChannel, bool startPaused = false)
+    public override void Play(SpatialAudio spatial, float volume, out IChannel? iChannel, bool startPaused = false)
     {
         var soundFile = GetNextSound();
         var channelOut = default(Channel);

@@ -5,12 +5,15 @@
  * start-up, sound loading and update that its GameAudio calls stand on), and keeps the state those
  * callers read back:
  *   - a system with a mixer clock that runs with real time from Init, advanced on Update;
- *   - sounds read from WAV (RIFF PCM or float) files: type, format, channels, bits, rate, length;
+ *   - sounds read from WAV (RIFF PCM or float) files: type, format, channels, bits, rate, length,
+ *     and their samples, which Lock hands out;
  *   - channels that play, pause, loop between loop points, wait for a delay, reach their end or
  *     are stopped, with a position that follows the clock, the sound's rate and the pitch;
  *   - channel groups (the master one and created ones, with their parent), sound groups, DSPs
- *     and the DSP count of each channel and group.
- * Volumes, 3D attributes, priorities, fades, DSP parameters and the listener change nothing
+ *     and the DSP count of each channel and group;
+ *   - the integer parameters of DSPs, a return DSP's ID (numbered from 0 as returns are created)
+ *     among them.
+ * Volumes, 3D attributes, priorities, fades, other DSP parameters and the listener change nothing
  * audible here, so those calls only check their handle.
  */
 #include <math.h>
@@ -28,7 +31,8 @@ enum { MODE_LOOP_OFF = 1, MODE_LOOP_NORMAL = 2 };
 enum { SOUND_TYPE_WAV = 15 };
 enum { FORMAT_PCM8 = 1, FORMAT_PCM16 = 2, FORMAT_PCM24 = 3, FORMAT_PCM32 = 4, FORMAT_PCMFLOAT = 5 };
 enum { SPEAKERMODE_STEREO = 3 };
-enum { DSP_TYPE_MAX = 34 };
+enum { DSP_TYPE_RETURN = 22, DSP_TYPE_MAX = 34 };
+#define DSP_INT_PARAMETERS 32
 
 #define MIX_RATE 48000
 #define MIX_SPEAKERS 2
@@ -56,7 +60,14 @@ typedef struct {
     float frequency;
     unsigned length;        /* PCM frames */
     unsigned loopStart, loopEnd;
+    unsigned char *data;    /* the samples as the file holds them */
+    unsigned dataBytes;
 } Sound;
+
+typedef struct {
+    Object base;
+    int ints[DSP_INT_PARAMETERS];
+} Dsp;
 
 typedef struct {
     Object base;
@@ -76,6 +87,7 @@ struct System {
     struct timespec started;
     uint64_t clock;         /* mixer frames since Init */
     ChannelGroup *master;
+    int returns;            /* return DSPs made so far */
     Object *objects;
 };
 
@@ -120,6 +132,7 @@ int FMOD5_System_Release(System *system)
     HANDLE(System, sys, system, KIND_SYSTEM);
     for (Object *o = sys->objects, *next; o; o = next) {
         next = o->next;
+        if (o->kind == KIND_SOUND) free(((Sound *)o)->data);
         free(o);
     }
     free(sys);
@@ -146,7 +159,7 @@ int FMOD5_System_Set3DListenerAttributes(System *system, int listener, const flo
 static uint32_t le32(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
 static uint16_t le16(const unsigned char *p) { return (uint16_t)(p[0] | p[1] << 8); }
 
-/* Reads the format and the data size of a RIFF WAVE file; the samples themselves are not needed. */
+/* Reads the format and the samples of a RIFF WAVE file. */
 static int read_wav(const char *path, Sound *s)
 {
     FILE *f = fopen(path, "rb");
@@ -171,7 +184,10 @@ static int read_wav(const char *path, Sound *s)
             else if (audioFormat == 3 && s->bits == 32) s->format = FORMAT_PCMFLOAT;
             else goto done;
             s->length = size / (uint32_t)(s->channels * s->bits / 8);
-            result = OK;
+            s->data = malloc(size ? size : 1);
+            s->dataBytes = (unsigned)fread(s->data, 1, size, f);
+            result = s->dataBytes == size ? OK : ERR_FILE_BAD;
+            if (result != OK) { free(s->data); s->data = NULL; }
             goto done;
         }
         if (fseek(f, size + (size & 1), SEEK_CUR)) break;
@@ -238,7 +254,9 @@ int FMOD5_System_CreateDSPByType(System *system, int type, Object **dsp)
     HANDLE(System, sys, system, KIND_SYSTEM);
     if (!sys->initialized) return ERR_UNINITIALIZED;
     if (type <= 0 || type >= DSP_TYPE_MAX) return ERR_INVALID_PARAM;
-    *dsp = make(sys, KIND_DSP, sizeof(Object));
+    Dsp *d = make(sys, KIND_DSP, sizeof *d);
+    if (type == DSP_TYPE_RETURN) d->ints[0] = sys->returns++;
+    *dsp = &d->base;
     return OK;
 }
 
@@ -357,6 +375,34 @@ int FMOD5_Sound_SetSoundGroup(Sound *sound, Object *soundGroup)
     return soundGroup && soundGroup->kind == KIND_SOUNDGROUP ? OK : ERR_INVALID_HANDLE;
 }
 
+/* Hands out the samples from the byte offset on; they never wrap, so the second part is empty. */
+int FMOD5_Sound_Lock(Sound *sound, unsigned offset, unsigned length, void **ptr1, void **ptr2, unsigned *len1, unsigned *len2)
+{
+    *ptr1 = *ptr2 = NULL;
+    *len1 = *len2 = 0;
+    HANDLE(Sound, s, sound, KIND_SOUND);
+    if (offset >= s->dataBytes) return ERR_INVALID_PARAM;
+    *ptr1 = s->data + offset;
+    *len1 = length < s->dataBytes - offset ? length : s->dataBytes - offset;
+    return OK;
+}
+
+int FMOD5_Sound_Unlock(Sound *sound, void *ptr1, void *ptr2, unsigned len1, unsigned len2)
+{
+    (void)ptr2; (void)len1; (void)len2;
+    HANDLE(Sound, s, sound, KIND_SOUND);
+    return ptr1 == NULL || ((unsigned char *)ptr1 >= s->data && (unsigned char *)ptr1 < s->data + s->dataBytes)
+        ? OK : ERR_INVALID_PARAM;
+}
+
+/* The sound's memory goes with its system; here its handle stops being valid. */
+int FMOD5_Sound_Release(Sound *sound)
+{
+    HANDLE(Sound, s, sound, KIND_SOUND);
+    s->base.kind = 0;
+    return OK;
+}
+
 /* Sound group */
 
 int FMOD5_SoundGroup_SetMaxAudible(Object *soundGroup, int maxAudible)
@@ -387,8 +433,33 @@ static int dsp_parameter(Object *dsp, int index)
 }
 
 int FMOD5_DSP_SetParameterFloat(Object *dsp, int index, float value) { (void)value; return dsp_parameter(dsp, index); }
-int FMOD5_DSP_SetParameterInt(Object *dsp, int index, int value) { (void)value; return dsp_parameter(dsp, index); }
 int FMOD5_DSP_SetParameterBool(Object *dsp, int index, int value) { (void)value; return dsp_parameter(dsp, index); }
+
+int FMOD5_DSP_SetParameterData(Object *dsp, int index, const void *data, unsigned length)
+{
+    int result = dsp_parameter(dsp, index);
+    if (result != OK) return result;
+    return data || !length ? OK : ERR_INVALID_PARAM;
+}
+
+int FMOD5_DSP_SetParameterInt(Object *dsp, int index, int value)
+{
+    int result = dsp_parameter(dsp, index);
+    if (result != OK) return result;
+    if (index < DSP_INT_PARAMETERS) ((Dsp *)dsp)->ints[index] = value;
+    return OK;
+}
+
+int FMOD5_DSP_GetParameterInt(Object *dsp, int index, int *value, char *valueString, int valueStringLength)
+{
+    *value = 0;
+    int result = dsp_parameter(dsp, index);
+    if (result != OK) return result;
+    if (index >= DSP_INT_PARAMETERS) return ERR_INVALID_PARAM;
+    *value = ((Dsp *)dsp)->ints[index];
+    if (valueString && valueStringLength > 0) snprintf(valueString, (size_t)valueStringLength, "%d", *value);
+    return OK;
+}
 
 static int add_dsp(int *numDsps, int index, Object *dsp)
 {
