@@ -1,0 +1,11 @@
+namespace DORDEREN;
+
+/// <summary>
+/// An angle in radians.
+/// </summary>
+public readonly struct Radians(double value)
+{
+    private readonly double _value = value;
+
+    public double Value() => _value;
+}
