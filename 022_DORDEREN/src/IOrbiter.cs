@@ -306,6 +306,48 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
         return false;
     }
 
+    /// <summary>
+    /// The name box beside the orbiter, drawn while its name should show. Reports whether the
+    /// UI took the mouse, which a name box never does.
+    /// </summary>
+    public static bool OnDrawUi(IOrbiter orbiter, Viewport inViewport, string infoBoxId, ImGuiWindowFlags flags = Astronomical.INFOBOX_FLAGS)
+    {
+        if (!Astronomical.ShouldDrawNames(orbiter, inViewport, orbiter.Orbit))
+            return false;
+
+        var camera = inViewport.GetCamera();
+        var screenPosition = camera.EgoToScreen(camera.GetPositionEgo(orbiter));
+        // A NaN coordinate means the orbiter has no place on screen.
+        if (float.IsNaN(screenPosition.X) || float.IsNaN(screenPosition.Y))
+            return false;
+
+        // The box starts 15 px right of the body's centre, clear of its marker.
+        ImGui.SetNextWindowPos(inViewport.Position + screenPosition + new float2(15f, 0f));
+        if (ImGui.Begin(infoBoxId, flags))
+            ImGui.Text(orbiter.Id);
+        ImGui.End();
+        return false;
+    }
+
+    /// <summary>
+    /// The orbit readouts of the celestial window.
+    /// </summary>
+    public static void DrawCelestialWindowData(IOrbiter orbiter)
+    {
+        Span<char> buf = stackalloc char[128];
+        var orbit = orbiter.Orbit;
+        ConsoleWidgets.Readout("PARENT", orbiter.Parent.Id);
+        ConsoleWidgets.Readout("PERIAPSIS", DistanceReference.ToNearest(orbit.Periapsis, buf));
+        // Open orbits have no apoapsis.
+        if (orbit.IsBound())
+            ConsoleWidgets.Readout("APOAPSIS", DistanceReference.ToNearest(orbit.Apoapsis, buf));
+        ConsoleWidgets.Readout("ECCENTRICITY", orbit.Eccentricity.ToString("F4", System.Globalization.CultureInfo.InvariantCulture));
+        ConsoleWidgets.Readout("INCLINATION", RadianReference.FromRadians(orbit.Inclination).ToStringDegrees());
+        if (orbit.IsBound())
+            ConsoleWidgets.Readout("PERIOD", TimeSpanReference.ToNearest(orbit.Period, buf));
+        ConsoleWidgets.Readout("ORBITAL SPEED", DistanceReference.ToNearestPerSecond(orbiter.OrbitalSpeed, buf));
+    }
+
     void AppendOrbitTo(TreeString tree)
     {
         Orbit.AppendOrbitTo(this, tree);

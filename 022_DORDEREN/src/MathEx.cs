@@ -13,6 +13,11 @@ public static class MathEx
     public const float FloatEqTolerance = 1.0e-6f; // Single-precision tolerance; ~7 decimal digits (sig. figs).
 
     /// <summary>
+    /// Newton's G in m³/(kg·s²), the value IParentBody.Mu uses.
+    /// </summary>
+    public const double GRAVITATIONAL_CONSTANT = 6.6743e-11;
+
+    /// <summary>
     /// Double near-zero tolerance.
     /// </summary>
     public const double DoubleEqTolerance = 1.0e-10; // double-precision tolerance; ~15 decimal  (sig figs) digits
@@ -330,7 +335,7 @@ public static class MathEx
     /// This is the best method for taking orbital true anomaly (ν) and converting it to a compass heading.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double ToCompassAngle(double inRadians)
+    public static double ToCompassAngle(this double inRadians)
     {
         const double numPI = Math.PI * 2.0;
         // C# % keeps the sign of the dividend, so a negative angle leaves a negative remainder
@@ -397,7 +402,7 @@ public static class MathEx
     /// Note: this relies on <see cref="ToDeviationAngle"/> to convert the angle into a normalised angle.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double ToOrbitAngle(double inRadians) => ToDeviationAngle(inRadians);
+    public static double ToOrbitAngle(this double inRadians) => ToDeviationAngle(inRadians);
 
     /// <summary>
     /// Converts a true anomaly angle <paramref name="ta"/> to a deviation angle (in [-π, π]).

@@ -132,6 +132,15 @@ namespace DORDEREN
         /// only to scale the parabolic tolerance in GetOrbitType.
         /// </summary>
         public static double GetOrbitalEnergy(in StateVectors stateVectors, double mu) => GetOrbitalEnergies(in stateVectors, mu).Item1;
+
+        /// <summary>
+        /// The specific orbital energy v²/2 - mu/r and the potential term mu/r of a state.
+        /// </summary>
+        public static (double OrbitalEnergy, double PotentialEnergy) GetOrbitalEnergies(in StateVectors stateVectors, double mu)
+        {
+            var potential = mu / stateVectors.PositionCci.Length();
+            return (stateVectors.VelocityCci.LengthSquared() / 2.0 - potential, potential);
+        }
         /// <summary>
         /// Private, so only the nested orbit classes can derive from Orbit; every instance is one
         /// of them, which the IsBound and IsUnbound type tests rely on.
@@ -290,6 +299,16 @@ namespace DORDEREN
         /// Takes ownership of points and needs at least one point, since span[0] is read
         /// unconditionally.
         /// </summary>
+        /// <summary>
+        /// The farthest cached point from the parent, the radius used to cull the orbit.
+        /// </summary>
+        private void ComputeMaxRadius()
+        {
+            _maxRadiusLength = 0.0;
+            foreach (var point in _cachedPoints!.Span)
+                _maxRadiusLength = Math.Max(_maxRadiusLength, point.PositionCce.Length());
+        }
+
         public void UpdateCachedPoints(MemoryOwner<OrbitPointCce> points)
         {
             _cachedPoints = points;
@@ -664,8 +683,8 @@ namespace DORDEREN
         public TrueAnomaly GetTrueAnomaly(double3 vectorCci)
         {
             // 1. Project the state onto the orbital plane axes
-            double xProjected = Double3Ex.Dot(vectorCci, Double3Ex.Transform(double3.UnitX, Orb2ParentCci));
-            double yProjected = Double3Ex.Dot(vectorCci, Double3Ex.Transform(double3.UnitY, Orb2ParentCci));
+            double xProjected = double3.Dot(vectorCci, Double3Ex.Transform(double3.UnitX, Orb2ParentCci));
+            double yProjected = double3.Dot(vectorCci, Double3Ex.Transform(double3.UnitY, Orb2ParentCci));
 
             // 2. Calculate true anomaly [-pi, pi] directly from the orbital plane coordinates
             double angle = Math.Atan2(yProjected, xProjected);
@@ -1111,6 +1130,11 @@ namespace DORDEREN
         }
         #endregion
         #region Accessors
+        /// <summary>
+        /// The state from the last UpdatePosition.
+        /// </summary>
+        public StateVectors StateVectors => _stateVectors;
+
         /// <summary>
         /// These accessors read the state from the last UpdatePosition, not a state at the current
         /// time.

@@ -50,7 +50,7 @@ public readonly struct UniverseTime : IEquatable<UniverseTime>, IComparable<Univ
         if (Nanoseconds == -Int128.MaxValue)
             return double.NegativeInfinity;
         // Whole seconds and the remainder apart, so times far from zero keep their fraction.
-        var whole = Int128.DivRem(Nanoseconds, 1_000_000_000, out var rest);
+        var (whole, rest) = Int128.DivRem(Nanoseconds, 1_000_000_000);
         return (double)whole + (double)rest / NANOSECONDS_PER_SECOND;
     }
 
