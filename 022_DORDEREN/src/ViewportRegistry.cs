@@ -93,7 +93,7 @@ public static class ViewportRegistry
     // Viewport construction is split across allocation, attachment, and registration.
     // If any stage fails, cancel the reserved shader slot or dispose the viewport before
     // rethrowing so partial state never stays locked in the registry.
-    internal static GameViewport CreateGameViewport(
+    internal static Viewport CreateGameViewport(
         Core.Renderer inRenderer,
         Camera inCamera,
         Camera inMapCamera,
@@ -118,11 +118,11 @@ public static class ViewportRegistry
             inRenderer,
             inViewportSampler);
 
-        GameViewport? lViewport = null;
+        Viewport? lViewport = null;
         var lRegistered = false;
         try
         {
-            lViewport = new GameViewport(
+            lViewport = new Viewport(
                 lCreationContext,
                 inCamera,
                 inMapCamera,

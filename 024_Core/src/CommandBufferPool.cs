@@ -172,7 +172,8 @@ public class CommandBufferPool : IDisposable
             waitSemaphores: waitSemaphores,
             waitDstStageMask: waitStageFlags,
             commandBuffers: [ commandBuffer ],
-            signalSemaphores: [ signalSemaphore ]);
+            signalSemaphores: [ signalSemaphore ],
+            fence: default);
     }
 
     public void Dispose()

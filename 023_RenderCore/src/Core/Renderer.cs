@@ -75,7 +75,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).Family,
+			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).QueueFamilyIndex,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer,
 		};
 
@@ -220,7 +220,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			// per-image present semaphores always refer to the image last handed out.
 			_swapchainImageIndex = currentIndex;
 
-			if (result == VkResult.Success) return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) };
+			if (result == VkResult.Success) { FrameCount++; return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) }; }
 			if (result is VkResult.ErrorOutOfDateKHR or VkResult.SuboptimalKHR)
 			{
 				Rebuild(PresentMode);
@@ -317,7 +317,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 	{
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).Family,
+			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).QueueFamilyIndex,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer
 		};
 
