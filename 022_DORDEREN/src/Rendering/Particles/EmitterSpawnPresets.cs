@@ -4,7 +4,6 @@ using Ellatix.Numerics;
 using Ellatix.Maths;
 using Ellatix.Render.Mesh;
 using DORDEREN.Rendering.Particles;
-using DORDEREN.Rendering.Particles.Presets;
 
 namespace DORDEREN.Rendering.Particles;
 

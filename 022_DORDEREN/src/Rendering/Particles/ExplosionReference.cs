@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using Ellatix.Logging;
-using DORDEREN.Rendering.Effects;
 
 namespace DORDEREN.Rendering.Particles;
 

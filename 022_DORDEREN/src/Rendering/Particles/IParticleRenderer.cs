@@ -1,7 +1,6 @@
 using System;
 using Ellatix.VulkanApi;
 using DORDEREN.Rendering.Particles;
-using DORDEREN.Rendering.Particles.Presets;
 
 namespace DORDEREN.Rendering.Particles;
 

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Ellatix.ImGui;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using DORDEREN.Rendering.Particles.Presets;
 
 namespace DORDEREN.Rendering.Particles;
 

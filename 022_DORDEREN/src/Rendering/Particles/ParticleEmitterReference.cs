@@ -5,7 +5,6 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using Ellatix.Numerics;
 using DORDEREN.Rendering;
-using DORDEREN.Rendering.Particles.Presets;
 using Microsoft.Extensions.Logging;
 
 namespace DORDEREN.Rendering.Particles;
