@@ -2,7 +2,6 @@ using Ellatix.Collections;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using HLSLTypes;
 using RenderCore;
 using RenderCore.Highlevel.Vegetation;
 
