@@ -159,6 +159,30 @@ public sealed class ClutterPrePass : IDisposable
 			_samples = inSamples;
 		}
 
+		/// <summary>
+		/// Chains the pass's attachment formats (no colour attachment when there is no coverage
+		/// image) and its sample count; the viewport is the renderer's.
+		/// </summary>
+		public unsafe void SetupGraphicsPipeline(ref VkGraphicsPipelineCreateInfo info)
+		{
+			_colorFormatPtr?.Dispose();
+			_colorFormatPtr = new PtrOwner<VkFormat>(_colorFormat);
+			bool hasColor = _colorFormat != VkFormat.Undefined;
+			_renderingCreateInfoPtr.Value = new VkPipelineRenderingCreateInfo
+			{
+				ColorAttachmentCount = hasColor ? 1u : 0u,
+				ColorAttachmentFormats = hasColor ? _colorFormatPtr : null,
+				DepthAttachmentFormat = _depthFormat,
+				StencilAttachmentFormat = VkFormat.Undefined,
+				Next = info.Next
+			};
+			_multisampleStatePtr.Value = new VkPipelineMultisampleStateCreateInfo { RasterizationSamples = _samples };
+			info.Next = _renderingCreateInfoPtr;
+			info.RenderPass = VkRenderPass.NullHandle;
+			info.MultisampleState = _multisampleStatePtr;
+			info.ViewportState = ((Core.Renderer)_context).ViewportState;
+		}
+
 		public void Dispose()
 		{
 			_colorFormatPtr?.Dispose();
