@@ -20,6 +20,7 @@ public class MultiCubeCellGrid : CubeCellGrid
 
     private readonly HashSet<Cell> _wantedCells = [];
     private readonly List<Cell> _cellsWaitingForIds = [];
+    private readonly HashSet<Cell> _scratchCells = [];
 
     public MultiCubeCellGrid(double sphereRadius, double objectSeparation, double generationRange)
         : base(sphereRadius, objectSeparation, generationRange)
@@ -45,22 +46,10 @@ public class MultiCubeCellGrid : CubeCellGrid
         out List<Cell> newCells, out List<Cell> cellsToUnload, out int newCellCount)
     {
         _wantedCells.Clear();
-        double cellWidth = SphereCircumference / 4.0 / GridResolution;
         for (var i = 0; i < planetDirs.Length; ++i)
         {
-            double2 faceUv = DirectionToQscUv(planetDirs[i], out int faceId);
-            int2 center = GetCellOnFace(faceUv);
-            int kernel = (int)Math.Ceiling(bounds[i] / cellWidth);
-            for (var x = -kernel; x <= kernel; ++x)
-            {
-                for (var y = -kernel; y <= kernel; ++y)
-                {
-                    Cell candidate = new(center.X + x, center.Y + y, faceId);
-                    bool onFace = candidate.X >= 0 && candidate.X < GridResolution && candidate.Y >= 0 && candidate.Y < GridResolution;
-                    if (!onFace && !ResolveAdjacentCell(candidate, GridResolution, out candidate)) continue;
-                    _wantedCells.Add(candidate);
-                }
-            }
+            CollectCells(planetDirs[i], bounds[i], _scratchCells);
+            _wantedCells.UnionWith(_scratchCells);
         }
 
         cellsToUnload = [];
@@ -92,6 +81,20 @@ public class MultiCubeCellGrid : CubeCellGrid
     }
 
     /// <summary>
+    /// The loaded cells within radius meters of the direction, with their buffer ids.
+    /// </summary>
+    public List<Cell> GetOverlappingCellsLoaded(double3 directionCcf, double radius)
+    {
+        List<Cell> overlapping = [];
+        CollectCells(directionCcf, radius, _scratchCells);
+        foreach (var cell in _scratchCells)
+        {
+            if (loadedCells.TryGetValue(cell, out var loaded)) overlapping.Add(loaded);
+        }
+        return overlapping;
+    }
+
+    /// <summary>
     /// Gives the cells left waiting by Update their ids from the grown pool; nothing is unloaded.
     /// </summary>
     public void UpdateAfterResize(out List<Cell> newCells, out List<Cell> cellsToUnload)
@@ -108,6 +111,29 @@ public class MultiCubeCellGrid : CubeCellGrid
         for (var i = newCellCount - 1; i >= NumCells; --i)
             AvailableBufferBlockIDs.Push(i);
         NumCells = Math.Max(NumCells, newCellCount);
+    }
+
+    /// <summary>
+    /// Fills cells with those whose box around the direction's cell reaches radius meters, wrapped
+    /// onto the neighbouring faces.
+    /// </summary>
+    private void CollectCells(double3 direction, double radius, HashSet<Cell> cells)
+    {
+        cells.Clear();
+        double cellWidth = SphereCircumference / 4.0 / GridResolution;
+        double2 faceUv = DirectionToQscUv(direction, out int faceId);
+        int2 center = GetCellOnFace(faceUv);
+        int kernel = (int)Math.Ceiling(radius / cellWidth);
+        for (var x = -kernel; x <= kernel; ++x)
+        {
+            for (var y = -kernel; y <= kernel; ++y)
+            {
+                Cell candidate = new(center.X + x, center.Y + y, faceId);
+                bool onFace = candidate.X >= 0 && candidate.X < GridResolution && candidate.Y >= 0 && candidate.Y < GridResolution;
+                if (!onFace && !ResolveAdjacentCell(candidate, GridResolution, out candidate)) continue;
+                cells.Add(candidate);
+            }
+        }
     }
 
     private List<Cell> AssignWaitingCells()
