@@ -88,6 +88,18 @@ public class PlumeTrailSegmentsManager
             destination, parent, cameraPositionCcf, maxDistance, lodProjectionScale, parentPositionEgo, ccf2Cce);
     }
 
+    public int CopyShadowSegmentsTo(
+        TrailSegmentData[] destination,
+        int startIndex,
+        Celestial parent,
+        ReadOnlySpan<doublePlane> planesCcf,
+        double padding,
+        double3 parentPositionEgo,
+        doubleQuat ccf2Cce)
+    {
+        return _uploadBuilder.CopyShadowSegmentsTo(destination, startIndex, parent, planesCcf, padding, parentPositionEgo, ccf2Cce);
+    }
+
     public void RenderDebugLines(Viewport viewport, Celestial parent)
     {
         // A null parent has no bucket to draw, so it is skipped here before the builder is

@@ -206,6 +206,39 @@ public class PlumeTrailUploadBuilder(PlumeSegmentStore store, PlumeTrailSettings
             lodSegment.MaximumRadius + lodSegment.CenterlineError);
     }
 
+    /// <summary>
+    /// Writes, from destination[startIndex] on, the parent's live segments whose capsule reaches
+    /// inside every plane (each padded by the segment's radius and the padding), for one shadow
+    /// cascade. Returns how many were written.
+    /// </summary>
+    public int CopyShadowSegmentsTo(TrailSegmentData[] destination, int startIndex, Celestial parent,
+        ReadOnlySpan<doublePlane> planesCcf, double padding, double3 parentPositionEgo, doubleQuat ccf2Cce)
+    {
+        if (parent == null || !store.TryGetBucket(parent, out SegmentBucket? segments)) return 0;
+
+        PlumeTimingProfile timingProfile = settings.CreateTimingProfile();
+        int writeIndex = startIndex;
+        for (int index = 0; index < segments.Count && writeIndex < destination.Length; index++)
+        {
+            var segment = TrailLodSegment.FromPlumeSegment(segments[index]);
+            if (!timingProfile.TryClipToAgeWindow(ref segment)) continue;
+
+            double reach = segment.MaximumRadius + padding;
+            bool inside = true;
+            foreach (var plane in planesCcf)
+            {
+                if (doublePlane.DotCoordinate(plane, segment.StartPositionCcf) < -reach &&
+                    doublePlane.DotCoordinate(plane, segment.EndPositionCcf) < -reach)
+                {
+                    inside = false;
+                    break;
+                }
+            }
+            if (inside) WriteSegment(destination, writeIndex++, segment, timingProfile, parentPositionEgo, ccf2Cce);
+        }
+        return writeIndex - startIndex;
+    }
+
     private static void WriteSegment(
         TrailSegmentData[] destination,
         int writeIndex,
