@@ -6,8 +6,8 @@ namespace DORDEREN;
 
 /// <summary>
 /// Draws a parachute canopy from its cloth: the panel seams, that is every ring of canopy nodes and
-/// every spoke from the apex to the hem, placed by the cloth node positions each frame. The colour
-/// is the canopy material's when it names a loaded colour, else white.
+/// every spoke from the apex to the hem, placed by the cloth node positions each frame and drawn
+/// white as gizmo lines (the canopy material has no part in seams).
 /// </summary>
 public sealed class ChuteRenderable : IDisposable
 {
