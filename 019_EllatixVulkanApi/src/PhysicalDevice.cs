@@ -41,9 +41,9 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
         var memory = this.GetMemoryProperties();
         var best = -1;
         var bestScore = -1;
-        for (var i = 0; i < memory.memoryTypeCount; i++)
+        for (var i = 0; i < memory.MemoryTypeCount; i++)
         {
-            var flags = memory.memoryTypes[i].propertyFlags;
+            var flags = memory.MemoryTypes[i].PropertyFlags;
             if ((typeBits & (1u << i)) == 0 || (flags & required) != required)
             {
                 continue;
@@ -66,7 +66,7 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
         this.GetQueueFamilyProperties_Write(families);
         for (var i = 0; i < families.Length; i++)
         {
-            if ((families[i].queueFlags & flag) == flag)
+            if ((families[i].QueueFlags & flag) == flag)
             {
                 return i;
             }
