@@ -1,5 +1,5 @@
+using System.Collections.Concurrent;
 using System.Xml.Serialization;
-using Ellatix.GLFW;
 using Ellatix.Numerics;
 using DORDEREN.Rendering;
 using Tomlet;
@@ -477,4 +477,114 @@ public class GaugeShaderReference : ShaderReference
     [XmlElement(ElementName = "Box", Type = typeof(GaugeBoxReference))]
     [XmlElement(ElementName = "Rect", Type = typeof(GaugeRectReference))]
     public List<GaugeRectReference> Rects = [];
+}
+
+/// <summary>
+/// Everything the loaded mods define, by Id. An asset goes to the collection of the type it
+/// registers as, so a shader file is both in <see cref="AllFiles"/> and <see cref="AllShaders"/>.
+/// </summary>
+public static class ModLibrary
+{
+    public static readonly SerializedCollection<Mod> Lookup = new("mods");
+
+    public static ModManifest Manifest { get; set; } = new();
+
+    /// <summary>
+    /// Console commands of the loaded mods, run once a game is loaded.
+    /// </summary>
+    public static readonly List<string> OnLoad = [];
+
+    public static string LocalManifestPath => Path.Combine(Constants.DocumentsFolderPath, "manifest.toml");
+    public static string LocalModsFolderPath => Path.Combine(Constants.DocumentsFolderPath, "mods");
+
+    public static string GetAppPath(string path) => Path.Combine(AppContext.BaseDirectory, path);
+
+    public static SerializedCollection<FileReference> AllFiles => Registry<FileReference>.Items;
+    public static SerializedCollection<ShaderReference> AllShaders => Registry<ShaderReference>.Items;
+    public static SerializedCollection<MeshReference> AllMeshes => Registry<MeshReference>.Items;
+    public static SerializedCollection<ParticleMeshReference> AllParticleMeshes => Registry<ParticleMeshReference>.Items;
+    public static SerializedCollection<Gltf2Reference> AllGltfs => Registry<Gltf2Reference>.Items;
+    public static SerializedCollection<PartTemplate> AllParts => Registry<PartTemplate>.Items;
+    public static SerializedCollection<PartTemplate.PartGameDataReference> AllPartGameDataReferences => Registry<PartTemplate.PartGameDataReference>.Items;
+    public static SerializedCollection<StaticObjectTemplate> AllStaticObjects => Registry<StaticObjectTemplate>.Items;
+    public static SerializedCollection<StaticObjectGameDataReference> AllStaticObjectGameData => Registry<StaticObjectGameDataReference>.Items;
+    public static SerializedCollection<ClutterObjectGameDataReference> AllClutterObjectGameData => Registry<ClutterObjectGameDataReference>.Items;
+    public static SerializedCollection<AstronomicalTemplate> TemplateLookup => Registry<AstronomicalTemplate>.Items;
+    public static SerializedCollection<SituationTemplate> AllSituations => Registry<SituationTemplate>.Items;
+    public static SerializedCollection<SubstanceTemplate> AllSubstances => Registry<SubstanceTemplate>.Items;
+    public static SerializedCollection<ReactionTemplate> AllReactions => Registry<ReactionTemplate>.Items;
+    public static SerializedCollection<GrainGeometryTemplate> AllGrainGeometries => Registry<GrainGeometryTemplate>.Items;
+    public static SerializedCollection<ExplosionReference> AllExplosions => Registry<ExplosionReference>.Items;
+    public static SerializedCollection<ParticleEmitterReference> AllParticleEmitters => Registry<ParticleEmitterReference>.Items;
+    public static SerializedCollection<DistantGlintReference> AllDistantGlints => Registry<DistantGlintReference>.Items;
+    public static SerializedCollection<EditorTagDefinition> AllEditorTagDefinitions => Registry<EditorTagDefinition>.Items;
+    public static SerializedCollection<MusicPlayList> AllMusicPlaylists => Registry<MusicPlayList>.Items;
+    public static SerializedCollection<CharacterReference> AllCharacters => Registry<CharacterReference>.Items;
+    public static SerializedCollection<CharacterCoreReference> AllCharacterCores => Registry<CharacterCoreReference>.Items;
+    public static SerializedCollection<CharacterFurReference> AllCharacterFurs => Registry<CharacterFurReference>.Items;
+    public static SerializedCollection<CharacterExpressionsReference> AllCharacterExpressions => Registry<CharacterExpressionsReference>.Items;
+    public static SerializedCollection<CharacterMMUAnimationsReference> AllCharacterMMUAnimations => Registry<CharacterMMUAnimationsReference>.Items;
+    public static SerializedCollection<CharacterGroundAnimationsReference> AllCharacterGroundAnimations => Registry<CharacterGroundAnimationsReference>.Items;
+    public static SerializedCollection<CharacterAnimationMasksReference> AllCharacterAnimationMasks => Registry<CharacterAnimationMasksReference>.Items;
+    public static SerializedCollection<CharacterTexturesReference> AllCharacterTextures => Registry<CharacterTexturesReference>.Items;
+    public static SerializedCollection<CharacterAttachmentReference> AllCharacterAttachments => Registry<CharacterAttachmentReference>.Items;
+
+    /// <summary>
+    /// Finders of every collection made so far, by the type they hold.
+    /// </summary>
+    private static readonly ConcurrentDictionary<Type, Func<KeyHash, object?>> Finders = new();
+
+    /// <summary>
+    /// Files waiting to be read, and textures waiting for the GPU, in the order they were met.
+    /// </summary>
+    private static readonly ConcurrentQueue<ILoader> Loaders = new();
+    private static readonly ConcurrentQueue<IBinder> Binders = new();
+
+    private static class Registry<T> where T : ILibraryData
+    {
+        public static readonly SerializedCollection<T> Items = new(typeof(T).Name);
+
+        static Registry() => Finders[typeof(T)] = hash => Items.Find(hash);
+    }
+
+    /// <summary>
+    /// Returns false when the Id is empty or another asset of the same type holds it already.
+    /// </summary>
+    public static bool Register<T>(T item) where T : ILibraryData => Registry<T>.Items.Register(item);
+
+    public static void RegisterLoader(ILoader loader) => Loaders.Enqueue(loader);
+
+    public static void RegisterBinder(IBinder binder) => Binders.Enqueue(binder);
+
+    /// <summary>
+    /// Looks in the collection of T first, then in the others for an asset that is a T (a texture
+    /// is registered as a file). Returns null for an unknown id.
+    /// </summary>
+    public static T? Get<T>(string id) where T : class
+    {
+        TryGet<T>(id, out var item);
+        return item;
+    }
+
+    public static bool TryGet<T>(string id, out T? item) where T : class
+    {
+        var hash = KeyHash.Make(id);
+        if (Finders.TryGetValue(typeof(T), out var own) && own(hash) is T found)
+        {
+            item = found;
+            return true;
+        }
+
+        foreach (var (type, find) in Finders)
+        {
+            if (type != typeof(T) && find(hash) is T other)
+            {
+                item = other;
+                return true;
+            }
+        }
+
+        item = null;
+        return false;
+    }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Ellatix.Logging;
 using Ellatix.Logging.Extensions;
-using Views.Gui;
 
 namespace DORDEREN;
 
@@ -182,6 +181,14 @@ public class SerializedCollection<T> where T : ILibraryData, IListable
     private System.Threading.Lock _lock;
     private readonly ConcurrentDictionary<KeyHash, T> _collection;
     private List<T> _all;
+
+    public SerializedCollection(string name)
+    {
+        Name = name;
+        _lock = new();
+        _collection = new();
+        _all = [];
+    }
 
     /// <summary>
     /// Registers item to collection. Returns false if item's Id is null, empty, or already exists.
