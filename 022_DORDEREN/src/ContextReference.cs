@@ -31,5 +31,13 @@ namespace DORDEREN
         public string ToString(string? format, IFormatProvider? formatProvider) => ToString(128, format.AsSpan());
 
         public override string ToString() => ToString(128, default(ReadOnlySpan<char>));
+
+        private string ToString(int capacity, ReadOnlySpan<char> format)
+        {
+            Span<char> buffer = stackalloc char[capacity];
+            var sb = new SpanBuilder(buffer);
+            Format(format, ref sb);
+            return sb.Written.ToString();
+        }
     }
 }

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
 using DORDEREN.Rendering;
+using DORDEREN.Rendering.Particles;
 using Tomlet;
 using Tomlet.Attributes;
 using static Ellatix.Logging.DefaultCategory;
@@ -505,7 +506,7 @@ public static class ModLibrary
     public static SerializedCollection<ParticleMeshReference> AllParticleMeshes => Registry<ParticleMeshReference>.Items;
     public static SerializedCollection<Gltf2Reference> AllGltfs => Registry<Gltf2Reference>.Items;
     public static SerializedCollection<PartTemplate> AllParts => Registry<PartTemplate>.Items;
-    public static SerializedCollection<PartTemplate.PartGameDataReference> AllPartGameDataReferences => Registry<PartTemplate.PartGameDataReference>.Items;
+    public static SerializedCollection<PartGameDataReference> AllPartGameDataReferences => Registry<PartGameDataReference>.Items;
     public static SerializedCollection<StaticObjectTemplate> AllStaticObjects => Registry<StaticObjectTemplate>.Items;
     public static SerializedCollection<StaticObjectGameDataReference> AllStaticObjectGameData => Registry<StaticObjectGameDataReference>.Items;
     public static SerializedCollection<ClutterObjectGameDataReference> AllClutterObjectGameData => Registry<ClutterObjectGameDataReference>.Items;

@@ -8,8 +8,8 @@ namespace DORDEREN;
 public class StringEnumCollection<TEnum> : EnumCollection<TEnum, string>
     where TEnum : struct, Enum, IConvertible
 {
-    public StringEnumCollection(bool toProper = true)
-        : base(toProper)
+    public StringEnumCollection(bool valueCase = true)
+        : base(valueCase)
     {
     }
 
