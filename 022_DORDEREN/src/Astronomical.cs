@@ -10,6 +10,7 @@ using DORDEREN.Rendering.Water.Data;
 using Ellatix.VulkanApi;
 
 using System.IO;
+using JetBrains.Annotations;
 
 namespace DORDEREN
 {

@@ -6,6 +6,7 @@ using Ellatix.Logging;
 using Ellatix.Numerics;
 using CommunityToolkit.HighPerformance.Buffers;
 using static DORDEREN.Program;
+using JetBrains.Annotations;
 
 namespace DORDEREN;
 

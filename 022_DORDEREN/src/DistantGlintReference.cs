@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
 using Ellatix.Render.Vehicles;
-using TableString = Ellatix.Strings.TableString;
 
 namespace DORDEREN;
 

@@ -6,15 +6,7 @@ using System.IO.Hashing;
 using System.Xml;
 using System.Xml.Serialization;
 using Core;
-using Component;
-using Conditions;
-using DORDEREN.Lib;
 using DORDEREN.Rendering;
-using DORDEREN.Space;
-using DORDEREN.Telemetry;
-using DORDEREN.UI;
-using Sim;
-using Weapons;
 
 
 namespace DORDEREN

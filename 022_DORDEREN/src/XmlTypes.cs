@@ -3,16 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.Serialization;
 using Core;
-using Component;
 using DORDEREN;
-using DORDEREN.Lib;
-using DORDEREN.Tables;
-using DORDEREN.UI;
-using Sim;
 using Microsoft.Extensions.Logging;
 using DORDEREN.Rendering;
-using DORDEREN.Sound;
-using Weapons;
 
 namespace DORDEREN
 {
