@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Ellatix.Logging;
 
 namespace Ellatix.VulkanApi;
 
@@ -7,6 +8,8 @@ namespace Ellatix.VulkanApi;
 /// </summary>
 public static unsafe class Vulkan
 {
+    public static readonly LogCategory Log = LogCategory.Make(nameof(Vulkan));
+
     private static delegate* unmanaged<VkInstanceCreateInfo*, VkAllocationCallbacks*, VkInstance*, VkResult> CreateInstanceCommand =>
         (delegate* unmanaged<VkInstanceCreateInfo*, VkAllocationCallbacks*, VkInstance*, VkResult>)VulkanLoader.GetInstanceProc(default, "vkCreateInstance");
 
@@ -37,10 +40,10 @@ public static unsafe class Vulkan
             var result = CreateInstanceCommand(&info, allocator.AsPointer(), &handle);
             if (result != VkResult.Success)
             {
-                throw new InvalidOperationException($"vkCreateInstance failed: {result}");
+                throw new VkResultError(result, "vkCreateInstance");
             }
 
-            return new Instance(handle, allocator);
+            return new Instance(handle, allocator, createInfo.EnabledExtensions);
         }
         finally
         {
