@@ -546,7 +546,7 @@ public struct ImDrawList
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImDrawList" />.
 /// </summary>
-public unsafe struct ImDrawListPtr : INullable
+public unsafe partial struct ImDrawListPtr : INullable
 {
     /// <summary>
     /// Raw pointer to a draw list; each CmdLists entry in the draw data is one of these, and the
@@ -836,7 +836,7 @@ public struct ImFont
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImFont" />.
 /// </summary>
-public unsafe struct ImFontPtr : INullable
+public unsafe partial struct ImFontPtr : INullable
 {
     /// <summary>
     /// Raw pointer to a font owned by its atlas; the font is destroyed with the atlas, so this
@@ -1100,7 +1100,7 @@ public struct ImFontAtlas
 /// <summary>
 /// Represents a pointer to an instance of <see cref="ImFontAtlas" />.
 /// </summary>
-public unsafe struct ImFontAtlasPtr : INullable
+public unsafe partial struct ImFontAtlasPtr : INullable
 {
     /// <summary>
     /// Raw pointer to a font atlas; the atlas may be shared by several contexts, as its RefCount

@@ -36,14 +36,14 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
     /// The index of a memory type allowed by typeBits that has every required property, choosing
     /// the one with the most preferred properties; -1 when none qualifies.
     /// </summary>
-    public int FindMemoryType(uint typeBits, VkMemoryPropertyFlags required, VkMemoryPropertyFlags preferred)
+    public int FindMemoryType(uint typeBits, VkMemoryPropertyFlags required, VkMemoryPropertyFlags preferred = VkMemoryPropertyFlags.None)
     {
         var memory = this.GetMemoryProperties();
         var best = -1;
         var bestScore = -1;
-        for (var i = 0; i < memory.memoryTypeCount; i++)
+        for (var i = 0; i < memory.MemoryTypeCount; i++)
         {
-            var flags = memory.memoryTypes[i].propertyFlags;
+            var flags = memory.MemoryTypes[i].PropertyFlags;
             if ((typeBits & (1u << i)) == 0 || (flags & required) != required)
             {
                 continue;
@@ -66,7 +66,7 @@ public sealed unsafe class PhysicalDevice : VulkanHandleWrapper<VkPhysicalDevice
         this.GetQueueFamilyProperties_Write(families);
         for (var i = 0; i < families.Length; i++)
         {
-            if ((families[i].queueFlags & flag) == flag)
+            if ((families[i].QueueFlags & flag) == flag)
             {
                 return i;
             }
