@@ -1,10 +1,8 @@
-using DORDEREN.Planet.Biomes;
 using System.Collections.Generic;
 using System;
 using System.Runtime.CompilerServices;
 using System.Numerics;
 using Ellatix.Numerics;
-using DORDEREN.Mod.Reference;
 using Ellatix.FmodApi;
 
 namespace DORDEREN;

@@ -55,7 +55,7 @@ public class ConvolutionReverb : DspReference
         sound.GetFormat(out _, out var format, out var channels, out _);
         if (format == SoundFormat.Pcm16)
         {
-            sound.Lock(0, sound.GetLength(TimeUnit.PcmBytes), out var samples, out _, out var length, out _);
+            sound.Lock(0, sound.GetLength(Ellatix.FmodApi.TimeUnit.PcmBytes), out var samples, out _, out var length, out _);
             var data = new short[1 + length / sizeof(short)];
             data[0] = (short)channels;
             new ReadOnlySpan<short>((void*)samples, data.Length - 1).CopyTo(data.AsSpan(1));
