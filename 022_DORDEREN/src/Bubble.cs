@@ -12,6 +12,8 @@ public interface IBubbleJobNoPayload<TPayload> : IBatchJobNoPayload<TPayload, Ph
     /// constraint, with no instance needed.
     /// </summary>
     static abstract void ExecuteOnBubble(PhysicsBubble bubble);
+
+    static void IBatchJobNoPayload<TPayload, PhysicsBubble>.Execute(PhysicsBubble bubble) => TPayload.ExecuteOnBubble(bubble);
 }
 
 /// <summary>Job that specifically executes on a bubble's thread, outside of simulation.</summary>
@@ -22,4 +24,6 @@ public interface IBubbleJob<TPayload> : IBatchJob<TPayload, PhysicsBubble> where
     /// storage, not to a copy.
     /// </summary>
     static abstract void ExecuteOnBubble(PhysicsBubble bubble, ref TPayload payload);
+
+    static void IBatchJob<TPayload, PhysicsBubble>.Execute(PhysicsBubble bubble, ref TPayload payload) => TPayload.ExecuteOnBubble(bubble, ref payload);
 }

@@ -10,7 +10,6 @@ using Ellatix.ImGui;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
 using RenderCore;
-using static SimThread;
 
 namespace DORDEREN;
 

@@ -13,6 +13,7 @@ public static class JobSystems
 
     public static JobScheduler VehicleSolver;
     public static DynamicWorkerPool VehicleWorkerPool;
+    public static DynamicWorkerPool RenderWorkerPool;
 
     /// <summary>
     /// Every field is null until this runs, so ResetMetrics and any job submission must come after
@@ -25,18 +26,20 @@ public static class JobSystems
         // solvers and round(4.5) = 4.
         var solverCount = (uint)Math.Max(Math.Round(GameSettings.GetOrbitSolverCount() * 0.25f), 1);
         var exeCount = (uint)Math.Max(Math.Round(GameSettings.GetOrbitSolverCount() * 0.75f), 1);
-        OrbitSolvers = new JobScheduler(solverCount, name: "OrbitSolvers");
-        ConcurrentWorkers = new JobScheduler(1, name: "ConcurrentWorkers");
-        PlumeTrailLodBuilder = new JobScheduler(1, name: "PlumeTrailLodBuilder");
-        VehicleSolver = new JobScheduler(1, name: "VehicleSolver");
+        OrbitSolvers = new JobScheduler(solverCount, debugName: "OrbitSolvers");
+        ConcurrentWorkers = new JobScheduler(1, debugName: "ConcurrentWorkers");
+        PlumeTrailLodBuilder = new JobScheduler(1, debugName: "PlumeTrailLodBuilder");
+        VehicleSolver = new JobScheduler(1, debugName: "VehicleSolver");
         // One fewer worker than exeCount, so exeCount 1 gives a pool of 0 workers.
-        VehicleWorkerPool = new DynamicWorkerPool((int)exeCount - 1, name: "VehicleWorker", maxSlice: 1024);
+        VehicleWorkerPool = new DynamicWorkerPool((int)exeCount - 1, name: "VehicleWorker", queueCapacity: 1024);
+        RenderWorkerPool = new DynamicWorkerPool((int)exeCount - 1, name: "RenderWorker");
 
         JobSchedulerCommands.RegisterScheduler(OrbitSolvers);
         JobSchedulerCommands.RegisterScheduler(VehicleSolver);
         JobSchedulerCommands.RegisterScheduler(ConcurrentWorkers);
         JobSchedulerCommands.RegisterScheduler(PlumeTrailLodBuilder);
         JobSchedulerCommands.RegisterPool(VehicleWorkerPool);
+        JobSchedulerCommands.RegisterPool(RenderWorkerPool);
 
         ConcurrentWorkers.SetPriority(ThreadPriority.BelowNormal);
         PlumeTrailLodBuilder.SetPriority(ThreadPriority.Normal);
@@ -51,5 +54,6 @@ public static class JobSystems
         ConcurrentWorkers.ResetMetrics();
         PlumeTrailLodBuilder.ResetMetrics();
         VehicleWorkerPool.ResetMetrics();
+        RenderWorkerPool.ResetMetrics();
     }
 }

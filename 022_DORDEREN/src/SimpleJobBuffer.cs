@@ -28,4 +28,11 @@ internal struct ScanJob<TSlot> : IBatchJob<ScanJob<TSlot>, SlotScan<TSlot>>
     }
 
     public SlotBuffer Slots;
+
+    /// <summary>The first exception of a scan's jobs is kept for the tick thread to log.</summary>
+    public static void Execute(SlotScan<TSlot> scan, ref ScanJob<TSlot> job)
+    {
+        try { TSlot.EvaluateJob(scan.Owner, ref job); }
+        catch (Exception e) { scan.RecordFailure(e); }
+    }
 }

@@ -46,6 +46,13 @@ internal sealed partial class SlotScan<TSlot> where TSlot : unmanaged, IScanSlot
             Post(in batch, ref _jobs[_jobCount - 1]);
     }
 
+    // A scan of a single job runs it on this thread; larger scans hand each job to the batch.
+    private void Post(in ParallelBatch batch, ref ScanJob<TSlot> job)
+    {
+        if (_postJobs) batch.Execute<ScanJob<TSlot>, SlotScan<TSlot>>(this, ref job);
+        else ScanJob<TSlot>.Execute(this, ref job);
+    }
+
     // Records the first exception thrown by a job; later ones are dropped.
     public void RecordFailure(Exception? e) => Interlocked.CompareExchange(ref _failure, e, null);
 

@@ -361,6 +361,8 @@ public sealed partial class DynamicWorkerPool : IDynamicWorkerPool, IDisposable
             Name = name;
             NumBatchJobsPending = numBatchJobsPending;
         }
+
+        internal void Invoke() => Fn(Target, Data);
     }
 
     /// <summary>

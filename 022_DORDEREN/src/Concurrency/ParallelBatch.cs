@@ -34,6 +34,20 @@ public readonly ref partial struct ParallelBatch
             this.Execute<T, TTarget>(target, ref payloads[i]);
     }
 
+    /// <summary>
+    /// Queues one batch job on the payload in place: the payload must stay where it is until the
+    /// batch is disposed.
+    /// </summary>
+    public unsafe void Execute<T, TTarget>(TTarget target, ref T payload) where T : unmanaged, IBatchJob<T, TTarget>
+        where TTarget : class
+    {
+        _pool.ExecuteBatched(new DynamicWorkerPool.Job(target, &Run<T, TTarget>, Unsafe.AsPointer(ref payload),
+            typeof(T).Name, NumJobsPendingPointer));
+    }
+
+    private static unsafe void Run<T, TTarget>(object target, void* payload) where T : unmanaged, IBatchJob<T, TTarget>
+        where TTarget : class => T.Execute(Unsafe.As<TTarget>(target), ref Unsafe.AsRef<T>(payload));
+
     /// <summary>Queues one payload-less batch job for execution by the pool's workers.</summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void Execute<T, TTarget>(TTarget target) where T : unmanaged, IBatchJobNoPayload<T, TTarget>

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using DORDEREN.Debugging;
 
 namespace DORDEREN.Rendering.Lighting;
 
