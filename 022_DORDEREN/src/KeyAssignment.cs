@@ -9,7 +9,6 @@ using System;
 using Tomlet.Attributes;
 using System.Text;
 using Tomlet;
-using Planet.Input;
 
 namespace DORDEREN;
 
@@ -51,71 +50,18 @@ public static class Input
     private static readonly List<Assignment> DefaultAssignments =
     [
         // System
-        new KeyAssignment(InputAction.ExitSystemMenu, GlfwKey.Escape),
-
-        // Interaction
-        new KeyAssignment(InputAction.ToggleFocusedInteraction, GlfwKey.Tab),
-        new KeyAssignment(InputAction.Activate, GlfwKey.Space),
-        new KeyAssignment(InputAction.DeactivateAll, GlfwKey.Backspace),
-
-        // Targeting
-        new KeyAssignment(InputAction.TargetNext, GlfwKey.N),
-        new KeyAssignment(InputAction.TargetPrevious, GlfwKey.N, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.ClearTarget, GlfwKey.M),
-
-        // Aggregates
-        new KeyAssignment(InputAction.EnableAggregates, GlfwKey.F, GlfwModifier.Control),
-        new KeyAssignment(InputAction.DisableAggregates, GlfwKey.F, GlfwModifier.Control, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.ToggleAggregates, GlfwKey.F),
-        new KeyAssignment(InputAction.ArrangeAggregate, GlfwKey.F, GlfwModifier.Alt),
-        new KeyAssignment(InputAction.ToggleAggregateVisibility, GlfwKey.F, GlfwModifier.Super),
+        new KeyAssignment(InputAction.Cancel, GlfwKey.Escape),
 
         // Overlay
-        new KeyAssignment(InputAction.ToggleOverlay, GlfwKey.F1),
-        new KeyAssignment(InputAction.ShowOrbits, GlfwKey.O),
-        new KeyAssignment(InputAction.IncreaseAxisScale, GlfwKey.O, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.DecreaseAxisScale, GlfwKey.O, GlfwModifier.Shift, GlfwModifier.Alt),
-        new KeyAssignment(InputAction.ToggleAxis, GlfwKey.I),
-        new KeyAssignment(InputAction.ToggleWallClock, GlfwKey.G),
-        new KeyAssignment(InputAction.ToggleSimTime, GlfwKey.T),
-        new KeyAssignment(InputAction.ToggleLogs, GlfwKey.L),
-        new KeyAssignment(InputAction.ToggleTelemetry, GlfwKey.U),
-
-        // Camera
-        new KeyAssignment(InputAction.Orbit, GlfwKey.Z),
-        new KeyAssignment(InputAction.Pan, GlfwKey.X),
-        new KeyAssignment(InputAction.FocusInput, GlfwKey.Y),
-        new KeyAssignment(InputAction.ResetCamera, GlfwKey.F, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ToggleUi, GlfwKey.F1),
 
         // Time
-        new KeyAssignment(InputAction.IncreaseTimeCompressionByPower, GlfwKey.Period),
-        new KeyAssignment(InputAction.DecreaseTimeCompressionByPower, GlfwKey.Comma),
-        new KeyAssignment(InputAction.IncreaseTimeCompression, GlfwKey.Period, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.DecreaseTimeCompression, GlfwKey.Comma, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.DecreaseTimeComplessionBy0_5, GlfwKey.Period, GlfwModifier.Alt),
-        new KeyAssignment(InputAction.IncreaseTimeCompressionBy2, GlfwKey.Comma, GlfwModifier.Alt),
-        new KeyAssignment(InputAction.SetTimeCompression1X, GlfwKey.Slash),
-        new KeyAssignment(InputAction.SetTimeCompression1X_Alt, GlfwKey.KeypadSeparator),
-        new KeyAssignment(InputAction.SetTimeCompressionMax, GlfwKey.Slash, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.PauseTime, GlfwKey.P),
-        new KeyAssignment(InputAction.Solve, GlfwKey.K),
+        new KeyAssignment(InputAction.SimSpeedIncrease, GlfwKey.Period),
+        new KeyAssignment(InputAction.SimSpeedDecrease, GlfwKey.Comma),
+        new KeyAssignment(InputAction.SimSpeedDefault, GlfwKey.Slash),
 
         // UI
-        new KeyAssignment(InputAction.ToggleCommandLine, GlfwKey.GraveAccent, GlfwModifier.Shift),
-        new KeyAssignment(InputAction.ShowCommandLine, GlfwKey.Enter),
-        new KeyAssignment(InputAction.ShowStatusBar, GlfwKey.Slash),
-        new KeyAssignment(InputAction.QuicksaveGame, GlfwKey.F5),
-        new KeyAssignment(InputAction.QuickloadGame, GlfwKey.F6),
-        new KeyAssignment(InputAction.CameraStyleKos, GlfwKey.F11),
-        new KeyAssignment(InputAction.CameraStyleBackseat, GlfwKey.F12),
-        new KeyAssignment(InputAction.CameraStyleFlight, GlfwKey.F12, GlfwModifier.Shift),
-
-        // Window
-        new KeyAssignment(InputAction.ToggleFullscreen, GlfwKey.F11, GlfwModifier.Alt),
-
-        // Debug 
-        new KeyAssignment(InputAction.QuitToOS, GlfwKey.ScrollLock),
-        new KeyAssignment(InputAction.ForceSave, GlfwKey.F7, GlfwModifier.Control),
+        new KeyAssignment(InputAction.ToggleConsole, GlfwKey.GraveAccent, GlfwModifier.Shift),
     ];
 
     private abstract class Assignment(InputAction action)

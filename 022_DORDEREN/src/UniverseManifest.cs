@@ -128,8 +128,8 @@ public static partial class UniverseManifest
                     {
                         var window = Program.GetWindow();
                         // ReSharper disable once ArrangeMethodOrOperatorBody
-                        if (window.GetKey(GlfwKey.LeftAlt) is GlfwKeyAction.Doubled or GlfwKeyAction.Press ||
-                            window.GetKey(GlfwKey.RightAlt) is GlfwKeyAction.Doubled or GlfwKeyAction.Press)
+                        if (window.GetKey(GlfwKey.LeftAlt) is GlfwKeyAction.Repeat or GlfwKeyAction.Press ||
+                            window.GetKey(GlfwKey.RightAlt) is GlfwKeyAction.Repeat or GlfwKeyAction.Press)
                         {
                             this._shownTypes ^= type;
                         }
