@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Numerics;
-using Ellatix.ImGui;
 using Ellatix.Vulkan;
 using Ellatix.Numerics;
 using Ellatix.Localization;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Ellatix.Extensions;
 using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;

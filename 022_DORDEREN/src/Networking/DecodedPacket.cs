@@ -18,7 +18,7 @@ public ref struct DecodedPacket
 
 	public unsafe DecodedPacket(Packet* packetPointer)
 	{
-		Stream stream = new(new((*packetPointer).Data, (int)(*packetPointer).Length));
+		Ellatix.RakNetApi.Utility.Stream stream = new(new((*packetPointer).Data, (int)(*packetPointer).Length));
 
 		IsTimestamped = stream.TryReadTimestampedMessageId(out byte messageId, out long timestamp);
 

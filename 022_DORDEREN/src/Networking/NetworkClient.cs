@@ -73,7 +73,7 @@ public class NetworkClient : NetworkPeer
         {
             Shutdown();
             _netNetStatus = NetStatus.NotInGame;
-            return oCex.CancellationToken == waitToken ? NetworkSession.StartNetworkResult.OperationCanceled : NetworkSession.StartNetworkResult.RequestUserShutdown;
+            return oCex.CancellationToken == waitToken ? NetworkSession.StartNetworkResult.TimedOut : NetworkSession.StartNetworkResult.Cancelled;
         }
         catch (Exception otherE)
         {

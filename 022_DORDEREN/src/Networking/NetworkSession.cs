@@ -99,7 +99,10 @@ public sealed class NetworkSession
             return StartNetworkResult.FailedToInitialiseNetworkSubsystem;
 
         ClientId = ClientId.FromGuid(RakPeerInterface.GetMyGUID(Instance));
-        var connectionResult = RakPeerInterface.Connect(
+        ConnectionAttemptResult connectionResult;
+        unsafe
+        {
+            connectionResult = RakPeerInterface.Connect(
             Instance,
             options.HostIpAsBytes,
             options.HostPort,
@@ -109,6 +112,7 @@ public sealed class NetworkSession
             options.ConnectionAttempts,
             options.AttemptDelayMs,
             options.TimeoutMillis);
+        }
 
         // Shut down so the instance created above does not outlive a failed attempt.
         if (connectionResult != ConnectionAttemptResult.ConnectionAttemptStarted)

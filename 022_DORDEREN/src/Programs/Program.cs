@@ -161,7 +161,7 @@ public partial class Program : App, IGlobalRenderSystem
     /// </summary>
     public readonly Lock PostLoadMutex = new();
     public readonly List<VkFence> PostLoadFences = [];
-    public readonly List<CommandPool> PostLoadCommandPools = [];
+    public readonly List<VkCommandPool> PostLoadCommandPools = [];
 
     #endregion
 
