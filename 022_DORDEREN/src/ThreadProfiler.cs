@@ -76,6 +76,33 @@ public static class ThreadProfiler
             if (ImGui.Button("Reset")) JobSystems.ResetMetrics();
         }
 
+        /// <summary>
+        /// The last DMZ length, then one table row per scheduler runner and per pool worker.
+        /// </summary>
+        public override void DrawContent(Viewport viewport)
+        {
+            ImGui.Text($"DMZ {_lastDmzLengthMs:0.00}ms");
+
+            if (!ImGui.BeginTable("Threads"u8, 5, ImGuiTableFlags.RowBg))
+                return;
+
+            ImGui.TableSetupColumn("Name"u8);
+            ImGui.TableSetupColumn("Priority"u8);
+            ImGui.TableSetupColumn("State"u8);
+            ImGui.TableSetupColumn("Last"u8);
+            ImGui.TableSetupColumn("Max"u8);
+            ImGui.TableHeadersRow();
+
+            Draw(JobSystems.OrbitSolvers);
+            Draw(JobSystems.VehicleSolver);
+            Draw(JobSystems.ConcurrentWorkers);
+            Draw(JobSystems.PlumeTrailLodBuilder);
+            Draw(JobSystems.VehicleWorkerPool);
+            Draw(JobSystems.RenderWorkerPool);
+
+            ImGui.EndTable();
+        }
+
         private void Draw(IDynamicWorkerPool pool)
         {
             // One buffer is shared by every cell. Each formatted span is passed to ImGui.Text
