@@ -1,6 +1,5 @@
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using DORDEREN.Core;
 
 using static Ellatix.ImGuiApi.ImGuiCol;
 using static Ellatix.ImGuiApi.ImGui;
