@@ -158,5 +158,6 @@ public partial struct DORDERENColor
         public static Preset DarkGreyBlue => float3.Rgb(0.1607843F, 0.2745098F, 0.3568628F);
         public static Preset GreenyBrown => float3.Rgb(0.4117647F, 0.3764706F, 0.02352941F);
         public static Preset LemonGreen => float3.Rgb(0.6784314F, 0.972549F, 0.007843138F);
+        public static Preset LightMagenta => float3.Rgb(0.9803922F, 0.372549F, 0.9686275F);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using Ellatix.GlfwApi;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using DORDEREN.Editor;
 using Ellatix.ImGuiApi;
 
 namespace DORDEREN;

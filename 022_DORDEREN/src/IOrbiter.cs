@@ -252,7 +252,7 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
             }
 
             // double click to center camera on astro obj
-            if (this is Astronomical astro && OrbitingUiClickTime + DOUBLE_CLICK_TIME_SECONDS > GlfwApi.Glfw.Time)
+            if (this is Astronomical astro && OrbitingUiClickTime + DOUBLE_CLICK_TIME_SECONDS > Glfw.Time)
             {
                 switch (Program.GetCameraMode())
                 {
@@ -299,7 +299,7 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
             }
 
             // prepare for another click
-            OrbitingUiClickTime = GlfwApi.Glfw.Time;
+            OrbitingUiClickTime = Glfw.Time;
         }
 
         // False leaves the click to other handlers.
