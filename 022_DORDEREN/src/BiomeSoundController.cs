@@ -4,7 +4,6 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Numerics;
 using Ellatix.Numerics;
-using DORDEREN.Mod.Reference;
 using Ellatix.FmodApi;
 
 namespace DORDEREN;

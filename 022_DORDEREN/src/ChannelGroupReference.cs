@@ -39,7 +39,7 @@ public class ChannelGroupReference : SerializedId, IKeyed
         IsReferenceable = !string.IsNullOrEmpty(Id);
         SetHash();
     }
-    public override void OnDataLoad(Mod.Mod mod)
+    public override void OnDataLoad(Mod mod)
     {
         base.OnDataLoad(mod);
         // Entries that are references are not supported here and always throw.

@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Modifications;
 
 namespace DORDEREN;
 

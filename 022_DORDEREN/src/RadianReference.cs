@@ -13,6 +13,9 @@ namespace DORDEREN;
 [XmlRoot("Radian")]
 public class RadianReference : IRadianReference
 {
+    private const double DegToRad = Constants.DEGREES_TO_RADIANS;
+    private const double RadToDeg = Constants.RADIANS_TO_DEGREES;
+
     public RadianReference()
     {
     }

@@ -21,7 +21,7 @@ public class SituationTemplate : SerializedId, IKeyed
     // the initial orbit state of the spacecraft
     [XmlElement("Orbit")]
     public OrbitTemplate Orbit;
-    public override void OnDataLoad(Mod.Mod mod)
+    public override void OnDataLoad(Mod mod)
     {
         // An empty Id marks an inline instance, so it is logged by InstanceOf instead.
         if (String.IsNullOrEmpty(Id)) Log.Info($"loaded Instance of Situation Template '{InstanceOf}'");
