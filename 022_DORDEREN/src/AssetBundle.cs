@@ -9,7 +9,6 @@ namespace DORDEREN;
 /// bundle only reads it: its assets get their OnDataLoad from the mod loading them, so the editor
 /// tag pass can read the same files without registering anything.
 /// </summary>
-[XmlRoot("AssetBundle")]
 public class AssetBundle : SerializedId
 {
     [XmlElement(typeof(TextureReference))]

@@ -11,13 +11,13 @@ public class ConfirmModPopup : Popup
 	public readonly ModEntry Mod;
 	private readonly string _message;
 
-	private static readonly PopupButton<ConfirmModPopup> PopupButtonYes = CreateButton("Enable", popup =>
+	private static readonly PopupButton<ConfirmModPopup> PopupButtonYes = CreateButton<ConfirmModPopup>("Enable", popup =>
 	{
 		popup.Active = false;
 		popup.Mod.Enabled = true;
 	}, PopupButtonKind.Primary);
 
-	private static readonly PopupButton<ConfirmModPopup> PopupButtonNo = CreateButton("No", popup =>
+	private static readonly PopupButton<ConfirmModPopup> PopupButtonNo = CreateButton<ConfirmModPopup>("No", popup =>
 	{
 		popup.Active = false;
 		popup.Mod.Enabled = false;

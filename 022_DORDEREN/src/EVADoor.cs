@@ -4,7 +4,6 @@ using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.Logging;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using DORDEREN.Mods;
 using DORDEREN.UI.Kitten.Model;
 
 namespace DORDEREN;

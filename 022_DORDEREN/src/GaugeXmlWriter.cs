@@ -20,7 +20,7 @@ public static class GaugeXmlWriter
     public static string ResolvePath()
     {
         // Content/ root lives in the active project (or runtime fallback).
-        try { return Core.Files.Paths.Content.GetFileInProject(Core.Files.Project.Active, DefaultRelativePath); }
+        try { return Core.Files.Paths.Content.GetFileInProject(Core.Files.Project.DORDEREN, DefaultRelativePath); }
         catch { return Core.Files.Paths.Content.GetPathInRuntime(DefaultRelativePath); }
     }
 

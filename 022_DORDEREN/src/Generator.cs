@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using DORDEREN.Internal;
-using DORDEREN.Mods;
 
 namespace DORDEREN;
 

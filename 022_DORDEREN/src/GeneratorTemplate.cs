@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using DORDEREN.Mods;
 
 namespace DORDEREN;
 

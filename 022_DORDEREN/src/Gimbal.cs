@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Ellatix.Numerics;
 using DORDEREN.Internal;
-using DORDEREN.Mods;
 
 namespace DORDEREN;
 

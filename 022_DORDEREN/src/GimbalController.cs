@@ -4,7 +4,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using Ellatix.Numerics;
 using DORDEREN.Internal;
-using DORDEREN.Mods;
 
 namespace DORDEREN;
 

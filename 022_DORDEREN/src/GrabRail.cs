@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Ellatix.Numerics;
-using DORDEREN.Mods;
 using System.Xml.Serialization;
 
 namespace DORDEREN;

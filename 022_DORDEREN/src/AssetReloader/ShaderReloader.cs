@@ -6,7 +6,7 @@ using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
 using Ellatix.Vulkan;
 using CommunityToolkit.HighPerformance;
-using static DORDEREN.Core.Files.Paths.Content;
+using static Core.Files.Paths.Content;
 
 namespace DORDEREN.AssetReloader;
 
@@ -92,8 +92,8 @@ public partial class ShaderReloader
 
     private void CopyToRuntimeDir(string inModPath)
     {
-        var projectPath = GetFileInProject(Core.Files.Project.Dorderen, inModPath);
-        var runtimePath = inModPath.GetPathInRuntime();
+        var projectPath = GetFileInProject(Core.Files.Project.DORDEREN, inModPath);
+        var runtimePath = GetPathInRuntime(inModPath);
         void Copy()
         {
             File.Copy(projectPath, runtimePath, overwrite: true);

@@ -16,7 +16,6 @@ using DORDEREN.Rendering.UI.Base;
 using Ellatix.ImPlot;
 using DORDEREN.Rendering.UI;
 using Ellatix.Logging;
-using DORDEREN.Mods;
 using DORDEREN.Rendering.Models;
 using DORDEREN.UI;
 using DORDEREN.Rendering.Thumbnails;
