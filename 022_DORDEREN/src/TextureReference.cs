@@ -8,7 +8,6 @@ using Ellatix.VulkanApi;
 using Ellatix.ImGuiApi;
 using Ellatix.TextureApi;
 using Ellatix.TextureApi.Abstractions;
-using Ellatix.ByteSize2SizeHelpers;
 using Ellatix.KtxApi;
 using RenderCore;
 using Tomlet;
@@ -73,7 +72,7 @@ public class TextureReference : FileReference, IKeyed, IBinder
         TextureAsset = new TextureAsset(ModPath, TextureAsset.LoadOptions((VkFormat?)Manifest?.Format ?? VkFormat.R8G8B8A8Srgb, Manifest?.SuperCompressionBlockFormatFamily ?? KtxTranscodeFmt.Rgba32));
         Width = TextureAsset.Texture.Width;
         Height = TextureAsset.Texture.Height;
-        BucketType = new(this);
+        BucketType = new(Width, Height);
 
         ModLibrary.RegisterBinder(this);
     }
@@ -115,12 +114,12 @@ public class TextureReference : FileReference, IKeyed, IBinder
         if (streamingCoarseCap > 0 && (configMaxSizeV == 0 || streamingCoarseCap < configMaxSizeV))
             configMaxSizeV = streamingCoarseCap;
 
-        var desc = TextureDescriptor.FromTexture(TextureAsset.Texture);
+        var desc = RenderCore.TextureDescriptor.FromTexture(TextureAsset.Texture);
         // Block-compressed data or data that already has several mip levels goes through
-        // ManualReduce. Only plain single-level images are reduced with Scale.
+        // ClosestMipLevel. Only plain single-level images are reduced with Downsample.
         var loadOpts = new SimpleVkTexture.CreateOptions(
             configMaxSizeV,
-            Ellatix.TextureApi.Abstractions.TextureFormatExtensions.Descriptor(TextureAsset.Texture.Format).IsBlockCompressed || desc.MipLevels > 1 ? SimpleVkTexture.CreateOptions.ReductionMethod.ManualReduce : SimpleVkTexture.CreateOptions.ReductionMethod.Scale,
+            Ellatix.TextureApi.Abstractions.TextureFormatExtensions.Descriptor(TextureAsset.Texture.Format).IsBlockCompressed || desc.MipLevels > 1 ? SimpleVkTexture.CreateOptions.ReductionMethod.ClosestMipLevel : SimpleVkTexture.CreateOptions.ReductionMethod.Downsample,
             generateMips
         );
 
