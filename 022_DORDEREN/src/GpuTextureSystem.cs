@@ -73,7 +73,7 @@ namespace DORDEREN
 		/// </summary>
 		public int BindTexture(SimpleVkTexture texture)
 		{
-			return _bindlessTextureLib.AddTexture(texture.VkImageView, SampledLayoutFor(texture));
+			return _bindlessTextureLib.AddTexture(texture.ImageView, SampledLayoutFor(texture));
 		}
 
 		/// <summary>
@@ -81,7 +81,7 @@ namespace DORDEREN
 		/// </summary>
 		public int BindTexture(SimpleVkTexture texture, VkImageLayout layout)
 		{
-			return _bindlessTextureLib.AddTexture(texture.VkImageView, layout);
+			return _bindlessTextureLib.AddTexture(texture.ImageView, layout);
 		}
 
 		/// <summary>

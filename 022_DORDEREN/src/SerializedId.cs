@@ -5,7 +5,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Ellatix.Logging;
 using Ellatix.Logging.Extensions;
-using Views.Gui;
 
 namespace DORDEREN;
 

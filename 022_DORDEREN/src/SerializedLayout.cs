@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Views.Gui;
 
 namespace DORDEREN;
 

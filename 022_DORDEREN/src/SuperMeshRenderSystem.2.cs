@@ -38,8 +38,8 @@ public partial class SuperMeshRenderSystem : IDisposable, IMeshRendererProvider,
     public readonly ShadowBucketSystem<InstanceData> ShadowBucketSystem;
     public readonly ShadowBucketHandle SunShadowHandle;
 
-    public nint TextureDataReference => TextureSystem.TextureDescriptorSet.Handle;
-    public nint MaterialDataReference => MaterialSystem.MaterialDescriptorSet.Handle;
+    public nint TextureDataReference => TextureSystem.DescriptorSet.Handle;
+    public nint MaterialDataReference => MaterialSystem.DescriptorSet.Handle;
 
     /// <summary>
     /// A set of descriptor sets bound when unshadowed rendering is desired.

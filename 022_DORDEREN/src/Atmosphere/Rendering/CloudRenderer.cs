@@ -104,7 +104,7 @@ namespace DORDEREN.Atmosphere.Rendering
         private RenderImage _upscalingInfoFlipTarget;
         private RenderImage _upscalingInfoFlopTarget;
 
-        private BindingCounts _layerDataBindingCounts;
+        private Utils.BindingCounts _layerDataBindingCounts;
         private DescriptorSetLayoutEx _layerDataDescriptorSetLayout;
 
         private DescriptorPoolEx _upscalingDataDescriptorPool;
@@ -220,7 +220,7 @@ namespace DORDEREN.Atmosphere.Rendering
             _upscaleCloudCS = ModLibrary.Get<ShaderReference>("UpscaleCloudCompute");
             _dilateMotionVectorsCS = ModLibrary.Get<ShaderReference>("DilateCloudMotionVectorsCompute");
             _placeRaysCS = ModLibrary.Get<ShaderReference>("PlaceCloudRaysCompute");
-            _layerDataBindingCounts = new BindingCounts { UniformBuffers = 1, UniformDynamicBuffers = 1};
+            _layerDataBindingCounts = new Utils.BindingCounts { UniformBuffers = 1, UniformDynamicBuffers = 1};
 
             _cloudShadowVolume = new CloudShadowVolume(_renderer, _frameCount, sunShadow,_textureSystem);
 

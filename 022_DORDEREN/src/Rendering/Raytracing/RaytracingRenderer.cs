@@ -692,8 +692,8 @@ public class RaytracingRenderer : IDisposable
         public VkPipelineLayout PipelineLayout;
         public static VkPipeline Pipeline;
 
-        public static PushConstants.PBRPushConstants PbrPushConstants =
-            new PushConstants.PBRPushConstants();
+        public static PBRPushConstants PbrPushConstants =
+            new PBRPushConstants();
 
         private RaytracingRenderer _raytracingRenderer;
 
@@ -805,7 +805,7 @@ public class RaytracingRenderer : IDisposable
             {
                 StageFlags = VkShaderStageFlags.Fragment,
                 Offset = ByteSize.Zero,
-                Size = ByteSize.Of<PushConstants.PBRPushConstants.Data>()
+                Size = ByteSize.Of<PBRPushConstants.Data>()
             };
 
             // Set numbers follow this list order: 0 global, 1 textures, 2 texture buffer, 3
@@ -1321,7 +1321,7 @@ public class RaytracingRenderer : IDisposable
             {
                 StageFlags = VkShaderStageFlags.Fragment,
                 Offset = ByteSize.Zero,
-                Size = ByteSize.Of<PushConstants.PBRPushConstants.Data>()
+                Size = ByteSize.Of<PBRPushConstants.Data>()
             };
 
             PipelineLayout = device.Device.CreatePipelineLayout(

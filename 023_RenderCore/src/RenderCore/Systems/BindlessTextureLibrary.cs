@@ -206,7 +206,7 @@ public class BindlessTextureLibrary : IDisposable, IDescriptorSetWrapper, IDescr
         return bindingId;
     }
     
-    public unsafe int AddTexture(VkImageView imageView)
+    public unsafe int AddTexture(VkImageView imageView, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal)
     {
         lock(_lockObj)
         {
@@ -217,7 +217,7 @@ public class BindlessTextureLibrary : IDisposable, IDescriptorSetWrapper, IDescr
             var imageInfo = new VkDescriptorImageInfo
             {
                 ImageView = imageView,
-                ImageLayout = VkImageLayout.ShaderReadOnlyOptimal
+                ImageLayout = layout
             };
 
             var write = new VkWriteDescriptorSet
