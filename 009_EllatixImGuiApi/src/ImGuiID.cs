@@ -6,7 +6,7 @@ namespace Ellatix.ImGuiApi;
 /// </summary>
 public readonly record struct ImGuiID(uint Value)
 {
-    public static explicit operator ImGuiID(uint value) => new(value);
+    public static implicit operator ImGuiID(uint value) => new(value);
     public static explicit operator ImGuiID(int value) => new((uint)value);
     public static explicit operator uint(ImGuiID id) => id.Value;
 }
@@ -25,4 +25,6 @@ public readonly record struct ImGuiKeyChord(int Value)
 public readonly record struct ImTextureID(ulong Value)
 {
     public static readonly ImTextureID Invalid = default;
+
+    public static implicit operator nint(ImTextureID id) => (nint)id.Value;
 }

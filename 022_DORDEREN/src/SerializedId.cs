@@ -182,6 +182,14 @@ public class SerializedCollection<T> where T : ILibraryData, IListable
     private readonly ConcurrentDictionary<KeyHash, T> _collection;
     private List<T> _all;
 
+    public SerializedCollection(string name)
+    {
+        Name = name;
+        _lock = new();
+        _collection = new();
+        _all = [];
+    }
+
     /// <summary>
     /// Registers item to collection. Returns false if item's Id is null, empty, or already exists.
     /// </summary>
