@@ -11,7 +11,6 @@ using Ellatix.GlfwApi;
 using Ellatix.VulkanApi.Abstractions;
 using Render;
 using RenderCore;
-using static Ellatix.VulkanApi.Api;
 
 namespace Core;
 

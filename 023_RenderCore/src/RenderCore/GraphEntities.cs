@@ -1,6 +1,5 @@
 using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
-using Ellatix.ElementTypes;
 using Ellatix.Numerics;
 
 namespace RenderCore;

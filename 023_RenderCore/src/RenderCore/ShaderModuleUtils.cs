@@ -4,8 +4,8 @@ using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
 using Ellatix.Strings;
 using Ellatix.VulkanApi;
-using Ellatix.VulkanApi.Abstractions.Presets;
-using Ellatix.VulkanApi.Abstractions.VulkanHelpers;
+using static Ellatix.VulkanApi.Abstractions.Presets;
+using static Ellatix.VulkanApi.Abstractions.VulkanHelpers;
 
 namespace RenderCore;
 

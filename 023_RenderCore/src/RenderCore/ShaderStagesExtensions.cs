@@ -1,7 +1,7 @@
 using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Abstractions.Presets;
+using static Ellatix.VulkanApi.Abstractions.Presets;
 
 namespace RenderCore;
 

@@ -120,7 +120,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
             ImageExtent = extent,
             ImageType = type,
             ImageFormat = VkUtils.ToVkFormat(texture.Format),
-            ImageSamples = VkSampleCountFlags.Sample1,
+            ImageSamples = VkSampleCountFlags.Count1,
             ImageArrayLayers = layerNum,
             ImageMipLevels = maxMipLevels,
             ImageUsage = VkImageUsageFlags.TransferSrc |
@@ -150,7 +150,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     public SimpleVkTexture(string name, IImageAllocator allocator, int width, int height, int depth, VkFormat format,
         int mipLevels, int arrayLayers = 1, bool cubeMap = false,
         VkImageUsageFlags flags = VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,
-        VkImageSubresourceRange? range = null, VkSampleCountFlags samples = VkSampleCountFlags.Sample1)
+        VkImageSubresourceRange? range = null, VkSampleCountFlags samples = VkSampleCountFlags.Count1)
     {
         if (string.IsNullOrEmpty(name))
             throw new ArgumentException("Name must not be null or empty");

@@ -3,7 +3,7 @@ using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using static Ellatix.Math.Utils.PowHelpers;
+using Ellatix.TextureApi;
 using Math = System.Math;
 using Ellatix.TextureApi.Abstractions;
 using CommunityToolkit.HighPerformance;
@@ -13,7 +13,7 @@ namespace RenderCore;
 
 public static class VkUtils
 {
-    public const VulkanHelpers.Api ApiVersion = VulkanHelpers.Api.V14;
+    public const VulkanHelpers.Api ApiVersion = VulkanHelpers.Api.V1_4;
     
     /// <summary>
     /// This conversion only reinterprets the value, so TextureFormat values must match VkFormat

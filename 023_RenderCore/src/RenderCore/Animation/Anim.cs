@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Ellatix.Collections;
-using Ellatix.ElementTypes;
 using Ellatix.Numerics;
 
 namespace RenderCore.Animation;

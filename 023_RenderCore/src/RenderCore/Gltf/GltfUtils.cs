@@ -1,10 +1,8 @@
 using Ellatix;
 using Ellatix.Collections;
-using Ellatix.Core.Strings.Unsafe;
 using Ellatix.GltfApi;
 using Ellatix.Numerics;
 using Ellatix.Render.Mesh;
-using Ellatix.Render.Mesh.Vulkan;
 using Ellatix.TextureApi;
 using Ellatix.TextureApi.Stb;
 using CommunityToolkit.HighPerformance;
@@ -528,7 +526,7 @@ public static partial class GltfUtils
         }
     }
     
-    public static void AddPositionExtremes(MeshAsset output, GltfLoader loader, Mesh mesh)
+    public static void AddPositionExtremes(MeshAsset output, GltfLoader loader, Ellatix.GltfApi.Mesh mesh)
     {
         if (!GltfAttributeNames.TryGetValue(MeshAttribute.Position, out var attribName))
             return;

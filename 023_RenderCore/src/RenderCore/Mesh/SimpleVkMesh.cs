@@ -9,7 +9,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
 using System.Numerics;
-using RenderCore.Render.Buffers;
 
 #endregion
 

@@ -5,9 +5,9 @@ using Ellatix.Pointers.Extensions;
 using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Abstractions.Presets;
+using static Ellatix.VulkanApi.Abstractions.Presets;
+using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
 using CommunityToolkit.HighPerformance;
-using Planet;
 using RenderCore.Systems;
 
 namespace RenderCore.Pipelines;

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using Ellatix.Logging;
 using Ellatix.ShaderC;
 using Ellatix.ShaderCApi;
-using Ellatix.Text;
 
 namespace RenderCore.Shaders;
 

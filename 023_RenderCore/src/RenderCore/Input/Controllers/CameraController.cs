@@ -2,7 +2,6 @@ using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using Core;
-using RenderCore.Input.Var;
 
 namespace RenderCore.Input.Controllers;
 

@@ -4,7 +4,6 @@ using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.Numerics;
 using Core;
 using RenderCore.Cameras;
-using RenderCore.Input.Var;
 using ImGui = Ellatix.ImGuiApi.ImGui;
 
 namespace RenderCore.Input.Controllers;
