@@ -53,7 +53,7 @@ public interface IViewportLifecycle
     /// The sample count is passed together with the size, so targets are rebuilt with both in one
     /// step.
     /// </summary>
-    void ApplyResize(Ellatix.Numerics.int2 inNewSize, Ellatix.VulkanApi.VkSampleCountFlags inSamples);
+    void ApplyResize(Ellatix.Numerics.int2 inNewSize, VkSampleCountFlags inSamples);
 }
 public interface IViewportFactory
 {

@@ -4,6 +4,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Ellatix.VulkanApi.Vma;
+using RenderCore;
 
 namespace DORDEREN
 {

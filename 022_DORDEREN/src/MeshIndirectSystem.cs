@@ -89,8 +89,8 @@ public class MeshIndirectSystem<T> : AssetManager<MeshIndirectRef>, IDisposable,
     /// </summary>
     public bool AddMesh(AssetName AssetName, MeshAsset mesh)
     {
-        var vertexAttribs = mesh.GetVertexSpan<T>(MeshAttribute.Attribs);
-        var vertexPositions = mesh.GetVertexSpan<float3>(MeshAttribute.Positions);
+        var vertexAttribs = mesh.GetVertexSpan<T>(MeshAttribute.Interleaved);
+        var vertexPositions = mesh.GetVertexSpan<float3>(MeshAttribute.Position);
         if (!mesh.TryGetIndexSpan<int>(out var indices)) return false;
         
         // Draws add one vertexOffset to every per-vertex binding, so a mesh's positions must sit

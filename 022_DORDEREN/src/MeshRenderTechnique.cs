@@ -5,6 +5,7 @@ using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.PBR.PushConstants;
 using DORDEREN.Rendering.Raytracing;
+using RenderCore;
 using RenderCore.Pipelines;
 using RenderCore.Systems;
 using Ellatix.VulkanApi;
@@ -15,13 +16,6 @@ namespace DORDEREN;
 public interface IMeshDrawTechnique
 {
     void Draw(CommandBuffer commandBuffer, in MeshDrawContext context);
-}
-
-public interface IMeshRenderer<T> : IMeshDrawTechnique, ISkinnedMeshRenderer<T>, RenderCore.IMeshRenderer
-    where T : unmanaged, IBindable
-{
-    IAssetManager<GltfPbrAssetRef> GltfAssetManager { get; }
-    IMeshBucketSystem<T> MeshBucketSystem { get; }
 }
 
 /// <summary>

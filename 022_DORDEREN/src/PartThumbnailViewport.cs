@@ -34,7 +34,7 @@ public class PartThumbnailViewport : ViewportBase
     public override int2 Size { get; protected set; }
     public override int2 PendingSize { get; protected set; }
 
-    protected override void ApplyResize(int2 inNewSize, Ellatix.VulkanApi.VkSampleCountFlags inSamples)
+    protected override void ApplyResize(int2 inNewSize, VkSampleCountFlags inSamples)
     {
         ValidateSize(inNewSize);
         if (inNewSize != Size)
