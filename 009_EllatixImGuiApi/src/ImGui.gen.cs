@@ -1,9 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Ellatix.Fonts;
-using Ellatix.Text;
-using Ellatix.Input;
 using Ellatix.Numerics;
 
 namespace Ellatix.ImGuiApi
@@ -289,7 +286,7 @@ namespace Ellatix.ImGuiApi
     }
 
     [StructLayout(LayoutKind.Sequential)]
-    public struct ImGuiPlatformIOPtr : INullable
+    public partial struct ImGuiPlatformIOPtr : INullable
     {
         private unsafe ImGuiPlatformIO* _ptr;
         public unsafe ImGuiPlatformIOPtr(ImGuiPlatformIO* ptr) => _ptr = ptr;

@@ -11,7 +11,6 @@ using Ellatix.GlfwApi;
 using Ellatix.VulkanApi.Abstractions;
 using Render;
 using RenderCore;
-using static Ellatix.VulkanApi.Api;
 
 namespace Core;
 
@@ -75,7 +74,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).Family,
+			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).QueueFamilyIndex,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer,
 		};
 
@@ -220,7 +219,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			// per-image present semaphores always refer to the image last handed out.
 			_swapchainImageIndex = currentIndex;
 
-			if (result == VkResult.Success) return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) };
+			if (result == VkResult.Success) { FrameCount++; return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) }; }
 			if (result is VkResult.ErrorOutOfDateKHR or VkResult.SuboptimalKHR)
 			{
 				Rebuild(PresentMode);
@@ -317,7 +316,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 	{
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).Family,
+			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).QueueFamilyIndex,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer
 		};
 
