@@ -48,6 +48,8 @@ public class SystemInfo : ILibraryData, IListable, IComboable
     public void ToConsole()
     { }
 
+    public TableString.Row ToRow() => TableString.Row.Create(["system", Id]);
+
     /// <summary>
     /// Unscaled and terrain totals use their stored Size text. Vessel textures are recomputed
     /// against the texture size limit from settings.

@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using DORDEREN.Core;
 
 namespace DORDEREN;
 #nullable enable
@@ -12,6 +11,11 @@ namespace DORDEREN;
 [XmlRoot("TimeSpan")]
 public class TimeSpanReference : ContextReference
 {
+    private const double SecondsPerWeek = Constants.WEEK_TO_SECOND;
+    private const double SecondsPerDay = Constants.DAY_TO_SECOND;
+    private const double SecondsPerHour = Constants.HOUR_TO_SECOND;
+    private const double SecondsPerMinute = Constants.MINUTE_TO_SECOND;
+
     public TimeSpanReference() { }
     public TimeSpanReference(Mod mod, double seconds)
     {

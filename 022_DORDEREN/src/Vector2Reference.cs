@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Ellatix.Numerics.Pack;
-using DORDEREN.Core;
 
 namespace DORDEREN;
 #nullable enable
@@ -36,7 +34,7 @@ public class Vector2Reference : IDataReference, ISpanFormattable
         X = value.X;
         Y = value.Y;
         _double2 = value;
-        _float2 = float2.Pack(in value, Float.None);
+        _float2 = float2.Pack(in value, Pack.Float.None);
     }
     [XmlAttribute("X")]
     public double X = 0;

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Ellatix.Numerics.Pack;
-using DORDEREN.Core;
 
 namespace DORDEREN;
 #nullable enable
@@ -33,7 +31,7 @@ public class Vector3Reference : IDataReference, ISpanFormattable
         Y = value.Y;
         Z = value.Z;
         _double3 = value;
-        _float3 = float3.Pack(in value, Float.None);
+        _float3 = float3.Pack(in value, Pack.Float.None);
     }
 
     public Vector3Reference(float3 value)

@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Ellatix.Numerics.Pack;
-using DORDEREN.Core;
 
 namespace DORDEREN;
 #nullable enable
@@ -34,7 +32,7 @@ public class Vector4Reference : IDataReference, ISpanFormattable
     public void UpdateCache()
     {
         _double4 = new double4(X, Y, Z, W);
-        _float4 = float4.Pack(in _double4, Float.None);
+        _float4 = float4.Pack(in _double4, Pack.Float.None);
     }
     public Vector4Reference(float x, float y, float z, float w)
     {
@@ -84,7 +82,7 @@ public class Vector4Reference : IDataReference, ISpanFormattable
             W = value.Y + Height;
         }
         _double4 = value;
-        _float4 = float4.Pack(in value, Float.None);
+        _float4 = float4.Pack(in value, Pack.Float.None);
     }
     [XmlAttribute("X")]
     public double X = 0;
