@@ -3,7 +3,6 @@ using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using RenderCore;
-using RenderCore.Highlevel.Vegetation;
 
 namespace DORDEREN;
 

@@ -1,12 +1,10 @@
 using Ellatix;
 using Ellatix.Numerics;
-using Ellatix.Text;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 
 using DORDEREN.Rendering;
-using DORDEREN.Rendering.Memory;
 using DORDEREN.Rendering.Raytracing;
 
 using System.Runtime.CompilerServices;

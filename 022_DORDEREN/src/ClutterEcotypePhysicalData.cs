@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Ellatix;
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;

@@ -2,7 +2,6 @@ using Ellatix.Numerics;
 using DORDEREN;
 using System;
 using System.Collections.Generic;
-using Meshing.LodTerrain;
 
 namespace DORDEREN;
 /// <summary>

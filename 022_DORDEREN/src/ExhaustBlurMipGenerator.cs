@@ -6,7 +6,6 @@ using RenderCore;
 using DORDEREN.Rendering;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Abstractions.Commands;
 using Ellatix.ShaderCApi;
 
 namespace DORDEREN;

@@ -6,14 +6,12 @@ using Ellatix.Memory;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering;
-using UI;
 
-using static UI.Debug;
 using Ellatix.Pointers;
 using Ellatix.VulkanApi.Vma;
 using Ellatix.Numerics;
 using MathNet.Numerics;
-using Ellatix.VulkanApi.Abstractions.Presets;
+using static Ellatix.VulkanApi.Abstractions.Presets;
 
 
 namespace DORDEREN

@@ -1,5 +1,4 @@
 using Ellatix.Numerics;
-using DORDEREN.ModLoading;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;

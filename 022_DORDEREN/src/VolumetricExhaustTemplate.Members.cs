@@ -1,5 +1,4 @@
 using Ellatix.Numerics;
-using DORDEREN.ModLoading;
 using DORDEREN.Rendering;
 using System.Xml.Serialization;
 

@@ -1,7 +1,6 @@
 using System.Numerics;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using DORDEREN.ModLoading;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;

@@ -1,5 +1,4 @@
 using Ellatix;
-using Ellatix.Dev;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Maths;

@@ -16,7 +16,6 @@ using Ellatix.VulkanApi;
 using DORDEREN.Atmosphere.Rendering.ShaderStructs;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
-using DORDEREN.Rendering.UI;
 using uint2 = Ellatix.Numerics.uint2;
 
 namespace DORDEREN.Atmosphere.Rendering

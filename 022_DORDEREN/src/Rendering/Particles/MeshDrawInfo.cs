@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Ellatix.ImGui;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 

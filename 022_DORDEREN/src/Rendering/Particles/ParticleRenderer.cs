@@ -4,7 +4,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using RenderCore;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Rendering.Atmospheres;
 using DORDEREN.Rendering.Particles.MeshBuffers;
 using static Ellatix.VulkanApi.VulkanApi;
 

@@ -6,10 +6,8 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
 using DORDEREN.Atmosphere.Rendering;
-using DORDEREN.Rendering.Skybox;
 using DORDEREN.Rendering.Water.Rendering;
 using DORDEREN.Rendering.Water.Rendering.ShaderStructs;
-using static DORDEREN.Rendering.Water.Rendering.Utils;
 using static DORDEREN.Rendering.Water.Rendering.GaussianNoiseUtils;
 using RenderCore;
 

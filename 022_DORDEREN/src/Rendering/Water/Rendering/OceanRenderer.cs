@@ -14,7 +14,6 @@ using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.Water.Data;
 using DORDEREN.Rendering.Water.Rendering.ShaderStructs;
-using Monitor.Common;
 using RenderCore;
 using static Ellatix.VulkanApi.VK;
 using static Ellatix.ByteSize;
