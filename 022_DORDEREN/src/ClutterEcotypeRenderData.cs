@@ -345,9 +345,9 @@ public class ClutterEcotypeRenderData : IDisposable
         {
             ClutterViewResources view = new(_renderer, (ClutterViewType)idx, $"{Name}_{EcotypeName}");
             view.CreateBuffers(
-                maxInstanceCount: CubeCellGrid.MaxInstanceCount,
-                numObjects: NumClutterObjects,
-                numPrimitives: _numClutterPrimitives);
+                slotCapacity: CubeCellGrid.MaxInstanceCount,
+                numClutterObjects: NumClutterObjects,
+                numClutterPrimitives: _numClutterPrimitives);
             view.CreateCullDescriptorSets(renderer, CubeCellGrid);
             view.CreatePipelines(CubeCellGrid, _primitiveDataBuffer, _primitiveIndirectionBuffer);
             view.BuildIndirectDrawBuffer(template, stagingPool, commandBuffer);
@@ -602,7 +602,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // vertex.
         instancingShader.CreationSettings.DepthStencilState.Value.DepthCompareOp = VkCompareOp.Equal;
         instancingShader.CreationSettings.DepthStencilState.Value.DepthWriteEnable = false;
-        instancingShader.CreationSettings.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
+        instancingShader.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
         instancingShader.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
 
         instancingShader.CreateLayoutsAndSets(_descriptorPool);
@@ -676,7 +676,7 @@ public class ClutterEcotypeRenderData : IDisposable
         depthPipeline.CreationSettings.ColorBlendState.Value.BlendConstants = new float4(0, 0, 0, 0);
         depthPipeline.CreationSettings.ColorBlendState.Value.Flags = VkPipelineColorBlendStateCreateFlags.None;
         depthPipeline.CreationSettings.ColorBlendState.Value.Attachments = hasColorAttachment ? _depthBlendState : null;
-        depthPipeline.CreationSettings.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
+        depthPipeline.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
         depthPipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
 
         depthPipeline.CreateLayoutsAndSets(_descriptorPool);
@@ -707,7 +707,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // This makes the transfer write visible to compute-shader reads that follow in the same
         // command buffer.
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(ecotypeInfoBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -731,7 +731,7 @@ public class ClutterEcotypeRenderData : IDisposable
         });
 
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(lodParamsBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -755,7 +755,7 @@ public class ClutterEcotypeRenderData : IDisposable
         });
 
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(boundingSpheresBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -777,7 +777,7 @@ public class ClutterEcotypeRenderData : IDisposable
         });
 
         VkBufferMemoryBarrier barrier = Utils.CreateBarrier(MaterialIdsBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: new ReadOnlySpan<VkBufferMemoryBarrier>(in barrier));
 
         mappedMemory.Unmap();
     }
@@ -833,7 +833,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         VkBufferMemoryBarrier objectDataBarrier = Utils.CreateBarrier(_primitiveDataBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
         VkBufferMemoryBarrier indirectionBarrier = Utils.CreateBarrier(_primitiveIndirectionBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: [objectDataBarrier, indirectionBarrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: [objectDataBarrier, indirectionBarrier]);
 
         objectMappedMemory.Unmap();
         indirectionMappedMemory.Unmap();
@@ -1089,7 +1089,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         depthPipeline.CreationSettings.AlphaToCoverageEnable = false;
         depthPipeline.CreationSettings.DepthStencilState.Value.DepthCompareOp = VkCompareOp.Less;
-        depthPipeline.CreationSettings.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
+        depthPipeline.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
         depthPipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
 
         depthPipeline.CreateLayoutsAndSets(_descriptorPool);

@@ -298,7 +298,7 @@ public class GroundClutterRenderer : IDisposable
     public static void ExclusionUploadBarrier(CommandBuffer commandBuffer, BufferEx exclusionsBuffer)
     {
         var barrier = Utils.CreateBarrier(exclusionsBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: [barrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: [barrier]);
     }
 
     /// <summary>
@@ -310,7 +310,8 @@ public class GroundClutterRenderer : IDisposable
     {
         var camera = viewport.GetCamera();
         var celestial = camera.NearbyCelestial;
-        if (!GameSettings.GenerateGroundClutter() || celestial is null) return;
+        // Nothing is generated before BuildFrameResources has made the passes.
+        if (!GameSettings.GenerateGroundClutter() || celestial is null || _cullPipeline.IsNull()) return;
         if (celestial != _celestial) SetCelestial(celestial, commandBuffer);
         if (_ecotypes.Length == 0) return;
 
@@ -577,7 +578,7 @@ public class GroundClutterRenderer : IDisposable
     private static void DrawIndirect(CommandBuffer commandBuffer, ClutterViewResources view, ClutterEcotypeRenderData.ClutterDrawCommand draw, int cascade, int commandsPerCascade)
     {
         var stride = ByteSize.Of<VkDrawIndexedIndirectCommand>();
-        commandBuffer.DrawIndexedIndirect(view.IndirectDrawBuffer.VkBuffer, stride * (cascade * commandsPerCascade + draw.DrawStart), draw.DrawCount, stride);
+        commandBuffer.DrawIndexedIndirect(view.IndirectDrawBuffer.VkBuffer, stride * (cascade * commandsPerCascade + draw.DrawStart), draw.DrawCount, (ByteSize32)stride);
     }
 
     private static void ComputeBarrier(CommandBuffer commandBuffer)

@@ -342,7 +342,7 @@ public partial class PlanetRenderer : IDisposable
         _heightAndGradientBuffers = new BufferEx[frameCount];
         _cullingIndexBuffers = new BufferEx[frameCount];
         CreateMeshGenerationBuffers(renderer, frameCount);
-        _groundClutterRenderer = new GroundClutterRenderer(renderer, this, _renderer.MainRenderPass);
+        _groundClutterRenderer = new GroundClutterRenderer(renderer, this, _renderer);
 
         // Ubo buffer stores data for both the mesh and shading.
         _renderUbo = _renderer.Device.CreateBuffer(new BufferEx.CreateInfo()

@@ -40,7 +40,7 @@ public partial class ParticleDataBuffer<TUpdate, TRender>
 
         commandBuffer.CopyBuffer(_stagingBuffers[frameIndex].VkBuffer, ParticleStateBuffer.VkBuffer, CollectionsMarshal.AsSpan(_copyRegions));
         var barrier = Utils.CreateBarrier(ParticleStateBuffer.VkBuffer, VkAccessFlags.TransferWrite, VkAccessFlags.ShaderRead | VkAccessFlags.ShaderWrite);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferBarriers: [barrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: [barrier]);
     }
 
     public void Dispose()

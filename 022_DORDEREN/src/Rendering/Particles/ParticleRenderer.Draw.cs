@@ -29,7 +29,7 @@ public unsafe partial class ParticleRenderer<TUpdate, TRender>
         commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, _pipelineLayout, 0, sets, [GlobalShaderBindings.DynamicOffset(viewport.Index)]);
 
         _meshBuffer.Bind(commandBuffer);
-        commandBuffer.DrawIndexedIndirect(drawCommands.VkBuffer, ByteSize.Zero, (int)drawCommands.ElementCount, ByteSize.Of<VkDrawIndexedIndirectCommand>());
+        commandBuffer.DrawIndexedIndirect(drawCommands.VkBuffer, ByteSize.Zero, (int)drawCommands.ElementCount, (ByteSize32)ByteSize.Of<VkDrawIndexedIndirectCommand>());
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ public partial class ParticleUpdater<TUpdate, TRender>
         // The next updater reads what this one wrote.
         var stateBarrier = Utils.CreateBarrier(Pool.ParticleStateBuffer.VkBuffer, VkAccessFlags.ShaderWrite, VkAccessFlags.ShaderRead | VkAccessFlags.ShaderWrite);
         var renderBarrier = Utils.CreateBarrier(Pool.ParticleRenderBuffers[frameIndex].VkBuffer, VkAccessFlags.ShaderWrite, VkAccessFlags.ShaderRead | VkAccessFlags.ShaderWrite);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader | VkPipelineStageFlags.VertexShader, bufferBarriers: [stateBarrier, renderBarrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader | VkPipelineStageFlags.VertexShader, bufferMemoryBarriers: [stateBarrier, renderBarrier]);
     }
 
     /// <summary>

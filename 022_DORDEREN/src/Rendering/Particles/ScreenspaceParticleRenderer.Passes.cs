@@ -201,6 +201,6 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
     private static void BufferBarrier(CommandBuffer commandBuffer, BufferEx buffer)
     {
         var barrier = Utils.CreateBarrier(buffer.VkBuffer, VkAccessFlags.ShaderWrite, VkAccessFlags.ShaderRead);
-        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader, bufferBarriers: [barrier]);
+        commandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader, bufferMemoryBarriers: [barrier]);
     }
 }

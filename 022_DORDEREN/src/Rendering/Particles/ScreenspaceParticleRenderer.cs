@@ -441,10 +441,12 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
 
     public MeshDrawInfo RegisterMesh(ParticleMeshReference meshRef)
     {
+        // No mesh is drawn; an index count above zero keeps the info valid, so emitters still
+        // queue their instance ranges here.
         return new MeshDrawInfo(
-            IndexCount: 0,
-            FirstIndex: 0,
-            InstanceOffset: 1);
+            indexCount: 1,
+            firstIndex: 0,
+            vertexOffset: 0);
     }
 
     /// <summary>

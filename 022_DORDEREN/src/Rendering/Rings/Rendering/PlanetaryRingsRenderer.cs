@@ -510,11 +510,11 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // found in PopulatePlanets.
             _cullingPushConstant.MaxMeshLodLevelInstances = _maxMeshCount;
 
-            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.Transfer, memoryBarriers: [], bufferBarriers: [_indirectDispatchClearBarrier]);
+            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.Transfer, memoryBarriers: [], bufferMemoryBarriers: [_indirectDispatchClearBarrier]);
             // This zeroes only bytes 8 to 11, the third 32-bit word of the dispatch command. The
             // first two words are left as they are before chunk culling writes into the buffer.
             inCommandBuffer.FillBuffer(_indirectDispatchArgsBuffer.VkBuffer, ByteSize.Of<int>(2), ByteSize.Of<int>(), 0);
-            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, memoryBarriers: [], bufferBarriers: [_indirectDispatchWriteBarrier]);
+            inCommandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.ComputeShader, memoryBarriers: [], bufferMemoryBarriers: [_indirectDispatchWriteBarrier]);
 
             
             _chunksCullingPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)], _cullingPushConstant );
@@ -528,14 +528,14 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_indirectDispatchArgsReadBarrier]
+                bufferMemoryBarriers: [_indirectDispatchArgsReadBarrier]
             );
             
             inCommandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: [_chunkPositionsReadBarrier]
+                bufferMemoryBarriers: [_chunkPositionsReadBarrier]
             );
         }
 
@@ -548,7 +548,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.Transfer, 
                 memoryBarriers: [], 
-                bufferBarriers: [_atomicCountersClearBarrier]
+                bufferMemoryBarriers: [_atomicCountersClearBarrier]
             );
             
             // The whole 7-word counter buffer is cleared before every mesh culling pass. Without
@@ -559,7 +559,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.Transfer, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: [_atomicCountersClearToReadWriteBarrier]
+                bufferMemoryBarriers: [_atomicCountersClearToReadWriteBarrier]
             );
             
             _meshesCullingPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)], _cullingPushConstant );
@@ -571,14 +571,14 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: [_atomicCountersReadWriteBarrier]
+                bufferMemoryBarriers: [_atomicCountersReadWriteBarrier]
             );
             
             inCommandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_indirectDispatchArgsReadBarrier]
+                bufferMemoryBarriers: [_indirectDispatchArgsReadBarrier]
             );
             
             _buildDrawCommandsPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)] );
@@ -592,7 +592,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.ComputeShader, 
                 memoryBarriers: [], 
-                bufferBarriers: _lodSortBarriers
+                bufferMemoryBarriers: _lodSortBarriers
             );         
 
             // This barrier is needed again because the build pass has the dispatch args bound as
@@ -601,7 +601,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_indirectDispatchArgsReadBarrier]
+                bufferMemoryBarriers: [_indirectDispatchArgsReadBarrier]
             );
             
             _sortLodsPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(inFrameIndex * PlanetaryRingsRenderData.RingShaderDataStride)] );
@@ -613,7 +613,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 VkPipelineStageFlags.ComputeShader, 
                 VkPipelineStageFlags.DrawIndirect, 
                 memoryBarriers: [], 
-                bufferBarriers: [_transformsReadBarrier[0], _transformsReadBarrier[1], _transformsReadBarrier[2], _transformsReadBarrier[3]]
+                bufferMemoryBarriers: [_transformsReadBarrier[0], _transformsReadBarrier[1], _transformsReadBarrier[2], _transformsReadBarrier[3]]
             );
         }
         
