@@ -1,9 +1,7 @@
 using System;
-using System.Numerics;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using BepuPhysics.Collidables;
 
 namespace DORDEREN;
 
@@ -11,50 +9,6 @@ public partial class ClutterEcotypePhysicalData
 {
     private VkPipelineLayout _generatePipelineLayout;
     private VkPipeline _generatePipeline;
-
-    /// <summary>
-    /// Radius of the sphere about the shape's origin that holds the whole shape; a compound takes
-    /// the farthest child. Unknown shape types give 0.
-    /// </summary>
-    public static float ComputeBoundingRadius(TypedIndex handle)
-    {
-        var shapes = ConstraintSim.ReadOnlyShapes;
-        if (handle.Type == Sphere.TypeId)
-            return shapes.GetShape<Sphere>(handle.Index).Radius;
-        if (handle.Type == Box.TypeId)
-        {
-            ref var box = ref shapes.GetShape<Box>(handle.Index);
-            return new Vector3(box.HalfWidth, box.HalfHeight, box.HalfLength).Length();
-        }
-        if (handle.Type == Capsule.TypeId)
-        {
-            ref var capsule = ref shapes.GetShape<Capsule>(handle.Index);
-            return capsule.HalfLength + capsule.Radius;
-        }
-        if (handle.Type == Cylinder.TypeId)
-        {
-            ref var cylinder = ref shapes.GetShape<Cylinder>(handle.Index);
-            return MathF.Sqrt(cylinder.Radius * cylinder.Radius + cylinder.HalfLength * cylinder.HalfLength);
-        }
-        if (handle.Type == ConvexHull.TypeId)
-        {
-            ref var hull = ref shapes.GetShape<ConvexHull>(handle.Index);
-            float radius = 0f;
-            for (int i = 0; i < hull.Points.Length; i++) radius = MathF.Max(radius, hull.Points[i].Length());
-            return radius;
-        }
-        if (handle.Type == Compound.TypeId || handle.Type == BigCompound.TypeId)
-        {
-            var children = handle.Type == Compound.TypeId
-                ? shapes.GetShape<Compound>(handle.Index).Children
-                : shapes.GetShape<BigCompound>(handle.Index).Children;
-            float radius = 0f;
-            for (int i = 0; i < children.Length; i++)
-                radius = MathF.Max(radius, children[i].LocalPosition.Length() + ComputeBoundingRadius(children[i].ShapeIndex));
-            return radius;
-        }
-        return 0f;
-    }
 
     /// <summary>
     /// Draws the colliders (and, when asked, the bounding spheres) of every read-back instance of
