@@ -5,6 +5,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using RenderCore;
+using RenderCore.Mesh;
 using RenderCore.Pipelines;
 
 namespace DORDEREN;

@@ -5,7 +5,6 @@ using Ellatix.VulkanApi.Abstractions;
 using RenderCore;
 using CommunityToolkit.HighPerformance;
 using DORDEREN.Rendering.Particles.MeshBuffers;
-using static Ellatix.VulkanApi.VulkanApi;
 
 namespace DORDEREN.Rendering.Particles;
 

@@ -90,8 +90,8 @@ namespace DORDEREN.Rendering.Water.Rendering
         /// log2(16) = 4. One pass of 16 × 16 groups builds at most four mip levels.
         /// </summary>
         static readonly int MipLevelsPerPass = int.Log2(MIP_MAP_GROUP_DIMENSION);
-        const VkFormat _twoChannelFormat = VkFormat.R16G16SFloat;
-        const VkFormat _fourChannelFormat = VkFormat.R16G16B16A16SFloat;
+        const VkFormat _twoChannelFormat = VkFormat.R16G16Sfloat;
+        const VkFormat _fourChannelFormat = VkFormat.R16G16B16A16Sfloat;
 
         #region Displacement Readback
 

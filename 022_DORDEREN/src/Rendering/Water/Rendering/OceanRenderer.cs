@@ -15,7 +15,6 @@ using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.Water.Data;
 using DORDEREN.Rendering.Water.Rendering.ShaderStructs;
 using RenderCore;
-using static Ellatix.VulkanApi.VK;
 using static Ellatix.ByteSize;
 using Abstractions = Ellatix.VulkanApi.Abstractions;
 
