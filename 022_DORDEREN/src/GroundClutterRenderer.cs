@@ -594,7 +594,7 @@ public class GroundClutterRenderer : IDisposable
         {
             bindings[binding] = new VkDescriptorSetLayoutBinding
             {
-                Binding = (uint)binding,
+                Binding = binding,
                 DescriptorType = typeOf(binding),
                 DescriptorCount = 1,
                 StageFlags = VkShaderStageFlags.Compute,

@@ -42,10 +42,10 @@ public partial class ParticleUpdater<TUpdate, TRender>
     private unsafe void WriteDescriptorSet(Device device, int frameIndex)
     {
         Span<VkDescriptorBufferInfo> infos = stackalloc VkDescriptorBufferInfo[4];
-        infos[0] = new VkDescriptorBufferInfo { Buffer = Pool.ParticleStateBuffer.VkBuffer, Offset = ByteSize.Zero, Range = VK.WHOLE_SIZE };
-        infos[1] = new VkDescriptorBufferInfo { Buffer = Pool.ParticleRenderBuffers[frameIndex].VkBuffer, Offset = ByteSize.Zero, Range = VK.WHOLE_SIZE };
-        infos[2] = new VkDescriptorBufferInfo { Buffer = Pool.EmitterParamsBuffers[frameIndex].VkBuffer, Offset = ByteSize.Zero, Range = VK.WHOLE_SIZE };
-        infos[3] = new VkDescriptorBufferInfo { Buffer = _activeSlotsBuffers[frameIndex].VkBuffer, Offset = ByteSize.Zero, Range = VK.WHOLE_SIZE };
+        infos[0] = new VkDescriptorBufferInfo { Buffer = Pool.ParticleStateBuffer.VkBuffer, Offset = ByteSize.Zero, Range = Pool.ParticleStateBuffer.BufferSize };
+        infos[1] = new VkDescriptorBufferInfo { Buffer = Pool.ParticleRenderBuffers[frameIndex].VkBuffer, Offset = ByteSize.Zero, Range = Pool.ParticleRenderBuffers[frameIndex].BufferSize };
+        infos[2] = new VkDescriptorBufferInfo { Buffer = Pool.EmitterParamsBuffers[frameIndex].VkBuffer, Offset = ByteSize.Zero, Range = Pool.EmitterParamsBuffers[frameIndex].BufferSize };
+        infos[3] = new VkDescriptorBufferInfo { Buffer = _activeSlotsBuffers[frameIndex].VkBuffer, Offset = ByteSize.Zero, Range = _activeSlotsBuffers[frameIndex].BufferSize };
 
         Span<VkWriteDescriptorSet> writes = stackalloc VkWriteDescriptorSet[4];
         fixed (VkDescriptorBufferInfo* infoPointer = infos)
@@ -55,7 +55,7 @@ public partial class ParticleUpdater<TUpdate, TRender>
                 writes[binding] = new VkWriteDescriptorSet
                 {
                     DescriptorType = VkDescriptorType.StorageBuffer,
-                    DstBinding = (uint)binding,
+                    DstBinding = binding,
                     DescriptorCount = 1,
                     DstSet = DescriptorSets[frameIndex],
                     BufferInfo = infoPointer + binding,
