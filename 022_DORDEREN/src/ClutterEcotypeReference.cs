@@ -63,7 +63,8 @@ public class ClutterEcotypeReference : IDataReference
             {
                 foreach (var material in lod.MaterialReferences ?? [])
                 {
-                    if (!MaterialReferences.Contains(material)) MaterialReferences.Add(material);
+                    var resolved = material.Get();
+                    if (!MaterialReferences.Contains(resolved)) MaterialReferences.Add(resolved);
                 }
             }
         }
