@@ -4,24 +4,24 @@ using System.Xml.Serialization;
 namespace DORDEREN;
 
 /// <summary>
-/// The ground clutter of a body: where each kind of clutter is placed.
+/// The ground clutter of a body: its ecotypes, each a kind of clutter and where it is placed.
 /// </summary>
 public class GroundClutterReference : IDataReference
 {
-    [XmlElement("Placement")]
-    public List<GroundClutterPlacementReference> Placements = [];
+    [XmlElement("Ecotype")]
+    public List<ClutterEcotypeReference> Ecotypes = [];
 
-    public bool IsValid() => Placements.Count > 0;
+    public bool IsValid() => Ecotypes.Count > 0;
 
     public void OnDataLoad(Mod mod)
     {
-        foreach (var placement in Placements)
-            placement.OnDataLoad(mod);
+        foreach (var ecotype in Ecotypes)
+            ecotype.OnDataLoad(mod);
     }
 
     public void ProcessBiomes(BiomesReference biomesReference)
     {
-        foreach (var placement in Placements)
-            placement.ProcessBiomes(biomesReference);
+        foreach (var ecotype in Ecotypes)
+            ecotype.Placement.ProcessBiomes(biomesReference);
     }
 }
