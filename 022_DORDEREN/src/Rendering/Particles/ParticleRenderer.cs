@@ -4,9 +4,7 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using RenderCore;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Rendering.Atmospheres;
 using DORDEREN.Rendering.Particles.MeshBuffers;
-using static Ellatix.VulkanApi.VulkanApi;
 
 namespace DORDEREN.Rendering.Particles;
 

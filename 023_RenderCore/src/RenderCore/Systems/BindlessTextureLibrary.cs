@@ -10,11 +10,7 @@ using Ellatix.VulkanApi.Abstractions;
 using Ellatix.VulkanApi.Vma;
 using Core;
 using DORDEREN;
-using Planet;
-using SimplePipelines;
 using static Ellatix.VulkanApi.Abstractions.CommandBufferExtensions;
-using static Ellatix.VulkanApi.Abstractions.PipelineBarrierUtils;
-using static Ellatix.VulkanApi.Abstractions.Presets.ImageSubresourceRange;
 using static Ellatix.VulkanApi.Abstractions.Presets.Sampler;
 using static Ellatix.VulkanApi.VkDeviceExtensions;
 using static Ellatix.VulkanApi.VkInstanceExtensions;
@@ -206,7 +202,7 @@ public class BindlessTextureLibrary : IDisposable, IDescriptorSetWrapper, IDescr
         return bindingId;
     }
     
-    public unsafe int AddTexture(VkImageView imageView)
+    public unsafe int AddTexture(VkImageView imageView, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal)
     {
         lock(_lockObj)
         {
@@ -217,7 +213,7 @@ public class BindlessTextureLibrary : IDisposable, IDescriptorSetWrapper, IDescr
             var imageInfo = new VkDescriptorImageInfo
             {
                 ImageView = imageView,
-                ImageLayout = VkImageLayout.ShaderReadOnlyOptimal
+                ImageLayout = layout
             };
 
             var write = new VkWriteDescriptorSet
