@@ -395,10 +395,13 @@ int FMOD5_Sound_Unlock(Sound *sound, void *ptr1, void *ptr2, unsigned len1, unsi
         ? OK : ERR_INVALID_PARAM;
 }
 
-/* The sound's memory goes with its system; here its handle stops being valid. */
+/* Frees the samples; the object itself goes with its system, its handle no longer valid. */
 int FMOD5_Sound_Release(Sound *sound)
 {
     HANDLE(Sound, s, sound, KIND_SOUND);
+    free(s->data);
+    s->data = NULL;
+    s->dataBytes = 0;
     s->base.kind = 0;
     return OK;
 }
