@@ -13,7 +13,6 @@ using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
 
-using Planet;
 
 using Ellatix.Logging;
 using Ellatix.Numerics;
@@ -346,9 +345,9 @@ public class ClutterEcotypeRenderData : IDisposable
         {
             ClutterViewResources view = new(_renderer, (ClutterViewType)idx, $"{Name}_{EcotypeName}");
             view.CreateBuffers(
-                maxInstanceCount: CubeCellGrid.MaxInstanceCount,
-                numObjects: NumClutterObjects,
-                numPrimitives: _numClutterPrimitives);
+                slotCapacity: CubeCellGrid.MaxInstanceCount,
+                numClutterObjects: NumClutterObjects,
+                numClutterPrimitives: _numClutterPrimitives);
             view.CreateCullDescriptorSets(renderer, CubeCellGrid);
             view.CreatePipelines(CubeCellGrid, _primitiveDataBuffer, _primitiveIndirectionBuffer);
             view.BuildIndirectDrawBuffer(template, stagingPool, commandBuffer);
@@ -603,7 +602,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // vertex.
         instancingShader.CreationSettings.DepthStencilState.Value.DepthCompareOp = VkCompareOp.Equal;
         instancingShader.CreationSettings.DepthStencilState.Value.DepthWriteEnable = false;
-        instancingShader.CreationSettings.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
+        instancingShader.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
         instancingShader.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
 
         instancingShader.CreateLayoutsAndSets(_descriptorPool);
@@ -677,7 +676,7 @@ public class ClutterEcotypeRenderData : IDisposable
         depthPipeline.CreationSettings.ColorBlendState.Value.BlendConstants = new float4(0, 0, 0, 0);
         depthPipeline.CreationSettings.ColorBlendState.Value.Flags = VkPipelineColorBlendStateCreateFlags.None;
         depthPipeline.CreationSettings.ColorBlendState.Value.Attachments = hasColorAttachment ? _depthBlendState : null;
-        depthPipeline.CreationSettings.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
+        depthPipeline.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
         depthPipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
 
         depthPipeline.CreateLayoutsAndSets(_descriptorPool);
@@ -1090,7 +1089,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         depthPipeline.CreationSettings.AlphaToCoverageEnable = false;
         depthPipeline.CreationSettings.DepthStencilState.Value.DepthCompareOp = VkCompareOp.Less;
-        depthPipeline.CreationSettings.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
+        depthPipeline.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
         depthPipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
 
         depthPipeline.CreateLayoutsAndSets(_descriptorPool);

@@ -2,18 +2,15 @@ using Ellatix;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Rendering.Buffers;
 using RenderCore;
 using RenderCore.Pipelines;
 using RenderCore.Shaders;
-using BatchRenderer = DORDEREN.Rendering.BatchRenderer;
 using Ellatix.ShaderCApi;
 using Core;
 using DORDEREN.Rendering;
 using System.Buffers;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using UniformArray = DORDEREN.Rendering.Buffers.UniformArray;
 using Utils = DORDEREN.Rendering.Utils;
 
 namespace DORDEREN;

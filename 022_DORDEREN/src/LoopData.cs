@@ -1,6 +1,4 @@
 using System.Xml.Serialization;
-using Ellatix.Conversions;
-using Ellatix.Conversions.Extensions;
 using Ellatix.FmodApi;
 using Ellatix.Logging;
 
@@ -28,9 +26,9 @@ public class LoopData
         Fmod.SetLoopPoints(
             sound,
             LoopBounds.LoopStartPcm,
-            TimeUnit.Pcm,
+            Ellatix.FmodApi.TimeUnit.Pcm,
             LoopBounds.LoopEndPcm,
-            TimeUnit.Pcm);
+            Ellatix.FmodApi.TimeUnit.Pcm);
     }
 
     

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using Ellatix;
-using Ellatix.ImGui;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
@@ -442,10 +441,12 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
 
     public MeshDrawInfo RegisterMesh(ParticleMeshReference meshRef)
     {
+        // No mesh is drawn; an index count above zero keeps the info valid, so emitters still
+        // queue their instance ranges here.
         return new MeshDrawInfo(
-            IndexCount: 0,
-            FirstIndex: 0,
-            InstanceOffset: 1);
+            indexCount: 1,
+            firstIndex: 0,
+            vertexOffset: 0);
     }
 
     /// <summary>

@@ -10,8 +10,6 @@ using Ellatix.VulkanApi.Abstractions;
 using Ellatix.VulkanApi.Vma;
 using Core;
 using DORDEREN;
-using Planet;
-using SimplePipelines;
 using static Ellatix.VulkanApi.Abstractions.CommandBufferExtensions;
 using static Ellatix.VulkanApi.Abstractions.Presets.Sampler;
 using static Ellatix.VulkanApi.VkDeviceExtensions;
@@ -204,7 +202,7 @@ public class BindlessTextureLibrary : IDisposable, IDescriptorSetWrapper, IDescr
         return bindingId;
     }
     
-    public unsafe int AddTexture(VkImageView imageView)
+    public unsafe int AddTexture(VkImageView imageView, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal)
     {
         lock(_lockObj)
         {
@@ -215,7 +213,7 @@ public class BindlessTextureLibrary : IDisposable, IDescriptorSetWrapper, IDescr
             var imageInfo = new VkDescriptorImageInfo
             {
                 ImageView = imageView,
-                ImageLayout = VkImageLayout.ShaderReadOnlyOptimal
+                ImageLayout = layout
             };
 
             var write = new VkWriteDescriptorSet
