@@ -10,14 +10,14 @@ public class AudioSyncPointData
     [XmlAttribute("Value")]
     public uint Value;
     [XmlAttribute("Unit")]
-    public TimeUnit Unit;
+    public Ellatix.FmodApi.TimeUnit Unit;
 
     /// <summary>
     /// Only milliseconds are supported; any other Unit throws.
     /// </summary>
     public uint GetValueMs()
     {
-        if (Unit != TimeUnit.Milliseconds) throw new NotImplementedException(); 
+        if (Unit != Ellatix.FmodApi.TimeUnit.Ms) throw new NotImplementedException(); 
         return Value;
     }
 }

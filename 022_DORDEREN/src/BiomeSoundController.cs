@@ -1,4 +1,3 @@
-using DORDEREN.Planet.Biomes;
 using System.Collections.Generic;
 using System;
 using System.Runtime.CompilerServices;

@@ -13,7 +13,6 @@ using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
 
-using Planet;
 
 using Ellatix.Logging;
 using Ellatix.Numerics;

@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using Ellatix.ImGuiApi;
 using Ellatix.VulkanApi.Abstractions;
-using Planet.Render.Core.Glow;
-using Planet.Render.Core.ModelEnvironment;
 using DORDEREN.Lang;
 
 

@@ -9,7 +9,6 @@ using System;
 using Tomlet.Attributes;
 using System.Text;
 using Tomlet;
-using Planet.Input;
 
 namespace DORDEREN;
 

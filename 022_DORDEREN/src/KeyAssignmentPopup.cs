@@ -2,8 +2,6 @@ using System;
 using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using Planet.Extensions;
-using Planet.Input;
 using RenderCore.Input;
 
 namespace DORDEREN;

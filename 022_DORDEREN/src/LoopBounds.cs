@@ -15,7 +15,7 @@ public readonly struct LoopBounds
     {
         // A missing start means sample 0.
         uint start = 0u;
-        var startUnit = TimeUnit.Pcm;
+        var startUnit = Ellatix.FmodApi.TimeUnit.Pcm;
         if (loopData.LoopStart is not null)
         {
             start = loopData.LoopStart.Value;
@@ -23,7 +23,7 @@ public readonly struct LoopBounds
         }
 
         uint end;
-        TimeUnit endUnit;
+        Ellatix.FmodApi.TimeUnit endUnit;
         if (loopData.LoopEnd is not null)
         {
             end = loopData.LoopEnd.Value;
@@ -32,14 +32,14 @@ public readonly struct LoopBounds
         else
         {
             // A missing end means the full length of the sound.
-            end = Fmod.GetLength(sound, TimeUnit.Pcm);
-            endUnit =  TimeUnit.Pcm;
+            end = Fmod.GetLength(sound, Ellatix.FmodApi.TimeUnit.Pcm);
+            endUnit =  Ellatix.FmodApi.TimeUnit.Pcm;
         }
 
         // A unit that cannot be converted falls back to the whole sound: start 0, end at full
         // length.
         if (!TryGetPcm(sound, start, startUnit, out LoopStartPcm)) LoopStartPcm = 0;
-        if (!TryGetPcm(sound, end, endUnit, out LoopEndPcm)) LoopEndPcm = Fmod.GetLength(sound, TimeUnit.Pcm);
+        if (!TryGetPcm(sound, end, endUnit, out LoopEndPcm)) LoopEndPcm = Fmod.GetLength(sound, Ellatix.FmodApi.TimeUnit.Pcm);
     }
 
     /// <summary>
@@ -51,21 +51,21 @@ public readonly struct LoopBounds
     const double MS_PER_SECOND = 1000.0;
     const int BITS_PER_BYTE = 8;
 
-    static bool TryGetPcm(Sound sound, uint value, TimeUnit unit, out uint pcm)
+    static bool TryGetPcm(Sound sound, uint value, Ellatix.FmodApi.TimeUnit unit, out uint pcm)
     {
         switch (unit)
         {
-            case TimeUnit.Pcm:
+            case Ellatix.FmodApi.TimeUnit.Pcm:
                 pcm = value;
                 return true;
 
-            case TimeUnit.Ms:
+            case Ellatix.FmodApi.TimeUnit.Ms:
                 Fmod.GetDefaults(sound, out var frequency, out _);
                 // Example: 500 ms at 48000 Hz gives 24000 samples.
                 pcm = (uint)(value * frequency / MS_PER_SECOND);
                 return true;
 
-            case TimeUnit.PcmBytes:
+            case Ellatix.FmodApi.TimeUnit.PcmBytes:
                 Fmod.GetFormat(
                     sound,
                     out _,
@@ -94,10 +94,10 @@ public readonly struct LoopBounds
         }
     }
 
-    public bool TryGetPositionInBounds(out uint position, out TimeUnit unit)
+    public bool TryGetPositionInBounds(out uint position, out Ellatix.FmodApi.TimeUnit unit)
     {
         position = 0;
-        unit = TimeUnit.Pcm;
+        unit = Ellatix.FmodApi.TimeUnit.Pcm;
         if (!IsValid) return false;
 
         // The upper bound is exclusive, so the position is in [start, end), always in PCM.

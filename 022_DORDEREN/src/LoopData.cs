@@ -28,9 +28,9 @@ public class LoopData
         Fmod.SetLoopPoints(
             sound,
             LoopBounds.LoopStartPcm,
-            TimeUnit.Pcm,
+            Ellatix.FmodApi.TimeUnit.Pcm,
             LoopBounds.LoopEndPcm,
-            TimeUnit.Pcm);
+            Ellatix.FmodApi.TimeUnit.Pcm);
     }
 
     

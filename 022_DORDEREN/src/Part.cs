@@ -10,7 +10,6 @@ using Ellatix.Stb;
 using CommunityToolkit.HighPerformance;
 using CommunityToolkit.HighPerformance.Buffers;
 using Core;
-using Planet.Core;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

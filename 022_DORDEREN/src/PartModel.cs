@@ -12,7 +12,6 @@ using Ellatix.VulkanApi.Abstractions;
 using Core;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Managers;
-using Planet;
 using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.Buffers;
 

@@ -1,10 +1,6 @@
 using Ellatix.Numerics;
 using ImGuiNET;
 using DORDEREN;
-using Planet.Data.Elevation;
-using Planet.Data.Poi;
-using Planet.Math;
-using Planet.Resources;
 using System.Numerics;
 
 namespace DORDEREN;

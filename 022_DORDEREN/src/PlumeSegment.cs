@@ -1,5 +1,4 @@
 using Ellatix.Numerics;
-using Planet.Core;
 
 using static DORDEREN.NoiseFunctions;
 

@@ -1,7 +1,6 @@
 using System;
 
 using Ellatix.Numerics;
-using Planet.Core;
 
 using static DORDEREN.NoiseFunctions;
 

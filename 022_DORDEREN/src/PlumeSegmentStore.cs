@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
 using Ellatix.Numerics;
-using Planet.Core;
 
 namespace DORDEREN
 {

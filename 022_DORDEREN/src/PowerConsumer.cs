@@ -2,7 +2,6 @@ using BepuUtilities.Memory;
 using Ellatix.ImGuiApi;
 using Ellatix.Memory;
 using Ellatix.Numerics;
-using StarMath;
 using System;
 using System.Buffers;
 using System.Runtime.CompilerServices;

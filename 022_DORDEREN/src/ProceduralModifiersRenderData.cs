@@ -2,7 +2,6 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
-using CubicHermiteSplines;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;

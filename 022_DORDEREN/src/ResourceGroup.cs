@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using DORDEREN.Lang;
-using Planet.Render.Core.Guidance;
 
 
 namespace DORDEREN

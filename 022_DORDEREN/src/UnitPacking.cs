@@ -33,6 +33,29 @@ public static class UnitPacking
         return v * info.Value.metersPerUnit;
     }
 
+    /// <summary>
+    /// Packs meters as mantissa·10 + unit code, in the smallest allowed unit whose mantissa (with
+    /// the given decimals) fits the digits left after the unit digit; the largest allowed unit is
+    /// clamped when none fits. The inverse of UnpackToMeters.
+    /// </summary>
+    public static int Pack(double meters, int decimals, UnitMask mask, int digits, int minimum)
+    {
+        var maxMantissa = (int)Math.Pow(10, digits - 1) - 1;
+        var scale = Math.Pow(10.0, decimals);
+        (Unit unit, UnitMask flag, double metersPerUnit, string suffix)? last = null;
+        foreach (var entry in Order)
+        {
+            if (!IsAllowed(mask, entry.unit)) continue;
+            last = entry;
+            var mantissa = Math.Round(meters / entry.metersPerUnit * scale);
+            if (mantissa <= maxMantissa)
+                return (int)Math.Max(mantissa, minimum) * 10 + (int)entry.unit;
+        }
+
+        if (last is not { } largest) return 0;
+        return Math.Clamp((int)Math.Round(meters / largest.metersPerUnit * scale), minimum, maxMantissa) * 10 + (int)largest.unit;
+    }
+
     private static bool IsAllowed(UnitMask mask, Unit unit) => unit switch
     {
         Unit.Millimeter => (mask & UnitMask.Millimeter) != 0,

@@ -6,7 +6,6 @@ using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;
 using Ellatix.Numerics;
-using DORDEREN.EclipticCoordinates;
 
 namespace DORDEREN;
 

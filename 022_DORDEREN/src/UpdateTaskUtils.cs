@@ -2,7 +2,6 @@ using System;
 using BepuPhysics.Trees;
 using BepuUtilities;
 using CommunityToolkit.HighPerformance.Buffers;
-using DORDEREN.EclipticCoordinates;
 
 namespace DORDEREN;
 

@@ -7,7 +7,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Ellatix.VulkanApi.Abstractions.Presets;
 using CommunityToolkit.HighPerformance;
-using Planet;
 using RenderCore.Systems;
 
 namespace RenderCore.Pipelines;

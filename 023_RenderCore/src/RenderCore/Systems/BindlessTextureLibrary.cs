@@ -10,7 +10,6 @@ using Ellatix.VulkanApi.Abstractions;
 using Ellatix.VulkanApi.Vma;
 using Core;
 using DORDEREN;
-using Planet;
 using SimplePipelines;
 using static Ellatix.VulkanApi.Abstractions.CommandBufferExtensions;
 using static Ellatix.VulkanApi.Abstractions.PipelineBarrierUtils;

@@ -9,7 +9,6 @@ using Ellatix.VulkanApi.Abstractions;
 using Ellatix.VulkanApi.Vma;
 using Core;
 using DORDEREN;
-using Planet;
 
 namespace RenderCore.Systems;
 

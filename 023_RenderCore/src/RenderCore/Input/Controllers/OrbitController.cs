@@ -2,7 +2,6 @@ using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using Ellatix.Numerics.Pack;
-using Planet.Core;
 using RenderCore.Cameras;
 
 namespace RenderCore.Input.Controllers;
