@@ -81,6 +81,16 @@ public class CelestialSystem : IListable, IKeyed
     public float4x4 GalacticPlane => (float4x4)_template.GalacticPlane;
     public IParentBody HomeBody => _homeBody;
 
+    /// <summary>
+    /// The galactic cosmic-ray dose the system's template gives, at one astronomical unit.
+    /// </summary>
+    public CosmicRays CosmicRays => _template.CosmicRays;
+
+    /// <summary>
+    /// Mass density (kg/m³) of the interstellar gas around the system.
+    /// </summary>
+    public double InterstellarGasDensity => _template.InterstellarGas.MassDensity;
+
     public LookupCollection<Astronomical> All => _all;
     public int Count => _all.Count;
 
@@ -468,6 +478,12 @@ public class CelestialSystem : IListable, IKeyed
             body.OnPreRender(inViewport);
 
         TransferPlanner.OnPreRender(inViewport);
+    }
+
+    public void OnDrawUi(Viewport inViewport)
+    {
+        foreach (var body in _all.AsSpan())
+            body.OnDrawUi(inViewport);
     }
 
     public void UpdateRenderData(Viewport viewport, int frameIndex)

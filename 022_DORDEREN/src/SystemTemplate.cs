@@ -27,6 +27,12 @@ public class SystemTemplate : SerializedId, IListable
     [XmlElement("GalacticPlane")]
     public GalacticPlane GalacticPlane = new ();
 
+    [XmlElement("CosmicRays")]
+    public CosmicRays CosmicRays = new ();
+
+    [XmlElement("InterstellarGas")]
+    public InterstellarGas InterstellarGas = new ();
+
     [XmlElement("LoadVehicleFromLibrary", typeof(VehicleTemplate))]
     [XmlElement("Comet", typeof(CometTemplate))]
     [XmlElement("InterstellarComet", typeof(InterstellarCometTemplate))]
@@ -102,6 +108,7 @@ public class SystemTemplate : SerializedId, IListable
         }
 
         GalacticPlane.OnDataLoad(mod);
+        CosmicRays.OnDataLoad(mod);
     }
 
     public override SystemTemplate Populate()

@@ -1714,6 +1714,54 @@ public static partial class Universe
     
     #endregion
 
+    /// <summary>
+    /// The current system's bodies of one kind, in registration order; empty with no system.
+    /// </summary>
+    public static T[] GetAll<T>() where T : Astronomical
+    {
+        var all = new List<T>();
+        if (CurrentSystem != null)
+            foreach (var body in CurrentSystem.All.OfType<T>())
+                all.Add(body);
+        return all.ToArray();
+    }
+
+    public static StellarBody[] Stars => GetAll<StellarBody>();
+
+    /// <summary>
+    /// The bodies at the top of their own trees (stars, barycenters).
+    /// </summary>
+    public static List<IIndependentRoot> Roots
+    {
+        get
+        {
+            var roots = new List<IIndependentRoot>();
+            if (CurrentSystem != null)
+                foreach (var root in CurrentSystem.All.OfType<IIndependentRoot>())
+                    roots.Add(root);
+            return roots;
+        }
+    }
+
+    /// <summary>
+    /// The root nearest to an ecliptic position, or null when the system has none.
+    /// </summary>
+    public static IIndependentRoot NearestRoot(double3 positionEcl)
+    {
+        IIndependentRoot nearest = null;
+        var nearestDistance = double.PositiveInfinity;
+        foreach (var root in Roots)
+        {
+            var distance = (root.GetPositionEcl() - positionEcl).LengthSquared();
+            if (distance >= nearestDistance)
+                continue;
+            nearestDistance = distance;
+            nearest = root;
+        }
+
+        return nearest;
+    }
+
     public static void MoveCameraTo(Astronomical obj)
     {
         var camera = Program.GetHoveredCamera();
