@@ -1110,7 +1110,7 @@ public partial class Burn : IDisposable, IEquatable<Burn>, ICursorTarget
         var burn1 = CreateParentDeparture(transferData.Point, transferData.Start.Seconds(),
             transferData.TransferDvVlf, ParentDepartureVelocityVlf, headPatch, vehicle);
 
-        burn1.FlightPlan.ProcessBurn(burn1, headPatch);
+        burn1.FlightPlan.ProcessBurn(burn1, headPatch, 0, UniverseTime.EndOfTime);
         if (burn1.FlightPlan.Patches.Count > 0 &&
             (burn1.FlightPlan.Patches.Count < 3 || burn1.FlightPlan.Patches[1].EndTransition == PatchTransition.Impact))
         {
@@ -1142,7 +1142,7 @@ public partial class Burn : IDisposable, IEquatable<Burn>, ICursorTarget
 
         // Cleared so that only the patches produced by ProcessBurn for the re-timed burn remain.
         burn2.FlightPlan.Patches.Clear();
-        burn2.FlightPlan.ProcessBurn(burn2, headPatch);
+        burn2.FlightPlan.ProcessBurn(burn2, headPatch, 0, UniverseTime.EndOfTime);
         // The re-timed plan needs at least two patches, and its first must not end in an impact.
         if (burn2.FlightPlan.Patches.Count > 0 && (burn2.FlightPlan.Patches.Count < 2 || burn2.FlightPlan.Patches[0].EndTransition == PatchTransition.Impact))
         {

@@ -38,7 +38,7 @@ public class CelestialUpdateTask : IJob
     public void Reset()
     {
         IsResultsReady = false;
-        _simStep = new SimStep();
+        _simStep = default;
 
         NewStateVectors = null;
 

@@ -8,4 +8,9 @@ public enum ImpactSearchResult
     Clear,
     Impact,
     Unresolved,
+    /// <summary>
+    /// No impact within a search window shorter than the whole orbit; the answer holds only up to
+    /// the frontier.
+    /// </summary>
+    ClearUntilHorizon,
 }

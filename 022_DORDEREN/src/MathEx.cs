@@ -18,6 +18,11 @@ public static class MathEx
     public const double GRAVITATIONAL_CONSTANT = 6.6743e-11;
 
     /// <summary>
+    /// Below this a length counts as zero when a direction is built from it.
+    /// </summary>
+    public const double NEARLY_ZERO_EPSILON = DoubleEqTolerance;
+
+    /// <summary>
     /// Double near-zero tolerance.
     /// </summary>
     public const double DoubleEqTolerance = 1.0e-10; // double-precision tolerance; ~15 decimal  (sig figs) digits

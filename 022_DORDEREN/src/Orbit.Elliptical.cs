@@ -6,7 +6,7 @@ namespace DORDEREN
 {
     public abstract partial class Orbit
     {
-        public class Elliptical : Bound
+        public partial class Elliptical : Bound
         {
             // Tolerance for the Newton-Raphson iteration convergence.
             private const double TOLERANCE = 1e-10;

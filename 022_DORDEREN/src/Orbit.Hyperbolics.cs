@@ -7,7 +7,7 @@ namespace DORDEREN
 {
     public abstract partial class Orbit
     {
-        public class Hyperbolic : Unbound
+        public partial class Hyperbolic : Unbound
         {
             // Maximum iterations for the hyperbolic true anomaly solver.
             private const int MAX_ITERATIONS = 100;

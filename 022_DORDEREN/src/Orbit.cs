@@ -1198,6 +1198,7 @@ namespace DORDEREN
             None = 0,
             LineOnly = 1,
             Full = 2,
+            MarkersOnly = 3,
         }
 
         /// <summary>

@@ -23,6 +23,11 @@ public class TimeSpanReference : ContextReference
         Seconds = seconds;
         OnDataLoad(Mod.Empty);
     }
+    private const double SecondsPerMinute = 60.0;
+    private const double SecondsPerHour = 3600.0;
+    private const double SecondsPerDay = 86400.0;
+    private const double SecondsPerWeek = 604800.0;
+
     [XmlIgnore]
     private double _value;
     [XmlAttribute("Years")]
