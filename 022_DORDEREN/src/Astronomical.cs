@@ -559,6 +559,40 @@ namespace DORDEREN
 
         public void OpenWindow() => ShowCelestialWindow = true;
 
+        /// <summary>
+        /// The body's own window, while ShowCelestialWindow is set: its readouts under its id,
+        /// signed as a vehicle's or a celestial's. Closing it clears the flag.
+        /// </summary>
+        public void DrawCelestialWindow(Viewport inViewport)
+        {
+            if (!ShowCelestialWindow)
+                return;
+
+            Span<char> id = stackalloc char[CELESTIAL_WINDOW_ID_CHARS];
+            Span<char> title = stackalloc char[CELESTIAL_WINDOW_TITLE_CHARS];
+            var signature = this is Vehicle ? VEHICLE_CELESTIAL_WINDOW_SIGNATURE : CELESTIAL_WINDOW_SIGNATURE;
+            var idLength = 0;
+            // The id keeps windows of different bodies apart; the title is the id in capitals.
+            foreach (var c in signature.AsSpan())
+                if (idLength < id.Length) id[idLength++] = c;
+            foreach (var c in Id.AsSpan())
+                if (idLength < id.Length) id[idLength++] = c;
+            var titleLength = Math.Min(Id.Length, title.Length);
+            Id.AsSpan(0, titleLength).ToUpperInvariant(title);
+
+            var open = ShowCelestialWindow;
+            if (ConsoleStyle.BeginWindow(id[..idLength], title[..titleLength], signature.AsSpan(), ref open, CELESTIAL_WINDOW_SIZE))
+            {
+                ShowCelestialWindow = open;
+                ConsoleStyle.BeginBody();
+                ConsoleStyle.PushWidgetStyle();
+                DrawCelestialWindowData();
+                ConsoleStyle.PopWidgetStyle();
+                ConsoleStyle.EndBody();
+            }
+            ConsoleStyle.EndWindow();
+        }
+
         public void ToggleWindow() => ShowCelestialWindow = !ShowCelestialWindow;
 
         #endregion Instance Methods

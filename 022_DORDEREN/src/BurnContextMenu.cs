@@ -400,6 +400,41 @@ public static partial class BurnContextMenu
             DrawPointMarker(in point, point.Orbit.OrbitLineColor, forceOpaque: false);
     }
 
+    private static bool CanCreateBurnOn(IOrbiter? pointObject) => PointBurnMode(pointObject) != null;
+
+    /// <summary>
+    /// The marker of a point on the main view: a cross in the given color, at full opacity when
+    /// forced (a hovered menu item), otherwise as the color has it.
+    /// </summary>
+    private static void DrawPointMarker(in CelestialPosition point, byte4 color, bool forceOpaque)
+    {
+        var viewport = Program.MainViewport;
+        var screen = point.Point.GetPositionScreen(point.Parent, viewport.GetCamera());
+        if (float.IsNaN(screen.X) || float.IsNaN(screen.Y))
+            return;
+        if (forceOpaque)
+            color.A = byte.MaxValue;
+        ImGuiHelper.DrawOutlinedCross(ImGuiHelper.GetOverlayDrawList(viewport), viewport.Position + screen, color, 6f, 2f, 1f);
+    }
+
+    /// <summary>
+    /// A burn on the parent's orbit at the point, with no Δv yet: the departure from the parent
+    /// that the vehicle's own escape burn is later fitted to. Added like any new burn.
+    /// </summary>
+    private static void CreateParentDepartureBurn(Vehicle vehicle, in CelestialPosition point)
+    {
+        if (vehicle.Parent is not Celestial parent || !point.TryGetOrbiterCrossingTime(parent, out var time))
+            return;
+
+        var patch = new PatchedConic(time, UniverseTime.EndOfTime, PatchTransition.Burn, PatchTransition.Final,
+            Orbit.CreateFrom(parent.Orbit), vehicle.ParentPatchIdHash);
+        var burn = Burn.CreateParentDeparture(patch.Orbit.GetPointAt(time), time.Seconds(), double3.Zero, double3.Zero, patch, vehicle);
+        burn.FlightPlan.FirstPatch.Orbit.OrbitLineColor = parent.OrbitColor;
+        InputEvents.BurnUpdateBuffer.Add(new InputEvents.BurnUpdateData { FlightComputer = vehicle.FlightComputer, Burn = burn, AddBurn = true });
+        Program.ActiveBurn = burn;
+        ShouldRepositionWindow = true;
+    }
+
     private static bool TryGetPointTime(Vehicle vehicle, in CelestialPosition point,
         out UniverseTime gameTime) =>
         point.TryGetOrbiterCrossingTime(vehicle, out gameTime);

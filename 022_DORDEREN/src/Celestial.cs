@@ -285,7 +285,7 @@ public abstract class Celestial : Astronomical, IParentBody, IOrbitSolved
     /// <summary>
     /// The terrain surface point along a CCE direction (of any length).
     /// </summary>
-    public double3 GetSurfacePositionEclFromCce(double3 directionCce, bool includeModifiers)
+    public double3 GetSurfacePositionEclFromCce(double3 directionCce, bool includeModifiers = true)
     {
         var dirCce = directionCce.Normalized();
         return GetPositionEcl() + dirCce * (MeanRadius + GetTerrainHeightFromDirCce(dirCce, includeModifiers));

@@ -4,7 +4,6 @@ using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Algorithms;
 
 namespace DORDEREN
 {

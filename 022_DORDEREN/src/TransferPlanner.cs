@@ -208,6 +208,30 @@ namespace DORDEREN
             return changed;
         }
 
+        private static bool DrawComboControl<T>(ReadOnlySpan<char> id, ref T value, ReadOnlySpan<T> options) where T : IComboable
+        {
+            var changed = false;
+            if (ConsoleWidgets.BeginComboControl(id, value.GetName().AsSpan(), false))
+            {
+                foreach (var candidate in options)
+                {
+                    var isSelected = candidate.GetKey() == value.GetKey();
+                    // Disabled entries are listed but cannot be picked.
+                    if (ImGui.Selectable(candidate.GetName(), isSelected) && candidate.IsEnabled)
+                    {
+                        value = candidate;
+                        changed = true;
+                    }
+
+                    if (isSelected) ImGui.SetItemDefaultFocus();
+                }
+
+                ConsoleWidgets.EndComboControl();
+            }
+
+            return changed;
+        }
+
         private static bool DrawCheckboxRow(ReadOnlySpan<char> label, ReadOnlySpan<char> id, ref bool value)
         {
             ConsoleWidgets.BeginRow(label);
@@ -466,7 +490,7 @@ namespace DORDEREN
 
         public static void PopulateWithPlanets(Span<TransferObject> list, ref int count, bool getAll = false)
         {
-            foreach (var body in Universe.CurrentSystem.All)
+            foreach (var body in Universe.CurrentSystem.All.AsSpan())
             {
                 // Cast to StellarBody and check getAll
                 if (body is StellarBody && getAll)
@@ -688,7 +712,7 @@ namespace DORDEREN
 
             // The context spans a full revolution, from 0 to 2π.
             var context = new Astronomical.UiContext(inViewport, Source, Color.Green, TrueAnomaly.Zero, new TrueAnomaly(2d * Math.PI), Destination);
-            _selectedEntry.FlightPlan.DrawUi(inViewport, context, restrictToPatches: true);
+            _selectedEntry.FlightPlan.DrawUi(inViewport, context);
         }
 
         private static void DrawSelectedTransferLambertUi(Viewport inViewport)
@@ -699,7 +723,7 @@ namespace DORDEREN
             }
 
             var context = new Astronomical.UiContext(inViewport, Source, Color.Green, TrueAnomaly.Zero, new TrueAnomaly(2d * Math.PI), Destination);
-            _lambertPatch.DrawUi(inViewport, context, 0, null, null, restrictToPatch: true);
+            _lambertPatch.DrawUi(inViewport, context, 0, null, null);
         }
 
         private static void DrawSelectedTransferFlightPlan(Viewport viewport)
@@ -748,7 +772,7 @@ namespace DORDEREN
                 }
             }
 
-            _selectedEntry.FlightPlan.AddLineInstances(inViewport, Source, restrictToPatches: true, displayApoapsis: false);
+            _selectedEntry.FlightPlan.AddLineInstances(inViewport, Source, true, false, TrueAnomaly.NaN, TrueAnomaly.NaN);
         }
 
         private static void DrawSelectedTransferLambert(Viewport inViewport)
@@ -774,7 +798,7 @@ namespace DORDEREN
             }
 
 
-            _lambertPatch.Orbit.DrawLines(inViewport, Double3Ex.NaN, UniverseTime.Zero, _lambertPatch.Orbit.OrbitLineColor, restrictToTrueAnomaly: _lambertPatch.EndTrueAnomaly == TrueAnomaly.NaN, useCciOnly: false, useHigherResolution: false, dangerDisplay: Orbit.DangerDisplay.In, dangerTarget: null, dangerFromTime: _lambertPatch.StartTime);
+            _lambertPatch.Orbit.DrawLines(inViewport, Double3Ex.NaN, UniverseTime.Zero, _lambertPatch.Orbit.OrbitLineColor, _lambertPatch.StartTrueAnomaly, _lambertPatch.EndTrueAnomaly, joinEnds: false, dangerDisplay: Orbit.DangerDisplay.Full, dangerFromTime: _lambertPatch.StartTime);
         }
     }
 }

@@ -346,6 +346,12 @@ public static partial class Universe
         GameSettings.Current.Interface.CelestialNames = state;
     }
 
+    private static void ChangeDisplayOrbits(Astronomical astronomical, bool state)
+    {
+        if (astronomical is IOrbiter orbiter)
+            orbiter.ShowOrbit = state;
+    }
+
     private static void ResetAllShowOrbits()
     {
         CurrentSystem?.ForEach(
@@ -1547,7 +1553,7 @@ public static partial class Universe
         if (CurrentSystem == null || following == null) return false;
 
         // True for any stellar body in the system matched by hash, not only for WorldSun.
-        return CurrentSystem.All.OfType<StellarBody>().Any(star => star.Hash == following.Hash);
+        return Stars.Any(star => star.Hash == following.Hash);
     }
 
     private static double _simulationSpeed;
