@@ -77,7 +77,7 @@ public static class LocationMusicPlayer
                 // At 48000 Hz stereo a block is about 341 ms, so two blocks allow about 683 ms.
                 double worstCaseLoadPoints = blockLength * 2;
 
-                Fmod.TryGetLength(musicFileReference.FmodSound, out uint trackLengthMs, TimeUnit.Ms);
+                Fmod.TryGetLength(musicFileReference.FmodSound, out uint trackLengthMs, Ellatix.FmodApi.TimeUnit.Ms);
 
                 double nextSyncPointMs1 = trackLengthMs;  // Fallback when no sync point lies far enough ahead
                 

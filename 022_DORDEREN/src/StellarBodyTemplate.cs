@@ -206,6 +206,13 @@ public class StellarBody
 
     public override void OnPreRender(Viewport inViewport) => PrepareTechniques(inViewport);
 
+    /// <summary>
+    /// A star orbits nothing, so it has no orbit line.
+    /// </summary>
+    public override void AddLineInstances(Viewport inViewport)
+    {
+    }
+
     public override void
         DrawOrbitView()
     {
