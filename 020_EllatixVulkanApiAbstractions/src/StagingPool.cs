@@ -107,7 +107,7 @@ public class StagingPool : IDisposable
         // All fences must be signaled, since waitAll is true; any result other than Success,
         // including a timeout, leaves the offsets untouched so a later call retries the same
         // fences.
-        var result = _device.WaitForFences(fences.AsSpan(), true, waitTimeout);
+        var result = _device.WaitForFences(fences.AsSpan(), true, (ulong)waitTimeout);
         if (result == VkResult.Success)
         {
             // Command buffers are freed only after their fences signal, because freeing them while
@@ -164,14 +164,14 @@ public class StagingPool : IDisposable
     internal StagingPool(IBufferAllocator inAllocator, Queue inQueue, int inInitialCommandBufferCount, VkCommandBufferLevel inLevel)
     {
         _stagingBuffers = [];
-        _device = inAllocator.Device;
+        _device = inAllocator.GetDevice();
         _allocator = inAllocator;
         _queue = inQueue;
         _level = inLevel;
         _commandPool = _device.CreateCommandPool(new VkCommandPoolCreateInfo
         {
-            Flags = VkCommandPoolCreateFlags.TransientCommandBuffers,
-            QueueFamilyIndex = (uint)_queue.QueueFamilyIndex,
+            Flags = VkCommandPoolCreateFlags.Transient,
+            QueueFamilyIndex = _queue.Family,
         });
         _commandBuffers = _device.AllocateCommandBuffers(_commandPool, _level, (int)inInitialCommandBufferCount);
         _fences = [];

@@ -11,7 +11,6 @@ using System.Text.Json.Serialization;
 using System.Xml.Serialization;
 using Ellatix;
 using Ellatix.GltfApi;
-using Ellatix.Holders;
 using Ellatix.KtxApi;
 using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
@@ -21,8 +20,6 @@ using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 using JetBrains.Annotations;
 using DORDEREN.AssetReloader;
-using DORDEREN.Content;
-using DORDEREN.Files;
 using RenderCore;
 using RenderCore.Shaders;
 using Tomlet.Attributes;
@@ -396,7 +393,7 @@ public class CubemapTextureReference : TextureReference
 
         // Allocate texture and use flags to state it's a cubemap
         Texture = new RenderCore.SimpleVkTexture("ModLibrary - Cubemap base texture", renderer.Allocator,
-            Width, Height, 1, baseTexAsset.Texture.Format, baseTexAsset.Texture.MipMapCount, arrayLayers: 6, isCubemap: true);
+            Width, Height, 1, baseTexAsset.Texture.Format, baseTexAsset.Texture.MipMapCount, arrayLayers: 6, cubeMap: true);
 
         ImageView = Texture.ImageViewEx.VkImageView;
 

@@ -5,7 +5,8 @@ using Ellatix.Pointers.Extensions;
 using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Abstractions.Presets;
+using static Ellatix.VulkanApi.Abstractions.Presets;
+using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
 using CommunityToolkit.HighPerformance;
 using RenderCore.Systems;
 

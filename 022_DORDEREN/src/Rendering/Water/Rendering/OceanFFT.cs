@@ -6,10 +6,8 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
 using DORDEREN.Atmosphere.Rendering;
-using DORDEREN.Rendering.Skybox;
 using DORDEREN.Rendering.Water.Rendering;
 using DORDEREN.Rendering.Water.Rendering.ShaderStructs;
-using static DORDEREN.Rendering.Water.Rendering.Utils;
 using static DORDEREN.Rendering.Water.Rendering.GaussianNoiseUtils;
 using RenderCore;
 
@@ -92,8 +90,8 @@ namespace DORDEREN.Rendering.Water.Rendering
         /// log2(16) = 4. One pass of 16 × 16 groups builds at most four mip levels.
         /// </summary>
         static readonly int MipLevelsPerPass = int.Log2(MIP_MAP_GROUP_DIMENSION);
-        const VkFormat _twoChannelFormat = VkFormat.R16G16SFloat;
-        const VkFormat _fourChannelFormat = VkFormat.R16G16B16A16SFloat;
+        const VkFormat _twoChannelFormat = VkFormat.R16G16Sfloat;
+        const VkFormat _fourChannelFormat = VkFormat.R16G16B16A16Sfloat;
 
         #region Displacement Readback
 

@@ -1,7 +1,6 @@
 using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using Ellatix.Numerics.Pack;
 using RenderCore.Cameras;
 
 namespace RenderCore.Input.Controllers;
