@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Ellatix.ImGuiApi;
+using Ellatix.ImGuiApi.Extensions;
 using Ellatix.Numerics;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Particles;
@@ -587,7 +588,7 @@ public abstract class Celestial : Astronomical, IParentBody, IOrbitSolved
     public override void AddLineInstances(Viewport inViewport)
     {
         // The orbit line of the controlled vehicle's target is drawn even when ShowOrbit is off.
-        if ((ShowOrbit || TargetOfControlledVehicle) && ShouldDrawLines(this, inViewport, null))
+        if ((ShowOrbit || TargetOfControlledVehicle) && ShouldDrawLines((Astronomical)this, inViewport, null))
             Orbit.DrawLines(inViewport, inViewport.GetCamera().GetPositionEgo(this), Universe.GetElapsedTime());
     }
 

@@ -1,4 +1,3 @@
-using Ellatix.Dev.ImGuiNET.DataSource;
 
 namespace DORDEREN;
 

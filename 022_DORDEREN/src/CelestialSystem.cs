@@ -436,7 +436,7 @@ public class CelestialSystem : IListable, IKeyed
             {
                 if (celestial is { ShowOrbit: false, TargetOfControlledVehicle: false })
                     continue;
-                if (!Astronomical.ShouldDrawLines(celestial, viewport, celestial.Orbit)) continue;
+                if (!Astronomical.ShouldDrawLines((Astronomical)celestial, viewport, celestial.Orbit)) continue;
 
                 // Celestial orbits carry no marker, so they are skipped once any marker has won.
                 if (!celestial.Orbit.GetNearestPosition(viewport, mousePosScreen, null, out var celestialOrbitPosition,

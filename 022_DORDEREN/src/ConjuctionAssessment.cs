@@ -58,7 +58,7 @@ public class ConjunctionAssessment
 	{
 		if (!Double.IsFinite(tMax))
 		{
-			Debug("CATCH: tMax must be finite.");
+			DefaultCategory.Log.Debug("CATCH: tMax must be finite.");
 			return;
 		}
 

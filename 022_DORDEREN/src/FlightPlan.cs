@@ -670,7 +670,7 @@ namespace DORDEREN
                             var siblingCelestial = parentCelestial?.Parent;
                             // The relative line is drawn only for a patch that both enters and
                             // leaves by an SOI change, around a body that itself has a parent.
-                            if (parentCelestial != null && siblingCelestial != null && patch != null && patch.DisplayRelativeOrbitLine && patch.StartTransition == PatchTransition.Encounter && patch.EndTransition == PatchTransition.Escape && Astronomical.ShouldDrawUiOrLines(parentCelestial, viewport, parentCelestial.Orbit))
+                            if (parentCelestial != null && siblingCelestial != null && patch != null && patch.DisplayRelativeOrbitLine && patch.StartTransition == PatchTransition.Encounter && patch.EndTransition == PatchTransition.Escape && Astronomical.ShouldDrawUiOrLines((Astronomical)parentCelestial, viewport, parentCelestial.Orbit))
                                 patch.Orbit.DrawLines(viewport, Double3Ex.NaN, patch.StartTime, orbitLineColor, startTa, nextBurnTa, drawTrueAnomaly, true, drawPoints, dangerDisplay, isActive, null, overrideColor);
             
                             DrawClosestApproachLines(patch);
