@@ -31,6 +31,12 @@ public abstract class CelestialTemplate : AstronomicalTemplate
     [XmlElement("TerrainScale")]
     public DoubleReference TerrainScale;
 
+    /// <summary>
+    /// Optional; bodies without one have no radiation belts, field shielding or aurora.
+    /// </summary>
+    [XmlElement("Magnetosphere")]
+    public MagnetosphereReference? MagnetosphereReference;
+
     [XmlIgnore]
     private readonly SerializedCollection<LocationReference> _locationLookup;
 
@@ -44,6 +50,8 @@ public abstract class CelestialTemplate : AstronomicalTemplate
     public List<LocationReference> Locations;
 
     public virtual byte4 OrbitColor => ColorRgb.Value;
+
+    public AuroraReference? GetAurora() => MagnetosphereReference?.Aurora;
 
     /// <summary>
     /// Looks up by hashed id. Only locations registered in OnDataLoad can be found.
@@ -64,6 +72,7 @@ public abstract class CelestialTemplate : AstronomicalTemplate
             SphereOfInfluence.OnDataLoad(mod);
             MeanRadius.OnDataLoad(mod);
             TerrainScale.OnDataLoad(mod);
+            MagnetosphereReference?.OnDataLoad(mod);
         }
 
         foreach (LocationReference location in Locations)
