@@ -1,5 +1,4 @@
 using System;
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;

@@ -11,7 +11,6 @@ using BepuUtilities;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.Logging;
 using Ellatix.Numerics;
-using Ellatix.Vulkan.Abstractions;
 using CommunityToolkit.HighPerformance;
 using DORDEREN.Rendering;
 

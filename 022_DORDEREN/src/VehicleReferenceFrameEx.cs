@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Ellatix.Core.Common;
 using Ellatix.Numerics;
 
 namespace DORDEREN;
