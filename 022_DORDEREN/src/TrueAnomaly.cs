@@ -2,7 +2,8 @@ namespace DORDEREN;
 
 /// <summary>
 /// The angle ν in the orbital plane from periapsis to the orbiter, seen from the focus, in
-/// radians. It passes to and from double freely, so angle arithmetic reads as plain numbers.
+/// radians. A double turns into one implicitly; the way back is explicit (or Value()). Two NaN
+/// anomalies compare equal, so comparing with NaN tests for "no anomaly".
 /// </summary>
 public readonly struct TrueAnomaly(double radians)
 {
@@ -19,6 +20,19 @@ public readonly struct TrueAnomaly(double radians)
     public bool IsNotZero() => _radians != 0.0;
     public bool IsNotNegativePi() => _radians != -double.Pi;
 
-    public static implicit operator double(TrueAnomaly ta) => ta._radians;
+    public static explicit operator double(TrueAnomaly ta) => ta._radians;
     public static implicit operator TrueAnomaly(double radians) => new(radians);
+
+    public static TrueAnomaly operator -(TrueAnomaly ta) => new(-ta._radians);
+    public static TrueAnomaly operator +(TrueAnomaly ta, double radians) => new(ta._radians + radians);
+    public static TrueAnomaly operator %(TrueAnomaly ta, double radians) => new(ta._radians % radians);
+
+    public static bool operator >(TrueAnomaly ta, double radians) => ta._radians > radians;
+    public static bool operator <(TrueAnomaly ta, double radians) => ta._radians < radians;
+
+    public static bool operator ==(TrueAnomaly a, TrueAnomaly b) => a._radians.Equals(b._radians);
+    public static bool operator !=(TrueAnomaly a, TrueAnomaly b) => !a._radians.Equals(b._radians);
+
+    public override bool Equals(object? obj) => obj is TrueAnomaly other && this == other;
+    public override int GetHashCode() => _radians.GetHashCode();
 }
