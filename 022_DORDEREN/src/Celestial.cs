@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Ellatix.ImGuiApi;
+using Ellatix.ImGuiApi.Extensions;
 using Ellatix.Numerics;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Particles;
@@ -285,7 +286,7 @@ public abstract class Celestial : Astronomical, IParentBody, IOrbitSolved
     /// <summary>
     /// The terrain surface point along a CCE direction (of any length).
     /// </summary>
-    public double3 GetSurfacePositionEclFromCce(double3 directionCce, bool includeModifiers)
+    public double3 GetSurfacePositionEclFromCce(double3 directionCce, bool includeModifiers = true)
     {
         var dirCce = directionCce.Normalized();
         return GetPositionEcl() + dirCce * (MeanRadius + GetTerrainHeightFromDirCce(dirCce, includeModifiers));
@@ -587,7 +588,7 @@ public abstract class Celestial : Astronomical, IParentBody, IOrbitSolved
     public override void AddLineInstances(Viewport inViewport)
     {
         // The orbit line of the controlled vehicle's target is drawn even when ShowOrbit is off.
-        if ((ShowOrbit || TargetOfControlledVehicle) && ShouldDrawLines(this, inViewport, null))
+        if ((ShowOrbit || TargetOfControlledVehicle) && ShouldDrawLines((Astronomical)this, inViewport, null))
             Orbit.DrawLines(inViewport, inViewport.GetCamera().GetPositionEgo(this), Universe.GetElapsedTime());
     }
 

@@ -345,6 +345,12 @@ public static partial class Universe
         GameSettings.Current.Interface.CelestialNames = state;
     }
 
+    private static void ChangeDisplayOrbits(Astronomical astronomical, bool state)
+    {
+        if (astronomical is IOrbiter orbiter)
+            orbiter.ShowOrbit = state;
+    }
+
     private static void ResetAllShowOrbits()
     {
         CurrentSystem?.ForEach(
@@ -1546,7 +1552,7 @@ public static partial class Universe
         if (CurrentSystem == null || following == null) return false;
 
         // True for any stellar body in the system matched by hash, not only for WorldSun.
-        return CurrentSystem.All.OfType<StellarBody>().Any(star => star.Hash == following.Hash);
+        return Stars.Any(star => star.Hash == following.Hash);
     }
 
     private static double _simulationSpeed;
@@ -1712,6 +1718,54 @@ public static partial class Universe
     public static UniverseTime GetElapsedTime() => _lastSimStep.NextTime;
     
     #endregion
+
+    /// <summary>
+    /// The current system's bodies of one kind, in registration order; empty with no system.
+    /// </summary>
+    public static T[] GetAll<T>() where T : Astronomical
+    {
+        var all = new List<T>();
+        if (CurrentSystem != null)
+            foreach (var body in CurrentSystem.All.OfType<T>())
+                all.Add(body);
+        return all.ToArray();
+    }
+
+    public static StellarBody[] Stars => GetAll<StellarBody>();
+
+    /// <summary>
+    /// The bodies at the top of their own trees (stars, barycenters).
+    /// </summary>
+    public static List<IIndependentRoot> Roots
+    {
+        get
+        {
+            var roots = new List<IIndependentRoot>();
+            if (CurrentSystem != null)
+                foreach (var root in CurrentSystem.All.OfType<IIndependentRoot>())
+                    roots.Add(root);
+            return roots;
+        }
+    }
+
+    /// <summary>
+    /// The root nearest to an ecliptic position, or null when the system has none.
+    /// </summary>
+    public static IIndependentRoot NearestRoot(double3 positionEcl)
+    {
+        IIndependentRoot nearest = null;
+        var nearestDistance = double.PositiveInfinity;
+        foreach (var root in Roots)
+        {
+            var distance = (root.GetPositionEcl() - positionEcl).LengthSquared();
+            if (distance >= nearestDistance)
+                continue;
+            nearestDistance = distance;
+            nearest = root;
+        }
+
+        return nearest;
+    }
 
     public static void MoveCameraTo(Astronomical obj)
     {
