@@ -271,26 +271,26 @@ public class Barycenter : Astronomical, IIndependentRoot
     /// Add lines, if applicable.
     /// </summary>
     /// <param name="inViewport">The viewport we're rendering in.</param>
-    public override void AddLineInstances(IViewport inViewport) { }
+    public override void AddLineInstances(Viewport inViewport) { }
 
     /// <summary>
     /// Draw axes, if applicable.
     /// </summary>
     /// <param name="inViewport">The viewport we're rendering in.</param>
-    public override void DrawAxes(IViewport inViewport) { }
+    public override void DrawAxes(Viewport inViewport) { }
 
     /// <summary>
     /// Handle prerender.
     /// </summary>
     /// <param name="inViewport">The viewport we're rendering in.</param>
-    public override void OnPreRender(IViewport inViewport) { }
+    public override void OnPreRender(Viewport inViewport) { }
 
     /// <summary>
     /// Draw this body's UI.
     /// </summary>
     /// <param name="inViewport">The visible viewport.</param>
     /// <returns>True if the body gained focus by clicking in the viewport.</returns>
-    public override bool OnDrawUi(IGameViewport inViewport)
+    public override bool OnDrawUi(Viewport inViewport)
     {
         return DrawUi(inViewport);
     }
@@ -300,7 +300,7 @@ public class Barycenter : Astronomical, IIndependentRoot
     /// </summary>
     /// <param name="inViewport">The visible viewport.</param>
     /// <returns>True if the body gained focus by clicking in the viewport.</returns>
-    protected override bool DrawUi(IGameViewport inViewport)
+    protected override bool DrawUi(Viewport inViewport)
     {
         return IIndependentRoot.DrawSystemLabel(this, inViewport);
     }

@@ -21,7 +21,7 @@ public partial class ChuteTuningWindow : ImGuiWindow, IStaticWindow
         SetWindowTitle("Parachute Tuning");
     }
 
-    public override void DrawContent(IViewport viewport)
+    public override void DrawContent(Viewport viewport)
     {
         var vehicle = Program.ControlledVehicle;
         // With no controlled vehicle the span is default (empty), which clears the selection

@@ -196,7 +196,7 @@ public static partial class ExplosionEditor
                 _volumeCatalogNames[i] = _volumeCatalog[i].Id;
         }
 
-        public override void DrawContent(IViewport viewport)
+        public override void DrawContent(Viewport viewport)
         {
             // Returning early keeps _catalog[_selectedIndex] below from ever indexing an empty
             // list.

@@ -51,7 +51,7 @@ public class FixedStar : StellarBody, IIndependentRoot
     /// </summary>
     public override void UpdatePerFrameData() { }
 
-    protected override bool DrawUi(IGameViewport inViewport)
+    protected override bool DrawUi(Viewport inViewport)
     {
         return IIndependentRoot.DrawSystemLabel(this, inViewport);
     }

@@ -64,7 +64,7 @@ public static partial class SpaceWeatherWindow
                 ImGuiDorderenEx.IsItemHovered);
         }
 
-        public override void DrawContent(IViewport viewport)
+        public override void DrawContent(Viewport viewport)
         {
             ImGuiHelper.SetWindowSizeSafe(ImGuiCond.Once);
             var system = Universe.CurrentSystem;

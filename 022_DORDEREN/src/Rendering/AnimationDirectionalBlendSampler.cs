@@ -140,4 +140,14 @@ public class AnimationDirectionalBlendSampler : IAnimation
     }
 
     public float AnimLength => MaxLength;
+
+    /// <summary>
+    /// The clips progress together over the longest period.
+    /// </summary>
+    public float LoopPeriod => MaxLength;
+
+    /// <summary>
+    /// Sample blends rotations only already.
+    /// </summary>
+    public void SampleRotations(float time, Span<TransformTRS> output) => Sample(time, output);
 }
