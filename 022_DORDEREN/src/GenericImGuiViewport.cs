@@ -1,11 +1,5 @@
 using Ellatix.Numerics;
-using ImGuiNET;
 using DORDEREN;
-using Planet.Data.Poi;
-using Planet.IO;
-using Planet.Resources;
-using Vulkan;
-using Buffer = Vulkan.Buffer;
 
 namespace DORDEREN;
 

@@ -4,11 +4,8 @@ using CommunityToolkit.HighPerformance;
 using RenderCore.Systems;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.VulkanApi.Extensions;
 using Core;
 using RenderCore;
-using Ellatix.Core.Memory;
-using Ellatix.Core.Common.Extensions;
 using Ellatix.Render.Mesh;
 
 // This is a system for rendering multiple meshes in a single call using indirect commands

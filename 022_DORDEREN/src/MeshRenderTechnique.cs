@@ -9,7 +9,6 @@ using RenderCore;
 using RenderCore.Pipelines;
 using RenderCore.Systems;
 using Ellatix.VulkanApi;
-using Ellatix.VulkanApi.Extensions;
 
 namespace DORDEREN;
 

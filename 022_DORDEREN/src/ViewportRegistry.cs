@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Ellatix.Collections;
-using Ellatix.ImGui.Assets.Fonts.FontAwesome6.Solid;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Numerics;

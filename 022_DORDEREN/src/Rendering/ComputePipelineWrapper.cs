@@ -1,12 +1,10 @@
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.Dispose;
 using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
-using Ellatix.Text;
 using RenderCore;
 
 namespace DORDEREN.Rendering;

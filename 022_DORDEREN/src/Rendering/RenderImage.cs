@@ -26,13 +26,13 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 	/// Any of these bits in the old or new state forces CreateBarrier to emit a barrier.
 	/// </summary>
 	private const VkAccessFlags2 WriteAccessMask =
-		VkAccessFlags2.ShaderWriteBit |
-		VkAccessFlags2.ColorAttachmentWriteBit |
-		VkAccessFlags2.DepthStencilAttachmentWriteBit |
-		VkAccessFlags2.TransferWriteBit |
-		VkAccessFlags2.HostWriteBit |
-		VkAccessFlags2.MemoryWriteBit |
-		VkAccessFlags2.ShaderStorageWriteBit;
+		VkAccessFlags2.ShaderWrite |
+		VkAccessFlags2.ColorAttachmentWrite |
+		VkAccessFlags2.DepthStencilAttachmentWrite |
+		VkAccessFlags2.TransferWrite |
+		VkAccessFlags2.HostWrite |
+		VkAccessFlags2.MemoryWrite |
+		VkAccessFlags2.ShaderStorageWrite;
 
 	/// <summary>
 	/// Logical debug/renderer name.
@@ -111,11 +111,11 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 	/// </summary>
 	public VkImageAspectFlags AspectMask { get; }
 
-	public bool IsColor => AspectMask == VkImageAspectFlags.ColorBit;
+	public bool IsColor => AspectMask == VkImageAspectFlags.Color;
 
-	public bool IsDepth => (AspectMask & VkImageAspectFlags.DepthBit) != 0;
+	public bool IsDepth => (AspectMask & VkImageAspectFlags.Depth) != 0;
 
-	public bool HasStencil => (AspectMask & VkImageAspectFlags.StencilBit) != 0;
+	public bool HasStencil => (AspectMask & VkImageAspectFlags.Stencil) != 0;
 
 	/// <summary>
 	/// Number of physical array layers required inside the texture.
@@ -200,7 +200,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			Height = inExtent.Height,
 
 			Format = inFormat,
-			Usage = VkImageUsageFlags.StorageBit,
+			Usage = VkImageUsageFlags.Storage,
 
 			MipLevels = inMipLevels,
 			ArrayLayers = inArrayLayers,
@@ -232,7 +232,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			Depth = inExtent.Depth,
 
 			Format = inFormat,
-			Usage = VkImageUsageFlags.StorageBit,
+			Usage = VkImageUsageFlags.Storage,
 
 			MipLevels = inMipLevels,
 
@@ -685,7 +685,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 		VkImageAspectFlags aspect = GetAspectMask(inCreateInfo.Format);
 
 		// S8Uint is the only format mapped to a stencil-only aspect.
-		if (aspect == VkImageAspectFlags.StencilBit)
+		if (aspect == VkImageAspectFlags.Stencil)
 			throw new NotSupportedException(
 				"Stencil-only RenderImage is currently not supported by this renderer.");
 
@@ -792,21 +792,21 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 	{
 		// Transient images may only be attachments. Sampled, storage or transfer usage fails even
 		// if the caller asked for it.
-		if ((inUsage & (VkImageUsageFlags.TransferSrcBit | VkImageUsageFlags.TransferDstBit |
-			VkImageUsageFlags.SampledBit | VkImageUsageFlags.StorageBit)) != 0)
+		if ((inUsage & (VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst |
+			VkImageUsageFlags.Sampled | VkImageUsageFlags.Storage)) != 0)
 			throw new ArgumentException(
 				"Transient RenderImage usage must be attachment-only. "+
 				"Do not combine TransientAttachmentBit with sampled, storage, or transfer usage.");
 
-		bool hasColorAttachment = (inUsage & VkImageUsageFlags.ColorAttachmentBit) != 0;
-		bool hasDepthStencilAttachment = (inUsage & VkImageUsageFlags.DepthStencilAttachmentBit) != 0;
+		bool hasColorAttachment = (inUsage & VkImageUsageFlags.ColorAttachment) != 0;
+		bool hasDepthStencilAttachment = (inUsage & VkImageUsageFlags.DepthStencilAttachment) != 0;
 
 		// Depth/stencil aspects require DepthStencilAttachmentBit instead.
-		if (inAspect == VkImageAspectFlags.ColorBit && !hasColorAttachment)
+		if (inAspect == VkImageAspectFlags.Color && !hasColorAttachment)
 			throw new ArgumentException(
 				"Transient color RenderImage must include ColorAttachmentBit.");
 
-		if ((inAspect & (VkImageAspectFlags.DepthBit | VkImageAspectFlags.StencilBit)) != 0 &&
+		if ((inAspect & (VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil)) != 0 &&
 			!hasDepthStencilAttachment)
 		{
 			throw new ArgumentException(
@@ -842,22 +842,22 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 	{
 		VkImageUsageFlags usage = inCreateInfo.Usage;
 
-		bool isColor = inAspect == VkImageAspectFlags.ColorBit;
+		bool isColor = inAspect == VkImageAspectFlags.Color;
 
 		bool isDepthStencil =
-			(inAspect & VkImageAspectFlags.DepthBit) != 0 ||
-			(inAspect & VkImageAspectFlags.StencilBit) != 0;
+			(inAspect & VkImageAspectFlags.Depth) != 0 ||
+			(inAspect & VkImageAspectFlags.Stencil) != 0;
 
-		bool isTransient = (usage & VkImageUsageFlags.TransientAttachmentBit) == VkImageUsageFlags.TransientAttachmentBit;
+		bool isTransient = (usage & VkImageUsageFlags.TransientAttachment) == VkImageUsageFlags.TransientAttachment;
 
 		bool isMultisampled = inCreateInfo.Samples != VkSampleCountFlags.Count1;
 
 		// 3D color images never get ColorAttachmentBit, since they cannot be attachments. Depth
 		// and stencil formats always get DepthStencilAttachmentBit.
 		if (isColor && inCreateInfo.Kind != RenderImageKind.Image3D)
-			usage |= VkImageUsageFlags.ColorAttachmentBit;
+			usage |= VkImageUsageFlags.ColorAttachment;
 		else if (isDepthStencil)
-			usage |= VkImageUsageFlags.DepthStencilAttachmentBit;
+			usage |= VkImageUsageFlags.DepthStencilAttachment;
 
 		// Returns before sampled and transfer bits are added, because ValidateTransientUsage
 		// rejects them.
@@ -873,9 +873,9 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 
 		// Non-transient, single-sample images always become sampleable and usable as a copy source
 		// and target.
-		usage |= VkImageUsageFlags.SampledBit;
-		usage |= VkImageUsageFlags.TransferDstBit;
-		usage |= VkImageUsageFlags.TransferSrcBit;
+		usage |= VkImageUsageFlags.Sampled;
+		usage |= VkImageUsageFlags.TransferDst;
+		usage |= VkImageUsageFlags.TransferSrc;
 
 		return usage;
 	}
@@ -891,17 +891,17 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 				"Cannot determine image aspect for Undefined format.",
 				nameof(inFormat)),
 
-			VkFormat.S8Uint => VkImageAspectFlags.StencilBit,
+			VkFormat.S8Uint => VkImageAspectFlags.Stencil,
 
 			VkFormat.D16Unorm or
 			VkFormat.D32Sfloat or
-			VkFormat.X8D24UnormPack32 => VkImageAspectFlags.DepthBit,
+			VkFormat.X8D24UnormPack32 => VkImageAspectFlags.Depth,
 
 			VkFormat.D16UnormS8Uint or
 			VkFormat.D24UnormS8Uint or
-			VkFormat.D32SfloatS8Uint => VkImageAspectFlags.DepthBit | VkImageAspectFlags.StencilBit,
+			VkFormat.D32SfloatS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
 
-			_ => VkImageAspectFlags.ColorBit,
+			_ => VkImageAspectFlags.Color,
 		};
 	}
 }
