@@ -3,7 +3,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.ImGuiApi;
 using RenderCore;
-using ImGuiController = DORDEREN.Rendering.ImGuiBackend;
+using ImGuiController = DORDEREN.ImGuiBackend;
 
 namespace DORDEREN.Rendering;
 
