@@ -670,7 +670,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // Without an attachment, the count is 0 and the attachments pointer is null. Otherwise
         // there is one attachment whose write mask is None, which gives alpha-to-coverage a target
         // while writing no colour.
-        depthPipeline.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1u : 0u;
+        depthPipeline.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1 : 0;
         depthPipeline.CreationSettings.ColorBlendState.Value.LogicOpEnable = false;
         depthPipeline.CreationSettings.ColorBlendState.Value.LogicOp = VkLogicOp.Copy;
         depthPipeline.CreationSettings.ColorBlendState.Value.BlendConstants = new float4(0, 0, 0, 0);
@@ -1121,7 +1121,7 @@ public class ClutterEcotypeRenderData : IDisposable
             SimpleGraphicsPipeline shadowDepthRenderer = _opaqueShadowDepthRenderers[pipelineId];
 
             depthPrePassRenderer.CreationSettings.AlphaToCoverageEnable = hasAlphaToCoverage;
-            depthPrePassRenderer.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1u : 0u;
+            depthPrePassRenderer.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1 : 0;
             depthPrePassRenderer.CreationSettings.ColorBlendState.Value.Attachments = hasColorAttachment ? _depthBlendState : null;
 
             shadowDepthRenderer.CreationSettings.AlphaToCoverageEnable = false;

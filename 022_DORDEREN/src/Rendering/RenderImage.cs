@@ -365,7 +365,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 		// Per-layer views cover all mips of one layer. Cubemaps never reach here, because
 		// validation forbids PerLayerViews for them.
 		VkImageView rangeView = CreateView(
-			VkImageViewType._2d,
+			VkImageViewType.Image2D,
 			GetSingleLayerRange(inLayer),
 			$"{Name}.Layer{inLayer}.ImageView");
 
@@ -424,7 +424,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			{
 			// DefaultView render views always target layer 0, whatever layer was asked for.
 			case RenderImageViewMode.DefaultView:
-				outViewType = VkImageViewType._2d;
+				outViewType = VkImageViewType.Image2D;
 				outRange = new VkImageSubresourceRange
 				{
 					AspectMask = AspectMask,
@@ -436,7 +436,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 				break;
 
 			case RenderImageViewMode.PerLayerViews:
-				outViewType = VkImageViewType._2d;
+				outViewType = VkImageViewType.Image2D;
 				outRange = new VkImageSubresourceRange
 				{
 					AspectMask = AspectMask,
@@ -448,7 +448,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 				break;
 
 			case RenderImageViewMode.FullArrayView:
-				outViewType = VkImageViewType._2dArray;
+				outViewType = VkImageViewType.Image2DArray;
 				outRange = new VkImageSubresourceRange
 				{
 					AspectMask = AspectMask,
@@ -473,7 +473,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			// cubemap.
 			if (ViewMode == RenderImageViewMode.FullArrayView)
 			{
-				outViewType = VkImageViewType._2dArray;
+				outViewType = VkImageViewType.Image2DArray;
 				outRange = new VkImageSubresourceRange
 				{
 					AspectMask = AspectMask,
@@ -580,8 +580,8 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			DstAccessMask = newState.AccessMask,
 			OldLayout = oldState.Layout,
 			NewLayout = newState.Layout,
-			SrcQueueFamilyIndex = VkConstants.QueueFamilyIgnored,
-			DstQueueFamilyIndex = VkConstants.QueueFamilyIgnored,
+			SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+			DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
 			Image = Image,
 			SubresourceRange = GetTransitionRange(inLayer),
 		};

@@ -37,7 +37,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
             VkFormat.D32Sfloat => VkImageAspectFlags.Depth,
             VkFormat.D24UnormS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
             VkFormat.D16UnormS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
-            VkFormat.D32SFloatS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
+            VkFormat.D32SfloatS8Uint => VkImageAspectFlags.Depth | VkImageAspectFlags.Stencil,
             _ => VkImageAspectFlags.Color,
         };
     }
@@ -260,7 +260,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
             ImageExtent = descriptor.Extent,
             ImageType = type,
             ImageFormat = descriptor.Format,
-            ImageSamples = VkSampleCountFlags.Sample1,
+            ImageSamples = VkSampleCountFlags.Count1,
             ImageArrayLayers = layerNum,
             ImageMipLevels = descriptor.MipLevels,
             ImageUsage = VkImageUsageFlags.TransferSrc |
@@ -449,15 +449,15 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     {
         layerNum = descriptor.ArrayLayers;
 
-        var type = VkImageType.Image2d;
+        var type = VkImageType.Image2D;
         var viewType = descriptor.ArrayLayers > 1
-            ? VkImageViewType.Image2dArray
-            : VkImageViewType.Image2d;
+            ? VkImageViewType.Image2DArray
+            : VkImageViewType.Image2D;
 
         if (descriptor.Depth > 1)
         {
-            viewType = VkImageViewType.Image3d;
-            type = VkImageType.Image3d;
+            viewType = VkImageViewType.Image3D;
+            type = VkImageType.Image3D;
         }
 
         createFlags = VkImageCreateFlags.None;

@@ -100,7 +100,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         var viewCreateInfo = new VkImageViewCreateInfo
         {
             Image = tex.Image,
-            ViewType = VkImageViewType.ImageViewType2D,
+            ViewType = VkImageViewType.Image2D,
             Format = tex.Format,
             SubresourceRange = new VkImageSubresourceRange
             {
@@ -137,7 +137,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                     noiseTexture.UploadData( pool, cmd, byteData );
                     // Mips are generated here from the uploaded top level, which is why
                     // mipMapGenerateOnLoad is false and the image allows TransferSrc.
-                    VkUtils.GenerateMipmaps( cmd, ref noiseTexture.ImageEx.AllocationInfo );
+                    VkUtils.GenerateMipmaps( cmd, in noiseTexture.ImageEx.AllocationInfo );
                     cmd.End();
     }
 
@@ -1188,7 +1188,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // RenderMeshes. Binding 0 advances once per instance, and the rest advance once per
             // vertex.
             return new VertexInput( 4, 200 )
-                .AddAttributeBinding<uint>(binding: 0, location: 0, VkVertexInputRate.Instance) // Mesh instance indexes
+                .AddAttributeBinding<uint>(binding: 0, location: 0, vertexInputRate: VkVertexInputRate.Instance) // Mesh instance indexes
                 .AddAttributeBinding<float3>(binding: 1, location: 1)    // verticies
                 .AddAttributeBinding<float3>(binding: 2, location: 2)    // normals
                 .AddAttributeBinding<float2>(binding: 3, location: 3)    // uvs
@@ -1240,7 +1240,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // The only binding advances per instance and there is no per-vertex buffer, so the
             // vertex shader has to produce the impostor shape itself.
             return new VertexInput( 1, 200 )
-                .AddAttributeBinding<float4>(binding: 0, location: 0, VkVertexInputRate.Instance)
+                .AddAttributeBinding<float4>(binding: 0, location: 0, vertexInputRate: VkVertexInputRate.Instance)
                 ;
         }
 
