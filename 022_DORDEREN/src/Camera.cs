@@ -274,6 +274,8 @@ namespace DORDEREN
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
+        public double3 GetPositionEgo(IPosition position) => EclToEgo(position.GetPositionEcl());
+
         public double3 EclToEgo(double3 posEcl)
         {
             posEcl -= PositionEcl;

@@ -118,7 +118,7 @@ public sealed class ScreenspaceRenderer : IDisposable
     public void Render<T>(CommandBuffer inCommandBuffer, int inFrameIndex, in T inPushData) where T : unmanaged
     {
         inCommandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, _pipeline.Pipeline);
-        inCommandBuffer.BindDescriptorSet(VkPipelineBindPoint.Graphics, _pipeline.PipelineLayout, 0, _descriptorSets[inFrameIndex], ReadOnlySpan<ByteSize32>.Empty);
+        inCommandBuffer.BindDescriptorSet(VkPipelineBindPoint.Graphics, _pipeline.PipelineLayout, 0, _descriptorSets[inFrameIndex], default);
         inCommandBuffer.PushConstants(_pipeline.PipelineLayout, _pushConstantStages, ByteSize.Zero, inPushData);
         inCommandBuffer.Draw(3, 1, 0, 0);
     }

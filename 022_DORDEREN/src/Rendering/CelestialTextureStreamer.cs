@@ -103,7 +103,7 @@ public sealed class CelestialTextureStreamer : IDisposable
             map.LastUsedFrame = _renderer.FrameCount;
             return map.PublishedView.VkImageView;
         }
-        return celestial.RenderData.GetImageView(0);
+        return celestial.RenderData.Value.GetImageView(0);
     }
 
     public Ellatix.VulkanApi.VkImageView GetNormalView(Celestial celestial)
@@ -113,7 +113,7 @@ public sealed class CelestialTextureStreamer : IDisposable
             map.LastUsedFrame = _renderer.FrameCount;
             return map.PublishedView.VkImageView;
         }
-        return celestial.RenderData.GetImageView(2);
+        return celestial.RenderData.Value.GetImageView(2);
     }
 
     public int GetDiffuseHandle(Celestial celestial)
@@ -955,7 +955,7 @@ public sealed class CelestialTextureStreamer : IDisposable
         }
     }
 
-    private static StreamedMap MakeMap(ITexture texture, TextureCategory category, string debugName, bool publishBindless)
+    private static StreamedMap MakeMap(Ellatix.TextureApi.ITexture texture, TextureCategory category, string debugName, bool publishBindless)
     {
         // This is a suffix sum with a trailing zero sentinel. For example, levels of 4, 1 and 0.25
         // MB give [5.25, 1.25, 0.25, 0], so BytesFromMip[i] is the size of an image allocated from
@@ -991,7 +991,7 @@ public sealed class CelestialTextureStreamer : IDisposable
 
     public static bool ShouldStreamSource(TextureAsset asset)
     {
-        ITexture texture = Enabled ? asset?.Texture : null;
+        Ellatix.TextureApi.ITexture texture = Enabled ? asset?.Texture : null;
         if (texture == null) return false;
         // Requiring more than 512 texels and at least six levels leaves a coarse base mip of at
         // least 1, so there is always something finer to stream.

@@ -43,7 +43,7 @@ public unsafe partial class Renderer
 		var oldColorFormat = ColorFormat;
 
 		_frameResources?.Dispose();
-		_swapchain = CreateSwapchain(Graphics.QueueFamilyIndex, Present.QueueFamilyIndex, inPresentMode,
+		_swapchain = CreateSwapchain(Graphics.Family, Present.Family, inPresentMode,
 			MaxFramesInFlight > 0 ? MaxFramesInFlight : REQUESTED_IMAGE_COUNT, Window, in _surface, oldSwapchain);
 		if (!oldSwapchain.IsNull())
 		{

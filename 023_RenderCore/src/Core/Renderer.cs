@@ -74,7 +74,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).QueueFamilyIndex,
+			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).Family,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer,
 		};
 
@@ -301,7 +301,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			{
 				ImageReadySemaphore = Device.CreateSemaphore(new VkSemaphoreCreateInfo()),
 				RenderingFinishedSemaphore = Device.CreateSemaphore(new VkSemaphoreCreateInfo()),
-				Fence = Device.CreateFence(new() { Flags = VkFenceCreateFlags.Signaled }),
+				Fence = Device.CreateFence(VkFenceCreateFlags.Signaled),
 				CommandBuffer = buffers[i],
 				Allocator = null,
 			};
@@ -316,7 +316,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 	{
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).QueueFamilyIndex,
+			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).Family,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer
 		};
 

@@ -3,6 +3,7 @@ using Ellatix.Logging;
 using Ellatix.Pointers.Extensions;
 using Ellatix.TextureApi;
 using Ellatix.TextureApi.Abstractions;
+using Ellatix.Texture.Resources;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 
@@ -291,7 +292,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     private static float CalculateReductionValues(
         TextureAsset textureAsset,
         CreateOptions options,
-        ITexture texture,
+        Ellatix.TextureApi.ITexture texture,
         float scaleFactor,
         ref TextureDescriptor descriptor)
     {
@@ -362,7 +363,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     /// 1000, level 2 (1024) is chosen because level 3 (512) would fall below it. It returns 0 when
     /// even level 1 is smaller than maxDimension.
     /// </summary>
-    private static int ClosestMipToDimension(ITexture texture, int maxDimension)
+    private static int ClosestMipToDimension(Ellatix.TextureApi.ITexture texture, int maxDimension)
     {
         int closestLevel = 0;
 
@@ -378,7 +379,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
         return closestLevel;
     }
 
-    private unsafe void UploadTexture(StagingPool stagingPool, CommandBuffer commandBuffer, ITexture texture, int firstMipLevel, float scaleFactor)
+    private unsafe void UploadTexture(StagingPool stagingPool, CommandBuffer commandBuffer, Ellatix.TextureApi.ITexture texture, int firstMipLevel, float scaleFactor)
     {
         // Any scale factor other than exactly 1 takes the resampling path. It uploads only level
         // 0, which leaves the max BaseLevel at 0 so the rest of the chain is generated below.
@@ -388,8 +389,8 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
         // picking the closest mip level.
         var levelCount = willScale ? 1 : texture.LevelCount - firstMipLevel;
         UploadRegions.Mode uploadRegionsMode = willScale ?
-            UploadRegions.Mode.Scale :
-            UploadRegions.Mode.Normal;
+            UploadRegions.Mode.UploadRegionPerImage :
+            UploadRegions.Mode.BatchUploadRegions;
         StageUploadRegions stageUploadRegions = UploadRegions.Build(
             texture,
             firstMipLevel,

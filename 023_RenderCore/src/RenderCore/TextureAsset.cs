@@ -10,10 +10,10 @@ namespace RenderCore;
 public class TextureAsset : IDisposable
 {
     readonly bool            _isTextureOwner;
-    public   ITexture        Texture   { get; }
+    public   Ellatix.TextureApi.ITexture Texture   { get; }
     public   string          FilePath  { get; } = string.Empty;
 
-    public TextureAsset(ITexture texture, string filePath = "")
+    public TextureAsset(Ellatix.TextureApi.ITexture texture, string filePath = "")
     {
         FilePath            = filePath;
         Texture             = texture;
