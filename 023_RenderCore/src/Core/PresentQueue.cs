@@ -31,7 +31,7 @@ public struct PresentQueue
 	{
 		target = default;
 
-		if (limit is FrameQueueLimit.None)
+		if (limit is FrameQueueLimit.Unlimited)
 			return false;
 
 		// Only Previous is handed out, never Pending, so consumption trails the newest push by

@@ -128,7 +128,7 @@ public static partial class GltfUtils
         // set up inverse bind matrices
         if (skin.InverseBindMatrices is { } acc)
         {
-            var ibms = loader.GetAccessorBufferSpan(acc).Cast<float4x4>();
+            var ibms = loader.GetAccessorBufferSpan(acc).Cast<byte, float4x4>();
 
             var invBinds = new NativeList<float4x4>(skeleton.BoneCount);
             invBinds.Count = skeleton.BoneCount;
@@ -187,26 +187,26 @@ public static partial class GltfUtils
             if (targetBoneIndex == 0) continue; 
 
             var sampler = gltfClip.Samplers[channel.Sampler];
-            var inputTimes = loader.GetAccessorBufferSpan(sampler.Input).Cast<float>();
+            var inputTimes = loader.GetAccessorBufferSpan(sampler.Input).Cast<byte, float>();
             var outputData = loader.GetAccessorBufferSpan(sampler.Output);
 
             if (channel.Target.Path == AnimationChannelTarget.PathEnum.Translation)
             {
-                var values = outputData.Cast<float3>();
+                var values = outputData.Cast<byte, float3>();
                 var timeline = new AnimTimeline<float3>(targetBoneIndex, values.Length);
                 timeline.AddSpans(inputTimes, values);
                 animClip.TranslationAnims.Add(timeline);
             }
             else if (channel.Target.Path == AnimationChannelTarget.PathEnum.Rotation)
             {
-                var values = outputData.Cast<floatQuat>();
+                var values = outputData.Cast<byte, floatQuat>();
                 var timeline = new AnimTimeline<floatQuat>(targetBoneIndex, values.Length);
                 timeline.AddSpans(inputTimes, values);
                 animClip.RotationAnims.Add(timeline);
             }
             else if (channel.Target.Path == AnimationChannelTarget.PathEnum.Scale)
             {
-                var values = outputData.Cast<float3>();
+                var values = outputData.Cast<byte, float3>();
                 var timeline = new AnimTimeline<float3>(targetBoneIndex, values.Length);
                 timeline.AddSpans(inputTimes, values);
                 animClip.ScaleAnims.Add(timeline);
@@ -464,15 +464,15 @@ public static partial class GltfUtils
 
         // positions are ALWAYS there
         AddPrimitiveDataToMesh(loader, prim, meshData, MeshAttribute.Position, float3.Zero);
-        if (vertexFlags.IsSet(VertexImportFlags.VertexColors))
+        if (vertexFlags.HasFlag(VertexImportFlags.VertexColors))
             AddPrimitiveDataToMesh(loader, prim, meshData, MeshAttribute.Color0, float4.One);
-        if (vertexFlags.IsSet(VertexImportFlags.Normals))
+        if (vertexFlags.HasFlag(VertexImportFlags.Normals))
             AddPrimitiveDataToMesh(loader, prim, meshData, MeshAttribute.Normal, float3.Zero);
-        if (vertexFlags.IsSet(VertexImportFlags.Tangents))
+        if (vertexFlags.HasFlag(VertexImportFlags.Tangents))
             AddPrimitiveDataToMesh(loader, prim, meshData, MeshAttribute.Tangent, float4.Zero);
-        if (vertexFlags.IsSet(VertexImportFlags.UVs))
+        if (vertexFlags.HasFlag(VertexImportFlags.UVs))
             AddPrimitiveDataToMesh(loader, prim, meshData, MeshAttribute.Uv0, float2.Zero);
-        if (vertexFlags.IsSet(VertexImportFlags.Skinning))
+        if (vertexFlags.HasFlag(VertexImportFlags.Skinning))
         {
             AddPrimitiveDataToMesh(loader, prim, meshData, MeshAttribute.SkinWeights, float4.Zero);
             var siBuffer = meshData.EnsureVertexBuffer<MeshAttribute>(MeshAttribute.SkinIndices, 0, ByteSize.Of<int4>());

@@ -44,7 +44,7 @@ public class SimpleGraphicsPipeline(Device inDevice) : SimplePipeline(inDevice)
 
         // A dynamic offset is passed only when given; bindings of dynamic type require one at bind
         // time.
-        commandBuffer.BindDescriptorSet(VkPipelineBindPoint.Graphics, PipelineLayout, 0, DescriptorSet, descriptorOffset is not null ? [(ByteSize32)descriptorOffset] : ReadOnlySpan<ByteSize32>.Empty);
+        commandBuffer.BindDescriptorSet(VkPipelineBindPoint.Graphics, PipelineLayout, 0, DescriptorSet, descriptorOffset is not null ? [(ByteSize32)descriptorOffset] : Span<ByteSize32>.Empty);
     }
 }
 
@@ -90,7 +90,7 @@ public abstract class SimplePipeline : SimpleShaderStages
     public void SetBuffer(int bindingIndex, VkBuffer buffer, ByteSize range, ByteSize offset = default, VkDescriptorType type = VkDescriptorType.UniformBuffer)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, VkShaderStageFlags.All);
-        DescriptorSetCreator.SetUniformBuffer(bindingIndex, buffer, range, offset, type);
+        DescriptorSetCreator.AddUniformBuffer(bindingIndex, buffer, range, offset, type);
     }
 
     public void SetBuffer<T>(int bindingIndex, VkBuffer buffer, ByteSize offset = default, VkDescriptorType type = VkDescriptorType.UniformBuffer) where T : unmanaged
@@ -110,7 +110,7 @@ public abstract class SimplePipeline : SimpleShaderStages
     public void SetTransientBuffer(int bindingIndex, ITransientBuffer transientBuffer, ByteSize size, VkDescriptorType type = VkDescriptorType.UniformBufferDynamic)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, VkShaderStageFlags.All);
-        DescriptorSetCreator.SetUniformBuffer(
+        DescriptorSetCreator.AddUniformBuffer(
             bindingIndex,
             transientBuffer.Buffer,
             transientBuffer.GetAlignedSize(size),
@@ -131,12 +131,12 @@ public abstract class SimplePipeline : SimpleShaderStages
     public void SetTexture(int bindingIndex, VkImageView texture, VkSampler sampler, VkDescriptorType type = VkDescriptorType.CombinedImageSampler, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags stages = VkShaderStageFlags.All)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, stages);
-        DescriptorSetCreator.SetTexture(bindingIndex, texture, sampler, type, layout);
+        DescriptorSetCreator.AddTexture(bindingIndex, texture, sampler, type, layout);
     }
     public void SetTextureSrc(int bindingIndex, IImageView textureSrc, VkSampler sampler, VkDescriptorType type = VkDescriptorType.CombinedImageSampler, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags stages = VkShaderStageFlags.All)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, stages);
-        DescriptorSetCreator.SetTexture(bindingIndex, textureSrc, sampler, type, layout);
+        DescriptorSetCreator.AddTexture(bindingIndex, textureSrc, sampler, type, layout);
     }
 
     public void SetSampler(int bindingIndex, VkSampler sampler)

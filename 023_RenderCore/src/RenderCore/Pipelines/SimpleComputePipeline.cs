@@ -13,7 +13,7 @@ public class SimpleComputePipeline(Device inDevice) : SimplePipeline(inDevice)
         // the create info.
         if (SpecConstSetup is not null)
         {
-            SpecConstSetup.ApplyConstants(ref ShaderStages.AsSpan()[0]);
+            SpecConstSetup.ApplyConstants(ref ShaderStages.AsSpan()[0], 0);
         }
         var info = new VkComputePipelineCreateInfo
         {

@@ -24,7 +24,7 @@ public class MeshPassBucketSystem<TInstance>
     private readonly List<IMeshRenderer> _techniqueScratch = [];
 
     public MeshPassBucketSystem(int maxViews = 16) {
-        _viewFreeList = new ArrayFreeListIndexPool(maxViews);
+        _viewFreeList = new ArrayFreeListIndexPool(maxViews, allowResize: false);
     }
 
     public ViewHandle RegisterView() {
@@ -220,7 +220,7 @@ public class MeshPassBucketSystem<TInstance>
     private class PassData {
         public readonly Dictionary<(IMeshRenderer Technique, IMeshDrawStorage Mesh), int> BucketIds = [];
         public readonly List<BucketEntry> Buckets = [];
-        public readonly ArrayFreeListIndexPool BucketFreeList = new(64, trimExcess: true);
+        public readonly ArrayFreeListIndexPool BucketFreeList = new(64, allowResize: true);
 
         public readonly List<PriorityGroup> PriorityGroups = [];
 
