@@ -179,7 +179,7 @@ public partial class CharacterRenderResources : IDisposable
     {
         var device = Program.Instance.DeviceContext.Device;
         foreach (var shaderName in shaderNames)
-            Rendering.Utils.SetShaderFromMod(pipelineWrapper, device, shaderName, includeCompileOptions: true);
+            Rendering.Utils.SetShaderFromMod(pipelineWrapper, device, shaderName, usePipelineOptions: true);
     }
 
     public void Dispose()

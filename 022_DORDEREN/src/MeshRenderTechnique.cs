@@ -94,7 +94,7 @@ public class MeshRenderTechnique : IMeshDrawTechnique, ISkinnedMeshRenderer<Inst
         ByteSize bufferOffset = default;
         // Write reports through bufferOffset where this copy of the UBO was placed; that offset is
         // passed with the pipeline bind.
-        RenderContext.Globals.TransientUniformBuffer.Write(ref ubo, ref bufferOffset);
+        RenderContext.Globals.TransientUniformBuffer.Write(in ubo, out bufferOffset);
         commandBuffer.Bind(PipelineWrapper, bufferOffset);
         commandBuffer.Bind(PipelineWrapper, bufferOffset);
         
@@ -164,7 +164,7 @@ public class MeshRenderTechnique : IMeshDrawTechnique, ISkinnedMeshRenderer<Inst
         }
         
         // Other bindings
-        PbrPushConstants?.Push(commandBuffer, PipelineWrapper.PipelineLayout, VkShaderStageFlags.Fragment);
+        PbrPushConstants?.Push(commandBuffer, PipelineWrapper.PipelineLayout, VkShaderStageFlags.Fragment, ByteSize.Zero);
         
         // This is only needed if we're drawing stuff into shadow cascades, but the user can use one mesh
         // technique instance and just switch between uploading this index or not

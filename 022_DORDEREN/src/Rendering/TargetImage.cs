@@ -154,19 +154,21 @@ public sealed class TargetImage : IDisposable
     public static RenderImage CreateImage(IVulkanContext inContext, string inName, VkExtent2D inExtent,
         VkFormat inFormat, VkSampleCountFlags inSamples, VkImageUsageFlags inUsage)
     {
-        RenderImageCreateInfo create = new();
-        create.Name = inName;
-        create.Allocator = inContext.Allocator;
-        create.Device = inContext.Device;
-        create.Width = inExtent.Width;
-        create.Height = inExtent.Height;
-        create.Format = inFormat;
-        create.Usage = inUsage;
-        create.Samples = inSamples;
-        // One mip level and one array layer only.
-        create.MipLevels = 1;
-        create.ArrayLayers = 1;
-        create.ViewMode = RenderImageViewMode.DefaultView;
+        RenderImageCreateInfo create = new()
+        {
+            Name = inName,
+            Allocator = inContext.Allocator,
+            Device = inContext.Device,
+            Width = inExtent.Width,
+            Height = inExtent.Height,
+            Format = inFormat,
+            Usage = inUsage,
+            Samples = inSamples,
+            // One mip level and one array layer only.
+            MipLevels = 1,
+            ArrayLayers = 1,
+            ViewMode = RenderImageViewMode.DefaultView,
+        };
         return new RenderImage(in create);
     }
 

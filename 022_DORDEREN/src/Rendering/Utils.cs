@@ -7,7 +7,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering;
 using System.Runtime.CompilerServices;
-using static DORDEREN.Rendering.Core;
 
 namespace DORDEREN.Rendering;
 
@@ -689,4 +688,19 @@ public static class Utils
         AttachmentCount = 1,
         Attachments = BlendColorTransmittance,
     });
+
+    /// <summary>
+    /// Gives the pipeline the mod's shader of that name for its stage. The library's compiled
+    /// module is shared, so the pipeline must not destroy it; with usePipelineOptions the shader is
+    /// compiled again with the pipeline's compile options (the defaults when it has none).
+    /// </summary>
+    public static void SetShaderFromMod(RenderCore.Pipelines.SimpleShaderStages inPipeline, Device inDevice, string inShaderName, bool usePipelineOptions = false)
+    {
+        var shader = ModLibrary.Get<ShaderReference>(inShaderName);
+        var module = usePipelineOptions
+            ? shader.CompileVariantWithCustomOptions(inPipeline.CompileOptions ?? RenderCore.ShaderModuleUtils.CloneDefaultCompileOptions())
+            : shader.Shader;
+        inPipeline.ExternalShaders = true;
+        inPipeline.SetShader(inDevice, module ?? throw new InvalidOperationException($"Shader {inShaderName} did not compile"), shader.Stage);
+    }
 }

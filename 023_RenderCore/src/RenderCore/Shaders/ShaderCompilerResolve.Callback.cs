@@ -10,7 +10,7 @@ public static partial class ShaderCompilerResolve
     /// Resolves includes through ResolveCallback, which reports each one and then resolves it as
     /// the default options do; results are released by the default releaser.
     /// </summary>
-    private static unsafe void SetIncludeCallback(CompileOptions options)
+    public static unsafe void SetIncludeCallback(CompileOptions options)
     {
         delegate* unmanaged[Cdecl]<void*, byte*, int, byte*, nuint, ShaderCResolvedInclude> resolve = &ResolveCallback;
         options.SetIncludeCallbacks(
