@@ -8,27 +8,31 @@ namespace DORDEREN;
 /// </summary>
 public class MeshIndirectRef : LoadedAssetRef, IMeshAsset
 {
-    private readonly MeshOffsetData _offsetData;
     private readonly int _handle;
     private readonly IHandleManager<int> _owner;
 
     public MeshIndirectRef(AssetName inId, MeshOffsetData inOffsetData, int inHandle, IHandleManager<int> inOwner)
     {
         Id = inId;
-        _offsetData = inOffsetData;
+        Data = inOffsetData;
         _handle = inHandle;
         _owner = inOwner;
     }
 
+    /// <summary>
+    /// Where the mesh sits in the shared buffers, in elements.
+    /// </summary>
+    public MeshOffsetData Data { get; }
+
     public float BoundingRadius { get; init; }
 
-    public int IndexCount => _offsetData.IndexCount;
+    public int IndexCount => Data.IndexCount;
 
-    public int VertexCount => _offsetData.VertexCount;
+    public int VertexCount => Data.VertexCount;
 
-    public int VertexOffset => _offsetData.VertexOffset;
+    public int VertexOffset => Data.VertexOffset;
 
-    public int IndexOffset => _offsetData.IndexOffset;
+    public int IndexOffset => Data.IndexOffset;
 
     protected override void Destroy() => _owner.Free(_handle);
 }

@@ -4,6 +4,7 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering.PBR.PushConstants;
 using RenderCore;
+using RenderCore.Systems;
 
 namespace DORDEREN;
 
@@ -55,7 +56,7 @@ public partial class SuperMeshRenderSystem
     /// Shadow-map techniques: the shadow set carries the cascades, the cascade drawn is pushed to
     /// the vertex stage, and depth is biased by the cascade settings.
     /// </summary>
-    private void SetupDepthRenderers(Device device, IRenderPassInfo pass, VkDescriptorSetLayout shadowLayout, float depthBias, float slopeBias,
+    internal void SetupDepthRenderers(Device device, IRenderPassInfo pass, VkDescriptorSetLayout shadowLayout, float depthBias, float slopeBias,
         out MeshRenderTechnique staticDepth, out MeshRenderTechnique skinnedDepth)
     {
         staticDepth = CreateTechnique<InterleavedVertex>(pass, MeshIndirectSystem, GltfSystem, false);
@@ -97,6 +98,66 @@ public partial class SuperMeshRenderSystem
     {
         technique.PipelineWrapper.CreateLayout();
         technique.PipelineWrapper.CreateDescriptorSet(Globals.DescriptorPool);
+    }
+
+    public VkBuffer IndirectBuffer => _indirectBuffer.VkBuffer;
+
+    public VkBuffer InstanceBuffer => _instanceBuffer.VkBuffer;
+
+    /// <summary>
+    /// The part of this frame's slices of the instance and indirect-command buffers not consumed
+    /// yet.
+    /// </summary>
+    public void GetIndirectDrawBuffers(out Span<InstanceData> instances, out Span<VkDrawIndexedIndirectCommand> commands)
+    {
+        instances = _instanceBufferMapped.AsSpan<InstanceData>().Slice(CurrentInstanceOffset, CurrentInstanceCount);
+        commands = _indirectBufferMapped.AsSpan<VkDrawIndexedIndirectCommand>().Slice(CurrentIndirectOffset, CurrentIndirectCount);
+    }
+
+    public void RenderOpaquePrePass(CommandBuffer commandBuffer) => RenderBuckets(commandBuffer, OpaquePrePassBucketSystem);
+
+    public void RenderTranslucentPrePass(CommandBuffer commandBuffer) => RenderBuckets(commandBuffer, TranslucentPrePassBucketSystem);
+
+    /// <summary>
+    /// Writes the buckets' instances and commands into the unused part of this frame's slices and
+    /// draws each technique's run of commands with the camera set by SetCamMatrices, then consumes
+    /// what was written.
+    /// </summary>
+    private void RenderBuckets(CommandBuffer commandBuffer, MeshBucketSystem<InstanceData> buckets)
+    {
+        _drawCalls.Clear();
+        GetIndirectDrawBuffers(out var instances, out var commands);
+        buckets.UpdateListsForIndirectDraws(instances, out var instanceCount, commands, out var commandCount, _drawCalls);
+
+        var viewProjection = _viewMatrix * _projectionMatrix;
+        Ellatix.Numerics.float4x4.Invert(_viewMatrix, out var viewInverse);
+        Ellatix.Numerics.float4x4.Invert(_projectionMatrix, out var projectionInverse);
+        Ellatix.Numerics.float4x4.Invert(viewProjection, out var viewProjectionInverse);
+        var context = new MeshDrawContext
+        {
+            CamView = _viewMatrix,
+            CamViewInv = viewInverse,
+            CamProj = _projectionMatrix,
+            CamProjInv = projectionInverse,
+            CamViewProj = viewProjection,
+            CamViewProjInv = viewProjectionInverse,
+            CamExposure = 1f,
+            GlobalTime = (float)Program.GetPlayerTime(),
+            IndirectDrawBuffer = IndirectBuffer,
+            InstanceBuffer = InstanceBuffer,
+            InstanceBufferOffset = CurrentInstanceOffset * ByteSize.Of<InstanceData>(),
+        };
+
+        var firstCommand = CurrentIndirectOffset;
+        foreach (var drawCall in _drawCalls)
+        {
+            context.IndirectDrawBufferOffset = firstCommand;
+            context.IndirectDrawBufferCount = drawCall.DrawCmdCount;
+            ((IMeshDrawTechnique)drawCall.MeshRenderer).Draw(commandBuffer, context);
+            firstCommand += drawCall.DrawCmdCount;
+        }
+
+        ConsumeIndirectDrawBuffers(instanceCount, commandCount);
     }
 
     /// <summary>

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Ellatix.Numerics;
 
@@ -18,5 +19,30 @@ public struct UboLightingData
     /// 0 reads the flip volume, 1 the flop volume.
     /// </summary>
     public int CloudShadowVolumeIndex;
-    private int _padding;
+    /// <summary>
+    /// Lights of a forward-lit viewport; the first ForwardLightCount entries of each array hold
+    /// them.
+    /// </summary>
+    public int ForwardLightCount;
+    /// <summary>
+    /// xyz position, w range.
+    /// </summary>
+    public ForwardLightVectors ForwardLightPositionRange;
+    /// <summary>
+    /// rgb colour times intensity, w spot falloff offset.
+    /// </summary>
+    public ForwardLightVectors ForwardLightColorSpotOffset;
+    /// <summary>
+    /// xyz spot direction, w spot falloff scale.
+    /// </summary>
+    public ForwardLightVectors ForwardLightDirectionSpotScale;
+}
+
+/// <summary>
+/// One float4 per forward light, for as many lights as a viewport takes (16).
+/// </summary>
+[InlineArray(16)]
+public struct ForwardLightVectors
+{
+    public float4 Vector;
 }

@@ -1185,7 +1185,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         if (MathEx.IsNearlyZero(inLight.Range))  
             return;
 
-        if (inViewport.LightMode == EViewportLightMode.None)
+        if (inViewport.LightMode == ViewportLightMode.None)
             return;
 
         var forwardLightCollection = _forwardLightCollections[inViewport.Index];
@@ -1193,7 +1193,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         if ((int)forwardLightCollection.Count < MAX_FORWARD_CANDIDATES)
             forwardLightCollection.Add(inLight);
 
-        if (inViewport.LightMode == EViewportLightMode.Forward)
+        if (inViewport.LightMode == ViewportLightMode.Forward)
             return;
 
         // Only the main viewport feeds the clustered path.
@@ -1235,7 +1235,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
     /// </summary>
     public void WriteForwardLights(Viewport inViewport, ref UboLightingData outLightingData)
     {
-        if (inViewport.LightMode == EViewportLightMode.None)
+        if (inViewport.LightMode == ViewportLightMode.None)
         {
             outLightingData.ForwardLightCount = 0;
             return;
@@ -1245,7 +1245,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
         // Forward viewports split the evaluation budget over their pixels, clamped to 1..16.
         // 256x256 gives 30, clamped to 16; 512x512 gives 7; 1920x1080 gives 0, raised to 1. The
         // max with 1 keeps a zero-size viewport from dividing by zero.
-        var maxLights = inViewport.LightMode == EViewportLightMode.Forward
+        var maxLights = inViewport.LightMode == ViewportLightMode.Forward
             ? int.Clamp(FORWARD_LIGHT_EVAL_BUDGET / int.Max(inViewport.Width * inViewport.Height, 1), 1, 16)
             : GROUND_FORWARD_LIGHT_LIMIT;
 
@@ -1321,7 +1321,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             LightDebug.MovePointLights(inViewport.GetCamera(), inDeltaTime);
 
             // Debug lights need clustering, forward lights were already added, so skip.
-            if (inViewport.LightMode == EViewportLightMode.Clustered)
+            if (inViewport.LightMode == ViewportLightMode.Clustered)
                 LightDebug.AddToLightSystem(this, inViewport);
         Profiler.MainThread.End();
     }
