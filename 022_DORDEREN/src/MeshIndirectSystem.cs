@@ -6,8 +6,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
 using RenderCore;
-using Ellatix.Core.Memory;
-using Ellatix.Core.Common.Extensions;
 using Ellatix.Render.Mesh;
 
 // This is a system for rendering multiple meshes in a single call using indirect commands
