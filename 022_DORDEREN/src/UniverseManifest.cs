@@ -267,7 +267,7 @@ public static partial class UniverseManifest
             // the tree is drawn starting from the world sun.
             if (IsFiltered)
             {
-                foreach (var astronomical in Universe.CurrentSystem.All)
+                foreach (var astronomical in Universe.CurrentSystem.All.AsSpan())
                 {
                     this.Draw(astronomical);
                 }
