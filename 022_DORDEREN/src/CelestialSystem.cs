@@ -82,6 +82,16 @@ public class CelestialSystem : IListable, IKeyed
     public float4x4 GalacticPlane => (float4x4)_template.GalacticPlane;
     public IParentBody HomeBody => _homeBody;
 
+    /// <summary>
+    /// The galactic cosmic-ray dose the system's template gives, at one astronomical unit.
+    /// </summary>
+    public CosmicRays CosmicRays => _template.CosmicRays;
+
+    /// <summary>
+    /// Mass density (kg/m³) of the interstellar gas around the system.
+    /// </summary>
+    public double InterstellarGasDensity => _template.InterstellarGas.MassDensity;
+
     public LookupCollection<Astronomical> All => _all;
     public int Count => _all.Count;
 
@@ -426,7 +436,7 @@ public class CelestialSystem : IListable, IKeyed
             {
                 if (celestial is { ShowOrbit: false, TargetOfControlledVehicle: false })
                     continue;
-                if (!Astronomical.ShouldDrawLines(celestial, viewport, celestial.Orbit)) continue;
+                if (!Astronomical.ShouldDrawLines((Astronomical)celestial, viewport, celestial.Orbit)) continue;
 
                 // Celestial orbits carry no marker, so they are skipped once any marker has won.
                 if (!celestial.Orbit.GetNearestPosition(viewport, mousePosScreen, null, out var celestialOrbitPosition,
@@ -469,6 +479,12 @@ public class CelestialSystem : IListable, IKeyed
             body.OnPreRender(inViewport);
 
         TransferPlanner.OnPreRender(inViewport);
+    }
+
+    public void OnDrawUi(Viewport inViewport)
+    {
+        foreach (var body in _all.AsSpan())
+            body.OnDrawUi(inViewport);
     }
 
     public void UpdateRenderData(Viewport viewport, int frameIndex)
