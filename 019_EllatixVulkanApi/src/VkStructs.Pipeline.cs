@@ -1,3 +1,5 @@
+using Ellatix.Numerics;
+
 namespace Ellatix.VulkanApi;
 
 // Pipeline state, shader modules, samplers and image views, in VkStructs.cs's form.
@@ -173,7 +175,7 @@ public unsafe struct VkPipelineColorBlendStateCreateInfo()
     public VkLogicOp LogicOp;
     public int AttachmentCount;
     public VkPipelineColorBlendAttachmentState* Attachments;
-    public fixed float BlendConstants[4];
+    public float4 BlendConstants;
 }
 
 public struct VkPipelineColorBlendAttachmentState

@@ -58,7 +58,7 @@ public class VertexInput
         return inValue.GetCreateInfo();
     }
 
-    public VertexInput AddBinding(int binding, ByteSize stride, VkVertexInputRate vertexInputRate)
+    public VertexInput AddBinding(int binding, ByteSize stride, VkVertexInputRate vertexInputRate = VkVertexInputRate.Vertex)
     {
         return AddBinding(new VkVertexInputBindingDescription
         {
@@ -100,7 +100,7 @@ public class VertexInput
         return this;
     }
 
-    public VertexInput AddAttribute(int location, int binding, VkFormat format, ByteSize offset)
+    public VertexInput AddAttribute(int location, int binding, VkFormat format, ByteSize offset = default)
     {
         return AddAttribute(new VkVertexInputAttributeDescription
         {

@@ -863,7 +863,7 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
         {
             buffers[i] = renderer.Allocator.CreateBuffer(createInfo);
 #if DEBUG
-            buffers[i].SetName(name);
+            renderer.Device.SetDebugName(buffers[i].VkBuffer, name);
 #endif
             if (mappedMemories != null!)
             {

@@ -627,8 +627,8 @@ public static class GenericMeshRenderer
             commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics,
                 _pipelineLayout,
                 4,
-                csmSystem.DescriptorSet,
-                csmSystem.DescriptorDynamicOffset.Value);
+                [csmSystem.DescriptorSet],
+                [csmSystem.DescriptorDynamicOffset.Value]);
 
             // Only bind the shadow map for the main viewport
             lightSystem.BindDescriptorSet(commandBuffer, _pipelineLayout, 5);
@@ -639,8 +639,8 @@ public static class GenericMeshRenderer
             commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics,
                 _pipelineLayout,
                 4,
-                csmSystem.UnShadowedDescriptorSet,
-                csmSystem.UnShadowedDescriptorDynamicOffset.Value);
+                [csmSystem.UnShadowedDescriptorSet],
+                [csmSystem.UnShadowedDescriptorDynamicOffset.Value]);
 
             // Non-main viewports get the unshadowed CSM set and the light system's secondary set
             // at the same indices. That way the main pipeline is used unchanged.

@@ -108,7 +108,7 @@ public class GizmoParent : IDisposable
                 BufferInfo = &instanceExtent
             };
 
-            c.Device.UpdateDescriptorSets(storageBufferWriteDescriptorSet);
+            c.Device.UpdateDescriptorSets([storageBufferWriteDescriptorSet]);
             perViewportData.LastFrameDescriptorSetUpdated[passIndex][frameIndex] = c.FrameCount;
         }
     }
@@ -253,7 +253,7 @@ public class GizmoParent : IDisposable
                         BufferInfo = &instanceExtent
                     };
             
-                    c.Device.UpdateDescriptorSets(storageBufferWriteDescriptorSet);
+                    c.Device.UpdateDescriptorSets([storageBufferWriteDescriptorSet]);
                 }
             }
         }

@@ -34,7 +34,7 @@ public static unsafe class GizmoPass
 
         // One sampled image at binding 0, read by the copy fragment shader. This must match
         // CopyDescriptorSet and the write in UpdateDescriptorSet.
-        CopyDescriptorSetLayout = device.CreateDescriptorSetLayout(new(stackalloc VkDescriptorSetLayoutBinding[]
+        CopyDescriptorSetLayout = device.CreateDescriptorSetLayout(new() { Bindings = stackalloc VkDescriptorSetLayoutBinding[]
         {
             new()
             {
@@ -43,7 +43,7 @@ public static unsafe class GizmoPass
                 DescriptorType = VkDescriptorType.CombinedImageSampler,
                 StageFlags = VkShaderStageFlags.Fragment,
             }
-        }));
+        } });
 
         // Sized for exactly one set holding one image sampler, so allocating a second set from
         // this pool would fail.
@@ -66,7 +66,7 @@ public static unsafe class GizmoPass
         // view.
         UpdateDescriptorSet();
         // Created before BuildCopyPipeline, which reads CopyPipelineLayout.
-        CopyPipelineLayout = device.CreatePipelineLayout(new([CopyDescriptorSetLayout], default));
+        CopyPipelineLayout = device.CreatePipelineLayout([CopyDescriptorSetLayout], default);
         BuildCopyPipeline();
     }
 

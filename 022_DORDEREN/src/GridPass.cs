@@ -75,7 +75,7 @@ public static class GridPass
             Size = ByteSize.Of<GridPlaneData>(),
         };
 
-        DescriptorSetLayoutEx.CreateInfo layoutCreateInfo = new();
+        scoped DescriptorSetLayoutEx.CreateInfo layoutCreateInfo = new();
         VkDescriptorSetLayoutBinding layoutBinding = new()
         {
             Binding = 0,
@@ -90,7 +90,7 @@ public static class GridPass
         // The pool holds exactly one set with one combined image sampler, so it allows only the
         // single allocation below.
         DeviceEx poolDevice = ((DORDERENDeviceContextEx)renderer).Device;
-        DescriptorPoolEx.CreateInfo poolCreateInfo = new()
+        scoped DescriptorPoolEx.CreateInfo poolCreateInfo = new()
         {
             MaxSets = 1,
         };

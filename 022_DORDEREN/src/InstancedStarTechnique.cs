@@ -7,7 +7,6 @@ using RenderCore;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 
-using static Ellatix.VulkanApi.Vulkan;
 namespace DORDEREN;
 
 public class InstancedStarTechnique : InstancedRenderTechnique<SpriteInstance>

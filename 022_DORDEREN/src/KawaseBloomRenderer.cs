@@ -4,7 +4,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering;
 using RenderCore;
-using static Ellatix.VulkanApi.Vulkan;
 
 namespace DORDEREN;
 

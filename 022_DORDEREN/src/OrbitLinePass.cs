@@ -53,7 +53,7 @@ public static partial class OrbitLinePass
     {
         var renderer = Program.GetRenderer();
 
-        Pipeline.Destroy(renderer.Device);
+        renderer.Device.DestroyPipeline(Pipeline);
         BuildPipeline();
 
         for (var i = 0; i < renderer.MaxFramesInFlight; i++)
@@ -68,9 +68,9 @@ public static partial class OrbitLinePass
         var renderer = Program.GetRenderer();
 
         // The pipeline is destroyed before the layout it was created with.
-        Pipeline.Destroy(renderer.Device);
+        renderer.Device.DestroyPipeline(Pipeline);
 
-        PipelineLayout.Destroy(renderer.Device);
+        renderer.Device.DestroyPipelineLayout(PipelineLayout);
 
         for (var i = 0; i < Program.ViewportCount; i++)
         {

@@ -510,7 +510,7 @@ namespace DORDEREN
                         (ByteSize32)GlobalShaderBindings.DynamicOffset(viewport.Index));
 
                     commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PartModelRenderer.ColorData.PipelineLayout,
-                        4, [PartSelectedRenderer.SelectedImageDescriptorSet, csmSystem.DescriptorSet], (ByteSize32)csmSystem.DescriptorDynamicOffset.Value);
+                        4, [PartSelectedRenderer.SelectedImageDescriptorSet, csmSystem.DescriptorSet], [(ByteSize32)csmSystem.DescriptorDynamicOffset.Value]);
                     lightSystem.BindDescriptorSet(commandBuffer, PartModelRenderer.ColorData.PipelineLayout, 6);
 
                     var showReflections = GameSettings.ShowReflections();

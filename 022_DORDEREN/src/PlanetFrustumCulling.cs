@@ -103,7 +103,7 @@ public class PlanetFrustumCulling : IDisposable
         
         //BIND STUFF
         var desc = _cullingDescriptorSet[frameIndex];
-        desc.WriteDescriptorSets(
+        Utils.WriteDescriptorSets(desc,
             default,
             default,
             default,

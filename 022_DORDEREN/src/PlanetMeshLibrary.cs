@@ -148,7 +148,7 @@ public static class PlanetMeshLibrary
 
         _blankTextureWhite = new SimpleVkTexture(
             name: "Blank color texture",
-            device.Allocator,
+            renderer.Allocator,
             width: 1,
             height: 1,
             depth: 1,

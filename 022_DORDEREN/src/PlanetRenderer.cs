@@ -10,7 +10,6 @@ using Ellatix.Numerics;
 using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering.Lighting;
 using RenderCore;
-using BindingAttributeDescription = Ellatix.VulkanApi.Abstractions.BindingAttributeDescription;
 using Utils = DORDEREN.Rendering.Utils;
 using System.Diagnostics.CodeAnalysis;
 using DORDEREN.Rendering;
@@ -322,10 +321,10 @@ public partial class PlanetRenderer : IDisposable
         _proceduralModifierSlot = new Dictionary<Celestial, ByteSize>();
 
         // Create samplers using preset configurations
-        _linearRepeatSampler = _renderer.Device.CreateSampler(Presets.Sampler.LinearRepeat);
+        _linearRepeatSampler = _renderer.Device.CreateSampler(Presets.Sampler.SamplerLinearRepeat);
 
-        _linearClampSampler = _renderer.Device.CreateSampler(Presets.Sampler.LinearClampToEdge);
-        _pointRepeatSampler = _renderer.Device.CreateSampler(Presets.Sampler.NearestRepeat);
+        _linearClampSampler = _renderer.Device.CreateSampler(Presets.Sampler.SamplerLinearClamped);
+        _pointRepeatSampler = _renderer.Device.CreateSampler(Presets.Sampler.SamplerPointClamped with { AddressModeU = VkSamplerAddressMode.Repeat, AddressModeV = VkSamplerAddressMode.Repeat, AddressModeW = VkSamplerAddressMode.Repeat });
 
         _planetExporter = new PlanetMapExporter(renderer, this, frameCount);
         _biomeExporter = new BiomeMapsExporter(renderer, frameCount);
@@ -403,12 +402,12 @@ public partial class PlanetRenderer : IDisposable
 
         // Mapped once here. All these buffers are host coherent, so CPU writes need no explicit
         // flush.
-        _renderUboMap = _renderUbo.MapMemory();
-        _meshUboMap = _meshUbo.MapMemory();
-        _biomeDataMap = _biomeDataBuffer.MapMemory();
-        _biomeMaterialsMap = _biomeMaterialBuffer.MapMemory();
-        _proceduralModifiersMap = _proceduralModifiersBuffer.MapMemory();
-        _uvOffsetsStagingMap = _uvOffsetsStagingBuffer.MapMemory();
+        _renderUboMap = _renderUbo.Map();
+        _meshUboMap = _meshUbo.Map();
+        _biomeDataMap = _biomeDataBuffer.Map();
+        _biomeMaterialsMap = _biomeMaterialBuffer.Map();
+        _proceduralModifiersMap = _proceduralModifiersBuffer.Map();
+        _uvOffsetsStagingMap = _uvOffsetsStagingBuffer.Map();
 
         // Build shader stages
 
@@ -535,15 +534,15 @@ public partial class PlanetRenderer : IDisposable
     /// normal and color buffers.
     /// </summary>
     private static VertexInput MakeVertexInput() => new VertexInput(3, 3)
-    .AddAttributeBinding<Float4>(0, 0, inputRate: VkVertexInputRate.Vertex)
-    .AddAttributeBinding<Float4>(1, 1, inputRate: VkVertexInputRate.Vertex)
-    .AddAttributeBinding<Float4>(2, 2, inputRate: VkVertexInputRate.Vertex);
+    .AddAttributeBinding<Float4>(0, 0, vertexInputRate: VkVertexInputRate.Vertex)
+    .AddAttributeBinding<Float4>(1, 1, vertexInputRate: VkVertexInputRate.Vertex)
+    .AddAttributeBinding<Float4>(2, 2, vertexInputRate: VkVertexInputRate.Vertex);
 
     /// <summary>
     /// Position only, on binding 0, which is the only vertex buffer RenderSunShadow binds.
     /// </summary>
     private static VertexInput DepthVertexInput = new VertexInput(1, 1)
-                .AddAttributeBinding<Float4>(0, 0, inputRate: VkVertexInputRate.Vertex);
+                .AddAttributeBinding<Float4>(0, 0, vertexInputRate: VkVertexInputRate.Vertex);
     private readonly unsafe VkPipelineTessellationStateCreateInfo* _tessellationState;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

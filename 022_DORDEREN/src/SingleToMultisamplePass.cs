@@ -83,7 +83,7 @@ public static partial class SingleToMultisamplePass
             write.DstSet = DescriptorSets[viewport.Index];
             write.ImageInfo = &imageInfo;
             var device = ((DORDERENDeviceContextEx)Program.GetRenderer()).Device;
-            device.UpdateDescriptorSets(write);
+            device.UpdateDescriptorSets([write]);
         }
     }
 

@@ -453,7 +453,7 @@ public static class SplineRenderer
             _pipelineLayout,
             VkShaderStageFlags.Fragment,
             ByteSize.Zero,
-            in pushConstants);
+            pushConstants);
 
         commandBuffer.BindDescriptorSets(
             pipelineBindPoint: VkPipelineBindPoint.Graphics,

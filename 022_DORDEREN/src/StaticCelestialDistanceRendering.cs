@@ -82,7 +82,7 @@ namespace DORDEREN
 
             DescriptorSetLayoutEx.CreateInfo inputSetInfo = new()
             {
-                Bindings = new(in inputBindingInternal),
+                Bindings = new(ref inputBindingInternal),
             };
 
             DescriptorSetLayout = device.CreateDescriptorSetLayout(inputSetInfo);
@@ -446,7 +446,7 @@ namespace DORDEREN
                 DescriptorPool = device.CreateDescriptorPool(new()
                 {
                     MaxSets = maxFrames,
-                    PoolSizes = new(in poolSize),
+                    PoolSizes = new(ref poolSize),
                 });
 
                 DescriptorSets = new VkDescriptorSet[maxFrames];

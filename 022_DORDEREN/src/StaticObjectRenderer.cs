@@ -99,9 +99,8 @@ namespace DORDEREN
             // Set numbers 0 to 9 must match the shaders and the indices used in
             // WriteCommandsColor. That method binds 0 and 1 together, 4 and 5 together, then 6, 7,
             // 8 and 9 one by one.
-            VkPipelineLayoutCreateInfo pipelineLayoutInfo = new()
-            {
-                SetLayouts = [
+            PipelineLayout = renderer.Device.CreatePipelineLayout(
+                [
                     GlobalShaderBindings.DescriptorSetLayout, // 0
                     Program.Instance.TextureSystem.Layout, // 1
                     PerDrawDataDescriptorSetLayout, // 2
@@ -113,25 +112,20 @@ namespace DORDEREN
                     Program.GetCloudShadowsRenderer().CloudShadowDescriptorSetLayout, // 8
                     Program.GetPlanetRenderer().RenderDescriptorSetLayout, // 9
                 ],
-                PushConstants = [pushConstantRange, ]
-            };
-
-            PipelineLayout = renderer.Device.CreatePipelineLayout(pipelineLayoutInfo);
+                [pushConstantRange, ]
+            );
 
             // Sets 0 to 3 reuse the same layout objects as the color layout, so the shared vertex
             // shader sees the same set numbers. This layout has no push constants.
-            VkPipelineLayoutCreateInfo prePassPipelineLayoutInfo = new()
-            {
-                SetLayouts = [
+            PrePassPipelineLayout = renderer.Device.CreatePipelineLayout(
+                [
                     GlobalShaderBindings.DescriptorSetLayout, // 0
                     Program.Instance.TextureSystem.Layout, // 1
                     PerDrawDataDescriptorSetLayout, // 2
                     PerInstanceDataDescriptorSetLayout, // 3
                 ],
-                PushConstants = []
-            };
-
-            PrePassPipelineLayout = renderer.Device.CreatePipelineLayout(prePassPipelineLayoutInfo);
+                []
+            );
 
             // The layouts above must exist first, because the pipeline builders read
             // PipelineLayout and PrePassPipelineLayout.
@@ -239,7 +233,7 @@ namespace DORDEREN
             // the pre-pass uses its own target.
             Program.OffscreenTarget.SetupGraphicsPipeline(ref pipeline_ci);
 
-            var pipeline = device.CreateGraphicsPipeline(default, info: pipeline_ci);
+            var pipeline = device.CreateGraphicsPipeline(default, pipeline_ci);
 
             // Shader modules are only needed during pipeline creation and are destroyed right
             // after.
@@ -307,7 +301,7 @@ namespace DORDEREN
 
             Program.Instance.PrePassRenderer.OpaquePrePassData.Target.SetupGraphicsPipeline(ref pipeline_ci);
 
-            PrePassPipeline = device.CreateGraphicsPipeline(default, info: pipeline_ci);
+            PrePassPipeline = device.CreateGraphicsPipeline(default, pipeline_ci);
 
             device.DestroyShaderModule(vertex_shader);
             device.DestroyShaderModule(fragment_shader);

@@ -548,7 +548,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
             loadOp: VkAttachmentLoadOp.Clear);
 
         commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, _replayPipeline);
-        commandBuffer.BindVertexBuffer(_vertexBuffers[frameIndex]);
+        commandBuffer.BindVertexBuffer(0, _vertexBuffers[frameIndex]);
         commandBuffer.BindIndexBuffer(_indexBuffers[frameIndex], VkIndexType.Uint16);
 
         commandBuffer.SetViewport(new VkViewport
@@ -562,7 +562,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
         // Maps ImGui display coordinates to NDC as pos * 2 / size - 1 - displayPos * 2 / size.
         // With a 1920-wide display at x origin 0, x = 0 gives -1, x = 960 gives 0 and x = 1920
         // gives 1.
-        commandBuffer.PushConstants(_replayPipelineLayout, VkShaderStageFlags.Vertex, new ReplayPushConstants
+        commandBuffer.PushConstants(_replayPipelineLayout, VkShaderStageFlags.Vertex, ByteSize.Zero, new ReplayPushConstants
         {
             Scale = new float2(2.0f / drawData.DisplaySize.X, 2.0f / drawData.DisplaySize.Y),
             Translate = new float2(
@@ -697,7 +697,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
                     continue;
                 }
 
-                commandBuffer.PushConstants(_rectPipelineLayout, VkShaderStageFlags.Vertex, new RectPushConstants
+                commandBuffer.PushConstants(_rectPipelineLayout, VkShaderStageFlags.Vertex, ByteSize.Zero, new RectPushConstants
                 {
                     MinNdc = clipMin / framebufferSize * 2.0f - new float2(1.0f),
                     MaxNdc = clipMax / framebufferSize * 2.0f - new float2(1.0f)

@@ -555,7 +555,7 @@ public class VolumetricTrailShadowCascades
             var renderingInfo = new VkRenderingInfo
             {
                 Flags = VkRenderingFlags.None,
-                RenderArea = new VkRect2D(resolution, resolution),
+                RenderArea = new VkRect2D(new VkExtent2D(resolution, resolution)),
                 LayerCount = 1,
                 ViewMask = 0,
                 ColorAttachmentCount = 2,

@@ -301,7 +301,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			{
 				ImageReadySemaphore = Device.CreateSemaphore(new VkSemaphoreCreateInfo()),
 				RenderingFinishedSemaphore = Device.CreateSemaphore(new VkSemaphoreCreateInfo()),
-				Fence = Device.CreateFence(new() { Flags = VkFenceCreateFlags.Signaled }),
+				Fence = Device.CreateFence(VkFenceCreateFlags.Signaled),
 				CommandBuffer = buffers[i],
 				Allocator = null,
 			};

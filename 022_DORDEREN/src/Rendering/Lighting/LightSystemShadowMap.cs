@@ -216,7 +216,7 @@ public class LightSystemShadowMap : IDisposable
             Offset = default,
             Size = (ByteSize32)  ByteSize.Of<float4x4>()
         };
-        outLayout = device.CreatePipelineLayout((ReadOnlySpan<VkDescriptorSetLayout>)inLayout, new  ReadOnlySpan<VkPushConstantRange>(in pushRange));
+        outLayout = device.CreatePipelineLayout([inLayout], new  ReadOnlySpan<VkPushConstantRange>(in pushRange));
     }
 
     public unsafe void CreatePipeline(out VkPipeline outPipeline,  VkPipelineLayout inLayout, Span<VkPipelineShaderStageCreateInfo> inShaderStages, VertexInput inVertexInput)

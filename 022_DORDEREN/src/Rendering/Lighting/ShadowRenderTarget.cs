@@ -124,7 +124,7 @@ public class ShadowRenderTarget : IDisposable, IRenderPassInfo
             Color = null;
         }
 
-        var rect = new VkExtent2D((uint)inSize, (uint)inSize);
+        var rect = new VkExtent2D(inSize, inSize);
         // Reverse-Z swaps the depth range so near maps to 1 and far maps to 0.
         Viewports = new NativeList<VkViewport>(1)
         {

@@ -83,11 +83,11 @@ public partial class ParticleUpdater<TUpdate, TRender> : IParticleUpdater<TUpdat
             poolSizes[1 + i] = extraPoolSizes[i];
             // Callers give extra counts per set. Each count is scaled by the number of sets, one
             // per frame.
-            poolSizes[1 + i].DescriptorCount *= (uint)framesInFlight;
+            poolSizes[1 + i].DescriptorCount *= framesInFlight;
         }
             
         _descriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo {
-            MaxSets = (uint)framesInFlight,
+            MaxSets = framesInFlight,
             PoolSizes = poolSizes,
         });
         // Bindings 0 to 3 are fixed storage buffers. Extra bindings are appended after them with
@@ -95,7 +95,7 @@ public partial class ParticleUpdater<TUpdate, TRender> : IParticleUpdater<TUpdat
         Span<VkDescriptorSetLayoutBinding> bindings = stackalloc VkDescriptorSetLayoutBinding[4 + extraBindings.Length];
         for (var i = 0; i < 4; ++i) {
             bindings[i] = new VkDescriptorSetLayoutBinding {
-                Binding = (uint)i,
+                Binding = i,
                 DescriptorType = VkDescriptorType.StorageBuffer,
                 DescriptorCount = 1,
                 StageFlags = VkShaderStageFlags.Compute,

@@ -211,7 +211,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             counts,
             VkShaderStageFlags.Fragment);
         _compositeDescriptorPool = Utils.CreateDescriptorPool(_renderer, counts);
-        _compositeDescriptorSet = _compositeDescriptorPool.AllocateDescriptorSet(_renderer.Device,
+        _compositeDescriptorSet = _renderer.Device.AllocateDescriptorSet(_compositeDescriptorPool,
             _compositeDescriptorSetLayout);
 
         VkDescriptorSet set = _compositeDescriptorSet;
@@ -426,7 +426,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             waitDstStageMask: [],
             commandBuffers: [cmd],
             signalSemaphores: [],
-            signalFence: fence);
+            fence: fence);
 
         // The temporary pipelines, the seed target and the seed buffer are destroyed just below.
         // That is only allowed once this fence shows the GPU is done with them.

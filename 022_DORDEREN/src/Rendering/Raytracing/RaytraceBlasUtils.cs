@@ -110,7 +110,7 @@ public static class RaytraceBlasUtils
             var ptrRa = &rangeInfo;
             var block = bcb.NextCommandBuffer();
             block.Begin();
-            block.BuildAccelerationStructuresKHR(new ReadOnlySpan<VkAccelerationStructureBuildGeometryInfoKHR>(in buildInfoFinal), new ReadOnlySpan<Ptr<VkAccelerationStructureBuildRangeInfoKHR>>(in ptrRa));
+            block.BuildAccelerationStructuresKHR(new ReadOnlySpan<VkAccelerationStructureBuildGeometryInfoKHR>(in buildInfoFinal), [ptrRa]);
             block.End();
             // Waiting here keeps the scratch buffer alive until the GPU build finishes, since it
             // is disposed when the method returns, and means the returned structure is already

@@ -90,7 +90,7 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
         };
         DescriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
         {
-            Bindings = new ReadOnlySpan<VkDescriptorSetLayoutBinding>(bindings, 2),
+            Bindings = new Span<VkDescriptorSetLayoutBinding>(bindings, 2),
             Flags = VkDescriptorSetLayoutCreateFlags.None
         });
 

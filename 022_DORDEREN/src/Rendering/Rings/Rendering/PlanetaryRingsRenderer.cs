@@ -1022,7 +1022,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             compileOptions: null
         );
         
-        _meshesPipelineLayout = _renderer.Device.CreatePipelineLayout(inDescriptorSetLayouts:
+        _meshesPipelineLayout = _renderer.Device.CreatePipelineLayout(setLayouts:
             [GlobalShaderBindings.DescriptorSetLayout, _instanceDescriptorSetLayout, _ringDescriptorSetLayout, _textureSystem.Layout]);
         
         var shaders = RenderTechnique.CreateShaderStages(_renderer.Device, [ModLibrary.Get<ShaderReference>("RingMeshVert"), ModLibrary.Get<ShaderReference>("RingMeshFrag")]);

@@ -741,7 +741,7 @@ public partial class OceanRenderer : IDisposable
 
         inCommandBuffer.BindDescriptorSets(
             VkPipelineBindPoint.Graphics,
-            _oceanPipelineLayout,
+            _oceanPipelineLayout, 0,
             [
                 GlobalShaderBindings.DescriptorSet,
                 _sharedDataDescriptorSet,

@@ -76,7 +76,7 @@ public partial class OceanRenderer
             FirstInstance = 0,
         };
 
-        var srcBuffer = pool.AddStagingBuffer<VkDrawIndexedIndirectCommand>(command);
+        var srcBuffer = pool.AddStagingBuffer<VkDrawIndexedIndirectCommand>([command]);
         var transferBuffer = pool.NextCommandBuffer();
 
         transferBuffer.Begin();
