@@ -2,9 +2,7 @@ using Ellatix.Collections;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using HLSLTypes;
 using RenderCore;
-using RenderCore.Highlevel.Vegetation;
 
 namespace DORDEREN;
 

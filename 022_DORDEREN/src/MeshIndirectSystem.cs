@@ -6,8 +6,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
 using RenderCore;
-using Ellatix.Core.Memory;
-using Ellatix.Core.Common.Extensions;
 using Ellatix.Render.Mesh;
 
 // This is a system for rendering multiple meshes in a single call using indirect commands
@@ -88,8 +86,8 @@ public class MeshIndirectSystem<T> : AssetManager<MeshIndirectRef>, IDisposable,
     /// </summary>
     public bool AddMesh(AssetName AssetName, MeshAsset mesh)
     {
-        var vertexAttribs = mesh.GetVertexSpan<T>(MeshAttribute.Attribs);
-        var vertexPositions = mesh.GetVertexSpan<float3>(MeshAttribute.Positions);
+        var vertexAttribs = mesh.GetVertexSpan<T>(MeshAttribute.Interleaved);
+        var vertexPositions = mesh.GetVertexSpan<float3>(MeshAttribute.Position);
         if (!mesh.TryGetIndexSpan<int>(out var indices)) return false;
         
         // Draws add one vertexOffset to every per-vertex binding, so a mesh's positions must sit

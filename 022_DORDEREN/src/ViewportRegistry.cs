@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Ellatix.Collections;
-using Ellatix.ImGui.Assets.Fonts.FontAwesome6.Solid;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Numerics;
@@ -93,7 +92,7 @@ public static class ViewportRegistry
     // Viewport construction is split across allocation, attachment, and registration.
     // If any stage fails, cancel the reserved shader slot or dispose the viewport before
     // rethrowing so partial state never stays locked in the registry.
-    internal static GameViewport CreateGameViewport(
+    internal static Viewport CreateGameViewport(
         Core.Renderer inRenderer,
         Camera inCamera,
         Camera inMapCamera,
@@ -118,11 +117,11 @@ public static class ViewportRegistry
             inRenderer,
             inViewportSampler);
 
-        GameViewport? lViewport = null;
+        Viewport? lViewport = null;
         var lRegistered = false;
         try
         {
-            lViewport = new GameViewport(
+            lViewport = new Viewport(
                 lCreationContext,
                 inCamera,
                 inMapCamera,

@@ -219,7 +219,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			// per-image present semaphores always refer to the image last handed out.
 			_swapchainImageIndex = currentIndex;
 
-			if (result == VkResult.Success) return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) };
+			if (result == VkResult.Success) { FrameCount++; return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) }; }
 			if (result is VkResult.ErrorOutOfDateKHR or VkResult.SuboptimalKHR)
 			{
 				Rebuild(PresentMode);

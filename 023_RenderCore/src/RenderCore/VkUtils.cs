@@ -3,7 +3,7 @@ using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using static Ellatix.Math.Utils.PowHelpers;
+using Ellatix.TextureApi;
 using Math = System.Math;
 using Ellatix.TextureApi.Abstractions;
 using CommunityToolkit.HighPerformance;

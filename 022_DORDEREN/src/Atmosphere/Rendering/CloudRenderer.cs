@@ -16,7 +16,6 @@ using Ellatix.VulkanApi;
 using DORDEREN.Atmosphere.Rendering.ShaderStructs;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
-using DORDEREN.Rendering.UI;
 using uint2 = Ellatix.Numerics.uint2;
 
 namespace DORDEREN.Atmosphere.Rendering
@@ -104,7 +103,7 @@ namespace DORDEREN.Atmosphere.Rendering
         private RenderImage _upscalingInfoFlipTarget;
         private RenderImage _upscalingInfoFlopTarget;
 
-        private BindingCounts _layerDataBindingCounts;
+        private Utils.BindingCounts _layerDataBindingCounts;
         private DescriptorSetLayoutEx _layerDataDescriptorSetLayout;
 
         private DescriptorPoolEx _upscalingDataDescriptorPool;
@@ -220,7 +219,7 @@ namespace DORDEREN.Atmosphere.Rendering
             _upscaleCloudCS = ModLibrary.Get<ShaderReference>("UpscaleCloudCompute");
             _dilateMotionVectorsCS = ModLibrary.Get<ShaderReference>("DilateCloudMotionVectorsCompute");
             _placeRaysCS = ModLibrary.Get<ShaderReference>("PlaceCloudRaysCompute");
-            _layerDataBindingCounts = new BindingCounts { UniformBuffers = 1, UniformDynamicBuffers = 1};
+            _layerDataBindingCounts = new Utils.BindingCounts { UniformBuffers = 1, UniformDynamicBuffers = 1};
 
             _cloudShadowVolume = new CloudShadowVolume(_renderer, _frameCount, sunShadow,_textureSystem);
 

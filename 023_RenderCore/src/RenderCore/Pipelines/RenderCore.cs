@@ -8,7 +8,6 @@ using Ellatix.VulkanApi.Abstractions;
 using static Ellatix.VulkanApi.Abstractions.Presets;
 using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
 using CommunityToolkit.HighPerformance;
-using Planet;
 using RenderCore.Systems;
 
 namespace RenderCore.Pipelines;
