@@ -54,7 +54,7 @@ public static unsafe partial class VkDeviceExtensions
     public static void DrawIndirect(this CommandBuffer commandBuffer, VkBuffer buffer, ByteSize offset, int drawCount, ByteSize32 stride) =>
         ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, int, uint, void>)commandBuffer.Device.Functions.vkCmdDrawIndirect.Invoke)(commandBuffer.Handle, buffer, offset, drawCount, stride);
 
-    public static void BindDescriptorSets(this CommandBuffer commandBuffer, VkPipelineBindPoint pipelineBindPoint, VkPipelineLayout layout, int firstSet, ReadOnlySpan<VkDescriptorSet> descriptorSets, ReadOnlySpan<ByteSize32> dynamicOffsets = default)
+    public static void BindDescriptorSets(this CommandBuffer commandBuffer, VkPipelineBindPoint pipelineBindPoint, VkPipelineLayout layout, int firstSet, ReadOnlySpan<VkDescriptorSet> descriptorSets, params ReadOnlySpan<ByteSize32> dynamicOffsets)
     {
         fixed (VkDescriptorSet* pDescriptorSets = descriptorSets)
         fixed (ByteSize32* pDynamicOffsets = dynamicOffsets)
@@ -127,6 +127,14 @@ public static unsafe partial class VkDeviceExtensions
 
     public static void FillBuffer(this CommandBuffer commandBuffer, VkBuffer dstBuffer, ByteSize dstOffset, ulong size, int data) =>
         ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, ulong, int, void>)commandBuffer.Device.Functions.vkCmdFillBuffer.Invoke)(commandBuffer.Handle, dstBuffer, dstOffset, size, data);
+
+    public static void UpdateBuffer(this CommandBuffer commandBuffer, VkBuffer dstBuffer, ByteSize dstOffset, ReadOnlySpan<byte> data)
+    {
+        fixed (byte* pData = data)
+        {
+            ((delegate* unmanaged<VkCommandBuffer, VkBuffer, ulong, ulong, byte*, void>)commandBuffer.Device.Functions.vkCmdUpdateBuffer.Invoke)(commandBuffer.Handle, dstBuffer, dstOffset, (ulong)data.Length, pData);
+        }
+    }
 
     public static void CopyBufferToImage(this CommandBuffer commandBuffer, VkBuffer srcBuffer, VkImage dstImage, VkImageLayout dstImageLayout, params ReadOnlySpan<VkBufferImageCopy> regions)
     {

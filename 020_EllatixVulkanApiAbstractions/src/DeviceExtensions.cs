@@ -329,7 +329,7 @@ public static class DeviceExtensions
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void BindDescriptorSet(this CommandBuffer inCommandBuffer, VkPipelineBindPoint inPipelineBindPoint, VkPipelineLayout inLayout, int inSet, VkDescriptorSet inDescriptorSet, ReadOnlySpan<ByteSize32> inDynamicOffsets = default)
+    public static void BindDescriptorSet(this CommandBuffer inCommandBuffer, VkPipelineBindPoint inPipelineBindPoint, VkPipelineLayout inLayout, int inSet, VkDescriptorSet inDescriptorSet, params ReadOnlySpan<ByteSize32> inDynamicOffsets)
     {
         inCommandBuffer.BindDescriptorSets(inPipelineBindPoint, inLayout, inSet, new ReadOnlySpan<VkDescriptorSet>(in inDescriptorSet), inDynamicOffsets);
     }

@@ -15,7 +15,7 @@ public static class StagingPoolExtensions
     /// <param name="inQueue">Device queue.</param>
     /// <param name="inInitialCommandBufferCount">The initial count of command buffers to allocate.</param>
     /// <param name="inLevel">The level of command buffers.</param>
-    public static StagingPool CreateStagingPool(this IBufferAllocator inAllocator, Queue inQueue, int inInitialCommandBufferCount, VkCommandBufferLevel inLevel = VkCommandBufferLevel.Primary)
+    public static StagingPool CreateStagingPool(this IBufferAllocator inAllocator, Queue inQueue, int inInitialCommandBufferCount = 1, VkCommandBufferLevel inLevel = VkCommandBufferLevel.Primary)
     {
         // The pool takes its device from the allocator, so the queue must belong to that same
         // device.

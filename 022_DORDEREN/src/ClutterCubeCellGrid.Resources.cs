@@ -71,7 +71,7 @@ public partial class ClutterCubeCellGrid
             [
                 new VkDescriptorPoolSize { Type = VkDescriptorType.UniformBuffer, DescriptorCount = 2 * frames },
                 new VkDescriptorPoolSize { Type = VkDescriptorType.StorageBuffer, DescriptorCount = 12 * frames },
-                new VkDescriptorPoolSize { Type = useRayQueries ? VkDescriptorType.AccelerationStructure : VkDescriptorType.StorageBuffer, DescriptorCount = frames },
+                new VkDescriptorPoolSize { Type = useRayQueries ? VkDescriptorType.AccelerationStructureKHR : VkDescriptorType.StorageBuffer, DescriptorCount = frames },
             ]
         });
         _prepareDescriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo

@@ -861,7 +861,7 @@ public partial class ClutterCubeCellGrid : CubeCellGrid, IDisposable
         {
             buffers[i] = renderer.Allocator.CreateBuffer(createInfo);
 #if DEBUG
-            renderer.Device.SetDebugName(buffers[i].VkBuffer, name);
+            buffers[i].SetName(name);
 #endif
             if (mappedMemories != null!)
             {

@@ -224,8 +224,8 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         for (int i = 0; i < maxFramesInFlight; ++i)
         {
             CullDescriptorSets[i] = device.AllocateDescriptorSet(
-                pool: _cullDescriptorPool,
-                setLayout: clutterRenderer.CullDescriptorSetLayout);
+                _cullDescriptorPool,
+                clutterRenderer.CullDescriptorSetLayout);
             
             WriteCullDescriptorSet(clutterRenderer, grid, i);
         }

@@ -103,7 +103,7 @@ public class ConfirmMods : SetupTaskBase
 		{
 			RenderPass = Program.MainPass.Pass, Framebuffer = res.Framebuffer,
 			RenderArea = new VkRect2D(_renderer.Extent), ClearValues = Program.MainPass.ClearValues.Ptr,
-			ClearValueCount = Program.MainPass.ClearValues.Length
+			ClearValueCount = Program.MainPass.ClearValues.Count
 		};
 
 		// The buffer is re-recorded every frame, so it is reset first and marked one-time-submit.

@@ -365,8 +365,8 @@ public class GizmosRenderer : IDisposable
 
       // Bind the descriptor sets (matrices) to the pipeline
       commandBuffer.BindDescriptorSets(
-         bindPoint: VkPipelineBindPoint.Graphics,
-         pipelineLayout: _spherePipelineLayouts[(int)GizmoType.Sphere],
+         pipelineBindPoint: VkPipelineBindPoint.Graphics,
+         layout: _spherePipelineLayouts[(int)GizmoType.Sphere],
          firstSet: 0,
          descriptorSets: [GlobalShaderBindings.DescriptorSet, _descriptorSet],
          dynamicOffsets: [GlobalShaderBindings.DynamicOffset(viewport.Index)]);
@@ -380,7 +380,7 @@ public class GizmosRenderer : IDisposable
       commandBuffer.DrawIndexed(
          _sphereMesh.DeviceMesh.IndexCount,
          _instanceCounts[(int)GizmoType.Sphere],
-         indexOffset: 0,
+         firstIndex: 0,
          vertexOffset: 0,
          firstInstance: frameIndex * MAX_GIZMO_INSTANCES);
    }
@@ -405,8 +405,8 @@ public class GizmosRenderer : IDisposable
 
       // Bind the descriptor sets (attribs) to the pipeline
       commandBuffer.BindDescriptorSets(
-         bindPoint: VkPipelineBindPoint.Graphics,
-         pipelineLayout: _spherePipelineLayouts[(int)GizmoType.Line],
+         pipelineBindPoint: VkPipelineBindPoint.Graphics,
+         layout: _spherePipelineLayouts[(int)GizmoType.Line],
          firstSet: 0,
          descriptorSets: [GlobalShaderBindings.DescriptorSet],
          dynamicOffsets: [GlobalShaderBindings.DynamicOffset(viewport.Index)]);

@@ -217,7 +217,7 @@ public class GroundClutterRenderer : IDisposable
         GenerateRayQueriesDescriptorSetLayout = CreateLayout(device, 14, binding => binding switch
         {
             0 or 2 => VkDescriptorType.UniformBuffer,
-            13 => VkDescriptorType.AccelerationStructure,
+            13 => VkDescriptorType.AccelerationStructureKHR,
             _ => VkDescriptorType.StorageBuffer,
         });
         PrepareDescriptorSetLayout = CreateLayout(device, 7, binding => binding is 1 or 6 ? VkDescriptorType.UniformBuffer : VkDescriptorType.StorageBuffer);

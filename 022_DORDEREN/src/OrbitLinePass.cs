@@ -87,7 +87,7 @@ public static partial class OrbitLinePass
     /// draw, then empties that slot.
     /// </summary>
     [SkipLocalsInit]
-    public static void Run(CommandBuffer commandBuffer, Viewport viewport, Int32 frameIndex)
+    public static unsafe void Run(CommandBuffer commandBuffer, Viewport viewport, Int32 frameIndex)
     {
         using var gpuRegion = commandBuffer.TagRegion(Profiler.GpuTag.OrbitLines);
         var renderTarget = viewport.OffscreenTarget;

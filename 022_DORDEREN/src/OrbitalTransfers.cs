@@ -435,7 +435,7 @@ namespace DORDEREN
                 }
             }
             Core.Renderer r = Program.GetRenderer();
-            using StagingPool pool = r.Allocator.CreateStagingPool(r.Graphics, bufferCount: 1, level: VkCommandBufferLevel.Primary);
+            using StagingPool pool = r.Allocator.CreateStagingPool(r.Graphics, 1, VkCommandBufferLevel.Primary);
             CommandBuffer buffer = pool.NextCommandBuffer();
             buffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
             texture.UploadData(pool, buffer, dvData);

@@ -11,7 +11,6 @@ using Ellatix.Pointers;
 using Ellatix.VulkanApi.Vma;
 using Ellatix.Numerics;
 using MathNet.Numerics;
-using static Ellatix.VulkanApi.Abstractions.Presets;
 
 
 namespace DORDEREN

@@ -38,8 +38,8 @@ public partial class SuperMeshRenderSystem : IDisposable, IMeshRendererProvider,
     public readonly ShadowBucketSystem<InstanceData> ShadowBucketSystem;
     public readonly ShadowBucketHandle SunShadowHandle;
 
-    public nint TextureDataReference => TextureSystem.DescriptorSet.Handle;
-    public nint MaterialDataReference => MaterialSystem.DescriptorSet.Handle;
+    public nint TextureDataReference => TextureSystem.DescriptorSet.VkHandle;
+    public nint MaterialDataReference => MaterialSystem.DescriptorSet.VkHandle;
 
     /// <summary>
     /// A set of descriptor sets bound when unshadowed rendering is desired.

@@ -170,7 +170,7 @@ public sealed class ClutterPrePass : IDisposable
 			bool hasColor = _colorFormat != VkFormat.Undefined;
 			_renderingCreateInfoPtr.Value = new VkPipelineRenderingCreateInfo
 			{
-				ColorAttachmentCount = hasColor ? 1u : 0u,
+				ColorAttachmentCount = hasColor ? 1 : 0,
 				ColorAttachmentFormats = hasColor ? _colorFormatPtr : null,
 				DepthAttachmentFormat = _depthFormat,
 				StencilAttachmentFormat = VkFormat.Undefined,

@@ -30,9 +30,9 @@ public partial class ScreenSpaceCollider<TUpdate, TRender> : ParticleUpdater<TUp
             ViewProjection = GlobalShaderBindings.CameraData(Program.MainViewport.Index).ViewProjection,
         };
         commandBuffer.PushConstants<PushConstants>(
-            layout: PipelineLayout,
-            stageFlags: VkShaderStageFlags.Compute,
-            offset: ByteSize.Zero,
+            PipelineLayout,
+            VkShaderStageFlags.Compute,
+            ByteSize.Zero,
             data);
     }
 

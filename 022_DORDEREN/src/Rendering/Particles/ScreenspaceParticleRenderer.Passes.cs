@@ -101,7 +101,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             Name = "ScreenspaceVolumetricParticles.TileBuffer",
             BufferSize = ByteSize.Of<uint>(TILE_SIZE_UINTS * _tileGrid.X * _tileGrid.Y),
             BufferUsage = VkBufferUsageFlags.StorageBuffer,
-            AllocPreference = MemoryPreference.Device,
+            AllocPreference = MemoryPreference.PreferGpu,
             AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
 

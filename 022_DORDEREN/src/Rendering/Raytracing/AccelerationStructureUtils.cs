@@ -134,7 +134,7 @@ public static class AccelerationStructureUtils
         var pRangeInfo = &rangeInfo;
         // With one frame, the pool yields a single command buffer, and the using declaration
         // releases the pool when the method returns.
-        using var stagingPool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, frameCount: 1, VkCommandBufferLevel.Primary);
+        using var stagingPool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
         {
             var commandBuffer = stagingPool.NextCommandBuffer();
             commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
@@ -280,7 +280,7 @@ public static class AccelerationStructureUtils
             TransformOffset = 0
         };
         var pRangeInfo = &rangeInfo;
-        using var stagingPool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, frameCount: 1, VkCommandBufferLevel.Primary);
+        using var stagingPool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
         {
             var commandBuffer = stagingPool.NextCommandBuffer();
             commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
