@@ -18,6 +18,8 @@ public class ShaderStages : IDisposable
 
     public int Count => (int)_stages.Count;
 
+    public VkPipelineShaderStageCreateInfo this[int index] => _stages[index];
+
     public void Dispose()
     {
         // Setting the count to zero after destroying makes a second Dispose a no-op instead of

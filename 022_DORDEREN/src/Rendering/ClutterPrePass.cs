@@ -46,7 +46,7 @@ public sealed class ClutterPrePass : IDisposable
 	/// </summary>
 	private static RenderImage? CreateA2CImage(IVulkanContext inContext, VkExtent2D inExtent, VkSampleCountFlags inSamples)
 	{
-		return inSamples is VkSampleCountFlags.SampleCount1
+		return inSamples is VkSampleCountFlags.Count1
 				? null
 				: TargetImage.CreateImage(
 					inContext,

@@ -392,7 +392,7 @@ public sealed class VramProfiler : IProfilerSource
         long largestSize = 0;
         for (var h = 0; h < heapCount; h++) {
             ref readonly var heap = ref props.MemoryProperties.MemoryHeaps[h];
-            if ((heap.Flags & VkMemoryHeapFlags.DeviceLocal) != 0 && heap.Size > largestSize) {
+            if ((heap.Flags & VkMemoryHeapFlags.DeviceLocal) != 0 && (long)heap.Size > largestSize) {
                 largestSize = (long)heap.Size;
                 _deviceLocalHeap = h;
             }

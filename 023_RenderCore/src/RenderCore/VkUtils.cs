@@ -19,7 +19,7 @@ public static class VkUtils
     /// This conversion only reinterprets the value, so TextureFormat values must match VkFormat
     /// numbering.
     /// </summary>
-    public static VkFormat ToVkFormat(this TextureFormat textureFormat) => (uint)textureFormat;
+    public static VkFormat ToVkFormat(this TextureFormat textureFormat) => (VkFormat)textureFormat;
 
     /// <summary>
     /// Partitioned buffers are returned only when their partitioner can recycle; other partitioners

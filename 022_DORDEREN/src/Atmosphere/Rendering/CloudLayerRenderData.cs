@@ -210,7 +210,7 @@ namespace DORDEREN.Atmosphere.Rendering
             });
             var volumetricsColorMapTexture = volumetricCloud.VolumetricsColorMap?.Get() ?? TextureReference.EmptyWhite;
             var volumetricColorMapTextureIsCubemap = IsCubemapTexture(volumetricsColorMapTexture);
-            var layerDataDescriptorPool = renderer.CreateDescriptorPool(layerDataBindingCounts);
+            var layerDataDescriptorPool = Utils.CreateDescriptorPool(renderer, [layerDataBindingCounts]);
             var layerDataDescriptorSet = ((Core.DORDERENDeviceContextEx)renderer).Device.AllocateDescriptorSet(layerDataDescriptorPool, layerDataDescriptorSetLayout);
             var (shapeLookUpTexture, shapeLookUpView) = CreateShapeLookUpTable(name, renderer, cloudLayerReference);
             // The shape table must be in the bindless table before GetStaticLayerDataToWrite runs,
