@@ -1,8 +1,5 @@
 using Ellatix.Numerics;
-using ImGuiNET;
 using DORDEREN;
-using Vulkan;
-using Buffer = Vulkan.Buffer;
 
 namespace DORDEREN;
 

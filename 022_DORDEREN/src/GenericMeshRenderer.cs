@@ -363,11 +363,11 @@ public static class GenericMeshRenderer
             Stages = shaderStageSpan.AsPointer(),
             DynamicState = renderer.DynamicStateInfo,
             ViewportState = renderer.ViewportState,
-            VertexInputState = new VertexInput(bindingCount: 1, attributeCount: 3)
+            VertexInputState = new VertexInput(bindingCapacity: 1, attributeCapacity: 3)
                 .AddBinding(
                     binding: 0,
                     stride: ByteSize.Of<float3>(2) + ByteSize.Of<float2>(),
-                    inputRate: VkVertexInputRate.Vertex)
+                    vertexInputRate: VkVertexInputRate.Vertex)
                 .AddAttribute(
                     location: 0,
                     binding: 0,
@@ -441,11 +441,11 @@ public static class GenericMeshRenderer
             Stages = shaderStageSpan.AsPointer(),
             DynamicState = renderer.DynamicStateInfo,
             ViewportState = renderer.ViewportState,
-            VertexInputState = new VertexInput(bindingCount: 1, attributeCount: 3)
+            VertexInputState = new VertexInput(bindingCapacity: 1, attributeCapacity: 3)
                 .AddBinding(
                     binding: 0,
                     stride: ByteSize.Of<float3>(2) + ByteSize.Of<float2>(),
-                    inputRate: VkVertexInputRate.Vertex)
+                    vertexInputRate: VkVertexInputRate.Vertex)
                 .AddAttribute(
                     location: 0,
                     binding: 0,
@@ -626,8 +626,8 @@ public static class GenericMeshRenderer
             commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics,
                 _pipelineLayout,
                 4,
-                csmSystem.DescriptorSet,
-                csmSystem.DescriptorDynamicOffset.Value);
+                [csmSystem.DescriptorSet],
+                [csmSystem.DescriptorDynamicOffset.Value]);
 
             // Only bind the shadow map for the main viewport
             lightSystem.BindDescriptorSet(commandBuffer, _pipelineLayout, 5);
@@ -638,8 +638,8 @@ public static class GenericMeshRenderer
             commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics,
                 _pipelineLayout,
                 4,
-                csmSystem.UnShadowedDescriptorSet,
-                csmSystem.UnShadowedDescriptorDynamicOffset.Value);
+                [csmSystem.UnShadowedDescriptorSet],
+                [csmSystem.UnShadowedDescriptorDynamicOffset.Value]);
 
             // Non-main viewports get the unshadowed CSM set and the light system's secondary set
             // at the same indices. That way the main pipeline is used unchanged.

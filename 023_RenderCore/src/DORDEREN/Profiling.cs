@@ -288,7 +288,7 @@ public sealed class TimestampPool(Device device, float timestampPeriodNanos, int
     private readonly Device _device = device;
     private readonly VkQueryPool _pool = device.CreateQueryPool(new VkQueryPoolCreateInfo {
         QueryType = VkQueryType.Timestamp,
-        QueryCount = (uint)capacity,
+        QueryCount = capacity,
     });
     private readonly ulong[] _results = new ulong[capacity];
     /// <summary>
@@ -332,7 +332,7 @@ public sealed class TimestampPool(Device device, float timestampPeriodNanos, int
         // caller's buffer is left as it was.
         if (_device.GetQueryPoolResults(_pool, 0, Count,
                 MemoryMarshal.AsBytes(results), ByteSize.Of<ulong>(),
-                VkQueryResultFlags.Query64) != VkResult.Success)
+                VkQueryResultFlags.Bit64) != VkResult.Success)
             return false;
 
         var base_ = results[0];
@@ -392,7 +392,7 @@ public sealed class VramProfiler : IProfilerSource
         long largestSize = 0;
         for (var h = 0; h < heapCount; h++) {
             ref readonly var heap = ref props.MemoryProperties.MemoryHeaps[h];
-            if ((heap.Flags & VkMemoryHeapFlags.DeviceLocal) != 0 && heap.Size > largestSize) {
+            if ((heap.Flags & VkMemoryHeapFlags.DeviceLocal) != 0 && (long)heap.Size > largestSize) {
                 largestSize = (long)heap.Size;
                 _deviceLocalHeap = h;
             }

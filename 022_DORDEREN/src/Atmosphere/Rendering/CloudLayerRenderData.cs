@@ -210,7 +210,7 @@ namespace DORDEREN.Atmosphere.Rendering
             });
             var volumetricsColorMapTexture = volumetricCloud.VolumetricsColorMap?.Get() ?? TextureReference.EmptyWhite;
             var volumetricColorMapTextureIsCubemap = IsCubemapTexture(volumetricsColorMapTexture);
-            var layerDataDescriptorPool = renderer.CreateDescriptorPool(layerDataBindingCounts);
+            var layerDataDescriptorPool = Utils.CreateDescriptorPool(renderer, [layerDataBindingCounts]);
             var layerDataDescriptorSet = ((Core.DORDERENDeviceContextEx)renderer).Device.AllocateDescriptorSet(layerDataDescriptorPool, layerDataDescriptorSetLayout);
             var (shapeLookUpTexture, shapeLookUpView) = CreateShapeLookUpTable(name, renderer, cloudLayerReference);
             // The shape table must be in the bindless table before GetStaticLayerDataToWrite runs,
@@ -575,7 +575,7 @@ namespace DORDEREN.Atmosphere.Rendering
             var shapeLookUpView = ((Core.DORDERENDeviceContextEx)renderer).Device.CreateImageView(new VkImageViewCreateInfo
             {
                 Image = shapeLookUpTexture.Image,
-                ViewType = VkImageViewType.Image2d,
+                ViewType = VkImageViewType.Image2D,
                 Format = shapeLookUpTexture.Format,
                 SubresourceRange = new VkImageSubresourceRange
                 {
@@ -789,7 +789,7 @@ namespace DORDEREN.Atmosphere.Rendering
             var shapeLookUpView = ((Core.DORDERENDeviceContextEx)renderer).Device.CreateImageView(new VkImageViewCreateInfo
             {
                 Image = shapeLookUpTexture.Image,
-                ViewType = VkImageViewType.Image2d,
+                ViewType = VkImageViewType.Image2D,
                 Format = shapeLookUpTexture.Format,
                 SubresourceRange = new VkImageSubresourceRange
                 {

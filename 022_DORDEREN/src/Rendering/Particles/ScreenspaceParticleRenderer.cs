@@ -83,7 +83,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
     private readonly VkPushConstantRange _raymarchPushConstantRange;
 
     private readonly BufferEx _gatherBuffer;
-    private BufferEx _tileBuffer = null!;
+    private BufferEx _tileBuffer;
 
     private readonly BufferEx[] _rangeBuffers;
     private readonly MappedMemory[] _rangeMaps;
@@ -161,7 +161,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             Name = "ScreenspaceVolumetricParticles.GatherBuffer",
             BufferSize = ByteSize.Of<uint>((4 + _dataBuffer.AllocatedParticleCount * GATHER_ENTRY_SIZE_UINTS)),
             BufferUsage = VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.StorageBuffer,
-            AllocPreference = MemoryPreference.Device,
+            AllocPreference = MemoryPreference.PreferGpu,
             AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
 
@@ -181,7 +181,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
                 BufferSize = ByteSize.Of<uint>(RANGE_BUFFER_HEADER_UINTS) +
                              ByteSize.Of<GpuEmitterRange>(dataBuffer.Capacity),
                 BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.Device,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible |
                                           VkMemoryPropertyFlags.HostCoherent,
             });
@@ -210,7 +210,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             counts,
             VkShaderStageFlags.Fragment);
         _compositeDescriptorPool = Utils.CreateDescriptorPool(_renderer, counts);
-        _compositeDescriptorSet = _compositeDescriptorPool.AllocateDescriptorSet(_renderer.Device,
+        _compositeDescriptorSet = _renderer.Device.AllocateDescriptorSet(_compositeDescriptorPool,
             _compositeDescriptorSetLayout);
 
         VkDescriptorSet set = _compositeDescriptorSet;
@@ -425,7 +425,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             waitDstStageMask: [],
             commandBuffers: [cmd],
             signalSemaphores: [],
-            signalFence: fence);
+            fence: fence);
 
         // The temporary pipelines, the seed target and the seed buffer are destroyed just below.
         // That is only allowed once this fence shows the GPU is done with them.

@@ -103,7 +103,7 @@ namespace DORDEREN.Rendering.Water.Rendering
         int _displacementStableSlot;
 
         // MaxDisplacementBuffer: 5 float bit-representations read back into _maxDisplacementReadBackMemoryArray.
-        BufferEx _maxDisplacementBuffer = null!;
+        BufferEx _maxDisplacementBuffer;
         public BufferEx MaxDisplacementBuffer => _maxDisplacementBuffer;
         BufferEx[] _maxDisplacementLocalArray = null!;
         BufferEx[] _maxDisplacementReadbackArray = null!;
@@ -765,7 +765,7 @@ namespace DORDEREN.Rendering.Water.Rendering
             var view = renderer.Device.CreateImageView(new VkImageViewCreateInfo
             {
                 Image = tex.Image,
-                ViewType = VkImageViewType.Type2D,
+                ViewType = VkImageViewType.Image2D,
                 Format = tex.Format,
                 SubresourceRange = new VkImageSubresourceRange
                 {
