@@ -72,7 +72,7 @@ namespace MIConvexHull
                     height += x * x;
                 }
 
-                lifted[i][dimension] = height + Perturbation * (i + 1) / count;
+                lifted[i][dimension] = height + Perturbation * Scatter(i);
             }
 
             var simplex = new int[dimension + 1];
@@ -101,6 +101,20 @@ namespace MIConvexHull
         /// Far above rounding noise and far below the height differences of distinct points.
         /// </summary>
         private const double Perturbation = 1e-9;
+
+        /// <summary>
+        /// A fixed value in [0, 1) that is not an affine function of the index, so no symmetry of
+        /// the input (a square's corners, say) leaves a tie unbroken.
+        /// </summary>
+        private static double Scatter(int index)
+        {
+            // SplitMix64's finaliser: every input bit reaches every output bit.
+            ulong z = (ulong)index + 0x9E3779B97F4A7C15UL;
+            z = (z ^ (z >> 30)) * 0xBF58476D1CE4E5B9UL;
+            z = (z ^ (z >> 27)) * 0x94D049BB133111EBUL;
+            z ^= z >> 31;
+            return (z >> 11) * (1.0 / (1UL << 53));
+        }
 
         private static void ForEachSubset(int count, int[] subset, int start, int depth, Action visit)
         {
