@@ -6,7 +6,6 @@ using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;
 using Ellatix.Numerics;
-using DORDEREN.EclipticCoordinates;
 
 namespace DORDEREN;
 
@@ -128,8 +127,8 @@ public static partial class UniverseManifest
                     {
                         var window = Program.GetWindow();
                         // ReSharper disable once ArrangeMethodOrOperatorBody
-                        if (window.GetKey(GlfwKey.LeftAlt) is GlfwKeyAction.Doubled or GlfwKeyAction.Press ||
-                            window.GetKey(GlfwKey.RightAlt) is GlfwKeyAction.Doubled or GlfwKeyAction.Press)
+                        if (window.GetKey(GlfwKey.LeftAlt) is GlfwKeyAction.Repeat or GlfwKeyAction.Press ||
+                            window.GetKey(GlfwKey.RightAlt) is GlfwKeyAction.Repeat or GlfwKeyAction.Press)
                         {
                             this._shownTypes ^= type;
                         }
@@ -268,7 +267,7 @@ public static partial class UniverseManifest
             // the tree is drawn starting from the world sun.
             if (IsFiltered)
             {
-                foreach (var astronomical in Universe.CurrentSystem.All)
+                foreach (var astronomical in Universe.CurrentSystem.All.AsSpan())
                 {
                     this.Draw(astronomical);
                 }
