@@ -11,7 +11,6 @@ using Ellatix.Pointers;
 using Ellatix.VulkanApi.Vma;
 using Ellatix.Numerics;
 using MathNet.Numerics;
-using static Ellatix.VulkanApi.Abstractions.Presets;
 
 
 namespace DORDEREN
@@ -81,7 +80,7 @@ namespace DORDEREN
 
             DescriptorSetLayoutEx.CreateInfo inputSetInfo = new()
             {
-                Bindings = new(in inputBindingInternal),
+                Bindings = new(ref inputBindingInternal),
             };
 
             DescriptorSetLayout = device.CreateDescriptorSetLayout(inputSetInfo);
@@ -445,7 +444,7 @@ namespace DORDEREN
                 DescriptorPool = device.CreateDescriptorPool(new()
                 {
                     MaxSets = maxFrames,
-                    PoolSizes = new(in poolSize),
+                    PoolSizes = new(ref poolSize),
                 });
 
                 DescriptorSets = new VkDescriptorSet[maxFrames];
