@@ -945,7 +945,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         commandBuffer.BindVertexBuffer(2, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Position));
         commandBuffer.BindVertexBuffer(3, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Normal));
-        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Uv0));
     }
 
     public void BindInstancingPipeline(CommandBuffer commandBuffer, int pipelineId)
@@ -1009,7 +1009,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         commandBuffer.BindVertexBuffer(2, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Position));
         commandBuffer.BindVertexBuffer(3, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Normal));
-        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Uv0));
     }
 
     public void BindDepthPrepassPipeline(Viewport viewport, CommandBuffer commandBuffer, int frameIndex, int pipelineId)
@@ -1041,7 +1041,7 @@ public class ClutterEcotypeRenderData : IDisposable
         commandBuffer.BindVertexBuffer(0, viewResources.ReorderedTransformsIndicesBuffer);
 
         commandBuffer.BindVertexBuffer(2, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Position));
-        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Uv0));
     }
 
     public void BindCsmDepthPipeline(Viewport viewport, CommandBuffer commandBuffer, int frameIndex, int pipelineId)

@@ -311,7 +311,7 @@ public class MeshColliderTemplate : ColliderTemplate
         // For example, Scale (2,1,1) maps vertex (1,1,1) to (2,1,1).
         if (Mesh.IsReference() || Mesh.HostPrimitives == null)
             throw new Exception("Mesh collider " + Id + ": collision mesh '" + Mesh.Id + "' was never loaded");
-        var vertices = ((Ellatix.Render.Mesh.Mesh<MeshAttribute>)Mesh.HostMesh).GetVertexSpan<float3>(MeshAttribute.UnifyPosition);
+        var vertices = ((Ellatix.Render.Mesh.Mesh<MeshAttribute>)Mesh.HostMesh).GetVertexSpan<float3>(MeshAttribute.Position);
         if (vertices.IsEmpty)
             throw new Exception("Mesh collider " + Id + ": collision mesh '" + Mesh.Id + "' has no vertices");
         var s = ScaleValue;

@@ -69,7 +69,7 @@ public class DistantSphereRenderer : IDisposable
         });
         commandBuffer.BindVertexBuffer(0, _sphereMesh.GetVertexBuffer(MeshAttribute.Position));
         commandBuffer.BindVertexBuffer(1, _sphereMesh.GetVertexBuffer(MeshAttribute.Normal));
-        commandBuffer.BindVertexBuffer(2, _sphereMesh.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(2, _sphereMesh.GetVertexBuffer(MeshAttribute.Uv0));
         commandBuffer.BindIndexBuffer(_sphereMesh.IndexBuffer, ByteSize.Zero, _sphereMesh.IndexBufferType);
         commandBuffer.DrawIndexed(_sphereMesh.GetIndexCount(0), 1, _sphereMesh.GetIndexOffset(0), _sphereMesh.GetVertexOffset(0), 0);
     }

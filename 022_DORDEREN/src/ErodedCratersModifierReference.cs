@@ -139,19 +139,19 @@ public class ErodedCratersModifierReference : ModifierReference
     float erosionFalloff = (float)ErosionGradientFalloff.Value;
     float erosionCurvature = (float)ErosionCurvature.Value;
     float craterSizeVariation = (float)CraterSizeVariation.Value;
-    needsUpdate |= ImGuiHelper.DrawFloat("Crater Radius Scale", ref craterRadius, minValue: 0.001f, maxValue: 1.0f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Crater Size Variation", ref craterSizeVariation, minValue: 0.0f, maxValue: 0.99f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Radius Noise Frequency", ref radiusNoiseFreq, minValue: 0.0f, maxValue: 25f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Radius Noise Amplitude", ref radiusNoiseAmplitude, minValue: 0.0f, maxValue: 1.0f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Radius Noise Persistence", ref radiusNoisePersistence, minValue: 0.0f, maxValue: 1f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Crater Radius Scale", ref craterRadius, min: 0.001f, max: 1.0f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Crater Size Variation", ref craterSizeVariation, min: 0.0f, max: 0.99f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Radius Noise Frequency", ref radiusNoiseFreq, min: 0.0f, max: 25f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Radius Noise Amplitude", ref radiusNoiseAmplitude, min: 0.0f, max: 1.0f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Radius Noise Persistence", ref radiusNoisePersistence, min: 0.0f, max: 1f);
     // Octaves are edited in place because they need no float conversion.
-    needsUpdate |= ImGuiHelper.DrawInt("Radius Noise Octaves", ref RadiusNoiseOctaves.Value, minValue: 1, maxValue: 8);
-    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Frequency", ref erosionFreq, minValue: 0.0f, maxValue: 100.0f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Amplitude", ref erosionAmplitude, minValue: 0.0f, maxValue: 1.0f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Lacunarity", ref erosionLacunarity, minValue: 0.0f, maxValue: 10f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Gradient Falloff", ref erosionFalloff, minValue: 0.0f, maxValue: 10f);
-    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Curvature", ref erosionCurvature, minValue: 0.0f, maxValue: 1.0f);
-    needsUpdate |= ImGuiHelper.DrawInt("Erosion Octaves", ref ErosionOctaves.Value, minValue: 1, maxValue: 8);
+    needsUpdate |= ImGuiHelper.DrawInt("Radius Noise Octaves", ref RadiusNoiseOctaves.Value, min: 1, max: 8);
+    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Frequency", ref erosionFreq, min: 0.0f, max: 100.0f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Amplitude", ref erosionAmplitude, min: 0.0f, max: 1.0f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Lacunarity", ref erosionLacunarity, min: 0.0f, max: 10f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Gradient Falloff", ref erosionFalloff, min: 0.0f, max: 10f);
+    needsUpdate |= ImGuiHelper.DrawFloat("Erosion Curvature", ref erosionCurvature, min: 0.0f, max: 1.0f);
+    needsUpdate |= ImGuiHelper.DrawInt("Erosion Octaves", ref ErosionOctaves.Value, min: 1, max: 8);
 
     CraterRadius.Value = craterRadius * MAX_CRATER_RADIUS;
     RadiusNoiseFrequency.Value = radiusNoiseFreq;

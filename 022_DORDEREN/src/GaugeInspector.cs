@@ -312,7 +312,7 @@ public static class GaugeInspector
 		// A missing Rounding is shown as 0. Any value of 0 or less removes the reference rather
 		// than storing zero.
 		var rounding = box.Rounding?.Value ?? 0.0f;
-		if (ImGuiHelper.DrawFloat("Rounding"u8, ref rounding, v0: 0.0f, vSpeed: 1.0f))
+		if (ImGuiHelper.DrawFloat("Rounding"u8, ref rounding, min: 0.0f, vSpeed: 1.0f))
 		{
 			if (rounding <= 0.0f)
 			{
@@ -379,7 +379,7 @@ public static class GaugeInspector
 
 		// A missing Border is shown as 0.01, not 0. Setting it to 0 or less removes the reference.
 		var border = digit.Border?.Value ?? 0.01f;
-		if (ImGuiHelper.DrawFloat("Border"u8, ref border, v0: 0.0f, vSpeed: 1.0f))
+		if (ImGuiHelper.DrawFloat("Border"u8, ref border, min: 0.0f, vSpeed: 1.0f))
 		{
 			if (border <= 0.0f)
 			{
@@ -413,7 +413,7 @@ public static class GaugeInspector
 		changed |= DrawColorRef("DisabledColor"u8, character.DisabledColor);
 
 		var textScale = character.TextScale;
-		if (ImGuiHelper.DrawFloat("TextScale"u8, ref textScale, v0: 0.0f, vSpeed: 1.0f))
+		if (ImGuiHelper.DrawFloat("TextScale"u8, ref textScale, min: 0.0f, vSpeed: 1.0f))
 		{
 			character.TextScale = textScale;
 			changed = true;
@@ -483,7 +483,7 @@ public static class GaugeInspector
 		return true;
 	}
 
-	static bool DrawColorRef(ImString label, ColorRgbReference c)
+	internal static bool DrawColorRef(ImString label, ColorRgbReference c)
 	{
 		var rgb = new float3(c.R, c.G, c.B);
 		if (!ImGuiHelper.DrawIndexedColor3(label, ref rgb, ref c.IndexedColor))

@@ -358,10 +358,10 @@ public class GizmosRenderer : IDisposable
       _sphereInstances.CopyTo(instances);
 
       _sphereMesh.DeviceMesh.BindIndices(commandBuffer);
-      // Position and Texture0 go to bindings 0 and 1, the two float3 bindings declared by
+      // Position and Uv0 go to bindings 0 and 1, the two float3 bindings declared by
       // MakeVertexInput.
       _sphereMesh.DeviceMesh.BindVertexStream(commandBuffer, RenderCore.MeshAttribute.Position, 0);
-      _sphereMesh.DeviceMesh.BindVertexStream(commandBuffer, RenderCore.MeshAttribute.Texture0, 1);
+      _sphereMesh.DeviceMesh.BindVertexStream(commandBuffer, RenderCore.MeshAttribute.Uv0, 1);
 
       // Bind the descriptor sets (matrices) to the pipeline
       commandBuffer.BindDescriptorSets(

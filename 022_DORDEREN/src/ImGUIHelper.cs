@@ -214,7 +214,7 @@ public static partial class ImGuiHelper
         // displayed binding changes, so count must differ between rows.
         builder.Append("###");
         builder.Append(count);
-        if (DrawButton(builder, new(width, height)))
+        if (DrawButton(builder, new float2(width, height)))
         {
             KeyAssignmentPopup.Create(settings ,assignment.Key);
         }
@@ -424,7 +424,7 @@ public static partial class ImGuiHelper
     /// <param name="isChanged">Indicate if color was not fetched from the settings</param>
     /// <param name="toolTip">Tool tip</param>
     /// <returns>True if the color was changed</returns>
-    public static bool DrawIndexedColor3(ImString variable, ref float3 color, ref IndexedColor indexed, bool isChanged, string toolTip = "")
+    public static bool DrawIndexedColor3(ImString variable, ref float3 color, ref IndexedColor indexed, bool isChanged = false, string toolTip = "")
     {
         // Alpha is fixed at 1 for the three-channel form. color is written back only when the
         // widget reports a change, otherwise it keeps its input value.
@@ -455,7 +455,7 @@ public static partial class ImGuiHelper
     /// <param name="toolTip">set the tool tip that appears when hovering</param>
     /// <returns></returns>
     public static bool DrawIndexedColor4(
-        ImString variable, ref float4 color, ref IndexedColor indexed, bool isChanged, string toolTip = "")
+        ImString variable, ref float4 color, ref IndexedColor indexed, bool isChanged = false, string toolTip = "")
     {
         return DrawIndexedColorInternal(variable, ref color, ref indexed, isChanged, toolTip, true);
     }
@@ -507,10 +507,10 @@ public static partial class ImGuiHelper
     }
 
     public static bool DrawCombo<T>(ImString variable, ref T currentMode, StringEnumCollection<T> collection,
-        bool isChanged = false) where T : struct, Enum
+        bool isChanged = false, bool leaveSpace = true) where T : struct, Enum
     {
         // Offers every value in the collection.
-        return DrawCombo(variable, ref currentMode, collection, collection.Values, isChanged);
+        return DrawCombo(variable, ref currentMode, collection, collection.Values, isChanged, leaveSpace);
     }
 
     public static bool DrawCheckbox(ref bool value, bool isChanged)
@@ -606,7 +606,7 @@ public static partial class ImGuiHelper
         var width = ImGui.GetContentRegionAvail().X * 0.33f;
     
         // otherwise the column width treats labels inconsistently
-        ImGui.Columns(2, border: false);
+        ImGui.Columns(2, borders: false);
         ImGui.SetColumnWidth(0, width);
     }
 
@@ -615,7 +615,7 @@ public static partial class ImGuiHelper
         const ImGuiChildFlags childFlags = ImGuiChildFlags.AutoResizeY;
         ImGui.BeginChild(regionName, child_flags: childFlags, size: new float2(width, -1));
         ImGui.SetWindowSize(new float2(width, -1), ImGuiCond.Always);
-        ImGui.Columns(2, border: false);
+        ImGui.Columns(2, borders: false);
         // Measured after Columns, from the content region, which excludes window padding.
         var columnWidth = GetWindowContentRegionWidth() * 0.33f; 
         ImGui.SetColumnWidth(0, columnWidth);
@@ -661,16 +661,16 @@ public static partial class ImGuiHelper
         ImGui.EndChild();
     }
 
-    public static void BeginColumns(int count, bool border = false)
+    public static void BeginColumns(int columnCount = 2, bool borders = false)
     {
-        // count must be at least 1. Example: 600 available and 3 columns give 200 each.
-        var columnWidth = ImGui.GetContentRegionAvail().X / count; //Width of the columns
+        // columnCount must be at least 1. Example: 600 available and 3 columns give 200 each.
+        var columnWidth = ImGui.GetContentRegionAvail().X / columnCount; //Width of the columns
         // The counter gives each column set a distinct ID even when several share a window. The ID
         // is only needed while the columns are created, so it is popped at once.
         ImGui.PushID(_widgetId++);
-        ImGui.Columns(count, border: border);
+        ImGui.Columns(columnCount, borders: borders);
         ImGui.PopID();
-        for (var i = 0; i < count; i++)
+        for (var i = 0; i < columnCount; i++)
         {
             ImGui.SetColumnWidth(i, columnWidth); //ensure the width
         }
@@ -681,7 +681,7 @@ public static partial class ImGuiHelper
         var contentWidth = ImGui.GetContentRegionAvail().X;
 
         ImGui.PushID(_widgetId++);
-        ImGui.Columns(count, border: true);
+        ImGui.Columns(count, borders: true);
         ImGui.PopID();
 
         var remaining = count - columnWidths.Length;

@@ -231,11 +231,11 @@ public class MapController(Camera camera, string name) : Controller(camera, name
                         OrbitView.Elevation = Math.Clamp(OrbitView.Elevation, -CoreMath.Pi / 2, CoreMath.Pi / 2);
 
                         // Normalize
-                        if (Math.Abs(OrbitView.Azimuth) > MathEx.Tau)
+                        if (Math.Abs(OrbitView.Azimuth) > MathEx.TwoPi)
                         {
                             // The C# remainder keeps the sign, so the azimuth stays between minus
                             // one and plus one full turn.
-                            OrbitView.Azimuth = OrbitView.Azimuth % MathEx.Tau;
+                            OrbitView.Azimuth = OrbitView.Azimuth % MathEx.TwoPi;
                         }
                     }
                     // Up, Down, Left and Right move in the XY plane, with Z removed and the

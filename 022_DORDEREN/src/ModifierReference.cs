@@ -129,8 +129,8 @@ public class ModifierReference : IDataReference
 
         needsUpdate |= ImGuiHelper.DrawInt("Order", ref Order.Value);
         needsUpdate |= ImGuiHelper.DrawInt("Seed", ref Seed.Value);
-        needsUpdate |= ImGuiHelper.DrawFloat("Frequency", ref frequency, minValue: 0.001f, maxValue: 500f);
-        needsUpdate |= ImGuiHelper.DrawFloat("Amplitude", ref amplitude, maxValue: 5000f);
+        needsUpdate |= ImGuiHelper.DrawFloat("Frequency", ref frequency, min: 0.001f, max: 500f);
+        needsUpdate |= ImGuiHelper.DrawFloat("Amplitude", ref amplitude, max: 5000f);
 
         Frequency.Value = frequency;
         Amplitude.Value = amplitude;

@@ -231,8 +231,8 @@ public class UnlitMeshRenderTechnique : RenderTechnique
         // Bind combined VBO and IBO, then draw
         _mesh.BindIndices(inCommandBuffer);
         // bufferIndex values must match the bufferBinding numbers in MakeVertexInput.
-        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Positions, bufferIndex: 0);
-        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.TexCoords, bufferIndex: 1);
+        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, bufferIndex: 0);
+        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Uv0, bufferIndex: 1);
         inCommandBuffer.DrawIndexed(_mesh.IndexCount);
     }
 

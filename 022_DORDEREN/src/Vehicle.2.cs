@@ -3974,8 +3974,8 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
         gridSpec.rateRange = gridSpec.rateBounds.Y - gridSpec.rateBounds.X;
         
         ImGui.Text(axis);
-        ImGuiHelper.DrawTextWidget("Error Angle", (angle * MathF.RadiansToDegrees).ToString("F3"));
-        ImGuiHelper.DrawTextWidget("Rate", (rate * MathF.RadiansToDegrees).ToString("F6"));
+        ImGuiHelper.DrawTextWidget("Error Angle", (angle * Constants.RADIANS_TO_DEGREES).ToString("F3"));
+        ImGuiHelper.DrawTextWidget("Rate", (rate * Constants.RADIANS_TO_DEGREES).ToString("F6"));
         ImGuiHelper.DrawTextWidget("Deadband", deadbandState.ToString());
     
         ImGui.NextColumn();
@@ -4301,9 +4301,9 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
         if (MathEx.IsNearlyZero(Math.PI - angles.Z)) angles.Z = 0;
         
         // % 360 maps a value that rounds to 360 back to 0, e.g. 359.6° becomes 0.
-        return new int3((int)Math.Round(angles.X * MathF.RadiansToDegrees) % 360,  
-                     (int)Math.Round(angles.Y * MathF.RadiansToDegrees) % 360,  
-                     (int)Math.Round(angles.Z * MathF.RadiansToDegrees) % 360);
+        return new int3((int)Math.Round(angles.X * Constants.RADIANS_TO_DEGREES) % 360,  
+                     (int)Math.Round(angles.Y * Constants.RADIANS_TO_DEGREES) % 360,  
+                     (int)Math.Round(angles.Z * Constants.RADIANS_TO_DEGREES) % 360);
     }
 
     public struct InitialKinematicState

@@ -49,7 +49,7 @@ public partial class ParticleMeshBuffer
             else
             {
                 var normals = mesh.GetVertexSpan<float3>(MeshAttribute.Normal);
-                var uvs = mesh.GetVertexSpan<float2>(MeshAttribute.Texcoord0);
+                var uvs = mesh.GetVertexSpan<float2>(MeshAttribute.Uv0);
                 var vertices = new PositionNormalUvVertex[vertexCount];
                 for (int i = 0; i < vertexCount; i++)
                     vertices[i] = new PositionNormalUvVertex { Position = positions[i], Normal = normals[i], UV = uvs[i] };

@@ -717,7 +717,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 mesh.BindIndices(inCommandBuffer);
                 mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, 1);
                 mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Normal, 2);
-                mesh.BindVertexStream(inCommandBuffer, MeshAttribute.UV0, 3);
+                mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Uv0, 3);
                 
                 // Each LOD reads its own indexed command from slot mesh_index_total. The args
                 // buffer holds RING_TOTAL_MAX_LODS entries, so NumLods must stay at or below
