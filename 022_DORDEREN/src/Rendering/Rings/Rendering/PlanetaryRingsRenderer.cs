@@ -717,7 +717,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 mesh.BindIndices(inCommandBuffer);
                 mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, 1);
                 mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Normal, 2);
-                mesh.BindVertexStream(inCommandBuffer, MeshAttribute.UV0, 3);
+                mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Uv0, 3);
                 
                 // Each LOD reads its own indexed command from slot mesh_index_total. The args
                 // buffer holds RING_TOTAL_MAX_LODS entries, so NumLods must stay at or below
@@ -1022,7 +1022,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             compileOptions: null
         );
         
-        _meshesPipelineLayout = _renderer.Device.CreatePipelineLayout(inDescriptorSetLayouts:
+        _meshesPipelineLayout = _renderer.Device.CreatePipelineLayout(setLayouts:
             [GlobalShaderBindings.DescriptorSetLayout, _instanceDescriptorSetLayout, _ringDescriptorSetLayout, _textureSystem.Layout]);
         
         var shaders = RenderTechnique.CreateShaderStages(_renderer.Device, [ModLibrary.Get<ShaderReference>("RingMeshVert"), ModLibrary.Get<ShaderReference>("RingMeshFrag")]);
