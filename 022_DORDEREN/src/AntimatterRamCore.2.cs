@@ -67,10 +67,7 @@ public sealed class AntimatterRamCore : PlumbedCore
         };
     }
 
-    public override void RecomputeDesignConditions()
-    {
-        _designConditions = ComputeConditions(1f);
-    }
+    public override RocketCoreConditions ComputeDesignConditions() => ComputeConditions(1f);
 
     public override void UpdateState(double dt, ref RocketCoreState state, RocketCoreCommand command, ReadOnlySpan<MoleState> moleStates)
     {

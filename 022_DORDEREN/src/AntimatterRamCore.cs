@@ -39,7 +39,7 @@ public class AntimatterRamCoreTemplate : RocketCoreTemplate
         var reactionMass = SubstanceLibrary.GetSubstancePhaseOrThrow(ReactionMass.Hash, ReactionMass.Id);
 
         // Antimatter share of the carried mass flow at the design point.
-        var drive = AntimatterRamCore.ComputeDrive(1.0, JetPower, AnnihilationEfficiency, CarriedExhaustVelocity);
+        var drive = AntimatterRamCore.ComputeDrive(1.0, JetPower, AnnihilationEfficiency, CarriedExhaustVelocity, 0d, 0d, 0d);
         // Division by the total carried flow; mass fractions of the two reactants sum to 1.
         var antimatterFraction = (float)(drive.AntimatterMassFlowRate / drive.CarriedMassFlowRate);
         var mix = new ReactantMix(

@@ -44,7 +44,7 @@ public class Combustor(string templateId) : RocketCore(templateId), IResourceCon
         ? ConsumerRole.Thruster
         : ConsumerRole.Engine;
 
-    public ReactantMix DesiredMix => Reaction.ReactantMix;
+    public ReactantMix DesiredMix => ((IReactantMix)Reaction).ReactantMix;
 
     public float MaxConsumptionRate => Rocket.MaxMassFlowRate;
 

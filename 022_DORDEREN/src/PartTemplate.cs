@@ -68,6 +68,7 @@ namespace DORDEREN
         [XmlElement("SolarPanel")] public List<SolarPanelTemplate> SolarPanels = new List<SolarPanelTemplate>();
         [XmlElement("SolarTracker")] public List<SolarTrackerTemplate> SolarTrackers = new List<SolarTrackerTemplate>();
         [XmlElement("PowerConsumer")] public List<PowerConsumerTemplate> PowerConsumers = new List<PowerConsumerTemplate>();
+        [XmlElement("MagneticScoop")] public List<MagneticScoopTemplate> MagneticScoops = new List<MagneticScoopTemplate>();
         [XmlElement("Diameter")] public List<DistanceReference> Diameters = new List<DistanceReference>();
         [XmlElement("Connector")] public List<Part.Connector.TemplateBase> Connectors = new List<Part.Connector.TemplateBase>();
         [XmlElement("Grab")] public List<GrabTemplate> Grabs = new List<GrabTemplate>();
@@ -128,6 +129,7 @@ namespace DORDEREN
             foreach (var m in SolarPanels) m.OnDataLoad(mod);
             foreach (var m in SolarTrackers) m.OnDataLoad(mod);
             foreach (var m in PowerConsumers) m.OnDataLoad(mod);
+            foreach (var m in MagneticScoops) m.OnDataLoad(mod);
             foreach(var m in Components) m.OnDataLoad(mod);
             // Only logs; duplicate components stay in the list.
             WarnOnDuplicateModuleIds();

@@ -143,7 +143,7 @@ namespace DORDEREN
     {
         public required float MinimumPulseTime;
         public required float MinimumThrottle;
-        public required FixedReaction Reaction;
+        public required Reaction Reaction;
 
         public Rocket Rocket = null;
         public IActivate Controller = null;

@@ -2,6 +2,7 @@ using System;
 using System.Numerics;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
+using BepuUtilities;
 
 namespace DORDEREN;
 

@@ -29,8 +29,8 @@ public partial class SolidMotor : RocketCore
     public float DefaultChamberPressure => Math.Clamp(AuthoredChamberPressure, MinimumBurnPressure * BOUND_PRESSURE_MARGIN, MaxStablePressure);
     public required float AuthoredChamberPressure;
 
-    public float MinimumBurnPressure => Reaction.MinimumBurnPressure;
-    public float MaxStablePressure => Reaction.MaxStablePressure;
+    public float MinimumBurnPressure => ((FixedReaction)Reaction).MinimumBurnPressure;
+    public float MaxStablePressure => ((FixedReaction)Reaction).MaxStablePressure;
     /// <summary>
     /// Once ResizeNozzles has set a positive peak pressure, it wins over the clamped authored
     /// value.

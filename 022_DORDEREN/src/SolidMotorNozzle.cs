@@ -132,7 +132,7 @@ public class SolidMotorNozzle : RocketNozzle
     /// <summary>
     /// Condensed-phase mass fraction of the owning motor's exhaust reaction.
     /// </summary>
-    public float ExhaustCondensedFraction => ((SolidMotor)this.Rocket.Core).Reaction.CondensedMassFraction;
+    public float ExhaustCondensedFraction => ((FixedReaction)((SolidMotor)this.Rocket.Core).Reaction).CondensedMassFraction;
 
     /// <summary>
     /// Recompute the live <see cref="TwoPhaseEfficiency"/> from

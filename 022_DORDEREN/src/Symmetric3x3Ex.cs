@@ -44,7 +44,7 @@ public static class Symmetric3x3Ex
     }
 
     [Pure, MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static Symmetric3x3 CreateFromDiagonal(float3 diagonal)
+    public static Symmetric3x3 CreateFromDiagonal(this float3 diagonal)
     {
         // Off-diagonals are set explicitly so that every stored field gets a defined value.
         return new Symmetric3x3

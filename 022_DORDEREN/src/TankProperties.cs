@@ -129,7 +129,7 @@ public abstract class AsmbTankTemplate : AsmbVolumetricMassTemplate
         var structureMass = GetMassFromVolume(geometry.Structure.Volume);
 
         // Convert structure mass stats from part coordinates to assembly coordinates.
-        var xformQuat = (doubleQuat)Paf2Asmb;
+        var xformQuat = QuaternionEx.CreateFromXyzRadians((double3)Paf2Asmb);
         // The part-to-assembly rotation is narrowed to single precision for the inertia and
         // centroid transforms.
         var xform = floatQuat.Pack(ref xformQuat);

@@ -19,11 +19,8 @@ public class ThermalCore : PlumbedCore
 
     public override RocketCoreConditions ComputeConditions(float throttle) => Config.ComputeConditions(throttle);
 
-    public override void RecomputeDesignConditions()
-    {
-        // Design conditions are evaluated at full throttle, that is, at ChamberPressureMax.
-        _designConditions = Config.ComputeConditions(1);
-    }
+    // Design conditions are evaluated at full throttle, that is, at ChamberPressureMax.
+    public override RocketCoreConditions ComputeDesignConditions() => Config.ComputeConditions(1);
 }
 
 public struct ThermalCoreConfig

@@ -24,7 +24,7 @@ public class ThermalCoreTemplate : RocketCoreTemplate
     public TimeSpanReference MinimumPulseTime = new(0.001f);
 
     [field: XmlElement("Plumbing")]
-    public PlumbingClass Plumbing = null!;
+    public PlumbingClass Plumbing;
 
     /// <summary>
     /// Each reference is narrowed to float; a core temperature left at its NaN default stays NaN in
