@@ -310,7 +310,7 @@ public sealed class PartArchetypes : IDisposable
         for (var i = 0; i < engines.Length; i++)
         {
             var controller = engines[i];
-            var data = RocketControllerData.ComputeFromCores(controller.Cores, localOriginOffset, ambientPressure);
+            var data = RocketControllerData.ComputeFromCores(controller.Cores, localOriginOffset, ambientPressure, 1f);
             // The magnitudes of each controller's thrust are added, so controllers pointing in
             // different directions never cancel. Two controllers of 500 N each give 1000 N.
             thrust += data.ThrustMax.Length();
@@ -340,7 +340,7 @@ public sealed class PartArchetypes : IDisposable
                 if (cores[row].Rocket is null) continue;
                 // A one-element slice evaluates each core on its own rather than as part of its
                 // controller's group.
-                var data = RocketControllerData.ComputeFromCores(cores.Slice(row, 1), localOriginOffset, ambientPressure);
+                var data = RocketControllerData.ComputeFromCores(cores.Slice(row, 1), localOriginOffset, ambientPressure, 1f);
                 var clusterThrust = data.ThrustMax.Length();
                 // The strict comparison keeps the first core found on a tie. Mass flow is taken
                 // from that same core, so Isp pairs thrust and flow from one core.

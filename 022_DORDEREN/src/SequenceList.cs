@@ -901,7 +901,7 @@ namespace DORDEREN
             {
                 // Only non-default environments are written. ApplyEnvironments only touches listed
                 // numbers, so unlisted sequences keep whatever environment they already had.
-                if (sequence.Environment != PerformanceEnvironment.Default) environments.Add(new SequenceEnvironmentData { Number = sequence.Number, Environment = sequence.Environment });
+                if (sequence.Environment != PerformanceEnvironment.Vacuum) environments.Add(new SequenceEnvironmentData { Number = sequence.Number, Environment = sequence.Environment });
             }
             return environments;
         }
