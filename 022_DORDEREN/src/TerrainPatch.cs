@@ -4,7 +4,7 @@ namespace DORDEREN;
 /// Represents mutable CPU state owned by a terrain patch. The terrain update path rewrites the grid, then refreshes
 /// cube-sphere positions for dirty vertices.
 /// </summary>
-public sealed class TerrainPatchState
+public sealed partial class TerrainPatchState
 {
     #region Properties
 
@@ -459,6 +459,7 @@ public static partial class TerrainPatch
         // AnyQuadsDirty.
         state.DirtyQuadColumns[GetPhysicalQuadColumn(in anchor, anchor.QuadResolution - 1)] = true;
         state.AnyQuadsDirty = true;
+        ++state.ContentVersion;
     }
 
     /// <summary>
@@ -491,6 +492,7 @@ public static partial class TerrainPatch
 
         state.DirtyQuadColumns[GetPhysicalQuadColumn(in anchor, 0)] = true;
         state.AnyQuadsDirty = true;
+        ++state.ContentVersion;
     }
 
     /// <summary>
@@ -524,6 +526,7 @@ public static partial class TerrainPatch
 
         state.DirtyQuadRows[GetPhysicalQuadRow(in anchor, anchor.QuadResolution - 1)] = true;
         state.AnyQuadsDirty = true;
+        ++state.ContentVersion;
     }
 
     /// <summary>
@@ -554,6 +557,7 @@ public static partial class TerrainPatch
 
         state.DirtyQuadRows[GetPhysicalQuadRow(in anchor, 0)] = true;
         state.AnyQuadsDirty = true;
+        ++state.ContentVersion;
     }
 
     /// <summary>
