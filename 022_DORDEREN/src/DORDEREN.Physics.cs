@@ -551,7 +551,7 @@ public partial struct VehicleProperties
         var size = new double3(max.X - min.X, max.Y - min.Y, max.Z - min.Z);
         // The X face uses an ellipse inscribed in the Y-Z rectangle, and the side faces use full
         // rectangles.
-        var cd = new double3(MathD.PI / 4.0 * size.Y * size.Z, size.X * size.Z, size.X * size.Y); // Modified cross-sectional area for Cd computation.
+        var cd = new double3(Math.PI / 4.0 * size.Y * size.Z, size.X * size.Z, size.X * size.Y); // Modified cross-sectional area for Cd computation.
         var rearCdAmod = 0.3;
         var frontCdAmod = 1.0;
         var sideCdAmod = 1.2;

@@ -447,7 +447,7 @@ public sealed partial class PhysicsBubble : IPooled
 
     private static Orbit FindRailsCoastingOrbit(VehicleUpdateState member, IParentBody parent)
     {
-        if (member.GetReadOnlyProps().Situation != Situation.Freefall) return null;
+        if (member.GetReadOnlyProps().Situation.HasAnyContact()) return null;
         // Any non-zero thrust bound rules out coasting.
         if (ComputeThrustAccelBound(member) > 0.0) return null;
         // An orbit around another parent is not reported, even in freefall.
@@ -1478,7 +1478,7 @@ public sealed partial class PhysicsBubble : IPooled
         var vehicleState = _vehicleStates[0];
 
         // a freefalling leader sitting at the origin defines the origin orbit
-        if (vehicleState.GetReadOnlyProps().Situation == Situation.Freefall && vehicleState.Kinematic.IsAtOrigin())
+        if (!vehicleState.GetReadOnlyProps().Situation.HasAnyContact() && vehicleState.Kinematic.IsAtOrigin())
         {
             // A freefalling leader at the origin shares its orbit with the origin, so both
             // propagate together.

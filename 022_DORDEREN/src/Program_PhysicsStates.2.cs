@@ -143,4 +143,15 @@ public partial struct BubbleOrigin
         PositionBub -= positionShift;
         VelocityBub -= velocityShift;
     }
+
+    /// <summary>
+    /// A CCI origin riding the orbit: its state at <paramref name="time"/>, around the orbit's
+    /// parent.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public static BubbleOrigin CreateFrom(Orbit orbit, UniverseTime time)
+    {
+        var stateVectors = orbit.GetStateVectorsAt(time);
+        return CreateFrom(orbit.Parent, in stateVectors);
+    }
 }

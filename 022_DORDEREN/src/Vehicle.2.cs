@@ -2238,12 +2238,12 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
 
         return trackTarget switch
         {
-            FlightComputerAttitudeTrackTarget.BurnDirect or
-            FlightComputerAttitudeTrackTarget.FaceBurnDirect => FlightComputer.Burn == null,
-            FlightComputerAttitudeTrackTarget.Target or
-            FlightComputerAttitudeTrackTarget.AntiTarget or
-            FlightComputerAttitudeTrackTarget.TargetPrograde or
-            FlightComputerAttitudeTrackTarget.TargetRetrograde => Target == null,
+            FlightComputerAttitudeTrackTarget.PositiveDv or
+            FlightComputerAttitudeTrackTarget.NegativeDv => FlightComputer.Burn == null,
+            FlightComputerAttitudeTrackTarget.Toward or
+            FlightComputerAttitudeTrackTarget.Away or
+            FlightComputerAttitudeTrackTarget.Align or
+            FlightComputerAttitudeTrackTarget.Antivel => Target == null,
             _ => false
         };
     }
@@ -2275,15 +2275,15 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
 
         switch (trackTarget)
         {
-            case FlightComputerAttitudeTrackTarget.BurnDirect:
-            case FlightComputerAttitudeTrackTarget.FaceBurnDirect:
+            case FlightComputerAttitudeTrackTarget.PositiveDv:
+            case FlightComputerAttitudeTrackTarget.NegativeDv:
                 if (FlightComputer.Burn != null) return;
                 break;
                     
-            case FlightComputerAttitudeTrackTarget.Target:
-            case FlightComputerAttitudeTrackTarget.AntiTarget:
-            case FlightComputerAttitudeTrackTarget.TargetPrograde:
-            case FlightComputerAttitudeTrackTarget.TargetRetrograde:
+            case FlightComputerAttitudeTrackTarget.Toward:
+            case FlightComputerAttitudeTrackTarget.Away:
+            case FlightComputerAttitudeTrackTarget.Align:
+            case FlightComputerAttitudeTrackTarget.Antivel:
                 if (Target != null) return;
                 break;
 
@@ -4239,7 +4239,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
     {
         // The highlight is cleared outside the normal cursor and map mode, and while a modal is
         // open.
-        if (Program.GetCursorMode() != GlfwCursorMode.Normal || inViewport.Mode != ViewportMode.Map || Program.IsModalOpen())
+        if (Program.GetCursorMode() != GlfwCursorMode.Normal || inViewport.Mode != CameraMode.Map || Program.IsModalOpen())
         {
             if (Highlighted != null)
             {

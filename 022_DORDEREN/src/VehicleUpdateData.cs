@@ -6,8 +6,13 @@ namespace DORDEREN;
 /// Per-vehicle result buffer for one substep. Buffers are sized and allocated here once, and
 /// Prepare refills them instead of reallocating.
 /// </summary>
-public sealed class VehicleUpdateData(Vehicle vehicle, int terrainPatchQuadResolution)
+public sealed class VehicleUpdateData(Vehicle vehicle, int terrainPatchQuadResolution, ModuleStateUpdaters updaters)
 {
+    // The typed updaters below are made from the same updaters, which field initializers can only
+    // reach as a constructor parameter.
+    public VehicleUpdateData(Vehicle vehicle, int terrainPatchQuadResolution)
+        : this(vehicle, terrainPatchQuadResolution, new ModuleStateUpdaters(vehicle.Parts.States)) { }
+
     public BubbleOrigin NewOrigin = vehicle.BubbleOrigin;
     public KinematicStates NewKinematicStates = vehicle.KinematicStates;
     public VehicleProperties? NewVehicleProperties;
@@ -37,13 +42,13 @@ public sealed class VehicleUpdateData(Vehicle vehicle, int terrainPatchQuadResol
     /// Field initializers run in textual order, so Updaters must stay above the typed updaters that
     /// are built from it.
     /// </summary>
-    public ModuleStateUpdaters Updaters = new(vehicle.Parts.States);
-    public ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateUpdater Moles = ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.InitializeHotPathUpdater(Updaters);
-    public ModuleStateful<GimbalController, GimbalControllerState, EmptyStruct, EmptyStruct>.StateUpdater GimbalControllers = ModuleStateful<GimbalController, GimbalControllerState, EmptyStruct, EmptyStruct>.InitializeHotPathUpdater(Updaters);
-    public ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.StateUpdater ThrusterControllers = ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.InitializeHotPathUpdater(Updaters);
-    public ModuleStateful<EngineController, EngineControllerState, EngineControllerGlobalState, EmptyStruct>.StateUpdater EngineControllers = ModuleStateful<EngineController, EngineControllerState, EngineControllerGlobalState, EmptyStruct>.InitializeHotPathUpdater(Updaters);
-    public ModuleStateful<RocketCore, RocketCoreState, RocketCoreGlobalState, EmptyStruct>.StateUpdater RocketCores = ModuleStateful<RocketCore, RocketCoreState, RocketCoreGlobalState, EmptyStruct>.InitializeHotPathUpdater(Updaters);
-    public ModuleStateful<RocketNozzle, RocketNozzleState, EmptyStruct, RocketNozzleFxState>.StateUpdater RocketNozzles = ModuleStateful<RocketNozzle, RocketNozzleState, EmptyStruct, RocketNozzleFxState>.InitializeHotPathUpdater(Updaters);
+    public ModuleStateUpdaters Updaters = updaters;
+    public ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateUpdater Moles = ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.InitializeHotPathUpdater(updaters);
+    public ModuleStateful<GimbalController, GimbalControllerState, EmptyStruct, EmptyStruct>.StateUpdater GimbalControllers = ModuleStateful<GimbalController, GimbalControllerState, EmptyStruct, EmptyStruct>.InitializeHotPathUpdater(updaters);
+    public ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.StateUpdater ThrusterControllers = ModuleStateful<ThrusterController, ThrusterControllerState, ThrusterControllerGlobalState, EmptyStruct>.InitializeHotPathUpdater(updaters);
+    public ModuleStateful<EngineController, EngineControllerState, EngineControllerGlobalState, EmptyStruct>.StateUpdater EngineControllers = ModuleStateful<EngineController, EngineControllerState, EngineControllerGlobalState, EmptyStruct>.InitializeHotPathUpdater(updaters);
+    public ModuleStateful<RocketCore, RocketCoreState, RocketCoreGlobalState, EmptyStruct>.StateUpdater RocketCores = ModuleStateful<RocketCore, RocketCoreState, RocketCoreGlobalState, EmptyStruct>.InitializeHotPathUpdater(updaters);
+    public ModuleStateful<RocketNozzle, RocketNozzleState, EmptyStruct, RocketNozzleFxState>.StateUpdater RocketNozzles = ModuleStateful<RocketNozzle, RocketNozzleState, EmptyStruct, RocketNozzleFxState>.InitializeHotPathUpdater(updaters);
     /// <summary>
     /// Collected once from the vehicle's modules and not refreshed by Prepare.
     /// </summary>

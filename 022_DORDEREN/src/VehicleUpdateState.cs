@@ -1,12 +1,36 @@
 using System.Runtime.CompilerServices;
 using CommunityToolkit.HighPerformance;
+using CommunityToolkit.HighPerformance.Buffers;
 using Ellatix.Numerics;
 
 namespace DORDEREN;
 
 public sealed partial class VehicleUpdateState
 {
-    public PartFailureEvent? PartFailureEvent;
+    // The worker's copy of the kitten's ladder chain holds as many nodes as the kitten gathers.
+    private const int LADDER_NODE_CAPACITY = 64;
+
+    /// <summary>
+    /// The worker state of a vehicle: its terrain patch sized for the vehicle's bounding sphere,
+    /// the Bepu shapes of its body and patch, one disturbance accumulator, room for its ladder
+    /// chain, and update data built from the vehicle's committed states.
+    /// </summary>
+    public VehicleUpdateState(Vehicle vehicle)
+    {
+        ReadOnlyVehicle = vehicle;
+        IsKitten = vehicle is KittenEva;
+        LadderNodes = new LadderNode[LADDER_NODE_CAPACITY];
+        Disturbances = [new Disturbances()];
+        ActiveNozzlesBuffer = MemoryOwner<ActiveNozzle>.Empty;
+        ClusterLeader = -1;
+        NextClusterFollower = -1;
+
+        TerrainPatchState = new TerrainPatchState();
+        TerrainPatchState.Configure(TerrainPatch.GetDesiredQuadResolution(vehicle.BoundingSphereRadiusBody));
+        BepuHandles.Create(TerrainPatchState.QuadResolution);
+
+        InitializeUpdateData();
+    }
 
     /// <summary>
     /// The properties staged this step, or the vehicle's committed ones when none are.
