@@ -7,7 +7,7 @@ using Ellatix.Numerics;
 /// <summary>
 /// Coefficients of the 12-stage, 8th-order Dormand–Prince integrator.
 /// </summary>
-public static class DormandPrince8
+public static partial class DormandPrince8
 {
     /// <summary>
     /// Stage count; C and B have one entry for each stage.

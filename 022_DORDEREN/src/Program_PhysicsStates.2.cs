@@ -77,6 +77,78 @@ public ref partial struct PhysicsStates
     }
 
     /// <summary>
+    /// The substep this vehicle allows, between <paramref name="minDt"/> and
+    /// <paramref name="maxDt"/>: the whole step on rails, else limited by its spin and, in water,
+    /// by buoyancy.
+    /// </summary>
+    public readonly double ComputeTimestep(double minDt, double maxDt)
+        => ComputeTimestep(in Props, in Kinematic, in Environment, minDt, maxDt);
+
+    /// <summary>
+    /// The acceleration of the physics frame's gravity and, in the rotating CCF frame, the
+    /// Coriolis and centrifugal terms, at the vehicle's current position and velocity.
+    /// </summary>
+    public readonly double3 ComputeFrameAccelerationPhys(double3 positionPhys, double3 velocityPhys)
+    {
+        var accelerationPhys = Origin.GetGravitationPhys(positionPhys);
+        if (Origin.BubFrame.IsCcf())
+        {
+            // The CCF frame turns about the parent's spin axis, which is the same axis in CCI and
+            // in CCF.
+            var omega = Origin.Parent.GetAngularVelocityCci();
+            var positionCcf = Origin.PositionBub + positionPhys;
+            var velocityCcf = Origin.VelocityBub + velocityPhys;
+            accelerationPhys -= 2.0 * double3.Cross(omega, velocityCcf) + double3.Cross(omega, double3.Cross(omega, positionCcf));
+        }
+
+        return accelerationPhys;
+    }
+
+    /// <summary>
+    /// The velocity of the vehicle through the air (or water), in physics axes: its CCF velocity,
+    /// since the atmosphere turns with the body.
+    /// </summary>
+    public readonly double3 ComputeAirVelocityPhys()
+    {
+        if (Origin.BubFrame.IsCcf())
+            return Origin.VelocityBub + Kinematic.VelocityPhys;
+
+        var omega = Origin.Parent.GetAngularVelocityCci();
+        var positionCci = Origin.PositionBub + Kinematic.PositionPhys;
+        return Origin.VelocityBub + Kinematic.VelocityPhys - double3.Cross(omega, positionCci);
+    }
+
+    /// <summary>
+    /// The environment's forces on the vehicle for a substep of <paramref name="dt"/>: the frame
+    /// acceleration (gravity, and the rotating frame's terms), air drag from its bounding-box areas
+    /// and skin, and in water buoyancy and water drag on the immersed share.
+    /// </summary>
+    public readonly void ComputeEnvironmentDisturbances(ref Disturbances disturbances, double dt)
+    {
+        disturbances.AddAccelPhys(ComputeFrameAccelerationPhys(Kinematic.PositionPhys, Kinematic.VelocityPhys));
+        disturbances.GravitationMagnitude = Environment.GravitationBub.Length();
+        if (Props.TotalMass <= 0f || dt <= 0.0)
+            return;
+
+        var airVelocityPhys = ComputeAirVelocityPhys();
+        var airDirBody = Double3Ex.NormalizeOrZero(airVelocityPhys.Transform(Kinematic.Body2Phys.Inverse()));
+        var cdA = Props.AerodynamicCdABody.ComputeCdA(airDirBody);
+        if (Environment.AtmosphericDensity > 0f)
+            ComputeDrag(in Origin, in Kinematic, in Props, in Environment, ref disturbances, airVelocityPhys,
+                Environment.AtmosphericDensity, cdA, Props.TotalSurfaceArea, dt);
+
+        if (Environment.OceanVolume > 0.0 && Environment.OceanDensity > 0f)
+        {
+            // The environment's gravitation is the body's pull in the bubble's axes, which buoyancy
+            // opposes whatever the frame.
+            ComputeBuoyancy(in Kinematic, ref disturbances, Environment.GravitationBub, Environment.OceanDensity, Environment.OceanVolume);
+            var immersed = Props.TotalSurfaceArea > 0f ? Environment.OceanSurfaceArea / Props.TotalSurfaceArea : 0.0;
+            ComputeDrag(in Origin, in Kinematic, in Props, in Environment, ref disturbances, airVelocityPhys,
+                Environment.OceanDensity, cdA * immersed, Environment.OceanSurfaceArea, dt);
+        }
+    }
+
+    /// <summary>
     /// Counts how long the vehicle has stayed below the sleep energy threshold.
     /// </summary>
     public readonly void UpdateActivity(double dt)
@@ -99,6 +171,9 @@ public readonly ref partial struct ReadOnlyPhysicsStates
     }
 
     public UniverseTime Time => Origin.Time;
+
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    public BubbleFrame GetDesiredBubFrame() => PhysicsStates.GetDesiredBubFrame(in Origin, in Environment);
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public double3 GetPositionBub() => PhysicsStates.GetPositionBub(in Origin, in Kinematic);

@@ -281,7 +281,6 @@ public partial class Vehicle
         var stateVectors = Orbit.StateVectors;
         var asmb2Cci = GetAsmb2Cci();
         var combinedCenterOfMass = CenterOfMassAsmb;
-        var combinedMass = (double)TotalMass;
 
         RemoveFromCurrentBubble();
         connector.Disconnect();
@@ -324,7 +323,6 @@ public partial class Vehicle
         Teleport(remainingOrbit, Body2Cce, BodyRates);
         Parent.Children.Add(newVehicle);
         newVehicle.UpdatePerFrameData();
-        _ = combinedMass;
         return newVehicle;
     }
 

@@ -377,7 +377,7 @@ public sealed partial class VehicleUpdateState : IDisposable
             computePoints = true;
         }
 
-        UpdateData.NewFlightPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, isFinalBurn: true);
+        UpdateData.NewFlightPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, true);
 
         if (computePoints)
         {
@@ -414,7 +414,7 @@ public sealed partial class VehicleUpdateState : IDisposable
         for (int i = 0; i < UpdateData.NewBurnFlightPlans.Count; i++)
         {
             var burnPlan = UpdateData.NewBurnFlightPlans[i];
-            burnPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, isFinalBurn: i == finalNontrivialBurnIdx);
+            burnPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, i == finalNontrivialBurnIdx);
 
             foreach (var patch in burnPlan.Patches)
             {
