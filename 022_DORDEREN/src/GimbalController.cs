@@ -52,6 +52,18 @@ public struct GimbalControllerData
     /// <summary> Total engine thrust. </summary>
     public required float MaximumThrust;
 
+    /// <summary> Rotation from the gimbal frame to vehicle asmb (the inverse of VehicleAsmb2Gimbal). </summary>
+    public required floatQuat Gimbal2VehicleAsmb;
+
+    /// <summary> Gimbal pivot position, in vehicle asmb. </summary>
+    public required float3 PivotPosVehicleAsmb;
+
+    /// <summary> Undeflected push direction, in the gimbal frame. </summary>
+    public required float3 InitialDirGimbal;
+
+    /// <summary> Undeflected thrust position relative to the pivot, in the gimbal frame. </summary>
+    public required float3 ThrustOffsetGimbal;
+
     [SetsRequiredMembers]
     public GimbalControllerData()
     {
@@ -62,6 +74,10 @@ public struct GimbalControllerData
         ThrustDirVehicleAsmb = default;
         MaxSideComponentVehicleAsmb = default;
         MaximumThrust = default;
+        Gimbal2VehicleAsmb = default;
+        PivotPosVehicleAsmb = default;
+        InitialDirGimbal = default;
+        ThrustOffsetGimbal = default;
         // The list is created once here; Clear empties it and reuses it.
         Nozzles = [];
 
@@ -77,6 +93,10 @@ public struct GimbalControllerData
         ThrustDirVehicleAsmb = float3.UnitX;
         MaxSideComponentVehicleAsmb = float3.Zero;
         MaximumThrust = 0;
+        Gimbal2VehicleAsmb = floatQuat.Identity;
+        PivotPosVehicleAsmb = float3.Zero;
+        InitialDirGimbal = float3.UnitX;
+        ThrustOffsetGimbal = float3.Zero;
     }
 }
 
@@ -120,7 +140,7 @@ public class GimbalController :
             }
 
             var massFraction = rocket.Core.ComputeConditions(2.0f);
-            var performance = nozzle.ComputePerformance(in massFraction);
+            var performance = nozzle.ComputePerformance(in massFraction, 0f);
             var maxThrust = performance.GetTotalThrust();
             // Thrust points opposite the exhaust, weighted by the nozzle's maximum thrust.
             thrust += maxThrust * Float3Ex.Transform(-nozzle.ExhaustDirectionAsmb, parent2VehicleAsmb);
@@ -147,6 +167,13 @@ public class GimbalController :
         // Inverted after packing to float, so the vehicle-to-gimbal rotation matches the float
         // rotation used below.
         Data.VehicleAsmb2Gimbal = QuaternionEx.NormalizedOrIdentity(QuaternionEx.Inverse(gimbal2Asmb32));
+
+        // The TVC allocation works about the pivot in the gimbal frame: the undeflected thrust
+        // direction and the thrust point's offset from the pivot, turned into that frame.
+        Data.Gimbal2VehicleAsmb = gimbal2Asmb32;
+        Data.PivotPosVehicleAsmb = Float3Ex.Transform(float3.Pack(this.Gimbal.PositionAsmb), matrixVehicleAsmb2Parent);
+        Data.InitialDirGimbal = Float3Ex.Transform(Data.ThrustDirVehicleAsmb, Data.VehicleAsmb2Gimbal);
+        Data.ThrustOffsetGimbal = Float3Ex.Transform(Data.ThrustPosVehicleAsmb - Data.PivotPosVehicleAsmb, Data.VehicleAsmb2Gimbal);
 
         // The sine of each axis limit is the largest sideways share of a unit thrust on that axis.
         // X stays zero because it is the thrust axis. Example: 0.1 rad gives about 0.0998.

@@ -41,8 +41,8 @@ namespace DORDEREN
 
         /// <summary>
         /// Each engine controller's full-throttle thrust and flow in vacuum and at sea level, the
-        /// lowest throttle any engine can hold (zero without engines), and the thrusters' static
-        /// data. Cores without a rocket are left out.
+        /// lowest throttle any engine can hold (zero without engines), and the thrusters' and
+        /// gimbal controllers' static data. Cores without a rocket are left out.
         /// </summary>
         private void RecomputeRocketControls()
         {
@@ -65,6 +65,8 @@ namespace DORDEREN
             EngineThrottleMin = throttleMin == float.MaxValue ? 0f : throttleMin;
 
             foreach (var controller in Modules.Get<ThrusterController>())
+                controller.RecomputeStaticData();
+            foreach (var controller in Modules.Get<GimbalController>())
                 controller.RecomputeStaticData();
         }
 

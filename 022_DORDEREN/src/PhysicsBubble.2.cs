@@ -301,6 +301,10 @@ public sealed partial class PhysicsBubble
         total.DeltaTime = frameDt;
         vehicleState.UpdateData.NewKinematicMeasurements = total;
 
+        // A loaded burn counts the velocity change from its ignition on.
+        if (vehicleState.FlightComputer?.Burn is { } burn && SimStep.NextTime >= burn.IgnitionTime)
+            burn.DeltaVAccumCci += float3.Pack(total.DeltaVelocityCci);
+
         ref readonly var props = ref vehicleState.GetReadOnlyProps();
         ref readonly var environment = ref vehicleState.GetReadOnlyEnvironment();
         var hydrodynamic = environment.OceanVolume > 0.0;

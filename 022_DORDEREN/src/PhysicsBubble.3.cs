@@ -233,6 +233,12 @@ public sealed partial class PhysicsBubble
                 vehicle.CtrlOriginBody, vehicle.Target, vehicle.TargetPart);
             vehicleState.FlightComputerNavigation = nav;
 
+            var flightComputer = vehicleState.FlightComputer;
+            ref readonly var props = ref vehicleState.GetReadOnlyProps();
+            flightComputer.AmbientPressure = vehicleState.GetReadOnlyEnvironment().AtmosphericPressure;
+            flightComputer.MaxGLoad = (float)VehicleStructuralLimits.EffectiveMaxGLoad(props.BoundingSphereRadiusBody);
+            flightComputer.CenterOfMassAsmb = props.CenterOfMassAsmb;
+
             var inputs = FlightComputerInputsFor(vehicleState);
             vehicleState.FlightComputer.ComputeControl(in nav, in inputs, ref vehicleState.FlightComputerOutput);
             PhysicsStepDiagnostics.FlightComputerRuns++;

@@ -321,6 +321,37 @@ public class ThrusterController : ModuleStateful<ThrusterController, ThrusterCon
     }
 
     /// <summary>
+    /// The jets' authority for the step: every active thruster's control map and intended torque
+    /// and force in the control frame, from its cores that have propellant, at the vehicle's
+    /// centre of mass and the ambient pressure, summed per sign into the vehicle-wide authority
+    /// (the weaker side of each axis).
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var thrusters) || !RocketCore.TryGetOrCreateFrom(context.Updaters, out var cores))
+            return;
+
+        ref readonly var props = ref context.States.Props;
+        var ambientPressure = context.States.Environment.AtmosphericPressure;
+        var ctrl2Body = floatQuat.Pack(context.Ctrl2Body);
+        ref var global = ref thrusters.GlobalState;
+        global.ValidateCache(props.BoundingSphereRadiusBody, props.CenterOfMassAsmb, props.TotalMass, ambientPressure, ctrl2Body);
+
+        var negative = ThrusterAuthority.Zero;
+        var positive = ThrusterAuthority.Zero;
+        var coreStates = cores.GetReadOnlyStates();
+        foreach (var thruster in thrusters.Modules)
+        {
+            if (!thruster.IsActive)
+                continue;
+            ref var state = ref thrusters.GetNewState(thruster);
+            thruster.RecomputeDynamicData(ref state, ref negative, ref positive, coreStates, props.CenterOfMassAsmb, ambientPressure, ctrl2Body);
+        }
+
+        global.Authority = negative.ConservativeWith(positive);
+    }
+
+    /// <summary>
     /// MinimumPulseTime becomes the largest of the cores' values, or 0 with no cores.
     /// </summary>
     public void RecomputeStaticData()

@@ -246,6 +246,7 @@ public sealed partial class VehicleUpdateState : IDisposable
 
         Gimbal.UpdateModules(ctx);
         Tank.UpdateTransfers(ctx);
+        ThrusterController.UpdateModules(ctx);
         Rocket.UpdateRockets(ctx);
         FxTemperature.UpdateModules(ctx);
         FxWetness.UpdateModules(ctx);
