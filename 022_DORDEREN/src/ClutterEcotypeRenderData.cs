@@ -621,7 +621,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         GroundClutterMaterialReference.PipelineFlags pipelineFlags = material.CreatePipelineFlags();
 
-        bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.HasAlphaMask);
+        bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.UseOpacityTexture);
         // Alpha-to-coverage needs a colour attachment to write coverage into, so it is dropped
         // when the pre-pass has none.
         hasAlphaToCoverage &= hasColorAttachment; // Only use a2c when there's somewhere for it to write to.
@@ -1113,7 +1113,7 @@ public class ClutterEcotypeRenderData : IDisposable
             // from when the pipelines were first built.
             bool hasColorAttachment = HasPrePassColorAttachment;
 
-            bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.HasAlphaMask);
+            bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.UseOpacityTexture);
             hasAlphaToCoverage &= hasColorAttachment; // Only use a2c when there's somewhere for it to write to.
 
             SimpleGraphicsPipeline colorRenderer = _opaqueColorRenderers[pipelineId];

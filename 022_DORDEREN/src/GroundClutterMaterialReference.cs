@@ -117,7 +117,7 @@ public class GroundClutterMaterialReference : PbrMaterialReference
         // pixel. The same flags can therefore give different macros as the sample count setting
         // changes.
         var multipleSampling = flags.IsSet(PipelineFlags.UseOpacityTexture)
-                               && GameSettings.GetSampleCount() > SampleCount._1;
+                               && GameSettings.GetSampleCount() > VkSampleCountFlags.Count1;
 
         PopulateShaderMacrosFromFlags(ref options, flags, multipleSampling);
     }
@@ -125,13 +125,13 @@ public class GroundClutterMaterialReference : PbrMaterialReference
     /// <summary>
     /// Enable or disable shader macro for shader variant definitions
     /// </summary>
-    public static void PopulateShaderMacrosFromFlags(ref CompileOptions options, PipelineFlags flags, bool inAlphaToCoverage)
+    public static void PopulateShaderMacrosFromFlags(ref CompileOptions options, PipelineFlags flags, bool hasAlphaToCoverage)
     {
         if (flags.IsSet(PipelineFlags.SampleTerrain))
             options.AddMacroDefinition("SAMPLE_TERRAIN"u8);
         if (flags.IsSet(PipelineFlags.UseOpacityTexture))
             options.AddMacroDefinition("USE_OPACITY_TEXTURE"u8);
-        if (inAlphaToCoverage)
+        if (hasAlphaToCoverage)
             options.AddMacroDefinition("ALPHA_TO_COVERAGE"u8);
         if (flags.IsSet(PipelineFlags.DoubleSided))
             options.AddMacroDefinition("DOUBLE_SIDED"u8);

@@ -53,6 +53,11 @@ public static class NoiseFunctions
     }
 
     /// <summary>
+    /// Fbm on the z = 0 plane.
+    /// </summary>
+    public static float Fbm(float2 p, int octaves, float lacunarity = 2f, float persistence = 0.5f) => Fbm(new float3(p, 0f), octaves, lacunarity, persistence);
+
+    /// <summary>
     /// Fbm with its gradient: each octave's gradient is scaled by its frequency.
     /// </summary>
     public static float4 DerivativeFbm(float3 p, int octaves, float lacunarity = 2f, float persistence = 0.5f)

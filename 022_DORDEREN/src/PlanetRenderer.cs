@@ -43,7 +43,7 @@ public partial class PlanetRenderer : IDisposable
         HeightQuantization = 10,
     }
 
-    private static readonly StringEnumCollection<PlanetShaderDebugMode> DebugModeOptions = new(includeOffValue: true);
+    private static readonly StringEnumCollection<PlanetShaderDebugMode> DebugModeOptions = new(valueCase: true);
 
     public static Double3 MESH_TO_CCF = new(0, 0, -1);
 
@@ -105,7 +105,7 @@ public partial class PlanetRenderer : IDisposable
     /// returns null.
     /// </summary>
     public VkImageView GetHeightView(Celestial celestial)
-        => _textureStreamer?.GetHeightView(celestial) ?? celestial.RenderData.GetImageView(0);
+        => _textureStreamer?.GetHeightView(celestial) ?? celestial.RenderData.Value.GetImageView(0);
 
     // Memory-mapped views of the CPU data.
     private readonly MappedMemory _renderUboMap;
@@ -295,7 +295,7 @@ public partial class PlanetRenderer : IDisposable
     public PlanetRenderer(Core.Renderer renderer, int frameCount)
     {
         _renderer = renderer;
-        _textureSystem = new GpuTextureSystem(_renderer);
+        _textureSystem = Program.Instance.TextureSystem;
         const uint size = 2048;
         var textures = new List<string>
         {
@@ -312,7 +312,7 @@ public partial class PlanetRenderer : IDisposable
             "eba2c62a-c01d-4d7b-899a-236407fffa69", // ScarredRock01  Albedo
             "6ad5f0a3-00ff-4a78-9bb8-4bf020b1e531", // ScarredRock01  Normal
         };
-        _textureSystem.LoadTexturesParallel(size, size, CollectionsMarshal.AsSpan(textures));
+        foreach (var texture in textures) _textureSystem.GetOrLoad((AssetName)texture);
 
         _renderUboSlot = new Dictionary<Celestial, int>();
         _meshUboSlot = new Dictionary<Celestial, int>();
@@ -326,8 +326,8 @@ public partial class PlanetRenderer : IDisposable
         _linearClampSampler = _renderer.Device.CreateSampler(Presets.Sampler.SamplerLinearClamped);
         _pointRepeatSampler = _renderer.Device.CreateSampler(Presets.Sampler.SamplerPointClamped with { AddressModeU = VkSamplerAddressMode.Repeat, AddressModeV = VkSamplerAddressMode.Repeat, AddressModeW = VkSamplerAddressMode.Repeat });
 
-        _planetExporter = new PlanetMapExporter(renderer, this, frameCount);
-        _biomeExporter = new BiomeMapsExporter(renderer, frameCount);
+        _planetExporter = new PlanetMapExporter(renderer, this);
+        _biomeExporter = new BiomeMapsExporter(renderer, this);
 
         // This must run before the biome and modifier buffers are created, because it returns
         // their sizes and fills the per-celestial offset dictionaries.
@@ -412,7 +412,7 @@ public partial class PlanetRenderer : IDisposable
         // Build shader stages
 
         _renderShaderStages = BuildShaderStages(_renderer.Device);
-        _renderPassInfo = _renderer.MainRenderPass;
+        _renderPassInfo = new LegacyRenderPassInfo(_renderer.MainRenderPass);
 
         var renderDescriptors = new List<VkDescriptorSetLayoutBinding>();
 
@@ -420,10 +420,10 @@ public partial class PlanetRenderer : IDisposable
         {
             renderDescriptors.Add(Utils.CreateDescriptorSetLayoutBinding(0, VkDescriptorType.CombinedImageSampler,
                 VkShaderStageFlags.Fragment | VkShaderStageFlags.TessellationControl |
-                VkShaderStageFlags.TessellationEvaluation, Max.CelestialTextureSamplerCount));
+                VkShaderStageFlags.TessellationEvaluation, CelestialRenderData.NUM_RENDER_BASE_TEXTURES));
             renderDescriptors.Add(Utils.CreateDescriptorSetLayoutBinding(1, VkDescriptorType.CombinedImageSampler,
                 VkShaderStageFlags.TessellationControl | VkShaderStageFlags.TessellationEvaluation,
-                Max.FallbackCelestialTexturePerKind));
+                CelestialRenderData.NUM_RENDER_BASE_TEXTURES));
             renderDescriptors.Add(Utils.CreateDescriptorSetLayoutBinding(2, VkDescriptorType.StorageImage,
                 VkShaderStageFlags.Fragment, 1));
             renderDescriptors.Add(Utils.CreateDescriptorSetLayoutBinding(3, VkDescriptorType.StorageBuffer,
@@ -439,10 +439,10 @@ public partial class PlanetRenderer : IDisposable
 
         // Create descriptor set layout using builder
         _renderDescriptorSetLayout =
-            new DescriptorSetLayoutEx(_renderer.Device, [.. renderDescriptors], "RenderTerrainDescriptorSetLayout");
+            _renderer.Device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo { Bindings = CollectionsMarshal.AsSpan(renderDescriptors) });
 
         // Create Vulkan descriptor pool using builder
-        _renderDescriptorPool = _renderDescriptorSetLayout.CreateDescriptorPoolEx(renderer.FrameCount);
+        _renderDescriptorPool = CreateDescriptorPool(_renderDescriptorSetLayout, frameCount);
 
         // Create pipeline layout with a push constant range for per-frame data.
         var pushConstantRange = new VkPushConstantRange
@@ -453,7 +453,7 @@ public partial class PlanetRenderer : IDisposable
             Size = (uint)Marshal.SizeOf<Float4x4>() * 2
         };
         _renderPushConstantRange = pushConstantRange;
-        _renderPipelineLayout = _renderDescriptorSetLayout.CreatePipelineLayout([_renderPushConstantRange]);
+        _renderPipelineLayout = _renderer.Device.CreatePipelineLayout([_renderDescriptorSetLayout], [_renderPushConstantRange]);
 
         // Needs the shader stages, the render pass info and the pipeline layout created above.
         BuildRenderPipeline();
@@ -495,25 +495,26 @@ public partial class PlanetRenderer : IDisposable
         }
 
         _meshDescriptorSetLayout =
-            new DescriptorSetLayoutEx(_renderer.Device, [.. meshDescriptors], "MeshTerrainDescriptorSetLayout");
-        _meshDescriptorPool = _meshDescriptorSetLayout.CreateDescriptorPoolEx(renderer.FrameCount);
+            _renderer.Device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo { Bindings = CollectionsMarshal.AsSpan(meshDescriptors) });
+        _meshDescriptorPool = CreateDescriptorPool(_meshDescriptorSetLayout, frameCount);
 
-        _meshPipelineLayout = _meshDescriptorSetLayout.CreatePipelineLayout();
+        _meshPipelineLayout = _renderer.Device.CreatePipelineLayout([_meshDescriptorSetLayout]);
 
         BuildMeshPipeline();
 
-        _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, _renderer.FrameCount, this);
+        _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, frameCount);
         _sunDepthShaderStages = BuildSunDepthShaderStages(_renderer.Device);
-        // The sun depth stages and layout must exist before BuildDepthPipeline reads them.
-        _sunDepthPipelineLayout = GetSunShadowRenderer()
-            .TerrainShadowMap
-            .SetupPipelineLayout(GlobalShaderBindings.DescriptorSet, renderer.Device);
         _depthPushConstantRange = new VkPushConstantRange
         {
             StageFlags = VkShaderStageFlags.Vertex,
             Offset = 0,
             Size = (uint)Marshal.SizeOf<Float4x4>() * 2
         };
+        // The sun depth stages and layout must exist before BuildDepthPipeline reads them. The sets
+        // are those RenderSunShadow binds: global, the celestial's textures, the shadow map's depth.
+        _sunDepthPipelineLayout = renderer.Device.CreatePipelineLayout(
+            [GlobalShaderBindings.DescriptorSetLayout, _renderDescriptorSetLayout, GetSunShadowRenderer().TerrainShadowMap.DepthSetLayout],
+            [_depthPushConstantRange]);
         _sunDepthPipeline = default;
         BuildDepthPipeline();
     }
@@ -733,12 +734,12 @@ public partial class PlanetRenderer : IDisposable
         // stages are built, so a change takes effect through RebuildFrameResources.
         if (!GameSettings.ShowTerrainTessellation())
         {
-            shaderReferences = ModLibrary.Get<ShaderReference>(["PlanetVert", "PlanetFrag"]);
+            shaderReferences = [ModLibrary.Get<ShaderReference>("PlanetVert"), ModLibrary.Get<ShaderReference>("PlanetFrag")];
         }
         else
         {
             shaderReferences =
-                ModLibrary.Get<ShaderReference>(["PlanetVert", "PlanetTessControl", "PlanetTessEvaluation", "PlanetFrag"]);
+                [ModLibrary.Get<ShaderReference>("PlanetVert"), ModLibrary.Get<ShaderReference>("PlanetTessControl"), ModLibrary.Get<ShaderReference>("PlanetTessEvaluation"), ModLibrary.Get<ShaderReference>("PlanetFrag")];
         }
         
         return RenderTechnique.CreateShaderStages(device, shaderReferences);
@@ -946,7 +947,7 @@ public partial class PlanetRenderer : IDisposable
         if (!nearbyCelestial.IsBillboarded())
             return;
 
-        var renderData = nearbyCelestial.RenderData;
+        var renderData = nearbyCelestial.RenderData.Value;
 
         // Altitude is in kilometres; GetLodLevel receives metres.
         _meshLodIndex = nearbyCelestial.GetLodLevel(camera.CurrentAltitudeKm * 1000);
@@ -971,7 +972,7 @@ public partial class PlanetRenderer : IDisposable
 
         if (lod0.Billboard && BillboardEnabled)
         {
-            billboardRotation = GetBillboardRotation(localRelPos, Mathematics.Normalize(celQ * MESH_TO_CCF), lod0, renderData.SurfaceRadius, ref _billboardUpVector, ref _lastBillboardFwd);
+            billboardRotation = GetBillboardRotation(localRelPos, Double3.Normalize(Double3.Transform(MESH_TO_CCF, celQ)), lod0, renderData.SurfaceRadius, ref _billboardUpVector, ref _lastBillboardFwd);
             Matrix4x4 originalCceInverse = Matrix4x4.CreateFromQuaternion(QuaternionEx.Inverse(celQ));
             // From here on billboardRotation includes the inverse of celQ.
             // _meshGenerationTextureRotationExact multiplies celQ back in, which leaves the plain
@@ -1013,7 +1014,7 @@ public partial class PlanetRenderer : IDisposable
         if (BillboardEnabled)
         {
             // This second call advances the shared snap state again within the same frame.
-            _localMeshRotationCcf = GetBillboardRotation(localRelPos, Mathematics.Normalize(celQ * MESH_TO_CCF), lod0, renderData.SurfaceRadius, ref _billboardUpVector, ref _lastBillboardFwd);
+            _localMeshRotationCcf = GetBillboardRotation(localRelPos, Double3.Normalize(Double3.Transform(MESH_TO_CCF, celQ)), lod0, renderData.SurfaceRadius, ref _billboardUpVector, ref _lastBillboardFwd);
         }
         Matrix4x4.Invert(_localMeshRotationCcf, out var localInverseMeshRotationCcf);
         _localInverseMeshRotationCcf = Float4x4.Pack(localInverseMeshRotationCcf);
@@ -1053,7 +1054,7 @@ public partial class PlanetRenderer : IDisposable
         // mesh axis; with tangent snapping that argument is unused.
         if (lod0.Billboard && BillboardEnabled)
         {
-            billboardRotation = GetBillboardRotation(localRelPos, camera.GetUpEcl(), lod0, nearbyCelestial.RenderData.SurfaceRadius, ref _billboardUpVector, ref _lastBillboardFwd);
+            billboardRotation = GetBillboardRotation(localRelPos, camera.GetUpEcl(), lod0, nearbyCelestial.RenderData.Value.SurfaceRadius, ref _billboardUpVector, ref _lastBillboardFwd);
             Matrix4x4 originalCceInverse = Matrix4x4.CreateFromQuaternion(QuaternionEx.Inverse(celQ));
             billboardRotation = billboardRotation * originalCceInverse;
         }

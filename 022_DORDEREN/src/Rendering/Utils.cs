@@ -514,20 +514,20 @@ public static class Utils
 
     public static VkBufferMemoryBarrier CreateBarrier(
     VkBuffer buffer,
-    VkAccessFlags srcAccessMask,
-    VkAccessFlags dstAccessMask,
-    ByteSize size,
-    ByteSize offset,
+    VkAccessFlags srcAccessFlags,
+    VkAccessFlags dstAccessFlags,
+    ulong bufferSize = VK.WHOLE_SIZE,
+    ulong bufferOffset = 0,
     int srcQueueFamilyIndex = -1,
     int dstQueueFamilyIndex = -1)
     {
         return new VkBufferMemoryBarrier
         {
             Buffer = buffer,
-            Size = size,
-            Offset = offset,
-            SrcAccessMask = srcAccessMask,
-            DstAccessMask = dstAccessMask,
+            Size = bufferSize,
+            Offset = bufferOffset,
+            SrcAccessMask = srcAccessFlags,
+            DstAccessMask = dstAccessFlags,
             SrcQueueFamilyIndex = srcQueueFamilyIndex,
             DstQueueFamilyIndex = dstQueueFamilyIndex,
         };

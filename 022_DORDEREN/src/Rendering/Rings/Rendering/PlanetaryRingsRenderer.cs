@@ -134,7 +134,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         using var pool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
         var cmd = pool.NextCommandBuffer();
                     cmd.Begin( VkCommandBufferUsageFlags.OneTimeSubmit );
-                    noiseTexture.UploadData( pool, cmd, byteData );
+                    noiseTexture.UploadData( pool, cmd, byteData, [] );
                     // Mips are generated here from the uploaded top level, which is why
                     // mipMapGenerateOnLoad is false and the image allows TransferSrc.
                     VkUtils.GenerateMipmaps( cmd, in noiseTexture.ImageEx.AllocationInfo );
