@@ -324,7 +324,7 @@ public partial class AtmosphereRenderer : RenderTechnique
         // overwritten for each planet rendered.
         TransmittanceTarget = RenderImage.CreateColorStorage(Renderer, "Atmosphere Transmittance LUT",
             new VkExtent2D(TRANSMITTANCE_LUT_WIDTH, TRANSMITTANCE_LUT_HEIGHT), rgbaFormat,
-            layers: _atmosphereCount, viewMode: RenderImageViewMode.FullArrayView);
+            inArrayLayers: _atmosphereCount, inViewMode: RenderImageViewMode.FullArrayView);
 
         SkyColorRgbTransmittanceR = RenderImage.CreateColorStorage(Renderer,
             "Atmosphere Sky Color RGB Transmittance R",
@@ -344,10 +344,10 @@ public partial class AtmosphereRenderer : RenderTechnique
             new VkExtent2D(AERIAL_PERSPECTIVE_LUT_WIDTH, AERIAL_PERSPECTIVE_LUT_HEIGHT), rangeFormat);
         _multipleScatteringTarget = RenderImage.CreateColorStorage(Renderer, "Atmosphere Multiple Scattering",
             new VkExtent2D(MULTIPLE_SCATTERING_LUT_WIDTH, MULTIPLE_SCATTERING_LUT_HEIGHT), rgbaFormat,
-            layers: _atmosphereCount, viewMode: RenderImageViewMode.FullArrayView);
+            inArrayLayers: _atmosphereCount, inViewMode: RenderImageViewMode.FullArrayView);
         AmbientTarget = RenderImage.CreateColorStorage(Renderer, "Atmosphere Ambient",
             new VkExtent2D(MULTIPLE_SCATTERING_LUT_WIDTH, MULTIPLE_SCATTERING_LUT_HEIGHT), rgbaFormat,
-            layers: _atmosphereCount, viewMode: RenderImageViewMode.FullArrayView);
+            inArrayLayers: _atmosphereCount, inViewMode: RenderImageViewMode.FullArrayView);
 
         if (GameSettings.ShowGodrays())
         {
@@ -766,12 +766,10 @@ public partial class AtmosphereRenderer : RenderTechnique
             
             // The three per-slot images may last have been read by an earlier pass, so they go
             // back to storage-write before transmittance is written.
-            BarrierBatch barrierBatch = new(stackalloc VkImageMemoryBarrier2[3])
-            {
-                { TransmittanceTarget, ImageBarrierInfo.Presets.StorageWriteC }, 
-                { _multipleScatteringTarget, ImageBarrierInfo.Presets.StorageWriteC },
-                { AmbientTarget, ImageBarrierInfo.Presets.StorageWriteC }
-            };
+            BarrierBatch barrierBatch = new(stackalloc VkImageMemoryBarrier2[3]);
+            barrierBatch.Add(TransmittanceTarget, ImageBarrierInfo.Presets.StorageWriteC);
+            barrierBatch.Add(_multipleScatteringTarget, ImageBarrierInfo.Presets.StorageWriteC);
+            barrierBatch.Add(AmbientTarget, ImageBarrierInfo.Presets.StorageWriteC);
             barrierBatch.SubmitAndFlush(inCommandBuffer);
 
             // Multiple scattering reads transmittance, and ambient reads both. This call order is

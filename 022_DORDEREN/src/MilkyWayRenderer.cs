@@ -10,7 +10,7 @@ using Ellatix.VulkanApi.Abstractions;
 /// Draws the galaxy band as one full-screen pass, added on top of the frame, using the noise image
 /// built once by GenerateNoise.
 /// </summary>
-public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
+public sealed partial class MilkyWayRenderer : RenderCore.RenderTechnique
 {
     private const int NOISE_DIMENSION = 256;
 
@@ -72,7 +72,7 @@ public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
             Data = &quality
         };
 
-        var shaders = ModLibrary.Get<ShaderReference>(["ScreenspaceVert", "MilkyWayFrag"]);
+        ShaderReference[] shaders = [ModLibrary.Get<ShaderReference>("ScreenspaceVert"), ModLibrary.Get<ShaderReference>("MilkyWayFrag")];
 
         // The array follows shader order: the vertex stage gets no specialization and the fragment
         // stage gets the quality.

@@ -1,3 +1,6 @@
+using System.Runtime.CompilerServices;
+using CommunityToolkit.HighPerformance;
+
 namespace DORDEREN;
 
 public static partial class OrbitLinePass
@@ -130,10 +133,7 @@ public static partial class OrbitLinePass
 
         batch.Add(
             renderTarget.ColorAttachment,
-            Rendering.ImageBarrierInfo.Presets.ColorAttachmentRead,
-            srcQueueFamilyIndex: 0,
-            useDepth: false,
-            useStencil: true);
+            Rendering.ImageBarrierInfo.Presets.ColorAttachmentRead);
 
         // This runs before the empty check, so the barriers and the attachment transition happen
         // even on frames with no lines.

@@ -60,7 +60,7 @@ public partial class PlanetRenderer
             InputAssemblyState = &inputAssemblyState,
             TessellationState = tessellated ? &tessellationState : null,
             RasterizationState = &rasterizationState,
-            DepthStencilState = Presets.DepthStencil.DepthTestWrite,
+            DepthStencilState = RenderingPresets.ReverseZDepthStencil.DepthTestWrite,
             ColorBlendState = Presets.BlendState.BlendNone
         };
         _renderPassInfo.SetupGraphicsPipeline(ref createInfo);

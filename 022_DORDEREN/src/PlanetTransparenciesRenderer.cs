@@ -276,7 +276,7 @@ namespace DORDEREN
             
             foreach (var item in _planetsWithTransparencies)
             {
-                float3 position = camera.GetPositionEgo(item.Celestial);
+                float3 position = camera.GetPositionEgo(item.Celestial).Pack();
                 // Cull bodies by distance from back to front if they are too small to be visible
                 bool skipBody = CullCheck(camera, item.Celestial, position.Length());
 

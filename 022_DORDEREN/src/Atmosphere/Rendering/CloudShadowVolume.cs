@@ -283,10 +283,10 @@ public partial class CloudShadowVolume : IDisposable
         BarrierBatch imageBarriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[4]);
         // ClearColorImage requires TransferDstOptimal, so the images are moved to it before
         // clearing.
-        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
+        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.TransferDst);
+        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.TransferDst);
+        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.TransferDst);
+        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.TransferDst);
         imageBarriers.SubmitAndFlush(tempCommandBuffer);
 
         // Clear from UNDEFINED and change to GENERAL
@@ -296,10 +296,10 @@ public partial class CloudShadowVolume : IDisposable
         tempCommandBuffer.ClearColorImage(_ambientVolumeFlip.Image, VkImageLayout.TransferDstOptimal, &clearColorValue, [_ambientVolumeFlip.GetFullRange()]);
         tempCommandBuffer.ClearColorImage(_ambientVolumeFlop.Image, VkImageLayout.TransferDstOptimal, &clearColorValue, [_ambientVolumeFlop.GetFullRange()]);
         // Moves the images to storage read/write for the compute passes.
-        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
+        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC);
+        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC);
+        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC);
+        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC);
         imageBarriers.SubmitAndFlush(tempCommandBuffer);
         tempCommandBuffer.End();
 
@@ -321,15 +321,15 @@ public partial class CloudShadowVolume : IDisposable
         BarrierBatch imageBarriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[4]);
         if (inBothPairs)
         {
-            imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
+            imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
         }
         else
         {
-            imageBarriers.Add(inUseFlip ? _shadowVolumeFlip : _shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(inUseFlip ? _ambientVolumeFlip : _ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
+            imageBarriers.Add(inUseFlip ? _shadowVolumeFlip : _shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(inUseFlip ? _ambientVolumeFlip : _ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
         }
         imageBarriers.SubmitAndFlush(inCommandBuffer);
     }

@@ -2,8 +2,6 @@ using Ellatix;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Rendering.Atmosphere.Rendering.Scattering;
-using DORDEREN.Rendering.Vulkan;
 
 namespace DORDEREN.Rendering.Atmosphere.Rendering;
 
@@ -336,10 +334,10 @@ public partial class TransparenciesMsaaResolve : IDisposable
 		transitionStorages.SubmitAndFlush(commandBuffer);
 
 		// Dispatch the compute shader across the resolution thread per resolution.
-		_computePipeline.BindPipeline(commandBuffer, renderedViewport.Index);
+		_computePipeline.BindPipeline(commandBuffer, renderedViewport.Index, [], []);
 
 		// The group count is derived from the full renderer extent, not the viewport.
-		int2 threadGroups = Utils.GetComputeThreadGroups(new(_renderer.Extent.Width, _renderer.Extent.Height));
+		int2 threadGroups = Utils.GetComputeThreadGroups(new(_renderer.Extent.Width, _renderer.Extent.Height), RESOLVE_THREAD_GROUP_SIZE);
 
 		commandBuffer.Dispatch(threadGroups.X, threadGroups.Y, 1);
 	}
