@@ -696,7 +696,7 @@ public partial class AtmosphereRenderer : RenderTechnique
                 repeatSampler: _linearClampSampler,
                 stages: VkShaderStageFlags.Compute | VkShaderStageFlags.Fragment,
                 additionalViews: [noiseTexture.ImageView],
-                options: options);
+                compileOptions: options);
         }
     }
     

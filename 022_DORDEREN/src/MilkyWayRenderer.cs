@@ -122,19 +122,19 @@ public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
     {
         _noiseImage = Rendering.RenderImage.CreateColorStorage(Renderer, "MilkyWayRenderer.Noise", new VkExtent2D(NOISE_DIMENSION, NOISE_DIMENSION), VkFormat.R16Sfloat);
         var computePipeline = new Rendering.ComputePipelineWrapper(
-            outputImages: [_noiseImage],
-            inputImages: [],
-            sampledImages: [],
-            combinedImageSamplers: [],
-            shaderReference: ModLibrary.Get<ShaderReference>("GenerateSimplexNoiseCompute"),
-            descriptorSets: [],
-            pushConstants: [],
-            maxFramesInFlight: Renderer.MaxFramesInFlight,
+            storageImages: [_noiseImage],
+            depthImages: [],
+            intermediateImages: [],
+            pointSampledImages: [],
+            compShader: ModLibrary.Get<ShaderReference>("GenerateSimplexNoiseCompute"),
+            setLayouts: [],
+            pushConstantRanges: [],
+            framesInFlight: Renderer.MaxFramesInFlight,
             renderer: Renderer,
             debugName: "MilkyWayRenderer.NoisePass",
-            linearSampler: Program.LinearClampedSampler,
-            nearestSampler: Program.LinearClampedSampler,
-            combinedImageSamplersStageFlags: VkShaderStageFlags.Compute);
+            clampSampler: Program.LinearClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute);
 
         var commandBuffer = Renderer.Device.AllocateCommandBuffer(new VkCommandBufferAllocateInfo
         {

@@ -352,7 +352,7 @@ public class VolumetricTrailRenderer : IDisposable
         {
             // The order is: clear the fine grid, build the coarse grid, refine into the fine grid,
             // then build the empty-voxel skips. Each pass reads what the previous one wrote.
-            _clearVoxelGrid.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _clearVoxelGrid.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.Dispatch(Utils.GetComputeThreadGroups1D(VOXEL_COUNT, COARSE_GRID_THREAD_GROUP_SIZE), 1, 1);
             commandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader, 0,
@@ -361,7 +361,7 @@ public class VolumetricTrailRenderer : IDisposable
             BuildCoarseGrid(commandBuffer, viewportIndex, pushConstants, segmentCount, paramsDynamicOffset);
             RefineCoarseGridIntoFineGrid(commandBuffer, viewportIndex, pushConstants, paramsDynamicOffset);
 
-            _buildEmptyVoxelSkips.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _buildEmptyVoxelSkips.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.Dispatch(Utils.GetComputeThreadGroups1D(COARSE_GRID_VOXEL_COUNT, COARSE_GRID_THREAD_GROUP_SIZE), 1, 1);
             commandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, VkPipelineStageFlags.ComputeShader, 0,
@@ -374,12 +374,12 @@ public class VolumetricTrailRenderer : IDisposable
         int segmentCount,
         ByteSize paramsDynamicOffset)
     {
-        _clearGridBitMask.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+        _clearGridBitMask.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
         // 262144 mask words in groups of 256 give 1024 groups.
         commandBuffer.Dispatch(Utils.GetComputeThreadGroups1D(COARSE_GRID_MASK_WORD_COUNT, COARSE_GRID_THREAD_GROUP_SIZE), 1, 1);
         BarrierAfterVoxelBuild(commandBuffer);
 
-        _voxelSegmentIntersections.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+        _voxelSegmentIntersections.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
         var segmentWorkGroups = Utils.GetComputeThreadGroups1D(segmentCount, COARSE_GRID_THREAD_GROUP_SIZE);
         // The dispatch is two-dimensional. X covers the segments and Y covers all 512 coarse
         // voxels, so one thread tests one segment against one coarse voxel. For example, 1000
@@ -387,20 +387,20 @@ public class VolumetricTrailRenderer : IDisposable
         commandBuffer.Dispatch(segmentWorkGroups, COARSE_GRID_VOXEL_COUNT, 1);
         BarrierAfterVoxelBuild(commandBuffer);
 
-        _scanCullingSegmentCounts.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+        _scanCullingSegmentCounts.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
         commandBuffer.Dispatch(COARSE_GRID_SCAN_BLOCK_COUNT, 1, 1);
         BarrierAfterVoxelBuild(commandBuffer);
 
-        _scanCoarseGridBlockSums.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+        _scanCoarseGridBlockSums.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
         // A single group scans the per-block sums, which are only two blocks here.
         commandBuffer.Dispatch(1, 1, 1);
         BarrierAfterVoxelBuild(commandBuffer);
 
-        _addCoarseGridBlockOffsets.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+        _addCoarseGridBlockOffsets.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
         commandBuffer.Dispatch(Utils.GetComputeThreadGroups1D(COARSE_GRID_VOXEL_COUNT, COARSE_GRID_THREAD_GROUP_SIZE), 1, 1);
         BarrierAfterVoxelBuild(commandBuffer);
 
-        _fillCoarseGridVoxelSegmentIds.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+        _fillCoarseGridVoxelSegmentIds.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
         // This must use the same grid as the count pass so that each segment and voxel pair fills
         // exactly the slot counted for it. Any change to one dispatch has to be made to the other.
         commandBuffer.Dispatch(segmentWorkGroups, COARSE_GRID_VOXEL_COUNT, 1);
@@ -416,10 +416,10 @@ public class VolumetricTrailRenderer : IDisposable
             // The atomic counts buffer is reused. It held the coarse counts and is cleared here
             // for the fine counts, so this clear has to come after the coarse fill and before the
             // pair counting.
-            _clearFinalGridAtomicCounts.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _clearFinalGridAtomicCounts.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.Dispatch(Utils.GetComputeThreadGroups1D(VOXEL_COUNT, COARSE_GRID_THREAD_GROUP_SIZE), 1, 1);
 
-            _preparePairRefinement.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _preparePairRefinement.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.Dispatch(Utils.GetComputeThreadGroups1D(VOXEL_COUNT, COARSE_GRID_THREAD_GROUP_SIZE), 1, 1);
 
             // One barrier covers both earlier dispatches and needs DrawIndirect as a destination
@@ -437,23 +437,23 @@ public class VolumetricTrailRenderer : IDisposable
         var pairRefinementIndirectOffset = PairRefinementIndirectStride * pushConstants.ResourceFrameIndex;
         using (commandBuffer.TagRegion(Profiler.GpuTag.TrailCountIntersections))
         {
-            _countSegmentCellPairs.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _countSegmentCellPairs.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.DispatchIndirect(_pairRefinementIndirectBuffer.VkBuffer, (ByteSize64)pairRefinementIndirectOffset);
             BarrierAfterVoxelBuild(commandBuffer);
         }
 
         using (commandBuffer.TagRegion(Profiler.GpuTag.TrailScanCounts))
         {
-            _scanFinalGridVoxelCounts.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _scanFinalGridVoxelCounts.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.Dispatch(FINAL_GRID_SCAN_BLOCK_COUNT, 1, 1);
             BarrierAfterVoxelBuild(commandBuffer);
 
-            _scanFinalGridBlockSums.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _scanFinalGridBlockSums.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             // A single group scans all 128 final-grid block sums.
             commandBuffer.Dispatch(1, 1, 1);
             BarrierAfterVoxelBuild(commandBuffer);
 
-            _addFinalGridBlockOffsets.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _addFinalGridBlockOffsets.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.Dispatch(FINAL_GRID_SCAN_BLOCK_COUNT, 1, 1);
             BarrierAfterVoxelBuild(commandBuffer);
         }
@@ -462,7 +462,7 @@ public class VolumetricTrailRenderer : IDisposable
         {
             // This uses the same indirect arguments as the count pass, so each fill thread matches
             // a counting thread and writes into the range that the scan reserved for its voxel.
-            _fillSegmentCellPairs.BindPipeline(commandBuffer, viewportIndex, dynamicOffsets: (ByteSize32)paramsDynamicOffset, pushConstants: pushConstants);
+            _fillSegmentCellPairs.BindPipeline(commandBuffer, viewportIndex, [], [(ByteSize32)paramsDynamicOffset], pushConstants);
             commandBuffer.DispatchIndirect(_pairRefinementIndirectBuffer.VkBuffer, (ByteSize64)pairRefinementIndirectOffset);
             BarrierAfterVoxelBuild(commandBuffer);
         }
@@ -499,7 +499,7 @@ public class VolumetricTrailRenderer : IDisposable
                 viewportIndex,
                 [atmosphereLutsSet, upscalingContext.UpscalingDataDescriptorSet, upscalingContext.ShadowVolumeDescriptorSet, atmosphereDataSet],
                 [(ByteSize32)paramsDynamicOffset, (ByteSize32)upscalingContext.UpscalingDataDynamicOffset, (ByteSize32)upscalingContext.ShadowVolumeDynamicOffset, (ByteSize32)atmosphereDataOffset], 
-                pushConstants: pushConstants);
+                pushConstants);
             // This is one thread per low-resolution pixel in 8x8 groups. For example, 960x536
             // gives 120x67 groups.
             commandBuffer.Dispatch(

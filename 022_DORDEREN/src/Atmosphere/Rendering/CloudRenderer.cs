@@ -532,9 +532,9 @@ namespace DORDEREN.Atmosphere.Rendering
                 _frameCount,
                 _renderer,
                 "CloudRenderer.GenerateNoisePass",
-                sampler: _pointClampSampler,
-                debugSampler: _linearClampSampler,
-                debugShader: VkShaderStageFlags.Compute,
+                clampSampler: _pointClampSampler,
+                repeatSampler: _linearClampSampler,
+                stages: VkShaderStageFlags.Compute,
                 buffers: [seedBuffer.VkBuffer]
                 );
 
@@ -554,9 +554,9 @@ namespace DORDEREN.Atmosphere.Rendering
                 _frameCount,
                 _renderer,
                 "CloudRenderer.postProcessWorleyNoiseCS",
-                sampler: _pointClampSampler,
-                debugSampler: _linearClampSampler,
-                debugShader: VkShaderStageFlags.Compute,
+                clampSampler: _pointClampSampler,
+                repeatSampler: _linearClampSampler,
+                stages: VkShaderStageFlags.Compute,
                 buffers: [seedBuffer.VkBuffer]
                 );
 

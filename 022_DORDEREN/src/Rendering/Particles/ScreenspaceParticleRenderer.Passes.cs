@@ -128,24 +128,21 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
 
     private ComputePipelineWrapper CreatePass(ShaderReference shader, string debugName, RenderImage[] images,
         RenderImage[] externalImages, VkPushConstantRange[] pushConstantRange, VkBuffer[] externalBuffers) => new(
-        images: images,
-        workingImages: [],
-        externalImages: externalImages,
-        inputAttachmentImages: [],
-        computeShader: shader,
-        descriptorSetLayouts: [],
-        pushConstantRange: pushConstantRange,
-        maxFramesInFlight: _framesInFlight,
+        storageImages: images,
+        depthImages: [],
+        intermediateImages: externalImages,
+        pointSampledImages: [],
+        compShader: shader,
+        setLayouts: [],
+        pushConstantRanges: pushConstantRange,
+        framesInFlight: _framesInFlight,
         renderer: _renderer,
         debugName: debugName,
-        pointSampler: _pointClampSampler,
-        linearSampler: _linearClampSampler,
-        shaderStage: VkShaderStageFlags.Compute,
-        samplerImages: [],
-        externalBuffers: externalBuffers,
-        bufferImages: [],
-        samplerBufferImages: [],
-        optionalDynamicBufferSizes: []);
+        clampSampler: _pointClampSampler,
+        repeatSampler: _linearClampSampler,
+        stages: VkShaderStageFlags.Compute,
+        additionalViews: [],
+        buffers: externalBuffers);
 
     /// <summary>
     /// A full-screen triangle that blends the low-resolution result over the colour target,

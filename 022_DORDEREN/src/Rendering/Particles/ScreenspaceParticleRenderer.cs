@@ -324,45 +324,39 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             mipLevelCount: 1);
 
         ComputePipelineWrapper sparseWrapper = new(
-            images: [initialGTarget],
-            workingImages: [],
-            externalImages: [],
-            inputAttachmentImages: [],
-            computeShader: ModLibrary.Get<ShaderReference>("GenerateWorleyNoiseCompute"),
-            descriptorSetLayouts: [],
-            pushConstantRange: [],
-            maxFramesInFlight: _framesInFlight,
+            storageImages: [initialGTarget],
+            depthImages: [],
+            intermediateImages: [],
+            pointSampledImages: [],
+            compShader: ModLibrary.Get<ShaderReference>("GenerateWorleyNoiseCompute"),
+            setLayouts: [],
+            pushConstantRanges: [],
+            framesInFlight: _framesInFlight,
             renderer: _renderer,
             debugName: "ScreenspaceVolumetricParticles.GenerateNoisePass",
-            pointSampler: _pointClampSampler,
-            linearSampler: _linearClampSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            samplerImages: [],
-            externalBuffers: [initialNoiseSeedBuffer.VkBuffer], // To generate initial seeds.
-            bufferImages: [],
-            samplerBufferImages: [],
-            optionalDynamicBufferSizes: []);
+            clampSampler: _pointClampSampler,
+            repeatSampler: _linearClampSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews: [],
+            buffers: [initialNoiseSeedBuffer.VkBuffer]); // To generate initial seeds.
 
         // Second pass to turn into the final texture.
         ComputePipelineWrapper postProcessWrapper = new(
-            images: [initialGTarget, _worleyNoise3DTarget],
-            workingImages: [],
-            externalImages: [],
-            inputAttachmentImages: [],
-            computeShader: ModLibrary.Get<ShaderReference>("PostProcessNoiseCompute"),
-            descriptorSetLayouts: [],
-            pushConstantRange: [],
-            maxFramesInFlight: _framesInFlight,
+            storageImages: [initialGTarget, _worleyNoise3DTarget],
+            depthImages: [],
+            intermediateImages: [],
+            pointSampledImages: [],
+            compShader: ModLibrary.Get<ShaderReference>("PostProcessNoiseCompute"),
+            setLayouts: [],
+            pushConstantRanges: [],
+            framesInFlight: _framesInFlight,
             renderer: _renderer,
             debugName: "ScreenspaceVolumetricParticles.PostProcessWorleyNoise",
-            pointSampler: _pointClampSampler,
-            linearSampler: _linearClampSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            samplerImages: [],
-            externalBuffers: [initialNoiseSeedBuffer.VkBuffer],
-            bufferImages: [],
-            samplerBufferImages: [],
-            optionalDynamicBufferSizes: []);
+            clampSampler: _pointClampSampler,
+            repeatSampler: _linearClampSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews: [],
+            buffers: [initialNoiseSeedBuffer.VkBuffer]);
 
         DeviceEx device = _renderer.Device;
         CommandBuffer cmd = device.AllocateCommandBuffer(new VkCommandBufferAllocateInfo

@@ -209,32 +209,32 @@ namespace DORDEREN.Rendering.Water.Rendering
             CreateFftDescriptors();
 
             _generateSpectrumsPipeline = new ComputePipelineWrapper(
-                inImageArrayA: [], inImageArrayB: [], inRenderImageArray: [], inVkResourceArray: [],
-                inShaderReference: ModLibrary.Get<ShaderReference>("GenerateSpectrumCompute"),
-                inDescriptorSetLayout: [_fftDataDescriptorSetLayout],
-                inPushConstant: [_fftPushConstantRange],
-                inFrameCount: _frameCount,
-                inRenderer: _renderer,
-                inPipelineName: "OceanRenderer._generateSpectrumsPipeline",
-                inPointSampler: _pointClampSampler,
-                inLinearSampler: _linearClampSampler,
-                inPushConstantStage: VkShaderStageFlags.Compute,
-                inExternalImageViews: [_gaussianNoiseView]);
+                storageImages: [], depthImages: [], intermediateImages: [], pointSampledImages: [],
+                compShader: ModLibrary.Get<ShaderReference>("GenerateSpectrumCompute"),
+                setLayouts: [_fftDataDescriptorSetLayout],
+                pushConstantRanges: [_fftPushConstantRange],
+                framesInFlight: _frameCount,
+                renderer: _renderer,
+                debugName: "OceanRenderer._generateSpectrumsPipeline",
+                clampSampler: _pointClampSampler,
+                repeatSampler: _linearClampSampler,
+                stages: VkShaderStageFlags.Compute,
+                additionalViews: [_gaussianNoiseView]);
 
             _evolveSpectrumPipeline = new ComputePipelineWrapper(
-                inImageArrayA: [],
-                inImageArrayB: [],
-                inRenderImageArray: [.. _spectrums],
-                inVkResourceArray: [],
-                inShaderReference: ModLibrary.Get<ShaderReference>("EvolveSpectrumCompute"),
-                inDescriptorSetLayout: [_fftDataDescriptorSetLayout],
-                inPushConstant: [_fftPushConstantRange],
-                inFrameCount: _frameCount,
-                inRenderer: _renderer,
-                inPipelineName: "OceanRenderer._evolveSpectrumPipeline",
-                inPointSampler: _pointClampSampler,
-                inLinearSampler: _linearClampSampler,
-                inPushConstantStage: VkShaderStageFlags.Compute);
+                storageImages: [],
+                depthImages: [],
+                intermediateImages: [.. _spectrums],
+                pointSampledImages: [],
+                compShader: ModLibrary.Get<ShaderReference>("EvolveSpectrumCompute"),
+                setLayouts: [_fftDataDescriptorSetLayout],
+                pushConstantRanges: [_fftPushConstantRange],
+                framesInFlight: _frameCount,
+                renderer: _renderer,
+                debugName: "OceanRenderer._evolveSpectrumPipeline",
+                clampSampler: _pointClampSampler,
+                repeatSampler: _linearClampSampler,
+                stages: VkShaderStageFlags.Compute);
 
             // Specialization constant 0 gets the FFT resolution when the pipeline is created. A
             // quality change therefore needs a new FFT pipeline, which Rebuild provides by
@@ -260,36 +260,36 @@ namespace DORDEREN.Rendering.Water.Rendering
                 };
 
                 _fftPipeline = new ComputePipelineWrapper(
-                    inImageArrayA: [],
-                    inImageArrayB: [],
-                    inRenderImageArray: [],
-                    inVkResourceArray: [],
-                    inShaderReference: ModLibrary.Get<ShaderReference>("FFTCompute"),
-                    inDescriptorSetLayout: [_fftDataDescriptorSetLayout],
-                    inPushConstant: [_fftPushConstantRange],
-                    inFrameCount: _frameCount,
-                    inRenderer: _renderer,
-                    inPipelineName: "OceanRenderer.fftPipeline",
-                    inPointSampler: _pointClampSampler,
-                    inLinearSampler: _linearClampSampler,
-                    inPushConstantStage: VkShaderStageFlags.Compute,
-                    inSpecializationInfo: specializationInfo);
+                    storageImages: [],
+                    depthImages: [],
+                    intermediateImages: [],
+                    pointSampledImages: [],
+                    compShader: ModLibrary.Get<ShaderReference>("FFTCompute"),
+                    setLayouts: [_fftDataDescriptorSetLayout],
+                    pushConstantRanges: [_fftPushConstantRange],
+                    framesInFlight: _frameCount,
+                    renderer: _renderer,
+                    debugName: "OceanRenderer.fftPipeline",
+                    clampSampler: _pointClampSampler,
+                    repeatSampler: _linearClampSampler,
+                    stages: VkShaderStageFlags.Compute,
+                    specializationInfo: specializationInfo);
             }
 
             _postFftPipeline = new ComputePipelineWrapper(
-                inImageArrayA: [],
-                inImageArrayB: [],
-                inRenderImageArray: [],
-                inVkResourceArray: [],
-                inShaderReference: ModLibrary.Get<ShaderReference>("PostProcessFFTCompute"),
-                inDescriptorSetLayout: [_fftDataDescriptorSetLayout],
-                inPushConstant: [_fftPushConstantRange],
-                inFrameCount: _frameCount,
-                inRenderer: _renderer,
-                inPipelineName: "OceanRenderer._postFftPipeline",
-                inPointSampler: _pointClampSampler,
-                inLinearSampler: _linearClampSampler,
-                inPushConstantStage: VkShaderStageFlags.Compute);
+                storageImages: [],
+                depthImages: [],
+                intermediateImages: [],
+                pointSampledImages: [],
+                compShader: ModLibrary.Get<ShaderReference>("PostProcessFFTCompute"),
+                setLayouts: [_fftDataDescriptorSetLayout],
+                pushConstantRanges: [_fftPushConstantRange],
+                framesInFlight: _frameCount,
+                renderer: _renderer,
+                debugName: "OceanRenderer._postFftPipeline",
+                clampSampler: _pointClampSampler,
+                repeatSampler: _linearClampSampler,
+                stages: VkShaderStageFlags.Compute);
 
             CreateMipMappingPipeline();
             CreateDisplacementReadBackBuffers();
