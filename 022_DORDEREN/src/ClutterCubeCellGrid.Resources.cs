@@ -34,7 +34,7 @@ public partial class ClutterCubeCellGrid
         _cellAnchorEgoMemory = new MappedMemory[frames];
         var anchorMemory = new MappedMemory?[frames];
         CellAnchorEgoBuffers = CreateBuffers(_renderer, HostBuffer(ByteSize.Of<float4>(NumCells), VkBufferUsageFlags.StorageBuffer), "CellAnchorEgo"u8, anchorMemory);
-        for (int i = 0; i < frames; i++) _cellAnchorEgoMemory[i] = anchorMemory[i]!;
+        for (int i = 0; i < frames; i++) _cellAnchorEgoMemory[i] = anchorMemory[i]!.Value;
 
         _generateCellsToUnloadBuffer = _renderer.Allocator.CreateBuffer(HostBuffer(ByteSize.Of<uint>(NumCells), VkBufferUsageFlags.StorageBuffer));
         GenerateCellsToUnloadMemory = _generateCellsToUnloadBuffer.Map();

@@ -1898,6 +1898,9 @@ public partial class GameSettings
     public static bool ShowPlumeTrails() => ShowClouds() && Current.Graphics.PlumeTrails;
 
     public static bool ShowGodrays() => Current.Graphics is { Atmosphere: true, Godrays: true };
+    public static bool ShowAurora() => Current.Graphics is { Atmosphere: true, Aurora: true };
+    /// <summary>The aurora emission's size as a fraction of the viewport's.</summary>
+    public static float GetAuroraResolutionScale() => Current.Graphics.AuroraResolutionScale / 100f;
 
     public static bool ShowSkyboxShadows() => Current.Graphics.SkyboxShadows;
 
@@ -2401,6 +2404,12 @@ public partial class GameSettings
         [TomlField("terrainGodrays")]
         public bool Godrays = true;
 
+        [TomlField("aurora")]
+        public bool Aurora = true;
+
+        [TomlField("auroraResolutionScale")]
+        public int AuroraResolutionScale = 50;
+
         [TomlField("lensFlare")]
         public bool LensFlare = true;
 
@@ -2498,6 +2507,8 @@ public partial class GameSettings
             TerrainShadowMapSize = source.TerrainShadowMapSize;
             TerrainTextureCap = source.TerrainTextureCap;
             Godrays = source.Godrays;
+            Aurora = source.Aurora;
+            AuroraResolutionScale = source.AuroraResolutionScale;
             CascadedShadowMapSize = source.CascadedShadowMapSize;
             CascadedShadowMapFilter = source.CascadedShadowMapFilter;
             Clouds = source.Clouds;
@@ -2575,6 +2586,8 @@ public partial class GameSettings
             if (current.CascadedShadowMapSize != CascadedShadowMapSize) return true;
             if (current.CascadedShadowMapFilter != CascadedShadowMapFilter) return true;
             if (current.Godrays != Godrays) return true;
+            if (current.Aurora != Aurora) return true;
+            if (current.AuroraResolutionScale != AuroraResolutionScale) return true;
             if (current.Atmosphere != Atmosphere) return true;
             if (current.Clouds != Clouds) return true;
             if (current.PlumeTrails != PlumeTrails) return true;

@@ -504,7 +504,7 @@ public class GroundClutterRenderer : IDisposable
     /// </summary>
     private void WriteCellChanges(ClutterCubeCellGrid grid, int frameIndex, out int unloadCount)
     {
-        var unload = grid.GenerateCellsToUnloadMemory!.AsSpan<uint>();
+        var unload = grid.GenerateCellsToUnloadMemory!.Value.AsSpan<uint>();
         unloadCount = 0;
         _newCells.Clear();
         for (int face = 0; face < CubeCellGrid.CUBE_FACE_COUNT; face++)
@@ -518,7 +518,7 @@ public class GroundClutterRenderer : IDisposable
             }
         }
 
-        var cellData = grid.GenerateCellDataMemory[frameIndex]!.AsSpan<ClutterCubeCellGrid.CellData>();
+        var cellData = grid.GenerateCellDataMemory[frameIndex]!.Value.AsSpan<ClutterCubeCellGrid.CellData>();
         for (int face = 0; face < CubeCellGrid.CUBE_FACE_COUNT; face++)
         {
             foreach (var cell in grid.CellsToLoad[face])

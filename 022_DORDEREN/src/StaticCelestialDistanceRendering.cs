@@ -85,7 +85,7 @@ namespace DORDEREN
 
             DescriptorSetLayout = device.CreateDescriptorSetLayout(inputSetInfo);
 
-            InlineArray2<VkDescriptorSetLayout> setLayouts = [GlobalShaderBindings.DescriptorSetLayout, DescriptorSetLayout];
+            ReadOnlySpan<VkDescriptorSetLayout> setLayouts = [GlobalShaderBindings.DescriptorSetLayout, DescriptorSetLayout];
 
             PipelineLayout = device.CreatePipelineLayout(setLayouts);
 

@@ -476,8 +476,7 @@ public class AuroraRenderer
             && inTargets.HistoryFrame == Program.FrameNumber - 1
             && ReferenceEquals(inTargets.HistoryBody, inBody))
         {
-            double4x4 previousPlanetToWorld = default;
-            double4x4.Invert(inTargets.PreviousWorldToPlanet, ref previousPlanetToWorld);
+            double4x4.Invert(inTargets.PreviousWorldToPlanet, out var previousPlanetToWorld);
             // Applied to a row vector, this takes a point from this frame's world space into
             // planet space, then back into the previous frame's world space. The previous
             // view-projection then places that point in last frame's screen. This keeps the

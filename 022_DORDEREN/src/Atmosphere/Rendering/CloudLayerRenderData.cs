@@ -284,8 +284,8 @@ namespace DORDEREN.Atmosphere.Rendering
                 _staticLayerDataMemory = staticLayerDataMemory,
                 _dynamicLayerDataBuffers = dynamicDataBuffer,
                 _dynamicLayerDataMemory = dynamicLayerDataMemory,
-                AngularRotationSpeed = cloudLayerReference.RotationSpeed / bottomRadius,
-                AngularRotationSpeedLength = (cloudLayerReference.RotationSpeed / bottomRadius).Length(),
+                AngularRotationSpeed = (double3)cloudLayerReference.RotationSpeed / bottomRadius,
+                AngularRotationSpeedLength = ((double3)cloudLayerReference.RotationSpeed / bottomRadius).Length(),
                 BottomRadius = bottomRadius,
                 TopRadius = topRadius,
                 AverageNoiseScale = averageNoiseScale,
@@ -358,7 +358,7 @@ namespace DORDEREN.Atmosphere.Rendering
             
             BottomRadius = (float)(body.MeanRadius + cloudLayerReference.BottomAltitude);
             TopRadius = (float)(body.MeanRadius + cloudLayerReference.TopAltitude);
-            AngularRotationSpeed = cloudLayerReference.RotationSpeed / BottomRadius;
+            AngularRotationSpeed = (double3)cloudLayerReference.RotationSpeed / BottomRadius;
             AngularRotationSpeedLength = AngularRotationSpeed.Length();
             MaxShadowAltitude = maxShadowAltitude;
             TransitionStartAltitude = transitionStartAltitude;
@@ -534,7 +534,7 @@ namespace DORDEREN.Atmosphere.Rendering
                 // _noiseScroll keeps growing in double meters. Dividing by each type's NoiseScale
                 // and keeping the fraction gives a small float offset in noise-texture units. For
                 // example, 2500 m over a 1000 m scale is 2.5, which is sent as 0.5.
-                var offset = (_noiseScroll / _cloudLayerReference.VolumetricCloud.CloudTypes[i].NoiseScale).GetFractionalPart();
+                var offset = Utils.GetFractionalPart(_noiseScroll / _cloudLayerReference.VolumetricCloud.CloudTypes[i].NoiseScale);
                 frameData.CloudTypeNoiseOffsetArray[i] = new float4(float3.Pack(ref offset), 0);
             }
 
@@ -638,8 +638,8 @@ namespace DORDEREN.Atmosphere.Rendering
                     
                     var index = (y * lutDimension + x) * 2;
                     // Clamped to [0, 1] before conversion to a byte.
-                    data[index + 0] = Math.Clamp(interpolatedShape, 0f, 1f).ToByte();
-                    data[index + 1] = Math.Clamp(interpolatedDensity, 0f, 1f).ToByte();
+                    data[index + 0] = PackUtils.Float.ToByte(Math.Clamp(interpolatedShape, 0f, 1f), Pack.Float.Normalized);
+                    data[index + 1] = PackUtils.Float.ToByte(Math.Clamp(interpolatedDensity, 0f, 1f), Pack.Float.Normalized);
                 }
             });
 
@@ -716,11 +716,11 @@ namespace DORDEREN.Atmosphere.Rendering
                 LightRaymarchingSamples = (int)volumetricCloud.Raymarching.LightSamples,
                 TransitionStartAltitude = transitionStartAltitude,
                 TransitionEndAltitude = transitionEndAltitude,
-                CloudColor = ((float3)volumetricCloud.ColorRgb).PackColorUint(),
+                CloudColor = Utils.PackColorUint((float3)volumetricCloud.ColorRgb),
                 VolumetricFlowMapDisplacement = (float)(volumetricCloud.VolumetricsFlowMap?.Displacement ?? 0d),
                 TwoDimensionalFlowMapDisplacement = (float)(cloudLayer.TwoDimensionalCloud.FlowMap?.Displacement ?? 0d),
                 CloudTypesCount = volumetricCloud.CloudTypes.Count,
-                TwoDimensionalCloudColor = ((float3)cloudLayer.TwoDimensionalCloud.ColorRgb).PackColorUint(),
+                TwoDimensionalCloudColor = Utils.PackColorUint((float3)cloudLayer.TwoDimensionalCloud.ColorRgb),
                 TwoDimensionalCloudLambertian = (float)cloudLayer.TwoDimensionalCloud.Lambertian,
                 TwoDimensionalColorMapAlphaOnly = cloudLayer.TwoDimensionalCloud.UseAlphaOnly.Value ? 1 : 0,
                 CloudColorTextureId = volumetricTextureReference.BindlessHandle,

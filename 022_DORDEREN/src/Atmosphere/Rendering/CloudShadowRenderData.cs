@@ -184,7 +184,7 @@ public class CloudShadowRenderData : IDisposable
             dynamicShadowData.DetailMapFrame = rd.GetDetailMapFrame();
             // Only the fractional part is kept, so the offset stays in [0, 1) and keeps float
             // precision as scroll grows; e.g. scroll 7.25 over scale 2 gives 3.625, sent as 0.625.
-            var noiseFrame = (rd.GetNoiseScroll() / rd.AverageNoiseScale).GetFractionalPart();
+            var noiseFrame = Utils.GetFractionalPart(rd.GetNoiseScroll() / rd.AverageNoiseScale);
             dynamicShadowData.AverageNoiseOffset = new float4(noiseFrame.Pack(), 0);
 
             dynamicData.DynamicLayerData[i] = dynamicShadowData;

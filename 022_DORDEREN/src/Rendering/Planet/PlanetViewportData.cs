@@ -25,7 +25,7 @@ public class PlanetViewportData : IDisposable
         // returns early.
         BillboardSnapThisFrame = false;
         var camera = viewport.GetCamera();
-        var nearbyCelestial = camera.GetEffectiveNearbyCelestial();
+        var nearbyCelestial = camera.NearbyCelestial;
         NearbyCelestial = nearbyCelestial;
         AltitudeKm = Program.GetCurrentAltitudeKm(camera);
 
@@ -41,7 +41,7 @@ public class PlanetViewportData : IDisposable
             return;
         }
 
-        var renderData = nearbyCelestial.RenderData;
+        var renderData = nearbyCelestial.RenderData.Value;
 
         _meshLodIndex = nearbyCelestial.GetLodLevel(AltitudeKm * 1000.0);
         var meshLod = nearbyCelestial.GetLodMesh(_meshLodIndex);
@@ -94,10 +94,9 @@ public class PlanetViewportData : IDisposable
                 ref _billboardUpVector, ref _lastBillboardFwd);
         }
         _localMeshRotationCcf = localMeshRotation;
-        double4x4 invLocalMeshRotation = default;
         // Packed to float only after inverting in double, which avoids inverting an already
         // rounded matrix.
-        double4x4.Invert(localMeshRotation, ref invLocalMeshRotation);
+        double4x4.Invert(localMeshRotation, out var invLocalMeshRotation);
         _localInverseMeshRotationCcf = invLocalMeshRotation.Pack();
 
         MeshPushConst.MeshMatrix = MeshMatrix;
@@ -121,7 +120,7 @@ public class PlanetViewportData : IDisposable
         var dirHiExact = dirHi.Unpack();
         var dirLo = (direction - dirHiExact).Pack();
         var anchorHi = anchor.Pack();
-        var anchorLo = (anchor - anchorHi.Unpack()).Pack();
+        var anchorLo = (anchor - double2.Unpack(anchorHi)).Pack();
 
         // Each dynamic offset selects its own stride-sized slot in the mapped uniform buffer.
         ref var ubo =

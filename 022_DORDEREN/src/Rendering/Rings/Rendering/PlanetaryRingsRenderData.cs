@@ -7,6 +7,7 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 using DORDEREN.Rendering.Rings.Rendering.ShaderStructs;
+using DORDEREN.Rendering.Water.Rendering;
 using RenderCore;
 
 namespace DORDEREN.Rendering.Rings.Rendering;

@@ -11,6 +11,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering.Rings.Rendering.ShaderStructs;
+using DORDEREN.Rendering.Water.Rendering;
 using RenderCore;
 using RenderCore.Mesh;
 
@@ -87,13 +88,12 @@ public partial class PlanetaryRingsRenderer : IDisposable
             renderer.Allocator,
             width: w,
             height: 1,
-            arrayLayerCount: 1,
+            depth: 1,
+            arrayLayers: 1,
             format: VkFormat.R8Unorm,
-            mipMapCount: mips,
-            mipMapTransfer: 1,
-            mipMapGenerateOnLoad: false,
-            usageFlags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,                
-            sampleCount: VkSampleCountFlags.Count1);
+            mipLevels: mips,
+            flags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,                
+            samples: VkSampleCountFlags.Count1);
 
         // The view is created after the data is written and spans all mip levels and layers.
         WriteDetailTexture(renderer, tex, w);
@@ -279,7 +279,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         // The inside test uses the camera's distance from the planet centre, not from the ring
         // plane. RenderRingNearSideAndVolumetrics skips the near side under the exact opposite
         // condition, so the two tests must change together.
-        RingDrawMode drawMode = cameraPositionEgo.Length() < ringReference.InnerRadius ? RingDrawMode.IsInsideFar : RingDrawMode.Far;
+        RingDrawMode drawMode = cameraPositionEgo.Length() < ringReference.InnerRadius ? RingDrawMode.Both : RingDrawMode.Back;
         
         using var region = inCommandBuffer.TagRegion( Profiler.GpuTag.Ring2DFarSide, celestial.Id );
         
@@ -311,7 +311,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             {
                 using var region = inCommandBuffer.TagRegion( Profiler.GpuTag.Ring2DNearSide, celestial.Id );
                 
-                _pushConstant.DrawMode = (int)RingDrawMode.Near;
+                _pushConstant.DrawMode = (int)RingDrawMode.Front;
                 _2dPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(frameIndex * PlanetaryRingsRenderData.RingShaderDataStride)], _pushConstant );
                 
                 var dispatchDimension = Utils.GetComputeThreadGroups( new int2(inViewport.Width, inViewport.Height), COMPUTE_THREAD_GROUP_SIZE );

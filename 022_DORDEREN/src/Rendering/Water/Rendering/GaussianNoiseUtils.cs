@@ -18,4 +18,9 @@ public static class GaussianNoiseUtils
         double angle = 2.0 * Math.PI * random.NextDouble();
         return new float2((float)(radius * Math.Cos(angle)), (float)(radius * Math.Sin(angle)));
     }
+
+    /// <summary>
+    /// One normal value with the given mean and standard deviation.
+    /// </summary>
+    public static float RandomGaussianValue(Random random, float mean, float deviation) => mean + deviation * RandomGaussianVector(random).X;
 }
