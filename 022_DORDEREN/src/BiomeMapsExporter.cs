@@ -12,7 +12,6 @@ using Core;
 using RenderCore;
 using Buffer = System.Buffer;
 using CommandBuffer = Ellatix.VulkanApi.CommandBuffer;
-using Image = Ellatix.ImGuiApi.Image;
 namespace DORDEREN;
 
 public partial class BiomeMapsExporter
@@ -860,7 +859,7 @@ public partial class BiomeMapsExporter
 	        pixelData[i * 4 + 3] = x.W;
         });
 
-        var uncompressedTexture = GenericTexture.Defaults.Uncompressed(TextureFormat.R8_G8_B8_A8_UNORM, new int2(_biomeMapWidth, _biomeMapHeight), 1, 1, 1);
+        var uncompressedTexture = GenericTexture.Defaults.Uncompressed(TextureFormat.R8G8B8A8_UNorm, new int2(_biomeMapWidth, _biomeMapHeight), 1, 1, 1);
         pixelData.CopyTo(uncompressedTexture.Data);
         TextureWriter.SaveToFile(uncompressedTexture, filePath);
     }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Ellatix.Core;
-using Ellatix.ImGui;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Maths;
