@@ -35,7 +35,7 @@ public class RingMeshesDistribution
         // Account for a supported range of FOVs
         for (int i = 15; i <= 120; ++i)
         {
-            float fovRadians = DORDEREN.Core.Angle.DegreesToRadians(i);
+            float fovRadians = Core.Angle.DegreesToRadians(i);
 
             // The distance at which the ring meshes may start to be culled
             double pixelCullingMaxViewDistance = GetMaxViewDistanceForPixelSize(

@@ -200,10 +200,10 @@ namespace DORDEREN.Rendering.Water.Rendering
                 // Spectra are two-channel with a single mip. The four output maps are four-channel
                 // with full mip chains.
                 _spectrums[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Spectrum {i}", size, _twoChannelFormat, 1, 1);
-                _displacements[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Displacement {i}", size, _fourChannelFormat, mips: _fftMipLevels);
-                _derivatives[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Derivatives {i}", size, _fourChannelFormat, mips: _fftMipLevels);
-                _slopes[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Slopes {i}", size, _fourChannelFormat, mips: _fftMipLevels);
-                _shadingData[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Shading Data {i}", size, _fourChannelFormat, mips: _fftMipLevels);
+                _displacements[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Displacement {i}", size, _fourChannelFormat, inMipLevels: _fftMipLevels);
+                _derivatives[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Derivatives {i}", size, _fourChannelFormat, inMipLevels: _fftMipLevels);
+                _slopes[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Slopes {i}", size, _fourChannelFormat, inMipLevels: _fftMipLevels);
+                _shadingData[i] = RenderImage.CreateColorStorage(_renderer, $"Ocean FFT Shading Data {i}", size, _fourChannelFormat, inMipLevels: _fftMipLevels);
             }
 
             CreateFftDescriptors();
@@ -402,7 +402,7 @@ namespace DORDEREN.Rendering.Water.Rendering
         static void AddCascadeBarriers(ref BarrierBatch inBatch, RenderImage[] inImages, in ImageBarrierInfo inState)
         {
             for (int i = 0; i < (int)FFTRenderResourceType.Count; i++)
-                inBatch.Add(inImages[i], in inState);
+                inBatch.Add(inImages[i], inState);
         }
         void PrepareMaxDisplacementReadBack(CommandBuffer inCommandBuffer, int frameIndex)
         {
@@ -538,7 +538,7 @@ namespace DORDEREN.Rendering.Water.Rendering
                 }
             }
             commandBuffer.End();
-            _renderer.ComputeCommandBufferPool.Submit(_asyncComputeHandle, _renderer.Compute, frameIndex);
+            _renderer.ComputeCommandBufferPool.Submit(_asyncComputeHandle, _renderer.Compute, frameIndex, [], []);
         }
         float ReadBackMaxDisplacement(int frameIndex)
         {

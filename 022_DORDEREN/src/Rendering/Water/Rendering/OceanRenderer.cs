@@ -302,8 +302,8 @@ public partial class OceanRenderer : IDisposable
     /// </summary>
     private float SampleWindMap(float2 uv, RenderCore.TextureAsset textureAsset)
     {
-        var width = textureAsset.Texture.Width;
-        var height = textureAsset.Texture.Height;
+        var width = textureAsset.Texture.Extent.X;
+        var height = textureAsset.Texture.Extent.Y;
 
         var data = (Span<byte>)textureAsset.Texture.Data;
         var format = VkUtils.ToVkFormat(textureAsset.Texture.Format);
@@ -343,7 +343,7 @@ public partial class OceanRenderer : IDisposable
         {
             // Uncompressed formats read only the first byte of each texel, treated as an 8-bit
             // unorm value.
-            var rowPitch = (int)textureAsset.Texture.RowPitch();
+            var rowPitch = (int)textureAsset.Texture.RowPitch(0);
             var bpp = (int)TextureAsset.BytesPerTexel(format);
 
             s00 = data[(int)(y0 * rowPitch + x0 * bpp)] / 255f;
