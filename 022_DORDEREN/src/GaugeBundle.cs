@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Ellatix;
-using Ellatix.ImGui;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;

@@ -1,6 +1,5 @@
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Ellatix.Rendering;
 
 namespace DORDEREN;
 

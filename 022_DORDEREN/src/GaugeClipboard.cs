@@ -46,7 +46,7 @@ public static class GaugeClipboard
     }
 
     /// <summary>
-    /// Reapplies the copied rect's transform to an existing target rect: <see cref="TransformPasteMode.PositionSize"/>
+    /// Reapplies the copied rect's transform to an existing target rect: <see cref="TransformPasteMode.SizeAndPosition"/>
     /// sets anchor/offset plus size; <see cref="TransformPasteMode.PositionOnly"/> preserves the
     /// target's existing size. Returns false if nothing has been copied.
     /// </summary>
@@ -70,7 +70,7 @@ public static class GaugeClipboard
         var targetSize = new float2((float)(target.Z - target.X), (float)(target.W - target.Y));
 
         // Any other mode leaves X and Y unchanged.
-        if (mode is TransformPasteMode.PositionSize or TransformPasteMode.PositionOnly)
+        if (mode is TransformPasteMode.SizeAndPosition or TransformPasteMode.PositionOnly)
         {
             target.X = offsetUv.X;
             target.Y = offsetUv.Y;

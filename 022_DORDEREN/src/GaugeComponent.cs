@@ -3,9 +3,7 @@ using System.Xml.Serialization;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Numerics;
-using Ellatix.Rendering;
 using Ellatix.VulkanApi;
-using GltfNet.Schema;
 
 namespace DORDEREN;
 

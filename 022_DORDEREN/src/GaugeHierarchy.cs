@@ -262,9 +262,9 @@ public static partial class GaugeHierarchy
         var component = new GaugeComponent
         {
             Name = $"component{canvas.Components.Count + 1}",
-            Anchor = new(0f, 0f),
+            Anchor = new UvReference(0f, 0f),
             Pivot = new(0f, 0f), // top-left
-            Offset = new(0f, 0f),
+            Offset = new UvReference(0f, 0f),
             Size = new(1f, 1f), // whole canvas
             VertexShader = vertexShader,
             FragmentShader = fragmentShader,

@@ -544,7 +544,7 @@ public static class GaugeInspector
 
 	sealed class InspectorWindow : ImGuiWindow, IStaticWindow
 	{
-		public InspectorWindow(float2 size) : base(size, isOverlay: false, startAtMouse: true)
+		public InspectorWindow(float2 size) : base(size, false, true)
 		{
 			SetWindowTitle("Gauge Inspector");
 			_show = GaugeInspector.IsOpen;

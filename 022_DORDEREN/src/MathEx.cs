@@ -459,7 +459,7 @@ public static class MathEx
     /// Avoids NaN when the input is barely out of range
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double SafeAcos(double value)
+    public static double SafeAcos(this double value)
     {
         // Only values just beyond ±1 from rounding, for example a dot product of unit vectors, are
         // changed by the clamp.
@@ -470,7 +470,7 @@ public static class MathEx
     /// Avoids NaN when the input is barely out of range
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double SafeAsin(double value)
+    public static double SafeAsin(this double value)
     {
         return Math.Asin(double.Clamp(value, -1.0, 1.0));
     }

@@ -1,5 +1,4 @@
 using Ellatix.Numerics;
-using Ellatix.ImGui;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 

@@ -5,8 +5,8 @@ using System.Text.Json;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using CommunityToolkit.HighPerformance;
-using static ConsoleWidgets;
-using static ConsoleStyle;
+using static DORDEREN.ConsoleWidgets;
+using static DORDEREN.ConsoleStyle;
 using static Ellatix.ImGuiApi.ImGui;
 using static Ellatix.ImGuiApi.ImGuiCol;
 using static Ellatix.ImGuiApi.ImGuiChildFlags;
@@ -901,7 +901,7 @@ namespace DORDEREN
             {
                 // Only non-default environments are written. ApplyEnvironments only touches listed
                 // numbers, so unlisted sequences keep whatever environment they already had.
-                if (sequence.Environment != PerformanceEnvironment.Default) environments.Add(new SequenceEnvironmentData { Number = sequence.Number, Environment = sequence.Environment });
+                if (sequence.Environment != PerformanceEnvironment.Vacuum) environments.Add(new SequenceEnvironmentData { Number = sequence.Number, Environment = sequence.Environment });
             }
             return environments;
         }

@@ -46,7 +46,7 @@ public static partial class SpaceWeatherWindow
         private readonly List<Eruption> _recent = [];
 
         public Window(float2 initialSize, bool lockAspectRatio = false)
-            : base(initialSize, lockAspectRatio, showInitially: true)
+            : base(initialSize, lockAspectRatio, show: true)
         {
             SetWindowTitle("Space Weather");
             UseConsoleChrome = true;
