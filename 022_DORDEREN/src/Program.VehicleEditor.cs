@@ -1,33 +1,14 @@
 using System.Buffers;
 using Ellatix.Collections;
-using Ellatix.Dispatching;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
-using Ellatix.Mathematics;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using BepuPhysics.CollisionDetection;
 using CommunityToolkit.HighPerformance.Buffers;
-using DORDEREN.Game;
-using DORDEREN.GameUi;
 using DORDEREN.Rendering;
-using DORDEREN.Rendering.Debug;
-using DORDEREN.Rendering.Fonts;
-using DORDEREN.Rendering.Shaders;
-using DORDEREN.Rendering.Engine;
-using DORDEREN.Rendering.Manager;
-using DORDEREN.Rendering.Memory;
-using DORDEREN.Rendering.Mesh;
-using DORDEREN.Rendering.Text;
 using DORDEREN.Rendering.Thumbnails;
-using DORDEREN.Rendering.Ui;
-using DORDEREN.Rendering.Vulkan;
-using DORDEREN.Rendering.Vulkan.Streaming;
-using DORDEREN.World.Active;
 using Microsoft.Extensions.Logging;
-using Viewport = DORDEREN.Rendering.Vulkan.Viewport;
-using DORDEREN.Rendering.Widgets;
-using Ellatix.Numerics.Unsafe;
 
 namespace DORDEREN;
 
@@ -510,7 +491,7 @@ public partial class VehicleEditor : IDisposable
             }
         }
 
-        HandleSnapping(in matrixVehicleAsmb2Ego, vehicleAsmb2Ego, inViewport.GetCamera(), doFaceSnap: true);
+        HandleSnapping(in matrixVehicleAsmb2Ego, vehicleAsmb2Ego, inViewport.GetCamera());
     }
 
     private void ClearHighlightedState()

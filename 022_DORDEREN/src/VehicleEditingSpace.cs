@@ -1,12 +1,8 @@
 using System;
-using Ellatix.GLFW;
-using Ellatix.ImGui;
-using Ellatix.ImGui.PlotEx;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using DORDEREN.UI;
 using BRUI = Ellatix.ImGuiApi.Extensions.ImGuiDorderenEx;
 namespace DORDEREN;
 

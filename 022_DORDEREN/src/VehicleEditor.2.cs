@@ -11,18 +11,13 @@ using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;
-using Ellatix.ImGuiApi.ImPlot;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 using Microsoft.Extensions.Logging;
 using RenderCore;
-using RenderCore.DescriptorSets;
-using RenderCore.Geometry;
 using RenderCore.Input;
-using RenderCore.RenderContext;
-using RenderCore.Terrain;
 using Math = System.Math;
 
 
@@ -739,11 +734,11 @@ public partial class VehicleEditor : IDisposable
                 plusX = Double3Ex.Transform(new double3(1.0, 0.0, 0.0), target.Asmb2ParentAsmb);
 
             // Rotate the grabbed part by 90°, or by 5° while Shift is held.
-            var rot = RotateHighlight(keyEvent, Math.PI / 2.0, plusX);
+            var rot = GetPartRotationFromKey(keyEvent, Math.PI / 2.0, plusX);
             // When the plain binding doesn't match, the same key is retried without Shift as a
             // fine 5° (π/36) step.
             if (rot is null && (modifier & GlfwModifier.Shift) != 0)
-                rot = RotateHighlight(new GlfwKeyEvent(window, glfwKeyAction, key, modifier & ~GlfwModifier.Shift), Math.PI / 36.0, plusX);
+                rot = GetPartRotationFromKey(new GlfwKeyEvent(window, glfwKeyAction, key, modifier & ~GlfwModifier.Shift), Math.PI / 36.0, plusX);
 
             if (rot != null)
             {

@@ -1,5 +1,4 @@
 using Ellatix.GlfwApi;
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using DORDEREN;
@@ -76,11 +75,11 @@ namespace DORDEREN
 
             if (InheritSymmetry)
             {
-                first.Tree.FuelLinks.AddWithSymmetry(first, secondPart);
+                first.Tree.FuelLinks.AddWithSymmetry(first, secondPart, FuelLinkFlow.Both);
             }
             else
             {
-                first.Tree.FuelLinks.Add(first, secondPart);
+                first.Tree.FuelLinks.Add(first, secondPart, FuelLinkFlow.Both);
             }
 
             // Warn about a questionable pairing
@@ -185,12 +184,12 @@ namespace DORDEREN
 
             // Orientation for the new port from the surface normal
             doubleQuat mountQuat = ComputeMountQuat(
-                mountLocal: new double3(0.0, 0.0, -1.0),
-                surfaceAim: surfaceNormalAsmb,
-                parentAsmb2VehicleAsmb: clickedPart.Asmb2VehicleAsmb,
-                parentVehicleAsmb2ParentAsmb: doubleQuat.Identity);
+                new double3(0.0, 0.0, -1.0),
+                surfaceNormalAsmb,
+                clickedPart.Asmb2VehicleAsmb,
+                doubleQuat.Identity);
 
-            Part fuelPort = new Part(in template.Id, template);
+            Part fuelPort = new Part(template.Id, template);
             // Must run the tree init before the connect
             fuelPort.Tree.ReinitializeDerivedValues();
 
@@ -213,11 +212,11 @@ namespace DORDEREN
 
             if (InheritSymmetry)
             {
-                firstPart.Tree.FuelLinks.AddWithSymmetry(firstPart, fuelPort);
+                firstPart.Tree.FuelLinks.AddWithSymmetry(firstPart, fuelPort, FuelLinkFlow.Both);
             }
             else
             {
-                firstPart.Tree.FuelLinks.Add(firstPart, fuelPort);
+                firstPart.Tree.FuelLinks.Add(firstPart, fuelPort, FuelLinkFlow.Both);
             }
 
             if (TryGetFuelPairingWarning(firstPart, fuelPort, out string warning))
@@ -306,7 +305,7 @@ namespace DORDEREN
             }
 
             // Otherwise mark the first part's anchor
-            Program.GizmosRenderer.DrawSphere(firstPositionEgo, radius: 0.2f, new float4(0f, 1f, 0f, 0.8f));
+            Program.GizmosRenderer.DrawSphere(firstPositionEgo, radiusMeters: 0.2f, new float4(0f, 1f, 0f, 0.8f));
         }
 
         /// <summary>Checks if a specific part has a fuel port as a child of that part.</summary>
@@ -388,7 +387,7 @@ namespace DORDEREN
             if (_hoveredFuelNodeIndex < 0
                 && EditingSpace.Parts.FuelLinks.TryPickHose(
                     rayAsmb,
-                    radius: 0.23f,
+                    maxDistance: 0.23f,
                     out FuelLink fuelLink,
                     out int segmentIndex,
                     out double3 pointOnHoseVehicleAsmb,
@@ -948,17 +947,17 @@ namespace DORDEREN
             }
 
             mountQuat = ComputeMountQuat(
-                mountLocal: mountLocal,
-                surfaceAim: surfaceNormalInPartFrame,
-                parentAsmb2VehicleAsmb: parent.Asmb2VehicleAsmb,
-                parentVehicleAsmb2ParentAsmb: parentVehicleAsmb2Parent);
+                mountLocal,
+                surfaceNormalInPartFrame,
+                parent.Asmb2VehicleAsmb,
+                parentVehicleAsmb2Parent);
             return true;
         }
 
         /// <summary>
         /// Turns the other connector's frame half a turn about its forward axis, giving the orientation that mates with it.
         /// </summary>
-        private static doubleQuat ComputeMatedConnectorRotation(doubleQuat otherConnectorAsmb2VehicleAsmb)
+        internal static doubleQuat ComputeMatedConnectorRotation(doubleQuat otherConnectorAsmb2VehicleAsmb)
         {
             // The half turn (Tau / 2) is about the other connector's local Z, so Z is kept while X
             // and Y are reversed.

@@ -160,7 +160,7 @@ namespace DORDEREN
         /// forward, expressed in the highlighted part's parent space. The normal must be unit
         /// length, because the projection below assumes it.
         /// </summary>
-        static doubleQuat ComputeMountQuat(double3 alignDirPartAsmb, double3 snapNormalParentAsmb, doubleQuat snapToParentAsmb2VehicleAsmb, doubleQuat vehicleAsmb2HighlightedParentAsmb)
+        internal static doubleQuat ComputeMountQuat(double3 alignDirPartAsmb, double3 snapNormalParentAsmb, doubleQuat snapToParentAsmb2VehicleAsmb, doubleQuat vehicleAsmb2HighlightedParentAsmb)
         {
             var alignDir = alignDirPartAsmb.NormalizeOrZero();
             var d = double3.Dot(alignDir, snapNormalParentAsmb);

@@ -319,27 +319,6 @@ namespace DORDEREN
 			}
 		}
 
-		/// <summary>Camera-orbit frame plus its (azimuth, elevation) equivalent.</summary>
-		private readonly struct CameraSnapView
-		{
-			public readonly double3 AxisFrame;
-			public readonly double Azimuth;
-			public readonly double Elevation;
-			public readonly string Label;
-			public readonly string Tooltip;
-			public readonly int OppositeIndex;
-
-			public CameraSnapView(double3 axisFrame, double azimuth, double elevation, string label, string tooltip, int oppositeIndex)
-			{
-				AxisFrame = axisFrame;
-				Azimuth = azimuth;
-				Elevation = elevation;
-				Label = label;
-				Tooltip = tooltip;
-				OppositeIndex = oppositeIndex;
-			}
-		}
-
 		private struct FromSurfaceCandidate
 		{
 			public Part OtherPart;
@@ -356,43 +335,36 @@ namespace DORDEREN
 			public double3 Translation;
 		}
 
-		public static string StartingLocation;
-		public static double4 GIZMO_HIGHLIGHT;
 
-		private static readonly string[] _gizmoToolSegments;
+		// In the order of the tool indices DrawGizmoToolbarButtons switches on.
+		private static readonly string[] _gizmoToolSegments = ["Place", "Translate", "Rotate", "Scale"];
 
-		private static readonly string[] _gizmoFrameSegments;
+		// Index 0 is the assembly frame, 1 the part's local frame.
+		private static readonly string[] _gizmoFrameSegments = ["ASMB", "Local"];
 
-		private static readonly string[] _symmetryLabels;
+		// One per entry of Symmetries.
+		private static readonly string[] _symmetryLabels = ["1x", "2x", "3x", "4x", "6x", "8x"];
 
-		private static readonly string[] _inheritSegmentLabel;
+		private static readonly string[] _inheritSegmentLabel = ["Inherit"];
 
-		private static readonly string[] _snapSegmentLabel;
+		private static readonly string[] _snapSegmentLabel = ["Snap"];
 
 		private static readonly string[] _cameraModeSegments;
 
 		private static readonly string[] _projectionSegments;
 
-		private static readonly double4 CONNECTOR_RING;
+		// Nothing gives the ring a colour: plain opaque white.
+		private static readonly double4 CONNECTOR_RING = new double4(1.0, 1.0, 1.0, 1.0);
 
 		private static float _cameraToolbarSegmentLabelWidth;
 		private static float _cameraToolbarSegmentLabelFontSize;
 
-		private static readonly CameraSnapView[] _cameraSnapViews;
 
 		private static readonly (double3 Dir, byte4 Color)[] _asmbAxisGizmoAxes;
 
 		// Sets whether the vehicle assembly editor uses automatic resource group control.
 		public static bool AutomaticResourceGroupMode;
 
-		private static List<EditorTag> _faceSnapBlacklist; // List of part tags blacklisted for FaceSnap
-		private static List<EditorTag> _rootPartWhitelist; // List of part tags whitelisted for root parts
-		private static List<EditorTag> _faceSnapTargetWhitelist; // List of part tags whitelisted for FaceSnap targets
-		private static List<EditorTag> _faceSnapTargetBlacklist; // List of part tags blacklisted for FaceSnap targets
-		private static List<EditorTag> _diameterFilterlist;
-		private static List<EditorTag> _notaCategorylist;
-		private static Dictionary<uint, string> _editorTagLookup;
-		private static List<EditorTag> _editorTags;
 
 		/// <summary>
 		/// Pitch turns about the Y axis, yaw about Z, and roll about the given axis; "down" and

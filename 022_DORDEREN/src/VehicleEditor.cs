@@ -241,6 +241,19 @@ public partial class VehicleEditor : IDisposable
     }
 
     /// <summary>
+    /// Unregisters the editor's gizmos from the shared gizmo renderer.
+    /// </summary>
+    public void Dispose()
+    {
+        BoxGizmo?.Dispose();
+        TranslateGizmo?.Dispose();
+        RotationGizmo?.Dispose();
+        ScaleGizmo?.Dispose();
+        FuelNodeGizmo?.Dispose();
+        GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
     /// Returns -1 unless the window is hovered and the mouse lies inside the track; e.g. a 400 px
     /// track with 5 segments gives 80 px each, so a mouse 170 px in gives index 2.
     /// </summary>
@@ -369,6 +382,41 @@ public partial class VehicleEditor : IDisposable
             }
         }
     }
+    /// <summary>
+    /// Draws the symmetry selector, one segment per symmetry amount, then the inheritance and
+    /// rotation-snapping toggles. Each does what its key does.
+    /// </summary>
+    internal void DrawSymmetryToolbarButtons()
+    {
+        float2 buttonSize = ToolButtonSize;
+        float rowHeight = ToolRowHeight;
+        // The selector takes two of the strip's four button widths.
+        BeginToolChip("SymmetrySeg", buttonSize.X * 2 + EditorGridSpacingPx, rowHeight, out _, out _);
+        int symmetryIndex = ConsoleWidgets.Segmented("Symmetry", _symmetryLabels, _symmetryIndex);
+        EndToolChip();
+        if (symmetryIndex >= 0)
+            _symmetryIndex = symmetryIndex;
+
+        ImGui.SameLine(0, EditorGridSpacingPx);
+        BeginToolChip("InheritSeg", buttonSize.X, rowHeight, out _, out _);
+        bool inheritPressed = ConsoleWidgets.Segmented("Inherit", _inheritSegmentLabel, InheritSymmetry ? 0 : -1) == 0;
+        EndToolChip();
+        if (inheritPressed)
+        {
+            // Turning inheritance on resets the symmetry mode to the first entry.
+            if (!InheritSymmetry)
+                _symmetryIndex = 0;
+
+            InheritSymmetry = !InheritSymmetry;
+        }
+
+        ImGui.SameLine(0, EditorGridSpacingPx);
+        BeginToolChip("SnapSeg", buttonSize.X, rowHeight, out _, out _);
+        if (ConsoleWidgets.Segmented("Snap", _snapSegmentLabel, RotationSnapping ? 0 : -1) == 0)
+            RotationSnapping = !RotationSnapping;
+        EndToolChip();
+    }
+
     public void Build(Vehicle existingVehicle, bool newVehicle)
     {
         BoxGizmo = new GenericGizmo(ModLibrary.Get<MeshReference>("Box"), GenericGizmo.Static.GenericGizmoRenderData, 1);

@@ -4,10 +4,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Ellatix.Logging;
 using Ellatix.Numerics;
-using Ellatix.ImGui;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Extensions;
-using DORDEREN.UI;
 
 namespace DORDEREN;
 
@@ -179,7 +177,7 @@ public partial class VehicleLaunchMenu
     private void SetLocations()
     {
         _locationObjects.Clear();
-		foreach (var location in _selectedCelestial.Celestial.BodyTemplate.Locations)
+		foreach (var location in _selectedCelestial.Value.Celestial.BodyTemplate.Locations)
 		{
 			// Only landmark references become launch sites.
 			if (location is LandmarkReference)
@@ -187,7 +185,7 @@ public partial class VehicleLaunchMenu
 				var landmarkTemplate = new SituationTemplate()
 				{
 					Id = location.Id,
-					CelestialId = _selectedCelestial.Celestial.BodyTemplate.Id,
+					CelestialId = _selectedCelestial.Value.Celestial.BodyTemplate.Id,
 					LocationId = location.Id
 				};
 
