@@ -216,7 +216,7 @@ public class ComplexCratersModifierReference : ModifierReference
 
             // The curve output is limited to 0..1 because Evaluate treats it as a depth fraction
             // or an amplitude scale.
-            CubicHermiteSplineEditor.EditSpline("Crater Shape Curve", this.CraterShapeCurve, yRange: new float2(0.0f, 1.0f), needsUpdate: ref needsUpdate);
+            CubicHermiteSplineEditor.EditSpline("Crater Shape Curve", this.CraterShapeCurve, 150.0f, ref needsUpdate, clampValues: new float2(0.0f, 1.0f));
 
             ImGui.Unindent();
         }
@@ -227,7 +227,7 @@ public class ComplexCratersModifierReference : ModifierReference
             ImGui.TextWrapped("X = Radius from Center, Y = Inner Noise Amplitude Scale");
             ImGui.Separator();
 
-            CubicHermiteSplineEditor.EditSpline("Crater Inner Noise Curve", this.CraterInnerNoiseCurve, yRange: new float2(0.0f, 1.0f), needsUpdate: ref needsUpdate);
+            CubicHermiteSplineEditor.EditSpline("Crater Inner Noise Curve", this.CraterInnerNoiseCurve, 150.0f, ref needsUpdate, clampValues: new float2(0.0f, 1.0f));
 
             ImGui.Unindent();
         }
@@ -238,7 +238,7 @@ public class ComplexCratersModifierReference : ModifierReference
             ImGui.TextWrapped("X = Radius from Center, Y = Ring Noise Amplitude Scale");
             ImGui.Separator();
 
-            CubicHermiteSplineEditor.EditSpline("Crater Ring Noise Curve", this.CraterRingNoiseCurve, yRange: new float2(0.0f, 1.0f), needsUpdate: ref needsUpdate);
+            CubicHermiteSplineEditor.EditSpline("Crater Ring Noise Curve", this.CraterRingNoiseCurve, 150.0f, ref needsUpdate, clampValues: new float2(0.0f, 1.0f));
 
             ImGui.Unindent();
         }

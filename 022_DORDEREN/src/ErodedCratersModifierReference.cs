@@ -179,9 +179,7 @@ public class ErodedCratersModifierReference : ModifierReference
       ImGui.Separator();
 
       CubicHermiteSplineEditor.EditSpline("Crater Shape Curve", CraterShapeCurve, 150.0f, ref needsUpdate,
-      defaultMinMax:
-      new float2(0, 1),
-      yAxisInvariant: false);
+      new float2(0, 1));
 
       ImGui.Unindent();
     }

@@ -239,11 +239,7 @@ public class LayoutSave : IListable, IKeyed
 
     public TableString.Row ToRow()
     {
-        var span = new InlineArray2<string>
-        {
-            [0] = "LayoutSave",
-            [1] = Id,
-        };
+        InlineArray2<string> span = ["LayoutSave", Id];
         return TableString.Row.Create(span);
     }
 

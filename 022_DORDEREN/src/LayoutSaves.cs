@@ -91,6 +91,11 @@ public static class LayoutSaves
 
     public static string HudSlotName(InputAction action) => action.ToString();
 
+    /// <summary>
+    /// The action of slot <paramref name="slot"/>, counted from HUDSelectLayout1.
+    /// </summary>
+    public static InputAction HudSlotAction(int slot) => InputAction.HUDSelectLayout1 + slot;
+
     // Each layout's HUD key decides which slot it owns. A layout claiming a taken slot falls back to no key
     private static readonly LayoutSave?[] _hudSlots = new LayoutSave?[HudSlotCount];
 

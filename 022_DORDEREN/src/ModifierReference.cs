@@ -3,7 +3,6 @@ using Ellatix.Logging;
 using Ellatix.Numerics;
 using System;
 using System.Collections.Generic;
-using System.Ext;
 using System.Xml.Serialization;
 
 namespace DORDEREN;
@@ -256,7 +255,7 @@ public class ModifierReference : IDataReference
         return Seed.IsValid()
                && !string.IsNullOrEmpty(Name)
                && Type >= 0
-               && Type < ProceduralModifiersRenderData.ModifierType.Count
+               && Type < ProceduralModifiersRenderData.ModifierType.Num
                && Frequency.IsValid()
                && Amplitude.IsValid();
     }

@@ -83,7 +83,7 @@ public class ProceduralModifiersRenderData
     public readonly VkImageView[] ModifierTexturesImageViews;
 
     private readonly TerrainReference _terrainReference;
-    private readonly DORDEREN.Core.Renderer _renderer;
+    private readonly Core.Renderer _renderer;
     
     /// <summary>
     /// Render params get uploaded on module selection in the terrain modifier editor.
@@ -137,7 +137,7 @@ public class ProceduralModifiersRenderData
     public int NumModifiers = 0;
     public int2 LutTextureSize = int2.One;
 
-    public ProceduralModifiersRenderData(DORDEREN.Core.Renderer renderer, TerrainReference terrainReference)
+    public ProceduralModifiersRenderData(Core.Renderer renderer, TerrainReference terrainReference)
     {
         _terrainReference = terrainReference;
         _renderer = renderer;

@@ -7,7 +7,6 @@ using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Core;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;
@@ -68,7 +67,7 @@ public static class RadiationBeltPass {
     }
 
     public static unsafe void BuildPipeline() {
-        var device   = ((DORDEREN.Core.DORDERENDeviceContextEx)Program.GetRenderer()).Device;
+        var device   = ((Core.DORDERENDeviceContextEx)Program.GetRenderer()).Device;
         var vertex   = ModLibrary.Get<ShaderReference>("RadiationBeltVert");
         var fragment = ModLibrary.Get<ShaderReference>("RadiationBeltFrag");
 

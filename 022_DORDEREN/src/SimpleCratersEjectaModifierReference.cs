@@ -31,7 +31,7 @@ public class SimpleCratersEjectaModifierReference : SimpleCratersModifierReferen
         ColorRadialNoisePower = new DoubleReference(2.0);
         RadialNoiseCurve = new()
         {
-            SplinePoints = [new() { Key = 0.0, Value = 0.0 }, new() { Key = 1.0, Value = 1.0 }]
+            SplinePoints = [new() { Key = new(0.0), Value = new(0.0) }, new() { Key = new(1.0), Value = new(1.0) }]
         };
 
         Type = ProceduralModifiersRenderData.ModifierType.SimpleCratersEjecta;

@@ -74,7 +74,7 @@ public class SimpleCratersModifierReference : ModifierReference
         // Initialize default crater shape
         CraterShapeCurve = new()
         {
-            SplinePoints = [new() { Key = 0.0, Value = 0.0 }, new() { Key = 1.0, Value = 1.0 }]
+            SplinePoints = [new() { Key = new(0.0), Value = new(0.0) }, new() { Key = new(1.0), Value = new(1.0) }]
         };
 
         Type = ProceduralModifiersRenderData.ModifierType.SimpleCraters;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Ellatix.Logging;
 using Ellatix.Numerics;
-using DORDEREN.Universe;
 
 namespace DORDEREN;
 
@@ -90,6 +89,11 @@ public partial class TimedAlert : Alert, IComparable<TimedAlert>
 		var tone = IsCyanColor(color) ? Tone.Subordinate : Tone.Neutral;
 		Register(new TimedAlert(displayName, tone, displayPlayerTime));
 	}
+
+	/// <summary>
+	/// Cyan alerts (target set and unset) read as subordinate news.
+	/// </summary>
+	private static bool IsCyanColor(byte4 color) => color.Equals(Color.Cyan.AsByte4);
 
 	/// <summary>
 	/// Creates a timed alert shown in the warning tone.
