@@ -220,6 +220,36 @@ public static partial class GaugeHandles
 		drawList.AddTriangle(apex, baseLeft, baseRight, (ImColor8)Color.Black.AsByte4, 1.0f);
 	}
 
+	/// <summary>
+	/// The handle under the mouse, among those Draw shows: the anchor, then the pivot (drawn over
+	/// the rest, and neither for a multi-selection), then the eight resize handles, each hit
+	/// within its box plus padding, then Move anywhere inside the rect.
+	/// </summary>
+	private static Handle HitTest(float2 mouse, float4 r, float2 pivotScreen, float2 anchorScreen, bool isMulti)
+	{
+		if (!isMulti)
+		{
+			if (GaugeEditor.ShowAnchor && (mouse - anchorScreen).Length() <= ANCHOR_HANDLE_RADIUS + HANDLE_HIT_PADDING)
+				return Handle.Anchor;
+			if (GaugeEditor.ShowPivot && (mouse - pivotScreen).Length() <= PIVOT_HANDLE_RADIUS + HANDLE_HIT_PADDING)
+				return Handle.Pivot;
+		}
+
+		if (!GaugeEditor.ShowMove) return Handle.None;
+
+		const float reach = HANDLE_HALF_SIZE + HANDLE_HIT_PADDING;
+		ReadOnlySpan<Handle> handles = [Handle.NW, Handle.NE, Handle.SE, Handle.SW, Handle.N, Handle.E, Handle.S, Handle.W];
+		foreach (var h in handles)
+		{
+			float2 center = HandleCenter(r, h);
+			if (MathF.Abs(mouse.X - center.X) <= reach && MathF.Abs(mouse.Y - center.Y) <= reach)
+				return h;
+		}
+
+		bool inside = mouse.X >= r.X && mouse.X <= r.Z && mouse.Y >= r.Y && mouse.Y <= r.W;
+		return inside ? Handle.Move : Handle.None;
+	}
+
 	private static float2 HandleCenter(float4 r, Handle h)
 	{
 		float

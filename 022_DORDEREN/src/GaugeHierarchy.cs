@@ -103,6 +103,28 @@ public static partial class GaugeHierarchy
             _show = GaugeHierarchy.IsOpen;
         }
 
+        /// <summary>
+        /// One tree of rows per registered canvas: name, type, then the last, average and maximum
+        /// GPU time in microseconds.
+        /// </summary>
+        public override void DrawContent(Viewport viewport)
+        {
+            if (!ImGui.BeginTable("GaugeHierarchyTable"u8, 5, ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
+                return;
+
+            ImGui.TableSetupColumn("Name"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Type"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Last us"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Avg us"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Max us"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableHeadersRow();
+
+            foreach (var canvas in Canvases)
+                DrawCanvasRow(canvas);
+
+            ImGui.EndTable();
+        }
+
         public override void DrawMenuBar()
         {
             if (ImGui.BeginMenu("File"u8, true))
@@ -243,6 +265,50 @@ public static partial class GaugeHierarchy
         {
             foreach (var bundle in canvas.Bundles)
                 DrawBundleRow(canvas, bundle);
+
+            ImGui.TreePop();
+        }
+
+        ImGui.PopID();
+    }
+
+    /// <summary>
+    /// A bundle of one component is that component's row, which shows the bundle's GPU time. A
+    /// bundle shared by several components gets a row of its own with the GPU time, its
+    /// components below it.
+    /// </summary>
+    private static void DrawBundleRow(GaugeCanvas canvas, GaugeBundle bundle)
+    {
+        var components = bundle.Components;
+        if (components.Count == 1)
+        {
+            DrawComponentRow(canvas, canvas.Components.IndexOf(components[0]));
+            return;
+        }
+
+        const ImGuiTreeNodeFlags TreeNodeFlags = ImGuiTreeNodeFlags.SpanFullWidth | ImGuiTreeNodeFlags.SpanAllColumns | ImGuiTreeNodeFlags.DrawLinesFull | ImGuiTreeNodeFlags.OpenOnArrow | ImGuiTreeNodeFlags.OpenOnDoubleClick;
+        var hasChildren = components.Count > 0;
+        var flags = TreeNodeFlags;
+        if (!hasChildren)
+            flags |= ImGuiTreeNodeFlags.Leaf | ImGuiTreeNodeFlags.NoTreePushOnOpen;
+
+        ImGui.PushID(bundle.GetHashCode());
+        ImGui.TableNextRow();
+        ImGui.TableNextColumn();
+        var open = ImGui.TreeNodeEx(bundle.Id, flags);
+        ImGui.TableNextColumn();
+        ImGui.TextDisabled(bundle.GetType().Name);
+        ImGui.TableNextColumn();
+        DrawGpuMicrosCell(bundle.LastGpuMicros);
+        ImGui.TableNextColumn();
+        DrawGpuMicrosCell(bundle.AvgGpuMicros);
+        ImGui.TableNextColumn();
+        DrawGpuMicrosCell(bundle.MaxGpuMicros);
+
+        if (hasChildren && open)
+        {
+            foreach (var component in components)
+                DrawComponentRow(canvas, canvas.Components.IndexOf(component));
 
             ImGui.TreePop();
         }
