@@ -4,8 +4,6 @@ using Ellatix.Memory;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using RenderCore;
-using RenderCore.Pipelines;
 using DORDEREN.Rendering;
 using System.Runtime.CompilerServices;
 
@@ -297,29 +295,6 @@ public static class Utils
         DescriptorCount = count,
         StageFlags = stageFlags,
     };
-
-    /// <summary>
-    /// Puts the named shader of the loaded mods on the pipeline, at the stage of its file. With
-    /// <paramref name="includeCompileOptions"/> the pipeline compiles its own module from the file
-    /// with its CompileOptions (the defaults when it has none) and owns it; without, it takes the
-    /// shader's shared module, which it must not destroy.
-    /// </summary>
-    public static void SetShaderFromMod(SimpleShaderStages pipeline, Device device, string shaderName,
-        bool includeCompileOptions = true)
-    {
-        var shader = ModLibrary.Get<ShaderReference>(shaderName)?.Get()
-                     ?? throw new KeyNotFoundException($"shader '{shaderName}' is not loaded");
-        if (includeCompileOptions)
-        {
-            var module = shader.CompileVariantWithCustomOptions(pipeline.CompileOptions ?? ShaderModuleUtils.CloneDefaultCompileOptions());
-            pipeline.SetShader(device, module!.Value, shader.Stage);
-        }
-        else
-        {
-            pipeline.ExternalShaders = true;
-            pipeline.SetShader(device, shader, shader.Stage);
-        }
-    }
 
     public static DescriptorPoolEx CreateDescriptorPool(
         Renderer renderer,
