@@ -239,8 +239,43 @@ public class LayoutSave : IListable, IKeyed
 
     public TableString.Row ToRow()
     {
-        InlineArray2<string> span = ["LayoutSave", Id];
-        return TableString.Row.Create(span);
+        return TableString.Row.Create(["LayoutSave", Id]);
+    }
+
+    /// <summary>
+    /// One row of the layouts table: the name (a double click applies the layout, a right click
+    /// opens its menu), the default flag, the HUD hotkey, the version, size and last update.
+    /// Overwrite and delete ask first.
+    /// </summary>
+    public void DrawInTable()
+    {
+        ImGui.TableNextRow();
+        ImGui.TableNextColumn();
+        ImGui.Selectable(Id, ReferenceEquals(LayoutSaves.Selected, this));
+        if (ImGui.IsItemHovered() && ImGui.IsMouseDoubleClicked(ImGuiMouseButton.Left))
+            Apply();
+
+        if (ImGui.BeginPopupContextItem(_contextTitle))
+        {
+            if (ImGui.MenuItem("Apply"u8))
+                Apply();
+            if (ImGui.MenuItem("Overwrite"u8))
+                ConfirmActionPopup.Create(Overwrite, "OVERWRITE LAYOUT", $"Overwrite '{Id}' with the current HUD?");
+            if (ImGui.MenuItem("Delete"u8))
+                ConfirmActionPopup.Create(Delete, "DELETE LAYOUT", $"Delete '{Id}'?");
+            ImGui.EndPopup();
+        }
+
+        ImGui.TableNextColumn();
+        DrawDefaultCheckbox();
+        ImGui.TableNextColumn();
+        DrawHotkeyCombo();
+        ImGui.TableNextColumn();
+        ImGui.Text(Version.VersionString);
+        ImGui.TableNextColumn();
+        ImGui.Text(SizeStr);
+        ImGui.TableNextColumn();
+        ImGui.Text(LastUpdateStr);
     }
 
     /// <summary>
