@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Xml.Serialization;
-using Ellatix.ImGui;
-using Ellatix.ImGui.Widgets;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.ImGuiApi;
@@ -23,6 +21,42 @@ public static class GameSaves
             _show = IsOpen;
             UseConsoleChrome = true;
             ConsoleSignature = "DORDEREN-SAV";
+        }
+
+        /// <summary>
+        /// The saves table, one row per save. Clicking a header re-sorts the list by that column.
+        /// </summary>
+        public override unsafe void DrawContent(Viewport viewport)
+        {
+            if (!ImGui.BeginTable("SavesTable"u8, 4, ImGuiTableFlags.Sortable | ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
+                return;
+
+            ImGui.TableSetupColumn("Name"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Version"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Size"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Updated"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.DefaultSort);
+            ImGui.TableHeadersRow();
+
+            // Only the first spec is read, and only when the table reports a change.
+            var specs = ImGui.TableGetSortSpecs();
+            if (specs.IsNotNull() && specs.Ptr->SpecsDirty && specs.Ptr->SpecsCount > 0)
+            {
+                var spec = specs.Ptr->Specs.Value;
+                var mode = spec.ColumnIndex switch
+                {
+                    1 => SortMode.Version,
+                    2 => SortMode.Size,
+                    3 => SortMode.Date,
+                    _ => SortMode.Name,
+                };
+                Sort(mode, spec.SortDirection == ImGuiSortDirection.Ascending);
+                specs.Ptr->SpecsDirty = false;
+            }
+
+            foreach (var save in Saves.AsSpan())
+                save.DrawInTable();
+
+            ImGui.EndTable();
         }
 
         public override void DrawViewMenu()

@@ -1,3 +1,4 @@
+using Ellatix.ImGuiApi;
 using Ellatix.Logging;
 using System;
 using System.IO;
@@ -64,6 +65,37 @@ public class UncompressedSave : GameSave
         Universe.DeserializeSave(UniverseData);
         Program.OnGameLoaded();
         DefaultCategory.Log.Info($"finished loading save game '{Id}'");
+    }
+
+    /// <summary>
+    /// One row of the saves table: the name (a double click loads the save, a right click opens
+    /// its menu), the version, size and last update. Every action asks first.
+    /// </summary>
+    public override void DrawInTable()
+    {
+        ImGui.TableNextRow();
+        ImGui.TableNextColumn();
+        ImGui.Selectable(Id);
+        if (ImGui.IsItemHovered() && ImGui.IsMouseDoubleClicked(ImGuiMouseButton.Left))
+            LoadOnConfirm();
+
+        if (ImGui.BeginPopupContextItem(_contextTitle))
+        {
+            if (ImGui.MenuItem("Load"u8))
+                LoadOnConfirm();
+            if (ImGui.MenuItem("Overwrite"u8))
+                ConfirmActionPopup.Create(Overwrite, "OVERWRITE SAVE", $"Are you sure you want to overwrite save '{Id}'?");
+            if (ImGui.MenuItem("Delete"u8))
+                ConfirmActionPopup.Create(Delete, "DELETE SAVE", $"Are you sure you want to delete save '{Id}'?");
+            ImGui.EndPopup();
+        }
+
+        ImGui.TableNextColumn();
+        ImGui.Text(Version.VersionString);
+        ImGui.TableNextColumn();
+        ImGui.Text(SizeStr);
+        ImGui.TableNextColumn();
+        ImGui.Text(LastUpdateStr);
     }
 
     public override void Delete()

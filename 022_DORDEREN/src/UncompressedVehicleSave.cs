@@ -1,5 +1,5 @@
 using Ellatix.Logging;
-using Ellatix.ImGui;
+using Ellatix.ImGuiApi;
 using System;
 using System.IO;
 
@@ -59,6 +59,46 @@ public class UncompressedVehicleSave : VehicleSave
         DefaultCategory.Log.Info($"finished loading vehicle '{Id}' part count {tree?.Count ?? 0}");
         return tree;
     }
+
+    /// <summary>
+    /// One row of the vehicle saves table: the name (a double click loads the vehicle, a right
+    /// click opens its menu), the version, size and last update. Returns the tree loaded this
+    /// frame, or null. Overwriting stores the editor's focused vehicle and asks first, as does
+    /// deleting.
+    /// </summary>
+    public override PartTree DrawInTable(Viewport viewport)
+    {
+        PartTree loaded = null;
+        ImGui.TableNextRow();
+        ImGui.TableNextColumn();
+        ImGui.Selectable(Id);
+        if (ImGui.IsItemHovered() && ImGui.IsMouseDoubleClicked(ImGuiMouseButton.Left))
+            loaded = Load(viewport);
+
+        if (ImGui.BeginPopupContextItem(_contextTitle))
+        {
+            if (ImGui.MenuItem("Load"u8))
+                loaded = Load(viewport);
+            if (Program.Editor?.EditingSpace.Parts is { } focused && ImGui.MenuItem("Overwrite"u8))
+                ConfirmActionPopup.Create(() => OverwriteWithTree(focused), "OVERWRITE VEHICLE", $"Are you sure you want to overwrite vehicle '{Id}'?");
+            if (ImGui.MenuItem("Delete"u8))
+                ConfirmActionPopup.Create(Delete, "DELETE VEHICLE", $"Are you sure you want to delete vehicle '{Id}'?");
+            ImGui.EndPopup();
+        }
+
+        ImGui.TableNextColumn();
+        ImGui.Text(Version.VersionString);
+        ImGui.TableNextColumn();
+        ImGui.Text(SizeStr);
+        ImGui.TableNextColumn();
+        ImGui.Text(LastUpdateStr);
+        return loaded;
+    }
+
+    /// <summary>
+    /// The row without a viewport to load into; loading reads no viewport.
+    /// </summary>
+    public override void DrawInTable() => DrawInTable(null!);
 
     public override void Delete()
     {

@@ -38,6 +38,61 @@ public static class VehicleSaves
             ConsoleSignature = "DORDEREN-VEH";
         }
 
+        /// <summary>
+        /// The vehicle saves table, one row per save; a vehicle loaded from it goes into the
+        /// editor. Clicking a header re-sorts the list by that column.
+        /// </summary>
+        public override unsafe void DrawContent(Viewport viewport)
+        {
+            if (!ImGui.BeginTable("VehicleSavesTable"u8, 4, ImGuiTableFlags.Sortable | ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
+                return;
+
+            ImGui.TableSetupColumn("Name"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Version"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Size"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Updated"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.DefaultSort);
+            ImGui.TableHeadersRow();
+
+            // Only the first spec is read, and only when the table reports a change.
+            var specs = ImGui.TableGetSortSpecs();
+            if (specs.IsNotNull() && specs.Ptr->SpecsDirty && specs.Ptr->SpecsCount > 0)
+            {
+                var spec = specs.Ptr->Specs.Value;
+                var mode = spec.ColumnIndex switch
+                {
+                    1 => SortMode.Version,
+                    2 => SortMode.Size,
+                    3 => SortMode.Date,
+                    _ => SortMode.Name,
+                };
+                Sort(mode, spec.SortDirection == ImGuiSortDirection.Ascending);
+                specs.Ptr->SpecsDirty = false;
+            }
+
+            foreach (var save in Saves.AsSpan())
+            {
+                if (save.DrawInTable(viewport) is { } tree)
+                    Program.Editor?.LoadVehicle(tree);
+            }
+
+            ImGui.EndTable();
+        }
+
+        /// <summary>
+        /// With the editor open, New saves its focused vehicle under a name asked for.
+        /// </summary>
+        public override void DrawMenuBar()
+        {
+            if (Program.Editor?.EditingSpace.Parts is { } focused)
+            {
+                if (ImGui.MenuItem("New"u8))
+                    BeginEditorSave(focused);
+                ImGuiHelper.DrawTooltip("Save the vehicle in the editor under a new name"u8, ImGuiDorderenEx.IsItemHovered);
+            }
+
+            base.DrawMenuBar();
+        }
+
         public override void DrawViewMenu()
         {
         	if(ImGui.MenuItem("Refresh"u8))
