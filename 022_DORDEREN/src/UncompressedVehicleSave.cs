@@ -55,7 +55,7 @@ public class UncompressedVehicleSave : VehicleSave
 
         DefaultCategory.Log.Info($"started loading vehicle '{Id}'");
         if (VehicleSaveData.RootPartInstance != null)
-            tree = PartTree.Deserialize(new() { Root = VehicleSaveData.RootPartInstance, SequenceEnvironments = VehicleSaveData.SequenceEnvironments, FuelLinks = VehicleSaveData.FuelLinks });
+            tree = PartTree.Deserialize(new PartTreeData { Root = VehicleSaveData.RootPartInstance, SequenceEnvironments = VehicleSaveData.SequenceEnvironments, FuelLinks = VehicleSaveData.FuelLinks });
         DefaultCategory.Log.Info($"finished loading vehicle '{Id}' part count {tree?.Count ?? 0}");
         return tree;
     }

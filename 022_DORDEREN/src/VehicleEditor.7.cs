@@ -84,6 +84,128 @@ namespace DORDEREN
 					list.Sort();
 			}
 
+			/// <summary>
+			/// Draws the gizmo and symmetry strips, then, while the grid is shown, the parts window:
+			/// a category combo, a diameter combo for the categories filtered by diameter, and a
+			/// grid of part buttons. Clicking a part spawns it; hovering one shows its card and
+			/// turns it in the dynamic thumbnail. Before the vehicle has a root only parts allowed
+			/// as a root can be picked, and categories without one are greyed out.
+			/// </summary>
+			public void OnDrawUi(Viewport viewport)
+			{
+				if (Program.Editor is not { } editor)
+					return;
+
+				DrawGizmoStripWindow(editor, viewport);
+				DrawSymmetryStripWindow(editor, viewport);
+				if (!_show)
+					return;
+
+				if (_selectCapsules)
+				{
+					_selectedTag = EditorTag.Capsules;
+					_selectedDiameter = null;
+					_selectCapsules = false;
+				}
+
+				if (_diameterCache.Count == 0)
+					BuildDiameterCache();
+
+				var needsRoot = editor.EditingSpace.Parts == null;
+				var buttonSize = new float2(VehicleEditor.PartThumbnailSizePx);
+				var spacing = VehicleEditor.EditorGridSpacingPx;
+				ImGui.SetNextWindowSize(new float2(buttonSize.X * 4f + spacing * 5f, viewport.Size.Y * 0.6f), ImGuiCond.FirstUseEver);
+				if (ImGui.Begin("Parts###EditorParts"u8))
+				{
+					ImGui.SetNextItemWidth(-1f);
+					if (ImGui.BeginCombo("##PartCategory"u8, _selectedTag.Tag))
+					{
+						foreach (var tag in _editorTags)
+						{
+							if (_notaCategorylist.Contains(tag))
+								continue;
+							using (new ImGuiDisabledScope(needsRoot && tag != EditorTag.All && !CategoryHasRootPart(tag)))
+							{
+								if (ImGui.Selectable(tag.Tag, tag == _selectedTag))
+								{
+									_selectedTag = tag;
+									_selectedDiameter = null;
+								}
+							}
+						}
+
+						ImGui.EndCombo();
+					}
+
+					if (_diameterCache.TryGetValue(_selectedTag, out var diameters) && diameters.Count > 0)
+					{
+						ImGui.SetNextItemWidth(-1f);
+						ImString preview = _selectedDiameter is { } selected ? $"{selected:0.0} m" : "Any diameter";
+						if (ImGui.BeginCombo("##PartDiameter"u8, preview))
+						{
+							if (ImGui.Selectable("Any diameter"u8, _selectedDiameter == null))
+								_selectedDiameter = null;
+							foreach (var diameter in diameters)
+							{
+								if (ImGui.Selectable($"{diameter:0.0} m", _selectedDiameter == diameter))
+									_selectedDiameter = diameter;
+							}
+
+							ImGui.EndCombo();
+						}
+					}
+
+					ImGui.Separator();
+					var perRow = Math.Max(1, (int)((ImGui.GetContentRegionAvail().X + spacing) / (buttonSize.X + spacing)));
+					Span<char> tooltip = stackalloc char[1024];
+					var tooltipBuilder = new Core.SpanBuilder(tooltip);
+					PartTemplate? hovered = null;
+					var index = 0;
+					foreach (var template in ModLibrary.AllParts.GetList())
+					{
+						if (template.IsSubPart || template.IsHidden)
+							continue;
+						if (_selectedTag != EditorTag.All && !template.HasEditorTag(_selectedTag))
+							continue;
+						if (_selectedDiameter is { } wanted && !HasDiameter(template, wanted))
+							continue;
+
+						if (index++ % perRow != 0)
+							ImGui.SameLine(0f, spacing);
+						using (new ImGuiDisabledScope(needsRoot && !editor.IsAllowedAsRootPart(template)))
+						{
+							DrawPartImageButton(template, editor.DynamicThumbnail, buttonSize);
+							if (ImGui.IsItemClicked())
+								editor.SpawnPart(template, editor.EditingSpace.GetMatrixAsmb2Ego(viewport.GetCamera()), viewport);
+						}
+
+						if (ImGuiDorderenEx.IsItemHovered())
+						{
+							hovered = template;
+							DrawPartTooltipCard(editor, template, ref tooltipBuilder);
+						}
+					}
+
+					editor.SetHoveredPartTemplate(hovered);
+				}
+
+				ImGui.End();
+			}
+
+			/// <summary>
+			/// Diameters match to one decimal, as the diameter cache groups them.
+			/// </summary>
+			private static bool HasDiameter(PartTemplate template, double diameter)
+			{
+				foreach (double d in template.Diameters)
+				{
+					if (!double.IsNaN(d) && Math.Round(d, 1) == diameter)
+						return true;
+				}
+
+				return false;
+			}
+
 			public static void ResetDiameterCache()
 			{
 				_diameterCache.Clear();
