@@ -103,6 +103,28 @@ public static partial class GaugeHierarchy
             _show = GaugeHierarchy.IsOpen;
         }
 
+        /// <summary>
+        /// One tree of rows per registered canvas: name, type, then the last, average and maximum
+        /// GPU time in microseconds.
+        /// </summary>
+        public override void DrawContent(Viewport viewport)
+        {
+            if (!ImGui.BeginTable("GaugeHierarchyTable"u8, 5, ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
+                return;
+
+            ImGui.TableSetupColumn("Name"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Type"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Last us"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Avg us"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Max us"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableHeadersRow();
+
+            foreach (var canvas in Canvases)
+                DrawCanvasRow(canvas);
+
+            ImGui.EndTable();
+        }
+
         public override void DrawMenuBar()
         {
             if (ImGui.BeginMenu("File"u8, true))
@@ -250,6 +272,50 @@ public static partial class GaugeHierarchy
         ImGui.PopID();
     }
 
+    /// <summary>
+    /// A bundle of one component is that component's row, which shows the bundle's GPU time. A
+    /// bundle shared by several components gets a row of its own with the GPU time, its
+    /// components below it.
+    /// </summary>
+    private static void DrawBundleRow(GaugeCanvas canvas, GaugeBundle bundle)
+    {
+        var components = bundle.Components;
+        if (components.Count == 1)
+        {
+            DrawComponentRow(canvas, canvas.Components.IndexOf(components[0]));
+            return;
+        }
+
+        const ImGuiTreeNodeFlags TreeNodeFlags = ImGuiTreeNodeFlags.SpanFullWidth | ImGuiTreeNodeFlags.SpanAllColumns | ImGuiTreeNodeFlags.DrawLinesFull | ImGuiTreeNodeFlags.OpenOnArrow | ImGuiTreeNodeFlags.OpenOnDoubleClick;
+        var hasChildren = components.Count > 0;
+        var flags = TreeNodeFlags;
+        if (!hasChildren)
+            flags |= ImGuiTreeNodeFlags.Leaf | ImGuiTreeNodeFlags.NoTreePushOnOpen;
+
+        ImGui.PushID(bundle.GetHashCode());
+        ImGui.TableNextRow();
+        ImGui.TableNextColumn();
+        var open = ImGui.TreeNodeEx(bundle.Id, flags);
+        ImGui.TableNextColumn();
+        ImGui.TextDisabled(bundle.GetType().Name);
+        ImGui.TableNextColumn();
+        DrawGpuMicrosCell(bundle.LastGpuMicros);
+        ImGui.TableNextColumn();
+        DrawGpuMicrosCell(bundle.AvgGpuMicros);
+        ImGui.TableNextColumn();
+        DrawGpuMicrosCell(bundle.MaxGpuMicros);
+
+        if (hasChildren && open)
+        {
+            foreach (var component in components)
+                DrawComponentRow(canvas, canvas.Components.IndexOf(component));
+
+            ImGui.TreePop();
+        }
+
+        ImGui.PopID();
+    }
+
     private static void CreateComponent(GaugeCanvas canvas, GaugeShaderReference fragmentShader)
     {
         // The common shared vertex shader — fall back to the first one if it's somehow missing.
@@ -262,9 +328,9 @@ public static partial class GaugeHierarchy
         var component = new GaugeComponent
         {
             Name = $"component{canvas.Components.Count + 1}",
-            Anchor = new(0f, 0f),
+            Anchor = new UvReference(0f, 0f),
             Pivot = new(0f, 0f), // top-left
-            Offset = new(0f, 0f),
+            Offset = new UvReference(0f, 0f),
             Size = new(1f, 1f), // whole canvas
             VertexShader = vertexShader,
             FragmentShader = fragmentShader,
