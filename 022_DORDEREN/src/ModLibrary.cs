@@ -567,6 +567,139 @@ public static class ModLibrary
         return item;
     }
 
+    /// <summary>
+    /// Reads the local manifest, drops the mods no longer found and adds the ones found in Content
+    /// and in the mods folder: Core enabled, any other disabled and new until it is confirmed.
+    /// </summary>
+    public static void ReadManifest()
+    {
+        if (File.Exists(LocalManifestPath))
+            Manifest = TomletMain.To<ModManifest>(File.ReadAllText(LocalManifestPath));
+
+        Manifest.Mods.RemoveAll(entry => !entry.Exists());
+        foreach (var folder in new[] { "Content", LocalModsFolderPath }.Where(Directory.Exists))
+        {
+            foreach (var directory in Directory.GetDirectories(folder))
+            {
+                var id = Path.GetFileName(directory);
+                if (File.Exists(Path.Combine(directory, "mod.toml")) && !Manifest.Mods.Exists(entry => entry.Id == id))
+                    Manifest.Mods.Add(id == "Core" ? new ModEntry { Id = id } : new ModEntry(id, Manifest.Mods.Count));
+            }
+        }
+
+        for (var i = 0; i < Manifest.Mods.Count; i++)
+        {
+            Manifest.Mods[i].Core = Manifest.Mods[i].Id == "Core";
+            Manifest.Mods[i].State = Manifest.Mods[i].Enabled;
+            Manifest.Mods[i].Index = i;
+        }
+    }
+
+    /// <summary>
+    /// Asks about each new mod until every popup is answered, then saves the manifest.
+    /// </summary>
+    public static void ConfirmNewMods()
+    {
+        var confirm = new ConfirmMods();
+        while (confirm.Show)
+            confirm.OnFrame();
+
+        Manifest.Save();
+    }
+
+    /// <summary>
+    /// Makes every enabled mod in manifest order, from Content first, then from the mods folder,
+    /// and gathers the console commands each runs once a game is loaded.
+    /// </summary>
+    public static void LoadMods()
+    {
+        foreach (var entry in Manifest.Mods)
+        {
+            if (!entry.Enabled)
+                continue;
+
+            var manifestPath = Path.Combine("Content", entry.Id, "mod.toml");
+            if (!File.Exists(manifestPath))
+                manifestPath = Path.Combine(LocalModsFolderPath, entry.Id, "mod.toml");
+
+            var mod = Mod.MakeUsing(entry.Id, manifestPath);
+            mod.RegisterTo(Lookup);
+            OnLoad.AddRange(mod.Console.OnLoad);
+        }
+    }
+
+    /// <summary>
+    /// What the start screens need of each mod: its settings, fonts, the systems it offers, its
+    /// planet meshes and heightmaps.
+    /// </summary>
+    public static void PrepareMods()
+    {
+        foreach (var mod in Lookup.GetList())
+        {
+            mod.LoadSettings();
+            mod.LoadFonts();
+            mod.PrepareSystems();
+            mod.LoadPlanetMeshes();
+            mod.LoadPlanetRandomHeightmaps();
+        }
+
+        Universe.OnDataLoaded();
+    }
+
+    /// <summary>
+    /// Reads every mod's asset bundles and prepares their assets, reads the files in the order they
+    /// were met, then takes the blank textures from the mods.
+    /// </summary>
+    public static void LoadAssets()
+    {
+        foreach (var mod in Lookup.GetList())
+        {
+            mod.LoadAssetBundles();
+            foreach (var asset in mod.AssetBundles.SelectMany(bundle => bundle.Assets))
+            {
+                asset.OnDataLoad(mod);
+                if (asset is AstronomicalTemplate template)
+                    Register(template);
+            }
+        }
+
+        while (Loaders.TryDequeue(out var loader))
+            loader.Load();
+
+        TextureReference.EmptyWhite = Get<TextureReference>("EmptyWhite")!;
+        TextureReference.EmptyBlack = Get<TextureReference>("EmptyBlack")!;
+        TextureReference.EmptyNormal = Get<TextureReference>("EmptyNormal")!;
+        TextureReference.EmptyCubemap = Get<TextureReference>("EmptyCubemap")!;
+        TextureReference.EmptyNormalCubemap = Get<TextureReference>("EmptyNormalCubemap")!;
+    }
+
+    /// <summary>
+    /// Uploads the textures read, then fills the shared buffers of the interleaved meshes.
+    /// </summary>
+    public static void BindAssets(Core.Renderer renderer)
+    {
+        using (var stagingPool = renderer.Allocator.CreateStagingPool(renderer.Graphics, 1))
+        {
+            while (Binders.TryDequeue(out var binder))
+                binder.Bind(renderer, stagingPool);
+        }
+
+        foreach (var mesh in AllMeshes.GetList())
+            mesh.DeviceMeshInterleaved?.Bind();
+    }
+
+    /// <summary>
+    /// The chosen system (every system when none is chosen) and the stars of every mod.
+    /// </summary>
+    public static void LoadSystems(InstancedStarTechnique starTechnique)
+    {
+        foreach (var mod in Lookup.GetList())
+        {
+            mod.LoadSystems();
+            mod.LoadStarBinaries(starTechnique);
+        }
+    }
+
     public static bool TryGet<T>(string id, out T? item) where T : class
     {
         var hash = KeyHash.Make(id);
