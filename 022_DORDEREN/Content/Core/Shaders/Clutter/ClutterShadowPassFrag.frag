@@ -1,0 +1,6 @@
+#version 460
+
+// Shadow passes keep depth only.
+void main()
+{
+}
