@@ -132,4 +132,5 @@ public struct double3 : IEquatable<double3>
     public override readonly bool Equals(object obj) => obj is double3 other && this == other;
     public override readonly int GetHashCode() => HashCode.Combine(X, Y, Z);
     public override readonly string ToString() => $"<{X}, {Y}, {Z}>";
+    public readonly string ToString(string? format) => $"<{X.ToString(format)}, {Y.ToString(format)}, {Z.ToString(format)}>";
 }

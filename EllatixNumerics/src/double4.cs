@@ -45,6 +45,8 @@ public struct double4
     public static double4 Transform(double4 value, in double4x4 matrix) =>
         value.X * matrix.X + value.Y * matrix.Y + value.Z * matrix.Z + value.W * matrix.W;
 
+    public readonly double4 Transform(in double4x4 matrix) => Transform(this, matrix);
+
     /// <summary>Rotates the XYZ part by a unit quaternion; W is kept.</summary>
     public static double4 Transform(double4 value, doubleQuat rotation) => new(double3.Transform(value.XYZ, rotation), value.W);
 

@@ -106,6 +106,8 @@ public struct float4 : IEquatable<float4>
     public static float4 Transform(float4 value, in float4x4 matrix) =>
         value.X * matrix.X + value.Y * matrix.Y + value.Z * matrix.Z + value.W * matrix.W;
 
+    public readonly float4 Transform(in float4x4 matrix) => Transform(this, matrix);
+
     public static float4 Rgb(float r, float g, float b) => new(r, g, b, 1f);
     public static float4 Rgba(float r, float g, float b, float a) => new(r, g, b, a);
     public static float4 Grayscale(float value, float alpha = 1f) => new(value, value, value, alpha);

@@ -100,6 +100,8 @@ public struct float4x4
 
     public static float4x4 operator *(float4x4 m, float s) => new(m.X * s, m.Y * s, m.Z * s, m.W * s);
 
+    public static float4x4 operator +(float4x4 a, float4x4 b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
+
     public static explicit operator float4x4(double4x4 m) => new((float4)m.X, (float4)m.Y, (float4)m.Z, (float4)m.W);
 
     private static float4 Multiply(float4 row, in float4x4 m) => row.X * m.X + row.Y * m.Y + row.Z * m.Z + row.W * m.W;
@@ -336,6 +338,9 @@ public struct float4x4
 
     /// <summary>Narrows a double matrix to floats, each element rounded to the nearest float.</summary>
     public static float4x4 Pack(in double4x4 value, Ellatix.Numerics.Pack.Float mode = Ellatix.Numerics.Pack.Float.None) => (float4x4)value;
+
+    /// <summary>Widens to doubles (exact).</summary>
+    public readonly double4x4 Unpack() => (double4x4)this;
 
     public override readonly string ToString() => $"{{ {X} {Y} {Z} {W} }}";
 }

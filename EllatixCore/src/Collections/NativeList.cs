@@ -63,6 +63,8 @@ public unsafe class NativeList<T> : INativeList<T>, IEnumerable<T>, IDisposable 
         }
     }
 
+    public ref T this[Index index] => ref this[index.GetOffset((int)_count.Value)];
+
     /// <summary>
     /// Grows the block to hold at least capacity elements, doubling so that repeated adds stay cheap.
     /// </summary>

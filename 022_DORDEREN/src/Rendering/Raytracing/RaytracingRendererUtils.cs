@@ -59,6 +59,12 @@ public static partial class RaytracingRendererUtils {
             // This needs the ShaderDeviceAddress usage set on the buffer above.
             this.DeviceAddress = device.GetBufferDeviceAddress(new VkBufferDeviceAddressInfo { Buffer = Buffer.VkBuffer });
         }
+
+        public void Dispose() {
+            // The structure lives in the buffer, so it is destroyed before the buffer is freed.
+            _device.DestroyAccelerationStructureKHR(Handle);
+            Buffer.Dispose();
+        }
     }
 
     public struct ShaderBindingTable : IDisposable {

@@ -2,6 +2,7 @@ using Ellatix;
 using Ellatix.Memory;
 using Ellatix.Numerics;
 using Ellatix.ShaderC;
+using Ellatix.TextureApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
@@ -343,7 +344,7 @@ public partial class OceanRenderer : IDisposable
         {
             // Uncompressed formats read only the first byte of each texel, treated as an 8-bit
             // unorm value.
-            var rowPitch = (int)textureAsset.Texture.RowPitch();
+            var rowPitch = (int)textureAsset.Texture.RowPitch(0);
             var bpp = (int)TextureAsset.BytesPerTexel(format);
 
             s00 = data[(int)(y0 * rowPitch + x0 * bpp)] / 255f;
