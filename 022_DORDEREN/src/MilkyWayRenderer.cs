@@ -10,7 +10,7 @@ using Ellatix.VulkanApi.Abstractions;
 /// Draws the galaxy band as one full-screen pass, added on top of the frame, using the noise image
 /// built once by GenerateNoise.
 /// </summary>
-public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
+public sealed partial class MilkyWayRenderer : RenderCore.RenderTechnique
 {
     private const int NOISE_DIMENSION = 256;
 
@@ -72,7 +72,7 @@ public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
             Data = &quality
         };
 
-        var shaders = ModLibrary.Get<ShaderReference>(["ScreenspaceVert", "MilkyWayFrag"]);
+        ShaderReference[] shaders = [ModLibrary.Get<ShaderReference>("ScreenspaceVert"), ModLibrary.Get<ShaderReference>("MilkyWayFrag")];
 
         // The array follows shader order: the vertex stage gets no specialization and the fragment
         // stage gets the quality.
@@ -122,19 +122,19 @@ public sealed class MilkyWayRenderer : RenderCore.RenderTechnique
     {
         _noiseImage = Rendering.RenderImage.CreateColorStorage(Renderer, "MilkyWayRenderer.Noise", new VkExtent2D(NOISE_DIMENSION, NOISE_DIMENSION), VkFormat.R16Sfloat);
         var computePipeline = new Rendering.ComputePipelineWrapper(
-            outputImages: [_noiseImage],
-            inputImages: [],
-            sampledImages: [],
-            combinedImageSamplers: [],
-            shaderReference: ModLibrary.Get<ShaderReference>("GenerateSimplexNoiseCompute"),
-            descriptorSets: [],
-            pushConstants: [],
-            maxFramesInFlight: Renderer.MaxFramesInFlight,
+            storageImages: [_noiseImage],
+            depthImages: [],
+            intermediateImages: [],
+            pointSampledImages: [],
+            compShader: ModLibrary.Get<ShaderReference>("GenerateSimplexNoiseCompute"),
+            setLayouts: [],
+            pushConstantRanges: [],
+            framesInFlight: Renderer.MaxFramesInFlight,
             renderer: Renderer,
             debugName: "MilkyWayRenderer.NoisePass",
-            linearSampler: Program.LinearClampedSampler,
-            nearestSampler: Program.LinearClampedSampler,
-            combinedImageSamplersStageFlags: VkShaderStageFlags.Compute);
+            clampSampler: Program.LinearClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute);
 
         var commandBuffer = Renderer.Device.AllocateCommandBuffer(new VkCommandBufferAllocateInfo
         {

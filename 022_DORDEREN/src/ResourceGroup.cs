@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Numerics;
 using System.Runtime.CompilerServices;
-using DORDEREN.Lang;
 
 
 namespace DORDEREN

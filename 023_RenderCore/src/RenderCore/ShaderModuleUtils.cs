@@ -4,6 +4,7 @@ using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
 using Ellatix.Strings;
 using Ellatix.VulkanApi;
+using static Ellatix.VulkanApi.Abstractions.Presets;
 using static Ellatix.VulkanApi.Abstractions.VulkanHelpers;
 
 namespace RenderCore;
