@@ -1,5 +1,3 @@
-#version 460
-
 // The ground clutter compute passes (cell generation, collision points, culling, render
 // preparation, LOD prefix sums, reordering, indirect draw commands): in this plain form no clutter
 // is placed, so every indirect draw keeps the zero instance count its template starts with.

@@ -1,5 +1,3 @@
-#version 460
-
 // One triangle over the whole screen from the vertex index, counter-clockwise in framebuffer
 // space; uv (0,0) is the top-left corner.
 layout(location = 0) out vec2 outUv;
