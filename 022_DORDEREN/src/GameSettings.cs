@@ -161,6 +161,7 @@ public partial class GameSettings
         GameSettings.Current = _temporary;
         GameSettings.Current.Save();
 
+        ModLibrary.Manifest = Current.Manifest;
         ModLibrary.Manifest.Save();
 
         if (fontDirty)
