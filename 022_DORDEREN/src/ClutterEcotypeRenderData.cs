@@ -621,7 +621,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         GroundClutterMaterialReference.PipelineFlags pipelineFlags = material.CreatePipelineFlags();
 
-        bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.HasAlphaMask);
+        bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.UseOpacityTexture);
         // Alpha-to-coverage needs a colour attachment to write coverage into, so it is dropped
         // when the pre-pass has none.
         hasAlphaToCoverage &= hasColorAttachment; // Only use a2c when there's somewhere for it to write to.
@@ -670,7 +670,7 @@ public class ClutterEcotypeRenderData : IDisposable
         // Without an attachment, the count is 0 and the attachments pointer is null. Otherwise
         // there is one attachment whose write mask is None, which gives alpha-to-coverage a target
         // while writing no colour.
-        depthPipeline.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1u : 0u;
+        depthPipeline.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1 : 0;
         depthPipeline.CreationSettings.ColorBlendState.Value.LogicOpEnable = false;
         depthPipeline.CreationSettings.ColorBlendState.Value.LogicOp = VkLogicOp.Copy;
         depthPipeline.CreationSettings.ColorBlendState.Value.BlendConstants = new float4(0, 0, 0, 0);
@@ -945,7 +945,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         commandBuffer.BindVertexBuffer(2, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Position));
         commandBuffer.BindVertexBuffer(3, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Normal));
-        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Uv0));
     }
 
     public void BindInstancingPipeline(CommandBuffer commandBuffer, int pipelineId)
@@ -1009,7 +1009,7 @@ public class ClutterEcotypeRenderData : IDisposable
 
         commandBuffer.BindVertexBuffer(2, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Position));
         commandBuffer.BindVertexBuffer(3, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Normal));
-        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Uv0));
     }
 
     public void BindDepthPrepassPipeline(Viewport viewport, CommandBuffer commandBuffer, int frameIndex, int pipelineId)
@@ -1041,7 +1041,7 @@ public class ClutterEcotypeRenderData : IDisposable
         commandBuffer.BindVertexBuffer(0, viewResources.ReorderedTransformsIndicesBuffer);
 
         commandBuffer.BindVertexBuffer(2, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Position));
-        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Texcoord0));
+        commandBuffer.BindVertexBuffer(4, _ecotypeMeshAtlas.GetVertexBuffer(MeshAttribute.Uv0));
     }
 
     public void BindCsmDepthPipeline(Viewport viewport, CommandBuffer commandBuffer, int frameIndex, int pipelineId)
@@ -1113,7 +1113,7 @@ public class ClutterEcotypeRenderData : IDisposable
             // from when the pipelines were first built.
             bool hasColorAttachment = HasPrePassColorAttachment;
 
-            bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.HasAlphaMask);
+            bool hasAlphaToCoverage = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.UseOpacityTexture);
             hasAlphaToCoverage &= hasColorAttachment; // Only use a2c when there's somewhere for it to write to.
 
             SimpleGraphicsPipeline colorRenderer = _opaqueColorRenderers[pipelineId];
@@ -1121,7 +1121,7 @@ public class ClutterEcotypeRenderData : IDisposable
             SimpleGraphicsPipeline shadowDepthRenderer = _opaqueShadowDepthRenderers[pipelineId];
 
             depthPrePassRenderer.CreationSettings.AlphaToCoverageEnable = hasAlphaToCoverage;
-            depthPrePassRenderer.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1u : 0u;
+            depthPrePassRenderer.CreationSettings.ColorBlendState.Value.AttachmentCount = hasColorAttachment ? 1 : 0;
             depthPrePassRenderer.CreationSettings.ColorBlendState.Value.Attachments = hasColorAttachment ? _depthBlendState : null;
 
             shadowDepthRenderer.CreationSettings.AlphaToCoverageEnable = false;

@@ -358,15 +358,15 @@ public class GizmosRenderer : IDisposable
       _sphereInstances.CopyTo(instances);
 
       _sphereMesh.DeviceMesh.BindIndices(commandBuffer);
-      // Position and Texture0 go to bindings 0 and 1, the two float3 bindings declared by
+      // Position and Uv0 go to bindings 0 and 1, the two float3 bindings declared by
       // MakeVertexInput.
       _sphereMesh.DeviceMesh.BindVertexStream(commandBuffer, RenderCore.MeshAttribute.Position, 0);
-      _sphereMesh.DeviceMesh.BindVertexStream(commandBuffer, RenderCore.MeshAttribute.Texture0, 1);
+      _sphereMesh.DeviceMesh.BindVertexStream(commandBuffer, RenderCore.MeshAttribute.Uv0, 1);
 
       // Bind the descriptor sets (matrices) to the pipeline
       commandBuffer.BindDescriptorSets(
-         bindPoint: VkPipelineBindPoint.Graphics,
-         pipelineLayout: _spherePipelineLayouts[(int)GizmoType.Sphere],
+         pipelineBindPoint: VkPipelineBindPoint.Graphics,
+         layout: _spherePipelineLayouts[(int)GizmoType.Sphere],
          firstSet: 0,
          descriptorSets: [GlobalShaderBindings.DescriptorSet, _descriptorSet],
          dynamicOffsets: [GlobalShaderBindings.DynamicOffset(viewport.Index)]);
@@ -380,7 +380,7 @@ public class GizmosRenderer : IDisposable
       commandBuffer.DrawIndexed(
          _sphereMesh.DeviceMesh.IndexCount,
          _instanceCounts[(int)GizmoType.Sphere],
-         indexOffset: 0,
+         firstIndex: 0,
          vertexOffset: 0,
          firstInstance: frameIndex * MAX_GIZMO_INSTANCES);
    }
@@ -405,8 +405,8 @@ public class GizmosRenderer : IDisposable
 
       // Bind the descriptor sets (attribs) to the pipeline
       commandBuffer.BindDescriptorSets(
-         bindPoint: VkPipelineBindPoint.Graphics,
-         pipelineLayout: _spherePipelineLayouts[(int)GizmoType.Line],
+         pipelineBindPoint: VkPipelineBindPoint.Graphics,
+         layout: _spherePipelineLayouts[(int)GizmoType.Line],
          firstSet: 0,
          descriptorSets: [GlobalShaderBindings.DescriptorSet],
          dynamicOffsets: [GlobalShaderBindings.DynamicOffset(viewport.Index)]);

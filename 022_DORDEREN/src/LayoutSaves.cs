@@ -91,6 +91,11 @@ public static class LayoutSaves
 
     public static string HudSlotName(InputAction action) => action.ToString();
 
+    /// <summary>
+    /// The action of slot <paramref name="slot"/>, counted from HUDSelectLayout1.
+    /// </summary>
+    public static InputAction HudSlotAction(int slot) => InputAction.HUDSelectLayout1 + slot;
+
     // Each layout's HUD key decides which slot it owns. A layout claiming a taken slot falls back to no key
     private static readonly LayoutSave?[] _hudSlots = new LayoutSave?[HudSlotCount];
 
@@ -409,6 +414,45 @@ public static class LayoutSaves
             _show = LayoutSaves.IsOpen;
             UseConsoleChrome = true;
             ConsoleSignature = "DORDEREN-LAY";
+        }
+
+        /// <summary>
+        /// The layouts table, one row per layout. Clicking a sortable header re-sorts the list by
+        /// that column.
+        /// </summary>
+        public override unsafe void DrawContent(Viewport viewport)
+        {
+            if (!ImGui.BeginTable("LayoutsTable"u8, 6, ImGuiTableFlags.Sortable | ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
+                return;
+
+            ImGui.TableSetupColumn("Name"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Default"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.NoSort);
+            ImGui.TableSetupColumn("HUD Key"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.NoSort);
+            ImGui.TableSetupColumn("Version"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Size"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Updated"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.DefaultSort);
+            ImGui.TableHeadersRow();
+
+            // Only the first spec is read, and only when the table reports a change.
+            var specs = ImGui.TableGetSortSpecs();
+            if (specs.IsNotNull() && specs.Ptr->SpecsDirty && specs.Ptr->SpecsCount > 0)
+            {
+                var spec = specs.Ptr->Specs.Value;
+                var mode = spec.ColumnIndex switch
+                {
+                    3 => SortMode.Version,
+                    4 => SortMode.Size,
+                    5 => SortMode.Date,
+                    _ => SortMode.Name,
+                };
+                Sort(mode, spec.SortDirection == ImGuiSortDirection.Ascending);
+                specs.Ptr->SpecsDirty = false;
+            }
+
+            foreach (var save in Saves.AsSpan())
+                save.DrawInTable();
+
+            ImGui.EndTable();
         }
 
         public override void DrawViewMenu()

@@ -18,6 +18,11 @@ public static class MathEx
     public const double GRAVITATIONAL_CONSTANT = 6.6743e-11;
 
     /// <summary>
+    /// Below this a length counts as zero when a direction is built from it.
+    /// </summary>
+    public const double NEARLY_ZERO_EPSILON = DoubleEqTolerance;
+
+    /// <summary>
     /// Double near-zero tolerance.
     /// </summary>
     public const double DoubleEqTolerance = 1.0e-10; // double-precision tolerance; ~15 decimal  (sig figs) digits
@@ -454,7 +459,7 @@ public static class MathEx
     /// Avoids NaN when the input is barely out of range
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double SafeAcos(double value)
+    public static double SafeAcos(this double value)
     {
         // Only values just beyond ±1 from rounding, for example a dot product of unit vectors, are
         // changed by the clamp.
@@ -465,7 +470,7 @@ public static class MathEx
     /// Avoids NaN when the input is barely out of range
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double SafeAsin(double value)
+    public static double SafeAsin(this double value)
     {
         return Math.Asin(double.Clamp(value, -1.0, 1.0));
     }

@@ -3,7 +3,6 @@ using Ellatix.Logging;
 using Ellatix.Numerics;
 using System;
 using System.Collections.Generic;
-using System.Ext;
 using System.Xml.Serialization;
 
 namespace DORDEREN;
@@ -129,8 +128,8 @@ public class ModifierReference : IDataReference
 
         needsUpdate |= ImGuiHelper.DrawInt("Order", ref Order.Value);
         needsUpdate |= ImGuiHelper.DrawInt("Seed", ref Seed.Value);
-        needsUpdate |= ImGuiHelper.DrawFloat("Frequency", ref frequency, minValue: 0.001f, maxValue: 500f);
-        needsUpdate |= ImGuiHelper.DrawFloat("Amplitude", ref amplitude, maxValue: 5000f);
+        needsUpdate |= ImGuiHelper.DrawFloat("Frequency", ref frequency, min: 0.001f, max: 500f);
+        needsUpdate |= ImGuiHelper.DrawFloat("Amplitude", ref amplitude, max: 5000f);
 
         Frequency.Value = frequency;
         Amplitude.Value = amplitude;
@@ -256,7 +255,7 @@ public class ModifierReference : IDataReference
         return Seed.IsValid()
                && !string.IsNullOrEmpty(Name)
                && Type >= 0
-               && Type < ProceduralModifiersRenderData.ModifierType.Count
+               && Type < ProceduralModifiersRenderData.ModifierType.Num
                && Frequency.IsValid()
                && Amplitude.IsValid();
     }

@@ -1,3 +1,6 @@
+using System.Runtime.CompilerServices;
+using CommunityToolkit.HighPerformance;
+
 namespace DORDEREN;
 
 public static partial class OrbitLinePass
@@ -53,7 +56,7 @@ public static partial class OrbitLinePass
     {
         var renderer = Program.GetRenderer();
 
-        Pipeline.Destroy(renderer.Device);
+        renderer.Device.DestroyPipeline(Pipeline);
         BuildPipeline();
 
         for (var i = 0; i < renderer.MaxFramesInFlight; i++)
@@ -68,9 +71,9 @@ public static partial class OrbitLinePass
         var renderer = Program.GetRenderer();
 
         // The pipeline is destroyed before the layout it was created with.
-        Pipeline.Destroy(renderer.Device);
+        renderer.Device.DestroyPipeline(Pipeline);
 
-        PipelineLayout.Destroy(renderer.Device);
+        renderer.Device.DestroyPipelineLayout(PipelineLayout);
 
         for (var i = 0; i < Program.ViewportCount; i++)
         {
@@ -87,7 +90,7 @@ public static partial class OrbitLinePass
     /// draw, then empties that slot.
     /// </summary>
     [SkipLocalsInit]
-    public static void Run(CommandBuffer commandBuffer, Viewport viewport, Int32 frameIndex)
+    public static unsafe void Run(CommandBuffer commandBuffer, Viewport viewport, Int32 frameIndex)
     {
         using var gpuRegion = commandBuffer.TagRegion(Profiler.GpuTag.OrbitLines);
         var renderTarget = viewport.OffscreenTarget;
@@ -130,10 +133,7 @@ public static partial class OrbitLinePass
 
         batch.Add(
             renderTarget.ColorAttachment,
-            Rendering.ImageBarrierInfo.Presets.ColorAttachmentRead,
-            srcQueueFamilyIndex: 0,
-            useDepth: false,
-            useStencil: true);
+            Rendering.ImageBarrierInfo.Presets.ColorAttachmentRead);
 
         // This runs before the empty check, so the barriers and the attachment transition happen
         // even on frames with no lines.

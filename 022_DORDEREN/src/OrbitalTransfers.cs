@@ -4,7 +4,6 @@ using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Algorithms;
 
 namespace DORDEREN
 {
@@ -435,7 +434,7 @@ namespace DORDEREN
                 }
             }
             Core.Renderer r = Program.GetRenderer();
-            using StagingPool pool = r.Allocator.CreateStagingPool(r.Graphics, bufferCount: 1, level: VkCommandBufferLevel.Primary);
+            using StagingPool pool = r.Allocator.CreateStagingPool(r.Graphics, 1, VkCommandBufferLevel.Primary);
             CommandBuffer buffer = pool.NextCommandBuffer();
             buffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
             texture.UploadData(pool, buffer, dvData);

@@ -2,7 +2,6 @@ using BepuUtilities.Memory;
 using Ellatix.ImGuiApi;
 using Ellatix.Memory;
 using Ellatix.Numerics;
-using StarMath;
 using System;
 using System.Buffers;
 using System.Runtime.CompilerServices;
@@ -92,6 +91,22 @@ namespace DORDEREN
                 mod.LightSwitch = consumer.LightSwitch;
                 mod.LightIsActive = consumer.LightIsActive;
                 part.Modules.Add(mod);
+            }
+        }
+
+        /// <summary>
+        /// A consumer draws its rating unless it is a light switched off.
+        /// </summary>
+        public static void UpdateModules(in ModuleUpdateContext context)
+        {
+            if (!TryGetOrCreateFrom(context.Updaters, out var consumers))
+                return;
+
+            foreach (var consumer in consumers.Modules)
+            {
+                ref var state = ref consumers.GetNewState(consumer);
+                state.Active = !consumer.LightSwitch || consumer.LightIsActive;
+                state.Consumed = state.Active ? consumer.Consumed : new Watts(0f);
             }
         }
 

@@ -2,7 +2,6 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
-using CubicHermiteSplines;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -84,7 +83,7 @@ public class ProceduralModifiersRenderData
     public readonly VkImageView[] ModifierTexturesImageViews;
 
     private readonly TerrainReference _terrainReference;
-    private readonly DORDEREN.Core.Renderer _renderer;
+    private readonly Core.Renderer _renderer;
     
     /// <summary>
     /// Render params get uploaded on module selection in the terrain modifier editor.
@@ -138,7 +137,7 @@ public class ProceduralModifiersRenderData
     public int NumModifiers = 0;
     public int2 LutTextureSize = int2.One;
 
-    public ProceduralModifiersRenderData(DORDEREN.Core.Renderer renderer, TerrainReference terrainReference)
+    public ProceduralModifiersRenderData(Core.Renderer renderer, TerrainReference terrainReference)
     {
         _terrainReference = terrainReference;
         _renderer = renderer;
@@ -307,7 +306,7 @@ public class ProceduralModifiersRenderData
         var lutImageViewCreateInfo = new VkImageViewCreateInfo
         {
             Image = curveLut.Image,
-            ViewType = VkImageViewType.Type2d,
+            ViewType = VkImageViewType.Image2D,
             Format = curveLut.Format,
 
             SubresourceRange = new VkImageSubresourceRange
@@ -330,7 +329,7 @@ public class ProceduralModifiersRenderData
 
         var lutCommandBuffer = stagingPool.NextCommandBuffer();
         lutCommandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
-        texture.UploadData(stagingPool, lutCommandBuffer, data);
+        texture.UploadData(stagingPool, lutCommandBuffer, data, []);
         lutCommandBuffer.End();
     }
 

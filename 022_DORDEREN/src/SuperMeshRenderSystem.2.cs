@@ -38,8 +38,8 @@ public partial class SuperMeshRenderSystem : IDisposable, IMeshRendererProvider,
     public readonly ShadowBucketSystem<InstanceData> ShadowBucketSystem;
     public readonly ShadowBucketHandle SunShadowHandle;
 
-    public nint TextureDataReference => TextureSystem.DescriptorSet.Handle;
-    public nint MaterialDataReference => MaterialSystem.DescriptorSet.Handle;
+    public nint TextureDataReference => TextureSystem.DescriptorSet.VkHandle;
+    public nint MaterialDataReference => MaterialSystem.DescriptorSet.VkHandle;
 
     /// <summary>
     /// A set of descriptor sets bound when unshadowed rendering is desired.
@@ -301,7 +301,7 @@ public partial class SuperMeshRenderSystem : IDisposable, IMeshRendererProvider,
         pipelineWrapper.ClearSpecializationConstants();
         // Specialization constant ID 10 in the fragment stage receives the CSM filter setting as
         // an int.
-        pipelineWrapper.SetSpecializationConstant(VkShaderStageFlags.FragmentBit, 10, (int)GameSettings.GetCascadedShadowMapFilter());
+        pipelineWrapper.SetSpecializationConstant(VkShaderStageFlags.Fragment, 10, (int)GameSettings.GetCascadedShadowMapFilter());
     }
 
     /// <summary>

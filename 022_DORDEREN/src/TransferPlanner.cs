@@ -208,6 +208,30 @@ namespace DORDEREN
             return changed;
         }
 
+        private static bool DrawComboControl<T>(ReadOnlySpan<char> id, ref T value, ReadOnlySpan<T> options) where T : IComboable
+        {
+            var changed = false;
+            if (ConsoleWidgets.BeginComboControl(id, value.GetName().AsSpan(), false))
+            {
+                foreach (var candidate in options)
+                {
+                    var isSelected = candidate.GetKey() == value.GetKey();
+                    // Disabled entries are listed but cannot be picked.
+                    if (ImGui.Selectable(candidate.GetName(), isSelected) && candidate.IsEnabled)
+                    {
+                        value = candidate;
+                        changed = true;
+                    }
+
+                    if (isSelected) ImGui.SetItemDefaultFocus();
+                }
+
+                ConsoleWidgets.EndComboControl();
+            }
+
+            return changed;
+        }
+
         private static bool DrawCheckboxRow(ReadOnlySpan<char> label, ReadOnlySpan<char> id, ref bool value)
         {
             ConsoleWidgets.BeginRow(label);
@@ -345,13 +369,13 @@ namespace DORDEREN
 
             // Both pork chop textures are 292×292 RGBA8 with one mip level and one layer.
             _porkChopDvTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop DV color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1, mipMaps: false);
-            var device = renderer.Device.NewReference();
+            var device = renderer.Device;
             _imageDvView = device.CreateImageView(new VkImageViewCreateInfo
             {
-                Image = _porkChopDvTexture.Image.NewReference(),
+                Image = _porkChopDvTexture.Image,
                 ViewType = VkImageViewType.Image2D,
                 Format = VkFormat.R8G8B8A8Unorm,
-                Components = VkComponentMapping.Presets.Default.Value,
+                Components = Presets.Components.Default.Value,
                 SubresourceRange = new VkImageSubresourceRange()
                 {
                     AspectMask = VkImageAspectFlags.Color,
@@ -361,16 +385,16 @@ namespace DORDEREN
             });
 
             // The image must be in ShaderReadOnlyOptimal layout whenever ImGui samples it.
-            _imageDvPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler.NewReference(), imageView: _imageDvView.NewReference(), imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
+            _imageDvPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler, imageView: _imageDvView, imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
 
             _porkChopCombinedTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop combined color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1, mipMaps: false);
-            var device2 = renderer.Device.NewReference();
+            var device2 = renderer.Device;
             _imageCombinedView = device2.CreateImageView(new VkImageViewCreateInfo
             {
-                Image = _porkChopCombinedTexture.Image.NewReference(),
+                Image = _porkChopCombinedTexture.Image,
                 ViewType = VkImageViewType.Image2D,
                 Format = VkFormat.R8G8B8A8Unorm,
-                Components = VkComponentMapping.Presets.Default.Value,
+                Components = Presets.Components.Default.Value,
                 SubresourceRange = new VkImageSubresourceRange()
                 {
                     AspectMask = VkImageAspectFlags.Color,
@@ -379,7 +403,7 @@ namespace DORDEREN
                 }
             });
 
-            _imageCombinedPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler.NewReference(), imageView: _imageCombinedView.NewReference(), imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
+            _imageCombinedPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler, imageView: _imageCombinedView, imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
 
             // Marks SetupData as done.
             _dataSet = true;
@@ -466,7 +490,7 @@ namespace DORDEREN
 
         public static void PopulateWithPlanets(Span<TransferObject> list, ref int count, bool getAll = false)
         {
-            foreach (var body in Universe.CurrentSystem.All)
+            foreach (var body in Universe.CurrentSystem.All.AsSpan())
             {
                 // Cast to StellarBody and check getAll
                 if (body is StellarBody && getAll)
@@ -688,7 +712,7 @@ namespace DORDEREN
 
             // The context spans a full revolution, from 0 to 2π.
             var context = new Astronomical.UiContext(inViewport, Source, Color.Green, TrueAnomaly.Zero, new TrueAnomaly(2d * Math.PI), Destination);
-            _selectedEntry.FlightPlan.DrawUi(inViewport, context, restrictToPatches: true);
+            _selectedEntry.FlightPlan.DrawUi(inViewport, context);
         }
 
         private static void DrawSelectedTransferLambertUi(Viewport inViewport)
@@ -699,7 +723,7 @@ namespace DORDEREN
             }
 
             var context = new Astronomical.UiContext(inViewport, Source, Color.Green, TrueAnomaly.Zero, new TrueAnomaly(2d * Math.PI), Destination);
-            _lambertPatch.DrawUi(inViewport, context, 0, null, null, restrictToPatch: true);
+            _lambertPatch.DrawUi(inViewport, context, 0, null, null);
         }
 
         private static void DrawSelectedTransferFlightPlan(Viewport viewport)
@@ -748,7 +772,7 @@ namespace DORDEREN
                 }
             }
 
-            _selectedEntry.FlightPlan.AddLineInstances(inViewport, Source, restrictToPatches: true, displayApoapsis: false);
+            _selectedEntry.FlightPlan.AddLineInstances(inViewport, Source, true, false, TrueAnomaly.NaN, TrueAnomaly.NaN);
         }
 
         private static void DrawSelectedTransferLambert(Viewport inViewport)
@@ -774,7 +798,7 @@ namespace DORDEREN
             }
 
 
-            _lambertPatch.Orbit.DrawLines(inViewport, Double3Ex.NaN, UniverseTime.Zero, _lambertPatch.Orbit.OrbitLineColor, restrictToTrueAnomaly: _lambertPatch.EndTrueAnomaly == TrueAnomaly.NaN, useCciOnly: false, useHigherResolution: false, dangerDisplay: Orbit.DangerDisplay.In, dangerTarget: null, dangerFromTime: _lambertPatch.StartTime);
+            _lambertPatch.Orbit.DrawLines(inViewport, Double3Ex.NaN, UniverseTime.Zero, _lambertPatch.Orbit.OrbitLineColor, _lambertPatch.StartTrueAnomaly, _lambertPatch.EndTrueAnomaly, joinEnds: false, dangerDisplay: Orbit.DangerDisplay.Full, dangerFromTime: _lambertPatch.StartTime);
         }
     }
 }

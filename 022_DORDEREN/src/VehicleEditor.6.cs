@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using Ellatix.Logging;
-using Ellatix.Core.StringIds;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;
@@ -11,7 +10,6 @@ using Ellatix.ImGuiApi.Internal;
 using Ellatix.Localization;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
-using Ellatix.VulkanApi.Extensions;
 using CommunityToolkit.HighPerformance;
 using static Ellatix.Logging.DefaultCategory;
 

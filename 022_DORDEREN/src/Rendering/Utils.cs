@@ -1,5 +1,4 @@
 using Ellatix;
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Memory;
 using Ellatix.Numerics;
@@ -7,7 +6,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering;
 using System.Runtime.CompilerServices;
-using static DORDEREN.Rendering.Core;
 
 namespace DORDEREN.Rendering;
 
@@ -18,11 +16,11 @@ public static class Utils
         // Any format not listed throws, and so does GetImageByteSize for such an image.
         return format switch
         {
-            VkFormat.R8UNorm => 8,
-            VkFormat.R16SFloat or VkFormat.D16UNorm => 16,
-            VkFormat.R8g8b8a8UNorm or VkFormat.R16g16SFloat or VkFormat.R32SFloat or VkFormat.B10g11r11UFloatPack32 or VkFormat.D32SFloat => 32,
-            VkFormat.R32g32SFloat or VkFormat.R16g16b16a16SFloat => 64,
-            VkFormat.R32g32b32a32SFloat => 128,
+            VkFormat.R8Unorm => 8,
+            VkFormat.R16Sfloat or VkFormat.D16Unorm => 16,
+            VkFormat.R8G8B8A8Unorm or VkFormat.R16G16Sfloat or VkFormat.R32Sfloat or VkFormat.B10G11R11UfloatPack32 or VkFormat.D32Sfloat => 32,
+            VkFormat.R32G32Sfloat or VkFormat.R16G16B16A16Sfloat => 64,
+            VkFormat.R32G32B32A32Sfloat => 128,
             _ => throw new ArgumentOutOfRangeException(nameof(format), format, "Unmapped texel format."),
         };
     }
@@ -289,6 +287,15 @@ public static class Utils
         index += counts.StorageBuffers;
     }
 
+    public static VkDescriptorSetLayoutBinding CreateDescriptorSetLayoutBinding(int binding, VkDescriptorType type,
+        VkShaderStageFlags stageFlags, int count = 1) => new()
+    {
+        Binding = binding,
+        DescriptorType = type,
+        DescriptorCount = count,
+        StageFlags = stageFlags,
+    };
+
     public static DescriptorPoolEx CreateDescriptorPool(
         Renderer renderer,
         Span<BindingCounts> counts)
@@ -482,20 +489,20 @@ public static class Utils
 
     public static VkBufferMemoryBarrier CreateBarrier(
     VkBuffer buffer,
-    VkAccessFlags srcAccessMask,
-    VkAccessFlags dstAccessMask,
-    ByteSize size,
-    ByteSize offset,
+    VkAccessFlags srcAccessFlags,
+    VkAccessFlags dstAccessFlags,
+    ulong bufferSize = VK.WHOLE_SIZE,
+    ulong bufferOffset = 0,
     int srcQueueFamilyIndex = -1,
     int dstQueueFamilyIndex = -1)
     {
         return new VkBufferMemoryBarrier
         {
             Buffer = buffer,
-            Size = size,
-            Offset = offset,
-            SrcAccessMask = srcAccessMask,
-            DstAccessMask = dstAccessMask,
+            Size = bufferSize,
+            Offset = bufferOffset,
+            SrcAccessMask = srcAccessFlags,
+            DstAccessMask = dstAccessFlags,
             SrcQueueFamilyIndex = srcQueueFamilyIndex,
             DstQueueFamilyIndex = dstQueueFamilyIndex,
         };
@@ -689,4 +696,19 @@ public static class Utils
         AttachmentCount = 1,
         Attachments = BlendColorTransmittance,
     });
+
+    /// <summary>
+    /// Gives the pipeline the mod's shader of that name for its stage. The library's compiled
+    /// module is shared, so the pipeline must not destroy it; with usePipelineOptions the shader is
+    /// compiled again with the pipeline's compile options (the defaults when it has none).
+    /// </summary>
+    public static void SetShaderFromMod(RenderCore.Pipelines.SimpleShaderStages inPipeline, Device inDevice, string inShaderName, bool usePipelineOptions = false)
+    {
+        var shader = ModLibrary.Get<ShaderReference>(inShaderName);
+        var module = usePipelineOptions
+            ? shader.CompileVariantWithCustomOptions(inPipeline.CompileOptions ?? RenderCore.ShaderModuleUtils.CloneDefaultCompileOptions())
+            : shader.Shader;
+        inPipeline.ExternalShaders = true;
+        inPipeline.SetShader(inDevice, module ?? throw new InvalidOperationException($"Shader {inShaderName} did not compile"), shader.Stage);
+    }
 }

@@ -68,13 +68,13 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		Window = window;
 		PresentMode = presentMode;
 		DepthFormat = depthFormat;
-		_swapchainSampleCount = VkSampleCountFlags.E1;
+		_swapchainSampleCount = VkSampleCountFlags.Count1;
 		CreateGraphicsAndComputeQueue();
 		var device = Device;
 
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).QueueFamilyIndex,
+			QueueFamilyIndex = (GraphicsAndCompute ?? throw new Exception("No Graphics and Compute queue found")).Family,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer,
 		};
 
@@ -166,7 +166,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			VkImageViewCreateInfo imageViewCreateInfo = new()
 			{
 				Image = image,
-				ViewType = VkImageViewType.E2D,
+				ViewType = VkImageViewType.Image2D,
 				Format = ColorFormat,
 				SubresourceRange = subSource,
 			};
@@ -301,7 +301,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			{
 				ImageReadySemaphore = Device.CreateSemaphore(new VkSemaphoreCreateInfo()),
 				RenderingFinishedSemaphore = Device.CreateSemaphore(new VkSemaphoreCreateInfo()),
-				Fence = Device.CreateFence(new() { Flags = VkFenceCreateFlags.Signaled }),
+				Fence = Device.CreateFence(VkFenceCreateFlags.Signaled),
 				CommandBuffer = buffers[i],
 				Allocator = null,
 			};
@@ -316,7 +316,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 	{
 		VkCommandPoolCreateInfo poolInfo = new()
 		{
-			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).QueueFamilyIndex,
+			QueueFamilyIndex = (Compute ?? throw new Exception("No Async Compute queue found")).Family,
 			Flags = VkCommandPoolCreateFlags.ResetCommandBuffer
 		};
 
@@ -356,12 +356,12 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		for (var i = 0; i < SwapchainImageCount; i++)
 		{
 			var frameResource = _frameResources[i];
-			if (this._swapchainSampleCount > VkSampleCountFlags.E1)
+			if (this._swapchainSampleCount > VkSampleCountFlags.Count1)
 			{
 				VkImageCreateInfo createInfo = new()
 				{
 					Flags = VkImageCreateFlags.None,
-					ImageType = VkImageType.E2D,
+					ImageType = VkImageType.Image2D,
 					Format = ColorFormat,
 					Extent = fullImageExtent,
 					MipLevels = 1,
@@ -382,7 +382,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 				VkImageViewCreateInfo imageViewCreateInfo = new()
 				{
 					Image = frameResource.MultisampledImage,
-					ViewType = VkImageViewType.E2D,
+					ViewType = VkImageViewType.Image2D,
 					Format = ColorFormat,
 					SubresourceRange = subresourceRange
 				};
@@ -405,7 +405,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			}
 
 			var attachmentCount = 0;
-			if (this._swapchainSampleCount > VkSampleCountFlags.E1)
+			if (this._swapchainSampleCount > VkSampleCountFlags.Count1)
 			{
 				// Attachment order must match the render pass: multisampled colour at 0,
 				// single-sample resolve target after it; without multisampling the swapchain view
@@ -472,7 +472,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		// keeps its previous value, which on the first build is the default struct.
 		foreach (var format in availableFormats)
 		{
-			if (format.Format != VkFormat.B8G8R8A8Unorm || format.ColorSpace != VkColorSpaceKHR.SrgbNonlinear)
+			if (format.Format != VkFormat.B8G8R8A8Unorm || format.ColorSpace != VkColorSpaceKHR.SrgbNonLinear)
 			{
 				continue;
 			}
@@ -549,7 +549,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 
 	private VkRenderPass CreateMainRenderPass()
 	{
-		var multiSample = _swapchainSampleCount != VkSampleCountFlags.E1;
+		var multiSample = _swapchainSampleCount != VkSampleCountFlags.Count1;
 		VkAttachmentDescription colorAttachmentDescription = new()
 		{
 			Format = ColorFormat,
@@ -577,7 +577,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			colorAttachmentResolveDescription = new()
 			{
 				Format = ColorFormat,
-				Samples = VkSampleCountFlags.E1,
+				Samples = VkSampleCountFlags.Count1,
 				LoadOp = VkAttachmentLoadOp.DontCare,
 				StoreOp = VkAttachmentStoreOp.Store,
 				StencilLoadOp = VkAttachmentLoadOp.DontCare,

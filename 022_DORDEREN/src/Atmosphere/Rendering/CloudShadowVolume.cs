@@ -143,7 +143,7 @@ public partial class CloudShadowVolume : IDisposable
             "ShadowVolume.ShadowVolumeResamplingFlip",
             _pointClampSampler,
             _linearClampSampler,
-            VkShaderStageFlags.ComputeBit
+            VkShaderStageFlags.Compute
         );
 
         // Used when flip is current: it writes the flop images from the flip images.
@@ -160,7 +160,7 @@ public partial class CloudShadowVolume : IDisposable
             "ShadowVolume.ShadowVolumeResamplingFlop",
             _pointClampSampler,
             _linearClampSampler,
-            VkShaderStageFlags.ComputeBit
+            VkShaderStageFlags.Compute
         );
     }
 
@@ -245,7 +245,7 @@ public partial class CloudShadowVolume : IDisposable
                 $"ShadowVolume.{ambientString}{flipString}",
                 _pointClampSampler,
                 _linearClampSampler,
-                VkShaderStageFlags.ComputeBit,
+                VkShaderStageFlags.Compute,
                 [],
                 [],
                 specializationInfo
@@ -272,7 +272,7 @@ public partial class CloudShadowVolume : IDisposable
         var volumeFormat = VkFormat.R16Sfloat;
 
         // It is not always the best idea to use 256 x 256 x 32 when the current viewport is small or far from planet
-        VkExtent3D volumeExtent = new(SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_HORIZONTAL_RESOLUTION, (uint)SHADOW_VOLUME_VERTICAL_RESOLUTION);
+        VkExtent3D volumeExtent = new(SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_VERTICAL_RESOLUTION);
         _shadowVolumeFlip = RenderImage.CreateVolumeStorage(_renderer, "Cloud Shadow Volume Shadow Flip", volumeExtent, volumeFormat);
         _shadowVolumeFlop = RenderImage.CreateVolumeStorage(_renderer, "Cloud Shadow Volume Shadow Flop", volumeExtent, volumeFormat);
         _ambientVolumeFlip = RenderImage.CreateVolumeStorage(_renderer, "Cloud Shadow Volume Ambient Flip", volumeExtent, volumeFormat);
@@ -283,10 +283,10 @@ public partial class CloudShadowVolume : IDisposable
         BarrierBatch imageBarriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[4]);
         // ClearColorImage requires TransferDstOptimal, so the images are moved to it before
         // clearing.
-        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.TransferDst, srcQueueFamilyIndex: 0);
+        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.TransferDst);
+        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.TransferDst);
+        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.TransferDst);
+        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.TransferDst);
         imageBarriers.SubmitAndFlush(tempCommandBuffer);
 
         // Clear from UNDEFINED and change to GENERAL
@@ -296,10 +296,10 @@ public partial class CloudShadowVolume : IDisposable
         tempCommandBuffer.ClearColorImage(_ambientVolumeFlip.Image, VkImageLayout.TransferDstOptimal, &clearColorValue, [_ambientVolumeFlip.GetFullRange()]);
         tempCommandBuffer.ClearColorImage(_ambientVolumeFlop.Image, VkImageLayout.TransferDstOptimal, &clearColorValue, [_ambientVolumeFlop.GetFullRange()]);
         // Moves the images to storage read/write for the compute passes.
-        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
-        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC, srcQueueFamilyIndex: 0);
+        imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC);
+        imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC);
+        imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteC);
+        imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteC);
         imageBarriers.SubmitAndFlush(tempCommandBuffer);
         tempCommandBuffer.End();
 
@@ -321,15 +321,15 @@ public partial class CloudShadowVolume : IDisposable
         BarrierBatch imageBarriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[4]);
         if (inBothPairs)
         {
-            imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
+            imageBarriers.Add(_shadowVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(_ambientVolumeFlip, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(_shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(_ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
         }
         else
         {
-            imageBarriers.Add(inUseFlip ? _shadowVolumeFlip : _shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
-            imageBarriers.Add(inUseFlip ? _ambientVolumeFlip : _ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc, srcQueueFamilyIndex: 0);
+            imageBarriers.Add(inUseFlip ? _shadowVolumeFlip : _shadowVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
+            imageBarriers.Add(inUseFlip ? _ambientVolumeFlip : _ambientVolumeFlop, ImageBarrierInfo.Presets.StorageReadWriteFc);
         }
         imageBarriers.SubmitAndFlush(inCommandBuffer);
     }

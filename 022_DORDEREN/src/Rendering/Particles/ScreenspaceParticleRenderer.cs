@@ -83,7 +83,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
     private readonly VkPushConstantRange _raymarchPushConstantRange;
 
     private readonly BufferEx _gatherBuffer;
-    private BufferEx _tileBuffer = null!;
+    private BufferEx _tileBuffer;
 
     private readonly BufferEx[] _rangeBuffers;
     private readonly MappedMemory[] _rangeMaps;
@@ -161,7 +161,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             Name = "ScreenspaceVolumetricParticles.GatherBuffer",
             BufferSize = ByteSize.Of<uint>((4 + _dataBuffer.AllocatedParticleCount * GATHER_ENTRY_SIZE_UINTS)),
             BufferUsage = VkBufferUsageFlags.TransferDst | VkBufferUsageFlags.StorageBuffer,
-            AllocPreference = MemoryPreference.Device,
+            AllocPreference = MemoryPreference.PreferGpu,
             AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
 
@@ -181,7 +181,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
                 BufferSize = ByteSize.Of<uint>(RANGE_BUFFER_HEADER_UINTS) +
                              ByteSize.Of<GpuEmitterRange>(dataBuffer.Capacity),
                 BufferUsage = VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.Device,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible |
                                           VkMemoryPropertyFlags.HostCoherent,
             });
@@ -210,7 +210,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             counts,
             VkShaderStageFlags.Fragment);
         _compositeDescriptorPool = Utils.CreateDescriptorPool(_renderer, counts);
-        _compositeDescriptorSet = _compositeDescriptorPool.AllocateDescriptorSet(_renderer.Device,
+        _compositeDescriptorSet = _renderer.Device.AllocateDescriptorSet(_compositeDescriptorPool,
             _compositeDescriptorSetLayout);
 
         VkDescriptorSet set = _compositeDescriptorSet;
@@ -324,45 +324,39 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             mipLevelCount: 1);
 
         ComputePipelineWrapper sparseWrapper = new(
-            images: [initialGTarget],
-            workingImages: [],
-            externalImages: [],
-            inputAttachmentImages: [],
-            computeShader: ModLibrary.Get<ShaderReference>("GenerateWorleyNoiseCompute"),
-            descriptorSetLayouts: [],
-            pushConstantRange: [],
-            maxFramesInFlight: _framesInFlight,
+            storageImages: [initialGTarget],
+            depthImages: [],
+            intermediateImages: [],
+            pointSampledImages: [],
+            compShader: ModLibrary.Get<ShaderReference>("GenerateWorleyNoiseCompute"),
+            setLayouts: [],
+            pushConstantRanges: [],
+            framesInFlight: _framesInFlight,
             renderer: _renderer,
             debugName: "ScreenspaceVolumetricParticles.GenerateNoisePass",
-            pointSampler: _pointClampSampler,
-            linearSampler: _linearClampSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            samplerImages: [],
-            externalBuffers: [initialNoiseSeedBuffer.VkBuffer], // To generate initial seeds.
-            bufferImages: [],
-            samplerBufferImages: [],
-            optionalDynamicBufferSizes: []);
+            clampSampler: _pointClampSampler,
+            repeatSampler: _linearClampSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews: [],
+            buffers: [initialNoiseSeedBuffer.VkBuffer]); // To generate initial seeds.
 
         // Second pass to turn into the final texture.
         ComputePipelineWrapper postProcessWrapper = new(
-            images: [initialGTarget, _worleyNoise3DTarget],
-            workingImages: [],
-            externalImages: [],
-            inputAttachmentImages: [],
-            computeShader: ModLibrary.Get<ShaderReference>("PostProcessNoiseCompute"),
-            descriptorSetLayouts: [],
-            pushConstantRange: [],
-            maxFramesInFlight: _framesInFlight,
+            storageImages: [initialGTarget, _worleyNoise3DTarget],
+            depthImages: [],
+            intermediateImages: [],
+            pointSampledImages: [],
+            compShader: ModLibrary.Get<ShaderReference>("PostProcessNoiseCompute"),
+            setLayouts: [],
+            pushConstantRanges: [],
+            framesInFlight: _framesInFlight,
             renderer: _renderer,
             debugName: "ScreenspaceVolumetricParticles.PostProcessWorleyNoise",
-            pointSampler: _pointClampSampler,
-            linearSampler: _linearClampSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            samplerImages: [],
-            externalBuffers: [initialNoiseSeedBuffer.VkBuffer],
-            bufferImages: [],
-            samplerBufferImages: [],
-            optionalDynamicBufferSizes: []);
+            clampSampler: _pointClampSampler,
+            repeatSampler: _linearClampSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews: [],
+            buffers: [initialNoiseSeedBuffer.VkBuffer]);
 
         DeviceEx device = _renderer.Device;
         CommandBuffer cmd = device.AllocateCommandBuffer(new VkCommandBufferAllocateInfo
@@ -425,7 +419,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             waitDstStageMask: [],
             commandBuffers: [cmd],
             signalSemaphores: [],
-            signalFence: fence);
+            fence: fence);
 
         // The temporary pipelines, the seed target and the seed buffer are destroyed just below.
         // That is only allowed once this fence shows the GPU is done with them.

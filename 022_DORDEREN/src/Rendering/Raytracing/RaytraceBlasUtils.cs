@@ -2,7 +2,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Lib;
 using RenderCore;
-using Buffer = Ellatix.VulkanApi.Abstractions.Buffer;
 
 namespace DORDEREN.Rendering.Raytracing;
 
@@ -75,7 +74,7 @@ public static class RaytraceBlasUtils
                 Name = $"{name}-Scratch",
                 BufferSize = (ByteSize)sizesInfo.BuildScratchSize,
                 BufferUsage = VkBufferUsageFlags.ShaderDeviceAddress | VkBufferUsageFlags.StorageBuffer,
-                AllocPreference = MemoryPreference.ForceDevice,
+                AllocPreference = MemoryPreference.PreferGpu,
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
             } );
 
@@ -111,7 +110,7 @@ public static class RaytraceBlasUtils
             var ptrRa = &rangeInfo;
             var block = bcb.NextCommandBuffer();
             block.Begin();
-            block.BuildAccelerationStructuresKHR(new ReadOnlySpan<VkAccelerationStructureBuildGeometryInfoKHR>(in buildInfoFinal), new ReadOnlySpan<Ptr<VkAccelerationStructureBuildRangeInfoKHR>>(in ptrRa));
+            block.BuildAccelerationStructuresKHR(new ReadOnlySpan<VkAccelerationStructureBuildGeometryInfoKHR>(in buildInfoFinal), [ptrRa]);
             block.End();
             // Waiting here keeps the scratch buffer alive until the GPU build finishes, since it
             // is disposed when the method returns, and means the returned structure is already

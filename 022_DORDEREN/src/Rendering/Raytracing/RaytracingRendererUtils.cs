@@ -45,7 +45,7 @@ public static partial class RaytracingRendererUtils {
                 Name = name,
                 BufferSize = buildSizeInfo.AccelerationStructureSize,
                 BufferUsage = VkBufferUsageFlags.ShaderDeviceAddress | VkBufferUsageFlags.AccelerationStructureStorageKHR,
-                AllocPreference = MemoryPreference.LowestMemory,
+                AllocPreference = MemoryPreference.None,
                 AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
             });
 
@@ -58,6 +58,12 @@ public static partial class RaytracingRendererUtils {
 
             // This needs the ShaderDeviceAddress usage set on the buffer above.
             this.DeviceAddress = device.GetBufferDeviceAddress(new VkBufferDeviceAddressInfo { Buffer = Buffer.VkBuffer });
+        }
+
+        public void Dispose() {
+            // The structure lives in the buffer, so it is destroyed before the buffer is freed.
+            _device.DestroyAccelerationStructureKHR(Handle);
+            Buffer.Dispose();
         }
     }
 

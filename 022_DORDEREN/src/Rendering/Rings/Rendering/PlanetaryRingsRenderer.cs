@@ -100,7 +100,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         var viewCreateInfo = new VkImageViewCreateInfo
         {
             Image = tex.Image,
-            ViewType = VkImageViewType.ImageViewType2D,
+            ViewType = VkImageViewType.Image2D,
             Format = tex.Format,
             SubresourceRange = new VkImageSubresourceRange
             {
@@ -134,10 +134,10 @@ public partial class PlanetaryRingsRenderer : IDisposable
         using var pool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
         var cmd = pool.NextCommandBuffer();
                     cmd.Begin( VkCommandBufferUsageFlags.OneTimeSubmit );
-                    noiseTexture.UploadData( pool, cmd, byteData );
+                    noiseTexture.UploadData( pool, cmd, byteData, [] );
                     // Mips are generated here from the uploaded top level, which is why
                     // mipMapGenerateOnLoad is false and the image allows TransferSrc.
-                    VkUtils.GenerateMipmaps( cmd, ref noiseTexture.ImageEx.AllocationInfo );
+                    VkUtils.GenerateMipmaps( cmd, in noiseTexture.ImageEx.AllocationInfo );
                     cmd.End();
     }
 
@@ -717,7 +717,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
                 mesh.BindIndices(inCommandBuffer);
                 mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, 1);
                 mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Normal, 2);
-                mesh.BindVertexStream(inCommandBuffer, MeshAttribute.UV0, 3);
+                mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Uv0, 3);
                 
                 // Each LOD reads its own indexed command from slot mesh_index_total. The args
                 // buffer holds RING_TOTAL_MAX_LODS entries, so NumLods must stay at or below
@@ -923,106 +923,90 @@ public partial class PlanetaryRingsRenderer : IDisposable
         _cullingPushConstant = new RingCullingData();
 
         _chunksCullingPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}._chunkCullingPipeline",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}._chunkCullingPipeline",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("RingChunkCullingCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _indirectDispatchArgsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("RingChunkCullingCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _indirectDispatchArgsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
         _meshesCullingPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_meshesCullingPipeline)}",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_meshesCullingPipeline)}",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("RingMeshCullingCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _atomicCountersBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _impostorTransformsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("RingMeshCullingCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _atomicCountersBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _impostorTransformsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
         _buildDrawCommandsPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_buildDrawCommandsPipeline)}",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_buildDrawCommandsPipeline)}",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("BuildDrawCommandsCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _indirectDispatchArgsBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("BuildDrawCommandsCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _indirectDispatchArgsBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
         _sortLodsPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_sortLodsPipeline)}",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_sortLodsPipeline)}",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("SortMeshLodsCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _meshTransformReorderedIndexesBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("SortMeshLodsCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _meshTransformReorderedIndexesBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
-        _meshesPipelineLayout = _renderer.Device.CreatePipelineLayout(inDescriptorSetLayouts:
+        _meshesPipelineLayout = _renderer.Device.CreatePipelineLayout(setLayouts:
             [GlobalShaderBindings.DescriptorSetLayout, _instanceDescriptorSetLayout, _ringDescriptorSetLayout, _textureSystem.Layout]);
         
         var shaders = RenderTechnique.CreateShaderStages(_renderer.Device, [ModLibrary.Get<ShaderReference>("RingMeshVert"), ModLibrary.Get<ShaderReference>("RingMeshFrag")]);
@@ -1188,7 +1172,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // RenderMeshes. Binding 0 advances once per instance, and the rest advance once per
             // vertex.
             return new VertexInput( 4, 200 )
-                .AddAttributeBinding<uint>(binding: 0, location: 0, VkVertexInputRate.Instance) // Mesh instance indexes
+                .AddAttributeBinding<uint>(binding: 0, location: 0, vertexInputRate: VkVertexInputRate.Instance) // Mesh instance indexes
                 .AddAttributeBinding<float3>(binding: 1, location: 1)    // verticies
                 .AddAttributeBinding<float3>(binding: 2, location: 2)    // normals
                 .AddAttributeBinding<float2>(binding: 3, location: 3)    // uvs
@@ -1240,7 +1224,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // The only binding advances per instance and there is no per-vertex buffer, so the
             // vertex shader has to produce the impostor shape itself.
             return new VertexInput( 1, 200 )
-                .AddAttributeBinding<float4>(binding: 0, location: 0, VkVertexInputRate.Instance)
+                .AddAttributeBinding<float4>(binding: 0, location: 0, vertexInputRate: VkVertexInputRate.Instance)
                 ;
         }
 

@@ -2,6 +2,7 @@ using Ellatix;
 using Ellatix.Memory;
 using Ellatix.Numerics;
 using Ellatix.ShaderC;
+using Ellatix.TextureApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
@@ -325,14 +326,14 @@ public partial class OceanRenderer : IDisposable
 
         float s00, s10, s01, s11;
 
-        if (format == VkFormat.BC1RgbaUnormBlock)
+        if (format == VkFormat.Bc1RgbaUnormBlock)
         {
             s00 = TextureAsset.DecodeBc1Single(data, width, height, x0, y0);
             s10 = TextureAsset.DecodeBc1Single(data, width, height, x1, y0);
             s01 = TextureAsset.DecodeBc1Single(data, width, height, x0, y1);
             s11 = TextureAsset.DecodeBc1Single(data, width, height, x1, y1);
         }
-        else if (format == VkFormat.BC4UnormBlock)
+        else if (format == VkFormat.Bc4UnormBlock)
         {
             s00 = TextureAsset.DecodeBc4UnormSingle(data, width, height, x0, y0);
             s10 = TextureAsset.DecodeBc4UnormSingle(data, width, height, x1, y0);
@@ -343,7 +344,7 @@ public partial class OceanRenderer : IDisposable
         {
             // Uncompressed formats read only the first byte of each texel, treated as an 8-bit
             // unorm value.
-            var rowPitch = (int)textureAsset.Texture.RowPitch();
+            var rowPitch = (int)textureAsset.Texture.RowPitch(0);
             var bpp = (int)TextureAsset.BytesPerTexel(format);
 
             s00 = data[(int)(y0 * rowPitch + x0 * bpp)] / 255f;
@@ -634,8 +635,8 @@ public partial class OceanRenderer : IDisposable
             };
 
             inCommandBuffer.PipelineBarrier(
-                srcStage: VkPipelineStageFlags.Transfer,
-                dstStage: VkPipelineStageFlags.ComputeShader,
+                srcStageMask: VkPipelineStageFlags.Transfer,
+                dstStageMask: VkPipelineStageFlags.ComputeShader,
                 memoryBarriers: [],
                 bufferMemoryBarriers: [fillToComputeBarrier],
                 imageMemoryBarriers: []);
@@ -707,15 +708,15 @@ public partial class OceanRenderer : IDisposable
             };
 
             inCommandBuffer.PipelineBarrier(
-                srcStage: VkPipelineStageFlags.ComputeShader,
-                dstStage: VkPipelineStageFlags.VertexInput,
+                srcStageMask: VkPipelineStageFlags.ComputeShader,
+                dstStageMask: VkPipelineStageFlags.VertexInput,
                 memoryBarriers: [],
                 bufferMemoryBarriers: [cullingToVertexShaderBarrier],
                 imageMemoryBarriers: []);
 
             inCommandBuffer.PipelineBarrier(
-                srcStage: VkPipelineStageFlags.ComputeShader,
-                dstStage: VkPipelineStageFlags.DrawIndirect,
+                srcStageMask: VkPipelineStageFlags.ComputeShader,
+                dstStageMask: VkPipelineStageFlags.DrawIndirect,
                 memoryBarriers: [],
                 bufferMemoryBarriers: [cullingToIndirectBarrier],
                 imageMemoryBarriers: []);
@@ -739,7 +740,7 @@ public partial class OceanRenderer : IDisposable
 
         inCommandBuffer.BindDescriptorSets(
             VkPipelineBindPoint.Graphics,
-            _oceanPipelineLayout,
+            _oceanPipelineLayout, 0,
             [
                 GlobalShaderBindings.DescriptorSet,
                 _sharedDataDescriptorSet,
