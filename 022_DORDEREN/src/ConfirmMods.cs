@@ -91,7 +91,7 @@ public class ConfirmMods : SetupTaskBase
 
 		var(result, frame) = _renderer.TryAcquireNextFrame();
 		// A failed acquire or submit drops this frame and rebuilds instead.
-		if (result != RenderCore.FrameResult.Ok)
+		if (result != RenderCore.FrameResult.Success)
 		{
 			PartialRebuild();
 			return;
@@ -115,7 +115,7 @@ public class ConfirmMods : SetupTaskBase
 		cmdBuffer.End();
 
 		result = _renderer.TrySubmitFrame();
-		if (result != RenderCore.FrameResult.Ok)
+		if (result != RenderCore.FrameResult.Success)
 		{
 			PartialRebuild();
 		}
