@@ -1,7 +1,11 @@
-// Meshes of the super mesh system (MeshRenderTechnique): the technique's own uniform block at set
-// 0, binding 0 (MeshRenderTechnique.Ubo); vertex buffer 0 the positions (location 0), buffer 1
-// the interleaved normal, tangent and uv (locations 1-3; skinned: weights and joints at 4-5),
-// buffer 3 one InstanceData per instance (its data at location 6, its model matrix's rows at 7-10).
+// Meshes of the super mesh system (SuperMeshRenderSystem's techniques): the technique's own
+// uniform block at set 0, binding 0 (MeshRenderTechnique.Ubo); vertex buffer 0 the positions
+// (location 0), buffer 1 the interleaved normal, tangent and uv (locations 1-3; skinned meshes add
+// weights and joints at 4-5), buffer 3 one InstanceData per instance right after them: its data,
+// then its model matrix's rows. INSTANCE_LOCATION is where it starts: 4, or 6 for skinned meshes.
+#ifndef INSTANCE_LOCATION
+#define INSTANCE_LOCATION 4
+#endif
 layout(set = 0, binding = 0) uniform TechniqueUbo
 {
     mat4 View;
@@ -14,11 +18,11 @@ layout(location = 0) in vec3 inPosition;
 layout(location = 1) in vec3 inNormal;
 layout(location = 2) in vec4 inTangent;
 layout(location = 3) in vec2 inUv;
-layout(location = 6) in vec4 inInstanceData;
-layout(location = 7) in vec4 inModelRow0;
-layout(location = 8) in vec4 inModelRow1;
-layout(location = 9) in vec4 inModelRow2;
-layout(location = 10) in vec4 inModelRow3;
+layout(location = INSTANCE_LOCATION) in vec4 inInstanceData;
+layout(location = INSTANCE_LOCATION + 1) in vec4 inModelRow0;
+layout(location = INSTANCE_LOCATION + 2) in vec4 inModelRow1;
+layout(location = INSTANCE_LOCATION + 3) in vec4 inModelRow2;
+layout(location = INSTANCE_LOCATION + 4) in vec4 inModelRow3;
 
 mat4 InstanceModel()
 {

@@ -1,5 +1,6 @@
 #version 460
 #extension GL_GOOGLE_include_directive : require
+#define INSTANCE_LOCATION 6
 #include "ModelInputs.glsl"
 #define CASCADE_SET 3
 #include "../Common/Cascades.glsl"

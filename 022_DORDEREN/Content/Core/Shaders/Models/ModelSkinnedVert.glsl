@@ -1,3 +1,4 @@
+#define INSTANCE_LOCATION 6
 #include "ModelInputs.glsl"
 
 // Skinned meshes, drawn in their bind pose in this plain form.
