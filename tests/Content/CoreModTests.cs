@@ -5,8 +5,9 @@ using Xunit;
 namespace Tests.Content;
 
 /// <summary>
-/// The Core mod as the start loads it, from the Content folder copied next to the tests; with no
-/// renderer, shaders are registered but not compiled and meshes read but not uploaded.
+/// The Core mod as the start loads it, behind its loading screen, from the Content folder copied next
+/// to the tests; with no renderer, shaders are registered but not compiled and meshes read but not
+/// uploaded.
 /// </summary>
 public class CoreModTests
 {
@@ -16,6 +17,7 @@ public class CoreModTests
         GameAudio.Initialize();
         ModLibrary.ReadManifest();
         ModLibrary.LoadMods();
+        _ = new Loading();
         ModLibrary.LoadAssets();
 
         var shader = ModLibrary.Get<ShaderReference>("PlanetVert");
