@@ -2,7 +2,6 @@ using System;
 using System.Runtime.CompilerServices;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using DORDEREN.Internal;
 
 namespace DORDEREN;
 
@@ -69,6 +68,31 @@ public class Generator :
             }
 
             part.Modules.Add(module);
+        }
+    }
+
+    /// <summary>
+    /// A generator produces its rating while its part's engine has a core burning.
+    /// </summary>
+    public static void UpdateModules(in ModuleUpdateContext context)
+    {
+        if (!TryGetOrCreateFrom(context.Updaters, out var generators)
+            || !RocketCore.TryGetOrCreateFrom(context.Updaters, out var cores))
+            return;
+
+        var coreStates = cores.GetReadOnlyStates();
+        foreach (var generator in generators.Modules)
+        {
+            var active = false;
+            if (context.Modules.TryGetById(generator.EngineInstanceId, out EngineController? engine) && engine is not null)
+            {
+                foreach (var core in engine.Cores)
+                    active |= coreStates[core.StatesIdx].Throttle > 0f;
+            }
+
+            ref var state = ref generators.GetNewState(generator);
+            state.Active = active;
+            state.Produced = active ? generator.Produced : new Watts(0f);
         }
     }
 

@@ -6,7 +6,6 @@ using Ellatix.ImGuiApi.Extensions;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using Ellatix.Render.Mesh;
-using Ellatix.Stb;
 using CommunityToolkit.HighPerformance;
 using CommunityToolkit.HighPerformance.Buffers;
 using Core;

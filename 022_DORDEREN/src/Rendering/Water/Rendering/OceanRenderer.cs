@@ -2,6 +2,7 @@ using Ellatix;
 using Ellatix.Memory;
 using Ellatix.Numerics;
 using Ellatix.ShaderC;
+using Ellatix.TextureApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
