@@ -12,7 +12,7 @@ using RenderCore;
 
 namespace DORDEREN.Rendering.Rings.Rendering;
 
-public class PlanetaryRingsRenderData
+public partial class PlanetaryRingsRenderData
 {
 	public const int RING_MESH_RANDOMIZATION_CHUNKS = 64;
     public const double INITIAL_SIM_TIME_OFFSET = 10000000;
