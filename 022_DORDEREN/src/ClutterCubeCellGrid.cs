@@ -10,6 +10,7 @@ using DORDEREN.Rendering.Raytracing;
 using System.Runtime.CompilerServices;
 
 using static DORDEREN.RenderingExtensions;
+using RenderCore.Utilities;
 
 namespace DORDEREN;
 
