@@ -91,7 +91,7 @@ public partial class PlanetaryRingsRenderData
 
     private float4 SampleRingTexture(float coord, TextureAsset textureAsset)
     {
-        var width = textureAsset.Texture.Extent.X;
+        var width = textureAsset.Texture.Width;
         var dataSpan = textureAsset.Texture.Data;
         var format = textureAsset.Texture.Format.ToVkFormat();
         // Shifted by half a texel so texel centres sit at (i + 0.5) / width. For example, width 4

@@ -303,8 +303,8 @@ public partial class OceanRenderer : IDisposable
     /// </summary>
     private float SampleWindMap(float2 uv, RenderCore.TextureAsset textureAsset)
     {
-        var width = textureAsset.Texture.Extent.X;
-        var height = textureAsset.Texture.Extent.Y;
+        var width = textureAsset.Texture.Width;
+        var height = textureAsset.Texture.Height;
 
         var data = (Span<byte>)textureAsset.Texture.Data;
         var format = VkUtils.ToVkFormat(textureAsset.Texture.Format);
