@@ -116,7 +116,7 @@ public partial class ImGuiBackendGlfwImpl
     {
         var io = GetIO(_context);
 
-        if (EnumEx.IsSet(io.ConfigFlags, ImGuiConfigFlags.ViewportsEnable))
+        if (EnumEx.IsSet((int)io.ConfigFlags, (int)ImGuiConfigFlags.ViewportsEnable))
         {
             // With multiple viewports ImGui works in screen coordinates, so the window origin is
             // added. A window at (100, 50) with the cursor at (10, 20) gives (110, 70).
@@ -269,7 +269,7 @@ public partial class ImGuiBackendGlfwImpl
     {
         var io = ImGui.GetIO();
 
-        if (!EnumEx.IsSet(io.ConfigFlags, ImGuiConfigFlags.NavEnableGamepad))
+        if (!EnumEx.IsSet((int)io.ConfigFlags, (int)ImGuiConfigFlags.NavEnableGamepad))
             return;
 
         // The flag is cleared first, so it stays set only while gamepad slot 0 returns a state.
@@ -545,7 +545,7 @@ public partial class ImGuiBackendGlfwImpl
         {
             var hwnd = viewport.PlatformHandleRaw;
 
-            if(EnumEx.IsSet(viewport.Flags, ImGuiViewportFlags.NoTaskBarIcon))
+            if(EnumEx.IsSet((int)viewport.Flags, (int)ImGuiViewportFlags.NoTaskBarIcon))
             {
                 // Swaps the app-window extended style for the tool-window style so the window gets
                 // no taskbar button. This is done before the window is made visible at the end of
