@@ -8,7 +8,7 @@ using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Core;
-using DORDEREN.Profiler;
+using static DORDEREN.Profiler;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;
@@ -181,6 +181,77 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
         VkDescriptorSetLayout[] setLayouts = [_replayTextureSetLayout];
 
         _replayPipelineLayout = _renderer.Device.CreatePipelineLayout(setLayouts, [pushRange]);
+    }
+
+    /// <summary>
+    /// Rasterizes ImGui's vertices into the R8 mask: the fragment shader writes the coverage
+    /// (vertex alpha times texture alpha) to red, and coverages combine as alpha does,
+    /// src + dst * (1 - src).
+    /// </summary>
+    private unsafe void CreateReplayPipeline()
+    {
+        var vertexInput = new VertexInput(1, 3)
+            .AddBinding(0, ByteSize.Of<ImDrawVert>())
+            .AddAttribute(0, 0, VkFormat.R32G32Sfloat, new ByteSize(0))
+            .AddAttribute(1, 0, VkFormat.R32G32Sfloat, new ByteSize(8))
+            .AddAttribute(2, 0, VkFormat.R8G8B8A8Unorm, new ByteSize(16));
+
+        _replayPipeline = CreateMaskPipeline(_replayPipelineLayout, "UiMaskReplayVert", "UiMaskReplayFrag", vertexInput, Presets.InputAssembly.TriangleList);
+    }
+
+    /// <summary>
+    /// Draws a registered occluder as a four-vertex strip from the push-constant NDC rectangle;
+    /// the fragment shader writes full coverage.
+    /// </summary>
+    private unsafe void CreateRectPipeline()
+    {
+        VkPushConstantRange pushRange = new()
+        {
+            StageFlags = VkShaderStageFlags.Vertex,
+            Offset = 0,
+            Size = ByteSize.Of<RectPushConstants>()
+        };
+        _rectPipelineLayout = _renderer.Device.CreatePipelineLayout([], [pushRange]);
+        _rectPipeline = CreateMaskPipeline(_rectPipelineLayout, "UiMaskRectVert", "UiMaskRectFrag", Presets.VertexInput.None.Ptr, Presets.InputAssembly.TriangleStrip);
+    }
+
+    private unsafe VkPipeline CreateMaskPipeline(VkPipelineLayout layout, string vertexShader, string fragmentShader,
+        VkPipelineVertexInputStateCreateInfo* vertexInput, VkPipelineInputAssemblyStateCreateInfo* inputAssembly)
+    {
+        Span<VkPipelineShaderStageCreateInfo> stages =
+        [
+            Presets.ShaderStage.Vertex(ModLibrary.Get<ShaderReference>(vertexShader).Shader!.Value),
+            Presets.ShaderStage.Fragment(ModLibrary.Get<ShaderReference>(fragmentShader).Shader!.Value),
+        ];
+
+        var blendAttachment = new VkPipelineColorBlendAttachmentState
+        {
+            BlendEnable = true,
+            SrcColorBlendFactor = VkBlendFactor.One,
+            DstColorBlendFactor = VkBlendFactor.OneMinusSrcColor,
+            ColorBlendOp = VkBlendOp.Add,
+            SrcAlphaBlendFactor = VkBlendFactor.One,
+            DstAlphaBlendFactor = VkBlendFactor.Zero,
+            AlphaBlendOp = VkBlendOp.Add,
+            ColorWriteMask = VkColorComponentFlags.R
+        };
+        var blendState = new VkPipelineColorBlendStateCreateInfo { AttachmentCount = 1, Attachments = &blendAttachment };
+
+        var createInfo = new VkGraphicsPipelineCreateInfo
+        {
+            Layout = layout,
+            StageCount = stages.Length,
+            Stages = stages.AsPointer(),
+            VertexInputState = vertexInput,
+            InputAssemblyState = inputAssembly,
+            RasterizationState = Presets.Rasterization.Fill.CullNone,
+            DepthStencilState = Presets.DepthStencil.NoDepthTest,
+            ColorBlendState = &blendState,
+            DynamicState = _renderer.DynamicStateInfo,
+        };
+        _maskTarget.SetupGraphicsPipeline(ref createInfo);
+
+        return _renderer.Device.CreateGraphicsPipeline(default, createInfo);
     }
 
     public void Rebuild()
@@ -545,7 +616,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
         _maskTarget.BeginRendering(
             commandBuffer,
             new VkClearValue { Color = new VkClearColorValue { Float32 = float4.Zero } },
-            loadOp: VkAttachmentLoadOp.Clear);
+            default, VkAttachmentLoadOp.Clear);
 
         commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, _replayPipeline);
         commandBuffer.BindVertexBuffer(0, _vertexBuffers[frameIndex]);
@@ -711,7 +782,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
         }
 
         // The final barrier makes the mask readable by the tile reduce that follows.
-        _maskTarget.EndRendering(commandBuffer, finalBarriers: ImageBarrierInfo.Presets.StorageReadFc, waitDepthBarriers: ImageBarrierInfo.Presets.DepthSampledReadVfc);
+        _maskTarget.EndRendering(commandBuffer, ImageBarrierInfo.Presets.StorageReadFc, ImageBarrierInfo.Presets.DepthSampledReadVfc);
     }
 
     public void DrawDebugUi()
@@ -728,7 +799,7 @@ public sealed partial class UiCoverageMaskSystem : IDisposable
             ImGui.Checkbox("Enable UI pixel culling", ref GameSettings.Current.Graphics.UiPixelCulling);
 
             ImGui.SeparatorText("GPU timings (rolling avg)");
-            for (var section = 0; section < UiCullingProfiler.SectionCount; section++)
+            for (var section = 0; section < UiCullingProfiler.SECTION_COUNT; section++)
             {
                 ImGui.Text($"{UiCullingProfiler.SectionNames[section]}: {Profiler.AverageMillis[section]:F3} ms");
             }
