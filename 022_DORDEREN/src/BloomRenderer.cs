@@ -2,7 +2,6 @@ using Ellatix.Logging;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering;
-using Ellatix.ImGui;
 using Ellatix.Numerics;
 
 namespace DORDEREN
@@ -68,6 +67,54 @@ namespace DORDEREN
             // viewport size.
             _bloomBlurTarget = RenderImage.CreateColorStorage(_renderer, _debugName + " Bloom Blur", new VkExtent2D(_renderer.Extent.Width, _renderer.Extent.Height), VkFormat.R16G16B16A16Sfloat);
         }
+
+        /// <summary>
+        /// Makes the blur image, the per-frame data (one aligned slot per frame, bound as a dynamic
+        /// uniform buffer in set 2) and both passes. Each pass has the scene colour at binding 0
+        /// and the blur image at binding 1 of its own set, both as storage images.
+        /// </summary>
+        private unsafe void Build()
+        {
+            CreateRenderTarget();
+            var device = _renderer.Device;
+
+            _descriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
+            {
+                Bindings = [new VkDescriptorSetLayoutBinding { Binding = 0, DescriptorType = VkDescriptorType.UniformBufferDynamic, DescriptorCount = 1, StageFlags = VkShaderStageFlags.Compute }]
+            });
+            _descriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
+            {
+                MaxSets = 1,
+                PoolSizes = [new VkDescriptorPoolSize { Type = VkDescriptorType.UniformBufferDynamic, DescriptorCount = 1 }]
+            });
+            _descriptorSet = device.AllocateDescriptorSet(_descriptorPool, _descriptorSetLayout);
+
+            _bloomBuffers = device.CreateBuffer(new BufferEx.CreateInfo
+            {
+                Name = _debugName + " Bloom Data",
+                BufferUsage = VkBufferUsageFlags.UniformBuffer,
+                BufferSize = BloomRenderDataStride * _frameCount,
+                AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
+            });
+            _bloomMemory = _bloomBuffers.Map();
+
+            var bufferInfo = new VkDescriptorBufferInfo { Buffer = _bloomBuffers.VkBuffer, Offset = Ellatix.ByteSize.Zero, Range = Ellatix.ByteSize.Of<BloomRendererData>() };
+            device.UpdateDescriptorSets([new VkWriteDescriptorSet
+            {
+                DstSet = _descriptorSet,
+                DstBinding = 0,
+                DescriptorCount = 1,
+                DescriptorType = VkDescriptorType.UniformBufferDynamic,
+                BufferInfo = &bufferInfo
+            }]);
+
+            _verticalWrapper = new ComputePipelineWrapper([_renderTarget.ColorImage, _bloomBlurTarget], compShader: _verticalComputeShader,
+                setLayouts: [_descriptorSetLayout], framesInFlight: _frameCount, renderer: _renderer, debugName: _debugName + ".Vertical",
+                clampSampler: _linearClampSampler, repeatSampler: _linearClampSampler);
+            _horizontalComposeWrapper = new ComputePipelineWrapper([_renderTarget.ColorImage, _bloomBlurTarget], compShader: _horizontalComposeComputeShader,
+                setLayouts: [_descriptorSetLayout], framesInFlight: _frameCount, renderer: _renderer, debugName: _debugName + ".HorizontalCompose",
+                clampSampler: _linearClampSampler, repeatSampler: _linearClampSampler);
+        }
         #endregion
         #region Render
 
@@ -81,7 +128,7 @@ namespace DORDEREN
             
             //Initial image transitions
             BarrierBatch batch = new BarrierBatch(stackalloc VkImageMemoryBarrier2[2]);
-            batch.Add(_renderTarget.ColorImage, ImageBarrierInfo.Presets.StorageReadWriteC, remainTrackedBetween: true);
+            batch.Add(_renderTarget.ColorImage, ImageBarrierInfo.Presets.StorageReadWriteC);
             batch.Add(_bloomBlurTarget, ImageBarrierInfo.Presets.StorageReadWriteC);
             batch.SubmitAndFlush(commandBuffer);
 

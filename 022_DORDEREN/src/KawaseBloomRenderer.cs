@@ -1,4 +1,3 @@
-using Ellatix.Dispose;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
@@ -91,6 +90,72 @@ public class KawaseBloomRenderer : IDisposable
 	}
 
 
+	/// <summary>
+	/// Makes the chain and its passes. Each target halves the one before it, unless that would
+	/// take its height under the height limit, where the chain keeps the last size. A downsample
+	/// pass writes its target (storage, binding 0) from the larger image sampled linearly
+	/// (binding 1); an upsample pass writes the larger image (binding 0) from its target sampled
+	/// linearly (binding 1). The per-frame data is a dynamic uniform buffer in set 2.
+	/// </summary>
+	private unsafe void Build()
+	{
+		Init();
+		var device = _renderer.Device;
+		_kawaseDataAlignedSize = ByteSize.Of<KawaseBloomRendererData>().AlignTo(Utils.MinUniformBufferOffsetAlignment);
+
+		_renderingTargetSizes[0] = new int2(_renderer.Extent.Width, _renderer.Extent.Height);
+		for (var i = 0; i < _numberOfPasses; i++)
+		{
+			var size = new int2(Math.Max(1, _renderingTargetSizes[i].X / 2), Math.Max(1, _renderingTargetSizes[i].Y / 2));
+			_renderingTargetSizes[i + 1] = _heightLimit > 0 && size.Y < _heightLimit ? _renderingTargetSizes[i] : size;
+			CreateRenderingTarget(_renderingTargetSizes[i + 1], i);
+		}
+
+		_descriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo
+		{
+			Bindings = [new VkDescriptorSetLayoutBinding { Binding = 0, DescriptorType = VkDescriptorType.UniformBufferDynamic, DescriptorCount = 1, StageFlags = VkShaderStageFlags.Compute }]
+		});
+		_descriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
+		{
+			MaxSets = 1,
+			PoolSizes = [new VkDescriptorPoolSize { Type = VkDescriptorType.UniformBufferDynamic, DescriptorCount = 1 }]
+		});
+		_descriptorSet = device.AllocateDescriptorSet(_descriptorPool, _descriptorSetLayout);
+		_bloomBuffers = device.CreateBuffer(new BufferEx.CreateInfo
+		{
+			Name = _debugName + " Kawase Data",
+			BufferUsage = VkBufferUsageFlags.UniformBuffer,
+			BufferSize = _kawaseDataAlignedSize * _frameCount,
+			AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
+		});
+
+		var bufferInfo = new VkDescriptorBufferInfo { Buffer = _bloomBuffers.VkBuffer, Offset = ByteSize.Zero, Range = ByteSize.Of<KawaseBloomRendererData>() };
+		device.UpdateDescriptorSets([new VkWriteDescriptorSet
+		{
+			DstSet = _descriptorSet,
+			DstBinding = 0,
+			DescriptorCount = 1,
+			DescriptorType = VkDescriptorType.UniformBufferDynamic,
+			BufferInfo = &bufferInfo
+		}]);
+
+		for (var i = 0; i < _numberOfPasses; i++)
+		{
+			var larger = i == 0 ? _renderTarget.ColorImage! : _renderingTargets[i - 1];
+			// Only the first downsample of the thresholded bloom reads the data set, as Render
+			// binds it.
+			var thresholded = i == 0 && !_isGlobalNotThresholded;
+			_downscalingWrappers[i] = new ComputePipelineWrapper([_renderingTargets[i]], intermediateImages: [larger],
+				compShader: thresholded ? _downscaleThresholdShader : _downscaleShader, setLayouts: thresholded ? [_descriptorSetLayout] : [],
+				framesInFlight: _frameCount, renderer: _renderer, debugName: $"{_debugName}.Downsample{i}",
+				clampSampler: _linearClampSampler, repeatSampler: _linearClampSampler);
+			_upscalingWrappers[i] = new ComputePipelineWrapper([larger], intermediateImages: [_renderingTargets[i]],
+				compShader: _upscaleShader, setLayouts: [_descriptorSetLayout],
+				framesInFlight: _frameCount, renderer: _renderer, debugName: $"{_debugName}.Upsample{i}",
+				clampSampler: _linearClampSampler, repeatSampler: _linearClampSampler);
+		}
+	}
+
 	public void Render(CommandBuffer commandBuffer, Viewport viewport, int frameIndex)
 	{
 		var batch = new BarrierBatch(stackalloc VkImageMemoryBarrier2[2]);
@@ -125,7 +190,7 @@ public class KawaseBloomRenderer : IDisposable
 				_downscalingWrappers[i].BindPipeline(commandBuffer, viewport.Index);
 			}
 
-		    var dispatch = Utils.GetComputeThreadGroups(_renderingTargetSizes[i + 1]);
+		    var dispatch = Utils.GetComputeThreadGroups(_renderingTargetSizes[i + 1], 8);
 		    commandBuffer.Dispatch(dispatch.X, dispatch.Y, 1);
 		}
 
@@ -151,7 +216,7 @@ public class KawaseBloomRenderer : IDisposable
 
 			// Every upsample pass reads the data slice belonging to the current frame.
 			_upscalingWrappers[i].BindPipeline(commandBuffer, viewport.Index, [_descriptorSet], [_kawaseDataAlignedSize * frameIndex]);
-		    var dispatch = Utils.GetComputeThreadGroups(_renderingTargetSizes[i]);
+		    var dispatch = Utils.GetComputeThreadGroups(_renderingTargetSizes[i], 8);
 		    commandBuffer.Dispatch(dispatch.X, dispatch.Y, 1);
 		}
 	}
