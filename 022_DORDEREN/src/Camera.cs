@@ -677,7 +677,7 @@ namespace DORDEREN
         public bool IsSphereOutsideFrustum(double3 positionEgo, double radius)
         {
             // The position is narrowed to float, so culling of far objects carries float rounding.
-            var posD = float3.Pack(ref positionEgo, Pack.Float);
+            var posD = float3.Pack(positionEgo);
 
             foreach (var plane in _frustumPlanesEgo)
             {
@@ -692,7 +692,7 @@ namespace DORDEREN
 
         public bool IsSphereOutsideFov(double3 positionEgo, double radius)
         {
-            var posD = float3.Pack(ref positionEgo, Pack.Float);
+            var posD = float3.Pack(positionEgo);
 
             for (int i = 0; i < _frustumPlanesEgo.Length - 2; ++i)
             {
@@ -794,7 +794,7 @@ namespace DORDEREN
             }
 
             var nearbyCelestial = Program.GetNearbyCelestial();
-            double currentAltitudeMeters = Program.GetCurrentAltitudeKm() * (double)Constants.MetersPerKilometer;
+            double currentAltitudeMeters = Program.GetCurrentAltitudeKm() * Constants.KILOMETER_TO_METER;
             if (nearbyCelestial == null)
             {
                 return;

@@ -279,7 +279,7 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
                         }
 
                         // Holding Shift follows the body tidally locked.
-                        camera.SetFollow(entity: astro, tidalLock: (mods & GlfwModifier.Shift) != 0, revaluateOrbitView: true, loadOldCameraPosition: true);
+                        camera.SetFollow(astro, (mods & GlfwModifier.Shift) != 0);
                         orbitController.AnimateFocusChange = true;
 
                         return true;
@@ -291,7 +291,7 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
 
                         // Map mode keeps its current view distance instead of loading or
                         // re-evaluating the orbit view.
-                        mapCamera.SetFollow(entity: astro, tidalLock: (mods & GlfwModifier.Shift) != 0, revaluateOrbitView: false, loadOldCameraPosition: false);
+                        mapCamera.SetFollow(astro, (mods & GlfwModifier.Shift) != 0);
                         TimedAlert.Create("Viewing " + astro.Id.ToString(), Color.Cyan, seconds: 3.0);
                         map.AnimateFocusChange = true;
                         return true;

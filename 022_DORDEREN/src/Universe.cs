@@ -874,7 +874,7 @@ public static partial class Universe
             return;
         }
 
-        camera.LookAt(target);
+        camera.LookAt(target, camera.GetUpEcl());
         DefaultCategory.Log.Info($"adjusting camera to look at '{id}'");
     }
 
@@ -914,7 +914,7 @@ public static partial class Universe
             }
 
             DefaultCategory.Log.Info($"following celestial '{id}'");
-            camera.SetFollow(célest);
+            camera.SetFollow(célest, false);
         }
     }
 

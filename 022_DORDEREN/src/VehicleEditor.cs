@@ -444,9 +444,9 @@ public partial class VehicleEditor : IDisposable
         // All three cameras follow the editing space and drop their previous target, so none keeps
         // tracking the old vehicle.
         Program.SetCameraMode(CameraMode.Orbit);
-        Program.MainViewport.MapCamera.SetFollow(EditingSpace, false, dropPrevious: true, deferLandscapePrewarm: false);
-        Program.MainViewport.BaseCamera.SetFollow(EditingSpace, false, dropPrevious: true, deferLandscapePrewarm: false);
-        Program.GetHoveredCamera().SetFollow(EditingSpace, false, dropPrevious: true, deferLandscapePrewarm: false);
+        Program.MainViewport.MapCamera.SetFollow(EditingSpace, false);
+        Program.MainViewport.BaseCamera.SetFollow(EditingSpace, false);
+        Program.GetHoveredCamera().SetFollow(EditingSpace, false);
 
         // Build may run more than once, so the previous thumbnail is disposed before it is
         // replaced.
