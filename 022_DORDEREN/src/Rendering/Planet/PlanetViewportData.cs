@@ -25,7 +25,7 @@ public class PlanetViewportData : IDisposable
         // returns early.
         BillboardSnapThisFrame = false;
         var camera = viewport.GetCamera();
-        var nearbyCelestial = camera.GetEffectiveNearbyCelestial();
+        var nearbyCelestial = camera.NearbyCelestial;
         NearbyCelestial = nearbyCelestial;
         AltitudeKm = Program.GetCurrentAltitudeKm(camera);
 
