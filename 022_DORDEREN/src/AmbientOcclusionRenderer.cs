@@ -297,11 +297,11 @@ public static partial class AmbientOcclusionRenderer
 
         // Create textures
         // The arrays should be in the same order as the shader expects
-        _deinterleavedDepth = new SimpleVkTexture("Cacao_DeinterleavedDepth", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R16Sfloat, mipLevels: 4, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
-        _deinterleavedNormals = new SimpleVkTexture("Cacao_DeinterleavedNormals", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8B8A8Snorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
-        _ssaoPing = new SimpleVkTexture("Cacao_SsaoPing", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
-        _ssaoPong = new SimpleVkTexture("Cacao_SsaoPong", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrays: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
-        AmbientOcclusionOutput = new SimpleVkTexture("Cacao_AoOutput", vmaAlloc, width, height, 1, VkFormat.R8Unorm, mipLevels: 1, arrays: 1, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _deinterleavedDepth = new SimpleVkTexture("Cacao_DeinterleavedDepth", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R16Sfloat, mipLevels: 4, arrayLayers: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _deinterleavedNormals = new SimpleVkTexture("Cacao_DeinterleavedNormals", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8B8A8Snorm, mipLevels: 1, arrayLayers: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _ssaoPing = new SimpleVkTexture("Cacao_SsaoPing", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrayLayers: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        _ssaoPong = new SimpleVkTexture("Cacao_SsaoPong", vmaAlloc, halfWidth, halfHeight, 1, VkFormat.R8G8Unorm, mipLevels: 1, arrayLayers: 4, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
+        AmbientOcclusionOutput = new SimpleVkTexture("Cacao_AoOutput", vmaAlloc, width, height, 1, VkFormat.R8Unorm, mipLevels: 1, arrayLayers: 1, false, VkImageUsageFlags.Storage | VkImageUsageFlags.Sampled | VkImageUsageFlags.TransferDst | VkImageUsageFlags.TransferSrc);
 
         // Create per-mip image views for the depth's 4 mip levels
         for (int mip = 0; mip < 4; mip++)

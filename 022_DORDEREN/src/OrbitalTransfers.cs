@@ -437,7 +437,7 @@ namespace DORDEREN
             using StagingPool pool = r.Allocator.CreateStagingPool(r.Graphics, 1, VkCommandBufferLevel.Primary);
             CommandBuffer buffer = pool.NextCommandBuffer();
             buffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
-            texture.UploadData(pool, buffer, dvData);
+            texture.UploadData(pool, buffer, dvData, []);
             buffer.End();
         }
 

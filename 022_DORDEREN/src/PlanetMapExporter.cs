@@ -1393,11 +1393,12 @@ public class PlanetMapExporter
             renderer.Allocator,
             width,
             height,
+            depth: 1,
             mipLevels: 1,
             format: format,
             arrayLayers: imageLayers,
-            isCube: useCube,
-            usage: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.ColorAttachment | VkImageUsageFlags.Sampled | VkImageUsageFlags.Storage);
+            cubeMap: useCube,
+            flags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.ColorAttachment | VkImageUsageFlags.Sampled | VkImageUsageFlags.Storage);
 
         var device = renderer.Device;
 

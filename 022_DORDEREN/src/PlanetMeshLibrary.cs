@@ -153,9 +153,9 @@ public static class PlanetMeshLibrary
             height: 1,
             depth: 1,
             format: VkFormat.B8G8R8A8Unorm,
-            baseMipLevel: 1,
-            layers: 1,
-            cube: false,
+            mipLevels: 1,
+            arrayLayers: 1,
+            cubeMap: false,
             VkImageUsageFlags.Sampled | VkImageUsageFlags.ColorAttachment | VkImageUsageFlags.TransferDst);
 
         // Four 255 bytes give opaque white whatever the channel order.

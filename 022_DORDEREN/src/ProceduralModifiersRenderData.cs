@@ -329,7 +329,7 @@ public class ProceduralModifiersRenderData
 
         var lutCommandBuffer = stagingPool.NextCommandBuffer();
         lutCommandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
-        texture.UploadData(stagingPool, lutCommandBuffer, data);
+        texture.UploadData(stagingPool, lutCommandBuffer, data, []);
         lutCommandBuffer.End();
     }
 

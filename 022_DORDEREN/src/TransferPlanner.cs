@@ -368,7 +368,7 @@ namespace DORDEREN
             var renderer = Program.GetRenderer();
 
             // Both pork chop textures are 292×292 RGBA8 with one mip level and one layer.
-            _porkChopDvTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop DV color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1, mipMaps: false);
+            _porkChopDvTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop DV color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1);
             var device = renderer.Device;
             _imageDvView = device.CreateImageView(new VkImageViewCreateInfo
             {
@@ -387,7 +387,7 @@ namespace DORDEREN
             // The image must be in ShaderReadOnlyOptimal layout whenever ImGui samples it.
             _imageDvPtr = ImGuiBackend.Vulkan.AddTexture(sampler: Program.LinearRepeatSampler, imageView: _imageDvView, imageLayout: VkImageLayout.ShaderReadOnlyOptimal);
 
-            _porkChopCombinedTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop combined color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1, mipMaps: false);
+            _porkChopCombinedTexture = new RenderCore.SimpleVkTexture("Transfer planner - Pork chop combined color texture", renderer.Allocator, 292, 292, 1, VkFormat.R8G8B8A8Unorm, 1, 1);
             var device2 = renderer.Device;
             _imageCombinedView = device2.CreateImageView(new VkImageViewCreateInfo
             {

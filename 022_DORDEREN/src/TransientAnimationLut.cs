@@ -81,7 +81,7 @@ public static class TransientAnimationLut
         int tableHeight = 2 * templates.Count;
         const int tableWidth = 128;
         var animationLookUpTable = new SimpleVkTexture("Volumetric exhaust - animation look up table", renderer.Allocator,
-                    width: tableWidth, height: tableHeight, depth: 1, VkFormat.R16G16B16A16Sfloat, mipMapCount: 1, arrayLayerCount: 1, isCubemap: false);
+                    width: tableWidth, height: tableHeight, depth: 1, VkFormat.R16G16B16A16Sfloat, mipLevels: 1, arrayLayers: 1, cubeMap: false);
 
         var animationLutView = renderer.Device.CreateImageView(new()
         {
@@ -125,7 +125,7 @@ public static class TransientAnimationLut
         var uploadCmd = staging.NextCommandBuffer();
 
         uploadCmd.Begin();
-        animationLookUpTable.UploadData(staging, uploadCmd, data);
+        animationLookUpTable.UploadData(staging, uploadCmd, data, []);
         uploadCmd.End();
     }
 }

@@ -87,13 +87,12 @@ public partial class PlanetaryRingsRenderer : IDisposable
             renderer.Allocator,
             width: w,
             height: 1,
-            arrayLayerCount: 1,
+            depth: 1,
+            arrayLayers: 1,
             format: VkFormat.R8Unorm,
-            mipMapCount: mips,
-            mipMapTransfer: 1,
-            mipMapGenerateOnLoad: false,
-            usageFlags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,                
-            sampleCount: VkSampleCountFlags.Count1);
+            mipLevels: mips,
+            flags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,                
+            samples: VkSampleCountFlags.Count1);
 
         // The view is created after the data is written and spans all mip levels and layers.
         WriteDetailTexture(renderer, tex, w);
@@ -134,7 +133,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         using var pool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
         var cmd = pool.NextCommandBuffer();
                     cmd.Begin( VkCommandBufferUsageFlags.OneTimeSubmit );
-                    noiseTexture.UploadData( pool, cmd, byteData );
+                    noiseTexture.UploadData( pool, cmd, byteData, [] );
                     // Mips are generated here from the uploaded top level, which is why
                     // mipMapGenerateOnLoad is false and the image allows TransferSrc.
                     VkUtils.GenerateMipmaps( cmd, in noiseTexture.ImageEx.AllocationInfo );
