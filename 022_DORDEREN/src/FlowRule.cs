@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using Ellatix.ImGuiApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Lang;
 
 
 namespace DORDEREN;

@@ -84,6 +84,128 @@ namespace DORDEREN
 					list.Sort();
 			}
 
+			/// <summary>
+			/// Draws the gizmo and symmetry strips, then, while the grid is shown, the parts window:
+			/// a category combo, a diameter combo for the categories filtered by diameter, and a
+			/// grid of part buttons. Clicking a part spawns it; hovering one shows its card and
+			/// turns it in the dynamic thumbnail. Before the vehicle has a root only parts allowed
+			/// as a root can be picked, and categories without one are greyed out.
+			/// </summary>
+			public void OnDrawUi(Viewport viewport)
+			{
+				if (Program.Editor is not { } editor)
+					return;
+
+				DrawGizmoStripWindow(editor, viewport);
+				DrawSymmetryStripWindow(editor, viewport);
+				if (!_show)
+					return;
+
+				if (_selectCapsules)
+				{
+					_selectedTag = EditorTag.Capsules;
+					_selectedDiameter = null;
+					_selectCapsules = false;
+				}
+
+				if (_diameterCache.Count == 0)
+					BuildDiameterCache();
+
+				var needsRoot = editor.EditingSpace.Parts == null;
+				var buttonSize = new float2(VehicleEditor.PartThumbnailSizePx);
+				var spacing = VehicleEditor.EditorGridSpacingPx;
+				ImGui.SetNextWindowSize(new float2(buttonSize.X * 4f + spacing * 5f, viewport.Size.Y * 0.6f), ImGuiCond.FirstUseEver);
+				if (ImGui.Begin("Parts###EditorParts"u8))
+				{
+					ImGui.SetNextItemWidth(-1f);
+					if (ImGui.BeginCombo("##PartCategory"u8, _selectedTag.Tag))
+					{
+						foreach (var tag in _editorTags)
+						{
+							if (_notaCategorylist.Contains(tag))
+								continue;
+							using (new ImGuiDisabledScope(needsRoot && tag != EditorTag.All && !CategoryHasRootPart(tag)))
+							{
+								if (ImGui.Selectable(tag.Tag, tag == _selectedTag))
+								{
+									_selectedTag = tag;
+									_selectedDiameter = null;
+								}
+							}
+						}
+
+						ImGui.EndCombo();
+					}
+
+					if (_diameterCache.TryGetValue(_selectedTag, out var diameters) && diameters.Count > 0)
+					{
+						ImGui.SetNextItemWidth(-1f);
+						ImString preview = _selectedDiameter is { } selected ? $"{selected:0.0} m" : "Any diameter";
+						if (ImGui.BeginCombo("##PartDiameter"u8, preview))
+						{
+							if (ImGui.Selectable("Any diameter"u8, _selectedDiameter == null))
+								_selectedDiameter = null;
+							foreach (var diameter in diameters)
+							{
+								if (ImGui.Selectable($"{diameter:0.0} m", _selectedDiameter == diameter))
+									_selectedDiameter = diameter;
+							}
+
+							ImGui.EndCombo();
+						}
+					}
+
+					ImGui.Separator();
+					var perRow = Math.Max(1, (int)((ImGui.GetContentRegionAvail().X + spacing) / (buttonSize.X + spacing)));
+					Span<char> tooltip = stackalloc char[1024];
+					var tooltipBuilder = new Core.SpanBuilder(tooltip);
+					PartTemplate? hovered = null;
+					var index = 0;
+					foreach (var template in ModLibrary.AllParts.GetList())
+					{
+						if (template.IsSubPart || template.IsHidden)
+							continue;
+						if (_selectedTag != EditorTag.All && !template.HasEditorTag(_selectedTag))
+							continue;
+						if (_selectedDiameter is { } wanted && !HasDiameter(template, wanted))
+							continue;
+
+						if (index++ % perRow != 0)
+							ImGui.SameLine(0f, spacing);
+						using (new ImGuiDisabledScope(needsRoot && !editor.IsAllowedAsRootPart(template)))
+						{
+							DrawPartImageButton(template, editor.DynamicThumbnail, buttonSize);
+							if (ImGui.IsItemClicked())
+								editor.SpawnPart(template, editor.EditingSpace.GetMatrixAsmb2Ego(viewport.GetCamera()), viewport);
+						}
+
+						if (ImGuiDorderenEx.IsItemHovered())
+						{
+							hovered = template;
+							DrawPartTooltipCard(editor, template, ref tooltipBuilder);
+						}
+					}
+
+					editor.SetHoveredPartTemplate(hovered);
+				}
+
+				ImGui.End();
+			}
+
+			/// <summary>
+			/// Diameters match to one decimal, as the diameter cache groups them.
+			/// </summary>
+			private static bool HasDiameter(PartTemplate template, double diameter)
+			{
+				foreach (double d in template.Diameters)
+				{
+					if (!double.IsNaN(d) && Math.Round(d, 1) == diameter)
+						return true;
+				}
+
+				return false;
+			}
+
 			public static void ResetDiameterCache()
 			{
 				_diameterCache.Clear();
@@ -319,27 +441,6 @@ namespace DORDEREN
 			}
 		}
 
-		/// <summary>Camera-orbit frame plus its (azimuth, elevation) equivalent.</summary>
-		private readonly struct CameraSnapView
-		{
-			public readonly double3 AxisFrame;
-			public readonly double Azimuth;
-			public readonly double Elevation;
-			public readonly string Label;
-			public readonly string Tooltip;
-			public readonly int OppositeIndex;
-
-			public CameraSnapView(double3 axisFrame, double azimuth, double elevation, string label, string tooltip, int oppositeIndex)
-			{
-				AxisFrame = axisFrame;
-				Azimuth = azimuth;
-				Elevation = elevation;
-				Label = label;
-				Tooltip = tooltip;
-				OppositeIndex = oppositeIndex;
-			}
-		}
-
 		private struct FromSurfaceCandidate
 		{
 			public Part OtherPart;
@@ -356,43 +457,36 @@ namespace DORDEREN
 			public double3 Translation;
 		}
 
-		public static string StartingLocation;
-		public static double4 GIZMO_HIGHLIGHT;
 
-		private static readonly string[] _gizmoToolSegments;
+		// In the order of the tool indices DrawGizmoToolbarButtons switches on.
+		private static readonly string[] _gizmoToolSegments = ["Place", "Translate", "Rotate", "Scale"];
 
-		private static readonly string[] _gizmoFrameSegments;
+		// Index 0 is the assembly frame, 1 the part's local frame.
+		private static readonly string[] _gizmoFrameSegments = ["ASMB", "Local"];
 
-		private static readonly string[] _symmetryLabels;
+		// One per entry of Symmetries.
+		private static readonly string[] _symmetryLabels = ["1x", "2x", "3x", "4x", "6x", "8x"];
 
-		private static readonly string[] _inheritSegmentLabel;
+		private static readonly string[] _inheritSegmentLabel = ["Inherit"];
 
-		private static readonly string[] _snapSegmentLabel;
+		private static readonly string[] _snapSegmentLabel = ["Snap"];
 
 		private static readonly string[] _cameraModeSegments;
 
 		private static readonly string[] _projectionSegments;
 
-		private static readonly double4 CONNECTOR_RING;
+		// Nothing gives the ring a colour: plain opaque white.
+		private static readonly double4 CONNECTOR_RING = new double4(1.0, 1.0, 1.0, 1.0);
 
 		private static float _cameraToolbarSegmentLabelWidth;
 		private static float _cameraToolbarSegmentLabelFontSize;
 
-		private static readonly CameraSnapView[] _cameraSnapViews;
 
 		private static readonly (double3 Dir, byte4 Color)[] _asmbAxisGizmoAxes;
 
 		// Sets whether the vehicle assembly editor uses automatic resource group control.
 		public static bool AutomaticResourceGroupMode;
 
-		private static List<EditorTag> _faceSnapBlacklist; // List of part tags blacklisted for FaceSnap
-		private static List<EditorTag> _rootPartWhitelist; // List of part tags whitelisted for root parts
-		private static List<EditorTag> _faceSnapTargetWhitelist; // List of part tags whitelisted for FaceSnap targets
-		private static List<EditorTag> _faceSnapTargetBlacklist; // List of part tags blacklisted for FaceSnap targets
-		private static List<EditorTag> _diameterFilterlist;
-		private static List<EditorTag> _notaCategorylist;
-		private static Dictionary<uint, string> _editorTagLookup;
-		private static List<EditorTag> _editorTags;
 
 		/// <summary>
 		/// Pitch turns about the Y axis, yaw about Z, and roll about the given axis; "down" and
