@@ -6,7 +6,6 @@ using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Ellatix.ImGui;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
 using RenderCore;

@@ -56,6 +56,15 @@ public static class CommandBufferEx
             inCmdBuffer.PipelineBarrier2([], [], [barrier]);
         }
     }
+
+    public static void TransitionImages2(this CommandBuffer inCmdBuffer, ReadOnlySpan<ImageTransition> inTransitions)
+    {
+        Span<VkImageMemoryBarrier2> barriers = stackalloc VkImageMemoryBarrier2[inTransitions.Length];
+        for (var i = 0; i < inTransitions.Length; i++)
+            barriers[i] = inTransitions[i].CreateBarrier2();
+
+        inCmdBuffer.PipelineBarrier2([], [], barriers);
+    }
 }
 
 public static class ConsoleWindowEx

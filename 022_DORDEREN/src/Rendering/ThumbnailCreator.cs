@@ -249,6 +249,38 @@ namespace DORDEREN.Rendering
                                         Camera inCamera) => 
             MoveRootPart(inRoot, inTemplate, inCamera.GetFieldOfView(), inCamera.NearPlane);
 
+        /// <summary>
+        /// Turns the root to the thumbnail view (the template's model transform first, when it
+        /// has one, then the base rotation, the spin about the view's vertical axis and the view
+        /// tilt), then places it so the bounding sphere of its models sits centred in front of
+        /// the camera, touching the edges of the field of view and beyond the near plane. The
+        /// thumbnail camera is the untransformed one PreparePartThumbnails sets up, looking down
+        /// -Z.
+        /// </summary>
+        public static void MoveRootPart(ThumbnailPart inRoot, ThumbnailReference inTemplate, double inFieldOfView, double inNearPlane, double inSpinAngle = 0.0)
+        {
+            var model = inTemplate?.ModelTransform?.Create();
+            var rotation = doubleQuat.Concatenate(BaseRotation, doubleQuat.CreateFromAxisAngle(double3.UnitY, inSpinAngle));
+            inRoot.LocalRotation = doubleQuat.Concatenate(model?.Rotation ?? doubleQuat.Identity, doubleQuat.Concatenate(rotation, ViewRotation));
+            inRoot.LocalScale = model?.Scale ?? double3.One;
+            inRoot.LocalPosition = double3.Zero;
+
+            var radius = inRoot.ComputeBoundingSphereRadius(out var center);
+            var distance = Math.Max(radius / Math.Sin(inFieldOfView * 0.5), inNearPlane + radius);
+            inRoot.LocalPosition = new double3(-center.X, -center.Y, -center.Z - distance);
+        }
+
+        /// <summary>
+        /// Empties the shared root for the next template.
+        /// </summary>
+        public static void ResetRootPart(ThumbnailPart inRoot)
+        {
+            inRoot.ClearAndDisposeChildren();
+            inRoot.LocalPosition = double3.Zero;
+            inRoot.LocalRotation = doubleQuat.Identity;
+            inRoot.LocalScale = double3.One;
+        }
+
         public static void BeginOneTimeRenderCommand(
             Ellatix.VulkanApi.Device inDevice,
             CommandBuffer inCommandBuffer,

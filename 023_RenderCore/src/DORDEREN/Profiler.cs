@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Ellatix.ImGui;
-using Ellatix.ImGui.Extensions;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Extensions;
 using CommunityToolkit.HighPerformance;

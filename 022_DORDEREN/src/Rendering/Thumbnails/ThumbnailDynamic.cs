@@ -8,10 +8,6 @@ using Ellatix.ImGuiApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Rendering.Models.Elements;
-using DORDEREN.Rendering.Models.States;
-using DORDEREN.Rendering.Planets.Data;
-using DORDEREN.Rendering.Shaders;
 
 namespace DORDEREN.Rendering.Thumbnails;
 
@@ -100,6 +96,46 @@ public sealed unsafe class ThumbnailDynamic : IDisposable
     /// Static, so every instance shares one value.
     /// </summary>
     public static double SpinSpeed = 0.75;
+
+    /// <summary>
+    /// Once the last render has retired, renders the requested part again, turned a little further
+    /// about the view's vertical axis, into the thumbnail image on its own command buffer.
+    /// </summary>
+    public void Render(double deltaTime)
+    {
+        if (_requestedTemplate is null || !TryRetireInFlightRender())
+            return;
+
+        // A new request rebuilds the part tree under the root.
+        if (!ReferenceEquals(_activeTemplate, _requestedTemplate) || _activeVersion != _requestVersion)
+        {
+            ThumbnailCreator.ResetRootPart(_rootPart);
+            ThumbnailCreator.AddPart(_rootPart, _requestedTemplate);
+            _activeTemplate = _requestedTemplate;
+            _activeVersion = _requestVersion;
+        }
+
+        _spinAngle = (_spinAngle + SpinSpeed * deltaTime) % (2.0 * Math.PI);
+        ThumbnailCreator.MoveRootPart(_rootPart, _requestedTemplate.Thumbnail, _thumbnailFieldOfView, _thumbnailNearPlane, _spinAngle);
+
+        _renderResources.DrawCommandVector.Clear();
+        _renderResources.PerDrawDataVector.Clear();
+        _renderResources.PerInstanceDataVector.Clear();
+        ThumbnailCreator.CollectDraws(_rootPart, _renderResources);
+        if (_renderResources.DrawCommandVector.ElementCount == 0)
+            return;
+        _renderResources.UpdateDescriptorSets();
+
+        var viewport = ThumbnailCreator.Viewport;
+        UpdateGlobalCameraData(viewport, viewport.GetCamera());
+        ThumbnailCreator.BeginOneTimeRenderCommand(_renderer.Device, _commandBuffer, _renderFence, true);
+        _thumbnailRenderer.RecordPartRender(_commandBuffer, _thumbnail, _renderResources, viewport, _requestedTemplate.Id);
+        ThumbnailCreator.SubmitOneTimeRenderCommand(_renderer, _commandBuffer, _renderFence);
+
+        _renderInFlight = true;
+        _submittedTemplate = _requestedTemplate;
+        _submittedVersion = _requestVersion;
+    }
 
     private bool TryRetireInFlightRender()
     {

@@ -7,8 +7,6 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Rendering.Planets.Data;
-using DORDEREN.Rendering.Models.Elements;
 
 namespace DORDEREN.Rendering.Thumbnails;
 

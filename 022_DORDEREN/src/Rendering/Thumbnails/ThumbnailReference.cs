@@ -36,7 +36,7 @@ public class ThumbnailReference : IDataReference
     {
         // A zero texture id means the image is not yet registered with ImGui. Registration happens
         // once and tells ImGui to sample the image in shader-read-only layout.
-        if (ImGuiImageRef._TexID.Value == IntPtr.Zero)
+        if (ImGuiImageRef._TexID.Value == 0)
             ImGuiImageRef = ImGuiBackend.Vulkan.AddTexture(inSampler, ImageView.VkImageView, VkImageLayout.ShaderReadOnlyOptimal);
         return ImGuiImageRef;
     }
@@ -45,7 +45,7 @@ public class ThumbnailReference : IDataReference
     {
         // A second call does nothing. Resetting to default lets GetOrCreateImGuiTexture register
         // the image again.
-        if (ImGuiImageRef._TexID.Value == IntPtr.Zero)
+        if (ImGuiImageRef._TexID.Value == 0)
             return;
         ImGuiBackend.Vulkan.RemoveTexture(ImGuiImageRef);
         ImGuiImageRef = default;

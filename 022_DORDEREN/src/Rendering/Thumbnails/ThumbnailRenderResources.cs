@@ -4,9 +4,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Interfaces;
 using DORDEREN.Rendering.Thumbnails;
-using DORDEREN.Utilities;
 
 namespace DORDEREN.Rendering.Thumbnails;
 
@@ -28,11 +26,11 @@ public sealed class ThumbnailRenderResources : IDisposable
     private readonly VkSampler _sampler;
     public ThumbnailRenderResources(Core.Renderer inRenderer, DescriptorSetLayoutEx inPerInstanceLayout, DescriptorSetLayoutEx inPerDrawLayout, VkSampler inSampler, int inSize)
     {
-        _device = inRenderer.DeviceContext.Device;
+        _device = inRenderer.Device;
         _sampler = inSampler;
 
 
-        DepthImage = ((IImageAllocator)inRenderer.DeviceContext.Allocator).CreateImage(new()
+        DepthImage = ((IImageAllocator)inRenderer.Allocator).CreateImage(new()
         {
             Name = "Thumbnail Depth",
             AllocationInfo = new()

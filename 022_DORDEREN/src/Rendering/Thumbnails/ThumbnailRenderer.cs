@@ -58,6 +58,51 @@ public sealed partial class ThumbnailRenderer : IDisposable
     }
 
     /// <summary>
+    /// The part's shared interleaved mesh (position, normal, uv) drawn into the RGBA8 thumbnail
+    /// with a reverse-Z depth test, by the indirect mesh vertex shader and the thumbnail fragment
+    /// shader, which takes the tonemap data as its push constant.
+    /// </summary>
+    private unsafe void CreatePipeline()
+    {
+        Span<VkPipelineShaderStageCreateInfo> stages =
+        [
+            Presets.ShaderStage.Vertex(ModLibrary.Get<ShaderReference>("MeshIndirectVert").Shader!.Value),
+            Presets.ShaderStage.Fragment(ModLibrary.Get<ShaderReference>("ThumbnailFrag").Shader!.Value),
+        ];
+
+        var colorFormat = ColorFormat;
+        VkPipelineRenderingCreateInfo renderingCreateInfo = new()
+        {
+            ColorAttachmentCount = 1,
+            ColorAttachmentFormats = &colorFormat,
+            DepthAttachmentFormat = DepthFormat,
+            StencilAttachmentFormat = VkFormat.Undefined,
+        };
+        VkPipelineMultisampleStateCreateInfo multisampleState = new() { RasterizationSamples = VkSampleCountFlags.Count1 };
+
+        VkGraphicsPipelineCreateInfo createInfo = new()
+        {
+            Next = &renderingCreateInfo,
+            Layout = PipelineLayout,
+            StageCount = stages.Length,
+            Stages = stages.AsPointer(),
+            DynamicState = _renderer.DynamicStateInfo,
+            ViewportState = _renderer.ViewportState,
+            VertexInputState = new VertexInput(1, 3)
+                .AddBinding(0, ByteSize.Of<float3>() * 2 + ByteSize.Of<float2>(), VkVertexInputRate.Vertex)
+                .AddAttribute(0, 0, VkFormat.R32G32B32Sfloat, 0)
+                .AddAttribute(1, 0, VkFormat.R32G32B32Sfloat, ByteSize.Of<float3>())
+                .AddAttribute(2, 0, VkFormat.R32G32Sfloat, ByteSize.Of<float3>() * 2),
+            InputAssemblyState = Presets.InputAssembly.TriangleList,
+            RasterizationState = Presets.Rasterization.Fill.CullBack,
+            DepthStencilState = RenderingPresets.ReverseZDepthStencil.DepthTestWrite,
+            ColorBlendState = Presets.BlendState.BlendNone,
+            MultisampleState = &multisampleState,
+        };
+        Pipeline = _device.CreateGraphicsPipeline(default, createInfo);
+    }
+
+    /// <summary>
     /// This only records commands, and the caller submits them. The thumbnail and depth images must
     /// be at least SIZE by SIZE, since the render area, viewport and scissor all use SIZE.
     /// </summary>
