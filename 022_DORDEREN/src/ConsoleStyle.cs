@@ -1004,19 +1004,21 @@ public static partial class ConsoleStyle
     }
 
     // The shared bezel treatment for any panel rect: min/size in screen coords
-    public static void DrawPanelBezel(float2 min, float2 size, ImDrawFlags cornerFlags, bool raised) =>
-        DrawBezelCore(min, min + size, cornerFlags, raised);
+    // edgeOnly leaves the fill out, so what lies under the panel shows through its frame
+    public static void DrawPanelBezel(float2 min, float2 size, ImDrawFlags cornerFlags, bool raised = false, bool edgeOnly = false) =>
+        DrawBezelCore(min, min + size, cornerFlags, raised, edgeOnly);
 
     // Full-rect bezel of a window, all corners rounded
     private static void DrawBezel(float2 min, float2 max) => DrawBezelCore(min, max, ImDrawFlags.RoundCornersAll, false);
 
-    private static void DrawBezelCore(float2 min, float2 max, ImDrawFlags cornerFlags, bool raised)
+    private static void DrawBezelCore(float2 min, float2 max, ImDrawFlags cornerFlags, bool raised, bool edgeOnly = false)
     {
         var drawList = GetWindowDrawList();
         var fill = raised ? PanelRaisedU32 : PanelU32;
         // Fill and border go through ApplyAlpha so the bezel fades with the style alpha, for
         // example under PushDisabled.
-        drawList.AddRectFilled(min, max, ApplyAlpha(fill), WindowRoundingPx, cornerFlags);
+        if (!edgeOnly)
+            drawList.AddRectFilled(min, max, ApplyAlpha(fill), WindowRoundingPx, cornerFlags);
         drawList.AddRect(min, max, ApplyAlpha(FrameU32), WindowRoundingPx, cornerFlags, WindowBorderThicknessPx);
 
         // Inner bezel highlight/shade, inset from the corners so each line ends where the straight edge starts to curve

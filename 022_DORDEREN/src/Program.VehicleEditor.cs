@@ -99,7 +99,7 @@ public partial class VehicleEditor : IDisposable
                         Part mirroredRoot = loaded.Root;
                         // Copies go on the base part, not on connectingToPart; the loop below
                         // rotates them back from connectingToPart's pose.
-                        baseConnectingPart.AddChild(loaded.Root, force: true);
+                        baseConnectingPart.AddChild(loaded.Root);
 
                         if (doConnect)
                             Part.Connection.ConnectSurfaceMount(loaded.Root, baseConnectingPart);
@@ -172,7 +172,7 @@ public partial class VehicleEditor : IDisposable
                 PartTree loaded = PartTree.Deserialize(newPart.GetReferenceWithChildren(ref nextId));
 
                 Part mirroredRoot = loaded.Root;
-                baseConnectingPart.AddChild(loaded.Root, force: true);
+                baseConnectingPart.AddChild(loaded.Root);
 
                 if (doConnect)
                     Part.Connection.ConnectSurfaceMount(loaded.Root, baseConnectingPart);
@@ -255,7 +255,7 @@ public partial class VehicleEditor : IDisposable
 
                         Part mirroredRoot = loaded.Root;
 
-                        symmetries.Parts[symmPartIndex].AddChild(loaded.Root, force: true);
+                        symmetries.Parts[symmPartIndex].AddChild(loaded.Root);
 
                         if (doConnect)
                             Part.Connection.ConnectSurfaceMount(loaded.Root, symmetries.Parts[symmPartIndex]);
@@ -334,7 +334,7 @@ public partial class VehicleEditor : IDisposable
 
                                 Part mirroredRoot = loaded.Root;
 
-                                mirroredPart.AddChild(loaded.Root, force: true);
+                                mirroredPart.AddChild(loaded.Root);
 
                                 if (doConnect)
                                     Part.Connection.ConnectSurfaceMount(loaded.Root, mirroredPart);
@@ -613,6 +613,236 @@ public partial class VehicleEditor : IDisposable
     }
 
     /// <summary>
+    /// Seats the grabbed part by a connector. A free connector of the part that lies within the
+    /// capture radius on screen of a compatible free connector of the vehicle is stacked onto it;
+    /// failing that, the part hangs by the top of its bounds from the best-scored from-surface
+    /// connector near the cursor. A new seat attaches the part, with its sibling or inherited
+    /// symmetry copies, and keeps it attached as a grab preview while it stays seated; a lost seat
+    /// detaches it again. Returns true while the part is seated.
+    /// </summary>
+    private bool HandleConnectorConnections(in double4x4 matrixVehicleAsmb2Ego, doubleQuat vehicleAsmb2Ego, Viewport viewport, Part part)
+    {
+        Camera camera = viewport.GetCamera();
+        bool connectorPreview = IsGrabPreviewActiveFor(part) && _grabPreviewSnapConnectorIndex >= 0;
+        doubleQuat vehicleAsmb2ParentAsmb = doubleQuat.Inverse(part.ParentAsmb2VehicleAsmb);
+
+        // Stack: the pair whose connectors lie closest together on screen. The pair the part is
+        // seated on counts as free.
+        Part.Connector? own = null, other = null;
+        int ownIndex = -1;
+        double bestDistSq = FROM_SURFACE_CAPTURE_RADIUS_SQ;
+        for (int i = 0; i < part.Connectors.Count; i++)
+        {
+            Part.Connector connector = part.Connectors[i];
+            if ((connector.Flags & Part.Connector.Flag.ToSurface) != 0)
+                continue;
+            double2 ownScreen = camera.EgoToScreenDouble(connector.PositionEgo(in matrixVehicleAsmb2Ego));
+            foreach (Part otherPart in EditingSpace.AllParts)
+            {
+                if (ReferenceEquals(otherPart, part) || otherPart.GrabPreview || part.IsTreeParentOf(otherPart))
+                    continue;
+                foreach (Part.Connector otherConnector in otherPart.Connectors)
+                {
+                    bool seated = connector.Connection is { } connection && connection.OtherConnector(connector) == otherConnector;
+                    if (!seated && !connector.CanConnect(otherConnector))
+                        continue;
+                    double distSq = (camera.EgoToScreenDouble(otherConnector.PositionEgo(in matrixVehicleAsmb2Ego)) - ownScreen).LengthSquared();
+                    // Off-screen connectors give NaN, which never compares as closer.
+                    if (distSq < bestDistSq)
+                    {
+                        bestDistSq = distSq;
+                        own = connector;
+                        other = otherConnector;
+                        ownIndex = i;
+                    }
+                }
+            }
+        }
+
+        if (own != null && other != null)
+        {
+            bool seatedHere = connectorPreview && _lastFromSurfaceConnectorPart == null && _grabPreviewSnapConnectorIndex == ownIndex && own.Connection != null;
+            if (!seatedHere)
+                DetachGrabPreview();
+
+            MoveGrabbedSubtree(part, EditorSnapMath.SeatStack(new EditorSnapMath.StackSeatInput(
+                part.PositionParentAsmb,
+                part.Asmb2ParentAsmb,
+                part.Asmb2ParentAsmbSafe,
+                part.GrabbedUserRotation,
+                own.PositionParentAsmb,
+                own.Asmb2ParentAsmb,
+                other.PositionVehicleAsmb,
+                other.Asmb2VehicleAsmb)));
+            _connectorSnappedConnector = own;
+            _lastFromSurfaceConnectorPart = null;
+            _lastFromSurfaceConnectorIndex = -1;
+
+            if (seatedHere)
+            {
+                UpdateGrabPreviewCopyTransforms(part);
+                return true;
+            }
+
+            Part mount = other.Parent;
+            if (!AttachSeatedPart(part, mount))
+                return true;
+            Part.Connection.Connect(own, other);
+
+            mount.Tree.BeginBulkChange();
+            HandleSiblingConnectors(part, ownIndex, other);
+            if (InheritSymmetry)
+                HandleInheritMirror(part, mount, false);
+            mount.Tree.EndBulkChange();
+
+            CaptureGrabPreview(part, mount, ownIndex);
+            return true;
+        }
+
+        // From surface: candidates near the cursor, scored by their distance from it, how much
+        // they face the camera and how far behind the nearest one they lie.
+        _fromSurfaceCandidates.Clear();
+        double3 cameraForward = camera.GetForwardEcl();
+        double minDepth = double.MaxValue;
+        foreach (Part otherPart in EditingSpace.AllParts)
+        {
+            if (ReferenceEquals(otherPart, part) || otherPart.GrabPreview || part.IsTreeParentOf(otherPart))
+                continue;
+            for (int j = 0; j < otherPart.Connectors.Count; j++)
+            {
+                Part.Connector connector = otherPart.Connectors[j];
+                if ((connector.Flags & Part.Connector.Flag.FromSurface) == 0)
+                    continue;
+                if (connector.Connection is { } connection && connection.OtherConnector(connector) != part)
+                    continue;
+                double3 positionEgo = connector.PositionEgo(in matrixVehicleAsmb2Ego);
+                double screenDistSq = (camera.EgoToScreenDouble(positionEgo) - CursorPositionScreen).LengthSquared();
+                if (!(screenDistSq <= FROM_SURFACE_CAPTURE_RADIUS_SQ))
+                    continue;
+                double depth = double3.Dot(positionEgo, cameraForward);
+                minDepth = Math.Min(minDepth, depth);
+                _fromSurfaceCandidates.Add(new FromSurfaceCandidate
+                {
+                    OtherPart = otherPart,
+                    ConnectorIndex = j,
+                    ScreenDistSq = screenDistSq,
+                    FacingDot = double3.Dot(Double3Ex.Transform(double3.UnitX, connector.Asmb2Ego(vehicleAsmb2Ego)), Double3Ex.NormalizeOrZero(-positionEgo)),
+                    Depth = depth,
+                });
+            }
+        }
+
+        int best = -1;
+        double bestScore = double.MaxValue;
+        for (int k = 0; k < _fromSurfaceCandidates.Count; k++)
+        {
+            FromSurfaceCandidate candidate = _fromSurfaceCandidates[k];
+            double score = FROM_SURFACE_WEIGHT_CURSOR * candidate.ScreenDistSq / FROM_SURFACE_CAPTURE_RADIUS_SQ
+                           - FROM_SURFACE_WEIGHT_FACING * candidate.FacingDot
+                           + FROM_SURFACE_WEIGHT_DEPTH * (minDepth > 0.0 ? (candidate.Depth - minDepth) / minDepth : 0.0);
+            if (ReferenceEquals(candidate.OtherPart, _lastFromSurfaceConnectorPart) && candidate.ConnectorIndex == _lastFromSurfaceConnectorIndex)
+                score -= FROM_SURFACE_HYSTERESIS_BIAS;
+            if (score < bestScore)
+            {
+                bestScore = score;
+                best = k;
+            }
+        }
+
+        if (best < 0)
+        {
+            if (connectorPreview)
+                DetachGrabPreview();
+            _lastFromSurfaceConnectorPart = null;
+            _lastFromSurfaceConnectorIndex = -1;
+            return false;
+        }
+
+        FromSurfaceCandidate chosen = _fromSurfaceCandidates[best];
+        Part.Connector surfaceConnector = chosen.OtherPart.Connectors[chosen.ConnectorIndex];
+        bool hangingHere = connectorPreview && ReferenceEquals(_lastFromSurfaceConnectorPart, chosen.OtherPart) && _lastFromSurfaceConnectorIndex == chosen.ConnectorIndex;
+        if (!hangingHere)
+            DetachGrabPreview();
+
+        MoveGrabbedSubtree(part, EditorSnapMath.SeatFromSurface(new EditorSnapMath.FromSurfaceSeatInput(
+            part.PositionParentAsmb,
+            part.Asmb2ParentAsmb,
+            GetGrabbedEffectiveSafeRotation(part, part),
+            part.Scale,
+            part.BoundingBoxPartAsmb.Max.Z,
+            vehicleAsmb2ParentAsmb,
+            surfaceConnector.PositionVehicleAsmb,
+            surfaceConnector.Asmb2VehicleAsmb,
+            chosen.OtherPart.Asmb2VehicleAsmb)));
+        _lastFromSurfaceConnectorPart = chosen.OtherPart;
+        _lastFromSurfaceConnectorIndex = chosen.ConnectorIndex;
+
+        if (hangingHere)
+        {
+            UpdateGrabPreviewCopyTransforms(part);
+            return true;
+        }
+
+        if (!AttachSeatedPart(part, chosen.OtherPart))
+            return true;
+        Part.Connection.Connect(part, surfaceConnector);
+
+        if (InheritSymmetry)
+        {
+            chosen.OtherPart.Tree.BeginBulkChange();
+            HandleInheritMirror(part, chosen.OtherPart, false);
+            chosen.OtherPart.Tree.EndBulkChange();
+        }
+
+        CaptureGrabPreview(part, chosen.OtherPart, chosen.ConnectorIndex);
+        return true;
+    }
+
+    /// <summary>
+    /// Moves the grabbed part to a pose in its parent frame; the parts below it follow rigidly.
+    /// </summary>
+    private static void MoveGrabbedSubtree(Part part, EditorSnapMath.Pose pose)
+    {
+        doubleQuat delta = QuaternionEx.NormalizeOrIdentity(pose.Rotation * doubleQuat.Inverse(part.Asmb2ParentAsmb));
+        double3 oldPosition = part.PositionParentAsmb;
+        part.PositionParentAsmb = pose.Position;
+        part.Asmb2ParentAsmb = pose.Rotation;
+
+        PartTreeChildrenIterator iterator = new(part);
+        while (iterator.GetNextNode() is { } child)
+        {
+            child.PositionParentAsmb = pose.Position + Double3Ex.Transform(child.PositionParentAsmb - oldPosition, delta);
+            child.Asmb2ParentAsmb = QuaternionEx.NormalizeOrIdentity(delta * child.Asmb2ParentAsmb);
+        }
+    }
+
+    /// <summary>
+    /// Joins the floating tree of the grabbed part to target, as a face snap does: the part and
+    /// its children take the target's stage and turn opaque. False when the part is not floating
+    /// or the join fails.
+    /// </summary>
+    private bool AttachSeatedPart(Part part, Part target)
+    {
+        if (!UnattachedPartTrees.Remove(part.Tree))
+            return false;
+
+        PartTree tree = part.Tree;
+        tree.BeginBulkChange();
+        part.SetStage(target.Stage);
+        PartTreeChildrenIterator iterator = new(part);
+        while (iterator.GetNextNode() is { } child)
+        {
+            child.FakeTranslucent = false;
+            child.SetStage(target.Stage);
+        }
+        tree.EndBulkChange();
+
+        bool attached = target.AddChild(part, true);
+        part.FakeTranslucent = false;
+        return attached;
+    }
+
+    /// <summary>
     /// Copies engine onto every sibling of the mount connector it was attached to. The copies are
     /// spaced evenly around the mount's X axis and linked to engine as one symmetry group with the
     /// mount as base. Nothing happens when the mount has no siblings for this connector.
@@ -635,7 +865,7 @@ public partial class VehicleEditor : IDisposable
             uint nextId = 1;
             PartTree tree = PartTree.Deserialize(engine.GetReferenceWithChildren(ref nextId));
             Part newEngine = tree.Root;
-            mount.AddChild(newEngine, force: true);
+            mount.AddChild(newEngine);
             newEngine.SetStage(mount.Stage);
             ApplyMirrorData(engine, newEngine, mount, orderWithEngine);
             doubleQuat rotation = doubleQuat.CreateFromAxisAngle(axis, (Math.PI * 2.0 / orderWithEngine) * (i + 1));
@@ -880,7 +1110,7 @@ public partial class VehicleEditor : IDisposable
             double3 vehiclePosition = part.PositionVehicleAsmb;
             doubleQuat partAsmbOrientation = part.Asmb2VehicleAsmb; // Assemblage -> Vehicle
 
-            float2 originScreen = viewportPos + camera.EgoToScreen(Double3Ex.Transform(vehiclePosition, matrixVehicleAsmb2Ego), convertFromRightHanded: true);
+            float2 originScreen = viewportPos + camera.EgoToScreen(Double3Ex.Transform(vehiclePosition, matrixVehicleAsmb2Ego));
             // A NaN X from EgoToScreen is treated as not drawable, and the part or axis is
             // skipped.
             if (float.IsNaN(originScreen.X))
@@ -889,7 +1119,7 @@ public partial class VehicleEditor : IDisposable
             foreach ((double3 localDir, byte4 axisColor) in _asmbAxisGizmoAxes)
             {
                 double3 vehiclePoint = vehiclePosition + Double3Ex.Transform(localDir * lineLength, partAsmbOrientation);
-                float2 axisScreen = viewportPos + camera.EgoToScreen(Double3Ex.Transform(vehiclePoint, matrixVehicleAsmb2Ego), convertFromRightHanded: true);
+                float2 axisScreen = viewportPos + camera.EgoToScreen(Double3Ex.Transform(vehiclePoint, matrixVehicleAsmb2Ego));
                 if (float.IsNaN(axisScreen.X))
                     continue;
 

@@ -89,7 +89,7 @@ public partial class VehicleEditor : IDisposable
                 // but choosing one changes nothing.
                 if (ImGui.Selectable(option.Name, option == motor.Reaction) && option is FixedReaction fixedReaction)
                 {
-                    ForEachMotorWithSymmetry(motor, counterpart => counterpart.OverrideReaction(fixedReaction));
+                    ForEachMotorWithSymmetry(motor, counterpart => counterpart.ConfigureFor(fixedReaction));
                     // Changing the reaction alters derived motor data, so the tree is recomputed
                     // and its performance sequences are marked dirty.
                     tree.RecomputeAllDerivedData();
@@ -446,14 +446,14 @@ public partial class VehicleEditor : IDisposable
                 }
 
                 if (AutomaticResourceGroupMode)
-                    grabbed.Tree.ResourceGroupList.CalculateStages(force: true);
+                    grabbed.Tree.ResourceGroupList.CalculateStages();
             }
             if (DirtySourceTree is { } dirtySourceTree)
             {
                 // Skips the grabbed part's tree, which was already restaged above, so one tree is
                 // not staged twice.
                 if (AutomaticResourceGroupMode && dirtySourceTree != GrabbedLastFrame?.Tree)
-                    dirtySourceTree.ResourceGroupList.CalculateStages(force: true);
+                    dirtySourceTree.ResourceGroupList.CalculateStages();
 
                 // Cleared whether or not automatic staging ran, so a dirty source is handled only
                 // once.
@@ -613,7 +613,8 @@ public partial class VehicleEditor : IDisposable
                     Highlighted.Highlighted = false;
                     Highlighted.Selected = false;
 
-                    foreach (var child in new PartTreeChildrenIterator(Highlighted))
+                    var highlightedChildren = new PartTreeChildrenIterator(Highlighted);
+                    while (highlightedChildren.GetNextNode() is { } child)
                         child.Selected = false;
                 }
 
@@ -626,7 +627,8 @@ public partial class VehicleEditor : IDisposable
                     closestPart.SelectedConnected = connected;
                     closestPart.SelectedDisconnected = !connected;
 
-                    foreach (var child in new PartTreeChildrenIterator(closestPart))
+                    var closestChildren = new PartTreeChildrenIterator(closestPart);
+                    while (closestChildren.GetNextNode() is { } child)
                     {
                         child.Selected = true;
                         child.SelectedConnected = connected;

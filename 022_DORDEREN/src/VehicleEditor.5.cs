@@ -61,8 +61,8 @@ namespace DORDEREN
                         IsChangeStartOrEnd = true;
                         UnattachedPartTrees.Add(grabbedPart.Tree);
                         grabbedPart.FakeTranslucent = true;
-                        using (var iter2 = new PartTreeChildrenIterator(grabbedPart))
                         {
+                            var iter2 = new PartTreeChildrenIterator(grabbedPart);
                             while (iter2.GetNextNode() is { } child)
                             {
                                 child.FakeTranslucent = true;
@@ -105,7 +105,7 @@ namespace DORDEREN
                         grabbedPart.FakeTranslucent = true;
                     }
 
-                    using var iter2 = new PartTreeChildrenIterator(grabbedPart);
+                    var iter2 = new PartTreeChildrenIterator(grabbedPart);
                     while (iter2.GetNextNode() is { } child)
                     {
                         if (detachedForPreview)
@@ -231,7 +231,7 @@ namespace DORDEREN
             {
                 var root = copy.Root;
                 root.GrabPreview = false;
-                using var iterator = new PartTreeChildrenIterator(root);
+                var iterator = new PartTreeChildrenIterator(root);
                 while (iterator.GetNextNode() is { } child)
                 {
                     child.GrabPreview = false;
@@ -272,7 +272,7 @@ namespace DORDEREN
                 IsChangeStartOrEnd = true;
                 UnattachedPartTrees.Add(part.Tree);
                 part.FakeTranslucent = true;
-                using var iter = new PartTreeChildrenIterator(part);
+                var iter = new PartTreeChildrenIterator(part);
                 while (iter.GetNextNode() is { } child)
                 {
                     child.FakeTranslucent = true;
@@ -327,7 +327,7 @@ namespace DORDEREN
                     // Flagged copies are ignored by the snapping raycast, so the cursor never
                     // snaps onto a preview of itself.
                     mirroredPart.GrabPreview = true;
-                    using var iterator = new PartTreeChildrenIterator(mirroredPart);
+                    var iterator = new PartTreeChildrenIterator(mirroredPart);
                     while (iterator.GetNextNode() is { } child)
                     {
                         child.GrabPreview = true;
@@ -340,8 +340,8 @@ namespace DORDEREN
         {
             foreach (var copy in _grabPreviewCopies)
             {
-                using var sourceIterator = new PartTreeIterator(grabbedPart);
-                using var previewIterator = new PartTreeIterator(copy.Root);
+                var sourceIterator = new PartTreeIterator(grabbedPart);
+                var previewIterator = new PartTreeIterator(copy.Root);
                 // Both trees are walked in lockstep, and the walk stops as soon as either runs out
                 // of nodes.
                 while (sourceIterator.GetNextNode() is { } source &&
@@ -444,8 +444,8 @@ namespace DORDEREN
 
             Highlighted.Asmb2ParentAsmb = QuaternionEx.NormalizeOrIdentity(withoutGrabbedOrientation * Highlighted.Asmb2ParentAsmb);
 
-            using (var iterator = new PartTreeChildrenIterator(Highlighted))
             {
+                var iterator = new PartTreeChildrenIterator(Highlighted);
                 while (iterator.GetNextNode() is { } child)
                 {
                     var offsetP = child.PositionParentAsmb - Highlighted.PositionParentAsmb;
@@ -470,8 +470,8 @@ namespace DORDEREN
                 var highlightedTree = Highlighted.Tree;
                 highlightedTree.BeginBulkChange();
                 Highlighted.SetStage(newStage);
-                using (var iterator = new PartTreeChildrenIterator(Highlighted))
                 {
+                    var iterator = new PartTreeChildrenIterator(Highlighted);
                     while (iterator.GetNextNode() is { } child)
                     {
                         child.FakeTranslucent = false;
@@ -492,8 +492,8 @@ namespace DORDEREN
             // Shifts the part and its children so the mount point lands exactly on the hit point.
             var totalDelta = hitEgo - partAttachPosParent;
 
-            using (var iterator = new PartTreeChildrenIterator(Highlighted))
             {
+                var iterator = new PartTreeChildrenIterator(Highlighted);
                 while (iterator.GetNextNode() is { } child)
                 {
                     child.PositionParentAsmb += totalDelta;
@@ -532,8 +532,8 @@ namespace DORDEREN
                     var offset = normalHighlightedParent * nudge;
                     Highlighted.PositionParentAsmb += offset;
 
-                    using (var iterator = new PartTreeChildrenIterator(Highlighted))
                     {
+                        var iterator = new PartTreeChildrenIterator(Highlighted);
                         while (iterator.GetNextNode() is { } child)
                         {
                             child.PositionParentAsmb += offset;
@@ -581,8 +581,8 @@ namespace DORDEREN
                         Highlighted.PositionParentAsmb = center + relativePosPre.Transform(deltaRot);
                         Highlighted.Asmb2ParentAsmb = QuaternionEx.NormalizeOrIdentity(deltaRot * Highlighted.Asmb2ParentAsmb);
 
-                        using (var postIterator = new PartTreeChildrenIterator(Highlighted))
                         {
+                            var postIterator = new PartTreeChildrenIterator(Highlighted);
                             while (postIterator.GetNextNode() is { } child)
                             {
                                 var crelPost = child.PositionParentAsmb - center;
@@ -617,8 +617,8 @@ namespace DORDEREN
                         Highlighted.Asmb2ParentAsmb = QuaternionEx.NormalizeOrIdentity(withoutGrabbedOrientation2 * Highlighted.Asmb2ParentAsmb);
                         Highlighted.PositionParentAsmb = hit2 + (Highlighted.PositionParentAsmb - hit2).Transform(withoutGrabbedOrientation2);
 
-                        using (var iterator = new PartTreeChildrenIterator(Highlighted))
                         {
+                            var iterator = new PartTreeChildrenIterator(Highlighted);
                             while (iterator.GetNextNode() is { } child)
                             {
                                 var offsetP = child.PositionParentAsmb - hit2;
@@ -633,8 +633,8 @@ namespace DORDEREN
 
                         Highlighted.PositionParentAsmb += finalCorrection;
 
-                        using (var postIterator = new PartTreeChildrenIterator(Highlighted))
                         {
+                            var postIterator = new PartTreeChildrenIterator(Highlighted);
                             while (postIterator.GetNextNode() is { } child)
                             {
                                 child.PositionParentAsmb += finalCorrection;
@@ -670,7 +670,7 @@ namespace DORDEREN
                 for (var i = 0; i < SymmetryAmount - 1; i++)
                 {
                     var numReferences = 1u;
-                    using var partTree = PartTree.Deserialize(Highlighted.GetReferenceWithChildren(ref numReferences));
+                    var partTree = PartTree.Deserialize(Highlighted.GetReferenceWithChildren(ref numReferences));
                     var child1 = partTree.Root;
                     newParent.AddChild(child1, true);
                     Part.Connection.ConnectSurfaceMount(child1, newParent);
@@ -682,7 +682,7 @@ namespace DORDEREN
 
                     var rotation = QuaternionEx.CreateFromAxisAngle(normal, Math.Tau / (double)SymmetryAmount * (i + 1));
 
-                    using var iterator = new PartTreeIterator(child1);
+                    var iterator = new PartTreeIterator(child1);
                     while (iterator.GetNextNode() is { } child)
                     {
                         child.PositionParentAsmb = (child.PositionVehicleAsmb - newParent.PositionVehicleAsmb).Transform(rotation) + newParent.PositionVehicleAsmb;

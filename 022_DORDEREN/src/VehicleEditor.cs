@@ -514,8 +514,8 @@ public partial class VehicleEditor : IDisposable
         if (part.Connectors.Count == 0) return false;
         foreach (Part.Connector.TemplateBase templateConnector in part.Connectors)
         {
-            if (EnumEx.IsSet(templateConnector.Flags, ConnectorFlags.BlockedBySurface) ||
-                EnumEx.IsSet(templateConnector.Flags, ConnectorFlags.DirectionOnly)) return false;
+            if (EnumEx.IsSet((int)templateConnector.Flags, (int)Part.Connector.Flag.ToSurface) ||
+                EnumEx.IsSet((int)templateConnector.Flags, (int)Part.Connector.Flag.FromSurface)) return false;
         }
         return true;
     }
