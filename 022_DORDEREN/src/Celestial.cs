@@ -631,7 +631,7 @@ public abstract class Celestial : Astronomical, IParentBody, IOrbitSolved
         if (ImGuiDorderenEx.IsItemHovered() && ImGui.IsMouseClicked(ImGuiMouseButton.Middle))
         {
             DefaultCategory.Log.Info($"following celestial '{Id}'");
-            Program.GetHoveredCamera()?.SetFollow(this, ImGuiDorderenEx.IsModKey(), true);
+            Program.GetHoveredCamera()?.SetFollow(this, ImGui.GetIO().KeyCtrl, true);
         }
 
         ImGui.Indent(0);

@@ -44,7 +44,7 @@ public static class GridPass
     /// Source colour uses factor One, so the fragment shader must output colour already multiplied
     /// by alpha.
     /// </summary>
-    private static readonly VkPipelineColorBlendAttachmentState PremultipliedOver = new()
+    internal static readonly VkPipelineColorBlendAttachmentState PremultipliedOver = new()
     {
         BlendEnable = true,
         SrcColorBlendFactor = VkBlendFactor.One,

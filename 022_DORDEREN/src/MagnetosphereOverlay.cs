@@ -261,9 +261,9 @@ public static class MagnetosphereOverlay {
         // Flushes the current run; runs of fewer than two points draw nothing.
         public void End() {
             if (Count > 1) {
-                OrbitLinePass.AddLineVertices(Viewport,
+                OrbitLinePass.AddLineVertices((Viewport)Viewport,
                     Positions[..Count], Colors[..Count]);
-                OrbitLinePass.AddLineEnd(Viewport);
+                OrbitLinePass.AddLineEnd((Viewport)Viewport);
             }
             Count = 0;
         }

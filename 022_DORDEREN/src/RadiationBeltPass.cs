@@ -352,11 +352,11 @@ public static class RadiationBeltPass {
         commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, Pipeline);
         Program.SetViewport(commandBuffer);
 
-        VkDescriptorSet globalSet = GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot);
+        VkDescriptorSet globalSet = GlobalShaderBindings.DescriptorSet;
         commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PipelineLayout, 0,
             new ReadOnlySpan<VkDescriptorSet>(in globalSet), default(Span<ByteSize32>));
 
-        VkDescriptorSet sceneDepthSet = GridPass.SceneDepthDescriptorSets[viewport.ShaderSlot];
+        VkDescriptorSet sceneDepthSet = GridPass.SceneDepthDescriptorSet;
         commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PipelineLayout, 1,
             new ReadOnlySpan<VkDescriptorSet>(in sceneDepthSet), default(Span<ByteSize32>));
     }

@@ -69,14 +69,14 @@ public static class SpaceWeatherOverlay
       {
          Flush();
          // Flush before the line end so the buffered tail still belongs to this line.
-         OrbitLinePass.AddLineEnd(Viewport);
+         OrbitLinePass.AddLineEnd((Viewport)Viewport);
       }
 
       private void Flush()
       {
          if (Count > 0)
          {
-            OrbitLinePass.AddLineVertices(Viewport, Positions[..Count], Colors[..Count]);
+            OrbitLinePass.AddLineVertices((Viewport)Viewport, Positions[..Count], Colors[..Count]);
          }
 
          Count = 0;

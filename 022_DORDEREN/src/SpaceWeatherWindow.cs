@@ -44,6 +44,7 @@ public static partial class SpaceWeatherWindow
         private readonly List<Astronomical> _vehicleBodies = [];
         private readonly List<ActiveRegion> _regions = [];
         private readonly List<Eruption> _recent = [];
+        private readonly List<DoseTerm> _terms = [];
 
         public Window(float2 initialSize, bool lockAspectRatio = false)
             : base(initialSize, lockAspectRatio, show: true)
@@ -318,6 +319,55 @@ public static partial class SpaceWeatherWindow
             builder.Append("Solar wind: ");
             SpaceWeatherAlerts.AppendSolarWind(ref builder, speed, pressure, flux);
             ImGui.Text(builder.Written);
+        }
+
+        /// <summary>The storm level of a magnetised body, its ring current and where its magnetopause stands.</summary>
+        private static void DrawGeomagnetic(Astronomical target, double seconds)
+        {
+            if (target is not Celestial { BodyTemplate.MagnetosphereReference: { } magnetosphere } body)
+            {
+                ImGui.TextDisabled("No magnetic field."u8);
+                return;
+            }
+            var storm = StormState.Get(body, seconds);
+            var wind = Radiation.ComputeSolarWind(body);
+            Span<char> chars = stackalloc char[128];
+            var builder = new Core.SpanBuilder(chars);
+            builder.Append("Geomagnetic: G");
+            builder.Append(SpaceWeatherAlerts.GetGLevel(storm.RingCurrent), default);
+            builder.Append(", ring current ");
+            builder.Append(storm.RingCurrent, "F0");
+            builder.Append(" nT, magnetopause at ");
+            builder.Append(Radiation.ComputeMagnetopauseStandoff(magnetosphere, in wind), "F1");
+            builder.Append(" radii");
+            ImGui.Text(builder.Written);
+        }
+
+        /// <summary>The dose rate in open space at the body's distance: star, cosmic rays and eruption particles.</summary>
+        private void DrawRadiation(Astronomical target, double seconds)
+        {
+            var position = target.GetPositionEcl();
+            var star = Radiation.ComputeStarDoseRate(position, null);
+            var cosmic = Radiation.ComputeCosmicDoseRate(position);
+            var events = ParticleEvents.ComputeDoseRate(position, null, 1d, seconds, _terms);
+            Span<char> chars = stackalloc char[128];
+            var builder = new Core.SpanBuilder(chars);
+            builder.Append("Radiation in space: ");
+            RadiationRateReference.ToNearest(star + cosmic + events, ref builder);
+            builder.Append(" (star ");
+            RadiationRateReference.ToNearest(star, ref builder);
+            builder.Append(", cosmic ");
+            RadiationRateReference.ToNearest(cosmic, ref builder);
+            builder.Append(")");
+            ImGui.Text(builder.Written);
+            // Eruption particles are listed only while an event is on.
+            if (events > 0d)
+            {
+                builder.Clear();
+                builder.Append("Radiation storm: ");
+                RadiationRateReference.ToNearest(events, ref builder);
+                ImGui.Text(builder.Written);
+            }
         }
 
         private static void DrawIncoming(Astronomical target, double seconds)

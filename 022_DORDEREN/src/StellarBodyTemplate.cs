@@ -23,6 +23,11 @@ public class StellarBodyTemplate : AstronomicalTemplate
     public DistanceReference MeanRadius;
     [XmlElement("Sunlight")]
     public ColorRgbReference LightColorRgb;
+    /// <summary>
+    /// A star whose XML omits it keeps the defaults: a quiet wind with no cycle and no eruptions.
+    /// </summary>
+    [XmlElement("SpaceWeather")]
+    public SpaceWeather SpaceWeather = new();
 
     public
         StellarBodyTemplate() : base()
@@ -41,6 +46,7 @@ public class StellarBodyTemplate : AstronomicalTemplate
         Mass.OnDataLoad(mod);
         MeanRadius.OnDataLoad(mod);
         LightColorRgb.OnDataLoad(mod);
+        SpaceWeather.OnDataLoad(mod, Id);
     }
 
     public override void
@@ -226,7 +232,7 @@ public class StellarBody
             {
                 DefaultCategory.Log.Info($"following celestial '{Id}'");
 
-                Program.GetHoveredCamera()?.SetFollow(this, ImGuiDorderenEx.IsModKey(), true);
+                Program.GetHoveredCamera()?.SetFollow(this, ImGui.GetIO().KeyCtrl, true);
             }
         }
 

@@ -413,6 +413,32 @@ public static partial class StormState
         return new Storm(ringCurrent * fieldRatio, southwardField, Math.Exp(beltLog));
     }
 
+    /// <summary>The outer belt's flux scale averaged from <paramref name="fromSeconds"/> to
+    /// <paramref name="seconds"/>, taken at the middle of each step of the replay's half-hour grid
+    /// and weighted by the step's overlap with the span.</summary>
+    private static double ComputeMeanOuterBeltScale(SpaceWeather weather, ReadOnlySpan<PassRecord> records,
+        double fromSeconds, double seconds)
+    {
+        double sum = 0.0;
+        for (double step = Math.Floor(fromSeconds / REPLAY_STEP_SECONDS) * REPLAY_STEP_SECONDS;
+             step < seconds; step += REPLAY_STEP_SECONDS)
+        {
+            double start = Math.Max(step, fromSeconds);
+            double end = Math.Min(step + REPLAY_STEP_SECONDS, seconds);
+            double midpoint = 0.5 * (start + end);
+            double beltLog = 0.0;
+            foreach (ref readonly PassRecord record in records)
+            {
+                // As for the instant: only hits whose belt storm has begun by then count.
+                if (record.Hit && record.Onset <= midpoint)
+                    beltLog += ComputeOuterBeltLog(weather, in record.Eruption, midpoint - record.Onset);
+            }
+            sum += Math.Exp(beltLog) * (end - start);
+        }
+
+        return sum / (seconds - fromSeconds);
+    }
+
     /// <returns>
     /// The ring current after replaying the passes up to
     /// <paramref name="seconds"/>, with the standoff and cutoff effects
