@@ -7,11 +7,12 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 using DORDEREN.Rendering.Rings.Rendering.ShaderStructs;
+using DORDEREN.Rendering.Water.Rendering;
 using RenderCore;
 
 namespace DORDEREN.Rendering.Rings.Rendering;
 
-public class PlanetaryRingsRenderData
+public partial class PlanetaryRingsRenderData
 {
 	public const int RING_MESH_RANDOMIZATION_CHUNKS = 64;
     public const double INITIAL_SIM_TIME_OFFSET = 10000000;
@@ -90,7 +91,7 @@ public class PlanetaryRingsRenderData
 
     private float4 SampleRingTexture(float coord, TextureAsset textureAsset)
     {
-        var width = textureAsset.Texture.Width;
+        var width = textureAsset.Texture.Extent.X;
         var dataSpan = textureAsset.Texture.Data;
         var format = textureAsset.Texture.Format.ToVkFormat();
         // Shifted by half a texel so texel centres sit at (i + 0.5) / width. For example, width 4
