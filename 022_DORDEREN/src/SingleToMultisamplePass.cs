@@ -1,7 +1,6 @@
 using DORDEREN.Rendering;
 using System.Runtime.CompilerServices;
 using Ellatix.VulkanApi;
-using DORDEREN.Core;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi.Abstractions;
 using Ellatix.Pointers;
@@ -43,7 +42,7 @@ public static partial class SingleToMultisamplePass
         VkDescriptorPoolSize poolSize;
         poolSize.DescriptorCount = Program.ViewportCount;
         poolSize.Type = VkDescriptorType.StorageImage;
-        descriptorPoolInfo.PoolSizes = [poolSize];
+        descriptorPoolInfo.PoolSizes = new[] { poolSize };
         DescriptorPool = device.CreateDescriptorPool(descriptorPoolInfo);
 
         DescriptorSets = new VkDescriptorSet[Program.ViewportCount];
@@ -63,6 +62,47 @@ public static partial class SingleToMultisamplePass
         BuildPipeline();
     }
 
+
+    /// <summary>
+    /// A full-screen triangle whose fragment shader reads the single-sample colour (storage image,
+    /// set 0 binding 0) at its pixel and writes it to every sample of the offscreen target's
+    /// multisampled colour; no depth attachment.
+    /// </summary>
+    private static unsafe void BuildPipeline()
+    {
+        var renderer = Program.GetRenderer();
+        var target = Program.OffscreenTarget;
+        Span<VkPipelineShaderStageCreateInfo> stages =
+        [
+            Presets.ShaderStage.Vertex(ModLibrary.Get<ShaderReference>("FullScreenTriangleVert").Shader!.Value),
+            Presets.ShaderStage.Fragment(ModLibrary.Get<ShaderReference>("SingleToMultisampleFrag").Shader!.Value),
+        ];
+
+        var colorFormat = target.ColorMsaa!.Format;
+        VkPipelineRenderingCreateInfo renderingCreateInfo = new()
+        {
+            ColorAttachmentCount = 1,
+            ColorAttachmentFormats = &colorFormat,
+        };
+        VkPipelineMultisampleStateCreateInfo multisampleState = new() { RasterizationSamples = target.Samples };
+
+        VkGraphicsPipelineCreateInfo createInfo = new()
+        {
+            Next = &renderingCreateInfo,
+            Layout = PipelineLayout,
+            StageCount = stages.Length,
+            Stages = stages.AsPointer(),
+            DynamicState = renderer.DynamicStateInfo,
+            ViewportState = renderer.ViewportState,
+            VertexInputState = Presets.VertexInput.None.Ptr,
+            InputAssemblyState = Presets.InputAssembly.TriangleList,
+            RasterizationState = Presets.Rasterization.Fill.CullNone,
+            DepthStencilState = Presets.DepthStencil.NoDepthTest,
+            ColorBlendState = Presets.BlendState.BlendNone,
+            MultisampleState = &multisampleState,
+        };
+        Pipeline = renderer.Device.CreateGraphicsPipeline(default, createInfo);
+    }
 
     /// <summary>
     /// Points each viewport's set at its single-sample color image. Run this again whenever that
@@ -123,8 +163,8 @@ public static partial class SingleToMultisamplePass
             var target = viewport.OffscreenTarget;
 
             BarrierBatch aaBatch = new(stackalloc VkImageMemoryBarrier2[2]);
-            aaBatch.Add(target.ColorImage, ImageBarrierInfo.Presets.StorageReadF, isTransfer: true, discard: true);
-            aaBatch.Add(target.ColorMsaa, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, isTransfer: true, discard: true);
+            aaBatch.Add(target.ColorImage, ImageBarrierInfo.Presets.StorageReadF);
+            aaBatch.Add(target.ColorMsaa, ImageBarrierInfo.Presets.ColorAttachmentReadWrite);
             aaBatch.SubmitAndFlush(commandBuffer);
 
             VkRenderingAttachmentInfo colorAttachment = new();
