@@ -8,7 +8,6 @@ using Ellatix.Numerics;
 using Ellatix.TextureApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using RenderCore = Planet.Render.Core;
 
 namespace DORDEREN
 {
@@ -201,11 +200,11 @@ namespace DORDEREN
             // (and later a buffer readback); on a memory-pressured card a 3x+ request can
             // OOM inside an allocation that the game cannot survive. Estimate the memory
             // cost and degrade the scale until it fits what the OS still reports as free.
-            if (scale > 1 && Program.GetRenderer().GetDeviceLocalMemoryUsage(out var usage, out var budget) && budget.Bytes > usage.Bytes)
+            if (scale > 1 && Program.GetRenderer().GetDeviceLocalMemoryUsage(out var usage, out var budget) && budget.Value > usage.Value)
             {
                 // Only 85% of the reported headroom counts as usable, leaving a margin for other
                 // allocations during the rebuild.
-                var freeBytes = (long)((budget.Bytes - usage.Bytes) * 0.85f);
+                var freeBytes = (long)((budget.Value - usage.Value) * 0.85f);
                 var baseArea = (long)viewportSize.Width * viewportSize.Height;
                 var fitted = scale;
 
@@ -595,6 +594,26 @@ namespace DORDEREN
         }
 
         /// <summary>
+        /// Pipelines of the capture composite draw with dynamic rendering into the single-sample
+        /// capture image, in the renderer's colour format.
+        /// </summary>
+        public unsafe void SetupGraphicsPipeline(ref VkGraphicsPipelineCreateInfo info)
+        {
+            _renderingCreateInfoPtr!.Value = new VkPipelineRenderingCreateInfo
+            {
+                ColorAttachmentCount = 1,
+                ColorAttachmentFormats = _colorFormatPtr!,
+                Next = info.Next,
+            };
+            info.Next = _renderingCreateInfoPtr;
+            info.RenderPass = VkRenderPass.NullHandle;
+
+            _multisampleStatePtr!.Value = new VkPipelineMultisampleStateCreateInfo { RasterizationSamples = VkSampleCountFlags.Count1 };
+            info.MultisampleState = _multisampleStatePtr;
+            info.ViewportState = _renderer.ViewportState;
+        }
+
+        /// <summary>
         /// Returns true if the given format uses BGRA byte order. 
         /// </summary>
         /// <param name="format"></param>
@@ -659,7 +678,7 @@ namespace DORDEREN
                 // The bytes are RGBA at this point, after any swizzle, which matches
                 // R8G8B8A8Unorm.
                 var texture = Ellatix.TextureApi.Abstractions.GenericTexture.Defaults.Uncompressed(
-                    Ellatix.TextureApi.TextureFormat.R8G8B8A8Unorm, 
+                    Ellatix.TextureApi.TextureFormat.R8G8B8A8_UNorm, 
                     new int2(width, height));
 
                 pixelData.CopyTo(texture.Data);
