@@ -4,13 +4,9 @@ using Ellatix.Numerics;
 using Ellatix.ShaderCApi;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using Core.Collections;
 using DORDEREN.Rendering;
 using RenderCore;
-using RenderCore.Materials;
 using RenderCore.Pipelines;
-using static DORDEREN.Rendering.RenderResources;
-using static RenderCore.DeviceContextBase;
 
 namespace DORDEREN;
 
@@ -80,6 +76,33 @@ public partial class CharacterRenderResources : IDisposable
         // The techniques must exist before Rebuild, which assigns their shaders and builds their
         // pipelines.
         Rebuild(context);
+    }
+
+    /// <summary>
+    /// Fur is lit like the skinned PBR meshes: textures, materials, shadows, lights and the global
+    /// bindings.
+    /// </summary>
+    private static MeshRenderTechnique CreateFurRenderer(IGlobalRenderSystem context, IRenderPassInfo pass, SuperMeshRenderSystem meshRenderSystem) =>
+        meshRenderSystem.CreatePbrTechnique(pass, true);
+
+    private static MeshRenderTechnique CreateFurPrePassRenderer(IGlobalRenderSystem context, IRenderPassInfo pass, SuperMeshRenderSystem meshRenderSystem) =>
+        meshRenderSystem.CreatePrePassTechnique(pass, true);
+
+    /// <summary>
+    /// Glass (static) and eyes (skinned) are translucent: alpha blended over what is drawn, tested
+    /// against depth without writing it.
+    /// </summary>
+    private static MeshRenderTechnique CreateGlassRenderer(IGlobalRenderSystem context, IRenderPassInfo pass, SuperMeshRenderSystem meshRenderSystem) =>
+        Translucent(meshRenderSystem.CreatePbrTechnique(pass, false));
+
+    private static MeshRenderTechnique CreateEyeRenderer(IGlobalRenderSystem context, IRenderPassInfo pass, SuperMeshRenderSystem meshRenderSystem) =>
+        Translucent(meshRenderSystem.CreatePbrTechnique(pass, true));
+
+    private static MeshRenderTechnique Translucent(MeshRenderTechnique technique)
+    {
+        technique.PipelineWrapper.CreationSettings.ColorBlendState.Value = Ellatix.VulkanApi.Abstractions.Presets.BlendState.BlendColorAlpha.Value;
+        technique.PipelineWrapper.CreationSettings.DepthStencilState.Value = Ellatix.VulkanApi.Abstractions.Presets.DepthStencil.DepthTestNoWrite.Value;
+        return technique;
     }
 
     public GpuObjectAssetRef CreateFurMaterial(PbrMaterialReference headMaterial, GpuTextureAssetRef furMaskTexture)

@@ -19,38 +19,55 @@ public partial class SuperMeshRenderSystem
 {
     private void SetupDefaultRenderers(Device device, IRenderPassInfo pass, out MeshRenderTechnique staticPbr, out MeshRenderTechnique skinnedPbr)
     {
-        staticPbr = CreateTechnique<InterleavedVertex>(pass, MeshIndirectSystem, GltfSystem, false);
-        skinnedPbr = CreateTechnique<InterleavedVertexSkinned>(pass, MeshIndirectSystemSkinned, GltfSystemSkinned, true);
-        foreach (var technique in (ReadOnlySpan<MeshRenderTechnique>)[staticPbr, skinnedPbr])
-        {
-            technique.ShadowSetBinding = 3;
-            technique.LightSetBinding = 4;
-            technique.GlobalShaderBindingsBinding = 5;
-            technique.PbrPushConstants = new PBRPushConstants();
-            technique.PipelineWrapper.SetPushConstant<PBRPushConstants.Data>(VkShaderStageFlags.Fragment);
-            technique.PipelineWrapper.ExternalSets =
-            [
-                TextureSystem.Layout, MaterialSystem.DescriptorSetLayout, ShadowMapSystem.DescriptorSetLayout,
-                LightSystem.DescriptorSetLayout, GlobalShaderBindings.DescriptorSetLayout,
-            ];
-            CreateLayoutAndSet(technique);
-        }
+        staticPbr = CreatePbrTechnique(pass, false);
+        skinnedPbr = CreatePbrTechnique(pass, true);
     }
 
     private void SetupPrePassRenderers(Device device, IRenderPassInfo pass, out MeshRenderTechnique staticPrePass, out MeshRenderTechnique skinnedPrePass)
     {
-        staticPrePass = CreateTechnique<InterleavedVertex>(pass, MeshIndirectSystem, GltfSystem, false);
-        skinnedPrePass = CreateTechnique<InterleavedVertexSkinned>(pass, MeshIndirectSystemSkinned, GltfSystemSkinned, true);
-        foreach (var technique in (ReadOnlySpan<MeshRenderTechnique>)[staticPrePass, skinnedPrePass])
-        {
-            technique.GlobalShaderBindingsBinding = 3;
-            technique.PipelineWrapper.ExternalSets =
-            [
-                TextureSystem.Layout, MaterialSystem.DescriptorSetLayout, GlobalShaderBindings.DescriptorSetLayout,
-            ];
-            CreateLayoutAndSet(technique);
-        }
+        staticPrePass = CreatePrePassTechnique(pass, false);
+        skinnedPrePass = CreatePrePassTechnique(pass, true);
     }
+
+    /// <summary>
+    /// A lit technique: textures, materials, shadows, lights and the global bindings, with the PBR
+    /// push constants.
+    /// </summary>
+    internal MeshRenderTechnique CreatePbrTechnique(IRenderPassInfo pass, bool skinned)
+    {
+        var technique = CreateTechnique(pass, skinned);
+        technique.ShadowSetBinding = 3;
+        technique.LightSetBinding = 4;
+        technique.GlobalShaderBindingsBinding = 5;
+        technique.PbrPushConstants = new PBRPushConstants();
+        technique.PipelineWrapper.SetPushConstant<PBRPushConstants.Data>(VkShaderStageFlags.Fragment);
+        technique.PipelineWrapper.ExternalSets =
+        [
+            TextureSystem.Layout, MaterialSystem.DescriptorSetLayout, ShadowMapSystem.DescriptorSetLayout,
+            LightSystem.DescriptorSetLayout, GlobalShaderBindings.DescriptorSetLayout,
+        ];
+        CreateLayoutAndSet(technique);
+        return technique;
+    }
+
+    /// <summary>
+    /// A pre-pass technique: textures, materials and the global bindings.
+    /// </summary>
+    internal MeshRenderTechnique CreatePrePassTechnique(IRenderPassInfo pass, bool skinned)
+    {
+        var technique = CreateTechnique(pass, skinned);
+        technique.GlobalShaderBindingsBinding = 3;
+        technique.PipelineWrapper.ExternalSets =
+        [
+            TextureSystem.Layout, MaterialSystem.DescriptorSetLayout, GlobalShaderBindings.DescriptorSetLayout,
+        ];
+        CreateLayoutAndSet(technique);
+        return technique;
+    }
+
+    private MeshRenderTechnique CreateTechnique(IRenderPassInfo pass, bool skinned) => skinned
+        ? CreateTechnique<InterleavedVertexSkinned>(pass, MeshIndirectSystemSkinned, GltfSystemSkinned, true)
+        : CreateTechnique<InterleavedVertex>(pass, MeshIndirectSystem, GltfSystem, false);
 
     /// <summary>
     /// Shadow-map techniques: the shadow set carries the cascades, the cascade drawn is pushed to

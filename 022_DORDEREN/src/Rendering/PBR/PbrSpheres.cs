@@ -1,6 +1,4 @@
 using Ellatix.Numerics;
-using DORDEREN.Rendering.PBR.Builders;
-using DORDEREN.Rendering.PBR.Renderables;
 
 namespace DORDEREN.Rendering.PBR;
 
@@ -12,6 +10,17 @@ public partial class PbrSpheres
         // The renderer is rebuilt before _mesh is constructed from it.
         _renderer.Rebuild();
         _mesh = new(_renderer, (Core.AssetName)"MetalRoughSpheres", null, true);
+    }
+
+    /// <summary>
+    /// A static lit mesh technique in the main opaque pass, with the spheres' shaders.
+    /// </summary>
+    private static MeshRenderTechnique CreateMeshRenderer(RenderCore.IGlobalRenderSystem context, SuperMeshRenderSystem meshRenderSystem)
+    {
+        var technique = meshRenderSystem.CreatePbrTechnique(meshRenderSystem.PassContext.MainOpaquePass, false);
+        Utils.SetShaderFromMod(technique.PipelineWrapper, context.DeviceContext.Device, VERT_SHADER_NAME);
+        Utils.SetShaderFromMod(technique.PipelineWrapper, context.DeviceContext.Device, FRAG_SHADER_NAME);
+        return technique;
     }
 
     public void Rebuild() => _renderer.Rebuild();
