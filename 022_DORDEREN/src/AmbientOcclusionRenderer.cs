@@ -357,7 +357,7 @@ public static partial class AmbientOcclusionRenderer
         // Written once per frame. All five pipelines bind binding 3000 at this same dynamic
         // offset.
         var constants = MakeCacaoConstants(width, height, projection, view);
-        transientBuffer.Write(ref constants, ref constantDynamicOffset);
+        transientBuffer.Write(in constants, out constantDynamicOffset);
 
         // Transition images to general
         var firstLayout = _firstRender ? ImageBarrierInfo.Presets.Undefined : ImageBarrierInfo.Presets.StorageReadC;
@@ -466,6 +466,130 @@ public static partial class AmbientOcclusionRenderer
         ]);
         
         _outputValid = true;
+    }
+
+    /// <summary>
+    /// Points the sampling set (allocated once) at the current output, which Render leaves in
+    /// shader-read-only layout.
+    /// </summary>
+    private static unsafe void UpdateSamplingDescriptor(DeviceEx device)
+    {
+        if (_samplingDescriptorSet.IsNull())
+            _samplingDescriptorSet = device.AllocateDescriptorSet(_descriptorPool, DescriptorSetLayout);
+
+        var imageInfo = new VkDescriptorImageInfo
+        {
+            ImageView = AmbientOcclusionOutput.ImageView,
+            Sampler = _linearClampSampler,
+            ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
+        };
+        device.UpdateDescriptorSets([new VkWriteDescriptorSet
+        {
+            DstSet = _samplingDescriptorSet,
+            DstBinding = 0,
+            DescriptorType = VkDescriptorType.CombinedImageSampler,
+            DescriptorCount = 1,
+            ImageInfo = &imageInfo,
+        }], []);
+    }
+
+    /// <summary>
+    /// The CACAO constants for a width by height frame: depth unpacking and view reconstruction
+    /// from the (reverse-Z) projection, the effect settings above, the buffer sizes (the SSAO and
+    /// deinterleaved buffers are half size per layer, the importance map a quarter) and the sample
+    /// pattern of each of the four deinterleaved passes. Positions are rebuilt in a view space
+    /// looking down +Z, so the normals' world-to-view matrix turns the camera's -Z forward around.
+    /// </summary>
+    private static unsafe CacaoConstants MakeCacaoConstants(int width, int height, float4x4 projection, float4x4 view)
+    {
+        int halfWidth = (width + 1) / 2;
+        int halfHeight = (height + 1) / 2;
+        int importanceWidth = (halfWidth + 1) / 2;
+        int importanceHeight = (halfHeight + 1) / 2;
+        var constants = new CacaoConstants();
+
+        // View depth is DepthUnpackConsts.x / (DepthUnpackConsts.y - depth).
+        float depthLinearizeMul = -projection.M43;
+        float depthLinearizeAdd = projection.M33;
+        if (depthLinearizeMul * depthLinearizeAdd < 0)
+            depthLinearizeAdd = -depthLinearizeAdd;
+        constants.DepthUnpackConsts = new float2(depthLinearizeMul, depthLinearizeAdd);
+
+        float tanHalfFovY = 1.0f / MathF.Abs(projection.M22);
+        float tanHalfFovX = 1.0f / MathF.Abs(projection.M11);
+        constants.CameraTanHalfFov = new float2(tanHalfFovX, tanHalfFovY);
+        constants.NdcToViewMul = new float2(tanHalfFovX * 2.0f, tanHalfFovY * -2.0f);
+        constants.NdcToViewAdd = new float2(-tanHalfFovX, tanHalfFovY);
+        // The depth buffer is the frame itself, so its UVs map to view space as the NDC do.
+        constants.DepthBufUvToViewMul = constants.NdcToViewMul;
+        constants.DepthBufUvToViewAdd = constants.NdcToViewAdd;
+
+        constants.EffectRadius = Math.Clamp(Radius, 0.0f, 100000.0f);
+        constants.EffectShadowStrength = Math.Clamp(ShadowMultiplier * 4.3f, 0.0f, 10.0f);
+        constants.EffectShadowPow = Math.Clamp(ShadowPower, 0.0f, 10.0f);
+        constants.EffectShadowClamp = Math.Clamp(ShadowClamp, 0.0f, 1.0f);
+        constants.EffectFadeOutMul = -1.0f / (FadeOutTo - FadeOutFrom);
+        constants.EffectFadeOutAdd = FadeOutFrom / (FadeOutTo - FadeOutFrom) + 1.0f;
+        constants.EffectHorizonAngleThreshold = Math.Clamp(HorizonAngleThreshold, 0.0f, 1.0f);
+
+        // The near limit is in view space, divided by the half-FOV tangent so the effect keeps its
+        // look when the FOV changes. The lowest quality widens it and shrinks the radius a little.
+        float effectSamplingRadiusNearLimit = Radius * 1.2f;
+        if (GameSettings.Current.Graphics.AmbientOcclusionQuality == GameSettings.AmbientOcclusionQuality.Low)
+        {
+            effectSamplingRadiusNearLimit *= 1.5f;
+            constants.EffectRadius *= 0.8f;
+        }
+        effectSamplingRadiusNearLimit /= tanHalfFovY;
+        constants.EffectSamplingRadiusNearLimitRec = 1.0f / effectSamplingRadiusNearLimit;
+        constants.DepthPrecisionOffsetMod = 0.9992f;
+        constants.NegRecEffectRadius = -1.0f / constants.EffectRadius;
+        constants.LoadCounterAvgDiv = 9.0f / (importanceWidth * importanceHeight * 255.0f);
+        constants.AdaptiveSampleCountLimit = 0.45f;
+        constants.InvSharpness = Math.Clamp(1.0f - Sharpness, 0.0f, 1.0f);
+        constants.BlurNumPasses = GameSettings.Current.Graphics.AmbientOcclusionBlurPasses;
+        constants.BilateralSigmaSquared = BilateralSigmaSquared;
+        constants.BilateralSimilarityDistanceSigma = BilateralSimilarityDistanceSigma;
+        constants.NormalsUnpackMul = 2.0f;
+        constants.NormalsUnpackAdd = -1.0f;
+        constants.DetailAOStrength = DetailShadowStrength;
+
+        constants.SSAOBufDim = new float2(halfWidth, halfHeight);
+        constants.SSAOBufInvDim = new float2(1.0f / halfWidth, 1.0f / halfHeight);
+        constants.DepthBufDim = new float2(width, height);
+        constants.DepthBufInvDim = new float2(1.0f / width, 1.0f / height);
+        constants.OutputBufDim = new float2(width, height);
+        constants.OutputBufInvDim = new float2(1.0f / width, 1.0f / height);
+        constants.ImportanceMapDim = new float2(importanceWidth, importanceHeight);
+        constants.ImportanceMapInvDim = new float2(1.0f / importanceWidth, 1.0f / importanceHeight);
+        constants.DeintDepthBufDim = new float2(halfWidth, halfHeight);
+        constants.DeintDepthBufInvDim = new float2(1.0f / halfWidth, 1.0f / halfHeight);
+
+        // Each pass turns and scales the sample pattern a little; its sub-passes run in the order
+        // 0, 1, 4, 3, 2. Pass p covers the pixels at (p % 2, p / 2) of every 2 by 2 block.
+        ReadOnlySpan<int> subPassOrder = [0, 1, 4, 3, 2];
+        const int subPassCount = 5;
+        for (int pass = 0; pass < 4; pass++)
+        {
+            for (int subPass = 0; subPass < subPassCount; subPass++)
+            {
+                int b = subPassOrder[subPass];
+                float angle = (pass + (float)b / subPassCount) * MathF.PI * 0.5f;
+                float scale = 1.0f + (pass - 1.5f + (b - (subPassCount - 1.0f) * 0.5f) / subPassCount) * 0.07f;
+                int index = (pass * subPassCount + subPass) * 4;
+                constants.PatternRotScaleMatrices[index + 0] = scale * MathF.Cos(angle);
+                constants.PatternRotScaleMatrices[index + 1] = scale * -MathF.Sin(angle);
+                constants.PatternRotScaleMatrices[index + 2] = -scale * MathF.Sin(angle);
+                constants.PatternRotScaleMatrices[index + 3] = -scale * MathF.Cos(angle);
+            }
+
+            constants.PerPassFullResUVOffset[pass * 4 + 0] = (pass % 2) / (float)halfWidth;
+            constants.PerPassFullResUVOffset[pass * 4 + 1] = (pass / 2) / (float)halfHeight;
+        }
+
+        var normalsToView = view * float4x4.CreateScale(1.0f, 1.0f, -1.0f);
+        new ReadOnlySpan<float>(&normalsToView, 16).CopyTo(new Span<float>(constants.NormalsWorldToViewspaceMatrix, 16));
+        return constants;
     }
 
     /// <summary>
