@@ -226,7 +226,7 @@ public sealed class CascadedShadowMap : IDisposable
         var uboSpan = new ReadOnlySpan<CascadeUboData>(in uboData);
         // Write fills DynamicOffset, which is only valid for binds recorded after this call for
         // the same frame.
-        _transientBuffer.Write(ref uboSpan, ref DynamicOffset);
+        _transientBuffer.Write(in uboSpan, out DynamicOffset);
 
         // Upload dummy data (just adjust the texture and cascade count) to the unshadowed buffer
         var unshadowedData = d;
@@ -239,7 +239,7 @@ public sealed class CascadedShadowMap : IDisposable
         // previous write for that slot is reused rather than appended after.
         _unshadowedTransientBuffer.ResetForSwapchain(inFrameIndex, _framesInFlight);
         uboSpan = new ReadOnlySpan<CascadeUboData>(in unshadowedData);
-        _unshadowedTransientBuffer.Write(ref uboSpan, ref UnshadowedDynamicOffset);
+        _unshadowedTransientBuffer.Write(in uboSpan, out UnshadowedDynamicOffset);
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

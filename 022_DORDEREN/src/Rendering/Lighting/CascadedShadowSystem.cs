@@ -1007,6 +1007,91 @@ namespace DORDEREN.Rendering.Lighting
                 inDrawList.AddLine(inTip, headBase - (normal * 4.0f), inColor, 1.0f);
             }
 
+            /// <summary>
+            /// An orbiting orthographic view of the cascade slices of the camera frustum (in the
+            /// camera's view space, +Z forward): each slice outlined and filled in its colour, the
+            /// one under the mouse highlighted, a click focusing the view on it; the sun's
+            /// direction as an arrow from the focal point, the follow target and the view buttons.
+            /// </summary>
+            public static void Draw3DView(Camera inCamera, Settings inSettings, float3 inSunDirection, float[] inDepthSlices, CascadedShadowMap.CascadeData[] inCascades)
+            {
+                float2 origin = ImGui.GetCursorScreenPos();
+                float2 size = ImGui.GetContentRegionAvail();
+                int count = Math.Min(inSettings.CascadeCount, inCascades.Length);
+                if (size.X < 1.0f || size.Y < 1.0f || count < 1)
+                    return;
+
+                ImGui.InvisibleButton("CSM_3D_CANVAS", size);
+                bool canvasHovered = ImGui.IsItemHovered();
+                UpdateCanvasInput(canvasHovered, ImGui.IsItemActive());
+                bool clicked = ImGui.IsItemClicked() && !IsDragging;
+
+                float3 defaultFocus = ComputeFrustumCenterVs(inCamera, inDepthSlices[0], inDepthSlices[count]);
+                if (!HasCustomFocus)
+                    FocalPointVs = defaultFocus;
+
+                float extent = MathF.Max(inDepthSlices[count] - inDepthSlices[0], 1e-3f);
+                var view = BuildOrbitView(FocalPointVs, extent * 2.0f);
+                float scale = MathF.Min(size.X, size.Y) * 0.5f / (extent * Zoom);
+                float2 center = origin + size * 0.5f;
+
+                var drawList = ImGui.GetWindowDrawList();
+                drawList.AddRectFilled(origin, origin + size, new byte4(20, 20, 20, 255));
+
+                Span<float3> corners = stackalloc float3[8];
+                Span<float2> projected = stackalloc float2[8];
+                float2 mouse = ImGui.GetIO().MousePos;
+                float hoveredArea = float.MaxValue;
+                HoveredCascade = -1;
+
+                for (int i = 0; i < count; i++)
+                {
+                    ShadowUtils.ComputeFrustumSliceCornersVs(inCamera, inDepthSlices[i], inDepthSlices[i + 1], corners);
+                    ProjectCorners(corners, projected, view, center, scale);
+
+                    // Nested slices overlap on screen, so the smallest one under the mouse wins.
+                    if (canvasHovered && PointInProjectedBox(mouse, projected) && ProjectedAabbArea(projected) < hoveredArea)
+                    {
+                        hoveredArea = ProjectedAabbArea(projected);
+                        HoveredCascade = i;
+                    }
+                }
+
+                for (int i = 0; i < count; i++)
+                {
+                    ShadowUtils.ComputeFrustumSliceCornersVs(inCamera, inDepthSlices[i], inDepthSlices[i + 1], corners);
+                    ProjectCorners(corners, projected, view, center, scale);
+
+                    int colorIndex = Math.Min(i, CascadeVisFill.Length - 1);
+                    byte4 outline = CascadeVisOutline[colorIndex];
+                    float thickness = i == HoveredCascade || i == FocusedCascade ? 2.5f : 1.0f;
+                    drawList.AddQuadFilled(projected[4], projected[5], projected[6], projected[7], CascadeVisFill[colorIndex]);
+                    for (int edge = 0; edge < 4; edge++)
+                    {
+                        drawList.AddLine(projected[edge], projected[(edge + 1) % 4], outline, thickness);
+                        drawList.AddLine(projected[edge + 4], projected[(edge + 1) % 4 + 4], outline, thickness);
+                        drawList.AddLine(projected[edge], projected[edge + 4], outline, thickness);
+                    }
+                    drawList.AddText(projected[4], outline, CascadeVisLabels[colorIndex]);
+                }
+
+                if (clicked && HoveredCascade >= 0)
+                {
+                    FocusedCascade = HoveredCascade;
+                    HasCustomFocus = true;
+                    FocalPointVs = ComputeFrustumCenterVs(inCamera, inDepthSlices[FocusedCascade], inDepthSlices[FocusedCascade + 1]);
+                }
+
+                float2 sunTail = ProjectPoint(FocalPointVs, view, center, scale);
+                float2 sunTip = ProjectPoint(FocalPointVs + TransformDirectionToCameraVs(inCamera, inSunDirection) * (extent * 0.25f), view, center, scale);
+                var sunColor = new byte4(255, 220, 80, 255);
+                drawList.AddLine(sunTail, sunTip, sunColor, 1.5f);
+                DrawArrowHead(drawList, sunTail, sunTip, sunColor);
+
+                DrawFollowTargetIndicator(drawList, inCamera, view, center, scale);
+                DrawViewButtons(origin, size, defaultFocus);
+            }
+
             public static void DrawFollowTargetIndicator(
                 ImDrawListPtr inDrawList,
                 Camera inCamera,

@@ -11,7 +11,7 @@ using DORDEREN.Rendering.Lighting.Rendering.ShaderStructs;
 using RenderCore;
 using RenderCore.Pipelines;
 using RenderCore.Systems;
-using static Utils;
+using static DORDEREN.Rendering.Utils;
 using static Ellatix.VulkanApi.Abstractions.CommandBufferExtensions;
 using static Ellatix.VulkanApi.Abstractions.DescriptorPoolExExtensions;
 using static Ellatix.VulkanApi.Abstractions.DeviceExtensions;

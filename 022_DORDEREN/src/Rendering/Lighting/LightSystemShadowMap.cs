@@ -9,7 +9,6 @@ using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
 using RenderCore;
 using RenderCore.Systems;
 using CommunityToolkit.HighPerformance;
-using Ellatix.Numerics.Pack;
 using Ellatix.VulkanApi;
 
 namespace DORDEREN.Rendering.Lighting;
@@ -384,10 +383,10 @@ public class LightSystemShadowMap : IDisposable
         outShadowData = shadowData;
         // The four faces are written back to back, one stride each. Render relies on this by
         // addressing face N at offset + stride * N.
-        _transientBuffer.Write(ref shadowData.ShadowMatrix0);
-        _transientBuffer.Write(ref shadowData.ShadowMatrix1);
-        _transientBuffer.Write(ref shadowData.ShadowMatrix2);
-        _transientBuffer.Write(ref shadowData.ShadowMatrix3);
+        _transientBuffer.Write(in shadowData.ShadowMatrix0, out _);
+        _transientBuffer.Write(in shadowData.ShadowMatrix1, out _);
+        _transientBuffer.Write(in shadowData.ShadowMatrix2, out _);
+        _transientBuffer.Write(in shadowData.ShadowMatrix3, out _);
 
         _tileRects.Add(packRect);
         _tileOffsets.Add(_currentFrameOffset); // GPU UBO offset for the first of the 4 sub-tile matrices
@@ -440,7 +439,7 @@ public class LightSystemShadowMap : IDisposable
         };
         
         outShadowData = shadowData;
-        _transientBuffer.Write(ref shadowData.ShadowMatrix0);
+        _transientBuffer.Write(in shadowData.ShadowMatrix0, out _);
         
         _tileRects.Add(packRect);
         _tileOffsets.Add(_currentFrameOffset);
@@ -605,7 +604,7 @@ public class LightSystemShadowMap : IDisposable
                     provider.DrawShadowCastersForLight(
                         inCmdBuffer,
                         DepthPassSet,
-                        faceDrawInfo: _faceDrawInfoScratch.AsSpan(0, length: faceCount),
+                        _faceDrawInfoScratch.AsSpan(0, length: faceCount),
                         lightIdx,
                         inFrameIndex);
                 }

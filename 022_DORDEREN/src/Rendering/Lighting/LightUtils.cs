@@ -1,7 +1,6 @@
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 
-using DORDEREN.Rendering.UI;
 
 using Math = System.Math;
 

@@ -141,6 +141,53 @@ public class ShadowRenderTarget : IDisposable, IRenderPassInfo
         Scissors = new NativeList<VkRect2D>(1) { new(rect) };
     }
 
+    /// <summary>
+    /// Begins dynamic rendering into one layer (every layer at once for a multiview array). A
+    /// clear sets depth to the far value (0 with reverse-Z, else 1) and colour to the technique's
+    /// clear value; without it the earlier contents are loaded.
+    /// </summary>
+    public unsafe void BeginRendering(CommandBuffer inCmdBuffer, int inLayer, bool inClear)
+    {
+        var layer = Mode == TextureMode.MultiViewArray ? 0 : inLayer;
+        var loadOp = inClear ? VkAttachmentLoadOp.Clear : VkAttachmentLoadOp.Load;
+
+        var barriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[2]);
+        if (HasDepth)
+            barriers.Add(Depth, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite, layer);
+        if (HasColor)
+            barriers.Add(Color, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, layer);
+        barriers.SubmitAndFlush(inCmdBuffer);
+
+        var depthAttachment = new VkRenderingAttachmentInfo
+        {
+            ImageView = HasDepth ? Depth.GetRenderView(layer) : default,
+            ImageLayout = VkImageLayout.DepthStencilAttachmentOptimal,
+            LoadOp = loadOp,
+            StoreOp = VkAttachmentStoreOp.Store,
+            ClearValue = new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = ReverseZ ? 0.0f : 1.0f } },
+        };
+        var colorAttachment = new VkRenderingAttachmentInfo
+        {
+            ImageView = HasColor ? Color.GetRenderView(layer) : default,
+            ImageLayout = VkImageLayout.ColorAttachmentOptimal,
+            LoadOp = loadOp,
+            StoreOp = VkAttachmentStoreOp.Store,
+            ClearValue = new VkClearValue { Color = TechniqueConfig.ColorClearValue },
+        };
+
+        var renderingInfo = new VkRenderingInfo
+        {
+            RenderArea = new VkRect2D(new VkExtent2D(Size, Size)),
+            LayerCount = 1,
+            ViewMask = Mode != TextureMode.MultiViewArray ? 0 : (1 << LayerCount) - 1,
+            ColorAttachmentCount = HasColor ? 1 : 0,
+            ColorAttachments = HasColor ? &colorAttachment : null,
+            DepthAttachment = HasDepth ? &depthAttachment : null,
+            StencilAttachment = HasDepth && Depth.HasStencil ? &depthAttachment : null,
+        };
+        inCmdBuffer.BeginRendering(ref renderingInfo);
+    }
+
     public void EndRendering(CommandBuffer inCmdBuffer, int inLayer = 0)
     {
         inCmdBuffer.EndRendering();

@@ -205,9 +205,9 @@ public static class ShadowUtils
         }
 
         // basis vectors in world space.
-        float3 cameraForward = Float3Ex.Normalize(inCamera.GetForwardEcl().ToFloat());
-        float3 cameraRight = Float3Ex.Normalize(inCamera.GetRightEcl().ToFloat());
-        float3 cameraUp = Float3Ex.Normalize(inCamera.GetUpEcl().ToFloat());
+        float3 cameraForward = float3.Normalize(inCamera.GetForwardEcl().ToFloat());
+        float3 cameraRight = float3.Normalize(inCamera.GetRightEcl().ToFloat());
+        float3 cameraUp = float3.Normalize(inCamera.GetUpEcl().ToFloat());
 
         // half sizes on near and far at unit distance.
         float tanHalfFov = float.Tan(inCamera.GetFieldOfView() * 0.5f);
@@ -639,7 +639,7 @@ public static class ShadowUtils
 
         inDrawList.AddCircle(center, 4, inColor);
         inDrawList.AddCircle(dir, 10, inColor);
-        inDrawList.DrawArrow(center, dir, inColor, 10f);
+        ImGuiHelper.DrawArrow(inDrawList, center, dir, inColor, 10f);
 
         // near plane
         inDrawList.AddQuadFilled(ss[0], ss[1], ss[2], ss[3], transparentFill);

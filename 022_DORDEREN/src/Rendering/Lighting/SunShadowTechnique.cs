@@ -598,8 +598,8 @@ public class SunShadowTechnique : IDisposable
 
 		ByteSize terrainOffsetVp = default;
 		ByteSize terrainOffsetShadow = default;
-		_transientBuffer.Write(ref vpShadow, ref terrainOffsetVp);
-		_transientBuffer.Write(ref shadowData, ref terrainOffsetShadow);
+		_transientBuffer.Write(in vpShadow, out terrainOffsetVp);
+		_transientBuffer.Write(in shadowData, out terrainOffsetShadow);
 
 		// The VP block feeds the depth-pass set and the shadow data feeds the main-pass set,
 		// matching the descriptor writes in the constructor.
