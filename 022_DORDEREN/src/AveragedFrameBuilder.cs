@@ -15,7 +15,7 @@ public sealed class AveragedFrameBuilder
 {
 	private readonly ProfilerFrame _frame = new(-1);
 	private uint[] _ticks = Array.Empty<uint>();
-	private uint[] _alloc = Array.Empty<uint>();
+	private ulong[] _alloc = Array.Empty<ulong>();
 	private uint[] _start = Array.Empty<uint>();
 	private uint[] _cursor = Array.Empty<uint>();
 	private int[] _counts = Array.Empty<int>();
@@ -140,7 +140,7 @@ public sealed class AveragedFrameBuilder
 		// dropped, which is harmless because callers clear before use.
 		int capacity = Math.Max(samples, 1024);
 		_ticks = new uint[capacity];
-		_alloc = new uint[capacity];
+		_alloc = new ulong[capacity];
 		_start = new uint[capacity];
 		_cursor = new uint[capacity];
 		_counts = new int[capacity];

@@ -817,6 +817,6 @@ public static class BurnCanvasHost
         ImGui.SetNextItemWidth(inputW);
         
         // Step 0 removes ImGui's +/- buttons. CharsDecimal limits typing to decimal characters.
-        return ImGui.InputDouble(id, ref value, step: 0, stepFast: 0, format: default, ImGuiInputTextFlags.CharsDecimal);
+        return ImGui.InputDouble(id, ref value, 0, 0, default, ImGuiInputTextFlags.CharsDecimal);
     }
 }

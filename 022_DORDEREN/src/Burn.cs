@@ -188,7 +188,7 @@ public partial class Burn : IDisposable, IEquatable<Burn>, ICursorTarget
 
     public void Update(FlightComputer flightComputer, Viewport inViewport, double inDeltaTime)
     {
-        double2 relativeCursorPositionScreen = new(ImGui.GetMousePos() - inViewport.Position);
+        double2 relativeCursorPositionScreen = ImGui.GetMousePos() - inViewport.Position;
 
         // Reset every frame from Program.ActiveBurn; a grab below can set it again for this frame.
         IsGizmoActive = Program.ActiveBurn == this;

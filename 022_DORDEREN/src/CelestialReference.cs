@@ -1,5 +1,4 @@
 using System.Xml.Serialization;
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 

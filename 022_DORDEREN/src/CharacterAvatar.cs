@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Serialization;
-using Ellatix.ImGui;
 using Ellatix.Numerics;
 using RenderCore.Animation;
-using DORDEREN.Features.CharacterShortcut;
 using DORDEREN.Rendering;
-using Component;
 using Microsoft.Extensions.Logging;
-using Weapons;
 
 namespace DORDEREN;
 

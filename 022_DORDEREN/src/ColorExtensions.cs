@@ -1,6 +1,5 @@
 using Ellatix.Maths;
 using Ellatix.Numerics;
-using Ellatix.Numerics.Shaders;
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;

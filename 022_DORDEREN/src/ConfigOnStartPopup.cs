@@ -3,7 +3,6 @@ using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.Localization;
 using Ellatix.Numerics;
-using DORDEREN.PropertyInspector;
 using DORDEREN.Rendering.Lighting;
 
 namespace DORDEREN;
@@ -27,7 +26,7 @@ public class ConfigOnStartPopup : Popup
 	private LocationObject _startingLocation;
 	private GameTypeObject _startingGameType;
 
-	private static readonly PopupButton<ConfigOnStartPopup> PopupButtonStart = CreateButton("Start DORDEREN", (popup) => { popup.Active = false; }, PopupButtonKind.Primary);
+	private static readonly PopupButton<ConfigOnStartPopup> PopupButtonStart = CreateButton<ConfigOnStartPopup>("Start DORDEREN", (popup) => { popup.Active = false; }, PopupButtonKind.Primary);
 	private static readonly PopupButton<ConfigOnStartPopup>[] ButtonMatrix = new[] { PopupButtonStart };
 
 	private const float MIN_WIDTH = 400f;

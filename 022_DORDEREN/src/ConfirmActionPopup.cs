@@ -32,7 +32,7 @@ namespace DORDEREN
 
         protected override void OnDrawUi()
         {
-            if (!BeginConsoleModal(WindowId, _title))
+            if (!BeginConsoleModal(WindowId, _title, DEFAULT_SIZE_UV))
             {
                 return;
             }

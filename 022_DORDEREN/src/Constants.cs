@@ -43,6 +43,11 @@ namespace DORDEREN
         /// </summary>
         public static string CrashDumpFolderPath => Path.Combine(DocumentsFolderPath, "crashdumps");
 
+        /// <summary>
+        /// Path to the folder profiler captures and spike dumps are written to.
+        /// </summary>
+        public static string ProfilerDumpFolderPath => Path.Combine(DocumentsFolderPath, "profiler");
+
         #region Physical Constants from CODATA 2022
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using DORDEREN.Core;
 using RenderCore;
 
 namespace DORDEREN;
@@ -267,7 +266,7 @@ public class CubicHermiteSpline : IDataReference
 
             // 4. Sample the spline (value y and derivative m)
             var  evaluationResult = EvaluateWithDerivative( t );
-            var (y, m)            = (evaluationResult.x, evaluationResult.y);
+            var (y, m)            = (evaluationResult.X, evaluationResult.Y);
 
             // column must be between 0 and numColumns-1; the length check above assumes this.
             int offset = ( i * vectorLength ) + ( column * pixelStride );

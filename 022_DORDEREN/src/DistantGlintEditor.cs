@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
-using Ellatix.Render.Vehicles;
 
 namespace DORDEREN;
 

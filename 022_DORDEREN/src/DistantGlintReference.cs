@@ -1,7 +1,6 @@
 using System;
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Ellatix.Render.Vehicles;
 
 namespace DORDEREN;
 

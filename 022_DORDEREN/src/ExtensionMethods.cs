@@ -17,14 +17,14 @@ public static class ExtensionMethods
     }
     
     /// <summary>
-    /// True only when every runner is Waiting. A scheduler with no runners counts as ready.
+    /// True only when every runner is Idle. A scheduler with no runners counts as ready.
     /// </summary>
     public static bool IsReady(this JobScheduler scheduler)
     {
         var runners = scheduler.GetRunners();
         foreach (ref readonly var runner in runners)
         {
-            if (runner.State != JobState.Waiting)
+            if (runner.State != JobState.Idle)
                 return false;
         }
 

@@ -68,7 +68,7 @@ public class FixedAlert : Alert
         }
 
         var text = _displayName.Format();
-        DrawCenteredAlertText(cursorY, text.AsSpan(), ToneColorU32(_tone));
+        DrawCenteredAlertText(cursorY, text.AsSpan(), ToneColorU32(_tone), 1f);
         return true;
     }
 

@@ -1194,6 +1194,56 @@ public partial class GameSettings
     }
 
     /// <summary>
+    /// The footer: reset keybindings, reset settings and discard on the left, cancel and apply on
+    /// the right. Discard and Apply wait for a pending change; an apply that needs a restart asks
+    /// first. Cancel closes as the close button does, so pending edits bring up the prompt.
+    /// </summary>
+    static void DrawFooter()
+    {
+        ConsoleStyle.BeginFooter();
+        bool changed = HasAnyTabChanged(_temporary);
+
+        if (ConsoleWidgets.Button(LStrings.SettingsMenuResetKeybindings.Format().AsSpan()))
+            _temporary.ResetKeyAssignments();
+        ImGui.SameLine();
+        if (ConsoleWidgets.Button(LStrings.SettingsMenuResetSettings.Format().AsSpan()))
+            _temporary = new GameSettings(Default, ModLibrary.Manifest);
+        ImGui.SameLine();
+        ConsoleStyle.PushDisabled(!changed);
+        if (ConsoleWidgets.DangerButton(LStrings.SettingsMenuDiscard.Format().AsSpan()) && changed)
+            _temporary = new GameSettings(Current, ModLibrary.Manifest);
+        ConsoleStyle.PopDisabled();
+
+        var cancel = LStrings.SettingsMenuCancel.Format();
+        var apply = LStrings.SettingsMenuApply.Format();
+        ConsoleStyle.FooterRightAlign(ConsoleWidgets.ButtonWidth(cancel) + ConsoleWidgets.ButtonWidth(apply) + ImGui.GetStyle().ItemSpacing.X);
+        if (ConsoleWidgets.Button(cancel.AsSpan()))
+            _show = false;
+        ImGui.SameLine();
+        ConsoleStyle.PushDisabled(!changed);
+        if (ConsoleWidgets.PrimaryButton(apply.AsSpan()) && changed)
+        {
+            // Compared before SaveChanges makes the edited copy Current.
+            if (_temporary.RequiresRestartOnApply())
+                RequiresRestartPopup.Create(ApplyChanges);
+            else
+                ApplyChanges();
+        }
+        ConsoleStyle.PopDisabled();
+        ConsoleStyle.EndFooter();
+    }
+
+    /// <summary>
+    /// Saves and applies the edits, then takes a fresh copy, so later edits stay pending again.
+    /// </summary>
+    static void ApplyChanges()
+    {
+        SaveChanges();
+        Current.Apply();
+        _temporary = new GameSettings(Current, ModLibrary.Manifest);
+    }
+
+    /// <summary>
     /// Stores the font by its key, the same value the combo matches on.
     /// </summary>
     private void UpdateFontSelection(ComboString fontName) => Interface.FontName = fontName.GetKey();
@@ -1969,7 +2019,7 @@ public partial class GameSettings
         else
         {
             // A bare key is stored with a null modifier list.
-            KeyBindings[action] = new KeyBindingValue(key, null);
+            KeyBindings[action] = new KeyBindingValue(key, (List<GlfwModifier>)null);
         }
     }
 

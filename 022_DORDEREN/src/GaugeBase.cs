@@ -82,7 +82,7 @@ public abstract class GaugeBase : SerializedId, IKeyed, ILibraryData, IListable
     protected void SetTitle() => DebugTitle = GetNextTitle();
     public virtual float2 GetPixelsMin()
     {
-        var screenSize = Program.GetWindow().Size.ToFloat2();
+        var screenSize = Program.GetWindow().Size.Unpack();
         return GetPixelsMin(screenSize);
     }
 

@@ -145,7 +145,7 @@ public static partial class GaugeHandles
 		// A canvas anchor is a UV of the window size, while its offset is read with the
 		// no-argument ToPixels.
 		int2 windowSize = Program.GetWindow().Size;
-		float2 windowPixels = float2.Unpack(ref windowSize, default);
+		float2 windowPixels = float2.Unpack(windowSize);
 		_dragStartAnchorUv = canvas.Anchor.ToUv(windowPixels);
 		_dragStartOffsetPixels = canvas.Offset.ToPixels();
 	}
@@ -537,7 +537,7 @@ public static partial class GaugeHandles
 		else
 		{
 			int2 windowSize = Program.GetWindow().Size;
-			float2 windowPixels = float2.Unpack(ref windowSize, default);
+			float2 windowPixels = float2.Unpack(windowSize);
 			if (windowPixels.X <= 0.0f || windowPixels.Y <= 0.0f) return;
 			float2 anchorUv = _dragStartAnchorUv + delta / windowPixels;
 			// As for components, the offset moves opposite to the anchor so the canvas stays in

@@ -275,7 +275,7 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
                             // then lifts it back to at least 0.5.
                             double priorFocusRadius = baseFollowing.MeanRadius;
                             astro.OrbitView.DistancePower *= priorFocusRadius / cameraFocusRadius;
-                            astro.OrbitView.DistancePower = Math.Max(astro.OrbitView.DistancePower, Universe.IsWorldSun(baseFollowing) ? Sun.SunRenderer.OrbitCamDistPow : 0.5);
+                            astro.OrbitView.DistancePower = Math.Max(astro.OrbitView.DistancePower, Universe.IsWorldSun(baseFollowing) ? Rendering.Sun.SunRenderer.OrbitCamDistPow : 0.5);
                         }
 
                         // Holding Shift follows the body tidally locked.
@@ -292,7 +292,7 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
                         // Map mode keeps its current view distance instead of loading or
                         // re-evaluating the orbit view.
                         mapCamera.SetFollow(astro, (mods & GlfwModifier.Shift) != 0);
-                        TimedAlert.Create("Viewing " + astro.Id.ToString(), Color.Cyan, seconds: 3.0);
+                        TimedAlert.Create("Viewing " + astro.Id.ToString(), Color.Cyan, 3.0);
                         map.AnimateFocusChange = true;
                         return true;
                 }

@@ -107,7 +107,7 @@ public class IVAController(Camera camera, string name) : Controller(camera, name
             var followingAsmb2FromLast = (activeVehicle.Asmb2Cce * LastFollowingAsmb2Cce.Inverse());
 
             // direction you are currently going
-            var lookDir = (followingAsmb2FromLast * (yAlign * xAlign * Camera.LocalRotation)).Transform(DORDEREN.Camera.ForwardView);
+            var lookDir = DORDEREN.Camera.ForwardView.Transform(followingAsmb2FromLast * (yAlign * xAlign * Camera.LocalRotation));
 
             // direction of the seat's forward vector
             var seatDir = Seat.ForwardAxisAsmb

@@ -51,8 +51,8 @@ public static partial class ImGuiHelper
     /// Returns the overlay draw list for the given viewport: the background draw list for the
     /// main viewport, otherwise the draw list of the current window.
     /// </summary>
-    public static ImDrawListPtr GetOverlayDrawList(Viewport viewport) =>
-        viewport.Index == 0 ? GetMainOverlayDrawList() : ImGui.GetWindowDrawList();
+    public static ImDrawListPtr GetOverlayDrawList(IViewport viewport) =>
+        viewport.ShaderSlot == 0 ? GetMainOverlayDrawList() : ImGui.GetWindowDrawList();
 
     /// <summary>
     ///     Set the size of the current window, respecting UI 

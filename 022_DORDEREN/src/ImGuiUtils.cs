@@ -34,7 +34,7 @@ public static class ImGuiUtils
         // draw shadow 
         ImGui.SetCursorPos(pos - new float2(-1, -1));
         // pos - (-1, -1) puts the shadow one pixel right and down.
-        ImGui.PushStyleColor(ImGuiCol.Text, ConsoleColor.Float4.Black);
+        ImGui.PushStyleColor(ImGuiCol.Text, Color.Black.AsFloat4);
         ImGui.Text(text);
         ImGui.PopStyleColor();
 

@@ -75,28 +75,6 @@ public enum DerivedData : int
           NozzlePlumeFx | ResourceGroups | Sequences | AttachedInternals | EvaSeats,
 }
 
-public enum ChuteState : byte
-{
-    /// <summary>
-    /// Stowed is 0, so a default ChuteState reads as stowed.
-    /// </summary>
-    Stowed = 0,
-
-    Armed,
-
-    LineStretch,
-
-    Reefed,
-
-    Disreefing,
-    Full,
-
-    Cut,
-
-    Ripped,
-    SeveredLines,
-}
-
 public struct ClusterMergeState
 {
     public BubbleMergePredicate.BubbleState State;

@@ -121,6 +121,7 @@ public static class Input
 
         // Sorting by action makes GenerateDefault insert entries in enum order.
         DefaultAssignments.Sort((a, b) => a.Action.CompareTo(b.Action));
+        DefaultBindings = GenerateDefault();
 
         TomletMain.RegisterMapper<KeyBindingValue>(KeyBindingValue.Serialize, KeyBindingValue.Deserialize);
     }

@@ -70,7 +70,7 @@ namespace DORDEREN
             }
 
             InitializeAnimationDirectionalBlend();
-            if (_characterAvatar.Personality != CharacterAvatar.CharacterPersonality.None)
+            if (_characterAvatar.Personality != CharacterAvatar.CharacterPersonality.Neutral)
             {
                 _catPersonalityExpressionAnim = new CatExpressionAnim
                 {

@@ -225,12 +225,56 @@ public static partial class KittenRosterWindow
                 ImGui.SetCursorPosX(ImGui.GetCursorPosX() + available - textWidth);
 
             if (muted)
-                ImGui.TextColored(ref ConsoleStyle.TextMuted, (ImString)text);
+                ImGui.TextColored(ConsoleStyle.TextMuted, (ImString)text);
             else
                 ImGui.Text((ImString)text);
 
             // This pops the value font pushed above, and the push and pop must stay paired.
             ConsoleStyle.PopFont();
+        }
+
+        /// <summary>
+        /// One roster row, tinted when the kitten is aboard the vehicle the camera follows.
+        /// Double-clicking an assigned vehicle follows it; an unassigned kitten shows a dash there
+        /// and in its current mission time.
+        /// </summary>
+        private static void Draw(KittenRosterEntryData kitten)
+        {
+            ImGui.TableNextRow(0, 0f);
+            var aboardFollowed = Program.GetCamera().Following is Vehicle followed && followed.Id == kitten.AssignedVehicleId;
+            using var color = SelectionColor(aboardFollowed, Color.Cyan.AsByte4);
+
+            ImGui.TableNextColumn();
+            ImGui.Text((ImString)kitten.Name);
+
+            ImGui.TableNextColumn();
+            ImGui.PushID(kitten.Name);
+            ImGui.Selectable(kitten.AssignedToVehicle ? kitten.AssignedVehicleId : "-", false);
+            if (kitten.AssignedToVehicle && ImGuiDorderenEx.IsItemHovered() && ImGui.IsMouseDoubleClicked(ImGuiMouseButton.Left)
+                && Universe.CurrentSystem?.Get<Vehicle>(kitten.AssignedVehicleId) is { } vehicle)
+                Program.GetCamera().SetFollow(vehicle, false);
+            ImGui.PopID();
+
+            ImGui.TableNextColumn();
+            DrawMissionCount(kitten);
+
+            ImGui.TableNextColumn();
+            Span<char> current = stackalloc char[128];
+            if (kitten.AssignedToVehicle)
+                DrawNumericCell(TimeSpanReference.ToNearest(Math.Round(Universe.GetElapsedSeconds() - ((UniverseTime)kitten.CurrentMissionStartTime).Seconds()), current));
+            else
+                DrawNumericCell("-", muted: true);
+
+            ImGui.TableNextColumn();
+            Span<char> total = stackalloc char[128];
+            DrawNumericCell(TimeSpanReference.ToNearest(Math.Round(((UniverseTime)kitten.TotalMissionTime).Seconds()), total));
+
+            ImGui.TableNextColumn();
+            Span<char> travel = stackalloc char[128];
+            DrawNumericCell(DistanceReference.ToNearest(kitten.TravelledMeters.InMeters(), travel));
+
+            ImGui.TableNextColumn();
+            DrawFastestSpeed(kitten);
         }
 
         private static void DrawMissionCount(KittenRosterEntryData kitten)

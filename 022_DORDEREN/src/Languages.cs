@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.Localization;
@@ -50,12 +51,10 @@ public class Language : IListable, IKeyed
 
     public TableString.Row ToRow()
     {
-        var span = new InlineArray3<string>
-        {
-            [0] = "language",
-            [1] = Id,
-            [2] = _localisedStrings.Count.ToString(),
-        };
+        var span = new InlineArray3<string>();
+        span[0] = "language";
+        span[1] = Id;
+        span[2] = _localisedStrings.Count.ToString();
         return TableString.Row.Create(span);
     }
 

@@ -58,6 +58,37 @@ public partial class LoadAlert : Alert
 		}
 	}
 
+	/// <summary>
+	/// Shown while the controlled vehicle's load is near its limit: a warning from
+	/// <see cref="WarnFraction"/> of the limit and a danger from <see cref="DangerFraction"/>. Each
+	/// level holds until the load drops below its release fraction, so a load sitting on a
+	/// threshold does not flicker.
+	/// </summary>
+	public override bool Draw(float cursorY, double dt)
+	{
+		if (Vehicle.GetControlledStructuralLoad() is not { } load)
+		{
+			_isWarning = false;
+			_isDanger = false;
+			return false;
+		}
+
+		double fraction = _load == Load.GForce ? load.GLoadFraction : load.DynamicPressureFraction;
+		_isDanger = fraction >= (_isDanger ? DangerReleaseFraction : DangerFraction);
+		_isWarning = _isDanger || fraction >= (_isWarning ? WarnReleaseFraction : WarnFraction);
+		if (!_isWarning)
+			return false;
+
+		Span<char> buffer = stackalloc char[128];
+		var text = new Core.SpanBuilder(buffer);
+		text.Append(DisplayNameFor(in load).Format().AsSpan());
+		text.Append(" (".AsSpan());
+		AppendLoad(ref text, _load == Load.GForce ? load.PeakGLoad : load.PeakDynamicPressure);
+		text.Append(")".AsSpan());
+		DrawCenteredAlertText(cursorY, text.Written, _isDanger ? ConsoleStyle.DangerU32 : ConsoleStyle.PendingU32, 1f);
+		return true;
+	}
+
 	// "Aerodynamic" whenever the pressure is not hydrodynamic.
 	private LString DisplayNameFor(in StructuralLoad structuralLoad)
 	{

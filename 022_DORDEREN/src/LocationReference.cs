@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 

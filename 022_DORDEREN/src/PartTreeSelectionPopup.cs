@@ -73,6 +73,18 @@ namespace DORDEREN
                 SetHighlight(tree, false);
         }
 
+        /// <summary>
+        /// One selectable row per tree, its ID taken from the index so trees of the same name
+        /// stay apart.
+        /// </summary>
+        private static bool DrawOptionRow(string label, int index, bool selected)
+        {
+            ImGui.PushID(index);
+            bool clicked = ImGui.Selectable(label, selected);
+            ImGui.PopID();
+            return clicked;
+        }
+
         protected override void OnDrawUi()
         {
             if (!BeginConsoleModal(WindowId, "SELECT PART TREE", _sizeUv, true))

@@ -129,11 +129,11 @@ public abstract class Popup
 	/// Create a new button for a popup with a type of the parent popup.
 	/// </summary>
 	/// <param name="text">the text of the button</param>
-	/// <param name="action">what happens when the button is clicked</param>
+	/// <param name="method">what happens when the button is clicked</param>
 	/// <typeparam name="TPopup">the type of the popup that it's for</typeparam>
-	public static PopupButton<TPopup> CreateButton<TPopup>(string text, Action<TPopup> action,
+	public static PopupButton<TPopup> CreateButton<TPopup>(string text, Action<TPopup> method,
 		PopupButtonKind kind = PopupButtonKind.Neutral) where TPopup : Popup
-		=> new(text, action, kind);
+		=> new(text, method, kind);
 
 	/// <summary>
 	/// Creates a new ImGui modal console-style popup window. Should be matched with the ending title, `ImGui.End()` where `hasFooter` is `false`
@@ -411,7 +411,7 @@ public class PopupCheckbox<T> : IPopupWidget<T> where T : Popup
 	/// </summary>
 	public static implicit operator bool(PopupCheckbox<T> checkbox) => checkbox.Get();
 
-	public void DrawUi(T parent, float width)
+	public void DrawUi(T parent, float width = 0f)
 	{
 		// ImGui writes straight into the shared BoolRef. The callback runs only on frames where
 		// the value changed, and may be null.

@@ -124,6 +124,12 @@ public partial class ActionStringToken : StringToken
 {
     public readonly InputAction Action;
     private static readonly byte4 ActionColor = new(0x9C, 0x61, 0x27, 0xFF);
+
+    /// <summary>
+    /// Shows the key the action is bound to when the token is made.
+    /// </summary>
+    public ActionStringToken(InputAction action) : base(Input.GetAssignmentString(action)) => Action = action;
+
     public override void Draw()
     {
         ImGui.PushStyleColor(ImGuiCol.Text, Color.White);
@@ -133,7 +139,7 @@ public partial class ActionStringToken : StringToken
         var start = ImGui.GetCursorPos() + ImGui.GetWindowPos();
         float2 rectStart = start - new float2(2, 1);
         float2 rectEnd = start + textSize + new float2(2, 1);
-        _ = ImGui.GetWindowDrawList().AddRectFilled(rectStart, rectEnd, ActionColor, 2f);
+        ImGui.GetWindowDrawList().AddRectFilled(rectStart, rectEnd, ActionColor, 2f);
         ImGui.Text(Text);
         ImGui.PopStyleColor();
     }

@@ -1,4 +1,3 @@
-using Ellatix.ImGui;
 using Ellatix.Logging;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Ellatix.ImGuiApi;
 using Ellatix.Logging;
-using DORDEREN.Profiling;
 
 namespace DORDEREN
 {

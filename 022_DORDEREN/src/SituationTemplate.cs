@@ -31,7 +31,7 @@ public class SituationTemplate : SerializedId, IKeyed
         Orbit?.OnDataLoad(mod);
         ModLibrary.Register(this);
     }
-    public override TableString.Row ToRow() => [nameof(Situation), Id];
+    public override TableString.Row ToRow() => TableString.Row.Create([nameof(Situation), Id]);
     /// <summary>
     /// A referenceable template returns itself; otherwise the lookup goes through InstanceOf, and
     /// the result may be null when no such template is registered.

@@ -155,7 +155,7 @@ public sealed class StaticObject
 
         // Start with this static object's own models (equivalent to a sub-object with no transform)
 
-        AddModels(Template.Models, in double4x4.Identity);
+        AddModels(Template.Models, double4x4.Identity);
         var colliderCount = CountColliders(Template.Colliders);
 
         // Add any sub-objects: these are bundles of additional models/colliders that can be reused across many static objects.

@@ -40,11 +40,10 @@ public static partial class UniverseManifest
     private partial class Window : ImGuiWindow, IStaticWindow
     {
         /// <summary>
-        /// skipFirstValue is false, so None is included in Values; every loop below skips None and
-        /// All itself.
+        /// Every value, None included, is in Values; every loop below skips None and All itself.
         /// </summary>
-        private static readonly StringEnumCollection<Type> TypeCollection = new(skipFirstValue: false);
-        private static readonly StringEnumCollection<Column> ColumnCollection = new(skipFirstValue: false);
+        private static readonly StringEnumCollection<Type> TypeCollection = new();
+        private static readonly StringEnumCollection<Column> ColumnCollection = new();
 
         /// <summary>
         /// Each type is one bit so filters can combine. All is -1, which sets every bit, including

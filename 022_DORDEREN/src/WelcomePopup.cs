@@ -57,7 +57,7 @@ public class WelcomePopup : Popup
     {
         // Nothing is drawn and EndConsoleModal is not called unless the modal began, so every
         // Begin stays paired with its End.
-        if (!BeginConsoleModal(WindowId, "WELCOME", SIZE_UV, constraintPositionToDisplay: true))
+        if (!BeginConsoleModal(WindowId, "WELCOME", SIZE_UV))
         {
             return;
         }

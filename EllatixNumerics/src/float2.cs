@@ -74,6 +74,9 @@ public struct float2 : IEquatable<float2>
     /// <summary>Converts whole numbers (sizes, pixel positions) to floats.</summary>
     public static float2 Unpack(in int2 value) => new(value.X, value.Y);
 
+    /// <summary>Widens to doubles, exactly.</summary>
+    public readonly double2 Unpack() => this;
+
     public readonly bool Equals(float2 other) => this == other;
     public override readonly bool Equals(object obj) => obj is float2 other && this == other;
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);

@@ -21,6 +21,7 @@ public struct int2 : IEquatable<int2>
     public static int2 Zero => default;
     public static int2 One => new(1);
 
+    public static int2 operator -(int2 a, int2 b) => new(a.X - b.X, a.Y - b.Y);
     public static int2 operator *(int2 a, int s) => new(a.X * s, a.Y * s);
     public static bool operator ==(int2 a, int2 b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(int2 a, int2 b) => !(a == b);
