@@ -61,6 +61,19 @@ public class ColorRgbReference : IDataReference
     public bool ShouldSerializeIndexedColor() => IndexedColor != IndexedColor.Invalid;
 
     /// <summary>
+    /// The colour's XML attributes as the serializer writes them: the name while one is set,
+    /// otherwise the three channels in the invariant culture.
+    /// </summary>
+    public string ToXmlAttributes()
+    {
+        if (ShouldSerializeIndexedColor())
+            return $"Name=\"{IndexedColor}\"";
+
+        var culture = System.Globalization.CultureInfo.InvariantCulture;
+        return $"R=\"{R.ToString("G", culture)}\" G=\"{G.ToString("G", culture)}\" B=\"{B.ToString("G", culture)}\"";
+    }
+
+    /// <summary>
     /// This will reduce the size and complexity of the generated xml but will HAVE to be called
     /// before any serialization.
     /// </summary>

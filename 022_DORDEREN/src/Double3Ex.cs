@@ -150,7 +150,7 @@ public static class Double3Ex
     /// <param name="vector">The vector to project.</param>
     /// <param name="onNormal">Normal that we want to project onto. Magnitude does not matter.</param>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static double3 Project(double3 vector, double3 onNormal)
+    public static double3 Project(this double3 vector, double3 onNormal)
     {
         var sqrMag = double3.Dot(onNormal, onNormal);
 

@@ -438,7 +438,7 @@ public static partial class ExplosionEditor
             // radius.
             var positionEcl = camera.PositionEcl + offsetEcl;
             var spawnCca = parent.GetPositionCce(positionEcl);
-            var desiredFrame = PhysicsStates.GetDesiredBubFrame((double)spawnCca.Length(),
+            var desiredFrame = PhysicsStates.GetDesiredBubFrame(spawnCca,
                 new Radius(parent.GetNearSurfaceRadius()));
 
             // The frame the position is expressed in must match BubFrame, or the anchor would be
@@ -574,6 +574,129 @@ public static partial class ExplosionEditor
                     _emitterOrder[j + 1] = _emitterOrder[j];
                 _emitterOrder[j + 1] = current;
             }
+        }
+
+        /// <summary>
+        /// The emitter stages in delay order, each a tree node with its delay, intensity and
+        /// pressure window, and a combo with a button to add a stage of a catalog emitter.
+        /// </summary>
+        private void DrawEmitterStages(ExplosionReference def)
+        {
+            RebuildEmitterOrder(def);
+            Span<char> labelBuffer = stackalloc char[256];
+            // Removal waits until the list is drawn, so the order indices stay valid meanwhile.
+            var removeIndex = -1;
+            foreach (var index in _emitterOrder)
+            {
+                var stage = def.Emitters[index];
+                var label = new SpanBuilder(labelBuffer);
+                AppendStageHeaderLabel(ref label, stage, index);
+                if (!ImGui.TreeNode((ImString)label))
+                    continue;
+
+                ImGui.PushID(index);
+                DrawStageFields(ref stage.Delay, ref stage.Intensity, ref stage.MinPressurePa, ref stage.MaxPressurePa);
+                if (ImGuiHelper.DrawButton((ImString)"Remove Stage"))
+                    removeIndex = index;
+                ImGui.PopID();
+                ImGui.TreePop();
+            }
+
+            if (removeIndex >= 0)
+                def.Emitters.RemoveAt(removeIndex);
+
+            if (_emitterCatalog.Count == 0)
+                return;
+
+            ImGui.SetNextItemWidth(280f);
+            ImGui.Combo("##AddEmitterStage", ref _addEmitterIndex, _emitterCatalogNames, _emitterCatalogNames.Length);
+            ImGui.SameLine();
+            // A refresh can shrink the catalog under a kept selection.
+            if (ImGuiHelper.DrawButton((ImString)"Add Emitter Stage") && _addEmitterIndex >= 0 && _addEmitterIndex < _emitterCatalog.Count)
+            {
+                var emitter = _emitterCatalog[_addEmitterIndex];
+                def.Emitters.Add(new ExplosionEmitterRef { Id = emitter.Id, Resolved = emitter });
+            }
+        }
+
+        /// <summary>
+        /// The volume stages in list order, each with its timing, pressure window and the emitter
+        /// that stands in when the volume pipeline cannot draw, and a combo with a button to add a
+        /// stage of a catalog template.
+        /// </summary>
+        private void DrawVolumeStages(ExplosionReference def)
+        {
+            Span<char> labelBuffer = stackalloc char[256];
+            var removeIndex = -1;
+            for (var index = 0; index < def.Volumes.Count; index++)
+            {
+                var stage = def.Volumes[index];
+                var label = new SpanBuilder(labelBuffer);
+                AppendVolumeStageHeaderLabel(ref label, stage, index);
+                if (!ImGui.TreeNode((ImString)label))
+                    continue;
+
+                ImGui.PushID(index);
+                DrawStageFields(ref stage.Delay, ref stage.Intensity, ref stage.MinPressurePa, ref stage.MaxPressurePa);
+
+                var fallbackIndex = FindFallbackEmitterIndex(stage.FallbackEmitterId);
+                ImGui.SetNextItemWidth(280f);
+                // Index 0 is "(none)"; catalog emitter i sits at i + 1.
+                if (ImGui.Combo("Fallback Emitter", ref fallbackIndex, _fallbackEmitterNames, _fallbackEmitterNames.Length))
+                {
+                    var fallback = fallbackIndex > 0 ? _emitterCatalog[fallbackIndex - 1] : null;
+                    stage.FallbackEmitterId = fallback?.Id ?? "";
+                    stage.FallbackStage = fallback != null ? new ExplosionEmitterRef { Id = fallback.Id, Resolved = fallback } : null;
+                }
+
+                if (ImGuiHelper.DrawButton((ImString)"Remove Stage"))
+                    removeIndex = index;
+                ImGui.PopID();
+                ImGui.TreePop();
+            }
+
+            if (removeIndex >= 0)
+                def.Volumes.RemoveAt(removeIndex);
+
+            if (_volumeCatalog.Count == 0)
+                return;
+
+            ImGui.SetNextItemWidth(280f);
+            ImGui.Combo("##AddVolumeStage", ref _addVolumeIndex, _volumeCatalogNames, _volumeCatalogNames.Length);
+            ImGui.SameLine();
+            if (ImGuiHelper.DrawButton((ImString)"Add Volume Stage") && _addVolumeIndex >= 0 && _addVolumeIndex < _volumeCatalog.Count)
+            {
+                // The reference resolves its template by id, as a loaded one does.
+                var stage = new ExplosionVolumeRef { Id = _volumeCatalog[_addVolumeIndex].Id };
+                stage.Load();
+                def.Volumes.Add(stage);
+            }
+        }
+
+        /// <summary>
+        /// A stage's delay and intensity, and its pressure window: the lower bound (0 leaves it
+        /// open) and, behind a checkbox, the upper one, which starts at sea-level pressure when
+        /// turned on. The loader's rules hold: no negative delay, a positive intensity and a
+        /// window whose bounds do not cross.
+        /// </summary>
+        private static void DrawStageFields(ref float delay, ref float intensity, ref float minPressurePa, ref float maxPressurePa)
+        {
+            ImGuiHelper.BeginColumns(2);
+
+            if (ImGuiHelper.DrawFloat((ImString)"Delay (s)", ref delay, false, 0f, 10f))
+                delay = ClampAtLeast(delay, 0f);
+            if (ImGuiHelper.DrawFloat((ImString)"Intensity", ref intensity, false, 0.01f, 20f))
+                intensity = ClampAtLeast(intensity, 0.01f);
+            if (ImGuiHelper.DrawFloat((ImString)"Min Pressure (Pa)", ref minPressurePa, false, 0f, 20000000f))
+                minPressurePa = ClampAtLeast(minPressurePa, 0f);
+
+            var gated = maxPressurePa < float.MaxValue;
+            if (ImGuiHelper.DrawCheckbox((ImString)"Max Pressure Gate", ref gated, false))
+                maxPressurePa = gated ? float.Max(MAX_PRESSURE_GATE_DEFAULT_PA, minPressurePa) : float.MaxValue;
+            if (gated && ImGuiHelper.DrawFloat((ImString)"Max Pressure (Pa)", ref maxPressurePa, false, 0f, 20000000f))
+                maxPressurePa = ClampAtLeast(maxPressurePa, minPressurePa);
+
+            ImGuiHelper.EndColumns();
         }
 
         private static void AppendStageHeaderLabel(ref SpanBuilder sb, ExplosionEmitterRef stage, int index)

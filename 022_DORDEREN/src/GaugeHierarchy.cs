@@ -47,9 +47,6 @@ public static partial class GaugeHierarchy
         foreach (var canvas in Canvases)
             foreach (var bundle in canvas.Bundles)
                 bundle.ResetGpuMicros();
-
-        foreach (var w in ImGauge.Windows)
-            w.ResetGpuMicros();
     }
 
     private static readonly string[] ImGaugeBundleNames =

@@ -46,6 +46,8 @@ public static class InputEvents
 
     public static TypedBuffer<TeleportInputData> TeleportInputBuffer = new ();
 
+    public static TypedBuffer<VehicleExplodeData> VehicleExplodeBuffer = new ();
+
     public static TypedBuffer<VehicleFlightComputerReset> VehiclesToResetFlightComputer = new ();
 
     public static TypedBuffer<StageChangeData> StageChangeBuffer = new ();
@@ -150,6 +152,7 @@ public static class InputEvents
         TankMixAdoptBuffer.ApplyAll();
         TankPropellantUseChangeBuffer.ApplyAll();
         VehicleDestroyBuffer.ApplyAll();
+        VehicleExplodeBuffer.ApplyAll();
         TeleportInputBuffer.ApplyAll();
         // Runs last because IActivateInputData, VehicleDockingInputData and
         // FlightComputerInputData queue vehicles into this buffer while they apply, and every one
@@ -435,7 +438,7 @@ public static class InputEvents
                     ResourceGroupList.MoveStage(Stage, InsertBefore);
                     break;
                 case StageOp.Recalculate:
-                    ResourceGroupList.CalculateStages(recalculateResources: false);
+                    ResourceGroupList.CalculateStages(false);
                     PartTree.RecomputeAllDerivedData();
                     break;
             }
@@ -915,6 +918,40 @@ public static class InputEvents
             }
 
             VehiclesToResetFlightComputer.Add(new VehicleFlightComputerReset { Vehicle = Vehicle });
+        }
+    }
+
+    /// <summary>
+    /// Destroys a vehicle as a crash does: one explosion sized by its propellant (1 MJ per kg),
+    /// then the destruction event that moves the cameras to the wreckage, kills the crew and
+    /// disposes the vehicle.
+    /// </summary>
+    public struct VehicleExplodeData : IApplicable
+    {
+        public Vehicle Vehicle;
+
+        public void Apply()
+        {
+            // A vehicle destroyed by something else before the buffer applies is skipped.
+            if (Vehicle.IsDisposed)
+                return;
+
+            var propellantMass = Vehicle.PropellantMass;
+            var context = new ExplosionContext
+            {
+                Vehicle = Vehicle,
+                PropellantMassKg = propellantMass,
+                IntensityJ = propellantMass * 1e6f,
+                AmbientPressurePa = Vehicle.PhysicsEnvironment.AtmosphericPressure,
+                Cause = VehicleDestructionCause.Collision,
+            };
+            ExplosionSystem.SpawnForDestruction(in context);
+            Universe.DestroyVehicleFromEvent(Vehicle, new VehicleDestructionEvent
+            {
+                Cause = VehicleDestructionCause.Collision,
+                PeakGLoad = 0f,
+                PeakDynamicPressure = 0f,
+            });
         }
     }
 

@@ -196,15 +196,15 @@ public class MapController(Camera camera, string name) : Controller(camera, name
                     {
                         // Cursor motion since last frame, in normalized device coordinates. The
                         // zero check skips the projection when the mouse did not move.
-                        double3 translateClipSpace = (Camera.ScreenToNdc(CursorPositionScreen) - Camera.ScreenToNdc(CursorPositionScreenLastFrame));
+                        double3 translateClipSpace = (Camera.ScreenToNdc(CursorPositionScreen, 0) - Camera.ScreenToNdc(CursorPositionScreenLastFrame, 0));
                         double screenMovementDistance = (translateClipSpace).LengthSquared();
                         if (!screenMovementDistance.Equals(0))
                         {
                             // The pivot sits Scope along the view direction. That is the same
                             // distance the camera is placed from the center below, so the pan is
                             // measured at the target's depth.
-                            double3 center = Camera.GetForwardEcl() * Scope;
-                            double3 centerNdc = Camera.EgoToNdcDouble(center);
+                            double3 pivot = Camera.GetForwardEcl() * Scope;
+                            double3 centerNdc = Camera.EgoToNdcDouble(pivot);
 
                             // Translate the center to move the mouse the same amount in the clip space.
                             double3 newCenterNdc = centerNdc + translateClipSpace;

@@ -29,6 +29,42 @@ public static class ParticleEmitterDebugEditor
             _instance.Toggle();
     }
 
+    /// <summary>
+    /// Writes a loaded emitter as the XML the editor copies: an element named
+    /// <paramref name="elementName"/> carrying <paramref name="id"/>, the emitter's settings, and
+    /// each child emitter in its own ParticleEmitters block.
+    /// </summary>
+    public static void AppendEmitterXml(StringBuilder sb, string elementName, ParticleEmitterReference emitter, string indent, string id)
+    {
+        sb.AppendLine($"{indent}<{elementName} Id=\"{id}\">");
+        AppendEmitterBody(sb, emitter, indent + "    ");
+        sb.AppendLine($"{indent}</{elementName}>");
+    }
+
+    private static void AppendEmitterBody(StringBuilder sb, ParticleEmitterReference emitter, string indent)
+    {
+        var updaterEnabled = new bool[Enum.GetNames<ParticleEmitterReference.ParticleUpdater>().Length];
+        foreach (var updater in emitter.Updaters)
+        {
+            if (updater is { } enabled)
+                updaterEnabled[(int)enabled] = true;
+        }
+
+        DebugWindow.AppendEmitterXml(sb, emitter.Mesh?.Id ?? "", emitter.MaxParticles, (int)(emitter.Renderer ?? default),
+            updaterEnabled, (int)emitter.SpawnMode, (int)emitter.EmitterSpawnLogic, emitter.EmitterSize,
+            emitter.EmitterExtents, emitter.SpawnRate, emitter.SpawnDuration, emitter.Force, emitter.EmitterExtra,
+            (int)emitter.ParticleSpawnLogic, emitter.ParticleColor, emitter.ParticleColorShift, emitter.ParticleLifespan,
+            emitter.ParticleSize, emitter.ParticleVelocity, emitter.ParticleVelocityShift,
+            emitter.ParticleAngularVelocity, emitter.ParticleExtra, indent);
+
+        foreach (var child in emitter.ParticleEmitters)
+        {
+            sb.AppendLine($"{indent}<ParticleEmitters>");
+            AppendEmitterBody(sb, child, indent + "    ");
+            sb.AppendLine($"{indent}</ParticleEmitters>");
+        }
+    }
+
     private sealed class DebugWindow : ImGuiWindow, IStaticWindow, IDisposable
     {
         #region Member Fields
@@ -126,8 +162,8 @@ public static class ParticleEmitterDebugEditor
             /// </summary>
             public ChildConfig()
             {
-                UpdaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.Movement] = true;
-                UpdaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.Lifespan] = true;
+                UpdaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.SimpleMovement] = true;
+                UpdaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.Age] = true;
             }
         }
 
@@ -149,9 +185,9 @@ public static class ParticleEmitterDebugEditor
         public DebugWindow(float2 size) : base(size, false, true)
         {
             SetWindowTitle("Particle Emitter Editor");
-            // New emitters start with only Movement and Lifespan enabled.
-            _updaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.Movement] = true;
-            _updaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.Lifespan] = true;
+            // New emitters start with only SimpleMovement and Age enabled.
+            _updaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.SimpleMovement] = true;
+            _updaterEnabled[(int)ParticleEmitterReference.ParticleUpdater.Age] = true;
         }
 
         public override void DrawMenuBar()
@@ -483,7 +519,7 @@ public static class ParticleEmitterDebugEditor
         /// Shared by the root and the children, so both emit identical element names. The indent
         /// only sets nesting depth: four spaces for the root, eight for a child.
         /// </summary>
-        private static void AppendEmitterXml(
+        internal static void AppendEmitterXml(
             StringBuilder sb,
             string meshId,
             int maxParticles,
