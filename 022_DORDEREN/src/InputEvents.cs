@@ -231,14 +231,10 @@ public static class InputEvents
 
         public void Apply()
         {
-            // Only the template-less path, which uses Root and Orbit, is handled here. A set
-            // Template makes this event a no-op.
-            if (Template != null)
-            {
-                return;
-            }
-
-            Vehicle vehicle = Vehicle.CreateVehicle(System, Body2Cce, BodyRates, System.HomeBody, Id, Root, Orbit);
+            // A template places the vehicle by its situation; without one, Root and Orbit do.
+            Vehicle vehicle = Template != null
+                ? Template.CreateInto(System, Parent, Id)
+                : Vehicle.CreateVehicle(System, Body2Cce, BodyRates, System.HomeBody, Id, Root, Orbit);
             Parent.Children.Add(vehicle);
             vehicle.UpdatePerFrameData();
             // The new vehicle takes control, and both cameras follow it.

@@ -47,6 +47,49 @@ public class UncompressedVehicleSave : VehicleSave
         Version = VersionInfo.Parse(MetaData.Version);
     }
 
+    /// <summary>
+    /// Launches the saved vehicle on the celestial the camera follows, or the followed vehicle's
+    /// parent: at the launch menu's starting location when the body has it, else at its first
+    /// landmark.
+    /// </summary>
+    public override void Load()
+    {
+        var celestial = Program.GetCamera().Following switch
+        {
+            Vehicle vehicle => vehicle.Parent as Celestial,
+            Celestial followed => followed,
+            _ => null,
+        };
+        if (celestial == null || VehicleSaveData.RootPartInstance == null)
+            return;
+
+        LandmarkReference site = null;
+        foreach (var location in celestial.BodyTemplate.Locations)
+        {
+            if (location is not LandmarkReference landmark)
+                continue;
+            site ??= landmark;
+            if (landmark.Id == VehicleLaunchMenu.StartingLocation)
+            {
+                site = landmark;
+                break;
+            }
+        }
+
+        if (site == null)
+        {
+            DefaultCategory.Log.Error($"cannot launch '{Id}': '{celestial.Id}' has no launch site");
+            return;
+        }
+
+        VehicleLaunchMenu.Launch(VehicleSaveData, Id, new SituationTemplate
+        {
+            Id = site.Id,
+            CelestialId = celestial.BodyTemplate.Id,
+            LocationId = site.Id,
+        });
+    }
+
     public override PartTree Load(Viewport viewport) 
     {
         // The tree stays null when the save has no root part, so callers must handle a null

@@ -196,4 +196,54 @@ public partial class VehicleLaunchMenu
 
 	private void LaunchPreviewVehicle() => LaunchVehicle(_previewTree);
 
+	/// <summary>
+	/// Launches the tree under the vehicle name at the selected location.
+	/// </summary>
+	private void LaunchVehicle(PartTree? tree)
+	{
+		if (tree == null || _selectedLocation is not { } location)
+			return;
+
+		Launch(VehicleSaveData.Create(_vehicleName, tree), _vehicleName, location.Situation);
+	}
+
+	/// <summary>
+	/// Queues a vehicle built from save data at a situation of the current system; once created it
+	/// takes control and the cameras follow it. A name already in use gets a number, "Ship" then
+	/// "Ship_1".
+	/// </summary>
+	internal static void Launch(VehicleSaveData data, string name, SituationTemplate situation)
+	{
+		var system = Universe.CurrentSystem;
+		if (system.All.Get(situation.CelestialId) is not IParentBody parent)
+		{
+			DefaultCategory.Log.Error($"cannot launch '{name}': no celestial '{situation.CelestialId}'");
+			return;
+		}
+
+		var id = name;
+		for (var i = 1; system.All.TryGet(id, out Astronomical _); i++)
+			id = $"{name}_{i}";
+
+		var template = new VehicleTemplate
+		{
+			Id = id,
+			Situation = situation,
+			RootPartInstance = data.RootPartInstance,
+			ActiveSequence = data.ActiveSequence,
+			SequenceEnvironments = data.SequenceEnvironments,
+			FuelLinks = data.FuelLinks,
+		};
+		if (!string.IsNullOrEmpty(data.Character))
+			template.Character = new CharacterReference(data.Character);
+
+		InputEvents.CreateVehicleBuffer.Add(new InputEvents.CreateVehicleData
+		{
+			System = system,
+			Parent = parent,
+			Id = id,
+			Template = template,
+		});
+	}
+
 }
