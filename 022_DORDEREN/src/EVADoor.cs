@@ -329,6 +329,58 @@ public partial class EVADoor :
     }
 
     /// <summary>
+    /// The grab-rail node of this door's vehicle nearest the door and within grab reach of it, with
+    /// the pose a kitten takes there: the rail's part, the node, the anchor in vehicle asmb (the
+    /// node stood off its surface by the ladder standoff) and the kitten's rotation in the host
+    /// body axes, which are the vehicle asmb axes. False when no node is in reach.
+    /// </summary>
+    private bool TryFindDoorGrabNode(out Part host, out int nodeIndex, out double3 anchorAsmb, out floatQuat kitten2HostBody)
+    {
+        host = null;
+        nodeIndex = 0;
+        anchorAsmb = double3.Zero;
+        kitten2HostBody = floatQuat.Identity;
+
+        var tuning = KittenLocomotionTuning.Current;
+        var doorAsmb = Parent.PositionVehicleAsmb;
+        double bestDistance = tuning.GrabReachRadius;
+        GrabRail bestRail = null;
+        foreach (var rail in Parent.Tree.GrabRails.Modules)
+        {
+            for (var k = 0; k < rail.Nodes.Count && k < GrabRail.MAX_NODES; k++)
+            {
+                var distance = (NodeAsmb(rail, k) - doorAsmb).Length();
+                if (distance < bestDistance)
+                {
+                    bestDistance = distance;
+                    bestRail = rail;
+                    nodeIndex = k;
+                }
+            }
+        }
+
+        if (bestRail == null)
+            return false;
+
+        // The whole rail, so the pose takes its tangent from the node's neighbours.
+        var count = Math.Min(bestRail.Nodes.Count, GrabRail.MAX_NODES);
+        Span<LadderNode> nodes = stackalloc LadderNode[count];
+        for (var k = 0; k < count; k++)
+        {
+            nodes[k].PositionHostBody = (float3)NodeAsmb(bestRail, k);
+            nodes[k].NormalHostBody = (float3)Double3Ex.Transform(bestRail.Nodes[k].NormalValue, bestRail.Parent.Asmb2VehicleAsmb);
+        }
+
+        LadderMath.ComputeAnchorPose(nodes, nodeIndex, tuning.LadderStandoff, out var anchor, out kitten2HostBody);
+        anchorAsmb = anchor;
+        host = bestRail.Parent;
+        return true;
+    }
+
+    private static double3 NodeAsmb(GrabRail rail, int nodeIndex) =>
+        Double3Ex.Transform(rail.Nodes[nodeIndex].PositionValue, rail.Parent.Asmb2VehicleAsmb) + rail.Parent.PositionVehicleAsmb;
+
+    /// <summary>
     /// Spawn position in vehicle asmb for a kitten that is not attached to a ladder: out from the door,
     /// at the kitten's bounding radius plus clearance.
     /// </summary>

@@ -207,11 +207,11 @@ namespace DORDEREN
 			base.PrepareWorker(simStep);
 			Camera camera = Program.GetMainCamera();
 			double3 cameraForwardEcl = camera.GetForwardEcl();
-			_characterControlInputs.CameraForwardCce = float3.Pack(ref cameraForwardEcl, Pack.Float.RoundToNearest);
+			_characterControlInputs.CameraForwardCce = float3.Pack(ref cameraForwardEcl, Ellatix.Numerics.Pack.Float.RoundToNearest);
 			double3 cameraRightEcl = camera.GetRightEcl();
-			_characterControlInputs.CameraRightCce = float3.Pack(ref cameraRightEcl, Pack.Float.RoundToNearest);
+			_characterControlInputs.CameraRightCce = float3.Pack(ref cameraRightEcl, Ellatix.Numerics.Pack.Float.RoundToNearest);
 			double3 cameraUpEcl = camera.GetUpEcl();
-			_characterControlInputs.CameraUpCce = float3.Pack(ref cameraUpEcl, Pack.Float.RoundToNearest);
+			_characterControlInputs.CameraUpCce = float3.Pack(ref cameraUpEcl, Ellatix.Numerics.Pack.Float.RoundToNearest);
 			_characterControlInputs.DirectControl = _controlMode == KittenControlMode.Direct;
 			UpdateLadderDetection();
 			PrepareCharacterWorkerState(in _characterControlInputs, KittenLocomotionTuning.Current);
@@ -246,7 +246,7 @@ namespace DORDEREN
 				{
 					// Kitten forward is body +X in CCE.
 					double3 forwardCce = Double3Ex.Transform(double3.UnitX, Body2Cce);
-					float3 kittenForwardCce = float3.Pack(ref forwardCce, Pack.Float.RoundToNearest);
+					float3 kittenForwardCce = float3.Pack(ref forwardCce, Ellatix.Numerics.Pack.Float.RoundToNearest);
 					FindGrabCandidate(positionEcl, kittenForwardCce, in current);
 				}
 			}
@@ -289,7 +289,7 @@ namespace DORDEREN
 						{
 							continue;
 						}
-						float score = LadderMath.ScoreGrabNode(float3.Pack(ref nodeOffset, Pack.Float.RoundToNearest), kittenForwardCce, tuning.GrabFacingBias);
+						float score = LadderMath.ScoreGrabNode(float3.Pack(ref nodeOffset, Ellatix.Numerics.Pack.Float.RoundToNearest), kittenForwardCce, tuning.GrabFacingBias);
 						// Lower score wins; an equal score keeps the node found first.
 						if (!(score >= bestScore))
 						{
@@ -390,7 +390,7 @@ namespace DORDEREN
 			// (0,1,0) give (0,-1,0), which favours targets beyond the rail rather than back along
 			// it.
 			double3 lowDelta = lowEnd - lowNext;
-			float3 lowBiasDirCce = Float3Ex.NormalizeOrZero(float3.Pack(ref lowDelta, Pack.Float.RoundToNearest));
+			float3 lowBiasDirCce = Float3Ex.NormalizeOrZero(float3.Pack(ref lowDelta, Ellatix.Numerics.Pack.Float.RoundToNearest));
 			if (FindBestNodeNear(currentPart, lowEnd, lowBiasDirCce, kittenPositionEcl, in tuning, out LadderAnchorId lowAnchor, out int lowNodeIndex))
 			{
 				_ladderWorkerInputs.HandoffLow = lowAnchor;
@@ -399,7 +399,7 @@ namespace DORDEREN
 			double3 highEnd = NodeRelCce(nodeCount - 1, hostOffsetCce, hostBody2Cce);
 			double3 highPrevious = NodeRelCce(nodeCount - 2, hostOffsetCce, hostBody2Cce);
 			double3 highDelta = highEnd - highPrevious;
-			float3 highBiasDirCce = Float3Ex.NormalizeOrZero(float3.Pack(ref highDelta, Pack.Float.RoundToNearest));
+			float3 highBiasDirCce = Float3Ex.NormalizeOrZero(float3.Pack(ref highDelta, Ellatix.Numerics.Pack.Float.RoundToNearest));
 			if (FindBestNodeNear(currentPart, highEnd, highBiasDirCce, kittenPositionEcl, in tuning, out LadderAnchorId highAnchor, out int highNodeIndex))
 			{
 				_ladderWorkerInputs.HandoffHigh = highAnchor;
@@ -438,7 +438,7 @@ namespace DORDEREN
 					{
 						double3 nodeOffset = hostOffset + Double3Ex.Transform(NodePositionHostBody(rail, k, centerOfMassAsmb), body2Cce);
 						double3 delta = nodeOffset - originRelCce;
-						float3 deltaRelCce = float3.Pack(ref delta, Pack.Float.RoundToNearest);
+						float3 deltaRelCce = float3.Pack(ref delta, Ellatix.Numerics.Pack.Float.RoundToNearest);
 						// Reach is measured from the rail end rather than from the kitten, and on
 						// the single-precision value.
 						if (deltaRelCce.Length() > tuning.GrabReachRadius)
@@ -528,9 +528,9 @@ namespace DORDEREN
 			{
 				LadderNode node = default(LadderNode);
 				double3 position = NodePositionHostBody(rail, i, centerOfMassAsmb);
-				node.PositionHostBody = float3.Pack(ref position, Pack.Float.RoundToNearest);
+				node.PositionHostBody = float3.Pack(ref position, Ellatix.Numerics.Pack.Float.RoundToNearest);
 				double3 normal = NodeNormalHostBody(rail, i);
-				node.NormalHostBody = float3.Pack(ref normal, Pack.Float.RoundToNearest);
+				node.NormalHostBody = float3.Pack(ref normal, Ellatix.Numerics.Pack.Float.RoundToNearest);
 				_ladderNodeScratch[i] = node;
 			}
 			_ladderNodeScratchCount = nodeCount;

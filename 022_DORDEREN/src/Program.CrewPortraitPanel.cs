@@ -252,7 +252,7 @@ public static class CrewPortraitPanel
         {
             for (int i = 0; i < MAX_VISIBLE; i++)
             {
-                Program.GetCrewPortraitViewport(i).Visible = false;
+                Program.GetCrewPortraitViewport(i).SetVisible(false);
             }
             return;
         }
@@ -267,7 +267,7 @@ public static class CrewPortraitPanel
         // With one occupant the second viewport is hidden.
         for (int i = 0; i < MAX_VISIBLE; i++)
         {
-            Program.GetCrewPortraitViewport(i).Visible = i < _visibleCount;
+            Program.GetCrewPortraitViewport(i).SetVisible(i < _visibleCount);
         }
 
         for (int i = 0; i < _visibleCount; i++)
@@ -650,7 +650,7 @@ public static class CrewPortraitPanel
 
             ImGui.SetCursorScreenPos(new float2(contentX, portraitY));
             ImGui.Image(
-                Program.GetCrewPortraitViewport(i).ImGuiTextureId,
+                Program.GetCrewPortraitViewport(i).ImGuiTexture,
                 new float2(portraitSpan, portraitSpan)
             );
 
