@@ -363,6 +363,132 @@ public static partial class ProfilerPlots
         state.SelectedFrameIndex = source.CurrentFrameIndex;
     }
 
+    /// <summary>
+    /// Runs inside the history plot. Hovering a point shows its value; a click pauses and pins the
+    /// frame behind it. The pinned frame is marked by a vertical line. Returns the selected ring
+    /// index, or -1.
+    /// </summary>
+    static int HandleSelectionAndHover(ProfilerViewState state, int pointCount, bool timeMetric, bool averaging)
+    {
+        if (ImPlot.IsPlotHovered() && CursorIsUsable())
+        {
+            int point = (int)Math.Round(ImPlot.GetPlotMousePos().X);
+            if (point >= 0 && point < pointCount)
+            {
+                Span<char> buf = stackalloc char[64];
+                var b = new Core.SpanBuilder(buf);
+                b.Append(state.Points[point], "F3".AsSpan());
+                b.Append((timeMetric ? " ms" : " KB").AsSpan());
+                if (averaging)
+                    b.Append(" (mean)".AsSpan());
+                ImGui.BeginTooltip();
+                ImGui.Text(b);
+                ImGui.EndTooltip();
+
+                if (ImGui.IsMouseClicked(ImGuiMouseButton.Left))
+                {
+                    state.Paused = true;
+                    state.SelectedFrameIndex = state.PointFrame[point];
+                }
+            }
+        }
+
+        if (state.Paused && state.SelectedFrameIndex >= 0)
+        {
+            for (int i = 0; i < pointCount; i++)
+            {
+                if (state.PointFrame[i] != state.SelectedFrameIndex)
+                    continue;
+
+                var x = (double)i;
+                ImPlot.SetNextLineStyle(new float4(1f, 1f, 0f, 0.8f), lineWeight: 1f);
+                ImPlot.PlotInfLines("Pinned"u8, new Span<double>(ref x));
+                break;
+            }
+        }
+
+        return state.SelectedFrameIndex;
+    }
+
+    /// <summary>
+    /// One frame as a flame graph: a row per call depth, every zone a bar placed and sized by its
+    /// time within the frame, in its tag colour, named when at least
+    /// <see cref="MIN_FLAME_LABEL_CHARS"/> characters fit. A millisecond scale runs beneath, and
+    /// hovering a bar shows its time and allocation.
+    /// </summary>
+    public static void DrawFlameGraph(ProfilerFrame frame, ProfilerViewState state, float height)
+    {
+        ReadOnlySpan<Sample> samples = frame.AsSpan();
+        if (samples.Length == 0)
+        {
+            ImGui.TextDisabled("Empty frame."u8);
+            return;
+        }
+
+        int[] depths = ComputeDepths(samples, out int maxDepth);
+        int rows = maxDepth + 1;
+        float rowHeight = Math.Max(MIN_ROW_HEIGHT, (height - AXIS_ALLOWANCE) / rows);
+        float2 origin = ImGui.GetCursorScreenPos();
+        float width = ImGui.GetContentRegionAvail().X;
+        ImGui.InvisibleButton("##flameGraph"u8, new float2(width, rowHeight * rows + AXIS_ALLOWANCE));
+        bool hovered = ImGui.IsItemHovered() && CursorIsUsable();
+        float2 mouse = ImGui.GetMousePos();
+        ImDrawListPtr draw = ImGui.GetWindowDrawList();
+
+        // Bars are placed against the root, the frame's first sample.
+        Sample root = samples[0];
+        double span = Math.Max(root.Ticks, 1u);
+        float charWidth = ImGui.CalcTextSize("M"u8).X;
+        float textOffset = (rowHeight - ImGui.GetFontSize()) * 0.5f;
+        Span<char> chars = stackalloc char[ProfilerTag.MAX_NAME_LENGTH];
+        int hoveredIndex = -1;
+
+        for (int i = 0; i < samples.Length; i++)
+        {
+            Sample sample = samples[i];
+            float x0 = origin.X + (float)((sample.StartTicks - (double)root.StartTicks) / span * width);
+            // A bar never shrinks below a pixel, so short zones stay visible.
+            float x1 = x0 + Math.Max(1f, (float)(sample.Ticks / span * width));
+            float y0 = origin.Y + depths[i] * rowHeight;
+            float y1 = y0 + rowHeight - 1f;
+
+            ProfilerTag tag = Profiler.GetTag(sample.IdIndex);
+            byte4 color = tag.Color;
+            if (hovered && mouse.X >= x0 && mouse.X < x1 && mouse.Y >= y0 && mouse.Y < y1)
+            {
+                hoveredIndex = i;
+                color = Lighten(color);
+            }
+
+            draw.AddRectFilled(new float2(x0, y0), new float2(x1, y1), color);
+
+            int fits = (int)((x1 - x0 - 4f) / charWidth);
+            if (fits < MIN_FLAME_LABEL_CHARS)
+                continue;
+
+            int length = System.Text.Encoding.UTF8.GetChars(tag.RawBytes, chars);
+            draw.AddText(new float2(x0 + 2f, y0 + textOffset), TextOn(color), chars[..Math.Min(length, fits)]);
+        }
+
+        // The scale: quarters of the frame's time along its bottom edge.
+        float axisY = origin.Y + rows * rowHeight;
+        double totalMs = ProfilerWindowBase.TicksToMs(root.Ticks);
+        Span<char> tick = stackalloc char[32];
+        for (int q = 0; q <= 4; q++)
+        {
+            float x = origin.X + width * q / 4f;
+            draw.AddLine(new float2(x, axisY), new float2(x, axisY + 4f), Color.Gray.AsByte4);
+            var text = new Core.SpanBuilder(tick);
+            text.Append(totalMs * q / 4.0, "F2".AsSpan());
+            text.Append(" ms".AsSpan());
+            float textWidth = ImGui.CalcTextSize(text).X;
+            draw.AddText(new float2(Math.Clamp(x - textWidth * 0.5f, origin.X, origin.X + width - textWidth), axisY + 6f), Color.Gray.AsByte4, text);
+        }
+
+        if (hoveredIndex >= 0)
+            DrawSampleTooltip(samples[hoveredIndex], totalMs);
+    }
+
     static void DrawSampleTooltip(in Sample sample, double totalMs)
     {
         ProfilerTag tag = Profiler.GetTag(sample.IdIndex);
@@ -381,7 +507,7 @@ public static partial class ProfilerPlots
         ImGui.Text(b);
 
         b.Clear();
-        ProfilerWindowBase.FormatAlloc(sample.AllocatedBytes, ref b);
+        ProfilerWindowBase.FormatAlloc((long)sample.AllocatedBytes, ref b);
         ImGui.Text(b);
         ImGui.EndTooltip();
     }

@@ -127,6 +127,82 @@ public sealed partial class ProfilerStackedArea
     }
 
     /// <summary>
+    /// Sums each tag's top-level zones (the children of a frame's root) over every valid frame and
+    /// keeps the <see cref="MAX_BANDS"/> largest non-zero totals as bands, largest first.
+    /// </summary>
+    void RankBands(ProfilerFrame[] frames, int count, int currentFrame, int tagCount, bool isTime)
+    {
+        for (var i = 0; i < count; i++)
+        {
+            if (!frames[i].IsValid)
+                continue;
+
+            var samples = frames[i].AsSpan();
+            for (var s = 1; s < samples.Length; s++)
+            {
+                if (samples[s].ParentIndex == 0 && samples[s].IdIndex < tagCount)
+                    _tagTotals[samples[s].IdIndex] += Value(samples[s], isTime);
+            }
+        }
+
+        while (_bandCount < MAX_BANDS)
+        {
+            var best = -1;
+            var bestTotal = 0.0;
+            for (var t = 0; t < tagCount; t++)
+            {
+                if (_tagTotals[t] > bestTotal && BandRank(t) < 0)
+                {
+                    best = t;
+                    bestTotal = _tagTotals[t];
+                }
+            }
+
+            if (best < 0)
+                break;
+            _bandTag[_bandCount++] = best;
+        }
+    }
+
+    /// <summary>
+    /// Fills the per-frame rows, oldest first, from the newest <see cref="MAX_POINTS"/> finished
+    /// frames: wall time, the root's total and each band's top-level zones. A frame whose root is
+    /// still open (no time yet) is left out.
+    /// </summary>
+    void CollectFrames(ProfilerFrame[] frames, int count, int currentFrame, bool isTime)
+    {
+        Span<int> picked = stackalloc int[MAX_POINTS];
+        var pickedCount = 0;
+        for (var i = 0; i < count && pickedCount < MAX_POINTS; i++)
+        {
+            var index = ((currentFrame - i) % count + count) % count;
+            if (frames[index].IsValid && frames[index].AsSpan() is { Length: > 0 } samples && samples[0].Ticks > 0)
+                picked[pickedCount++] = index;
+        }
+
+        for (var j = 0; j < pickedCount; j++)
+        {
+            var frame = frames[picked[pickedCount - 1 - j]];
+            var samples = frame.AsSpan();
+            _frameStamp[j] = frame.WallTimestamp;
+            _frameTotal[j] = Value(samples[0], isTime);
+            for (var b = 0; b < _bandCount; b++)
+                _frameBand[b][j] = 0;
+
+            for (var s = 1; s < samples.Length; s++)
+            {
+                if (samples[s].ParentIndex != 0)
+                    continue;
+                var band = BandRank(samples[s].IdIndex);
+                if (band >= 0)
+                    _frameBand[band][j] += Value(samples[s], isTime);
+            }
+        }
+
+        _pointCount = pickedCount;
+    }
+
+    /// <summary>
     /// Returns -1 for tags outside the top bands.
     /// </summary>
     int BandRank(int tagIndex)

@@ -45,10 +45,11 @@ namespace DORDEREN
 
         protected ProfilerWindowBase() : base(
             DefaultWindowSize,
-            scrollbar: false,
+            false,
             false
         )
         {
+            _scrollbar = false;
         }
 
         /// <summary>
@@ -218,6 +219,115 @@ namespace DORDEREN
         }
 
         /// <summary>
+        /// One frame as a call tree: each zone's time and allocation, zones repeated under one
+        /// parent folded into a single row. Roots are the samples without a parent (0xFFFF).
+        /// </summary>
+        protected void DrawFrameTree(ProfilerFrame frame)
+        {
+            var samples = frame.AsSpan();
+            if (samples.Length == 0)
+                return;
+
+            if (!ImGui.BeginTable("##frameTree"u8, 3, ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
+                return;
+
+            ImGui.TableSetupColumn("Zone"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Time"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Allocated"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableHeadersRow();
+
+            Span<char> buffer = stackalloc char[64];
+            var sb = new SpanBuilder(buffer);
+            for (int i = 0; i < samples.Length; i++)
+            {
+                if (samples[i].ParentIndex == ushort.MaxValue)
+                    DrawSampleTree(samples, i, ref sb, 0);
+            }
+
+            ImGui.EndTable();
+        }
+
+        /// <summary>
+        /// A zone's row and, under it, its children. A zone whose subtree holds a profiler frame
+        /// of its own starts open.
+        /// </summary>
+        private void DrawSampleTree(ReadOnlySpan<Sample> samples, int index, ref SpanBuilder sb, int depth)
+        {
+            var sample = samples[index];
+            // Children follow their parent directly, so the next sample tells whether any exist.
+            var hasChildren = index + 1 < samples.Length && samples[index + 1].ParentIndex == index;
+            ImGui.PushID(index);
+            var open = DrawZoneRow(sample.IdIndex, 1, sample.Ticks, (long)sample.AllocatedBytes, hasChildren,
+                IsChildForceExpand(sample, samples), ref sb);
+            if (open && hasChildren)
+            {
+                DrawChildren(samples, (ushort)index, ref sb, depth + 1);
+                ImGui.TreePop();
+            }
+            ImGui.PopID();
+        }
+
+        /// <summary>
+        /// One row for all children of <paramref name="parentIdx"/> that share the zone of
+        /// <paramref name="firstIndex"/>, with their summed time and allocation; opening it lists
+        /// each of them.
+        /// </summary>
+        private void DrawGroupedSamples(ReadOnlySpan<Sample> samples, int firstIndex, ushort parentIdx, int count,
+            long totalTicks, long totalAlloc, ref SpanBuilder sb, int depth)
+        {
+            var idIndex = samples[firstIndex].IdIndex;
+            ImGui.PushID(firstIndex);
+            if (DrawZoneRow(idIndex, count, totalTicks, totalAlloc, true, false, ref sb))
+            {
+                for (int j = firstIndex; j < samples.Length; j++)
+                {
+                    if (samples[j].ParentIndex == parentIdx && samples[j].IdIndex == idIndex)
+                        DrawSampleTree(samples, j, ref sb, depth + 1);
+                }
+                ImGui.TreePop();
+            }
+            ImGui.PopID();
+        }
+
+        /// <summary>
+        /// A table row: the zone's name in its tag colour as a tree node (a leaf without
+        /// children), "xN" when it stands for N calls, then time and allocation. Returns whether
+        /// the node is open.
+        /// </summary>
+        private static bool DrawZoneRow(int idIndex, int count, long ticks, long allocatedBytes, bool hasChildren, bool startOpen, ref SpanBuilder sb)
+        {
+            ImGui.TableNextRow();
+            ImGui.TableNextColumn();
+
+            var flags = ImGuiTreeNodeFlags.SpanFullWidth;
+            if (!hasChildren)
+                flags |= ImGuiTreeNodeFlags.Leaf | ImGuiTreeNodeFlags.NoTreePushOnOpen;
+            if (startOpen)
+                flags |= ImGuiTreeNodeFlags.DefaultOpen;
+
+            var tag = Profiler.GetTag(idIndex);
+            ImGui.PushStyleColor(ImGuiCol.Text, tag.ColorF4);
+            var open = ImGui.TreeNodeEx(tag.Id, flags);
+            ImGui.PopStyleColor();
+            if (count > 1)
+            {
+                sb.Clear();
+                sb.Append(" x");
+                sb.Append(count);
+                ImGui.SameLine();
+                ImGui.TextDisabled(sb);
+            }
+
+            ImGui.TableNextColumn();
+            FormatTime(ticks, ref sb);
+            ImGui.Text(sb);
+            ImGui.TableNextColumn();
+            FormatAlloc(allocatedBytes, ref sb);
+            ImGui.Text(sb);
+            return open;
+        }
+
+        /// <summary>
         /// Walks the direct children of <paramref name="parentIdx"/> and draws each one.
         /// Children form a contiguous subtree starting at parentIdx+1; we scan for siblings
         /// at the target depth and recurse.
@@ -272,7 +382,7 @@ namespace DORDEREN
                     {
                         childCount++;
                         totalTicks += samples[j].Ticks;
-                        totalAlloc += samples[j].AllocatedBytes;
+                        totalAlloc += (long)samples[j].AllocatedBytes;
                     }
                 }
 

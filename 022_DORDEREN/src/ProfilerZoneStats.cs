@@ -183,6 +183,185 @@ namespace DORDEREN
             }
         }
 
+        /// <summary>
+        /// Aggregates every zone over the retained frames, oldest first. With a window, frames are
+        /// taken in consecutive groups spanning that much wall time and a zone's value in a group
+        /// is its mean over the group's frames; with 0 every frame stands alone. Frames still being
+        /// recorded (a root without time) are left out.
+        /// </summary>
+        public void Rebuild(IProfilerSource source, float averageSeconds)
+        {
+            var frames = source.Frames;
+            var tagCount = Profiler.TagCount;
+            EnsureCapacity(tagCount, frames.Length);
+            for (int t = 0; t < tagCount; t++)
+                _entries[t] = new Entry { TagIndex = t, MinMs = double.MaxValue };
+
+            long window = (long)(averageSeconds * System.Diagnostics.Stopwatch.Frequency);
+            int column = -1;
+            int framesInColumn = 0;
+            long columnStart = 0;
+            int current = source.CurrentFrameIndex;
+            for (int i = 0; i < frames.Length; i++)
+            {
+                var frame = frames[(current + 1 + i) % frames.Length];
+                if (!frame.IsValid)
+                    continue;
+                var samples = frame.AsSpan();
+                if (samples.Length == 0 || samples[0].Ticks == 0)
+                    continue;
+
+                if (column < 0 || frame.WallTimestamp - columnStart > window)
+                {
+                    if (column >= 0)
+                        FinishColumn(column, framesInColumn, tagCount);
+                    column++;
+                    columnStart = frame.WallTimestamp;
+                    framesInColumn = 0;
+                }
+
+                framesInColumn++;
+                foreach (var sample in samples)
+                {
+                    if (sample.IdIndex >= tagCount)
+                        continue;
+                    _perFrame[sample.IdIndex][column] += ProfilerWindowBase.TicksToMs(sample.Ticks);
+                    _entries[sample.IdIndex].TotalBytes += (long)sample.AllocatedBytes;
+                    _entries[sample.IdIndex].Calls++;
+                }
+            }
+
+            if (column >= 0)
+                FinishColumn(column, framesInColumn, tagCount);
+            _lastFrameCount = column + 1;
+
+            // The zones that ran, by total time, largest first.
+            _count = 0;
+            for (int t = 0; t < tagCount; t++)
+            {
+                if (_entries[t].Frames > 0)
+                    _order[_count++] = t;
+            }
+            Array.Sort(_order, 0, _count, Comparer<int>.Create((a, b) => _entries[b].TotalMs.CompareTo(_entries[a].TotalMs)));
+        }
+
+        /// <summary>Turns a group's sums into means and folds them into the zones' aggregates.</summary>
+        private void FinishColumn(int column, int frameCount, int tagCount)
+        {
+            for (int t = 0; t < tagCount; t++)
+            {
+                var ms = _perFrame[t][column];
+                if (ms <= 0.0)
+                    continue;
+
+                ms /= frameCount;
+                _perFrame[t][column] = ms;
+                ref var entry = ref _entries[t];
+                entry.TotalMs += ms;
+                entry.Frames++;
+                entry.MinMs = Math.Min(entry.MinMs, ms);
+                entry.MaxMs = Math.Max(entry.MaxMs, ms);
+            }
+        }
+
+        /// <summary>
+        /// One row per zone, largest total first: mean, minimum, maximum (red past the budget) and
+        /// 95th percentile in milliseconds, calls and bytes allocated over the retained frames, and
+        /// the zone's trend.
+        /// </summary>
+        public void Draw(ProfilerViewState state, float height)
+        {
+            if (_count == 0)
+            {
+                ImGui.TextDisabled("No frames captured yet."u8);
+                return;
+            }
+
+            if (!ImGui.BeginTable("##zoneStats"u8, 8, ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV | ImGuiTableFlags.ScrollY, new float2(0f, height)))
+                return;
+
+            ImGui.TableSetupScrollFreeze(0, 1);
+            ImGui.TableSetupColumn("Zone"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableSetupColumn("Mean ms"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Min ms"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Max ms"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("P95 ms"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Calls"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Allocated"u8, ImGuiTableColumnFlags.WidthFixed);
+            ImGui.TableSetupColumn("Trend"u8, ImGuiTableColumnFlags.WidthStretch);
+            ImGui.TableHeadersRow();
+
+            Span<char> buffer = stackalloc char[64];
+            for (int row = 0; row < _count; row++)
+            {
+                int tagIndex = _order[row];
+                ref readonly var entry = ref _entries[tagIndex];
+                var tag = Profiler.GetTag(tagIndex);
+
+                ImGui.TableNextRow();
+                ImGui.TableNextColumn();
+                ImGui.TextColored(tag.ColorF4, tag.Id);
+                DrawMsCell(buffer, Mean(in entry), false);
+                DrawMsCell(buffer, entry.MinMs, false);
+                DrawMsCell(buffer, entry.MaxMs, entry.MaxMs > state.BudgetMs);
+                DrawMsCell(buffer, Percentile95(tagIndex), false);
+
+                ImGui.TableNextColumn();
+                var calls = new Core.SpanBuilder(buffer);
+                calls.Append(entry.Calls);
+                ImGui.Text(calls);
+
+                ImGui.TableNextColumn();
+                var bytes = new Core.SpanBuilder(buffer);
+                ProfilerWindowBase.FormatAlloc(entry.TotalBytes, ref bytes);
+                ImGui.Text(bytes);
+
+                ImGui.TableNextColumn();
+                DrawSparkline(tagIndex, row);
+            }
+
+            ImGui.EndTable();
+        }
+
+        /// <summary>
+        /// The <see cref="HEATMAP_ROWS"/> largest zones, one row each, against the retained frames
+        /// (or groups), coloured by time.
+        /// </summary>
+        public void DrawHeatmap(float height)
+        {
+            if (_count == 0 || _lastFrameCount == 0)
+            {
+                ImGui.TextDisabled("No frames captured yet."u8);
+                return;
+            }
+
+            int rows = Math.Min(HEATMAP_ROWS, _count);
+            int cols = _lastFrameCount;
+            if (_heatValues.Length < rows * cols)
+                _heatValues = new double[rows * cols];
+
+            for (int r = 0; r < rows; r++)
+            {
+                _heatTags[r] = _order[r];
+                for (int c = 0; c < cols; c++)
+                    _heatValues[(r * cols) + c] = _perFrame[_order[r]][c];
+            }
+
+            ProfilerPlots.PushCompactStyle();
+            if (ImPlot.BeginPlot("##zoneHeatmap", new float2(-1, Math.Max(height, 120f)), ImPlotFlags.NoTitle | ImPlotFlags.NoMouseText))
+            {
+                ImPlot.SetupAxes(default, default, ImPlotAxisFlags.NoDecorations, ImPlotAxisFlags.NoDecorations);
+                ImPlot.SetupAxisLimits(ImAxis.X1, 0, cols, ImPlotCond.Always);
+                ImPlot.SetupAxisLimits(ImAxis.Y1, 0, rows, ImPlotCond.Always);
+                ImPlot.SetupFinish();
+                // Row 0 lies along the top; the bounds give each cell one unit.
+                ImPlot.PlotHeatmap("##zones", _heatValues.AsSpan(0, rows * cols), rows, cols, 0, 0, "", new double2(0, 0), new double2(cols, rows));
+                DrawHeatmapTooltip(rows, cols);
+                ImPlot.EndPlot();
+            }
+            ProfilerPlots.PopCompactStyle();
+        }
+
         internal static void DrawMsCell(Span<char> buffer, double ms, bool warn)
         {
             ImGui.TableNextColumn();
@@ -191,7 +370,7 @@ namespace DORDEREN
             sb.Append(ms, "F3");
 
             if (warn)
-                ImGui.TextColored(ref Color.Red.AsFloat4, sb);
+                ImGui.TextColored(Color.Red.AsFloat4, sb);
             else
                 ImGui.Text(sb);
         }
