@@ -42,6 +42,7 @@ public enum SpirvVersion : uint
 {
     V10 = 0x010000,
     V13 = 0x010300,
+    V14 = 0x010400,
     V15 = 0x010500,
     V16 = 0x010600,
 }

@@ -2,9 +2,8 @@ using Ellatix;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Rendering.Core;
-using DORDEREN.Rendering.RenderCore;
-using DORDEREN.Rendering.RenderCore.Mesh;
+using RenderCore;
+using RenderCore.Mesh;
 
 namespace DORDEREN.Rendering.Raytracing;
 

@@ -63,7 +63,7 @@ public class PartModelRaytracingGlassData : IDisposable
         // later have no slot.
         InstanceList = new List<PartModelGlass.PerInstanceData>[modelTypeCount];
 
-        DeviceEx device = renderer.DeviceContext.Device;
+        DeviceEx device = renderer.Device;
         // Capacity grows with model count times frames in flight. For example, 3 models and 2
         // frames give 12 sets, 12 storage-buffer descriptors and 6 image-sampler descriptors. The
         // loop below uses two sets, two storage buffers and one sampler per frame.
@@ -141,7 +141,7 @@ public class PartModelRaytracingGlassData : IDisposable
             };
             // The writes point at local buffer and image infos, so they must be submitted within
             // this iteration.
-            Program.GetRenderer().DeviceContext.Device.UpdateDescriptorSets(
+            Program.GetRenderer().Device.UpdateDescriptorSets(
                 [writeDescriptorSetEx, writeDescriptorSetEx2, writeDescriptorSetEx3]);
         }
     }
@@ -240,7 +240,7 @@ public class PartModelRaytracingGlassData : IDisposable
                 DstSet = PerInstanceDescriptorSets[frameIndex],
                 BufferInfo = &perInstanceBufferInfo,
             };
-            Program.GetRenderer().DeviceContext.Device.UpdateDescriptorSets([writeDescriptorSetEx]);
+            Program.GetRenderer().Device.UpdateDescriptorSets([writeDescriptorSetEx]);
             LastFrameUpdatedColor[frameIndex] = Program.GetRenderer().FrameCount;
         }
 
@@ -255,7 +255,7 @@ public class PartModelRaytracingGlassData : IDisposable
                 DstSet = PerDrawDescriptorSets[frameIndex],
                 BufferInfo = &perInstanceBufferInfo,
             };
-            Program.GetRenderer().DeviceContext.Device.UpdateDescriptorSets([writeDescriptorSetEx]);
+            Program.GetRenderer().Device.UpdateDescriptorSets([writeDescriptorSetEx]);
             LastFrameUpdatedDrawData[frameIndex] = Program.GetRenderer().FrameCount;
         }
     }
@@ -274,7 +274,7 @@ public class PartModelRaytracingGlassData : IDisposable
     public void Dispose()
     {
         Core.Renderer renderer = Program.GetRenderer();
-        renderer.DeviceContext.Device.DestroyDescriptorPool(DescriptorPool);
+        renderer.Device.DestroyDescriptorPool(DescriptorPool);
         PerInstanceDataVectors.Dispose();
         DrawCommandVectors.Dispose();
         PerDrawDataVectors.Dispose();

@@ -1,6 +1,5 @@
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Lib;
 using RenderCore;
 
 namespace DORDEREN.Rendering.Raytracing;

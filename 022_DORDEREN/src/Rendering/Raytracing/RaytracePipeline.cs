@@ -3,6 +3,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Ellatix;
 using Ellatix.Numerics;
+using Ellatix.Memory;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using RenderCore;
@@ -237,7 +238,7 @@ public class RaytracePipeline : IDisposable
             descriptorSetLayout,
             createInfo.TextureSystem.DescriptorSetLayout,
             createInfo.MaterialSystem.DescriptorSetLayout,
-            createInfo.TlasSystem.DescriptorSetLayout,
+            ((IDescriptorSetLayoutWrapper)createInfo.TlasSystem).DescriptorSetLayout,
             createInfo.LightSystem.DescriptorSetLayout
         ];
         
@@ -292,7 +293,7 @@ public class RaytracePipeline : IDisposable
         // Shaders
         var compileOptions = ShaderModuleUtils.CloneDefaultCompileOptions();
         // Ray tracing shader stages need SPIR-V 1.4 or later.
-        compileOptions.SetTargetSpirv(SpirvVersion._1_4);
+        compileOptions.SetTargetSpirv(SpirvVersion.V14);
 
         // File order fixes the stage indices 0 to 4 that the shader groups below refer to, so the
         // two lists must stay in step.
@@ -377,7 +378,7 @@ public class RaytracePipeline : IDisposable
         
         int sbtSize = shaderGroups.Length;
         var streamDataSize = sbtSize * groupAlignedSize;
-        Span<byte> shaderHandleStorage = Memory.Mem.Alloc<byte>(ElementCount.Of((ulong)streamDataSize));
+        Span<byte> shaderHandleStorage = Mem.Alloc<byte>(ElementCount.Of((ulong)streamDataSize));
         
         // sbtSize is the group count, and handles are fetched starting at group 0.
         device.GetRayTracingShaderGroupHandlesKHR(pipeline, 0, sbtSize, shaderHandleStorage);
@@ -408,15 +409,15 @@ public class RaytracePipeline : IDisposable
         {
             // Only ShaderGroupHandleSize bytes are copied per record. The second miss handle lands
             // groupAlignedSize bytes into the miss table.
-            Memory.Mem.Copy(shaderHandleStoragePtr, raygen.MappedMemory.MapPtr, progSize);
-            Memory.Mem.Copy(shaderHandleStoragePtr + groupAlignedSize, miss.MappedMemory.MapPtr, progSize);
-            Memory.Mem.Copy(shaderHandleStoragePtr + groupAlignedSize * 2, (byte*)miss.MappedMemory.MapPtr + groupAlignedSize, progSize);
-            Memory.Mem.Copy(shaderHandleStoragePtr + groupAlignedSize * 3, hit.MappedMemory.MapPtr, progSize);
+            Mem.Copy(shaderHandleStoragePtr, raygen.MappedMemory.MapPtr, progSize);
+            Mem.Copy(shaderHandleStoragePtr + groupAlignedSize, miss.MappedMemory.MapPtr, progSize);
+            Mem.Copy(shaderHandleStoragePtr + groupAlignedSize * 2, (byte*)miss.MappedMemory.MapPtr + groupAlignedSize, progSize);
+            Mem.Copy(shaderHandleStoragePtr + groupAlignedSize * 3, hit.MappedMemory.MapPtr, progSize);
         }
     
         // The mapped tables now hold their own copies of the handles, so the staging memory can
         // go.
-        Memory.Mem.Free(shaderHandleStorage);
+        Mem.Free(shaderHandleStorage);
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using DORDEREN.Rendering.Buffers;
 using RenderCore;
 using RenderCore.Systems;
 using Ellatix;
@@ -100,6 +100,95 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
     }
 
     /// <summary>
+    /// Makes what depends on the instance capacity: per frame in flight a region of the instance
+    /// buffers and a top-level structure sized for capacity instances, one scratch buffer large
+    /// enough to build or update any of them, the geometry reading instances from the instance
+    /// buffer, and the descriptors (binding 0: the frames' structures, binding 1: the uniform in
+    /// the transient uniform buffer).
+    /// </summary>
+    private void AllocateCapacityResources(int capacity)
+    {
+        MaxInstances = capacity;
+        var vk = RenderSystem.DeviceContext;
+        var device = vk.Device;
+        var allocator = new RaytracingRendererUtils.RaytraceAllocator(RenderSystem);
+
+        // Instance records must start on 16 bytes; instance data is indexed in elements of T.
+        InstanceTlasBuffer = new TransientVkBuffer(vk, ByteSize.Of<VkAccelerationStructureInstanceKHR>((ElementCount)(capacity * MaxFramesInFlight)),
+            (ByteSize)16, allocator, VkBufferUsageFlags.AccelerationStructureBuildInputReadOnlyKHR | VkBufferUsageFlags.ShaderDeviceAddress);
+        InstanceDataBuffer = new TransientVkBuffer(vk, ByteSize.Of<T>((ElementCount)(capacity * MaxFramesInFlight)),
+            ByteSize.Of<T>(), allocator, VkBufferUsageFlags.StorageBuffer);
+
+        GeomInfo = new PtrOwner<VkAccelerationStructureGeometryKHR>(new VkAccelerationStructureGeometryKHR
+        {
+            GeometryType = VkGeometryTypeKHR.Instances,
+            Geometry = new VkAccelerationStructureGeometryDataKHR
+            {
+                Instances = new VkAccelerationStructureGeometryInstancesDataKHR
+                {
+                    Data = new VkDeviceOrHostAddressConstKHR { DeviceAddress = Utils.GetDeviceAddress(InstanceTlasBuffer.AllocatedBuffer) }
+                }
+            }
+        });
+
+        var buildInfo = new VkAccelerationStructureBuildGeometryInfoKHR
+        {
+            Type = VkAccelerationStructureTypeKHR.TopLevel,
+            Flags = VkBuildAccelerationStructureFlagsKHR.AllowUpdate | VkBuildAccelerationStructureFlagsKHR.PreferFastTrace,
+            Mode = VkBuildAccelerationStructureModeKHR.Build,
+            GeometryCount = 1,
+            Geometries = GeomInfo,
+        };
+        var sizes = new VkAccelerationStructureBuildSizesInfoKHR();
+        device.GetAccelerationStructureBuildSizesKHR(VkAccelerationStructureBuildTypeKHR.Device, buildInfo, [capacity], ref sizes);
+
+        Span<VkAccelerationStructureKHR> handles = stackalloc VkAccelerationStructureKHR[MaxFramesInFlight];
+        for (int i = 0; i < MaxFramesInFlight; i++)
+        {
+            AccelerationStructures[i] = new RaytracingRendererUtils.AccelerationStructure($"RaytraceTlas.Frame{i}", device, allocator, VkAccelerationStructureTypeKHR.TopLevel, sizes);
+            handles[i] = AccelerationStructures[i].Handle;
+        }
+
+        ScratchBuffer = allocator.CreateBuffer(new BufferEx.CreateInfo
+        {
+            Name = "RaytraceTlas.Scratch",
+            BufferSize = (ByteSize)Math.Max(sizes.BuildScratchSize, sizes.UpdateScratchSize),
+            BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.ShaderDeviceAddress,
+            AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal
+        });
+
+        var structuresWrite = new VkWriteDescriptorSetAccelerationStructureKHR
+        {
+            AccelerationStructureCount = MaxFramesInFlight,
+            AccelerationStructures = (VkAccelerationStructureKHR*)Unsafe.AsPointer(ref handles[0]),
+        };
+        var uniformInfo = new VkDescriptorBufferInfo
+        {
+            Buffer = RenderSystem.Globals.TransientUniformBuffer.Buffer,
+            Offset = ByteSize.Zero,
+            Range = ByteSize.Of<UniformData>(),
+        };
+        device.UpdateDescriptorSets([
+            new VkWriteDescriptorSet
+            {
+                Next = &structuresWrite,
+                DstSet = DescriptorSet,
+                DstBinding = 0,
+                DescriptorCount = MaxFramesInFlight,
+                DescriptorType = VkDescriptorType.AccelerationStructureKHR,
+            },
+            new VkWriteDescriptorSet
+            {
+                DstSet = DescriptorSet,
+                DstBinding = 1,
+                DescriptorCount = 1,
+                DescriptorType = VkDescriptorType.UniformBufferDynamic,
+                BufferInfo = &uniformInfo,
+            }
+        ]);
+    }
+
+    /// <summary>
     /// Releases only the resources that depend on capacity. The descriptor set and layout are kept
     /// across resizes.
     /// </summary>
@@ -157,10 +246,10 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
         CurrentFrameIndex = (CurrentFrameIndex + 1) % MaxFramesInFlight;
 
         InstanceTlasBuffer.ResetForSwapchain(CurrentFrameIndex, MaxFramesInFlight);
-        _ = InstanceTlasBuffer.Write(instancesTlas, out ByteSize tlasOffset);
+        InstanceTlasBuffer.Write(instancesTlas, out ByteSize tlasOffset);
 
         InstanceDataBuffer.ResetForSwapchain(CurrentFrameIndex, MaxFramesInFlight);
-        _ = InstanceDataBuffer.Write(instancesCustom, out ByteSize dataOffset);
+        InstanceDataBuffer.Write(instancesCustom, out ByteSize dataOffset);
 
         var tlasStructure = AccelerationStructures[CurrentFrameIndex];
 
@@ -224,7 +313,7 @@ unsafe public partial class RaytraceTlasSystem<T> : RaytraceTlasSystem, IDisposa
         // Shaders index instance data in elements of T, not bytes. For example, a byte offset of
         // 512 with a 32-byte T gives 16.
         var uniform = new UniformData { CurrentTlasIndex = CurrentFrameIndex, InstanceOffset = (int)(dataOffset / (ByteSize)sizeof(T)) };
-        _ = RenderSystem.Globals.TransientUniformBuffer.Write(uniform, out var tuniformOffset);
+        RenderSystem.Globals.TransientUniformBuffer.Write(uniform, out var tuniformOffset);
         DescriptorDynamicOffset[0] = (ByteSize32)tuniformOffset;
 
         // Makes this build's writes visible both to ray tracing shaders and to a later build or

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Ellatix;
-using Ellatix.Core.Memory;
 using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.ShaderCApi;
@@ -258,9 +257,9 @@ public class RaytracingRenderer : IDisposable
             var offsetData = new MeshOffsetData()
             {
                 IndexCount = (ElementCount)mesh.DeviceMeshInterleaved.IndexCount,
-                IndexOffset = (ElementCount)(mesh.DeviceMeshInterleaved.IndicesOffset / indexSize),
-                VertexCount = (ElementCount)(mesh.DeviceMeshInterleaved.VerticesSize / mesh.DeviceMeshInterleaved.VertexStride),
-                VertexOffset = (ElementCount)(mesh.DeviceMeshInterleaved.VerticesOffset / mesh.DeviceMeshInterleaved.VertexStride),
+                IndexOffset = (int)(mesh.DeviceMeshInterleaved.IndicesOffset / indexSize),
+                VertexCount = (int)(mesh.DeviceMeshInterleaved.VerticesSize / mesh.DeviceMeshInterleaved.VertexStride),
+                VertexOffset = (int)(mesh.DeviceMeshInterleaved.VerticesOffset / mesh.DeviceMeshInterleaved.VertexStride),
             };
             SubPartOffsets[i] = offsetData;
             
