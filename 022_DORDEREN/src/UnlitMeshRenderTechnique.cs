@@ -230,9 +230,9 @@ public class UnlitMeshRenderTechnique : RenderTechnique
 
         // Bind combined VBO and IBO, then draw
         _mesh.BindIndices(inCommandBuffer);
-        // bufferIndex values must match the bufferBinding numbers in MakeVertexInput.
-        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, bufferIndex: 0);
-        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Uv0, bufferIndex: 1);
+        // The binding values must match the bufferBinding numbers in MakeVertexInput.
+        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, binding: 0);
+        _mesh.BindVertexStream(inCommandBuffer, MeshAttribute.Uv0, binding: 1);
         inCommandBuffer.DrawIndexed(_mesh.IndexCount);
     }
 

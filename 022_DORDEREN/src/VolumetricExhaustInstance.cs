@@ -112,7 +112,7 @@ public class VolumetricExhaustInstance
                 // Fraction of the startup elapsed, for example 0.5 s into a 2 s transient gives
                 // 0.25.
                 var normalizedPulseTime = pulseAge / this.Template.StartupTransient.Duration.Seconds;
-                currentStartupVelocity *= this.Template.StartupTransient.VelocityCurve.Evaluate(normalizedPulseTime);
+                currentStartupVelocity *= (float)this.Template.StartupTransient.VelocityCurve.Evaluate(normalizedPulseTime);
             }
 
             // Accumulate scroll smoothly based on current real-time velocity
@@ -125,7 +125,7 @@ public class VolumetricExhaustInstance
                 // duration. With no ShutdownTransient, the ?? keeps full velocity.
                 var shutdownAge = simulationTime - _pulses[i].ShutdownTime;
                 currentShutdownVelocity *=
-                    this.Template.ShutdownTransient?.VelocityCurve.Evaluate(shutdownAge / this.Template.ShutdownTransient.Duration.Seconds) ?? 1.0;
+                    (float)(this.Template.ShutdownTransient?.VelocityCurve.Evaluate(shutdownAge / this.Template.ShutdownTransient.Duration.Seconds) ?? 1.0);
                 // Before RecordShutdown this scroll sits at -1e9, so the completion test below
                 // cannot pass for a pulse that is still burning.
                 _pulses[i].ShutdownSequenceScroll += currentShutdownVelocity * simulationDeltaTime;

@@ -1140,7 +1140,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
             [(ByteSize32)GlobalShaderBindings.DynamicOffset(inViewport.Index)]);
         inCommandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, _wireFramePipeline);
         _boundingBoxMesh.DeviceMesh.BindIndices(inCommandBuffer);
-        _boundingBoxMesh.DeviceMesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position);
+        _boundingBoxMesh.DeviceMesh.BindVertexStream(inCommandBuffer, MeshAttribute.Position, 0);
         // firstInstance picks this frame's block of the instance buffer.
         inCommandBuffer.DrawIndexed(_boundingBoxMesh.DeviceMesh.IndexCount, _instanceCount, 0, 0, inFrameIndex * _maxInstanceCount);
     }

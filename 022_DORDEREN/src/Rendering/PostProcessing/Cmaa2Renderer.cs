@@ -3,8 +3,6 @@ using Ellatix;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Rendering.Core;
-using DORDEREN.Rendering.Pipelines;
 using RenderCore;
 using RenderCore.Pipelines;
 

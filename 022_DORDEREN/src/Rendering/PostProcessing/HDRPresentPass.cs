@@ -4,7 +4,7 @@ using Ellatix;
 using Ellatix.Memory;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Rendering.Profiler;
+using static DORDEREN.Profiler;
 using RenderCore;
 using RenderCore.Pipelines;
 
@@ -26,6 +26,8 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 			_colorFormatPtr = new PtrOwner<VkFormat>(default(VkFormat));
 			_renderingCreateInfoPtr = new PtrOwner<VkPipelineRenderingCreateInfo>(new VkPipelineRenderingCreateInfo());
 		}
+
+		public VkFormat Format { get => _colorFormatPtr.Value; set => _colorFormatPtr.Value = value; }
 
 		public unsafe void SetupGraphicsPipeline(ref VkGraphicsPipelineCreateInfo info)
 		{
@@ -253,7 +255,7 @@ public sealed partial class HdrPresentPass : IRenderPassInfo, IDisposable
 		}
 		else
 		{
-			_renderer.SetupGraphicsPipeline(ref info);
+			((IRenderPassInfo)_renderer).SetupGraphicsPipeline(ref info);
 		}
 	}
 

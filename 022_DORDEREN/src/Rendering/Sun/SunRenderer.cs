@@ -62,17 +62,6 @@ public partial class SunRenderer
         }
     }
 
-    /// <summary>
-    /// A static lit mesh technique in the main opaque pass; the sun's surface shader makes it glow.
-    /// </summary>
-    private static MeshRenderTechnique CreateMeshRenderer(IGlobalRenderSystem context, SuperMeshRenderSystem meshRenderSystem)
-    {
-        var technique = meshRenderSystem.CreatePbrTechnique(meshRenderSystem.PassContext.MainOpaquePass, false);
-        Utils.SetShaderFromMod(technique.PipelineWrapper, context.DeviceContext.Device, "ModelVert");
-        Utils.SetShaderFromMod(technique.PipelineWrapper, context.DeviceContext.Device, "SunSurfaceFrag");
-        return technique;
-    }
-
     public void Rebuild()
     {
         _renderer.Rebuild();
