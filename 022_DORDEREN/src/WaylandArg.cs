@@ -1,6 +1,4 @@
 using Ellatix.Logging;
-using DORDEREN.Application;
-using DORDEREN.Localization;
 
 namespace DORDEREN;
 

@@ -348,5 +348,6 @@ public partial class Program : App, IGlobalRenderSystem
         _playerTime = inCurrentPlayerTime;
         _playerDeltaTime = inDtPlayer;
         FrameNumber++;
+        RunFrame(inDtPlayer);
     }
 }

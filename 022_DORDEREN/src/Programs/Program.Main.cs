@@ -1,0 +1,140 @@
+using System.IO;
+using Ellatix.Collections;
+using Ellatix.GlfwApi;
+using Ellatix.ImGuiApi.Abstractions;
+using Ellatix.Monitor.Common;
+using Ellatix.Monitor.Logging;
+using Ellatix.VulkanApi;
+using DORDEREN.Networking;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Console;
+using RenderCore;
+
+namespace DORDEREN;
+
+/// <summary>
+/// The start: the crash monitor and the logs, the command line, the settings, the window, the
+/// renderer, the UI, audio and the mods, then the frame loop until the window closes. The first
+/// screen is the start configuration popup when the settings ask for it; the system loads after it.
+/// </summary>
+public partial class Program
+{
+    /// <summary>The command line options; an option's parameters are the words after it.</summary>
+    private static readonly Dictionary<string, CliArg> CliArgs = new()
+    {
+        ["-force-x11"] = new ForceX11Arg(),
+        ["-wayland"] = new WaylandArg(),
+        ["-fixed-viewport"] = new FixedViewportArg(),
+    };
+
+    /// <summary>The popup shown before the system loads; the game loads once it closes.</summary>
+    private static Popup? _startPopup;
+
+    public static int Main(string[] inArgs)
+    {
+        Directory.CreateDirectory(Constants.LogsFolderPath);
+        using var monitor = new Ellatix.Monitor.Monitor(Path.Combine(Constants.LogsFolderPath, "monitor.log"));
+        MonitorLogger.LogFormatter = DORDERENLogFormatter.MonitorLogFormatter;
+        monitor.AddLogger(new LoggerOptions { LogFilePath = Path.Combine(Constants.LogsFolderPath, "DORDEREN.log"), MaxArchives = 10 });
+        monitor.AddCollector(new CollectorOptions { DumpPath = Constants.CrashDumpFolderPath });
+
+        ConsoleWindow = new ConsoleWindow();
+        using var loggerFactory = LoggerFactory.Create(builder => builder
+            .SetMinimumLevel(LogLevel.Debug)
+            .AddProvider(monitor.LogProvider)
+            .AddProvider(ConsoleWindow)
+            .AddConsole(options => options.FormatterName = "DORDERENFormatter")
+            .AddConsoleFormatter<DORDERENLogFormatter, ConsoleFormatterOptions>());
+        LogCategory.Factory = loggerFactory;
+
+        for (var i = 0; i < inArgs.Length; i++)
+        {
+            if (!CliArgs.TryGetValue(inArgs[i], out var option))
+            {
+                DefaultCategory.Log.Warning($"unknown option '{inArgs[i]}'");
+                continue;
+            }
+
+            var parameters = inArgs.Skip(i + 1).TakeWhile(arg => !arg.StartsWith('-')).ToArray();
+            i += parameters.Length;
+            if (option.Execute(parameters) is { } exitCode)
+                return exitCode;
+        }
+
+        GameSettings.OnApplicationStart();
+        GameSettings.LoadFromFile();
+
+        using var program = new Program(inArgs);
+        program.Start();
+        return program.Run();
+    }
+
+    private void Start()
+    {
+        if (OperatingSystem.IsLinux() && PreferX11)
+            ForceX11Arg.Apply();
+        if (!Glfw.Init())
+            throw new InvalidOperationException("GLFW failed to initialise");
+
+        var settings = GameSettings.Current;
+        Glfw.DefaultWindowHints();
+        Glfw.WindowHint(GlfwWindowHint.ClientApi, GlfwConstants.NoApi);
+        _window = Glfw.CreateWindow(new GlfwWindow.CreateInfo { Title = Constants.APP_NAME_FULL, Size = new int2(settings.ScreenWidth, settings.ScreenHeight) });
+        GameSettings.PopulateSupportedResolutions(_window);
+        settings.ApplyTo(_window);
+        _window.OnSize += (window, size) =>
+        {
+            if (window.IsWindowed) GameSettings.Current.UpdateScreenSize(size.X, size.Y);
+        };
+
+        _renderer = new Core.Renderer(_window, VkFormat.D32Sfloat, GameSettings.GetPresentMode(), VkUtils.ApiVersion);
+        GameSettings.PlatformOverrides();
+        MainPass = new SwapchainPassState
+        {
+            Pass = _renderer.MainRenderPass,
+            ClearValues = new NativeList<VkClearValue>([new VkClearValue { Color = new VkClearColorValue { Float32 = Color.Black.AsFloat4 } }]),
+        };
+
+        ImGui.CreateContext();
+        ImPlot.CreateContext();
+        ImGuiBackend.Initialize(_window, _renderer);
+
+        TerminalInterface = new TerminalInterface();
+        ConsoleWindow.Submitted += line => TerminalInterface.Execute(line);
+        GameSettings.ApplyTo(ConsoleWindow);
+        Universe.RegisterCommands(this);
+        JobSchedulerCommands.RegisterCommands(this);
+        DefaultVehicleSaves.RegisterCommands(this);
+        Languages.RegisterCommands(this);
+        SystemLibrary.RegisterCommands(this);
+        TerminalCommands.RegisterCommands(this);
+        GameSaves.RegisterCommands(this);
+        VehicleSaves.RegisterCommands(this);
+
+        GameAudio.Initialize();
+        ModLibrary.ReadManifest();
+        ModLibrary.ConfirmNewMods();
+        ModLibrary.LoadMods();
+        ModLibrary.PrepareMods();
+        FontManager.Initialize(_renderer.Device);
+
+        if (GameSettings.ShowSystemSelection())
+            _startPopup = ConfigOnStartPopup.Create();
+        else
+            LoadGame();
+    }
+
+    public override void Dispose()
+    {
+        _renderer?.Device.WaitIdle();
+        ImGuiBackend.Shutdown();
+        ImPlot.DestroyContext();
+        ImGui.DestroyContext();
+        Network.Shutdown();
+        if (GameAudio.System.IsNotNull()) GameAudio.Shutdown();
+        MainPass?.Dispose();
+        _renderer?.Dispose();
+        _window?.Dispose();
+        Glfw.Terminate();
+    }
+}
