@@ -275,11 +275,11 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
                             // then lifts it back to at least 0.5.
                             double priorFocusRadius = baseFollowing.MeanRadius;
                             astro.OrbitView.DistancePower *= priorFocusRadius / cameraFocusRadius;
-                            astro.OrbitView.DistancePower = Math.Max(astro.OrbitView.DistancePower, Universe.IsWorldSun(baseFollowing) ? Sun.SunRenderer.OrbitCamDistPow : 0.5);
+                            astro.OrbitView.DistancePower = Math.Max(astro.OrbitView.DistancePower, Universe.IsWorldSun(baseFollowing) ? Rendering.Sun.SunRenderer.OrbitCamDistPow : 0.5);
                         }
 
                         // Holding Shift follows the body tidally locked.
-                        camera.SetFollow(entity: astro, tidalLock: (mods & GlfwModifier.Shift) != 0, revaluateOrbitView: true, loadOldCameraPosition: true);
+                        camera.SetFollow(astro, (mods & GlfwModifier.Shift) != 0);
                         orbitController.AnimateFocusChange = true;
 
                         return true;
@@ -291,8 +291,8 @@ public interface IOrbiter : IFollowable, IObjectId, IPosition, IVelocity, IOrien
 
                         // Map mode keeps its current view distance instead of loading or
                         // re-evaluating the orbit view.
-                        mapCamera.SetFollow(entity: astro, tidalLock: (mods & GlfwModifier.Shift) != 0, revaluateOrbitView: false, loadOldCameraPosition: false);
-                        TimedAlert.Create("Viewing " + astro.Id.ToString(), Color.Cyan, seconds: 3.0);
+                        mapCamera.SetFollow(astro, (mods & GlfwModifier.Shift) != 0);
+                        TimedAlert.Create("Viewing " + astro.Id.ToString(), Color.Cyan, 3.0);
                         map.AnimateFocusChange = true;
                         return true;
                 }

@@ -7,7 +7,6 @@ using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Core;
 using DORDEREN.Rendering;
 
 namespace DORDEREN;
@@ -68,7 +67,7 @@ public static class RadiationBeltPass {
     }
 
     public static unsafe void BuildPipeline() {
-        var device   = ((DORDEREN.Core.DORDERENDeviceContextEx)Program.GetRenderer()).Device;
+        var device   = ((Core.DORDERENDeviceContextEx)Program.GetRenderer()).Device;
         var vertex   = ModLibrary.Get<ShaderReference>("RadiationBeltVert");
         var fragment = ModLibrary.Get<ShaderReference>("RadiationBeltFrag");
 
@@ -353,11 +352,11 @@ public static class RadiationBeltPass {
         commandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, Pipeline);
         Program.SetViewport(commandBuffer);
 
-        VkDescriptorSet globalSet = GlobalShaderBindings.DescriptorSet(viewport.ShaderSlot);
+        VkDescriptorSet globalSet = GlobalShaderBindings.DescriptorSet;
         commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PipelineLayout, 0,
             new ReadOnlySpan<VkDescriptorSet>(in globalSet), default(Span<ByteSize32>));
 
-        VkDescriptorSet sceneDepthSet = GridPass.SceneDepthDescriptorSets[viewport.ShaderSlot];
+        VkDescriptorSet sceneDepthSet = GridPass.SceneDepthDescriptorSet;
         commandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PipelineLayout, 1,
             new ReadOnlySpan<VkDescriptorSet>(in sceneDepthSet), default(Span<ByteSize32>));
     }

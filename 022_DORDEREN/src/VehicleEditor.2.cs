@@ -11,18 +11,13 @@ using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi;
 using Ellatix.ImGuiApi.Abstractions;
 using Ellatix.ImGuiApi.Extensions;
-using Ellatix.ImGuiApi.ImPlot;
 using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 using Microsoft.Extensions.Logging;
 using RenderCore;
-using RenderCore.DescriptorSets;
-using RenderCore.Geometry;
 using RenderCore.Input;
-using RenderCore.RenderContext;
-using RenderCore.Terrain;
 using Math = System.Math;
 
 
@@ -94,7 +89,7 @@ public partial class VehicleEditor : IDisposable
                 // but choosing one changes nothing.
                 if (ImGui.Selectable(option.Name, option == motor.Reaction) && option is FixedReaction fixedReaction)
                 {
-                    ForEachMotorWithSymmetry(motor, counterpart => counterpart.OverrideReaction(fixedReaction));
+                    ForEachMotorWithSymmetry(motor, counterpart => counterpart.ConfigureFor(fixedReaction));
                     // Changing the reaction alters derived motor data, so the tree is recomputed
                     // and its performance sequences are marked dirty.
                     tree.RecomputeAllDerivedData();
@@ -451,14 +446,14 @@ public partial class VehicleEditor : IDisposable
                 }
 
                 if (AutomaticResourceGroupMode)
-                    grabbed.Tree.ResourceGroupList.CalculateStages(force: true);
+                    grabbed.Tree.ResourceGroupList.CalculateStages();
             }
             if (DirtySourceTree is { } dirtySourceTree)
             {
                 // Skips the grabbed part's tree, which was already restaged above, so one tree is
                 // not staged twice.
                 if (AutomaticResourceGroupMode && dirtySourceTree != GrabbedLastFrame?.Tree)
-                    dirtySourceTree.ResourceGroupList.CalculateStages(force: true);
+                    dirtySourceTree.ResourceGroupList.CalculateStages();
 
                 // Cleared whether or not automatic staging ran, so a dirty source is handled only
                 // once.
@@ -618,7 +613,8 @@ public partial class VehicleEditor : IDisposable
                     Highlighted.Highlighted = false;
                     Highlighted.Selected = false;
 
-                    foreach (var child in new PartTreeChildrenIterator(Highlighted))
+                    var highlightedChildren = new PartTreeChildrenIterator(Highlighted);
+                    while (highlightedChildren.GetNextNode() is { } child)
                         child.Selected = false;
                 }
 
@@ -631,7 +627,8 @@ public partial class VehicleEditor : IDisposable
                     closestPart.SelectedConnected = connected;
                     closestPart.SelectedDisconnected = !connected;
 
-                    foreach (var child in new PartTreeChildrenIterator(closestPart))
+                    var closestChildren = new PartTreeChildrenIterator(closestPart);
+                    while (closestChildren.GetNextNode() is { } child)
                     {
                         child.Selected = true;
                         child.SelectedConnected = connected;
@@ -739,11 +736,11 @@ public partial class VehicleEditor : IDisposable
                 plusX = Double3Ex.Transform(new double3(1.0, 0.0, 0.0), target.Asmb2ParentAsmb);
 
             // Rotate the grabbed part by 90°, or by 5° while Shift is held.
-            var rot = RotateHighlight(keyEvent, Math.PI / 2.0, plusX);
+            var rot = GetPartRotationFromKey(keyEvent, Math.PI / 2.0, plusX);
             // When the plain binding doesn't match, the same key is retried without Shift as a
             // fine 5° (π/36) step.
             if (rot is null && (modifier & GlfwModifier.Shift) != 0)
-                rot = RotateHighlight(new GlfwKeyEvent(window, glfwKeyAction, key, modifier & ~GlfwModifier.Shift), Math.PI / 36.0, plusX);
+                rot = GetPartRotationFromKey(new GlfwKeyEvent(window, glfwKeyAction, key, modifier & ~GlfwModifier.Shift), Math.PI / 36.0, plusX);
 
             if (rot != null)
             {

@@ -11,6 +11,7 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using DORDEREN.Rendering.Rings.Rendering.ShaderStructs;
+using DORDEREN.Rendering.Water.Rendering;
 using RenderCore;
 using RenderCore.Mesh;
 
@@ -87,13 +88,12 @@ public partial class PlanetaryRingsRenderer : IDisposable
             renderer.Allocator,
             width: w,
             height: 1,
-            arrayLayerCount: 1,
+            depth: 1,
+            arrayLayers: 1,
             format: VkFormat.R8Unorm,
-            mipMapCount: mips,
-            mipMapTransfer: 1,
-            mipMapGenerateOnLoad: false,
-            usageFlags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,                
-            sampleCount: VkSampleCountFlags.Count1);
+            mipLevels: mips,
+            flags: VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,                
+            samples: VkSampleCountFlags.Count1);
 
         // The view is created after the data is written and spans all mip levels and layers.
         WriteDetailTexture(renderer, tex, w);
@@ -134,7 +134,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         using var pool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
         var cmd = pool.NextCommandBuffer();
                     cmd.Begin( VkCommandBufferUsageFlags.OneTimeSubmit );
-                    noiseTexture.UploadData( pool, cmd, byteData );
+                    noiseTexture.UploadData( pool, cmd, byteData, [] );
                     // Mips are generated here from the uploaded top level, which is why
                     // mipMapGenerateOnLoad is false and the image allows TransferSrc.
                     VkUtils.GenerateMipmaps( cmd, in noiseTexture.ImageEx.AllocationInfo );
@@ -279,7 +279,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
         // The inside test uses the camera's distance from the planet centre, not from the ring
         // plane. RenderRingNearSideAndVolumetrics skips the near side under the exact opposite
         // condition, so the two tests must change together.
-        RingDrawMode drawMode = cameraPositionEgo.Length() < ringReference.InnerRadius ? RingDrawMode.IsInsideFar : RingDrawMode.Far;
+        RingDrawMode drawMode = cameraPositionEgo.Length() < ringReference.InnerRadius ? RingDrawMode.Both : RingDrawMode.Back;
         
         using var region = inCommandBuffer.TagRegion( Profiler.GpuTag.Ring2DFarSide, celestial.Id );
         
@@ -311,7 +311,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             {
                 using var region = inCommandBuffer.TagRegion( Profiler.GpuTag.Ring2DNearSide, celestial.Id );
                 
-                _pushConstant.DrawMode = (int)RingDrawMode.Near;
+                _pushConstant.DrawMode = (int)RingDrawMode.Front;
                 _2dPipeline.BindPipeline( inCommandBuffer, inViewport.Index, [renderData.GetDescriptorSet()], [(ByteSize32)(frameIndex * PlanetaryRingsRenderData.RingShaderDataStride)], _pushConstant );
                 
                 var dispatchDimension = Utils.GetComputeThreadGroups( new int2(inViewport.Width, inViewport.Height), COMPUTE_THREAD_GROUP_SIZE );
@@ -923,102 +923,86 @@ public partial class PlanetaryRingsRenderer : IDisposable
         _cullingPushConstant = new RingCullingData();
 
         _chunksCullingPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}._chunkCullingPipeline",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}._chunkCullingPipeline",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("RingChunkCullingCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _indirectDispatchArgsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("RingChunkCullingCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _indirectDispatchArgsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
         _meshesCullingPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_meshesCullingPipeline)}",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_meshesCullingPipeline)}",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("RingMeshCullingCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _atomicCountersBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _impostorTransformsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("RingMeshCullingCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _atomicCountersBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _impostorTransformsBuffer.VkBuffer, _chunkPositionsBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
         _buildDrawCommandsPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_buildDrawCommandsPipeline)}",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_buildDrawCommandsPipeline)}",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("BuildDrawCommandsCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _indirectDispatchArgsBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("BuildDrawCommandsCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _indirectDispatchArgsBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
         _sortLodsPipeline = new(
-            pipelineName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_sortLodsPipeline)}",
-            inDescriptorSetLayouts: [_ringDescriptorSetLayout],
-            inPushConstants: [_cullingPushConstantRange],
-            frameCount: _frameCount,
+            debugName: $"{nameof(PlanetaryRingsRenderer)}.{nameof(_sortLodsPipeline)}",
+            setLayouts: [_ringDescriptorSetLayout],
+            pushConstantRanges: [_cullingPushConstantRange],
+            framesInFlight: _frameCount,
             renderer: _renderer,
-            shaderReference: ModLibrary.Get<ShaderReference>("SortMeshLodsCompute"),
-            defaultSampler: Program.PointClampedSampler,
-            defaultSamplerLinear: Program.LinearClampedSampler,
-            shaderStage: VkShaderStageFlags.Compute,
-            imagesView:  [],
-            imageSamplers: [],
-            uniformBuffers: [],
-            storageBuffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _meshTransformReorderedIndexesBuffer.VkBuffer ],
-            specialization: null,
-            sampledRenderImages: [],
-            storageRenderImages: [],
-            accelStructs: [],
-            renderTextures: [],
-            shadowSampler: default,
-            uniformTexelBuffers: [],
-            bufferSizes: [],
+            compShader: ModLibrary.Get<ShaderReference>("SortMeshLodsCompute"),
+            clampSampler: Program.PointClampedSampler,
+            repeatSampler: Program.LinearClampedSampler,
+            stages: VkShaderStageFlags.Compute,
+            additionalViews:  [],
+            buffers: [ _atomicCountersBuffer.VkBuffer, _indirectDrawArgsBuffer.VkBuffer, _meshTransformsBuffer.VkBuffer, _meshTransformReorderedIndexesBuffer.VkBuffer ],
+            specializationInfo: null,
+            accelerationStructures: [],
+            fragmentShaderHandleTextures: [],
+            fragmentHandleSampler: default,
+            uniformDynamicBuffers: [],
+            uniformDynamicBufferRanges: [],
             compileOptions: null
         );
         
