@@ -68,7 +68,7 @@ namespace DORDEREN
 		}
 
 		/// <summary>Toggle-action state (active vs not); see <see cref="KittenEvaAction"/>.</summary>
-		private bool IsKittenActionSet(KittenEvaAction action)
+		internal bool IsKittenActionSet(KittenEvaAction action)
 		{
 			// Unlisted actions read as not set.
 			return action switch
@@ -83,7 +83,7 @@ namespace DORDEREN
 		}
 
 		/// <summary>True while an action is blocked: Direct mode while in CCF, rate trim while in View mode.</summary>
-		private bool IsKittenActionDisabled(KittenEvaAction action)
+		internal bool IsKittenActionDisabled(KittenEvaAction action)
 		{
 			return action switch
 			{
