@@ -235,7 +235,7 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
     {
         // Only the upper bound is checked. An index past the last bone gives the origin.
         if (Skeleton.BoneCount <= boneIdx)
-            return 0;
+            return float3.Zero;
         var modelPosition = Skeleton.WorldTransformList[boneIdx].Translation;
         return float3.Transform(modelPosition, Transform);
     }
@@ -243,7 +243,7 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
     public float3 GetBoneLocalPosition(int boneIdx)
     {
         if (Skeleton.BoneCount <= boneIdx)
-            return 0;
+            return float3.Zero;
         return Skeleton.WorldTransformList[boneIdx].Translation;
     }
 
@@ -261,7 +261,7 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
 
     public void OnEditGui()
     {
-        ImGui.Text(new($"Actor {GltfAssetRef.Id}. Bones: {Skeleton.BoneCount}"));
+        ImGui.Text($"Actor {GltfAssetRef.Id}. Bones: {Skeleton.BoneCount}");
 
         float4x4.Decompose(Transform, out var scale, out var rot, out var translation);
 

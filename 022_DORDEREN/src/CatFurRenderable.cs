@@ -1,6 +1,5 @@
 using System;
 using Ellatix.Numerics;
-using DORDEREN.Lib;
 using RenderCore.Animation;
 using RenderCore.Systems;
 

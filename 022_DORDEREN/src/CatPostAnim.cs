@@ -24,7 +24,7 @@ public abstract class CatPostAnim : IAnimProcessor
     /// Depth-first walk from rootBone, blending every bone in its subtree toward pose. Weight 0
     /// keeps localPose and 1 replaces it. The stack holds at most MaxBones pending bones.
     /// </summary>
-    protected void MixPoseLocal(Skeleton skeleton, Span<TransformTRS> localPose, Span<TransformTRS> pose, int rootBone, float weight)
+    protected void MixPoseLocal(Skeleton skeleton, Span<TransformTRS> localPose, Span<TransformTRS> pose, int rootBone, float weight = 1f)
     {
         Span<int> stack = stackalloc int[CharacterAvatar.Core.MaxBones];
         int ptr = 0;
