@@ -40,7 +40,6 @@ public class AssetBundle : SerializedId
     [XmlElement(typeof(ClutterObjectTemplate))]
     [XmlElement(typeof(ClutterObjectGameDataReference))]
     [XmlElement(typeof(StellarBodyTemplate))]
-    [XmlElement(typeof(BarycenterTemplate))]
     [XmlElement(typeof(PlanetaryBodyTemplate))]
     [XmlElement(typeof(AtmosphericBodyTemplate))]
     [XmlElement(typeof(TerrestrialBodyTemplate))]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DORDEREN.Core;
 using Ellatix;
 using Ellatix.Logging;
 using Ellatix.Numerics;
@@ -538,18 +537,15 @@ public class GizmosRenderer : IDisposable
    private ShaderStages BuildMeshShaderStages(Device device)
       => RenderCore.RenderTechnique.CreateShaderStages(
          device,
-         ModLibrary.Get<ShaderReference>(
-            "DebugGizmoMeshVert",
-            "DebugGizmoFrag")
+         [ModLibrary.Get<ShaderReference>("DebugGizmoMeshVert"),
+            ModLibrary.Get<ShaderReference>("DebugGizmoFrag")]
       );
 
    private ShaderStages BuildLineShaderStages(Device device)
       => RenderCore.RenderTechnique.CreateShaderStages(
          device,
-         ModLibrary.Get<ShaderReference>(
-            "DebugGizmoLineVert",
-            "DebugGizmoFrag"
-         )
+         [ModLibrary.Get<ShaderReference>("DebugGizmoLineVert"),
+            ModLibrary.Get<ShaderReference>("DebugGizmoFrag")]
       );
 
    public unsafe void Dispose()

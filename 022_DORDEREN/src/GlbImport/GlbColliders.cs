@@ -241,7 +241,7 @@ public static class GlbColliders
 	{
 		// Nodes given as a matrix are refused, since only their separate position, rotation and
 		// scale are read below.
-		if (node.ShouldSerializeMatrix())
+		if (!node.Matrix.Equals(float4x4.Identity))
 			throw new Exception(
 				$"Node '{node.Name}' uses a matrix transform. Re-export it with separate " +
 				$"position, rotation and scale.");
