@@ -94,6 +94,11 @@ public class ColliderModule : Module<ColliderModule>, IDisposable, IRescale
     /// position.
     /// </summary>
     public double3 PositionVehicleAsmb => PositionPartAsmb.Transform(Parent.Asmb2VehicleAsmb) + Parent.PositionVehicleAsmb;
+
+    /// <summary>The volume of this module's shape at its current scale; NaN when the shape does
+    /// not know it.</summary>
+    public double VolumeCubicMetres => _template.ComputeVolume(_scale);
+
     public doubleQuat Collider2VehicleAsmb => Collider2PartAsmb.Concatenate(Parent.Asmb2VehicleAsmb);
 
     /// <summary>
@@ -138,6 +143,9 @@ public abstract class ColliderTemplate : SerializedId
 
     /// Resolve any referenced data this template depends on. Only applicable for mesh collider
     public virtual void Resolve() { }
+
+    /// The shape's volume in cubic metres at a uniform scale; NaN when the shape does not know it.
+    public virtual double ComputeVolume(double scale) => double.NaN;
 
     /// Get a Collider Shape for Bepu
     public BepuPhysics.Collidables.TypedIndex GetShape()
@@ -199,6 +207,9 @@ public class BoxColliderTemplate : ColliderTemplate
         LengthZ.OnDataLoad(mod);
     }
 
+    public override double ComputeVolume(double scale) =>
+        (double)LengthX * (double)LengthY * (double)LengthZ * scale * scale * scale;
+
     protected override void CreateShapeInto(in ShapesUnlock unlock, double scale, out BepuPhysics.Collidables.TypedIndex handle)
     {
         // Side lengths are scaled in double before narrowing to float. For example, a 2 m side at
@@ -221,6 +232,13 @@ public class CapsuleColliderTemplate : ColliderTemplate
         this.Radius.OnDataLoad(mod);
     }
 
+    /// A cylinder of the capsule's length capped by two hemispheres.
+    public override double ComputeVolume(double scale)
+    {
+        var radius = (double)Radius * scale;
+        return Math.PI * radius * radius * ((double)LengthY * scale + 4.0 / 3.0 * radius);
+    }
+
     protected override void CreateShapeInto(in ShapesUnlock unlock, double scale, out BepuPhysics.Collidables.TypedIndex handle)
     {
         var shape = new BepuPhysics.Collidables.Capsule((float)((double)Radius * scale), (float)((double)LengthY * scale));
@@ -241,6 +259,12 @@ public class CylinderColliderTemplate : ColliderTemplate
         this.Radius.OnDataLoad(mod);
     }
 
+    public override double ComputeVolume(double scale)
+    {
+        var radius = (double)Radius * scale;
+        return Math.PI * radius * radius * (double)LengthY * scale;
+    }
+
     protected override void CreateShapeInto(in ShapesUnlock unlock, double scale, out BepuPhysics.Collidables.TypedIndex handle)
     {
         var shape = new BepuPhysics.Collidables.Cylinder((float)((double)Radius * scale), (float)((double)LengthY * scale));
@@ -257,6 +281,12 @@ public class SphereColliderTemplate : ColliderTemplate
     {
         base.OnDataLoad(mod);
         this.Radius.OnDataLoad(mod);
+    }
+
+    public override double ComputeVolume(double scale)
+    {
+        var radius = (double)Radius * scale;
+        return 4.0 / 3.0 * Math.PI * radius * radius * radius;
     }
 
     protected override void CreateShapeInto(in ShapesUnlock unlock, double scale, out BepuPhysics.Collidables.TypedIndex handle)

@@ -25,7 +25,7 @@ using Delegate = System.Delegate;
 
 namespace DORDEREN
 {
-    public class Part : Part.Connection.IConnector
+    public partial class Part : Part.Connection.IConnector
     {
         private string _imguiContext;
 

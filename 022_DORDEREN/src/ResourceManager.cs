@@ -9,7 +9,7 @@ using Core;
 namespace DORDEREN;
 
 /// <summary>Manages translating consumer mass flow rates into substance consumption of tanks and producing substances.</summary>
-public class ResourceManager : ResourceManagerBase<Tank, MoleState>
+public partial class ResourceManager : ResourceManagerBase<Tank, MoleState>
 {
     private readonly PartTree _tree;
 
