@@ -67,8 +67,7 @@ public class GrabRail :
             return;
         }
 
-        var grabRail = new GrabRail();
-        grabRail.Parent = part;
+        var grabRail = new GrabRail { Parent = part };
         // Nodes refers to the template's own list, not a copy, so changes to one show in the
         // other.
         grabRail.Nodes = template.Grabs;

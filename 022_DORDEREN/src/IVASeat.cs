@@ -1,7 +1,5 @@
 using System.Xml.Serialization;
 using Ellatix.Numerics;
-using Ellatix.ImGui;
-using static Ellatix.ImGui.ImGuiNET;
 
 namespace DORDEREN;
 

@@ -1,9 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
-using Ellatix.ImGui;
 using Ellatix.Numerics;
-using static Ellatix.ImGui.ImGuiNET;
 
 namespace DORDEREN;
 
@@ -152,7 +150,7 @@ public class Module<TModule> : ModuleBase where TModule : Module<TModule>, IDisp
         /// <summary>
         /// Get a span of all registered modules.
         /// </summary>
-        public Span<TModule> Modules => _modules.AsSpan();
+        public Span<TModule> Modules => CollectionsMarshal.AsSpan(_modules);
 
         public int NumModules => _modules.Count;
 

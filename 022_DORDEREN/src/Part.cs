@@ -76,7 +76,7 @@ namespace DORDEREN
 
         public double4x4 MatrixParentAsmb2Ego(in double4x4 matrixVehicleAsmb2Ego) => IsSubPart ? PartParent.MatrixAsmb2Ego(in matrixVehicleAsmb2Ego) : matrixVehicleAsmb2Ego;
 
-        public double3 PositionEgo(in double4x4 matrixVehicleAsmb2Ego) => PositionVehicleAsmb.Transform(in matrixVehicleAsmb2Ego);
+        public double3 PositionEgo(in double4x4 matrixVehicleAsmb2Ego) => PositionVehicleAsmb.Transform(matrixVehicleAsmb2Ego);
 
         public doubleQuat Asmb2Ego(doubleQuat vehicleAsmb2Ego) => doubleQuat.Concatenate(Asmb2VehicleAsmb, vehicleAsmb2Ego);
 
@@ -1024,7 +1024,7 @@ namespace DORDEREN
                     continue;
                 }
 
-                tank.ConfigureFor(reactantMix, doFill: false);
+                tank.ConfigureFor(reactantMix, keepFillRatio: true);
 
                 fuelPortConnected = true;
             }
@@ -1481,12 +1481,12 @@ namespace DORDEREN
         public Part ConnectionPart => this;
 
         /// <summary>
-        /// The part body offers surface mount, power and structural only when it has a fuel port
-        /// and no tank in its subtree. Otherwise it offers null.
+        /// The part body offers power (electricity) only when it has a fuel port and no tank in its
+        /// subtree. Otherwise it offers null.
         /// </summary>
         public ConnectorCapability? EndpointCapabilities =>
             FuelPort.GetForPart(this) != null && SubtreeModules.Get<Tank>().IsEmpty ?
-                ConnectorCapability.SurfaceMount | ConnectorCapability.Power | ConnectorCapability.Structural :
+                ConnectorCapability.Electricity :
                 null;
 
         /// <summary>
@@ -2187,7 +2187,7 @@ namespace DORDEREN
 
             // The largest absolute scale component keeps the sphere around the mesh under uneven
             // scale. Example: a radius of 2 with scale (1,3,0.5) gives a sphere of 6.
-            double maximumScale = ScaleTotal.GetAbsoluteLargestElement();
+            double maximumScale = Double3Ex.GetAbsoluteLargestElement(ScaleTotal);
             double3 positionEgo = PositionEgo(in matrixVehicleAsmb2Ego);
             var sphere = new BoundingSphere3D(positionEgo, model.BoundingSphereRadius * maximumScale);
             // The cheap sphere test runs before the triangle test.
@@ -2411,7 +2411,7 @@ namespace DORDEREN
 
             public doubleQuat Asmb2ParentAsmb;
 
-            public double3 PositionEgo(in double4x4 matrixVehicleAsmb2Ego) => PositionVehicleAsmb.Transform(in matrixVehicleAsmb2Ego);
+            public double3 PositionEgo(in double4x4 matrixVehicleAsmb2Ego) => PositionVehicleAsmb.Transform(matrixVehicleAsmb2Ego);
 
             public doubleQuat Asmb2Ego(doubleQuat vehicleAsmb2Ego) => doubleQuat.Concatenate(Asmb2VehicleAsmb, vehicleAsmb2Ego);
 
@@ -2789,7 +2789,7 @@ namespace DORDEREN
                 Connectors[1].ConnectionPart == check ? Connectors[0].ConnectionPart : Connectors[1].ConnectionPart;
 
             public bool HasCapabilities(ConnectorCapability capability) =>
-                Connectors[0].EndpointCapabilities.Intersect(Connectors[1].EndpointCapabilities).IsSet(capability);
+                ConnectorCapabilityExtensions.Intersect(Connectors[0].EndpointCapabilities, Connectors[1].EndpointCapabilities).IsSet(capability);
 
             /// <summary>
             /// A null capability set on either end counts as none.

@@ -7,7 +7,7 @@ namespace DORDEREN;
 /// <summary>Debug readout of the contact load each part takes in a crash: the pressure now, the peak
 /// reached and the part's rated tolerance, plus a per-vehicle check of measured against expected impulse.
 /// Open: Debug → Part Contact Load.</summary>
-public static class PartContactLoadDebug
+public static partial class PartContactLoadDebug
 {
     #region row
 

@@ -1,4 +1,4 @@
-using Ellatix.ImGui;
+using CommunityToolkit.HighPerformance;
 using Ellatix.Numerics;
 using Ellatix.Pointers.Extensions;
 using Ellatix.VulkanApi;

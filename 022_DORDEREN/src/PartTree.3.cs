@@ -9,6 +9,9 @@ namespace DORDEREN
         // ISA sea level, for the controllers' sea-level figures.
         private const float SEA_LEVEL_PRESSURE = 101325f;
 
+        /// <summary>Every part's published dents in the vehicle's frame, rebuilt at most once a frame.</summary>
+        public readonly FxDeformation.VehicleDents Dents = new();
+
         /// <summary>
         /// The propellant held by the given stores, summed in the vehicle's assembly frame.
         /// </summary>

@@ -165,7 +165,7 @@ public struct PhysicsEnvironment
         // area stay 0.
         if (OceanRadius > TerrainRadius)
         {
-            var positionMassCcf = positionCcf + double3.Unpack(in props.MassToGeometryAsmb);
+            var positionMassCcf = positionCcf + double3.Unpack(props.MassToGeometryAsmb);
             // Radius of the sphere's lowest point, measured around the mass-offset centre.
             var sphereDepth = positionMassCcf.Length() - r;
             var sphere2OceanOverlap = OceanRadius - sphereDepth;

@@ -331,7 +331,7 @@ public abstract class RocketNozzle(string templateId)
         var overexpansionIndicator =
             MathF.Min(jetExpansionRatio, 1.0f / jetExpansionRatio); // 1 at full expansion, falls toward 0 in either direction
         var constrictionDelta =
-            MathF.Clamp(1.0f - overexpansionIndicator, 0, 1.0f); // ramp 0 → 1 as jetexp moves away from 1× in either direction
+            Math.Clamp(1.0f - overexpansionIndicator, 0f, 1.0f); // ramp 0 → 1 as jetexp moves away from 1× in either direction
         // Example: a ratio of 0.5 or 2 gives a delta of 0.5, and the underexpanded ratio of 2
         // drops to 0.25.
         if (jetExpansionRatio > 1.0f)

@@ -581,7 +581,7 @@ partial class Tank
             var indices = partMesh.IndexBuffer;
             if (indices is null) continue;
 
-            var idx = indices.ToSpan<int>();
+            var idx = indices.AsSpan<int>();
             if (idx.Length < 3) continue;
 
             var positions = partMesh.GetVertexSpan<float3>(RenderCore.MeshAttribute.Position);
