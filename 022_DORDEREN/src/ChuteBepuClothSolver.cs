@@ -126,7 +126,7 @@ public static class ChuteBepuClothSolver
             return;
         }
 
-        ChuteClothForces.ClampPinDistance(topology, state, capVelocity: true);
+        ChuteClothForces.ClampPinDistance(topology, state, zeroVelocityOnClamp: true);
     }
 
     private static bool AllFinite(ChuteClothTopology topology, ChuteClothState state)

@@ -85,7 +85,7 @@ public static class ChuteClothDebugRender
     /// proportional to the drag force magnitude.
     /// </summary>
     public static void DrawDragArrow(float3 originEgo, float3 dirEgo, float dragForceN,
-        IViewport viewport, int frameIndex)
+        Viewport viewport, int frameIndex)
     {
         // The ArrowScale multiplier lets the debug hotkey stretch or shrink the arrows without
         // retuning the cap — the cap stays the final authority on the drawn length.
@@ -100,7 +100,7 @@ public static class ChuteClothDebugRender
     /// magnitude. Uses a different color from the drag arrow so the two are distinguishable.
     /// </summary>
     public static void DrawAirVelocityArrow(float3 originEgo, float3 dirEgo, float airspeedMps,
-        IViewport viewport, int frameIndex)
+        Viewport viewport, int frameIndex)
     {
         // Example: 30 m/s of airspeed gives 30 · 0.2 = 6 m; the 50 m cap is reached at 250 m/s.
         float length = float.Min(airspeedMps * METRES_PER_MPS * ArrowScale, MAX_ARROW_LENGTH_M);
@@ -125,7 +125,7 @@ public static class ChuteClothDebugRender
     /// arrows — the two only differ in their material color and what the length represents.
     /// </summary>
     private static void DrawArrow(float3 originEgo, float3 dirEgo, float length,
-        in float4 color, IViewport viewport, int frameIndex)
+        in float4 color, Viewport viewport, int frameIndex)
     {
         // A zero direction normalizes to zero and fails the length check below, so no arrow is
         // drawn for it.
@@ -185,7 +185,7 @@ public static class ChuteClothDebugRender
     /// <paramref name="wingDir"/>.
     /// </summary>
     private static void DrawArrowWing(float3 tip, float3 wingDir, float length,
-        in float4 color, in SplineRenderer.PerDrawData perDrawData, IViewport viewport,
+        in float4 color, in SplineRenderer.PerDrawData perDrawData, Viewport viewport,
         int frameIndex)
     {
         // See DrawArrow — both samples share the wing direction as their tangent.
@@ -222,7 +222,7 @@ public static class ChuteClothDebugRender
 
     /// <summary>Closed rings: every spoke of a ring in order, wrapping back to spoke 0.</summary>
     private static void DrawRings(ChuteClothTopology topology, ReadOnlySpan<float3> ego,
-        in SplineRenderer.PerDrawData perDrawData, IViewport viewport, int frameIndex)
+        in SplineRenderer.PerDrawData perDrawData, Viewport viewport, int frameIndex)
     {
         // One extra slot holds the closing sample that repeats spoke 0.
         Span<int> ringNodeIndices = stackalloc int[RING_SPOKES + 1];
@@ -247,7 +247,7 @@ public static class ChuteClothDebugRender
 
     /// <summary>Meridian cords: apex → RING_0[spoke c] → RING_1[spoke c] → … → RING_N[spoke c].</summary>
     private static void DrawSpokes(ChuteClothTopology topology, ReadOnlySpan<float3> ego,
-        in SplineRenderer.PerDrawData perDrawData, IViewport viewport, int frameIndex)
+        in SplineRenderer.PerDrawData perDrawData, Viewport viewport, int frameIndex)
     {
         // Index 0 holds the apex, then one node per ring, for RING_COUNT + 1 entries.
         Span<int> spokeNodeIndices = stackalloc int[RING_COUNT + 1];
@@ -274,7 +274,7 @@ public static class ChuteClothDebugRender
     /// Diagnostic-only.
     /// </summary>
     public static void DrawTerrain(in TerrainPatchAnchor anchor, double3[] verticesCcf, float3 originLocal, floatQuat rotLocal, in double4x4 local2Ego,
-        IViewport viewport, int frameIndex)
+        Viewport viewport, int frameIndex)
     {
         // Cheap checks run before any texture lookup or vertex work; an invalid anchor or missing
         // pose draws nothing.

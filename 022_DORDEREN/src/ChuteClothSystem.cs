@@ -807,7 +807,7 @@ public static class ChuteClothSystem
 		bool shouldLeanCanopy = HasSurfaceContact(chute) && chute.Fill < LIMP_CANOPY_FILL;
 		// There is no lean before the canopy exists, that is, while it is stowed or the lines are
 		// opening.
-		shouldLeanCanopy &= chute.State is not (ChuteState.Stowed or ChuteState.OpeningLines);
+		shouldLeanCanopy &= chute.State is not (ChuteState.Stowed or ChuteState.LineStretch);
 		return shouldLeanCanopy ? (state.Tuning.GroundShrugAccel * ComputeGroundLeanDir(state)) : Ellatix.Numerics.float3.Zero;
 	}
 
@@ -909,7 +909,7 @@ public static class ChuteClothSystem
 	/// <param name="state">Chute state</param>
 	private static bool IsFadingFailureState(ChuteState state)
 	{
-		return state is ChuteState.Cut or ChuteState.SeveredLines or ChuteState.Detached;
+		return state is ChuteState.Cut or ChuteState.SeveredLines or ChuteState.Ripped;
 	}
 
 	/// <summary>
@@ -1093,7 +1093,7 @@ public static class ChuteClothSystem
 			ChuteState st = chute.State;
 
 			// cull chutes without a canopy out
-			if (st is ChuteState.Stowed or ChuteState.OpeningLines or ChuteState.Cut or ChuteState.Detached or ChuteState.SeveredLines)
+			if (st is ChuteState.Stowed or ChuteState.LineStretch or ChuteState.Cut or ChuteState.Ripped or ChuteState.SeveredLines)
 				continue;
 
 			// stop before overflowing the buffer

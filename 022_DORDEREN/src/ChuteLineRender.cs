@@ -68,7 +68,7 @@ public static class ChuteLineRender
         ChuteClothTopology topology,
         ReadOnlySpan<float3> positionsLocal,
         in double4x4 local2Ego,
-        IViewport viewport,
+        Viewport viewport,
         int frameIndex,
         SplineRenderer.TRSComponents[] localSamples,
         bool rebuildLocal)

@@ -46,7 +46,7 @@ public class FuelLink(Part partA, Part partB, FuelLinkFlow flow)
     /// </summary>
     public bool AllowsFlowFrom(Part source) => Flow == FuelLinkFlow.Both
         ? true
-        : Flow == FuelLinkFlow.PartAtoB
+        : Flow == FuelLinkFlow.AToB
             ? ReferenceEquals(source, PartA)
             : ReferenceEquals(source, PartB);
 }

@@ -236,5 +236,102 @@ public static class SplineCurve
         // Normalising absorbs rounding and bases that are not exactly orthonormal.
         return new floatQuat(qx, qy, qz, qw).NormalizedOrIdentity();
     }
+
+    /// <summary>
+    /// Samples the centripetal Catmull-Rom curve through <paramref name="points"/> at
+    /// <paramref name="dst"/>.Length positions evenly spaced by arc length, from the first point
+    /// to the last. Each sample's rotation carries local Z along the curve and local X along a
+    /// reference transported from sample to sample, so the frame does not twist. The end segments
+    /// use phantom points mirrored through the end points.
+    /// </summary>
+    public static void BuildSamples(ReadOnlySpan<float3> points, Span<SplineRenderer.TRSComponents> dst)
+    {
+        var count = dst.Length;
+        if (count == 0) return;
+
+        if (points.Length < 2)
+        {
+            var only = points.IsEmpty ? float3.Zero : points[0];
+            for (var i = 0; i < count; i++)
+                dst[i] = new SplineRenderer.TRSComponents { Position = only, Rotation = floatQuat.Identity };
+            return;
+        }
+
+        // Dense pass: SamplesPerSegment points per segment plus the final point.
+        var segments = points.Length - 1;
+        var denseCount = segments * SamplesPerSegment + 1;
+        Span<float3> dense = denseCount <= MaxStackallocDenseSamples
+            ? stackalloc float3[denseCount]
+            : new float3[denseCount];
+        for (var segment = 0; segment < segments; segment++)
+        {
+            var p1 = points[segment];
+            var p2 = points[segment + 1];
+            var p0 = segment > 0 ? points[segment - 1] : p1 * 2f - p2;
+            var p3 = segment + 2 < points.Length ? points[segment + 2] : p2 * 2f - p1;
+            for (var k = 0; k < SamplesPerSegment; k++)
+                dense[segment * SamplesPerSegment + k] = CentripetalCatmullRom(p0, p1, p2, p3, k / (float)SamplesPerSegment);
+        }
+        dense[denseCount - 1] = points[^1];
+
+        // Resample by arc length along the dense polyline.
+        var total = 0f;
+        for (var i = 1; i < denseCount; i++)
+            total += (dense[i] - dense[i - 1]).Length();
+
+        var walked = 0f;
+        var cursor = 1;
+        for (var i = 0; i < count; i++)
+        {
+            var target = count > 1 ? total * i / (count - 1) : 0f;
+            while (cursor < denseCount - 1 && walked + (dense[cursor] - dense[cursor - 1]).Length() < target)
+            {
+                walked += (dense[cursor] - dense[cursor - 1]).Length();
+                cursor++;
+            }
+
+            var step = (dense[cursor] - dense[cursor - 1]).Length();
+            var f = step > 0f ? Math.Clamp((target - walked) / step, 0f, 1f) : 0f;
+            dst[i].Position = dense[cursor - 1] + (dense[cursor] - dense[cursor - 1]) * f;
+        }
+        dst[count - 1].Position = points[^1];
+
+        // Tangents by differences of the resampled positions, repaired where points coincide.
+        Span<float3> tangents = count <= MaxStackallocDenseSamples ? stackalloc float3[count] : new float3[count];
+        for (var i = 0; i < count; i++)
+        {
+            var before = dst[Math.Max(i - 1, 0)].Position;
+            var after = dst[Math.Min(i + 1, count - 1)].Position;
+            tangents[i] = after - before;
+        }
+        if (count == 1)
+            tangents[0] = points[^1] - points[0];
+        FixTangents(tangents);
+        for (var i = 0; i < count; i++)
+            tangents[i] = float3.Normalize(tangents[i]);
+
+        // The first reference is any axis square to the first tangent; later ones are carried
+        // along by the chord reflections.
+        var axis = MathF.Abs(tangents[0].Y) < 0.9f ? float3.UnitY : float3.UnitX;
+        var reference = float3.Normalize(axis - tangents[0] * float3.Dot(axis, tangents[0]));
+        for (var i = 0; i < count; i++)
+        {
+            var tangent = tangents[i];
+            if (i > 0)
+            {
+                var carried = TransportReference(dst[i - 1].Position, dst[i].Position, tangents[i - 1], tangent, reference);
+                carried -= tangent * float3.Dot(carried, tangent);
+                if (!carried.IsNearlyZero(1.1920929e-07f))
+                    reference = float3.Normalize(carried);
+                else
+                {
+                    axis = MathF.Abs(tangent.Y) < 0.9f ? float3.UnitY : float3.UnitX;
+                    reference = float3.Normalize(axis - tangent * float3.Dot(axis, tangent));
+                }
+            }
+
+            dst[i].Rotation = QuatFromBasis(reference, float3.Cross(tangent, reference), tangent);
+        }
+    }
     #endregion
 }

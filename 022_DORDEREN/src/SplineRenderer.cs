@@ -379,6 +379,35 @@ public static class SplineRenderer
         viewportData.DrawCommandVector[frameIndex].Add(commandSpan.AsBytes());
     }
 
+    /// <summary>
+    /// Adds several tubes whose samples lie back to back in one span: tube i takes the next
+    /// <paramref name="sampleCounts"/>[i] samples and has radius <paramref name="radii"/>[i]; colour,
+    /// UV scale, segments and per-draw data are shared.
+    /// </summary>
+    public static void AddTubes(
+        ReadOnlySpan<TRSComponents> samples,
+        ReadOnlySpan<int> sampleCounts,
+        ReadOnlySpan<float> radii,
+        in float4 color,
+        in float2 uvScale,
+        int radialSegments,
+        in PerDrawData perDrawData,
+        Viewport viewport,
+        int frameIndex)
+    {
+        if (radii.Length < sampleCounts.Length)
+            throw new ArgumentException(
+                $"Every tube needs a radius: {sampleCounts.Length} tubes, {radii.Length} radii.", nameof(radii));
+
+        int offset = 0;
+        for (int i = 0; i < sampleCounts.Length; i++)
+        {
+            int count = sampleCounts[i];
+            AddTube(samples.Slice(offset, count), in color, in uvScale, radii[i], radialSegments, in perDrawData, viewport, frameIndex);
+            offset += count;
+        }
+    }
+
     public static void UpdateDescriptorSets(Viewport viewport, int frameIndex)
     {
         ViewportData? viewportData = TryGetViewportData(viewport);
