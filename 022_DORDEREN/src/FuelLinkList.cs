@@ -15,7 +15,7 @@ namespace DORDEREN
     /// <summary>
     /// Owns the fuel-line connections between the parts of one part tree.
     /// </summary>
-    public class FuelLinkList
+    public partial class FuelLinkList
     {
         /* --------------------------------- state --------------------------------- */
 
