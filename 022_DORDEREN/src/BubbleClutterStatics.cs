@@ -222,6 +222,47 @@ public sealed partial class BubbleClutterStatics
     }
 
     /// <summary>
+    /// Makes a static for every collider of every instance the ecotype placed in the cell, posed in
+    /// the bubble frame (the Ccf axes about the bubble origin), and records each with its
+    /// instance's key and mass so a hard enough hit can break it. A cell whose placements have not
+    /// been read back yet, or that holds none, is left out so a later update adds it.
+    /// </summary>
+    private void AddCell(ConstraintSim sim, Celestial celestial, ClutterEcotypePhysicalData ecotype, CellKey key,
+        in BubbleOrigin origin)
+    {
+        if (!ecotype.TryGetCellData(key.Cell, out var instances) || instances.IsEmpty) return;
+
+        if (!_instanceListPool.TryPop(out var list)) list = new List<ClutterPhysicalInstance>();
+
+        double3 anchorDirection = ecotype.VesselGrid.GetCellAnchorDirection(key.Cell);
+        foreach (ref readonly var instance in instances)
+        {
+            double3 direction = Double3Ex.NormalizeOrZero(anchorDirection + (double3)instance.CcfDirDelta);
+            double3 positionCcf = direction * (celestial.MeanRadius + instance.TerrainAltitude);
+            doubleQuat rotationCcf = ClutterEcotypePhysicalData.ReconstructQuat(instance.RotationQuat);
+            var info = new ClutterStaticInfo(
+                new ClutterInstanceKey(celestial.Hash, key.EcotypeIndex, key.Cell, instance.SubCellId),
+                (float)ecotype.GetMass(instance.ObjectId, instance.ScaleId));
+
+            foreach (var collider in ecotype.GetColliders(instance.ObjectId, instance.ScaleId))
+            {
+                double3 colliderPositionCcf = positionCcf + collider.LocalPosition.Transform(rotationCcf);
+                doubleQuat colliderRotationCcf = QuaternionEx.Concatenate(collider.LocalRotation, rotationCcf);
+                var description = StaticDescription.Create(
+                    (colliderPositionCcf - origin.PositionBub).ToBepu(),
+                    colliderRotationCcf.ToBepu(),
+                    collider.Handle);
+                var handle = sim.Simulation.Statics.Add(description, ref StaticsShouldntAwakenBodies.Shared);
+                list.Add(new ClutterPhysicalInstance(handle, collider.Handle, colliderPositionCcf, colliderRotationCcf,
+                    instance.SubCellId));
+                _statics[handle] = info;
+            }
+        }
+
+        _instanceData[key] = list;
+    }
+
+    /// <summary>
     /// A key with no loaded cell is a no-op. The emptied list goes back to the pool.
     /// </summary>
     private void RemoveCell(ConstraintSim sim, CellKey key)
