@@ -147,9 +147,9 @@ public class DockingPort : Module<DockingPort>, IDisposable
 
         // Hands the viewport back hidden, in orbit mode, resizable and detached from the
         // connector.
-        Program.Viewports[_cameraIndex].Visible = false;
+        Program.Viewports[_cameraIndex].SetVisible(false);
         Program.Viewports[_cameraIndex].SetCameraMode(CameraMode.Orbit);
-        Program.Viewports[_cameraIndex].AllowResize = true;
+        Program.Viewports[_cameraIndex].SetResizeAllowed(true);
         Program.Viewports[_cameraIndex].FixedController.DockingConnector = null;
     }
 
@@ -182,17 +182,17 @@ public class DockingPort : Module<DockingPort>, IDisposable
                 // Claims the first hidden on-screen viewport. If none is free, no camera opens.
                 for (var i = 0; i < Program.ViewportCount; ++i)
                 {
-                    if (!Program.Viewports[i].Visible && !Program.Viewports[i].IsOffscreen)
+                    if (!Program.Viewports[i].Visible && Program.Viewports[i].Is(ViewportType.Secondary))
                     {
                         _cameraIndex = i;
                         var viewport = Program.Viewports[i];
-                        viewport.Visible = true;
-                        viewport.NewSize = new int2(500, 500);
+                        viewport.SetVisible(true);
+                        viewport.RequestResize(new int2(500, 500));
                         viewport.SetCameraMode(CameraMode.Fixed);
                         viewport.FixedController.Camera.SetFollow(vehicle, true, true);
                         viewport.FixedController.DockingConnector = Connector;
-                        viewport.AllowResize = false;
-                        viewport.SetViewPortName("Docking Port Camera");
+                        viewport.SetResizeAllowed(false);
+                        viewport.SetName("Docking Port Camera");
                         break;
                     }
                 }

@@ -41,6 +41,40 @@ public class PartModelShadowCasterProvider(Viewport viewport) : IShadowCasterPro
         return _hasDraws;
     }
 
+    /// <summary>
+    /// Draws the part models' shadow casters of one light into each of its faces: the light-system
+    /// depth pipeline and the shared mesh buffers are bound once a frame (this provider's lights are
+    /// drawn one after another), then per face the viewport, scissor and the face's view-projection
+    /// slice, and the culled instances of that light.
+    /// </summary>
+    public void DrawShadowCastersForLight(CommandBuffer inCmdBuffer, VkDescriptorSet inVpSet,
+        ReadOnlySpan<ShadowFaceDrawInfo> inFaces, int inLightIndex, int inFrameIndex)
+    {
+        if (!PartModelRenderer.DepthData.LightHasShadowDraws(_viewport, inLightIndex))
+            return;
+
+        TimerDraw.Start();
+
+        var layout = PartModelRenderer.DepthData.LightSystemPipelineLayout;
+        if (!_pipelineBound)
+        {
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Graphics, PartModelRenderer.DepthData.LightSystemPipeline);
+            PartModelRenderer.DepthData.BindSharedBuffers(inCmdBuffer);
+            _pipelineBound = true;
+        }
+
+        foreach (ref readonly var face in inFaces)
+        {
+            inCmdBuffer.SetViewport(face.Viewport);
+            inCmdBuffer.SetScissor(face.Scissor);
+            inCmdBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, layout, 0, [inVpSet],
+                [(ByteSize32)face.VpDynamicOffset]);
+            PartModelRenderer.DepthData.AddSetAndDrawShadowCommands(inCmdBuffer, _viewport, inFrameIndex, inLightIndex);
+        }
+
+        TimerDraw.Stop(true);
+    }
+
     public void FinishShadowCasters()
     {
         TimerDraw.FinishFrame();
