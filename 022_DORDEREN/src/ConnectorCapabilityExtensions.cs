@@ -20,19 +20,19 @@ public static class ConnectorCapabilityExtensions
 	public static ConnectorCapability ToCapability(this ConnectorCapabilityFlags authored)
 	{
 		ConnectorCapability capability = ConnectorCapability.None;
-		if (authored.IsSet(ConnectorCapabilityFlags.LiquidFuel))
+		if (authored.IsSet(ConnectorCapabilityFlags.BulkFluid))
 			capability |= ConnectorCapability.BulkFluid;
 
-		if (authored.IsSet(ConnectorCapabilityFlags.SolidFuel))
+		if (authored.IsSet(ConnectorCapabilityFlags.SolidMotorCase))
 			capability |= ConnectorCapability.SolidMotorCase;
 
-		if (authored.IsSet(ConnectorCapabilityFlags.Decoupler))
+		if (authored.IsSet(ConnectorCapabilityFlags.DecouplerJoint))
 			capability |= ConnectorCapability.DecouplerJoint;
 
-		if (!authored.IsSet(ConnectorCapabilityFlags.PartMeshFlag))
+		if (!authored.IsSet(ConnectorCapabilityFlags.NoElectricity))
 			capability |= ConnectorCapability.Electricity;
 
-		if (!authored.IsSet(ConnectorCapabilityFlags.ElectricalOnly))
+		if (!authored.IsSet(ConnectorCapabilityFlags.NoServiceFluid))
 			capability |= ConnectorCapability.ServiceFluid;
 
 		return capability;

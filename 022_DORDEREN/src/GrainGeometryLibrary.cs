@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using CommunityToolkit.HighPerformance;
-using DORDEREN.Utility;
 using Microsoft.Extensions.Logging;
 
 namespace DORDEREN;

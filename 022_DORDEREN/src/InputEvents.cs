@@ -747,7 +747,9 @@ public static class InputEvents
     {
         Decouple,
         Engine,
-        Thruster
+        Thruster,
+        Parachute,
+        ParachuteCut
     }
 
     public struct IActivateInputData : IApplicable, IComparable<IActivateInputData>
@@ -761,6 +763,10 @@ public static class InputEvents
         public EngineController EngineController;
 
         public ThrusterController ThrusterController;
+
+        public ParachuteDeploy ParachuteDeploy;
+
+        public ParachuteCut ParachuteCut;
 
         public bool ActivationState;
 
@@ -779,6 +785,12 @@ public static class InputEvents
                     break;
                 case ActivateOp.Thruster:
                     ThrusterController.IsActive = ActivationState;
+                    break;
+                case ActivateOp.Parachute:
+                    ParachuteDeploy.ArmAll();
+                    break;
+                case ActivateOp.ParachuteCut:
+                    ParachuteCut.CutAll();
                     break;
             }
 

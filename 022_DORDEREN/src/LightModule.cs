@@ -81,6 +81,12 @@ public class LightModule : Module<LightModule>, IDisposable
 
     public TemplateData Template;
 
+    /// <summary>
+    /// Whether the light shines: a light behind its part's light switch follows the switch, one
+    /// without a switch is always on.
+    /// </summary>
+    public bool IsActive => Parent.FullPart.LightSwitch is not { } lightSwitch || lightSwitch.LightIsActive;
+
     public LightModule(string templateId, TemplateData template) : base(templateId)
     {
         Template = template;

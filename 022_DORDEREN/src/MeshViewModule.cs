@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using Ellatix.Numerics;
 
-using static Ellatix.ImGui.ImGuiNET;
 
 namespace DORDEREN;
 

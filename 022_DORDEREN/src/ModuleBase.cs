@@ -66,6 +66,11 @@ public class ModuleBase : IPartParent
     {
     }
 
+    /// <summary>
+    /// Whether the module draws a section of its part's window through <see cref="OnDrawUi"/>.
+    /// </summary>
+    public virtual bool DrawsUi => false;
+
     /// <returns>False if no UI was drawn.</returns>
     public virtual bool OnDrawUi(
         Vehicle vehicle,

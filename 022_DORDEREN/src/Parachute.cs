@@ -1,21 +1,12 @@
 using System.Buffers;
 using System.Xml.Serialization;
 using Ellatix.Collections;
-using Ellatix.Conversion;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using Ellatix.ShaderC;
-using Ellatix.Strings.Interpolators;
 using Ellatix.VulkanApi;
 using CommunityToolkit.HighPerformance.Buffers;
-using DORDEREN.Rendering.Splines;
-using RenderCore.Interfaces.GlobalResources;
-using RenderCore.Interfaces.Lifecycles;
-using RenderCore.Resources;
-using RenderCore.Scene.Nodes;
-using RenderCore.Scene.Objects;
 using RenderCore.Systems;
-using RenderCore.Utils;
 
 namespace DORDEREN;
 
@@ -485,7 +476,7 @@ public class Parachute : Module<Parachute>, IEnable, IDisposable, IInertMass
             for (int index = 0; index < max; index++)
             {
                 // Each module gets its own copy of the group's authored tuning.
-                _ = new Parachute(CanopyTemplateId(data.Id, index))
+                new Parachute(CanopyTemplateId(data.Id, index))
                 {
                     Parent = part,
                     Tuning = TuningFromTemplate(data),

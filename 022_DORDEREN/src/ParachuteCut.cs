@@ -3,7 +3,7 @@ using System.Xml.Serialization;
 
 namespace DORDEREN
 {
-    public class ParachuteCut : Module<ParachuteCut>, ISequenced, IActivate, IPartParent, IEnable
+    public class ParachuteCut : Module<ParachuteCut>, IDisposable, ISequenced, IActivate, IPartParent, IEnable
     {
         public const string TEMPLATE_ID = "ParachuteCut";
         public bool IsActive
@@ -137,7 +137,7 @@ namespace DORDEREN
         }
     }
 
-    public class ParachuteDeploy : Module<ParachuteDeploy>, ISequenced, IActivate, IPartParent, IEnable
+    public class ParachuteDeploy : Module<ParachuteDeploy>, IDisposable, ISequenced, IActivate, IPartParent, IEnable
     {
         public const string TEMPLATE_ID = "ParachuteDeploy";
         public bool IsEnabled
@@ -181,7 +181,7 @@ namespace DORDEREN
                 {
                     var cp = parachutes[i];
                     if (!cp.Fitted || !cp.IsEnabled) continue;
-                    if (cp.State == GenericStages.State.Unstaged)
+                    if (cp.State == ChuteState.Stowed)
                     {
                         return false;
                     }

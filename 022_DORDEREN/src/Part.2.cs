@@ -72,6 +72,30 @@ namespace DORDEREN
         }
 
         /// <summary>
+        /// Recomputes this part's InertMass module from its templates and inert-mass modules (a
+        /// chute's canopy, a shield) at its current scale. Returns whether the mass properties
+        /// changed, so the caller refreshes the tree's static mass only then; a part without the
+        /// module has nothing to recompute.
+        /// </summary>
+        public bool RecomputeInertMass()
+        {
+            if (InertMass is not { } inert)
+                return false;
+
+            var recomputed = InertMass.ComputeTotalAsmb(this, new ScaleFactors(ScaleTotal), out _);
+            var old = inert.MassPropertiesAsmb;
+            var oldInertia = old.Props.Inertia;
+            var newInertia = recomputed.Props.Inertia;
+            if (old.Props.Mass == recomputed.Props.Mass && old.Offset == recomputed.Offset &&
+                oldInertia.XX == newInertia.XX && oldInertia.YX == newInertia.YX && oldInertia.YY == newInertia.YY &&
+                oldInertia.ZX == newInertia.ZX && oldInertia.ZY == newInertia.ZY && oldInertia.ZZ == newInertia.ZZ)
+                return false;
+
+            inert.MassPropertiesAsmb = recomputed;
+            return true;
+        }
+
+        /// <summary>
         /// The contact pressure, in pascals, this part withstands before failing. Parts author none,
         /// so it is derived from the part's inert mass over its collider volume.
         /// </summary>

@@ -96,7 +96,7 @@ public readonly record struct ShieldColumn(
         a.CosmicFloorMass + b.CosmicFloorMass);
 }
 
-public class RadiationShield : Module<RadiationShield>, IInertMass
+public class RadiationShield : Module<RadiationShield>, IDisposable, IInertMass
 {
     private const double STAR_ATTENUATION_LENGTH = 70.0;
 

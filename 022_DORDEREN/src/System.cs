@@ -395,7 +395,7 @@ public class ThrusterController : ModuleStateful<ThrusterController, ThrusterCon
             if (!coreStates[core.StatesIdx].IsPropellantAvailable)
                 continue;
             
-            var coreCondition = core.ComputeConditions();
+            var coreCondition = core.ComputeConditions(1f);
             
             foreach (var nozzle in core.Rocket.Nozzles)
             {

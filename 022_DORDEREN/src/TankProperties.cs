@@ -102,6 +102,81 @@ public struct TankGeometry
 
         return new TankGeometry { Structure = structure, Storage = storage };
     }
+
+    /// <summary>
+    /// A tank along X whose straight section is a frustum from the base radius (at -X) to the top
+    /// radius (at +X), closed by a semi-ellipsoidal dome of its own height at each end. The clamps
+    /// follow the cylindrical tank's: the wall is at least zero, radii and dome heights at least
+    /// the wall, and the length at least the two domes. The storage is the frustum's cavity (the
+    /// solid frustum less its wall) and the domes' inner ellipsoids.
+    /// </summary>
+    public static TankGeometry ComputeConicalTank(
+        float length,
+        float radiusBase,
+        float radiusTop,
+        float domeHeightBase,
+        float domeHeightTop,
+        float wallThickness)
+    {
+        wallThickness = MathF.Max(wallThickness, 0);
+        radiusBase = MathF.Max(radiusBase, wallThickness);
+        radiusTop = MathF.Max(radiusTop, wallThickness);
+        domeHeightBase = MathF.Max(domeHeightBase, wallThickness);
+        domeHeightTop = MathF.Max(domeHeightTop, wallThickness);
+        length = MathF.Max(length, domeHeightBase + domeHeightTop);
+
+        var frustumLength = length - domeHeightBase - domeHeightTop;
+
+        var structuralFrustum = ComputeCentredFrustum(frustumLength, radiusBase, radiusTop, wallThickness);
+        var solidFrustum = ComputeCentredFrustum(frustumLength, radiusBase, radiusTop, null);
+        var storageFrustum = solidFrustum - structuralFrustum;
+
+        // The top dome sits past the +X end; the base dome is mirrored to -X, as for the
+        // cylindrical tank.
+        var structuralTopDome = MassGeometry.ComputeHollowOpenSemiEllipsoid(domeHeightTop, radiusTop, wallThickness, MathF.Tau);
+        structuralTopDome.CentroidPaf.X += 0.5f * frustumLength;
+        var structuralBaseDome = MassGeometry.ComputeHollowOpenSemiEllipsoid(domeHeightBase, radiusBase, wallThickness, MathF.Tau);
+        structuralBaseDome.CentroidPaf.X = -structuralBaseDome.CentroidPaf.X - 0.5f * frustumLength;
+
+        var storageTopDome = MassGeometry.ComputeSolidSemiEllipsoid(domeHeightTop - wallThickness, radiusTop - wallThickness, MathF.Tau);
+        storageTopDome.CentroidPaf.X += 0.5f * frustumLength;
+        var storageBaseDome = MassGeometry.ComputeSolidSemiEllipsoid(domeHeightBase - wallThickness, radiusBase - wallThickness, MathF.Tau);
+        storageBaseDome.CentroidPaf.X = -storageBaseDome.CentroidPaf.X - 0.5f * frustumLength;
+
+        var structure = structuralFrustum + structuralTopDome + structuralBaseDome;
+        var storage = storageFrustum + storageTopDome + storageBaseDome;
+
+        return new TankGeometry { Structure = structure, Storage = storage };
+    }
+
+    /// <summary>
+    /// A frustum centred on the origin along X with the base radius at -X and the top radius at
+    /// +X: a hollow open one with the given wall, or solid without. Equal radii make a cylinder.
+    /// The mass geometry builds frusta with the larger end at x = 0, so the result is moved (and
+    /// mirrored when the top is the larger end).
+    /// </summary>
+    private static MassGeometry ComputeCentredFrustum(float length, float radiusBase, float radiusTop, float? wallThickness)
+    {
+        if (MathF.Abs(radiusBase - radiusTop) <= 1e-6f * MathF.Max(radiusBase, radiusTop))
+        {
+            return wallThickness is { } wallCylinder
+                ? MassGeometry.ComputeHollowOpenCylinder(length, radiusBase, wallCylinder, MathF.Tau)
+                : MassGeometry.ComputeSolidCylinder(length, radiusBase, MathF.Tau);
+        }
+
+        var larger = MathF.Max(radiusBase, radiusTop);
+        var smaller = MathF.Min(radiusBase, radiusTop);
+        var frustum = wallThickness is { } wall
+            ? MassGeometry.ComputeHollowOpenTruncatedCone(length, larger, smaller, wall, MathF.Tau)
+            : MassGeometry.ComputeSolidTruncatedCone(length, larger, smaller, MathF.Tau);
+
+        // Built from x = 0 (larger end) to x = length. A larger base goes to -X: shift by half the
+        // length; a larger top goes to +X: mirror about the middle.
+        frustum.CentroidPaf.X = radiusBase >= radiusTop
+            ? frustum.CentroidPaf.X - 0.5f * length
+            : 0.5f * length - frustum.CentroidPaf.X;
+        return frustum;
+    }
 }
 
 public static class ConsumerRoleExtensions
