@@ -32,6 +32,21 @@ namespace DORDEREN
             }
         }
 
+        /// <summary>
+        /// The part that carries this one's structure: its full part, or for a part attached
+        /// internally the first host up the tree that is not itself inside another.
+        /// </summary>
+        public Part StructuralPart
+        {
+            get
+            {
+                var part = FullPart;
+                while (part.IsAttachedInternal && part.TreeParent is { } host)
+                    part = host.FullPart;
+                return part;
+            }
+        }
+
         /// <summary>The inert mass, in kilograms, of this part and its sub-parts.</summary>
         public float ComputeSubtreeInertMass()
         {

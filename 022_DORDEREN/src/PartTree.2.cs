@@ -413,7 +413,22 @@ namespace DORDEREN
             RecreateResourceManagers();
         }
 
+        /// <summary>Set once the flow managers have been built; see EnsureResourceManagersBuilt.</summary>
+        private bool _resourceManagersBuilt;
+
+        /// <summary>
+        /// Builds the flow managers if they have not been built yet, so a core asked for its
+        /// manager before the first rebuild still gets one.
+        /// </summary>
+        public void EnsureResourceManagersBuilt() {
+            if (!_resourceManagersBuilt) {
+                RecreateResourceManagers();
+            }
+        }
+
         internal void RecreateResourceManagers() {
+            // Set first: the hosts read their managers while they are recreated.
+            _resourceManagersBuilt = true;
             _electricalCircuits.MarkDirty();
             // Consumer lists are cleared before the managers are recreated, so no entry from the
             // previous managers remains.

@@ -108,7 +108,7 @@ public abstract class PlumbedCore : RocketCore, IResourceConsumer, IFlowManagerH
         var rm = ResourceManager;
         if (rm is null) return false;
         var order = rm.ConsumptionOrder;
-        if (!order.IsValid) return false;
+        if (order is null) return false;
 
         // Capture the levels and how many of them this core may still draw from.
         slot.Levels = order;
@@ -152,12 +152,12 @@ public abstract class PlumbedCore : RocketCore, IResourceConsumer, IFlowManagerH
     // Finds the earliest jettison stage among attached feed tanks and returns the level count up
     // to and including the deepest level holding a tank dropped at that stage. With no pending
     // jettison every level is usable.
-    private static int ComputeUsableLevelCount(in FlowOrder<Tank> levels, in DrainContext ctx)
+    private static int ComputeUsableLevelCount(Tank[][] levels, in DrainContext ctx)
     {
         // int.MaxValue marks "no pending jettison found"; the lowest stage number among attached
         // feed tanks wins.
         var connectedAbove = int.MaxValue;
-        for (var level = 0; level < levels.LevelCount; level++)
+        for (var level = 0; level < levels.Length; level++)
         {
             var tanks = levels[level];
             for (var i = 0; i < tanks.Length; i++)
@@ -174,12 +174,12 @@ public abstract class PlumbedCore : RocketCore, IResourceConsumer, IFlowManagerH
 
         if (connectedAbove == int.MaxValue)
         {
-            return levels.LevelCount;
+            return levels.Length;
         }
 
         // The scan runs from the deepest level upward, so the cut-off includes the deepest level
         // that holds a tank of that earliest stage.
-        for (var level = levels.LevelCount - 1; level >= 0; level--)
+        for (var level = levels.Length - 1; level >= 0; level--)
         {
             var tanks = levels[level];
             for (var i = 0; i < tanks.Length; i++)
@@ -196,7 +196,7 @@ public abstract class PlumbedCore : RocketCore, IResourceConsumer, IFlowManagerH
             }
         }
 
-        return levels.LevelCount;
+        return levels.Length;
     }
 
     /// <summary>Per-reactant drain across <paramref name="usableLevelCount"/> levels. For each
@@ -204,7 +204,7 @@ public abstract class PlumbedCore : RocketCore, IResourceConsumer, IFlowManagerH
     /// mass left, split the demand equally among them and queue those drains. Returns the demand
     /// left unserved.</summary>
     private static float AccumulateReactantDrain(
-        in FlowOrder<Tank> levels,
+        Tank[][] levels,
         int usableLevelCount,
         KeyHash reactantHash,
         float demand,
@@ -296,8 +296,8 @@ public abstract class PlumbedCore : RocketCore, IResourceConsumer, IFlowManagerH
         }
     }
 
-    public void OnDrawUi(IViewport inViewport, in double4x4 matrixVehicleAsmb2Ego) => ResourceManager?.OnDrawUi(inViewport, matrixVehicleAsmb2Ego);
-    void IFlowManagerHost.OnDrawUi(IViewport inViewport, in double4x4 matrixVehicleAsmb2Ego)
+    public void OnDrawUi(Viewport inViewport, in double4x4 matrixVehicleAsmb2Ego) => ResourceManager?.OnDrawUi(inViewport, matrixVehicleAsmb2Ego);
+    void IFlowManagerHost.OnDrawUi(Viewport inViewport, in double4x4 matrixVehicleAsmb2Ego)
         => OnDrawUi(inViewport, matrixVehicleAsmb2Ego);
 
     public override void Dispose()

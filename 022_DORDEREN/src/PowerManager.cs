@@ -177,6 +177,31 @@ public class PowerManager : ResourceManagerBase<Battery, BatteryState>
 		base.OnDrawUi(inViewport, matrixVehicleAsmb2Ego);
 	}
 
+	/// <summary>
+	/// A collapsing header per battery (its part and index, with an id unique under this manager)
+	/// opening onto the battery's capacity and stored charge.
+	/// </summary>
+	protected override void DrawEntryInfo(Battery battery, ReadOnlySpan<BatteryState> batteryStates,
+		ulong id, ImGuiTreeNodeFlags sectionFlags)
+	{
+		var partId = battery.Parent.InstanceId;
+		Span<char> buffer = stackalloc char[128];
+		SpanBuilder builder = new(buffer);
+		builder.Append("Battery '");
+		builder.Append(partId);
+		builder.Append("' Index '");
+		builder.Append(id);
+		// The text after "###" is the widget id, so the label can change without the header
+		// losing its open state.
+		builder.Append("'###");
+		builder.Append(partId);
+		builder.Append(battery.InstanceId);
+		builder.Append(_part.InstanceId);
+
+		if (ImGui.CollapsingHeader(builder, sectionFlags))
+			battery.DrawStateInfo(in batteryStates[battery.StatesIdx]);
+	}
+
 	protected override void DrawEntries(ReadOnlySpan<BatteryState> batteryStates, ImGuiTreeNodeFlags sectionFlags)
 	{
 		var entries = Batteries;

@@ -40,6 +40,12 @@ public class SubstanceTemplate : SerializedId
     public SubstancePhaseName DefaultPhase;
 
     /// <summary>
+    /// The share of the substance's mass that is hydrogen, 0 to 1; absent means none.
+    /// </summary>
+    [XmlAttribute]
+    public float HydrogenMassFraction;
+
+    /// <summary>
     /// XmlSerializer sets this field when the DefaultPhase attribute is present. It stays false
     /// otherwise, so DefaultPhase's own zero value never counts as a declared phase.
     /// </summary>
@@ -109,7 +115,8 @@ public class SubstanceTemplate : SerializedId
             ShortName = ShortName,
             FullName = FullName,
             Description = Description,
-            DefaultPhaseName = defaultPhaseName
+            DefaultPhaseName = defaultPhaseName,
+            HydrogenMassFraction = Math.Clamp(HydrogenMassFraction, 0f, 1f)
         };
 
         // The template's RGB gets a fixed alpha of 1. With no <Color>, UiColor stays null.

@@ -22,6 +22,12 @@ public class Substance : SubstanceId
     public float4? UiColor;
     public SubstancePhaseName? DefaultPhaseName;
 
+    /// <summary>
+    /// The share of the substance's mass that is hydrogen (0 to 1), which makes it a better
+    /// radiation shield per kilogram. Zero when the substance does not declare it.
+    /// </summary>
+    public float HydrogenMassFraction;
+
     public Solid Solid;
     public Liquid Liquid;
     public Gas Gas;
