@@ -15,7 +15,7 @@ namespace DORDEREN;
 /// apply to all canopies on the part. This module handles arming, deploy, cut and the canopy.
 /// Its inert mass is zero when the canopy is unfitted or lost.
 /// </summary>
-public class Parachute : Module<Parachute>, IEnable, IDisposable, IInertMass
+public partial class Parachute : Module<Parachute>, IEnable, IDisposable, IInertMass
 {
     public ChuteState State = ChuteState.Stowed;
 
