@@ -231,7 +231,7 @@ public static class MeshDeformationEditor
     }
 
     // One closed circle around center in the plane spanned by axisA and axisB, drawn as an orbit line.
-    private static void DrawRing(IViewport viewport, double3 center, double3 axisA, double3 axisB, float radius,
+    private static void DrawRing(Viewport viewport, double3 center, double3 axisA, double3 axisB, float radius,
         byte4 color)
     {
         // One extra vertex repeats the first point (angle 2 pi) so the line strip closes the ring.
