@@ -39,7 +39,8 @@ public unsafe class NativeList<T> : INativeList<T>, IEnumerable<T>, IDisposable 
     public ElementCount Capacity { get; private set; }
 
     /// <summary>
-    /// Setting a larger count grows the block; the new elements are not cleared.
+    /// Setting a larger count grows the block and clears the new elements, so grow-on-demand
+    /// callers read defaults.
     /// </summary>
     public ElementCount Count
     {
@@ -47,6 +48,8 @@ public unsafe class NativeList<T> : INativeList<T>, IEnumerable<T>, IDisposable 
         set
         {
             EnsureCapacity(value);
+            if (value.Value > _count.Value)
+                NativeMemory.Clear(_items + _count.Value, (value.Value - _count.Value) * (nuint)sizeof(T));
             _count = value;
         }
     }
