@@ -589,9 +589,12 @@ public class VolumetricTrailRenderer : IDisposable
             VK.WHOLE_SIZE);
     }
 
-    private BufferEx CreateDeviceStorageBuffer(string name, ByteSize size, VkBufferUsageFlags additionalUsage = default)
+    private BufferEx CreateDeviceStorageBuffer(string name, ByteSize size, VkBufferUsageFlags additionalUsage = default) =>
+        CreateDeviceStorageBuffer(_renderer, name, size, additionalUsage);
+
+    internal static BufferEx CreateDeviceStorageBuffer(Core.Renderer renderer, string name, ByteSize size, VkBufferUsageFlags additionalUsage = default)
     {
-        var buffer = _renderer.Device.CreateBuffer(new BufferEx.CreateInfo()
+        var buffer = renderer.Device.CreateBuffer(new BufferEx.CreateInfo()
         {
             Name = name,
             BufferUsage = VkBufferUsageFlags.StorageBuffer | VkBufferUsageFlags.TransferDst | additionalUsage,
@@ -1247,7 +1250,7 @@ public class VolumetricTrailRenderer : IDisposable
         {
             ImGuiHelper.BeginColumns(2, false);
             // The slider caps self-shadow steps at the grid depth of 64.
-            ImGuiHelper.DrawSliderInt("selfShadowStepCount", ref SelfShadowStepCount, 0, VOXEL_GRID_DEPTH, "%u");
+            ImGuiHelper.DrawSliderInt("selfShadowStepCount", ref SelfShadowStepCount, false, 0, VOXEL_GRID_DEPTH, "%u");
             ImGuiHelper.DrawFloat("lightBrightness", ref LightBrightness, min: 0f, max: 1000f);
             ImGuiHelper.DrawFloat("skyAmbientBrightness", ref SkyAmbientBrightness, min: 0f, max: 1000f);
             ImGuiHelper.DrawFloat("trailColor", ref DebugTrailColor);

@@ -95,7 +95,7 @@ public class VolumetricTrailShadowCascades
     // Unit direction from the parent to the Sun in the ego frame; zero when shadows are off or there is no Sun.
     public double3 GetLightDirectionEgo(Camera camera, double3 parentPositionEgo)
     {
-        if (!GameSettings.ShowPlumeTrailShadows() || ShadowCascadeCount <= 0 || Universe.WorldSun == null)
+        if (!GameSettings.ShowPlumeTrails() || ShadowCascadeCount <= 0 || Universe.WorldSun == null)
             return double3.Zero;
 
         var toSun = camera.GetPositionEgo(Universe.WorldSun) - parentPositionEgo;
@@ -569,9 +569,9 @@ public class VolumetricTrailShadowCascades
             if (drawCount > 0)
             {
                 var descriptorSets = new InlineArray2<VkDescriptorSet>();
-                descriptorSets[0] = GlobalShaderBindings.DescriptorSet(viewportIndex);
+                descriptorSets[0] = GlobalShaderBindings.DescriptorSet;
                 descriptorSets[1] = _analyticDensityCascadeSet;
-                VkDeviceExtensions.BindDescriptorSets(commandBuffer, VkPipelineBindPoint.Graphics, _analyticDensityCascadePipelineLayout, 0, descriptorSets, [(ByteSize32)paramsDynamicOffset]);
+                VkDeviceExtensions.BindDescriptorSets(commandBuffer, VkPipelineBindPoint.Graphics, _analyticDensityCascadePipelineLayout, 0, descriptorSets, [(ByteSize32)GlobalShaderBindings.DynamicOffset(viewportIndex), (ByteSize32)paramsDynamicOffset]);
                 VkDeviceExtensions.BindPipeline(commandBuffer, VkPipelineBindPoint.Graphics, _analyticDensityCascadePipeline);
                 var resolvePushConstants = new AnalyticDensityCascadePushConstants
                 {

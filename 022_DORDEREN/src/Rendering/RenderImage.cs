@@ -16,6 +16,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 	private readonly IImageAllocator _allocator;
 	private readonly VkFormat _format;
 	private readonly VkImageUsageFlags _usage;
+	private readonly VkImageCreateFlags _createFlags;
 	private readonly int _depth;
 	private readonly int _mipLevels;
 	private readonly int _arrayLayers;
@@ -169,6 +170,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 		// Needs AspectMask first, because the attachment bit chosen depends on color versus
 		// depth/stencil.
 		_usage = EnsureUsageFlags(inCreateInfo, AspectMask);
+		_createFlags = inCreateInfo.CreateFlags;
 
 		Samples = inCreateInfo.Samples;
 
@@ -187,7 +189,8 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 		VkFormat inFormat,
 		int inMipLevels = 1,
 		int inArrayLayers = 1,
-		RenderImageViewMode inViewMode = RenderImageViewMode.DefaultView)
+		RenderImageViewMode inViewMode = RenderImageViewMode.DefaultView,
+		VkImageCreateFlags inCreateFlags = default)
 	{
 		var createInfo = new RenderImageCreateInfo
 		{
@@ -205,6 +208,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			MipLevels = inMipLevels,
 			ArrayLayers = inArrayLayers,
 			ViewMode = inViewMode,
+			CreateFlags = inCreateFlags,
 		};
 
 		return new RenderImage(in createInfo);
@@ -256,7 +260,8 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			Kind == RenderImageKind.CubeMap,
 			_usage,
 			GetFullRange(),
-			Samples);
+			Samples,
+			_createFlags);
 
 		// Only PerLayerViews tracks one state per array layer. The other modes track a single
 		// state for the whole image, so any layer argument maps to index 0.

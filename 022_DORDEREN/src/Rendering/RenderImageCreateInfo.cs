@@ -29,4 +29,6 @@ public readonly struct RenderImageCreateInfo
     public RenderImageViewMode ViewMode { get; init; } = RenderImageViewMode.DefaultView;
 
     public VkSampleCountFlags Samples { get; init; } = VkSampleCountFlags.Count1;
+
+    public VkImageCreateFlags CreateFlags { get; init; }
 }

@@ -151,7 +151,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
     public SimpleVkTexture(string name, IImageAllocator allocator, int width, int height, int depth, VkFormat format,
         int mipLevels, int arrayLayers = 1, bool cubeMap = false,
         VkImageUsageFlags flags = VkImageUsageFlags.TransferSrc | VkImageUsageFlags.TransferDst | VkImageUsageFlags.Sampled,
-        VkImageSubresourceRange? range = null, VkSampleCountFlags samples = VkSampleCountFlags.Count1)
+        VkImageSubresourceRange? range = null, VkSampleCountFlags samples = VkSampleCountFlags.Count1, VkImageCreateFlags createFlags = default)
     {
         if (string.IsNullOrEmpty(name))
             throw new ArgumentException("Name must not be null or empty");
@@ -174,7 +174,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
         ImageEx = allocator.CreateImage(new ImageEx.CreateInfo
         {
             Name = name,
-            ImageFlags = vkCreateFlags,
+            ImageFlags = vkCreateFlags | createFlags,
             ImageExtent = descriptor.Extent,
             ImageType = imageType,
             ImageFormat = descriptor.Format,
