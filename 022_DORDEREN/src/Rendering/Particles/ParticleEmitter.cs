@@ -467,9 +467,9 @@ public class ParticleEmitter<TUpdate, TRender> : IDisposable
             return;
         }
 
-        if (SpawnMode is EmitterSpawnMode.OverTime or EmitterSpawnMode.Permanent)
+        if (SpawnMode is EmitterSpawnMode.OverTime or EmitterSpawnMode.Endless)
         {
-            // OverTime stops once elapsed time reaches SpawnDuration. Permanent never stops on its
+            // OverTime stops once elapsed time reaches SpawnDuration. Endless never stops on its
             // own.
             if (SpawnMode == EmitterSpawnMode.OverTime && _simulationTimeElapsed >= SpawnDuration)
                 _spawningComplete = true;

@@ -97,7 +97,7 @@ namespace DORDEREN.Rendering.Particles
             volumetricRenderer = new ScreenspaceParticleRenderer<TUpdate, TRender>(program, ParticleDataBuffer);
             // Depth test without depth write, colour-alpha blending and no culling. This is why it
             // is drawn in the translucent pass, not the opaque one.
-            billboardRenderer = new ParticleRenderer<TUpdate, TRender>(program, ParticleDataBuffer, PositionMeshBuffer, "billboard", "BillboardParticleVert", "BillboardParticleFrag", stackalloc VkDescriptorSetLayout[] { Program.Instance.MaterialSystem.DescriptorSetLayout, Program.Instance.TextureSystem.Layout }, stackalloc VkDescriptorSet[] { Program.Instance.MaterialSystem.DescriptorSet, Program.Instance.TextureSystem.DescriptorSet }, depthStencilState: RenderingPresets.ReverseZDepthStencil.DepthTestNoWrite, blendState: RenderingPresets.BlendAttachment.BlendColorAlpha, cullMode: VkCullModeFlags.None);
+            billboardRenderer = new ParticleRenderer<TUpdate, TRender>(program, ParticleDataBuffer, PositionMeshBuffer, "billboard", "BillboardParticleVert", "BillboardParticleFrag", stackalloc VkDescriptorSetLayout[] { Program.Instance.MaterialSystem.DescriptorSetLayout, Program.Instance.TextureSystem.Layout }, stackalloc VkDescriptorSet[] { Program.Instance.MaterialSystem.DescriptorSet, Program.Instance.TextureSystem.DescriptorSet }, depthStencilState: RenderingPresets.ReverseZDepthStencil.DepthTestNoWrite, colorBlendAttachment: RenderingPresets.BlendAttachment.BlendColorAlpha, cullMode: VkCullModeFlags.None);
         }
 
         /// <summary>

@@ -209,7 +209,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             "ScreenspaceVolumetricParticles.CompositeLayout",
             counts,
             VkShaderStageFlags.Fragment);
-        _compositeDescriptorPool = Utils.CreateDescriptorPool(_renderer, counts);
+        _compositeDescriptorPool = Utils.CreateDescriptorPool(_renderer, [counts]);
         _compositeDescriptorSet = _renderer.Device.AllocateDescriptorSet(_compositeDescriptorPool,
             _compositeDescriptorSetLayout);
 
@@ -239,7 +239,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
             },
         ];
 
-        Utils.WriteDescriptorSets(set, imageSamplers: imageInfos, renderer: _renderer);
+        Utils.WriteDescriptorSets(set, [], imageInfos, [], [], [], _renderer);
 
         // The global set comes first as set 0, and this pass's set is set 1.
         _compositePipelineLayout = _renderer.Device.CreatePipelineLayout([
@@ -288,10 +288,10 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
     private void GenerateWorleyNoise()
     {
         _worleyNoise3DTarget = RenderImage.CreateVolumeStorage(_renderer,
-            debugName: "ScreenspaceVolumetricParticles Worley Noise 3D",
-            extent: new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION),
-            format: VkFormat.R8Unorm,
-            mipLevelCount: _noiseMipLevels);
+            "ScreenspaceVolumetricParticles Worley Noise 3D",
+            new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION),
+            VkFormat.R8Unorm,
+            _noiseMipLevels);
 
         BufferEx initialNoiseSeedBuffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
@@ -318,10 +318,10 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
         }
 
         RenderImage initialGTarget = RenderImage.CreateVolumeStorage(_renderer,
-            debugName: "ScreenspaceVolumetricParticles Worley Noise Initial",
-            extent: new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION),
-            format: VkFormat.R32Sfloat,
-            mipLevelCount: 1);
+            "ScreenspaceVolumetricParticles Worley Noise Initial",
+            new VkExtent3D(NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION, NOISE_TEXTURE_DIMENSION),
+            VkFormat.R32Sfloat,
+            1);
 
         ComputePipelineWrapper sparseWrapper = new(
             storageImages: [initialGTarget],
@@ -377,9 +377,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
         // Initial pass.
         BarrierBatch barriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[2]);
         barriers.Add(initialGTarget,
-                ImageBarrierInfo.Presets.StorageWriteC,
-                update: false,
-                promoteAfterUpdate: true);
+                ImageBarrierInfo.Presets.StorageWriteC);
         barriers.SubmitAndFlush(cmd);
 
         sparseWrapper.BindPipeline(cmd, 0);
@@ -388,13 +386,9 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
         // The seed output must be readable and the final texture writable before the post-process
         // dispatch, and both barriers go out in one batch.
         barriers.Add(initialGTarget,
-                ImageBarrierInfo.Presets.StorageReadC,
-                update: false,
-                promoteAfterUpdate: true);
+                ImageBarrierInfo.Presets.StorageReadC);
         barriers.Add(_worleyNoise3DTarget,
-                ImageBarrierInfo.Presets.StorageWriteC,
-                update: false,
-                promoteAfterUpdate: true);
+                ImageBarrierInfo.Presets.StorageWriteC);
         barriers.SubmitAndFlush(cmd);
 
         // Post process for final texture.
@@ -406,9 +400,7 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
         _worleyNoise3DTarget.GenerateMipmaps(cmd);
 
         barriers.Add(_worleyNoise3DTarget,
-                ImageBarrierInfo.Presets.StorageReadC,
-                update: false,
-                promoteAfterUpdate: true);
+                ImageBarrierInfo.Presets.StorageReadC);
         barriers.SubmitAndFlush(cmd);
 
         cmd.End();
