@@ -617,6 +617,9 @@ public abstract unsafe partial class ImGui
         [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontAtlas_AddFontDefault")]
         public static partial ImFont* ImFontAtlas_AddFontDefault(ImFontAtlas* self, ImFontConfig* font_cfg);
 
+        [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontAtlas_AddFontFromFileTTF", StringMarshalling = StringMarshalling.Utf8)]
+        public static partial ImFont* ImFontAtlas_AddFontFromFileTTF(ImFontAtlas* self, string filename, float size_pixels, ImFontConfig* font_cfg, ushort* glyph_ranges);
+
         [LibraryImport(Interop.LibraryName, EntryPoint = "ImFontAtlas_Clear")]
         public static partial void ImFontAtlas_Clear(ImFontAtlas* self);
 

@@ -679,6 +679,19 @@ API char *ImFontAtlas_AddFontDefault(char *atlas, const char *config)
     return font;
 }
 
+/* A font from a TrueType file: the file must exist and be readable, as ImGui's loader needs it;
+   like the built-in font, no glyphs are made and the font keeps its size. */
+API char *ImFontAtlas_AddFontFromFileTTF(char *atlas, const char *filename, float size_pixels, const char *config, const void *glyph_ranges)
+{
+    (void)glyph_ranges;
+    FILE *file = filename ? fopen(filename, "rb") : NULL;
+    if (!file) return NULL;
+    fclose(file);
+    char *font = ImFontAtlas_AddFontDefault(atlas, config);
+    if (size_pixels > 0) F(font, FONT_LEGACY_SIZE, float) = size_pixels;
+    return font;
+}
+
 API void ImFontAtlas_Clear(char *atlas)
 {
     FontVector *fonts = (void *)(atlas + ATLAS_FONTS);
