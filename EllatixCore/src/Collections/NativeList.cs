@@ -39,8 +39,8 @@ public unsafe class NativeList<T> : INativeList<T>, IEnumerable<T>, IDisposable 
     public ElementCount Capacity { get; private set; }
 
     /// <summary>
-    /// Setting a larger count grows the block and clears the new elements, so grow-on-demand
-    /// callers read defaults.
+    /// Setting a larger count grows the block; the new elements start cleared, as callers that
+    /// grow a list and then fill parts of it rely on.
     /// </summary>
     public ElementCount Count
     {
