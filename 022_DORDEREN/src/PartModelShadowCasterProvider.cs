@@ -1,5 +1,8 @@
 using System;
 using DORDEREN.Rendering.Lighting;
+using Ellatix;
+using Ellatix.VulkanApi;
+using Ellatix.VulkanApi.Abstractions;
 
 namespace DORDEREN;
 
@@ -41,8 +44,41 @@ public class PartModelShadowCasterProvider(Viewport viewport) : IShadowCasterPro
         return _hasDraws;
     }
 
+    /// <summary>
+    /// The light-system pipeline and the shared mesh buffers are bound once, on the first light
+    /// with draws; each face then takes its viewport, scissor and view-projection slot (set 0 with
+    /// the face's dynamic offset) before the light's instances are drawn.
+    /// </summary>
+    public void DrawShadowCastersForLight(CommandBuffer inCmdBuffer, VkDescriptorSet inVpSet, ReadOnlySpan<ShadowFaceDrawInfo> inFaces, int inLightIndex, int inFrameIndex)
+    {
+        if (!PartModelRenderer.DepthData.LightHasShadowDraws(_viewport, inLightIndex))
+            return;
+
+        TimerDraw.Start();
+
+        if (!_pipelineBound)
+        {
+            inCmdBuffer.BindPipeline(VkPipelineBindPoint.Graphics, PartModelRenderer.DepthData.LightSystemPipeline);
+            PartModelRenderer.DepthData.BindSharedBuffers(inCmdBuffer);
+            _pipelineBound = true;
+        }
+
+        foreach (ref readonly var face in inFaces)
+        {
+            inCmdBuffer.SetViewport(face.Viewport);
+            inCmdBuffer.SetScissor(face.Scissor);
+            inCmdBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PartModelRenderer.DepthData.LightSystemPipelineLayout, 0,
+                [inVpSet], [(ByteSize32)face.VpDynamicOffset]);
+            PartModelRenderer.DepthData.AddSetAndDrawShadowCommands(inCmdBuffer, _viewport, inFrameIndex, inLightIndex);
+        }
+
+        TimerDraw.Stop(false);
+    }
+
     public void FinishShadowCasters()
     {
+        // The next frame's draws bind the pipeline again; other providers bind theirs in between.
+        _pipelineBound = false;
         TimerDraw.FinishFrame();
     }
 

@@ -1,4 +1,8 @@
+using System;
 using DORDEREN.Rendering.Lighting;
+using Ellatix;
+using Ellatix.VulkanApi;
+using Ellatix.VulkanApi.Abstractions;
 
 namespace DORDEREN;
 
@@ -34,8 +38,39 @@ public class SplineShadowCasterProvider : IShadowCasterProvider
         return _hasDraws;
     }
 
+    /// <summary>
+    /// The tubes are drawn for every light (the spline draw list is not culled per light): the
+    /// light-system pipeline is bound once, and each face takes its viewport, scissor and
+    /// view-projection slot (set 0 with the face's dynamic offset) before the indirect draw.
+    /// </summary>
+    public void DrawShadowCastersForLight( CommandBuffer inCmdBuffer, VkDescriptorSet inVpSet, ReadOnlySpan<ShadowFaceDrawInfo> inFaces, int inLightIndex, int inFrameIndex )
+    {
+        if( !_hasDraws )
+            return;
+
+        TimerDraw.Start();
+
+        if( !_pipelineBound )
+        {
+            inCmdBuffer.BindPipeline( VkPipelineBindPoint.Graphics, SplineRenderer.DepthData.LightSystemPipeline );
+            _pipelineBound = true;
+        }
+
+        foreach( ref readonly var face in inFaces )
+        {
+            inCmdBuffer.SetViewport( face.Viewport );
+            inCmdBuffer.SetScissor( face.Scissor );
+            inCmdBuffer.BindDescriptorSets( VkPipelineBindPoint.Graphics, SplineRenderer.DepthData.LightSystemPipelineLayout, 0,
+                [inVpSet], [(ByteSize32)face.VpDynamicOffset] );
+            SplineRenderer.DepthData.AddSetAndDrawCommands( inCmdBuffer, _viewport, inFrameIndex );
+        }
+
+        TimerDraw.Stop( false );
+    }
+
     public void FinishShadowCasters()
     {
+        _pipelineBound = false;
         TimerDraw.FinishFrame();
     }
 

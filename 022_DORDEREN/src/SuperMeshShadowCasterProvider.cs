@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using RenderCore;
 using RenderCore.Systems;
 using Ellatix;
@@ -44,6 +45,12 @@ public class SuperMeshShadowCasterProvider : IShadowCasterProvider, IDisposable
 
     const float LIGHT_CULL_PAD = 0.1f;
 
+    /// <summary>
+    /// The set the depth techniques take the shadow layout at (after their own set, textures and
+    /// materials).
+    /// </summary>
+    const int LIGHT_VP_SET = 3;
+
     private class LightShadowBucket<T> where T : unmanaged
     {
         public ShadowBucketHandle Handle;
@@ -65,12 +72,10 @@ public class SuperMeshShadowCasterProvider : IShadowCasterProvider, IDisposable
             DrawCalls.Clear();
             inRenderSystem.GetIndirectDrawBuffers(out var instanceBuffer, out var indirectBuffer);
 
-            var instanceCount = 0;
-            var indirectCount = 0;
             inRenderSystem.ShadowBucketSystem.UpdateListsForIndirectDraws(
                 Handle,
-                ref instanceBuffer, ref instanceCount,
-                ref indirectBuffer, ref indirectCount,
+                instanceBuffer, out var instanceCount,
+                indirectBuffer, out var indirectCount,
                 DrawCalls);
 
             // Counts are consumed even when nothing was produced, so the shared offsets stay in
@@ -130,6 +135,14 @@ public class SuperMeshShadowCasterProvider : IShadowCasterProvider, IDisposable
         // One bucket per possible shadow-casting light, each with its own registered handle.
         for (var i = 0; i < lightMax; i++) _buckets[i] = new LightShadowBucket<InstanceData>(bucketSystem, lightMax);
 
+        // The light's view-projection set is bound by DrawShadowCastersForLight with each face's
+        // offset, not the cascade set Draw would bind; viewport and scissor change per face.
+        foreach (var technique in (ReadOnlySpan<MeshRenderTechnique>)[_staticDepth, _skinnedDepth])
+        {
+            technique.ShadowSetBinding = -1;
+            technique.PipelineWrapper.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
+        }
+
         Rendering.Utils.SetShaderFromMod(_staticDepth.PipelineWrapper, device, "ModelShadowVert");
         Rendering.Utils.SetShaderFromMod(_skinnedDepth.PipelineWrapper, device, "ModelShadowSkinnedVert");
 
@@ -173,6 +186,80 @@ public class SuperMeshShadowCasterProvider : IShadowCasterProvider, IDisposable
         var dist2 = (light.Position - worldPos).LengthSquared();
         // The limit is squared in double to match the double-precision distance.
         return dist2 <= cullRange * (double)cullRange;
+    }
+
+    /// <summary>
+    /// Fills each casting light's bucket with the pooled renderables inside its range, then lays
+    /// the buckets out one after another in the frame's instance and indirect slices.
+    /// </summary>
+    public bool PrepareShadowCasters(ReadOnlySpan<Light> inCastingLights, int inFrameIndex)
+    {
+        TimerPrepare.Start();
+
+        _hasPreparedDraws = false;
+        var pool = CollectionsMarshal.AsSpan(_renderSystem.ShadowRenderablePool);
+        for (var lightIdx = 0; lightIdx < _buckets.Length; lightIdx++)
+        {
+            var bucket = _buckets[lightIdx];
+            bucket.HasDraws = false;
+            if (lightIdx >= inCastingLights.Length)
+                continue;
+
+            ref readonly var light = ref inCastingLights[lightIdx];
+            foreach (ref readonly var renderable in pool)
+            {
+                if (IsVisibleToLight(renderable, light))
+                    _renderSystem.ShadowBucketSystem.DrawMeshInstance(bucket.Handle, renderable.BucketHandle, renderable.InstanceData);
+            }
+
+            _hasPreparedDraws |= bucket.Build(_renderSystem);
+        }
+
+        TimerPrepare.Stop(false);
+        return _hasPreparedDraws;
+    }
+
+    /// <summary>
+    /// Draws the light's bucket once per face: the face's viewport and scissor, the light's
+    /// view-projection slot at set 3 (bound with the drawing technique's layout), then each run of
+    /// indirect commands with this provider's atlas technique standing for the CSM one that keyed
+    /// the bucket.
+    /// </summary>
+    public void DrawShadowCastersForLight(CommandBuffer inCmdBuffer, VkDescriptorSet inVpSet, ReadOnlySpan<ShadowFaceDrawInfo> inFaces, int inLightIndex, int inFrameIndex)
+    {
+        if ((uint)inLightIndex >= (uint)_buckets.Length)
+            return;
+        var bucket = _buckets[inLightIndex];
+        if (!bucket.HasDraws)
+            return;
+
+        TimerDraw.Start();
+
+        foreach (ref readonly var face in inFaces)
+        {
+            inCmdBuffer.SetViewport(face.Viewport);
+            inCmdBuffer.SetScissor(face.Scissor);
+
+            var context = bucket.Context;
+            var firstCommand = context.IndirectDrawBufferOffset;
+            foreach (var drawCall in bucket.DrawCalls)
+            {
+                var technique = ReferenceEquals(drawCall.MeshRenderer, _skinnedDepthKey) ? _skinnedDepth
+                    : ReferenceEquals(drawCall.MeshRenderer, _staticDepthKey) ? _staticDepth
+                    : null;
+                if (technique is not null)
+                {
+                    inCmdBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, technique.PipelineWrapper.PipelineLayout, LIGHT_VP_SET,
+                        [inVpSet], [(ByteSize32)face.VpDynamicOffset]);
+                    context.IndirectDrawBufferOffset = firstCommand;
+                    context.IndirectDrawBufferCount = drawCall.DrawCmdCount;
+                    technique.Draw(inCmdBuffer, context);
+                }
+                firstCommand += drawCall.DrawCmdCount;
+            }
+        }
+
+        TimerDraw.Stop(false);
     }
 
     public void FinishShadowCasters()
