@@ -246,6 +246,7 @@ public sealed partial class VehicleUpdateState : IDisposable
 
         Gimbal.UpdateModules(ctx);
         Tank.UpdateTransfers(ctx);
+        ThrusterController.UpdateModules(ctx);
         Rocket.UpdateRockets(ctx);
         FxTemperature.UpdateModules(ctx);
         FxWetness.UpdateModules(ctx);
@@ -377,7 +378,7 @@ public sealed partial class VehicleUpdateState : IDisposable
             computePoints = true;
         }
 
-        UpdateData.NewFlightPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, isFinalBurn: true);
+        UpdateData.NewFlightPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, true);
 
         if (computePoints)
         {
@@ -414,7 +415,7 @@ public sealed partial class VehicleUpdateState : IDisposable
         for (int i = 0; i < UpdateData.NewBurnFlightPlans.Count; i++)
         {
             var burnPlan = UpdateData.NewBurnFlightPlans[i];
-            burnPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, isFinalBurn: i == finalNontrivialBurnIdx);
+            burnPlan.CalculateTargetNodes(ReadOnlyVehicle.Target, i == finalNontrivialBurnIdx);
 
             foreach (var patch in burnPlan.Patches)
             {
