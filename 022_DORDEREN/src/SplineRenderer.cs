@@ -469,14 +469,14 @@ public static class SplineRenderer
         ILightSystem lightSystem = Program.LightSystem;
 
         bool reflections = GameSettings.ShowReflections();
-        // Reflection and atmosphere are only enabled when reflections are. Fog is always off for
-        // splines, and dithering is off while an editor exists.
+        // Reflection and atmosphere are only enabled when reflections are. Atmosphere lighting is
+        // always off for splines, and the sun is off while an editor exists.
         var pushConstants = new PBRPushConstants.Data(
-            enableReflection: reflections && GameSettings.ShowStars(),
-            enableAtmosphere: reflections && GameSettings.ShowAtmosphere(),
-            enableThinFilmInterference: GameSettings.ShowThinFilmInterference(),
-            enableDither: Program.Editor == null,
-            enableFog: false);
+            stars: reflections && GameSettings.ShowStars(),
+            atmos: reflections && GameSettings.ShowAtmosphere(),
+            thinFilmInterference: GameSettings.ShowThinFilmInterference(),
+            sun: Program.Editor == null,
+            atmosphereLighting: false);
 
         commandBuffer.PushConstants(
             _pipelineLayout,
@@ -505,7 +505,7 @@ public static class SplineRenderer
                 [cascadedShadowSystem.DescriptorSet],
                 [(ByteSize32)cascadedShadowSystem.DescriptorDynamicOffset.Value]);
 
-            lightSystem.BindDescriptorSet(commandBuffer, _pipelineLayout, index: 5);
+            lightSystem.BindDescriptorSet(commandBuffer, _pipelineLayout, inBinding: 5);
         }
         else
         {
@@ -513,7 +513,7 @@ public static class SplineRenderer
                 [cascadedShadowSystem.UnShadowedDescriptorSet],
                 [(ByteSize32)cascadedShadowSystem.UnShadowedDescriptorDynamicOffset.Value]);
 
-            lightSystem.BindSecondaryDescriptorSet(commandBuffer, _pipelineLayout, index: 5);
+            lightSystem.BindSecondaryDescriptorSet(commandBuffer, _pipelineLayout, inBinding: 5);
         }
 
         commandBuffer.DrawIndirect(

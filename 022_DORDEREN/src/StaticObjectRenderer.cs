@@ -1,5 +1,4 @@
 using DORDEREN.Rendering;
-using DORDEREN.Rendering.CloudShadows;
 using Ellatix.VulkanApi;
 using DORDEREN.Rendering.PBR.PushConstants;
 using Ellatix.Logging;
@@ -7,7 +6,6 @@ using DORDEREN.Rendering.Lighting;
 using System.Linq;
 using DORDEREN.Atmosphere.Rendering;
 using Ellatix.VulkanApi.Abstractions;
-using DORDEREN.Rendering.StaticObjects;
 using Ellatix.ShaderCApi;
 using static Ellatix.VulkanApi.Abstractions.Presets;
 using VertexInput = Ellatix.VulkanApi.Abstractions.VertexInput;
@@ -78,13 +76,13 @@ namespace DORDEREN
             Sampler = renderer.Device.CreateSampler(ref sampler_ci);
 
             // Per-instance data is one storage buffer that only the vertex stage reads.
-            DescriptorSetLayoutEx.CreateInfo layoutInstanceBuffer = new([GlobalShaderBindings.StorageBufferBinding(0, VkShaderStageFlags.Vertex)]);
+            DescriptorSetLayoutEx.CreateInfo layoutInstanceBuffer = new() { Bindings = [Rendering.Utils.CreateDescriptorSetLayoutBinding(0, VkDescriptorType.StorageBuffer, VkShaderStageFlags.Vertex)] };
             PerInstanceDataDescriptorSetLayout = renderer.Device.CreateDescriptorSetLayout(layoutInstanceBuffer);
 
             // Per-draw data uses a storage buffer at binding 0 and a standalone sampler at binding
             // 1, both for the fragment stage.
-            DescriptorSetLayoutEx.CreateInfo perDrawLayout = new([
-                GlobalShaderBindings.StorageBufferBinding(0, VkShaderStageFlags.Fragment),
+            DescriptorSetLayoutEx.CreateInfo perDrawLayout = new() { Bindings = [
+                Rendering.Utils.CreateDescriptorSetLayoutBinding(0, VkDescriptorType.StorageBuffer, VkShaderStageFlags.Fragment),
                 new VkDescriptorSetLayoutBinding
                 {
                     Binding = 1,
@@ -92,7 +90,7 @@ namespace DORDEREN
                     DescriptorCount = 1,
                     StageFlags = VkShaderStageFlags.Fragment,
                 }
-            ]);
+            ] };
 
             PerDrawDataDescriptorSetLayout = renderer.Device.CreateDescriptorSetLayout(perDrawLayout);
 
