@@ -75,7 +75,7 @@ public class ExhaustBlurMipGenerator : IDisposable
 
         // The extent is halved and truncated: 1920x1081 gives temp mips of 960x540, 480x270 and
         // 240x135.
-        _tempTarget = new RenderTarget(_renderer, "Exhaust Blur Mip Temp", new VkExtent2D() { Width = width / 2, Height = height / 2 }, VolumetricExhaustRenderer.ColorFormat, mipMapCount: BlurPassCount);
+        _tempTarget = new RenderTarget(_renderer, "Exhaust Blur Mip Temp", new VkExtent2D() { Width = width / 2, Height = height / 2 }, VolumetricExhaustRenderer.ColorFormat, VkFormat.Undefined, inMipLevels: BlurPassCount);
         // Waits until the image is in the storage read/write state, since every descriptor below
         // expects General layout.
         Utils.PrimeRenderImageAndWait(_renderer, _tempTarget.ColorImage, ImageBarrierInfo.Presets.StorageReadWriteC);
