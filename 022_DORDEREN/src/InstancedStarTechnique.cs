@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Ellatix.Dispose;
 using Ellatix.Logging;
 using Ellatix.Numerics;
 using RenderCore;

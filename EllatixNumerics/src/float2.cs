@@ -1,3 +1,6 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.InteropServices;
+
 namespace Ellatix.Numerics;
 
 /// <summary>
@@ -7,6 +10,10 @@ public struct float2 : IEquatable<float2>
 {
     public float X;
     public float Y;
+
+    /// <summary>The two components as a span over this vector.</summary>
+    [UnscopedRef]
+    public Span<float> AsSpan() => MemoryMarshal.CreateSpan(ref X, 2);
 
     public float2(float x, float y)
     {

@@ -6,7 +6,6 @@ using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Ellatix.Numerics;
 
-using DORDEREN.Modeling;
 
 using RenderCore;
 

@@ -44,6 +44,8 @@ public unsafe class NativeStrideList : IDisposable
         }
     }
 
+    public bool IsEmpty => _count == 0;
+
     public void EnsureCapacity(ElementCount capacity)
     {
         if (capacity.Value <= Capacity.Value)
