@@ -102,7 +102,7 @@ public class ExplosionVolumeLights
                 intensity,
                 ELightFlags.None);
 
-            Program.LightSystem.CreateLightInstance(lightInstance, viewport);
+            Program.LightSystem.CreateLightInstance(lightInstance, (Viewport)viewport);
         }
     }
 

@@ -42,7 +42,7 @@ public class TrailSegmentLodPipeline
 
         _buildFrame.Capture(parent, bucket, Program.FrameNumber, _frameIdentifier);
         _buildJob.Frame = _buildFrame;
-        JobSystems.PlumeTrailLodBuilder.Queue(_buildJob);
+        JobSystems.PlumeTrailLodBuilder.Queue(_buildJob, 1);
         JobSystems.PlumeTrailLodBuilder.ExecuteJobs();
         _buildQueued = true;
     }

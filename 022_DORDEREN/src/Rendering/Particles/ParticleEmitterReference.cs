@@ -90,6 +90,8 @@ public class ParticleEmitterReference : SerializedId, IKeyed
     public IntegerReference MaxParticles = new(1024);
     public BoolReference VehicleIsParent = new(false);
     public StringReference MaterialId = null;
+    /// <summary>Optional scale over the particles' lifetime; none leaves their size as spawned.</summary>
+    public ParticleEnvelopeStops? ScaleEnvelope = null;
     
     [System.Xml.Serialization.XmlElement("Renderer")]
     public ParticleRenderer? Renderer = null;
