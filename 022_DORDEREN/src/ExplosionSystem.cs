@@ -646,6 +646,38 @@ public static partial class ExplosionSystem
         _destructionRequestCount = 0;
     }
 
+    /// <summary>
+    /// Ranks the clusters by intensity, one per vehicle (clusters of the same vehicle share a group
+    /// id; a request with no vehicle is ungrouped), and spawns the chosen ones. No budget is named
+    /// anywhere, so every vehicle's strongest cluster explodes.
+    /// </summary>
+    private static void SpawnTopClusters(int clusterCount, ReadOnlySpan<ClusterResult> clusters, ReadOnlySpan<int> clusterRequestIndices,
+        Span<float> rankingIntensities, Span<int> rankingGroupIds, Span<bool> rankingConsumed, Span<int> rankingSelected)
+    {
+        for (int i = 0; i < clusterCount; i++)
+        {
+            rankingIntensities[i] = clusters[i].TotalIntensity;
+            object? vehicle = _destructionRequests[clusterRequestIndices[i]].Vehicle;
+            rankingGroupIds[i] = -1;
+            for (int j = 0; vehicle != null && j <= i; j++)
+            {
+                if (ReferenceEquals(_destructionRequests[clusterRequestIndices[j]].Vehicle, vehicle))
+                {
+                    rankingGroupIds[i] = j;
+                    break;
+                }
+            }
+        }
+
+        int selectedCount = SelectTopClusterIndices(rankingIntensities[..clusterCount], rankingGroupIds[..clusterCount],
+            clusterCount, rankingConsumed, rankingSelected);
+        for (int i = 0; i < selectedCount; i++)
+        {
+            int cluster = rankingSelected[i];
+            SpawnClusterExplosion(clusters[cluster], _destructionRequests[clusterRequestIndices[cluster]]);
+        }
+    }
+
     private static void ClearDestructionRequests(int count)
     {
         for (int i = 0; i < count; i++)
