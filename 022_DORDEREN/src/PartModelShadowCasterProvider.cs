@@ -1,5 +1,8 @@
 using System;
 using DORDEREN.Rendering.Lighting;
+using Ellatix;
+using Ellatix.VulkanApi;
+using Ellatix.VulkanApi.Abstractions;
 
 namespace DORDEREN;
 
@@ -42,20 +45,17 @@ public class PartModelShadowCasterProvider(Viewport viewport) : IShadowCasterPro
     }
 
     /// <summary>
-    /// Draws the part models' shadow casters of one light into each of its faces: the light-system
-    /// depth pipeline and the shared mesh buffers are bound once a frame (this provider's lights are
-    /// drawn one after another), then per face the viewport, scissor and the face's view-projection
-    /// slice, and the culled instances of that light.
+    /// The light-system pipeline and the shared mesh buffers are bound once, on the first light
+    /// with draws; each face then takes its viewport, scissor and view-projection slot (set 0 with
+    /// the face's dynamic offset) before the light's instances are drawn.
     /// </summary>
-    public void DrawShadowCastersForLight(CommandBuffer inCmdBuffer, VkDescriptorSet inVpSet,
-        ReadOnlySpan<ShadowFaceDrawInfo> inFaces, int inLightIndex, int inFrameIndex)
+    public void DrawShadowCastersForLight(CommandBuffer inCmdBuffer, VkDescriptorSet inVpSet, ReadOnlySpan<ShadowFaceDrawInfo> inFaces, int inLightIndex, int inFrameIndex)
     {
         if (!PartModelRenderer.DepthData.LightHasShadowDraws(_viewport, inLightIndex))
             return;
 
         TimerDraw.Start();
 
-        var layout = PartModelRenderer.DepthData.LightSystemPipelineLayout;
         if (!_pipelineBound)
         {
             inCmdBuffer.BindPipeline(VkPipelineBindPoint.Graphics, PartModelRenderer.DepthData.LightSystemPipeline);
@@ -67,16 +67,18 @@ public class PartModelShadowCasterProvider(Viewport viewport) : IShadowCasterPro
         {
             inCmdBuffer.SetViewport(face.Viewport);
             inCmdBuffer.SetScissor(face.Scissor);
-            inCmdBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, layout, 0, [inVpSet],
-                [(ByteSize32)face.VpDynamicOffset]);
+            inCmdBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PartModelRenderer.DepthData.LightSystemPipelineLayout, 0,
+                [inVpSet], [(ByteSize32)face.VpDynamicOffset]);
             PartModelRenderer.DepthData.AddSetAndDrawShadowCommands(inCmdBuffer, _viewport, inFrameIndex, inLightIndex);
         }
 
-        TimerDraw.Stop(true);
+        TimerDraw.Stop(false);
     }
 
     public void FinishShadowCasters()
     {
+        // The next frame's draws bind the pipeline again; other providers bind theirs in between.
+        _pipelineBound = false;
         TimerDraw.FinishFrame();
     }
 
