@@ -2271,6 +2271,8 @@ public partial class GameSettings
 
     public enum OceanSimulationQuality { Low = 64, Medium = 128, High = 256 }
     public enum KittenFurQuality { VeryLow = 4, Low = 8, Medium = 16, High = 32 }
+    /// <summary>Dents kept per part, up to FxDeformation.MaxDentsCeiling.</summary>
+    public enum VesselDeformationQuality { Low = 4, Medium = 6, High = 10 }
 
     /// <summary>
     /// These numbers do not set the order of the tabs on screen; _navRailOrder does.
@@ -2524,6 +2526,14 @@ public partial class GameSettings
         [TomlField("vesselWater")]
         public bool VesselWater = true;
 
+        /// <summary>Whether hard contacts and plume pressure dent vessel hulls.</summary>
+        [TomlField("vesselDeformation")]
+        public bool VesselDeformation = true;
+
+        /// <summary>How many dents each part keeps (the quality's value).</summary>
+        [TomlField("vesselDeformationQuality")]
+        public VesselDeformationQuality VesselDeformationQuality = VesselDeformationQuality.High;
+
         [TomlField("uiPixelCulling")]
         public bool UiPixelCulling = true;
 
@@ -2604,6 +2614,8 @@ public partial class GameSettings
             RaytracedTranslucentReflectionResolutionScale = source.RaytracedTranslucentReflectionResolutionScale;
             VesselFrost = source.VesselFrost;
             VesselWater = source.VesselWater;
+            VesselDeformation = source.VesselDeformation;
+            VesselDeformationQuality = source.VesselDeformationQuality;
         }
 
         /// <summary>
@@ -2678,6 +2690,8 @@ public partial class GameSettings
             if (current.RaytracedIndirectResolutionScale != RaytracedIndirectResolutionScale) return true;
             if (current.VesselFrost != VesselFrost) return true;
             if (current.VesselWater != VesselWater) return true;
+            if (current.VesselDeformation != VesselDeformation) return true;
+            if (current.VesselDeformationQuality != VesselDeformationQuality) return true;
             if (current.HotShaders != HotShaders) return true;
             if (current.UiPixelCulling != UiPixelCulling) return true;
             return false;
