@@ -119,6 +119,9 @@ public class JobRunner
         _jobs.Add(job);
     }
 
+    /// <summary>The jobs queued for the next run, in queue order; the run clears them.</summary>
+    public ReadOnlySpan<IJob> GetQueuedJobs() => System.Runtime.InteropServices.CollectionsMarshal.AsSpan(_jobs);
+
     public void ExecuteJobs(JobCompletedDelegate onCompleteHandler = null)
     {
         // Throws if the runner is not Idle, so two overlapping ExecuteJobs calls cannot both start
