@@ -1,13 +1,17 @@
 using Ellatix.GlfwApi;
 using Ellatix.VulkanApi;
 using DORDEREN.Networking;
+using DORDEREN.Rendering.PostProcessing;
+using DORDEREN.Rendering.Thumbnails;
 using RenderCore;
 
 namespace DORDEREN;
 
 /// <summary>
-/// One frame: events, the rebuilds asked for, the UI, then the frame recorded and presented. Before
-/// the system loads, the start screens draw over a blank background.
+/// One frame: events and the rebuilds asked for, the frame slot, the simulation's results, the
+/// viewports and the UI, then the scene of each viewport, the composite and the UI recorded and
+/// presented, and the next simulation step set going. Before the system loads, the start screens
+/// draw over a blank background.
 /// </summary>
 public partial class Program
 {
@@ -26,16 +30,8 @@ public partial class Program
             FontManager.RegenerateFonts();
         }
 
-        ImGuiBackend.NewFrame();
-        ImGui.NewFrame();
-        ImGuiHelper.StartFrame();
-        ImGuiHelper.BlankBackground(ImGuiHelper.GetMainOverlayDrawList());
-        Popup.DrawAll();
-        ConsoleWindow.Draw();
-        ImGui.Render();
-
-        Network.Tick();
-        GameAudio.Update(inDeltaTime);
+        if (_rendererRebuildScheduled)
+            RebuildRenderer(false);
 
         var (result, acquired) = _renderer.TryAcquireNextFrame();
         if (result != FrameResult.Success)
@@ -45,8 +41,42 @@ public partial class Program
         }
 
         var (frame, commandBuffer) = acquired;
+        ResourceFrameIndex = frame.FrameIndex;
+        var inGame = MainViewport is not null;
+        if (inGame)
+        {
+            GlobalShaderBindings.NextFrame();
+            JobSystems.OrbitSolvers.Wait();
+            JobSystems.VehicleSolver.Wait();
+            Universe.ApplyOrbitSolvers();
+            Universe.ApplyVehicleSolvers();
+        }
+
+        ImGuiBackend.NewFrame();
+        ImGui.NewFrame();
+        ImGuiHelper.StartFrame();
+        if (inGame)
+            UpdateViewportsAndUi(inDeltaTime);
+        else
+            ImGuiHelper.BlankBackground(ImGuiHelper.GetMainOverlayDrawList());
+        Popup.DrawAll();
+        ConsoleWindow.Draw();
+        ImGui.Render();
+
+        Network.Tick();
+        GameAudio.Update(inDeltaTime);
+
         commandBuffer.Reset();
         commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
+        if (inGame)
+        {
+            foreach (var viewport in Viewports)
+                if (viewport.RendersThisFrame()) UpdateShaderData((float)inDeltaTime, viewport);
+            UpdateRenderingResources(ResourceFrameIndex);
+            foreach (var viewport in Viewports)
+                if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
+        }
+
         VkRenderPassBeginInfo passInfo = new()
         {
             RenderPass = MainPass.Pass,
@@ -56,12 +86,33 @@ public partial class Program
             ClearValueCount = MainPass.ClearValues.Count,
         };
         commandBuffer.BeginRenderPass(ref passInfo, VkSubpassContents.Inline);
+        if (inGame)
+        {
+            RenderedViewport = MainViewport;
+            SetViewport(commandBuffer);
+            var graphics = GameSettings.Current.Graphics;
+            TonemapData = new CompositeData
+            {
+                HableToneMapUniforms = HableFilmicToneCurve.CreateCurve(new HableFilmicToneCurve.UserCurveParams()).GetShaderUniforms(),
+                TonemapperIndex = (uint)graphics.Tonemapper,
+                TonemapExposure = graphics.TonemapExposure,
+                TonemapGamma = graphics.TonemapGamma,
+            };
+            _composite.Render(commandBuffer, ResourceFrameIndex, TonemapData);
+        }
         ImGuiBackend.Vulkan.RenderDrawData(commandBuffer);
         commandBuffer.EndRenderPass();
         commandBuffer.End();
 
         if (_renderer.TrySubmitFrame() != FrameResult.Success)
             OnSwapchainRebuilt();
+
+        if (inGame)
+        {
+            var simStep = Universe.GetJobSimStep(inDeltaTime);
+            Universe.ExecuteNextOrbitSolvers(inDeltaTime, simStep);
+            Universe.ExecuteNextVehicleSolvers(inDeltaTime, simStep);
+        }
 
         if (_startPopup is { Active: false })
         {
@@ -70,11 +121,100 @@ public partial class Program
         }
     }
 
+    /// <summary>
+    /// The viewports follow their controllers, the system draws its markers and windows, the
+    /// panels, menus and settings draw, and input ImGui does not take goes on to the game.
+    /// </summary>
+    private unsafe void UpdateViewportsAndUi(double inDeltaTime)
+    {
+        Universe.ProcessAutoWarp(inDeltaTime);
+        foreach (var viewport in Viewports)
+        {
+            viewport.OnFrame(inDeltaTime);
+            if (viewport.RendersThisFrame()) Universe.OnPreRender(viewport);
+        }
+
+        if (DrawUI)
+        {
+            Universe.OnDrawUi(MainViewport);
+            Universe.DrawCelestialWindows(MainViewport);
+            ImGuiWindow.DrawAllStaticWindows(MainViewport);
+        }
+
+        if (EscMenu.Open && !EscMenu.SubMenuOpen)
+            EscMenu.Draw();
+        GameSettings.OnDrawUi(GetMainCamera());
+        GameAudio.DrawDebug();
+
+        var io = ImGui.GetIO();
+        ImGuiBackend.InputFallthrough = !io.Ptr->WantCaptureMouse && !io.Ptr->WantCaptureKeyboard;
+    }
+
+    /// <summary>The viewport's slot of the global shader data for this frame: its camera.</summary>
+    public void UpdateShaderData(float inDeltaTime, Viewport inViewport)
+    {
+        ThumbnailDynamic.UpdateGlobalCameraData(inViewport, inViewport.GetCamera());
+    }
+
+    /// <summary>
+    /// The frame slot's instance data of every viewport that renders: the system's render data and
+    /// the stars.
+    /// </summary>
+    public void UpdateRenderingResources(int inFrameIndex)
+    {
+        foreach (var viewport in Viewports)
+        {
+            if (!viewport.RendersThisFrame()) continue;
+            Universe.UpdateRenderData(viewport, inFrameIndex);
+            _starTechnique.UpdateInstanceBuffer(viewport, inFrameIndex);
+        }
+    }
+
+    /// <summary>The viewport's scene into its offscreen target: the stars.</summary>
+    private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
+    {
+        RenderedViewport = inViewport;
+        var target = inViewport.OffscreenTarget;
+        target.BeginRendering(inCommandBuffer,
+            new VkClearValue { Color = new VkClearColorValue { Float32 = Color.Black.AsFloat4 } },
+            new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
+        if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.ShowStars())
+            _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
+        target.EndRendering(inCommandBuffer);
+    }
+
+    /// <summary>
+    /// Builds again what the window's size and the sample count set: the swapchain unless it is
+    /// kept (a capture renders offscreen at its own extent), then the shared offscreen target, the
+    /// viewports on it and the composite that reads it.
+    /// </summary>
+    public void RebuildRenderer(bool inKeepSwapchain)
+    {
+        _rendererRebuildScheduled = false;
+        _renderer.Device.WaitIdle();
+        if (!inKeepSwapchain)
+        {
+            _renderer.Rebuild(GameSettings.GetPresentMode());
+            OnSwapchainRebuilt();
+        }
+
+        if (MainViewport is null)
+            return;
+
+        var extent = _renderer.Extent;
+        OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
+        ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
+        _composite.Dispose();
+        _composite = CreateComposite();
+    }
+
     /// <summary>The swapchain was rebuilt: its render pass goes to the main pass and the UI.</summary>
     private void OnSwapchainRebuilt()
     {
         _renderer.Device.WaitIdle();
         MainPass.Pass = _renderer.MainRenderPass;
         ImGuiBackend.Vulkan.UpdateMainRenderPass(_renderer.MainRenderPass);
+        if (MainViewport is not null)
+            RebuildRenderer(true);
     }
 }

@@ -1,14 +1,89 @@
+using Ellatix.VulkanApi;
+using DORDEREN.Rendering;
+using RenderCore;
+using RenderCore.Systems;
+
 namespace DORDEREN;
 
 /// <summary>
-/// The game's load, behind the loading screen: the mods' assets, their upload to the device.
+/// The game's load, behind the loading screen: the render systems the assets bind into, the mods'
+/// assets, the main viewport and the target it renders into, the global shader bindings, the
+/// stars, the system the start chose, and the composite that puts the scene on screen.
 /// </summary>
 public partial class Program
 {
+    /// <summary>Slots of the bindless texture array and of the material buffer.</summary>
+    private const int MAX_TEXTURES = 4096;
+    private const int MAX_MATERIALS = 1024;
+
+    private static InstancedStarTechnique _starTechnique;
+    private static ScreenspaceRenderer _composite;
+
     private void LoadGame()
     {
         _ = new Loading();
+        var frameCount = _renderer.MaxFramesInFlight;
+        var device = _renderer.Device;
+
+        LinearClampedSampler = device.CreateSampler(Presets.Sampler.SamplerLinearClamped);
+        PointClampedSampler = device.CreateSampler(Presets.Sampler.SamplerPointClamped);
+        LinearRepeatSampler = device.CreateSampler(Presets.Sampler.SamplerLinearRepeat);
+        _renderer.LinearSampler = LinearClampedSampler;
+        ColorFormat = VkFormat.R16G16B16A16Sfloat;
+        var memory = _renderer.PhysicalDevice.GetMemoryProperties();
+        ulong videoMemory = 0;
+        for (var i = 0; i < memory.MemoryHeapCount; i++)
+            if ((memory.MemoryHeaps[i].Flags & VkMemoryHeapFlags.DeviceLocal) != 0)
+                videoMemory += memory.MemoryHeaps[i].Size;
+        TotalVideoMemory = videoMemory;
+
+        RenderGlobals = new RenderGlobals(_renderer);
+        BindlessTextures = new BindlessTextureLibrary(_renderer, MAX_TEXTURES, VkShaderStageFlags.None);
+        TextureSystem = new GpuTextureSystem(this, BindlessTextures);
+        MaterialSystem = new GpuMaterialSystem(this, TextureSystem, MAX_MATERIALS, VkShaderStageFlags.None);
+        JobSystems.Initialize();
+
+        Loading.State("Loading assets");
         ModLibrary.LoadAssets();
         ModLibrary.BindAssets(_renderer);
+
+        var size = new int2(_renderer.Extent.Width, _renderer.Extent.Height);
+        OffscreenTarget = new RenderTarget(_renderer, "Offscreen", _renderer.Extent, ColorFormat, _renderer.DepthFormat, 1, GameSettings.GetSampleCount());
+        MainViewport = ViewportRegistry.CreateGameViewport(_renderer, new Camera(size), new Camera(size), size, LinearClampedSampler, ViewportType.Main, ViewportPresets.MAIN_GAME);
+        ((IViewportLifecycle)MainViewport).AttachSharedTargets(OffscreenTarget);
+        HoveredViewport = RenderedViewport = MainViewport;
+        Viewports = [MainViewport];
+        GlobalShaderBindings.Initialize(_renderer, frameCount);
+
+        Loading.State("Loading systems");
+        var starCount = ModLibrary.Lookup.GetList().Sum(mod => mod.GetStarCount());
+        _starTechnique = new InstancedStarTechnique(_renderer, OffscreenTarget,
+            [ModLibrary.Get<ShaderReference>("StarVert")!, ModLibrary.Get<ShaderReference>("StarFrag")!],
+            LinearClampedSampler, Math.Max(starCount, 1), frameCount, TextureReference.EmptyWhite.ImageView);
+        ModLibrary.LoadSystems(_starTechnique);
+        Universe.LoadDefaultSystem();
+        RefreshVehiclesInFrame();
+        OnGameLoaded();
+
+        _composite = CreateComposite();
+
+        if (GameSettings.ShowWelcomePopup())
+            WelcomePopup.Create();
+    }
+
+    /// <summary>
+    /// Tone maps the offscreen target's colour into the main pass: a full-screen triangle with the
+    /// composite data pushed to its fragment stage.
+    /// </summary>
+    private ScreenspaceRenderer CreateComposite()
+    {
+        VkPushConstantRange range = new() { StageFlags = VkShaderStageFlags.Fragment, Size = ByteSize.Of<CompositeData>() };
+        var composite = new ScreenspaceRenderer(_renderer, _renderer,
+            [ModLibrary.Get<ShaderReference>("FullScreenTriangleVert")!, ModLibrary.Get<ShaderReference>("CompositeFrag")!],
+            1, 0, _renderer.MaxFramesInFlight, LinearClampedSampler, Presets.BlendState.BlendColorAlpha,
+            new ReadOnlySpan<VkPushConstantRange>(in range), VkDescriptorType.CombinedImageSampler);
+        composite.AddImage(OffscreenTarget.ColorImage!.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
+        composite.Build();
+        return composite;
     }
 }
