@@ -1,6 +1,7 @@
 using Ellatix.GlfwApi;
 using Ellatix.VulkanApi;
 using DORDEREN.Networking;
+using DORDEREN.Rendering;
 using DORDEREN.Rendering.PostProcessing;
 using DORDEREN.Rendering.Thumbnails;
 using RenderCore;
@@ -170,7 +171,10 @@ public partial class Program
         }
     }
 
-    /// <summary>The viewport's scene into its offscreen target: the stars.</summary>
+    /// <summary>
+    /// The viewport's scene into its offscreen target: the stars, then the orbit lines over them,
+    /// then the target resolved and left for the composite to sample.
+    /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
         RenderedViewport = inViewport;
@@ -180,13 +184,18 @@ public partial class Program
             new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
         if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.ShowStars())
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
+        target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
+
+        OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
+
+        target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
     }
 
     /// <summary>
     /// Builds again what the window's size and the sample count set: the swapchain unless it is
     /// kept (a capture renders offscreen at its own extent), then the shared offscreen target, the
-    /// viewports on it and the composite that reads it.
+    /// viewports on it, the pipelines drawing into it and the composite that reads it.
     /// </summary>
     public void RebuildRenderer(bool inKeepSwapchain)
     {
@@ -204,6 +213,9 @@ public partial class Program
         var extent = _renderer.Extent;
         OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
+        _starTechnique.RebuildFrameResources();
+        foreach (var viewport in Viewports)
+            OrbitLinePass.Rebuild(viewport);
         _composite.Dispose();
         _composite = CreateComposite();
     }

@@ -54,6 +54,7 @@ public partial class Program
         HoveredViewport = RenderedViewport = MainViewport;
         Viewports = [MainViewport];
         GlobalShaderBindings.Initialize(_renderer, frameCount);
+        OrbitLinePass.Build();
 
         Loading.State("Loading systems");
         var starCount = ModLibrary.Lookup.GetList().Sum(mod => mod.GetStarCount());
