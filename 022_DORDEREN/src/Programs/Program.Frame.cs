@@ -11,7 +11,7 @@ namespace DORDEREN;
 /// <summary>
 /// One frame: events and the rebuilds asked for, the frame slot, the simulation's results, the
 /// viewports and the UI, then the scene of each viewport, the composite and the UI recorded and
-/// presented, and the next simulation step set going. Before the system loads, the start screens
+/// presented, and the next simulation step set going. Before the system starts, the start screens
 /// draw over a blank background.
 /// </summary>
 public partial class Program
@@ -43,7 +43,7 @@ public partial class Program
 
         var (frame, commandBuffer) = acquired;
         ResourceFrameIndex = frame.FrameIndex;
-        var inGame = MainViewport is not null;
+        var inGame = Universe.CurrentSystem is not null;
         if (inGame)
         {
             GlobalShaderBindings.NextFrame();
@@ -118,7 +118,7 @@ public partial class Program
         if (_startPopup is { Active: false })
         {
             _startPopup = null;
-            LoadGame();
+            StartGame();
         }
     }
 

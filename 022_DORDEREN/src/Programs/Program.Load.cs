@@ -8,7 +8,8 @@ namespace DORDEREN;
 /// <summary>
 /// The game's load, behind the loading screen: the render systems the assets bind into, the mods'
 /// assets, the main viewport and the target it renders into, the global shader bindings, the
-/// stars, the system the start chose, and the composite that puts the scene on screen.
+/// stars, the systems (only the chosen one when it is known), and the composite that puts the
+/// scene on screen; then the start of the chosen system.
 /// </summary>
 public partial class Program
 {
@@ -62,12 +63,16 @@ public partial class Program
             [ModLibrary.Get<ShaderReference>("StarVert")!, ModLibrary.Get<ShaderReference>("StarFrag")!],
             LinearClampedSampler, Math.Max(starCount, 1), frameCount, TextureReference.EmptyWhite.ImageView);
         ModLibrary.LoadSystems(_starTechnique);
+
+        _composite = CreateComposite();
+    }
+
+    /// <summary>The chosen system starts: its bodies and vehicles, the camera on the start's target.</summary>
+    private void StartGame()
+    {
         Universe.LoadDefaultSystem();
         RefreshVehiclesInFrame();
         OnGameLoaded();
-
-        _composite = CreateComposite();
-
         if (GameSettings.ShowWelcomePopup())
             WelcomePopup.Create();
     }

@@ -14,8 +14,9 @@ namespace DORDEREN;
 
 /// <summary>
 /// The start: the crash monitor and the logs, the command line, the settings, the window, the
-/// renderer, the UI, audio and the mods, then the frame loop until the window closes. The first
-/// screen is the start configuration popup when the settings ask for it; the system loads after it.
+/// renderer, the UI, audio, the mods and the game's load, then the frame loop until the window
+/// closes. The first screen is the start configuration popup when the settings ask for it; the
+/// system it chooses starts once it closes.
 /// </summary>
 public partial class Program
 {
@@ -27,7 +28,7 @@ public partial class Program
         ["-fixed-viewport"] = new FixedViewportArg(),
     };
 
-    /// <summary>The popup shown before the system loads; the game loads once it closes.</summary>
+    /// <summary>The popup shown before the system starts; the game starts once it closes.</summary>
     private static Popup? _startPopup;
 
     public static int Main(string[] inArgs)
@@ -118,10 +119,14 @@ public partial class Program
         ModLibrary.PrepareMods();
         FontManager.Initialize(_renderer.Device);
 
+        // Without the start popup, the system last played (or the first offered) loads alone.
+        if (!GameSettings.ShowSystemSelection())
+            SystemLibrary.Default = SelectSystem.Systems.Find(system => system.Id == GameSettings.Current.System.LastSystemId) ?? SelectSystem.Systems[0];
+        LoadGame();
         if (GameSettings.ShowSystemSelection())
             _startPopup = ConfigOnStartPopup.Create();
         else
-            LoadGame();
+            StartGame();
     }
 
     public override void Dispose()
