@@ -9,6 +9,9 @@ namespace DORDEREN
         // ISA sea level, for the controllers' sea-level figures.
         private const float SEA_LEVEL_PRESSURE = 101325f;
 
+        /// <summary>Every part's published dents in the vehicle's frame, rebuilt at most once a frame.</summary>
+        public readonly FxDeformation.VehicleDents Dents = new();
+
         /// <summary>
         /// The propellant held by the given stores, summed in the vehicle's assembly frame.
         /// </summary>
@@ -41,8 +44,8 @@ namespace DORDEREN
 
         /// <summary>
         /// Each engine controller's full-throttle thrust and flow in vacuum and at sea level, the
-        /// lowest throttle any engine can hold (zero without engines), and the thrusters' static
-        /// data. Cores without a rocket are left out.
+        /// lowest throttle any engine can hold (zero without engines), and the thrusters' and
+        /// gimbal controllers' static data. Cores without a rocket are left out.
         /// </summary>
         private void RecomputeRocketControls()
         {
@@ -65,6 +68,8 @@ namespace DORDEREN
             EngineThrottleMin = throttleMin == float.MaxValue ? 0f : throttleMin;
 
             foreach (var controller in Modules.Get<ThrusterController>())
+                controller.RecomputeStaticData();
+            foreach (var controller in Modules.Get<GimbalController>())
                 controller.RecomputeStaticData();
         }
 
