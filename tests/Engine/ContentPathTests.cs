@@ -5,6 +5,8 @@ using Xunit;
 
 namespace Tests.Engine;
 
+using Content = Core.Files.Paths.Content;
+
 public class ContentPathTests
 {
     [Fact]
