@@ -65,6 +65,7 @@ public sealed class ScreenspaceRenderer : IDisposable
         _pipeline.CreationSettings.ColorBlendState.Value = inBlendState.Value;
         _pipeline.CreationSettings.DepthStencilState.Value = Presets.DepthStencil.NoDepthTest.Value;
         _pipeline.CreationSettings.RasterizationState.Value = Presets.Rasterization.Fill.CullNone.Value;
+        _pipeline.CreateVertexInput(0, 0);
         for (var i = 0; i < inImageCount; i++)
         {
             _pipeline.DescriptorLayoutCreator.SetBinding(inFirstBinding + i, inDescriptorType, VkShaderStageFlags.Fragment);

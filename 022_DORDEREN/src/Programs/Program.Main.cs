@@ -62,6 +62,8 @@ public partial class Program
                 return exitCode;
         }
 
+        DORDEREN.Input.OnApplicationStart();
+        Languages.OnApplicationStart();
         GameSettings.OnApplicationStart();
         GameSettings.LoadFromFile();
 
@@ -80,7 +82,10 @@ public partial class Program
         var settings = GameSettings.Current;
         Glfw.DefaultWindowHints();
         Glfw.WindowHint(GlfwWindowHint.ClientApi, GlfwConstants.NoApi);
-        _window = Glfw.CreateWindow(new GlfwWindow.CreateInfo { Title = Constants.APP_NAME_FULL, Size = new int2(settings.ScreenWidth, settings.ScreenHeight) });
+        // The settings have no size before the first run: the window opens at the monitor's.
+        var videoMode = Glfw.PrimaryMonitor.VideoMode;
+        var size = settings.ScreenWidth > 0 && settings.ScreenHeight > 0 ? new int2(settings.ScreenWidth, settings.ScreenHeight) : new int2(videoMode.Width, videoMode.Height);
+        _window = Glfw.CreateWindow(new GlfwWindow.CreateInfo { Title = Constants.APP_NAME_FULL, Size = size });
         GameSettings.PopulateSupportedResolutions(_window);
         settings.ApplyTo(_window);
         _window.OnSize += (window, size) =>
@@ -123,6 +128,10 @@ public partial class Program
         if (!GameSettings.ShowSystemSelection())
             SystemLibrary.Default = SelectSystem.Systems.Find(system => system.Id == GameSettings.Current.System.LastSystemId) ?? SelectSystem.Systems[0];
         LoadGame();
+        DefaultVehicleSaves.OnApplicationStart();
+        VehicleSaves.OnApplicationStart();
+        GameSaves.OnApplicationStart();
+        LayoutSaves.OnApplicationStart();
         if (GameSettings.ShowSystemSelection())
             _startPopup = ConfigOnStartPopup.Create();
         else

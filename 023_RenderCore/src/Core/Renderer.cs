@@ -687,6 +687,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		info.RenderPass = MainRenderPass;
 		info.Subpass = 0;
 		info.ViewportState = (VkPipelineViewportStateCreateInfo*)ViewportState;
+		info.DynamicState = (VkPipelineDynamicStateCreateInfo*)DynamicStateInfo;
 		// Pipelines are set up without multisampling, matching the single-sample swapchain count
 		// fixed in the constructor.
 		info.MultisampleState = (VkPipelineMultisampleStateCreateInfo*)Presets.Multisample.None;
