@@ -216,6 +216,12 @@ public partial class Program
         _starTechnique.RebuildFrameResources();
         foreach (var viewport in Viewports)
             OrbitLinePass.Rebuild(viewport);
+        if (_planetTransparencies is not null)
+        {
+            _transparenciesColor.Rebuild(extent.Width, extent.Height);
+            _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
+            _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+        }
         _composite.Dispose();
         _composite = CreateComposite();
     }

@@ -1,5 +1,7 @@
 using Ellatix.VulkanApi;
+using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering;
+using DORDEREN.Rendering.Lighting;
 using RenderCore;
 using RenderCore.Systems;
 
@@ -19,6 +21,9 @@ public partial class Program
 
     private static InstancedStarTechnique _starTechnique;
     private static ScreenspaceRenderer _composite;
+    private static PlanetTransparenciesRenderer _planetTransparencies;
+    private static RenderTarget _transparenciesColor;
+    private static RenderTarget _transparenciesTransmittance;
 
     private void LoadGame()
     {
@@ -54,8 +59,12 @@ public partial class Program
         ((IViewportLifecycle)MainViewport).AttachSharedTargets(OffscreenTarget);
         HoveredViewport = RenderedViewport = MainViewport;
         Viewports = [MainViewport];
+        // The world draws into the offscreen target; the HUD's gauges into the swapchain's pass.
+        _rendererContext = new RendererContext(_renderer, OffscreenTarget, frameCount);
+        _gaugeContext = new RendererContext(_renderer, _renderer, frameCount);
         GlobalShaderBindings.Initialize(_renderer, frameCount);
         OrbitLinePass.Build();
+        UiCoverageMask = new UiCoverageMaskSystem(_renderer);
 
         Loading.State("Loading systems");
         var starCount = ModLibrary.Lookup.GetList().Sum(mod => mod.GetStarCount());
@@ -67,10 +76,25 @@ public partial class Program
         _composite = CreateComposite();
     }
 
-    /// <summary>The chosen system starts: its bodies and vehicles, the camera on the start's target.</summary>
+    /// <summary>
+    /// The chosen system starts: its bodies and vehicles, the camera on the start's target; then the
+    /// renderers of its bodies' transparencies (atmospheres, clouds, rings) with the sun's shadow,
+    /// whose atmosphere and cloud shadow volumes the global shader bindings read.
+    /// </summary>
     private void StartGame()
     {
         Universe.LoadDefaultSystem();
+        var frameCount = _renderer.MaxFramesInFlight;
+        SunShadowSystem = new SunShadowTechnique(this, TextureSystem, TextureSystem.AddSampler(LinearClampedSampler));
+        _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, frameCount);
+        _transparenciesColor = new RenderTarget(_renderer, "Transparencies Color", _renderer.Extent, ColorFormat, VkFormat.Undefined);
+        _transparenciesTransmittance = new RenderTarget(_renderer, "Transparencies Transmittance", _renderer.Extent, ColorFormat, VkFormat.Undefined);
+        _planetTransparencies = new PlanetTransparenciesRenderer(_renderer, OffscreenTarget, frameCount, TextureSystem, OffscreenTarget,
+            SunShadowSystem, _cloudShadowsRenderer, _transparenciesColor, _transparenciesTransmittance);
+        PlanetAtmosphereRenderer = _planetTransparencies.GetAtmosphereRenderer();
+        GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
+        GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
+
         RefreshVehiclesInFrame();
         OnGameLoaded();
         if (GameSettings.ShowWelcomePopup())
