@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests.Start;
 
-/// <summary>GLFW and the game's statics are process-wide: the start runs alone.</summary>
+/// <summary>GLFW and the game's statics are process-wide: the start runs alone, once.</summary>
 [CollectionDefinition("Start", DisableParallelization = true)]
 public class StartCollection;
 
@@ -15,15 +15,22 @@ public class StartCollection;
 [Collection("Start")]
 public class StartTests
 {
+    /// <summary>
+    /// Settings that skip the start popup, as a player's do once they untick it: the start loads,
+    /// starts the last played system and renders its frames until the window closes.
+    /// </summary>
     [Fact]
-    public void StartRendersItsFirstScreenAndQuitsWhenTheWindowCloses()
+    public void StartRendersTheSystemsFramesAndQuitsWhenTheWindowCloses()
     {
-        var firstScreenShown = false;
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"), "[system]\nselectSystemOnStart = false\n");
+
+        var systemStarted = false;
         var closer = Task.Run(() =>
         {
             if (!SpinWait.SpinUntil(() => Program.FrameNumber >= 5, TimeSpan.FromMinutes(5)))
                 return;
-            firstScreenShown = Popup.AnyOpen;
+            systemStarted = Universe.CurrentSystem is not null && Popup.AnyOpen;
             Program.GetWindow().ShouldClose = true;
         });
 
@@ -31,7 +38,7 @@ public class StartTests
 
         Assert.True(closer.Wait(TimeSpan.FromSeconds(10)));
         Assert.Equal(0, exitCode);
-        Assert.True(firstScreenShown);
+        Assert.True(systemStarted);
         Assert.True(Program.GetRenderer().FrameCount >= 5);
     }
 }
