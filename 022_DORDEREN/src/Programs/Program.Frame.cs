@@ -76,6 +76,7 @@ public partial class Program
             UpdateRenderingResources(ResourceFrameIndex);
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
+            GaugeCanvas.CanvasesRender(commandBuffer, MainViewport, ResourceFrameIndex);
         }
 
         VkRenderPassBeginInfo passInfo = new()
@@ -123,23 +124,30 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewports follow their controllers, the system draws its markers and windows, the
-    /// panels, menus and settings draw, and input ImGui does not take goes on to the game.
+    /// The viewports follow their controllers, the system draws its markers and the orbit point
+    /// under the cursor is found, the location's music plays on, the system's windows, the HUD's
+    /// canvases, the panels, menus and settings draw, and input ImGui does not take goes on to the
+    /// game.
     /// </summary>
     private unsafe void UpdateViewportsAndUi(double inDeltaTime)
     {
         Universe.ProcessAutoWarp(inDeltaTime);
+        GaugeCanvas.UpdateCanvasesOnFrame();
         foreach (var viewport in Viewports)
         {
             viewport.OnFrame(inDeltaTime);
             if (viewport.RendersThisFrame()) Universe.OnPreRender(viewport);
         }
+        Universe.CurrentSystem.SetNearestOrbitPoint();
+        LocationMusicPlayer.Update(inDeltaTime);
 
         if (DrawUI)
         {
             Universe.OnDrawUi(MainViewport);
             Universe.DrawCelestialWindows(MainViewport);
+            GaugeCanvas.CanvasesOnDrawUi();
             ImGuiWindow.DrawAllStaticWindows(MainViewport);
+            GaugeCanvas.OnDrawUiFinal();
         }
 
         if (EscMenu.Open && !EscMenu.SubMenuOpen)

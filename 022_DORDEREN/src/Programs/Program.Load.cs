@@ -52,6 +52,12 @@ public partial class Program
         Loading.State("Loading assets");
         ModLibrary.LoadAssets();
         ModLibrary.BindAssets(_renderer);
+        SubstanceLibrary.LoadAll();
+        GrainGeometryLibrary.LoadAll();
+        LocationMusicPlayer.Initialise();
+        GaugeEditor.Initialize();
+        VehicleEditor.Initialize();
+        TransferPlanner.SetupData();
 
         var size = new int2(_renderer.Extent.Width, _renderer.Extent.Height);
         OffscreenTarget = new RenderTarget(_renderer, "Offscreen", _renderer.Extent, ColorFormat, _renderer.DepthFormat, 1, GameSettings.GetSampleCount());
@@ -62,6 +68,7 @@ public partial class Program
         // The world draws into the offscreen target; the HUD's gauges into the swapchain's pass.
         _rendererContext = new RendererContext(_renderer, OffscreenTarget, frameCount);
         _gaugeContext = new RendererContext(_renderer, _renderer, frameCount);
+        GaugeCanvas.PrepareCanvases(_gaugeContext);
         GlobalShaderBindings.Initialize(_renderer, frameCount);
         OrbitLinePass.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);

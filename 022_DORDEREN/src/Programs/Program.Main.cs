@@ -123,6 +123,8 @@ public partial class Program
         ModLibrary.LoadMods();
         ModLibrary.PrepareMods();
         FontManager.Initialize(_renderer.Device);
+        VersionHistory.Initialize();
+        ResourceGroupsPanel.Initialize();
 
         // Without the start popup, the system last played (or the first offered) loads alone.
         if (!GameSettings.ShowSystemSelection())
@@ -132,6 +134,7 @@ public partial class Program
         VehicleSaves.OnApplicationStart();
         GameSaves.OnApplicationStart();
         LayoutSaves.OnApplicationStart();
+        LayoutSaves.ApplyStartupDefault();
         if (GameSettings.ShowSystemSelection())
             _startPopup = ConfigOnStartPopup.Create();
         else
