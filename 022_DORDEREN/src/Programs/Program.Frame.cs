@@ -44,6 +44,8 @@ public partial class Program
         var (frame, commandBuffer) = acquired;
         ResourceFrameIndex = frame.FrameIndex;
         var inGame = Universe.CurrentSystem is not null;
+        RetiredResourceQueue.CheckQueued();
+        SafeDisposeBufferWrapper.CheckQueuedBuffers();
         if (inGame)
         {
             GlobalShaderBindings.NextFrame();
@@ -111,6 +113,7 @@ public partial class Program
 
         if (inGame)
         {
+            Cursor.UpdateLastPosition();
             var simStep = Universe.GetJobSimStep(inDeltaTime);
             Universe.ExecuteNextOrbitSolvers(inDeltaTime, simStep);
             Universe.ExecuteNextVehicleSolvers(inDeltaTime, simStep);
@@ -125,9 +128,9 @@ public partial class Program
 
     /// <summary>
     /// The viewports follow their controllers, the system draws its markers and the orbit point
-    /// under the cursor is found, the location's music plays on, the system's windows, the HUD's
-    /// canvases, the panels, menus and settings draw, and input ImGui does not take goes on to the
-    /// game.
+    /// and ray under the cursor are found, the location's music plays on and space weather alerts,
+    /// the system's windows, the HUD's canvases, the panels, menus and settings draw, and input
+    /// ImGui does not take goes on to the game.
     /// </summary>
     private unsafe void UpdateViewportsAndUi(double inDeltaTime)
     {
@@ -139,7 +142,9 @@ public partial class Program
             if (viewport.RendersThisFrame()) Universe.OnPreRender(viewport);
         }
         Universe.CurrentSystem.SetNearestOrbitPoint();
+        Cursor.UpdateInputRay(GetHoveredCamera());
         LocationMusicPlayer.Update(inDeltaTime);
+        SpaceWeatherAlerts.Update(Universe.GetElapsedSeconds());
 
         if (DrawUI)
         {

@@ -6,6 +6,7 @@ using Ellatix.Monitor.Common;
 using Ellatix.Monitor.Logging;
 using Ellatix.VulkanApi;
 using DORDEREN.Networking;
+using DORDEREN.Rendering;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Console;
 using RenderCore;
@@ -144,6 +145,8 @@ public partial class Program
     public override void Dispose()
     {
         _renderer?.Device.WaitIdle();
+        RetiredResourceQueue.ForceFlush();
+        SafeDisposeBufferWrapper.ForceDisposeQueuedBuffers();
         ImGuiBackend.Shutdown();
         ImPlot.DestroyContext();
         ImGui.DestroyContext();

@@ -331,6 +331,7 @@ public partial class Program : App, IGlobalRenderSystem
 
     public void OnCursorPos(GlfwWindow inWindow, double2 inPos)
     {
+        Cursor.SetScreenPosition(inPos);
         if (Editor != null && Editor.OnCursorPos(inWindow, inPos)) return;
         HoveredViewport.GetActiveController().OnCursorPos(inWindow, inPos);
     }
