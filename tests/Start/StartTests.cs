@@ -1,44 +1,121 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using DORDEREN;
 using Xunit;
 
 namespace Tests.Start;
 
-/// <summary>GLFW and the game's statics are process-wide: the start runs alone, once.</summary>
+/// <summary>GLFW is process-wide: the start's window is the only one while it runs.</summary>
 [CollectionDefinition("Start", DisableParallelization = true)]
 public class StartCollection;
 
 /// <summary>
-/// The start as the README runs it, under Xvfb on lavapipe, from the test's output folder (the
-/// Content folder beside it; settings and logs under "My Games" there when no Documents folder
-/// exists).
+/// The start as the README runs it: the game's program under the tests' Xvfb display on lavapipe,
+/// from the test's output folder (the Content folder beside it; settings and logs under
+/// "My Games" there when no Documents folder exists). It runs as a process of its own, as the
+/// Core mod's tests load the same mod into this one; its window is read and closed through X11.
 /// </summary>
 [Collection("Start")]
 public class StartTests
 {
+    private const string WINDOW_TITLE = "Kitten Space Agency (DORDEREN)";
+
     /// <summary>
-    /// Settings that skip the start popup, as a player's do once they untick it: the start loads,
-    /// starts the last played system and renders its frames until the window closes.
+    /// Settings that skip the start popup, as a player's do once they untick it, with the 4×
+    /// multisampling lavapipe offers: the start loads, starts the last played system and renders
+    /// its sky until the window is closed, then quits with 0.
     /// </summary>
     [Fact]
-    public void StartRendersTheSystemsFramesAndQuitsWhenTheWindowCloses()
+    public void StartRendersTheSystemAndQuitsWhenItsWindowCloses()
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
-        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"), "[system]\nselectSystemOnStart = false\n");
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n");
 
-        var systemStarted = false;
-        var closer = Task.Run(() =>
+        using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory })!;
+        var display = XOpenDisplay(0);
+        try
         {
-            if (!SpinWait.SpinUntil(() => Program.FrameNumber >= 5, TimeSpan.FromMinutes(5)))
-                return;
-            systemStarted = Universe.CurrentSystem is not null && Popup.AnyOpen;
-            Program.GetWindow().ShouldClose = true;
-        });
+            nint window = 0;
+            var skyRendered = SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && AnyPixelLit(display, window), TimeSpan.FromMinutes(5));
+            Assert.True(skyRendered);
 
-        var exitCode = Program.Main([]);
+            var protocols = XInternAtom(display, "WM_PROTOCOLS", false);
+            var close = new XClientMessageEvent { Type = 33, Window = window, MessageType = protocols, Format = 32, Data0 = XInternAtom(display, "WM_DELETE_WINDOW", false) };
+            XSendEvent(display, window, false, 0, ref close);
+            XFlush(display);
 
-        Assert.True(closer.Wait(TimeSpan.FromSeconds(10)));
-        Assert.Equal(0, exitCode);
-        Assert.True(systemStarted);
-        Assert.True(Program.GetRenderer().FrameCount >= 5);
+            Assert.True(game.WaitForExit(TimeSpan.FromMinutes(1)));
+            Assert.Equal(0, game.ExitCode);
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            if (!game.HasExited) game.Kill();
+        }
     }
+
+    private static nint FindWindow(nint display)
+    {
+        XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
+        var found = (nint)0;
+        for (var i = 0; i < count && found == 0; i++)
+        {
+            var child = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+            if (XFetchName(display, child, out var name) != 0 && name != 0)
+            {
+                if (Marshal.PtrToStringUTF8(name) == WINDOW_TITLE) found = child;
+                XFree(name);
+            }
+        }
+        if (children != 0) XFree(children);
+        return found;
+    }
+
+    private static bool AnyPixelLit(nint display, nint window)
+    {
+        // Only a viewable window can be read; IsViewable is 2.
+        if (XGetWindowAttributes(display, window, out var attributes) == 0 || attributes.MapState != 2) return false;
+        var image = XGetImage(display, window, 0, 0, attributes.Width, attributes.Height, ~0UL, 2);
+        if (image == 0) return false;
+        var lit = false;
+        for (var y = 0; y < attributes.Height && !lit; y++)
+            for (var x = 0; x < attributes.Width && !lit; x++)
+                lit = (XGetPixel(image, x, y) & 0xFFFFFF) != 0;
+        XDestroyImage(image);
+        return lit;
+    }
+
+    [StructLayout(LayoutKind.Explicit, Size = 192)]
+    private struct XClientMessageEvent
+    {
+        [FieldOffset(0)] public int Type;
+        [FieldOffset(32)] public nint Window;
+        [FieldOffset(40)] public nint MessageType;
+        [FieldOffset(48)] public int Format;
+        [FieldOffset(56)] public nint Data0;
+    }
+
+    [StructLayout(LayoutKind.Explicit, Size = 136)]
+    private struct XWindowAttributes
+    {
+        [FieldOffset(8)] public int Width;
+        [FieldOffset(12)] public int Height;
+        [FieldOffset(92)] public int MapState;
+    }
+
+    private const string X11 = "libX11.so.6";
+    [DllImport(X11)] private static extern nint XOpenDisplay(nint name);
+    [DllImport(X11)] private static extern int XCloseDisplay(nint display);
+    [DllImport(X11)] private static extern nint XDefaultRootWindow(nint display);
+    [DllImport(X11)] private static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out int count);
+    [DllImport(X11)] private static extern int XFetchName(nint display, nint window, out nint name);
+    [DllImport(X11)] private static extern int XFree(nint data);
+    [DllImport(X11)] private static extern int XGetWindowAttributes(nint display, nint window, out XWindowAttributes attributes);
+    [DllImport(X11)] private static extern nint XGetImage(nint display, nint window, int x, int y, int width, int height, ulong planeMask, int format);
+    [DllImport(X11)] private static extern ulong XGetPixel(nint image, int x, int y);
+    [DllImport(X11)] private static extern int XDestroyImage(nint image);
+    [DllImport(X11)] private static extern nint XInternAtom(nint display, string name, bool onlyIfExists);
+    [DllImport(X11)] private static extern int XSendEvent(nint display, nint window, bool propagate, long eventMask, ref XClientMessageEvent e);
+    [DllImport(X11)] private static extern int XFlush(nint display);
 }
