@@ -20,7 +20,7 @@ public class ConnectOptions
         HostPort = hostPort;
     }
 
-    public byte[] HostIpAsBytes => Encoding.UTF8.GetBytes(HostIp);
+    public byte[] HostIpAsBytes => Encoding.UTF8.GetBytes(HostIp + "\0");
     public string HostIp { get; }
     public ushort HostPort { get; }
 

@@ -73,7 +73,7 @@ public class NetworkClient : NetworkPeer
         {
             Shutdown();
             _netNetStatus = NetStatus.NotInGame;
-            return oCex.CancellationToken == waitToken ? NetworkSession.StartNetworkResult.TimedOut : NetworkSession.StartNetworkResult.Cancelled;
+            return token.IsCancellationRequested ? NetworkSession.StartNetworkResult.Cancelled : NetworkSession.StartNetworkResult.TimedOut;
         }
         catch (Exception otherE)
         {

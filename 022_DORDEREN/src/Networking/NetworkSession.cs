@@ -75,7 +75,12 @@ public sealed class NetworkSession
         var result = RakPeerInterface.Startup(Instance, options.MaxNumberOfRemotePlayers,
             [new SocketDescriptor(options.HostIp, options.Port, AddressFamily.InterNetwork)], Utility.NetworkThreadPriority());
 
-        if (result != StartupResult.RaknetStarted) return StartNetworkResult.FailedToInitialiseNetworkSubsystem;
+        // Shut down so a failed start (a port in use) leaves no session that blocks the next one.
+        if (result != StartupResult.RaknetStarted)
+        {
+            Shutdown();
+            return StartNetworkResult.FailedToInitialiseNetworkSubsystem;
+        }
 
         RakPeerInterface.SetMaximumIncomingConnections(Instance, options.MaxNumberOfRemotePlayers);
         _messageLoopTimer.Start();
@@ -300,7 +305,8 @@ public sealed class NetworkSession
 
     private unsafe void ProcessAllWaitingPackets()
     {
-        for (var packet = RakPeerInterface.Receive(Instance); packet != null; packet = RakPeerInterface.Receive(Instance))
+        // A packet can end the session (the server leaving): nothing is received after that.
+        for (var packet = RakPeerInterface.Receive(Instance); packet != null; packet = _isRakNetInitialised ? RakPeerInterface.Receive(Instance) : null)
         {
             ProcessRakNetPacket(packet);
             RakPeerInterface.DeallocatePacket(Instance, packet);
@@ -335,7 +341,12 @@ public sealed class NetworkSession
                 }
 
             default:
-                break;
+                {
+                    // Game messages go to the handler with the peer that sent them.
+                    if (!new DecodedPacket(packet).IsRakNetPacket && TryGetPeer(packet->Guid, out var sendingPeer))
+                        _networkSessionMessageHandler.OnPeerPacket(sendingPeer, packet);
+                    break;
+                }
         }
     }
 

@@ -122,7 +122,10 @@ public partial class Program
         if (_startPopup is { Active: false })
         {
             _startPopup = null;
+            // A session holds its messages while the system loads; the first tick after takes them.
+            Network.Pause();
             StartGame();
+            Network.Resume();
         }
     }
 
