@@ -9,12 +9,13 @@
  *     and their samples, which Lock hands out;
  *   - channels that play, pause, loop between loop points, wait for a delay, reach their end or
  *     are stopped, with a position that follows the clock, the sound's rate and the pitch;
- *   - channel groups (the master one and created ones, with their parent), sound groups, DSPs
- *     and the DSP count of each channel and group;
+ *   - channel groups (the master one and created ones, with their parent and volume), sound
+ *     groups, DSPs and the DSP count of each channel and group;
  *   - the integer parameters of DSPs, a return DSP's ID (numbered from 0 as returns are created)
  *     among them.
- * Volumes, 3D attributes, priorities, fades, other DSP parameters and the listener change nothing
- * audible here, so those calls only check their handle.
+ * A group's volume is only kept to be read back. Channel volumes, 3D attributes, priorities,
+ * fades, other DSP parameters and the listener change nothing audible here, so those calls only
+ * check their handle.
  */
 #include <math.h>
 #include <stdint.h>
@@ -51,6 +52,7 @@ typedef struct ChannelGroup {
     Object base;
     struct ChannelGroup *parent;
     int numDsps;
+    float volume;
 } ChannelGroup;
 
 typedef struct {
@@ -123,6 +125,7 @@ int FMOD5_System_Init(System *system, int maxChannels, unsigned flags, void *ext
     if (maxChannels < 0) return ERR_INVALID_PARAM;
     clock_gettime(CLOCK_MONOTONIC, &sys->started);
     sys->master = make(sys, KIND_GROUP, sizeof(ChannelGroup));
+    sys->master->volume = 1;
     sys->initialized = 1;
     return OK;
 }
@@ -225,6 +228,7 @@ int FMOD5_System_CreateChannelGroup(System *system, const char *name, ChannelGro
     if (!sys->initialized) return ERR_UNINITIALIZED;
     ChannelGroup *g = make(sys, KIND_GROUP, sizeof *g);
     g->parent = sys->master;
+    g->volume = 1;
     *group = g;
     return OK;
 }
@@ -476,8 +480,16 @@ static int add_dsp(int *numDsps, int index, Object *dsp)
 
 int FMOD5_ChannelGroup_SetVolume(ChannelGroup *group, float volume)
 {
-    (void)volume;
     HANDLE(ChannelGroup, g, group, KIND_GROUP);
+    g->volume = volume;
+    return OK;
+}
+
+int FMOD5_ChannelGroup_GetVolume(ChannelGroup *group, float *volume)
+{
+    *volume = 0;
+    HANDLE(ChannelGroup, g, group, KIND_GROUP);
+    *volume = g->volume;
     return OK;
 }
 
