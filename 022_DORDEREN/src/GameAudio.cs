@@ -7,7 +7,8 @@ namespace DORDEREN;
 /// <summary>
 /// The game's FMOD core system and what plays on it. Initialize starts the system before mod data
 /// loads (the data makes its channel groups, sound groups, sounds and DSPs through it) and registers
-/// the master group as the Master channel group; Update runs once a frame; Shutdown releases it.
+/// the master group as the Master channel group; OnDataLoaded joins what the data made once it is
+/// read; Update runs once a frame; Shutdown releases it.
 /// The listener stays at the origin of the audio camera's view axes, where SpatialAudio puts the
 /// sounds.
 /// </summary>
@@ -40,6 +41,22 @@ public static class GameAudio
         var master = new ChannelGroupReference(ChannelGroupType.Master, System.GetMasterChannelGroup());
         ModLibrary.Register(master);
         ChannelGroups.Add(master);
+        ApplySettings();
+    }
+
+    /// <summary>
+    /// Once the mods' files are read, their audio assets populate: channel groups join their parents
+    /// with their DSP chains, DSPs take their settings, sounds take their files' sound groups, their
+    /// spatial data and channel group. Then the [audio] volumes go on the groups the data made.
+    /// </summary>
+    public static void OnDataLoaded()
+    {
+        foreach (var asset in ModLibrary.Lookup.GetList().SelectMany(mod => mod.AssetBundles).SelectMany(bundle => bundle.Assets))
+        {
+            if (asset is ChannelGroupReference or DspReference or SoundBehavior)
+                asset.Populate();
+        }
+
         ApplySettings();
     }
 
@@ -168,9 +185,9 @@ public static class GameAudio
     }
 
     /// <summary>
-    /// The frame's audio: sources update their sounds, clusters follow their subscribers, channels
-    /// that ended are dropped and the others apply sim speed, fades and parameters, the channel
-    /// groups apply their DSP parameters, and FMOD updates.
+    /// The frame's audio: sources and explosions update their sounds, clusters follow their
+    /// subscribers, channels that ended are dropped and the others apply sim speed, fades and
+    /// parameters, the channel groups apply their DSP parameters, and FMOD updates.
     /// </summary>
     public static void Update(double deltaTime)
     {
@@ -180,6 +197,7 @@ public static class GameAudio
             UpdateClusters(source.ClusterChannels);
         }
 
+        ExplosionSoundSystem.UpdateAudio();
         UpdateClusters(ClusterChannels);
 
         for (var i = Channels.Count - 1; i >= 0; i--)

@@ -51,6 +51,7 @@ public partial class Program
 
         Loading.State("Loading assets");
         ModLibrary.LoadAssets();
+        GameAudio.OnDataLoaded();
         ModLibrary.BindAssets(_renderer);
         SubstanceLibrary.LoadAll();
         GrainGeometryLibrary.LoadAll();
