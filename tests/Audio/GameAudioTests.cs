@@ -1,0 +1,44 @@
+using DORDEREN;
+using Ellatix.FmodApi;
+using Xunit;
+
+namespace Tests.Audio;
+
+/// <summary>GameAudio, ModLibrary and the settings are process-wide.</summary>
+[CollectionDefinition("GameAudio", DisableParallelization = true)]
+public class GameAudioCollection;
+
+[Collection("GameAudio")]
+public class GameAudioTests
+{
+    /// <summary>
+    /// The audio as the start brings it up: the system, the Core mod's assets (unless the Core mod's
+    /// tests loaded them into this process already) and their populate. The decouple sound plays
+    /// through GameAudio on its channel group, and the [audio] volume of that group reaches it.
+    /// </summary>
+    [Fact]
+    public void SoundPlaysThroughGameAudioAndTheSettingsVolumeReachesItsGroup()
+    {
+        if (ModLibrary.Get<SoundReference>("Decouple") is null)
+        {
+            GameAudio.Initialize();
+            ModLibrary.ReadManifest();
+            ModLibrary.LoadMods();
+            _ = new Loading();
+            ModLibrary.LoadAssets();
+        }
+        GameAudio.OnDataLoaded();
+
+        var decouple = ModLibrary.Get<SoundReference>("Decouple")!;
+        // No viewport here, so no audio camera to place a 3D sound from: it is heard in 2D.
+        decouple.SoundFiles[0].IsTwoD = true;
+        GameAudio.Play2DSound(decouple, out var channel);
+        Assert.True(channel!.IsPlaying());
+
+        var sfx = ModLibrary.Get<ChannelGroupReference>("Sfx")!.ChannelGroup;
+        Assert.Equal(sfx, decouple.ChannelGroup);
+        GameSettings.Current.Audio.SfxVolume = 40;
+        GameAudio.ApplySettings();
+        Assert.Equal(0.4f, sfx.GetVolume());
+    }
+}
