@@ -37,7 +37,7 @@ public partial class Program
         var (result, acquired) = _renderer.TryAcquireNextFrame();
         if (result != FrameResult.Success)
         {
-            OnSwapchainRebuilt();
+            RebuildRenderer(true);
             return;
         }
 
@@ -109,7 +109,7 @@ public partial class Program
         commandBuffer.End();
 
         if (_renderer.TrySubmitFrame() != FrameResult.Success)
-            OnSwapchainRebuilt();
+            RebuildRenderer(true);
 
         if (inGame)
         {
@@ -207,18 +207,19 @@ public partial class Program
 
     /// <summary>
     /// Builds again what the window's size and the sample count set: the swapchain unless it is
-    /// kept (a capture renders offscreen at its own extent), then the shared offscreen target, the
-    /// viewports on it, the pipelines drawing into it and the composite that reads it.
+    /// kept (a capture renders offscreen at its own extent; after a failed acquire or present the
+    /// renderer has rebuilt it already), its render pass for the main pass and the UI, then the
+    /// shared offscreen target, the viewports on it, the pipelines drawing into it and the
+    /// composite that reads it.
     /// </summary>
     public void RebuildRenderer(bool inKeepSwapchain)
     {
         _rendererRebuildScheduled = false;
         _renderer.Device.WaitIdle();
         if (!inKeepSwapchain)
-        {
             _renderer.Rebuild(GameSettings.GetPresentMode());
-            OnSwapchainRebuilt();
-        }
+        MainPass.Pass = _renderer.MainRenderPass;
+        ImGuiBackend.Vulkan.UpdateMainRenderPass(_renderer.MainRenderPass);
 
         if (MainViewport is null)
             return;
@@ -237,15 +238,5 @@ public partial class Program
         }
         _composite.Dispose();
         _composite = CreateComposite();
-    }
-
-    /// <summary>The swapchain was rebuilt: its render pass goes to the main pass and the UI.</summary>
-    private void OnSwapchainRebuilt()
-    {
-        _renderer.Device.WaitIdle();
-        MainPass.Pass = _renderer.MainRenderPass;
-        ImGuiBackend.Vulkan.UpdateMainRenderPass(_renderer.MainRenderPass);
-        if (MainViewport is not null)
-            RebuildRenderer(true);
     }
 }

@@ -89,9 +89,9 @@ public partial class Program
         _window = Glfw.CreateWindow(new GlfwWindow.CreateInfo { Title = Constants.APP_NAME_FULL, Size = size });
         GameSettings.PopulateSupportedResolutions(_window);
         settings.ApplyTo(_window);
-        _window.OnSize += (window, size) =>
+        _window.OnSize += (window, newSize) =>
         {
-            if (window.IsWindowed) GameSettings.Current.UpdateScreenSize(size.X, size.Y);
+            if (window.IsWindowed) GameSettings.Current.UpdateScreenSize(newSize.X, newSize.Y);
         };
 
         _renderer = new Core.Renderer(_window, VkFormat.D32Sfloat, GameSettings.GetPresentMode(), VkUtils.ApiVersion);
@@ -105,6 +105,7 @@ public partial class Program
         ImGui.CreateContext();
         ImPlot.CreateContext();
         ImGuiBackend.Initialize(_window, _renderer);
+        FontManager.Initialize(_renderer.Device);
 
         TerminalInterface = new TerminalInterface();
         ConsoleWindow.Submitted += line => TerminalInterface.Execute(line);
@@ -123,7 +124,6 @@ public partial class Program
         ModLibrary.ConfirmNewMods();
         ModLibrary.LoadMods();
         ModLibrary.PrepareMods();
-        FontManager.Initialize(_renderer.Device);
         VersionHistory.Initialize();
         ResourceGroupsPanel.Initialize();
 
