@@ -95,6 +95,7 @@ public partial class Program
         };
 
         _renderer = new Core.Renderer(_window, VkFormat.D32Sfloat, GameSettings.GetPresentMode(), VkUtils.ApiVersion);
+        ShaderModuleUtils.Init(VkUtils.ApiVersion, _renderer.RayQueriesSupported);
         GameSettings.PlatformOverrides();
         MainPass = new SwapchainPassState
         {
