@@ -16,7 +16,7 @@ public class PlaybackTests
     public void SoundFromFilePlaysInItsGroupUntilItEnds()
     {
         var path = Path.Combine(Path.GetTempPath(), $"fmod-{Guid.NewGuid():N}.wav");
-        WriteWav(path, rate: 8000, frames: 400);
+        WriteWav(path, rate: 8000, frames: 8000);
         var system = Ellatix.FmodApi.Fmod.SystemCreate((uint)Ellatix.FmodApi.Fmod.VERSION);
         try
         {
@@ -25,7 +25,7 @@ public class PlaybackTests
             system.GetMasterChannelGroup().AddGroup(music, true);
             var sound = system.CreateSound((RefString8)Encoding.UTF8.GetBytes(path + "\0"), Mode._2d | Mode.LoopOff,
                 new CreateSoundExInfo { CbSize = 224 });
-            Assert.Equal((400u, 50u), (sound.GetLength(TimeUnit.Pcm), sound.GetLength(TimeUnit.Ms)));
+            Assert.Equal((8000u, 1000u), (sound.GetLength(TimeUnit.Pcm), sound.GetLength(TimeUnit.Ms)));
             sound.GetFormat(out var type, out var format, out var channels, out var bits);
             Assert.Equal((SoundType.Wav, SoundFormat.Pcm16, 1, 16), (type, format, channels, bits));
             sound.GetDefaults(out var frequency, out _);
@@ -42,8 +42,9 @@ public class PlaybackTests
             Assert.True(channel.IsPlaying());
             Assert.False(channel.GetPaused());
 
-            // 400 samples at 8000 Hz last 50 ms; past them the channel is gone.
-            Thread.Sleep(150);
+            // 8000 samples at 8000 Hz last one second (long enough to be playing still when the test
+            // runs on a loaded machine); past them the channel is gone.
+            Thread.Sleep(1500);
             system.Update();
             Assert.Equal(Result.ErrInvalidHandle, channel.TryIsPlaying(out Bool32 playing));
             Assert.False(playing);
