@@ -20,6 +20,12 @@ public static class TerminalCommands
         // The Action casts turn the method groups into delegates for RegisterCommand.
         Program.TerminalInterface.RegisterCommand((Action)OpenLogs, program);
         Program.TerminalInterface.RegisterCommand((Action)OpenCrashDumps, program);
+        Program.TerminalInterface.RegisterCommand(Host, program);
+        Program.TerminalInterface.RegisterCommand(Serve, program);
+        Program.TerminalInterface.RegisterCommand(Join, program);
+        Program.TerminalInterface.RegisterCommand(Stop, program);
+        Program.TerminalInterface.RegisterCommand(Chat, program);
+        Program.TerminalInterface.RegisterCommand(DebugInfo, program);
     }
 
     /// <summary>
