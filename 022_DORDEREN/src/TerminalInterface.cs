@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace Ellatix.ImGuiApi.Abstractions;
 
@@ -7,7 +8,7 @@ namespace Ellatix.ImGuiApi.Abstractions;
 /// Runs typed command lines. A registered [TerminalAction] method is called by its name, with the
 /// rest of the line parsed into its parameters as its ArgParseMode says; errors go to the log.
 /// </summary>
-public class TerminalInterface
+public partial class TerminalInterface
 {
     private sealed record Command(Delegate Method, TerminalActionAttribute Action);
 
@@ -83,11 +84,14 @@ public class TerminalInterface
 
     private static object?[] ParseArguments(ParameterInfo[] parameters, string text, ArgParseMode mode)
     {
-        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-        if (mode == ArgParseMode.Space && words.Length > 0)
-            words = [string.Join(' ', words)];
-        else if (mode == ArgParseMode.None && text.Length > 0)
-            words = [text];
+        string[] words = mode switch
+        {
+            // The text as typed, also when empty: the command tells a missing argument itself.
+            ArgParseMode.None => parameters.Length > 0 ? [text] : [],
+            ArgParseMode.Space => text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries) is { Length: > 0 } spaced ? [string.Join(' ', spaced)] : [],
+            // Words in double quotes keep their spaces, so a chat message can be one argument.
+            _ => Words().Matches(text).Select(static match => match.Groups[1].Success ? match.Groups[1].Value : match.Value).ToArray(),
+        };
 
         if (words.Length > parameters.Length)
             throw new FormatException($"expected at most {parameters.Length} argument(s), got {words.Length}");
@@ -120,6 +124,9 @@ public class TerminalInterface
             throw new FormatException($"'{word}' is no valid <{parameter.Name}> ({type.Name})");
         }
     }
+
+    [GeneratedRegex("\"([^\"]*)\"|\\S+")]
+    private static partial Regex Words();
 
     [TerminalAction("help", "lists the commands, or tells what the named command does")]
     private void Help(string name = "")
