@@ -1,4 +1,5 @@
 using System.IO;
+using CommunityToolkit.HighPerformance;
 using Ellatix.Collections;
 using Ellatix.GlfwApi;
 using Ellatix.ImGuiApi.Abstractions;
@@ -40,7 +41,6 @@ public partial class Program
         monitor.AddLogger(new LoggerOptions { LogFilePath = Path.Combine(Constants.LogsFolderPath, "DORDEREN.log"), MaxArchives = 10 });
         monitor.AddCollector(new CollectorOptions { DumpPath = Constants.CrashDumpFolderPath });
 
-        ConsoleWindow = new ConsoleWindow();
         using var loggerFactory = LoggerFactory.Create(builder => builder
             .SetMinimumLevel(LogLevel.Debug)
             .AddProvider(monitor.LogProvider)
@@ -106,17 +106,7 @@ public partial class Program
         ImPlot.CreateContext();
         ImGuiBackend.Initialize(_window, _renderer);
 
-        TerminalInterface = new TerminalInterface();
-        ConsoleWindow.Submitted += line => TerminalInterface.Execute(line);
-        GameSettings.ApplyTo(ConsoleWindow);
-        Universe.RegisterCommands(this);
-        JobSchedulerCommands.RegisterCommands(this);
-        DefaultVehicleSaves.RegisterCommands(this);
-        Languages.RegisterCommands(this);
-        SystemLibrary.RegisterCommands(this);
-        TerminalCommands.RegisterCommands(this);
-        GameSaves.RegisterCommands(this);
-        VehicleSaves.RegisterCommands(this);
+        StartTerminal();
 
         GameAudio.Initialize();
         ModLibrary.ReadManifest();
@@ -136,10 +126,27 @@ public partial class Program
         GameSaves.OnApplicationStart();
         LayoutSaves.OnApplicationStart();
         LayoutSaves.ApplyStartupDefault();
+        TerminalInterface.Execute(GameSettings.Current.Console.OnBoot.AsSpan());
         if (GameSettings.ShowSystemSelection())
             _startPopup = ConfigOnStartPopup.Create();
         else
             StartGame();
+    }
+
+    /// <summary>The terminal with every command the game offers; the console's submitted lines run on it.</summary>
+    public void StartTerminal()
+    {
+        TerminalInterface = new TerminalInterface();
+        ConsoleWindow.Submitted += line => TerminalInterface.Execute(line);
+        GameSettings.ApplyTo(ConsoleWindow);
+        Universe.RegisterCommands(this);
+        JobSchedulerCommands.RegisterCommands(this);
+        DefaultVehicleSaves.RegisterCommands(this);
+        Languages.RegisterCommands(this);
+        SystemLibrary.RegisterCommands(this);
+        TerminalCommands.RegisterCommands(this);
+        GameSaves.RegisterCommands(this);
+        VehicleSaves.RegisterCommands(this);
     }
 
     public override void Dispose()

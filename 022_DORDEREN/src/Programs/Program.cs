@@ -246,7 +246,7 @@ public partial class Program : App, IGlobalRenderSystem
     #region UI state
 
     public static TerminalInterface TerminalInterface { get; private set; }
-    public static ConsoleWindow ConsoleWindow { get; private set; }
+    public static ConsoleWindow ConsoleWindow { get; } = new();
 
     public static bool DrawUI = true;
     /// <summary>Set by any window drawn this frame; the camera leaves the cursor alone then.</summary>
