@@ -40,7 +40,8 @@ public class TreeString
         return sb.ToString();
     }
 
-    public void ToConsole() => Console.WriteLine(ToString());
+    /// <summary>Writes the tree to the log at debug level, where the game's console shows it.</summary>
+    public void ToConsole() => Ellatix.Logging.DefaultCategory.Log.Debug(ToString());
 
     private void AppendChildren(StringBuilder sb, string indent)
     {
