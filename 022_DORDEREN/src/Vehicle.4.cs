@@ -210,12 +210,19 @@ public partial class Vehicle
     #region WORKER
 
     /// <summary>
-    /// Hands the main thread's inputs to the worker for the step: the manual controls, whether the
-    /// player flies this vehicle, the committed states to step from (with the flight computer they
-    /// start with) and the flight computer's navigation from those states.
+    /// Hands the main thread's inputs to the worker for the step: the manual controls (the throttle
+    /// moved by the held throttle keys), whether the player flies this vehicle, the committed states
+    /// to step from (with the flight computer they start with) and the flight computer's navigation
+    /// from those states.
     /// </summary>
     public virtual void PrepareWorker(SimStep simStep)
     {
+        var throttleStep = MAIN_ENGINE_THROTTLE_SENSITIVITY * (float)Program.GetPlayerDeltaTime();
+        if ((_engineFlags & EngineFlags.ThrottleUp) != 0)
+            _manualControlInputs.EngineThrottle = float.Min(_manualControlInputs.EngineThrottle + throttleStep, 1f);
+        if ((_engineFlags & EngineFlags.ThrottleDown) != 0)
+            _manualControlInputs.EngineThrottle = float.Max(_manualControlInputs.EngineThrottle - throttleStep, 0f);
+
         var state = _threadWorkerUpdateState;
         state.ManualControlInputs = _manualControlInputs;
         state.IsControlled = Program.ControlledVehicle == this;

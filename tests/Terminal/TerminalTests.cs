@@ -43,7 +43,7 @@ public class TerminalTests
         Assert.Contains("set simulation speed to x10", lines);
         Assert.Contains(lines, line => line.EndsWith(" have elapsed"));
         Assert.Contains("listing 2 celestials", lines);
-        Assert.Contains(lines, line => line.StartsWith("| Planet "));
+        Assert.Contains(lines, line => line.StartsWith("| Earth "));
         Assert.Contains("[Error] unknown command 'warpdrive', 'help' lists the commands", lines);
         Assert.Contains(lines, line => line.StartsWith("[Error] simspeed: 'fast' is no valid <speed>"));
     }
@@ -86,11 +86,11 @@ public class TerminalTests
     }
 
     [Theory]
-    [InlineData("showorbit   Planet   false", "setting show orbit to 'False' for celestial 'planet'")]
+    [InlineData("showorbit   Earth   false", "setting show orbit to 'False' for celestial 'earth'")]
     [InlineData("template", "[Error] error no system id provided")]
     [InlineData("atmo Sun", "[Error] celestial 'Sun' has no atmosphere")]
-    [InlineData("settarget Planet", "[Error] settarget: missing <targetId>; ")]
-    [InlineData("celestial Planet Sun", "[Error] celestial: expected at most 1 argument(s), got 2; ")]
+    [InlineData("settarget Earth", "[Error] settarget: missing <targetId>; ")]
+    [InlineData("celestial Earth Sun", "[Error] celestial: expected at most 1 argument(s), got 2; ")]
     [InlineData("help simspeed", "simspeed: set the speed of the simulation, with 1 being real speed")]
     public void TheLineAfterTheNameParsesAsTheCommandsModeSays(string line, string shown)
     {

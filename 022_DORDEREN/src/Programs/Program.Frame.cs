@@ -53,6 +53,7 @@ public partial class Program
             JobSystems.VehicleSolver.Wait();
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
+            InputEvents.ApplyInputEvents();
         }
 
         ImGuiBackend.NewFrame();

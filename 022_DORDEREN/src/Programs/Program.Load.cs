@@ -75,6 +75,8 @@ public partial class Program
         OrbitLinePass.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
 
+        // The systems' vehicles take their parts from the default vehicle saves.
+        DefaultVehicleSaves.OnApplicationStart();
         Loading.State("Loading systems");
         var starCount = ModLibrary.Lookup.GetList().Sum(mod => mod.GetStarCount());
         _starTechnique = new InstancedStarTechnique(_renderer, OffscreenTarget,
@@ -93,6 +95,8 @@ public partial class Program
     private void StartGame()
     {
         Universe.LoadDefaultSystem();
+        using (var stagingPool = _renderer.Allocator.CreateStagingPool(_renderer.Graphics, 1))
+            PlanetMeshLibrary.Create(_renderer, stagingPool);
         var frameCount = _renderer.MaxFramesInFlight;
         SunShadowSystem = new SunShadowTechnique(this, TextureSystem, TextureSystem.AddSampler(LinearClampedSampler));
         _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, frameCount);

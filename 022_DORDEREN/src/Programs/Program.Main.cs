@@ -122,7 +122,6 @@ public partial class Program
         if (!GameSettings.ShowSystemSelection())
             SystemLibrary.Default = SelectSystem.Systems.Find(system => system.Id == GameSettings.Current.System.LastSystemId) ?? SelectSystem.Systems[0];
         LoadGame();
-        DefaultVehicleSaves.OnApplicationStart();
         VehicleSaves.OnApplicationStart();
         GameSaves.OnApplicationStart();
         LayoutSaves.OnApplicationStart();
