@@ -153,7 +153,7 @@ public partial class Program : App, IGlobalRenderSystem
 
     public bool IsScreenshotCaptureActive => _screenshotCapture?.IsActive ?? false;
     public RenderTarget? GetTransparenciesMsaaColorTarget() => _transparenciesMsaaResolve?.GetTransparenciesMsaaColorTarget();
-    public void ClearPlumeTrails() => _volumetricTrailRenderer.ClearPlumeTrails();
+    public void ClearPlumeTrails() => _volumetricTrailRenderer?.ClearPlumeTrails();
 
     /// <summary>
     /// Fences and command pools of uploads submitted during loading; they are released once their
