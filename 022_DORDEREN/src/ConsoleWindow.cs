@@ -40,6 +40,7 @@ public sealed class ConsoleWindow : ILoggerProvider
         if (action == Actions.Toggle)
         {
             _open = !_open;
+            DefaultCategory.Log.Debug($"console {(_open ? "opened" : "closed")}");
             return true;
         }
         if (!_open) return false;

@@ -2709,6 +2709,9 @@ public partial class GameSettings
         [TomlField("checkForUpdates")]
         public bool CheckForUpdates = true;
 
+        [TomlField("updateServer")]
+        public string UpdateServer = "http://127.0.0.1:8082";
+
         [TomlField("lastSystemId")]
         public string LastSystemId = string.Empty;
 
@@ -2740,6 +2743,7 @@ public partial class GameSettings
             LastSystemId = source.LastSystemId;
             LastVersion = source.LastVersion;
             CheckForUpdates = source.CheckForUpdates;
+            UpdateServer = source.UpdateServer;
             DisplayChangelogOnChange = source.DisplayChangelogOnChange;
             GameSettingsVersion = source.GameSettingsVersion;
             StartVehicle = source.StartVehicle;

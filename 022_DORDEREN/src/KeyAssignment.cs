@@ -62,6 +62,39 @@ public static class Input
 
         // UI
         new KeyAssignment(InputAction.ToggleConsole, GlfwKey.GraveAccent, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.OpenGameSettings, GlfwKey.F10),
+        new KeyAssignment(InputAction.Screenshot, GlfwKey.F2),
+        new KeyAssignment(InputAction.ToggleFps, GlfwKey.F3),
+        new KeyAssignment(InputAction.ToggleUniverseManifest, GlfwKey.F4),
+        new KeyAssignment(InputAction.ToggleThreadProfiler, GlfwKey.F8),
+        new KeyAssignment(InputAction.ToggleEditor, GlfwKey.E, GlfwModifier.Control),
+        new KeyAssignment(InputAction.ToggleKittenRoster, GlfwKey.K),
+        new KeyAssignment(InputAction.ToggleCrewAssignment, GlfwKey.K, GlfwModifier.Shift),
+
+        // Camera and targets
+        new KeyAssignment(InputAction.CameraMode, GlfwKey.C),
+        new KeyAssignment(InputAction.ToggleMap, GlfwKey.M),
+        new KeyAssignment(InputAction.MapControlVehicleToggle, GlfwKey.Tab),
+        new KeyAssignment(InputAction.IVASwitchToNextSeat, GlfwKey.Tab, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.VesselNext, GlfwKey.RightBracket),
+        new KeyAssignment(InputAction.VesselPrevious, GlfwKey.LeftBracket),
+        new KeyAssignment(InputAction.CelestialNext, GlfwKey.RightBracket, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.CelestialPrevious, GlfwKey.LeftBracket, GlfwModifier.Shift),
+
+        // Vehicle
+        new KeyAssignment(InputAction.ToggleLights, GlfwKey.L),
+
+        // HUD layouts: Shift+Control with the digit keys 1 to 0
+        new KeyAssignment(InputAction.HUDSelectLayout1, GlfwKey.Alpha1, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout2, GlfwKey.Alpha2, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout3, GlfwKey.Alpha3, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout4, GlfwKey.Alpha4, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout5, GlfwKey.Alpha5, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout6, GlfwKey.Alpha6, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout7, GlfwKey.Alpha7, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout8, GlfwKey.Alpha8, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout9, GlfwKey.Alpha9, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.HUDSelectLayout10, GlfwKey.Alpha0, GlfwModifier.Shift, GlfwModifier.Control),
     ];
 
     private abstract class Assignment(InputAction action)

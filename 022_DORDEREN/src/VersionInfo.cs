@@ -25,9 +25,10 @@ public partial class VersionInfo : IComparable<VersionInfo>
     private const string DEFAULT_URL = "https://dorderen.sellefen.com";
     private static readonly HttpClient httpClient = new();
 
-    private static readonly string MASTER_URL = "http://dorderen-master1.raldarix.com:8082";
-    private static readonly string VERSION_URI = $"{MASTER_URL}/version";
-    private static readonly string LAUNCH_URI = $"{MASTER_URL}/launch";
+    /// <summary>The update server the settings name (system.updateServer); this machine unless set.</summary>
+    private static string MASTER_URL => GameSettings.Current.System.UpdateServer;
+    private static string VERSION_URI => $"{MASTER_URL}/version";
+    private static string LAUNCH_URI => $"{MASTER_URL}/launch";
     private static DateTime _lastUpdateCheck = DateTime.MinValue;
 
     public static implicit operator string(VersionInfo versionInfo) => versionInfo.VersionString;

@@ -31,8 +31,10 @@ public partial class Program
             FontManager.RegenerateFonts();
         }
 
+        var rebuilt = _rendererRebuildScheduled;
         if (_rendererRebuildScheduled)
             RebuildRenderer(false);
+        _screenshotCapture?.OnPrepareFrame(rebuilt);
 
         var (result, acquired) = _renderer.TryAcquireNextFrame();
         if (result != FrameResult.Success)
@@ -53,6 +55,7 @@ public partial class Program
             JobSystems.VehicleSolver.Wait();
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
+            InputEvents.ApplyInputEvents();
         }
 
         ImGuiBackend.NewFrame();
@@ -106,10 +109,14 @@ public partial class Program
         }
         ImGuiBackend.Vulkan.RenderDrawData(commandBuffer);
         commandBuffer.EndRenderPass();
+        _screenshotCapture?.OnRenderGameSwapchainGrab(commandBuffer, frame.ColorImage);
         commandBuffer.End();
 
         if (_renderer.TrySubmitFrame() != FrameResult.Success)
             RebuildRenderer(true);
+        _screenshotCapture?.OnPostRender();
+        ProfilerUi.OnFrame();
+        ProfilerCapture.OnFrame(this);
 
         if (inGame)
         {

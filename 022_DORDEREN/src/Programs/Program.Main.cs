@@ -28,6 +28,7 @@ public partial class Program
         ["-force-x11"] = new ForceX11Arg(),
         ["-wayland"] = new WaylandArg(),
         ["-fixed-viewport"] = new FixedViewportArg(),
+        ["-build-info"] = new BuildInfoArg(),
     };
 
     /// <summary>The popup shown before the system starts; the game starts once it closes.</summary>
@@ -122,12 +123,17 @@ public partial class Program
         if (!GameSettings.ShowSystemSelection())
             SystemLibrary.Default = SelectSystem.Systems.Find(system => system.Id == GameSettings.Current.System.LastSystemId) ?? SelectSystem.Systems[0];
         LoadGame();
+        VkPushConstantRange compositeRange = new() { StageFlags = VkShaderStageFlags.Fragment, Size = ByteSize.Of<CompositeData>() };
+        _screenshotCapture = new ScreenshotCapture(_renderer, [ModLibrary.Get<ShaderReference>("FullScreenTriangleVert")!, ModLibrary.Get<ShaderReference>("CompositeFrag")!],
+            LinearClampedSampler, compositeRange);
         DefaultVehicleSaves.OnApplicationStart();
         VehicleSaves.OnApplicationStart();
         GameSaves.OnApplicationStart();
         LayoutSaves.OnApplicationStart();
         LayoutSaves.ApplyStartupDefault();
         TerminalInterface.Execute(GameSettings.Current.Console.OnBoot.AsSpan());
+        if (VersionInfo.AllowUpdateCheck())
+            VersionInfo.CheckOnLaunch();
         if (GameSettings.ShowSystemSelection())
             _startPopup = ConfigOnStartPopup.Create();
         else

@@ -316,10 +316,47 @@ public partial class Program : App, IGlobalRenderSystem
         if (ConsoleWindow.OnKey(inWindow, inKey, inScanCode, inAction, inMods)) return;
 
         var keyEvent = new GlfwKeyEvent(inWindow, inAction, inKey, inMods);
-        if (GameSettings.OnKeyAll(keyEvent) || Popup.OnKeyAll(keyEvent)) return;
+        if ((GameSettings.Show && GameSettings.OnKeyAll(keyEvent)) || Popup.OnKeyAll(keyEvent)) return;
         if (Editor != null && Editor.OnKey(keyEvent)) return;
         if (ControlledVehicle != null && ControlledVehicle.OnKey(keyEvent)) return;
+        if (EnumCollections.InputActions.Values.Any(action => Input.Matches(keyEvent, action) && OnGlobalAction(action, inAction))) return;
         GetController().OnKey(keyEvent);
+    }
+
+    /// <summary>
+    /// The actions of the whole game: the escape menu, the UI, the map and camera modes, the
+    /// vehicle and celestial the camera follows, the windows, the screenshot, the controlled
+    /// vehicle's lights and the HUD layout slots. False for any other action.
+    /// </summary>
+    private bool OnGlobalAction(InputAction inAction, GlfwKeyAction inKeyAction)
+    {
+        // The escape menu toggles on the release: the controlled vehicle's burns take the press.
+        if (inKeyAction != (inAction == InputAction.Cancel ? GlfwKeyAction.Release : GlfwKeyAction.Press)) return false;
+        switch (inAction)
+        {
+            case InputAction.Cancel when !EscMenu.SubMenuOpen:
+                EscMenu.Open = !EscMenu.Open;
+                DefaultCategory.Log.Debug($"escape menu {(EscMenu.Open ? "opened" : "closed")}");
+                break;
+            case InputAction.ToggleUi: DrawUI = !DrawUI; break;
+            case InputAction.ToggleMap when HoveredViewport.Mode != CameraMode.Map: HoveredViewport.SetCameraMode(CameraMode.Map); break;
+            case InputAction.CameraMode: HoveredViewport.NextCameraMode(); break;
+            case InputAction.OpenGameSettings: GameSettings.Show = true; break;
+            case InputAction.ToggleFps: ProfilerUi.ToggleWindow(); break;
+            case InputAction.VesselNext: Universe.SeekNextVehicle(SeekDirection.Forward); break;
+            case InputAction.VesselPrevious: Universe.SeekNextVehicle(SeekDirection.Backward); break;
+            case InputAction.CelestialNext: Universe.SeekNextCelestial(SeekDirection.Forward); break;
+            case InputAction.CelestialPrevious: Universe.SeekNextCelestial(SeekDirection.Backward); break;
+            case InputAction.ToggleThreadProfiler: ThreadProfiler.Toggle(); break;
+            case InputAction.ToggleUniverseManifest: UniverseManifest.Toggle(); break;
+            case InputAction.Screenshot: _screenshotCapture?.Request(1, "ui"); break;
+            case InputAction.ToggleKittenRoster: KittenRosterWindow.Toggle(); break;
+            case InputAction.ToggleCrewAssignment: CrewAssignmentWindow.Toggle(); break;
+            case InputAction.ToggleLights: ControlledVehicle?.ToggleLights(); break;
+            case >= InputAction.HUDSelectLayout1 and <= InputAction.HUDSelectLayout10: LayoutSaves.SelectSlot(inAction); break;
+            default: return false;
+        }
+        return true;
     }
 
     public void OnMouseButton(GlfwWindow inWindow, GlfwMouseButton inButton, GlfwButtonAction inAction, GlfwModifier inMods)

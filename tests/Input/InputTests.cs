@@ -1,0 +1,176 @@
+using System.Diagnostics;
+using System.Net;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using DORDEREN;
+using Xunit;
+
+namespace Tests.Input;
+
+/// <summary>
+/// The game's input, start options and update check as the start joins them. The running game is
+/// its own process under the tests' Xvfb display, as in tests/Start; keys reach its window as X11
+/// key events and what they toggle shows in its log.
+/// </summary>
+[Collection("Start")]
+public class InputTests
+{
+    private const string WINDOW_TITLE = "Kitten Space Agency (DORDEREN)";
+
+    [Fact]
+    public void KeysToggleTheConsoleAndTheEscapeMenu()
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n");
+
+        var log = new List<string>();
+        using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        game.OutputDataReceived += (_, line) => { lock (log) log.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        var display = XOpenDisplay(0);
+        try
+        {
+            nint window = 0;
+            Assert.True(SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && Logged(log, "loaded system"), TimeSpan.FromMinutes(5)));
+
+            // Shift+` toggles the console, Escape (on its release) opens the escape menu, whose
+            // modal then takes the keys itself.
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                SendKey(display, window, 0x60, 1);
+                return Logged(log, "console opened");
+            }, TimeSpan.FromMinutes(1)));
+            SendKey(display, window, 0xff1b, 0);
+            Assert.True(SpinWait.SpinUntil(() => Logged(log, "escape menu opened"), TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// -build-info writes the build's change log from the working folder's git repository: the
+    /// commits after the revision given, numbered on from it, as VersionHistory reads them.
+    /// </summary>
+    [Fact]
+    public void BuildInfoWritesTheChangeLogAndExitsZero()
+    {
+        var repository = Directory.CreateTempSubdirectory().FullName;
+        Git(repository, "init", "-q");
+        Git(repository, "commit", "-q", "--allow-empty", "-m", "first");
+        Git(repository, "commit", "-q", "--allow-empty", "-m", "second\n\nits detail");
+
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "DORDEREN.dll"), "-build-info", "Versions", "HEAD~1"]) { WorkingDirectory = repository };
+        using var game = Process.Start(start)!;
+        Assert.True(game.WaitForExit(TimeSpan.FromMinutes(1)));
+        Assert.Equal(0, game.ExitCode);
+
+        var changeLog = JsonSerializer.Deserialize<ChangeLog>(File.ReadAllText(Path.Combine(repository, "Versions", "2025.1.0.1.json")))!;
+        Assert.Equal((1, 2), (changeLog.FromRevision, changeLog.ToRevision));
+        var commit = Assert.Single(changeLog.Commits);
+        Assert.Equal((2, "tester"), (commit.Revision, commit.Author));
+        Assert.Equal(["second", "its detail"], commit.Lines);
+        Directory.Delete(repository, true);
+    }
+
+    /// <summary>The update check asks the server the settings name, and only while it is switched on.</summary>
+    [Fact]
+    public void TheUpdateCheckAsksTheSettingsServerWhileItIsOn()
+    {
+        using var server = new HttpListener();
+        var port = 50000 + Environment.ProcessId % 10000;
+        server.Prefixes.Add($"http://127.0.0.1:{port}/");
+        server.Start();
+        var asked = server.GetContextAsync().ContinueWith(request =>
+        {
+            using (var writer = new StreamWriter(request.Result.Response.OutputStream))
+                writer.Write("{\"Version\":\"2025.1.0.0\",\"Url\":\"\"}");
+            request.Result.Response.Close();
+            return request.Result.Request.Url!.AbsolutePath;
+        });
+        var system = GameSettings.Current.System;
+        system.UpdateServer = $"http://127.0.0.1:{port}";
+
+        system.CheckForUpdates = false;
+        Assert.False(VersionInfo.AllowUpdateCheck());
+        system.CheckForUpdates = true;
+        Assert.True(VersionInfo.AllowUpdateCheck());
+        VersionInfo.CheckOnLaunch();
+
+        Assert.True(asked.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal("/version", asked.Result);
+        Assert.True(SpinWait.SpinUntil(() => VersionInfo.Master is not null, TimeSpan.FromSeconds(30)));
+        Assert.Equal("v2025.1.0.0", VersionInfo.Master!.VersionString);
+    }
+
+    private static bool Logged(List<string> log, string text)
+    {
+        lock (log) return log.Any(line => line.Contains(text));
+    }
+
+    private static void Git(string repository, params string[] arguments)
+    {
+        using var git = Process.Start(new ProcessStartInfo("git", ["-c", "user.name=tester", "-c", "user.email=tester@localhost", .. arguments]) { WorkingDirectory = repository })!;
+        git.WaitForExit();
+        Assert.Equal(0, git.ExitCode);
+    }
+
+    /// <summary>A press and a release of the key with the keysym, the modifier state held.</summary>
+    private static void SendKey(nint display, nint window, ulong keysym, uint state)
+    {
+        foreach (var (type, mask) in new[] { (2, 1L), (3, 2L) })
+        {
+            var key = new XKeyEvent
+            {
+                Type = type, Window = window, Root = XDefaultRootWindow(display), Time = (ulong)Environment.TickCount64,
+                State = state, Keycode = XKeysymToKeycode(display, keysym), SameScreen = 1,
+            };
+            XSendEvent(display, window, true, mask, ref key);
+        }
+        XFlush(display);
+        Thread.Sleep(200);
+    }
+
+    private static nint FindWindow(nint display)
+    {
+        XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
+        var found = (nint)0;
+        for (var i = 0; i < count && found == 0; i++)
+        {
+            var child = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+            if (XFetchName(display, child, out var name) != 0 && name != 0)
+            {
+                if (Marshal.PtrToStringUTF8(name) == WINDOW_TITLE) found = child;
+                XFree(name);
+            }
+        }
+        if (children != 0) XFree(children);
+        return found;
+    }
+
+    [StructLayout(LayoutKind.Explicit, Size = 192)]
+    private struct XKeyEvent
+    {
+        [FieldOffset(0)] public int Type;
+        [FieldOffset(32)] public nint Window;
+        [FieldOffset(40)] public nint Root;
+        [FieldOffset(56)] public ulong Time;
+        [FieldOffset(80)] public uint State;
+        [FieldOffset(84)] public uint Keycode;
+        [FieldOffset(88)] public int SameScreen;
+    }
+
+    private const string X11 = "libX11.so.6";
+    [DllImport(X11)] private static extern nint XOpenDisplay(nint name);
+    [DllImport(X11)] private static extern int XCloseDisplay(nint display);
+    [DllImport(X11)] private static extern nint XDefaultRootWindow(nint display);
+    [DllImport(X11)] private static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out int count);
+    [DllImport(X11)] private static extern int XFetchName(nint display, nint window, out nint name);
+    [DllImport(X11)] private static extern int XFree(nint data);
+    [DllImport(X11)] private static extern byte XKeysymToKeycode(nint display, ulong keysym);
+    [DllImport(X11)] private static extern int XSendEvent(nint display, nint window, bool propagate, long eventMask, ref XKeyEvent e);
+    [DllImport(X11)] private static extern int XFlush(nint display);
+}
