@@ -80,6 +80,7 @@ public partial class Program
             ForceX11Arg.Apply();
         if (!Glfw.Init())
             throw new InvalidOperationException("GLFW failed to initialise");
+        Glfw.JoystickCallback += DORDEREN.Input.JoystickEvent;
 
         var settings = GameSettings.Current;
         Glfw.DefaultWindowHints();
