@@ -18,7 +18,7 @@ public class StartCollection;
 [Collection("Start")]
 public class StartTests
 {
-    private const string WINDOW_TITLE = "Kitten Space Agency (DORDEREN)";
+    private const string WINDOW_TITLE = DORDEREN.Constants.APP_NAME_FULL;
 
     /// <summary>
     /// Settings that skip the start popup, as a player's do once they untick it, with the 4×
