@@ -127,7 +127,6 @@ public partial class Program
         VkPushConstantRange compositeRange = new() { StageFlags = VkShaderStageFlags.Fragment, Size = ByteSize.Of<CompositeData>() };
         _screenshotCapture = new ScreenshotCapture(_renderer, [ModLibrary.Get<ShaderReference>("FullScreenTriangleVert")!, ModLibrary.Get<ShaderReference>("CompositeFrag")!],
             LinearClampedSampler, compositeRange);
-        DefaultVehicleSaves.OnApplicationStart();
         VehicleSaves.OnApplicationStart();
         GameSaves.OnApplicationStart();
         LayoutSaves.OnApplicationStart();
