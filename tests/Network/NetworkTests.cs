@@ -47,7 +47,6 @@ public class NetworkTests
         private readonly Process _process;
         private readonly List<string> _lines = [];
         private readonly nint _display = XOpenDisplay(0);
-        private bool _consoleOpen;
 
         public Game(string onLoad)
         {
@@ -67,10 +66,12 @@ public class NetworkTests
             _process.BeginOutputReadLine();
         }
 
-        public void WaitFor(params string[] parts)
+        public void WaitFor(params string[] parts) =>
+            Assert.True(SpinWait.SpinUntil(() => Logged(parts), TimeSpan.FromMinutes(2)), $"'{string.Join("…", parts)}' missing");
+
+        private bool Logged(params string[] parts)
         {
-            var found = SpinWait.SpinUntil(() => { lock (_lines) return _lines.Any(line => line.StartsWith(parts[0]) && parts.All(line.Contains)); }, TimeSpan.FromMinutes(2));
-            Assert.True(found, $"'{string.Join("…", parts)}' missing");
+            lock (_lines) return _lines.Any(line => line.StartsWith(parts[0]) && parts.All(line.Contains));
         }
 
         /// <summary>
@@ -81,12 +82,12 @@ public class NetworkTests
         public void Type(string line)
         {
             var window = FindWindow();
-            if (!_consoleOpen)
+            if (!Logged("console opened"))
             {
                 Send(window, MOTION_NOTIFY, 0, 0, 5000, 5000);
                 Send(window, KEY_PRESS, Keycode("grave"), SHIFT_MASK);
                 Send(window, KEY_RELEASE, Keycode("grave"), SHIFT_MASK);
-                _consoleOpen = true;
+                WaitFor("console opened");
             }
             Send(window, MOTION_NOTIFY, 0, 0, 150, 332);
             Send(window, BUTTON_PRESS, 1, 0, 150, 332);
