@@ -282,6 +282,40 @@ public partial class VehicleEditor : IDisposable
         Program.EditorFlag = false;
     }
 
+    /// <summary>
+    /// The ToggleEditor action: from flight it opens the editor on a new vehicle, as the escape
+    /// menu's NEW VEHICLE does; in the editor it asks to exit, as EXIT EDITOR does.
+    /// </summary>
+    public static void Toggle()
+    {
+        if (Program.Editor is { } editor)
+        {
+            editor.RequestExit(false);
+            return;
+        }
+
+        Program.Editor = new VehicleEditor(Program.ControlledVehicle, true);
+        Program.ControlledVehicle = null;
+        Program.EditorFlag = true;
+    }
+
+    /// <summary>
+    /// Run by the frame once an exit is final (EditorFlag cleared): the gizmos and the thumbnail
+    /// go, control and the cameras return to what the editor was opened from, and a launch asked
+    /// for sends the focused tree up at the chosen location under the vehicle's name.
+    /// </summary>
+    public void Close()
+    {
+        Dispose();
+        DynamicThumbnail?.Dispose();
+        Program.ControlledVehicle = _fallbackObject as Vehicle;
+        Program.MainViewport.MapCamera.SetFollow(_fallbackObject, false);
+        Program.MainViewport.BaseCamera.SetFollow(_fallbackObject, false);
+        if (LaunchNewVehicle && EditingSpace.Parts is { } tree)
+            VehicleLaunchMenu.Launch(VehicleSaveData.Create(EditingSpace.Id, tree), EditingSpace.Id, _selectedLocation.Situation);
+        DefaultCategory.Log.Debug("vehicle editor closed");
+    }
+
     private void FinalizeNewVehicle()
     {
         // Drops the focused tree, all unattached trees, the grab preview and the part menus.

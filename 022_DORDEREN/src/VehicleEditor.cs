@@ -233,6 +233,7 @@ public partial class VehicleEditor : IDisposable
         GameSaves.Close();
 
         Build(inEditingVehicle, newVehicle);
+        DefaultCategory.Log.Debug("vehicle editor opened");
     }
 
     ~VehicleEditor()
@@ -497,9 +498,10 @@ public partial class VehicleEditor : IDisposable
         Program.GetHoveredCamera().SetFollow(EditingSpace, false);
 
         // Build may run more than once, so the previous thumbnail is disposed before it is
-        // replaced.
+        // replaced. It renders through the part thumbnail viewport; without one the part window
+        // goes without it.
         DynamicThumbnail?.Dispose();
-        DynamicThumbnail = new ThumbnailDynamic(Program.GetRenderer());
+        DynamicThumbnail = DORDEREN.Rendering.ThumbnailCreator.Viewport is null ? null : new ThumbnailDynamic(Program.GetRenderer());
 
         IsChangeStartOrEnd = true;
     }

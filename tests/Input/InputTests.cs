@@ -20,14 +20,8 @@ public class InputTests
     [Fact]
     public void KeysToggleTheConsoleAndTheEscapeMenu()
     {
-        Directory.CreateDirectory(Constants.DocumentsFolderPath);
-        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n");
-
         var log = new List<string>();
-        using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
-        game.OutputDataReceived += (_, line) => { lock (log) log.Add(line.Data ?? ""); };
-        game.BeginOutputReadLine();
+        using var game = StartGame(log);
         var display = XOpenDisplay(0);
         try
         {
@@ -43,6 +37,38 @@ public class InputTests
             }, TimeSpan.FromMinutes(1)));
             SendKey(display, window, 0xff1b, 0);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "escape menu opened"), TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// Ctrl+E opens the vehicle editor on a new vehicle, and again leaves it for flight; the game
+    /// runs on between and after.
+    /// </summary>
+    [Fact]
+    public void CtrlEEntersAndLeavesTheVehicleEditor()
+    {
+        var log = new List<string>();
+        using var game = StartGame(log);
+        var display = XOpenDisplay(0);
+        try
+        {
+            nint window = 0;
+            Assert.True(SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && Logged(log, "loaded system"), TimeSpan.FromMinutes(5)));
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                SendKey(display, window, 0x65, 4);
+                return SpinWait.SpinUntil(() => Logged(log, "vehicle editor opened"), TimeSpan.FromSeconds(3));
+            }, TimeSpan.FromMinutes(1)));
+            Thread.Sleep(2000);
+            SendKey(display, window, 0x65, 4);
+            Assert.True(SpinWait.SpinUntil(() => Logged(log, "vehicle editor closed"), TimeSpan.FromSeconds(30)));
+            Thread.Sleep(2000);
+            Assert.False(game.HasExited);
         }
         finally
         {
@@ -104,6 +130,19 @@ public class InputTests
         Assert.Equal("/version", asked.Result);
         Assert.True(SpinWait.SpinUntil(() => VersionInfo.Master is not null, TimeSpan.FromSeconds(30)));
         Assert.Equal("v2025.1.0.0", VersionInfo.Master!.VersionString);
+    }
+
+    /// <summary>The game as its own process, the system loaded at once, its output lines gathered.</summary>
+    private static Process StartGame(List<string> log)
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n");
+
+        var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        game.OutputDataReceived += (_, line) => { lock (log) log.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        return game;
     }
 
     private static bool Logged(List<string> log, string text)

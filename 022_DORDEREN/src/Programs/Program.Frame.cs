@@ -144,6 +144,13 @@ public partial class Program
     /// </summary>
     private unsafe void UpdateViewportsAndUi(double inDeltaTime)
     {
+        // The vehicle editor leaves once its exit is final; while open it works under the cursor
+        // after the viewports moved, and draws its panels with the static windows.
+        if (Editor is { } closing && !EditorFlag)
+        {
+            Editor = null;
+            closing.Close();
+        }
         Universe.ProcessAutoWarp(inDeltaTime);
         GaugeCanvas.UpdateCanvasesOnFrame();
         foreach (var viewport in Viewports)
@@ -153,6 +160,8 @@ public partial class Program
         }
         Universe.CurrentSystem.SetNearestOrbitPoint();
         Cursor.UpdateInputRay(GetHoveredCamera());
+        Editor?.OnFrame(MainViewport, inDeltaTime);
+        Editor?.OnPreRender(MainViewport, inDeltaTime);
         LocationMusicPlayer.Update(inDeltaTime);
         SpaceWeatherAlerts.Update(Universe.GetElapsedSeconds());
 
@@ -162,6 +171,8 @@ public partial class Program
             Universe.DrawCelestialWindows(MainViewport);
             GaugeCanvas.CanvasesOnDrawUi();
             ImGuiWindow.DrawAllStaticWindows(MainViewport);
+            Editor?.DrawLaunchUi(MainViewport);
+            Editor?.EditingSpace.DrawStageWindow(MainViewport);
             GaugeCanvas.OnDrawUiFinal();
         }
 

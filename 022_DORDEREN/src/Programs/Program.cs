@@ -339,6 +339,7 @@ public partial class Program : App, IGlobalRenderSystem
                 DefaultCategory.Log.Debug($"escape menu {(EscMenu.Open ? "opened" : "closed")}");
                 break;
             case InputAction.ToggleUi: DrawUI = !DrawUI; break;
+            case InputAction.ToggleEditor: VehicleEditor.Toggle(); break;
             case InputAction.ToggleMap when HoveredViewport.Mode != CameraMode.Map: HoveredViewport.SetCameraMode(CameraMode.Map); break;
             case InputAction.CameraMode: HoveredViewport.NextCameraMode(); break;
             case InputAction.OpenGameSettings: GameSettings.Show = true; break;
