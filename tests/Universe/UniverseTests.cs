@@ -19,7 +19,7 @@ public class UniverseTests
     /// universal time runs on at the simulation speed the onLoad lines set.
     /// </summary>
     [Fact]
-    public void TheDefaultSystemLoadsWithTheStartVehicleOnItsOrbitAndControlled()
+    public void TheStartVehicleIsControlledOnItsOrbitAndTimeRunsAtTheSimulationSpeed()
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
