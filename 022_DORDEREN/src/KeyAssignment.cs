@@ -81,8 +81,18 @@ public static class Input
         new KeyAssignment(InputAction.CelestialNext, GlfwKey.RightBracket, GlfwModifier.Shift),
         new KeyAssignment(InputAction.CelestialPrevious, GlfwKey.LeftBracket, GlfwModifier.Shift),
 
-        // Vehicle
+        // Vehicle: attitude (pitch, yaw, roll) and the main engine
         new KeyAssignment(InputAction.ToggleLights, GlfwKey.L),
+        new KeyAssignment(InputAction.Forward, GlfwKey.W),
+        new KeyAssignment(InputAction.Backward, GlfwKey.S),
+        new KeyAssignment(InputAction.Left, GlfwKey.A),
+        new KeyAssignment(InputAction.Right, GlfwKey.D),
+        new KeyAssignment(InputAction.RollLeft, GlfwKey.Q),
+        new KeyAssignment(InputAction.RollRight, GlfwKey.E),
+        new KeyAssignment(InputAction.MainEngineThrottleUp, GlfwKey.LeftShift),
+        new KeyAssignment(InputAction.MainEngineThrottleDown, GlfwKey.LeftControl),
+        new KeyAssignment(InputAction.MainEngineStartup, GlfwKey.Z),
+        new KeyAssignment(InputAction.MainEngineShutdown, GlfwKey.X),
 
         // HUD layouts: Shift+Control with the digit keys 1 to 0
         new KeyAssignment(InputAction.HUDSelectLayout1, GlfwKey.Alpha1, GlfwModifier.Shift, GlfwModifier.Control),

@@ -15,7 +15,7 @@ namespace Tests.Input;
 [Collection("Start")]
 public class InputTests
 {
-    private const string WINDOW_TITLE = "Kitten Space Agency (DORDEREN)";
+    private const string WINDOW_TITLE = Constants.APP_NAME_FULL;
 
     [Fact]
     public void KeysToggleTheConsoleAndTheEscapeMenu()

@@ -15,8 +15,8 @@ public class UniverseTests
 {
     /// <summary>
     /// The default system loads with the settings' start vehicle in it, on its start situation's
-    /// orbit around the home planet and controlled; the solvers step it with no error, and the
-    /// universal time runs on at the simulation speed the onLoad lines set.
+    /// orbit around the home planet and controlled; the solvers step it with no error, the engine
+    /// and throttle keys reach it, and the universal time runs on at the simulation speed typed.
     /// </summary>
     [Fact]
     public void TheStartVehicleIsControlledOnItsOrbitAndTimeRunsAtTheSimulationSpeed()
@@ -24,7 +24,7 @@ public class UniverseTests
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
-            "[console]\nonLoad = [ \"simspeed 1000\", \"celestial Rocket\" ]\n");
+            "[console]\nonLoad = [ \"celestial Rocket\" ]\n");
         var lines = new List<string>();
         using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
         game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
@@ -37,17 +37,33 @@ public class UniverseTests
 
             string[] seen;
             lock (lines) seen = [.. lines];
-            Assert.Contains(seen, line => line.Contains("set simulation speed to x1000"));
             Assert.Contains(seen, line => line.Contains("Vehicle 'Rocket'"));
             Assert.Contains(seen, line => line.Contains("Orbiting 'Earth'"));
             Assert.Contains(seen, line => line.Contains("SemiMajorAxis") && line.Contains("6771.00 km"));
             Assert.DoesNotContain(seen, line => line.Contains("Unhandled exception"));
 
-            Type("time", lines);
+            // At real speed (time warp locks the controls out) the engine started and the throttle held
+            // down for a second, both saved with the vehicle.
+            var display = XOpenDisplay(0);
+            var window = FindWindow(display);
+            Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+            Send(display, window, KEY_PRESS, Keycode(display, "z"), 0);
+            Send(display, window, KEY_RELEASE, Keycode(display, "z"), 0);
+            Send(display, window, KEY_PRESS, Keycode(display, "Control_L"), 0);
+            Send(display, window, KEY_RELEASE, Keycode(display, "Control_L"), CONTROL_MASK);
+            XCloseDisplay(display);
+            var save = Path.Combine(Constants.DocumentsFolderPath, "saves", "flight", "universe.xml");
+            if (File.Exists(save)) File.Delete(save);
+
+            Type(lines, "save flight", "simspeed 1000", "time");
             Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("have elapsed")); }, TimeSpan.FromMinutes(1)));
             lock (lines) seen = [.. lines];
-            // Some seconds of play at x1000 are well over a minute of universal time.
+            // A second of play at x1000 is well over a minute of universal time.
             Assert.Matches(@"[\d.]+ (minutes|hours) have elapsed", seen.Single(line => line.Contains("have elapsed")));
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(save), TimeSpan.FromMinutes(1)));
+            var rocket = System.Xml.Linq.XDocument.Load(save).Descendants().First(element => element.Elements("EngineOn").Any());
+            Assert.Equal("true", rocket.Element("EngineOn")!.Attribute("Value")!.Value, ignoreCase: true);
+            Assert.InRange(double.Parse(rocket.Element("EngineThrottle")!.Attribute("Value")!.Value), 0.0, 0.99);
         }
         finally
         {
@@ -62,7 +78,7 @@ public class UniverseTests
     /// (at the bottom of the ImGui stand-in's 400×300 window at 60,60) activates it, and the keys,
     /// sent at once with rising times, land in one frame.
     /// </summary>
-    private static void Type(string line, List<string> lines)
+    private static void Type(List<string> lines, params string[] typed)
     {
         var display = XOpenDisplay(0);
         try
@@ -75,12 +91,16 @@ public class UniverseTests
             Send(display, window, MOTION_NOTIFY, 0, 0, 150, 332);
             Send(display, window, BUTTON_PRESS, 1, 0, 150, 332);
             Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, 150, 332);
-            foreach (var key in line.Select(letter => letter.ToString()).Append("Return"))
+            foreach (var line in typed)
             {
-                Send(display, window, KEY_PRESS, Keycode(display, key), 0, flush: false);
-                Send(display, window, KEY_RELEASE, Keycode(display, key), 0, flush: false);
+                foreach (var key in line.Select(letter => letter == ' ' ? "space" : letter.ToString()).Append("Return"))
+                {
+                    Send(display, window, KEY_PRESS, Keycode(display, key), 0, flush: false);
+                    Send(display, window, KEY_RELEASE, Keycode(display, key), 0, flush: false);
+                }
+                XFlush(display);
+                Thread.Sleep(1000);
             }
-            XFlush(display);
         }
         finally
         {
@@ -109,7 +129,7 @@ public class UniverseTests
             var child = Marshal.ReadIntPtr(children, i * IntPtr.Size);
             if (XFetchName(display, child, out var name) != 0 && name != 0)
             {
-                if (Marshal.PtrToStringUTF8(name) == "Kitten Space Agency (DORDEREN)") found = child;
+                if (Marshal.PtrToStringUTF8(name) == Constants.APP_NAME_FULL) found = child;
                 XFree(name);
             }
         }
@@ -118,7 +138,7 @@ public class UniverseTests
     }
 
     private const int KEY_PRESS = 2, KEY_RELEASE = 3, BUTTON_PRESS = 4, BUTTON_RELEASE = 5, MOTION_NOTIFY = 6;
-    private const uint SHIFT_MASK = 1, BUTTON1_MASK = 0x100;
+    private const uint SHIFT_MASK = 1, CONTROL_MASK = 4, BUTTON1_MASK = 0x100;
 
     /// <summary>XKeyEvent, XButtonEvent and XMotionEvent share this layout up to the key, button or hint.</summary>
     [StructLayout(LayoutKind.Explicit, Size = 192)]
