@@ -108,6 +108,8 @@ public class DistantSphereRenderer : IDisposable
         pipeline.SetPushConstant<PushConstants>(VkShaderStageFlags.Vertex | VkShaderStageFlags.Fragment);
         pipeline.ExternalSets = [GlobalShaderBindings.DescriptorSetLayout, Program.Instance.TextureSystem.Layout];
         pipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
+        // The scene's depth is reversed (cleared to 0, nearer is greater).
+        pipeline.CreationSettings.DepthStencilState.Value = RenderingPresets.ReverseZDepthStencil.DepthTestWrite.Value;
         pipeline.CreateLayoutsAndSets(Program.Instance.RenderGlobals.DescriptorPool);
         pipeline.RecreatePipeline(_rendererContext.RenderPassInfo);
         return pipeline;

@@ -44,6 +44,9 @@ public abstract class StaticCelestial : Celestial, IRenderer
         TreeString.Variable("Mass", new MassReference(Mass), tree, width);
     }
 
+    /// <summary>The sphere draws in every viewport that renders this frame.</summary>
+    public override void PrepareTechniques(Viewport inViewport) => RenderSphereThisFrame[inViewport.Index] = true;
+
     public void RenderSphere(Viewport inViewport, CommandBuffer commandBuffer, int frameIndex)
     {
         // The flag is consumed by drawing: it is cleared below, so the sphere draws again only if

@@ -206,7 +206,7 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, then the orbit lines over them,
+    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, then the orbit lines over them,
     /// then the target resolved and left for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
@@ -218,6 +218,8 @@ public partial class Program
             new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
         if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.ShowStars())
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
+        foreach (var body in Universe.CurrentSystem.All.AsSpan())
+            if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
         OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
