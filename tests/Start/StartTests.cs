@@ -22,23 +22,25 @@ public class StartTests
 
     /// <summary>
     /// Settings that skip the start popup, as a player's do once they untick it, with the 4×
-    /// multisampling lavapipe offers: the start loads, starts the last played system and renders
-    /// its sky until the window is closed, then quits with 0.
+    /// multisampling lavapipe offers, and the camera following the home planet once loaded: the
+    /// start loads, starts the last played system and renders the planet over the cleared sky at
+    /// the window's centre until the window is closed, then quits with 0.
     /// </summary>
     [Fact]
-    public void StartRendersTheSystemAndQuitsWhenItsWindowCloses()
+    public void StartRendersTheHomePlanetAndQuitsWhenItsWindowCloses()
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n");
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            "[console]\nonLoad = [ \"follow Earth\" ]\n");
 
         using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory })!;
         var display = XOpenDisplay(0);
         try
         {
             nint window = 0;
-            var skyRendered = SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && AnyPixelLit(display, window), TimeSpan.FromMinutes(5));
-            Assert.True(skyRendered);
+            var planetRendered = SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && CentreLit(display, window), TimeSpan.FromMinutes(5));
+            Assert.True(planetRendered);
 
             var protocols = XInternAtom(display, "WM_PROTOCOLS", false);
             var close = new XClientMessageEvent { Type = 33, Window = window, MessageType = protocols, Format = 32, Data0 = XInternAtom(display, "WM_DELETE_WINDOW", false) };
@@ -72,15 +74,16 @@ public class StartTests
         return found;
     }
 
-    private static bool AnyPixelLit(nint display, nint window)
+    /// <summary>The 9×9 pixels at the centre all differ from the black clear colour: no lone star does.</summary>
+    private static bool CentreLit(nint display, nint window)
     {
         // Only a viewable window can be read; IsViewable is 2.
         if (XGetWindowAttributes(display, window, out var attributes) == 0 || attributes.MapState != 2) return false;
-        var image = XGetImage(display, window, 0, 0, attributes.Width, attributes.Height, ~0UL, 2);
+        var image = XGetImage(display, window, attributes.Width / 2 - 4, attributes.Height / 2 - 4, 9, 9, ~0UL, 2);
         if (image == 0) return false;
-        var lit = false;
-        for (var y = 0; y < attributes.Height && !lit; y++)
-            for (var x = 0; x < attributes.Width && !lit; x++)
+        var lit = true;
+        for (var y = 0; y < 9 && lit; y++)
+            for (var x = 0; x < 9 && lit; x++)
                 lit = (XGetPixel(image, x, y) & 0xFFFFFF) != 0;
         XDestroyImage(image);
         return lit;
