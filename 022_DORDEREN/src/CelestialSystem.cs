@@ -492,6 +492,8 @@ public class CelestialSystem : IListable, IKeyed
         foreach (var body in _all.AsSpan())
             if (body is Celestial celestial)
                 celestial.UpdateRenderData(viewport, frameIndex);
+            else if (body is Vehicle vehicle)
+                vehicle.UpdateRenderData(viewport, frameIndex);
     }
 
     /// <summary>

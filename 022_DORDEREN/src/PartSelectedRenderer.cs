@@ -22,6 +22,27 @@ public static class PartSelectedRenderer
     public static DescriptorPoolEx TargetTexturesDescriptorPool;
     public static VkDescriptorSet TargetTexturesDescriptorSet;
 
+    /// <summary>
+    /// The selection mask's and the scene colour's storage-image layouts with one set each, the
+    /// compute layout over both with the highlight colour pushed, then the pipeline and the mask.
+    /// </summary>
+    public static void Build()
+    {
+        var device = Program.GetRenderer().Device;
+        VkDescriptorSetLayoutBinding binding = new() { Binding = 0, DescriptorType = VkDescriptorType.StorageImage, DescriptorCount = 1, StageFlags = VkShaderStageFlags.Fragment | VkShaderStageFlags.Compute };
+        SelectedTextureDescriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo { Bindings = new(ref binding) });
+        TargetTexturesDescriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo { Bindings = new(ref binding) });
+        VkDescriptorPoolSize poolSize = new() { Type = VkDescriptorType.StorageImage, DescriptorCount = 1 };
+        SelectedImageDescriptorPool = device.CreateDescriptorPool(new() { MaxSets = 1, PoolSizes = new(ref poolSize) });
+        TargetTexturesDescriptorPool = device.CreateDescriptorPool(new() { MaxSets = 1, PoolSizes = new(ref poolSize) });
+        SelectedImageDescriptorSet = device.AllocateDescriptorSet(SelectedImageDescriptorPool, SelectedTextureDescriptorSetLayout);
+        TargetTexturesDescriptorSet = device.AllocateDescriptorSet(TargetTexturesDescriptorPool, TargetTexturesDescriptorSetLayout);
+        VkPushConstantRange range = new() { StageFlags = VkShaderStageFlags.Compute, Size = (ByteSize32)ByteSize.Of<float3>() };
+        PipelineLayout = device.CreatePipelineLayout([SelectedTextureDescriptorSetLayout, TargetTexturesDescriptorSetLayout], [range]);
+        BuildPipeline();
+        BuildImage();
+    }
+
     public static unsafe void BuildPipeline()
     {
         Core.Renderer renderer = Program.GetRenderer();

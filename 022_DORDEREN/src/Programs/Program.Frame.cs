@@ -197,11 +197,14 @@ public partial class Program
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
+        PartModelRenderer.ClearFrameData(inFrameIndex);
         foreach (var viewport in Viewports)
         {
             if (!viewport.RendersThisFrame()) continue;
             Universe.UpdateRenderData(viewport, inFrameIndex);
             _starTechnique.UpdateInstanceBuffer(viewport, inFrameIndex);
+            PartModelRenderer.UpdateRenderData(viewport, inFrameIndex);
+            PartModelRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
         }
     }
 
@@ -220,6 +223,7 @@ public partial class Program
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
+        PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
         OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);

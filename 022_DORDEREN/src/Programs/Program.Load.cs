@@ -99,6 +99,15 @@ public partial class Program
             PlanetMeshLibrary.Create(_renderer, stagingPool);
         var frameCount = _renderer.MaxFramesInFlight;
         SunShadowSystem = new SunShadowTechnique(this, TextureSystem, TextureSystem.AddSampler(LinearClampedSampler));
+        // The part models' pass binds the cascades, the lights (which read the opaque pre-pass's
+        // depth), the ambient occlusion and the selection mask beside its own sets.
+        PrePassRenderer = new PrePassRenderer();
+        PrePassRenderer.Build();
+        _csmSystem = new CascadedShadowSystem(this, TextureSystem, TextureSystem.AddSampler(PointClampedSampler), TextureSystem.AddSampler(LinearClampedSampler));
+        LightSystem = new ClusteredLightSystem(this, TextureSystem, TextureSystem.AddSampler(LinearClampedSampler));
+        AmbientOcclusionRenderer.Initialize();
+        PartSelectedRenderer.Build();
+        PartModelRenderer.Build();
         _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, frameCount);
         _transparenciesColor = new RenderTarget(_renderer, "Transparencies Color", _renderer.Extent, ColorFormat, VkFormat.Undefined);
         _transparenciesTransmittance = new RenderTarget(_renderer, "Transparencies Transmittance", _renderer.Extent, ColorFormat, VkFormat.Undefined);
