@@ -13,8 +13,7 @@ public class VmaBufferTests
         // Run on Mesa's software device when no driver is chosen.
         if (Environment.GetEnvironmentVariable("VK_ICD_FILENAMES") is null)
         {
-            var arch = System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "aarch64" : "x86_64";
-            Environment.SetEnvironmentVariable("VK_ICD_FILENAMES", $"/usr/share/vulkan/icd.d/lvp_icd.{arch}.json");
+            Environment.SetEnvironmentVariable("VK_ICD_FILENAMES", "/usr/share/vulkan/icd.d/lvp_icd.json");
         }
     }
 
