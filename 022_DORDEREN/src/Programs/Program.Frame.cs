@@ -192,8 +192,8 @@ public partial class Program
     }
 
     /// <summary>
-    /// The frame slot's instance data of every viewport that renders: the system's render data and
-    /// the stars.
+    /// The frame slot's instance data of every viewport that renders: the system's render data, the
+    /// stars and the part models' instances.
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
@@ -209,8 +209,9 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, then the orbit lines over them,
-    /// then the target resolved and left for the composite to sample.
+    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres and the
+    /// vehicles' part models, then the orbit lines over them, then the target resolved and left
+    /// for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
