@@ -420,7 +420,7 @@ public static class LayoutSaves
         /// The layouts table, one row per layout. Clicking a sortable header re-sorts the list by
         /// that column.
         /// </summary>
-        public override unsafe void DrawContent(Viewport viewport)
+        public override void DrawContent(Viewport viewport)
         {
             if (!ImGui.BeginTable("LayoutsTable"u8, 6, ImGuiTableFlags.Sortable | ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
                 return;
@@ -433,21 +433,7 @@ public static class LayoutSaves
             ImGui.TableSetupColumn("Updated"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.DefaultSort);
             ImGui.TableHeadersRow();
 
-            // Only the first spec is read, and only when the table reports a change.
-            var specs = ImGui.TableGetSortSpecs();
-            if (specs.IsNotNull() && specs.Ptr->SpecsDirty && specs.Ptr->SpecsCount > 0)
-            {
-                var spec = specs.Ptr->Specs.Value;
-                var mode = spec.ColumnIndex switch
-                {
-                    3 => SortMode.Version,
-                    4 => SortMode.Size,
-                    5 => SortMode.Date,
-                    _ => SortMode.Name,
-                };
-                Sort(mode, spec.SortDirection == ImGuiSortDirection.Ascending);
-                specs.Ptr->SpecsDirty = false;
-            }
+            SaveTableSort.Apply(3, Sort);
 
             foreach (var save in Saves.AsSpan())
                 save.DrawInTable();

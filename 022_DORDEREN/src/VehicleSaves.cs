@@ -42,7 +42,7 @@ public static class VehicleSaves
         /// The vehicle saves table, one row per save; a vehicle loaded from it goes into the
         /// editor. Clicking a header re-sorts the list by that column.
         /// </summary>
-        public override unsafe void DrawContent(Viewport viewport)
+        public override void DrawContent(Viewport viewport)
         {
             if (!ImGui.BeginTable("VehicleSavesTable"u8, 4, ImGuiTableFlags.Sortable | ImGuiTableFlags.Resizable | ImGuiTableFlags.RowBg | ImGuiTableFlags.BordersV))
                 return;
@@ -53,21 +53,7 @@ public static class VehicleSaves
             ImGui.TableSetupColumn("Updated"u8, ImGuiTableColumnFlags.WidthFixed | ImGuiTableColumnFlags.DefaultSort);
             ImGui.TableHeadersRow();
 
-            // Only the first spec is read, and only when the table reports a change.
-            var specs = ImGui.TableGetSortSpecs();
-            if (specs.IsNotNull() && specs.Ptr->SpecsDirty && specs.Ptr->SpecsCount > 0)
-            {
-                var spec = specs.Ptr->Specs.Value;
-                var mode = spec.ColumnIndex switch
-                {
-                    1 => SortMode.Version,
-                    2 => SortMode.Size,
-                    3 => SortMode.Date,
-                    _ => SortMode.Name,
-                };
-                Sort(mode, spec.SortDirection == ImGuiSortDirection.Ascending);
-                specs.Ptr->SpecsDirty = false;
-            }
+            SaveTableSort.Apply(1, Sort);
 
             foreach (var save in Saves.AsSpan())
             {
