@@ -7,8 +7,10 @@ namespace Tests.Content;
 /// <summary>
 /// The Core mod as the start loads it, behind its loading screen, from the Content folder copied next
 /// to the tests; with no renderer, shaders are registered but not compiled and meshes read but not
-/// uploaded.
+/// uploaded. The mod library is process-wide, as tests/Terminal's loaded system is: the class runs
+/// in the Start collection, alone.
 /// </summary>
+[Collection("Start")]
 public class CoreModTests
 {
     [Fact]
