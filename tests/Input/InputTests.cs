@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using DORDEREN;
 using Xunit;
+using static Tests.X11;
 
 namespace Tests.Input;
 
@@ -15,8 +15,6 @@ namespace Tests.Input;
 [Collection("Start")]
 public class InputTests
 {
-    private const string WINDOW_TITLE = Constants.APP_NAME_FULL;
-
     [Fact]
     public void KeysToggleTheConsoleAndTheEscapeMenu()
     {
@@ -26,16 +24,16 @@ public class InputTests
         try
         {
             nint window = 0;
-            Assert.True(SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && Logged(log, "loaded system"), TimeSpan.FromMinutes(5)));
+            Assert.True(SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && Logged(log, "loaded system"), TimeSpan.FromMinutes(5)));
 
             // Shift+` toggles the console, Escape (on its release) opens the escape menu, whose
             // modal then takes the keys itself.
             Assert.True(SpinWait.SpinUntil(() =>
             {
-                SendKey(display, window, 0x60, 1);
+                SendKey(display, window, "grave", SHIFT_MASK);
                 return Logged(log, "console opened");
             }, TimeSpan.FromMinutes(1)));
-            SendKey(display, window, 0xff1b, 0);
+            SendKey(display, window, "Escape", 0);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "escape menu opened"), TimeSpan.FromSeconds(30)));
         }
         finally
@@ -58,14 +56,14 @@ public class InputTests
         try
         {
             nint window = 0;
-            Assert.True(SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && Logged(log, "loaded system"), TimeSpan.FromMinutes(5)));
+            Assert.True(SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && Logged(log, "loaded system"), TimeSpan.FromMinutes(5)));
             Assert.True(SpinWait.SpinUntil(() =>
             {
-                SendKey(display, window, 0x65, 4);
+                SendKey(display, window, "e", CONTROL_MASK);
                 return SpinWait.SpinUntil(() => Logged(log, "vehicle editor opened"), TimeSpan.FromSeconds(3));
             }, TimeSpan.FromMinutes(1)));
             Thread.Sleep(2000);
-            SendKey(display, window, 0x65, 4);
+            SendKey(display, window, "e", CONTROL_MASK);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "vehicle editor closed"), TimeSpan.FromSeconds(30)));
             Thread.Sleep(2000);
             Assert.False(game.HasExited);
@@ -156,60 +154,4 @@ public class InputTests
         git.WaitForExit();
         Assert.Equal(0, git.ExitCode);
     }
-
-    /// <summary>A press and a release of the key with the keysym, the modifier state held.</summary>
-    private static void SendKey(nint display, nint window, ulong keysym, uint state)
-    {
-        foreach (var (type, mask) in new[] { (2, 1L), (3, 2L) })
-        {
-            var key = new XKeyEvent
-            {
-                Type = type, Window = window, Root = XDefaultRootWindow(display), Time = (ulong)Environment.TickCount64,
-                State = state, Keycode = XKeysymToKeycode(display, keysym), SameScreen = 1,
-            };
-            XSendEvent(display, window, true, mask, ref key);
-        }
-        XFlush(display);
-        Thread.Sleep(200);
-    }
-
-    private static nint FindWindow(nint display)
-    {
-        XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
-        var found = (nint)0;
-        for (var i = 0; i < count && found == 0; i++)
-        {
-            var child = Marshal.ReadIntPtr(children, i * IntPtr.Size);
-            if (XFetchName(display, child, out var name) != 0 && name != 0)
-            {
-                if (Marshal.PtrToStringUTF8(name) == WINDOW_TITLE) found = child;
-                XFree(name);
-            }
-        }
-        if (children != 0) XFree(children);
-        return found;
-    }
-
-    [StructLayout(LayoutKind.Explicit, Size = 192)]
-    private struct XKeyEvent
-    {
-        [FieldOffset(0)] public int Type;
-        [FieldOffset(32)] public nint Window;
-        [FieldOffset(40)] public nint Root;
-        [FieldOffset(56)] public ulong Time;
-        [FieldOffset(80)] public uint State;
-        [FieldOffset(84)] public uint Keycode;
-        [FieldOffset(88)] public int SameScreen;
-    }
-
-    private const string X11 = "libX11.so.6";
-    [DllImport(X11)] private static extern nint XOpenDisplay(nint name);
-    [DllImport(X11)] private static extern int XCloseDisplay(nint display);
-    [DllImport(X11)] private static extern nint XDefaultRootWindow(nint display);
-    [DllImport(X11)] private static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out int count);
-    [DllImport(X11)] private static extern int XFetchName(nint display, nint window, out nint name);
-    [DllImport(X11)] private static extern int XFree(nint data);
-    [DllImport(X11)] private static extern byte XKeysymToKeycode(nint display, ulong keysym);
-    [DllImport(X11)] private static extern int XSendEvent(nint display, nint window, bool propagate, long eventMask, ref XKeyEvent e);
-    [DllImport(X11)] private static extern int XFlush(nint display);
 }

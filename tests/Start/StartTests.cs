@@ -1,7 +1,7 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using DORDEREN;
 using Xunit;
+using static Tests.X11;
 
 namespace Tests.Start;
 
@@ -18,8 +18,6 @@ public class StartCollection;
 [Collection("Start")]
 public class StartTests
 {
-    private const string WINDOW_TITLE = DORDEREN.Constants.APP_NAME_FULL;
-
     /// <summary>
     /// Settings that skip the start popup, as a player's do once they untick it, with the 4×
     /// multisampling lavapipe offers, and the camera following the home planet once loaded: the
@@ -39,7 +37,7 @@ public class StartTests
         try
         {
             nint window = 0;
-            var planetRendered = SpinWait.SpinUntil(() => (window = FindWindow(display)) != 0 && CentreLit(display, window), TimeSpan.FromMinutes(5));
+            var planetRendered = SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && CentreLit(display, window), TimeSpan.FromMinutes(5));
             Assert.True(planetRendered);
 
             var protocols = XInternAtom(display, "WM_PROTOCOLS", false);
@@ -57,23 +55,6 @@ public class StartTests
         }
     }
 
-    private static nint FindWindow(nint display)
-    {
-        XQueryTree(display, XDefaultRootWindow(display), out _, out _, out var children, out var count);
-        var found = (nint)0;
-        for (var i = 0; i < count && found == 0; i++)
-        {
-            var child = Marshal.ReadIntPtr(children, i * IntPtr.Size);
-            if (XFetchName(display, child, out var name) != 0 && name != 0)
-            {
-                if (Marshal.PtrToStringUTF8(name) == WINDOW_TITLE) found = child;
-                XFree(name);
-            }
-        }
-        if (children != 0) XFree(children);
-        return found;
-    }
-
     /// <summary>The 9×9 pixels at the centre all differ from the black clear colour: no lone star does.</summary>
     private static bool CentreLit(nint display, nint window)
     {
@@ -88,37 +69,4 @@ public class StartTests
         XDestroyImage(image);
         return lit;
     }
-
-    [StructLayout(LayoutKind.Explicit, Size = 192)]
-    private struct XClientMessageEvent
-    {
-        [FieldOffset(0)] public int Type;
-        [FieldOffset(32)] public nint Window;
-        [FieldOffset(40)] public nint MessageType;
-        [FieldOffset(48)] public int Format;
-        [FieldOffset(56)] public nint Data0;
-    }
-
-    [StructLayout(LayoutKind.Explicit, Size = 136)]
-    private struct XWindowAttributes
-    {
-        [FieldOffset(8)] public int Width;
-        [FieldOffset(12)] public int Height;
-        [FieldOffset(92)] public int MapState;
-    }
-
-    private const string X11 = "libX11.so.6";
-    [DllImport(X11)] private static extern nint XOpenDisplay(nint name);
-    [DllImport(X11)] private static extern int XCloseDisplay(nint display);
-    [DllImport(X11)] private static extern nint XDefaultRootWindow(nint display);
-    [DllImport(X11)] private static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out int count);
-    [DllImport(X11)] private static extern int XFetchName(nint display, nint window, out nint name);
-    [DllImport(X11)] private static extern int XFree(nint data);
-    [DllImport(X11)] private static extern int XGetWindowAttributes(nint display, nint window, out XWindowAttributes attributes);
-    [DllImport(X11)] private static extern nint XGetImage(nint display, nint window, int x, int y, int width, int height, ulong planeMask, int format);
-    [DllImport(X11)] private static extern ulong XGetPixel(nint image, int x, int y);
-    [DllImport(X11)] private static extern int XDestroyImage(nint image);
-    [DllImport(X11)] private static extern nint XInternAtom(nint display, string name, bool onlyIfExists);
-    [DllImport(X11)] private static extern int XSendEvent(nint display, nint window, bool propagate, long eventMask, ref XClientMessageEvent e);
-    [DllImport(X11)] private static extern int XFlush(nint display);
 }
