@@ -144,9 +144,9 @@ public class ShaderReference : FileReference, IKeyed, IComboable
     }
 
     /// <summary>
-    /// Turns each include into a full path, then into a mod path with corrected separators, so it
-    /// matches the form DependsOn looks up. A path that fails to resolve is logged and left out,
-    /// and the compile goes on.
+    /// Turns each include, written relative to the file that includes it, into a full path, then
+    /// into a mod path with corrected separators, so it matches the form DependsOn looks up. A path
+    /// that fails to resolve is logged and left out, and the compile goes on.
     /// </summary>
     private void OnIncludeResolved(ReadOnlySpan<byte> sourcePath, ReadOnlySpan<byte> includePath)
     {
@@ -155,7 +155,7 @@ public class ShaderReference : FileReference, IKeyed, IComboable
         
         try
         {
-            includePathString = Path.GetFullPath(includePathString);
+            includePathString = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourcePath.ToString16())!, includePathString));
             includePathString = Core.Files.Paths.Filepath.CorrectSeparators(ShaderReloader.GetModPath(includePathString));
             TempIncludePaths.Add(includePathString);
         }

@@ -1,8 +1,15 @@
+using System.Reflection;
 using DORDEREN;
+using Ellatix.GlfwApi;
+using Ellatix.Numerics;
+using Ellatix.VulkanApi;
+using RenderCore;
 using Vortice.Vulkan;
 using Xunit;
 
 namespace Tests.Content;
+
+using Glfw = Ellatix.GlfwApi.Glfw;
 
 /// <summary>
 /// The Core mod as the start loads it, behind its loading screen, from the Content folder copied next
@@ -13,14 +20,20 @@ namespace Tests.Content;
 [Collection("Start")]
 public class CoreModTests
 {
-    [Fact]
-    public void CoreModResolvesItsAssetsById()
+    private static readonly Lazy<bool> Loaded = new(() =>
     {
         GameAudio.Initialize();
         ModLibrary.ReadManifest();
         ModLibrary.LoadMods();
         _ = new Loading();
         ModLibrary.LoadAssets();
+        return true;
+    });
+
+    [Fact]
+    public void CoreModResolvesItsAssetsById()
+    {
+        _ = Loaded.Value;
 
         var shader = ModLibrary.Get<ShaderReference>("PlanetVert");
         Assert.Equal(VkShaderStageFlags.Vertex, shader!.Stage);
@@ -34,6 +47,41 @@ public class CoreModTests
         Assert.Equal(1.0, mesh!.BoundingSphereRadius, 3);
 
         Assert.Null(ModLibrary.Get<ShaderReference>("NoSuchShader"));
+    }
+
+    /// <summary>
+    /// A shader compiled on the start's renderer lists each file it includes, however deep, by its
+    /// mod path, resolved beside the file that includes it, as hot reload looks them up.
+    /// </summary>
+    [Fact]
+    public void CompiledShaderListsItsIncludesByModPath()
+    {
+        _ = Loaded.Value;
+        var renderer = typeof(Program).GetField("_renderer", BindingFlags.NonPublic | BindingFlags.Static)!;
+        Assert.True(Glfw.Init());
+        Glfw.DefaultWindowHints();
+        Glfw.WindowHint(GlfwWindowHint.ClientApi, GlfwConstants.NoApi);
+        using var window = Glfw.CreateWindow(new GlfwWindow.CreateInfo { Title = "shaders", Size = new int2(64, 64) });
+        var vulkan = new Core.Renderer(window, VkFormat.D32Sfloat, VkPresentModeKHR.Fifo, VkUtils.ApiVersion);
+        ShaderModuleUtils.Init(VkUtils.ApiVersion, vulkan.RayQueriesSupported);
+        renderer.SetValue(null, vulkan);
+        try
+        {
+            var shader = ModLibrary.Get<ShaderReference>("DistantSphereFrag")!;
+            typeof(ShaderReference).GetMethod("DoLoad", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shader, null);
+
+            Assert.NotNull(shader.Shader);
+            Assert.Contains("Content/Core/Shaders/Common/Bindless.glsl", shader.IncludePaths);
+            Assert.Contains("Content/Core/Shaders/Celestial/DistantSphere.glsl", shader.IncludePaths);
+            Assert.True(shader.DependsOn("Content/Core/Shaders/Common/Lighting.glsl"));
+            ((Device)vulkan.Device).DestroyShaderModule(shader.Shader!.Value);
+        }
+        finally
+        {
+            renderer.SetValue(null, null);
+            vulkan.Dispose();
+            Glfw.Terminate();
+        }
     }
 
     [Fact]
