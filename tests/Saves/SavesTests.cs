@@ -50,33 +50,6 @@ public class SavesTests
         Assert.True(ranOn);
     }
 
-    /// <summary>A layout of the HUD, saved, flagged default and read back from its folder, applies as the start applies it.</summary>
-    [Fact]
-    public void SavedLayoutIsReadBackAndAppliedAsTheDefault()
-    {
-        LayoutSaves.OnApplicationStart();
-        LayoutSaves.MakeSave("SavesTestLayout");
-        var made = LayoutSaves.Selected!;
-        try
-        {
-            Assert.True(File.Exists(Path.Combine(LayoutSaves.SaveFolderPath, "SavesTestLayout", SerializedLayout.LAYOUT_XML)));
-            LayoutSaves.SetDefault(made);
-            LayoutSaves.ApplyBuiltInDefault();
-            LayoutSaves.Refresh();
-            Assert.Null(LayoutSaves.Selected);
-
-            LayoutSaves.ApplyStartupDefault();
-
-            var applied = LayoutSaves.Selected!;
-            Assert.NotSame(made, applied);
-            Assert.Equal(("SavesTestLayout", true, InputAction.HUDSelectLayout1), (applied.Id, applied.IsDefault, applied.HudKey()));
-        }
-        finally
-        {
-            made.Delete();
-        }
-    }
-
     private static void InOrder(List<string> lines, params string[] expected)
     {
         var at = -1;

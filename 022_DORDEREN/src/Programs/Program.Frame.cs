@@ -106,6 +106,7 @@ public partial class Program
                 TonemapGamma = graphics.TonemapGamma,
             };
             _composite.Render(commandBuffer, ResourceFrameIndex, TonemapData);
+            GaugeCanvas.CanvasesRenderInPass(commandBuffer, MainPass.Pass);
         }
         ImGuiBackend.Vulkan.RenderDrawData(commandBuffer);
         commandBuffer.EndRenderPass();
@@ -153,6 +154,7 @@ public partial class Program
         }
         Universe.ProcessAutoWarp(inDeltaTime);
         GaugeCanvas.UpdateCanvasesOnFrame();
+        UpdateHud(inDeltaTime);
         foreach (var viewport in Viewports)
         {
             viewport.OnFrame(inDeltaTime);

@@ -72,6 +72,7 @@ public partial class Program
         _gaugeContext = new RendererContext(_renderer, _renderer, frameCount);
         GaugeCanvas.PrepareCanvases(_gaugeContext);
         GlobalShaderBindings.Initialize(_renderer, frameCount);
+        LoadHud();
         OrbitLinePass.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
 

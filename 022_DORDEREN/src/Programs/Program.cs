@@ -273,37 +273,39 @@ public partial class Program : App, IGlobalRenderSystem
     public static GaugeCanvas? BurnCanvas;
     public static GaugeCanvas? CrewPortraitsCanvas;
 
-    public static DigitRoller AttitudePitch;
-    public static DigitRoller AttitudeYaw;
-    public static DigitRoller AttitudeRoll;
-    public static DigitRoller AttitudePitchVel;
-    public static DigitRoller AttitudeYawVel;
-    public static DigitRoller AttitudeRollVel;
-    public static DigitRoller AltitudeRoller;
-    public static DigitRoller VelocityRoller;
-    public static DigitRoller DeltaVRoller;
-    public static DigitRoller ThrottleRoller;
-    public static DigitRoller PropellantMassRoller;
-    public static DigitRoller PeriapsisRoller;
-    public static DigitRoller ApoapsisRoller;
-    public static DigitRoller BurnDeltaVRoller;
-    public static DigitRoller TimeToBurnRoller;
-    public static DigitRoller StartBurnInRoller;
-    public static DigitRoller BurnTimeRoller;
-    public static DigitRoller TgtRelVelocityRoller;
-    public static DigitRoller TgtRelDistanceRoller;
-    public static DigitRoller TgtClosestDistanceRoller;
-    public static DigitRoller TgtClosestTimeRoller;
-    public static DigitRoller ThrustWeightRatioRoller;
-    public static DigitRoller ElapsedGameTimeSecsRoller;
-    public static DigitRoller ElapsedGameTimeMinsRoller;
-    public static DigitRoller ElapsedGameTimeHoursRoller;
-    public static DigitRoller ElapsedGameTimeDaysRoller;
-    public static DigitRoller ElapsedGameTimeYearsRoller;
-    public static DigitRoller GameSpeedRoller;
-    public static DigitRoller BurnEditGameTimeRoller;
-    public static DigitRoller BurnEditTimeToRoller;
-    public static DigitRoller BurnEditDeltaVRoller;
+    // The rollers the gauges' digits bind (GaugeDigitBinding.GetRoller): each one's digit count,
+    // and true where its unit digit rolls on forward (counts and packed unit or time codes).
+    public static DigitRoller AttitudePitch = new(3);
+    public static DigitRoller AttitudeYaw = new(3);
+    public static DigitRoller AttitudeRoll = new(3);
+    public static DigitRoller AttitudePitchVel = new(3);
+    public static DigitRoller AttitudeYawVel = new(3);
+    public static DigitRoller AttitudeRollVel = new(3);
+    public static DigitRoller AltitudeRoller = new(5, true);
+    public static DigitRoller VelocityRoller = new(5, true);
+    public static DigitRoller DeltaVRoller = new(5, true);
+    public static DigitRoller ThrottleRoller = new(3);
+    public static DigitRoller PropellantMassRoller = new(5, true);
+    public static DigitRoller PeriapsisRoller = new(5, true);
+    public static DigitRoller ApoapsisRoller = new(5, true);
+    public static DigitRoller BurnDeltaVRoller = new(5, true);
+    public static DigitRoller TimeToBurnRoller = new(4, true);
+    public static DigitRoller StartBurnInRoller = new(4, true);
+    public static DigitRoller BurnTimeRoller = new(4, true);
+    public static DigitRoller TgtRelVelocityRoller = new(5, true);
+    public static DigitRoller TgtRelDistanceRoller = new(5, true);
+    public static DigitRoller TgtClosestDistanceRoller = new(5, true);
+    public static DigitRoller TgtClosestTimeRoller = new(4, true);
+    public static DigitRoller ThrustWeightRatioRoller = new(3);
+    public static DigitRoller ElapsedGameTimeSecsRoller = new(2, true);
+    public static DigitRoller ElapsedGameTimeMinsRoller = new(2, true);
+    public static DigitRoller ElapsedGameTimeHoursRoller = new(2, true);
+    public static DigitRoller ElapsedGameTimeDaysRoller = new(3, true);
+    public static DigitRoller ElapsedGameTimeYearsRoller = new(3, true);
+    public static DigitRoller GameSpeedRoller = new(4);
+    public static DigitRoller BurnEditGameTimeRoller = new(4, true);
+    public static DigitRoller BurnEditTimeToRoller = new(4, true);
+    public static DigitRoller BurnEditDeltaVRoller = new(5, true);
 
     #endregion
 
@@ -353,6 +355,7 @@ public partial class Program : App, IGlobalRenderSystem
             case InputAction.Screenshot: _screenshotCapture?.Request(1, "ui"); break;
             case InputAction.ToggleKittenRoster: KittenRosterWindow.Toggle(); break;
             case InputAction.ToggleCrewAssignment: CrewAssignmentWindow.Toggle(); break;
+            case InputAction.ToggleStagingWindow: ResourceGroups.Toggle(); break;
             case InputAction.ToggleLights: ControlledVehicle?.ToggleLights(); break;
             case >= InputAction.HUDSelectLayout1 and <= InputAction.HUDSelectLayout10: LayoutSaves.SelectSlot(inAction); break;
             default: return false;

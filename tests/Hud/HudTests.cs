@@ -1,0 +1,61 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using DORDEREN;
+using Xunit;
+
+namespace Tests.Hud;
+
+/// <summary>
+/// The HUD in flight, as tests/Universe runs the game (its own process under the tests' Xvfb
+/// display, the settings' onLoad lines run once the default system is up, its output read), with
+/// this assembly's StartupHook loaded into it to print what the program's canvases hold.
+/// </summary>
+[Collection("Start")]
+public class HudTests
+{
+    /// <summary>
+    /// A saved HUD layout flagged default places the canvases at start (the game-time canvas lower
+    /// down); with time running, flight frames render the four canvases, built from the Core mod,
+    /// with no error, and the game-time canvas's digits roll on as the universal time passes.
+    /// </summary>
+    [Fact]
+    public void FlightFramesDrawTheCanvasesAndTheGameTimeDigitsRollOn()
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            "[console]\nonLoad = [ \"simspeed 1000\" ]\n");
+        var layout = Directory.CreateDirectory(Path.Combine(LayoutSaves.SaveFolderPath, "HudTestLayout")).FullName;
+        File.WriteAllText(Path.Combine(layout, "meta.xml"),
+            $"<HudLayoutMetaData Name=\"HudTestLayout\" Version=\"{(string)VersionInfo.Current}\" IsDefault=\"true\" HudKey=\"HUDSelectLayout1\" />");
+        File.WriteAllText(Path.Combine(layout, SerializedLayout.LAYOUT_XML),
+            "<Layout Normalized=\"true\"><Canvas Id=\"GameTimeCanvas\" Enabled=\"true\"><OffsetUv X=\"0\" Y=\"0.3\" /><SizeUv X=\"0.5\" Y=\"0.06\" /></Canvas></Layout>");
+
+        var lines = new List<string>();
+        var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(HudTests).Assembly.Location;
+        using var game = Process.Start(start)!;
+        game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        try
+        {
+            var shown = new List<long>();
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                lock (lines)
+                    shown = lines.Select(line => Regex.Match(line, @"^hud: 4 canvases built, layout HudTestLayout, game time at 0,0.3 shows (\d+) s$"))
+                        .Where(match => match.Success).Select(match => long.Parse(match.Groups[1].Value)).ToList();
+                return shown.Count >= 6 || game.HasExited;
+            }, TimeSpan.FromMinutes(5)));
+
+            Assert.False(game.HasExited);
+            Assert.True(shown[^1] > shown[0], $"game time shown: {string.Join(", ", shown)}");
+            lock (lines) Assert.DoesNotContain(lines, line => line.Contains("Unhandled exception"));
+        }
+        finally
+        {
+            game.Kill();
+            Directory.Delete(layout, true);
+        }
+    }
+}
