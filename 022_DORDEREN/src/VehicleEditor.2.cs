@@ -715,6 +715,12 @@ public partial class VehicleEditor : IDisposable
             return true;
         }
 
+        if (Input.MatchReleased(keyEvent, InputAction.ToggleEditorPartWindow))
+        {
+            TogglePartWindow();
+            return true;
+        }
+
         if (Input.MatchReleased(keyEvent, InputAction.EditorCameraFocus))
         {
             if (Highlighted != null)

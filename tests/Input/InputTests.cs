@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using DORDEREN;
+using Ellatix.GlfwApi;
 using Xunit;
 using static Tests.X11;
 
@@ -76,6 +77,68 @@ public class InputTests
     }
 
     /// <summary>
+    /// A new game's time stands until `/` sets it going at real speed, and each `.` speeds it up a
+    /// step (x2, x5, x10, x100, x1000), so seconds later `time` tells minutes. Meanwhile the keys
+    /// the settings bind open the controlled vehicle's resource window and its ground and target
+    /// tracks, which the frames draw from then on.
+    /// </summary>
+    [Fact]
+    public void TimeWarpKeysRunTimeAndSpeedItUpWhileTheFlightWindowsDraw()
+    {
+        var log = new List<string>();
+        using var game = StartGame(log, "\n[keyBindings]\ntoggleResources = \"R\"\ntoggleGroundTracking = \"G\"\ntoggleTargetTracking = \"T\"\n");
+        var display = XOpenDisplay(0);
+        try
+        {
+            nint window = 0;
+            Assert.True(SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && Logged(log, "Controlling 'Rocket'"), TimeSpan.FromMinutes(5)));
+            Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+            foreach (var key in new[] { "r", "g", "t", "slash", "period", "period", "period", "period", "period" })
+                SendKey(display, window, key, 0);
+
+            ToggleConsole(display, window);
+            Assert.True(SpinWait.SpinUntil(() => Logged(log, "console opened"), TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                TypeInConsole(display, window, "time");
+                return SpinWait.SpinUntil(() => Logged(log, "have elapsed"), TimeSpan.FromSeconds(5));
+            }, TimeSpan.FromMinutes(1)));
+            lock (log) Assert.Matches(@"[\d.]+ (minutes|hours) have elapsed", log.First(line => line.Contains("have elapsed")));
+            Assert.False(Logged(log, "Unhandled exception"));
+            Assert.False(game.HasExited);
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// The next-layout key, bound as settings.toml binds it, selects the HUD layout after the one in
+    /// effect: after the built-in default, the newest saved layout.
+    /// </summary>
+    [Fact]
+    public void TheNextLayoutKeySelectsTheNextHudLayout()
+    {
+        LayoutSaves.OnApplicationStart();
+        LayoutSaves.MakeSave("InputTestLayout");
+        var made = LayoutSaves.Selected!;
+        GameSettings.Current.KeyBindings[InputAction.NextHUDLayout] = new KeyBindingValue(GlfwKey.N);
+        try
+        {
+            LayoutSaves.ApplyBuiltInDefault();
+            new Program([]).OnKey(null!, GlfwKey.N, 0, GlfwKeyAction.Press, GlfwModifier.None);
+            Assert.Same(made, LayoutSaves.Selected);
+        }
+        finally
+        {
+            GameSettings.Current.KeyBindings.Remove(InputAction.NextHUDLayout);
+            made.Delete();
+        }
+    }
+
+    /// <summary>
     /// -build-info writes the build's change log from the working folder's git repository: the
     /// commits after the revision given, numbered on from it, as VersionHistory reads them.
     /// </summary>
@@ -131,11 +194,11 @@ public class InputTests
     }
 
     /// <summary>The game as its own process, the system loaded at once, its output lines gathered.</summary>
-    private static Process StartGame(List<string> log)
+    private static Process StartGame(List<string> log, string settings = "")
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n");
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n" + settings);
 
         var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
         game.OutputDataReceived += (_, line) => { lock (log) log.Add(line.Data ?? ""); };

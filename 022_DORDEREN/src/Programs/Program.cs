@@ -320,13 +320,15 @@ public partial class Program : App, IGlobalRenderSystem
         if (Editor != null && Editor.OnKey(keyEvent)) return;
         if (ControlledVehicle != null && ControlledVehicle.OnKey(keyEvent)) return;
         if (EnumCollections.InputActions.Values.Any(action => Input.Matches(keyEvent, action) && OnGlobalAction(action, inAction))) return;
+        if (GetMainCamera().OnKey(keyEvent)) return;
         GetController().OnKey(keyEvent);
     }
 
     /// <summary>
     /// The actions of the whole game: the escape menu, the UI, the map and camera modes, the
     /// vehicle and celestial the camera follows, the windows, the screenshot, the controlled
-    /// vehicle's lights and the HUD layout slots. False for any other action.
+    /// vehicle's lights, resource window and tracks, the HUD layouts and the simulation speed.
+    /// False for any other action.
     /// </summary>
     private bool OnGlobalAction(InputAction inAction, GlfwKeyAction inKeyAction)
     {
@@ -355,6 +357,13 @@ public partial class Program : App, IGlobalRenderSystem
             case InputAction.ToggleCrewAssignment: CrewAssignmentWindow.Toggle(); break;
             case InputAction.ToggleLights: ControlledVehicle?.ToggleLights(); break;
             case >= InputAction.HUDSelectLayout1 and <= InputAction.HUDSelectLayout10: LayoutSaves.SelectSlot(inAction); break;
+            case InputAction.NextHUDLayout: LayoutSaves.SelectNext(); break;
+            case InputAction.PreviousHUDLayout: LayoutSaves.SelectPrevious(); break;
+            case InputAction.DefaultHUDLayout: LayoutSaves.SelectDefault(); break;
+            case InputAction.SimSpeedIncrease or InputAction.SimSpeedDecrease or InputAction.SimSpeedDefault: InputEvents.SimSpeedBuffer.Add(new InputEvents.SimSpeedData { Action = inAction }); break;
+            case InputAction.ToggleResources: ControlledVehicle?.ToggleResourceWindow(); break;
+            case InputAction.ToggleGroundTracking when ControlledVehicle != null: ControlledVehicle.ShowGroundTrack = !ControlledVehicle.ShowGroundTrack; break;
+            case InputAction.ToggleTargetTracking when ControlledVehicle != null: ControlledVehicle.ShowTargetTrack = !ControlledVehicle.ShowTargetTrack; break;
             default: return false;
         }
         return true;
