@@ -167,6 +167,7 @@ public partial class Program
 
         if (DrawUI)
         {
+            DrawMainMenuBar();
             Universe.OnDrawUi(MainViewport);
             Universe.DrawCelestialWindows(MainViewport);
             GaugeCanvas.CanvasesOnDrawUi();
