@@ -232,6 +232,17 @@ public class KeyframeAnimationModule : ModuleStateful<KeyframeAnimationModule, K
         
         return save;
     }
+
+    public override void ApplySaveData(ModuleBase.SaveDataBase saveData, ModuleStateList states)
+    {
+        SaveData save = (SaveData)saveData;
+        TimeGoal = save.TimeGoal;
+        if (TryGetFrom(states, out StateList moduleStates))
+            moduleStates.GetModuleAndAllMutableStatesForInitialization(this).State.TimeCurrent = save.TimeCurrent;
+
+        // The extension reads back its own fields, such as the solar angle, from the same record.
+        this.Extension?.OnLoad(save, this);
+    }
     
     public void ApplyAnimationTransforms(float time, doubleQuat? supplementalRotation = null)
     {

@@ -1,3 +1,5 @@
+using System.Collections;
+using System.Reflection;
 using DORDEREN;
 using Ellatix.Numerics;
 using Xunit;
@@ -41,6 +43,42 @@ public unsafe class FrameUiTests
             changeLog.Toggle();
             Assert.True(VersionHistory.IsOpen);
         });
+    }
+
+    /// <summary>
+    /// An alert made through TimedAlert.Create is drawn each frame until its time is up, then
+    /// dropped; the timed alerts as Alert.DrawAll draws them (its load and fixed alerts read the
+    /// controlled vehicle and the camera of a running game).
+    /// </summary>
+    [Fact]
+    public void ATimedAlertIsDrawnUntilItsTimeIsUp()
+    {
+        var alerts = (IList)typeof(TimedAlert).GetField("All", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var playerTime = typeof(Program).GetField("_playerTime", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var start = (double)playerTime.GetValue(null)!;
+        InContext(() =>
+        {
+            try
+            {
+                TimedAlert.ClearAll();
+                TimedAlert.Create("Simulation x10", Color.Yellow, 2.0);
+                Frame(default, DrawTimedAlerts);
+                Assert.Equal(1, alerts.Count);
+                playerTime.SetValue(null, start + 2.5);
+                Frame(default, DrawTimedAlerts);
+                Assert.Equal(0, alerts.Count);
+            }
+            finally
+            {
+                playerTime.SetValue(null, start);
+            }
+        });
+    }
+
+    private static void DrawTimedAlerts()
+    {
+        var cursorY = 150f;
+        TimedAlert.DrawList(ref cursorY, 0.02, ImGui.GetTextLineHeightWithSpacing());
     }
 
     private static void InContext(Action frames)

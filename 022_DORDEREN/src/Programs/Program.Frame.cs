@@ -82,6 +82,7 @@ public partial class Program
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
             GaugeCanvas.CanvasesRender(commandBuffer, MainViewport, ResourceFrameIndex);
+            if (GetNearbyCelestial() is { } nearby) ControlledVehicle?.ProcessGroundTrackMap(commandBuffer, nearby, MainViewport, ResourceFrameIndex);
         }
 
         VkRenderPassBeginInfo passInfo = new()
@@ -174,7 +175,11 @@ public partial class Program
             ImGuiWindow.DrawAllStaticWindows(MainViewport);
             Editor?.DrawLaunchUi(MainViewport);
             Editor?.EditingSpace.DrawStageWindow(MainViewport);
+            Editor?.EditingSpace.DrawResourceWindow(MainViewport);
+            ControlledVehicle?.DrawResourceWindow(MainViewport);
+            ControlledVehicle?.OnDrawSelectedUi(MainViewport);
             GaugeCanvas.OnDrawUiFinal();
+            Alert.DrawAll(inDeltaTime);
         }
 
         if (EscMenu.Open && !EscMenu.SubMenuOpen)
