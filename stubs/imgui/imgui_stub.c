@@ -1,23 +1,15 @@
 /*
- * Stand-in for the native Dear ImGui library (1.92, docking layout) that
- * 009_EllatixImGuiApi binds as "imgui"; no package registry serves that build.
+ * A small replacement for the native Dear ImGui library (1.92, docking layout)
+ * that 009_EllatixImGuiApi binds as "imgui"; no package registry serves that build.
  * It exports only the functions the managed layer calls and keeps the state
  * its callers read back: the context, IO and style structs at the offsets 009
  * declares, the ID stack and its hashing, window begin/end nesting, the last
- * item's rectangle and state, mouse input into clicks and drags, and the frame
- * counters. It draws nothing: Render hands back valid, empty draw data.
+ * item's rectangle and state, mouse and key input queued into presses, clicks
+ * and drags, and the frame counters. It draws what it lays out (draw.c): one
+ * draw list per window, popups and modals over the others, with the style's
+ * colours and the atlas's fonts.
  */
-#include <math.h>
-#include <stdint.h>
-#include <stdlib.h>
-#include <stdio.h>
-#include <string.h>
-
-#define API __attribute__((visibility("default")))
-
-typedef struct { float x, y; } vec2;
-typedef struct { float x, y, z, w; } vec4;
-typedef uint8_t b8;
+#include "imgui_stub.h"
 
 /* Sizes and offsets from 009 (ImGuiContext.cs, ImGui_IO.gen.cs, ImGuiStyle.cs, ...). */
 enum {
@@ -43,7 +35,8 @@ enum {
     ST_CHILD_BORDER = 0x40, ST_POPUP_BORDER = 0x48, ST_FRAME_PADDING = 0x4C, ST_FRAME_ROUNDING = 0x54,
     ST_FRAME_BORDER = 0x58, ST_ITEM_SPACING = 0x5C,
     ST_ITEM_INNER_SPACING = 0x64, ST_CELL_PADDING = 0x6C, ST_INDENT_SPACING = 0x7C,
-    ST_COLUMNS_MIN_SPACING = 0x80, ST_SCROLLBAR_SIZE = 0x84, ST_GRAB_MIN_SIZE = 0x8C, ST_COLORS = 0x120,
+    ST_COLUMNS_MIN_SPACING = 0x80, ST_SCROLLBAR_SIZE = 0x84, ST_GRAB_MIN_SIZE = 0x8C, ST_BUTTON_TEXT_ALIGN = 0xD8,
+    ST_FONT_SCALE_MAIN = 0x04, ST_FONT_SCALE_DPI = 0x08, ST_COLORS = 0x120,
 
     VP_SIZE = 344, VP_ID = 0, VP_POS = 8, VP_SIZE_F = 16, VP_FB_SCALE = 24, VP_WORK_POS = 32,
     VP_WORK_SIZE = 40, VP_DPI = 48, VP_PLATFORM_HANDLE = 0x58,
@@ -52,16 +45,18 @@ enum {
     WIN_SIZE_FULL = 104, WIN_PADDING = 136, WIN_SCROLL = 204, WIN_SCROLL_MAX = 212,
 
     DD_SIZE = 72, DD_VALID = 0, DD_DISPLAY_POS = 32, DD_DISPLAY_SIZE = 40, DD_FB_SCALE = 48,
+    DD_CMD_LISTS_COUNT = 4, DD_TOTAL_IDX = 8, DD_TOTAL_VTX = 12, DD_CMD_LISTS = 16,
     DD_OWNER_VIEWPORT = 56, DD_TEXTURES = 64, PIO_TEXTURES = 296,
-    DRAWLIST_SIZE = 224, FONT_SIZE = 96, FONT_LEGACY_SIZE = 28, ATLAS_SIZE = 736,
-    ATLAS_TEX_IS_BUILT = 82, ATLAS_FONTS = 104, FONT_CONFIG_SIZE_PIXELS = 64,
 
-    COL_TEXT = 0, COL_TEXT_DISABLED = 1, COL_COUNT = 60, KEY_NAMED_BEGIN = 512, KEY_COUNT = 155,
-    WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_MENU_BAR = 1024,
-    TN_DEFAULT_OPEN = 32, TN_NO_TREE_PUSH = 8, TN_LEAF = 256,
+    COL_TEXT = 0, COL_TEXT_DISABLED = 1, COL_WINDOW_BG = 2, COL_CHILD_BG = 3, COL_POPUP_BG = 4, COL_BORDER = 5,
+    COL_FRAME_BG = 7, COL_TITLE_BG = 10, COL_MENU_BAR_BG = 13, COL_CHECK_MARK = 18, COL_SLIDER_GRAB = 19,
+    COL_BUTTON = 21, COL_HEADER = 24, COL_SEPARATOR = 27, COL_TAB_HOVERED = 34, COL_TAB = 35, COL_TAB_SELECTED = 36,
+    COL_TABLE_HEADER_BG = 47, COL_TABLE_ROW_BG = 50, COL_MODAL_DIM_BG = 59, COL_COUNT = 60,
+    KEY_NAMED_BEGIN = 512, KEY_COUNT = 155, KEY_BACKSPACE = 523, KEY_ENTER = 525, KEY_KEYPAD_ENTER = 627,
+    WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_NO_BACKGROUND = 128, WF_MENU_BAR = 1024,
+    TN_FRAMED = 2, TN_DEFAULT_OPEN = 32, TN_NO_TREE_PUSH = 8, TN_LEAF = 256,
+    LAYER_WINDOW = 0, LAYER_POPUP = 1, LAYER_MODAL = 2, LAYER_TOOLTIP = 3, INPUT_ENTER_RETURNS_TRUE = 64,
 };
-
-#define F(base, off, T) (*(T *)((char *)(base) + (off)))
 
 typedef struct Window {
     char name[128];
@@ -74,11 +69,19 @@ typedef struct Window {
     int same_line, last_active_frame, appearing, skip_items;
     int columns, column;
     float column_x[16];
+    struct Window *parent;   /* the window a child sits in */
+    char *dl;                /* its draw list; Begin reserves the background and title rects End sets */
+    int layer, bg_vtx, title_vtx, child;
+    uint32_t bg_col, title_col, border_col;
+    float border, title_h, menu_h, scroll; /* the scroll its contents were laid out with */
+    vec2 menu_cursor;        /* the content's cursor while items go into the menu bar, side by side */
+    int in_menu_bar;
+    uint32_t popup_id, opener_id; /* a popup's open flag (storage key) and the item that opened it */
 } Window;
 
 typedef struct { uint32_t key; int value; } Pair;
 
-typedef struct { int kind; int idx; vec4 value; } StackEntry; /* 0 color, 1 float var, 2 vec2 var */
+typedef struct { int kind; int idx; vec4 value; char *font; } StackEntry; /* 0 color, 1 float var, 2 vec2 var, 3 font */
 
 typedef struct Stub {
     Window windows[128];
@@ -112,9 +115,18 @@ typedef struct Stub {
     int any_hovered;
     char *main_viewport;
     char *draw_data;
-    char *draw_list;
-    char *font;
+    char *draw_list;         /* the background list; the foreground one */
+    char *fg_list;
+    Vec cmd_lists;
+    Window *order[128];      /* this frame's windows in the order they draw; last frame's */
+    int order_count;
+    Window *drawn[128];
+    int drawn_count;
+    Window *hovered;         /* the topmost window under the mouse in last frame's order */
+    char *font;              /* the pushed font, or none for the atlas's first */
     char *atlas;
+    struct { int key; b8 down; } events[64]; /* mouse buttons (0..4) and keys, one change per frame each */
+    int event_count;
     vec4 color_u32_scratch;
     int mouse_cursor;
     char *clipboard;
@@ -129,8 +141,10 @@ static Stub *S(void) { return (Stub *)(g_ctx + CTX_SIZE); }
 static char *IO(void) { return g_ctx + CTX_IO; }
 static char *ST(void) { return g_ctx + CTX_STYLE; }
 static Window *W(void) { return S()->stack_depth ? S()->stack[S()->stack_depth - 1] : NULL; }
-static vec2 V2(float x, float y) { vec2 v = { x, y }; return v; }
+/* The window padding the window began with. */
+static vec2 win_pad(Window *w) { return F(w->native, WIN_PADDING, vec2); }
 static float font_size(void) { return F(ST(), ST_FONT_SIZE_BASE, float); }
+static char *font(void) { return S()->font ? S()->font : atlas_default_font(S()->atlas); }
 
 /* ---- ID hashing: CRC32 of the label seeded by the ID stack top; "###" restarts the hash ---- */
 
@@ -185,20 +199,10 @@ static const char *label_end(const char *text, const char *end, int hide)
     return end;
 }
 
-/* A fixed-pitch font: each code point half the font size wide, lines one font size high. */
+/* The size of the text in the current font, lines one font size high. */
 static vec2 text_size(const char *text, const char *end, int hide, float wrap)
 {
-    end = label_end(text, end, hide);
-    float fs = font_size(), w = 0, line = 0;
-    int lines = 1;
-    for (const char *p = text; p && p < end; p++) {
-        if ((*p & 0xC0) == 0x80) continue;
-        if (*p == '\n') { lines++; line = 0; continue; }
-        line += fs * 0.5f;
-        if (wrap > 0 && line > wrap) { lines++; line = fs * 0.5f; }
-        if (line > w) w = line;
-    }
-    return V2(w, lines * fs);
+    return dl_text(NULL, font(), font_size(), V2(0, 0), 0, text, label_end(text, end, hide), wrap);
 }
 
 /* ---- input state ---- */
@@ -214,10 +218,7 @@ static int mouse_in(vec2 min, vec2 max)
     return m.x >= min.x && m.y >= min.y && m.x < max.x && m.y < max.y;
 }
 
-static int window_hovered(Window *w)
-{
-    return w && mouse_in(w->pos, V2(w->pos.x + w->size.x, w->pos.y + w->size.y));
-}
+static int window_hovered(Window *w) { return w && w == S()->hovered; }
 
 /* ---- layout ---- */
 
@@ -228,7 +229,7 @@ static float item_width(void)
     float width = s->next_item_width ? s->next_item_width
                 : s->item_width_depth ? s->item_width_stack[s->item_width_depth - 1]
                 : w ? w->size.x * 0.65f : 100.0f;
-    if (width < 0 && w) width = fmaxf(1.0f, w->pos.x + w->size.x - F(ST(), ST_WINDOW_PADDING, vec2).x - w->cursor.x + width);
+    if (width < 0 && w) width = fmaxf(1.0f, w->pos.x + w->size.x - win_pad(w).x - w->cursor.x + width);
     return width;
 }
 
@@ -248,9 +249,10 @@ static int item_add(uint32_t id, vec2 size)
     s->last_max = V2(pos.x + size.x, pos.y + size.y);
     w->prev_line_end = V2(s->last_max.x, pos.y);
     w->prev_line_height = fmaxf(size.y, w->same_line ? w->prev_line_height : 0);
-    w->cursor = V2(w->pos.x + w->indent + F(ST(), ST_WINDOW_PADDING, vec2).x
+    w->cursor = V2(w->pos.x + w->indent + win_pad(w).x
                        + (w->columns > 1 ? w->column_x[w->column] : 0),
                    pos.y + size.y + spacing.y);
+    if (w->in_menu_bar) w->cursor = V2(s->last_max.x + spacing.x, pos.y);
     if (s->last_max.x > w->cursor_max.x) w->cursor_max.x = s->last_max.x;
     if (s->last_max.y > w->cursor_max.y) w->cursor_max.y = s->last_max.y;
     s->last_hovered = !s->disabled_depth && window_hovered(w) && mouse_in(s->last_min, s->last_max);
@@ -289,11 +291,78 @@ static int widget(const char *label, vec2 size)
     return button_behavior();
 }
 
+/* ---- drawing items into the current window's list ---- */
+
+static uint32_t pack_color(vec4 c);
+static void begin_popup(uint32_t pid, uint32_t opener, int flags);
+API b8 igSelectable(const char *label, b8 selected, int flags, vec2 size);
+API b8 igIsKeyPressed(int key, b8 repeat);
+API void igBeginDisabled(b8 disabled);
+API void igEndDisabled(void);
+API uint32_t igColorConvertFloat4ToU32(vec4 c);
+static char *DL(void) { return W() ? W()->dl : S()->fg_list; }
+static uint32_t col(int idx) { return pack_color(F(ST(), ST_COLORS + idx * 16, vec4)); }
+/* A frame's, button's or header's colour as the last item shows it: held (+2), hovered (+1) or not. */
+static uint32_t state_col(int idx) { return col(idx + (S()->last_active ? 2 : S()->last_hovered)); }
+
+static vec2 draw_text(vec2 pos, const char *text, const char *end, int hide, float wrap)
+{
+    return dl_text(DL(), font(), font_size(), pos, col(COL_TEXT), text, label_end(text, end, hide), wrap);
+}
+
+static void draw_frame(vec2 a, vec2 b, uint32_t fill)
+{
+    float rounding = F(ST(), ST_FRAME_ROUNDING, float), border = F(ST(), ST_FRAME_BORDER, float);
+    dl_rect_filled(DL(), a, b, fill, rounding, 0);
+    if (border > 0) dl_rect(DL(), a, b, col(COL_BORDER), rounding, 0, border);
+}
+
+/* The label at x past the last item's left edge, a frame's padding down. */
+static void draw_label(float x, const char *label)
+{
+    draw_text(V2(S()->last_min.x + x, S()->last_min.y + F(ST(), ST_FRAME_PADDING, vec2).y), label, NULL, 1, -1);
+}
+
+/* The last item as a button: its frame and the label placed by the style's ButtonTextAlign. */
+static void draw_button(const char *label)
+{
+    Stub *s = S();
+    vec2 t = text_size(label, NULL, 1, -1), align = F(ST(), ST_BUTTON_TEXT_ALIGN, vec2);
+    draw_frame(s->last_min, s->last_max, state_col(COL_BUTTON));
+    draw_text(V2(roundf(s->last_min.x + (s->last_max.x - s->last_min.x - t.x) * align.x),
+                 roundf(s->last_min.y + (s->last_max.y - s->last_min.y - t.y) * align.y)), label, NULL, 1, -1);
+}
+
+/* A triangle pointing left, right, up or down (ImGuiDir 0..3) around the centre. */
+static void draw_arrow(vec2 c, float r, int dir, uint32_t color)
+{
+    vec2 d = dir == 0 ? V2(-1, 0) : dir == 1 ? V2(1, 0) : dir == 2 ? V2(0, -1) : V2(0, 1), n = V2(-d.y * r * 0.866f, d.x * r * 0.866f);
+    vec2 back = V2(c.x - d.x * r * 0.5f, c.y - d.y * r * 0.5f);
+    dl_triangle_filled(DL(), V2(c.x + d.x * r, c.y + d.y * r), V2(back.x + n.x, back.y + n.y), V2(back.x - n.x, back.y - n.y), color);
+}
+
+/* A selectable, menu item or menu: highlighted while held or hovered, or selected, then its label. */
+static void draw_selectable(const char *label, int selected)
+{
+    Stub *s = S();
+    if (selected || s->last_hovered || s->last_active)
+        dl_rect_filled(DL(), s->last_min, s->last_max, s->last_hovered || s->last_active ? state_col(COL_HEADER) : col(COL_HEADER), 0, 0);
+    draw_text(s->last_min, label, NULL, 1, -1);
+}
+
+/* A press on an item of a popup closes it. */
+static void close_popup_on_press(int pressed)
+{
+    Window *w = W();
+    while (w && w->parent) w = w->parent;
+    if (pressed && w && w->layer == LAYER_POPUP && w->popup_id) *storage(w->popup_id, 0) = 0;
+}
+
 /* ---- context ---- */
 
 static void style_defaults(char *st)
 {
-    F(st, ST_FONT_SIZE_BASE, float) = 13.0f;
+    F(st, ST_FONT_SCALE_MAIN, float) = F(st, ST_FONT_SCALE_DPI, float) = 1.0f;
     F(st, ST_ALPHA, float) = 1.0f;
     F(st, ST_DISABLED_ALPHA, float) = 0.6f;
     F(st, ST_WINDOW_PADDING, vec2) = V2(8, 8);
@@ -310,11 +379,25 @@ static void style_defaults(char *st)
     F(st, ST_COLUMNS_MIN_SPACING, float) = 6.0f;
     F(st, ST_SCROLLBAR_SIZE, float) = 14.0f;
     F(st, ST_GRAB_MIN_SIZE, float) = 12.0f;
+    F(st, ST_BUTTON_TEXT_ALIGN, vec2) = V2(0.5f, 0.5f);
+    /* A dark blue-grey theme: ImGuiCol index and colour; the rest a translucent blue. */
+    static const float theme[][5] = {
+        { COL_TEXT, 0.92f, 0.93f, 0.95f, 1 }, { COL_TEXT_DISABLED, 0.50f, 0.52f, 0.55f, 1 },
+        { COL_WINDOW_BG, 0.07f, 0.08f, 0.10f, 0.94f }, { COL_CHILD_BG, 0, 0, 0, 0 }, { COL_POPUP_BG, 0.09f, 0.10f, 0.12f, 0.96f },
+        { COL_BORDER, 0.40f, 0.45f, 0.52f, 0.60f }, { 6, 0, 0, 0, 0 },
+        { COL_FRAME_BG, 0.17f, 0.23f, 0.32f, 0.65f }, { 8, 0.25f, 0.36f, 0.50f, 0.75f }, { 9, 0.30f, 0.45f, 0.65f, 0.85f },
+        { COL_TITLE_BG, 0.12f, 0.20f, 0.32f, 1 }, { 11, 0.14f, 0.26f, 0.42f, 1 }, { COL_MENU_BAR_BG, 0.13f, 0.15f, 0.18f, 1 },
+        { COL_CHECK_MARK, 0.45f, 0.72f, 1, 1 }, { COL_SLIDER_GRAB, 0.35f, 0.60f, 0.90f, 1 }, { 20, 0.45f, 0.70f, 1, 1 },
+        { COL_BUTTON, 0.22f, 0.40f, 0.62f, 0.70f }, { 22, 0.28f, 0.50f, 0.78f, 1 }, { 23, 0.20f, 0.45f, 0.85f, 1 },
+        { COL_HEADER, 0.22f, 0.40f, 0.62f, 0.45f }, { 25, 0.28f, 0.50f, 0.78f, 0.75f }, { 26, 0.28f, 0.50f, 0.78f, 1 },
+        { COL_SEPARATOR, 0.40f, 0.45f, 0.52f, 0.60f }, { COL_TAB_HOVERED, 0.28f, 0.50f, 0.78f, 0.80f },
+        { COL_TAB, 0.16f, 0.28f, 0.44f, 0.85f }, { COL_TAB_SELECTED, 0.22f, 0.40f, 0.62f, 1 },
+        { COL_TABLE_HEADER_BG, 0.18f, 0.20f, 0.24f, 1 }, { COL_TABLE_ROW_BG, 0, 0, 0, 0 }, { 51, 1, 1, 1, 0.05f },
+        { COL_MODAL_DIM_BG, 0.10f, 0.10f, 0.10f, 0.35f },
+    };
     vec4 *colors = &F(st, ST_COLORS, vec4);
     for (int i = 0; i < COL_COUNT; i++) colors[i] = (vec4){ 0.26f, 0.59f, 0.98f, 0.4f };
-    colors[COL_TEXT] = (vec4){ 1, 1, 1, 1 };
-    colors[COL_TEXT_DISABLED] = (vec4){ 0.5f, 0.5f, 0.5f, 1 };
-    colors[2] = (vec4){ 0.06f, 0.06f, 0.06f, 0.94f };
+    for (size_t i = 0; i < sizeof theme / sizeof theme[0]; i++) colors[(int)theme[i][0]] = (vec4){ theme[i][1], theme[i][2], theme[i][3], theme[i][4] };
 }
 
 API char *igCreateContext(char *shared_font_atlas)
@@ -338,17 +421,16 @@ API char *igCreateContext(char *shared_font_atlas)
     F(io, IO_CTX, char *) = ctx;
     F(io, IO_MOUSE_POS, vec2) = V2(-3.402823e38f, -3.402823e38f);
     F(io, IO_MOUSE_POS_PREV, vec2) = F(io, IO_MOUSE_POS, vec2);
-    s->atlas = shared_font_atlas ? shared_font_atlas : calloc(1, ATLAS_SIZE);
+    s->atlas = shared_font_atlas ? shared_font_atlas : atlas_new();
     F(io, IO_FONTS, char *) = s->atlas;
     style_defaults(ST());
-    s->font = calloc(1, FONT_SIZE);
-    F(s->font, FONT_LEGACY_SIZE, float) = 13.0f;
     s->main_viewport = calloc(1, VP_SIZE);
     F(s->main_viewport, VP_ID, uint32_t) = 0x11111111u;
     F(s->main_viewport, VP_FB_SCALE, vec2) = V2(1, 1);
     F(s->main_viewport, VP_DPI, float) = 1.0f;
     s->draw_data = calloc(1, DD_SIZE);
     s->draw_list = calloc(1, DRAWLIST_SIZE);
+    s->fg_list = calloc(1, DRAWLIST_SIZE);
     s->mouse_cursor = 0;
     g_ctx = prev ? prev : ctx;
     return ctx;
@@ -361,9 +443,10 @@ API void igDestroyContext(char *ctx)
     char *prev = g_ctx;
     g_ctx = ctx;
     Stub *s = S();
-    for (int i = 0; i < s->window_count; i++) free(s->windows[i].native);
-    free(s->font); free(s->main_viewport); free(s->draw_data); free(s->draw_list); free(s->clipboard);
-    if (F(IO(), IO_FONTS, char *) == s->atlas) free(s->atlas);
+    for (int i = 0; i < s->window_count; i++) { free(s->windows[i].native); dl_free(s->windows[i].dl); }
+    free(s->main_viewport); free(s->draw_data); dl_free(s->draw_list); dl_free(s->fg_list); free(s->clipboard);
+    free(s->cmd_lists.data); free(((Vec *)(g_ctx + CTX_PLATFORM_IO + PIO_TEXTURES))->data);
+    if (F(IO(), IO_FONTS, char *) == s->atlas) atlas_free(s->atlas);
     g_ctx = prev == ctx ? NULL : prev;
     free(ctx);
 }
@@ -401,6 +484,19 @@ API void igNewFrame(void)
     F(io, IO_FRAMERATE, float) = dt > 0 ? 1.0f / dt : 0;
     double time = F(g_ctx, CTX_TIME, double);
 
+    /* Queued button and key changes, one per button or key a frame: a press and a release that
+       came within one frame still make a click. */
+    int kept = 0, seen[64], seen_count = 0;
+    for (int i = 0; i < s->event_count; i++) {
+        int key = s->events[i].key, again = 0;
+        for (int k = 0; k < seen_count; k++) again |= seen[k] == key;
+        if (again) { s->events[kept++] = s->events[i]; continue; }
+        seen[seen_count++] = key;
+        if (key < 5) F(io, IO_MOUSE_DOWN + key, b8) = s->events[i].down;
+        else F(io + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16, 0, b8) = s->events[i].down;
+    }
+    s->event_count = kept;
+
     /* Mouse: clicks, releases, double clicks, durations and the delta since the last frame. */
     vec2 pos = F(io, IO_MOUSE_POS, vec2), prev = F(io, IO_MOUSE_POS_PREV, vec2);
     int valid = pos.x > -1e37f && prev.x > -1e37f;
@@ -436,17 +532,30 @@ API void igNewFrame(void)
     F(s->main_viewport, VP_WORK_SIZE, vec2) = display;
     F(s->main_viewport, VP_FB_SCALE, vec2) = F(io, IO_FB_SCALE, vec2);
 
+    /* Fonts: those cleared last frame go, the size defaults to the first font's. */
+    atlas_new_frame(s->atlas);
+    s->font = NULL;
+    if (F(ST(), ST_FONT_SIZE_BASE, float) <= 0) F(ST(), ST_FONT_SIZE_BASE, float) = font() ? F(font(), FONT_LEGACY_SIZE, float) : 13.0f;
+    vec4 screen = { 0, 0, display.x, display.y };
+    dl_reset(s->draw_list, s->atlas, screen);
+    dl_reset(s->fg_list, s->atlas, screen);
+    s->order_count = 0;
+
     s->active_id_prev = F(g_ctx, CTX_ACTIVE_ID, uint32_t);
     F(g_ctx, CTX_HOVERED_ID, uint32_t) = 0;
     s->any_hovered = 0;
     s->stack_depth = s->id_depth = s->style_depth = s->item_width_depth = s->item_flag_depth = 0;
     s->disabled_depth = s->disabled_stack_depth = s->wrap_depth = 0;
     F(s->draw_data, DD_VALID, b8) = 0;
-    int capture = 0;
-    for (int i = 0; i < s->window_count; i++)
-        if (s->windows[i].last_active_frame == F(g_ctx, CTX_FRAME_COUNT, int) - 1 && window_hovered(&s->windows[i]))
-            capture = 1;
-    F(io, IO_WANT_CAPTURE_MOUSE, b8) = capture;
+    /* The hovered window is the topmost under the mouse as the last frame drew them; tooltips
+       take no input. */
+    s->hovered = NULL;
+    for (int i = s->drawn_count - 1; i >= 0 && !s->hovered; i--) {
+        Window *w = s->drawn[i];
+        if (w->layer != LAYER_TOOLTIP && mouse_in(w->pos, V2(w->pos.x + w->size.x, w->pos.y + w->size.y))) s->hovered = w;
+    }
+    F(g_ctx, CTX_HOVERED_WINDOW, char *) = s->hovered ? s->hovered->native : NULL;
+    F(io, IO_WANT_CAPTURE_MOUSE, b8) = s->hovered != NULL;
     F(io, IO_WANT_CAPTURE_KEYBOARD, b8) = F(g_ctx, CTX_ACTIVE_ID, uint32_t) != 0;
 }
 
@@ -463,6 +572,12 @@ API void igEndFrame(void)
     F(IO(), IO_RENDER_WINDOWS, int) = active;
     /* A click outside every item clears the active item (a text input stays active until then). */
     if (mouse_clicked(0) && !s->any_hovered) F(g_ctx, CTX_ACTIVE_ID, uint32_t) = 0;
+    /* A click outside the popups closes them, but on the item that opened one, which toggles it. */
+    Window *root = s->hovered;
+    while (root && root->parent) root = root->parent;
+    if ((mouse_clicked(0) || mouse_clicked(1)) && !(root && root->layer == LAYER_POPUP))
+        for (int i = 0; i < s->order_count; i++)
+            if (s->order[i]->popup_id && s->order[i]->opener_id != F(g_ctx, CTX_HOVERED_ID, uint32_t)) *storage(s->order[i]->popup_id, 0) = 0;
     /* The wheel and typed characters were this frame's input. */
     F(IO(), IO_MOUSE_WHEEL, float) = F(IO(), IO_MOUSE_WHEEL_H, float) = 0;
     F(IO(), IO_INPUT_QUEUE_CHARS, int) = 0;
@@ -481,6 +596,23 @@ API void igRender(void)
     F(dd, DD_OWNER_VIEWPORT, char *) = s->main_viewport;
     F(dd, DD_TEXTURES, char *) = g_ctx + CTX_PLATFORM_IO + PIO_TEXTURES;
     F(g_ctx, CTX_FRAME_RENDERED, int) = F(g_ctx, CTX_FRAME_COUNT, int);
+    /* The background list, the windows layer by layer (each in the order they began, a child
+       after its parent) and the foreground list; the order is kept for hovering. */
+    s->cmd_lists.size = s->drawn_count = 0;
+    for (int layer = -1; layer <= LAYER_TOOLTIP + 1; layer++)
+        for (int i = 0; i < (layer >= 0 && layer <= LAYER_TOOLTIP ? s->order_count : 1); i++) {
+            Window *w = layer >= 0 && layer <= LAYER_TOOLTIP ? s->order[i] : NULL;
+            if (w && w->layer != layer) continue;
+            if (w) s->drawn[s->drawn_count++] = w;
+            char *dl = w ? w->dl : layer < 0 ? s->draw_list : s->fg_list;
+            if (dl_empty(dl)) continue;
+            *(char **)vec_add(&s->cmd_lists, sizeof(char *), 1) = dl;
+            F(dd, DD_TOTAL_IDX, int) += ((Vec *)(dl + 16))->size;
+            F(dd, DD_TOTAL_VTX, int) += ((Vec *)(dl + 32))->size;
+        }
+    F(dd, DD_CMD_LISTS_COUNT, int) = s->cmd_lists.size;
+    memcpy(dd + DD_CMD_LISTS, &s->cmd_lists, sizeof(Vec));
+    atlas_textures(s->atlas, (Vec *)(g_ctx + CTX_PLATFORM_IO + PIO_TEXTURES));
 }
 
 API char *igGetDrawData(void) { return F(S()->draw_data, DD_VALID, b8) ? S()->draw_data : NULL; }
@@ -505,10 +637,47 @@ static Window *find_window(const char *name, int create)
     return w;
 }
 
+/* The window's rect within its parent's clip rect (auto-resizing ones clip to the display only). */
+static vec4 window_clip(Window *w)
+{
+    vec2 display = F(IO(), IO_DISPLAY_SIZE, vec2);
+    vec4 c = w->flags & WF_ALWAYS_AUTO_RESIZE ? (vec4){ 0, 0, display.x, display.y } : (vec4){ w->pos.x, w->pos.y, w->pos.x + w->size.x, w->pos.y + w->size.y };
+    vec4 p = w->parent ? dl_clip(w->parent->dl) : c;
+    return (vec4){ fmaxf(c.x, p.x), fmaxf(c.y, p.y), fminf(c.z, p.z), fminf(c.w, p.w) };
+}
+
+/* A window's first Begin in a frame: its list starts again (a modal's dims the display first),
+   background and title bar are reserved for End to place, the title written, and the window
+   joins the drawing order; its contents clip to the rect under the title and menu bars. */
+static void window_frame(Window *w, float title, float menu)
+{
+    Stub *s = S();
+    vec2 display = F(IO(), IO_DISPLAY_SIZE, vec2), pad = F(ST(), ST_FRAME_PADDING, vec2);
+    if (!w->dl) w->dl = calloc(1, DRAWLIST_SIZE);
+    dl_reset(w->dl, s->atlas, window_clip(w));
+    if (s->order_count < 128) s->order[s->order_count++] = w;
+    if (w->layer == LAYER_MODAL && !w->child) {
+        dl_push_clip(w->dl, V2(0, 0), display, 0);
+        dl_rect_filled(w->dl, V2(0, 0), display, col(COL_MODAL_DIM_BG), 0, 0);
+        dl_pop_clip(w->dl);
+    }
+    w->bg_col = w->flags & WF_NO_BACKGROUND ? 0 : col(w->child ? COL_CHILD_BG : w->layer ? COL_POPUP_BG : COL_WINDOW_BG);
+    w->border = w->child ? (w->child > 1 ? F(ST(), ST_CHILD_BORDER, float) : 0) : F(ST(), w->layer ? ST_POPUP_BORDER : ST_WINDOW_BORDER, float);
+    w->border_col = col(COL_BORDER);
+    w->title_col = col(COL_TITLE_BG);
+    w->title_h = title;
+    w->menu_h = menu;
+    w->bg_vtx = dl_reserve_rect(w->dl);
+    w->title_vtx = dl_reserve_rect(w->dl);
+    if (title > 0) dl_text(w->dl, font(), font_size(), V2(w->pos.x + pad.x, w->pos.y + pad.y), col(COL_TEXT), w->name, label_end(w->name, NULL, 1), -1);
+    if (menu > 0) dl_rect_filled(w->dl, V2(w->pos.x, w->pos.y + title), V2(w->pos.x + w->size.x, w->pos.y + title + menu), col(COL_MENU_BAR_BG), 0, 0);
+    if (!(w->flags & WF_ALWAYS_AUTO_RESIZE)) dl_push_clip(w->dl, V2(w->pos.x, w->pos.y + title + menu), V2(w->pos.x + w->size.x, w->pos.y + w->size.y), 1);
+}
+
 static void begin_window(Window *w, int flags)
 {
     Stub *s = S();
-    int frame = F(g_ctx, CTX_FRAME_COUNT, int);
+    int frame = F(g_ctx, CTX_FRAME_COUNT, int), first = w->last_active_frame != frame;
     w->appearing = w->last_active_frame < frame - 1;
     w->last_active_frame = frame;
     w->flags = flags;
@@ -520,12 +689,14 @@ static void begin_window(Window *w, int flags)
     vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
     float title = flags & WF_NO_TITLE_BAR ? 0 : font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2;
     float menu = flags & WF_MENU_BAR ? font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2 : 0;
-    w->cursor_start = w->cursor = V2(w->pos.x + pad.x, w->pos.y + title + menu + pad.y);
+    float *scroll = &F(w->native, WIN_SCROLL + 4, float);
+    w->scroll = *scroll = fminf(fmaxf(*scroll, 0), F(w->native, WIN_SCROLL_MAX + 4, float));
+    w->cursor_start = w->cursor = V2(w->pos.x + pad.x, w->pos.y + title + menu + pad.y - *scroll);
     w->cursor_max = w->cursor;
     w->indent = 0;
     w->columns = 1;
     w->column = 0;
-    w->same_line = 0;
+    w->same_line = w->in_menu_bar = 0;
     char *n = w->native;
     F(n, WIN_CTX, char *) = g_ctx;
     F(n, WIN_NAME, char *) = w->name;
@@ -535,6 +706,7 @@ static void begin_window(Window *w, int flags)
     F(n, WIN_SIZE_F, vec2) = w->size;
     F(n, WIN_SIZE_FULL, vec2) = w->size;
     F(n, WIN_PADDING, vec2) = pad;
+    if (first) window_frame(w, title, menu);
     s->stack[s->stack_depth++] = w;
     F(g_ctx, CTX_CURRENT_WINDOW, char *) = n;
     if (window_hovered(w)) F(g_ctx, CTX_HOVERED_WINDOW, char *) = n;
@@ -546,10 +718,23 @@ static void end_window(void)
     Stub *s = S();
     Window *w = W();
     if (!w) return;
+    vec2 pad = win_pad(w);
     if (w->flags & WF_ALWAYS_AUTO_RESIZE) {
-        vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
         w->size = V2(w->cursor_max.x - w->pos.x + pad.x, w->cursor_max.y - w->pos.y + pad.y);
         F(w->native, WIN_SIZE_F, vec2) = w->size;
+    }
+    /* The content's height past the bottom is how far it scrolls; the wheel over it scrolls it. */
+    float *scroll = &F(w->native, WIN_SCROLL + 4, float), *wheel = &F(IO(), IO_MOUSE_WHEEL, float);
+    F(w->native, WIN_SCROLL_MAX + 4, float) = fmaxf(0, w->cursor_max.y + w->scroll - (w->pos.y + w->size.y - pad.y));
+    if (w == s->hovered && *wheel != 0 && F(w->native, WIN_SCROLL_MAX + 4, float) > 0) { *scroll -= *wheel * 3 * font_size(); *wheel = 0; }
+    vec2 max = V2(w->pos.x + w->size.x, w->pos.y + w->size.y);
+    dl_set_rect(w->dl, w->bg_vtx, w->pos, max, w->bg_col);
+    dl_set_rect(w->dl, w->title_vtx, w->pos, V2(max.x, w->pos.y + w->title_h), w->title_h > 0 ? w->title_col : 0);
+    if (w->border > 0) {
+        vec4 c = window_clip(w);
+        dl_push_clip(w->dl, V2(c.x, c.y), V2(c.z, c.w), 0);
+        dl_rect(w->dl, w->pos, max, w->border_col, 0, 0, w->border);
+        dl_pop_clip(w->dl);
     }
     s->stack_depth--;
     if (s->id_depth) s->id_depth--;
@@ -557,10 +742,23 @@ static void end_window(void)
     F(g_ctx, CTX_CURRENT_WINDOW, char *) = parent ? parent->native : NULL;
 }
 
+/* Given p_open, the title bar holds a close button: a click on it clears *p_open. */
 API b8 igBegin(const char *name, b8 *p_open, int flags)
 {
-    (void)p_open;
-    begin_window(find_window(name, 1), flags);
+    Window *w = find_window(name, 1);
+    w->layer = LAYER_WINDOW;
+    begin_window(w, flags);
+    if (p_open && w->title_h > 0) {
+        float h = w->title_h, r = font_size() * 0.3f;
+        vec2 a = V2(w->pos.x + w->size.x - h, w->pos.y), b = V2(a.x + h, a.y + h), c = V2(a.x + h * 0.5f, a.y + h * 0.5f);
+        int hovered = window_hovered(w) && mouse_in(a, b);
+        dl_push_clip(w->dl, a, b, 0);
+        if (hovered) dl_rect_filled(w->dl, a, b, col(COL_BUTTON + 1), 0, 0);
+        dl_line(w->dl, V2(c.x - r, c.y - r), V2(c.x + r, c.y + r), col(COL_TEXT), 1);
+        dl_line(w->dl, V2(c.x - r, c.y + r), V2(c.x + r, c.y - r), col(COL_TEXT), 1);
+        dl_pop_clip(w->dl);
+        if (hovered && mouse_clicked(0)) *p_open = 0;
+    }
     return 1;
 }
 
@@ -568,7 +766,6 @@ API void igEnd(void) { end_window(); }
 
 API b8 igBeginChild(const char *str_id, vec2 size, int child_flags, int window_flags)
 {
-    (void)child_flags;
     Window *parent = W();
     char name[160];
     uint32_t id = get_id(str_id);
@@ -578,7 +775,11 @@ API b8 igBeginChild(const char *str_id, vec2 size, int child_flags, int window_f
     if (parent) { S()->next_pos = parent->cursor; S()->next_pos_cond = 1; S()->next_pivot = V2(0, 0); }
     S()->next_size = sz;
     S()->next_size_cond = 1;
-    begin_window(find_window(name, 1), window_flags | WF_NO_TITLE_BAR);
+    Window *w = find_window(name, 1);
+    w->parent = parent;
+    w->layer = parent ? parent->layer : LAYER_WINDOW;
+    w->child = 1 + (child_flags & 1); /* 2: ImGuiChildFlags_Borders */
+    begin_window(w, window_flags | WF_NO_TITLE_BAR);
     return 1;
 }
 
@@ -591,16 +792,17 @@ API void igEndChild(void)
 
 API b8 igIsWindowAppearing(void) { return W() && W()->appearing; }
 
+/* With ImGuiHoveredFlags_ChildWindows, the hovered window may be a child of the current one. */
 API b8 igIsWindowHovered(int flags)
 {
-    Stub *s = S();
-    if (flags & 1) { for (int i = s->stack_depth - 1; i >= 0; i--) if (window_hovered(s->stack[i])) return 1; return 0; }
-    return window_hovered(W());
+    Window *h = S()->hovered;
+    if (flags & 1) while (h && h != W()) h = h->parent;
+    return W() && h == W();
 }
 
 API b8 igIsWindowFocused(int flags) { (void)flags; return W() != NULL && W() == S()->stack[S()->stack_depth - 1]; }
-API char *igGetWindowDrawList(void) { return S()->draw_list; }
-API char *igGetForegroundDrawList(void *viewport) { (void)viewport; return S()->draw_list; }
+API char *igGetWindowDrawList(void) { return DL(); }
+API char *igGetForegroundDrawList(void *viewport) { (void)viewport; return S()->fg_list; }
 API char *igGetBackgroundDrawList(void *viewport) { (void)viewport; return S()->draw_list; }
 API vec2 igGetWindowPos(void) { return W() ? W()->pos : V2(0, 0); }
 API vec2 igGetWindowSize(void) { return W() ? W()->size : V2(0, 0); }
@@ -638,11 +840,12 @@ API void igSetNextFrameWantCaptureKeyboard(b8 v) { F(IO(), IO_WANT_CAPTURE_KEYBO
 
 /* ---- parameter stacks ---- */
 
-API void igPushFont(char *font, float size)
+/* A null font keeps the current one, a size of 0 the current size. */
+API void igPushFont(char *f, float size)
 {
     Stub *s = S();
-    (void)font;
-    if (s->style_depth < 128) s->style_stack[s->style_depth++] = (StackEntry){ 3, 0, { font_size(), 0, 0, 0 } };
+    if (s->style_depth < 128) s->style_stack[s->style_depth++] = (StackEntry){ 3, 0, { font_size(), 0, 0, 0 }, s->font };
+    if (f) s->font = f;
     if (size > 0) F(ST(), ST_FONT_SIZE_BASE, float) = size;
 }
 
@@ -654,52 +857,16 @@ static void pop_style(int kind, int count)
         if (e->kind == 0) F(ST(), ST_COLORS + e->idx * 16, vec4) = e->value;
         else if (e->kind == 1) F(ST(), e->idx, float) = e->value.x;
         else if (e->kind == 2) F(ST(), e->idx, vec2) = V2(e->value.x, e->value.y);
-        else F(ST(), ST_FONT_SIZE_BASE, float) = e->value.x;
+        else { F(ST(), ST_FONT_SIZE_BASE, float) = e->value.x; s->font = e->font; }
         (void)kind;
     }
 }
 
 API void igPopFont(void) { pop_style(3, 1); }
-API char *igGetFont(void) { return S()->font; }
-/* Nothing is rasterized, so no font has a baked size: callers take their fallbacks. */
+API char *igGetFont(void) { return font(); }
+/* Fonts keep no baked sizes: callers take their fallbacks. */
 API void *igGetFontBaked(void) { return NULL; }
 API void *ImFont_GetFontBaked(char *font, float size, float density) { (void)font; (void)size; (void)density; return NULL; }
-
-typedef struct { int size, cap; char **data; } FontVector;
-
-/* The built-in font: no glyphs are made, the font keeps its size (13 pixels unless configured). */
-API char *ImFontAtlas_AddFontDefault(char *atlas, const char *config)
-{
-    FontVector *fonts = (void *)(atlas + ATLAS_FONTS);
-    char *font = calloc(1, FONT_SIZE);
-    float size = config ? F(config, FONT_CONFIG_SIZE_PIXELS, float) : 0;
-    F(font, FONT_LEGACY_SIZE, float) = size > 0 ? size : 13.0f;
-    if (fonts->size == fonts->cap) { fonts->cap = fonts->cap ? fonts->cap * 2 : 8; fonts->data = realloc(fonts->data, fonts->cap * sizeof *fonts->data); }
-    fonts->data[fonts->size++] = font;
-    return font;
-}
-
-/* A font from a TrueType file: the file must exist and be readable, as ImGui's loader needs it;
-   like the built-in font, no glyphs are made and the font keeps its size. */
-API char *ImFontAtlas_AddFontFromFileTTF(char *atlas, const char *filename, float size_pixels, const char *config, const void *glyph_ranges)
-{
-    (void)glyph_ranges;
-    FILE *file = filename ? fopen(filename, "rb") : NULL;
-    if (!file) return NULL;
-    fclose(file);
-    char *font = ImFontAtlas_AddFontDefault(atlas, config);
-    if (size_pixels > 0) F(font, FONT_LEGACY_SIZE, float) = size_pixels;
-    return font;
-}
-
-API void ImFontAtlas_Clear(char *atlas)
-{
-    FontVector *fonts = (void *)(atlas + ATLAS_FONTS);
-    for (int i = 0; i < fonts->size; i++) free(fonts->data[i]);
-    free(fonts->data);
-    memset(fonts, 0, sizeof *fonts);
-    F(atlas, ATLAS_TEX_IS_BUILT, b8) = 0;
-}
 API float igGetFontSize(void) { return font_size(); }
 
 API void igPushStyleColor_Vec4(int idx, vec4 col)
@@ -762,9 +929,10 @@ API void igSetNextItemWidth(float w) { S()->next_item_width = w; }
 API void igPushTextWrapPos(float x) { Stub *s = S(); if (s->wrap_depth < 64) s->wrap_stack[s->wrap_depth++] = x; }
 API void igPopTextWrapPos(void) { if (S()->wrap_depth) S()->wrap_depth--; }
 
+/* The style's alpha applies, and its DisabledAlpha within BeginDisabled(true). */
 static uint32_t pack_color(vec4 c)
 {
-    float a = c.w * F(ST(), ST_ALPHA, float);
+    float a = c.w * F(ST(), ST_ALPHA, float) * (S()->disabled_depth ? F(ST(), ST_DISABLED_ALPHA, float) : 1);
 #define SAT(v) ((uint32_t)(fminf(fmaxf(v, 0.0f), 1.0f) * 255.0f + 0.5f))
     return SAT(c.x) | SAT(c.y) << 8 | SAT(c.z) << 16 | SAT(a) << 24;
 }
@@ -794,14 +962,23 @@ API void igColorConvertHSVtoRGB(float h, float s, float v, float *r, float *g, f
 
 /* ---- layout ---- */
 
-API void igSeparator(void) { item_add(0, V2(W() ? W()->size.x : 0, 1)); }
+/* A line across the window from the item's left edge, under the separator colour. */
+static void draw_separator(void)
+{
+    Stub *s = S();
+    if (!W()) return;
+    float y = floorf(s->last_min.y) + 0.5f, right = W()->pos.x + W()->size.x - win_pad(W()).x;
+    dl_line(DL(), V2(s->last_min.x, y), V2(fmaxf(right, s->last_min.x + 1), y), col(COL_SEPARATOR), 1);
+}
+
+API void igSeparator(void) { item_add(0, V2(W() ? W()->size.x : 0, 1)); draw_separator(); }
 
 API void igSameLine(float offset_from_start_x, float spacing)
 {
     Window *w = W();
     if (!w) return;
     float x = offset_from_start_x != 0
-        ? w->pos.x + F(ST(), ST_WINDOW_PADDING, vec2).x + offset_from_start_x + (spacing < 0 ? 0 : spacing)
+        ? w->pos.x + win_pad(w).x + offset_from_start_x + (spacing < 0 ? 0 : spacing)
         : w->prev_line_end.x + (spacing < 0 ? F(ST(), ST_ITEM_SPACING, vec2).x : spacing);
     w->cursor = V2(x, w->prev_line_end.y);
     w->same_line = 1;
@@ -825,7 +1002,7 @@ API vec2 igGetContentRegionAvail(void)
 {
     Window *w = W();
     if (!w) return V2(0, 0);
-    vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
+    vec2 pad = win_pad(w);
     return V2(fmaxf(0, w->pos.x + w->size.x - pad.x - w->cursor.x), fmaxf(0, w->pos.y + w->size.y - pad.y - w->cursor.y));
 }
 
@@ -846,29 +1023,65 @@ API uint32_t igGetID_Str(const char *s) { return get_id(s); }
 API void igTextUnformatted(const char *text, const char *end)
 {
     Stub *s = S();
-    float wrap = -1;
-    if (s->wrap_depth && W()) wrap = s->wrap_stack[s->wrap_depth - 1] > 0 ? s->wrap_stack[s->wrap_depth - 1] : W()->size.x - (W()->cursor.x - W()->pos.x);
+    float wrap = -1, x = s->wrap_depth ? s->wrap_stack[s->wrap_depth - 1] : -1;
+    /* The wrap position is window-local, 0 for the content's right edge. */
+    if (x >= 0 && W()) wrap = W()->pos.x + (x > 0 ? x : W()->size.x - win_pad(W()).x) - W()->cursor.x;
     item_add(0, text_size(text, end, 0, wrap));
+    draw_text(s->last_min, text, end, 0, wrap);
 }
 
 API void igLabelText(const char *label, const char *text)
 {
     vec2 a = text_size(text, NULL, 0, -1), b = text_size(label, NULL, 1, -1);
-    item_add(get_id(label), V2(item_width() + F(ST(), ST_ITEM_INNER_SPACING, vec2).x + b.x, fmaxf(a.y, b.y)));
+    float x = item_width() + F(ST(), ST_ITEM_INNER_SPACING, vec2).x;
+    item_add(get_id(label), V2(x + b.x, fmaxf(a.y, b.y)));
+    draw_text(S()->last_min, text, NULL, 0, -1);
+    draw_text(V2(S()->last_min.x + x, S()->last_min.y), label, NULL, 1, -1);
 }
 
-API void igSeparatorText(const char *label) { item_add(0, text_size(label, NULL, 1, -1)); }
-API void igBullet(void) { item_add(0, V2(font_size(), font_size())); }
-API b8 igButton(const char *label, vec2 size) { vec2 f = frame_size(label, 0); return widget(label, V2(size.x > 0 ? size.x : f.x, size.y > 0 ? size.y : f.y)); }
-API b8 igSmallButton(const char *label) { vec2 f = frame_size(label, 0); return widget(label, V2(f.x, font_size())); }
+API void igSeparatorText(const char *label)
+{
+    item_add(0, text_size(label, NULL, 1, -1));
+    vec2 t = draw_text(S()->last_min, label, NULL, 1, -1);
+    S()->last_min = V2(S()->last_min.x + t.x + F(ST(), ST_ITEM_SPACING, vec2).x, S()->last_min.y + t.y * 0.5f);
+    draw_separator();
+}
+
+API void igBullet(void)
+{
+    item_add(0, V2(font_size(), font_size()));
+    dl_ellipse(DL(), V2(S()->last_min.x + font_size() * 0.5f, S()->last_min.y + font_size() * 0.5f), V2(font_size() * 0.2f, font_size() * 0.2f), 0, col(COL_TEXT), 0, 1, 1);
+}
+
+API b8 igButton(const char *label, vec2 size)
+{
+    vec2 f = frame_size(label, 0);
+    int pressed = widget(label, V2(size.x > 0 ? size.x : f.x, size.y > 0 ? size.y : f.y));
+    draw_button(label);
+    return pressed;
+}
+
+API b8 igSmallButton(const char *label) { vec2 f = frame_size(label, 0); int pressed = widget(label, V2(f.x, font_size())); draw_button(label); return pressed; }
 API b8 igInvisibleButton(const char *id, vec2 size, int flags) { (void)flags; return widget(id, size); }
-API b8 igArrowButton(const char *id, int dir) { (void)dir; return widget(id, V2(igGetFrameHeight(), igGetFrameHeight())); }
+
+API b8 igArrowButton(const char *id, int dir)
+{
+    float h = igGetFrameHeight();
+    int pressed = widget(id, V2(h, h));
+    draw_frame(S()->last_min, S()->last_max, state_col(COL_BUTTON));
+    draw_arrow(V2(S()->last_min.x + h * 0.5f, S()->last_min.y + h * 0.5f), font_size() * 0.3f, dir, col(COL_TEXT));
+    return pressed;
+}
 
 API b8 igCheckbox(const char *label, b8 *v)
 {
-    float h = igGetFrameHeight();
+    float h = igGetFrameHeight(), pad = fmaxf(1.0f, floorf(h / 6));
     int pressed = widget(label, V2(h + F(ST(), ST_ITEM_INNER_SPACING, vec2).x + text_size(label, NULL, 1, -1).x, h));
     if (pressed) *v = !*v;
+    vec2 a = S()->last_min;
+    draw_frame(a, V2(a.x + h, a.y + h), state_col(COL_FRAME_BG));
+    if (*v) dl_check_mark(DL(), V2(a.x + pad, a.y + pad), col(COL_CHECK_MARK), h - pad * 2);
+    draw_label(h + F(ST(), ST_ITEM_INNER_SPACING, vec2).x, label);
     return pressed;
 }
 
@@ -880,13 +1093,34 @@ API b8 igCheckboxFlags(const char *label, int *flags, int value)
     return pressed;
 }
 
-API b8 igRadioButton(const char *label, b8 active) { (void)active; return igCheckbox(label, &(b8){ 0 }) ; }
+API b8 igRadioButton(const char *label, b8 active)
+{
+    float h = igGetFrameHeight(), r = h * 0.5f;
+    int pressed = widget(label, V2(h + F(ST(), ST_ITEM_INNER_SPACING, vec2).x + text_size(label, NULL, 1, -1).x, h));
+    vec2 c = V2(S()->last_min.x + r, S()->last_min.y + r);
+    dl_ellipse(DL(), c, V2(r, r), 0, state_col(COL_FRAME_BG), 0, 1, 1);
+    if (active) dl_ellipse(DL(), c, V2(r - fmaxf(1.0f, floorf(h / 6)) - 1, r - fmaxf(1.0f, floorf(h / 6)) - 1), 0, col(COL_CHECK_MARK), 0, 1, 1);
+    draw_label(h + F(ST(), ST_ITEM_INNER_SPACING, vec2).x, label);
+    return pressed;
+}
 
-typedef struct { void *data; uint64_t id; } TexRef;
+API void igImage(TexRef tex, vec2 size, vec2 uv0, vec2 uv1) { item_add(0, size); dl_image(DL(), tex, S()->last_min, S()->last_max, uv0, uv1, 0xFFFFFFFF); }
 
-API void igImage(TexRef tex, vec2 size, vec2 uv0, vec2 uv1) { (void)tex; (void)uv0; (void)uv1; item_add(0, size); }
-API void igImageWithBg(TexRef tex, vec2 size, vec2 uv0, vec2 uv1, vec4 bg, vec4 tint) { (void)tex; (void)uv0; (void)uv1; (void)bg; (void)tint; item_add(0, size); }
-API b8 igImageButton(const char *id, TexRef tex, vec2 size, vec2 uv0, vec2 uv1, vec4 bg, vec4 tint) { (void)tex; (void)uv0; (void)uv1; (void)bg; (void)tint; return widget(id, size); }
+API void igImageWithBg(TexRef tex, vec2 size, vec2 uv0, vec2 uv1, vec4 bg, vec4 tint)
+{
+    item_add(0, size);
+    dl_rect_filled(DL(), S()->last_min, S()->last_max, pack_color(bg), 0, 0);
+    dl_image(DL(), tex, S()->last_min, S()->last_max, uv0, uv1, pack_color(tint));
+}
+
+API b8 igImageButton(const char *id, TexRef tex, vec2 size, vec2 uv0, vec2 uv1, vec4 bg, vec4 tint)
+{
+    int pressed = widget(id, size);
+    draw_frame(S()->last_min, S()->last_max, state_col(COL_BUTTON));
+    dl_rect_filled(DL(), S()->last_min, S()->last_max, pack_color(bg), 0, 0);
+    dl_image(DL(), tex, S()->last_min, S()->last_max, uv0, uv1, pack_color(tint));
+    return pressed;
+}
 
 /* Popups, menus, combos and tree nodes keep their open state per ID. */
 static int toggle_open(uint32_t id, int pressed, int initial)
@@ -896,31 +1130,61 @@ static int toggle_open(uint32_t id, int pressed, int initial)
     return *open;
 }
 
+/* A combo: its frame with the preview and an arrow, the label past it; open, its items list in
+   a popup under it, which a click outside or on an item closes. */
 API b8 igBeginCombo(const char *label, const char *preview, int flags)
 {
-    (void)preview; (void)flags;
-    int pressed = widget(label, frame_size(label, item_width()));
-    return toggle_open(S()->last_id, pressed, 0);
+    (void)flags;
+    Stub *s = S();
+    float w = item_width(), h = igGetFrameHeight();
+    int pressed = widget(label, frame_size(label, w));
+    uint32_t id = s->last_id;
+    vec2 a = s->last_min, b = s->last_max, pad = F(ST(), ST_FRAME_PADDING, vec2);
+    draw_frame(a, b, state_col(COL_FRAME_BG));
+    dl_rect_filled(DL(), V2(b.x - h, a.y), b, state_col(COL_BUTTON), 0, 0);
+    draw_arrow(V2(b.x - h * 0.5f, a.y + h * 0.5f), font_size() * 0.3f, 3, col(COL_TEXT));
+    dl_push_clip(DL(), a, V2(b.x - h, b.y), 1);
+    if (preview) draw_label(pad.x, preview);
+    dl_pop_clip(DL());
+    draw_label(w + F(ST(), ST_ITEM_INNER_SPACING, vec2).x, label);
+    if (!toggle_open(id, pressed, 0)) return 0;
+    s->next_pos = V2(a.x, b.y); s->next_pivot = V2(0, 0); s->next_pos_cond = 1;
+    begin_popup(id, id, 0);
+    igPushItemWidth(w);
+    return 1;
 }
 
-API void igEndCombo(void) {}
+API void igEndCombo(void) { igPopItemWidth(); end_window(); }
 
-static int combo_items(const char *label, int *current, int count)
+/* A combo of the items, the current one shown; picking one makes it current. */
+static int combo_items(const char *label, int *current, int count, const char *(*item)(const void *, int), const void *items)
 {
-    int open = igBeginCombo(label, NULL, 0);
-    if (open && *current >= count) *current = count - 1;
-    return 0;
+    int changed = 0;
+    if (*current >= count) *current = count - 1;
+    if (!igBeginCombo(label, *current >= 0 ? item(items, *current) : NULL, 0)) return 0;
+    for (int i = 0; i < count; i++) {
+        igPushID_Int(i);
+        if (igSelectable(item(items, i), i == *current, 0, V2(0, 0))) { *current = i; changed = 1; }
+        igPopID();
+    }
+    igEndCombo();
+    return changed;
 }
 
-API b8 igCombo_Str_arr(const char *label, int *current, const char **items, int count, int max_h) { (void)items; (void)max_h; return combo_items(label, current, count); }
+typedef struct { const char *(*get)(void *user, int i); void *user; } ItemGetter;
+static const char *array_item(const void *items, int i) { return ((const char *const *)items)[i]; }
+static const char *zero_separated_item(const void *items, int i) { const char *p = items; while (i--) p += strlen(p) + 1; return p; }
+static const char *getter_item(const void *items, int i) { const ItemGetter *g = items; return g->get(g->user, i); }
+
+API b8 igCombo_Str_arr(const char *label, int *current, const char **items, int count, int max_h) { (void)max_h; return combo_items(label, current, count, array_item, items); }
 API b8 igCombo_Str(const char *label, int *current, const char *items, int max_h)
 {
     int count = 0;
     for (const char *p = items; p && *p; p += strlen(p) + 1) count++;
     (void)max_h;
-    return combo_items(label, current, count);
+    return combo_items(label, current, count, zero_separated_item, items);
 }
-API b8 igCombo_FnStrPtr(const char *label, int *current, void *getter, void *user, int count, int max_h) { (void)getter; (void)user; (void)max_h; return combo_items(label, current, count); }
+API b8 igCombo_FnStrPtr(const char *label, int *current, void *getter, void *user, int count, int max_h) { (void)max_h; ItemGetter g = { (const char *(*)(void *, int))getter, user }; return combo_items(label, current, count, getter_item, &g); }
 
 /* Reads and writes one component of a scalar of the given ImGuiDataType as a double. */
 static double get_scalar(int type, const void *p, int i)
@@ -946,8 +1210,44 @@ static void set_scalar(int type, void *p, int i, double v)
     }
 }
 
+/* The component as its format shows it (ImGui's default without one): a float conversion gets
+   the value as a double, an integer one as an integer, any other none. */
+static void format_scalar(char *out, size_t n, int type, const void *data, int i, const char *format)
+{
+    double v = get_scalar(type, data, i);
+    if (!format || !*format) format = type >= 8 ? "%.3f" : "%d";
+    const char *p = format;
+    while ((p = strchr(p, '%')) && p[1] == '%') p += 2;
+    char conversion = p ? p[1 + strcspn(p + 1, "diouxXeEfFgGaAcspn")] : 0;
+    if (conversion && strchr("eEfFgGaA", conversion)) snprintf(out, n, format, v);
+    else if (conversion && strchr("diouxX", conversion)) snprintf(out, n, format, (long long)v);
+    else snprintf(out, n, type >= 8 ? "%.3f" : "%.0f", v);
+}
+
+/* The last item's components as frames across the width, each with its value (a slider's with its
+   grab between min and max), and the label past them. */
+static void draw_scalars(const char *label, int type, const void *data, int components, float w, int slider, double min, double max, const char *format)
+{
+    Stub *s = S();
+    float each = w / components, spacing = F(ST(), ST_ITEM_INNER_SPACING, vec2).x, grab = F(ST(), ST_GRAB_MIN_SIZE, float);
+    char text[64];
+    for (int i = 0; i < components; i++) {
+        vec2 a = V2(s->last_min.x + i * each, s->last_min.y), b = V2(a.x + each - (i + 1 < components ? spacing : 0), a.y + igGetFrameHeight());
+        draw_frame(a, b, state_col(COL_FRAME_BG));
+        if (slider && max > min) {
+            float x = a.x + 2 + (b.x - a.x - 4 - grab) * fminf(fmaxf((float)((get_scalar(type, data, i) - min) / (max - min)), 0), 1);
+            dl_rect_filled(DL(), V2(x, a.y + 2), V2(x + grab, b.y - 2), col(COL_SLIDER_GRAB + s->last_active), 0, 0);
+        }
+        format_scalar(text, sizeof text, type, data, i, format);
+        dl_push_clip(DL(), a, b, 1);
+        draw_label(i * each + (b.x - a.x - text_size(text, NULL, 0, -1).x) * 0.5f, text);
+        dl_pop_clip(DL());
+    }
+    draw_label(w + spacing, label);
+}
+
 /* One frame per component across the item width; the active component follows the mouse. */
-static int scalar_widget(const char *label, int type, void *data, int components, int drag, float speed, const void *pmin, const void *pmax)
+static int scalar_widget(const char *label, int type, void *data, int components, int drag, float speed, const void *pmin, const void *pmax, const char *format)
 {
     Stub *s = S();
     uint32_t id = get_id(label);
@@ -956,61 +1256,115 @@ static int scalar_widget(const char *label, int type, void *data, int components
     size.x += F(ST(), ST_ITEM_INNER_SPACING, vec2).x + text_size(label, NULL, 1, -1).x;
     item_add(id, size);
     uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
-    if (s->last_hovered && mouse_clicked(0)) *active = id;
-    if (*active != id) return 0;
-    if (!mouse_down(0)) { *active = 0; return 0; }
-    s->last_active = 1;
-    float each = w / components;
-    int c = (int)((mouse_pos().x - s->last_min.x) / each);
-    if (c < 0) c = 0;
-    if (c >= components) c = components - 1;
     double min = pmin ? get_scalar(type, pmin, 0) : 0, max = pmax ? get_scalar(type, pmax, 0) : 0;
-    double old = get_scalar(type, data, c), v = old;
-    if (drag) v += F(IO(), IO_MOUSE_DELTA, vec2).x * (speed ? speed : 1.0f);
-    else if (max > min) v = min + (max - min) * fminf(fmaxf((mouse_pos().x - s->last_min.x - c * each) / each, 0), 1);
-    if (max > min) v = fmin(fmax(v, min), max);
-    set_scalar(type, data, c, v);
-    return get_scalar(type, data, c) != old;
-}
-
-API b8 igDragScalar(const char *l, int t, void *d, float sp, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, 1, 1, sp, mn, mx); }
-API b8 igDragScalarN(const char *l, int t, void *d, int n, float sp, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, n, 1, sp, mn, mx); }
-API b8 igSliderScalar(const char *l, int t, void *d, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, 1, 0, 0, mn, mx); }
-API b8 igSliderScalarN(const char *l, int t, void *d, int n, const void *mn, const void *mx, const char *f, int fl) { (void)f; (void)fl; return scalar_widget(l, t, d, n, 0, 0, mn, mx); }
-API b8 igInputScalar(const char *l, int t, void *d, const void *st, const void *sf, const char *f, int fl) { (void)t; (void)d; (void)st; (void)sf; (void)f; (void)fl; item_add(get_id(l), frame_size(l, item_width())); return 0; }
-API b8 igInputScalarN(const char *l, int t, void *d, int n, const void *st, const void *sf, const char *f, int fl) { (void)n; return igInputScalar(l, t, d, st, sf, f, fl); }
-
-/* Text typed while the field is active (io.InputQueueCharacters) is appended to the buffer. */
-API b8 igInputText(const char *label, char *buf, size_t size, int flags, void *cb, void *user)
-{
-    (void)flags; (void)cb; (void)user;
-    uint32_t id = get_id(label);
-    item_add(id, frame_size(label, item_width()));
-    uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
-    if ((S()->last_hovered && mouse_clicked(0)) || S()->focus_next) *active = id;
-    S()->focus_next = 0;
-    if (*active != id) return 0;
-    S()->last_active = 1;
-    F(IO(), IO_WANT_TEXT_INPUT, b8) = 1;
-    struct { int size, cap; uint32_t *data; } *chars = (void *)(IO() + IO_INPUT_QUEUE_CHARS);
-    size_t len = strlen(buf);
     int changed = 0;
-    for (int i = 0; i < chars->size; i++)
-        if (chars->data[i] < 0x80 && len + 1 < size) { buf[len++] = (char)chars->data[i]; buf[len] = 0; changed = 1; }
-    chars->size = 0;
+    if (s->last_hovered && mouse_clicked(0)) *active = id;
+    if (*active == id && !mouse_down(0)) *active = 0;
+    if (*active == id) {
+        s->last_active = 1;
+        float each = w / components;
+        int c = (int)((mouse_pos().x - s->last_min.x) / each);
+        if (c < 0) c = 0;
+        if (c >= components) c = components - 1;
+        double old = get_scalar(type, data, c), v = old;
+        if (drag) v += F(IO(), IO_MOUSE_DELTA, vec2).x * (speed ? speed : 1.0f);
+        else if (max > min) v = min + (max - min) * fminf(fmaxf((mouse_pos().x - s->last_min.x - c * each) / each, 0), 1);
+        if (max > min) v = fmin(fmax(v, min), max);
+        set_scalar(type, data, c, v);
+        changed = get_scalar(type, data, c) != old;
+    }
+    draw_scalars(label, type, data, components, w, !drag, min, max, format);
     return changed;
 }
 
-API b8 igColorEdit3(const char *l, float *c, int f) { (void)f; return scalar_widget(l, 8, c, 3, 1, 1.0f / 255, &(float){ 0 }, &(float){ 1 }); }
-API b8 igColorEdit4(const char *l, float *c, int f) { (void)f; return scalar_widget(l, 8, c, 4, 1, 1.0f / 255, &(float){ 0 }, &(float){ 1 }); }
-API b8 igColorPicker3(const char *l, float *c, int f) { return igColorEdit3(l, c, f); }
-API b8 igColorButton(const char *id, vec4 col, int flags, vec2 size) { (void)col; (void)flags; float h = igGetFrameHeight(); return widget(id, V2(size.x > 0 ? size.x : h, size.y > 0 ? size.y : h)); }
+API b8 igDragScalar(const char *l, int t, void *d, float sp, const void *mn, const void *mx, const char *f, int fl) { (void)fl; return scalar_widget(l, t, d, 1, 1, sp, mn, mx, f); }
+API b8 igDragScalarN(const char *l, int t, void *d, int n, float sp, const void *mn, const void *mx, const char *f, int fl) { (void)fl; return scalar_widget(l, t, d, n, 1, sp, mn, mx, f); }
+API b8 igSliderScalar(const char *l, int t, void *d, const void *mn, const void *mx, const char *f, int fl) { (void)fl; return scalar_widget(l, t, d, 1, 0, 0, mn, mx, f); }
+API b8 igSliderScalarN(const char *l, int t, void *d, int n, const void *mn, const void *mx, const char *f, int fl) { (void)fl; return scalar_widget(l, t, d, n, 0, 0, mn, mx, f); }
 
+API b8 igInputScalarN(const char *l, int t, void *d, int n, const void *st, const void *sf, const char *f, int fl)
+{
+    (void)st; (void)sf; (void)fl;
+    float w = item_width();
+    item_add(get_id(l), frame_size(l, w));
+    draw_scalars(l, t, d, n, w, 0, 0, 0, f);
+    return 0;
+}
+
+API b8 igInputScalar(const char *l, int t, void *d, const void *st, const void *sf, const char *f, int fl) { return igInputScalarN(l, t, d, 1, st, sf, f, fl); }
+
+/* A text field: typed characters (io.InputQueueCharacters) append to the buffer while it is
+   active, Backspace takes the last one off. With EnterReturnsTrue it answers true when Enter is
+   pressed, else when the text changed. Drawn as its frame, the text (its end in view) and, while
+   active, the cursor after it. */
+API b8 igInputText(const char *label, char *buf, size_t size, int flags, void *cb, void *user)
+{
+    (void)cb; (void)user;
+    Stub *s = S();
+    uint32_t id = get_id(label);
+    float w = item_width();
+    item_add(id, frame_size(label, w));
+    uint32_t *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
+    if ((s->last_hovered && mouse_clicked(0)) || s->focus_next) *active = id;
+    s->focus_next = 0;
+    int changed = 0, enter = 0;
+    if (*active == id) {
+        s->last_active = 1;
+        F(IO(), IO_WANT_TEXT_INPUT, b8) = 1;
+        Vec *chars = (Vec *)(IO() + IO_INPUT_QUEUE_CHARS);
+        size_t len = strlen(buf);
+        for (int i = 0; i < chars->size; i++) {
+            uint32_t c = ((uint32_t *)chars->data)[i];
+            if (c >= 0x20 && c < 0x80 && len + 1 < size) { buf[len++] = (char)c; buf[len] = 0; changed = 1; }
+        }
+        chars->size = 0;
+        if (len && igIsKeyPressed(KEY_BACKSPACE, 1)) {
+            while (len && ((unsigned char)buf[--len] & 0xC0) == 0x80) {}
+            buf[len] = 0;
+            changed = 1;
+        }
+        enter = igIsKeyPressed(KEY_ENTER, 0) || igIsKeyPressed(KEY_KEYPAD_ENTER, 0);
+    }
+    vec2 a = s->last_min, b = V2(a.x + w, s->last_max.y), pad = F(ST(), ST_FRAME_PADDING, vec2);
+    float text_w = text_size(buf, NULL, 0, -1).x, scroll = fmaxf(0, text_w + 2 - (w - pad.x * 2));
+    draw_frame(a, b, state_col(COL_FRAME_BG));
+    dl_push_clip(DL(), a, b, 1);
+    draw_text(V2(a.x + pad.x - scroll, a.y + pad.y), buf, NULL, 0, -1);
+    if (*active == id) {
+        float x = roundf(a.x + pad.x - scroll + text_w) + 0.5f;
+        dl_line(DL(), V2(x, a.y + pad.y), V2(x, a.y + pad.y + font_size()), col(COL_TEXT), 1);
+    }
+    dl_pop_clip(DL());
+    draw_label(w + F(ST(), ST_ITEM_INNER_SPACING, vec2).x, label);
+    return flags & INPUT_ENTER_RETURNS_TRUE ? enter : changed;
+}
+
+API b8 igColorEdit3(const char *l, float *c, int f) { (void)f; return scalar_widget(l, 8, c, 3, 1, 1.0f / 255, &(float){ 0 }, &(float){ 1 }, NULL); }
+API b8 igColorEdit4(const char *l, float *c, int f) { (void)f; return scalar_widget(l, 8, c, 4, 1, 1.0f / 255, &(float){ 0 }, &(float){ 1 }, NULL); }
+API b8 igColorPicker3(const char *l, float *c, int f) { return igColorEdit3(l, c, f); }
+API b8 igColorButton(const char *id, vec4 color, int flags, vec2 size)
+{
+    (void)flags;
+    float h = igGetFrameHeight();
+    int pressed = widget(id, V2(size.x > 0 ? size.x : h, size.y > 0 ? size.y : h));
+    dl_rect_filled(DL(), S()->last_min, S()->last_max, igColorConvertFloat4ToU32(color), F(ST(), ST_FRAME_ROUNDING, float), 0);
+    dl_rect(DL(), S()->last_min, S()->last_max, col(COL_BORDER), F(ST(), ST_FRAME_ROUNDING, float), 0, 1);
+    return pressed;
+}
+
+/* A tree node or header: framed ones (headers) on a header frame, others highlighted when hovered;
+   an arrow right or down unless a leaf, then the label. */
 API b8 igTreeNodeEx(const char *label, int flags)
 {
-    int pressed = widget(label, V2(item_width(), font_size()));
+    Stub *s = S();
+    float fs = font_size();
+    int pressed = widget(label, V2(item_width(), fs));
     int open = (flags & TN_LEAF) ? 1 : toggle_open(S()->last_id, pressed, (flags & TN_DEFAULT_OPEN) != 0);
     if (pressed) S()->last_toggled = 1;
+    if (flags & TN_FRAMED) draw_frame(s->last_min, s->last_max, state_col(COL_HEADER));
+    else if (s->last_hovered || s->last_active) dl_rect_filled(DL(), s->last_min, s->last_max, state_col(COL_HEADER), 0, 0);
+    if (!(flags & TN_LEAF)) draw_arrow(V2(s->last_min.x + fs * 0.5f, s->last_min.y + fs * 0.5f), fs * 0.25f, open ? 3 : 1, col(COL_TEXT));
+    draw_text(V2(s->last_min.x + fs + F(ST(), ST_FRAME_PADDING, vec2).x, s->last_min.y), label, NULL, 1, -1);
     if (open && !(flags & TN_NO_TREE_PUSH)) { igIndent(0); push_id(S()->last_id); }
     return open;
 }
@@ -1023,36 +1377,90 @@ API b8 igCollapsingHeader(const char *label, b8 *p_visible, int flags)
     return igTreeNodeEx(label, flags | TN_NO_TREE_PUSH);
 }
 
+/* Pressed in a popup, it closes the popup unless ImGuiSelectableFlags_NoAutoClosePopups. */
 API b8 igSelectable(const char *label, b8 selected, int flags, vec2 size)
 {
-    (void)selected; (void)flags;
     vec2 t = text_size(label, NULL, 1, -1);
-    return widget(label, V2(size.x > 0 ? size.x : fmaxf(t.x, item_width()), size.y > 0 ? size.y : t.y));
+    int pressed = widget(label, V2(size.x > 0 ? size.x : fmaxf(t.x, item_width()), size.y > 0 ? size.y : t.y));
+    draw_selectable(label, selected);
+    close_popup_on_press(pressed && !(flags & 1));
+    return pressed;
 }
 
-API b8 igBeginMenuBar(void) { return W() && (W()->flags & WF_MENU_BAR); }
-API void igEndMenuBar(void) {}
-API b8 igBeginMenu(const char *label, b8 enabled) { int pressed = enabled && widget(label, text_size(label, NULL, 1, -1)); return toggle_open(S()->last_id, pressed, 0); }
-API void igEndMenu(void) {}
-API b8 igMenuItem(const char *label, const char *shortcut, b8 selected, b8 enabled) { (void)shortcut; (void)selected; return enabled && widget(label, text_size(label, NULL, 1, -1)); }
+/* The menu bar's items go side by side in the bar under the title. */
+API b8 igBeginMenuBar(void)
+{
+    Window *w = W();
+    if (!w || !(w->flags & WF_MENU_BAR)) return 0;
+    w->menu_cursor = w->cursor;
+    w->cursor = V2(w->pos.x + win_pad(w).x, w->pos.y + w->title_h + F(ST(), ST_FRAME_PADDING, vec2).y);
+    w->in_menu_bar = 1;
+    dl_push_clip(w->dl, V2(w->pos.x, w->pos.y + w->title_h), V2(w->pos.x + w->size.x, w->pos.y + w->title_h + w->menu_h), 0);
+    return 1;
+}
+
+API void igEndMenuBar(void) { Window *w = W(); if (w && w->in_menu_bar) { w->cursor = w->menu_cursor; w->in_menu_bar = 0; dl_pop_clip(w->dl); } }
+
+/* An open menu lists its items in a popup under its label. */
+API b8 igBeginMenu(const char *label, b8 enabled)
+{
+    Stub *s = S();
+    int pressed = enabled && widget(label, text_size(label, NULL, 1, -1));
+    int open = toggle_open(s->last_id, pressed, 0) && enabled;
+    if (enabled) draw_selectable(label, open);
+    if (!open) return 0;
+    s->next_pos = V2(s->last_min.x, s->last_max.y); s->next_pivot = V2(0, 0); s->next_pos_cond = 1;
+    begin_popup(s->last_id, s->last_id, 0);
+    return 1;
+}
+
+API void igEndMenu(void) { end_window(); }
+
+/* Disabled, it is drawn faded and not pressed; its shortcut follows it faded. */
+API b8 igMenuItem(const char *label, const char *shortcut, b8 selected, b8 enabled)
+{
+    igBeginDisabled(!enabled);
+    int pressed = widget(label, text_size(label, NULL, 1, -1)) && enabled;
+    draw_selectable(label, selected);
+    if (shortcut) dl_text(DL(), font(), font_size(), V2(S()->last_max.x + F(ST(), ST_ITEM_SPACING, vec2).x * 2, S()->last_min.y), col(COL_TEXT_DISABLED), shortcut, NULL, -1);
+    igEndDisabled();
+    close_popup_on_press(pressed);
+    return pressed;
+}
 
 API b8 igBeginTooltip(void)
 {
-    S()->next_pos = mouse_pos(); S()->next_pivot = V2(0, 0); S()->next_pos_cond = 1;
-    begin_window(find_window("##Tooltip", 1), WF_NO_TITLE_BAR | WF_ALWAYS_AUTO_RESIZE);
+    vec2 m = mouse_pos();
+    S()->next_pos = V2(m.x + 16, m.y + 8); S()->next_pivot = V2(0, 0); S()->next_pos_cond = 1;
+    Window *w = find_window("##Tooltip", 1);
+    w->layer = LAYER_TOOLTIP;
+    begin_window(w, WF_NO_TITLE_BAR | WF_ALWAYS_AUTO_RESIZE);
     return 1;
 }
 
 API void igEndTooltip(void) { end_window(); }
 API void igOpenPopup(const char *id, int flags) { (void)flags; *storage(get_id(id), 0) = 1; }
 
+/* An open popup's window fits its contents and appears at the mouse unless placed; a click
+   outside it closes it, but on its opener. */
+static void begin_popup(uint32_t pid, uint32_t opener, int flags)
+{
+    Stub *s = S();
+    char name[32];
+    snprintf(name, sizeof name, "##Popup_%08x", pid);
+    if (!s->next_pos_cond) { s->next_pos = mouse_pos(); s->next_pivot = V2(0, 0); s->next_pos_cond = 2; }
+    Window *w = find_window(name, 1);
+    w->layer = LAYER_POPUP;
+    w->popup_id = pid;
+    w->opener_id = opener;
+    begin_window(w, flags | WF_NO_TITLE_BAR | WF_ALWAYS_AUTO_RESIZE);
+}
+
 API b8 igBeginPopup(const char *id, int flags)
 {
     uint32_t pid = get_id(id);
     if (!*storage(pid, 0)) return 0;
-    char name[32];
-    snprintf(name, sizeof name, "##Popup_%08x", pid);
-    begin_window(find_window(name, 1), flags | WF_NO_TITLE_BAR);
+    begin_popup(pid, 0, flags);
     return 1;
 }
 
@@ -1062,9 +1470,7 @@ API b8 igBeginPopupContextItem(const char *id, int flags)
     uint32_t pid = id ? get_id(id) : s->last_id;
     if (s->last_hovered && mouse_released((flags & 0x1F) ? 1 : 0)) *storage(pid, 0) = 1;
     if (!*storage(pid, 0)) return 0;
-    char name[32];
-    snprintf(name, sizeof name, "##Popup_%08x", pid);
-    begin_window(find_window(name, 1), WF_NO_TITLE_BAR);
+    begin_popup(pid, s->last_id, 0);
     return 1;
 }
 
@@ -1080,6 +1486,7 @@ API b8 igBeginPopupModal(const char *name, b8 *p_open, int flags)
     if (p_open && !*p_open) *open = 0;
     if (!*open) return 0;
     Window *w = find_window(name, 1);
+    w->layer = LAYER_MODAL;
     begin_window(w, flags);
     s->modal = w;
     s->modal_id = get_id(name);
@@ -1105,6 +1512,9 @@ API b8 igBeginTabItem(const char *label, b8 *p_open, int flags)
     int *count = storage(id_seed() ^ 0x7AB, 0);
     if (pressed || (!*selected && *count == 0)) *selected = (int)S()->last_id;
     (*count)++;
+    Stub *s = S();
+    dl_rect_filled(DL(), s->last_min, s->last_max, col(*selected == (int)s->last_id ? COL_TAB_SELECTED : s->last_hovered ? COL_TAB_HOVERED : COL_TAB), F(ST(), ST_FRAME_ROUNDING, float), 0x30);
+    draw_label(F(ST(), ST_FRAME_PADDING, vec2).x, label);
     igSameLine(0, -1);
     return *selected == (int)S()->last_id;
 }
@@ -1131,16 +1541,26 @@ API void igSetNextItemAllowOverlap(void) {}
 
 /* ---- tables and columns: cells laid out left to right, a row per line ---- */
 
-typedef struct { int columns, column, row; float x0, width; } Table;
+/* A table's rows each start under the last; with ImGuiTableFlags_RowBg (64) a row's background,
+   reserved as it starts, spans it once it ends, in alternating colours. */
+typedef struct { int columns, column, row, flags, setup, row_vtx; float x0, width, row_y; char *dl; char labels[16][64]; } Table;
 static Table g_tables[16];
 static int g_table_depth;
 
+static void table_row_end(Table *t)
+{
+    Window *w = W();
+    if (!w || t->row < 0) return;
+    w->cursor = V2(t->x0, fmaxf(w->cursor.y, w->cursor_max.y + F(ST(), ST_ITEM_SPACING, vec2).y));
+    if (t->flags & 64) dl_set_rect(t->dl, t->row_vtx, V2(t->x0, t->row_y), V2(t->x0 + t->width * t->columns, w->cursor_max.y), col(COL_TABLE_ROW_BG + (t->row & 1)));
+}
+
 API b8 igBeginTableEx(const char *name, uint32_t id, int columns, int flags, vec2 outer, float inner)
 {
-    (void)name; (void)flags; (void)inner;
+    (void)name; (void)inner;
     if (!W() || columns < 1 || g_table_depth == 16) return 0;
     Table *t = &g_tables[g_table_depth++];
-    t->columns = columns; t->column = -1; t->row = -1;
+    t->columns = columns; t->column = -1; t->row = -1; t->flags = flags; t->setup = 0;
     t->x0 = W()->cursor.x;
     t->width = (outer.x > 0 ? outer.x : igGetContentRegionAvail().x) / columns;
     push_id(id);
@@ -1149,8 +1569,20 @@ API b8 igBeginTableEx(const char *name, uint32_t id, int columns, int flags, vec
 
 API b8 igBeginTable(const char *id, int columns, int flags, vec2 outer, float inner) { return igBeginTableEx(id, get_id(id), columns, flags, outer, inner); }
 
-API void igEndTable(void) { if (g_table_depth) { g_table_depth--; igPopID(); if (W()) W()->cursor.x = g_tables[g_table_depth].x0; } }
-API void igTableNextRow(int flags, float h) { (void)flags; (void)h; if (g_table_depth) { Table *t = &g_tables[g_table_depth - 1]; t->row++; t->column = -1; } }
+API void igEndTable(void) { if (g_table_depth) { table_row_end(&g_tables[--g_table_depth]); igPopID(); } }
+
+API void igTableNextRow(int flags, float h)
+{
+    (void)flags; (void)h;
+    if (!g_table_depth || !W()) return;
+    Table *t = &g_tables[g_table_depth - 1];
+    table_row_end(t);
+    t->row++;
+    t->column = -1;
+    t->row_y = W()->cursor.y;
+    t->dl = DL();
+    if (t->flags & 64) t->row_vtx = dl_reserve_rect(t->dl);
+}
 
 API b8 igTableSetColumnIndex(int n)
 {
@@ -1172,9 +1604,26 @@ API b8 igTableNextColumn(void)
     return igTableSetColumnIndex(t->column + 1);
 }
 
-API void igTableSetupColumn(const char *label, int flags, float w, uint32_t user_id) { (void)label; (void)flags; (void)w; (void)user_id; }
+API void igTableSetupColumn(const char *label, int flags, float w, uint32_t user_id)
+{
+    (void)flags; (void)w; (void)user_id;
+    Table *t = g_table_depth ? &g_tables[g_table_depth - 1] : NULL;
+    if (t && t->setup < 16) snprintf(t->labels[t->setup++], sizeof t->labels[0], "%s", label ? label : "");
+}
+
 API void igTableSetupScrollFreeze(int cols, int rows) { (void)cols; (void)rows; }
-API void igTableHeadersRow(void) { igTableNextRow(0, 0); }
+
+/* A row of the columns' labels on the header colour. */
+API void igTableHeadersRow(void)
+{
+    igTableNextRow(0, 0);
+    for (int i = 0; g_table_depth && i < g_tables[g_table_depth - 1].setup && igTableSetColumnIndex(i); i++) {
+        vec2 a = W()->cursor;
+        dl_rect_filled(DL(), a, V2(a.x + g_tables[g_table_depth - 1].width, a.y + font_size()), col(COL_TABLE_HEADER_BG), 0, 0);
+        item_add(0, text_size(g_tables[g_table_depth - 1].labels[i], NULL, 1, -1));
+        draw_text(a, g_tables[g_table_depth - 1].labels[i], NULL, 1, -1);
+    }
+}
 API void *igTableGetSortSpecs(void) { return NULL; }
 
 API void igColumns(int count, const char *id, b8 borders)
@@ -1196,7 +1645,7 @@ API void igEndColumns(void)
     if (!w || w->columns <= 1) return;
     w->columns = 1;
     w->column = 0;
-    w->cursor.x = w->pos.x + F(ST(), ST_WINDOW_PADDING, vec2).x + w->indent;
+    w->cursor.x = w->pos.x + win_pad(w).x + w->indent;
     if (w->cursor_max.y > w->cursor.y) w->cursor.y = w->cursor_max.y + F(ST(), ST_ITEM_SPACING, vec2).y;
 }
 
@@ -1205,7 +1654,7 @@ API void igNextColumn(void)
     Window *w = W();
     if (!w || w->columns <= 1) return;
     w->column = (w->column + 1) % w->columns;
-    w->cursor.x = w->pos.x + F(ST(), ST_WINDOW_PADDING, vec2).x + w->indent + w->column_x[w->column];
+    w->cursor.x = w->pos.x + win_pad(w).x + w->indent + w->column_x[w->column];
     if (w->column) w->cursor.y = w->prev_line_end.y;
 }
 
@@ -1214,7 +1663,7 @@ API float igGetColumnWidth(int i)
     Window *w = W();
     if (!w || w->columns <= 1) return igGetContentRegionAvail().x;
     if (i < 0) i = w->column;
-    float end = i + 1 < w->columns ? w->column_x[i + 1] : w->size.x - 2 * F(ST(), ST_WINDOW_PADDING, vec2).x;
+    float end = i + 1 < w->columns ? w->column_x[i + 1] : w->size.x - 2 * win_pad(w).x;
     return end - w->column_x[i];
 }
 
@@ -1228,25 +1677,36 @@ API void igSetColumnWidth(int i, float width)
 
 /* ---- queries ---- */
 
-/* ---- draw lists: the stand-in draws nothing, so shapes, text, images and clip rects are dropped ---- */
+/* ---- draw lists: the game's shapes, text, images and clip rects (draw.c) ---- */
 
-API void ImDrawList_AddLine(char *dl, vec2 a, vec2 b, uint32_t col, float th) { (void)dl; (void)a; (void)b; (void)col; (void)th; }
-API void ImDrawList_AddRect(char *dl, vec2 a, vec2 b, uint32_t col, float r, int fl, float th) { (void)dl; (void)a; (void)b; (void)col; (void)r; (void)fl; (void)th; }
-API void ImDrawList_AddRectFilled(char *dl, vec2 a, vec2 b, uint32_t col, float r, int fl) { (void)dl; (void)a; (void)b; (void)col; (void)r; (void)fl; }
-API void ImDrawList_AddQuad(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t col, float th) { (void)dl; (void)a; (void)b; (void)c; (void)d; (void)col; (void)th; }
-API void ImDrawList_AddQuadFilled(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t col) { (void)dl; (void)a; (void)b; (void)c; (void)d; (void)col; }
-API void ImDrawList_AddTriangle(char *dl, vec2 a, vec2 b, vec2 c, uint32_t col, float th) { (void)dl; (void)a; (void)b; (void)c; (void)col; (void)th; }
-API void ImDrawList_AddTriangleFilled(char *dl, vec2 a, vec2 b, vec2 c, uint32_t col) { (void)dl; (void)a; (void)b; (void)c; (void)col; }
-API void ImDrawList_AddCircle(char *dl, vec2 c, float r, uint32_t col, int n, float th) { (void)dl; (void)c; (void)r; (void)col; (void)n; (void)th; }
-API void ImDrawList_AddCircleFilled(char *dl, vec2 c, float r, uint32_t col, int n) { (void)dl; (void)c; (void)r; (void)col; (void)n; }
-API void ImDrawList_AddEllipse(char *dl, vec2 c, vec2 r, uint32_t col, float rot, int n, float th) { (void)dl; (void)c; (void)r; (void)col; (void)rot; (void)n; (void)th; }
-API void ImDrawList_AddEllipseFilled(char *dl, vec2 c, vec2 r, uint32_t col, float rot, int n) { (void)dl; (void)c; (void)r; (void)col; (void)rot; (void)n; }
-API void ImDrawList_AddBezierCubic(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t col, float th, int n) { (void)dl; (void)a; (void)b; (void)c; (void)d; (void)col; (void)th; (void)n; }
-API void ImDrawList_AddPolyline(char *dl, const vec2 *pts, int n, uint32_t col, int fl, float th) { (void)dl; (void)pts; (void)n; (void)col; (void)fl; (void)th; }
-API void ImDrawList_AddText_Vec2(char *dl, vec2 pos, uint32_t col, const char *b, const char *e) { (void)dl; (void)pos; (void)col; (void)b; (void)e; }
-API void ImDrawList_AddImage(char *dl, TexRef tex, vec2 a, vec2 b, vec2 uva, vec2 uvb, uint32_t col) { (void)dl; (void)tex; (void)a; (void)b; (void)uva; (void)uvb; (void)col; }
-API void ImDrawList_PushClipRect(char *dl, vec2 a, vec2 b, b8 intersect) { (void)dl; (void)a; (void)b; (void)intersect; }
-API void ImDrawList_PopClipRect(char *dl) { (void)dl; }
+API void ImDrawList_AddLine(char *dl, vec2 a, vec2 b, uint32_t c, float th) { dl_line(dl, a, b, c, th); }
+API void ImDrawList_AddRect(char *dl, vec2 a, vec2 b, uint32_t c, float r, int fl, float th) { dl_rect(dl, a, b, c, r, fl, th); }
+API void ImDrawList_AddRectFilled(char *dl, vec2 a, vec2 b, uint32_t c, float r, int fl) { dl_rect_filled(dl, a, b, c, r, fl); }
+API void ImDrawList_AddQuad(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t color, float th) { vec2 p[4] = { a, b, c, d }; dl_poly(dl, p, 4, color, 1, th, 0); }
+API void ImDrawList_AddQuadFilled(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t color) { vec2 p[4] = { a, b, c, d }; dl_poly(dl, p, 4, color, 1, 1, 1); }
+API void ImDrawList_AddTriangle(char *dl, vec2 a, vec2 b, vec2 c, uint32_t color, float th) { vec2 p[3] = { a, b, c }; dl_poly(dl, p, 3, color, 1, th, 0); }
+API void ImDrawList_AddTriangleFilled(char *dl, vec2 a, vec2 b, vec2 c, uint32_t color) { dl_triangle_filled(dl, a, b, c, color); }
+API void ImDrawList_AddCircle(char *dl, vec2 c, float r, uint32_t color, int n, float th) { dl_ellipse(dl, c, V2(r, r), 0, color, n, th, 0); }
+API void ImDrawList_AddCircleFilled(char *dl, vec2 c, float r, uint32_t color, int n) { dl_ellipse(dl, c, V2(r, r), 0, color, n, 1, 1); }
+API void ImDrawList_AddEllipse(char *dl, vec2 c, vec2 r, uint32_t color, float rot, int n, float th) { dl_ellipse(dl, c, r, rot, color, n, th, 0); }
+API void ImDrawList_AddEllipseFilled(char *dl, vec2 c, vec2 r, uint32_t color, float rot, int n) { dl_ellipse(dl, c, r, rot, color, n, 1, 1); }
+
+API void ImDrawList_AddBezierCubic(char *dl, vec2 a, vec2 b, vec2 c, vec2 d, uint32_t color, float th, int n)
+{
+    vec2 p[129];
+    if (n <= 0 || n > 128) n = 24;
+    for (int i = 0; i <= n; i++) {
+        float t = (float)i / n, u = 1 - t, w0 = u * u * u, w1 = 3 * u * u * t, w2 = 3 * u * t * t, w3 = t * t * t;
+        p[i] = V2(w0 * a.x + w1 * b.x + w2 * c.x + w3 * d.x, w0 * a.y + w1 * b.y + w2 * c.y + w3 * d.y);
+    }
+    dl_poly(dl, p, n + 1, color, 0, th, 0);
+}
+
+API void ImDrawList_AddPolyline(char *dl, const vec2 *pts, int n, uint32_t c, int fl, float th) { dl_poly(dl, pts, n, c, fl & 1, th, 0); }
+API void ImDrawList_AddText_Vec2(char *dl, vec2 pos, uint32_t c, const char *b, const char *e) { dl_text(dl, font(), font_size(), pos, c, b, e, -1); }
+API void ImDrawList_AddImage(char *dl, TexRef tex, vec2 a, vec2 b, vec2 uva, vec2 uvb, uint32_t c) { dl_image(dl, tex, a, b, uva, uvb, c); }
+API void ImDrawList_PushClipRect(char *dl, vec2 a, vec2 b, b8 intersect) { dl_push_clip(dl, a, b, intersect); }
+API void ImDrawList_PopClipRect(char *dl) { dl_pop_clip(dl); }
 
 /* ---- internal ---- */
 
@@ -1265,9 +1725,11 @@ API void igSeparatorEx(int flags, float thickness)
 {
     if (!W()) return;
     item_add(0, flags & 2 ? V2(thickness, font_size()) : V2(W()->size.x, thickness)); /* 2: vertical */
+    if (flags & 2) dl_rect_filled(DL(), S()->last_min, S()->last_max, col(COL_SEPARATOR), 0, 0);
+    else draw_separator();
 }
 
-API void igRenderCheckMark(char *draw_list, vec2 pos, uint32_t col, float sz) { (void)draw_list; (void)pos; (void)col; (void)sz; }
+API void igRenderCheckMark(char *draw_list, vec2 pos, uint32_t c, float sz) { dl_check_mark(draw_list, pos, c, sz); }
 
 API b8 igIsItemHovered(int flags) { (void)flags; return S()->last_hovered; }
 API b8 igIsItemActive(void) { return S()->last_active; }
@@ -1317,7 +1779,19 @@ API void igSetClipboardText(const char *text) { free(S()->clipboard); S()->clipb
 /* ---- IO input events, applied to the IO state at once ---- */
 
 API void ImGuiIO_AddMousePosEvent(char *io, float x, float y) { F(io, IO_MOUSE_POS, vec2) = V2(x, y); }
-API void ImGuiIO_AddMouseButtonEvent(char *io, int b, b8 down) { if (b >= 0 && b < 5) F(io, IO_MOUSE_DOWN + b, b8) = down; }
+/* A button's or key's change joins the queue NewFrame takes them from, unless it changes nothing. */
+static void queue_event(char *io, int key, b8 down)
+{
+    Stub *s = (Stub *)(io - CTX_IO + CTX_SIZE);
+    b8 *state = key < 5 ? &F(io, IO_MOUSE_DOWN + key, b8) : &F(io + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16, 0, b8), last = *state;
+    for (int i = 0; i < s->event_count; i++) if (s->events[i].key == key) last = s->events[i].down;
+    if (last == down) return;
+    if (s->event_count == 64) { *state = down; return; }
+    s->events[s->event_count].key = key;
+    s->events[s->event_count++].down = down;
+}
+
+API void ImGuiIO_AddMouseButtonEvent(char *io, int b, b8 down) { if (b >= 0 && b < 5) queue_event(io, b, down != 0); }
 API void ImGuiIO_AddMouseWheelEvent(char *io, float x, float y) { F(io, IO_MOUSE_WHEEL_H, float) += x; F(io, IO_MOUSE_WHEEL, float) += y; }
 API void ImGuiIO_AddFocusEvent(char *io, b8 focused) { F(io, IO_APP_FOCUS_LOST, b8) = !focused; }
 
@@ -1327,7 +1801,7 @@ API void ImGuiIO_AddKeyEvent(char *io, int key, b8 down)
     else if (key == 1 << 13) F(io, IO_KEY_SHIFT, b8) = down;
     else if (key == 1 << 14) F(io, IO_KEY_ALT, b8) = down;
     else if (key == 1 << 15) F(io, IO_KEY_SUPER, b8) = down;
-    else if (key >= KEY_NAMED_BEGIN && key < KEY_NAMED_BEGIN + KEY_COUNT) F(io + IO_KEYS_DATA + (key - KEY_NAMED_BEGIN) * 16, 0, b8) = down;
+    else if (key >= KEY_NAMED_BEGIN && key < KEY_NAMED_BEGIN + KEY_COUNT) queue_event(io, key, down != 0);
 }
 
 API void ImGuiIO_AddKeyAnalogEvent(char *io, int key, b8 down, float value)

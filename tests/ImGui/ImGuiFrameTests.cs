@@ -25,6 +25,8 @@ public unsafe class ImGuiFrameTests
             var value = 0.5f;
             var check = true;
             Assert.True(ImGui.Begin("Tools", ImGuiWindowFlags.NoCollapse));
+            var windowMin = ImGui.GetWindowPos();
+            var windowMax = windowMin + ImGui.GetWindowSize();
             ImGui.Text($"Frame {ImGui.GetFrameCount()}");
             ImGui.SameLine();
             Assert.False(ImGui.Button("Apply"));
@@ -44,8 +46,73 @@ public unsafe class ImGuiFrameTests
             Assert.True(ctx.Ptr == io.Ptr->Ctx.Ptr);
             ref var drawData = ref ImGui.GetDrawData();
             Assert.True(drawData.Valid);
-            Assert.Equal(0, drawData.CmdListsCount);
             Assert.Equal(new float2(1280, 720), drawData.DisplaySize);
+
+            // The window's one list: background, title, frames and text, all within its rect, its
+            // commands drawing with the font atlas, which asks the backend to create it.
+            var list = Assert.Single(drawData.CmdLists.AsSpan().ToArray());
+            Assert.Equal(drawData.TotalVtxCount, list.VtxBuffer.Count);
+            Assert.Equal(drawData.TotalIdxCount, list.IdxBuffer.Count);
+            var texture = Assert.Single(drawData.Textures.Value.AsSpan().ToArray());
+            Assert.Equal(ImTextureStatus.WantCreate, texture.Status);
+            Assert.Equal(ImTextureFormat.RGBA32, texture.Ptr->Format);
+            Assert.Contains(texture.GetPixels().AsSpan<byte>(texture.GetSizeInBytes()).ToArray(), alpha => alpha is > 0 and < 255);
+            var elements = 0u;
+            foreach (var command in list.CmdBuffer)
+            {
+                Assert.True(command.TexRef._TexData.Ptr == texture.Ptr);
+                elements += command.ElemCount;
+            }
+            Assert.Equal((uint)drawData.TotalIdxCount, elements);
+            Assert.True(drawData.TotalVtxCount > 100);
+            foreach (var vertex in list.VtxBuffer)
+                Assert.True(vertex.pos.X >= windowMin.X && vertex.pos.Y >= windowMin.Y && vertex.pos.X <= windowMax.X && vertex.pos.Y <= windowMax.Y, $"{vertex.pos} outside the window");
+        }
+        finally
+        {
+            ImGui.DestroyContext(ctx);
+        }
+    }
+
+    [Fact]
+    public void AnInputLineWithEnterReturnsTrueAnswersOnEnterOnly()
+    {
+        var ctx = ImGui.CreateContext();
+        ImGui.SetCurrentContext(ctx);
+        try
+        {
+            var io = ImGui.GetIO();
+            io.Ptr->DisplaySize = new float2(800, 600);
+            var input = new ImInputString(64);
+            float2 min = default, max = default;
+
+            // A click on the line (press and release within one frame) activates it; then a key a
+            // frame, then Enter, pressed and released within one frame.
+            for (var frame = 0; frame < 8; frame++)
+            {
+                if (frame == 1)
+                {
+                    io.AddMousePosEvent((min.X + max.X) / 2, (min.Y + max.Y) / 2);
+                    io.AddMouseButtonEvent(0, true);
+                    io.AddMouseButtonEvent(0, false);
+                }
+                if (frame is >= 3 and < 7) io.AddInputCharacter("time"[frame - 3]);
+                if (frame == 7)
+                {
+                    io.AddKeyEvent(ImGuiKey.Enter, true);
+                    io.AddKeyEvent(ImGuiKey.Enter, false);
+                }
+                ImGui.NewFrame();
+                ImGui.Begin("Console");
+                var entered = ImGui.InputText("##line", input, ImGuiInputTextFlags.EnterReturnsTrue);
+                min = ImGui.GetItemRectMin();
+                max = ImGui.GetItemRectMax();
+                ImGui.End();
+                ImGui.Render();
+                Assert.Equal(frame == 7, entered);
+            }
+
+            Assert.Equal("time", input.ToString());
         }
         finally
         {
