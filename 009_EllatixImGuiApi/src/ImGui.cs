@@ -160,7 +160,7 @@ public abstract unsafe partial class ImGui
 
     public static float GetFontSize() => PInvoke.GetFontSize();
 
-    public static void PushStyleColor(ImGuiCol idx, uint col) => PInvoke.PushStyleColor_U32(idx, col);
+    public static void PushStyleColor(ImGuiCol idx, ImColor8 col) => PInvoke.PushStyleColor_U32(idx, col);
 
     public static void PushStyleColor(ImGuiCol idx, in float4 col) => PInvoke.PushStyleColor_Vec4(idx, col);
 
