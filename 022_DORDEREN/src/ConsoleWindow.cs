@@ -83,7 +83,7 @@ public sealed class ConsoleWindow : ILoggerProvider
                 foreach (var line in _lines)
                     ImGui.Text(line);
             }
-            if (atBottom) ImGui.SetScrollY(ImGui.GetScrollMaxY());
+            if (atBottom) ImGui.SetScrollY(float.MaxValue);
             ImGui.EndChild();
 
             if (ImGui.InputText("##ConsoleInput", _input, ImGuiInputTextFlags.EnterReturnsTrue))
