@@ -36,16 +36,16 @@ internal static class X11
     }
 
     /// <summary>
-    /// One event with a rising time; once flushed, a frame or more passes, so the game sees each
-    /// step on its own.
+    /// One event with a rising time; once flushed, the pause passes (a second: a frame or more), so
+    /// the game sees each step on its own.
     /// </summary>
-    public static void Send(nint display, nint window, int type, uint detail, uint state, int x = 0, int y = 0, bool flush = true)
+    public static void Send(nint display, nint window, int type, uint detail, uint state, int x = 0, int y = 0, bool flush = true, int pause = 1000)
     {
         var e = new XInputEvent { Type = type, Window = window, Time = (nint)Interlocked.Increment(ref _time), X = x, Y = y, State = state, Detail = detail, SameScreen = 1 };
         XSendEvent(display, window, false, 0, ref e);
         if (!flush) return;
         XFlush(display);
-        Thread.Sleep(1000);
+        Thread.Sleep(pause);
     }
 
     /// <summary>A press and a release of the key, the modifier state held.</summary>
@@ -65,22 +65,21 @@ internal static class X11
     }
 
     /// <summary>
-    /// A click activates the console's input line (at the bottom of the ImGui stand-in's 400×300
-    /// window at 60,60), and the line's keys, sent at once with rising times, land in one frame,
-    /// which submits the line.
+    /// As a user types into the console: a quick click, its press and release within one frame,
+    /// activates the input line (at the bottom of the ImGui stand-in's 400×300 window at 60,60),
+    /// then each key of the line in a frame of its own, and Return submits it.
     /// </summary>
     public static void TypeInConsole(nint display, nint window, string line)
     {
         Send(display, window, MOTION_NOTIFY, 0, 0, 150, 332);
-        Send(display, window, BUTTON_PRESS, 1, 0, 150, 332);
+        Send(display, window, BUTTON_PRESS, 1, 0, 150, 332, flush: false);
         Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, 150, 332);
-        foreach (var key in line)
+        foreach (var key in line + "\n")
         {
-            var keycode = Keycode(display, key == ' ' ? "space" : key.ToString());
+            var keycode = Keycode(display, key switch { ' ' => "space", '\n' => "Return", _ => key.ToString() });
             Send(display, window, KEY_PRESS, keycode, 0, flush: false);
-            Send(display, window, KEY_RELEASE, keycode, 0, flush: false);
+            Send(display, window, KEY_RELEASE, keycode, 0, pause: 500);
         }
-        XFlush(display);
     }
 
     /// <summary>XKeyEvent, XButtonEvent and XMotionEvent share this layout up to the key, button or hint.</summary>
