@@ -99,6 +99,8 @@ public class DistantSphereRenderer : IDisposable
     {
         var device = _rendererContext.Renderer.Device;
         SimpleGraphicsPipeline pipeline = new(device);
+        // The modules are the mod's shaders, shared by every body's pipeline: a rebuild keeps them.
+        pipeline.ExternalShaders = true;
         foreach (var shader in _shaders)
             pipeline.SetShader(device, shader.Shader.Value, shader.Stage);
         pipeline.CreateVertexInput(3, 3)

@@ -31,7 +31,5 @@ public static partial class OrbitLinePass
         };
         Program.OffscreenTarget.SetupGraphicsPipeline(ref createInfo);
         Pipeline = renderer.Device.CreateGraphicsPipeline(default, createInfo);
-
-        shaderStages.Dispose();
     }
 }

@@ -74,6 +74,7 @@ public partial class Program
 
         commandBuffer.Reset();
         commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
+        Profiler.Gpu.BeginFrame(commandBuffer);
         if (inGame)
         {
             foreach (var viewport in Viewports)
@@ -110,11 +111,13 @@ public partial class Program
         ImGuiBackend.Vulkan.RenderDrawData(commandBuffer);
         commandBuffer.EndRenderPass();
         _screenshotCapture?.OnRenderGameSwapchainGrab(commandBuffer, frame.ColorImage);
+        Profiler.Gpu.EndFrame(commandBuffer);
         commandBuffer.End();
 
         if (_renderer.TrySubmitFrame() != FrameResult.Success)
             RebuildRenderer(true);
         _screenshotCapture?.OnPostRender();
+        RenderGlobals.OnFrameEnd();
         ProfilerUi.OnFrame();
         ProfilerCapture.OnFrame(this);
 
@@ -263,6 +266,9 @@ public partial class Program
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            PartModelRenderer.Rebuild();
+            foreach (var body in Universe.CurrentSystem.All.AsSpan())
+                if (body is StaticCelestial celestial) celestial.RebuildFrameResources();
         }
         _composite.Dispose();
         _composite = CreateComposite();

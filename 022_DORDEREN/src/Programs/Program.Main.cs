@@ -97,6 +97,8 @@ public partial class Program
         };
 
         _renderer = new Core.Renderer(_window, VkFormat.D32Sfloat, GameSettings.GetPresentMode(), VkUtils.ApiVersion);
+        Profiler.Gpu.Init(_renderer.Device, _renderer.PhysicalDevice, _renderer.MaxFramesInFlight);
+        Profiler.Vram.Init(_renderer);
         ShaderModuleUtils.Init(VkUtils.ApiVersion, _renderer.RayQueriesSupported);
         GameSettings.PlatformOverrides();
         MainPass = new SwapchainPassState
