@@ -94,6 +94,56 @@ public class GizmosRenderer : IDisposable
    private GenericGizmo[] _sphereInstances;
    private LineGizmoVertex[] _lineInstances;
 
+   /// <summary>
+   /// The spheres' and lines' instance buffers of every frame in flight, the set that gives the
+   /// sphere shader its instances (set 1, after the global bindings) and the two pipelines for the
+   /// pass they draw into.
+   /// </summary>
+   public unsafe GizmosRenderer(Renderer renderer, RenderCore.IRenderPassInfo renderPassInfo, int frameCount)
+   {
+      _renderer = renderer;
+      _renderPassInfo = renderPassInfo;
+      _frameCount = frameCount;
+      _sphereMesh = ModLibrary.Get<MeshReference>("Sphere")!;
+      _sphereInstances = new GenericGizmo[MAX_GIZMO_INSTANCES];
+      _lineInstances = new LineGizmoVertex[MAX_GIZMO_INSTANCES];
+      _instanceCounts = new int[(int)GizmoType.Num];
+      CreateSphereInstanceBuffer();
+      CreateLineInstanceBuffer();
+
+      var device = renderer.Device;
+      VkDescriptorSetLayoutBinding binding = new()
+      {
+         Binding = 0,
+         DescriptorCount = 1,
+         DescriptorType = VkDescriptorType.StorageBuffer,
+         StageFlags = VkShaderStageFlags.Vertex,
+      };
+      _descriptorSetLayout = device.CreateDescriptorSetLayout(new DescriptorSetLayoutEx.CreateInfo { Bindings = new(ref binding) });
+      VkDescriptorPoolSize poolSize = new() { Type = VkDescriptorType.StorageBuffer, DescriptorCount = 1 };
+      _descriptorPool = device.CreateDescriptorPool(new() { MaxSets = 1, PoolSizes = new(ref poolSize) });
+      _descriptorSet = device.AllocateDescriptorSet(_descriptorPool, _descriptorSetLayout);
+      VkDescriptorBufferInfo bufferInfo = new() { Buffer = _sphereInstanceBuffer.VkBuffer, Range = _sphereInstanceBuffer.BufferSize };
+      VkWriteDescriptorSet write = new()
+      {
+         DescriptorType = VkDescriptorType.StorageBuffer,
+         DstBinding = 0,
+         DescriptorCount = 1,
+         DstSet = _descriptorSet,
+         BufferInfo = &bufferInfo,
+      };
+      device.UpdateDescriptorSets(new(in write));
+
+      _spherePipelineLayouts = new VkPipelineLayout[(int)GizmoType.Num];
+      _spherePipelineLayouts[(int)GizmoType.Sphere] = device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout, _descriptorSetLayout]);
+      _spherePipelineLayouts[(int)GizmoType.Line] = device.CreatePipelineLayout([GlobalShaderBindings.DescriptorSetLayout]);
+      _shaderStages = new ShaderStages[(int)GizmoType.Num];
+      _shaderStages[(int)GizmoType.Sphere] = BuildMeshShaderStages(device);
+      _shaderStages[(int)GizmoType.Line] = BuildLineShaderStages(device);
+      _pipelines = new VkPipeline[(int)GizmoType.Num];
+      BuildPipelines(device);
+   }
+
    public enum PrimitiveType
    {
       Box,

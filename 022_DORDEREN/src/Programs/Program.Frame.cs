@@ -123,6 +123,7 @@ public partial class Program
 
         if (inGame)
         {
+            GizmosRenderer.ResetInstances();
             Cursor.UpdateLastPosition();
             var simStep = Universe.GetJobSimStep(inDeltaTime);
             Universe.ExecuteNextOrbitSolvers(inDeltaTime, simStep);
@@ -212,9 +213,9 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres and the
-    /// vehicles' part models, then the orbit lines over them, then the target resolved and left
-    /// for the composite to sample.
+    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the
+    /// vehicles' part models and the gizmos, then the orbit lines over them, then the target
+    /// resolved and left for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
@@ -228,6 +229,7 @@ public partial class Program
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
+        GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
         OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
@@ -259,6 +261,7 @@ public partial class Program
         OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
         _starTechnique.RebuildFrameResources();
+        GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)
             OrbitLinePass.Rebuild(viewport);
         if (_planetTransparencies is not null)

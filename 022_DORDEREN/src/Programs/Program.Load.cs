@@ -73,6 +73,7 @@ public partial class Program
         GaugeCanvas.PrepareCanvases(_gaugeContext);
         GlobalShaderBindings.Initialize(_renderer, frameCount);
         OrbitLinePass.Build();
+        GizmosRenderer = new GizmosRenderer(_renderer, OffscreenTarget, frameCount);
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
 
         // The systems' vehicles take their parts from the default vehicle saves.
