@@ -373,6 +373,37 @@ namespace DORDEREN
             return (transmittance.X + transmittance.Y + transmittance.Z) / 3.0;
         }
 
+        /// <summary>
+        /// The viewport's instances of this frame: each star farther than SunRenderer draws its
+        /// sphere is a disc in its direction, as wide as it looks, and a sprite of up to SPRITE_END
+        /// pixels while it is smaller (SpriteSphereBlend); it shines in its colour twenty times
+        /// over, as bright as the Sun's surface shader draws the near sphere.
+        /// </summary>
+        public static void UpdateRenderData(Viewport viewport, int frameIndex)
+        {
+            Camera camera = viewport.GetCamera();
+            foreach (var body in Universe.CurrentSystem.All.AsSpan())
+            {
+                if (body is not StellarBody star)
+                    continue;
+
+                double3 positionEgo = camera.GetPositionEgo(star);
+                double distance = positionEgo.Length();
+                if (distance < Rendering.Sun.SunRenderer.StartShowingDist)
+                    continue;
+
+                double pixelDiameter = camera.GetObjectDiameterPixels(2.0 * star.MeanRadius, distance);
+                var (spriteBase, _) = SpriteSphereBlend(pixelDiameter);
+                InstanceData instance = new()
+                {
+                    PositionEgo = (float3)positionEgo,
+                    Color = star.GetColor() * 20f,
+                    ScalePixel = (float)Math.Max(pixelDiameter, spriteBase * SPRITE_END),
+                };
+                GetViewportData(viewport).InstancesDevice[frameIndex].Add(MemoryMarshal.AsBytes(new ReadOnlySpan<InstanceData>(in instance)));
+            }
+        }
+
         public static void UpdateDescriptorSets(Viewport viewport, int frameIndex)
         {
             TryGetViewportData(viewport)?.UpdateDescriptorSets(frameIndex);

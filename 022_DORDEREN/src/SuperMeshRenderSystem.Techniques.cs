@@ -131,6 +131,8 @@ public partial class SuperMeshRenderSystem
         commands = _indirectBufferMapped.AsSpan<VkDrawIndexedIndirectCommand>().Slice(CurrentIndirectOffset, CurrentIndirectCount);
     }
 
+    public void RenderOpaque(CommandBuffer commandBuffer) => RenderBuckets(commandBuffer, MeshBucketSystem);
+
     public void RenderOpaquePrePass(CommandBuffer commandBuffer) => RenderBuckets(commandBuffer, OpaquePrePassBucketSystem);
 
     public void RenderTranslucentPrePass(CommandBuffer commandBuffer) => RenderBuckets(commandBuffer, TranslucentPrePassBucketSystem);

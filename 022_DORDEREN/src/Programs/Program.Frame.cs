@@ -123,6 +123,7 @@ public partial class Program
 
         if (inGame)
         {
+            SuperMeshRenderSystem.OnFrameEnd();
             GizmosRenderer.ResetInstances();
             Cursor.UpdateLastPosition();
             var simStep = Universe.GetJobSimStep(inDeltaTime);
@@ -197,11 +198,12 @@ public partial class Program
 
     /// <summary>
     /// The frame slot's instance data of every viewport that renders: the system's render data, the
-    /// stars and the part models' instances.
+    /// stars, the part models' instances and the far stars' discs.
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
         PartModelRenderer.ClearFrameData(inFrameIndex);
+        StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         foreach (var viewport in Viewports)
         {
             if (!viewport.RendersThisFrame()) continue;
@@ -209,17 +211,25 @@ public partial class Program
             _starTechnique.UpdateInstanceBuffer(viewport, inFrameIndex);
             PartModelRenderer.UpdateRenderData(viewport, inFrameIndex);
             PartModelRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
+            StaticCelestialDistanceRendering.UpdateRenderData(viewport, inFrameIndex);
+            StaticCelestialDistanceRendering.UpdateDescriptorSets(viewport, inFrameIndex);
         }
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the
-    /// vehicles' part models and the gizmos, then the orbit lines over them, then the target
-    /// resolved and left for the composite to sample.
+    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
+    /// stars' discs, the vehicles' part models, the super mesh system's buckets (the Sun's sphere
+    /// when near) and the gizmos, then the orbit lines over them, then the target resolved and left
+    /// for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
         RenderedViewport = inViewport;
+        var camera = inViewport.GetCamera();
+        SuperMeshRenderSystem.ClearBuckets();
+        SuperMeshRenderSystem.SetCamMatrices(camera.MVP.view, camera.MVP.projection);
+        _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
+        _sunRenderer.Draw();
         var target = inViewport.OffscreenTarget;
         target.BeginRendering(inCommandBuffer,
             new VkClearValue { Color = new VkClearColorValue { Float32 = Color.Black.AsFloat4 } },
@@ -228,7 +238,10 @@ public partial class Program
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
+        StaticCelestialDistanceRendering.Run(inCommandBuffer, inViewport, inFrameIndex);
         PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
+        SetViewport(inCommandBuffer);
+        SuperMeshRenderSystem.RenderOpaque(inCommandBuffer);
         GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
@@ -261,6 +274,7 @@ public partial class Program
         OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
         _starTechnique.RebuildFrameResources();
+        StaticCelestialDistanceRendering.Rebuild();
         GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)
             OrbitLinePass.Rebuild(viewport);
@@ -272,6 +286,8 @@ public partial class Program
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
                 if (body is StaticCelestial celestial) celestial.RebuildFrameResources();
+            SuperMeshRenderSystem.Rebuild(_renderer);
+            _sunRenderer.Rebuild();
         }
         _composite.Dispose();
         _composite = CreateComposite();

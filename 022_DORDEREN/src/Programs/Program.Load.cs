@@ -2,6 +2,7 @@ using Ellatix.VulkanApi;
 using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
+using DORDEREN.Rendering.Sun;
 using RenderCore;
 using RenderCore.Systems;
 
@@ -25,6 +26,7 @@ public partial class Program
     private static PlanetTransparenciesRenderer _planetTransparencies;
     private static RenderTarget _transparenciesColor;
     private static RenderTarget _transparenciesTransmittance;
+    private static SunRenderer _sunRenderer;
 
     private void LoadGame()
     {
@@ -74,6 +76,7 @@ public partial class Program
         GlobalShaderBindings.Initialize(_renderer, frameCount);
         OrbitLinePass.Build();
         GizmosRenderer = new GizmosRenderer(_renderer, OffscreenTarget, frameCount);
+        StaticCelestialDistanceRendering.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
 
         // The systems' vehicles take their parts from the default vehicle saves.
@@ -109,6 +112,10 @@ public partial class Program
         AmbientOcclusionRenderer.Initialize();
         PartSelectedRenderer.Build();
         PartModelRenderer.Build();
+        // The meshes of the super mesh system draw into the same passes: the Sun's sphere among them.
+        SuperMeshRenderSystem = new SuperMeshRenderSystem(this, new PassContext { PrePass = PrePassRenderer.OpaquePrePassData.Target, MainOpaquePass = OffscreenTarget,
+            TransparentPass = OffscreenTarget, ShadowMapPass = _csmSystem }, TextureSystem, MaterialSystem, LightSystem);
+        _sunRenderer = new SunRenderer(this, SuperMeshRenderSystem);
         _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, frameCount);
         _transparenciesColor = new RenderTarget(_renderer, "Transparencies Color", _renderer.Extent, ColorFormat, VkFormat.Undefined);
         _transparenciesTransmittance = new RenderTarget(_renderer, "Transparencies Transmittance", _renderer.Extent, ColorFormat, VkFormat.Undefined);

@@ -25,6 +25,10 @@ public partial class SunRenderer
             .AddBindingWithAttributes<InterleavedVertex>(1, technique.VertAttribBinding, VkVertexInputRate.Vertex)
             .AddBindingWithAttributes<InstanceData>(1 + attributeLocations, technique.InstanceVertBinding, VkVertexInputRate.Instance);
 
+        pipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
+        // The scene's depth is reversed (cleared to 0, nearer is greater).
+        pipeline.CreationSettings.DepthStencilState.Value = RenderingPresets.ReverseZDepthStencil.DepthTestWrite.Value;
+
         technique.GlobalShaderBindingsBinding = 3;
         pipeline.ExternalSets =
         [

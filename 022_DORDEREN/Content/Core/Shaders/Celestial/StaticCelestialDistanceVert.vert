@@ -3,7 +3,8 @@
 #include "../Common/Global.glsl"
 
 // Far bodies as small discs: each instance is a ten-vertex fan (the centre, then nine points round
-// the rim) of ScalePixel pixels around the body's position (InstanceData).
+// the rim) of ScalePixel pixels around the body's position (InstanceData). A body beyond the
+// camera's far plane stays on it (depth 0, reversed), behind everything nearer.
 struct Instance { vec3 PositionEgo; float Pad; vec3 Color; float ScalePixel; };
 layout(set = 1, binding = 0) readonly buffer Instances { Instance instances[]; };
 
@@ -23,5 +24,6 @@ void main()
         outRim = 1.0;
     }
     gl_Position = center + vec4(offset * center.w, 0.0, 0.0);
+    gl_Position.z = max(gl_Position.z, 0.0);
     outColor = instance.Color;
 }
