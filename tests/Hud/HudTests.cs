@@ -8,7 +8,7 @@ namespace Tests.Hud;
 /// <summary>
 /// The HUD in flight, as tests/Universe runs the game (its own process under the tests' Xvfb
 /// display, the settings' onLoad lines run once the default system is up, its output read), with
-/// this assembly's StartupHook loaded into it to print what the program's canvases hold.
+/// this assembly's StartupHook loaded into it to print what the program's canvases hold (TESTS_ACT "hud").
 /// </summary>
 [Collection("Start")]
 public class HudTests
@@ -34,6 +34,7 @@ public class HudTests
         var lines = new List<string>();
         var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
         start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(HudTests).Assembly.Location;
+        start.Environment["TESTS_ACT"] = "hud";
         using var game = Process.Start(start)!;
         game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
         game.BeginOutputReadLine();

@@ -1,0 +1,53 @@
+using System.Reflection;
+using DORDEREN;
+
+/// <summary>
+/// Runs inside a game process that a test starts with DOTNET_STARTUP_HOOKS naming this assembly,
+/// doing what the environment's TESTS_ACT names. "hud" (tests/Hud): twice a second in flight it
+/// prints how many of the program's four canvases have their gauge bundles built, the HUD layout
+/// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
+/// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
+/// second word). The others (tests/Start's RenderTests), once the started system has drawn 100
+/// frames, then write "tests: done" to the game's output: "physicsdebug": the physics debug
+/// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
+/// turned off and the renderer rebuilt, as the settings window's Apply and the rebuild it schedules do.
+/// </summary>
+internal static class StartupHook
+{
+    public static void Initialize()
+    {
+        var act = Environment.GetEnvironmentVariable("TESTS_ACT");
+        if (act is null) return;
+        new Thread(act == "hud" ? PrintHud : () =>
+        {
+            while (Program.FrameNumber < 100) Thread.Sleep(100);
+            if (act == "physicsdebug")
+            {
+                foreach (var flag in (string[])["_showBoundingBox", "_showColliders", "_showMasses"])
+                    typeof(Vehicle).GetField(flag, BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, true);
+                Program.ShowPhysicsDebug = true;
+            }
+            else if (act == "antialiasing")
+            {
+                GameSettings.Current.AntiAliasingMethod = GameSettings.AntiAliasing.Disabled;
+                Program.ScheduleRendererRebuild();
+            }
+            Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
+        }) { IsBackground = true }.Start();
+    }
+
+    private static void PrintHud()
+    {
+        while (true)
+        {
+            Thread.Sleep(500);
+            if (Program.ControlledVehicle == null || Program.GameTimeCanvas is not { } time) continue;
+            var built = new[] { Program.SequenceCanvas, Program.GameTimeCanvas, Program.BurnCanvas, Program.CrewPortraitsCanvas }.Count(canvas => canvas?.Bundles.Length > 0);
+            long Number(string component) => time.Components.Single(c => c.Name == component).Rects
+                .OfType<GaugeDigitReference>().Aggregate(0L, (value, digit) => value * 10 + (digit.Binding!.PackData().Y >> 6 & 63));
+            var shown = Number("GameTimeYearsDigits") * 31536000 + Number("GameTimeDaysDigits") * 86400 +
+                        Number("GameTimeHoursDigits") * 3600 + Number("GameTimeMinsDigits") * 60 + Number("GameTimeSecsDigits");
+            Console.WriteLine($"hud: {built} canvases built, layout {LayoutSaves.Selected?.Id}, game time at {time.Offset.X:0.###},{time.Offset.Y:0.###} shows {shown} s");
+        }
+    }
+}
