@@ -8,7 +8,8 @@ using DORDEREN;
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
 /// second word). The others (tests/Start's RenderTests), once the started system has drawn 100
-/// frames, then write "tests: done" to the game's output: "physicsdebug": the physics debug
+/// frames, write "tests: ready" to the game's output, and three seconds later act, then write
+/// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
 /// turned off and the renderer rebuilt, as the settings window's Apply and the rebuild it schedules do.
 /// </summary>
@@ -21,6 +22,8 @@ internal static class StartupHook
         new Thread(act == "hud" ? PrintHud : () =>
         {
             while (Program.FrameNumber < 100) Thread.Sleep(100);
+            Console.WriteLine("tests: ready");
+            Thread.Sleep(3000);
             if (act == "physicsdebug")
             {
                 foreach (var flag in (string[])["_showBoundingBox", "_showColliders", "_showMasses"])

@@ -83,8 +83,10 @@ public class RenderTests
         var display = XOpenDisplay(0);
         try
         {
-            uint[] before = [];
-            Assert.True(SpinWait.SpinUntil(() => (before = Centre(display, game, 9)).Length > 0 && before.All(pixel => pixel != 0), TimeSpan.FromMinutes(5)));
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("tests: ready"); }, TimeSpan.FromMinutes(5)));
+            Thread.Sleep(1000);
+            var before = Centre(display, game, 9);
+            Assert.All(before, pixel => Assert.NotEqual(0u, pixel));
             Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: done")); }, TimeSpan.FromMinutes(1)));
             Thread.Sleep(3000);
 
@@ -115,7 +117,7 @@ public class RenderTests
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
             $"[console]\nonLoad = [ {onLoad} ]\n");
         var info = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
         if (act is not null)
