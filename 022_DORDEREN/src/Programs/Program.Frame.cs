@@ -157,8 +157,26 @@ public partial class Program
         {
             viewport.OnFrame(inDeltaTime);
             if (viewport.RendersThisFrame()) Universe.OnPreRender(viewport);
+            ControlledVehicle?.UpdateBurnNodes(viewport, inDeltaTime);
+        }
+        // What the cursor is on: bodies under it and the orbit point near it, then a burn handle
+        // it highlights; one of them is resolved as the target clicks act on.
+        CursorTarget.BeginFrame();
+        foreach (var body in Universe.CurrentSystem.All.AsSpan())
+        {
+            body.CursorHoverEligible = Astronomical.ShouldDrawUiOrLines(body, MainViewport);
+            body.UpdateMouseHover(MainViewport, inDeltaTime, Cursor.ScreenPosition);
         }
         Universe.CurrentSystem.SetNearestOrbitPoint();
+        if (Universe.CurrentSystem.NearestOrbitPoint is { } orbitPoint)
+            CursorTarget.NominateOrbitPoint(orbitPoint, Universe.CurrentSystem.NearestOrbitPointObject,
+                GetMainCamera().EclToEgo(orbitPoint.Parent.GetPositionEclFromCce(orbitPoint.Point)).Length(),
+                BurnContextMenu.IsHoveringActionableMarker());
+        foreach (var body in Universe.CurrentSystem.All.AsSpan())
+            if (body.CursorHoverHit) CursorTarget.NominateBody(body, body.CursorHoverDepth, body.CursorHoverIsMarker);
+        if (ControlledVehicle?.BurnPlan.GetHoveredBurn() is { } hoveredBurn)
+            CursorTarget.NominateBurnGizmo(hoveredBurn);
+        CursorTarget.Resolve();
         Cursor.UpdateInputRay(GetHoveredCamera());
         Editor?.OnFrame(MainViewport, inDeltaTime);
         Editor?.OnPreRender(MainViewport, inDeltaTime);
@@ -168,6 +186,7 @@ public partial class Program
         if (DrawUI)
         {
             Universe.OnDrawUi(MainViewport);
+            BurnContextMenu.Draw();
             Universe.DrawCelestialWindows(MainViewport);
             GaugeCanvas.CanvasesOnDrawUi();
             ImGuiWindow.DrawAllStaticWindows(MainViewport);

@@ -364,6 +364,12 @@ public partial class Program : App, IGlobalRenderSystem
     {
         if (Editor != null && Editor.OnMouseButton(inWindow, inButton, inAction, inMods)) return;
         if (ControlledVehicle != null && ControlledVehicle.OnMouseButton(inWindow, inButton, inAction, inMods)) return;
+        // The burn menu opens on a right click that does not drag; a left click acts on the cursor's
+        // target (a body or vessel), else makes a burn on the controlled vehicle's orbit under it.
+        if (inButton == GlfwMouseButton.Right && inAction == GlfwButtonAction.Press) BurnContextMenu.OnRightClick();
+        BurnContextMenu.TryOpen(inButton, inAction);
+        if (CursorTarget.Current is IOrbiter orbiter && orbiter.OnMouseButtonOrbit(inWindow, inButton, inAction, inMods)) return;
+        if (inButton == GlfwMouseButton.Left && inAction == GlfwButtonAction.Press && BurnContextMenu.TryLeftClickCreate()) return;
         HoveredViewport.GetActiveController().OnMouseButton(inWindow, inButton, inAction, inMods);
     }
 
