@@ -538,12 +538,17 @@ public sealed partial class PhysicsBubble
     /// vehicle that coasted on its orbit keeps it and only has its plan's impact search and
     /// encounter scan advanced; a vehicle moved by physics gets the orbit of its new state (with
     /// a rebuilt plan while it flies free). Burn plans are predicted again when out of date. The
-    /// attitude of a physics-driven vehicle is staged from its states.
+    /// attitude of a physics-driven vehicle is staged from its states. With time stopped only the
+    /// burn plans edited meanwhile are predicted again.
     /// </summary>
     private void RunVehiclePostWorkInner(VehicleUpdateState vehicleState)
     {
         if (SimStep.DeltaTime <= 0.0)
+        {
+            if (vehicleState.FlightComputer.BurnPlan is { HasActiveBurns: true, FlightPlansOutOfDate: true })
+                vehicleState.RecalculateBurnPlan();
             return;
+        }
 
         var hash = vehicleState.ReadOnlyVehicle.Hash;
         ref readonly var props = ref vehicleState.GetReadOnlyProps();
