@@ -4222,6 +4222,16 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
             DrawFlightComputerDebugWindow(camera);
         }
 
+        if (ShowPatchWindow)
+        {
+            if (ImGui.Begin($"{Id} Patches", ref ShowPatchWindow, ImGuiWindowFlags.NoFocusOnAppearing))
+            {
+                FlightPlan.DrawPatchInfo();
+                BurnPlan.DrawBurnPatchWindows(FlightComputer, false);
+            }
+            ImGui.End();
+        }
+
         if (Program.ShowEngineDebug   && Program.ControlledVehicle == this)
         {
             DrawEngineDebugOverlay(inViewport);
