@@ -29,7 +29,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
 
     private UniverseTime _nextPeriapsisTime, _nextApoapsisTime, _nextPatchEventTime;
 
-    private bool _showOrbit;
+    private bool _showOrbit = true;
     
     private GroundTrackWindow? _groundTrackWindow;
     private TargetTrackWindow? _targetTrackWindow;
