@@ -29,7 +29,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
 
     private UniverseTime _nextPeriapsisTime, _nextApoapsisTime, _nextPatchEventTime;
 
-    private bool _showOrbit;
+    private bool _showOrbit = true;
     
     private GroundTrackWindow? _groundTrackWindow;
     private TargetTrackWindow? _targetTrackWindow;
@@ -4220,6 +4220,16 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
         if (Program.ControlledVehicle == this && Program.ShowFlightComputerDebug)
         {
             DrawFlightComputerDebugWindow(camera);
+        }
+
+        if (ShowPatchWindow)
+        {
+            if (ImGui.Begin($"{Id} Patches", ref ShowPatchWindow, ImGuiWindowFlags.NoFocusOnAppearing))
+            {
+                FlightPlan.DrawPatchInfo();
+                BurnPlan.DrawBurnPatchWindows(FlightComputer, false);
+            }
+            ImGui.End();
         }
 
         if (Program.ShowEngineDebug   && Program.ControlledVehicle == this)
