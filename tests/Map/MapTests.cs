@@ -132,29 +132,30 @@ public class MapTests
 
     /// <summary>
     /// The window's centre and the orbit's radius in pixels: Earth's disc is the widest run of lit
-    /// pixels (lone stars are single ones), its half width Earth's radius. Seen off the axis, the
-    /// disc stretches away from the centre, so its width, not its height, gives the scale.
+    /// pixels in a row (lone stars are single ones, the alerts' letters narrow), its half width
+    /// Earth's radius. Seen off the axis, the
+    /// disc stretches away from the centre, so its width, not its height, gives the scale. Only the
+    /// middle half of the width is read, below the top tenth: the HUD's canvases and the menu bar
+    /// stand at the sides and the top.
     /// </summary>
     private static (double X, double Y, double OrbitRadius) FindOrbit(nint display, nint window)
     {
         XGetWindowAttributes(display, window, out var attributes);
         var image = XGetImage(display, window, 0, 0, attributes.Width, attributes.Height, ~0UL, 2);
-        var (left, right) = (attributes.Width, 0);
-        for (var y = 0; y < attributes.Height; y++)
+        var widest = 0;
+        for (var y = attributes.Height / 10; y < attributes.Height; y++)
         {
             var run = 0;
-            for (var x = 0; x < attributes.Width; x++)
+            for (var x = attributes.Width / 4; x < attributes.Width * 3 / 4; x++)
             {
                 var pixel = XGetPixel(image, x, y);
                 run = ((pixel >> 16) & 0xFF) + ((pixel >> 8) & 0xFF) + (pixel & 0xFF) > 120 ? run + 1 : 0;
-                if (run < 8) continue;
-                left = Math.Min(left, x - run + 1);
-                right = Math.Max(right, x);
+                widest = Math.Max(widest, run);
             }
         }
         XDestroyImage(image);
-        Assert.True(right - left > 50, "Earth's disc is not in the map");
-        return (attributes.Width / 2.0, attributes.Height / 2.0, (right - left + 1) / 2.0 * ORBIT_RADIUS / EARTH_RADIUS);
+        Assert.True(widest > 50, "Earth's disc is not in the map");
+        return (attributes.Width / 2.0, attributes.Height / 2.0, widest / 2.0 * ORBIT_RADIUS / EARTH_RADIUS);
     }
 
     /// <summary>The 9×9 pixels at the centre are all lit (the vehicle in the map is a dot at most).</summary>
