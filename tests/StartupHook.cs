@@ -3,7 +3,7 @@ using DORDEREN;
 
 /// <summary>
 /// Runs inside a game process that a test starts with DOTNET_STARTUP_HOOKS naming this assembly,
-/// doing what the environment's TESTS_ACT names. "hud" (tests/Hud): twice a second in flight it
+/// doing what the environment's TESTS_ACT names. "hud" (tests/Hud, tests/Input): twice a second in flight it
 /// prints how many of the program's four canvases have their gauge bundles built, the HUD layout
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the

@@ -14,6 +14,16 @@ internal static class X11
     private static long _time = Environment.TickCount64;
 
     /// <summary>
+    /// A window that closes between the tree's listing and a read of it (another test's game, or a
+    /// GLFW window of this process) is an error X reports, by default by ending the process; here
+    /// the read just fails.
+    /// </summary>
+    private delegate int XErrorHandler(nint display, nint error);
+    private static readonly XErrorHandler IgnoreErrors = (_, _) => 0;
+
+    static X11() => XSetErrorHandler(IgnoreErrors);
+
+    /// <summary>
     /// The top-level window that carries the game process's id, or 0; windows of games that other
     /// tests ended may still stand.
     /// </summary>
@@ -116,6 +126,7 @@ internal static class X11
 
     private const string LIBRARY = "libX11.so.6";
     [DllImport(LIBRARY)] public static extern nint XOpenDisplay(nint name);
+    [DllImport(LIBRARY)] private static extern nint XSetErrorHandler(XErrorHandler handler);
     [DllImport(LIBRARY)] public static extern int XCloseDisplay(nint display);
     [DllImport(LIBRARY)] private static extern nint XDefaultRootWindow(nint display);
     [DllImport(LIBRARY)] private static extern int XQueryTree(nint display, nint window, out nint root, out nint parent, out nint children, out int count);

@@ -6,7 +6,8 @@ namespace Tests.Glfw;
 
 using Glfw = Ellatix.GlfwApi.Glfw;
 
-/// <summary>Runs on Debian's libglfw3 (3.3) under xvfb-run.</summary>
+/// <summary>Runs on Debian's libglfw3 (3.3) under xvfb-run; GLFW is process-wide, as the Start collection's in-process windows are.</summary>
+[Xunit.Collection("Start")]
 public unsafe class GlfwWindowTests
 {
     [Fact]

@@ -80,19 +80,27 @@ public class InputTests
     /// A new game's time stands until `/` sets it going at real speed, and each `.` speeds it up a
     /// step (x2, x5, x10, x100, x1000), so seconds later `time` tells minutes. Meanwhile the keys
     /// the settings bind open the controlled vehicle's resource window and its ground and target
-    /// tracks, which the frames draw from then on.
+    /// tracks, which the frames draw from then on; and the next-layout key selects the HUD layout
+    /// after the one in effect: after the built-in default, the saved one (as the startup hook's
+    /// "hud" lines tell).
     /// </summary>
     [Fact]
     public void TimeWarpKeysRunTimeAndSpeedItUpWhileTheFlightWindowsDraw()
     {
+        var layout = Directory.CreateDirectory(Path.Combine(LayoutSaves.SaveFolderPath, "InputTestLayout")).FullName;
+        File.WriteAllText(Path.Combine(layout, "meta.xml"), $"<HudLayoutMetaData Name=\"InputTestLayout\" Version=\"{(string)VersionInfo.Current}\" />");
+        File.WriteAllText(Path.Combine(layout, SerializedLayout.LAYOUT_XML), "<Layout Normalized=\"true\" />");
         var log = new List<string>();
-        using var game = StartGame(log, "\n[keyBindings]\ntoggleResources = \"R\"\ntoggleGroundTracking = \"G\"\ntoggleTargetTracking = \"T\"\n");
+        using var game = StartGame(log, "\n[keyBindings]\ntoggleResources = \"R\"\ntoggleGroundTracking = \"G\"\ntoggleTargetTracking = \"T\"\nnextHUDLayout = \"N\"\n", "hud");
         var display = XOpenDisplay(0);
         try
         {
             nint window = 0;
             Assert.True(SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && Logged(log, "Controlling 'Rocket'"), TimeSpan.FromMinutes(5)));
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+            Assert.True(SpinWait.SpinUntil(() => Logged(log, "layout , game time"), TimeSpan.FromMinutes(1)));
+            SendKey(display, window, "n", 0);
+            Assert.True(SpinWait.SpinUntil(() => Logged(log, "layout InputTestLayout, game time"), TimeSpan.FromSeconds(30)));
             foreach (var key in new[] { "r", "g", "t", "slash", "period", "period", "period", "period", "period" })
                 SendKey(display, window, key, 0);
 
@@ -111,30 +119,7 @@ public class InputTests
         {
             XCloseDisplay(display);
             game.Kill();
-        }
-    }
-
-    /// <summary>
-    /// The next-layout key, bound as settings.toml binds it, selects the HUD layout after the one in
-    /// effect: after the built-in default, the newest saved layout.
-    /// </summary>
-    [Fact]
-    public void TheNextLayoutKeySelectsTheNextHudLayout()
-    {
-        LayoutSaves.OnApplicationStart();
-        LayoutSaves.MakeSave("InputTestLayout");
-        var made = LayoutSaves.Selected!;
-        GameSettings.Current.KeyBindings[InputAction.NextHUDLayout] = new KeyBindingValue(GlfwKey.N);
-        try
-        {
-            LayoutSaves.ApplyBuiltInDefault();
-            new Program([]).OnKey(null!, GlfwKey.N, 0, GlfwKeyAction.Press, GlfwModifier.None);
-            Assert.Same(made, LayoutSaves.Selected);
-        }
-        finally
-        {
-            GameSettings.Current.KeyBindings.Remove(InputAction.NextHUDLayout);
-            made.Delete();
+            Directory.Delete(layout, true);
         }
     }
 
@@ -194,13 +179,20 @@ public class InputTests
     }
 
     /// <summary>The game as its own process, the system loaded at once, its output lines gathered.</summary>
-    private static Process StartGame(List<string> log, string settings = "")
+    /// <summary>The game as its own process, its output gathered; with the tests' startup hook doing what "act" names when it is not null.</summary>
+    private static Process StartGame(List<string> log, string settings = "", string? act = null)
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n" + settings);
 
-        var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        if (act is not null)
+        {
+            start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+            start.Environment["TESTS_ACT"] = act;
+        }
+        var game = Process.Start(start)!;
         game.OutputDataReceived += (_, line) => { lock (log) log.Add(line.Data ?? ""); };
         game.BeginOutputReadLine();
         return game;
