@@ -93,6 +93,8 @@ public static class Input
         new KeyAssignment(InputAction.MainEngineThrottleDown, GlfwKey.LeftControl),
         new KeyAssignment(InputAction.MainEngineStartup, GlfwKey.Z),
         new KeyAssignment(InputAction.MainEngineShutdown, GlfwKey.X),
+        // The controlled vehicle stages on the release of CameraUp (Vehicle.ProcessInput).
+        new KeyAssignment(InputAction.CameraUp, GlfwKey.Space),
 
         // HUD layouts: Shift+Control with the digit keys 1 to 0
         new KeyAssignment(InputAction.HUDSelectLayout1, GlfwKey.Alpha1, GlfwModifier.Shift, GlfwModifier.Control),

@@ -648,7 +648,7 @@ public static class ModLibrary
 
     /// <summary>
     /// Reads every mod's asset bundles and prepares their assets, reads the files in the order they
-    /// were met, then takes the blank textures from the mods.
+    /// were met, resolves the parts' consumer feeds, then takes the blank textures from the mods.
     /// </summary>
     public static void LoadAssets()
     {
@@ -665,6 +665,10 @@ public static class ModLibrary
 
         while (Loaders.TryDequeue(out var loader))
             loader.Load();
+
+        // Every part and sub-part template is registered now, so the rocket cores' feeds resolve.
+        foreach (var part in AllParts.GetList())
+            part.ResolveConsumerFeedPoints();
 
         TextureReference.EmptyWhite = Get<TextureReference>("EmptyWhite")!;
         TextureReference.EmptyBlack = Get<TextureReference>("EmptyBlack")!;

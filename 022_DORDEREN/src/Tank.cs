@@ -256,6 +256,42 @@ public partial class Tank : Module<Tank>, IDisposable, ISubstanceStore, IRescale
         return data;
     }
 
+    /// <summary>
+    /// Takes back what GetSaveData wrote: the role, the assignment and the propellant switch, and
+    /// the saved moles as the tank's mix, each mole at its saved mass.
+    /// </summary>
+    public override void ApplySaveData(ModuleBase.SaveDataBase saveData, ModuleStateList states)
+    {
+        var data = (SaveData)saveData;
+        if (data.RoleAffinity is { } roleAffinity)
+            RoleAffinity = roleAffinity;
+        IsManuallyAssigned = data.Manual;
+        PropellantUseEnabled = !data.PropellantUseDisabled;
+        if (data.Moles.Count == 0)
+            return;
+
+        var reactants = new Reactant[data.Moles.Count];
+        for (int i = 0; i < reactants.Length; i++)
+        {
+            var phase = SubstanceLibrary.GetSubstancePhaseOrThrow(KeyHash.Make(data.Moles[i].SubstancePhaseId), data.Moles[i].SubstancePhaseId);
+            reactants[i] = new Reactant { Hash = phase.Hash, MassFraction = (float)(double)data.Moles[i].MassFraction, SubstancePhase = phase };
+        }
+
+        AssignedMix = new ReactantMix(reactants);
+        ConfigureFor(AssignedMix, keepFillRatio: false);
+        if (!ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.TryGetFrom(states, out var moleStates))
+            return;
+
+        foreach (var mole in Moles)
+        {
+            foreach (var moleData in data.Moles)
+            {
+                if (moleData.SubstancePhaseId == mole.SubstancePhase.Id)
+                    moleStates.GetModuleAndAllMutableStatesForInitialization(mole).State.Mass = (float)(double)moleData.Mass;
+            }
+        }
+    }
+
     public ReactantMix? CurrentContentsAsMix()
     {
         // An empty tank yields null, which callers skip.

@@ -1923,7 +1923,7 @@ public static partial class Universe
         JobSystems.OrbitSolvers.Wait();
         JobSystems.VehicleSolver.Wait();
 
-        Program.Instance.ParticleSystem?.EmitterPool.ResetAll();
+        Program.Instance.ParticleSystem.EmitterPool.ResetAll();
         Program.Instance.ClearPlumeTrails();
 
         Program.EditorFlag = false;

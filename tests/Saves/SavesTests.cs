@@ -43,7 +43,7 @@ public class SavesTests
         var (folder, lines, ranOn) = Run.Value;
 
         var vehicle = XDocument.Load(Path.Combine(folder, "Vehicles", "Rocket", "vehicle.xml")).Root!;
-        Assert.Equal("Block", vehicle.Element("RootPartRef")!.Attribute("InstanceOf")!.Value);
+        Assert.Equal("CrewPod", vehicle.Element("RootPartRef")!.Attribute("InstanceOf")!.Value);
         InOrder(lines, "listing 1 vehiclesaves(s)", "| UncompressedVehicleSave  | Rocket  |",
             "listing 1 defaultvehicles(s)", "save 'nosuch' not found", "load: load the named game");
         Assert.DoesNotContain(lines, line => line.StartsWith("cannot launch"));

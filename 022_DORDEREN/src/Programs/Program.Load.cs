@@ -2,6 +2,8 @@ using Ellatix.VulkanApi;
 using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
+using DORDEREN.Rendering.Particles;
+using DORDEREN.Rendering.Particles.MeshBuffers;
 using RenderCore;
 using RenderCore.Systems;
 
@@ -74,6 +76,8 @@ public partial class Program
         GlobalShaderBindings.Initialize(_renderer, frameCount);
         OrbitLinePass.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
+        ParticleMeshBuffer.Shared.PopulateParticleMeshes();
+        ParticleSystem = new ParticleSystem<ParticleUpdateData, ParticleRenderData>(64, 1024);
 
         // The systems' vehicles take their parts from the default vehicle saves.
         DefaultVehicleSaves.OnApplicationStart();
