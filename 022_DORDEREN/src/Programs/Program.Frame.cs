@@ -56,6 +56,7 @@ public partial class Program
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
             InputEvents.ApplyInputEvents();
+            ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
         }
 
         ImGuiBackend.NewFrame();
@@ -79,6 +80,7 @@ public partial class Program
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) UpdateShaderData((float)inDeltaTime, viewport);
             UpdateRenderingResources(ResourceFrameIndex);
+            ParticleSystem.UpdateParticles(commandBuffer, (float)Universe.GetLastSimStep().DeltaTime, ResourceFrameIndex);
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
             GaugeCanvas.CanvasesRender(commandBuffer, MainViewport, ResourceFrameIndex);
@@ -193,11 +195,12 @@ public partial class Program
 
     /// <summary>
     /// The frame slot's instance data of every viewport that renders: the system's render data, the
-    /// stars and the part models' instances.
+    /// stars and the part models' instances; and the particles' draws.
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
         PartModelRenderer.ClearFrameData(inFrameIndex);
+        ParticleSystem.UpdateRenderData(inFrameIndex);
         foreach (var viewport in Viewports)
         {
             if (!viewport.RendersThisFrame()) continue;
@@ -209,8 +212,8 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres and the
-    /// vehicles' part models, then the orbit lines over them, then the target resolved and left
+    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the
+    /// vehicles' part models and the particles, then the orbit lines over them, then the target resolved and left
     /// for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
@@ -225,6 +228,7 @@ public partial class Program
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
+        ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
         OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);

@@ -59,8 +59,9 @@ public unsafe partial class ParticleRenderer<TUpdate, TRender>
         VkPipelineColorBlendAttachmentState blendAttachment = _colorBlendAttachment;
         VkPipelineColorBlendStateCreateInfo colorBlend = new() { AttachmentCount = 1, Attachments = &blendAttachment };
 
-        VkGraphicsPipelineCreateInfo info = new();
-        // The main pass fills the render pass, multisample, viewport and dynamic state.
+        // The viewport and scissor are dynamic, set by the pass (its viewport state has none).
+        VkGraphicsPipelineCreateInfo info = new() { DynamicState = Program.GetRenderer().DynamicStateInfo };
+        // The main pass fills the rendering formats, multisample and viewport state.
         Program.GetRendererContext().RenderPassInfo.SetupGraphicsPipeline(ref info);
         info.StageCount = stages.Length;
         info.Stages = stages.AsPointer();

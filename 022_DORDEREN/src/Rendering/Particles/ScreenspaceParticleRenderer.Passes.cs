@@ -182,7 +182,8 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
         };
         VkPipelineColorBlendStateCreateInfo colorBlend = new() { AttachmentCount = 1, Attachments = &blendAttachment };
 
-        VkGraphicsPipelineCreateInfo info = new();
+        // The viewport and scissor are dynamic, set by the pass (its viewport state has none).
+        VkGraphicsPipelineCreateInfo info = new() { DynamicState = Program.GetRenderer().DynamicStateInfo };
         Program.GetRendererContext().RenderPassInfo.SetupGraphicsPipeline(ref info);
         info.StageCount = stages.Length;
         info.Stages = stages.AsPointer();
