@@ -70,6 +70,69 @@ public class UniverseTests
         }
     }
 
+    /// <summary>
+    /// The start vehicle flown as a player flies it at real speed: Z and the held throttle burn the
+    /// lower stage's engine, which raises the apoapsis and drains the lower tank; the staging key
+    /// fires the decoupler, the lower stage flies on as its own vehicle and the upper stage's
+    /// engine burns from the upper tank, with no exception.
+    /// </summary>
+    [Fact]
+    public void TheStartVehicleBurnsAndStages()
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            "[console]\nonLoad = [ \"simspeed 1\" ]\n");
+        var save = Path.Combine(Constants.DocumentsFolderPath, "saves", "staged", "universe.xml");
+        if (File.Exists(save)) File.Delete(save);
+        var lines = new List<string>();
+        using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+        game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("Controlling 'Rocket'")); }, TimeSpan.FromMinutes(5)));
+            Thread.Sleep(3000);
+
+            // Engine on, the throttle held up for three seconds, then the staging key.
+            var display = XOpenDisplay(0);
+            var window = FindGameWindow(display, game.Id);
+            Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+            SendKey(display, window, "z", 0);
+            Send(display, window, KEY_PRESS, Keycode(display, "Shift_L"), 0);
+            Thread.Sleep(2000);
+            Send(display, window, KEY_RELEASE, Keycode(display, "Shift_L"), SHIFT_MASK);
+            SendKey(display, window, "space", 0);
+            XCloseDisplay(display);
+            Thread.Sleep(3000);
+
+            Type(game, lines, "celestials", "celestial Rocket", "save staged");
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(save), TimeSpan.FromMinutes(1)));
+            string[] seen;
+            lock (lines) seen = [.. lines];
+            Assert.Contains(seen, line => line.Contains("| Rocket_1 ") && line.Contains("| Earth"));
+            var apoapsis = seen.Last(line => line.Contains("Apoapsis") && line.Contains(" km"));
+            Assert.True(double.Parse(apoapsis.Split(' ', StringSplitOptions.RemoveEmptyEntries)[^2]) > 6771.01, apoapsis);
+            Assert.DoesNotContain(seen.SkipWhile(line => !line.Contains("Controlling 'Rocket'")), line => line.Contains("xception"));
+
+            // Each stage's tank is below the kerosene it started with: the lower one now flies as Rocket_1.
+            var vehicles = System.Xml.Linq.XDocument.Load(save).Descendants("Vehicle").ToDictionary(vehicle => (string)vehicle.Attribute("Id")!);
+            Assert.InRange(Kerosene(vehicles["Rocket_1"], "LowerTank"), 0.0, 3348.0);
+            Assert.InRange(Kerosene(vehicles["Rocket"], "UpperTank"), 0.0, 1122.0);
+            Assert.DoesNotContain(vehicles["Rocket"].Descendants("PartRef"), part => (string)part.Attribute("InstanceOf")! == "LowerTank");
+        }
+        finally
+        {
+            game.Kill();
+        }
+    }
+
+    /// <summary>The saved kerosene of the vehicle's part made from the template, in kilograms.</summary>
+    private static double Kerosene(System.Xml.Linq.XElement vehicle, string template) =>
+        double.Parse(vehicle.Descendants().First(part => (string?)part.Attribute("InstanceOf") == template)
+            .Descendants("Mole").First(mole => (string)mole.Attribute("SubstancePhaseId")! == "Kerosene(l)")
+            .Element("Mass")!.Attribute("Kg")!.Value);
+
     /// <summary>The console opened, then each line typed into it a second apart.</summary>
     private static void Type(Process game, List<string> lines, params string[] typed)
     {
