@@ -434,9 +434,10 @@ public sealed partial class PhysicsBubble
     #region Single vehicle
 
     /// <summary>
-    /// A lone vehicle: asleep on the surface it turns with the body, coasting on rails it follows
-    /// its orbit and spins torque-free, and otherwise it is stepped by physics like a crowded
-    /// bubble.
+    /// A lone vehicle: on rails the origin first takes the frame its place asks for (the rotating
+    /// frame near the surface); asleep on the surface it turns with the body, coasting on rails it
+    /// follows its orbit and spins torque-free, and otherwise it is stepped by physics like a
+    /// crowded bubble.
     /// </summary>
     private void ApplySingleVehicleMotion(VehicleUpdateState vehicleState)
     {
@@ -452,6 +453,7 @@ public sealed partial class PhysicsBubble
             return;
         }
 
+        UpdateOriginFrame();
         var dt = SimStep.DeltaTime;
         vehicleState.UpdateModules(SimStep);
         if (situation.HasAnyContact())

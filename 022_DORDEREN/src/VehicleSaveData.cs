@@ -59,6 +59,7 @@ public class VehicleSaveData : AstronomicalData
             VehicleData vd = vehicle.SerializeSave();
 
             result.RootPartInstance = vd.RootPartInstance;
+            result.ActiveSequence = vd.ActiveSequence;
             result.SequenceEnvironments = vd.SequenceEnvironments;
             result.FuelLinks = vd.FuelLinks;
             // Only a KittenEva carries a character id.

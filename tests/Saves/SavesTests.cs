@@ -10,7 +10,8 @@ namespace Tests.Saves;
 /// Game and vehicle saves on a running universe: one game process, its home a temporary folder,
 /// runs the settings' onLoad lines on the Core mod's Default system (its start vehicle Rocket
 /// around Earth) and its log is read. The lines run before the first frame, so the game's time is
-/// changed by loading a save from a day into a game, which the test puts in the saves folder.
+/// changed by loading a save from a day into a game, which the test puts in the saves folder; after
+/// them the game runs at x1 and is saved twice through its console.
 /// </summary>
 [Collection("Start")]
 public class SavesTests
@@ -19,7 +20,7 @@ public class SavesTests
     [
         "savevehicle Rocket", "save start", "load dayone", "follow Planet", "save first",
         "load start", "time", "follow Rocket", "load nosuch", "load first", "time", "follow Rocket", "savefiles",
-        "load start", "vehiclesavefiles", "defaultvehiclesavefiles", "loadvehicle nosuch", "loadvehicle Rocket", "help load",
+        "load start", "vehiclesavefiles", "defaultvehiclesavefiles", "loadvehicle nosuch", "simspeed 1", "loadvehicle Rocket", "help load",
     ];
 
     private static readonly Lazy<(string Folder, List<string> Lines, bool RanOn)> Run = new(RunGame);
@@ -48,6 +49,35 @@ public class SavesTests
             "listing 1 defaultvehicles(s)", "save 'nosuch' not found", "load: load the named game");
         Assert.DoesNotContain(lines, line => line.StartsWith("cannot launch"));
         Assert.True(ranOn);
+
+        // Launched onto the pad, Rocket_1 rests in the body's rotating frame: two game saves some
+        // seconds apart find it landed at the same place on the surface, with no error on the way.
+        var launched = OnThePad(folder, "launched");
+        var later = OnThePad(folder, "later");
+        Assert.Equal(("Landed", "Ccf"), (launched.Situation, launched.Frame));
+        Assert.Equal(("Landed", "Ccf"), (later.Situation, later.Frame));
+        Assert.True(later.Seconds - launched.Seconds > 1, $"{launched.Seconds} s, then {later.Seconds} s");
+        Assert.Equal(launched.Radius, later.Radius, 0.001);
+        Assert.Equal(launched.Radians * launched.Radius, later.Radians * later.Radius, 0.001);
+        Assert.DoesNotContain(lines, line => line.Contains("non-CCF frame") || line.Contains("CCI origin with no orbit"));
+    }
+
+    /// <summary>
+    /// The launched Rocket_1 in a game save: its situation and bubble frame, the save's time, and its
+    /// distance from Earth's centre and longitude in Earth's frame (the Default system's Earth turns
+    /// once in 24 hours).
+    /// </summary>
+    private static (string Situation, string Frame, double Seconds, double Radius, double Radians) OnThePad(string folder, string save)
+    {
+        var vehicle = XDocument.Load(Path.Combine(folder, "saves", save, "universe.xml")).Descendants("Vehicle")
+            .Single(element => (string)element.Attribute("Id")! == "Rocket_1");
+        var analytic = vehicle.Element("AnalyticState")!;
+        var position = analytic.Element("PositionCci")!;
+        double X(string axis) => double.Parse((string)position.Attribute(axis)!);
+        var seconds = long.Parse((string)analytic.Element("LastUpdateTime")!.Attribute("Nanos")!) / 1e9;
+        var kinematic = vehicle.Element("KinematicState")!;
+        return ((string)kinematic.Element("Situation")!, (string)kinematic.Element("PhysFrame")!, seconds,
+            Math.Sqrt(X("X") * X("X") + X("Y") * X("Y") + X("Z") * X("Z")), Math.Atan2(X("Y"), X("X")) - seconds * 2 * Math.PI / 86400);
     }
 
     /// <summary>A layout of the HUD, saved, flagged default and read back from its folder, applies as the start applies it.</summary>
@@ -113,6 +143,19 @@ public class SavesTests
         try
         {
             SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("load: load the named game") || game.HasExited; }, TimeSpan.FromMinutes(3));
+            // The launched vehicle some seconds on the pad at x1, saved with the game twice.
+            Thread.Sleep(3000);
+            var display = X11.XOpenDisplay(0);
+            var window = X11.FindGameWindow(display, game.Id);
+            X11.ToggleConsole(display, window);
+            SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("console opened"); }, TimeSpan.FromMinutes(1));
+            foreach (var save in (string[])["launched", "later"])
+            {
+                X11.TypeInConsole(display, window, $"save {save}");
+                SpinWait.SpinUntil(() => File.Exists(Path.Combine(folder, "saves", save, "universe.xml")), TimeSpan.FromMinutes(1));
+                Thread.Sleep(3000);
+            }
+            X11.XCloseDisplay(display);
             var ranOn = !game.WaitForExit(TimeSpan.FromSeconds(2));
             lock (lines) return (folder, [.. lines], ranOn);
         }
