@@ -434,10 +434,10 @@ public sealed partial class PhysicsBubble
     #region Single vehicle
 
     /// <summary>
-    /// A lone vehicle: on rails the origin first takes the frame its place asks for (the rotating
-    /// frame near the surface); asleep on the surface it turns with the body, coasting on rails it
-    /// follows its orbit and spins torque-free, and otherwise it is stepped by physics like a
-    /// crowded bubble.
+    /// A lone vehicle: asleep on the surface it turns with the body (its origin first taking the
+    /// frame its place asks for, the rotating one near the surface), coasting on rails it follows
+    /// its orbit and spins torque-free, and otherwise it is stepped by physics like a crowded
+    /// bubble.
     /// </summary>
     private void ApplySingleVehicleMotion(VehicleUpdateState vehicleState)
     {
@@ -453,11 +453,11 @@ public sealed partial class PhysicsBubble
             return;
         }
 
-        UpdateOriginFrame();
         var dt = SimStep.DeltaTime;
         vehicleState.UpdateModules(SimStep);
         if (situation.HasAnyContact())
         {
+            UpdateOriginFrame();
             var measurements = new KinematicMeasurements(dt);
             ApplySingleSurfaceMotion(SimStep.NextTime, vehicleState, ref measurements, situation.IsFreeInOcean());
             IngestStepKinematicMeasurements(vehicleState, vehicleState.GetReadOnlyStates(), ref measurements, dt);
