@@ -434,7 +434,8 @@ public sealed partial class PhysicsBubble
     #region Single vehicle
 
     /// <summary>
-    /// A lone vehicle: asleep on the surface it turns with the body, coasting on rails it follows
+    /// A lone vehicle: asleep on the surface it turns with the body (its origin first taking the
+    /// frame its place asks for, the rotating one near the surface), coasting on rails it follows
     /// its orbit and spins torque-free, and otherwise it is stepped by physics like a crowded
     /// bubble.
     /// </summary>
@@ -456,6 +457,7 @@ public sealed partial class PhysicsBubble
         vehicleState.UpdateModules(SimStep);
         if (situation.HasAnyContact())
         {
+            UpdateOriginFrame();
             var measurements = new KinematicMeasurements(dt);
             ApplySingleSurfaceMotion(SimStep.NextTime, vehicleState, ref measurements, situation.IsFreeInOcean());
             IngestStepKinematicMeasurements(vehicleState, vehicleState.GetReadOnlyStates(), ref measurements, dt);

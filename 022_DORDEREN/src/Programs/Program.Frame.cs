@@ -56,6 +56,7 @@ public partial class Program
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
             InputEvents.ApplyInputEvents();
+            ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
         }
 
         ImGuiBackend.NewFrame();
@@ -80,6 +81,7 @@ public partial class Program
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) UpdateShaderData((float)inDeltaTime, viewport);
             UpdateRenderingResources(ResourceFrameIndex);
+            ParticleSystem.UpdateParticles(commandBuffer, (float)Universe.GetLastSimStep().DeltaTime, ResourceFrameIndex);
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
             GaugeCanvas.CanvasesRender(commandBuffer, MainViewport, ResourceFrameIndex);
@@ -225,12 +227,13 @@ public partial class Program
 
     /// <summary>
     /// The frame slot's instance data of every viewport that renders: the system's render data, the
-    /// stars, the part models' instances and the far stars' discs.
+    /// stars, the part models' instances and the far stars' discs; and the particles' draws.
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
         PartModelRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
+        ParticleSystem.UpdateRenderData(inFrameIndex);
         foreach (var viewport in Viewports)
         {
             if (!viewport.RendersThisFrame()) continue;
@@ -246,7 +249,7 @@ public partial class Program
     /// <summary>
     /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
     /// stars' discs, the vehicles' part models, the super mesh system's buckets (the Sun's sphere
-    /// when near) and the gizmos, then the orbit lines over them, then the target resolved and left
+    /// when near), the gizmos and the particles, then the orbit lines over them, then the target resolved and left
     /// for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
@@ -270,6 +273,7 @@ public partial class Program
         SetViewport(inCommandBuffer);
         SuperMeshRenderSystem.RenderOpaque(inCommandBuffer);
         GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
+        ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
         OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);

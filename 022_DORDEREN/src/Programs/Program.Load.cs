@@ -3,6 +3,8 @@ using DORDEREN.Atmosphere.Rendering;
 using DORDEREN.Rendering;
 using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.Sun;
+using DORDEREN.Rendering.Particles;
+using DORDEREN.Rendering.Particles.MeshBuffers;
 using RenderCore;
 using RenderCore.Systems;
 
@@ -79,6 +81,8 @@ public partial class Program
         GizmosRenderer = new GizmosRenderer(_renderer, OffscreenTarget, frameCount);
         StaticCelestialDistanceRendering.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
+        ParticleMeshBuffer.Shared.PopulateParticleMeshes();
+        ParticleSystem = new ParticleSystem<ParticleUpdateData, ParticleRenderData>(64, 1024);
 
         // The systems' vehicles take their parts from the default vehicle saves.
         DefaultVehicleSaves.OnApplicationStart();
