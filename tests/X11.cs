@@ -45,6 +45,21 @@ internal static class X11
         return found;
     }
 
+    /// <summary>The 9×9 pixels at the centre all differ from the black clear colour: no lone star does (nor the start vehicle in the map, a dot at most).</summary>
+    public static bool CentreLit(nint display, nint window)
+    {
+        // Only a viewable window can be read; IsViewable is 2.
+        if (XGetWindowAttributes(display, window, out var attributes) == 0 || attributes.MapState != 2) return false;
+        var image = XGetImage(display, window, attributes.Width / 2 - 4, attributes.Height / 2 - 4, 9, 9, ~0UL, 2);
+        if (image == 0) return false;
+        var lit = true;
+        for (var y = 0; y < 9 && lit; y++)
+            for (var x = 0; x < 9 && lit; x++)
+                lit = (XGetPixel(image, x, y) & 0xFFFFFF) != 0;
+        XDestroyImage(image);
+        return lit;
+    }
+
     /// <summary>
     /// One event with a rising time; once flushed, the pause passes (a second: a frame or more), so
     /// the game sees each step on its own.

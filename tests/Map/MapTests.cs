@@ -158,19 +158,6 @@ public class MapTests
         return (attributes.Width / 2.0, attributes.Height / 2.0, widest / 2.0 * ORBIT_RADIUS / EARTH_RADIUS);
     }
 
-    /// <summary>The 9×9 pixels at the centre are all lit (the vehicle in the map is a dot at most).</summary>
-    private static bool CentreLit(nint display, nint window)
-    {
-        XGetWindowAttributes(display, window, out var attributes);
-        var image = XGetImage(display, window, attributes.Width / 2 - 4, attributes.Height / 2 - 4, 9, 9, ~0UL, 2);
-        var lit = true;
-        for (var y = 0; y < 9 && lit; y++)
-            for (var x = 0; x < 9 && lit; x++)
-                lit = (XGetPixel(image, x, y) & 0xFFFFFF) != 0;
-        XDestroyImage(image);
-        return lit;
-    }
-
     private static void Click(nint display, nint window, int x, int y, uint state)
     {
         Send(display, window, MOTION_NOTIFY, 0, state, x, y);
