@@ -101,7 +101,7 @@ public partial class CharacterRenderResources : IDisposable
     private static MeshRenderTechnique Translucent(MeshRenderTechnique technique)
     {
         technique.PipelineWrapper.CreationSettings.ColorBlendState.Value = Ellatix.VulkanApi.Abstractions.Presets.BlendState.BlendColorAlpha.Value;
-        technique.PipelineWrapper.CreationSettings.DepthStencilState.Value = Ellatix.VulkanApi.Abstractions.Presets.DepthStencil.DepthTestNoWrite.Value;
+        technique.PipelineWrapper.CreationSettings.DepthStencilState.Value = RenderingPresets.ReverseZDepthStencil.DepthTestNoWrite.Value;
         return technique;
     }
 

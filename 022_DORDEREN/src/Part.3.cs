@@ -10,9 +10,9 @@ namespace DORDEREN
         /// The part's floating window, toggled by right-clicking the part: its stage and mass, the
         /// control point item for a controllable vehicle, each tank's contents with its transfer
         /// buttons and propellant switch, the flow rule of its engines' feeds, the sections of its
-        /// modules that draw one, and its docking ports' items. A two-tone line joins the window to
-        /// the part on screen. Returns true while the window is hovered, so the parts after it do
-        /// not take the mouse.
+        /// modules that draw one, its docking ports' items and its EVA doors' buttons. A two-tone
+        /// line joins the window to the part on screen. Returns true while the window is hovered,
+        /// so the parts after it do not take the mouse.
         /// </summary>
         public bool OnDrawUi(Vehicle vehicle, Vehicle? controlledVehicle, Camera camera, Viewport viewport,
             in double4x4 matrixAsmb2Ego)
@@ -115,6 +115,14 @@ namespace DORDEREN
                 ImGui.Separator();
                 foreach (var port in ports)
                     port.ShowContextMenu(vehicle, controlledVehicle);
+            }
+
+            var doors = SubtreeModules.Get<EVADoor>();
+            if (!doors.IsEmpty)
+            {
+                ImGui.Separator();
+                foreach (var door in doors)
+                    door.ShowContextMenu(vehicle);
             }
         }
 

@@ -97,6 +97,10 @@ public partial class SuperMeshRenderSystem
         var technique = new MeshRenderTechnique(this, pass, meshSystem, gltfSystem);
         var pipeline = technique.PipelineWrapper;
         pipeline.SetTransientBuffer<MeshRenderTechnique.Ubo>(technique.MainUboBinding, Globals.TransientUniformBuffer);
+        // The passes' viewport state is dynamic, and the scene's depth is reversed (cleared to 0,
+        // nearer is greater).
+        pipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
+        pipeline.CreationSettings.DepthStencilState.Value = RenderingPresets.ReverseZDepthStencil.DepthTestWrite.Value;
         if (skinned)
         {
             pipeline.SetBuffer(1, _skinBoneBuffer.Buffer, _skinBoneBuffer.TotalSize, ByteSize.Zero, VkDescriptorType.StorageBuffer);

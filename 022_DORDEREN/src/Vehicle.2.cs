@@ -450,8 +450,9 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
                 LastUpdateTime = new UniverseTimeReference(this._bubbleOrigin.Time),
                 Situation = this._props.Situation,
                 BubFrame = this._bubbleOrigin.BubFrame,
-                PositionPhys = new Vector3Reference(this._kinematicStates.PositionPhys),
-                VelocityPhys = new Vector3Reference(this._kinematicStates.VelocityPhys),
+                // Against an origin at the body's centre, the one DeserializeSave reads them from.
+                PositionPhys = new Vector3Reference(this._kinematicStates.PositionPhys + this._bubbleOrigin.PositionBub),
+                VelocityPhys = new Vector3Reference(this._kinematicStates.VelocityPhys + this._bubbleOrigin.VelocityBub),
                 Body2Phys = new Vector3Reference(QuaternionEx.ToXyzRadians(this._kinematicStates.Body2Phys)),
                 BodyRates = new Vector3Reference(this._kinematicStates.AngularVelocityPhys),
                 MotionlessTime = new TimeSpanReference(this._props.MotionlessTime),
@@ -3154,6 +3155,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
         var asmb2Ego = GetMatrixAsmb2Ego(camera);
 
         Parts.UpdateRenderData(in asmb2Ego, IsEditedVehicle, viewport, inFrameIndex);
+        UpdateSeatedCrewRenderData(viewport, inFrameIndex);
 
         if (viewport == Program.MainViewport &&
             Program.ShowPhysicsDebug &&
@@ -4247,9 +4249,9 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
 
     protected virtual void UpdateHighlight(Viewport inViewport)
     {
-        // The highlight is cleared outside the normal cursor and map mode, and while a modal is
-        // open.
-        if (Program.GetCursorMode() != GlfwCursorMode.Normal || inViewport.Mode != CameraMode.Map || Program.IsModalOpen())
+        // The highlight is cleared outside the normal cursor and the orbit camera, and while a
+        // modal is open.
+        if (Program.GetCursorMode() != GlfwCursorMode.Normal || inViewport.Mode != CameraMode.Orbit || Program.IsModalOpen())
         {
             if (Highlighted != null)
             {
@@ -4297,6 +4299,8 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
             newHighlightedPart = hoveredPart?.PartParent;
             inViewport.ClosestHoveredPart = newHighlightedPart;
         }
+
+        Highlighted = newHighlightedPart;
     }
 
     private static int3 GetNavballAttitudeAngles(double3 angles)

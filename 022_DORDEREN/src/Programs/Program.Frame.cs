@@ -231,6 +231,8 @@ public partial class Program
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
+        // The kittens' meshes go into the super mesh system's buckets from here on.
+        SuperMeshRenderSystem.ClearBuckets();
         PartModelRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
@@ -248,15 +250,14 @@ public partial class Program
 
     /// <summary>
     /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
-    /// stars' discs, the vehicles' part models, the super mesh system's buckets (the Sun's sphere
-    /// when near), the gizmos and the particles, then the orbit lines over them, then the target resolved and left
-    /// for the composite to sample.
+    /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
+    /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
+    /// the target resolved and left for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
         RenderedViewport = inViewport;
         var camera = inViewport.GetCamera();
-        SuperMeshRenderSystem.ClearBuckets();
         SuperMeshRenderSystem.SetCamMatrices(camera.MVP.view, camera.MVP.projection);
         _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
         _sunRenderer.Draw();
@@ -318,6 +319,7 @@ public partial class Program
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
                 if (body is StaticCelestial celestial) celestial.RebuildFrameResources();
             SuperMeshRenderSystem.Rebuild(_renderer);
+            CharacterRenderResources.Rebuild(this);
             _sunRenderer.Rebuild();
         }
         _composite.Dispose();

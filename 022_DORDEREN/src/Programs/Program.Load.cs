@@ -121,6 +121,8 @@ public partial class Program
         SuperMeshRenderSystem = new SuperMeshRenderSystem(this, new PassContext { PrePass = PrePassRenderer.OpaquePrePassData.Target, MainOpaquePass = OffscreenTarget,
             TransparentPass = OffscreenTarget, ShadowMapPass = _csmSystem }, TextureSystem, MaterialSystem, LightSystem);
         _sunRenderer = new SunRenderer(this, SuperMeshRenderSystem);
+        // Kittens in seats and on EVA draw through the character renderer on the same system.
+        CharacterRenderSystem = new CharacterRenderSystem(new CharacterRenderResources(this, SuperMeshRenderSystem), SuperMeshRenderSystem);
         _cloudShadowsRenderer = new CloudShadowsRenderer(_renderer, frameCount);
         _transparenciesColor = new RenderTarget(_renderer, "Transparencies Color", _renderer.Extent, ColorFormat, VkFormat.Undefined);
         _transparenciesTransmittance = new RenderTarget(_renderer, "Transparencies Transmittance", _renderer.Extent, ColorFormat, VkFormat.Undefined);
