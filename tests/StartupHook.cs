@@ -11,7 +11,9 @@ using DORDEREN;
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
-/// turned off and the renderer rebuilt, as the settings window's Apply and the rebuild it schedules do.
+/// turned off and the renderer rebuilt, as the settings window's Apply and the rebuild it schedules do;
+/// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
+/// at X,Y"), as the part window reckons it.
 /// </summary>
 internal static class StartupHook
 {
@@ -34,6 +36,13 @@ internal static class StartupHook
             {
                 GameSettings.Current.AntiAliasingMethod = GameSettings.AntiAliasing.Disabled;
                 Program.ScheduleRendererRebuild();
+            }
+            else if (act == "crew")
+            {
+                var camera = Program.GetMainCamera();
+                var vehicle = Program.ControlledVehicle!;
+                var at = camera.EgoToScreen(vehicle.Parts.Root.PositionEgo(vehicle.GetMatrixAsmb2Ego(camera)));
+                Console.WriteLine($"tests: crew pod at {at.X:0},{at.Y:0}");
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

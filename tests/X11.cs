@@ -9,7 +9,7 @@ namespace Tests;
 internal static class X11
 {
     public const int KEY_PRESS = 2, KEY_RELEASE = 3, BUTTON_PRESS = 4, BUTTON_RELEASE = 5, MOTION_NOTIFY = 6;
-    public const uint SHIFT_MASK = 1, CONTROL_MASK = 4, BUTTON1_MASK = 0x100;
+    public const uint SHIFT_MASK = 1, CONTROL_MASK = 4, BUTTON1_MASK = 0x100, BUTTON3_MASK = 0x400;
 
     private static long _time = Environment.TickCount64;
 

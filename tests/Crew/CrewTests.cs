@@ -1,0 +1,106 @@
+using System.Diagnostics;
+using System.Xml.Linq;
+using DORDEREN;
+using Xunit;
+using static Tests.X11;
+
+namespace Tests.Crew;
+
+/// <summary>
+/// The crew as a player meets them, in the game started as the README starts it (see
+/// tests/Universe): time stopped, the start vehicle Rocket with Hunter in its pod's seat, the
+/// orbit camera turned by the settings' onLoad line so the pod shows; the startup hook ("crew")
+/// tells where the pod is on the screen. Clicks reach the window through X11, lines its console,
+/// and what they did is read back from game saves.
+/// </summary>
+[Collection("Start")]
+public class CrewTests
+{
+    /// <summary>
+    /// A right click on the pod opens its part window, whose door button ("EVA Hunter") puts the
+    /// kitten outside as a vehicle of its own, controlled, with the seat empty and the roster
+    /// saying EVA; a game saved then and loaded again brings it back there, and it flies on next to
+    /// the pod with no error.
+    /// </summary>
+    [Fact]
+    public void AKittenGoesOnEvaThroughThePodsDoorAndStaysThereThroughAGameSave()
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[interface]\nwelcomePopup = false\n\n" +
+            "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n" +
+            "[console]\nonLoad = [ \"camera orbit 2.4 0.5 1.4\" ]\n");
+        var saves = Path.Combine(Constants.DocumentsFolderPath, "saves");
+        foreach (var save in (string[])["eva", "evaback"])
+            if (Directory.Exists(Path.Combine(saves, save))) Directory.Delete(Path.Combine(saves, save), true);
+        var lines = new List<string>();
+        var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+        start.Environment["TESTS_ACT"] = "crew";
+        using var game = Process.Start(start)!;
+        game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        var display = XOpenDisplay(0);
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: crew pod at")); }, TimeSpan.FromMinutes(5)));
+            string pod;
+            lock (lines) pod = lines.Single(line => line.StartsWith("tests: crew pod at"));
+            var at = pod["tests: crew pod at ".Length..].Split(',').Select(int.Parse).ToArray();
+            var window = FindGameWindow(display, game.Id);
+
+            // The pointer on the pod, a right click; the part window opens 60 px right of and above
+            // it, its door button on the fifth row.
+            Send(display, window, MOTION_NOTIFY, 0, 0, at[0], at[1]);
+            Send(display, window, BUTTON_PRESS, 3, 0, at[0], at[1], flush: false);
+            Send(display, window, BUTTON_RELEASE, 3, BUTTON3_MASK, at[0], at[1]);
+            var (buttonX, buttonY) = (at[0] + 100, at[1] + 63);
+            Send(display, window, MOTION_NOTIFY, 0, 0, buttonX, buttonY);
+            Send(display, window, BUTTON_PRESS, 1, 0, buttonX, buttonY, flush: false);
+            Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, buttonX, buttonY);
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("Controlling 'Hunter'")); }, TimeSpan.FromMinutes(1)));
+
+            ToggleConsole(display, window);
+            foreach (var line in (string[])["save eva", "load eva", "simspeed 1", "save evaback"])
+            {
+                TypeInConsole(display, window, line);
+                Thread.Sleep(2000);
+            }
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(saves, "evaback", "universe.xml")), TimeSpan.FromMinutes(1)));
+            Thread.Sleep(1000);
+
+            foreach (var save in (string[])["eva", "evaback"])
+            {
+                var universe = XDocument.Load(Path.Combine(saves, save, "universe.xml")).Root!;
+                var vehicles = universe.Descendants("Vehicle").ToDictionary(vehicle => (string)vehicle.Attribute("Id")!);
+                Assert.Equal("HunterKitten", (string?)vehicles["Hunter"].Attribute("Character"));
+                Assert.Equal("KittenBackPackPart", (string?)vehicles["Hunter"].Element("RootPartRef")!.Attribute("InstanceOf"));
+                Assert.Empty(vehicles["Rocket"].Descendants("IVASeatData"));
+                Assert.Equal("EVA", (string?)universe.Element("KittenRoster")!.Elements("Kitten")
+                    .Single(kitten => (string)kitten.Attribute("Name")! == "Hunter").Attribute("AssignedVehicleId"));
+                // Out of the pod's hatch: 1.3 m off its side, the pod 5.8 m ahead of the vehicle's
+                // centre of mass.
+                var (hunter, rocket) = (Position(vehicles["Hunter"]), Position(vehicles["Rocket"]));
+                var apart = Math.Sqrt(Enumerable.Range(0, 3).Sum(i => (hunter[i] - rocket[i]) * (hunter[i] - rocket[i])));
+                Assert.InRange(apart, 5.0, 7.0);
+            }
+            lock (lines)
+            {
+                Assert.Contains(lines, line => line.Contains("finished loading save game 'eva'"));
+                Assert.DoesNotContain(lines, line => line.Contains("xception") || line.Contains("NaN"));
+            }
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>A saved vehicle's place around its body (its analytic state), in metres.</summary>
+    private static double[] Position(XElement vehicle)
+    {
+        var position = vehicle.Element("AnalyticState")!.Element("PositionCci")!;
+        return [.. ((string[])["X", "Y", "Z"]).Select(axis => double.Parse((string)position.Attribute(axis)!))];
+    }
+}
