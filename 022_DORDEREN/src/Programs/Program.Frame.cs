@@ -193,6 +193,8 @@ public partial class Program
         LocationMusicPlayer.Update(inDeltaTime);
         SpaceWeatherAlerts.Update(Universe.GetElapsedSeconds());
 
+        // The windows drawn below set it again; the viewports' controllers above read last frame's.
+        IsWindowOpen = false;
         if (DrawUI)
         {
             DrawMainMenuBar();
