@@ -130,8 +130,11 @@ public sealed class ImStringStorage
     // Chunks are pinned, so the address of a text stays valid for the native side all frame.
     private byte[] _chunk = GC.AllocateArray<byte>(ChunkSize, pinned: true);
     private int _used;
+    // Where the last text taken from the current chunk starts: that text may grow in place, also
+    // after room was reserved for it and only partly used (a value formatted into it).
+    private int _lastStart = -1;
 
-    public void Reset() => _used = 0;
+    public void Reset() => (_used, _lastStart) = (0, -1);
 
     /// <summary>
     /// Takes room for a new text of count bytes plus its terminating zero.
@@ -153,7 +156,7 @@ public sealed class ImStringStorage
     internal Span<byte> Reserve(scoped ref byte[]? buffer, scoped ref int start, int length, int count)
     {
         var needed = length + count + 1;
-        var isLast = buffer == _chunk && start + length + 1 == _used;
+        var isLast = buffer == _chunk && start == _lastStart;
         if (isLast && start + needed <= _chunk.Length)
         {
             _used = start + needed;
@@ -167,7 +170,7 @@ public sealed class ImStringStorage
         if (buffer is not null)
             buffer.AsSpan(start, length).CopyTo(_chunk.AsSpan(_used));
         buffer = _chunk;
-        start = _used;
+        start = _lastStart = _used;
         _used += needed;
         return _chunk.AsSpan(start + length, count);
     }

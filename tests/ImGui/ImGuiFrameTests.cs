@@ -74,6 +74,14 @@ public unsafe class ImGuiFrameTests
         }
     }
 
+    /// <summary>Values formatted into an interpolated ImString stand in its text, between its literals.</summary>
+    [Fact]
+    public void AnInterpolatedImStringKeepsTheValuesFormattedIntoIt()
+    {
+        ImString text = $"{60} fps  {17} ms";
+        Assert.Equal("60 fps  17 ms", text.ToString());
+    }
+
     [Fact]
     public void AnInputLineWithEnterReturnsTrueAnswersOnEnterOnly()
     {
