@@ -54,6 +54,7 @@ enum {
     COL_TABLE_HEADER_BG = 47, COL_TABLE_ROW_BG = 50, COL_MODAL_DIM_BG = 59, COL_COUNT = 60,
     KEY_NAMED_BEGIN = 512, KEY_COUNT = 155, KEY_BACKSPACE = 523, KEY_ENTER = 525, KEY_KEYPAD_ENTER = 627,
     WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_NO_BACKGROUND = 128, WF_MENU_BAR = 1024,
+    WF_NO_FOCUS_ON_APPEARING = 4096, WF_NO_BRING_TO_FRONT = 8192,
     TN_FRAMED = 2, TN_DEFAULT_OPEN = 32, TN_NO_TREE_PUSH = 8, TN_LEAF = 256,
     LAYER_WINDOW = 0, LAYER_POPUP = 1, LAYER_MODAL = 2, LAYER_TOOLTIP = 3, INPUT_ENTER_RETURNS_TRUE = 64,
 };
@@ -76,6 +77,8 @@ typedef struct Window {
     float border, title_h, menu_h, scroll; /* the scroll its contents were laid out with */
     vec2 menu_cursor;        /* the content's cursor while items go into the menu bar, side by side */
     int in_menu_bar;
+    int auto_fit;            /* axes (1: x, 2: y) a size of 0 asked to fit to the contents at End */
+    int front;               /* when it last came to the front (created, appearing or clicked) */
     uint32_t popup_id, opener_id; /* a popup's open flag (storage key) and the item that opened it */
 } Window;
 
@@ -123,6 +126,7 @@ typedef struct Stub {
     Window *drawn[128];
     int drawn_count;
     Window *hovered;         /* the topmost window under the mouse in last frame's order */
+    int front_clock;
     char *font;              /* the pushed font, or none for the atlas's first */
     char *atlas;
     struct { int key; b8 down; } events[64]; /* mouse buttons (0..4) and keys, one change per frame each */
@@ -575,12 +579,19 @@ API void igEndFrame(void)
     /* A click outside the popups closes them, but on the item that opened one, which toggles it. */
     Window *root = s->hovered;
     while (root && root->parent) root = root->parent;
+    if (mouse_clicked(0) && root && !(root->flags & WF_NO_BRING_TO_FRONT)) root->front = ++s->front_clock;
     if ((mouse_clicked(0) || mouse_clicked(1)) && !(root && root->layer == LAYER_POPUP))
         for (int i = 0; i < s->order_count; i++)
             if (s->order[i]->popup_id && s->order[i]->opener_id != F(g_ctx, CTX_HOVERED_ID, uint32_t)) *storage(s->order[i]->popup_id, 0) = 0;
     /* The wheel and typed characters were this frame's input. */
     F(IO(), IO_MOUSE_WHEEL, float) = F(IO(), IO_MOUSE_WHEEL_H, float) = 0;
     F(IO(), IO_INPUT_QUEUE_CHARS, int) = 0;
+}
+
+static Window *root_window(Window *w)
+{
+    while (w->parent) w = w->parent;
+    return w;
 }
 
 API void igRender(void)
@@ -596,9 +607,17 @@ API void igRender(void)
     F(dd, DD_OWNER_VIEWPORT, char *) = s->main_viewport;
     F(dd, DD_TEXTURES, char *) = g_ctx + CTX_PLATFORM_IO + PIO_TEXTURES;
     F(g_ctx, CTX_FRAME_RENDERED, int) = F(g_ctx, CTX_FRAME_COUNT, int);
-    /* The background list, the windows layer by layer (each in the order they began, a child
-       after its parent) and the foreground list; the order is kept for hovering. */
+    /* The background list, the windows layer by layer and the foreground list; the order is kept
+       for hovering. */
     s->cmd_lists.size = s->drawn_count = 0;
+    /* As Dear ImGui's focus order: the window that came to the front last draws over the others,
+       a child with its parent (a stable insertion sort by the root's time). */
+    for (int i = 1; i < s->order_count; i++) {
+        Window *w = s->order[i];
+        int j = i;
+        for (; j > 0 && root_window(s->order[j - 1])->front > root_window(w)->front; j--) s->order[j] = s->order[j - 1];
+        s->order[j] = w;
+    }
     for (int layer = -1; layer <= LAYER_TOOLTIP + 1; layer++)
         for (int i = 0; i < (layer >= 0 && layer <= LAYER_TOOLTIP ? s->order_count : 1); i++) {
             Window *w = layer >= 0 && layer <= LAYER_TOOLTIP ? s->order[i] : NULL;
@@ -678,13 +697,19 @@ static void begin_window(Window *w, int flags)
 {
     Stub *s = S();
     int frame = F(g_ctx, CTX_FRAME_COUNT, int), first = w->last_active_frame != frame;
+    /* A new window comes to the front, and so does one appearing again, as Dear ImGui focuses it;
+       the flags keep either at the back (never raised) or where it was (not focused on appearing). */
+    if (!(flags & WF_NO_BRING_TO_FRONT) && (w->last_active_frame < 0 || (w->last_active_frame < frame - 1 && !(flags & WF_NO_FOCUS_ON_APPEARING))))
+        w->front = ++s->front_clock;
     w->appearing = w->last_active_frame < frame - 1;
     w->last_active_frame = frame;
     w->flags = flags;
     if (s->next_pos_cond && (s->next_pos_cond & 1 || w->appearing))
         w->pos = V2(s->next_pos.x - w->size.x * s->next_pivot.x, s->next_pos.y - w->size.y * s->next_pivot.y);
-    if (s->next_size_cond && (s->next_size_cond & 1 || w->appearing))
+    if (s->next_size_cond && (s->next_size_cond & 1 || w->appearing)) {
         w->size = s->next_size;
+        w->auto_fit = w->child ? 0 : (w->size.x == 0) | (w->size.y == 0) << 1;
+    }
     s->next_pos_cond = s->next_size_cond = 0;
     vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
     float title = flags & WF_NO_TITLE_BAR ? 0 : font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2;
@@ -719,8 +744,12 @@ static void end_window(void)
     Window *w = W();
     if (!w) return;
     vec2 pad = win_pad(w);
-    if (w->flags & WF_ALWAYS_AUTO_RESIZE) {
-        w->size = V2(w->cursor_max.x - w->pos.x + pad.x, w->cursor_max.y - w->pos.y + pad.y);
+    if (w->flags & WF_ALWAYS_AUTO_RESIZE || w->auto_fit) {
+        vec2 fit = V2(w->cursor_max.x - w->pos.x + pad.x, w->cursor_max.y - w->pos.y + pad.y);
+        int axes = w->flags & WF_ALWAYS_AUTO_RESIZE ? 3 : w->auto_fit;
+        if (axes & 1) w->size.x = fit.x;
+        if (axes & 2) w->size.y = fit.y;
+        w->auto_fit = 0;
         F(w->native, WIN_SIZE_F, vec2) = w->size;
     }
     /* The content's height past the bottom is how far it scrolls; the wheel over it scrolls it. */
