@@ -218,9 +218,10 @@ public partial class FlightComputer
       }
       else
       {
+        // Q/E roll with the roll sensitivity's share of the authority: half at 50 %, all of it from 100 %.
         axisCmd = axis switch
         {
-          0 => flags.IsSet(ThrusterMapFlags.RollRight) ? 1.0 : flags.IsSet(ThrusterMapFlags.RollLeft) ? -1.0 : 0.0,
+          0 => (flags.IsSet(ThrusterMapFlags.RollRight) ? 1.0 : flags.IsSet(ThrusterMapFlags.RollLeft) ? -1.0 : 0.0) * Math.Min(GameSettings.GetRollSensitivity(), 1.0),
           1 => flags.IsSet(ThrusterMapFlags.PitchUp) ? 1.0 : flags.IsSet(ThrusterMapFlags.PitchDown) ? -1.0 : 0.0,
           _ => flags.IsSet(ThrusterMapFlags.YawRight) ? 1.0 : flags.IsSet(ThrusterMapFlags.YawLeft) ? -1.0 : 0.0,
         };

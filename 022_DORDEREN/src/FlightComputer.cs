@@ -1083,7 +1083,7 @@ public partial class FlightComputer
 
         var thrusterMask = inputs.ThrusterCommandFlags;
         var cmdRate = AttitudeTarget.RatesCci;
-        ApplyManualRateCommand(thrusterMask, ctrlRates.X, cmdRate.X, ref ErrorAngles.X, ref ErrorRates.X, ThrusterMapFlags.RollRight, ThrusterMapFlags.RollLeft);
+        ApplyManualRateCommand(thrusterMask, ctrlRates.X, cmdRate.X, ref ErrorAngles.X, ref ErrorRates.X, ThrusterMapFlags.RollRight, ThrusterMapFlags.RollLeft, GameSettings.GetRollSensitivity());
         ApplyManualRateCommand(thrusterMask, ctrlRates.Y, cmdRate.Y, ref ErrorAngles.Y, ref ErrorRates.Y, ThrusterMapFlags.PitchUp, ThrusterMapFlags.PitchDown);
         ApplyManualRateCommand(thrusterMask, ctrlRates.Z, cmdRate.Z, ref ErrorAngles.Z, ref ErrorRates.Z, ThrusterMapFlags.YawRight, ThrusterMapFlags.YawLeft);
         break;
