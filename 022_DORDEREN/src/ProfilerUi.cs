@@ -15,12 +15,21 @@ namespace DORDEREN
         /// </summary>
         public static bool IsWindowOpen => _window?.IsShown ?? false;
 
-        [MemberNotNull(nameof(_window))]
+        /// <summary>
+        /// Builds the profiler windows on first use: the F3 profiler on the main thread and the GPU,
+        /// and beside it the vehicle worker pool's workers, one CPU profiler each.
+        /// </summary>
+        [MemberNotNull(nameof(_window), nameof(VehicleWorkerWindow))]
         public static void Init()
         {
             if (_window is null)
             {
                 _window = new ProfilerWindow(Profiler.MainThread, Profiler.Gpu);
+            }
+            if (VehicleWorkerWindow is null)
+            {
+                var pool = JobSystems.VehicleWorkerPool;
+                VehicleWorkerWindow = new WorkerProfilerWindow(pool.Name, [.. Enumerable.Range(0, pool.WorkerCount).Select(pool.GetWorkerProfiler)]);
             }
         }
 
@@ -42,6 +51,8 @@ namespace DORDEREN
             // Re-syncs source activity each frame because the window can be closed from its own
             // UI, not only via ToggleWindow.
             _window?.SetSourcesActive(_window.IsShown);
+            if (VehicleWorkerWindow is { } workers)
+                JobSystems.VehicleWorkerPool.SetProfilersActive(workers.IsShown);
             Profiler.OnFrame();
         }
 
@@ -50,6 +61,11 @@ namespace DORDEREN
             if (ImGui.MenuItem("Profiler", selected: IsWindowOpen))
             {
                 ToggleWindow();
+            }
+            if (ImGui.MenuItem("Vehicle Worker Profiler", selected: VehicleWorkerWindow?.IsShown ?? false))
+            {
+                Init();
+                VehicleWorkerWindow.Toggle();
             }
         }
     }

@@ -203,6 +203,8 @@ public partial class Program
             Universe.DrawCelestialWindows(MainViewport);
             GaugeCanvas.CanvasesOnDrawUi();
             ImGuiWindow.DrawAllStaticWindows(MainViewport);
+            MeshDeformationEditor.Draw();
+            PartContactLoadDebug.Draw();
             Editor?.DrawLaunchUi(MainViewport);
             Editor?.EditingSpace.DrawStageWindow(MainViewport);
             Editor?.EditingSpace.DrawResourceWindow(MainViewport);
@@ -210,6 +212,14 @@ public partial class Program
             ControlledVehicle?.OnDrawSelectedUi(MainViewport);
             GaugeCanvas.OnDrawUiFinal();
             Alert.DrawAll(inDeltaTime);
+            if (GameSettings.ShowFrameStatistics())
+            {
+                // At the top right, under the menu bar and clear of its menus.
+                ImString statistics = $"{FramesPerSecond} fps  {FrameTimeMs} ms";
+                var viewport = ImGui.GetMainViewport();
+                var at = viewport.Pos + new float2(viewport.Size.X - ImGui.CalcTextSize(statistics).X - 8f, ImGui.GetFrameHeight() + 4f);
+                ImGui.GetForegroundDrawList().AddText(at, (ImColor8)Color.White.AsByte4, statistics);
+            }
         }
 
         if (EscMenu.Open && !EscMenu.SubMenuOpen)
