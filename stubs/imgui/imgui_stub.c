@@ -563,6 +563,12 @@ API void igNewFrame(void)
     F(io, IO_WANT_CAPTURE_KEYBOARD, b8) = F(g_ctx, CTX_ACTIVE_ID, uint32_t) != 0;
 }
 
+static Window *root_window(Window *w)
+{
+    while (w->parent) w = w->parent;
+    return w;
+}
+
 API void igEndFrame(void)
 {
     int frame = F(g_ctx, CTX_FRAME_COUNT, int);
@@ -577,8 +583,7 @@ API void igEndFrame(void)
     /* A click outside every item clears the active item (a text input stays active until then). */
     if (mouse_clicked(0) && !s->any_hovered) F(g_ctx, CTX_ACTIVE_ID, uint32_t) = 0;
     /* A click outside the popups closes them, but on the item that opened one, which toggles it. */
-    Window *root = s->hovered;
-    while (root && root->parent) root = root->parent;
+    Window *root = s->hovered ? root_window(s->hovered) : NULL;
     if (mouse_clicked(0) && root && !(root->flags & WF_NO_BRING_TO_FRONT)) root->front = ++s->front_clock;
     if ((mouse_clicked(0) || mouse_clicked(1)) && !(root && root->layer == LAYER_POPUP))
         for (int i = 0; i < s->order_count; i++)
@@ -586,12 +591,6 @@ API void igEndFrame(void)
     /* The wheel and typed characters were this frame's input. */
     F(IO(), IO_MOUSE_WHEEL, float) = F(IO(), IO_MOUSE_WHEEL_H, float) = 0;
     F(IO(), IO_INPUT_QUEUE_CHARS, int) = 0;
-}
-
-static Window *root_window(Window *w)
-{
-    while (w->parent) w = w->parent;
-    return w;
 }
 
 API void igRender(void)
