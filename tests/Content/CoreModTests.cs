@@ -54,7 +54,81 @@ public class CoreModTests
     /// mod path, resolved beside the file that includes it, as hot reload looks them up.
     /// </summary>
     [Fact]
-    public void CompiledShaderListsItsIncludesByModPath()
+    public void CompiledShaderListsItsIncludesByModPath() => WithRenderer(vulkan =>
+    {
+        var shader = ModLibrary.Get<ShaderReference>("DistantSphereFrag")!;
+        DoLoad.Invoke(shader, null);
+
+        Assert.NotNull(shader.Shader);
+        Assert.Contains("Content/Core/Shaders/Common/Bindless.glsl", shader.IncludePaths);
+        Assert.Contains("Content/Core/Shaders/Celestial/DistantSphere.glsl", shader.IncludePaths);
+        Assert.True(shader.DependsOn("Content/Core/Shaders/Common/Lighting.glsl"));
+        ((Device)vulkan.Device).DestroyShaderModule(shader.Shader!.Value);
+    });
+
+    /// <summary>
+    /// The game's shader reloader over the runtime Content beside the tests: while [graphics]
+    /// HotShaders is off a shader written on disk keeps its module; once it is on, the shader
+    /// written again, then a file it includes saved as an editor does (a temporary file renamed
+    /// over it), is compiled again within the next frames, and the renderer's rebuild that hands
+    /// the new module to the pipelines is scheduled.
+    /// </summary>
+    [Fact]
+    public void ChangedShaderIsRecompiledWhileHotShadersIsOn() => WithRenderer(vulkan =>
+    {
+        // Neither this shader nor its include is compiled by the test above, whose module is gone.
+        var shader = ModLibrary.Get<ShaderReference>("DistantSphereVert")!;
+        const string include = "Content/Core/Shaders/Common/Global.glsl";
+        var source = File.ReadAllText(shader.ModPath);
+        var included = File.ReadAllText(include);
+        var rebuild = typeof(Program).GetField("_rendererRebuildScheduled", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var graphics = GameSettings.Current.Graphics;
+        DoLoad.Invoke(shader, null);
+        var reloader = new DORDEREN.AssetReloader.ShaderReloader();
+        bool RecompiledWithin(object? before, int seconds)
+        {
+            rebuild.SetValue(null, false);
+            return SpinWait.SpinUntil(() => { reloader.OnFrame(); return !Equals(shader.Shader, before); }, TimeSpan.FromSeconds(seconds));
+        }
+
+        try
+        {
+            graphics.HotShaders = false;
+            reloader.OnFrame();
+            var module = shader.Shader;
+            File.AppendAllText(shader.ModPath, "\n// written while hot shaders is off\n");
+            Assert.False(RecompiledWithin(module, 2));
+            Assert.False((bool)rebuild.GetValue(null)!);
+
+            graphics.HotShaders = true;
+            reloader.OnFrame();
+            File.AppendAllText(shader.ModPath, "\n// written while hot shaders is on\n");
+            Assert.True(RecompiledWithin(module, 10));
+            Assert.True((bool)rebuild.GetValue(null)!);
+
+            module = shader.Shader;
+            File.WriteAllText(include + ".tmp", included + "\n// saved through a temporary file\n");
+            File.Move(include + ".tmp", include, overwrite: true);
+            Assert.True(RecompiledWithin(module, 10));
+        }
+        finally
+        {
+            graphics.HotShaders = false;
+            reloader.OnFrame();
+            rebuild.SetValue(null, false);
+            File.WriteAllText(shader.ModPath, source);
+            File.WriteAllText(include, included);
+            ((Device)vulkan.Device).DestroyShaderModule(shader.Shader!.Value);
+        }
+    });
+
+    private static readonly MethodInfo DoLoad = typeof(ShaderReference).GetMethod("DoLoad", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+    /// <summary>
+    /// Runs the body with the Core mod loaded and a renderer on a small window set as the game's, as
+    /// the start makes them, so shaders compile as they do in the game.
+    /// </summary>
+    private static void WithRenderer(Action<Core.Renderer> body)
     {
         _ = Loaded.Value;
         var renderer = typeof(Program).GetField("_renderer", BindingFlags.NonPublic | BindingFlags.Static)!;
@@ -67,14 +141,7 @@ public class CoreModTests
         renderer.SetValue(null, vulkan);
         try
         {
-            var shader = ModLibrary.Get<ShaderReference>("DistantSphereFrag")!;
-            typeof(ShaderReference).GetMethod("DoLoad", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(shader, null);
-
-            Assert.NotNull(shader.Shader);
-            Assert.Contains("Content/Core/Shaders/Common/Bindless.glsl", shader.IncludePaths);
-            Assert.Contains("Content/Core/Shaders/Celestial/DistantSphere.glsl", shader.IncludePaths);
-            Assert.True(shader.DependsOn("Content/Core/Shaders/Common/Lighting.glsl"));
-            ((Device)vulkan.Device).DestroyShaderModule(shader.Shader!.Value);
+            body(vulkan);
         }
         finally
         {

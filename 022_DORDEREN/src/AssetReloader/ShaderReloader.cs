@@ -13,42 +13,56 @@ namespace DORDEREN.AssetReloader;
 public partial class ShaderReloader
 {
     private Core.Files.FileWatcher _fileWatcher;
+    /// <summary>Full paths the watcher threads saw change, taken by OnFrame on the main thread.</summary>
+    private readonly HashSet<string> _changedFiles = new HashSet<string>();
+    private readonly object _changedFilesLock = new object();
     private Dictionary<string, bool> _dirtyFiles = new Dictionary<string, bool>();
-    private readonly object _dirtyFilesLock = new object();
     private const int RELOAD_TIMEOUT_MS = 2000;
     private Dictionary<string, string> _modPathsToIds = new Dictionary<string, string>();
     private const string CLASS_NAME = nameof(ShaderReloader);
     public bool HotReloadingEnabled;
 
+    /// <summary>
+    /// Made once the mods' assets are loaded: it knows every shader file of a mod in Content by its
+    /// mod path, and watches the runtime Content (the copy the game reads) and, in a source tree
+    /// where it is found, the project's Content, whose changed files are copied over the runtime's.
+    /// </summary>
     public ShaderReloader()
     {
+        foreach (var shader in ModLibrary.AllShaders.GetList())
+        {
+            var path = Core.Files.Paths.Filepath.CorrectSeparators(shader.ModPath);
+            if (path.Contains("Content"))
+                _modPathsToIds[GetModPath(path)] = shader.Id;
+        }
+
+        var directories = new HashSet<string> { GetPathInRuntime("Content") };
+        try
+        {
+            directories.Add(GetContentDirInProject(Core.Files.Project.DORDEREN));
+        }
+        catch (DirectoryNotFoundException)
+        {
+            // Outside a source tree with that project folder, the runtime copy alone is watched.
+        }
+
+        _fileWatcher = new Core.Files.FileWatcher(directories, OnFileChanged);
     }
 
+    /// <summary>
+    /// Runs on the watcher's threads: the path is only noted, the shaders are looked up and compiled
+    /// on the main thread in OnFrame.
+    /// </summary>
     private void OnFileChanged(object sender, FileSystemEventArgs eventArgs)
     {
         var fullPath = Core.Files.Paths.Filepath.CorrectSeparators(eventArgs.FullPath);
         // Skips temporary or backup files whose extension contains '~'.
-        if (Path.GetExtension(fullPath).Contains('~'))
+        if (!HotReloadingEnabled || Path.GetExtension(fullPath).Contains('~'))
             return;
 
-        var attributes = File.GetAttributes(fullPath);
-        if ((attributes & FileAttributes.Directory) != 0)
-            return;
-
-        var modPath = GetModPath(fullPath);
-
-        // A path already queued is not queued again.
-        if (_dirtyFiles.ContainsKey(modPath))
-            return;
-
-        if (HotReloadingEnabled)
-        {
-            lock (_dirtyFilesLock)
-            {
-                var isRuntimePath = Core.Files.Paths.Filepath.IsRuntimePath(fullPath);
-                AddDirtyFiles(modPath, isRuntimePath);
-            }
-        }
+        // A path already noted is not noted again.
+        lock (_changedFilesLock)
+            _changedFiles.Add(fullPath);
     }
 
     public static string GetModPath(string fullPath)
@@ -58,8 +72,47 @@ public partial class ShaderReloader
         return fullPath[fullPath.IndexOf("Content", StringComparison.Ordinal)..];
     }
 
+    /// <summary>
+    /// Each frame: hot reloading follows the HotShaders setting; while it is on, every shader that is
+    /// a changed file or includes one is compiled again (a file changed in the project is first
+    /// copied over its runtime copy) and the renderer is rebuilt, so its pipelines take the new
+    /// modules.
+    /// </summary>
     public void OnFrame()
     {
+        if (GameSettings.HotShaders())
+            EnableHotReloading();
+        else
+            DisableHotReloading();
+
+        string[] changed;
+        lock (_changedFilesLock)
+        {
+            if (!HotReloadingEnabled || _changedFiles.Count == 0)
+                return;
+            changed = [.. _changedFiles];
+            _changedFiles.Clear();
+        }
+
+        // Directories, and files already gone again (an editor's probe or temporary file), are left.
+        foreach (var fullPath in changed)
+        {
+            if (File.Exists(fullPath))
+                AddDirtyFiles(GetModPath(fullPath), Core.Files.Paths.Filepath.IsRuntimePath(fullPath));
+        }
+
+        if (_dirtyFiles.Count == 0)
+            return;
+
+        foreach (var (modPath, isRuntimePath) in _dirtyFiles)
+        {
+            if (!isRuntimePath)
+                CopyToRuntimeDir(modPath);
+            ReloadShader(modPath);
+        }
+
+        _dirtyFiles.Clear();
+        Program.ScheduleRendererRebuild();
     }
 
     private void AddDirtyFiles(string queryModPath, bool isRuntimePath)
@@ -115,6 +168,7 @@ public partial class ShaderReloader
             try
             {
                 shader.DoLoad();
+                DefaultCategory.Log.Info($"{CLASS_NAME}: recompiled '{modPath}'");
             }
             catch (ShaderCompilationException e)
             {
@@ -138,5 +192,13 @@ public partial class ShaderReloader
 
     public void DisableHotReloading()
     {
+        // Calling this again while reloading is disabled does nothing. Changes noted before are
+        // dropped: a file changed while reloading is off is not compiled when it is turned on.
+        if (!HotReloadingEnabled) return;
+
+        HotReloadingEnabled = false;
+        _fileWatcher.DisableWatching();
+        lock (_changedFilesLock)
+            _changedFiles.Clear();
     }
 }

@@ -31,6 +31,7 @@ public partial class Program
             FontManager.RegenerateFonts();
         }
 
+        _shaderReloader?.OnFrame();
         var rebuilt = _rendererRebuildScheduled;
         if (_rendererRebuildScheduled)
             RebuildRenderer(false);

@@ -34,6 +34,9 @@ public partial class Program
     /// <summary>The popup shown before the system starts; the game starts once it closes.</summary>
     private static Popup? _startPopup;
 
+    /// <summary>Made once the mods' shaders are loaded; each frame, while [graphics] HotShaders is on, it recompiles the changed ones.</summary>
+    private static AssetReloader.ShaderReloader? _shaderReloader;
+
     public static int Main(string[] inArgs)
     {
         Directory.CreateDirectory(Constants.LogsFolderPath);
@@ -126,6 +129,7 @@ public partial class Program
         if (!GameSettings.ShowSystemSelection())
             SystemLibrary.Default = SelectSystem.Systems.Find(system => system.Id == GameSettings.Current.System.LastSystemId) ?? SelectSystem.Systems[0];
         LoadGame();
+        _shaderReloader = new AssetReloader.ShaderReloader();
         VkPushConstantRange compositeRange = new() { StageFlags = VkShaderStageFlags.Fragment, Size = ByteSize.Of<CompositeData>() };
         _screenshotCapture = new ScreenshotCapture(_renderer, [ModLibrary.Get<ShaderReference>("FullScreenTriangleVert")!, ModLibrary.Get<ShaderReference>("CompositeFrag")!],
             LinearClampedSampler, compositeRange);

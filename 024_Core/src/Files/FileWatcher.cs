@@ -9,8 +9,9 @@ public class FileWatcher
 	private readonly HashSet<FileSystemWatcher> _fileWatchers;
 
 	/// <summary>
-	/// One recursive watcher per directory; only LastWrite changes are raised. Watching starts
-	/// disabled until EnableWatching is called.
+	/// One recursive watcher per directory; the handler gets a file written, created or renamed
+	/// (an editor that saves through a temporary file renames it over the old one). Watching
+	/// starts disabled until EnableWatching is called.
 	/// </summary>
 	public FileWatcher(HashSet<string> inDirectories, FileSystemEventHandler handler, string inFilter = "*.*")
 	{
@@ -20,13 +21,15 @@ public class FileWatcher
 			var directory = inDirectories.ElementAt(index);
 			var watcher = new FileSystemWatcher(directory, inFilter)
 			{
-				NotifyFilter = NotifyFilters.LastWrite,
+				NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName,
 				IncludeSubdirectories = true,
 				EnableRaisingEvents = false
 			};
 
 			// The handler runs on FileSystemWatcher threads.
 			watcher.Changed += handler;
+			watcher.Created += handler;
+			watcher.Renamed += (sender, eventArgs) => handler(sender, eventArgs);
 			_fileWatchers.Add(watcher);
 		}
 	}
