@@ -13,7 +13,9 @@ using DORDEREN;
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
 /// turned off and the renderer rebuilt, as the settings window's Apply and the rebuild it schedules do;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
-/// at X,Y"), as the part window reckons it.
+/// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
+/// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
+/// "tests: grid off out of the map" and three seconds later the setting on again.
 /// </summary>
 internal static class StartupHook
 {
@@ -43,6 +45,20 @@ internal static class StartupHook
                 var vehicle = Program.ControlledVehicle!;
                 var at = camera.EgoToScreen(vehicle.Parts.Root.PositionEgo(vehicle.GetMatrixAsmb2Ego(camera)));
                 Console.WriteLine($"tests: crew pod at {at.X:0},{at.Y:0}");
+            }
+            else if (act == "grid")
+            {
+                while (Program.ControlledVehicle is null || Program.GetCameraMode() != CameraMode.Map) Thread.Sleep(100);
+                Thread.Sleep(6000);
+                Console.WriteLine("tests: grid on");
+                Thread.Sleep(3000);
+                GameSettings.Current.Interface.MapGridToggle = false;
+                Console.WriteLine("tests: grid off");
+                while (Program.GetCameraMode() == CameraMode.Map) Thread.Sleep(100);
+                Thread.Sleep(2000);
+                Console.WriteLine("tests: grid off out of the map");
+                Thread.Sleep(3000);
+                GameSettings.Current.Interface.MapGridToggle = true;
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -6,6 +6,8 @@ using Ellatix.Numerics;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 
+using DORDEREN.Rendering;
+
 /// <summary>Owns the Vulkan resources that draw the infinite ground plane under the active body.</summary>
 public static class GridPass
 {
@@ -38,6 +40,12 @@ public static class GridPass
 
     /// <summary>How strongly each plane follows its body's SOI tint instead of using a neutral gray grid.</summary>
     private const float BODY_TINT_STRENGTH = 0.65f;
+
+    /// <summary>The disc's outer radius in camera heights over the plane; beyond it the plane is at grazing angles.</summary>
+    private const double OUTER_HEIGHTS = 100.0;
+
+    /// <summary>Camera height, in metres, below which the plane is seen edge-on and not drawn.</summary>
+    private const double MIN_HEIGHT = 1e-3;
 
     private static readonly IParentBody[] PlaneBodies = new IParentBody[MAX_PLANES];
     /// <summary>
@@ -124,10 +132,11 @@ public static class GridPass
     /// <summary>Rebinds the grid descriptor to the current offscreen depth attachment.</summary>
     public static unsafe void UpdateDescriptorSet()
     {
-        // The depth image must be in DepthReadOnlyOptimal whenever the grid samples it.
+        // The depth image must be in the layout of the sampled-depth barrier presets
+        // (DepthStencilReadOnlyOptimal) whenever the grid samples it.
         VkDescriptorImageInfo imageInfo = new()
         {
-            ImageLayout = VkImageLayout.DepthReadOnlyOptimal,
+            ImageLayout = VkImageLayout.DepthStencilReadOnlyOptimal,
             ImageView = Program.OffscreenTarget.DepthImage.ImageView,
             Sampler = Program.PointClampedSampler,
         };
@@ -248,6 +257,154 @@ public static class GridPass
         device.DestroyDescriptorPool(SceneDepthDescriptorPool);
         device.DestroyPipelineLayout(PipelineLayout);
         device.DestroyPipeline(Pipeline);
+    }
+
+    /// <summary>
+    /// The grid draws in the map view only, while the UI shows and the interface's map grid
+    /// setting (mapGridToggle) is on.
+    /// </summary>
+    public static bool ShouldRun(Viewport inViewport) =>
+        inViewport.Mode == CameraMode.Map && Program.DrawUI && GameSettings.ShowMapGrid();
+
+    /// <summary>
+    /// Draws over the viewport's resolved colour the plane of the body the camera follows (the
+    /// followed vehicle's parent), and with ShowBodyPlanes those of its parents and of the
+    /// controlled vehicle's chain: one premultiplied draw per plane, hidden where the scene's depth
+    /// is nearer. The colour is left for the composite to sample. The depth read is the shared
+    /// offscreen target's, which is the main viewport's.
+    /// </summary>
+    public static unsafe void Run(CommandBuffer inCommandBuffer, Viewport inViewport)
+    {
+        if (!ShouldRun(inViewport))
+        {
+            return;
+        }
+
+        Camera camera = inViewport.GetCamera();
+        IParentBody? controlledParent = (Program.ControlledVehicle as IOrbiter)?.Parent;
+        IFollowable? following = camera.Following;
+        Span<GridPlaneDefinition> definitions = stackalloc GridPlaneDefinition[MAX_PLANES];
+        int definitionCount = 0;
+        AppendChain(camera, following as IParentBody ?? (following as IOrbiter)?.Parent ?? controlledParent, definitions, ref definitionCount);
+        if (ShowBodyPlanes)
+        {
+            AppendChain(camera, controlledParent, definitions, ref definitionCount);
+        }
+        else
+        {
+            definitionCount = Math.Min(definitionCount, 1);
+        }
+
+        Span<GridPlaneData> planes = stackalloc GridPlaneData[MAX_PLANES];
+        int planeCount = 0;
+        double pixelAngle = PixelAngle(camera);
+        for (int index = 0; index < definitionCount; index++)
+        {
+            if (TryBuildPlaneData(definitions[..definitionCount], index, pixelAngle, out GridPlaneData plane))
+            {
+                planes[planeCount++] = plane;
+            }
+        }
+
+        if (planeCount == 0)
+        {
+            return;
+        }
+
+        using GpuRegion _ = inCommandBuffer.TagRegion(Profiler.GpuTag.GridPass);
+        RenderTarget target = inViewport.OffscreenTarget;
+        BarrierBatch barriers = new(stackalloc VkImageMemoryBarrier2[2]);
+        barriers.Add(target.DepthImage!, ImageBarrierInfo.Presets.DepthSampledReadF);
+        barriers.Add(target.ColorImage!, ImageBarrierInfo.Presets.ColorAttachmentReadWrite);
+        barriers.SubmitAndFlush(inCommandBuffer);
+
+        VkRenderingAttachmentInfo colorAttachment = new()
+        {
+            ImageView = target.ColorImage!.ImageView,
+            ImageLayout = VkImageLayout.ColorAttachmentOptimal,
+            ResolveMode = VkResolveModeFlags.None,
+            LoadOp = VkAttachmentLoadOp.Load,
+            StoreOp = VkAttachmentStoreOp.Store,
+        };
+        VkRenderingInfo renderingInfo = new()
+        {
+            RenderArea = new VkRect2D { Extent = target.Extent },
+            LayerCount = 1,
+            ViewMask = 0,
+            ColorAttachmentCount = 1,
+            ColorAttachments = &colorAttachment,
+        };
+
+        inCommandBuffer.BeginRendering(ref renderingInfo);
+        inCommandBuffer.BindPipeline(VkPipelineBindPoint.Graphics, Pipeline);
+        Program.SetViewport(inCommandBuffer);
+        // Set 0 the viewport's slice of the global bindings, set 1 the scene depth.
+        inCommandBuffer.BindDescriptorSets(VkPipelineBindPoint.Graphics, PipelineLayout, 0,
+            [GlobalShaderBindings.DescriptorSet, SceneDepthDescriptorSet],
+            [(ByteSize32)GlobalShaderBindings.DynamicOffset(inViewport.Index)]);
+        foreach (GridPlaneData plane in planes[..planeCount])
+        {
+            inCommandBuffer.PushConstants(PipelineLayout, VkShaderStageFlags.Vertex | VkShaderStageFlags.Fragment, ByteSize.Zero, plane);
+            inCommandBuffer.Draw(VERTEX_COUNT, 1, 0, 0);
+        }
+
+        inCommandBuffer.EndRendering();
+        barriers.Add(target.ColorImage!, ImageBarrierInfo.Presets.SampledReadVfc);
+        barriers.SubmitAndFlush(inCommandBuffer);
+    }
+
+    /// <summary>
+    /// One plane's shader record: a disc centred on the camera's foot on the plane, from about a
+    /// pixel's width out to OUTER_HEIGHTS camera heights; the coarsest line spacing the power of ten
+    /// that spans it, and the foot's plane coordinates wrapped by it as the uv origin, so the
+    /// shader's finer powers of ten line up with the body's centre; the body's SOI as the bound
+    /// (zero when infinite); and the SOIs of up to MAX_HOLES collected children cut out.
+    /// </summary>
+    private static bool TryBuildPlaneData(ReadOnlySpan<GridPlaneDefinition> inDefinitions, int inIndex, double inPixelAngle, out GridPlaneData outData)
+    {
+        outData = default;
+        GridPlaneDefinition definition = inDefinitions[inIndex];
+        double3 normal = double3.NormalizeOrZero(double3.Cross(definition.AxisU, definition.AxisV));
+        double3 cameraFromOrigin = -definition.OriginEgo;
+        double u = double3.Dot(cameraFromOrigin, definition.AxisU);
+        double v = double3.Dot(cameraFromOrigin, definition.AxisV);
+        double height = Math.Abs(double3.Dot(cameraFromOrigin, normal));
+        // Edge-on (or with a degenerate normal) the plane covers no pixels.
+        if (!(height > MIN_HEIGHT) || !double.IsFinite(height))
+        {
+            return false;
+        }
+
+        double outerRadius = height * OUTER_HEIGHTS;
+        double innerRadius = height * inPixelAngle;
+        double coarsest = Math.Pow(10.0, Math.Ceiling(Math.Log10(outerRadius)));
+        double3 footEgo = definition.OriginEgo + definition.AxisU * u + definition.AxisV * v;
+
+        // The children are the collected bodies whose parent this plane's body is.
+        Span<float4> holes = stackalloc float4[MAX_HOLES];
+        holes.Clear();
+        int holeCount = 0;
+        for (int index = 0; index < inDefinitions.Length && holeCount < MAX_HOLES; index++)
+        {
+            if (index != inIndex && inDefinitions[index].SoiRadius > 0d && ReferenceEquals((PlaneBodies[index] as IOrbiter)?.Parent, PlaneBodies[inIndex]))
+            {
+                GridHole hole = new() { CenterEgo = inDefinitions[index].OriginEgo, Radius = inDefinitions[index].SoiRadius };
+                holes[holeCount++] = new float4((float3)hole.CenterEgo, (float)hole.Radius);
+            }
+        }
+
+        outData = new GridPlaneData
+        {
+            FootEgoInnerRadius = new float4((float3)footEgo, (float)innerRadius),
+            PlaneUOuterRadius = new float4((float3)definition.AxisU, (float)outerRadius),
+            PlaneVCoarsestMod = new float4((float3)definition.AxisV, (float)coarsest),
+            UvOrigin = new float4((float)PositiveModulo(u, coarsest), (float)PositiveModulo(v, coarsest), 0f, 0f),
+            BoundCenterRadius = new float4((float3)definition.OriginEgo, (float)definition.SoiRadius),
+            Hole0CenterRadius = holes[0],
+            Hole1CenterRadius = holes[1],
+            Color = definition.Color,
+        };
+        return true;
     }
 
     /// <summary>Adds bodies from innermost to outermost, until the preallocated shader capacity is full.</summary>

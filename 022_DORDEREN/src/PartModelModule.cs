@@ -98,7 +98,8 @@ public class PartModelModule : Module<PartModelModule>, IDisposable
 
     /// <summary>
     /// Instance state bits the part-model shaders read: highlight, grab, translucency and selection
-    /// from the part, and the edited-vehicle and interior-viewport bits shared by the whole draw.
+    /// from the part, and the edited-vehicle and interior-viewport bits shared by the whole draw. A
+    /// selected part composed for the main viewport sets PartSelectedRenderer.AnySelected.
     /// </summary>
     internal static int ComputeStateBitFlags(Part part, bool isEditedVehicle, Viewport viewport)
     {
@@ -108,7 +109,11 @@ public class PartModelModule : Module<PartModelModule>, IDisposable
         if (highlighted || highlightedForFuelFlow) flags |= StateBit.Highlighted;
         if (part.Grabbed) flags |= StateBit.Grabbed;
         if (part.FakeTranslucent) flags |= StateBit.FakeTranslucent;
-        if (part.Selected) flags |= StateBit.Selected;
+        if (part.Selected)
+        {
+            flags |= StateBit.Selected;
+            if (viewport == Program.MainViewport) PartSelectedRenderer.AnySelected = true;
+        }
         if (isEditedVehicle) flags |= StateBit.NoCelestialShadows;
         if (viewport.Mode == CameraMode.IVA) flags |= StateBit.NoPlanetShine;
         if (part.SelectedConnected) flags |= StateBit.SelectedConnected;

@@ -23,8 +23,16 @@ public static class PartSelectedRenderer
     public static VkDescriptorSet TargetTexturesDescriptorSet;
 
     /// <summary>
+    /// Whether the main viewport's part models were composed this frame with a selected part
+    /// (PartModelModule.ComputeStateBitFlags sets it); the mask is cleared, drawn into and applied
+    /// only then.
+    /// </summary>
+    public static bool AnySelected;
+
+    /// <summary>
     /// The selection mask's and the scene colour's storage-image layouts with one set each, the
-    /// compute layout over both with the highlight colour pushed, then the pipeline and the mask.
+    /// compute layout over both with the highlight colour pushed, then the pipeline, the mask and
+    /// the scene colour's set on the offscreen target's colour.
     /// </summary>
     public static void Build()
     {
@@ -41,6 +49,7 @@ public static class PartSelectedRenderer
         PipelineLayout = device.CreatePipelineLayout([SelectedTextureDescriptorSetLayout, TargetTexturesDescriptorSetLayout], [range]);
         BuildPipeline();
         BuildImage();
+        WriteTargetDescriptorSet();
     }
 
     public static unsafe void BuildPipeline()
@@ -205,8 +214,14 @@ public static class PartSelectedRenderer
 
         BuildImage();
 
-        // The target binding is rewritten to the current ColorImage view, so the offscreen target
-        // must be rebuilt before this runs.
+        // The offscreen target must be rebuilt before this runs.
+        WriteTargetDescriptorSet();
+    }
+
+    /// <summary>Points the scene colour's set at the offscreen target's current ColorImage view.</summary>
+    private static unsafe void WriteTargetDescriptorSet()
+    {
+        Core.Renderer renderer = Program.GetRenderer();
         VkDescriptorImageInfo imageInfo = new()
         {
             ImageLayout = VkImageLayout.General,

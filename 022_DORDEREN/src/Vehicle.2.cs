@@ -4300,6 +4300,16 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
             inViewport.ClosestHoveredPart = newHighlightedPart;
         }
 
+        // The highlighted part is the selected one its models draw into PartSelectedRenderer's
+        // mask, outlined in the hover highlight colour.
+        if (Highlighted != newHighlightedPart)
+        {
+            if (Highlighted != null)
+                Highlighted.Selected = false;
+            if (newHighlightedPart != null)
+                newHighlightedPart.Selected = true;
+        }
+
         Highlighted = newHighlightedPart;
     }
 

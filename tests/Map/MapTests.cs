@@ -113,15 +113,80 @@ public class MapTests
         }
     }
 
-    /// <summary>The game as its own process, its output gathered, once it controls its start vehicle in the map.</summary>
-    private static Process StartGame(List<string> lines)
+    /// <summary>
+    /// The grid pass draws Earth's plane over the map while the interface's mapGridToggle is on
+    /// (the default), and draws nothing outside the map: the startup hook turns the setting off in
+    /// the map, and on again once M has left it for the orbit camera, set off the orbit's plane
+    /// (where the plane would show around the vehicle). The lower half of the window (the alerts
+    /// stand above it) changes with the first, not with the second.
+    /// </summary>
+    [Fact]
+    public void TheGridDrawsInTheMapOnlyWhileTheSettingIsOn()
+    {
+        var lines = new List<string>();
+        using var game = StartGame(lines, mapGrid: true, act: "grid", onLoad: "\"camera orbit 0.5 0.5 1.5\", ");
+        var display = XOpenDisplay(0);
+        try
+        {
+            var window = FindGameWindow(display, game.Id);
+            uint[] After(string line)
+            {
+                Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(l => l.StartsWith(line)); }, TimeSpan.FromMinutes(5)));
+                Thread.Sleep(1000);
+                return LowerHalf(display, window);
+            }
+            var mapOn = After("tests: grid on");
+            var mapOff = After("tests: grid off");
+            Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+            SendKey(display, window, "m", 0);
+            var outOff = After("tests: grid off out of the map");
+            var outOn = After("tests: done");
+
+            Assert.InRange(mapOn.Zip(mapOff).Count(pair => pair.First != pair.Second), 1000, int.MaxValue);
+            Assert.Equal(outOff, outOn);
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>The pixels of the window's lower half.</summary>
+    private static uint[] LowerHalf(nint display, nint window)
+    {
+        XGetWindowAttributes(display, window, out var attributes);
+        var (width, height) = (attributes.Width, attributes.Height / 2);
+        var image = XGetImage(display, window, 0, height, width, height, ~0UL, 2);
+        var pixels = new uint[width * height];
+        for (var y = 0; y < height; y++)
+            for (var x = 0; x < width; x++)
+                pixels[y * width + x] = (uint)XGetPixel(image, x, y) & 0xFFFFFF;
+        XDestroyImage(image);
+        return pixels;
+    }
+
+    /// <summary>
+    /// The game as its own process, its output gathered, once it controls its start vehicle in the
+    /// map; the map grid off unless asked for (FindOrbit takes the widest lit run for Earth's disc,
+    /// and the grid's lines run wider), this assembly as its startup hook doing what "act" names
+    /// when it is not null, and the onLoad lines given run before those entering the map.
+    /// </summary>
+    private static Process StartGame(List<string> lines, bool mapGrid = false, string? act = null, string onLoad = "")
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nwidth = 1280\nheight = 720\nposX = 0\nposY = 0\nmode = \"Windowed\"\nantialiasing = \"MultisampleX4\"\n\n" +
-            "[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
-            "[console]\nonLoad = [ \"camera map 0 1.5707963 3\", \"camera map 0 1.5707963 3\" ]\n");
-        var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
+            "[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n" +
+            $"mapGridToggle = {(mapGrid ? "true" : "false")}\n\n" +
+            $"[console]\nonLoad = [ {onLoad}\"camera map 0 1.5707963 3\", \"camera map 0 1.5707963 3\" ]\n");
+        var info = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        if (act is not null)
+        {
+            info.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+            info.Environment["TESTS_ACT"] = act;
+        }
+        var game = Process.Start(info)!;
         game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
         game.BeginOutputReadLine();
         Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("Controlling 'Rocket'")); }, TimeSpan.FromMinutes(5)));

@@ -233,8 +233,10 @@ public partial class Program
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
-        // The kittens' meshes go into the super mesh system's buckets from here on.
+        // The kittens' meshes go into the super mesh system's buckets from here on; the part
+        // models' composing tells whether one of the main viewport's is selected.
         SuperMeshRenderSystem.ClearBuckets();
+        PartSelectedRenderer.AnySelected = false;
         PartModelRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
@@ -254,7 +256,9 @@ public partial class Program
     /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
     /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
     /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
-    /// the target resolved and left for the composite to sample.
+    /// the target resolved; on it the hovered part's highlight (the main viewport's part models
+    /// mark it in PartSelectedRenderer's mask) and in the map the grid; then left for the composite
+    /// to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
@@ -264,6 +268,10 @@ public partial class Program
         _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
         _sunRenderer.Draw();
         var target = inViewport.OffscreenTarget;
+        // The part models of the main viewport mark the hovered (selected) part in the mask.
+        var highlightsParts = inViewport == MainViewport && PartSelectedRenderer.AnySelected;
+        if (highlightsParts)
+            PartSelectedRenderer.ClearColorImage(inCommandBuffer);
         target.BeginRendering(inCommandBuffer,
             new VkClearValue { Color = new VkClearColorValue { Float32 = Color.Black.AsFloat4 } },
             new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
@@ -283,6 +291,13 @@ public partial class Program
 
         target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
+
+        if (highlightsParts)
+            PartSelectedRenderer.Run(inCommandBuffer);
+        GridPass.Run(inCommandBuffer, inViewport);
+        BarrierBatch barriers = new(stackalloc VkImageMemoryBarrier2[1]);
+        barriers.Add(target.ColorImage!, ImageBarrierInfo.Presets.SampledReadVfc);
+        barriers.SubmitAndFlush(inCommandBuffer);
     }
 
     /// <summary>
@@ -312,11 +327,13 @@ public partial class Program
         GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)
             OrbitLinePass.Rebuild(viewport);
+        GridPass.Rebuild();
         if (_planetTransparencies is not null)
         {
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
                 if (body is StaticCelestial celestial) celestial.RebuildFrameResources();

@@ -78,6 +78,7 @@ public partial class Program
         GlobalShaderBindings.Initialize(_renderer, frameCount);
         LoadHud();
         OrbitLinePass.Build();
+        GridPass.Build();
         GizmosRenderer = new GizmosRenderer(_renderer, OffscreenTarget, frameCount);
         StaticCelestialDistanceRendering.Build();
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);

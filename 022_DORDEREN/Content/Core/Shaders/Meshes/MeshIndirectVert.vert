@@ -10,6 +10,8 @@ layout(location = 1) in vec3 inNormal;
 layout(location = 2) in vec2 inUv;
 layout(location = 0) out vec3 outNormal;
 layout(location = 1) out vec2 outUv;
+// The instance's state bits (PartModelModule.ComputeStateBitFlags), for the selection mask.
+layout(location = 2) flat out int outStateBits;
 
 void main()
 {
@@ -17,4 +19,5 @@ void main()
     gl_Position = Global.ViewProjection * model * vec4(inPosition, 1.0);
     outNormal = mat3(model) * inNormal;
     outUv = inUv;
+    outStateBits = partInstances[gl_InstanceIndex].StateBitFlag;
 }

@@ -1,5 +1,7 @@
-// One grid plane (GridPlaneData): the plane's foot relative to the camera and its inner radius,
-// its U axis and outer radius, its V axis, the uv origin, bounds, two holes and the colour.
+// One grid plane (GridPlaneData): the camera's foot on the plane relative to the camera and the
+// disc's inner radius, its U axis and outer radius, its V axis and coarsest line spacing, the uv
+// origin (the foot's plane coordinates wrapped by that spacing), the bound (the body's centre and
+// SOI radius, 0 for none), two holes (a child's centre and SOI radius) and the colour; in metres.
 layout(push_constant) uniform GridPlane
 {
     vec4 FootEgoInnerRadius;
