@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.IO.MemoryMappedFiles;
+using System.Text;
 using System.Threading;
 
 namespace Ellatix.Monitor.Common;
@@ -77,6 +78,47 @@ internal sealed class CrashTailRing : IDisposable
     }
 
     /// <summary>
+    /// Publishes one complete line into the next slot, over the oldest once the ring is full. A
+    /// line longer than a slot keeps its start and ends in " [truncated]". The slot's sequence is
+    /// zeroed while its length and payload change and set last, so a reader that finds the
+    /// sequence it read first still there afterwards has read the whole line (see
+    /// <see cref="CrashTailSnapshot"/>). Does nothing once disposed.
+    /// </summary>
+    public void Write(string line)
+    {
+        int payloadSize = _slotSize - SlotHeaderSize;
+        byte[] bytes = Encoding.UTF8.GetBytes(line);
+        int length = bytes.Length;
+        if (length > payloadSize)
+        {
+            // Cut at a character boundary (not inside a UTF-8 sequence) with room for the marker.
+            length = payloadSize - TruncatedMarker.Length;
+            while (length > 0 && (bytes[length] & 0xC0) == 0x80)
+                length--;
+            Array.Resize(ref bytes, length + TruncatedMarker.Length);
+            TruncatedMarker.CopyTo(bytes.AsSpan(length));
+            length = bytes.Length;
+        }
+
+        lock (_accessor)
+        {
+            if (Volatile.Read(ref _disposed) != 0)
+                return;
+
+            // Sequences start at 1: 0 marks a slot never written (or being written).
+            long sequence = _sequence + 1;
+            long slotOffset = HeaderSize + ((sequence - 1) % _slotCount) * _slotSize;
+            _accessor.Write(slotOffset, 0L);
+            Thread.MemoryBarrier();
+            _accessor.Write(slotOffset + 8, length);
+            _accessor.WriteArray(slotOffset + SlotHeaderSize, bytes, 0, length);
+            Thread.MemoryBarrier();
+            _accessor.Write(slotOffset, sequence);
+            Interlocked.Exchange(ref _sequence, sequence);
+        }
+    }
+
+    /// <summary>
     /// Keeps the file on dispose for offline reading.
     /// </summary>
     public void Preserve() => _preserve = true;
@@ -85,8 +127,12 @@ internal sealed class CrashTailRing : IDisposable
     {
         // Only the first call proceeds, so repeated or concurrent disposal never touches a
         // disposed accessor.
-        if (Interlocked.Exchange(ref _disposed, 1) != 0)
-            return;
+        // The lock waits out a Write in progress, which checks _disposed under it.
+        lock (_accessor)
+        {
+            if (Interlocked.Exchange(ref _disposed, 1) != 0)
+                return;
+        }
 
         if (!_preserve)
         {

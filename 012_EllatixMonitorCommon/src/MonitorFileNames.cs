@@ -60,6 +60,20 @@ internal static class MonitorFileNames
     }
 
     /// <summary>
+    /// The crash-tail ring of the log at <paramref name="logFilePath"/>, beside it: <c>DORDEREN.log</c>
+    /// has <c>DORDEREN.tail</c>, whose tail names <c>DORDEREN</c> as its full history.
+    /// </summary>
+    public static string CrashTailRing(string logFilePath)
+        => Path.ChangeExtension(logFilePath, ".tail");
+
+    /// <summary>
+    /// Where the helper writes the crash tail of the process <paramref name="processId"/> started
+    /// at <paramref name="stamp"/>: beside its log, <c>DORDEREN.{stamp}.{processId}.log</c>.
+    /// </summary>
+    public static string CrashTail(string logFilePath, string stamp, int processId)
+        => Path.Combine(Path.GetDirectoryName(logFilePath) ?? "", Stem(Path.GetFileNameWithoutExtension(logFilePath), stamp, processId) + ".log");
+
+    /// <summary>
     /// Falls back to the current time when the start time cannot be read, so the stamp is always
     /// produced.
     /// </summary>

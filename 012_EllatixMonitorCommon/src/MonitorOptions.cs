@@ -6,6 +6,7 @@ public struct LoggerOptions
     /// <summary>The current session's log; an earlier one at this path is archived beside it.</summary>
     public string LogFilePath { get; init; }
 
+    /// <summary>How many lines the helper holds before writing them to the file; 0 writes each line at once.</summary>
     public int CacheCount { get; init; }
 
     /// <summary>How many archived logs are kept; 0 keeps all.</summary>
@@ -21,14 +22,27 @@ public struct CollectorOptions
 
     public DumpType LastChance { get; init; }
 
+    /// <summary>How many dumps are kept in <see cref="DumpPath"/>, the oldest deleted first; 0 keeps all.</summary>
     public int KeepCount { get; init; }
 
+    /// <summary>Milliseconds the helper waits for a dump to be written; 0 waits 30 s.</summary>
     public int Timeout { get; init; }
 }
 
+/// <summary>
+/// A dump's kind; the helper passes the name to dotnet-dump's <c>--type</c>. None takes no dump.
+/// </summary>
 public enum DumpType
 {
     None = 0,
+    /// <summary>Modules, threads and their stacks.</summary>
+    Mini = 1,
+    /// <summary>Mini with the managed heap.</summary>
+    Heap = 2,
+    /// <summary>Mini without personal data.</summary>
+    Triage = 3,
+    /// <summary>All of the process's memory.</summary>
+    Full = 4,
 }
 
 /// <summary>

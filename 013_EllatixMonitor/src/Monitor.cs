@@ -103,6 +103,10 @@ public class Monitor : IDisposable
         }
         else
         {
+            // The helper reads the log's last lines from this ring when this process ends
+            // without stopping it.
+            LogProvider.AddCrashTail(MonitorFileNames.CrashTailRing(loggerOptions.LogFilePath));
+
             // Field order and types form the wire format the helper reads, a header int followed
             // by the values, and must match its reader.
             PipeServer.PacketWriter.Write((int)PacketHeader.Logger);
@@ -197,6 +201,13 @@ public class Monitor : IDisposable
             WorkingDirectory = binDir
         };
         processInfo.Environment["PipeServerHandle"] = PipeServer.GetPipeStreamHandle();
+        // The helper is a framework-dependent program: it runs on the .NET this process runs on,
+        // wherever that is installed.
+        string dotnetRoot = Path.GetFullPath(Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), "../../.."));
+        if (Environment.GetEnvironmentVariable("DOTNET_ROOT") is null && Directory.Exists(Path.Combine(dotnetRoot, "host", "fxr")))
+        {
+            processInfo.Environment["DOTNET_ROOT"] = dotnetRoot;
+        }
 
         if (debugLogPath != string.Empty)
         {
@@ -435,7 +446,22 @@ public class Monitor : IDisposable
                 // stream.
                 byte[] bytes = new byte[stream.Length];
                 stream.ReadExactly(bytes);
-                File.WriteAllBytes(outputPath, bytes);
+                // Written beside it and renamed over it, so a helper running from the file (another
+                // game's) keeps its own and no start finds a half-written one; executable on Unix.
+                string partPath = $"{outputPath}.{Environment.ProcessId}.part";
+                try
+                {
+                    File.WriteAllBytes(partPath, bytes);
+                    if (!OperatingSystem.IsWindows())
+                    {
+                        File.SetUnixFileMode(partPath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute | UnixFileMode.OtherRead | UnixFileMode.OtherExecute);
+                    }
+                    File.Move(partPath, outputPath, true);
+                }
+                finally
+                {
+                    File.Delete(partPath);
+                }
             }
             else
             {

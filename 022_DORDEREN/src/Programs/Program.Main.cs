@@ -40,7 +40,7 @@ public partial class Program
         using var monitor = new Ellatix.Monitor.Monitor(Path.Combine(Constants.LogsFolderPath, "monitor.log"));
         MonitorLogger.LogFormatter = DORDERENLogFormatter.MonitorLogFormatter;
         monitor.AddLogger(new LoggerOptions { LogFilePath = Path.Combine(Constants.LogsFolderPath, "DORDEREN.log"), MaxArchives = 10 });
-        monitor.AddCollector(new CollectorOptions { DumpPath = Constants.CrashDumpFolderPath });
+        monitor.AddCollector(new CollectorOptions { DumpPath = Constants.CrashDumpFolderPath, LastChance = DumpType.Mini, KeepCount = 10 });
 
         using var loggerFactory = LoggerFactory.Create(builder => builder
             .SetMinimumLevel(LogLevel.Debug)
@@ -49,6 +49,9 @@ public partial class Program
             .AddConsole(options => options.FormatterName = "DORDERENFormatter")
             .AddConsoleFormatter<DORDERENLogFormatter, ConsoleFormatterOptions>());
         LogCategory.Factory = loggerFactory;
+        // Stopping the monitor's helper logs, so the monitor stops before the factory goes (and
+        // again, doing nothing, as the using above ends).
+        using var monitorBeforeLogs = monitor;
 
         for (var i = 0; i < inArgs.Length; i++)
         {
