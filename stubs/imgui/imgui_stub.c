@@ -49,14 +49,14 @@ enum {
     DD_OWNER_VIEWPORT = 56, DD_TEXTURES = 64, PIO_TEXTURES = 296,
 
     COL_TEXT = 0, COL_TEXT_DISABLED = 1, COL_WINDOW_BG = 2, COL_CHILD_BG = 3, COL_POPUP_BG = 4, COL_BORDER = 5,
-    COL_FRAME_BG = 7, COL_TITLE_BG = 10, COL_MENU_BAR_BG = 13, COL_CHECK_MARK = 18, COL_SLIDER_GRAB = 19,
+    COL_FRAME_BG = 7, COL_TITLE_BG = 10, COL_MENU_BAR_BG = 13, COL_SCROLLBAR_BG = 14, COL_SCROLLBAR_GRAB = 15, COL_CHECK_MARK = 18, COL_SLIDER_GRAB = 19,
     COL_BUTTON = 21, COL_HEADER = 24, COL_SEPARATOR = 27, COL_TAB_HOVERED = 34, COL_TAB = 35, COL_TAB_SELECTED = 36,
     COL_TABLE_HEADER_BG = 47, COL_TABLE_ROW_BG = 50, COL_MODAL_DIM_BG = 59, COL_COUNT = 60,
     KEY_NAMED_BEGIN = 512, KEY_COUNT = 155, KEY_BACKSPACE = 523, KEY_ENTER = 525, KEY_KEYPAD_ENTER = 627,
-    WF_NO_TITLE_BAR = 1, WF_ALWAYS_AUTO_RESIZE = 64, WF_NO_BACKGROUND = 128, WF_MENU_BAR = 1024,
+    WF_NO_TITLE_BAR = 1, WF_NO_SCROLLBAR = 8, WF_NO_SCROLL_WITH_MOUSE = 16, WF_ALWAYS_AUTO_RESIZE = 64, WF_NO_BACKGROUND = 128, WF_MENU_BAR = 1024,
     WF_NO_FOCUS_ON_APPEARING = 4096, WF_NO_BRING_TO_FRONT = 8192,
     TN_FRAMED = 2, TN_DEFAULT_OPEN = 32, TN_NO_TREE_PUSH = 8, TN_LEAF = 256,
-    LAYER_WINDOW = 0, LAYER_POPUP = 1, LAYER_MODAL = 2, LAYER_TOOLTIP = 3, INPUT_ENTER_RETURNS_TRUE = 64,
+    LAYER_WINDOW = 0, LAYER_MODAL = 1, LAYER_POPUP = 2, LAYER_TOOLTIP = 3, /* a modal's combos and menus over it */ INPUT_ENTER_RETURNS_TRUE = 64,
 };
 
 typedef struct Window {
@@ -75,6 +75,8 @@ typedef struct Window {
     int layer, bg_vtx, title_vtx, child;
     uint32_t bg_col, title_col, border_col;
     float border, title_h, menu_h, scroll; /* the scroll its contents were laid out with */
+    float bar;               /* its vertical scroll bar's width, when last frame's contents overflowed */
+    float cell_left, cell_right; /* the table cell items go in, or 0 */
     vec2 menu_cursor;        /* the content's cursor while items go into the menu bar, side by side */
     int in_menu_bar;
     int auto_fit;            /* axes (1: x, 2: y) a size of 0 asked to fit to the contents at End */
@@ -148,6 +150,8 @@ static Window *W(void) { return S()->stack_depth ? S()->stack[S()->stack_depth -
 /* The window padding the window began with. */
 static vec2 win_pad(Window *w) { return F(w->native, WIN_PADDING, vec2); }
 static float font_size(void) { return F(ST(), ST_FONT_SIZE_BASE, float); }
+/* The right edge items fill to: the table cell's, else the window's content less its scroll bar. */
+static float content_right(Window *w) { return w->cell_right > 0 ? w->cell_right : w->pos.x + w->size.x - win_pad(w).x - w->bar; }
 static char *font(void) { return S()->font ? S()->font : atlas_default_font(S()->atlas); }
 
 /* ---- ID hashing: CRC32 of the label seeded by the ID stack top; "###" restarts the hash ---- */
@@ -233,7 +237,7 @@ static float item_width(void)
     float width = s->next_item_width ? s->next_item_width
                 : s->item_width_depth ? s->item_width_stack[s->item_width_depth - 1]
                 : w ? w->size.x * 0.65f : 100.0f;
-    if (width < 0 && w) width = fmaxf(1.0f, w->pos.x + w->size.x - win_pad(w).x - w->cursor.x + width);
+    if (width < 0 && w) width = fmaxf(1.0f, content_right(w) - w->cursor.x + width);
     return width;
 }
 
@@ -253,7 +257,7 @@ static int item_add(uint32_t id, vec2 size)
     s->last_max = V2(pos.x + size.x, pos.y + size.y);
     w->prev_line_end = V2(s->last_max.x, pos.y);
     w->prev_line_height = fmaxf(size.y, w->same_line ? w->prev_line_height : 0);
-    w->cursor = V2(w->pos.x + w->indent + win_pad(w).x
+    w->cursor = V2(w->cell_right > 0 ? w->cell_left : w->pos.x + w->indent + win_pad(w).x
                        + (w->columns > 1 ? w->column_x[w->column] : 0),
                    pos.y + size.y + spacing.y);
     if (w->in_menu_bar) w->cursor = V2(s->last_max.x + spacing.x, pos.y);
@@ -391,6 +395,7 @@ static void style_defaults(char *st)
         { COL_BORDER, 0.40f, 0.45f, 0.52f, 0.60f }, { 6, 0, 0, 0, 0 },
         { COL_FRAME_BG, 0.17f, 0.23f, 0.32f, 0.65f }, { 8, 0.25f, 0.36f, 0.50f, 0.75f }, { 9, 0.30f, 0.45f, 0.65f, 0.85f },
         { COL_TITLE_BG, 0.12f, 0.20f, 0.32f, 1 }, { 11, 0.14f, 0.26f, 0.42f, 1 }, { COL_MENU_BAR_BG, 0.13f, 0.15f, 0.18f, 1 },
+        { COL_SCROLLBAR_BG, 0.05f, 0.06f, 0.08f, 0.60f }, { COL_SCROLLBAR_GRAB, 0.30f, 0.34f, 0.40f, 1 }, { 16, 0.40f, 0.45f, 0.52f, 1 }, { 17, 0.50f, 0.56f, 0.64f, 1 },
         { COL_CHECK_MARK, 0.45f, 0.72f, 1, 1 }, { COL_SLIDER_GRAB, 0.35f, 0.60f, 0.90f, 1 }, { 20, 0.45f, 0.70f, 1, 1 },
         { COL_BUTTON, 0.22f, 0.40f, 0.62f, 0.70f }, { 22, 0.28f, 0.50f, 0.78f, 1 }, { 23, 0.20f, 0.45f, 0.85f, 1 },
         { COL_HEADER, 0.22f, 0.40f, 0.62f, 0.45f }, { 25, 0.28f, 0.50f, 0.78f, 0.75f }, { 26, 0.28f, 0.50f, 0.78f, 1 },
@@ -552,14 +557,25 @@ API void igNewFrame(void)
     s->disabled_depth = s->disabled_stack_depth = s->wrap_depth = 0;
     F(s->draw_data, DD_VALID, b8) = 0;
     /* The hovered window is the topmost under the mouse as the last frame drew them; tooltips
-       take no input. */
+       take no input, nor do the windows under an open modal. */
     s->hovered = NULL;
-    for (int i = s->drawn_count - 1; i >= 0 && !s->hovered; i--) {
+    int modal = -1;
+    for (int i = 0; i < s->drawn_count; i++) if (s->drawn[i]->layer == LAYER_MODAL && !s->drawn[i]->child) modal = i;
+    for (int i = s->drawn_count - 1; i >= 0 && i >= modal && !s->hovered; i--) {
         Window *w = s->drawn[i];
         if (w->layer != LAYER_TOOLTIP && mouse_in(w->pos, V2(w->pos.x + w->size.x, w->pos.y + w->size.y))) s->hovered = w;
     }
     F(g_ctx, CTX_HOVERED_WINDOW, char *) = s->hovered ? s->hovered->native : NULL;
-    F(io, IO_WANT_CAPTURE_MOUSE, b8) = s->hovered != NULL;
+    F(io, IO_WANT_CAPTURE_MOUSE, b8) = s->hovered != NULL || modal >= 0;
+    /* The wheel scrolls the hovered window, or the first parent that can scroll when it cannot or
+       has NoScrollWithMouse; none at all past a window with that flag and no parent. */
+    Window *target = s->hovered;
+    while (target && target->parent && (F(target->native, WIN_SCROLL_MAX + 4, float) <= 0 || target->flags & WF_NO_SCROLL_WITH_MOUSE)) target = target->parent;
+    float wheel = F(io, IO_MOUSE_WHEEL, float);
+    if (target && wheel != 0 && !(target->flags & WF_NO_SCROLL_WITH_MOUSE)) {
+        float *scroll = &F(target->native, WIN_SCROLL + 4, float), h = target->size.y - target->title_h - target->menu_h;
+        *scroll = fminf(fmaxf(*scroll - wheel * fminf(5 * font_size(), h * 0.67f), 0), F(target->native, WIN_SCROLL_MAX + 4, float));
+    }
     F(io, IO_WANT_CAPTURE_KEYBOARD, b8) = F(g_ctx, CTX_ACTIVE_ID, uint32_t) != 0;
 }
 
@@ -692,6 +708,26 @@ static void window_frame(Window *w, float title, float menu)
     if (!(w->flags & WF_ALWAYS_AUTO_RESIZE)) dl_push_clip(w->dl, V2(w->pos.x, w->pos.y + title + menu), V2(w->pos.x + w->size.x, w->pos.y + w->size.y), 1);
 }
 
+/* The vertical scroll bar along the right edge under the title and menu bars, drawn as the window
+   begins: its grab as long as the window's share of last frame's contents, where the scroll puts
+   it; dragging it scrolls. */
+static void scroll_bar(Window *w)
+{
+    Stub *s = S();
+    float max = F(w->native, WIN_SCROLL_MAX + 4, float), *scroll = &F(w->native, WIN_SCROLL + 4, float);
+    vec2 a = V2(w->pos.x + w->size.x - w->bar, w->pos.y + w->title_h + w->menu_h), b = V2(w->pos.x + w->size.x, w->pos.y + w->size.y);
+    float h = b.y - a.y, grab = fminf(h, fmaxf(F(ST(), ST_GRAB_MIN_SIZE, float), h * h / (h + max)));
+    float y = a.y + (max > 0 ? (h - grab) * fminf(w->scroll / max, 1) : 0);
+    uint32_t id = hash_str("#SCROLLY", w->id), *active = &F(g_ctx, CTX_ACTIVE_ID, uint32_t);
+    int hovered = window_hovered(w) && mouse_in(a, b);
+    if (hovered) { F(g_ctx, CTX_HOVERED_ID, uint32_t) = id; s->any_hovered = 1; }
+    if (hovered && mouse_clicked(0)) *active = id;
+    if (*active == id && !mouse_down(0)) *active = 0;
+    if (*active == id && h > grab) *scroll = fminf(fmaxf(*scroll + F(IO(), IO_MOUSE_DELTA, vec2).y * max / (h - grab), 0), max);
+    dl_rect_filled(w->dl, a, b, col(COL_SCROLLBAR_BG), 0, 0);
+    dl_rect_filled(w->dl, V2(a.x + 2, y + 2), V2(b.x - 2, y + grab - 2), col(COL_SCROLLBAR_GRAB + (*active == id ? 2 : hovered)), F(ST(), ST_FRAME_ROUNDING, float), 0);
+}
+
 static void begin_window(Window *w, int flags)
 {
     Stub *s = S();
@@ -715,6 +751,8 @@ static void begin_window(Window *w, int flags)
     float menu = flags & WF_MENU_BAR ? font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2 : 0;
     float *scroll = &F(w->native, WIN_SCROLL + 4, float);
     w->scroll = *scroll = fminf(fmaxf(*scroll, 0), F(w->native, WIN_SCROLL_MAX + 4, float));
+    w->bar = !(flags & WF_NO_SCROLLBAR) && F(w->native, WIN_SCROLL_MAX + 4, float) > 0 ? F(ST(), ST_SCROLLBAR_SIZE, float) : 0;
+    w->cell_left = w->cell_right = 0;
     w->cursor_start = w->cursor = V2(w->pos.x + pad.x, w->pos.y + title + menu + pad.y - *scroll);
     w->cursor_max = w->cursor;
     w->indent = 0;
@@ -731,6 +769,7 @@ static void begin_window(Window *w, int flags)
     F(n, WIN_SIZE_FULL, vec2) = w->size;
     F(n, WIN_PADDING, vec2) = pad;
     if (first) window_frame(w, title, menu);
+    if (first && w->bar > 0) scroll_bar(w);
     s->stack[s->stack_depth++] = w;
     F(g_ctx, CTX_CURRENT_WINDOW, char *) = n;
     if (window_hovered(w)) F(g_ctx, CTX_HOVERED_WINDOW, char *) = n;
@@ -751,10 +790,8 @@ static void end_window(void)
         w->auto_fit = 0;
         F(w->native, WIN_SIZE_F, vec2) = w->size;
     }
-    /* The content's height past the bottom is how far it scrolls; the wheel over it scrolls it. */
-    float *scroll = &F(w->native, WIN_SCROLL + 4, float), *wheel = &F(IO(), IO_MOUSE_WHEEL, float);
+    /* The content's height past the bottom is how far it scrolls. */
     F(w->native, WIN_SCROLL_MAX + 4, float) = fmaxf(0, w->cursor_max.y + w->scroll - (w->pos.y + w->size.y - pad.y));
-    if (w == s->hovered && *wheel != 0 && F(w->native, WIN_SCROLL_MAX + 4, float) > 0) { *scroll -= *wheel * 3 * font_size(); *wheel = 0; }
     vec2 max = V2(w->pos.x + w->size.x, w->pos.y + w->size.y);
     dl_set_rect(w->dl, w->bg_vtx, w->pos, max, w->bg_col);
     dl_set_rect(w->dl, w->title_vtx, w->pos, V2(max.x, w->pos.y + w->title_h), w->title_h > 0 ? w->title_col : 0);
@@ -798,16 +835,19 @@ API b8 igBeginChild(const char *str_id, vec2 size, int child_flags, int window_f
     char name[160];
     uint32_t id = get_id(str_id);
     snprintf(name, sizeof name, "%s/%s_%08X", parent ? parent->name : "", str_id ? str_id : "", id);
-    vec2 avail = parent ? V2(parent->pos.x + parent->size.x - parent->cursor.x, parent->pos.y + parent->size.y - parent->cursor.y) : V2(0, 0);
-    vec2 sz = V2(size.x > 0 ? size.x : avail.x + size.x, size.y > 0 ? size.y : avail.y + size.y);
+    vec2 avail = parent ? V2(parent->pos.x + parent->size.x - parent->bar - parent->cursor.x, parent->pos.y + parent->size.y - parent->cursor.y) : V2(0, 0);
+    Window *w = find_window(name, 1);
+    /* ImGuiChildFlags_AutoResizeY (32): the height its contents took last frame, fitted at End. */
+    int fit_y = child_flags & 32 && size.y <= 0;
+    vec2 sz = V2(size.x > 0 ? size.x : avail.x + size.x, fit_y ? (w->last_active_frame < 0 ? 0 : w->size.y) : size.y > 0 ? size.y : avail.y + size.y);
     if (parent) { S()->next_pos = parent->cursor; S()->next_pos_cond = 1; S()->next_pivot = V2(0, 0); }
     S()->next_size = sz;
     S()->next_size_cond = 1;
-    Window *w = find_window(name, 1);
     w->parent = parent;
     w->layer = parent ? parent->layer : LAYER_WINDOW;
     w->child = 1 + (child_flags & 1); /* 2: ImGuiChildFlags_Borders */
     begin_window(w, window_flags | WF_NO_TITLE_BAR);
+    if (fit_y) w->auto_fit = 2;
     return 1;
 }
 
@@ -995,7 +1035,7 @@ static void draw_separator(void)
 {
     Stub *s = S();
     if (!W()) return;
-    float y = floorf(s->last_min.y) + 0.5f, right = W()->pos.x + W()->size.x - win_pad(W()).x;
+    float y = floorf(s->last_min.y) + 0.5f, right = content_right(W());
     dl_line(DL(), V2(s->last_min.x, y), V2(fmaxf(right, s->last_min.x + 1), y), col(COL_SEPARATOR), 1);
 }
 
@@ -1019,10 +1059,11 @@ API void igIndent(float w) { Window *win = W(); if (win) { float d = w ? w : F(S
 API void igUnindent(float w) { Window *win = W(); if (win) { float d = w ? w : F(ST(), ST_INDENT_SPACING, float); win->indent -= d; win->cursor.x -= d; } }
 API void igBeginGroup(void) {}
 API void igEndGroup(void) {}
-API vec2 igGetCursorPos(void) { Window *w = W(); return w ? V2(w->cursor.x - w->pos.x, w->cursor.y - w->pos.y) : V2(0, 0); }
-API void igSetCursorPos(vec2 p) { Window *w = W(); if (w) w->cursor = V2(w->pos.x + p.x, w->pos.y + p.y); }
+/* Window-local positions are in the contents, which the scroll moves up. */
+API vec2 igGetCursorPos(void) { Window *w = W(); return w ? V2(w->cursor.x - w->pos.x, w->cursor.y - w->pos.y + w->scroll) : V2(0, 0); }
+API void igSetCursorPos(vec2 p) { Window *w = W(); if (w) w->cursor = V2(w->pos.x + p.x, w->pos.y + p.y - w->scroll); }
 API void igSetCursorPosX(float x) { Window *w = W(); if (w) w->cursor.x = w->pos.x + x; }
-API void igSetCursorPosY(float y) { Window *w = W(); if (w) w->cursor.y = w->pos.y + y; }
+API void igSetCursorPosY(float y) { Window *w = W(); if (w) w->cursor.y = w->pos.y + y - w->scroll; }
 API vec2 igGetCursorScreenPos(void) { return W() ? W()->cursor : V2(0, 0); }
 API void igSetCursorScreenPos(vec2 p) { if (W()) W()->cursor = p; }
 
@@ -1031,7 +1072,7 @@ API vec2 igGetContentRegionAvail(void)
     Window *w = W();
     if (!w) return V2(0, 0);
     vec2 pad = win_pad(w);
-    return V2(fmaxf(0, w->pos.x + w->size.x - pad.x - w->cursor.x), fmaxf(0, w->pos.y + w->size.y - pad.y - w->cursor.y));
+    return V2(fmaxf(0, content_right(w) - w->cursor.x), fmaxf(0, w->pos.y + w->size.y - pad.y - w->cursor.y));
 }
 
 API float igGetTextLineHeight(void) { return font_size(); }
@@ -1053,7 +1094,7 @@ API void igTextUnformatted(const char *text, const char *end)
     Stub *s = S();
     float wrap = -1, x = s->wrap_depth ? s->wrap_stack[s->wrap_depth - 1] : -1;
     /* The wrap position is window-local, 0 for the content's right edge. */
-    if (x >= 0 && W()) wrap = W()->pos.x + (x > 0 ? x : W()->size.x - win_pad(W()).x) - W()->cursor.x;
+    if (x >= 0 && W()) wrap = (x > 0 ? W()->pos.x + x : content_right(W())) - W()->cursor.x;
     item_add(0, text_size(text, end, 0, wrap));
     draw_text(s->last_min, text, end, 0, wrap);
 }
@@ -1429,12 +1470,19 @@ API b8 igBeginMenuBar(void)
 
 API void igEndMenuBar(void) { Window *w = W(); if (w && w->in_menu_bar) { w->cursor = w->menu_cursor; w->in_menu_bar = 0; dl_pop_clip(w->dl); } }
 
-/* An open menu lists its items in a popup under its label. */
+/* An open menu lists its items in a popup under its label. In a menu bar, the pointer on a menu's
+   label while another of the bar's menus is open opens this one instead. */
 API b8 igBeginMenu(const char *label, b8 enabled)
 {
     Stub *s = S();
     int pressed = enabled && widget(label, text_size(label, NULL, 1, -1));
+    int *bar_open = W() && W()->in_menu_bar ? storage(W()->id ^ 0x3E7B, 0) : NULL;
+    if (bar_open && enabled && s->last_hovered && *bar_open && *bar_open != (int)s->last_id && *storage(*bar_open, 0)) {
+        *storage(*bar_open, 0) = 0;
+        *storage(s->last_id, 0) = 1;
+    }
     int open = toggle_open(s->last_id, pressed, 0) && enabled;
+    if (bar_open && open) *bar_open = (int)s->last_id;
     if (enabled) draw_selectable(label, open);
     if (!open) return 0;
     s->next_pos = V2(s->last_min.x, s->last_max.y); s->next_pivot = V2(0, 0); s->next_pos_cond = 1;
@@ -1570,27 +1618,57 @@ API void igSetNextItemAllowOverlap(void) {}
 /* ---- tables and columns: cells laid out left to right, a row per line ---- */
 
 /* A table's rows each start under the last; with ImGuiTableFlags_RowBg (64) a row's background,
-   reserved as it starts, spans it once it ends, in alternating colours. */
-typedef struct { int columns, column, row, flags, setup, row_vtx; float x0, width, row_y; char *dl; char labels[16][64]; } Table;
+   reserved as it starts, spans it once it ends, in alternating colours. Its columns start at off[]
+   past x0; a cell's items go within its column less the cell padding, clipped to the column. */
+typedef struct {
+    int columns, column, row, flags, setup, row_vtx, laid_out, clipped;
+    float x0, total, row_y, off[17], init[16];
+    int col_flags[16];
+    char *dl;
+    char labels[16][64];
+} Table;
 static Table g_tables[16];
 static int g_table_depth;
+
+/* ImGuiTableColumnFlags_WidthFixed (16) columns take the width given, or their label's; the others
+   share the rest by their weights (1 where none is given). */
+static void table_layout(Table *t)
+{
+    float width[16], fixed = 0, weights = 0, pad = F(ST(), ST_CELL_PADDING, vec2).x * 2;
+    for (int i = 0; i < t->columns; i++) {
+        int is_fixed = i < t->setup && t->col_flags[i] & 16;
+        float init = i < t->setup && t->init[i] > 0 ? t->init[i] : 0;
+        width[i] = is_fixed ? (init > 0 ? init : text_size(t->labels[i], NULL, 1, -1).x) + pad : 0;
+        fixed += width[i];
+        if (!is_fixed) weights += init > 0 ? init : 1;
+    }
+    for (int i = 0; i < t->columns; i++) {
+        float init = i < t->setup && t->init[i] > 0 ? t->init[i] : 1;
+        if (!(i < t->setup && t->col_flags[i] & 16)) width[i] = fmaxf(0, t->total - fixed) * init / weights;
+        t->off[i + 1] = t->off[i] + width[i];
+    }
+    t->laid_out = 1;
+}
 
 static void table_row_end(Table *t)
 {
     Window *w = W();
+    if (t->clipped) { dl_pop_clip(t->dl); t->clipped = 0; }
     if (!w || t->row < 0) return;
+    w->cell_left = w->cell_right = 0;
     w->cursor = V2(t->x0, fmaxf(w->cursor.y, w->cursor_max.y + F(ST(), ST_ITEM_SPACING, vec2).y));
-    if (t->flags & 64) dl_set_rect(t->dl, t->row_vtx, V2(t->x0, t->row_y), V2(t->x0 + t->width * t->columns, w->cursor_max.y), col(COL_TABLE_ROW_BG + (t->row & 1)));
+    if (t->flags & 64) dl_set_rect(t->dl, t->row_vtx, V2(t->x0, t->row_y), V2(t->x0 + t->total, w->cursor_max.y), col(COL_TABLE_ROW_BG + (t->row & 1)));
 }
 
 API b8 igBeginTableEx(const char *name, uint32_t id, int columns, int flags, vec2 outer, float inner)
 {
     (void)name; (void)inner;
-    if (!W() || columns < 1 || g_table_depth == 16) return 0;
+    if (!W() || columns < 1 || columns > 16 || g_table_depth == 16) return 0;
     Table *t = &g_tables[g_table_depth++];
-    t->columns = columns; t->column = -1; t->row = -1; t->flags = flags; t->setup = 0;
+    memset(t, 0, sizeof *t);
+    t->columns = columns; t->column = -1; t->row = -1; t->flags = flags;
     t->x0 = W()->cursor.x;
-    t->width = (outer.x > 0 ? outer.x : igGetContentRegionAvail().x) / columns;
+    t->total = outer.x > 0 ? outer.x : igGetContentRegionAvail().x;
     push_id(id);
     return 1;
 }
@@ -1605,6 +1683,7 @@ API void igTableNextRow(int flags, float h)
     if (!g_table_depth || !W()) return;
     Table *t = &g_tables[g_table_depth - 1];
     table_row_end(t);
+    if (!t->laid_out) table_layout(t);
     t->row++;
     t->column = -1;
     t->row_y = W()->cursor.y;
@@ -1617,10 +1696,16 @@ API b8 igTableSetColumnIndex(int n)
     if (!g_table_depth || !W()) return 0;
     Table *t = &g_tables[g_table_depth - 1];
     if (n < 0 || n >= t->columns) return 0;
-    if (t->row < 0) t->row = 0;
-    if (n > t->column && t->column >= 0) { W()->cursor.y = W()->prev_line_end.y; }
+    if (t->row < 0) igTableNextRow(0, 0);
+    Window *w = W();
+    float pad = t->flags & (1 << 23) ? 0 : F(ST(), ST_CELL_PADDING, vec2).x; /* ImGuiTableFlags_NoPadInnerX */
     t->column = n;
-    W()->cursor.x = t->x0 + n * t->width;
+    w->cell_left = t->x0 + t->off[n] + pad;
+    w->cell_right = fmaxf(w->cell_left + 1, t->x0 + t->off[n + 1] - pad);
+    w->cursor = V2(w->cell_left, t->row_y);
+    if (t->clipped) dl_pop_clip(t->dl);
+    dl_push_clip(t->dl, V2(t->x0 + t->off[n], -8192), V2(t->x0 + t->off[n + 1], 8192), 1);
+    t->clipped = 1;
     return 1;
 }
 
@@ -1634,9 +1719,12 @@ API b8 igTableNextColumn(void)
 
 API void igTableSetupColumn(const char *label, int flags, float w, uint32_t user_id)
 {
-    (void)flags; (void)w; (void)user_id;
+    (void)user_id;
     Table *t = g_table_depth ? &g_tables[g_table_depth - 1] : NULL;
-    if (t && t->setup < 16) snprintf(t->labels[t->setup++], sizeof t->labels[0], "%s", label ? label : "");
+    if (!t || t->setup >= t->columns) return;
+    t->col_flags[t->setup] = flags;
+    t->init[t->setup] = w;
+    snprintf(t->labels[t->setup++], sizeof t->labels[0], "%s", label ? label : "");
 }
 
 API void igTableSetupScrollFreeze(int cols, int rows) { (void)cols; (void)rows; }
@@ -1645,11 +1733,12 @@ API void igTableSetupScrollFreeze(int cols, int rows) { (void)cols; (void)rows; 
 API void igTableHeadersRow(void)
 {
     igTableNextRow(0, 0);
-    for (int i = 0; g_table_depth && i < g_tables[g_table_depth - 1].setup && igTableSetColumnIndex(i); i++) {
+    Table *t = g_table_depth ? &g_tables[g_table_depth - 1] : NULL;
+    for (int i = 0; t && i < t->setup && igTableSetColumnIndex(i); i++) {
         vec2 a = W()->cursor;
-        dl_rect_filled(DL(), a, V2(a.x + g_tables[g_table_depth - 1].width, a.y + font_size()), col(COL_TABLE_HEADER_BG), 0, 0);
-        item_add(0, text_size(g_tables[g_table_depth - 1].labels[i], NULL, 1, -1));
-        draw_text(a, g_tables[g_table_depth - 1].labels[i], NULL, 1, -1);
+        dl_rect_filled(DL(), V2(t->x0 + t->off[i], a.y), V2(t->x0 + t->off[i + 1], a.y + font_size()), col(COL_TABLE_HEADER_BG), 0, 0);
+        item_add(0, text_size(t->labels[i], NULL, 1, -1));
+        draw_text(a, t->labels[i], NULL, 1, -1);
     }
 }
 API void *igTableGetSortSpecs(void) { return NULL; }
