@@ -739,12 +739,13 @@ static void begin_window(Window *w, int flags)
     w->appearing = w->last_active_frame < frame - 1;
     w->last_active_frame = frame;
     w->flags = flags;
-    if (s->next_pos_cond && (s->next_pos_cond & 1 || w->appearing))
-        w->pos = V2(s->next_pos.x - w->size.x * s->next_pivot.x, s->next_pos.y - w->size.y * s->next_pivot.y);
+    /* The size first: the pivot places the window by the size it takes this frame. */
     if (s->next_size_cond && (s->next_size_cond & 1 || w->appearing)) {
         w->size = s->next_size;
         w->auto_fit = w->child ? 0 : (w->size.x == 0) | (w->size.y == 0) << 1;
     }
+    if (s->next_pos_cond && (s->next_pos_cond & 1 || w->appearing))
+        w->pos = V2(s->next_pos.x - w->size.x * s->next_pivot.x, s->next_pos.y - w->size.y * s->next_pivot.y);
     s->next_pos_cond = s->next_size_cond = 0;
     vec2 pad = F(ST(), ST_WINDOW_PADDING, vec2);
     float title = flags & WF_NO_TITLE_BAR ? 0 : font_size() + F(ST(), ST_FRAME_PADDING, vec2).y * 2;

@@ -173,4 +173,165 @@ public unsafe class ImGuiFrameTests
             ImGui.DestroyContext(ctx);
         }
     }
+
+    /// <summary>A click as the game's input gives one: pressed and released within one frame.</summary>
+    private static void Click(ImGuiIOPtr io, float2 at)
+    {
+        io.AddMousePosEvent(at.X, at.Y);
+        io.AddMouseButtonEvent(0, true);
+        io.AddMouseButtonEvent(0, false);
+    }
+
+    [Fact]
+    public void AComboInAModalOpensOverItAndPicksWhileTheWindowUnderTheModalTakesNoClick()
+    {
+        var ctx = ImGui.CreateContext();
+        ImGui.SetCurrentContext(ctx);
+        try
+        {
+            var io = ImGui.GetIO();
+            io.Ptr->DisplaySize = new float2(800, 600);
+            string[] types = ["Sandbox", "Testing"];
+            var current = 1;
+            var underPressed = false;
+            float2 combo = default, pick = default;
+            var open = new bool[8];
+
+            // As the start popup: a window under a modal, the combo in a child region of it. The
+            // combo is clicked at frame 1 (released at 2), its first item at 3, the window under
+            // the modal at 5.
+            for (var frame = 0; frame < 8; frame++)
+            {
+                if (frame == 1) Click(io, combo);
+                if (frame == 3) Click(io, pick);
+                if (frame == 5) Click(io, new float2(30, 300));
+                ImGui.NewFrame();
+                ImGui.SetNextWindowPos(float2.Zero, ImGuiCond.Always);
+                ImGui.SetNextWindowSize(new float2(800, 600), ImGuiCond.Always);
+                ImGui.Begin("Under");
+                underPressed |= ImGui.Button("Under", new float2(780, 560));
+                ImGui.End();
+                ImGui.OpenPopup("Config");
+                ImGui.SetNextWindowPos(new float2(400, 300), ImGuiCond.Always, new float2(0.5f, 0.5f));
+                ImGui.SetNextWindowSize(new float2(300, 200), ImGuiCond.Always);
+                Assert.True(ImGui.BeginPopupModal("Config"));
+                ImGui.BeginChild("Region");
+                open[frame] = ImGui.BeginCombo("Type", types[current]);
+                combo = (ImGui.GetItemRectMin() + ImGui.GetItemRectMax()) * 0.5f;
+                if (open[frame])
+                {
+                    for (var i = 0; i < types.Length; i++)
+                    {
+                        if (ImGui.Selectable(types[i], i == current)) current = i;
+                        if (i == 0) pick = (ImGui.GetItemRectMin() + ImGui.GetItemRectMax()) * 0.5f;
+                    }
+                    ImGui.EndCombo();
+                }
+                ImGui.EndChild();
+                ImGui.EndPopup();
+                ImGui.Render();
+            }
+
+            Assert.Equal([false, false, true, true, true, false, false, false], open);
+            Assert.Equal(0, current);
+            Assert.False(underPressed);
+        }
+        finally
+        {
+            ImGui.DestroyContext(ctx);
+        }
+    }
+
+    [Fact]
+    public void TheWheelOverAWindowTallerThanItsContentAreaScrollsItWithinItsContents()
+    {
+        var ctx = ImGui.CreateContext();
+        ImGui.SetCurrentContext(ctx);
+        try
+        {
+            var io = ImGui.GetIO();
+            io.Ptr->DisplaySize = new float2(800, 600);
+            var scroll = new float[16];
+            var max = 0f;
+
+            // Forty lines in a window 150 high; the wheel turns down over a child at its top that has
+            // nothing to scroll, so its parent window scrolls, a frame at a time, up to its end.
+            for (var frame = 0; frame < 16; frame++)
+            {
+                if (frame >= 2)
+                {
+                    io.AddMousePosEvent(100, 95);
+                    io.AddMouseWheelEvent(0, -1);
+                }
+                ImGui.NewFrame();
+                ImGui.SetNextWindowPos(new float2(50, 50), ImGuiCond.Always);
+                ImGui.SetNextWindowSize(new float2(200, 150), ImGuiCond.Always);
+                ImGui.Begin("Lines");
+                scroll[frame] = ImGui.GetScrollY();
+                ImGui.BeginChild("Header", new float2(0, 30));
+                ImGui.Text("header");
+                ImGui.EndChild();
+                for (var i = 0; i < 40; i++)
+                    ImGui.Text($"line {i}");
+                max = ImGui.GetScrollMaxY();
+                ImGui.End();
+                ImGui.Render();
+            }
+
+            Assert.Equal(0f, scroll[1]);
+            Assert.True(scroll[2] > 0);
+            Assert.True(scroll[3] > scroll[2]);
+            Assert.True(max > scroll[3]);
+            Assert.Equal(max, scroll[15]);
+        }
+        finally
+        {
+            ImGui.DestroyContext(ctx);
+        }
+    }
+
+    [Fact]
+    public void TableColumnsTakeTheirFixedWidthsAndShareTheRestByWeightEachCellWithinItsColumn()
+    {
+        var ctx = ImGui.CreateContext();
+        ImGui.SetCurrentContext(ctx);
+        try
+        {
+            var io = ImGui.GetIO();
+            io.Ptr->DisplaySize = new float2(800, 600);
+            var left = new float[3];
+            var avail = new float[3];
+
+            ImGui.NewFrame();
+            ImGui.SetNextWindowSize(new float2(416, 300), ImGuiCond.Always);
+            ImGui.Begin("Roster");
+            var tableLeft = ImGui.GetCursorScreenPos().X;
+            var tableWidth = ImGui.GetContentRegionAvail().X;
+            Assert.True(ImGui.BeginTable("kittens", 3));
+            ImGui.TableSetupColumn("Name", ImGuiTableColumnFlags.WidthFixed, 100f);
+            ImGui.TableSetupColumn("Missions", ImGuiTableColumnFlags.WidthStretch, 1f);
+            ImGui.TableSetupColumn("Distance", ImGuiTableColumnFlags.WidthStretch, 3f);
+            ImGui.TableNextRow();
+            for (var i = 0; i < 3; i++)
+            {
+                ImGui.TableNextColumn();
+                left[i] = ImGui.GetCursorScreenPos().X;
+                avail[i] = ImGui.GetContentRegionAvail().X;
+                ImGui.Text("0 m");
+            }
+            ImGui.EndTable();
+            ImGui.End();
+            ImGui.Render();
+
+            var padding = ImGui.GetStyle().CellPadding.X * 2;
+            Assert.Equal(100f, avail[0]);
+            Assert.Equal(3 * (avail[1] + padding), avail[2] + padding, 2);
+            Assert.True(left[1] >= left[0] + avail[0] && left[2] >= left[1] + avail[1]);
+            Assert.Equal(tableLeft + tableWidth, left[2] + avail[2] + padding / 2, 2);
+        }
+        finally
+        {
+            ImGui.DestroyContext(ctx);
+        }
+    }
 }
