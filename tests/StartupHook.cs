@@ -15,7 +15,10 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "portraits"
+/// (tests/Crew): with the interface's crew portrait cameras setting on, then off, three seconds
+/// after each how many portrait viewports render and where the crew canvas is ("tests: portraits
+/// on, 1 rendering, canvas at X,Y size W,H").
 /// </summary>
 internal static class StartupHook
 {
@@ -59,6 +62,18 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "portraits")
+            {
+                foreach (var on in (bool[])[true, false])
+                {
+                    GameSettings.Current.Interface.CrewPortraitCameras = on;
+                    Thread.Sleep(3000);
+                    var (at, size) = (Program.CrewPortraitsCanvas!.GetPixelsMin(), Program.CrewPortraitsCanvas.GetPixelsSize());
+                    var rendering = Program.Viewports.Count(viewport => viewport.Is(ViewportType.CharacterPortrait) && viewport.RendersThisFrame());
+                    Console.WriteLine($"tests: portraits {(on ? "on" : "off")}, {rendering} rendering, canvas at {at.X:0},{at.Y:0} size {size.X:0},{size.Y:0}");
+                    Thread.Sleep(5000);
+                }
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -1,6 +1,8 @@
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 using DORDEREN.Rendering.Lighting;
+using Ellatix.VulkanApi;
+using Ellatix.VulkanApi.Abstractions;
 
 namespace DORDEREN;
 
@@ -264,11 +266,14 @@ public static class CrewPortraitPanel
         _scrollOffset = Math.Clamp(_scrollOffset, 0, maxScrollOffset);
         _visibleCount = Math.Min(MAX_VISIBLE, _occupied.Count);
 
-        // With one occupant the second viewport is hidden.
+        // With one occupant the second viewport is hidden; with the "Crew Portrait Cameras" setting
+        // off, both are, and the panel shows the names only.
+        bool showCameras = GameSettings.ShowCrewPortraitCameras();
         for (int i = 0; i < MAX_VISIBLE; i++)
         {
-            Program.GetCrewPortraitViewport(i).SetVisible(i < _visibleCount);
+            Program.GetCrewPortraitViewport(i).SetVisible(showCameras && i < _visibleCount);
         }
+        if (!showCameras) return;
 
         for (int i = 0; i < _visibleCount; i++)
         {
@@ -648,11 +653,14 @@ public static class CrewPortraitPanel
             // Slot-scoped IDs keep the "##" widget labels distinct between the two portraits.
             ImGui.PushID(i);
 
+            // Only a viewport that renders (the setting on) has a portrait to show.
+            bool hasCamera = Program.GetCrewPortraitViewport(i).Visible;
             ImGui.SetCursorScreenPos(new float2(contentX, portraitY));
-            ImGui.Image(
-                Program.GetCrewPortraitViewport(i).ImGuiTexture,
-                new float2(portraitSpan, portraitSpan)
-            );
+            if (hasCamera)
+                ImGui.Image(
+                    Program.GetCrewPortraitViewport(i).ImGuiTexture,
+                    new float2(portraitSpan, portraitSpan)
+                );
 
             // Occupant name under the portrait.
             if (rosterEntry is not null)
@@ -682,6 +690,14 @@ public static class CrewPortraitPanel
                 {
                     EVADoor.PerformEvaForSeat(vehicle, occupiedSeat);
                 }
+            }
+
+            // Without a camera the FOV and bone rows have nothing to aim.
+            if (!hasCamera)
+            {
+                ImGui.PopID();
+                contentX += portraitSpan + spacing;
+                continue;
             }
 
             Dictionary<KeyHash, float> fovMap = isEva ? _evaFovByKitten : _ivaFovByKitten;
@@ -768,5 +784,61 @@ public static class CrewPortraitPanel
         float2 textSize = ImGui.CalcTextSize((ImString)text, false, -1f);
         ImGui.SetCursorScreenPos(new float2(x + (width - textSize.X) * 0.5f, y + (height - textSize.Y) * 0.5f));
         ImGui.Text((ImString)text);
+    }
+}
+
+/// <summary>
+/// The crew portrait panel's face-cam viewports: made with the main viewport, each renders its scene
+/// and tone maps it into the image the panel shows, while the panel shows its occupant.
+/// </summary>
+public partial class Program
+{
+    /// <summary>Each portrait viewport's composite, from its scene into its main target.</summary>
+    private static readonly Dictionary<Viewport, ScreenspaceRenderer> _portraitComposites = [];
+
+    /// <summary>One hidden viewport per visible portrait, of the panel's face-cam size, with a fixed camera.</summary>
+    private static Viewport[] CreateCrewPortraitViewports()
+    {
+        var size = new int2(CrewPortraitPanel.FACE_CAM_SIZE);
+        return [.. Enumerable.Range(0, CrewPortraitPanel.MAX_VISIBLE).Select(_ => ViewportRegistry.CreateGameViewport(_renderer,
+            new Camera(size), new Camera(size), size, LinearClampedSampler, ViewportType.CharacterPortrait, ViewportPresets.CHARACTER_PORTRAIT))];
+    }
+
+    /// <summary>The portrait viewports' targets at the scene's sample count, and their composites on them.</summary>
+    private static void RebuildCrewPortraits()
+    {
+        VkPushConstantRange range = new() { StageFlags = VkShaderStageFlags.Fragment, Size = ByteSize.Of<CompositeData>() };
+        foreach (var viewport in Viewports.Where(viewport => viewport.Is(ViewportType.CharacterPortrait)))
+        {
+            ((IViewportLifecycle)viewport).ApplyResize(viewport.Size, GameSettings.GetSampleCount());
+            _portraitComposites.GetValueOrDefault(viewport)?.Dispose();
+            var composite = _portraitComposites[viewport] = new ScreenspaceRenderer(_renderer, viewport.MainTarget,
+                [ModLibrary.Get<ShaderReference>("FullScreenTriangleVert")!, ModLibrary.Get<ShaderReference>("CompositeFrag")!],
+                1, 0, _renderer.MaxFramesInFlight, LinearClampedSampler, Presets.BlendState.BlendColorAlpha,
+                new ReadOnlySpan<VkPushConstantRange>(in range), VkDescriptorType.CombinedImageSampler);
+            composite.AddImage(viewport.OffscreenTarget.ColorImage!.ImageView, VkImageLayout.ShaderReadOnlyOptimal);
+            composite.Build();
+        }
+    }
+
+    /// <summary>
+    /// The panel's occupants each frame; while the "Crew Portrait Cameras" setting is on, their
+    /// face cams and the EVA portraits' fill lights too.
+    /// </summary>
+    private static void UpdateCrewPortraits()
+    {
+        CrewPortraitPanel.Update();
+        if (GameSettings.ShowCrewPortraitCameras())
+            CrewPortraitPanel.SubmitFaceCamFillLights();
+    }
+
+    /// <summary>A portrait viewport's scene, tone mapped as the window's is (last frame's data), into the image the panel shows.</summary>
+    private static void RecordCrewPortraitComposite(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
+    {
+        if (!_portraitComposites.TryGetValue(inViewport, out var composite)) return;
+        inViewport.MainTarget.BeginRendering(inCommandBuffer, default, default);
+        SetViewport(inCommandBuffer);
+        composite.Render(inCommandBuffer, inFrameIndex, TonemapData);
+        inViewport.MainTarget.EndRendering(inCommandBuffer);
     }
 }

@@ -65,6 +65,10 @@ public sealed class ScreenspaceRenderer : IDisposable
         _pipeline.CreationSettings.ColorBlendState.Value = inBlendState.Value;
         _pipeline.CreationSettings.DepthStencilState.Value = Presets.DepthStencil.NoDepthTest.Value;
         _pipeline.CreationSettings.RasterizationState.Value = Presets.Rasterization.Fill.CullNone.Value;
+        // The renderer's pass makes the viewport dynamic itself; a render target's leaves it to the
+        // pipeline, as the other passes drawing into one do.
+        if (inPass is Rendering.RenderTarget)
+            _pipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
         _pipeline.CreateVertexInput(0, 0);
         for (var i = 0; i < inImageCount; i++)
         {

@@ -25,7 +25,8 @@ public class Viewport : ViewportBase, IGameViewport, IGameViewportLifecycle
         MapController = new MapController(inMapCamera, "Map");
         IvaController = new IVAController(inCamera, "IVA");
         FixedController = new FixedController(inCamera);
-        Mode = DEFAULT_MODE;
+        // A character portrait's camera is placed by its owner (the crew portrait panel).
+        Mode = inType == ViewportType.CharacterPortrait ? CameraMode.Fixed : DEFAULT_MODE;
         SetResizeAllowed(true);
         // The main viewport is the window's scene and always shown; secondaries open hidden.
         SetVisible(inType == ViewportType.Main);

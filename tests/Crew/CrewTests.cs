@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DORDEREN;
 using Xunit;
@@ -95,6 +96,64 @@ public class CrewTests
             XCloseDisplay(display);
             game.Kill();
         }
+    }
+
+    /// <summary>
+    /// With Hunter in the start vehicle's seat and the interface's "Crew Portrait Cameras" on, one
+    /// portrait viewport renders and the crew canvas shows its image where the portrait goes (not
+    /// the canvas's background, as beside it); with the setting off none renders and the canvas
+    /// shows its background there. The startup hook ("portraits") turns the setting and tells
+    /// where the canvas is.
+    /// </summary>
+    [Fact]
+    public void TheCrewCanvasShowsTheSeatedKittensPortraitWhileTheSettingIsOn()
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[interface]\nwelcomePopup = false\n\n" +
+            "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n");
+        var lines = new List<string>();
+        var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+        start.Environment["TESTS_ACT"] = "portraits";
+        using var game = Process.Start(start)!;
+        game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        var display = XOpenDisplay(0);
+        try
+        {
+            foreach (var (setting, rendering) in (ValueTuple<string, int>[])[("on", 1), ("off", 0)])
+            {
+                Match state = Match.Empty;
+                Assert.True(SpinWait.SpinUntil(() =>
+                {
+                    lock (lines) state = lines.Select(line => Regex.Match(line, $@"^tests: portraits {setting}, (\d+) rendering, canvas at (\d+),(\d+) size (\d+),(\d+)$")).FirstOrDefault(match => match.Success) ?? Match.Empty;
+                    return state.Success;
+                }, TimeSpan.FromMinutes(5)));
+                Assert.Equal(rendering, int.Parse(state.Groups[1].Value));
+                var (x, y, width, height) = (int.Parse(state.Groups[2].Value), int.Parse(state.Groups[3].Value), int.Parse(state.Groups[4].Value), int.Parse(state.Groups[5].Value));
+                // The square portrait spans the canvas less its side margins (13% of the width each)
+                // under a top margin of 11% of the height; its middle, and the left margin at that height.
+                var window = FindGameWindow(display, game.Id);
+                var middle = y + (int)(0.11 * height + 0.37 * width);
+                Assert.Equal(rendering == 1, Pixel(display, window, x + width / 2, middle) != Pixel(display, window, x + (int)(0.065 * width), middle));
+            }
+            lock (lines) Assert.DoesNotContain(lines, line => line.Contains("xception"));
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>The colour of one pixel of the window.</summary>
+    private static ulong Pixel(nint display, nint window, int x, int y)
+    {
+        var image = XGetImage(display, window, x, y, 1, 1, ~0UL, 2);
+        var pixel = XGetPixel(image, 0, 0) & 0xFFFFFF;
+        XDestroyImage(image);
+        return pixel;
     }
 
     /// <summary>A saved vehicle's place around its body (its analytic state), in metres.</summary>

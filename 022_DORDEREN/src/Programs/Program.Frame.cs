@@ -164,6 +164,7 @@ public partial class Program
         Universe.ProcessAutoWarp(inDeltaTime);
         GaugeCanvas.UpdateCanvasesOnFrame();
         UpdateHud(inDeltaTime);
+        UpdateCrewPortraits();
         foreach (var viewport in Viewports)
         {
             viewport.OnFrame(inDeltaTime);
@@ -239,28 +240,34 @@ public partial class Program
     }
 
     /// <summary>
-    /// The frame slot's instance data of every viewport that renders: the system's render data, the
-    /// stars, the part models' instances and the far stars' discs; and the particles' draws.
+    /// The frame slot's instance data cleared, the part models' selection reset, and the particles'
+    /// draws; each viewport's own data is gathered as it is recorded (UpdateViewportRenderData).
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
-        // The kittens' meshes go into the super mesh system's buckets from here on; the part
-        // models' composing tells whether one of the main viewport's is selected.
-        SuperMeshRenderSystem.ClearBuckets();
+        // The part models' composing tells whether one of the main viewport's is selected.
         PartSelectedRenderer.AnySelected = false;
         PartModelRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
-        foreach (var viewport in Viewports)
-        {
-            if (!viewport.RendersThisFrame()) continue;
-            Universe.UpdateRenderData(viewport, inFrameIndex);
-            _starTechnique.UpdateInstanceBuffer(viewport, inFrameIndex);
-            PartModelRenderer.UpdateRenderData(viewport, inFrameIndex);
-            PartModelRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
-            StaticCelestialDistanceRendering.UpdateRenderData(viewport, inFrameIndex);
-            StaticCelestialDistanceRendering.UpdateDescriptorSets(viewport, inFrameIndex);
-        }
+    }
+
+    /// <summary>
+    /// The frame slot's instance data of the viewport about to be recorded: the system's render
+    /// data, the stars (where it shows them), the part models' instances and the far stars' discs.
+    /// The super mesh system's buckets are shared by the viewports, so they are emptied first: the
+    /// kittens' meshes and the Sun's that go into them are this viewport's only.
+    /// </summary>
+    private void UpdateViewportRenderData(Viewport inViewport, int inFrameIndex)
+    {
+        SuperMeshRenderSystem.ClearBuckets();
+        Universe.UpdateRenderData(inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderStars))
+            _starTechnique.UpdateInstanceBuffer(inViewport, inFrameIndex);
+        PartModelRenderer.UpdateRenderData(inViewport, inFrameIndex);
+        PartModelRenderer.UpdateDescriptorSets(inViewport, inFrameIndex);
+        StaticCelestialDistanceRendering.UpdateRenderData(inViewport, inFrameIndex);
+        StaticCelestialDistanceRendering.UpdateDescriptorSets(inViewport, inFrameIndex);
     }
 
     /// <summary>
@@ -269,11 +276,13 @@ public partial class Program
     /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
     /// the target resolved; on it the hovered part's highlight (the main viewport's part models
     /// mark it in PartSelectedRenderer's mask) and in the map the grid; then left for the composite
-    /// to sample.
+    /// to sample. The stars, gizmos and orbit lines only where the viewport's options show them; a
+    /// crew portrait's own composite tone maps it into the image the panel shows.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
         RenderedViewport = inViewport;
+        UpdateViewportRenderData(inViewport, inFrameIndex);
         var camera = inViewport.GetCamera();
         SuperMeshRenderSystem.SetCamMatrices(camera.MVP.view, camera.MVP.projection);
         _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
@@ -294,11 +303,13 @@ public partial class Program
         PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
         SetViewport(inCommandBuffer);
         SuperMeshRenderSystem.RenderOpaque(inCommandBuffer);
-        GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderGizmos))
+            GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
-        OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderOrbitLines))
+            OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
 
         target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
@@ -309,6 +320,7 @@ public partial class Program
         BarrierBatch barriers = new(stackalloc VkImageMemoryBarrier2[1]);
         barriers.Add(target.ColorImage!, ImageBarrierInfo.Presets.SampledReadVfc);
         barriers.SubmitAndFlush(inCommandBuffer);
+        RecordCrewPortraitComposite(inCommandBuffer, inViewport, inFrameIndex);
     }
 
     /// <summary>
@@ -354,5 +366,6 @@ public partial class Program
         }
         _composite.Dispose();
         _composite = CreateComposite();
+        RebuildCrewPortraits();
     }
 }

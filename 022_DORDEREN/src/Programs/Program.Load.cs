@@ -70,7 +70,8 @@ public partial class Program
         MainViewport = ViewportRegistry.CreateGameViewport(_renderer, new Camera(size), new Camera(size), size, LinearClampedSampler, ViewportType.Main, ViewportPresets.MAIN_GAME);
         ((IViewportLifecycle)MainViewport).AttachSharedTargets(OffscreenTarget);
         HoveredViewport = RenderedViewport = MainViewport;
-        Viewports = [MainViewport];
+        // The crew portrait panel's viewports too, before what gives each viewport its slot.
+        Viewports = [MainViewport, .. CreateCrewPortraitViewports()];
         // The world draws into the offscreen target; the HUD's gauges into the swapchain's pass.
         _rendererContext = new RendererContext(_renderer, OffscreenTarget, frameCount);
         _gaugeContext = new RendererContext(_renderer, _renderer, frameCount);
@@ -95,6 +96,7 @@ public partial class Program
         ModLibrary.LoadSystems(_starTechnique);
 
         _composite = CreateComposite();
+        RebuildCrewPortraits();
     }
 
     /// <summary>
