@@ -15,7 +15,8 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "camera" (tests/Camera):
+/// twice a second where the main camera is ("tests: camera near ...").
 /// </summary>
 internal static class StartupHook
 {
@@ -59,6 +60,23 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "camera")
+            {
+                // tests/Camera: twice a second, the main camera's nearby body, its altitude, its
+                // latitude and longitude on the body and the followed object's reference frame.
+                while (true)
+                {
+                    var camera = Program.GetMainCamera();
+                    if (camera.NearbyCelestial is { } body)
+                    {
+                        var dir = body.GetPositionCce(camera).Normalized().Transform(body.GetCce2Ccf());
+                        Console.WriteLine($"tests: camera near {body.Id} at {camera.CurrentAltitudeKm:0.0} km, latitude {Math.Asin(dir.Z) * 180 / Math.PI:0.00}, " +
+                                          $"longitude {Math.Atan2(dir.Y, dir.X) * 180 / Math.PI:0.00}, following {camera.Following?.Id} in {camera.Following?.OrbitView.ReferenceFrame}");
+                    }
+                    else Console.WriteLine("tests: camera near nothing");
+                    Thread.Sleep(500);
+                }
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -589,6 +589,7 @@ namespace DORDEREN
         /// </summary>
         public void OnFrame(double dt)
         {
+            UpdateNearbyCelestial();
             ClampCamera();
 
             float4x4 view; float4x4 viewInv;
@@ -609,6 +610,28 @@ namespace DORDEREN
 
             // Recalculate Frustum Planes
             ExtractFrustumPlanesEgo();
+        }
+
+        /// <summary>
+        /// The body whose sphere of influence holds the camera (the innermost, through the system's
+        /// nearby search), and the camera's distances to its centre, mean surface and terrain.
+        /// </summary>
+        private void UpdateNearbyCelestial()
+        {
+            NearbyCelestial = Universe.CurrentSystem?.GetNearbyAstronomical(this,
+                body => body is Celestial celestial && celestial.GetPositionCce(this).Length() < celestial.SphereOfInfluence,
+                double.PositiveInfinity) as Celestial;
+            if (NearbyCelestial == null)
+            {
+                DistanceToNearbyCelestialKm = DistanceToNearbyCelestialSurfaceMeanKm = CurrentAltitudeKm = NearbyCelestialTerrainHeight = 0;
+                return;
+            }
+
+            double3 positionCce = NearbyCelestial.GetPositionCce(this);
+            DistanceToNearbyCelestialKm = positionCce.Length() * Constants.METER_TO_KILOMETER;
+            DistanceToNearbyCelestialSurfaceMeanKm = (positionCce.Length() - NearbyCelestial.MeanRadius) * Constants.METER_TO_KILOMETER;
+            NearbyCelestialTerrainHeight = NearbyCelestial.GetTerrainHeightFromDirCce(positionCce.Normalized(), true);
+            CurrentAltitudeKm = DistanceToNearbyCelestialSurfaceMeanKm - NearbyCelestialTerrainHeight * Constants.METER_TO_KILOMETER;
         }
 
         /// <summary>
@@ -835,6 +858,24 @@ namespace DORDEREN
             double altitudeInMeters = DistanceReference.ToMeters(value, unit);
             double3 newPosition = surfacePoint + celestialForward * altitudeInMeters;
             SetPosition(newPosition);
+            KeepOrbitView();
+        }
+
+        /// <summary>
+        /// The orbit camera places itself from the followed object's OrbitView each frame: this
+        /// writes the view (in the frame the orbit controller uses) that keeps the camera where it
+        /// was put.
+        /// </summary>
+        private void KeepOrbitView()
+        {
+            if (_following is not { } target) return;
+            OrbitView view = target.OrbitView;
+            doubleQuat frame2Ecl = view.ReferenceFrame == CameraReferenceFrame.Stars ? doubleQuat.Identity : target.GetBodyFixed2Ecl();
+            double3 offset = (PositionEcl - target.GetPositionEcl()).Transform(frame2Ecl.Inverse());
+            double distance = offset.Length();
+            view.Azimuth = Math.Atan2(offset.Y, offset.X);
+            view.Elevation = Math.Asin(offset.Z / distance);
+            view.DistancePower = distance / target.MeanRadius;
         }
 
         public double3 ScreenToEgoNearPlane(float2 inScreenPosition)
@@ -959,6 +1000,7 @@ namespace DORDEREN
             double altitudeInMeters = DistanceReference.ToMeters(currentAltitude, DistanceUnit.Kilometers);
             double3 newPosition = surfacePoint + celestialForward * altitudeInMeters;
             SetPosition(newPosition);
+            KeepOrbitView();
 
             LookAt(celestial.GetPositionEcl(), GetUpEcl());
         }

@@ -677,6 +677,12 @@ public static partial class Universe
             DefaultCategory.Log.Error("no nearby celestial found");
             return;
         }
+
+        // The camera's place is set on the body it follows: a camera following a vehicle follows
+        // its nearby body first, keeping the control.
+        var camera = Program.GetHoveredCamera();
+        if (camera.Following != nearby)
+            camera.SetFollow(nearby, true, false);
         
         var splitInput = input.Split(' ');
         if (splitInput.Length == 1)

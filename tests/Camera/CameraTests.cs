@@ -1,0 +1,118 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using DORDEREN;
+using Xunit;
+using static Tests.X11;
+
+namespace Tests.Camera;
+
+/// <summary>
+/// The camera in flight, in the game started as the README starts it (see tests/Start), with this
+/// assembly's StartupHook printing twice a second where the main camera is (TESTS_ACT "camera"):
+/// its nearby body, altitude, latitude and longitude, and what it follows in which reference frame.
+/// Lines reach the console through X11 as a player types them.
+/// </summary>
+[Collection("Start")]
+public class CameraTests
+{
+    private static readonly Regex CameraLine = new(@"^tests: camera near (\w+) at ([-\d.]+) km, latitude ([-\d.]+), longitude ([-\d.]+), following (\w+) in (\w+)$");
+
+    /// <summary>
+    /// Following the start vehicle on its 400 km orbit, the camera's nearby body is Earth, 400 km
+    /// below; `goto 10 20` follows Earth and puts the camera above latitude 10, longitude 20 at that
+    /// altitude, where the orbit camera keeps it.
+    /// </summary>
+    [Fact]
+    public void TheCameraKnowsEarthBelowTheStartVehicleAndGotoMovesItAboveALatitudeAndLongitude()
+    {
+        using var game = Start(out var lines);
+        try
+        {
+            var (body, altitude, _, _, following, _) = Next(lines, game);
+            Assert.Equal(("Earth", "Rocket"), (body, following));
+            Assert.InRange(altitude, 399.0, 401.0);
+
+            Type(game, lines, "goto 10 20");
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("set latitude to 10 and longitude to 20 on 'Earth'")); }, TimeSpan.FromMinutes(1)));
+            // Some frames for the orbit camera to settle on the new view, then where it stays.
+            Thread.Sleep(3000);
+            (body, altitude, var latitude, var longitude, following, _) = Next(lines, game);
+            Assert.Equal(("Earth", "Earth"), (body, following));
+            Assert.InRange(altitude, 399.0, 401.0);
+            Assert.InRange(latitude, 9.9, 10.1);
+            Assert.InRange(longitude, 19.9, 20.1);
+            lock (lines) Assert.DoesNotContain(lines, line => line.Contains("Unhandled exception"));
+        }
+        finally
+        {
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// The game with the camera hook, time stopped and no popup over the scene; its output lines
+    /// gathered.
+    /// </summary>
+    internal static Process Start(out List<string> lines, string settings = "")
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n" +
+            "[interface]\nwelcomePopup = false\n" + settings);
+        var info = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        info.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
+        info.Environment["TESTS_ACT"] = "camera";
+        var gathered = lines = [];
+        var game = Process.Start(info)!;
+        game.OutputDataReceived += (_, line) => { lock (gathered) gathered.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        Assert.True(SpinWait.SpinUntil(() => { lock (gathered) return gathered.Contains("tests: ready"); }, TimeSpan.FromMinutes(5)));
+        return game;
+    }
+
+    /// <summary>The hook's next camera line.</summary>
+    internal static (string Body, double Altitude, double Latitude, double Longitude, string Following, string Frame) Next(List<string> lines, Process game)
+    {
+        int count;
+        lock (lines) count = lines.Count;
+        Match match = Match.Empty;
+        Assert.True(SpinWait.SpinUntil(() =>
+        {
+            lock (lines) match = lines.Skip(count).Select(line => CameraLine.Match(line)).FirstOrDefault(m => m.Success) ?? Match.Empty;
+            return match.Success || game.HasExited;
+        }, TimeSpan.FromMinutes(1)));
+        Assert.True(match.Success);
+        double Number(int group) => double.Parse(match.Groups[group].Value, CultureInfo.InvariantCulture);
+        return (match.Groups[1].Value, Number(2), Number(3), Number(4), match.Groups[5].Value, match.Groups[6].Value);
+    }
+
+    /// <summary>Each line typed into the game's console window, which is then closed.</summary>
+    internal static void Type(Process game, List<string> lines, params string[] typed)
+    {
+        var display = XOpenDisplay(0);
+        try
+        {
+            var window = FindGameWindow(display, game.Id);
+            int Count(string text) { lock (lines) return lines.Count(line => line.Contains(text)); }
+            var (opened, closed) = (Count("console opened"), Count("console closed"));
+            ToggleConsole(display, window);
+            Assert.True(SpinWait.SpinUntil(() => Count("console opened") > opened, TimeSpan.FromMinutes(1)));
+            foreach (var line in typed)
+            {
+                TypeInConsole(display, window, line);
+                Thread.Sleep(1000);
+            }
+            // A click off the console leaves its input line, so the toggle closes it again.
+            Send(display, window, MOTION_NOTIFY, 0, 0, 1000, 600);
+            Send(display, window, BUTTON_PRESS, 1, 0, 1000, 600);
+            Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, 1000, 600);
+            ToggleConsole(display, window);
+            Assert.True(SpinWait.SpinUntil(() => Count("console closed") > closed, TimeSpan.FromMinutes(1)));
+        }
+        finally
+        {
+            XCloseDisplay(display);
+        }
+    }
+}
