@@ -16,7 +16,8 @@ using DORDEREN;
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
 /// "tests: grid off out of the map" and three seconds later the setting on again; "camera" (tests/Camera):
-/// twice a second where the main camera is ("tests: camera near ...").
+/// twice a second where the main camera is ("tests: camera near ..."); "explode" and "glints" (tests/Camera):
+/// the controlled vehicle exploded, and the distant glints counted, as their branches say.
 /// </summary>
 internal static class StartupHook
 {
@@ -77,6 +78,44 @@ internal static class StartupHook
                     else Console.WriteLine("tests: camera near nothing");
                     Thread.Sleep(500);
                 }
+            }
+            else if (act == "explode")
+            {
+                // tests/Camera: the controlled vehicle sent through its destruction as the Explosion
+                // Editor's button sends it, then the particle emitters in use and the frame.
+                var vehicle = Program.ControlledVehicle!;
+                int InUse() => Program.Instance.ParticleSystem.EmitterPool.Emitters.Count(emitter => !emitter.CanAcquireFromPool);
+                Console.WriteLine($"tests: {InUse()} emitters before");
+                while (!vehicle.IsDisposed)
+                {
+                    InputEvents.VehicleExplodeBuffer.Add(new InputEvents.VehicleExplodeData { Vehicle = vehicle });
+                    Thread.Sleep(2000);
+                }
+                for (var i = 0; i < 6; i++)
+                {
+                    Thread.Sleep(500);
+                    Console.WriteLine($"tests: {InUse()} emitters at frame {Program.FrameNumber}");
+                }
+            }
+            else if (act == "glints")
+            {
+                // tests/Camera: the distant rendering's instances in the main viewport (the most a
+                // frame slot holds over two seconds), with the glint setting on, then off.
+                int Instances()
+                {
+                    var lookup = (System.Collections.IDictionary)typeof(StaticCelestialDistanceRendering)
+                        .GetField("ViewportDataLookup", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+                    var data = lookup[Program.MainViewport]!;
+                    var slots = (DORDEREN.Rendering.DeviceVector[])data.GetType().GetField("InstancesDevice")!.GetValue(data)!;
+                    var most = 0;
+                    for (var i = 0; i < 20; i++, Thread.Sleep(100))
+                        most = Math.Max(most, slots.Max(slot => (int)slot.ElementCount));
+                    return most;
+                }
+                Console.WriteLine($"tests: {Instances()} instances with glints");
+                GameSettings.Current.Graphics.DistantGlints = false;
+                Thread.Sleep(1000);
+                Console.WriteLine($"tests: {Instances()} instances without glints");
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -1110,6 +1110,16 @@ namespace DORDEREN
             OnFrame(dt: 0); // Update everything else for Launch() calls
         }
 
+        /// <summary>
+        /// Moves the followed object's orbit view to the next reference frame that applies to it.
+        /// </summary>
+        public void NextReferenceFrame()
+        {
+            if (_following is not { } target) return;
+            target.OrbitView.ReferenceFrame = target.OrbitView.ReferenceFrame.NextFor(target);
+            TimedAlert.Create($"{target.OrbitView.ReferenceFrame} Camera Frame", Color.Yellow, 3.0);
+        }
+
         public void ToggleTidalLocking()
         {
             _tidalLocking = !_tidalLocking;

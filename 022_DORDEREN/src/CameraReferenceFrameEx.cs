@@ -21,4 +21,16 @@ public static class CameraReferenceFrameEx
             _ => false,
         };
     }
+
+    /// <summary>
+    /// The frame after this one, in the enum's order and round to the first, that applies to the
+    /// object; this one when no other does.
+    /// </summary>
+    public static CameraReferenceFrame NextFor(this CameraReferenceFrame frame, IFollowable astronomical)
+    {
+        var next = frame;
+        do next = next == CameraReferenceFrame.Editor ? CameraReferenceFrame.Surface : next + 1;
+        while (next != frame && !next.IsValidFor(astronomical));
+        return next;
+    }
 }

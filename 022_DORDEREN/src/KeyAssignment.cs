@@ -73,6 +73,7 @@ public static class Input
 
         // Camera and targets
         new KeyAssignment(InputAction.CameraMode, GlfwKey.C),
+        new KeyAssignment(InputAction.CameraReferenceFrame, GlfwKey.V),
         new KeyAssignment(InputAction.ToggleMap, GlfwKey.M),
         new KeyAssignment(InputAction.MapControlVehicleToggle, GlfwKey.Tab),
         new KeyAssignment(InputAction.IVASwitchToNextSeat, GlfwKey.Tab, GlfwModifier.Shift),

@@ -377,13 +377,18 @@ namespace DORDEREN
         /// The viewport's instances of this frame: each star farther than SunRenderer draws its
         /// sphere is a disc in its direction, as wide as it looks, and a sprite of up to SPRITE_END
         /// pixels while it is smaller (SpriteSphereBlend); it shines in its colour twenty times
-        /// over, as bright as the Sun's surface shader draws the near sphere.
+        /// over, as bright as the Sun's surface shader draws the near sphere. While the settings
+        /// show distant glints, each vehicle with a glint that looks smaller than SPRITE_END
+        /// pixels is a disc of the Sun's light as wide as its glint (AddGlint).
         /// </summary>
         public static void UpdateRenderData(Viewport viewport, int frameIndex)
         {
             Camera camera = viewport.GetCamera();
+            bool glints = GameSettings.ShowDistantGlints();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
             {
+                if (body is Vehicle vehicle && glints)
+                    AddGlint(viewport, frameIndex, camera, vehicle);
                 if (body is not StellarBody star)
                     continue;
 
@@ -402,6 +407,36 @@ namespace DORDEREN
                 };
                 GetViewportData(viewport).InstancesDevice[frameIndex].Add(MemoryMarshal.AsBytes(new ReadOnlySpan<InstanceData>(in instance)));
             }
+        }
+
+        /// <summary>
+        /// The vehicle's glint: its angle curves sampled at its turn to the camera, lit unless its
+        /// parent shades it from the Sun, faded with distance and through the atmosphere, shown
+        /// in place of the vehicle while the vehicle looks smaller than the sprite.
+        /// </summary>
+        private static void AddGlint(Viewport viewport, int frameIndex, Camera camera, Vehicle vehicle)
+        {
+            if (GetDistantGlintFor(vehicle) is not { } glint || Universe.CurrentSystem.GetWorldSun() is not { } sun)
+                return;
+
+            double3 positionEgo = camera.GetPositionEgo(vehicle);
+            double distance = positionEgo.Length();
+            double pixelDiameter = camera.GetObjectDiameterPixels(2.0 * vehicle.MeanRadius, distance);
+            var (spriteBase, _) = SpriteSphereBlend(pixelDiameter);
+            if (spriteBase <= 0.0)
+                return;
+
+            double angle = ComputeGlintAngleDegrees(vehicle, camera.GetForwardEcl(), camera.GetRightEcl(), camera.GetUpEcl());
+            double litFraction = IsOccluded(vehicle) ? 0.0 : 1.0;
+            double glintPixels = ComputeGlintMultiplier(glint, angle, positionEgo, camera.GetPositionEgo(sun), litFraction, distance,
+                ComputeGlintAtmosphereTransmittance(camera, positionEgo));
+            InstanceData instance = new()
+            {
+                PositionEgo = (float3)positionEgo,
+                Color = sun.GetColor(),
+                ScalePixel = (float)Math.Max(pixelDiameter, spriteBase * glintPixels),
+            };
+            GetViewportData(viewport).InstancesDevice[frameIndex].Add(MemoryMarshal.AsBytes(new ReadOnlySpan<InstanceData>(in instance)));
         }
 
         public static void UpdateDescriptorSets(Viewport viewport, int frameIndex)

@@ -51,10 +51,96 @@ public class CameraTests
     }
 
     /// <summary>
-    /// The game with the camera hook, time stopped and no popup over the scene; its output lines
-    /// gathered.
+    /// The camera-frame key (V by default, the one the welcome text names) moves the followed
+    /// vehicle's orbit view to the next reference frame a vehicle takes, in the enum's order (Poles
+    /// is a body's alone).
     /// </summary>
-    internal static Process Start(out List<string> lines, string settings = "")
+    [Fact]
+    public void TheCameraFrameKeyMovesTheFollowedVehicleToTheNextReferenceFrame()
+    {
+        using var game = Start(out var lines);
+        var display = XOpenDisplay(0);
+        try
+        {
+            // A new vehicle's view starts in Poles, as every object's does.
+            var after = new Dictionary<string, string>
+                { ["Poles"] = "Stars", ["Stars"] = "Chase", ["Chase"] = "Surface", ["Surface"] = "Orbit", ["Orbit"] = "Parent", ["Parent"] = "Stars" };
+            var (_, _, _, _, following, frame) = Next(lines, game);
+            Assert.Equal(("Rocket", "Poles"), (following, frame));
+            for (var i = 0; i < 6; i++)
+            {
+                var window = FindGameWindow(display, game.Id);
+                Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+                SendKey(display, window, "v", 0);
+                Thread.Sleep(2000);
+                var (_, _, _, _, _, next) = Next(lines, game);
+                Assert.Equal(after[frame], next);
+                frame = next;
+            }
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// The controlled vehicle destroyed as the Explosion Editor's button destroys it explodes: its
+    /// 16 t of propellant route it to the conflagration, whose fireball volume stage, with no
+    /// volume renderer, fires its fallback particles; frames run on with no exception.
+    /// </summary>
+    [Fact]
+    public void AnExplodingVehicleFiresItsExplosionAndFramesRunOn()
+    {
+        using var game = Start(out var lines, act: "explode", settings: "[console]\nonLoad = [ \"simspeed 1\" ]\n");
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: done")); }, TimeSpan.FromMinutes(3)));
+            string[] seen;
+            lock (lines) seen = [.. lines];
+            Assert.Contains(seen, line => line.Contains("Vehicle 'Rocket' destroyed by Collision"));
+            var before = int.Parse(Regex.Match(seen.Single(line => line.EndsWith("emitters before")), @"(\d+) emitters").Groups[1].Value);
+            var after = seen.Select(line => Regex.Match(line, @"^tests: (\d+) emitters at frame (\d+)$")).Where(m => m.Success)
+                .Select(m => (Emitters: int.Parse(m.Groups[1].Value), Frame: long.Parse(m.Groups[2].Value))).ToList();
+            Assert.Contains(after, sample => sample.Emitters > before);
+            Assert.True(after[^1].Frame > after[0].Frame);
+            Assert.DoesNotContain(seen, line => line.Contains("Unhandled exception") || line.Contains("ExplosionSystem:"));
+            Assert.False(game.HasExited);
+        }
+        finally
+        {
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// Seen from three Earth radii off Earth (following it), the start vehicle, thousands of
+    /// kilometres away, is one glint instance of the distant rendering beside the Sun's while the
+    /// settings show distant glints, and none once they do not.
+    /// </summary>
+    [Fact]
+    public void AFarVehicleIsOneGlintInstanceWhileTheSettingShowsGlints()
+    {
+        using var game = Start(out var lines, act: "glints", settings: "[console]\nonLoad = [ \"follow Earth\" ]\n");
+        try
+        {
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: done")); }, TimeSpan.FromMinutes(3)));
+            int Count(string what) { lock (lines) return int.Parse(Regex.Match(lines.Single(line => line.EndsWith(what)), @"(\d+) instances").Groups[1].Value); }
+            Assert.Equal(2, Count("instances with glints"));
+            Assert.Equal(1, Count("instances without glints"));
+        }
+        finally
+        {
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// The game with the startup hook doing what act names, time stopped (unless the settings' lines
+    /// run it) and no popup over the scene; its output lines gathered.
+    /// </summary>
+    internal static Process Start(out List<string> lines, string act = "camera", string settings = "")
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
@@ -62,7 +148,7 @@ public class CameraTests
             "[interface]\nwelcomePopup = false\n" + settings);
         var info = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
         info.Environment["DOTNET_STARTUP_HOOKS"] = typeof(StartupHook).Assembly.Location;
-        info.Environment["TESTS_ACT"] = "camera";
+        info.Environment["TESTS_ACT"] = act;
         var gathered = lines = [];
         var game = Process.Start(info)!;
         game.OutputDataReceived += (_, line) => { lock (gathered) gathered.Add(line.Data ?? ""); };

@@ -57,6 +57,10 @@ public partial class Program
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
             InputEvents.ApplyInputEvents();
+            // Explosions: the volumes age (no renderer draws them: their stages fall back to
+            // particles), then the destruction requests are flushed and delayed stages fired.
+            ExplosionVolumes.BeginFrame(false);
+            ExplosionSystem.Update((float)Universe.GetLastSimStep().DeltaTime);
             ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
         }
 

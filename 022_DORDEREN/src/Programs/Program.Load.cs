@@ -84,6 +84,7 @@ public partial class Program
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
         ParticleMeshBuffer.Shared.PopulateParticleMeshes();
         ParticleSystem = new ParticleSystem<ParticleUpdateData, ParticleRenderData>(64, 1024);
+        ExplosionVolumes = new ExplosionVolumeManager();
 
         // The systems' vehicles take their parts from the default vehicle saves.
         DefaultVehicleSaves.OnApplicationStart();

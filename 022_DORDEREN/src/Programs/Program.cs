@@ -346,6 +346,7 @@ public partial class Program : App, IGlobalRenderSystem
             case InputAction.ToggleEditor: VehicleEditor.Toggle(); break;
             case InputAction.ToggleMap when HoveredViewport.Mode != CameraMode.Map: HoveredViewport.SetCameraMode(CameraMode.Map); break;
             case InputAction.CameraMode: HoveredViewport.NextCameraMode(); break;
+            case InputAction.CameraReferenceFrame: HoveredViewport.GetCamera().NextReferenceFrame(); break;
             case InputAction.OpenGameSettings: GameSettings.Show = true; break;
             case InputAction.ToggleFps: ProfilerUi.ToggleWindow(); break;
             case InputAction.VesselNext: Universe.SeekNextVehicle(SeekDirection.Forward); break;
