@@ -18,7 +18,9 @@ using DORDEREN;
 /// "tests: grid off out of the map" and three seconds later the setting on again; "portraits"
 /// (tests/Crew): with the interface's crew portrait cameras setting on, then off, three seconds
 /// after each how many portrait viewports render and where the crew canvas is ("tests: portraits
-/// on, 1 rendering, canvas at X,Y size W,H").
+/// on, 1 rendering, canvas at X,Y size W,H"); "camera" (tests/Camera):
+/// twice a second where the main camera is ("tests: camera near ..."); "explode" and "glints" (tests/Camera):
+/// the controlled vehicle exploded, and the distant glints counted, as their branches say.
 /// </summary>
 internal static class StartupHook
 {
@@ -74,6 +76,61 @@ internal static class StartupHook
                     Console.WriteLine($"tests: portraits {(on ? "on" : "off")}, {rendering} rendering, canvas at {at.X:0},{at.Y:0} size {size.X:0},{size.Y:0}");
                     Thread.Sleep(5000);
                 }
+            }
+            else if (act == "camera")
+            {
+                // tests/Camera: twice a second, the main camera's nearby body, its altitude, its
+                // latitude and longitude on the body and the followed object's reference frame.
+                while (true)
+                {
+                    var camera = Program.GetMainCamera();
+                    if (camera.NearbyCelestial is { } body)
+                    {
+                        var dir = body.GetPositionCce(camera).Normalized().Transform(body.GetCce2Ccf());
+                        Console.WriteLine($"tests: camera near {body.Id} at {camera.CurrentAltitudeKm:0.0} km, latitude {Math.Asin(dir.Z) * 180 / Math.PI:0.00}, " +
+                                          $"longitude {Math.Atan2(dir.Y, dir.X) * 180 / Math.PI:0.00}, following {camera.Following?.Id} in {camera.Following?.OrbitView.ReferenceFrame}");
+                    }
+                    else Console.WriteLine("tests: camera near nothing");
+                    Thread.Sleep(500);
+                }
+            }
+            else if (act == "explode")
+            {
+                // tests/Camera: the controlled vehicle sent through its destruction as the Explosion
+                // Editor's button sends it, then the particle emitters in use and the frame.
+                var vehicle = Program.ControlledVehicle!;
+                int InUse() => Program.Instance.ParticleSystem.EmitterPool.Emitters.Count(emitter => !emitter.CanAcquireFromPool);
+                Console.WriteLine($"tests: {InUse()} emitters before");
+                while (!vehicle.IsDisposed)
+                {
+                    InputEvents.VehicleExplodeBuffer.Add(new InputEvents.VehicleExplodeData { Vehicle = vehicle });
+                    Thread.Sleep(2000);
+                }
+                for (var i = 0; i < 6; i++)
+                {
+                    Thread.Sleep(500);
+                    Console.WriteLine($"tests: {InUse()} emitters at frame {Program.FrameNumber}");
+                }
+            }
+            else if (act == "glints")
+            {
+                // tests/Camera: the distant rendering's instances in the main viewport (the most a
+                // frame slot holds over two seconds), with the glint setting on, then off.
+                int Instances()
+                {
+                    var lookup = (System.Collections.IDictionary)typeof(StaticCelestialDistanceRendering)
+                        .GetField("ViewportDataLookup", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+                    var data = lookup[Program.MainViewport]!;
+                    var slots = (DORDEREN.Rendering.DeviceVector[])data.GetType().GetField("InstancesDevice")!.GetValue(data)!;
+                    var most = 0;
+                    for (var i = 0; i < 20; i++, Thread.Sleep(100))
+                        most = Math.Max(most, slots.Max(slot => (int)slot.ElementCount));
+                    return most;
+                }
+                Console.WriteLine($"tests: {Instances()} instances with glints");
+                GameSettings.Current.Graphics.DistantGlints = false;
+                Thread.Sleep(1000);
+                Console.WriteLine($"tests: {Instances()} instances without glints");
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();
