@@ -7,7 +7,8 @@ using DORDEREN;
 /// prints how many of the program's four canvases have their gauge bundles built, the HUD layout
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
-/// second word). The others (tests/Start's RenderTests), once the started system has drawn 100
+/// second word). "deltav" (tests/DeltaV) prints the controlled vehicle's delta-v (PrintDeltaV).
+/// The others (tests/Start's RenderTests), once the started system has drawn 100
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
@@ -23,7 +24,7 @@ internal static class StartupHook
     {
         var act = Environment.GetEnvironmentVariable("TESTS_ACT");
         if (act is null) return;
-        new Thread(act == "hud" ? PrintHud : () =>
+        new Thread(act == "hud" ? PrintHud : act == "deltav" ? PrintDeltaV : () =>
         {
             while (Program.FrameNumber < 100) Thread.Sleep(100);
             Console.WriteLine("tests: ready");
@@ -62,6 +63,24 @@ internal static class StartupHook
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();
+    }
+
+    /// <summary>
+    /// "deltav" (tests/DeltaV): twice a second in flight, the controlled vehicle's total delta-v,
+    /// each sequence's, and each engine's vacuum specific impulse by its part's template.
+    /// </summary>
+    private static void PrintDeltaV()
+    {
+        while (true)
+        {
+            Thread.Sleep(500);
+            if (Program.ControlledVehicle is not { } vehicle) continue;
+            var performance = vehicle.Parts.PerformanceSequences;
+            var sequences = string.Join(" ", performance.PerformanceSequences.ToArray().Select(sequence => sequence.DeltaV.ToString("F1")));
+            var isp = string.Join(" ", vehicle.Parts.Modules.Get<EngineController>().ToArray().Select(engine =>
+                $"{engine.Parent.FullPart.Template.Id}={engine.VacuumData.ThrustMax.Length() / engine.VacuumData.MassFlowRateMax / Constants.STANDARD_GRAVITY:F3}"));
+            Console.WriteLine($"deltav: total {performance.TotalDeltaV:F1}, sequences {sequences}, isp {isp}");
+        }
     }
 
     private static void PrintHud()

@@ -12,9 +12,9 @@ public partial class SequencePerformanceList
 
     /// <summary>
     /// Runs the sequences in order over a copy of the tree's propellant masses. Each sequence
-    /// starts the engine controllers it holds (engines started earlier keep burning), drains their
-    /// propellant until the next group to be jettisoned runs dry or every engine stops, and then
-    /// drops the parts its decouplers separate. The results replace the published performance list
+    /// drops the parts its decouplers separate, starts the engine controllers it holds (engines
+    /// started earlier keep burning) and drains their propellant until the next group to be
+    /// jettisoned runs dry or every engine stops. The results replace the published performance list
     /// and total delta-v, and the list is no longer dirty. In flight, the sequences before the
     /// active one have already fired: the run starts at the active sequence with the engines that
     /// are burning now.
@@ -95,6 +95,26 @@ public partial class SequencePerformanceList
                 PhaseEngineParts = new List<HashSet<Part>>(),
             };
 
+            // The parts this sequence separates drop away with the engines on them before its engines
+            // start, as staging fires its decouplers and engines together.
+            foreach (var (instanceId, jettisonIdx) in this._jettisonSequenceIdx)
+            {
+                if (jettisonIdx != k) continue;
+                foreach (var part in this._partTree.Parts)
+                {
+                    if (part.InstanceId != instanceId) continue;
+                    this.JettisonPart(part, ref remainingInertMass);
+                    break;
+                }
+            }
+
+            for (var i = 0; i < this._activeCoreCount; i++)
+            {
+                var core = this._activeCores[i];
+                if (core.Active && !this._attachedParts.Contains(core.EnginePart))
+                    core.Active = false;
+            }
+
             if (k >= firstSequence)
             {
                 var ambientPressure = this._flightMode
@@ -143,25 +163,6 @@ public partial class SequencePerformanceList
                 foreach (var part in this._attachedParts)
                     performance.AttachedParts.Add(part);
                 totalDeltaV += deltaV;
-            }
-
-            // The parts this sequence separates drop away with the engines on them.
-            foreach (var (instanceId, jettisonIdx) in this._jettisonSequenceIdx)
-            {
-                if (jettisonIdx != k) continue;
-                foreach (var part in this._partTree.Parts)
-                {
-                    if (part.InstanceId != instanceId) continue;
-                    this.JettisonPart(part, ref remainingInertMass);
-                    break;
-                }
-            }
-
-            for (var i = 0; i < this._activeCoreCount; i++)
-            {
-                var core = this._activeCores[i];
-                if (core.Active && !this._attachedParts.Contains(core.EnginePart))
-                    core.Active = false;
             }
 
             this._performanceScratch[k] = performance;

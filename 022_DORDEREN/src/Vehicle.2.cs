@@ -1766,6 +1766,10 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
 
         if (updateData.NewPhysicsEnvironment is { } newEnv)
             _environment = updateData.NewPhysicsEnvironment.Value;
+        // The controlled vehicle's delta-v from its active sequence on, at the pressure it flies in
+        // and with the propellant it has left.
+        if (Program.ControlledVehicle == this)
+            Parts.PerformanceSequences.RecomputeForFlight(_environment.AtmosphericPressure);
 
         // The returned old parent is applied later, from UpdateFromTaskResultsSynchronized.
         if (updateData.NewFlightPlan != null) _pendingParentChildrenFix = SetFlightPlanUnsynchronized(updateData.NewFlightPlan);

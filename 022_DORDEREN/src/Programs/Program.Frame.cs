@@ -16,8 +16,13 @@ namespace DORDEREN;
 /// </summary>
 public partial class Program
 {
+    private readonly SequencePerformanceJob _vehiclePerformanceJob = new(), _editorPerformanceJob = new();
+
     private unsafe void RunFrame(double inDeltaTime)
     {
+        // The delta-v recomputes set going at the end of the last frame finish before input, the
+        // vehicles' results or the editor change the part trees they read.
+        JobSystems.ConcurrentWorkers.Wait();
         Glfw.PollEvents();
         if (_window.ShouldClose)
         {
@@ -134,6 +139,13 @@ public partial class Program
             var simStep = Universe.GetJobSimStep(inDeltaTime);
             Universe.ExecuteNextOrbitSolvers(inDeltaTime, simStep);
             Universe.ExecuteNextVehicleSolvers(inDeltaTime, simStep);
+            // The sequences' delta-v of the controlled vehicle, and of the editor's vehicle while it
+            // is open, recomputed in the background when their parts changed.
+            _vehiclePerformanceJob.Target = ControlledVehicle?.Parts.PerformanceSequences;
+            _editorPerformanceJob.Target = Editor?.EditingSpace.Parts?.PerformanceSequences;
+            JobSystems.ConcurrentWorkers.Queue(_vehiclePerformanceJob, 1);
+            JobSystems.ConcurrentWorkers.Queue(_editorPerformanceJob, 1);
+            JobSystems.ConcurrentWorkers.ExecuteJobs();
         }
 
         if (_startPopup is { Active: false })
