@@ -7,7 +7,8 @@ using DORDEREN;
 /// prints how many of the program's four canvases have their gauge bundles built, the HUD layout
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
-/// second word). The others (tests/Start's RenderTests), once the started system has drawn 100
+/// second word); and what the flight canvas's altitude and speed digits show beside the controlled
+/// vehicle's figures, and which canvases draw. The others (tests/Start's RenderTests), once the started system has drawn 100
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
@@ -76,6 +77,17 @@ internal static class StartupHook
             var shown = Number("GameTimeYearsDigits") * 31536000 + Number("GameTimeDaysDigits") * 86400 +
                         Number("GameTimeHoursDigits") * 3600 + Number("GameTimeMinsDigits") * 60 + Number("GameTimeSecsDigits");
             Console.WriteLine($"hud: {built} canvases built, layout {LayoutSaves.Selected?.Id}, game time at {time.Offset.X:0.###},{time.Offset.Y:0.###} shows {shown} s");
+            var vehicle = Program.ControlledVehicle!;
+            var flight = GaugeCanvas.AllCanvases.Single(canvas => canvas.Id == "FlightCanvas");
+            double Metres(string component)
+            {
+                var bindings = flight.Components.Single(c => c.Name == component).Rects.OfType<GaugeDigitReference>().Select(digit => digit.Binding!).ToList();
+                var mantissa = bindings.SkipLast(1).Aggregate(0, (value, binding) => value * 10 + (int)(binding.PackData().Y >> 6 & 63));
+                return UnitPacking.UnpackToMeters(mantissa * 10 + (int)bindings[^1].PackData().Y, 0);
+            }
+            var isDrawn = typeof(GaugeCanvas).GetProperty("IsDrawn", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var drawn = GaugeCanvas.AllCanvases.Where(canvas => (bool)isDrawn.GetValue(canvas)!).Select(canvas => canvas.Id);
+            Console.WriteLine($"hud: altitude shows {Metres("AltitudeDigits"):0} m of {vehicle.NavBallData.Altitude:0} m, speed shows {Metres("VelocityDigits"):0} m/s of {vehicle.NavBallData.Speed:0} m/s, drawn {string.Join(" ", drawn)}");
         }
     }
 }

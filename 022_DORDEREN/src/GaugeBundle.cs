@@ -189,16 +189,30 @@ public class GaugeBundle : RenderTechnique, ILibraryData, IListable
     /// </summary>
     private static VkDescriptorImageInfo _gaugeFontAtlasInfo;
 
+    /// <summary>The gauge font atlas MakeFontAtlas made (GaugeFontAtlas).</summary>
+    public static SimpleVkTexture? FontAtlas { get; private set; }
+
     /// <summary>
-    /// Stores the gauge font atlas image view used for descriptor setup.
+    /// Makes the gauge font atlas (GaugeFontAtlas, its cells as wide as the "Gauges Sharpness"
+    /// setting asks), uploads it and stores its image view used for descriptor setup.
     /// Call once before any <see cref="GaugeBundle"/> instances are constructed.
     /// </summary>
     public static void MakeFontAtlas(Renderer renderer, VkSampler sampler)
     {
-        var atlasRef = ModLibrary.Get<TextureReference>("GaugeFontAtlas");
+        var cellSize = GameSettings.GetSdfResolution();
+        var pixels = GaugeFontAtlas.Rasterize(GaugeFontAtlas.FontPath, cellSize);
+        var size = GaugeFontAtlas.CELLS * cellSize;
+        FontAtlas = new SimpleVkTexture("GaugeFontAtlas", renderer.Allocator, size, size, 1, VkFormat.R8Unorm, 1);
+        using (var stagingPool = renderer.Allocator.CreateStagingPool(renderer.Graphics, 1))
+        {
+            var commandBuffer = stagingPool.NextCommandBuffer();
+            commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
+            FontAtlas.UploadData(stagingPool, commandBuffer, pixels, [pixels.Length]);
+            commandBuffer.End();
+        }
         _gaugeFontAtlasInfo = new VkDescriptorImageInfo
         {
-            ImageView = (VkImageView)atlasRef,
+            ImageView = FontAtlas.ImageView,
             ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
             Sampler = sampler
         };

@@ -2,7 +2,8 @@ namespace DORDEREN;
 
 /// <summary>
 /// The HUD: the Core mod's gauge canvases the program reads, their bundles built on the gauge
-/// context, and the digit rollers they bind set each frame from the game time and the active burn.
+/// context (with the settings' context overrides), and the digit rollers they bind set each frame
+/// from the game time, the active burn, the simulation speed and the controlled vehicle.
 /// </summary>
 public partial class Program
 {
@@ -10,6 +11,7 @@ public partial class Program
     {
         GaugeBundle.MakeFontAtlas(_renderer, LinearClampedSampler);
         GaugeCanvas.FinalizeAll(_gaugeContext);
+        GaugeCanvas.ApplyContextOverrides();
         SequenceCanvas = ModLibrary.Get<GaugeCanvas>("SequenceCanvas");
         GameTimeCanvas = ModLibrary.Get<GaugeCanvas>("GameTimeCanvas");
         BurnCanvas = ModLibrary.Get<GaugeCanvas>("BurnCanvas");
@@ -18,7 +20,8 @@ public partial class Program
 
     /// <summary>
     /// The game time the canvas shows (universal, or the controlled vehicle's mission time) in years
-    /// of 365 days, days, hours, minutes and seconds, and the active burn's delta-v; then every
+    /// of 365 days, days, hours, minutes and seconds, the active burn's delta-v and times, the
+    /// simulation speed (packed by thousands) and the controlled vehicle's figures; then every
     /// roller rolls towards its target.
     /// </summary>
     private static void UpdateHud(double inDeltaTime)
@@ -30,7 +33,62 @@ public partial class Program
         ElapsedGameTimeDaysRoller.SetTarget((int)(seconds / 86400 % 365));
         ElapsedGameTimeYearsRoller.SetTarget((int)(seconds / 31536000));
         if (ActiveBurn is { } burn)
+        {
             BurnEditDeltaVRoller.PackTarget(burn.DeltaVVlf.Length(), 0, UnitMask.Meter | UnitMask.Kilometer);
+            BurnEditTimeToRoller.SetTimeTarget((burn.Time - Universe.GetElapsedTime()).Seconds());
+            BurnEditGameTimeRoller.SetTimeTarget(burn.Time.Seconds());
+        }
+        GameSpeedRoller.SetTarget(DigitRoller.PackValue(Universe.SimulationSpeed, GameSpeedRoller.Digits - 1, 999));
+        if (ControlledVehicle is { } vehicle)
+            UpdateVehicleRollers(vehicle);
         GaugeData.AnimateAll(inDeltaTime);
+    }
+
+    /// <summary>
+    /// The controlled vehicle's figures as its navball frame reckons them: attitude (degrees) and
+    /// its rates (tenths of a degree a second), altitude (over the ground in the surface frame),
+    /// speed, the active sequence's delta-v, throttle (percent, at least the engines' minimum while
+    /// open), propellant mass (kilograms, packed by thousands), apoapsis and periapsis altitudes (off
+    /// while there is none: an escape's apoapsis, a periapsis below the centre), thrust-to-weight
+    /// (hundredths); the flight computer's burn (delta-v to go, time to its instant and to its
+    /// ignition, duration) and the target's distance, relative speed and closest approach, each off
+    /// while there is none. Distances and speeds pack with their unit (UnitPacking), times with theirs.
+    /// </summary>
+    private static void UpdateVehicleRollers(Vehicle inVehicle)
+    {
+        const UnitMask distance = UnitMask.Meter | UnitMask.Kilometer | UnitMask.Gigameter | UnitMask.AU;
+        const UnitMask speed = UnitMask.Meter | UnitMask.Kilometer;
+        var nav = inVehicle.NavBallData;
+        var now = Universe.GetElapsedTime();
+        AttitudePitch.SetTarget(nav.AttitudeAngles.X);
+        AttitudeYaw.SetTarget(nav.AttitudeAngles.Y);
+        AttitudeRoll.SetTarget(nav.AttitudeAngles.Z);
+        AttitudePitchVel.SetTarget((int)Math.Round(nav.AttitudeRates.X * Constants.RADIANS_TO_DEGREES * 10));
+        AttitudeYawVel.SetTarget((int)Math.Round(nav.AttitudeRates.Y * Constants.RADIANS_TO_DEGREES * 10));
+        AttitudeRollVel.SetTarget((int)Math.Round(nav.AttitudeRates.Z * Constants.RADIANS_TO_DEGREES * 10));
+        AltitudeRoller.PackTarget(nav.Frame == VehicleReferenceFrame.EnuBody ? inVehicle.GetRadarAltitude() : nav.Altitude, 0, distance);
+        VelocityRoller.PackTarget(nav.Speed, 0, speed);
+        DeltaVRoller.PackTarget(nav.DeltaV, 0, speed);
+        var throttle = inVehicle.GetManualThrottle();
+        ThrottleRoller.SetTarget((int)Math.Round((throttle > 0f ? Math.Max(throttle, inVehicle.GetMinThrottle()) : 0f) * 100f));
+        PropellantMassRoller.SetTarget(DigitRoller.PackValue(inVehicle.PropellantMass, PropellantMassRoller.Digits - 1, 9999));
+        var radius = inVehicle.Parent.MeanRadius;
+        var apoapsis = inVehicle.Apoapsis;
+        ApoapsisRoller.SetTargetNotNegative(apoapsis > 0 ? UnitPacking.Pack(apoapsis - radius, 0, distance, ApoapsisRoller.Digits, 0) : -1);
+        PeriapsisRoller.SetTargetNotNegative(UnitPacking.Pack(inVehicle.Periapsis - radius, 0, distance, PeriapsisRoller.Digits, 0));
+        ThrustWeightRatioRoller.SetTarget((int)Math.Round(nav.ThrustWeightRatio * 100));
+
+        var burnTarget = inVehicle.FlightComputer.Burn;
+        BurnDeltaVRoller.SetTargetNotZero(burnTarget is null ? 0 : UnitPacking.Pack(burnTarget.DeltaVToGoCci.Length(), 0, speed, BurnDeltaVRoller.Digits, 0));
+        TimeToBurnRoller.SetTimeTarget(burnTarget is null ? double.NaN : (burnTarget.ImpulsiveInstant - now).Seconds());
+        StartBurnInRoller.SetTimeTarget(burnTarget is null ? double.NaN : (burnTarget.IgnitionTime - now).Seconds());
+        BurnTimeRoller.SetTimeTarget(burnTarget is null ? double.NaN : burnTarget.BurnDuration);
+
+        var target = inVehicle.Target;
+        TgtRelDistanceRoller.SetTargetNotZero(target is null ? 0 : UnitPacking.Pack((target.GetPositionEcl() - inVehicle.GetPositionEcl()).Length(), 0, distance, TgtRelDistanceRoller.Digits, 0));
+        TgtRelVelocityRoller.SetTargetNotZero(target is null ? 0 : UnitPacking.Pack((target.GetVelocityEcl() - inVehicle.GetVelocityEcl()).Length(), 0, speed, TgtRelVelocityRoller.Digits, 0));
+        var approach = target is not null && inVehicle.Patch.HasCloseApproach;
+        TgtClosestDistanceRoller.SetTargetNotZero(approach ? UnitPacking.Pack(inVehicle.Patch.ClosestApproachDistance, 0, distance, TgtClosestDistanceRoller.Digits, 0) : 0);
+        TgtClosestTimeRoller.SetTimeTarget(approach ? (inVehicle.Patch.ClosestApproachTime - now).Seconds() : double.NaN);
     }
 }
