@@ -47,6 +47,16 @@ public class PrePassData(string debugName) : IDisposable
     }
     
     /// <summary>
+    /// The target resized and resampled in place, at the renderer's extent and the settings' sample
+    /// count.
+    /// </summary>
+    public void Rebuild()
+    {
+        var renderer = Program.GetRenderer();
+        Target.Rebuild(renderer.Extent.Width, renderer.Extent.Height, GameSettings.GetSampleCount());
+    }
+
+    /// <summary>
     /// Target is null until Build has run, so calling this first throws.
     /// </summary>
     public void Dispose()

@@ -124,13 +124,19 @@ public partial class PrePassRenderer()
     }
 
     /// <summary>
-    /// Tears down every target and the validator and builds them again at the current extent and
-    /// sample count.
+    /// Rebuilds the targets in place at the current extent and sample count (their images stay the
+    /// objects the passes reading them hold, with new views where the size changed) and the
+    /// validator.
     /// </summary>
     public void Rebuild()
     {
-        Dispose();
-        Build();
+        _depthValidator.Dispose();
+        OpaquePrePassData.Rebuild();
+
+        if(ENABLE_TRANSLUCENT_PRE_PASS)
+            TranslucentPrePassData.Rebuild();
+
+        _depthValidator.Build();
     }
 
     public void Dispose()

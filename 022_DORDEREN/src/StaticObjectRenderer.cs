@@ -35,6 +35,7 @@ namespace DORDEREN
 
         public static void Build()
         {
+            BuildPrePass();
             var renderer = Program.GetRenderer();
 
             // Fragment-only push range starting at zero. Its size must match the
@@ -45,6 +46,39 @@ namespace DORDEREN
                 Offset = Ellatix.ByteSize.Zero,
                 Size = Ellatix.ByteSize.Of<PBRPushConstants.Data>(),
             };
+
+            // Set numbers 0 to 9 must match the shaders and the indices used in
+            // WriteCommandsColor. That method binds 0 and 1 together, 4 and 5 together, then 6, 7,
+            // 8 and 9 one by one.
+            PipelineLayout = renderer.Device.CreatePipelineLayout(
+                [
+                    GlobalShaderBindings.DescriptorSetLayout, // 0
+                    Program.Instance.TextureSystem.Layout, // 1
+                    PerDrawDataDescriptorSetLayout, // 2
+                    PerInstanceDataDescriptorSetLayout, // 3
+                    Program.GetCSMSystem().DescriptorSetLayout, // 4
+                    Program.SunShadowSystem.TerrainShadowMap.MainSetLayout, // 5
+                    Program.LightSystem.DescriptorSetLayout, // 6
+                    AmbientOcclusionRenderer.DescriptorSetLayout, // 7
+                    Program.GetCloudShadowsRenderer().CloudShadowDescriptorSetLayout, // 8
+                    Program.GetPlanetRenderer().RenderDescriptorSetLayout, // 9
+                ],
+                [pushConstantRange, ]
+            );
+
+            // The layout above must exist first, because the pipeline builders read
+            // PipelineLayout.
+            BuildColorPipelines();
+        }
+
+        /// <summary>
+        /// What the opaque pre-pass draws static objects with: the sampler, the per-draw and
+        /// per-instance layouts, the pre-pass layout and pipeline. Build adds the colour pipelines,
+        /// whose layout needs the planet renderer's set.
+        /// </summary>
+        public static void BuildPrePass()
+        {
+            var renderer = Program.GetRenderer();
 
             // Repeat addressing tiles UVs outside 0 to 1; comparison is off because this is a
             // plain color sampler.
@@ -94,25 +128,6 @@ namespace DORDEREN
 
             PerDrawDataDescriptorSetLayout = renderer.Device.CreateDescriptorSetLayout(perDrawLayout);
 
-            // Set numbers 0 to 9 must match the shaders and the indices used in
-            // WriteCommandsColor. That method binds 0 and 1 together, 4 and 5 together, then 6, 7,
-            // 8 and 9 one by one.
-            PipelineLayout = renderer.Device.CreatePipelineLayout(
-                [
-                    GlobalShaderBindings.DescriptorSetLayout, // 0
-                    Program.Instance.TextureSystem.Layout, // 1
-                    PerDrawDataDescriptorSetLayout, // 2
-                    PerInstanceDataDescriptorSetLayout, // 3
-                    Program.GetCSMSystem().DescriptorSetLayout, // 4
-                    Program.SunShadowSystem.TerrainShadowMap.MainSetLayout, // 5
-                    Program.LightSystem.DescriptorSetLayout, // 6
-                    AmbientOcclusionRenderer.DescriptorSetLayout, // 7
-                    Program.GetCloudShadowsRenderer().CloudShadowDescriptorSetLayout, // 8
-                    Program.GetPlanetRenderer().RenderDescriptorSetLayout, // 9
-                ],
-                [pushConstantRange, ]
-            );
-
             // Sets 0 to 3 reuse the same layout objects as the color layout, so the shared vertex
             // shader sees the same set numbers. This layout has no push constants.
             PrePassPipelineLayout = renderer.Device.CreatePipelineLayout(
@@ -125,9 +140,6 @@ namespace DORDEREN
                 []
             );
 
-            // The layouts above must exist first, because the pipeline builders read
-            // PipelineLayout and PrePassPipelineLayout.
-            BuildColorPipelines();
             BuildPrePassPipeline();
         }
 
@@ -306,18 +318,20 @@ namespace DORDEREN
         }
 
         /// <summary>
-        /// Only the pipelines are recreated; the layouts and sampler from Build are kept. This is
-        /// the path that picks up a changed CSM filter setting.
+        /// Only the pipelines are recreated (the colour ones when Build made them); the layouts and
+        /// sampler are kept. This is the path that picks up a changed CSM filter setting.
         /// </summary>
         public static void Rebuild()
         {
             var device = Program.GetRenderer().Device;
+            device.DestroyPipeline(PrePassPipeline);
+            BuildPrePassPipeline();
+            if (PipelineLayout.IsNull())
+                return;
             device.DestroyPipeline(Pipeline);
             device.DestroyPipeline(TerrainPipeline);
             device.DestroyPipeline(BlendedPipeline);
-            device.DestroyPipeline(PrePassPipeline);
             BuildColorPipelines();
-            BuildPrePassPipeline();
         }
 
         /// <summary>

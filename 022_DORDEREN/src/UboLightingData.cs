@@ -6,7 +6,8 @@ namespace DORDEREN;
 
 /// <summary>
 /// Per-viewport lighting block of the global uniform buffer, in std140 order: where the cloud
-/// shadow volume lies, for passes that read cloud shadows outside the cloud renderer.
+/// shadow volume lies, for passes that read cloud shadows outside the cloud renderer; the
+/// viewport's forward lights; the Sun's direction.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 public struct UboLightingData
@@ -36,6 +37,11 @@ public struct UboLightingData
     /// xyz spot direction, w spot falloff scale.
     /// </summary>
     public ForwardLightVectors ForwardLightDirectionSpotScale;
+    /// <summary>
+    /// xyz the unit direction from the viewport's camera towards the Sun, w 1 while the Sun is in
+    /// sight and 0 while the camera's nearby body hides it.
+    /// </summary>
+    public float4 SunDirection;
 }
 
 /// <summary>

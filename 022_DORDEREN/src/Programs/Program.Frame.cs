@@ -35,6 +35,8 @@ public partial class Program
         var rebuilt = _rendererRebuildScheduled;
         if (_rendererRebuildScheduled)
             RebuildRenderer(false);
+        if (_shadowRendererRebuildScheduled)
+            RebuildShadowRenderer();
         _screenshotCapture?.OnPrepareFrame(rebuilt);
 
         var (result, acquired) = _renderer.TryAcquireNextFrame();
@@ -249,6 +251,7 @@ public partial class Program
         SuperMeshRenderSystem.ClearBuckets();
         PartSelectedRenderer.AnySelected = false;
         PartModelRenderer.ClearFrameData(inFrameIndex);
+        LightSystem.ClearLights();
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
         foreach (var viewport in Viewports)
@@ -261,6 +264,7 @@ public partial class Program
             StaticCelestialDistanceRendering.UpdateRenderData(viewport, inFrameIndex);
             StaticCelestialDistanceRendering.UpdateDescriptorSets(viewport, inFrameIndex);
         }
+        UpdateLightsAndShadows(inFrameIndex);
     }
 
     /// <summary>
@@ -278,6 +282,7 @@ public partial class Program
         SuperMeshRenderSystem.SetCamMatrices(camera.MVP.view, camera.MVP.projection);
         _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
         _sunRenderer.Draw();
+        RecordLightsAndShadows(inCommandBuffer, inViewport, inFrameIndex);
         var target = inViewport.OffscreenTarget;
         // The part models of the main viewport mark the hovered (selected) part in the mask.
         var highlightsParts = inViewport == MainViewport && PartSelectedRenderer.AnySelected;
@@ -344,6 +349,7 @@ public partial class Program
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            RebuildLightsAndShadows();
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())

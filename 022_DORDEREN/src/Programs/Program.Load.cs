@@ -118,6 +118,7 @@ public partial class Program
         AmbientOcclusionRenderer.Initialize();
         PartSelectedRenderer.Build();
         PartModelRenderer.Build();
+        BuildLightsAndShadows();
         // The meshes of the super mesh system draw into the same passes: the Sun's sphere among them.
         SuperMeshRenderSystem = new SuperMeshRenderSystem(this, new PassContext { PrePass = PrePassRenderer.OpaquePrePassData.Target, MainOpaquePass = OffscreenTarget,
             TransparentPass = OffscreenTarget, ShadowMapPass = _csmSystem }, TextureSystem, MaterialSystem, LightSystem);

@@ -8,4 +8,13 @@ layout(set = CASCADE_SET, binding = 0) uniform CascadeUbo
     int TextureHandle;
     int PointSamplerHandle;
     int LinearSamplerHandle;
+    float InvTextureSize;
+    float FadeFraction;
+    float ConstBias;
+    float SlopeBias;
+    float NormalBias;
+    float LightAngularRadiusRad;
+    float MinPenumbraWorld;
+    float MaxPenumbraWorld;
+    float NormalBiasWorldCap;
 } Shadow;
