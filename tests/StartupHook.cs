@@ -15,7 +15,12 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "lights"
+/// (tests/Lights): for a minute and a half, as each frame starts, "tests: lights N at frame F, on
+/// B": the light system's lights and whether the controlled vehicle's lights are on; "shadows"
+/// (tests/Lights): once the Sun is in sight of the main viewport (its lighting block says so) time
+/// stopped, three seconds later "tests: sunlit", five seconds later the vessels' cascade shadows
+/// turned off ("tests: shadows off").
 /// </summary>
 internal static class StartupHook
 {
@@ -59,6 +64,28 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "lights")
+            {
+                // Each frame as it starts (last frame's lights still listed) for a minute and a half.
+                var until = Environment.TickCount64 + 90_000;
+                for (var frame = Program.FrameNumber; Environment.TickCount64 < until; Thread.Sleep(1))
+                {
+                    if (Program.FrameNumber == frame) continue;
+                    frame = Program.FrameNumber;
+                    Console.WriteLine($"tests: lights {Program.LightSystem.Lights.Length} at frame {frame}, on {Program.ControlledVehicle?.LightsOn}");
+                }
+            }
+            else if (act == "shadows")
+            {
+                while (GlobalShaderBindings.LightingData(Program.MainViewport.Index).SunDirection.W < 1f) Thread.Sleep(50);
+                Program.TerminalInterface.Execute("simspeed 0");
+                Thread.Sleep(3000);
+                Console.WriteLine("tests: sunlit");
+                Thread.Sleep(5000);
+                GameSettings.Current.Graphics.VesselCascadeShadows = false;
+                Console.WriteLine("tests: shadows off");
+                Thread.Sleep(60_000);
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

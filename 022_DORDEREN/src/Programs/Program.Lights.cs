@@ -14,6 +14,8 @@ namespace DORDEREN;
 /// </summary>
 public partial class Program
 {
+    private static bool _sunShadowMapCleared;
+
     /// <summary>
     /// After the viewports' render data made this frame's light instances: the light system's
     /// per-viewport work and each viewport's forward lights and Sun direction in its lighting
@@ -53,9 +55,10 @@ public partial class Program
     /// Before the main viewport's scene (the super mesh system's camera set): the opaque
     /// pre-pass; the ambient occlusion while the setting is on; the light system's shadow atlas
     /// (drawn while its shadows are on) and light culling; the Sun's terrain shadow map while
-    /// terrain shadows are on (the planet renderer draws into it when there is one); the cascades,
-    /// into which the part models draw while vessel shadows are on. Other viewports read the
-    /// unshadowed cascades and the light system's secondary set.
+    /// terrain shadows are on, drawn by the planet renderer (without one nothing draws into it, so it
+    /// is only cleared once, for its readers); the cascades, into which the part models draw while
+    /// vessel shadows are on. Other viewports read the unshadowed cascades and the light system's
+    /// secondary set.
     /// </summary>
     private void RecordLightsAndShadows(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
@@ -69,12 +72,13 @@ public partial class Program
             LightSystem.RenderShadowPass(inCommandBuffer, inViewport, inFrameIndex);
             LightSystem.DispatchComputePasses(inCommandBuffer, inViewport, inFrameIndex);
         }
-        if (GameSettings.ShowTerrainShadows())
+        if (GameSettings.ShowTerrainShadows() && (_planetRenderer is not null || !_sunShadowMapCleared))
         {
             using var sunShadow = inCommandBuffer.TagRegion(Profiler.GpuTag.SunShadow);
             SunShadowSystem.TerrainShadowMap.BeginDepthPass(inCommandBuffer);
             _planetRenderer?.RenderSunShadow(inCommandBuffer, inViewport, inFrameIndex);
             SunShadowSystem.TerrainShadowMap.EndDepthPass(inCommandBuffer);
+            _sunShadowMapCleared = true;
         }
         using (inCommandBuffer.TagRegion(Profiler.GpuTag.CascadedShadows))
         {
