@@ -268,7 +268,8 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
+    /// After the lights' and shadows' passes (Program.Lights), the viewport's scene into its
+    /// offscreen target: the stars, the bodies' spheres, the far
     /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
     /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
     /// the target resolved; on it the hovered part's highlight (the main viewport's part models

@@ -71,6 +71,9 @@ vec3 SceneLit(vec3 albedo, vec3 normal, vec3 position, bool sunEnabled)
     float sun = sunEnabled ? Global.SunDirection.w * max(dot(normal, sunDirection), 0.0) : 0.0;
     if (sun > 0.0)
         sun *= CascadeShadow(position, normal);
-    float occlusion = texture(ambientOcclusion, gl_FragCoord.xy / vec2(Global.ScreenSize)).r;
+    // The occlusion is the main viewport's, as large as its frame; other viewports (and the white
+    // stand-in while it is off) take none.
+    bool mainFrame = all(equal(textureSize(ambientOcclusion, 0), Global.ScreenSize));
+    float occlusion = mainFrame ? texelFetch(ambientOcclusion, ivec2(gl_FragCoord.xy), 0).r : 1.0;
     return albedo * (AMBIENT + SUN_INTENSITY * sun + ForwardLights(position, normal)) * occlusion;
 }
