@@ -22,7 +22,12 @@ using DORDEREN;
 /// after each how many portrait viewports render and where the crew canvas is ("tests: portraits
 /// on, 1 rendering, canvas at X,Y size W,H"); "camera" (tests/Camera):
 /// twice a second where the main camera is ("tests: camera near ..."); "explode" and "glints" (tests/Camera):
-/// the controlled vehicle exploded, and the distant glints counted, as their branches say.
+/// the controlled vehicle exploded, and the distant glints counted, as their branches say;
+/// "lights" (tests/Lights): for a minute and a half, as each frame starts, "tests: lights N at frame F, on
+/// B": the light system's lights and whether the controlled vehicle's lights are on; "shadows"
+/// (tests/Lights): once the Sun is in sight of the main viewport (its lighting block says so) time
+/// stopped, three seconds later "tests: sunlit", five seconds later the vessels' cascade shadows
+/// turned off ("tests: shadows off").
 /// </summary>
 internal static class StartupHook
 {
@@ -133,6 +138,28 @@ internal static class StartupHook
                 GameSettings.Current.Graphics.DistantGlints = false;
                 Thread.Sleep(1000);
                 Console.WriteLine($"tests: {Instances()} instances without glints");
+            }
+            else if (act == "lights")
+            {
+                // Each frame as it starts (last frame's lights still listed) for a minute and a half.
+                var until = Environment.TickCount64 + 90_000;
+                for (var frame = Program.FrameNumber; Environment.TickCount64 < until; Thread.Sleep(1))
+                {
+                    if (Program.FrameNumber == frame) continue;
+                    frame = Program.FrameNumber;
+                    Console.WriteLine($"tests: lights {Program.LightSystem.Lights.Length} at frame {frame}, on {Program.ControlledVehicle?.LightsOn}");
+                }
+            }
+            else if (act == "shadows")
+            {
+                while (GlobalShaderBindings.LightingData(Program.MainViewport.Index).SunDirection.W < 1f) Thread.Sleep(50);
+                Program.TerminalInterface.Execute("simspeed 0");
+                Thread.Sleep(3000);
+                Console.WriteLine("tests: sunlit");
+                Thread.Sleep(5000);
+                GameSettings.Current.Graphics.VesselCascadeShadows = false;
+                Console.WriteLine("tests: shadows off");
+                Thread.Sleep(60_000);
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

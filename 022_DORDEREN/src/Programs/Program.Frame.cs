@@ -40,6 +40,8 @@ public partial class Program
         var rebuilt = _rendererRebuildScheduled;
         if (_rendererRebuildScheduled)
             RebuildRenderer(false);
+        if (_shadowRendererRebuildScheduled)
+            RebuildShadowRenderer();
         _screenshotCapture?.OnPrepareFrame(rebuilt);
 
         var (result, acquired) = _renderer.TryAcquireNextFrame();
@@ -180,6 +182,8 @@ public partial class Program
         Universe.ProcessAutoWarp(inDeltaTime);
         GaugeCanvas.UpdateCanvasesOnFrame();
         UpdateHud(inDeltaTime);
+        // The frame's lights start empty: the portraits' fill lights, then the viewports' render data fill them.
+        LightSystem.ClearLights();
         UpdateCrewPortraits();
         foreach (var viewport in Viewports)
         {
@@ -284,10 +288,12 @@ public partial class Program
         PartModelRenderer.UpdateDescriptorSets(inViewport, inFrameIndex);
         StaticCelestialDistanceRendering.UpdateRenderData(inViewport, inFrameIndex);
         StaticCelestialDistanceRendering.UpdateDescriptorSets(inViewport, inFrameIndex);
+        UpdateLightsAndShadows(inViewport, inFrameIndex);
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
+    /// After the lights' and shadows' passes (Program.Lights), the viewport's scene into its
+    /// offscreen target: the stars, the bodies' spheres, the far
     /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
     /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
     /// the target resolved; on it the hovered part's highlight (the main viewport's part models
@@ -303,6 +309,7 @@ public partial class Program
         SuperMeshRenderSystem.SetCamMatrices(camera.MVP.view, camera.MVP.projection);
         _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
         _sunRenderer.Draw();
+        RecordLightsAndShadows(inCommandBuffer, inViewport, inFrameIndex);
         var target = inViewport.OffscreenTarget;
         // The part models of the main viewport mark the hovered (selected) part in the mask.
         var highlightsParts = inViewport == MainViewport && PartSelectedRenderer.AnySelected;
@@ -372,6 +379,7 @@ public partial class Program
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            RebuildLightsAndShadows();
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
