@@ -8,7 +8,9 @@ using DORDEREN;
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
 /// second word); and what the flight canvas's altitude and speed digits show beside the controlled
-/// vehicle's figures, and which canvases draw. The others (tests/Start's RenderTests), once the started system has drawn 100
+/// vehicle's figures, and which canvases draw; the flight computer's attitude mode and target,
+/// where the navball canvas's first target button (PRO) is on the screen, where the sequence
+/// canvas is and the frame count ("hudcanvas": the same, in the gauge editor's Canvas mode). The others (tests/Start's RenderTests), once the started system has drawn 100
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
@@ -24,7 +26,10 @@ internal static class StartupHook
     {
         var act = Environment.GetEnvironmentVariable("TESTS_ACT");
         if (act is null) return;
-        new Thread(act == "hud" ? PrintHud : () =>
+        // "hudcanvas": the same, with the gauge editor in Canvas mode from the start.
+        if (act == "hudcanvas")
+            GaugeCanvas.EditorMode = CanvasEditorMode.Canvas;
+        new Thread(act is "hud" or "hudcanvas" ? PrintHud : () =>
         {
             while (Program.FrameNumber < 100) Thread.Sleep(100);
             Console.WriteLine("tests: ready");
@@ -85,8 +90,17 @@ internal static class StartupHook
                 var mantissa = bindings.SkipLast(1).Aggregate(0, (value, binding) => value * 10 + (int)(binding.PackData().Y >> 6 & 63));
                 return UnitPacking.UnpackToMeters(mantissa * 10 + (int)bindings[^1].PackData().Y, 0);
             }
-            var isDrawn = typeof(GaugeCanvas).GetProperty("IsDrawn", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            var drawn = GaugeCanvas.AllCanvases.Where(canvas => (bool)isDrawn.GetValue(canvas)!).Select(canvas => canvas.Id);
+            var drawn = GaugeCanvas.AllCanvases.Where(canvas => canvas.IsDrawn).Select(canvas => canvas.Id);
+            var computer = vehicle.FlightComputer;
+            var navball = GaugeCanvas.AllCanvases.Single(canvas => canvas.Id == "NavBallCanvas");
+            var targets = navball.Components.Single(c => c.Name == "TargetButtons");
+            var prograde = targets.Rects.OfType<GaugeButtonReference>().First();
+            var targetsSize = navball.RenderResolution * targets.Size.ToUv(navball.RenderResolution);
+            var button = navball.GetPixelsMin() + targets.GetPixelsMin(navball.RenderResolution) +
+                         targetsSize * new Ellatix.Numerics.float2((float)(prograde.X + prograde.Z) / 2, (float)(prograde.Y + prograde.W) / 2);
+            var sequence = Program.SequenceCanvas!;
+            Console.WriteLine($"hud: flight computer {computer.AttitudeMode} tracking {computer.AttitudeTrackTarget}, {prograde.Label} button at {button.X:0},{button.Y:0}, " +
+                              $"sequence at {sequence.GetPixelsMin().X:0},{sequence.GetPixelsMin().Y:0} size {sequence.GetPixelsSize().X:0},{sequence.GetPixelsSize().Y:0} offset {sequence.Offset.X:0.000},{sequence.Offset.Y:0.000}, frame {Program.FrameNumber}");
             Console.WriteLine($"hud: altitude shows {Metres("AltitudeDigits"):0} m of {vehicle.NavBallData.Altitude:0} m, speed shows {Metres("VelocityDigits"):0} m/s of {vehicle.NavBallData.Speed:0} m/s, drawn {string.Join(" ", drawn)}");
         }
     }

@@ -134,6 +134,9 @@ public static partial class GaugeHierarchy
 
             if (ImGui.BeginMenu("Edit"u8, true))
             {
+                // None plays the HUD; Canvas, Component and Rect pick and drag that level on screen.
+                ImGuiHelper.DrawCombo("Editing", ref GaugeCanvas.EditorMode, GaugeCanvas.EditorModes);
+
                 if (ImGui.MenuItem("New Canvas"u8))
                 {
                     var canvas = GaugeHierarchy.CreateCanvas();

@@ -83,8 +83,9 @@ public class NavBallRenderer
         out float4x4 navBallTranslation,
         out float4x4 navBallScale)
     {
-        // Scale then align navball with the screen.
-        navBallScale = float4x4.CreateScale(10);
+        // Scale then align navball with the screen: the ball (radius 1) as tall as its space, held
+        // deeper than its radius so the orthographic near plane clips none of it.
+        navBallScale = float4x4.CreateScale(NAVBALL_HEIGHT / 2f);
 
         var vehicle = Program.ControlledVehicle;
         if (vehicle == null)
@@ -115,7 +116,7 @@ public class NavBallRenderer
         navBallTranslation = float4x4.CreateTranslation(
             -viewport.Size.X / 2f + (NAVBALL_WIDTH_MARGIN + NAVBALL_WIDTH / 2),
              viewport.Size.Y / 2f - (NAVBALL_HEIGHT_MARGIN + NAVBALL_HEIGHT / 2),
-            -1f);
+            -NAVBALL_HEIGHT);
 
         return true;
     }

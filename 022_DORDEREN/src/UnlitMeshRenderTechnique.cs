@@ -192,8 +192,9 @@ public class UnlitMeshRenderTechnique : RenderTechnique
     }
 
     /// <summary>
-    /// Back faces are culled with counter-clockwise front faces, so clockwise-wound triangles are
-    /// dropped. With no depth test, draw order alone decides overlap.
+    /// Back faces are culled. The transform's y-up projection lands upside down in Vulkan's
+    /// y-down framebuffer, which turns the meshes' counter-clockwise faces clockwise on screen, so
+    /// clockwise is front here. With no depth test, draw order alone decides overlap.
     /// </summary>
     protected override void OnRebuildFrameResources()
     {
@@ -201,7 +202,7 @@ public class UnlitMeshRenderTechnique : RenderTechnique
         CreatePipeline(
             VkPrimitiveTopology.TriangleList,
             VkCullModeFlags.Back,
-            VkFrontFace.CounterClockwise,
+            VkFrontFace.Clockwise,
             VkPolygonMode.Fill,
             RenderingPresets.ReverseZDepthStencil.NoDepthTest,
             Presets.BlendState.BlendColorAlpha,

@@ -40,7 +40,7 @@ public class CoreModTests
         Assert.True(File.Exists(shader.ModPath));
 
         var texture = ModLibrary.Get<TextureReference>("Navball");
-        Assert.Equal((4, 4), (texture!.Width, texture.Height));
+        Assert.Equal((512, 256), (texture!.Width, texture.Height));
         Assert.Same(ModLibrary.Get<TextureReference>("EmptyWhite"), TextureReference.EmptyWhite);
 
         var mesh = ModLibrary.Get<MeshReference>("Sphere");

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using DORDEREN;
 using Xunit;
+using static Tests.X11;
 
 namespace Tests.Hud;
 
@@ -95,10 +96,111 @@ public class HudTests
             Assert.InRange(Figure(2), 399_500, 400_500);
             Assert.InRange(Figure(4), 7_600, 7_700);
             Assert.InRange(Figure(3), Figure(4) - 1, Figure(4) + 1);
-            Assert.Equal(["GameTimeCanvas", "SequenceCanvas", "FlightCanvas", "CrewPortraitsCanvas"], shown!.Groups[5].Value.Split(' '));
+            Assert.Equal(["GameTimeCanvas", "SequenceCanvas", "FlightCanvas", "NavBallCanvas", "CrewPortraitsCanvas"], shown!.Groups[5].Value.Split(' '));
         }
         finally
         {
+            game.Kill();
+        }
+    }
+
+    private const string FLIGHT_SETTINGS = "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n";
+    private static readonly Regex StateLine = new(@"^hud: flight computer (\w+) tracking (\w+), PRO button at (\d+),(\d+), sequence at (-?\d+),(-?\d+) size (\d+),(\d+) offset (-?[\d.]+),(-?[\d.]+), frame (\d+)$");
+
+    /// <summary>The game with this assembly's startup hook acting as TESTS_ACT says, its output gathered into the list.</summary>
+    private static Process StartGame(string act, string settings, List<string> lines)
+    {
+        Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"), settings);
+        var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
+        start.Environment["DOTNET_STARTUP_HOOKS"] = typeof(HudTests).Assembly.Location;
+        start.Environment["TESTS_ACT"] = act;
+        var game = Process.Start(start)!;
+        game.OutputDataReceived += (_, line) => { lock (lines) lines.Add(line.Data ?? ""); };
+        game.BeginOutputReadLine();
+        return game;
+    }
+
+    private static Match? LastState(List<string> lines, Func<Match, bool> where)
+    {
+        lock (lines) return lines.Select(line => StateLine.Match(line)).LastOrDefault(match => match.Success && where(match));
+    }
+
+    /// <summary>
+    /// A click on the navball canvas's PRO button, where the startup hook says it is, sets the
+    /// controlled vehicle's flight computer to automatic attitude tracking prograde (the flight
+    /// computer's input buffer applied as the frames go on); meanwhile the navball canvas, and the
+    /// ball over it, draw frame after frame with no error.
+    /// </summary>
+    [Fact]
+    public void AClickOnProgradeMakesTheFlightComputerTrackPrograde()
+    {
+        var lines = new List<string>();
+        using var game = StartGame("hud", FLIGHT_SETTINGS, lines);
+        var display = XOpenDisplay(0);
+        try
+        {
+            Match? state = null;
+            nint window = 0;
+            Assert.True(SpinWait.SpinUntil(() => ((state = LastState(lines, match => long.Parse(match.Groups[11].Value) > 100)) != null && (window = FindGameWindow(display, game.Id)) != 0) || game.HasExited, TimeSpan.FromMinutes(5)));
+            Assert.Equal(("Manual", "None"), (state!.Groups[1].Value, state.Groups[2].Value));
+            var (x, y) = (int.Parse(state.Groups[3].Value), int.Parse(state.Groups[4].Value));
+            Send(display, window, MOTION_NOTIFY, 0, 0, x, y);
+            Send(display, window, BUTTON_PRESS, 1, 0, x, y);
+            Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, x, y);
+
+            Assert.True(SpinWait.SpinUntil(() => LastState(lines, match => match.Groups[2].Value == "Prograde") != null || game.HasExited, TimeSpan.FromMinutes(1)));
+            var tracking = LastState(lines, match => match.Groups[2].Value == "Prograde")!;
+            Assert.Equal("Auto", tracking.Groups[1].Value);
+            Assert.True(SpinWait.SpinUntil(() => long.Parse(LastState(lines, _ => true)!.Groups[11].Value) > long.Parse(tracking.Groups[11].Value) + 10 || game.HasExited, TimeSpan.FromMinutes(1)));
+            lock (lines)
+            {
+                Assert.Contains("NavBallCanvas", lines.Last(line => line.Contains(", drawn ")));
+                Assert.DoesNotContain(lines, line => line.Contains("Unhandled exception"));
+            }
+            Assert.False(game.HasExited);
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// In the gauge editor's Canvas mode a press on the sequence canvas and a drag of 150 pixels
+    /// left and 100 up move the canvas with the pointer; let go, the move stays in its offset.
+    /// </summary>
+    [Fact]
+    public void ADragInCanvasModeMovesTheCanvas()
+    {
+        var lines = new List<string>();
+        using var game = StartGame("hudcanvas", FLIGHT_SETTINGS, lines);
+        var display = XOpenDisplay(0);
+        try
+        {
+            Match? state = null;
+            nint window = 0;
+            Assert.True(SpinWait.SpinUntil(() => ((state = LastState(lines, match => long.Parse(match.Groups[11].Value) > 100)) != null && (window = FindGameWindow(display, game.Id)) != 0) || game.HasExited, TimeSpan.FromMinutes(5)));
+            int Group(Match match, int group) => int.Parse(match.Groups[group].Value);
+            var (left, top) = (Group(state!, 5), Group(state!, 6));
+            var (x, y) = (left + Group(state!, 7) / 2, top + Group(state!, 8) / 2);
+            Send(display, window, MOTION_NOTIFY, 0, 0, x, y);
+            Send(display, window, BUTTON_PRESS, 1, 0, x, y);
+            for (var step = 1; step <= 3; step++)
+                Send(display, window, MOTION_NOTIFY, 0, BUTTON1_MASK, x - 50 * step, y - 100 * step / 3);
+            Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, x - 150, y - 100);
+            Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+
+            Match? moved = null;
+            Assert.True(SpinWait.SpinUntil(() => (moved = LastState(lines, match => Math.Abs(Group(match, 5) - (left - 150)) <= 2 && Math.Abs(Group(match, 6) - (top - 100)) <= 2)) != null || game.HasExited,
+                TimeSpan.FromMinutes(1)), LastState(lines, _ => true)!.Value);
+            double Offset(Match match, int group) => double.Parse(match.Groups[group].Value, System.Globalization.CultureInfo.InvariantCulture);
+            Assert.True(Offset(moved!, 9) < Offset(state!, 9) - 0.1 && Offset(moved!, 10) < Offset(state!, 10) - 0.05, moved!.Value);
+        }
+        finally
+        {
+            XCloseDisplay(display);
             game.Kill();
         }
     }

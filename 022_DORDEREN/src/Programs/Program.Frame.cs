@@ -112,6 +112,7 @@ public partial class Program
             };
             _composite.Render(commandBuffer, ResourceFrameIndex, TonemapData);
             GaugeCanvas.CanvasesRenderInPass(commandBuffer, MainPass.Pass);
+            RenderNavBall(commandBuffer);
         }
         ImGuiBackend.Vulkan.RenderDrawData(commandBuffer);
         commandBuffer.EndRenderPass();

@@ -1,8 +1,10 @@
+using Ellatix.VulkanApi;
+
 namespace DORDEREN;
 
 /// <summary>
 /// The HUD: the Core mod's gauge canvases the program reads, their bundles built on the gauge
-/// context (with the settings' context overrides), and the digit rollers they bind set each frame
+/// context (with the settings' context overrides), the navball drawn over its canvas, and the digit rollers they bind set each frame
 /// from the game time, the active burn, the simulation speed and the controlled vehicle.
 /// </summary>
 public partial class Program
@@ -16,6 +18,18 @@ public partial class Program
         GameTimeCanvas = ModLibrary.Get<GaugeCanvas>("GameTimeCanvas");
         BurnCanvas = ModLibrary.Get<GaugeCanvas>("BurnCanvas");
         CrewPortraitsCanvas = ModLibrary.Get<GaugeCanvas>("CrewPortraitsCanvas");
+        NavBallCanvas = ModLibrary.Get<GaugeCanvas>("NavBallCanvas");
+        _navBallRenderer = new NavBallRenderer(_gaugeContext);
+    }
+
+    public static GaugeCanvas? NavBallCanvas;
+    private static NavBallRenderer _navBallRenderer;
+
+    /// <summary>The navball over its canvas, in the swapchain's pass, while the canvas is drawn.</summary>
+    private static void RenderNavBall(CommandBuffer inCommandBuffer)
+    {
+        if (NavBallCanvas?.IsDrawn == true)
+            _navBallRenderer.Render(inCommandBuffer, MainViewport, Instance.ResourceFrameIndex);
     }
 
     /// <summary>
@@ -60,12 +74,13 @@ public partial class Program
         const UnitMask speed = UnitMask.Meter | UnitMask.Kilometer;
         var nav = inVehicle.NavBallData;
         var now = Universe.GetElapsedTime();
-        AttitudePitch.SetTarget(nav.AttitudeAngles.X);
-        AttitudeYaw.SetTarget(nav.AttitudeAngles.Y);
-        AttitudeRoll.SetTarget(nav.AttitudeAngles.Z);
-        AttitudePitchVel.SetTarget((int)Math.Round(nav.AttitudeRates.X * Constants.RADIANS_TO_DEGREES * 10));
-        AttitudeYawVel.SetTarget((int)Math.Round(nav.AttitudeRates.Y * Constants.RADIANS_TO_DEGREES * 10));
-        AttitudeRollVel.SetTarget((int)Math.Round(nav.AttitudeRates.Z * Constants.RADIANS_TO_DEGREES * 10));
+        // The control frame's axes: X forward (roll), Y pitch, Z yaw.
+        AttitudeRoll.SetTarget(nav.AttitudeAngles.X);
+        AttitudePitch.SetTarget(nav.AttitudeAngles.Y);
+        AttitudeYaw.SetTarget(nav.AttitudeAngles.Z);
+        AttitudeRollVel.SetTarget((int)Math.Round(nav.AttitudeRates.X * Constants.RADIANS_TO_DEGREES * 10));
+        AttitudePitchVel.SetTarget((int)Math.Round(nav.AttitudeRates.Y * Constants.RADIANS_TO_DEGREES * 10));
+        AttitudeYawVel.SetTarget((int)Math.Round(nav.AttitudeRates.Z * Constants.RADIANS_TO_DEGREES * 10));
         AltitudeRoller.PackTarget(nav.Frame == VehicleReferenceFrame.EnuBody ? inVehicle.GetRadarAltitude() : nav.Altitude, 0, distance);
         VelocityRoller.PackTarget(nav.Speed, 0, speed);
         DeltaVRoller.PackTarget(nav.DeltaV, 0, speed);
