@@ -7,7 +7,8 @@ using DORDEREN;
 /// prints how many of the program's four canvases have their gauge bundles built, the HUD layout
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
-/// second word). "deltav" (tests/DeltaV) prints the controlled vehicle's delta-v (PrintDeltaV).
+/// second word). "deltav" (tests/DeltaV) prints the controlled vehicle's delta-v (PrintDeltaV),
+/// "planner" (tests/Transfer) the transfer planner's state (PrintPlanner).
 /// The others (tests/Start's RenderTests), once the started system has drawn 100
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
@@ -24,7 +25,7 @@ internal static class StartupHook
     {
         var act = Environment.GetEnvironmentVariable("TESTS_ACT");
         if (act is null) return;
-        new Thread(act == "hud" ? PrintHud : act == "deltav" ? PrintDeltaV : () =>
+        new Thread(act == "hud" ? PrintHud : act == "deltav" ? PrintDeltaV : act == "planner" ? PrintPlanner : () =>
         {
             while (Program.FrameNumber < 100) Thread.Sleep(100);
             Console.WriteLine("tests: ready");
@@ -80,6 +81,25 @@ internal static class StartupHook
             var isp = string.Join(" ", vehicle.Parts.Modules.Get<EngineController>().ToArray().Select(engine =>
                 $"{engine.Parent.FullPart.Template.Id}={engine.VacuumData.ThrustMax.Length() / engine.VacuumData.MassFlowRateMax / Constants.STANDARD_GRAVITY:F3}"));
             Console.WriteLine($"deltav: total {performance.TotalDeltaV:F1}, sequences {sequences}, isp {isp}");
+        }
+    }
+
+    /// <summary>
+    /// "planner" (tests/Transfer): twice a second in flight, whether the transfer planner's window
+    /// shows, its calculation's progress, whether a pork chop is calculated, the selected
+    /// transfer's ΔV and departure, and the burns of the controlled vehicle's plan.
+    /// </summary>
+    private static void PrintPlanner()
+    {
+        object? Field(string name) => typeof(TransferPlanner).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        while (true)
+        {
+            Thread.Sleep(500);
+            if (Program.ControlledVehicle is not { } vehicle) continue;
+            var progress = Field("_transferWorker") is TransferTask task ? task.AmountComplete + task.WorkerEvents.Sum(worker => worker?.AmountComplete ?? 0) : 0;
+            var selected = Field("_selectedEntry") is OrbitalTransfers.PorkChopEntry entry ? $"{entry.TransferData.TransferDvVlf.Length():F1} m/s at {entry.TransferData.Start.Seconds():F0} s" : "none";
+            Console.WriteLine($"planner: shown {TransferPlanner.ShowPlanWindow}, calculating {Field("_transferBeingCalculated")} {progress}/{TransferTask.TOTAL_SIZE}, " +
+                              $"calculated {Field("_transferCalculated")}, selected {selected}, burns {vehicle.BurnPlan.BurnCount}");
         }
     }
 

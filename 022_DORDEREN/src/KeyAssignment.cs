@@ -70,6 +70,7 @@ public static class Input
         new KeyAssignment(InputAction.ToggleEditor, GlfwKey.E, GlfwModifier.Control),
         new KeyAssignment(InputAction.ToggleKittenRoster, GlfwKey.K),
         new KeyAssignment(InputAction.ToggleCrewAssignment, GlfwKey.K, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ToggleTransferPlan, GlfwKey.P),
 
         // Camera and targets
         new KeyAssignment(InputAction.CameraMode, GlfwKey.C),

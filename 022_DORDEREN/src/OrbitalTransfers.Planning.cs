@@ -273,7 +273,9 @@ namespace DORDEREN
         /// The vehicle's plan with the transfer burn at start: on its own orbit when it shares the
         /// target's parent, otherwise as the burn that leaves its parent with dvVlf (given in the
         /// VLF of the parent's orbit). endPoint is the plan's last point and apDistance its
-        /// closest approach to the target (double.MaxValue when there is none).
+        /// closest approach inside the target's sphere of influence (double.MaxValue when it
+        /// enters none): the passes around the target's parent are left to the callers, the pork
+        /// chop's workers and the refinement, which search them themselves.
         /// </summary>
         public static bool BuildFlightPlan(ref FlightPlan fp, TransferInfo transferInfo, UniverseTime start, double3 dvVlf, out OrbitPointCce endPoint, out double apDistance)
         {
@@ -305,16 +307,8 @@ namespace DORDEREN
             var last = fp.Patches[^1];
             endPoint = last.Orbit.GetPointAt(last.EndTime.IsEndOfTime() ? last.StartTime : last.EndTime);
             foreach (var patch in fp.Patches)
-            {
                 if (patch.EncounterBody == transferInfo.Target)
                     apDistance = Math.Min(apDistance, patch.ClosestDistance);
-                else if (patch.PrimaryBody == transferInfo.Target.Parent)
-                {
-                    patch.CalculateSetTargetData(transferInfo.Target);
-                    if (patch.TryFindClosestApproach(transferInfo.Target) is { } approach)
-                        apDistance = Math.Min(apDistance, approach.ClosestDistance);
-                }
-            }
             return true;
         }
 

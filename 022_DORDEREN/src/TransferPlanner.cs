@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
@@ -454,6 +455,261 @@ namespace DORDEREN
 
             if (ShowPlanWindow && _displaySelectedTransferLambert && _transferCalculated)
                 DrawSelectedTransferLambert(inViewport);
+        }
+
+        /// <summary>
+        /// The planner's window while ShowPlanWindow is set: the origin vehicle and the destination,
+        /// the time unit, the range of times of flight and the workers; the calculation with its
+        /// progress, then the pork chop (departure down, time of flight across, one pixel a cell)
+        /// in ΔV, or in ΔV and intercept speed combined, with the best cells and the selection
+        /// marked, a zoomed tooltip over the cell under the pointer and a click selecting it; the
+        /// selected transfer's summary, the toggles that show it, its Lambert arc and its flight
+        /// plan, and the transfer burn with its correction. Closing it drops what it planned.
+        /// </summary>
+        public static void DrawPlanWindow(Viewport inViewport)
+        {
+            if (!ShowPlanWindow || !_dataSet)
+                return;
+
+            // Vehicles come and go as they stage, so the lists are gathered while the window shows.
+            Program.RefreshVehiclesInFrame();
+            if (_sourceBody.Body == null && Program.ControlledVehicle is { } controlled)
+            {
+                _sourceBody = new TransferObject(controlled);
+                SetTransferInfo();
+            }
+
+            // A teleport moved the origin: the transfer is planned again from its new orbit.
+            if (_resetTarget)
+            {
+                _resetTarget = false;
+                _transferCalculated = false;
+                _selectedEntry = null;
+                _lambertPatch = null;
+                SetTransferInfo();
+            }
+
+            if (!_inputsSet)
+                SetInputs();
+
+            if (_transferBeingCalculated && _transferWorker.IsResultsReady)
+            {
+                _transferBeingCalculated = false;
+                _transferCalculated = _transferWorker.TransferInfo == _transferInfo && !cts.IsCancellationRequested;
+                _bestDvTransferIndex = _transferWorker.TransferInfo.BestDvTransferIndex;
+                _bestDvRelativeVelTransferIndex = _transferWorker.TransferInfo.BestDvRelSpeedTransferIndex;
+                _selectedTransferIndex = _selectBestDvRelSpeedTransfer ? _bestDvRelativeVelTransferIndex : _bestDvTransferIndex;
+                SetSelectedTransfer();
+            }
+
+            if (_transferBeingRefined && _refinementWorker.IsResultsReady)
+            {
+                _transferBeingRefined = false;
+                if (_refinementWorker.Success)
+                {
+                    _selectedEntry = _refinementWorker.PorkChopEntry;
+                    _lambertPatch = null;
+                }
+            }
+
+            // At the right, under the top margin, and no taller than the viewport leaves below it.
+            var position = inViewport.Position + new float2(inViewport.Size.X - WindowMarginRightPx, WindowMarginTopPx);
+            ImGui.SetNextWindowPos(position, ImGuiCond.Appearing);
+            var isOpen = ShowPlanWindow;
+            Span<char> buf = stackalloc char[128];
+            if (ConsoleStyle.BeginWindow("transfer-planner".AsSpan(), "TRANSFER PLANNER".AsSpan(), "DORDEREN-TRP".AsSpan(), ref isOpen,
+                    new float2(WindowWidthPx, MathF.Min(WindowHeightPx, inViewport.Size.Y - WindowMarginTopPx * 2f)), PLAN_WINDOW_EXTRA_FLAGS))
+            {
+                ConsoleStyle.BeginBody();
+                ConsoleStyle.PushWidgetStyle();
+
+                using var origins = SpanOwner<TransferObject>.Allocate(Program.VehiclesInFrame.Count);
+                var originCount = 0;
+                PopulateWithVehicles(origins.Span, ref originCount);
+                var changed = DrawComboRow("ORIGIN".AsSpan(), "Origin".AsSpan(), ref _sourceBody, origins.Span[..originCount]);
+                using var destinations = SpanOwner<TransferObject>.Allocate(Program.VehiclesInFrame.Count + Universe.CurrentSystem.All.Count);
+                var destinationCount = 0;
+                PopulateWithTargets(destinations.Span, ref destinationCount);
+                changed |= DrawComboRow("DESTINATION".AsSpan(), "Destination".AsSpan(), ref _destinationBody, destinations.Span[..destinationCount]);
+                if (changed)
+                {
+                    // A new pair drops the old plot and selection, and a calculation under way.
+                    if (_transferBeingCalculated)
+                        cts.Cancel();
+                    _transferCalculated = false;
+                    _selectedEntry = null;
+                    _lambertPatch = null;
+                    SetTransferInfo();
+                }
+
+                DrawComboRow("TIME UNIT".AsSpan(), "TimeUnit".AsSpan(), ref _selectedTimeUnit, CollectionsMarshal.AsSpan(_timeUnits));
+                if (_transferInfo != null)
+                {
+                    // The times of flight searched, in the unit chosen, from a sixth of the Hohmann
+                    // time to twice it.
+                    var unitSeconds = _selectedTimeUnit.Seconds;
+                    var hohmann = _transferInfo.HohmannTimeOfFlight.Seconds() / unitSeconds;
+                    var lowest = (int)(hohmann / MIN_TIME_OF_FLIGHT_DIVISOR);
+                    var highest = Math.Max(lowest + 1, (int)Math.Ceiling(hohmann * MAX_TIME_OF_FLIGHT_MULTIPLIER));
+                    var format = SLIDER_FORMAT_PREFIX + _selectedTimeUnit.GetName();
+                    var minimum = (int)Math.Round(_selectedMinTime.Seconds() / unitSeconds);
+                    if (DrawSliderIntRow("MIN TRANSIT".AsSpan(), "MinTransit".AsSpan(), ref minimum, lowest, highest, format.AsSpan()))
+                        _selectedMinTime = new UniverseTime(Math.Min(minimum * unitSeconds, _selectedMaxTime.Seconds() - unitSeconds));
+                    var maximum = (int)Math.Round(_selectedMaxTime.Seconds() / unitSeconds);
+                    if (DrawSliderIntRow("MAX TRANSIT".AsSpan(), "MaxTransit".AsSpan(), ref maximum, lowest, highest, format.AsSpan()))
+                        _selectedMaxTime = new UniverseTime(Math.Max(maximum * unitSeconds, _selectedMinTime.Seconds() + unitSeconds));
+                }
+
+                DrawSliderPow2Row("WORKERS".AsSpan(), "Workers".AsSpan(), ref TransferTask.WorkerCount, MIN_WORKER_COUNT, OrbitalTransfers.GetPorkchopWorkerCount());
+                // The best cell by ΔV alone shows the ΔV plot; by ΔV and intercept speed, the combined one.
+                if (DrawCheckboxRow("BEST ΔV".AsSpan(), "BestDv".AsSpan(), ref _selectBestDvTransfer))
+                    _selectBestDvRelSpeedTransfer = !_selectBestDvTransfer;
+                if (DrawCheckboxRow("BEST ΔV + SPEED".AsSpan(), "BestDvSpeed".AsSpan(), ref _selectBestDvRelSpeedTransfer))
+                    _selectBestDvTransfer = !_selectBestDvRelSpeedTransfer;
+
+                if (_transferBeingCalculated)
+                {
+                    // Bars across the row up to the share done, the newest growing from the narrowest
+                    // to the widest, then the status.
+                    var progress = _transferWorker.AmountComplete;
+                    foreach (var worker in _transferWorker.WorkerEvents)
+                        progress += worker?.AmountComplete ?? 0;
+                    var origin = ImGui.GetCursorScreenPos();
+                    ConsoleStyle.PushValueFont();
+                    var textSize = ImGui.CalcTextSize(CALCULATING_STATUS_TEXT);
+                    ConsoleStyle.PopFont();
+                    var barsWidth = ConsoleStyle.ContentAvailWidth() - textSize.X - CalculatingBarTextGapPx;
+                    var pitch = CalculatingBarMaxWidthPx + CalculatingBarGapPx;
+                    var filled = Math.Clamp(progress / TransferTask.TOTAL_SIZE, 0f, 1f) * barsWidth / pitch;
+                    var barTop = origin.Y + (textSize.Y - CalculatingBarHeightPx) * 0.5f;
+                    var drawList = ImGui.GetWindowDrawList();
+                    var bar = 0;
+                    for (var x = origin.X; x + CalculatingBarMaxWidthPx <= origin.X + barsWidth; x += pitch, bar++)
+                    {
+                        var width = bar < (int)filled ? CalculatingBarMaxWidthPx : CalculatingBarMinWidthPx +
+                            (bar == (int)filled ? (CalculatingBarMaxWidthPx - CalculatingBarMinWidthPx) * (filled - bar) : 0f);
+                        var color = bar <= (int)filled ? ConsoleStyle.PendingU32 : ConsoleStyle.HairlineU32;
+                        drawList.AddRectFilled(new float2(x, barTop), new float2(x + width, barTop + CalculatingBarHeightPx), ConsoleStyle.ApplyAlpha(color));
+                    }
+                    ImGui.SetCursorScreenPos(new float2(origin.X + barsWidth + CalculatingBarTextGapPx, origin.Y));
+                    DrawStatusText(CALCULATING_STATUS_TEXT.AsSpan());
+                }
+                else if (!_transferCalculated)
+                {
+                    DrawStatusText(_transferInfo == null ? "CHOOSE AN ORIGIN AND A DESTINATION".AsSpan() : "NOT CALCULATED".AsSpan());
+                }
+
+                if (_transferCalculated && (_selectBestDvRelSpeedTransfer ? _imageCombinedPtr : _imageDvPtr) is { } texture)
+                {
+                    var plotSize = new float2(OrbitalTransfers.PorkChopLength);
+                    var framePosition = ImGui.GetCursorScreenPos();
+                    ConsoleWidgets.InputWell(framePosition, plotSize + new float2(PorkchopFramePaddingPx * 2f));
+                    var imagePosition = framePosition + new float2(PorkchopFramePaddingPx);
+                    ImGui.SetCursorScreenPos(imagePosition);
+                    var clicked = ImGui.InvisibleButton("##porkchop"u8, plotSize);
+                    _hoveringOverPorkChop = ImGui.IsItemHovered();
+                    var pointer = ImGui.GetMousePos() - imagePosition;
+                    _hoverX = Math.Clamp((int)pointer.X, 0, OrbitalTransfers.PorkChopLength - 1);
+                    _hoverY = Math.Clamp((int)pointer.Y, 0, OrbitalTransfers.PorkChopLength - 1);
+                    if (clicked)
+                    {
+                        _selectedTransferIndex = new int2(_hoverY, _hoverX);
+                        SetSelectedTransfer();
+                    }
+
+                    var drawList = ImGui.GetWindowDrawList();
+                    drawList.AddImage(texture, imagePosition, imagePosition + plotSize);
+                    if (_bestDvTransferIndex.X >= 0)
+                        DrawPorkChopMarker(drawList, imagePosition, _bestDvTransferIndex, ConsoleStyle.PositiveU32);
+                    if (_bestDvRelativeVelTransferIndex.X >= 0)
+                        DrawPorkChopMarker(drawList, imagePosition, _bestDvRelativeVelTransferIndex, ConsoleStyle.TextPrimaryU32);
+                    if (_selectedEntry != null)
+                        DrawPorkChopSelectionMarker(drawList, imagePosition, _selectedTransferIndex);
+                    ImGui.SetCursorScreenPos(framePosition + new float2(0f, plotSize.Y + PorkchopFramePaddingPx * 2f));
+                    ImGui.Dummy(new float2(0f, 0f));
+                    DrawStatusText("DEPARTURE DOWN, TRANSIT ACROSS".AsSpan());
+
+                    // The cells around the pointer, zoomed, the one under it marked, and its transfer.
+                    if (_hoveringOverPorkChop && _transferInfo.PorkChopData[_hoverY, _hoverX] is { } hovered && ConsoleWidgets.BeginTooltipCard("TRANSFER".AsSpan(), WindowWidthPx * 0.75f))
+                    {
+                        var zoomSize = new float2(PORKCHOP_TOOLTIP_REGION_SIZE * PORKCHOP_TOOLTIP_ZOOM);
+                        var uvCenter = new float2(_hoverX + 0.5f, _hoverY + 0.5f) / OrbitalTransfers.PorkChopLength;
+                        var uvHalf = new float2(PORKCHOP_TOOLTIP_REGION_SIZE * 0.5f / OrbitalTransfers.PorkChopLength);
+                        var zoomPosition = ImGui.GetCursorScreenPos();
+                        ImGui.Image(texture, zoomSize, uvCenter - uvHalf, uvCenter + uvHalf);
+                        var markerHalf = new float2(PORKCHOP_TOOLTIP_MARKER_UNIT * PORKCHOP_TOOLTIP_ZOOM * 0.5f);
+                        var zoomCenter = zoomPosition + zoomSize * 0.5f;
+                        ImGui.GetWindowDrawList().AddRect(zoomCenter - markerHalf, zoomCenter + markerHalf, ConsoleStyle.ApplyAlpha(ConsoleStyle.PendingU32));
+                        DrawTransferSummary(hovered.TransferData, _selectedTimeUnit.Unit, false, buf);
+                        ConsoleWidgets.EndTooltipCard();
+                    }
+                }
+
+                if (_selectedEntry != null)
+                {
+                    ConsoleWidgets.RegionHeader("SELECTED TRANSFER".AsSpan());
+                    DrawTransferSummary(_selectedEntry.TransferData, _selectedTimeUnit.Unit, _transferBeingRefined, buf);
+                    DrawCheckboxRow("SHOW TRANSFER".AsSpan(), "ShowTransfer".AsSpan(), ref _displaySelectedTransfer);
+                    DrawCheckboxRow("SHOW ARC".AsSpan(), "ShowLambert".AsSpan(), ref _displaySelectedTransferLambert);
+                    DrawCheckboxRow("SHOW PLAN".AsSpan(), "ShowFlightPlan".AsSpan(), ref _displaySelectedTransferFlightPlan);
+                    DrawCorrectionTransfer();
+                }
+
+                ConsoleStyle.PopWidgetStyle();
+                ConsoleStyle.EndBody();
+                ConsoleStyle.BeginFooter();
+                if (_transferBeingCalculated)
+                {
+                    if (ConsoleWidgets.Button("CANCEL".AsSpan()))
+                        cts.Cancel();
+                }
+                else if (ConsoleWidgets.PrimaryButton("CALCULATE".AsSpan()) && _transferInfo != null)
+                {
+                    _transferInfo.MinTransferTimeOfFlight = _selectedMinTime;
+                    _transferInfo.MaxTransferTimeOfFlight = _selectedMaxTime;
+                    _transferCalculated = false;
+                    _selectedEntry = null;
+                    _lambertPatch = null;
+                    cts = new CancellationTokenSource();
+                    _transferWorker = new TransferTask(ref _transferInfo, ref _porkChopDvTexture, ref _porkChopCombinedTexture, cts);
+                    _transferBeingCalculated = true;
+                }
+
+                // The burn goes into the origin's flight plan: on its own orbit when it shares the
+                // destination's parent, else as the departure from its parent that the burn window
+                // turns into the vehicle's own escape burn.
+                ImGui.SameLine();
+                if (_selectedEntry is { TransferData.DepartureInfeasible: false } && _transferBurn == null && Source is { } source
+                    && ConsoleWidgets.PositiveButton("MAKE BURN".AsSpan()))
+                {
+                    var data = _selectedEntry.TransferData;
+                    if (OrbitalTransfers.SameSoiTransfer(_transferInfo))
+                    {
+                        var patch = source.FlightPlan.TryFindPatch(data.Start) ?? source.FlightPlan.FirstPatch;
+                        _transferBurn = Burn.Create(patch.Orbit.GetPointAt(data.Start), data.Start.Seconds(), data.TransferDvVlf, patch, source);
+                    }
+                    else if (source.Parent is Celestial parent)
+                    {
+                        var patch = new PatchedConic(data.Start, UniverseTime.EndOfTime, PatchTransition.Burn, PatchTransition.Final,
+                            Orbit.CreateFrom(parent.Orbit), source.ParentPatchIdHash);
+                        _transferBurn = Burn.CreateParentDeparture(patch.Orbit.GetPointAt(data.Start), data.Start.Seconds(), double3.Zero, data.TransferDvVlf, patch, source);
+                    }
+
+                    if (_transferBurn != null)
+                        InputEvents.BurnUpdateBuffer.Add(new InputEvents.BurnUpdateData { FlightComputer = source.FlightComputer, Burn = _transferBurn, AddBurn = true });
+                }
+                ConsoleStyle.EndFooter();
+            }
+            ConsoleStyle.EndWindow();
+
+            if (_displaySelectedTransfer && _transferCalculated)
+                DrawSelectedTransferUi(inViewport);
+            if (_displaySelectedTransferLambert && _transferCalculated)
+                DrawSelectedTransferLambertUi(inViewport);
+            if (_displaySelectedTransferFlightPlan)
+                DrawSelectedTransferFlightPlan(inViewport);
+            if (!isOpen)
+                ShowPlanWindow = false;
         }
 
         private static void PopulateWithVehicles(Span<TransferObject> list, ref int count)

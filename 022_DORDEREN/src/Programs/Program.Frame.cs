@@ -214,6 +214,7 @@ public partial class Program
             Universe.OnDrawUi(MainViewport);
             BurnContextMenu.Draw();
             Universe.DrawCelestialWindows(MainViewport);
+            TransferPlanner.DrawPlanWindow(MainViewport);
             GaugeCanvas.CanvasesOnDrawUi();
             ImGuiWindow.DrawAllStaticWindows(MainViewport);
             MeshDeformationEditor.Draw();

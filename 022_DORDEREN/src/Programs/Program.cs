@@ -228,7 +228,7 @@ public partial class Program : App, IGlobalRenderSystem
     public static bool IsEditorOpen => Editor != null;
     public static VehicleLaunchMenu? LaunchMenu;
 
-    /// <summary>The vehicles of the current system, gathered again when a game is loaded.</summary>
+    /// <summary>The vehicles of the current system, gathered again when a game is loaded and while the transfer planner shows.</summary>
     public static readonly List<Vehicle> VehiclesInFrame = [];
 
     public static void RefreshVehiclesInFrame()
@@ -329,7 +329,8 @@ public partial class Program : App, IGlobalRenderSystem
     /// <summary>
     /// The actions of the whole game: the escape menu, the UI, the map and camera modes, the
     /// vehicle and celestial the camera follows, the windows, the screenshot, the controlled
-    /// vehicle's lights, resource window and tracks, the HUD layouts and the simulation speed.
+    /// vehicle's lights, resource window, tracks and flight plan window, the transfer planner, the
+    /// HUD layouts and the simulation speed.
     /// False for any other action.
     /// </summary>
     private bool OnGlobalAction(InputAction inAction, GlfwKeyAction inKeyAction)
@@ -367,6 +368,8 @@ public partial class Program : App, IGlobalRenderSystem
             case InputAction.ToggleResources: ControlledVehicle?.ToggleResourceWindow(); break;
             case InputAction.ToggleGroundTracking when ControlledVehicle != null: ControlledVehicle.ShowGroundTrack = !ControlledVehicle.ShowGroundTrack; break;
             case InputAction.ToggleTargetTracking when ControlledVehicle != null: ControlledVehicle.ShowTargetTrack = !ControlledVehicle.ShowTargetTrack; break;
+            case InputAction.ToggleTransferPlan: TransferPlanner.ShowPlanWindow = !TransferPlanner.ShowPlanWindow; break;
+            case InputAction.ToggleFlightPlan: ControlledVehicle?.TogglePatchWindow(); break;
             default: return false;
         }
         return true;
