@@ -72,7 +72,8 @@ public class DeltaVTests
             Assert.Equal(upperStage, sequences[1], 1.0);
             Assert.Equal(lowerStage + upperStage, Total(full), 1.0);
 
-            // The lower engine on and the throttle held up for two seconds, then the staging key.
+            // The lower engine on and the throttle held up for two seconds, the engine off, then the
+            // staging key (the upper engine stays off).
             var display = XOpenDisplay(0);
             var window = FindGameWindow(display, game.Id);
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
@@ -80,6 +81,7 @@ public class DeltaVTests
             Send(display, window, KEY_PRESS, Keycode(display, "Shift_L"), 0);
             Thread.Sleep(2000);
             Send(display, window, KEY_RELEASE, Keycode(display, "Shift_L"), SHIFT_MASK);
+            SendKey(display, window, "x", 0);
             Thread.Sleep(3000);
             var burnt = Total(Latest());
             Assert.InRange(burnt, upperStage + 1.0, Total(full) - 1.0);
