@@ -11,7 +11,7 @@ namespace DORDEREN;
 /// <summary>
 /// One frame: events and the rebuilds asked for, the frame slot, the simulation's results, the
 /// viewports and the UI, then the scene of each viewport, the composite and the UI recorded and
-/// presented, and the next simulation step set going. Before the system starts, the start screens
+/// presented, and the next simulation step and the delta-v recomputes set going. Before the system starts, the start screens
 /// draw over a blank background.
 /// </summary>
 public partial class Program
