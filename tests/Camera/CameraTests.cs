@@ -190,9 +190,9 @@ public class CameraTests
                 Thread.Sleep(1000);
             }
             // A click off the console leaves its input line, so the toggle closes it again.
-            Send(display, window, MOTION_NOTIFY, 0, 0, 1000, 600);
-            Send(display, window, BUTTON_PRESS, 1, 0, 1000, 600);
-            Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, 1000, 600);
+            Send(display, window, MOTION_NOTIFY, 0, 0, 900, 560);
+            Send(display, window, BUTTON_PRESS, 1, 0, 900, 560);
+            Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, 900, 560);
             ToggleConsole(display, window);
             Assert.True(SpinWait.SpinUntil(() => Count("console closed") > closed, TimeSpan.FromMinutes(1)));
         }

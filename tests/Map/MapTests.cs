@@ -70,9 +70,9 @@ public class MapTests
         {
             var window = FindGameWindow(display, game.Id);
             // Ten steps of the wheel zoom the map in to about three times the size.
-            Send(display, window, MOTION_NOTIFY, 0, 0, 1000, 600);
+            Send(display, window, MOTION_NOTIFY, 0, 0, 900, 560);
             for (var i = 0; i < 10; i++)
-                Send(display, window, BUTTON_PRESS, 4, 0, 1000, 600);
+                Send(display, window, BUTTON_PRESS, 4, 0, 900, 560);
             var (centreX, centreY, orbitRadius) = FindOrbit(display, window);
             var (earthX, earthY) = (centreX, centreY - orbitRadius);
             var (burnX, burnY) = (earthX + orbitRadius, earthY);
@@ -249,7 +249,7 @@ public class MapTests
             try { save = XDocument.Load(file); return true; }
             catch (Exception e) when (e is IOException or System.Xml.XmlException) { return false; }
         }, TimeSpan.FromMinutes(1)));
-        Click(display, window, 1000, 600, 0);
+        Click(display, window, 900, 560, 0);
         ToggleConsole(display, window);
         Assert.True(SpinWait.SpinUntil(() => Count("console closed") > closed, TimeSpan.FromMinutes(1)));
         return save!;
