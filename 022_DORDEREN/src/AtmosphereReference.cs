@@ -316,7 +316,7 @@ namespace DORDEREN
             Coefficients.AppendAttributes(tree);
             TreeString.Variable("Scale Height", $"{ScaleHeight*0.001} km", tree);
             TreeString.Variable("Phase Function Asymmetry", PhaseFunctionAsymmetry.ToString(), tree);
-            TreeString.Variable("Absorption Multiplier", AbsorptionMultiplier.ToString(), tree);
+            TreeString.Variable("Absorption Multiplier", AbsorptionMultiplier.Value.ToString(), tree);
         }
 
         public void Rescale(double scale)
