@@ -302,6 +302,9 @@ public partial class Program
 
         target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
+        // Over the resolved scene: the planets' atmospheres and clouds, then the bloom.
+        if (inViewport.HasAll(ViewportOptionFlags.RenderAtmosphere) && GameSettings.ShowAtmosphere())
+            _planetTransparencies.Render(inCommandBuffer, inViewport, inFrameIndex, (int)FrameNumber);
 
         if (highlightsParts)
             PartSelectedRenderer.Run(inCommandBuffer);
@@ -344,6 +347,9 @@ public partial class Program
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            // The global set again on the LUTs and cloud shadow volumes the rebuild made.
+            GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
+            GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
