@@ -288,6 +288,8 @@ public partial class Program
             new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
         if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.ShowStars())
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.GetMilkyWayQuality() > 0)
+            _milkyWay.RenderMilkyWay(inCommandBuffer, inViewport, inFrameIndex);
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         StaticCelestialDistanceRendering.Run(inCommandBuffer, inViewport, inFrameIndex);
@@ -337,6 +339,7 @@ public partial class Program
         OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
         _starTechnique.RebuildFrameResources();
+        _milkyWay.RebuildFrameResources();
         StaticCelestialDistanceRendering.Rebuild();
         GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)

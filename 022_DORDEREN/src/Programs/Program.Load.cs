@@ -29,6 +29,7 @@ public partial class Program
     private static RenderTarget _transparenciesColor;
     private static RenderTarget _transparenciesTransmittance;
     private static SunRenderer _sunRenderer;
+    private static MilkyWayRenderer _milkyWay;
 
     private void LoadGame()
     {
@@ -93,6 +94,7 @@ public partial class Program
             [ModLibrary.Get<ShaderReference>("StarVert")!, ModLibrary.Get<ShaderReference>("StarFrag")!],
             LinearClampedSampler, Math.Max(starCount, 1), frameCount, TextureReference.EmptyWhite.ImageView);
         ModLibrary.LoadSystems(_starTechnique);
+        _milkyWay = new MilkyWayRenderer(_renderer, OffscreenTarget);
 
         _composite = CreateComposite();
     }
