@@ -307,6 +307,8 @@ public partial class Program
         // Over the resolved scene: the planets' atmospheres and clouds, then the bloom.
         if (inViewport.HasAll(ViewportOptionFlags.RenderAtmosphere) && GameSettings.ShowAtmosphere())
             _planetTransparencies.Render(inCommandBuffer, inViewport, inFrameIndex, (int)FrameNumber);
+        _bloom.UpdateShaderPass(inFrameIndex);
+        _bloom.Render(inCommandBuffer, inViewport, inFrameIndex);
 
         if (highlightsParts)
             PartSelectedRenderer.Run(inCommandBuffer);
@@ -340,6 +342,7 @@ public partial class Program
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
         _starTechnique.RebuildFrameResources();
         _milkyWay.RebuildFrameResources();
+        _bloom.RebuildFrameResources(OffscreenTarget);
         StaticCelestialDistanceRendering.Rebuild();
         GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)

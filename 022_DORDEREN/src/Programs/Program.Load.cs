@@ -30,6 +30,7 @@ public partial class Program
     private static RenderTarget _transparenciesTransmittance;
     private static SunRenderer _sunRenderer;
     private static MilkyWayRenderer _milkyWay;
+    private static OverallBloomRenderer _bloom;
 
     private void LoadGame()
     {
@@ -95,6 +96,7 @@ public partial class Program
             LinearClampedSampler, Math.Max(starCount, 1), frameCount, TextureReference.EmptyWhite.ImageView);
         ModLibrary.LoadSystems(_starTechnique);
         _milkyWay = new MilkyWayRenderer(_renderer, OffscreenTarget);
+        _bloom = new OverallBloomRenderer(_renderer, OffscreenTarget, frameCount);
 
         _composite = CreateComposite();
     }

@@ -1,3 +1,4 @@
 #version 460
 #extension GL_GOOGLE_include_directive : require
-#include "Idle.glsl"
+#define THRESHOLD
+#include "KawaseDownsample.glsl"

@@ -22,13 +22,14 @@ void main()
     float longitude = atan(dot(direction, cross(galacticNorth, galacticCentre)), dot(direction, galacticCentre));
     vec2 uv = vec2(longitude / 6.28318531 + 0.5, 0.5 - asin(clamp(height, -1.0, 1.0)) / 3.14159265);
 
+    float band = exp(-height * height * 40.0) * 0.04;
     float clumps = 0.0;
     float amplitude = 0.5;
-    for (int octave = 0; octave < Quality / 2; octave++)
+    for (int octave = 0; octave < Quality / 2 && band > 1e-5; octave++)
     {
         clumps += texture(Noise, uv * vec2(4.0, 2.0) * exp2(float(octave))).r * amplitude;
         amplitude *= 0.5;
     }
-    float band = exp(-height * height * 40.0) * 0.04 * (0.4 + 1.2 * clumps);
+    band *= 0.4 + 1.2 * clumps;
     outColor = vec4(vec3(0.9, 0.85, 0.8) * band + texture(MilkyWayMap, uv).rgb, 0.0);
 }
