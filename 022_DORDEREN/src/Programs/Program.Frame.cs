@@ -299,6 +299,7 @@ public partial class Program
         GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
+        PartModelGlass.Shared.WriteCommandsColor(inCommandBuffer, inViewport, inFrameIndex);
 
         OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
 
