@@ -1,5 +1,6 @@
 using System.Reflection;
 using DORDEREN;
+using Ellatix.Numerics;
 
 /// <summary>
 /// Runs inside a game process that a test starts with DOTNET_STARTUP_HOOKS naming this assembly,
@@ -15,7 +16,9 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "daylight" (tests/Sky): once the
+/// Sun rises high over the controlled vehicle "tests: daylight", eight seconds later the Atmosphere setting off ("tests:
+/// atmosphere off"), eight more and on again ("tests: atmosphere on"); "bloom" (tests/Sky): both bloom settings off.
 /// </summary>
 internal static class StartupHook
 {
@@ -59,6 +62,25 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "daylight")
+            {
+                // The Sun (at the system's origin) rising past 17 degrees above the vehicle's horizon.
+                for (double sine = -1, last = -1; sine < 0.3 || sine < last; Thread.Sleep(200))
+                    if (Program.ControlledVehicle is { Parent: { } earth } vehicle)
+                        (last, sine) = (sine, double3.Dot(double3.Normalize(vehicle.GetPositionEcl() - earth.GetPositionEcl()), double3.Normalize(-earth.GetPositionEcl())));
+                Console.WriteLine("tests: daylight");
+                foreach (var on in (bool[])[false, true])
+                {
+                    Thread.Sleep(8000);
+                    GameSettings.Current.Graphics.Atmosphere = on;
+                    Console.WriteLine($"tests: atmosphere {(on ? "on" : "off")}");
+                }
+            }
+            else if (act == "bloom")
+            {
+                GameSettings.Current.Graphics.GlobalBloom = GameSettings.Current.Graphics.ThresholdBloom = false;
+                Console.WriteLine("tests: bloom off");
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -264,12 +264,12 @@ public partial class Program
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
-    /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
-    /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
-    /// the target resolved; on it the hovered part's highlight (the main viewport's part models
-    /// mark it in PartSelectedRenderer's mask) and in the map the grid; then left for the composite
-    /// to sample.
+    /// The viewport's scene into its offscreen target: the stars and the Milky Way, the bodies'
+    /// spheres, the far stars' discs, the vehicles' part models, the super mesh system's buckets (the
+    /// kittens, the Sun's sphere when near), the gizmos and the particles, then the parts' glass and
+    /// the orbit lines over them, then the target resolved; on it the planets' atmospheres and
+    /// clouds, the bloom, the hovered part's highlight (the main viewport's part models mark it in
+    /// PartSelectedRenderer's mask) and in the map the grid; then left for the composite to sample.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {

@@ -14,8 +14,8 @@ namespace DORDEREN;
 /// The game's load, behind the loading screen: the render systems the assets bind into, the mods'
 /// assets and what is built from them (substances, grains, music, the editors' lists, the HUD),
 /// the main viewport and the target it renders into, the global shader bindings, the stars, the
-/// systems (only the chosen one when it is known), and the composite that puts the scene on
-/// screen; then the start of the chosen system.
+/// systems (only the chosen one when it is known), the Milky Way and the bloom, and the composite
+/// that puts the scene on screen; then the start of the chosen system.
 /// </summary>
 public partial class Program
 {
