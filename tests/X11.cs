@@ -45,7 +45,10 @@ internal static class X11
         return found;
     }
 
-    /// <summary>The 9×9 pixels at the centre all differ from the black clear colour: no lone star does (nor the start vehicle in the map, a dot at most).</summary>
+    /// <summary>
+    /// The 9×9 pixels at the centre all brighter than the dark sky (a channel above 24, over the faint glow the Milky Way and
+    /// the bloom leave on it): no lone star is (nor the start vehicle in the map, a dot at most).
+    /// </summary>
     public static bool CentreLit(nint display, nint window)
     {
         // Only a viewable window can be read; IsViewable is 2.
@@ -55,7 +58,7 @@ internal static class X11
         var lit = true;
         for (var y = 0; y < 9 && lit; y++)
             for (var x = 0; x < 9 && lit; x++)
-                lit = (XGetPixel(image, x, y) & 0xFFFFFF) != 0;
+                lit = XGetPixel(image, x, y) is var pixel && ((pixel >> 16 & 255) > 24 || (pixel >> 8 & 255) > 24 || (pixel & 255) > 24);
         XDestroyImage(image);
         return lit;
     }
