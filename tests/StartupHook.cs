@@ -1,5 +1,6 @@
 using System.Reflection;
 using DORDEREN;
+using Ellatix.Numerics;
 
 /// <summary>
 /// Runs inside a game process that a test starts with DOTNET_STARTUP_HOOKS naming this assembly,
@@ -31,7 +32,9 @@ using DORDEREN;
 /// B": the light system's lights and whether the controlled vehicle's lights are on; "shadows"
 /// (tests/Lights): once the Sun is in sight of the main viewport (its lighting block says so) time
 /// stopped, three seconds later "tests: sunlit", five seconds later the vessels' cascade shadows
-/// turned off ("tests: shadows off").
+/// turned off ("tests: shadows off"); "daylight" (tests/Sky): once the Sun rises high over the
+/// controlled vehicle "tests: daylight", eight seconds later the Atmosphere setting off ("tests:
+/// atmosphere off"), eight more and on again ("tests: atmosphere on"); "bloom" (tests/Sky): both bloom settings off.
 /// </summary>
 internal static class StartupHook
 {
@@ -167,6 +170,25 @@ internal static class StartupHook
                 GameSettings.Current.Graphics.VesselCascadeShadows = false;
                 Console.WriteLine("tests: shadows off");
                 Thread.Sleep(60_000);
+            }
+            else if (act == "daylight")
+            {
+                // The Sun (at the system's origin) rising past 17 degrees above the vehicle's horizon.
+                for (double sine = -1, last = -1; sine < 0.3 || sine < last; Thread.Sleep(200))
+                    if (Program.ControlledVehicle is { Parent: { } earth } vehicle)
+                        (last, sine) = (sine, double3.Dot(double3.Normalize(vehicle.GetPositionEcl() - earth.GetPositionEcl()), double3.Normalize(-earth.GetPositionEcl())));
+                Console.WriteLine("tests: daylight");
+                foreach (var on in (bool[])[false, true])
+                {
+                    Thread.Sleep(8000);
+                    GameSettings.Current.Graphics.Atmosphere = on;
+                    Console.WriteLine($"tests: atmosphere {(on ? "on" : "off")}");
+                }
+            }
+            else if (act == "bloom")
+            {
+                GameSettings.Current.Graphics.GlobalBloom = GameSettings.Current.Graphics.ThresholdBloom = false;
+                Console.WriteLine("tests: bloom off");
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -295,13 +295,14 @@ public partial class Program
 
     /// <summary>
     /// After the lights' and shadows' passes (Program.Lights), the viewport's scene into its
-    /// offscreen target: the stars, the bodies' spheres, the far
-    /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
-    /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
-    /// the target resolved; on it the hovered part's highlight (the main viewport's part models
-    /// mark it in PartSelectedRenderer's mask) and in the map the grid; then left for the composite
-    /// to sample. The stars, gizmos and orbit lines only where the viewport's options show them; a
-    /// crew portrait's own composite tone maps it into the image the panel shows.
+    /// offscreen target: the stars and the Milky Way, the bodies' spheres, the far stars' discs, the
+    /// vehicles' part models, the super mesh system's buckets (the kittens, the Sun's sphere when
+    /// near), the gizmos and the particles, then the parts' glass and the orbit lines over them, then
+    /// the target resolved; on it the planets' atmospheres and clouds, the bloom, the hovered part's
+    /// highlight (the main viewport's part models mark it in PartSelectedRenderer's mask) and in the
+    /// map the grid; then left for the composite to sample. The stars, gizmos and orbit lines only
+    /// where the viewport's options show them; a crew portrait's own composite tone maps it into the
+    /// image the panel shows.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
@@ -322,6 +323,8 @@ public partial class Program
             new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
         if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.ShowStars())
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.GetMilkyWayQuality() > 0)
+            _milkyWay.RenderMilkyWay(inCommandBuffer, inViewport, inFrameIndex);
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         StaticCelestialDistanceRendering.Run(inCommandBuffer, inViewport, inFrameIndex);
@@ -332,12 +335,18 @@ public partial class Program
             GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
+        PartModelGlass.Shared.WriteCommandsColor(inCommandBuffer, inViewport, inFrameIndex);
 
         if (inViewport.HasAll(ViewportOptionFlags.RenderOrbitLines))
             OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
 
         target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
+        // Over the resolved scene: the planets' atmospheres and clouds, then the bloom.
+        if (inViewport.HasAll(ViewportOptionFlags.RenderAtmosphere) && GameSettings.ShowAtmosphere())
+            _planetTransparencies.Render(inCommandBuffer, inViewport, inFrameIndex, (int)FrameNumber);
+        _bloom.UpdateShaderPass(inFrameIndex);
+        _bloom.Render(inCommandBuffer, inViewport, inFrameIndex);
 
         if (highlightsParts)
             PartSelectedRenderer.Run(inCommandBuffer);
@@ -371,6 +380,8 @@ public partial class Program
         OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
         _starTechnique.RebuildFrameResources();
+        _milkyWay.RebuildFrameResources();
+        _bloom.RebuildFrameResources(OffscreenTarget);
         StaticCelestialDistanceRendering.Rebuild();
         GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)
@@ -382,6 +393,9 @@ public partial class Program
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
             RebuildLightsAndShadows();
+            // The global set again on the LUTs and cloud shadow volumes the rebuild made.
+            GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
+            GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())

@@ -14,8 +14,8 @@ namespace DORDEREN;
 /// The game's load, behind the loading screen: the render systems the assets bind into, the mods'
 /// assets and what is built from them (substances, grains, music, the editors' lists, the HUD),
 /// the main viewport and the target it renders into, the global shader bindings, the stars, the
-/// systems (only the chosen one when it is known), and the composite that puts the scene on
-/// screen; then the start of the chosen system.
+/// systems (only the chosen one when it is known), the Milky Way and the bloom, and the composite
+/// that puts the scene on screen; then the start of the chosen system.
 /// </summary>
 public partial class Program
 {
@@ -29,6 +29,8 @@ public partial class Program
     private static RenderTarget _transparenciesColor;
     private static RenderTarget _transparenciesTransmittance;
     private static SunRenderer _sunRenderer;
+    private static MilkyWayRenderer _milkyWay;
+    private static OverallBloomRenderer _bloom;
 
     private void LoadGame()
     {
@@ -95,6 +97,8 @@ public partial class Program
             [ModLibrary.Get<ShaderReference>("StarVert")!, ModLibrary.Get<ShaderReference>("StarFrag")!],
             LinearClampedSampler, Math.Max(starCount, 1), frameCount, TextureReference.EmptyWhite.ImageView);
         ModLibrary.LoadSystems(_starTechnique);
+        _milkyWay = new MilkyWayRenderer(_renderer, OffscreenTarget);
+        _bloom = new OverallBloomRenderer(_renderer, OffscreenTarget, frameCount);
 
         _composite = CreateComposite();
         RebuildCrewPortraits();
