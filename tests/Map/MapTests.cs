@@ -200,18 +200,20 @@ public class MapTests
     /// pixels in a row (lone stars are single ones, the alerts' letters narrow), its half width
     /// Earth's radius. Seen off the axis, the
     /// disc stretches away from the centre, so its width, not its height, gives the scale. Only the
-    /// middle half of the width is read, below the top tenth: the HUD's canvases and the menu bar
-    /// stand at the sides and the top.
+    /// middle quarter of the width is read, below the top sixth: the HUD's canvases and the menu
+    /// bar stand around it (the game time's at the top, the navball's at the bottom left and the
+    /// flight canvas at the bottom right reach into the middle half, and their lit edges run wider
+    /// than Earth's disc).
     /// </summary>
     private static (double X, double Y, double OrbitRadius) FindOrbit(nint display, nint window)
     {
         XGetWindowAttributes(display, window, out var attributes);
         var image = XGetImage(display, window, 0, 0, attributes.Width, attributes.Height, ~0UL, 2);
         var widest = 0;
-        for (var y = attributes.Height / 10; y < attributes.Height; y++)
+        for (var y = attributes.Height / 6; y < attributes.Height; y++)
         {
             var run = 0;
-            for (var x = attributes.Width / 4; x < attributes.Width * 3 / 4; x++)
+            for (var x = attributes.Width * 3 / 8; x < attributes.Width * 5 / 8; x++)
             {
                 var pixel = XGetPixel(image, x, y);
                 run = ((pixel >> 16) & 0xFF) + ((pixel >> 8) & 0xFF) + (pixel & 0xFF) > 120 ? run + 1 : 0;
