@@ -11,7 +11,8 @@ namespace Tests.Saves;
 /// runs the settings' onLoad lines on the Core mod's Default system (its start vehicle Rocket
 /// around Earth) and its log is read. The lines run before the first frame, so the game's time is
 /// changed by loading a save from a day into a game, which the test puts in the saves folder; after
-/// them the game runs at x1 and is saved twice through its console.
+/// them the game runs at x1 and is saved twice through its console (the welcome popup off: while
+/// a modal shows, the game takes no keys, the console's toggle too).
 /// </summary>
 [Collection("Start")]
 public class SavesTests
@@ -99,7 +100,7 @@ public class SavesTests
         File.WriteAllText(Path.Combine(dayOne, "meta.xml"), $"<SaveMetaData Name=\"dayone\" Version=\"{(string)VersionInfo.Current}\"><System>Default</System></SaveMetaData>");
         File.WriteAllText(Path.Combine(dayOne, "universe.xml"), "<UniverseData><GameTime Nanos=\"86400000000000\" /><System><Id Id=\"Default\" /></System></UniverseData>");
         File.WriteAllText(Path.Combine(folder, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n[console]\n" +
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n[interface]\nwelcomePopup = false\n\n[console]\n" +
             $"onLoad = [{string.Join(", ", OnLoad.Select(line => $"\"{line}\""))}]\n");
 
         var lines = new List<string>();

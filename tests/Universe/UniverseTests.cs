@@ -9,6 +9,7 @@ namespace Tests.Flight;
 /// The universe as the README starts it (see tests/Start): the game as its own process under the
 /// tests' Xvfb display, its settings' onLoad lines run once the default system is up, a line typed
 /// into its console window through X11 as tests/Network types one, its log read from its output.
+/// The welcome popup is off: while a modal shows, the game takes no keys, the console's toggle too.
 /// </summary>
 [Collection("Start")]
 public class UniverseTests
@@ -23,7 +24,7 @@ public class UniverseTests
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n[interface]\nwelcomePopup = false\n\n" +
             "[console]\nonLoad = [ \"celestial Rocket\" ]\n");
         var lines = new List<string>();
         using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
@@ -81,7 +82,7 @@ public class UniverseTests
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n[interface]\nwelcomePopup = false\n\n" +
             "[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var save = Path.Combine(Constants.DocumentsFolderPath, "saves", "staged", "universe.xml");
         if (File.Exists(save)) File.Delete(save);
