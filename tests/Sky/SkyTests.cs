@@ -30,9 +30,11 @@ public class SkyTests
         {
             Wait(lines, "tests: daylight", 20);
             var window = FindGameWindow(display, game.Id);
-            // Time at x1 (the / key) for steady views.
+            // Time at x1 (the / key) for steady views, and the UI off (F1; the console still shows):
+            // the HUD covers much of the window, its navball's sky blue.
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
             SendKey(display, window, "slash", 0);
+            SendKey(display, window, "F1", 0);
             Thread.Sleep(1000);
             var glow = Pixels(display, window).Count(Blue);
             Wait(lines, "tests: atmosphere off", 1);
