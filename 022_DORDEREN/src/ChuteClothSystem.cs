@@ -116,6 +116,35 @@ public static class ChuteClothSystem
 		SelectModeWithHysteresis(Universe.GetSimulationSpeed(), _lastSelectedMode);
 
 	/// <summary>
+	/// Main thread, once a frame after the vehicle solvers: takes the chutes that asked for cloth,
+	/// drops the entries of chutes whose canopy is gone, poses each canopy on its attractor targets
+	/// (its state, fill, reef and line extension, streamed along its canopy direction) and hands the
+	/// poses to the chutes' front buffers.
+	/// </summary>
+	public static void SnapshotAndKick(float dt)
+	{
+		Profiler.MainThread.Begin(Profiler.Tag.ChuteClothSnapshotAndKick);
+		ConsumeAcquireRequests();
+		AdvanceSelectedMode();
+		for (int i = _entries.Count - 1; i >= 0; i--)
+		{
+			ChuteClothEntry entry = _entries[i];
+			if (!entry.Chute.HasCanopy)
+			{
+				ReleaseEntryAt(i);
+				continue;
+			}
+
+			entry.ClipCanopyValid = UpdateAttractorTargets(entry.State, entry.Chute, entry.ClipCanopyBuffer, entry.ClipBoneScales, dt, ref entry.ClipFillCache);
+			ChuteClothForces.ReseedFromAttractors(_topology, entry.State);
+			ChuteCanopyBones.ComputeDeltas(_topology, entry.State.Positions, entry.State.BoneDeltas);
+			entry.JobQueuedThisKick = false;
+		}
+		ApplyResults();
+		Profiler.MainThread.End();
+	}
+
+	/// <summary>
 	/// Main thread: copy each entry’s scratch solved positions into the chute’s back canopy buffers and front swap.
 	/// </summary>
 	public static void ApplyResults()

@@ -58,6 +58,7 @@ public sealed class ModuleList
         FuelPort.CreateComponents(part, template, instance);
         PowerConsumer.CreateComponents(part, template, instance);
         SolarPanel.CreateComponents(part, template, instance);
+        Parachute.CreateComponents(part, template, instance);
         
         PartModelModule.CreateComponents(part, template, instance);
         MeshViewModule.CreateComponents(part, template, instance);

@@ -915,6 +915,57 @@ public partial class Parachute : Module<Parachute>, IEnable, IDisposable, IInert
         return pressed;
     }
 
+    /// <summary>
+    /// One physics step of a vehicle's fitted chutes in the air it moves through: an armed chute
+    /// deploys once <see cref="ParachutePhysics.ShouldAutoDeploy"/> passes at its altitude above the
+    /// ground or sea, each chute's canopy streams opposite the airflow, and its state steps (line
+    /// stretch, reefed, disreefing, full). Returns the drag area of the canopies out, which the
+    /// vehicle's aerodynamic drag adds to its own.
+    /// </summary>
+    public static float UpdateModules(in ModuleUpdateContext context)
+    {
+        Span<Parachute> chutes = context.Modules.Get<Parachute>();
+        if (chutes.IsEmpty)
+        {
+            return 0f;
+        }
+
+        ReadOnlyPhysicsStates states = context.States;
+        PhysicsStates.GetStatesCcf(in states.Origin, in states.Kinematic, out double3 positionCcf, out double3 velocityCcf, out doubleQuat body2Ccf);
+        ref readonly PhysicsEnvironment environment = ref states.Environment;
+        float airspeed = (float)velocityCcf.Length();
+        float altitudeM = (float)(positionCcf.Length() - Math.Max(environment.TerrainRadius, environment.OceanRadius));
+        float vehicleMass = states.Props.TotalMass;
+        float3 canopyDirBody = -float3.Pack(Double3Ex.NormalizeOrZero(velocityCcf.Transform(body2Ccf.Inverse())));
+        float dt = (float)context.DeltaTime;
+
+        float cda = 0f;
+        foreach (Parachute chute in chutes)
+        {
+            if (!chute.Fitted)
+            {
+                continue;
+            }
+
+            float qLocal = ParachutePhysics.LocalDynamicPressure(environment.AtmosphericDensity, airspeed, chute.QLocalScale);
+            if (ParachutePhysics.ShouldAutoDeploy(in chute.Tuning, chute.State, qLocal, vehicleMass, altitudeM))
+            {
+                chute.Deploy();
+            }
+
+            // A vehicle at rest in the air leaves its canopies where they were.
+            if (canopyDirBody != float3.Zero)
+            {
+                chute.CanopyDirBody = canopyDirBody;
+            }
+
+            chute.StepState(dt, qLocal, airspeed, vehicleMass, out float chuteCda, out _);
+            cda += chuteCda;
+        }
+
+        return cda;
+    }
+
     private void StepState(float dt, float qLocal, float airspeed, float vehicleMass,
         out float cda, out float peakTension)
     {

@@ -657,6 +657,9 @@ namespace DORDEREN
             foreach (LightModule light in Modules.Get<LightModule>()) {
                 light.UpdateRenderData(in matrixAsmb2Ego, viewport, isEditedVehicle, frameIndex);
             }
+            foreach (Parachute chute in Modules.Get<Parachute>()) {
+                if (chute.HasCanopy) chute.DrawCanopy(default, Program.GetPlayerDeltaTime(), in matrixAsmb2Ego);
+            }
             FuelLinks.UpdateRenderData(in matrixAsmb2Ego, viewport, frameIndex);
         }
 

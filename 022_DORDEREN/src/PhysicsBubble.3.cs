@@ -199,7 +199,7 @@ public sealed partial class PhysicsBubble
         ref var disturbances = ref vehicleState.Disturbances[0];
         disturbances = new Disturbances();
         var states = vehicleState.GetNewStates();
-        states.ComputeEnvironmentDisturbances(ref disturbances, dt);
+        states.ComputeEnvironmentDisturbances(ref disturbances, dt, vehicleState.ChuteCdA);
 
         foreach (var nozzle in vehicleState.GetActiveNozzles())
         {

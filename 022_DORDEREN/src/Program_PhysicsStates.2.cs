@@ -120,10 +120,11 @@ public ref partial struct PhysicsStates
 
     /// <summary>
     /// The environment's forces on the vehicle for a substep of <paramref name="dt"/>: the frame
-    /// acceleration (gravity, and the rotating frame's terms), air drag from its bounding-box areas
-    /// and skin, and in water buoyancy and water drag on the immersed share.
+    /// acceleration (gravity, and the rotating frame's terms), air drag from its bounding-box areas,
+    /// skin and the drag area of its chute canopies out, and in water buoyancy and water drag on the
+    /// immersed share.
     /// </summary>
-    public readonly void ComputeEnvironmentDisturbances(ref Disturbances disturbances, double dt)
+    public readonly void ComputeEnvironmentDisturbances(ref Disturbances disturbances, double dt, float chuteCdA)
     {
         disturbances.AddAccelPhys(ComputeFrameAccelerationPhys(Kinematic.PositionPhys, Kinematic.VelocityPhys));
         disturbances.GravitationMagnitude = Environment.GravitationBub.Length();
@@ -135,7 +136,7 @@ public ref partial struct PhysicsStates
         var cdA = Props.AerodynamicCdABody.ComputeCdA(airDirBody);
         if (Environment.AtmosphericDensity > 0f)
             ComputeDrag(in Origin, in Kinematic, in Props, in Environment, ref disturbances, airVelocityPhys,
-                Environment.AtmosphericDensity, cdA, Props.TotalSurfaceArea, dt);
+                Environment.AtmosphericDensity, cdA + chuteCdA, Props.TotalSurfaceArea, dt);
 
         if (Environment.OceanVolume > 0.0 && Environment.OceanDensity > 0f)
         {

@@ -32,6 +32,8 @@ public sealed partial class VehicleUpdateState : IDisposable
     public LocomotionState LocomotionState;
     public MemoryOwner<ActiveNozzle> ActiveNozzlesBuffer;
     public int NumActiveNozzles;
+    /// <summary>The drag area, m², of the vehicle's chute canopies out this substep.</summary>
+    public float ChuteCdA;
     public ActionSphere ActionSpherePhys;
     public int ClusterLeader;
     public int NextClusterFollower;
@@ -256,6 +258,7 @@ public sealed partial class VehicleUpdateState : IDisposable
         SolarTracker.UpdateModules(ctx);
         KeyframeAnimationModule.UpdateModules(ctx);
         Mole.UpdateModules(ctx);
+        ChuteCdA = Parachute.UpdateModules(ctx);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

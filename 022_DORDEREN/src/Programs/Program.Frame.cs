@@ -57,6 +57,7 @@ public partial class Program
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
             InputEvents.ApplyInputEvents();
+            ChuteClothSystem.SnapshotAndKick((float)Universe.GetLastSimStep().DeltaTime);
             ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
         }
 
