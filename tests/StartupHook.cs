@@ -1,5 +1,6 @@
 using System.Reflection;
 using DORDEREN;
+using Ellatix.Numerics;
 
 /// <summary>
 /// Runs inside a game process that a test starts with DOTNET_STARTUP_HOOKS naming this assembly,
@@ -15,7 +16,9 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "chute"
+/// (tests/Parachute): the start vehicle dropped 9 km above the ground, its chute armed, time run
+/// and the chute's flight printed ("tests: chute State at H m, V m/s, M kg, ρ kg/m3, cda A m2").
 /// </summary>
 internal static class StartupHook
 {
@@ -59,6 +62,30 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "chute")
+            {
+                // The start vehicle dropped 9 km above the ground under it, at rest in the air, its
+                // parachute armed as staging arms it, then time run at real speed while twice a
+                // second its chute's state, height, speed, mass, the air's density and the
+                // canopy's drag area print, until it rests on the ground.
+                var vehicle = Program.ControlledVehicle!;
+                var earth = (Celestial)vehicle.Parent;
+                var dir = vehicle.Orbit.StateVectors.PositionCci / vehicle.Orbit.StateVectors.PositionCci.Length();
+                var position = dir * (earth.MeanRadius + earth.GetTerrainHeightFromDirCci(dir, true) + 9000);
+                var drop = Orbit.CreateFromStateCci(earth, Universe.GetElapsedTime(), position, double3.Cross(((IParentBody)earth).GetAngularVelocityCci(), position), vehicle.OrbitColor);
+                InputEvents.TeleportInputBuffer.Add(new InputEvents.TeleportInputData { Vehicle = vehicle, Orbit = drop });
+                foreach (var deploy in vehicle.Parts.Modules.Get<ParachuteDeploy>()) deploy.SetIsActive(vehicle, true);
+                Thread.Sleep(1000);
+                Universe.SetSimulationSpeed(1.0);
+                for (var i = 0; i < 600; i++)
+                {
+                    Thread.Sleep(500);
+                    var chute = vehicle.Parts.Modules.Get<Parachute>()[0];
+                    var cda = ParachutePhysics.CdA(in chute.Tuning, chute.State, chute.Fill, chute.DisreefProgress);
+                    Console.WriteLine($"tests: chute {Parachute.StateLabel(chute.State)} at {vehicle.GetRadarAltitude():0} m, {vehicle.GetSurfaceSpeed():0.00} m/s, {vehicle.TotalMass:0} kg, {vehicle.PhysicsEnvironment.AtmosphericDensity:0.0000} kg/m3, cda {cda:0.0} m2, {vehicle.Situation}");
+                    if (vehicle.Situation.HasAnyContact()) break;
+                }
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -6,8 +6,9 @@ namespace DORDEREN;
 
 /// <summary>
 /// Draws a parachute canopy from its cloth: the panel seams, that is every ring of canopy nodes and
-/// every spoke from the apex to the hem, placed by the cloth node positions each frame and drawn
-/// white as gizmo lines (the canopy material has no part in seams).
+/// every spoke from the apex to the hem, then the suspension lines and the riser down to the pin,
+/// placed by the cloth node positions each frame and drawn white as gizmo lines (the canopy
+/// material has no part in seams).
 /// </summary>
 public sealed class ChuteRenderable : IDisposable
 {
@@ -43,6 +44,10 @@ public sealed class ChuteRenderable : IDisposable
                 gizmos.DrawLine(_nodesEgo[above], _nodesEgo[node], _color);
             }
         }
+
+        // The suspension lines from the hem to the confluence and the riser on to the pin.
+        for (int link = _topology.LineLinkStartIndex; link < _topology.ConstraintA.Length; link++)
+            gizmos.DrawLine(_nodesEgo[_topology.ConstraintA[link]], _nodesEgo[_topology.ConstraintB[link]], _color);
     }
 
     /// <summary>
