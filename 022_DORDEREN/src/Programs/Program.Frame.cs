@@ -68,6 +68,7 @@ public partial class Program
             // particles), then the destruction requests are flushed and delayed stages fired.
             ExplosionVolumes.BeginFrame(false);
             ExplosionSystem.Update((float)Universe.GetLastSimStep().DeltaTime);
+            ChuteClothSystem.SnapshotAndKick((float)Universe.GetLastSimStep().DeltaTime);
             ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
         }
 
