@@ -301,6 +301,8 @@ public partial class Program
             new VkClearValue { DepthStencil = new VkClearDepthStencilValue { Depth = 0f } });
         if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.ShowStars())
             _starTechnique.Render(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderStars) && GameSettings.GetMilkyWayQuality() > 0)
+            _milkyWay.RenderMilkyWay(inCommandBuffer, inViewport, inFrameIndex);
         foreach (var body in Universe.CurrentSystem.All.AsSpan())
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         StaticCelestialDistanceRendering.Run(inCommandBuffer, inViewport, inFrameIndex);
@@ -317,6 +319,9 @@ public partial class Program
 
         target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
+        // Over the resolved scene: the planets' atmospheres and clouds, then the bloom.
+        if (inViewport.HasAll(ViewportOptionFlags.RenderAtmosphere) && GameSettings.ShowAtmosphere())
+            _planetTransparencies.Render(inCommandBuffer, inViewport, inFrameIndex, (int)FrameNumber);
 
         if (highlightsParts)
             PartSelectedRenderer.Run(inCommandBuffer);
@@ -350,6 +355,7 @@ public partial class Program
         OffscreenTarget.Rebuild(extent.Width, extent.Height, GameSettings.GetSampleCount());
         ((IViewportLifecycle)MainViewport).ApplyResize(new int2(extent.Width, extent.Height), GameSettings.GetSampleCount());
         _starTechnique.RebuildFrameResources();
+        _milkyWay.RebuildFrameResources();
         StaticCelestialDistanceRendering.Rebuild();
         GizmosRenderer.RebuildFrameResources(_renderer.Device);
         foreach (var viewport in Viewports)
@@ -360,6 +366,9 @@ public partial class Program
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            // The global set again on the LUTs and cloud shadow volumes the rebuild made.
+            GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
+            GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
