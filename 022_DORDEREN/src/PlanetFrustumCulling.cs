@@ -251,13 +251,13 @@ public class PlanetFrustumCulling : IDisposable
             _cullingPushConstant.LowestOccludingRadius = (float)celestial.MeanRadius;
 
         var oceanRef = celestial?.BodyTemplate.OceanReference;
-        // An OceanMaxVisibleDepth of -1 marks the ocean as absent when it is hidden or the body
-        // has none.
-        if (GameSettings.ShowOcean() && oceanRef != null)
+        // An OceanMaxVisibleDepth of -1 marks the ocean as absent when it is hidden, the body has
+        // none or no ocean renderer is built yet.
+        if (GameSettings.ShowOcean() && oceanRef != null && Program.GetOceanRenderer() is { } oceanRenderer)
         {
             // The level is converted to double before narrowing to float.
             _cullingPushConstant.OceanLevel = (float)(double)oceanRef.Level;
-            _cullingPushConstant.OceanMaxVisibleDepth = (float)Program.GetOceanRenderer().GetMaxVisibleDepth(celestial!);
+            _cullingPushConstant.OceanMaxVisibleDepth = (float)oceanRenderer.GetMaxVisibleDepth(celestial!);
         }
         else
         {

@@ -86,6 +86,8 @@ public partial class Program
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) UpdateShaderData((float)inDeltaTime, viewport);
             UpdateRenderingResources(ResourceFrameIndex);
+            // The nearby body's ocean heights this frame slot's last frame measured, to the host.
+            _oceanRenderer.PerformReadBack(GetNearbyCelestial(), ResourceFrameIndex);
             ParticleSystem.UpdateParticles(commandBuffer, (float)Universe.GetLastSimStep().DeltaTime, ResourceFrameIndex);
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
@@ -277,7 +279,7 @@ public partial class Program
     /// <summary>
     /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
     /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
-    /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
+    /// Sun's sphere when near), the gizmos, the particles and the ocean, then the orbit lines, then
     /// the target resolved; on it the hovered part's highlight (the main viewport's part models
     /// mark it in PartSelectedRenderer's mask) and in the map the grid; then left for the composite
     /// to sample. The stars, gizmos and orbit lines only where the viewport's options show them; a
@@ -313,6 +315,9 @@ public partial class Program
             GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
+        // The nearby body's ocean over the opaque scene, behind what stands in front of it.
+        if (inViewport.HasAll(ViewportOptionFlags.RenderTerrain) && GameSettings.ShowOcean() && camera.NearbyCelestial is { } nearby)
+            _oceanRenderer.Render(nearby, inCommandBuffer, inViewport, inFrameIndex);
 
         if (inViewport.HasAll(ViewportOptionFlags.RenderOrbitLines))
             OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
@@ -369,6 +374,9 @@ public partial class Program
             // The global set again on the LUTs and cloud shadow volumes the rebuild made.
             GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
             GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
+            _oceanColorCopy.Rebuild(extent.Width, extent.Height);
+            _oceanRenderer.UpdateTargets(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance, _oceanColorCopy);
+            _oceanRenderer.RebuildFrameResources();
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())

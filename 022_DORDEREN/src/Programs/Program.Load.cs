@@ -5,6 +5,7 @@ using DORDEREN.Rendering.Lighting;
 using DORDEREN.Rendering.Sun;
 using DORDEREN.Rendering.Particles;
 using DORDEREN.Rendering.Particles.MeshBuffers;
+using DORDEREN.Rendering.Water.Rendering;
 using RenderCore;
 using RenderCore.Systems;
 
@@ -30,6 +31,7 @@ public partial class Program
     private static RenderTarget _transparenciesTransmittance;
     private static SunRenderer _sunRenderer;
     private static MilkyWayRenderer _milkyWay;
+    private static RenderTarget _oceanColorCopy;
 
     private void LoadGame()
     {
@@ -105,7 +107,7 @@ public partial class Program
     /// <summary>
     /// The chosen system starts: its bodies and vehicles, the camera on the start's target; then the
     /// renderers of its bodies' transparencies (atmospheres, clouds, rings) with the sun's shadow,
-    /// whose atmosphere and cloud shadow volumes the global shader bindings read.
+    /// whose atmosphere and cloud shadow volumes the global shader bindings read, and of their oceans.
     /// </summary>
     private void StartGame()
     {
@@ -137,6 +139,11 @@ public partial class Program
         PlanetAtmosphereRenderer = _planetTransparencies.GetAtmosphereRenderer();
         GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
         GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
+        // The oceans of the bodies that have one, lit through the transparencies' atmospheres; the
+        // scene's colour is copied beside the target for them.
+        _oceanColorCopy = new RenderTarget(_renderer, "Ocean Color Copy", _renderer.Extent, ColorFormat, VkFormat.Undefined);
+        _oceanRenderer = new OceanRenderer(_renderer, frameCount, OffscreenTarget, SunShadowSystem, PlanetAtmosphereRenderer, _planetRenderer,
+            _planetTransparencies.GetCloudRenderer(), _cloudShadowsRenderer, TextureSystem, _oceanColorCopy);
 
         RefreshVehiclesInFrame();
         OnGameLoaded();

@@ -91,7 +91,8 @@ public class OceanRenderData(Device device)
         DescriptorSetLayoutEx oceanDataDescriptorSetLayout, BindingCounts oceanDataBindingCounts,
         int frameCount, VkSampler linearRepeatSampler)
     {
-        var heightMapImageInfo = GetHeightMapImageInfo(body.BodyTemplate.HeightReference.Get().ImageView, linearRepeatSampler);
+        // A body without a height map gets the blank cubemap, as its render data does.
+        var heightMapImageInfo = GetHeightMapImageInfo((body.BodyTemplate.HeightReference?.Get() ?? TextureReference.EmptyCubemap).ImageView, linearRepeatSampler);
 
         var colorImageInfo =  new VkDescriptorImageInfo()
         {

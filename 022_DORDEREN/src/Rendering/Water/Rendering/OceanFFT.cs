@@ -293,7 +293,30 @@ namespace DORDEREN.Rendering.Water.Rendering
 
             CreateMipMappingPipeline();
             CreateDisplacementReadBackBuffers();
+            ClearMaps();
             _asyncComputeHandle = _renderer.ComputeCommandBufferPool.AcquireHandle();
+        }
+        /// <summary>
+        /// The maps start at zero, flat water, as the read-back buffers do: what samples them before
+        /// (or without) the passes writing them reads no waves.
+        /// </summary>
+        unsafe void ClearMaps()
+        {
+            using var pool = _renderer.Allocator.CreateStagingPool(_renderer.GraphicsAndCompute, 1, VkCommandBufferLevel.Primary);
+            var commandBuffer = pool.NextCommandBuffer();
+            commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
+            RenderImage[][] maps = [_displacements, _derivatives, _slopes, _shadingData];
+            var barriers = new BarrierBatch(stackalloc VkImageMemoryBarrier2[OCEAN_CASCADE_COUNT]);
+            VkClearColorValue zero = default;
+            foreach (var map in maps)
+            {
+                AddCascadeBarriers(ref barriers, map, in OceanSampledState);
+                barriers.SubmitAndFlush(commandBuffer);
+                foreach (var image in map)
+                    commandBuffer.ClearColorImage(image.Image, VkImageLayout.General, &zero, new ReadOnlySpan<VkImageSubresourceRange>(image.SubresourceRange));
+            }
+            commandBuffer.End();
+            pool.Submit().Wait();
         }
         void CreateDisplacementReadBackBuffers()
         {

@@ -391,7 +391,10 @@ public partial class OceanRenderer : IDisposable
 
         using var _ = inCommandBuffer.TagRegion(Profiler.GpuTag.Ocean, atmosphericBody.BodyTemplate.Id);
 
-        oceanRenderData.UpdateHeightMapView(_renderer, _planetRenderer.GetHeightView(atmosphericBody), frameIndex);
+        // Without a terrain renderer the sets keep the height map they were made with (the blank
+        // cubemap when the body has none).
+        if (_planetRenderer is not null)
+            oceanRenderData.UpdateHeightMapView(_renderer, _planetRenderer.GetHeightView(atmosphericBody), frameIndex);
 
         var measuredDisplacement = _oceanFFT.MeasuredMaxDisplacement;
 
@@ -725,7 +728,8 @@ public partial class OceanRenderer : IDisposable
 
     private void PerformRendering(CommandBuffer inCommandBuffer, Viewport inViewport, int frameIndex, OceanRenderData oceanRenderData, VkBuffer vertexBuffer, CubeMesh lod, Celestial atmosphericBody, bool useTesselation)
     {
-        _target.BeginRendering(inCommandBuffer, new VkClearValue() { Color = new VkClearColorValue() { Float32 = Ellatix.Numerics.Color.Black.AsFloat4 } }, new VkClearValue() { DepthStencil = new VkClearDepthStencilValue() { Depth = 0 } });
+        // Over the scene drawn so far: its colour and depth are loaded, not cleared.
+        _target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
 
         // Solid is 0; any other mode picks the wireframe variant.
         var pipeline = useTesselation switch

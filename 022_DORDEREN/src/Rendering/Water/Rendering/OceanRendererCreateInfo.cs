@@ -31,9 +31,10 @@ public partial class OceanRenderer
             Bindings = [
                 new VkDescriptorSetLayoutBinding
                 {
-                    // Binding numbers must match the culling compute shader.
+                    // Binding numbers must match the culling compute shader. The culling data
+                    // is one slot per frame, picked by the dynamic offset PerformCulling binds.
                     Binding = 0,
-                    DescriptorType = VkDescriptorType.UniformBuffer,
+                    DescriptorType = VkDescriptorType.UniformBufferDynamic,
                     DescriptorCount = 1,
                     StageFlags = VkShaderStageFlags.Compute,
                 },
@@ -63,26 +64,17 @@ public partial class OceanRenderer
 
         var maxSets = _frameCount;
 
+        // One entry per type: the pool's budget draws only on a type's first entry.
         var poolSize = new VkDescriptorPoolSize[]
         {
             new()
             {
                 DescriptorCount = maxSets,
-                Type = VkDescriptorType.StorageBuffer
+                Type = VkDescriptorType.UniformBufferDynamic
             },
             new()
             {
-                DescriptorCount = maxSets * maxVertexSampledBuffers,
-                Type = VkDescriptorType.StorageBuffer
-            },
-            new()
-            {
-                DescriptorCount = maxSets * maxIndexBuffers,
-                Type = VkDescriptorType.StorageBuffer
-            },
-            new()
-            {
-                DescriptorCount = maxSets * maxCommonStorageBuffers,
+                DescriptorCount = maxSets * (maxVertexSampledBuffers + maxIndexBuffers + maxCommonStorageBuffers),
                 Type = VkDescriptorType.StorageBuffer
             }
         };
