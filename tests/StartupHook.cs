@@ -20,7 +20,8 @@ using DORDEREN;
 /// after each how many portrait viewports render and where the crew canvas is ("tests: portraits
 /// on, 1 rendering, canvas at X,Y size W,H"); "camera" (tests/Camera):
 /// twice a second where the main camera is ("tests: camera near ..."); "explode" and "glints" (tests/Camera):
-/// the controlled vehicle exploded, and the distant glints counted, as their branches say.
+/// the controlled vehicle exploded, and the distant glints counted, as their branches say; "ocean"
+/// (tests/Ocean): the ocean's height under the camera and the frames drawn after, then the ocean off.
 /// </summary>
 internal static class StartupHook
 {
@@ -131,6 +132,24 @@ internal static class StartupHook
                 GameSettings.Current.Graphics.DistantGlints = false;
                 Thread.Sleep(1000);
                 Console.WriteLine($"tests: {Instances()} instances without glints");
+            }
+            else if (act == "ocean")
+            {
+                // tests/Ocean: the ocean renderer's height for the sea under the main camera, the
+                // radius of the nearby body's ocean, and the frames drawn over five seconds; then
+                // the Ocean setting turned off.
+                var camera = Program.GetMainCamera();
+                var body = camera.NearbyCelestial!;
+                var ocean = Program.GetOceanRenderer()!;
+                var under = body.GetPositionCce(camera).Normalized().Transform(body.GetCce2Ccf()) * body.MeanRadius;
+                var frame = Program.FrameNumber;
+                Console.WriteLine($"tests: ocean on {body.Id} at {ocean.GetOceanHeightAtPositionCcf(body, under):0.###} m, " +
+                                  $"radius {ocean._celestialToOceanRenderData[body.Hash].OceanRadius / 1000:0.###} km");
+                Thread.Sleep(5000);
+                Console.WriteLine($"tests: {Program.FrameNumber - frame} frames");
+                GameSettings.Current.Graphics.Ocean = false;
+                Console.WriteLine("tests: ocean off");
+                Thread.Sleep(4000);
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -18,7 +18,7 @@ layout(location = 1) in float inHeight;
 layout(location = 0) out vec4 outColor;
 
 const float GLINT_POWER = 120.0;
-const float DEPTH_PULL = 1.0e-3;
+const float DEPTH_PULL = 2.0e-4;
 
 vec3 SunTransmittance(float radius, float mu)
 {
@@ -48,7 +48,7 @@ void main()
         float s = along < 0.0 ? offset / (root - along) : -along - root;
         position = inPosition + direction * s;
     }
-    // Pulled a thousandth of its distance nearer: the rasterizer's depth across the body's sphere
+    // Pulled a five-thousandth of its distance nearer: the rasterizer's depth across the body's sphere
     // (whose corners lie on the same radius) is no finer than that far off.
     vec4 clip = Global.ViewProjection * vec4(position, 1.0);
     gl_FragDepth = clip.z / clip.w * (1.0 + DEPTH_PULL);

@@ -2,8 +2,8 @@
 #extension GL_GOOGLE_include_directive : require
 #include "Ocean.glsl"
 
-// Each edge split so its pieces are about TessellationEdgeLengthPixels long on the screen, up to
-// 64; a triangle wholly behind the camera is not split.
+// Each edge split so its pieces are about TessellationEdgeLengthPixels long on the screen, in up
+// to 16 (each split point costs lavapipe dearly); a triangle wholly behind the camera is not split.
 layout(vertices = 3) out;
 layout(location = 0) in vec4 inPosition[];
 layout(location = 0) out vec4 outPosition[];
@@ -32,7 +32,7 @@ void main()
             vec3 a = corners[(i + 1) % 3];
             vec3 b = corners[(i + 2) % 3];
             float pixels = length(ScreenPoint(a) - ScreenPoint(b));
-            gl_TessLevelOuter[i] = front > 0.0 ? clamp(pixels / edgePixels, 1.0, 64.0) : 1.0;
+            gl_TessLevelOuter[i] = front > 0.0 ? clamp(pixels / edgePixels, 1.0, 16.0) : 1.0;
         }
         gl_TessLevelInner[0] = max(gl_TessLevelOuter[0], max(gl_TessLevelOuter[1], gl_TessLevelOuter[2]));
     }
