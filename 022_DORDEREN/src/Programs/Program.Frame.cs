@@ -62,6 +62,9 @@ public partial class Program
             ExplosionVolumes.BeginFrame(false);
             ExplosionSystem.Update((float)Universe.GetLastSimStep().DeltaTime);
             ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
+            // The nearby body's ocean heights this frame slot's last frame measured, to the host
+            // (on its own command buffer, outside the GPU profiler's frame).
+            _oceanRenderer.PerformReadBack(GetNearbyCelestial(), ResourceFrameIndex);
         }
 
         ImGuiBackend.NewFrame();
@@ -86,8 +89,6 @@ public partial class Program
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) UpdateShaderData((float)inDeltaTime, viewport);
             UpdateRenderingResources(ResourceFrameIndex);
-            // The nearby body's ocean heights this frame slot's last frame measured, to the host.
-            _oceanRenderer.PerformReadBack(GetNearbyCelestial(), ResourceFrameIndex);
             ParticleSystem.UpdateParticles(commandBuffer, (float)Universe.GetLastSimStep().DeltaTime, ResourceFrameIndex);
             foreach (var viewport in Viewports)
                 if (viewport.RendersThisFrame()) RecordScene(commandBuffer, viewport, ResourceFrameIndex);
