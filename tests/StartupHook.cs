@@ -36,7 +36,8 @@ using Ellatix.Numerics;
 /// controlled vehicle "tests: daylight", eight seconds later the Atmosphere setting off ("tests:
 /// atmosphere off"), eight more and on again ("tests: atmosphere on"); "bloom" (tests/Sky): both bloom settings off;
 /// "chute" (tests/Parachute): the start vehicle dropped 9 km above the ground, its chute armed, time run
-/// and the chute's flight printed ("tests: chute State at H m, V m/s, M kg, ρ kg/m3, cda A m2").
+/// and the chute's flight printed ("tests: chute State at H m, V m/s, M kg, ρ kg/m3, cda A m2");
+/// "ocean" (tests/Ocean): the ocean's height under the camera and the frames drawn after, then the ocean off.
 /// </summary>
 internal static class StartupHook
 {
@@ -215,6 +216,23 @@ internal static class StartupHook
                     Console.WriteLine($"tests: chute {Parachute.StateLabel(chute.State)} at {vehicle.GetRadarAltitude():0} m, {vehicle.GetSurfaceSpeed():0.00} m/s, {vehicle.TotalMass:0} kg, {vehicle.PhysicsEnvironment.AtmosphericDensity:0.0000} kg/m3, cda {cda:0.0} m2, {vehicle.Situation}");
                     if (vehicle.Situation.HasAnyContact()) break;
                 }
+            else if (act == "ocean")
+            {
+                // tests/Ocean: the ocean renderer's height for the sea under the main camera, the
+                // radius of the nearby body's ocean, and the frames drawn over five seconds; then
+                // the Ocean setting turned off.
+                var camera = Program.GetMainCamera();
+                var body = camera.NearbyCelestial!;
+                var ocean = Program.GetOceanRenderer()!;
+                var under = body.GetPositionCce(camera).Normalized().Transform(body.GetCce2Ccf()) * body.MeanRadius;
+                var frame = Program.FrameNumber;
+                Console.WriteLine($"tests: ocean on {body.Id} at {ocean.GetOceanHeightAtPositionCcf(body, under):0.###} m, " +
+                                  $"radius {ocean._celestialToOceanRenderData[body.Hash].OceanRadius / 1000:0.###} km");
+                Thread.Sleep(5000);
+                Console.WriteLine($"tests: {Program.FrameNumber - frame} frames");
+                GameSettings.Current.Graphics.Ocean = false;
+                Console.WriteLine("tests: ocean off");
+                Thread.Sleep(4000);
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -70,6 +70,9 @@ public partial class Program
             ExplosionSystem.Update((float)Universe.GetLastSimStep().DeltaTime);
             ChuteClothSystem.SnapshotAndKick((float)Universe.GetLastSimStep().DeltaTime);
             ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
+            // The nearby body's ocean heights this frame slot's last frame measured, to the host
+            // (on its own command buffer, outside the GPU profiler's frame).
+            _oceanRenderer.PerformReadBack(GetNearbyCelestial(), ResourceFrameIndex);
         }
 
         ImGuiBackend.NewFrame();
@@ -298,12 +301,12 @@ public partial class Program
     /// After the lights' and shadows' passes (Program.Lights), the viewport's scene into its
     /// offscreen target: the stars and the Milky Way, the bodies' spheres, the far stars' discs, the
     /// vehicles' part models, the super mesh system's buckets (the kittens, the Sun's sphere when
-    /// near), the gizmos and the particles, then the parts' glass and the orbit lines over them, then
-    /// the target resolved; on it the planets' atmospheres and clouds, the bloom, the hovered part's
-    /// highlight (the main viewport's part models mark it in PartSelectedRenderer's mask) and in the
-    /// map the grid; then left for the composite to sample. The stars, gizmos and orbit lines only
-    /// where the viewport's options show them; a crew portrait's own composite tone maps it into the
-    /// image the panel shows.
+    /// near), the gizmos, the particles and the ocean, then the parts' glass and the orbit lines over
+    /// them, then the target resolved; on it the planets' atmospheres and clouds, the bloom, the
+    /// hovered part's highlight (the main viewport's part models mark it in PartSelectedRenderer's
+    /// mask) and in the map the grid; then left for the composite to sample. The stars, gizmos and
+    /// orbit lines only where the viewport's options show them; a crew portrait's own composite tone
+    /// maps it into the image the panel shows.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
@@ -336,6 +339,9 @@ public partial class Program
             GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
+        // The nearby body's ocean over the opaque scene, behind what stands in front of it.
+        if (inViewport.HasAll(ViewportOptionFlags.RenderTerrain) && GameSettings.ShowOcean() && camera.NearbyCelestial is { } nearby)
+            _oceanRenderer.Render(nearby, inCommandBuffer, inViewport, inFrameIndex);
         PartModelGlass.Shared.WriteCommandsColor(inCommandBuffer, inViewport, inFrameIndex);
 
         if (inViewport.HasAll(ViewportOptionFlags.RenderOrbitLines))
@@ -397,6 +403,9 @@ public partial class Program
             // The global set again on the LUTs and cloud shadow volumes the rebuild made.
             GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
             GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
+            _oceanColorCopy.Rebuild(extent.Width, extent.Height);
+            _oceanRenderer.UpdateTargets(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance, _oceanColorCopy);
+            _oceanRenderer.RebuildFrameResources();
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
