@@ -216,6 +216,7 @@ internal static class StartupHook
                     Console.WriteLine($"tests: chute {Parachute.StateLabel(chute.State)} at {vehicle.GetRadarAltitude():0} m, {vehicle.GetSurfaceSpeed():0.00} m/s, {vehicle.TotalMass:0} kg, {vehicle.PhysicsEnvironment.AtmosphericDensity:0.0000} kg/m3, cda {cda:0.0} m2, {vehicle.Situation}");
                     if (vehicle.Situation.HasAnyContact()) break;
                 }
+            }
             else if (act == "ocean")
             {
                 // tests/Ocean: the ocean renderer's height for the sea under the main camera, the
