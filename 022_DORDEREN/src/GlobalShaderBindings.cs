@@ -25,8 +25,8 @@ public static class GlobalShaderBindings
     private static MappedMemory _uniformMemory;
     /// <summary>
     /// Slots are laid out viewport-major, then by frame index. With a 768-byte stride and 3 frames,
-    /// viewport 1 frame 2 starts at 1*768*3 + 2*768 = 3840. viewportIndex must stay below the
-    /// viewport count read in Initialize, and frameIndex below frameCount, or the offset runs past
+    /// viewport 1 frame 2 starts at 1*768*3 + 2*768 = 3840. viewportIndex must stay below
+    /// ViewportRegistry.MAX_VIEWPORTS, and frameIndex below frameCount, or the offset runs past
     /// the end of the buffer.
     /// </summary>
     public static ByteSize FrameOffset(int viewportIndex, int frameIndex) => viewportIndex * _frameStride * _frameCount + frameIndex * _frameStride;
@@ -83,8 +83,9 @@ public static class GlobalShaderBindings
         _device = _renderer.Device;
         _frameCount = frameCount;
 
-        // Read once. The buffer is sized for this count, so viewports added later have no slot.
-        var viewports = Program.ViewportCount;
+        // A slot for every shader slot the viewport registry hands out, so viewports made after
+        // this (the part thumbnail viewport) have theirs.
+        var viewports = ViewportRegistry.MAX_VIEWPORTS;
 
         // Create descriptor pool
         _descriptorPool = _device.CreateDescriptorPool(new()

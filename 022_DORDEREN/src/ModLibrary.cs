@@ -647,11 +647,17 @@ public static class ModLibrary
     }
 
     /// <summary>
-    /// Reads every mod's asset bundles and prepares their assets, reads the files in the order they
-    /// were met, resolves the parts' consumer feeds, then takes the blank textures from the mods.
+    /// Reads the editor tag definitions of every mod, then every mod's asset bundles and prepares
+    /// their assets, reads the files in the order they were met, resolves the parts' consumer
+    /// feeds, then takes the blank textures from the mods.
     /// </summary>
     public static void LoadAssets()
     {
+        // The editor's tags first, so the parts' tags below find their definitions.
+        foreach (var mod in Lookup.GetList())
+            mod.LoadEditorTagDefinitions();
+        VehicleEditor.MarkEditorTagDefinitionsLoaded();
+
         foreach (var mod in Lookup.GetList())
         {
             mod.LoadAssetBundles();

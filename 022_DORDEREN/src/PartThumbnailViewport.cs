@@ -4,24 +4,23 @@ namespace DORDEREN;
 
 /// <summary>
 /// Fixed-camera viewport used by the in-game part editor. The camera is owned by
-/// the viewport rather than borrowed from a global singleton.
+/// the viewport rather than borrowed from a global singleton. It is a game viewport, so the
+/// thumbnail code draws through it as through any other (its shader slot, its camera's data).
 /// </summary>
-public class PartThumbnailViewport : ViewportBase
+public class PartThumbnailViewport : Viewport
 {
-    public Camera BaseCamera { get; }
-
     protected override string RenderTargetDebugName => "Thumbnail";
 
     protected internal PartThumbnailViewport(ViewportCreationContext inContext, ViewportOptionFlags inOptionFlags)
-        : base(inContext, ViewportType.PartThumbnail, inOptionFlags)
+        : this(inContext, inOptionFlags, new int2((int)GameSettings.Current.Graphics.PartThumbnailSize))
     {
-        // Size is set and checked before the camera is built, because the camera is built from
-        // Size. A zero or negative thumbnail setting throws here.
-        Mode = CameraMode.Fixed;
-        Size = new((int)GameSettings.Current.Graphics.PartThumbnailSize);
-        ValidateSize(Size);
+    }
 
-        BaseCamera = new(Size);
+    // The viewport takes its size from the thumbnail setting; a zero or negative one throws.
+    private PartThumbnailViewport(ViewportCreationContext inContext, ViewportOptionFlags inOptionFlags, int2 inSize)
+        : base(inContext, new Camera(inSize), new Camera(inSize), inSize, ViewportType.PartThumbnail, inOptionFlags)
+    {
+        Mode = CameraMode.Fixed;
         BaseCamera.SetPosition(-2.8423595433E+10, 3.50059017438E+11, 9.52938436359E+11);
         BaseCamera.LookAt(double3.Zero, double3.UnitY);
     }

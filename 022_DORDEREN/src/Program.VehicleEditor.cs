@@ -694,6 +694,8 @@ public partial class VehicleEditor : IDisposable
             if (InheritSymmetry)
                 HandleInheritMirror(part, mount, false);
             mount.Tree.EndBulkChange();
+            // The tanks take the propellant of the engines they now feed.
+            mount.Tree.ResourceGroupList.ResetCachesAndReconfigureTanks();
 
             CaptureGrabPreview(part, mount, ownIndex);
             return true;
@@ -924,6 +926,11 @@ public partial class VehicleEditor : IDisposable
 
     public void UpdateRenderData(in double4x4 matrixVehicleAsmb2Ego, Viewport viewport, int frameIndex)
     {
+        // The vehicle being built and the trees not yet attached to it share the assembly frame.
+        EditingSpace.Parts?.UpdateRenderData(in matrixVehicleAsmb2Ego, true, viewport, frameIndex);
+        foreach (var tree in UnattachedPartTrees)
+            tree.UpdateRenderData(in matrixVehicleAsmb2Ego, true, viewport, frameIndex);
+
         // The translation of the assembly-to-ego matrix is the assembly origin relative to the
         // camera, so the enclosure and lights are centred on it.
         double3 cameraPositionEcef = matrixVehicleAsmb2Ego.Translation;

@@ -982,10 +982,11 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
                 (float)(boundsMax.Z - boundsMin.Z));
             _props.BoundingSphereRadiusBody = _props.ComputeBoundingSphereRadiusBody();
 
-            // An existing single-box compound only needs its child moved to the new
-            // mass-to-geometry offset, so this path returns early.
+            // An existing single-box compound only needs its box resized in place and its child
+            // moved to the new mass-to-geometry offset, so this path returns early.
             if (handles.CollisionGeomBody.Type == Compound.TypeId)
             {
+                shapes.GetShape<Box>(handles.BoundingBoxAsmb.Index) = _props.BoundingBoxAsmb;
                 ref var compound = ref shapes.GetShape<Compound>(handles.CollisionGeomBody.Index);
                 compound.GetChild(0).LocalPosition = Float3Ex.ToBepu(_props.MassToGeometryAsmb);
                 return;

@@ -249,12 +249,16 @@ public partial class Program
         SuperMeshRenderSystem.ClearBuckets();
         PartSelectedRenderer.AnySelected = false;
         PartModelRenderer.ClearFrameData(inFrameIndex);
+        GenericMeshRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
         foreach (var viewport in Viewports)
         {
             if (!viewport.RendersThisFrame()) continue;
             Universe.UpdateRenderData(viewport, inFrameIndex);
+            // The open editor's scene: its enclosure, lights and the parts being built.
+            Editor?.UpdateRenderData(Editor.EditingSpace.GetMatrixAsmb2Ego(viewport.GetCamera()), viewport, inFrameIndex);
+            GenericMeshRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
             _starTechnique.UpdateInstanceBuffer(viewport, inFrameIndex);
             PartModelRenderer.UpdateRenderData(viewport, inFrameIndex);
             PartModelRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
@@ -292,6 +296,7 @@ public partial class Program
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         StaticCelestialDistanceRendering.Run(inCommandBuffer, inViewport, inFrameIndex);
         PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
+        GenericMeshRenderer.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
         SetViewport(inCommandBuffer);
         SuperMeshRenderSystem.RenderOpaque(inCommandBuffer);
         GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
@@ -346,6 +351,7 @@ public partial class Program
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
+            GenericMeshRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
                 if (body is StaticCelestial celestial) celestial.RebuildFrameResources();
             SuperMeshRenderSystem.Rebuild(_renderer);

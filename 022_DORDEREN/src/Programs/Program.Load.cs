@@ -118,6 +118,7 @@ public partial class Program
         AmbientOcclusionRenderer.Initialize();
         PartSelectedRenderer.Build();
         PartModelRenderer.Build();
+        GenericMeshRenderer.Build();
         // The meshes of the super mesh system draw into the same passes: the Sun's sphere among them.
         SuperMeshRenderSystem = new SuperMeshRenderSystem(this, new PassContext { PrePass = PrePassRenderer.OpaquePrePassData.Target, MainOpaquePass = OffscreenTarget,
             TransparentPass = OffscreenTarget, ShadowMapPass = _csmSystem }, TextureSystem, MaterialSystem, LightSystem);
@@ -132,6 +133,10 @@ public partial class Program
         PlanetAtmosphereRenderer = _planetTransparencies.GetAtmosphereRenderer();
         GlobalShaderBindings.AddAtmosphereBindings(PlanetAtmosphereRenderer);
         GlobalShaderBindings.AddCloudShadowVolumeBindings(_planetTransparencies.GetCloudRenderer());
+
+        // The editor's part images, drawn once through the part thumbnail viewport.
+        ThumbnailCreator.Initialize(_renderer, ViewportRegistry.CreatePartThumbnailViewport(_renderer, ViewportPresets.PART_THUMBNAIL, LinearClampedSampler));
+        ThumbnailCreator.PreparePartThumbnails(Loading.Current!);
 
         RefreshVehiclesInFrame();
         OnGameLoaded();

@@ -230,9 +230,8 @@ namespace DORDEREN.Rendering
 
         public static void AddPart(ThumbnailPart inRoot, PartTemplate inTemplate)
         {
-            if (inTemplate.SubPartInstances.Count == 0)
-                return;
-
+            // The part's own models, then its sub-parts' in their places.
+            inRoot.AddChild(new ThumbnailPart(inRoot, new PartInstance { InstanceOf = inTemplate.Id }));
             foreach(var subPart in inTemplate.SubPartInstances)
             {
                 var part = new ThumbnailPart(inRoot, subPart);
