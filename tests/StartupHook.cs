@@ -15,7 +15,12 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "editor"
+/// (tests/Editor): the Parts window's categories with their parts ("tests: category Tanks: UpperTank
+/// LowerTank") and the parts with an image, then while the editor is open the parts of the vehicle
+/// being built and, while a part is held, where the pointer seats its top connector on the
+/// vehicle's free bottom one ("tests: seat at X,Y"), and once a vehicle is launched, each second
+/// for ten its situation and how high its bottom stands over the ground.
 /// </summary>
 internal static class StartupHook
 {
@@ -59,6 +64,44 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "editor")
+            {
+                var tags = (List<EditorTag>)typeof(VehicleEditor).GetField("_editorTags", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+                var notCategories = (List<EditorTag>)typeof(VehicleEditor).GetField("_notaCategorylist", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+                var listed = ModLibrary.AllParts.GetList().Where(part => !part.IsSubPart && !part.IsHidden).ToList();
+                foreach (var tag in tags.Where(tag => !notCategories.Contains(tag)))
+                    Console.WriteLine($"tests: category {tag.Tag}: {string.Join(' ', listed.Where(part => part.HasEditorTag(tag)).Select(part => part.Id))}");
+                Console.WriteLine($"tests: images {string.Join(' ', listed.Where(part => part.Thumbnail != null).Select(part => part.Id))}");
+                while (Program.Editor is null) Thread.Sleep(100);
+                var built = -1;
+                while (Program.Editor is { } editor)
+                {
+                    if (editor.EditingSpace.AllParts.Length != built)
+                        Console.WriteLine($"tests: building {built = editor.EditingSpace.AllParts.Length} parts");
+                    if (editor.Highlighted is { Grabbed: true } held && held.Connectors.Find(connector => connector.Id == "Top") is { } top)
+                    {
+                        var camera = Program.GetMainCamera();
+                        var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
+                        foreach (var part in editor.EditingSpace.AllParts)
+                            foreach (var connector in part.Connectors)
+                                if (!ReferenceEquals(part, held) && connector.Id == "Bottom" && connector.Connection is null)
+                                {
+                                    var seat = camera.EgoToScreen(connector.PositionEgo(matrix)) - camera.EgoToScreen(top.PositionEgo(matrix));
+                                    Console.WriteLine($"tests: seat at {seat.X + editor.CursorPositionScreen.X:0},{seat.Y + editor.CursorPositionScreen.Y:0}");
+                                }
+                    }
+                    Thread.Sleep(300);
+                }
+                Vehicle? launched;
+                while ((launched = Program.ControlledVehicle) is null || launched.Id == "Rocket") Thread.Sleep(100);
+                for (var i = 0; i < 10; i++)
+                {
+                    Thread.Sleep(1000);
+                    var props = launched.Props;
+                    var bottom = launched.GetPositionCce().Length() - ((Celestial)launched.Parent).MeanRadius - (props.BoundingBoxAsmb.HalfWidth - props.MassToGeometryAsmb.X);
+                    Console.WriteLine($"tests: launched {launched.Id} {props.Situation} bottom {bottom:0.000}");
+                }
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -9,8 +9,8 @@ namespace Tests.Crew;
 /// <summary>
 /// The crew as a player meets them, in the game started as the README starts it (see
 /// tests/Universe): time stopped, the start vehicle Rocket with Hunter in its pod's seat, the
-/// orbit camera turned by the settings' onLoad line so the pod shows; the startup hook ("crew")
-/// tells where the pod is on the screen. Clicks reach the window through X11, lines its console,
+/// orbit camera turned by the settings' onLoad line so the pod shows in front of the other parts;
+/// the startup hook ("crew") tells where the pod is on the screen. Clicks reach the window through X11, lines its console,
 /// and what they did is read back from game saves.
 /// </summary>
 [Collection("Start")]
@@ -29,7 +29,7 @@ public class CrewTests
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nantialiasing = \"MultisampleX4\"\n\n[interface]\nwelcomePopup = false\n\n" +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n" +
-            "[console]\nonLoad = [ \"camera orbit 2.4 0.5 1.4\" ]\n");
+            "[console]\nonLoad = [ \"camera orbit 0.8 0.5 3\" ]\n");
         var saves = Path.Combine(Constants.DocumentsFolderPath, "saves");
         foreach (var save in (string[])["eva", "evaback"])
             if (Directory.Exists(Path.Combine(saves, save))) Directory.Delete(Path.Combine(saves, save), true);
