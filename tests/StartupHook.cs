@@ -7,7 +7,12 @@ using DORDEREN;
 /// prints how many of the program's four canvases have their gauge bundles built, the HUD layout
 /// selected and the game-time canvas's offset, and the seconds that canvas shows, each of its
 /// digits as its binding packs it for the gauge pipeline (the shown digit in bits 6-11 of the
-/// second word). The others (tests/Start's RenderTests), once the started system has drawn 100
+/// second word); and what the flight canvas's altitude and speed digits show beside the controlled
+/// vehicle's figures, and which canvases draw; the flight computer's attitude mode and target,
+/// where the navball canvas's first target button (PRO) is on the screen, where the sequence
+/// canvas is and the frame count ("hudcanvas": the same, in the gauge editor's Canvas mode).
+/// "deltav" (tests/DeltaV) prints the controlled vehicle's delta-v (PrintDeltaV). The others
+/// (tests/Start's RenderTests), once the started system has drawn 100
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
@@ -15,12 +20,22 @@ using DORDEREN;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
-/// "tests: grid off out of the map" and three seconds later the setting on again; "editor"
-/// (tests/Editor): the Parts window's categories with their parts ("tests: category Tanks: UpperTank
-/// LowerTank") and the parts with an image, then while the editor is open the parts of the vehicle
-/// being built and, while a part is held, where the pointer seats its top connector on the
-/// vehicle's free bottom one ("tests: seat at X,Y"), and once a vehicle is launched, each second
-/// for ten its situation and how high its bottom stands over the ground.
+/// "tests: grid off out of the map" and three seconds later the setting on again; "portraits"
+/// (tests/Crew): with the interface's crew portrait cameras setting on, then off, three seconds
+/// after each how many portrait viewports render and where the crew canvas is ("tests: portraits
+/// on, 1 rendering, canvas at X,Y size W,H"); "camera" (tests/Camera):
+/// twice a second where the main camera is ("tests: camera near ..."); "explode" and "glints" (tests/Camera):
+/// the controlled vehicle exploded, and the distant glints counted, as their branches say;
+/// "lights" (tests/Lights): for a minute and a half, as each frame starts, "tests: lights N at frame F, on
+/// B": the light system's lights and whether the controlled vehicle's lights are on; "shadows"
+/// (tests/Lights): once the Sun is in sight of the main viewport (its lighting block says so) time
+/// stopped, three seconds later "tests: sunlit", five seconds later the vessels' cascade shadows
+/// turned off ("tests: shadows off"); "editor" (tests/Editor): the Parts window's categories with
+/// their parts ("tests: category Tanks: UpperTank LowerTank") and the parts with an image, then
+/// while the editor is open the parts of the vehicle being built and, while a part is held, where
+/// the pointer seats its top connector on the vehicle's free bottom one ("tests: seat at X,Y"), and
+/// once a vehicle is launched, each second for ten its situation and how high its bottom stands
+/// over the ground.
 /// </summary>
 internal static class StartupHook
 {
@@ -28,7 +43,10 @@ internal static class StartupHook
     {
         var act = Environment.GetEnvironmentVariable("TESTS_ACT");
         if (act is null) return;
-        new Thread(act == "hud" ? PrintHud : () =>
+        // "hudcanvas": the same, with the gauge editor in Canvas mode from the start.
+        if (act == "hudcanvas")
+            GaugeCanvas.EditorMode = CanvasEditorMode.Canvas;
+        new Thread(act is "hud" or "hudcanvas" ? PrintHud : act == "deltav" ? PrintDeltaV : () =>
         {
             while (Program.FrameNumber < 100) Thread.Sleep(100);
             Console.WriteLine("tests: ready");
@@ -64,6 +82,95 @@ internal static class StartupHook
                 Console.WriteLine("tests: grid off out of the map");
                 Thread.Sleep(3000);
                 GameSettings.Current.Interface.MapGridToggle = true;
+            }
+            else if (act == "portraits")
+            {
+                foreach (var on in (bool[])[true, false])
+                {
+                    GameSettings.Current.Interface.CrewPortraitCameras = on;
+                    Thread.Sleep(3000);
+                    var (at, size) = (Program.CrewPortraitsCanvas!.GetPixelsMin(), Program.CrewPortraitsCanvas.GetPixelsSize());
+                    var rendering = Program.Viewports.Count(viewport => viewport.Is(ViewportType.CharacterPortrait) && viewport.RendersThisFrame());
+                    Console.WriteLine($"tests: portraits {(on ? "on" : "off")}, {rendering} rendering, canvas at {at.X:0},{at.Y:0} size {size.X:0},{size.Y:0}");
+                    Thread.Sleep(5000);
+                }
+            }
+            else if (act == "camera")
+            {
+                // tests/Camera: twice a second, the main camera's nearby body, its altitude, its
+                // latitude and longitude on the body and the followed object's reference frame.
+                while (true)
+                {
+                    var camera = Program.GetMainCamera();
+                    if (camera.NearbyCelestial is { } body)
+                    {
+                        var dir = body.GetPositionCce(camera).Normalized().Transform(body.GetCce2Ccf());
+                        Console.WriteLine($"tests: camera near {body.Id} at {camera.CurrentAltitudeKm:0.0} km, latitude {Math.Asin(dir.Z) * 180 / Math.PI:0.00}, " +
+                                          $"longitude {Math.Atan2(dir.Y, dir.X) * 180 / Math.PI:0.00}, following {camera.Following?.Id} in {camera.Following?.OrbitView.ReferenceFrame}");
+                    }
+                    else Console.WriteLine("tests: camera near nothing");
+                    Thread.Sleep(500);
+                }
+            }
+            else if (act == "explode")
+            {
+                // tests/Camera: the controlled vehicle sent through its destruction as the Explosion
+                // Editor's button sends it, then the particle emitters in use and the frame.
+                var vehicle = Program.ControlledVehicle!;
+                int InUse() => Program.Instance.ParticleSystem.EmitterPool.Emitters.Count(emitter => !emitter.CanAcquireFromPool);
+                Console.WriteLine($"tests: {InUse()} emitters before");
+                while (!vehicle.IsDisposed)
+                {
+                    InputEvents.VehicleExplodeBuffer.Add(new InputEvents.VehicleExplodeData { Vehicle = vehicle });
+                    Thread.Sleep(2000);
+                }
+                for (var i = 0; i < 6; i++)
+                {
+                    Thread.Sleep(500);
+                    Console.WriteLine($"tests: {InUse()} emitters at frame {Program.FrameNumber}");
+                }
+            }
+            else if (act == "glints")
+            {
+                // tests/Camera: the distant rendering's instances in the main viewport (the most a
+                // frame slot holds over two seconds), with the glint setting on, then off.
+                int Instances()
+                {
+                    var lookup = (System.Collections.IDictionary)typeof(StaticCelestialDistanceRendering)
+                        .GetField("ViewportDataLookup", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+                    var data = lookup[Program.MainViewport]!;
+                    var slots = (DORDEREN.Rendering.DeviceVector[])data.GetType().GetField("InstancesDevice")!.GetValue(data)!;
+                    var most = 0;
+                    for (var i = 0; i < 20; i++, Thread.Sleep(100))
+                        most = Math.Max(most, slots.Max(slot => (int)slot.ElementCount));
+                    return most;
+                }
+                Console.WriteLine($"tests: {Instances()} instances with glints");
+                GameSettings.Current.Graphics.DistantGlints = false;
+                Thread.Sleep(1000);
+                Console.WriteLine($"tests: {Instances()} instances without glints");
+            }
+            else if (act == "lights")
+            {
+                // Each frame as it starts (last frame's lights still listed) for a minute and a half.
+                var until = Environment.TickCount64 + 90_000;
+                for (var frame = Program.FrameNumber; Environment.TickCount64 < until; Thread.Sleep(1))
+                {
+                    if (Program.FrameNumber == frame) continue;
+                    frame = Program.FrameNumber;
+                    Console.WriteLine($"tests: lights {Program.LightSystem.Lights.Length} at frame {frame}, on {Program.ControlledVehicle?.LightsOn}");
+                }
+            }
+            else if (act == "shadows")
+            {
+                while (GlobalShaderBindings.LightingData(Program.MainViewport.Index).SunDirection.W < 1f) Thread.Sleep(50);
+                Program.TerminalInterface.Execute("simspeed 0");
+                Thread.Sleep(3000);
+                Console.WriteLine("tests: sunlit");
+                Thread.Sleep(5000);
+                GameSettings.Current.Graphics.VesselCascadeShadows = false;
+                Console.WriteLine("tests: shadows off");
+                Thread.Sleep(60_000);
             }
             else if (act == "editor")
             {
@@ -107,6 +214,24 @@ internal static class StartupHook
         }) { IsBackground = true }.Start();
     }
 
+    /// <summary>
+    /// "deltav" (tests/DeltaV): twice a second in flight, the controlled vehicle's total delta-v,
+    /// each sequence's, and each engine's vacuum specific impulse by its part's template.
+    /// </summary>
+    private static void PrintDeltaV()
+    {
+        while (true)
+        {
+            Thread.Sleep(500);
+            if (Program.ControlledVehicle is not { } vehicle) continue;
+            var performance = vehicle.Parts.PerformanceSequences;
+            var sequences = string.Join(" ", performance.PerformanceSequences.ToArray().Select(sequence => sequence.DeltaV.ToString("F1")));
+            var isp = string.Join(" ", vehicle.Parts.Modules.Get<EngineController>().ToArray().Select(engine =>
+                $"{engine.Parent.FullPart.Template.Id}={engine.VacuumData.ThrustMax.Length() / engine.VacuumData.MassFlowRateMax / Constants.STANDARD_GRAVITY:F3}"));
+            Console.WriteLine($"deltav: total {performance.TotalDeltaV:F1}, sequences {sequences}, isp {isp}");
+        }
+    }
+
     private static void PrintHud()
     {
         while (true)
@@ -119,6 +244,26 @@ internal static class StartupHook
             var shown = Number("GameTimeYearsDigits") * 31536000 + Number("GameTimeDaysDigits") * 86400 +
                         Number("GameTimeHoursDigits") * 3600 + Number("GameTimeMinsDigits") * 60 + Number("GameTimeSecsDigits");
             Console.WriteLine($"hud: {built} canvases built, layout {LayoutSaves.Selected?.Id}, game time at {time.Offset.X:0.###},{time.Offset.Y:0.###} shows {shown} s");
+            var vehicle = Program.ControlledVehicle!;
+            var flight = GaugeCanvas.AllCanvases.Single(canvas => canvas.Id == "FlightCanvas");
+            double Metres(string component)
+            {
+                var bindings = flight.Components.Single(c => c.Name == component).Rects.OfType<GaugeDigitReference>().Select(digit => digit.Binding!).ToList();
+                var mantissa = bindings.SkipLast(1).Aggregate(0, (value, binding) => value * 10 + (int)(binding.PackData().Y >> 6 & 63));
+                return UnitPacking.UnpackToMeters(mantissa * 10 + (int)bindings[^1].PackData().Y, 0);
+            }
+            var drawn = GaugeCanvas.AllCanvases.Where(canvas => canvas.IsDrawn).Select(canvas => canvas.Id);
+            var computer = vehicle.FlightComputer;
+            var navball = GaugeCanvas.AllCanvases.Single(canvas => canvas.Id == "NavBallCanvas");
+            var targets = navball.Components.Single(c => c.Name == "TargetButtons");
+            var prograde = targets.Rects.OfType<GaugeButtonReference>().First();
+            var targetsSize = navball.RenderResolution * targets.Size.ToUv(navball.RenderResolution);
+            var button = navball.GetPixelsMin() + targets.GetPixelsMin(navball.RenderResolution) +
+                         targetsSize * new Ellatix.Numerics.float2((float)(prograde.X + prograde.Z) / 2, (float)(prograde.Y + prograde.W) / 2);
+            var sequence = Program.SequenceCanvas!;
+            Console.WriteLine($"hud: flight computer {computer.AttitudeMode} tracking {computer.AttitudeTrackTarget}, {prograde.Label} button at {button.X:0},{button.Y:0}, " +
+                              $"sequence at {sequence.GetPixelsMin().X:0},{sequence.GetPixelsMin().Y:0} size {sequence.GetPixelsSize().X:0},{sequence.GetPixelsSize().Y:0} offset {sequence.Offset.X:0.000},{sequence.Offset.Y:0.000}, frame {Program.FrameNumber}");
+            Console.WriteLine($"hud: altitude shows {Metres("AltitudeDigits"):0} m of {vehicle.NavBallData.Altitude:0} m, speed shows {Metres("VelocityDigits"):0} m/s of {vehicle.NavBallData.Speed:0} m/s, drawn {string.Join(" ", drawn)}");
         }
     }
 }

@@ -973,8 +973,10 @@ public partial class VehicleEditor : IDisposable
                 if (direction.direction.Equals(new double3(0, 0, 1.0)))
                     color = localShipBodyColor;
                 
+                // The content's plain lighting adds a light's colour times its intensity as it is,
+                // with no exposure: an intensity of one lights a part fully.
                 Program.LightSystem.CreateLightInstance(Rendering.Lighting.Light.CreateSpotLight(cameraPositionEcef + direction.position, direction.direction,
-                    380.0f, 0.8f, 0.4f, color, 10000f, Rendering.Lighting.ELightFlags.None), viewport);
+                    380.0f, 0.8f, 0.4f, color, 1f, Rendering.Lighting.ELightFlags.None), viewport);
             }
         }
     }

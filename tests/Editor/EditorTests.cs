@@ -90,7 +90,8 @@ public class EditorTests
         {
             Assert.True(SpinWait.SpinUntil(() => Has("tests: images"), TimeSpan.FromMinutes(5)));
             var window = FindGameWindow(display, game.Id);
-            Send(display, window, MOTION_NOTIFY, 0, 0, 1000, 600);
+            // A click on the scene first takes the keyboard from whatever window holds it.
+            Click(display, window, 640, 500);
             SendKey(display, window, "e", CONTROL_MASK);
             Assert.True(SpinWait.SpinUntil(() => Has("tests: building 0 parts"), TimeSpan.FromMinutes(1)));
             Thread.Sleep(3000);

@@ -16,8 +16,13 @@ namespace DORDEREN;
 /// </summary>
 public partial class Program
 {
+    private readonly SequencePerformanceJob _vehiclePerformanceJob = new(), _editorPerformanceJob = new();
+
     private unsafe void RunFrame(double inDeltaTime)
     {
+        // The delta-v recomputes set going at the end of the last frame finish before input, the
+        // vehicles' results or the editor change the part trees they read.
+        JobSystems.ConcurrentWorkers.Wait();
         Glfw.PollEvents();
         if (_window.ShouldClose)
         {
@@ -35,6 +40,8 @@ public partial class Program
         var rebuilt = _rendererRebuildScheduled;
         if (_rendererRebuildScheduled)
             RebuildRenderer(false);
+        if (_shadowRendererRebuildScheduled)
+            RebuildShadowRenderer();
         _screenshotCapture?.OnPrepareFrame(rebuilt);
 
         var (result, acquired) = _renderer.TryAcquireNextFrame();
@@ -57,6 +64,10 @@ public partial class Program
             Universe.ApplyOrbitSolvers();
             Universe.ApplyVehicleSolvers();
             InputEvents.ApplyInputEvents();
+            // Explosions: the volumes age (no renderer draws them: their stages fall back to
+            // particles), then the destruction requests are flushed and delayed stages fired.
+            ExplosionVolumes.BeginFrame(false);
+            ExplosionSystem.Update((float)Universe.GetLastSimStep().DeltaTime);
             ParticleSystem.UpdateEmitters((float)Universe.GetLastSimStep().DeltaTime);
         }
 
@@ -112,6 +123,7 @@ public partial class Program
             };
             _composite.Render(commandBuffer, ResourceFrameIndex, TonemapData);
             GaugeCanvas.CanvasesRenderInPass(commandBuffer, MainPass.Pass);
+            RenderNavBall(commandBuffer);
         }
         ImGuiBackend.Vulkan.RenderDrawData(commandBuffer);
         commandBuffer.EndRenderPass();
@@ -134,6 +146,13 @@ public partial class Program
             var simStep = Universe.GetJobSimStep(inDeltaTime);
             Universe.ExecuteNextOrbitSolvers(inDeltaTime, simStep);
             Universe.ExecuteNextVehicleSolvers(inDeltaTime, simStep);
+            // The sequences' delta-v of the controlled vehicle, and of the editor's vehicle while it
+            // is open, recomputed in the background when their parts changed.
+            _vehiclePerformanceJob.Target = ControlledVehicle?.Parts.PerformanceSequences;
+            _editorPerformanceJob.Target = Editor?.EditingSpace.Parts?.PerformanceSequences;
+            JobSystems.ConcurrentWorkers.Queue(_vehiclePerformanceJob, 1);
+            JobSystems.ConcurrentWorkers.Queue(_editorPerformanceJob, 1);
+            JobSystems.ConcurrentWorkers.ExecuteJobs();
         }
 
         if (_startPopup is { Active: false })
@@ -164,6 +183,9 @@ public partial class Program
         Universe.ProcessAutoWarp(inDeltaTime);
         GaugeCanvas.UpdateCanvasesOnFrame();
         UpdateHud(inDeltaTime);
+        // The frame's lights start empty: the portraits' fill lights, then the viewports' render data fill them.
+        LightSystem.ClearLights();
+        UpdateCrewPortraits();
         foreach (var viewport in Viewports)
         {
             viewport.OnFrame(inDeltaTime);
@@ -239,49 +261,60 @@ public partial class Program
     }
 
     /// <summary>
-    /// The frame slot's instance data of every viewport that renders: the system's render data, the
-    /// stars, the part models' instances and the far stars' discs; and the particles' draws.
+    /// The frame slot's instance data cleared, the part models' selection reset, and the particles'
+    /// draws; each viewport's own data is gathered as it is recorded (UpdateViewportRenderData).
     /// </summary>
     public void UpdateRenderingResources(int inFrameIndex)
     {
-        // The kittens' meshes go into the super mesh system's buckets from here on; the part
-        // models' composing tells whether one of the main viewport's is selected.
-        SuperMeshRenderSystem.ClearBuckets();
+        // The part models' composing tells whether one of the main viewport's is selected.
         PartSelectedRenderer.AnySelected = false;
         PartModelRenderer.ClearFrameData(inFrameIndex);
         GenericMeshRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
-        foreach (var viewport in Viewports)
-        {
-            if (!viewport.RendersThisFrame()) continue;
-            Universe.UpdateRenderData(viewport, inFrameIndex);
-            // The open editor's scene: its enclosure, lights and the parts being built.
-            Editor?.UpdateRenderData(Editor.EditingSpace.GetMatrixAsmb2Ego(viewport.GetCamera()), viewport, inFrameIndex);
-            GenericMeshRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
-            _starTechnique.UpdateInstanceBuffer(viewport, inFrameIndex);
-            PartModelRenderer.UpdateRenderData(viewport, inFrameIndex);
-            PartModelRenderer.UpdateDescriptorSets(viewport, inFrameIndex);
-            StaticCelestialDistanceRendering.UpdateRenderData(viewport, inFrameIndex);
-            StaticCelestialDistanceRendering.UpdateDescriptorSets(viewport, inFrameIndex);
-        }
     }
 
     /// <summary>
-    /// The viewport's scene into its offscreen target: the stars, the bodies' spheres, the far
+    /// The frame slot's instance data of the viewport about to be recorded: the system's render
+    /// data, the stars (where it shows them), the part models' instances and the far stars' discs.
+    /// The super mesh system's buckets are shared by the viewports, so they are emptied first: the
+    /// kittens' meshes and the Sun's that go into them are this viewport's only.
+    /// </summary>
+    private void UpdateViewportRenderData(Viewport inViewport, int inFrameIndex)
+    {
+        SuperMeshRenderSystem.ClearBuckets();
+        Universe.UpdateRenderData(inViewport, inFrameIndex);
+        // The open editor's scene: its enclosure, lights and the parts being built.
+        Editor?.UpdateRenderData(Editor.EditingSpace.GetMatrixAsmb2Ego(inViewport.GetCamera()), inViewport, inFrameIndex);
+        GenericMeshRenderer.UpdateDescriptorSets(inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderStars))
+            _starTechnique.UpdateInstanceBuffer(inViewport, inFrameIndex);
+        PartModelRenderer.UpdateRenderData(inViewport, inFrameIndex);
+        PartModelRenderer.UpdateDescriptorSets(inViewport, inFrameIndex);
+        StaticCelestialDistanceRendering.UpdateRenderData(inViewport, inFrameIndex);
+        StaticCelestialDistanceRendering.UpdateDescriptorSets(inViewport, inFrameIndex);
+        UpdateLightsAndShadows(inViewport, inFrameIndex);
+    }
+
+    /// <summary>
+    /// After the lights' and shadows' passes (Program.Lights), the viewport's scene into its
+    /// offscreen target: the stars, the bodies' spheres, the far
     /// stars' discs, the vehicles' part models, the super mesh system's buckets (the kittens, the
     /// Sun's sphere when near), the gizmos and the particles, then the orbit lines over them, then
     /// the target resolved; on it the hovered part's highlight (the main viewport's part models
     /// mark it in PartSelectedRenderer's mask) and in the map the grid; then left for the composite
-    /// to sample.
+    /// to sample. The stars, gizmos and orbit lines only where the viewport's options show them; a
+    /// crew portrait's own composite tone maps it into the image the panel shows.
     /// </summary>
     private void RecordScene(CommandBuffer inCommandBuffer, Viewport inViewport, int inFrameIndex)
     {
         RenderedViewport = inViewport;
+        UpdateViewportRenderData(inViewport, inFrameIndex);
         var camera = inViewport.GetCamera();
         SuperMeshRenderSystem.SetCamMatrices(camera.MVP.view, camera.MVP.projection);
         _sunRenderer.UpdateShaderData((float)Universe.WorldSun.MeanRadius, (float3)camera.GetPositionEgo(Universe.WorldSun), inViewport);
         _sunRenderer.Draw();
+        RecordLightsAndShadows(inCommandBuffer, inViewport, inFrameIndex);
         var target = inViewport.OffscreenTarget;
         // The part models of the main viewport mark the hovered (selected) part in the mask.
         var highlightsParts = inViewport == MainViewport && PartSelectedRenderer.AnySelected;
@@ -299,11 +332,13 @@ public partial class Program
         GenericMeshRenderer.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
         SetViewport(inCommandBuffer);
         SuperMeshRenderSystem.RenderOpaque(inCommandBuffer);
-        GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderGizmos))
+            GizmosRenderer.Render(inCommandBuffer, inViewport, inFrameIndex);
         ParticleSystem.WriteCommandsColorOpaque(inCommandBuffer, inViewport, inFrameIndex);
         target.EndRendering(inCommandBuffer, ImageBarrierInfo.Presets.ColorAttachmentReadWrite, ImageBarrierInfo.Presets.DepthStencilAttachmentReadWrite);
 
-        OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
+        if (inViewport.HasAll(ViewportOptionFlags.RenderOrbitLines))
+            OrbitLinePass.Run(inCommandBuffer, inViewport, inFrameIndex);
 
         target.BeginRendering(inCommandBuffer, default, default, VkAttachmentLoadOp.Load, VkAttachmentLoadOp.Load);
         target.EndRendering(inCommandBuffer);
@@ -314,6 +349,7 @@ public partial class Program
         BarrierBatch barriers = new(stackalloc VkImageMemoryBarrier2[1]);
         barriers.Add(target.ColorImage!, ImageBarrierInfo.Presets.SampledReadVfc);
         barriers.SubmitAndFlush(inCommandBuffer);
+        RecordCrewPortraitComposite(inCommandBuffer, inViewport, inFrameIndex);
     }
 
     /// <summary>
@@ -349,6 +385,7 @@ public partial class Program
             _transparenciesColor.Rebuild(extent.Width, extent.Height);
             _transparenciesTransmittance.Rebuild(extent.Width, extent.Height);
             _planetTransparencies.RebuildFrameResources(OffscreenTarget, _transparenciesColor, _transparenciesTransmittance);
+            RebuildLightsAndShadows();
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
             GenericMeshRenderer.Rebuild();
@@ -360,5 +397,6 @@ public partial class Program
         }
         _composite.Dispose();
         _composite = CreateComposite();
+        RebuildCrewPortraits();
     }
 }

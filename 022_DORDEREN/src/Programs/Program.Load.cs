@@ -70,7 +70,8 @@ public partial class Program
         MainViewport = ViewportRegistry.CreateGameViewport(_renderer, new Camera(size), new Camera(size), size, LinearClampedSampler, ViewportType.Main, ViewportPresets.MAIN_GAME);
         ((IViewportLifecycle)MainViewport).AttachSharedTargets(OffscreenTarget);
         HoveredViewport = RenderedViewport = MainViewport;
-        Viewports = [MainViewport];
+        // The crew portrait panel's viewports too, before what gives each viewport its slot.
+        Viewports = [MainViewport, .. CreateCrewPortraitViewports()];
         // The world draws into the offscreen target; the HUD's gauges into the swapchain's pass.
         _rendererContext = new RendererContext(_renderer, OffscreenTarget, frameCount);
         _gaugeContext = new RendererContext(_renderer, _renderer, frameCount);
@@ -84,6 +85,7 @@ public partial class Program
         UiCoverageMask = new UiCoverageMaskSystem(_renderer);
         ParticleMeshBuffer.Shared.PopulateParticleMeshes();
         ParticleSystem = new ParticleSystem<ParticleUpdateData, ParticleRenderData>(64, 1024);
+        ExplosionVolumes = new ExplosionVolumeManager();
 
         // The systems' vehicles take their parts from the default vehicle saves.
         DefaultVehicleSaves.OnApplicationStart();
@@ -95,6 +97,7 @@ public partial class Program
         ModLibrary.LoadSystems(_starTechnique);
 
         _composite = CreateComposite();
+        RebuildCrewPortraits();
     }
 
     /// <summary>
@@ -119,6 +122,7 @@ public partial class Program
         PartSelectedRenderer.Build();
         PartModelRenderer.Build();
         GenericMeshRenderer.Build();
+        BuildLightsAndShadows();
         // The meshes of the super mesh system draw into the same passes: the Sun's sphere among them.
         SuperMeshRenderSystem = new SuperMeshRenderSystem(this, new PassContext { PrePass = PrePassRenderer.OpaquePrePassData.Target, MainOpaquePass = OffscreenTarget,
             TransparentPass = OffscreenTarget, ShadowMapPass = _csmSystem }, TextureSystem, MaterialSystem, LightSystem);
