@@ -9,10 +9,11 @@ namespace Tests.Crew;
 
 /// <summary>
 /// The crew as a player meets them, in the game started as the README starts it (see
-/// tests/Universe): time stopped, the start vehicle Rocket with Hunter in its pod's seat, the
-/// orbit camera turned by the settings' onLoad line so the pod shows; the startup hook ("crew")
-/// tells where the pod is on the screen. Clicks reach the window through X11, lines its console,
-/// and what they did is read back from game saves.
+/// tests/Universe): time stopped, the start vehicle Rocket with Hunter in its pod's seat, in a
+/// 1280×720 window, the orbit camera turned by the settings' onLoad line so the pod shows in front
+/// of the other parts and clear of the HUD; the startup hook ("crew") tells where the pod is on the
+/// screen. Clicks reach the window through X11, lines its console, and what they did is read back
+/// from game saves.
 /// </summary>
 [Collection("Start")]
 public class CrewTests
@@ -28,9 +29,9 @@ public class CrewTests
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[interface]\nwelcomePopup = false\n\n" +
+            "[display]\nwidth = 1280\nheight = 720\nposX = 0\nposY = 0\nmode = \"Windowed\"\nantialiasing = \"MultisampleX4\"\n\n[interface]\nwelcomePopup = false\n\n" +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n" +
-            "[console]\nonLoad = [ \"camera orbit 2.4 0.5 1.4\" ]\n");
+            "[console]\nonLoad = [ \"camera orbit 5.5 0.5 3\" ]\n");
         var saves = Path.Combine(Constants.DocumentsFolderPath, "saves");
         foreach (var save in (string[])["eva", "evaback"])
             if (Directory.Exists(Path.Combine(saves, save))) Directory.Delete(Path.Combine(saves, save), true);

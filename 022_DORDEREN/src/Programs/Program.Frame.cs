@@ -274,6 +274,7 @@ public partial class Program
         // The part models' composing tells whether one of the main viewport's is selected.
         PartSelectedRenderer.AnySelected = false;
         PartModelRenderer.ClearFrameData(inFrameIndex);
+        GenericMeshRenderer.ClearFrameData(inFrameIndex);
         StaticCelestialDistanceRendering.ClearFrameData(inFrameIndex);
         ParticleSystem.UpdateRenderData(inFrameIndex);
     }
@@ -288,6 +289,9 @@ public partial class Program
     {
         SuperMeshRenderSystem.ClearBuckets();
         Universe.UpdateRenderData(inViewport, inFrameIndex);
+        // The open editor's scene: its enclosure, lights and the parts being built.
+        Editor?.UpdateRenderData(Editor.EditingSpace.GetMatrixAsmb2Ego(inViewport.GetCamera()), inViewport, inFrameIndex);
+        GenericMeshRenderer.UpdateDescriptorSets(inViewport, inFrameIndex);
         if (inViewport.HasAll(ViewportOptionFlags.RenderStars))
             _starTechnique.UpdateInstanceBuffer(inViewport, inFrameIndex);
         PartModelRenderer.UpdateRenderData(inViewport, inFrameIndex);
@@ -333,6 +337,7 @@ public partial class Program
             if (body is StaticCelestial celestial) celestial.RenderSphere(inViewport, inCommandBuffer, inFrameIndex);
         StaticCelestialDistanceRendering.Run(inCommandBuffer, inViewport, inFrameIndex);
         PartModelRenderer.ColorData.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
+        GenericMeshRenderer.WriteCommands(inCommandBuffer, inViewport, inFrameIndex);
         SetViewport(inCommandBuffer);
         SuperMeshRenderSystem.RenderOpaque(inCommandBuffer);
         if (inViewport.HasAll(ViewportOptionFlags.RenderGizmos))
@@ -408,6 +413,7 @@ public partial class Program
             _oceanRenderer.RebuildFrameResources();
             PartSelectedRenderer.Rebuild();
             PartModelRenderer.Rebuild();
+            GenericMeshRenderer.Rebuild();
             foreach (var body in Universe.CurrentSystem.All.AsSpan())
                 if (body is StaticCelestial celestial) celestial.RebuildFrameResources();
             SuperMeshRenderSystem.Rebuild(_renderer);

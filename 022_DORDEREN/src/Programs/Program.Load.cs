@@ -127,6 +127,7 @@ public partial class Program
         AmbientOcclusionRenderer.Initialize();
         PartSelectedRenderer.Build();
         PartModelRenderer.Build();
+        GenericMeshRenderer.Build();
         BuildLightsAndShadows();
         // The meshes of the super mesh system draw into the same passes: the Sun's sphere among them.
         SuperMeshRenderSystem = new SuperMeshRenderSystem(this, new PassContext { PrePass = PrePassRenderer.OpaquePrePassData.Target, MainOpaquePass = OffscreenTarget,
@@ -147,6 +148,10 @@ public partial class Program
         _oceanColorCopy = new RenderTarget(_renderer, "Ocean Color Copy", _renderer.Extent, ColorFormat, VkFormat.Undefined);
         _oceanRenderer = new OceanRenderer(_renderer, frameCount, OffscreenTarget, SunShadowSystem, PlanetAtmosphereRenderer, _planetRenderer,
             _planetTransparencies.GetCloudRenderer(), _cloudShadowsRenderer, TextureSystem, _oceanColorCopy);
+
+        // The editor's part images, drawn once through the part thumbnail viewport.
+        ThumbnailCreator.Initialize(_renderer, ViewportRegistry.CreatePartThumbnailViewport(_renderer, ViewportPresets.PART_THUMBNAIL, LinearClampedSampler));
+        ThumbnailCreator.PreparePartThumbnails(Loading.Current!);
 
         RefreshVehiclesInFrame();
         OnGameLoaded();
