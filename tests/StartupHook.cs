@@ -155,7 +155,8 @@ internal static class StartupHook
                 }
                 Console.WriteLine($"tests: {Instances()} instances with glints");
                 GameSettings.Current.Graphics.DistantGlints = false;
-                Thread.Sleep(1000);
+                // Every frame slot written again since (a frame can take most of a second on lavapipe).
+                for (var frame = Program.FrameNumber; Program.FrameNumber < frame + 4;) Thread.Sleep(50);
                 Console.WriteLine($"tests: {Instances()} instances without glints");
             }
             else if (act == "lights")

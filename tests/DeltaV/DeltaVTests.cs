@@ -21,7 +21,7 @@ public class DeltaVTests
 
     /// <summary>
     /// The start vehicle's total delta-v is the rocket equation over its two stages, from the Core
-    /// parts' masses and the start vehicle's propellant, at its engines' vacuum specific impulse
+    /// parts' masses and the start vehicle's main propellant, at its engines' vacuum specific impulse
     /// (it flies in vacuum): the lower stage burning the whole vehicle's mass down by its own
     /// propellant, then the upper stage alone once the decoupler has dropped the lower one. A burn
     /// of the lower engine lowers it; after staging it is the upper stage's share.
@@ -36,7 +36,9 @@ public class DeltaVTests
         var vehicle = XDocument.Load(Path.Combine(content, "defaultvehicles", "Rocket", "vehicle.xml"));
         double Propellant(string tank) => vehicle.Descendants().Single(part => (string?)part.Attribute("InstanceOf") == tank)
             .Element("TankData")!.Descendants("Mass").Sum(mass => (double)mass.Attribute("Kg")!);
-        var upperDry = parts["CrewPod"] + parts["UpperTank"] + parts["UpperEngine"];
+        // The reaction control thrusters' propellant (the upper engine part's own tank) is no main
+        // engine's: it rides along as dry mass.
+        var upperDry = parts["CrewPod"] + parts["UpperTank"] + parts["UpperEngine"] + Propellant("UpperEngine");
         var lowerDry = parts["Decoupler"] + parts["LowerTank"] + parts["LowerEngine"];
         var (upperPropellant, lowerPropellant) = (Propellant("UpperTank"), Propellant("LowerTank"));
 
