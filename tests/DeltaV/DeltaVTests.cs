@@ -69,9 +69,11 @@ public class DeltaVTests
             var lowerStage = isp["LowerEngine"] * G0 * Math.Log((upperDry + upperPropellant + lowerDry + lowerPropellant) / (upperDry + upperPropellant + lowerDry));
             var upperStage = isp["UpperEngine"] * G0 * Math.Log((upperDry + upperPropellant) / upperDry);
             var sequences = full.Groups[2].Value.Split(' ').Select(value => double.Parse(value, CultureInfo.InvariantCulture)).ToArray();
-            Assert.Equal(2, sequences.Length);
+            // The third sequence arms the pod's parachute: no engine, no delta-v.
+            Assert.Equal(3, sequences.Length);
             Assert.Equal(lowerStage, sequences[0], 1.0);
             Assert.Equal(upperStage, sequences[1], 1.0);
+            Assert.Equal(0, sequences[2]);
             Assert.Equal(lowerStage + upperStage, Total(full), 1.0);
 
             // The lower engine on and the throttle held up for two seconds, the engine off, then the
