@@ -209,13 +209,15 @@ public readonly ref partial struct ReadOnlyPhysicsStates
 public partial struct BubbleOrigin
 {
     /// <summary>
-    /// Moves the origin onto the leader's position, and in CCI onto its velocity too (a CCF origin
-    /// keeps zero velocity). The shifts are what the physics states must add to stay in place.
+    /// Moves the origin onto the leader's position, and in CCI onto its velocity too; a CCF origin
+    /// stands still on the surface (PropagateFrom only advances its time), so its velocity, which
+    /// a conversion from CCI leaves it with, goes to zero. The shifts are what the physics states
+    /// must add to stay in place.
     /// </summary>
     public void SnapToLeader(ReadOnlyPhysicsStates leader, out double3 positionShift, out double3 velocityShift)
     {
         positionShift = -leader.Kinematic.PositionPhys;
-        velocityShift = BubFrame.IsCci() ? -leader.Kinematic.VelocityPhys : double3.Zero;
+        velocityShift = BubFrame.IsCci() ? -leader.Kinematic.VelocityPhys : VelocityBub;
         PositionBub -= positionShift;
         VelocityBub -= velocityShift;
     }
