@@ -87,7 +87,7 @@ public class MapTests
             Send(display, window, MOTION_NOTIFY, 0, 0, (int)(burnX - 6.0), (int)(burnY - arrow));
             Send(display, window, BUTTON_PRESS, 1, 0, (int)(burnX - 6.0), (int)(burnY - arrow));
             Send(display, window, MOTION_NOTIFY, 0, BUTTON1_MASK, (int)burnX, (int)(burnY + 4.0 * arrow));
-            Thread.Sleep(5000);
+            Thread.Sleep(10000);
             Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, (int)burnX, (int)(burnY + 4.0 * arrow));
 
             var burn = Assert.Single(Burns(Save(game, lines, display, window, "mapburn")));
@@ -169,7 +169,9 @@ public class MapTests
     /// <summary>
     /// The game as its own process, its output gathered, once it controls its start vehicle in the
     /// map; the map grid off unless asked for (FindOrbit takes the widest lit run for Earth's disc,
-    /// and the grid's lines run wider), this assembly as its startup hook doing what "act" names
+    /// and the grid's lines run wider) and the ocean off (lit by the Sun alone, it leaves the
+    /// night side of the disc unlit) and the costly passes off (on lavapipe slow frames stretch the
+    /// map's moves), this assembly as its startup hook doing what "act" names
     /// when it is not null, and the onLoad lines given run before those entering the map.
     /// </summary>
     private static Process StartGame(List<string> lines, bool mapGrid = false, string? act = null, string onLoad = "")
@@ -177,7 +179,9 @@ public class MapTests
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nwidth = 1280\nheight = 720\nposX = 0\nposY = 0\nmode = \"Windowed\"\nantialiasing = \"MultisampleX4\"\n\n" +
-            "[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n" +
+            "[system]\nselectSystemOnStart = false\ncheckForUpdates = false\ndisplayChangelogOnChange = false\n\n[graphics]\nocean = false\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
+            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[interface]\nwelcomePopup = false\n" +
             $"mapGridToggle = {(mapGrid ? "true" : "false")}\n\n" +
             $"[console]\nonLoad = [ {onLoad}\"camera map 0 1.5707963 3\", \"camera map 0 1.5707963 3\" ]\n");
         var info = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
@@ -191,7 +195,7 @@ public class MapTests
         game.BeginOutputReadLine();
         Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("Controlling 'Rocket'")); }, TimeSpan.FromMinutes(5)));
         // Some frames for the map's move onto the vehicle.
-        Thread.Sleep(5000);
+        Thread.Sleep(10000);
         return game;
     }
 

@@ -52,7 +52,7 @@ public class NetworkTests
             var home = Directory.CreateTempSubdirectory("network").FullName;
             var folder = Directory.CreateDirectory(Path.Combine(home, "Documents", Constants.MY_GAMES_FOLDER, Constants.APP_NAME_SHORT)).FullName;
             File.WriteAllText(Path.Combine(folder, "settings.toml"),
-                $"[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n[console]\nonLoad = [\"{onLoad}\"]\n");
+                $"[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n[console]\nonLoad = [\"{onLoad}\"]\n");
             var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
             start.Environment["HOME"] = home;
             _process = Process.Start(start)!;
@@ -73,15 +73,20 @@ public class NetworkTests
             lock (_lines) return _lines.Any(line => line.StartsWith(parts[0]) && parts.All(line.Contains));
         }
 
-        /// <summary>The console opened once, then the line typed into it.</summary>
+        /// <summary>
+        /// The console opened once, then the line typed into it. A toggle sent in the frames right
+        /// after the join is not taken, so, as a player would, it is pressed again while the
+        /// console stays shut.
+        /// </summary>
         public void Type(string line)
         {
             var window = FindWindow();
             if (!Logged("console opened"))
-            {
-                ToggleConsole(_display, window);
-                WaitFor("console opened");
-            }
+                Assert.True(SpinWait.SpinUntil(() =>
+                {
+                    ToggleConsole(_display, window);
+                    return SpinWait.SpinUntil(() => Logged("console opened"), TimeSpan.FromSeconds(20));
+                }, TimeSpan.FromMinutes(2)), "'console opened' missing");
             TypeInConsole(_display, window, line);
         }
 

@@ -18,19 +18,23 @@ public class OceanTests
     /// <summary>
     /// Following Earth from three of its radii, its disc is the ocean's blue (the grey planet's
     /// sphere under it has red, green and blue near alike, as once the Ocean setting is off), and
-    /// every pixel off the disc (the stars drawn before the ocean, the HUD) in the window's top
-    /// half is what it is without the ocean: its pass loads the scene rather than clearing it.
+    /// every pixel off the disc (the stars drawn before the ocean) in the window's top
+    /// half is what it is without the ocean (the start vehicle's glint, which moves along its
+    /// orbit between the pictures, off): its pass loads the scene rather than clearing it.
     /// </summary>
     [Fact]
     public void FromOrbitEarthShowsItsOceanAndTheRestOfTheSceneStays()
     {
-        using var game = Camera.CameraTests.Start(out var lines, act: "ocean", settings: NoClouds + "\n[console]\nonLoad = [ \"follow Earth\" ]\n");
+        using var game = Camera.CameraTests.Start(out var lines, act: "ocean", settings: NoClouds + "showDistantGlints = false\n\n[console]\nonLoad = [ \"follow Earth\" ]\n");
         var display = XOpenDisplay(0);
         try
         {
             Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: ocean on")); }, TimeSpan.FromMinutes(1)));
-            Thread.Sleep(2000);
             var window = FindGameWindow(display, game.Id);
+            // The UI off (F1): the HUD's crew portrait changes from frame to frame.
+            Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
+            SendKey(display, window, "F1", 0);
+            Thread.Sleep(2000);
             var (on, width, height) = Window(display, window);
             Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("tests: ocean off"); }, TimeSpan.FromMinutes(1)));
             Thread.Sleep(3000);
@@ -42,11 +46,11 @@ public class OceanTests
                 pixels[(int)(height / 2 + dy * height) * width + (int)(width / 2 + dx * height)] is var p && (int)(p & 255) - (int)(p >> 16 & 255) > 50;
             Assert.True(Blue(on, 0, 0.28) && Blue(on, 0.19, 0.17));
             Assert.False(Blue(off, 0, 0.28) || Blue(off, 0.19, 0.17));
-            // The window's top half (below it the crew portrait's kitten changes colour).
+            // The window's top half, to a few levels a channel (the faint sky's noise).
             var outside = Enumerable.Range(0, width * height / 2)
                 .Where(i => Math.Pow(i % width - width / 2, 2) + Math.Pow(i / width - height / 2, 2) > Math.Pow(0.45 * height, 2)).ToList();
-            Assert.Equal(0, outside.Count(i => off[i] != on[i]));
-            // Not only black: the stars (and the HUD) are there.
+            Assert.Equal(0, outside.Count(i => new[] { 0, 8, 16 }.Any(shift => Math.Abs((int)(off[i] >> shift & 255) - (int)(on[i] >> shift & 255)) > 8)));
+            // Not only black: the stars are there.
             Assert.Contains(outside, i => on[i] != 0);
             lock (lines) Assert.DoesNotContain(lines, line => line.Contains("Unhandled exception"));
         }

@@ -54,7 +54,7 @@ public class SkyTests
             var clear = Brightness(Pixels(display, window));
             TypeInConsole(display, window, "renderclouds Earth");
             Wait(lines, "' to True", 1);
-            Thread.Sleep(3000);
+            Thread.Sleep(6000);
             var cloudedAgain = Brightness(Pixels(display, window));
             Assert.True(clouded > clear + 5 && cloudedAgain > clear + 5, $"{clouded}, without clouds {clear}, with them again {cloudedAgain}");
         }
