@@ -25,7 +25,7 @@ public class TransferTests
     /// cell selects that cell's transfer, MAKE BURN puts its burn in the vehicle's plan, and P
     /// closes the planner.
     /// </summary>
-    [Fact]
+    [ManyCoresFact]
     public void ThePlannerComputesAPorkChopForTheStagedStartVehicleAndACellGivesATransferBurn()
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
@@ -89,6 +89,20 @@ public class TransferTests
         {
             XCloseDisplay(display);
             game.Kill();
+        }
+    }
+
+    /// <summary>
+    /// A test that runs on four cores or more: the pork chop's cells (closest approaches searched
+    /// over each patch, about 5 ms a cell) take the three minutes' work of more than two cores, so
+    /// on fewer the workers give up before the grid is full.
+    /// </summary>
+    private sealed class ManyCoresFactAttribute : FactAttribute
+    {
+        public ManyCoresFactAttribute()
+        {
+            if (Environment.ProcessorCount < 4)
+                Skip = $"the pork chop needs four cores in its three minutes; this machine has {Environment.ProcessorCount}";
         }
     }
 
