@@ -71,6 +71,10 @@ public static class Input
         new KeyAssignment(InputAction.ToggleKittenRoster, GlfwKey.K),
         new KeyAssignment(InputAction.ToggleCrewAssignment, GlfwKey.K, GlfwModifier.Shift),
         new KeyAssignment(InputAction.ToggleTransferPlan, GlfwKey.P),
+        new KeyAssignment(InputAction.ToggleGroundTracking, GlfwKey.G),
+        new KeyAssignment(InputAction.ToggleTargetTracking, GlfwKey.G, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ToggleResources, GlfwKey.R, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.ToggleStagingWindow, GlfwKey.U),
 
         // Camera and targets
         new KeyAssignment(InputAction.CameraMode, GlfwKey.C),
@@ -82,6 +86,21 @@ public static class Input
         new KeyAssignment(InputAction.VesselPrevious, GlfwKey.LeftBracket),
         new KeyAssignment(InputAction.CelestialNext, GlfwKey.RightBracket, GlfwModifier.Shift),
         new KeyAssignment(InputAction.CelestialPrevious, GlfwKey.LeftBracket, GlfwModifier.Shift),
+        // Camera.OnKey: any modifiers
+        new KeyAssignment(InputAction.FieldOfViewIncrease, GlfwKey.Equal),
+        new KeyAssignment(InputAction.FieldOfViewDecrease, GlfwKey.Minus),
+
+        // Map view (MapController): the keypad pans, 9 and 3 raise and lower, 5 centres on the
+        // vehicle; the vehicle takes its own keys first, so none of these is one of them
+        new KeyAssignment(InputAction.MapUp, GlfwKey.Kp8),
+        new KeyAssignment(InputAction.MapDown, GlfwKey.Kp2),
+        new KeyAssignment(InputAction.MapLeft, GlfwKey.Kp4),
+        new KeyAssignment(InputAction.MapRight, GlfwKey.Kp6),
+        new KeyAssignment(InputAction.MapForward, GlfwKey.Kp9),
+        new KeyAssignment(InputAction.MapBackward, GlfwKey.Kp3),
+        new KeyAssignment(InputAction.MapCenter, GlfwKey.Kp5),
+        // Fast in the map and the free camera, running on EVA
+        new KeyAssignment(InputAction.Sprint, GlfwKey.LeftAlt),
 
         // Vehicle: attitude (pitch, yaw, roll) and the main engine
         new KeyAssignment(InputAction.ToggleLights, GlfwKey.L),
@@ -97,8 +116,51 @@ public static class Input
         new KeyAssignment(InputAction.MainEngineShutdown, GlfwKey.X),
         // The controlled vehicle stages on the release of CameraUp (Vehicle.ProcessInput).
         new KeyAssignment(InputAction.CameraUp, GlfwKey.Space),
+        new KeyAssignment(InputAction.ToggleStabilization, GlfwKey.T),
+        new KeyAssignment(InputAction.ToggleRCS, GlfwKey.R),
+        new KeyAssignment(InputAction.ToggleManualThrustMode, GlfwKey.CapsLock),
+        // Translation by the reaction control thrusters (and the free camera's moves)
+        new KeyAssignment(InputAction.TranslateForward, GlfwKey.H),
+        new KeyAssignment(InputAction.TranslateBackward, GlfwKey.N),
+        new KeyAssignment(InputAction.TranslateUp, GlfwKey.Up),
+        new KeyAssignment(InputAction.TranslateDown, GlfwKey.Down),
+        new KeyAssignment(InputAction.TranslateLeft, GlfwKey.Left),
+        new KeyAssignment(InputAction.TranslateRight, GlfwKey.Right),
 
-        // HUD layouts: Shift+Control with the digit keys 1 to 0
+        // EVA (KittenEva takes these before the vehicle's keys): Space up, left Ctrl down
+        new KeyAssignment(InputAction.CameraDown, GlfwKey.LeftControl),
+        new KeyAssignment(InputAction.Grab, GlfwKey.F),
+        new KeyAssignment(InputAction.Board, GlfwKey.B),
+
+        // Vehicle editor (VehicleEditor.OnKey takes these first; no vehicle is controlled there).
+        // With a part held W/S, A/D and Q/E turn it by 90°, or by 5° with Shift.
+        new KeyAssignment(InputAction.EditorPlaceMode, GlfwKey.Alpha1),
+        new KeyAssignment(InputAction.EditorTranslateMode, GlfwKey.Alpha2),
+        new KeyAssignment(InputAction.EditorRotateMode, GlfwKey.Alpha3),
+        new KeyAssignment(InputAction.EditorScaleMode, GlfwKey.Alpha4),
+        new KeyAssignment(InputAction.EditorDelete, GlfwKey.Delete),
+        new KeyAssignment(InputAction.EditorDuplicate, GlfwKey.D, GlfwModifier.Control),
+        new KeyAssignment(InputAction.EditorPartPitchDown, GlfwKey.W),
+        new KeyAssignment(InputAction.EditorPartPitchUp, GlfwKey.S),
+        new KeyAssignment(InputAction.EditorYawPartLeft, GlfwKey.A),
+        new KeyAssignment(InputAction.EditorYawPartRight, GlfwKey.D),
+        new KeyAssignment(InputAction.EditorRollPartLeft, GlfwKey.Q),
+        new KeyAssignment(InputAction.EditorRollPartRight, GlfwKey.E),
+        new KeyAssignment(InputAction.EditorResetPartRotation, GlfwKey.R),
+        new KeyAssignment(InputAction.EditorNextSymmetryMode, GlfwKey.X),
+        new KeyAssignment(InputAction.EditorPrevSymmetryMode, GlfwKey.X, GlfwModifier.Shift),
+        new KeyAssignment(InputAction.EditorToggleSymmetryInheritance, GlfwKey.X, GlfwModifier.Alt),
+        new KeyAssignment(InputAction.EditorToggleSnapping, GlfwKey.Y),
+        new KeyAssignment(InputAction.ToggleSaveMenu, GlfwKey.S, GlfwModifier.Control),
+        new KeyAssignment(InputAction.ToggleEditorPartWindow, GlfwKey.Tab),
+        new KeyAssignment(InputAction.EditorCameraFocus, GlfwKey.Home),
+        new KeyAssignment(InputAction.EditorToggleFreeCamera, GlfwKey.F),
+        new KeyAssignment(InputAction.EditorFreeCamUp, GlfwKey.PageUp),
+        new KeyAssignment(InputAction.EditorFreeCamDown, GlfwKey.PageDown),
+        new KeyAssignment(InputAction.EditorFreeCamFast, GlfwKey.LeftShift),
+        new KeyAssignment(InputAction.EditorFreeCamSlow, GlfwKey.Z),
+
+        // HUD layouts: Shift+Control with the digit keys 1 to 0, ] next, [ previous, \ default
         new KeyAssignment(InputAction.HUDSelectLayout1, GlfwKey.Alpha1, GlfwModifier.Shift, GlfwModifier.Control),
         new KeyAssignment(InputAction.HUDSelectLayout2, GlfwKey.Alpha2, GlfwModifier.Shift, GlfwModifier.Control),
         new KeyAssignment(InputAction.HUDSelectLayout3, GlfwKey.Alpha3, GlfwModifier.Shift, GlfwModifier.Control),
@@ -109,6 +171,9 @@ public static class Input
         new KeyAssignment(InputAction.HUDSelectLayout8, GlfwKey.Alpha8, GlfwModifier.Shift, GlfwModifier.Control),
         new KeyAssignment(InputAction.HUDSelectLayout9, GlfwKey.Alpha9, GlfwModifier.Shift, GlfwModifier.Control),
         new KeyAssignment(InputAction.HUDSelectLayout10, GlfwKey.Alpha0, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.NextHUDLayout, GlfwKey.RightBracket, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.PreviousHUDLayout, GlfwKey.LeftBracket, GlfwModifier.Shift, GlfwModifier.Control),
+        new KeyAssignment(InputAction.DefaultHUDLayout, GlfwKey.Backslash, GlfwModifier.Shift, GlfwModifier.Control),
     ];
 
     private abstract class Assignment(InputAction action)
