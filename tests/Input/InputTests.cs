@@ -78,9 +78,9 @@ public class InputTests
 
     /// <summary>
     /// A new game's time stands until `/` sets it going at real speed, and each `.` speeds it up a
-    /// step (x2, x5, x10, x100, x1000), so seconds later `time` tells minutes. Meanwhile the keys
-    /// the settings bind open the controlled vehicle's resource window and its ground and target
-    /// tracks, which the frames draw from then on; and the next-layout key selects the HUD layout
+    /// step (x2, x5, x10, x100, x1000), so seconds later `time` tells minutes. Meanwhile the default
+    /// keys Shift+R, G and Shift+G open the controlled vehicle's resource window and its ground and
+    /// target tracks, which the frames draw from then on; and Shift+Ctrl+] selects the HUD layout
     /// after the one in effect: after the built-in default, the saved one (as the startup hook's
     /// "hud" lines tell).
     /// </summary>
@@ -91,7 +91,7 @@ public class InputTests
         File.WriteAllText(Path.Combine(layout, "meta.xml"), $"<HudLayoutMetaData Name=\"InputTestLayout\" Version=\"{(string)VersionInfo.Current}\" />");
         File.WriteAllText(Path.Combine(layout, SerializedLayout.LAYOUT_XML), "<Layout Normalized=\"true\" />");
         var log = new List<string>();
-        using var game = StartGame(log, "\n[keyBindings]\ntoggleResources = \"R\"\ntoggleGroundTracking = \"G\"\ntoggleTargetTracking = \"T\"\nnextHUDLayout = \"N\"\n", "hud");
+        using var game = StartGame(log, act: "hud");
         var display = XOpenDisplay(0);
         try
         {
@@ -99,10 +99,10 @@ public class InputTests
             Assert.True(SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && Logged(log, "Controlling 'Rocket'"), TimeSpan.FromMinutes(5)));
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "layout , game time"), TimeSpan.FromMinutes(1)));
-            SendKey(display, window, "n", 0);
+            SendKey(display, window, "bracketright", SHIFT_MASK | CONTROL_MASK);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "layout InputTestLayout, game time"), TimeSpan.FromSeconds(30)));
-            foreach (var key in new[] { "r", "g", "t", "slash", "period", "period", "period", "period", "period" })
-                SendKey(display, window, key, 0);
+            foreach (var (key, state) in new[] { ("r", SHIFT_MASK), ("g", 0u), ("g", SHIFT_MASK), ("slash", 0u), ("period", 0u), ("period", 0u), ("period", 0u), ("period", 0u), ("period", 0u) })
+                SendKey(display, window, key, state);
 
             ToggleConsole(display, window);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "console opened"), TimeSpan.FromMinutes(1)));
