@@ -37,10 +37,10 @@ public static partial class TextTests
     {
         Assert.Equal((nuint)5, StrLen((RefString8)"shade\0"u8));
 
-        var array = (RefString8Array)new[] { "Kerbin", "Mün" };
+        var array = (RefString8Array)new[] { "Erde", "Mönd" };
         ReadOnlySpan<Ellatix.Pointers.Ptr<byte>> items = array;
-        Assert.Equal("Mün", Utf8.GetString(items[1]));
-        Assert.Equal("Kerbin", Utf8.GetString(items[0]));
+        Assert.Equal("Mönd", Utf8.GetString(items[1]));
+        Assert.Equal("Erde", Utf8.GetString(items[0]));
     }
 
     [Fact]

@@ -9,7 +9,7 @@ public unsafe class StringMarshallerTests
     [Fact]
     public void StringsRoundTripAsUtf8AndNullStaysNull()
     {
-        const string text = "Kerbin → Mün, ünïcödé";
+        const string text = "Erde → Mönd, ünïcödé";
         var marshaller = new InteropStringMarshaller.ManagedToUnmanagedIn();
         marshaller.FromManaged(text, stackalloc byte[InteropStringMarshaller.ManagedToUnmanagedIn.BufferSize]);
         var native = marshaller.ToUnmanaged();
