@@ -35,9 +35,11 @@ public class CameraTests
 
             Type(game, lines, "goto 10 20");
             Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.Contains("set latitude to 10 and longitude to 20 on 'Earth'")); }, TimeSpan.FromMinutes(1)));
-            // Some frames for the orbit camera to settle on the new view, then where it stays.
-            Thread.Sleep(3000);
-            (body, altitude, var latitude, var longitude, following, _) = Next(lines, game);
+            // The orbit camera eases onto the new view over some seconds, then stays there.
+            double latitude, longitude;
+            var settled = DateTime.Now.AddMinutes(1);
+            do (body, altitude, latitude, longitude, following, _) = Next(lines, game);
+            while (!(altitude is >= 399.0 and <= 401.0) && DateTime.Now < settled);
             Assert.Equal(("Earth", "Earth"), (body, following));
             Assert.InRange(altitude, 399.0, 401.0);
             Assert.InRange(latitude, 9.9, 10.1);

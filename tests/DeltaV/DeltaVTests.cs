@@ -21,7 +21,7 @@ public class DeltaVTests
 
     /// <summary>
     /// The start vehicle's total delta-v is the rocket equation over its two stages, from the Core
-    /// parts' masses and the start vehicle's main propellant, at its engines' vacuum specific impulse
+    /// parts' masses (the pod's parachute with them) and the start vehicle's main propellant, at its engines' vacuum specific impulse
     /// (it flies in vacuum): the lower stage burning the whole vehicle's mass down by its own
     /// propellant, then the upper stage alone once the decoupler has dropped the lower one. A burn
     /// of the lower engine lowers it; after staging it is the upper stage's share.
@@ -38,13 +38,18 @@ public class DeltaVTests
             .Element("TankData")!.Descendants("Mass").Sum(mass => (double)mass.Attribute("Kg")!);
         // The reaction control thrusters' propellant (the upper engine part's own tank) is no main
         // engine's: it rides along as dry mass.
-        var upperDry = parts["CrewPod"] + parts["UpperTank"] + parts["UpperEngine"] + Propellant("UpperEngine");
+        // The pod's packed parachute weighs its canopy's cloth, from its diameter.
+        var canopy = ParachutePhysics.CanopyMassKg((float)XDocument.Load(Path.Combine(content, "Core.xml")).Descendants("Parachute").Single().Attribute("DiameterM")!);
+        var upperDry = parts["CrewPod"] + canopy + parts["UpperTank"] + parts["UpperEngine"] + Propellant("UpperEngine");
         var lowerDry = parts["Decoupler"] + parts["LowerTank"] + parts["LowerEngine"];
         var (upperPropellant, lowerPropellant) = (Propellant("UpperTank"), Propellant("LowerTank"));
 
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n" +
+            // The costly passes off: on lavapipe slow frames hold the game's time back from real speed.
+            "[display]\nantialiasing = \"Disabled\"\n\n[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
+            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
             "[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var lines = new List<string>();
         var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
@@ -76,14 +81,14 @@ public class DeltaVTests
             Assert.Equal(0, sequences[2]);
             Assert.Equal(lowerStage + upperStage, Total(full), 1.0);
 
-            // The lower engine on and the throttle held up for two seconds, the engine off, then the
+            // The lower engine on and the throttle held up for five seconds, the engine off, then the
             // staging key (the upper engine stays off).
             var display = XOpenDisplay(0);
             var window = FindGameWindow(display, game.Id);
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
             SendKey(display, window, "z", 0);
             Send(display, window, KEY_PRESS, Keycode(display, "Shift_L"), 0);
-            Thread.Sleep(2000);
+            Thread.Sleep(5000);
             Send(display, window, KEY_RELEASE, Keycode(display, "Shift_L"), SHIFT_MASK);
             SendKey(display, window, "x", 0);
             Thread.Sleep(3000);
