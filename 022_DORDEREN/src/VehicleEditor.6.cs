@@ -236,6 +236,95 @@ public partial class VehicleEditor : IDisposable
         }
     }
 
+    /// <summary>
+    /// The VEHICLE panel beside LAUNCH: a save name and one SAVE row per saveable tree, NEW VEHICLE
+    /// and EXIT EDITOR; then the unsaved-changes confirmation those two may raise.
+    /// </summary>
+    public void DrawVehicleUi(Viewport inViewport)
+    {
+        float2 windowSize = new float2(360f * ImGuiHelper.InterfaceScale, LaunchWindowHeightPx);
+        // Left of the LAUNCH panel, on the same bottom margin.
+        float2 windowPosition = inViewport.Position + new float2(inViewport.Size.X, inViewport.Size.Y) -
+                                windowSize - new float2(440f, 20f) * ImGuiHelper.InterfaceScale;
+        ImGui.SetNextWindowPos(in windowPosition, ImGuiCond.Always);
+        if (ConsoleStyle.BeginWindow("EditorVehicleWindow", "VEHICLE", "DORDEREN-VEH", windowSize,
+                ImGuiWindowFlags.NoResize | ImGuiWindowFlags.NoMove))
+        {
+            ConsoleStyle.BeginBody();
+            ConsoleStyle.PushWidgetStyle();
+            ImGuiHelper.BeginColumns(2, false);
+            _saveName ??= EditingSpace.Id;
+            ImGuiHelper.DrawInput("Save Name"u8, ref _saveName, false, out var typing);
+            ImGuiHelper.EndColumns();
+            // The LAUNCH panel sets the flag first while it is shown; this field adds to it.
+            IsUserTyping = (ExistingVehicle == null && IsUserTyping) || typing;
+            var trees = GetSaveableTrees();
+            for (var i = 0; i < trees.Count; i++)
+            {
+                ImGui.PushID(i);
+                if (ConsoleWidgets.Button($"SAVE {trees[i].Label}"))
+                {
+                    _tree = trees[i].Tree;
+                    CreateSave(_saveName);
+                }
+                ImGui.PopID();
+            }
+            ConsoleStyle.PopWidgetStyle();
+            ConsoleStyle.EndBody();
+            ConsoleStyle.BeginFooter();
+            ConsoleStyle.FooterRightAlign(ConsoleWidgets.ButtonWidth("NEW VEHICLE") +
+                                          ConsoleWidgets.ButtonWidth("EXIT EDITOR") +
+                                          ImGui.GetStyle().ItemSpacing.X);
+            if (ConsoleWidgets.Button("NEW VEHICLE"))
+                RequestNewVehicle();
+            ImGui.SameLine();
+            if (ConsoleWidgets.Button("EXIT EDITOR"))
+                RequestExit(false);
+            ConsoleStyle.EndFooter();
+            ConsoleStyle.EndWindow();
+        }
+
+        DrawExitConfirm();
+    }
+
+    /// <summary>
+    /// The modal RequestExit and RequestNewVehicle raise over unsaved work: it lists the trees whose
+    /// edits would be lost; DISCARD goes on through FinalizeUnsavedConfirm, CANCEL stays.
+    /// </summary>
+    private void DrawExitConfirm()
+    {
+        if (!_showExitConfirm)
+            return;
+        var title = _pendingConfirmIsNewVehicle ? "NEW VEHICLE" : "EXIT EDITOR";
+        if (!ConsoleStyle.BeginModal("EditorExitConfirm", title, "DORDEREN-EXT",
+                new float2(420f, 260f) * ImGuiHelper.InterfaceScale))
+            return;
+        ConsoleStyle.BeginBody();
+        ImGui.TextWrapped("These vehicles have unsaved changes that will be lost:"u8);
+        _exitConfirmHoveredTree = null;
+        foreach (var tree in _exitConfirmTargets)
+        {
+            ImGui.Text(GetTreeLabel(tree));
+            if (ImGui.IsItemHovered())
+                _exitConfirmHoveredTree = tree;
+        }
+        ConsoleStyle.EndBody();
+        ConsoleStyle.BeginFooter();
+        ConsoleStyle.FooterRightAlign(ConsoleWidgets.ButtonWidth("CANCEL") +
+                                      ConsoleWidgets.ButtonWidth("DISCARD") +
+                                      ImGui.GetStyle().ItemSpacing.X);
+        if (ConsoleWidgets.Button("CANCEL"))
+            _showExitConfirm = false;
+        ImGui.SameLine();
+        if (ConsoleWidgets.PrimaryButton("DISCARD"))
+        {
+            _showExitConfirm = false;
+            FinalizeUnsavedConfirm();
+        }
+        ConsoleStyle.EndFooter();
+        ConsoleStyle.EndModal();
+    }
+
     public bool DrawTransformMenu(ref MenuTRSHolder menuTRS)
     {
         ref double3 t = ref menuTRS.Translation;

@@ -208,6 +208,7 @@ public partial class VehicleEditor : IDisposable
     public const double MOUSE_ROTATE_PROPORTION_CONSTRAINT = 6.0;
     static PartWindow _partWindow;
     PartTree _tree;
+    string _saveName;
     IFollowable _fallbackObject = Universe.CurrentSystem.GetWorldSun();
     readonly List<KittenComboOption> _kittenOptions = new();
     readonly List<List<Tank>> _tankGroups = new();

@@ -234,6 +234,7 @@ public partial class Program
             MeshDeformationEditor.Draw();
             PartContactLoadDebug.Draw();
             Editor?.DrawLaunchUi(MainViewport);
+            Editor?.DrawVehicleUi(MainViewport);
             Editor?.EditingSpace.DrawStageWindow(MainViewport);
             Editor?.EditingSpace.DrawResourceWindow(MainViewport);
             ControlledVehicle?.DrawResourceWindow(MainViewport);
