@@ -344,6 +344,120 @@ public partial class VehicleEditor : IDisposable
         }
     }
 
+    /// <summary>
+    /// A window per open part and sub-part menu (a right-click on the part opens and closes it):
+    /// the part's transform, then the sections the part has, its tanks' contents and mix, its
+    /// solid motor's grain, reaction and nozzles.
+    /// </summary>
+    public void DrawPartMenus()
+    {
+        var partMenus = CollectionsMarshal.AsSpan(PartMenus);
+        for (var i = 0; i < partMenus.Length; i++)
+        {
+            if (!DrawPartMenu(partMenus[i].Part, ref partMenus[i].MenuTRS))
+            {
+                PartMenus.RemoveAt(i);
+                return;
+            }
+        }
+
+        var subPartMenus = CollectionsMarshal.AsSpan(SubPartMenus);
+        for (var i = 0; i < subPartMenus.Length; i++)
+        {
+            if (!DrawPartMenu(subPartMenus[i].SubPart, ref subPartMenus[i].MenuTRS))
+            {
+                SubPartMenus.RemoveAt(i);
+                return;
+            }
+        }
+    }
+
+    /// <summary>False once the window's close button is pressed.</summary>
+    private bool DrawPartMenu(Part part, ref MenuTRSHolder menuTRS)
+    {
+        var open = true;
+        ImGui.SetNextWindowPos(new float2(380f, 60f) * ImGuiHelper.InterfaceScale, ImGuiCond.FirstUseEver);
+        if (!ConsoleStyle.BeginWindow($"PartMenu{part.InstanceId}", part.DisplayName, "DORDEREN-PRT", ref open,
+                new float2(360f, 420f) * ImGuiHelper.InterfaceScale))
+            return open;
+        ConsoleStyle.BeginBody();
+        ConsoleStyle.PushWidgetStyle();
+        // The fields show the part's pose until one is edited, and Apply moves the part there.
+        if (!menuTRS.IsEditing)
+        {
+            menuTRS.Translation = part.PositionParentAsmb;
+            menuTRS.RotationQuat = part.Asmb2ParentAsmb;
+            menuTRS.Scale = part.Scale;
+        }
+        var tree = part.FullPart.Tree;
+        if (DrawTransformMenu(ref menuTRS))
+        {
+            part.PositionParentAsmb = menuTRS.Translation;
+            part.Asmb2ParentAsmb = menuTRS.RotationQuat;
+            part.Scale = menuTRS.Scale;
+            tree.ResetCachedPosMatrixValues();
+            tree.HasUnsavedChanges = true;
+        }
+
+        var tanks = new List<Tank>(part.SubtreeModules.Get<Tank>().ToArray());
+        if (tanks.Count > 0)
+            DrawTankSection(part, tree, tanks);
+
+        var segments = new List<SolidGrainSegment>(part.SubtreeModules.Get<SolidGrainSegment>().ToArray());
+        if (segments.Count > 0)
+        {
+            ImGui.SeparatorText("Solid Motor"u8);
+            DrawGrainCombo(segments, geometry => AssignMotorGrain(tree, segments, geometry), () => HighlightSegmentPart(segments[0]));
+            var motor = FindPartMotor(part);
+            DrawGrainReaction(tree, motor, segments);
+            if (motor != null)
+                DrawNozzleExpansionSection(tree, motor);
+            ImGui.Text(AllGrainsFull(tree, segments) ? "Grains full"u8 : "Grains partly burnt"u8);
+        }
+        ConsoleStyle.PopWidgetStyle();
+        ConsoleStyle.EndBody();
+        ConsoleStyle.EndWindow();
+        return open;
+    }
+
+    /// <summary>
+    /// Each tank's mix and contents, a mix combo over the mixes its consumers take (applied to all
+    /// the part's tanks and their symmetric counterparts), and the fuel-flow overlay while hovered.
+    /// </summary>
+    private void DrawTankSection(Part part, PartTree tree, List<Tank> tanks)
+    {
+        ImGui.SeparatorText("Tanks"u8);
+        var states = tree.Moles.States;
+        foreach (var tank in tanks)
+            ImGui.Text($"{tank.AssignedMix?.Name ?? "Empty"}: {tank.ComputeSubstanceMass(states):0.0} kg{(tank.IsManuallyAssigned ? " (manual)" : "")}");
+
+        var candidates = new List<TankMixCandidate>();
+        tree.GetCandidateMixes(tanks[0], candidates);
+        var open = ImGui.BeginCombo("Mix"u8, tanks[0].AssignedMix?.Name ?? "Empty");
+        // The overlay shows where the propellant flows while the combo is hovered or open.
+        var showFlow = open || ImGui.IsItemHovered();
+        if (!showFlow)
+            ClearFuelFlowOverlay(tree);
+        else
+            foreach (var combustor in tree.RocketCores.GetUsing<Combustor>())
+                if (combustor.ResourceManager is { } resourceManager)
+                    resourceManager.ShowFlow = true;
+        if (open)
+        {
+            for (var i = 0; i < candidates.Count; i++)
+            {
+                ImGui.PushID(i);
+                if (ImGui.Selectable(candidates[i].Mix.Name, SameMix(candidates[i].Mix, tanks[0].AssignedMix)))
+                {
+                    ApplyManualMix(part, tanks, candidates[i].Mix);
+                    tree.HasUnsavedChanges = true;
+                }
+                ImGui.PopID();
+            }
+            ImGui.EndCombo();
+        }
+    }
+
     private void Decouple(Vehicle oldVehicle, Part part)
     {
         // Read before the new vehicle is created, so the spawn offset is measured from the

@@ -235,6 +235,7 @@ public partial class Program
             PartContactLoadDebug.Draw();
             Editor?.DrawLaunchUi(MainViewport);
             Editor?.DrawVehicleUi(MainViewport);
+            Editor?.DrawPartMenus();
             Editor?.EditingSpace.DrawStageWindow(MainViewport);
             Editor?.EditingSpace.DrawResourceWindow(MainViewport);
             ControlledVehicle?.DrawResourceWindow(MainViewport);
