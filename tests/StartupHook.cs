@@ -41,9 +41,10 @@ using Ellatix.Numerics;
 /// "editor" (tests/Editor): the Parts window's categories with
 /// their parts ("tests: category Tanks: UpperTank LowerTank") and the parts with an image, then
 /// while the editor is open the parts of the vehicle being built and, while a part is held, where
-/// the pointer seats its top connector on the vehicle's free bottom one ("tests: seat at X,Y"), and
-/// once a vehicle is launched, each second for ten its situation and how high its bottom stands
-/// over the ground.
+/// the pointer seats its top connector on the vehicle's free bottom one ("tests: seat at X,Y"), where
+/// each part shows, the unsaved-changes confirmation, the open part menus and the parts the saved
+/// vehicle loads back with; once a vehicle is launched, each second for ten its situation and how
+/// high its bottom stands over the ground; then the editor opened again until it is left.
 /// </summary>
 internal static class StartupHook
 {
@@ -252,10 +253,39 @@ internal static class StartupHook
                 Console.WriteLine($"tests: images {string.Join(' ', listed.Where(part => part.Thumbnail != null).Select(part => part.Id))}");
                 while (Program.Editor is null) Thread.Sleep(100);
                 var built = -1;
+                var (confirming, menus, saved) = (false, 0, false);
+                // The unsaved-changes confirmation as it shows and goes, the open part menus, and
+                // once the vehicle's save is written, the parts it loads back with.
+                void Watch(VehicleEditor editor)
+                {
+                    var confirm = (bool)typeof(VehicleEditor).GetField("_showExitConfirm", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
+                    var targets = (List<PartTree>)typeof(VehicleEditor).GetField("_exitConfirmTargets", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
+                    if (confirm != confirming)
+                        Console.WriteLine((confirming = confirm) ? $"tests: confirm {string.Join(' ', targets.Select(tree => tree.Root.Template.Id))}" : "tests: confirm closed");
+                    if (editor.PartMenus.Count != menus)
+                        Console.WriteLine($"tests: menus {string.Join(' ', editor.PartMenus.Take(menus = editor.PartMenus.Count).Select(menu => menu.Part.Template.Id))}");
+                    if (!saved && VehicleSaves.AsSpan().ToArray().FirstOrDefault(save => save.Id == editor.EditingSpace.Id) is UncompressedVehicleSave save)
+                    {
+                        saved = true;
+                        var data = VehicleSaveData.LoadFrom(save);
+                        var tree = PartTree.Deserialize(new PartTreeData { Root = data.RootPartInstance, SequenceEnvironments = data.SequenceEnvironments, FuelLinks = data.FuelLinks });
+                        Console.WriteLine($"tests: saved {string.Join(' ', tree.Parts.ToArray().Select(part => part.Template.Id).Order())}, built {string.Join(' ', editor.EditingSpace.AllParts.ToArray().Select(part => part.Template.Id).Order())}");
+                    }
+                }
                 while (Program.Editor is { } editor)
                 {
+                    Watch(editor);
                     if (editor.EditingSpace.AllParts.Length != built)
+                    {
                         Console.WriteLine($"tests: building {built = editor.EditingSpace.AllParts.Length} parts");
+                        var camera = Program.GetMainCamera();
+                        var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
+                        foreach (var part in editor.EditingSpace.AllParts)
+                        {
+                            var at = camera.EgoToScreen(((part.BoundingBoxVehicleAsmb.Min + part.BoundingBoxVehicleAsmb.Max) * 0.5).Transform(matrix));
+                            Console.WriteLine($"tests: part {part.Template.Id} at {at.X:0},{at.Y:0}");
+                        }
+                    }
                     if (editor.Highlighted is { Grabbed: true } held && held.Connectors.Find(connector => connector.Id == "Top") is { } top)
                     {
                         var camera = Program.GetMainCamera();
@@ -279,6 +309,16 @@ internal static class StartupHook
                     var bottom = launched.GetPositionCce().Length() - ((Celestial)launched.Parent).MeanRadius - (props.BoundingBoxAsmb.HalfWidth - props.MassToGeometryAsmb.X);
                     Console.WriteLine($"tests: launched {launched.Id} {props.Situation} bottom {bottom:0.000}");
                 }
+                // Back in the editor with unsaved work, until the confirmation lets it go.
+                while (Program.Editor is null) Thread.Sleep(100);
+                (confirming, saved) = (false, true);
+                Console.WriteLine("tests: editor again");
+                while (Program.Editor is { } again)
+                {
+                    Watch(again);
+                    Thread.Sleep(300);
+                }
+                Console.WriteLine("tests: editor left");
             }
             Console.WriteLine($"tests: done at frame {Program.FrameNumber}");
         }) { IsBackground = true }.Start();

@@ -65,14 +65,38 @@ public class EditorTests
     }
 
     /// <summary>
+    /// Leaving the editor over unsaved work asks first, listing the vehicle: CANCEL stays (the
+    /// vehicle is then built on and launched), DISCARD leaves. A right-click on the tank opens its
+    /// menu. The VEHICLE panel's SAVE writes a vehicle save that loads back with the same parts.
+    /// </summary>
+    [Fact]
+    public void LeavingWithUnsavedWorkAsksFirstAndTheSavedVehicleLoadsBackWithItsParts()
+    {
+        var lines = Run.Value.Lines;
+
+        var confirms = lines.FindAll(line => line.StartsWith("tests: confirm"));
+        // The last may go unseen: DISCARD closes the editor in the same frame.
+        Assert.Equal(["tests: confirm CrewPod", "tests: confirm closed", "tests: confirm CrewPod"], confirms.Take(3));
+        Assert.True(lines.IndexOf("tests: confirm closed") < lines.FindIndex(line => line.StartsWith("tests: launched")));
+        Assert.Contains("tests: menus UpperTank", lines);
+        var saved = lines.Single(line => line.StartsWith("tests: saved"))["tests: saved ".Length..].Split(", built ");
+        Assert.Equal("CrewPod LowerEngine UpperTank", saved[0]);
+        Assert.Equal(saved[1], saved[0]);
+        Assert.Contains("tests: editor left", lines);
+    }
+
+    /// <summary>
     /// Ctrl+E, the pod from Capsules, then the first tank from Tanks and the second engine (the
     /// lower stage's, which lifts it) from Engines, each held part dropped where the hook says it
-    /// seats; LAUNCH VEHICLE and the no-crew popup's CONFIRM; the game's lines until the launched
-    /// vehicle has stood ten seconds.
+    /// seats; Ctrl+E and CANCEL, a right-click on the tank, SAVE; LAUNCH VEHICLE and the no-crew
+    /// popup's CONFIRM; once the launched vehicle has stood ten seconds, the editor again with a pod,
+    /// Ctrl+E and DISCARD; the game's lines until then.
     /// </summary>
     private static (List<string>, uint[], uint[], uint) BuildAndLaunch()
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
+        if (Directory.Exists(VehicleSaves.SaveFolderPath))
+            Directory.Delete(VehicleSaves.SaveFolderPath, true);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nwidth = 1280\nheight = 720\nposX = 0\nposY = 0\nmode = \"Windowed\"\nantialiasing = \"MultisampleX4\"\n\n" +
             "[interface]\nwelcomePopup = false\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n" +
@@ -111,10 +135,38 @@ public class EditorTests
             Seat(display, window, lines, 210, 99, 2);
             Seat(display, window, lines, 162, 171, 3);
 
+            // Ctrl+E over the unsaved vehicle asks first; CANCEL stays. A right-click on the tank
+            // opens its menu; the VEHICLE panel's SAVE row writes the vehicle under its name.
+            SendKey(display, window, "e", CONTROL_MASK);
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm CrewPod"), TimeSpan.FromMinutes(1)));
+            Click(display, window, 683, 465);
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm closed"), TimeSpan.FromMinutes(1)));
+            string tank;
+            lock (lines) tank = lines.Last(line => line.StartsWith("tests: part UpperTank at"));
+            var at = tank["tests: part UpperTank at ".Length..].Split(',').Select(int.Parse).ToArray();
+            Send(display, window, MOTION_NOTIFY, 0, 0, at[0], at[1], pause: 3000);
+            Send(display, window, BUTTON_PRESS, 3, 0, at[0], at[1], flush: false);
+            Send(display, window, BUTTON_RELEASE, 3, BUTTON3_MASK, at[0], at[1], pause: 2000);
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: menus UpperTank"), TimeSpan.FromMinutes(1)));
+            Click(display, window, 576, 554);
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: saved"), TimeSpan.FromMinutes(1)));
+
             Click(display, window, 1162, 674);
             Thread.Sleep(3000);
             Click(display, window, 591, 424);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: done"), TimeSpan.FromMinutes(2)));
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Count(line => line.StartsWith("tests: launched")) == 10; }, TimeSpan.FromMinutes(2)));
+            // The editor again, a pod from Capsules, Ctrl+E: the confirmation's DISCARD leaves.
+            Click(display, window, 640, 500);
+            SendKey(display, window, "e", CONTROL_MASK);
+            Thread.Sleep(5000);
+            Click(display, window, 207, 107);
+            Click(display, window, 101, 138);
+            Click(display, window, 99, 160);
+            Thread.Sleep(3000);
+            SendKey(display, window, "e", CONTROL_MASK);
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Count(line => line == "tests: confirm CrewPod") == 2; }, TimeSpan.FromMinutes(1)));
+            Click(display, window, 789, 465);
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: done"), TimeSpan.FromMinutes(1)));
             lock (lines) return ([.. lines], enclosure, withPod, podButton);
         }
         finally
