@@ -431,8 +431,13 @@ public partial class VehicleEditor : IDisposable
         foreach (var tank in tanks)
             ImGui.Text($"{tank.AssignedMix?.Name ?? "Empty"}: {tank.ComputeSubstanceMass(states):0.0} kg{(tank.IsManuallyAssigned ? " (manual)" : "")}");
 
-        var candidates = new List<TankMixCandidate>();
-        tree.GetCandidateMixes(tanks[0], candidates);
+        // The mixes the tank's consumers take, then every other reaction's.
+        var found = new List<TankMixCandidate>();
+        tree.GetCandidateMixes(tanks[0], found);
+        var candidates = found.ConvertAll(candidate => candidate.Mix);
+        foreach (var reaction in SubstanceLibrary.AllReactions())
+            if (reaction is IReactantMix { ReactantMix: { } mix } && !candidates.Exists(listed => listed.SharesReactantSet(mix)))
+                candidates.Add(mix);
         var open = ImGui.BeginCombo("Mix"u8, tanks[0].AssignedMix?.Name ?? "Empty");
         // The overlay shows where the propellant flows while the combo is hovered or open.
         var showFlow = open || ImGui.IsItemHovered();
@@ -447,9 +452,9 @@ public partial class VehicleEditor : IDisposable
             for (var i = 0; i < candidates.Count; i++)
             {
                 ImGui.PushID(i);
-                if (ImGui.Selectable(candidates[i].Mix.Name, SameMix(candidates[i].Mix, tanks[0].AssignedMix)))
+                if (ImGui.Selectable(candidates[i].Name, SameMix(candidates[i], tanks[0].AssignedMix)))
                 {
-                    ApplyManualMix(part, tanks, candidates[i].Mix);
+                    ApplyManualMix(part, tanks, candidates[i]);
                     tree.HasUnsavedChanges = true;
                 }
                 ImGui.PopID();

@@ -110,6 +110,7 @@ public class EditorTests
         game.BeginOutputReadLine();
         var display = XOpenDisplay(0);
         bool Has(string text) { lock (lines) return lines.Any(line => line.Contains(text)); }
+        string Tail() { lock (lines) return string.Join("\n", lines.TakeLast(30)); }
         try
         {
             Assert.True(SpinWait.SpinUntil(() => Has("tests: images"), TimeSpan.FromMinutes(5)));
@@ -138,7 +139,7 @@ public class EditorTests
             // Ctrl+E over the unsaved vehicle asks first; CANCEL stays. A right-click on the tank
             // opens its menu; the VEHICLE panel's SAVE row writes the vehicle under its name.
             SendKey(display, window, "e", CONTROL_MASK);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm CrewPod"), TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm CrewPod"), TimeSpan.FromMinutes(1)), Tail());
             Click(display, window, 683, 465);
             Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm closed"), TimeSpan.FromMinutes(1)));
             string tank;
