@@ -272,24 +272,20 @@ internal static class StartupHook
                         Console.WriteLine($"tests: saved {string.Join(' ', tree.Parts.ToArray().Select(part => part.Template.Id).Order())}, built {string.Join(' ', editor.EditingSpace.AllParts.ToArray().Select(part => part.Template.Id).Order())}");
                     }
                 }
+                var shown = "";
                 while (Program.Editor is { } editor)
                 {
                     Watch(editor);
                     if (editor.EditingSpace.AllParts.Length != built)
-                    {
                         Console.WriteLine($"tests: building {built = editor.EditingSpace.AllParts.Length} parts");
-                        var camera = Program.GetMainCamera();
-                        var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
-                        foreach (var part in editor.EditingSpace.AllParts)
-                        {
-                            var at = camera.EgoToScreen(((part.BoundingBoxVehicleAsmb.Min + part.BoundingBoxVehicleAsmb.Max) * 0.5).Transform(matrix));
-                            Console.WriteLine($"tests: part {part.Template.Id} at {at.X:0},{at.Y:0}");
-                        }
-                    }
+                    var camera = Program.GetMainCamera();
+                    var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
+                    var parts = string.Join(' ', editor.EditingSpace.AllParts.ToArray().Select(part => (part.Template.Id, At: camera.EgoToScreen(part.PositionEgo(matrix))))
+                        .Select(part => $"{part.Id}@{part.At.X:0},{part.At.Y:0}"));
+                    if (parts != shown)
+                        Console.WriteLine($"tests: parts {shown = parts}");
                     if (editor.Highlighted is { Grabbed: true } held && held.Connectors.Find(connector => connector.Id == "Top") is { } top)
                     {
-                        var camera = Program.GetMainCamera();
-                        var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
                         foreach (var part in editor.EditingSpace.AllParts)
                             foreach (var connector in part.Connectors)
                                 if (!ReferenceEquals(part, held) && connector.Id == "Bottom" && connector.Connection is null)

@@ -138,19 +138,21 @@ public class EditorTests
 
             // Ctrl+E over the unsaved vehicle asks first; CANCEL stays. A right-click on the tank
             // opens its menu; the VEHICLE panel's SAVE row writes the vehicle under its name.
+            // Keys reach the editor while the pointer is over its scene.
+            Send(display, window, MOTION_NOTIFY, 0, 0, 900, 250, pause: 2000);
             SendKey(display, window, "e", CONTROL_MASK);
             Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm CrewPod"), TimeSpan.FromMinutes(1)), Tail());
             Click(display, window, 683, 465);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm closed"), TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm closed"), TimeSpan.FromMinutes(1)), Tail());
             string tank;
-            lock (lines) tank = lines.Last(line => line.StartsWith("tests: part UpperTank at"));
-            var at = tank["tests: part UpperTank at ".Length..].Split(',').Select(int.Parse).ToArray();
+            lock (lines) tank = lines.Last(line => line.StartsWith("tests: parts")).Split(' ').Single(part => part.StartsWith("UpperTank@"));
+            var at = tank["UpperTank@".Length..].Split(',').Select(int.Parse).ToArray();
             Send(display, window, MOTION_NOTIFY, 0, 0, at[0], at[1], pause: 3000);
             Send(display, window, BUTTON_PRESS, 3, 0, at[0], at[1], flush: false);
             Send(display, window, BUTTON_RELEASE, 3, BUTTON3_MASK, at[0], at[1], pause: 2000);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: menus UpperTank"), TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: menus UpperTank"), TimeSpan.FromMinutes(1)), Tail());
             Click(display, window, 576, 554);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: saved"), TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: saved"), TimeSpan.FromMinutes(1)), Tail());
 
             Click(display, window, 1162, 674);
             Thread.Sleep(3000);
@@ -163,11 +165,11 @@ public class EditorTests
             Click(display, window, 207, 107);
             Click(display, window, 101, 138);
             Click(display, window, 99, 160);
-            Thread.Sleep(3000);
+            Send(display, window, MOTION_NOTIFY, 0, 0, 900, 250, pause: 3000);
             SendKey(display, window, "e", CONTROL_MASK);
-            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Count(line => line == "tests: confirm CrewPod") == 2; }, TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Count(line => line == "tests: confirm CrewPod") == 2; }, TimeSpan.FromMinutes(1)), Tail());
             Click(display, window, 789, 465);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: done"), TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => Has("tests: done"), TimeSpan.FromMinutes(1)), Tail());
             lock (lines) return ([.. lines], enclosure, withPod, podButton);
         }
         finally
