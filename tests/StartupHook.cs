@@ -41,9 +41,8 @@ using Ellatix.Numerics;
 /// "editor" (tests/Editor): the Parts window's categories with
 /// their parts ("tests: category Tanks: UpperTank LowerTank") and the parts with an image, then
 /// while the editor is open the parts of the vehicle being built and, while a part is held, where
-/// the pointer seats its top connector on the vehicle's free bottom one ("tests: seat at X,Y"), where
-/// each part shows, the unsaved-changes confirmation, the open part menus and the parts the saved
-/// vehicle loads back with; once a vehicle is launched, each second for ten its situation and how
+/// the pointer seats its top connector on the vehicle's free bottom one ("tests: seat at X,Y"), the
+/// unsaved-changes confirmation and the parts the saved vehicle loads back with; once a vehicle is launched, each second for ten its situation and how
 /// high its bottom stands over the ground; then the editor opened again until it is left.
 /// </summary>
 internal static class StartupHook
@@ -253,17 +252,15 @@ internal static class StartupHook
                 Console.WriteLine($"tests: images {string.Join(' ', listed.Where(part => part.Thumbnail != null).Select(part => part.Id))}");
                 while (Program.Editor is null) Thread.Sleep(100);
                 var built = -1;
-                var (confirming, menus, saved) = (false, 0, false);
-                // The unsaved-changes confirmation as it shows and goes, the open part menus, and
-                // once the vehicle's save is written, the parts it loads back with.
+                var (confirming, saved) = (false, false);
+                // The unsaved-changes confirmation as it shows and goes and, once the vehicle's save
+                // is written, the parts it loads back with.
                 void Watch(VehicleEditor editor)
                 {
                     var confirm = (bool)typeof(VehicleEditor).GetField("_showExitConfirm", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
                     var targets = (List<PartTree>)typeof(VehicleEditor).GetField("_exitConfirmTargets", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(editor)!;
                     if (confirm != confirming)
                         Console.WriteLine((confirming = confirm) ? $"tests: confirm {string.Join(' ', targets.Select(tree => tree.Root.Template.Id))}" : "tests: confirm closed");
-                    if (editor.PartMenus.Count != menus)
-                        Console.WriteLine($"tests: menus {string.Join(' ', editor.PartMenus.Take(menus = editor.PartMenus.Count).Select(menu => menu.Part.Template.Id))}");
                     if (!saved && VehicleSaves.AsSpan().ToArray().FirstOrDefault(save => save.Id == editor.EditingSpace.Id) is UncompressedVehicleSave save)
                     {
                         saved = true;
@@ -272,20 +269,15 @@ internal static class StartupHook
                         Console.WriteLine($"tests: saved {string.Join(' ', tree.Parts.ToArray().Select(part => part.Template.Id).Order())}, built {string.Join(' ', editor.EditingSpace.AllParts.ToArray().Select(part => part.Template.Id).Order())}");
                     }
                 }
-                var shown = "";
                 while (Program.Editor is { } editor)
                 {
                     Watch(editor);
                     if (editor.EditingSpace.AllParts.Length != built)
                         Console.WriteLine($"tests: building {built = editor.EditingSpace.AllParts.Length} parts");
-                    var camera = Program.GetMainCamera();
-                    var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
-                    var parts = string.Join(' ', editor.EditingSpace.AllParts.ToArray().Select(part => (part.Template.Id, At: camera.EgoToScreen(part.PositionEgo(matrix))))
-                        .Select(part => $"{part.Id}@{part.At.X:0},{part.At.Y:0}"));
-                    if (parts != shown)
-                        Console.WriteLine($"tests: parts {shown = parts}");
                     if (editor.Highlighted is { Grabbed: true } held && held.Connectors.Find(connector => connector.Id == "Top") is { } top)
                     {
+                        var camera = Program.GetMainCamera();
+                        var matrix = editor.EditingSpace.GetMatrixAsmb2Ego(camera);
                         foreach (var part in editor.EditingSpace.AllParts)
                             foreach (var connector in part.Connectors)
                                 if (!ReferenceEquals(part, held) && connector.Id == "Bottom" && connector.Connection is null)

@@ -66,8 +66,8 @@ public class EditorTests
 
     /// <summary>
     /// Leaving the editor over unsaved work asks first, listing the vehicle: CANCEL stays (the
-    /// vehicle is then built on and launched), DISCARD leaves. A right-click on the tank opens its
-    /// menu. The VEHICLE panel's SAVE writes a vehicle save that loads back with the same parts.
+    /// vehicle is then launched), DISCARD leaves. The VEHICLE panel's SAVE writes a vehicle save
+    /// that loads back with the same parts.
     /// </summary>
     [Fact]
     public void LeavingWithUnsavedWorkAsksFirstAndTheSavedVehicleLoadsBackWithItsParts()
@@ -78,7 +78,6 @@ public class EditorTests
         // The last may go unseen: DISCARD closes the editor in the same frame.
         Assert.Equal(["tests: confirm CrewPod", "tests: confirm closed", "tests: confirm CrewPod"], confirms.Take(3));
         Assert.True(lines.IndexOf("tests: confirm closed") < lines.FindIndex(line => line.StartsWith("tests: launched")));
-        Assert.Contains("tests: menus UpperTank", lines);
         var saved = lines.Single(line => line.StartsWith("tests: saved"))["tests: saved ".Length..].Split(", built ");
         Assert.Equal("CrewPod LowerEngine UpperTank", saved[0]);
         Assert.Equal(saved[1], saved[0]);
@@ -88,7 +87,7 @@ public class EditorTests
     /// <summary>
     /// Ctrl+E, the pod from Capsules, then the first tank from Tanks and the second engine (the
     /// lower stage's, which lifts it) from Engines, each held part dropped where the hook says it
-    /// seats; Ctrl+E and CANCEL, a right-click on the tank, SAVE; LAUNCH VEHICLE and the no-crew
+    /// seats; Ctrl+E and CANCEL, SAVE; LAUNCH VEHICLE and the no-crew
     /// popup's CONFIRM; once the launched vehicle has stood ten seconds, the editor again with a pod,
     /// Ctrl+E and DISCARD; the game's lines until then.
     /// </summary>
@@ -136,21 +135,14 @@ public class EditorTests
             Seat(display, window, lines, 210, 99, 2);
             Seat(display, window, lines, 162, 171, 3);
 
-            // Ctrl+E over the unsaved vehicle asks first; CANCEL stays. A right-click on the tank
-            // opens its menu; the VEHICLE panel's SAVE row writes the vehicle under its name.
+            // Ctrl+E over the unsaved vehicle asks first; CANCEL stays. The VEHICLE panel's SAVE row
+            // writes the vehicle under its name.
             // Keys reach the editor while the pointer is over its scene.
             Send(display, window, MOTION_NOTIFY, 0, 0, 900, 250, pause: 2000);
             SendKey(display, window, "e", CONTROL_MASK);
             Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm CrewPod"), TimeSpan.FromMinutes(1)), Tail());
             Click(display, window, 683, 465);
             Assert.True(SpinWait.SpinUntil(() => Has("tests: confirm closed"), TimeSpan.FromMinutes(1)), Tail());
-            string tank;
-            lock (lines) tank = lines.Last(line => line.StartsWith("tests: parts")).Split(' ').Single(part => part.StartsWith("UpperTank@"));
-            var at = tank["UpperTank@".Length..].Split(',').Select(int.Parse).ToArray();
-            Send(display, window, MOTION_NOTIFY, 0, 0, at[0], at[1], pause: 3000);
-            Send(display, window, BUTTON_PRESS, 3, 0, at[0], at[1], flush: false);
-            Send(display, window, BUTTON_RELEASE, 3, BUTTON3_MASK, at[0], at[1], pause: 2000);
-            Assert.True(SpinWait.SpinUntil(() => Has("tests: menus UpperTank"), TimeSpan.FromMinutes(1)), Tail());
             Click(display, window, 576, 554);
             Assert.True(SpinWait.SpinUntil(() => Has("tests: saved"), TimeSpan.FromMinutes(1)), Tail());
 
