@@ -100,7 +100,7 @@ public class SavesTests
         File.WriteAllText(Path.Combine(dayOne, "meta.xml"), $"<SaveMetaData Name=\"dayone\" Version=\"{(string)VersionInfo.Current}\"><System>Default</System></SaveMetaData>");
         File.WriteAllText(Path.Combine(dayOne, "universe.xml"), "<UniverseData><GameTime Nanos=\"86400000000000\" /><System><Id Id=\"Default\" /></System></UniverseData>");
         File.WriteAllText(Path.Combine(folder, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\n\n[interface]\nwelcomePopup = false\n\n[console]\n" +
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n[console]\n" +
             $"onLoad = [{string.Join(", ", OnLoad.Select(line => $"\"{line}\""))}]\n");
 
         var lines = new List<string>();
@@ -121,8 +121,13 @@ public class SavesTests
             Thread.Sleep(3000);
             var display = X11.XOpenDisplay(0);
             var window = X11.FindGameWindow(display, game.Id);
-            X11.ToggleConsole(display, window);
-            SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("console opened"); }, TimeSpan.FromMinutes(1));
+            // A toggle sent in the first frames after the load may not be taken: pressed again
+            // while the console stays shut.
+            SpinWait.SpinUntil(() =>
+            {
+                X11.ToggleConsole(display, window);
+                return SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("console opened"); }, TimeSpan.FromSeconds(20));
+            }, TimeSpan.FromMinutes(2));
             foreach (var save in (string[])["launched", "later"])
             {
                 X11.TypeInConsole(display, window, $"save {save}");
