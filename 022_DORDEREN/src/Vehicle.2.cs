@@ -4170,7 +4170,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
             Color.Green,
             TrueAnomaly.Zero,
             new TrueAnomaly(2.0 * Math.PI),
-            null);
+            Target);
 
         FlightPlan.HoveredMarker = false;
         handled |= FlightPlan.DrawUi(
