@@ -71,6 +71,7 @@ namespace DORDEREN
             ImGuiHelper.BeginColumns(2, false);
             ImGuiHelper.DrawTextWidget("Stage", Stage.ToString());
             ImGuiHelper.DrawTextWidget("Inert Mass (kg)", ComputeSubtreeInertMass().ToString("F1"));
+            RadiationShield.DrawPartInfo(this, stackalloc char[64]);
             ImGuiHelper.EndColumns();
 
             var controllable = controlledVehicle == vehicle;
