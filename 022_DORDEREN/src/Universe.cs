@@ -364,7 +364,7 @@ public static partial class Universe
     }
     
     [TerminalAction("showorbit", "toggle the display of orbit lines for celestials, expects <all> or <celestial_id>, and <true/false>", ArgParseMode.Space)]
-    static void SetShowOrbit(string input)
+    internal static void SetShowOrbit(string input)
     {
         if (CurrentSystem == null)
         {
