@@ -167,6 +167,50 @@ public class MapTests
     }
 
     /// <summary>
+    /// With the lower stage staged off, sent on a polar orbit through the vehicle's point and
+    /// targeted, the map marks their closest approach there an orbit on with its carets: filled
+    /// triangles in the orbits' magenta, where the orbit lines and the other markers are strokes.
+    /// </summary>
+    [Fact]
+    public void ATargetsClosestApproachIsMarkedOnTheVehiclesTrajectory()
+    {
+        var lines = new List<string>();
+        using var game = StartGame(lines, act: "approach");
+        var display = XOpenDisplay(0);
+        try
+        {
+            var window = FindGameWindow(display, game.Id);
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Contains("tests: targeted"); }, TimeSpan.FromMinutes(2)));
+            Assert.True(SpinWait.SpinUntil(() => FilledMagenta(display, window), TimeSpan.FromMinutes(2)));
+        }
+        finally
+        {
+            XCloseDisplay(display);
+            game.Kill();
+        }
+    }
+
+    /// <summary>Whether a 5 by 5 pixel square of the window is all magenta.</summary>
+    private static bool FilledMagenta(nint display, nint window)
+    {
+        XGetWindowAttributes(display, window, out var attributes);
+        var image = XGetImage(display, window, 0, 0, attributes.Width, attributes.Height, ~0UL, 2);
+        var magenta = new bool[attributes.Width, attributes.Height];
+        for (var y = 0; y < attributes.Height; y++)
+            for (var x = 0; x < attributes.Width; x++)
+            {
+                var pixel = XGetPixel(image, x, y);
+                magenta[x, y] = ((pixel >> 16) & 0xFF) > 200 && ((pixel >> 8) & 0xFF) < 80 && (pixel & 0xFF) > 200;
+            }
+        XDestroyImage(image);
+        for (var y = 0; y + 5 <= attributes.Height; y++)
+            for (var x = 0; x + 5 <= attributes.Width; x++)
+                if (Enumerable.Range(0, 25).All(i => magenta[x + i % 5, y + i / 5]))
+                    return true;
+        return false;
+    }
+
+    /// <summary>
     /// The game as its own process, its output gathered, once it controls its start vehicle in the
     /// map; the map grid off unless asked for (FindOrbit takes the widest lit run for Earth's disc,
     /// and the grid's lines run wider), this assembly as its startup hook doing what "act" names
