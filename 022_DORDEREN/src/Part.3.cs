@@ -71,6 +71,9 @@ namespace DORDEREN
             ImGuiHelper.BeginColumns(2, false);
             ImGuiHelper.DrawTextWidget("Stage", Stage.ToString());
             ImGuiHelper.DrawTextWidget("Inert Mass (kg)", ComputeSubtreeInertMass().ToString("F1"));
+            ImGuiHelper.EndColumns();
+            // The radiation rows fill both columns, so they take columns of their own.
+            ImGuiHelper.BeginColumns(2, false);
             RadiationShield.DrawPartInfo(this, stackalloc char[64]);
             ImGuiHelper.EndColumns();
 
