@@ -52,11 +52,11 @@ public class CrewTests
             var window = FindGameWindow(display, game.Id);
 
             // The pointer on the pod, a right click; the part window opens 60 px right of and above
-            // it, its door button on the eighth row, under the parachute's three.
+            // it, its door button on the eleventh row, under the radiation's three and the parachute's three.
             Send(display, window, MOTION_NOTIFY, 0, 0, at[0], at[1]);
             Send(display, window, BUTTON_PRESS, 3, 0, at[0], at[1], flush: false);
             Send(display, window, BUTTON_RELEASE, 3, BUTTON3_MASK, at[0], at[1]);
-            var (buttonX, buttonY) = (at[0] + 100, at[1] + 153);
+            var (buttonX, buttonY) = (at[0] + 100, at[1] + 225);
             Send(display, window, MOTION_NOTIFY, 0, 0, buttonX, buttonY);
             Send(display, window, BUTTON_PRESS, 1, 0, buttonX, buttonY, flush: false);
             Send(display, window, BUTTON_RELEASE, 1, BUTTON1_MASK, buttonX, buttonY);
