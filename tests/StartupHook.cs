@@ -68,16 +68,17 @@ internal static class StartupHook
             else if (act == "approach")
             {
                 // tests/Map: the start vehicle staged, its lower stage Rocket_1 sent on a polar
-                // orbit through the same point (the two meet there again an orbit on) and targeted.
+                // orbit from the opposite point (the two come closest a quarter orbit on) and targeted.
                 var vehicle = Program.ControlledVehicle!;
                 vehicle.Parts.SequenceList.ActivateNextSequence(vehicle);
                 Vehicle? lower;
                 while ((lower = Universe.CurrentSystem!.Get("Rocket_1") as Vehicle) is null) Thread.Sleep(100);
                 var state = vehicle.Orbit.StateVectors;
                 var polar = double3.Cross(state.PositionCci, state.VelocityCci).Normalized() * state.VelocityCci.Length();
-                var orbit = Orbit.CreateFromStateCci((Celestial)vehicle.Parent, Universe.GetElapsedTime(), state.PositionCci, polar, lower.OrbitColor);
+                var orbit = Orbit.CreateFromStateCci((Celestial)vehicle.Parent, Universe.GetElapsedTime(), -state.PositionCci, polar, lower.OrbitColor);
                 InputEvents.TeleportInputBuffer.Add(new InputEvents.TeleportInputData { Vehicle = lower, Orbit = orbit });
-                Thread.Sleep(2000);
+                // Targeted once the teleport has put it on the polar orbit, across the vehicle's path.
+                while (Math.Abs(double3.Dot(lower.Orbit.StateVectors.VelocityCci, state.VelocityCci)) > 1.0) Thread.Sleep(100);
                 vehicle.SetTarget(lower);
                 Console.WriteLine("tests: targeted");
             }

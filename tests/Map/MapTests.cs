@@ -167,8 +167,8 @@ public class MapTests
     }
 
     /// <summary>
-    /// With the lower stage staged off, sent on a polar orbit through the vehicle's point and
-    /// targeted, the map marks their closest approach there an orbit on with its carets: filled
+    /// With the lower stage staged off, sent on a polar orbit from the point opposite the vehicle
+    /// and targeted, the map marks their closest approach a quarter orbit on with its carets: filled
     /// triangles in the orbits' magenta, where the orbit lines and the other markers are strokes.
     /// </summary>
     [Fact]
