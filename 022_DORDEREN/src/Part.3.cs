@@ -72,6 +72,10 @@ namespace DORDEREN
             ImGuiHelper.DrawTextWidget("Stage", Stage.ToString());
             ImGuiHelper.DrawTextWidget("Inert Mass (kg)", ComputeSubtreeInertMass().ToString("F1"));
             ImGuiHelper.EndColumns();
+            // The radiation rows fill both columns, so they take columns of their own.
+            ImGuiHelper.BeginColumns(2, false);
+            RadiationShield.DrawPartInfo(this, stackalloc char[64]);
+            ImGuiHelper.EndColumns();
 
             var controllable = controlledVehicle == vehicle;
             if (controllable && !SubtreeModules.Get<Control>().IsEmpty)
