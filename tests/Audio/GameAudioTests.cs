@@ -21,11 +21,18 @@ public class GameAudioTests
     {
         if (ModLibrary.Get<SoundReference>("Decouple") is null)
         {
-            GameAudio.Initialize();
-            ModLibrary.ReadManifest();
-            ModLibrary.LoadMods();
-            _ = new Loading();
-            ModLibrary.LoadAssets();
+            // On a thread of its own: tests/Terminal makes a Program on a test thread, which is
+            // then the main one, where loading would draw frames with no window.
+            var load = new Thread(() =>
+            {
+                GameAudio.Initialize();
+                ModLibrary.ReadManifest();
+                ModLibrary.LoadMods();
+                _ = new Loading();
+                ModLibrary.LoadAssets();
+            });
+            load.Start();
+            load.Join();
         }
         GameAudio.OnDataLoaded();
 
