@@ -99,8 +99,12 @@ public class InputTests
             Assert.True(SpinWait.SpinUntil(() => (window = FindGameWindow(display, game.Id)) != 0 && Logged(log, "Controlling 'Rocket'"), TimeSpan.FromMinutes(5)));
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "layout , game time"), TimeSpan.FromMinutes(1)));
-            SendKey(display, window, "bracketright", SHIFT_MASK | CONTROL_MASK);
-            Assert.True(SpinWait.SpinUntil(() => Logged(log, "layout InputTestLayout, game time"), TimeSpan.FromSeconds(30)));
+            // A key in the first frames may not be taken: pressed again until the layout changes.
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                SendKey(display, window, "bracketright", SHIFT_MASK | CONTROL_MASK);
+                return SpinWait.SpinUntil(() => Logged(log, "layout InputTestLayout, game time"), TimeSpan.FromSeconds(15));
+            }, TimeSpan.FromMinutes(1)));
             foreach (var (key, state) in new[] { ("r", SHIFT_MASK), ("g", 0u), ("g", SHIFT_MASK), ("slash", 0u), ("period", 0u), ("period", 0u), ("period", 0u), ("period", 0u), ("period", 0u) })
                 SendKey(display, window, key, state);
 
