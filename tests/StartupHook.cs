@@ -76,9 +76,14 @@ internal static class StartupHook
                 var state = vehicle.Orbit.StateVectors;
                 var polar = double3.Cross(state.PositionCci, state.VelocityCci).Normalized() * state.VelocityCci.Length();
                 var orbit = Orbit.CreateFromStateCci((Celestial)vehicle.Parent, Universe.GetElapsedTime(), -state.PositionCci, polar, lower.OrbitColor);
-                InputEvents.TeleportInputBuffer.Add(new InputEvents.TeleportInputData { Vehicle = lower, Orbit = orbit });
-                // Targeted once the teleport has put it on the polar orbit, across the vehicle's path.
-                while (Math.Abs(double3.Dot(lower.Orbit.StateVectors.VelocityCci, state.VelocityCci)) > 1.0) Thread.Sleep(100);
+                // Targeted once the teleport has put it on the polar orbit, across the vehicle's path;
+                // asked again every five seconds, as one made while the staged part is still being
+                // set up may not hold.
+                for (var wait = 0; Math.Abs(double3.Dot(lower.Orbit.StateVectors.VelocityCci, state.VelocityCci)) > 1.0; wait++)
+                {
+                    if (wait % 50 == 0) InputEvents.TeleportInputBuffer.Add(new InputEvents.TeleportInputData { Vehicle = lower, Orbit = orbit });
+                    Thread.Sleep(100);
+                }
                 vehicle.SetTarget(lower);
                 Console.WriteLine("tests: targeted");
             }
