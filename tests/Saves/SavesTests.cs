@@ -100,7 +100,11 @@ public class SavesTests
         File.WriteAllText(Path.Combine(dayOne, "meta.xml"), $"<SaveMetaData Name=\"dayone\" Version=\"{(string)VersionInfo.Current}\"><System>Default</System></SaveMetaData>");
         File.WriteAllText(Path.Combine(dayOne, "universe.xml"), "<UniverseData><GameTime Nanos=\"86400000000000\" /><System><Id Id=\"Default\" /></System></UniverseData>");
         File.WriteAllText(Path.Combine(folder, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n[console]\n" +
+            "[display]\nantialiasing = \"MultisampleX4\"\n\n" +
+            // The costly passes off: on lavapipe slow frames hold the game's time back from real time.
+            "[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
+            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n[console]\n" +
             $"onLoad = [{string.Join(", ", OnLoad.Select(line => $"\"{line}\""))}]\n");
 
         var lines = new List<string>();
@@ -132,7 +136,8 @@ public class SavesTests
             {
                 X11.TypeInConsole(display, window, $"save {save}");
                 SpinWait.SpinUntil(() => File.Exists(Path.Combine(folder, "saves", save, "universe.xml")), TimeSpan.FromMinutes(1));
-                Thread.Sleep(3000);
+                // Slow frames hold the game's time back from real time.
+                Thread.Sleep(8000);
             }
             X11.XCloseDisplay(display);
             var ranOn = !game.WaitForExit(TimeSpan.FromSeconds(2));

@@ -93,16 +93,16 @@ public class TransferTests
     }
 
     /// <summary>
-    /// A test that runs on four cores or more: the pork chop's cells (closest approaches searched
-    /// over each patch, about 5 ms a cell) take the three minutes' work of more than two cores, so
-    /// on fewer the workers give up before the grid is full.
+    /// A test that runs on eight cores or more: the pork chop's cells (closest approaches searched
+    /// over each patch, about 5 ms a cell) take the three minutes' work of several cores, and with
+    /// the game's frames beside them on fewer the workers gave up before the grid was full.
     /// </summary>
     private sealed class ManyCoresFactAttribute : FactAttribute
     {
         public ManyCoresFactAttribute()
         {
-            if (Environment.ProcessorCount < 4)
-                Skip = $"the pork chop needs four cores in its three minutes; this machine has {Environment.ProcessorCount}";
+            if (Environment.ProcessorCount < 8)
+                Skip = $"the pork chop needs eight cores in its three minutes; this machine has {Environment.ProcessorCount}";
         }
     }
 
