@@ -30,7 +30,10 @@ public class TransferTests
     {
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
-            "[display]\nantialiasing = \"MultisampleX4\"\n\n[interface]\nwelcomePopup = false\n\n" +
+            // The costly passes off: on lavapipe they take the cores the pork chop's workers need.
+            "[display]\nantialiasing = \"Disabled\"\n\n[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
+            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[interface]\nwelcomePopup = false\n\n" +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var lines = new List<string>();
         var start = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };
@@ -71,11 +74,18 @@ public class TransferTests
             var best = Regex.Match(Latest(), @"selected ([\d.]+ m/s at \d+ s)").Groups[1].Value;
             Assert.NotEmpty(best);
 
-            Click(display, window, left + 160, 400);
-            Assert.True(SpinWait.SpinUntil(() => Regex.Match(Latest(), @"selected ([\d.]+ m/s at \d+ s)") is { Success: true } selected && selected.Groups[1].Value != best,
-                TimeSpan.FromMinutes(1)), Latest());
-            Click(display, window, left + 206, footer);
-            Assert.True(Shows("burns 1", TimeSpan.FromMinutes(1)), Latest());
+            // Cells over the pork chop until one is a feasible departure: MAKE BURN shows only for
+            // those (where the cells fall depends on the orbits the timed burn left).
+            var made = ((int X, int Y)[])[(160, 400), (220, 300), (100, 500), (260, 450), (130, 250), (200, 550)];
+            Assert.Contains(made, cell =>
+            {
+                Click(display, window, left + cell.X, cell.Y);
+                if (!SpinWait.SpinUntil(() => Regex.Match(Latest(), @"selected ([\d.]+ m/s at \d+ s)") is { Success: true } selected && selected.Groups[1].Value != best,
+                    TimeSpan.FromSeconds(20)))
+                    return false;
+                Click(display, window, left + 206, footer);
+                return Shows("burns 1", TimeSpan.FromSeconds(15));
+            });
 
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
             SendKey(display, window, "p", 0);
