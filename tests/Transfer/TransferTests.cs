@@ -74,18 +74,11 @@ public class TransferTests
             var best = Regex.Match(Latest(), @"selected ([\d.]+ m/s at \d+ s)").Groups[1].Value;
             Assert.NotEmpty(best);
 
-            // Cells over the pork chop until one is a feasible departure: MAKE BURN shows only for
-            // those (where the cells fall depends on the orbits the timed burn left).
-            var made = ((int X, int Y)[])[(160, 400), (220, 300), (100, 500), (260, 450), (130, 250), (200, 550)];
-            Assert.Contains(made, cell =>
-            {
-                Click(display, window, left + cell.X, cell.Y);
-                if (!SpinWait.SpinUntil(() => Regex.Match(Latest(), @"selected ([\d.]+ m/s at \d+ s)") is { Success: true } selected && selected.Groups[1].Value != best,
-                    TimeSpan.FromSeconds(20)))
-                    return false;
-                Click(display, window, left + 206, footer);
-                return Shows("burns 1", TimeSpan.FromSeconds(15));
-            });
+            Click(display, window, left + 160, 400);
+            Assert.True(SpinWait.SpinUntil(() => Regex.Match(Latest(), @"selected ([\d.]+ m/s at \d+ s)") is { Success: true } selected && selected.Groups[1].Value != best,
+                TimeSpan.FromMinutes(1)), Latest());
+            Click(display, window, left + 206, footer);
+            Assert.True(Shows("burns 1", TimeSpan.FromMinutes(1)), Latest());
 
             Send(display, window, MOTION_NOTIFY, 0, 0, 5000, 5000);
             SendKey(display, window, "p", 0);
