@@ -12,28 +12,15 @@ public class GameAudioCollection;
 public class GameAudioTests
 {
     /// <summary>
-    /// The audio as the start brings it up: the system, the Core mod's assets (unless the Core mod's
-    /// tests loaded them into this process already) and their populate. The decouple sound plays
+    /// The audio as the start brings it up: the system, the Core mod's assets (once in the process,
+    /// shared with the Core mod's tests) and their populate. The decouple sound plays
     /// through GameAudio on its channel group, and the [audio] volume of that group reaches it.
     /// </summary>
     [Fact]
     public void SoundPlaysThroughGameAudioAndTheSettingsVolumeReachesItsGroup()
     {
-        if (ModLibrary.Get<SoundReference>("Decouple") is null)
-        {
-            // On a thread of its own: tests/Terminal makes a Program on a test thread, which is
-            // then the main one, where loading would draw frames with no window.
-            var load = new Thread(() =>
-            {
-                GameAudio.Initialize();
-                ModLibrary.ReadManifest();
-                ModLibrary.LoadMods();
-                _ = new Loading();
-                ModLibrary.LoadAssets();
-            });
-            load.Start();
-            load.Join();
-        }
+        // Loaded once in the process, as tests/Content loads it.
+        _ = Content.CoreModTests.Loaded.Value;
         GameAudio.OnDataLoaded();
 
         var decouple = ModLibrary.Get<SoundReference>("Decouple")!;

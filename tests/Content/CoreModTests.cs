@@ -20,7 +20,7 @@ using Glfw = Ellatix.GlfwApi.Glfw;
 [Collection("Start")]
 public class CoreModTests
 {
-    private static readonly Lazy<bool> Loaded = new(() =>
+    internal static readonly Lazy<bool> Loaded = new(() =>
     {
         // On a thread of its own: tests/Terminal makes a Program on a test thread, which is then the
         // main one, where loading would draw frames with no window.

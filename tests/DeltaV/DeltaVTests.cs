@@ -47,8 +47,7 @@ public class DeltaVTests
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             // The costly passes off: on lavapipe slow frames hold the game's time back from real speed.
-            "[display]\nantialiasing = \"Disabled\"\n\n[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[display]\nantialiasing = \"Disabled\"\n\n" + TestSettings.CheapGraphics +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
             "[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var lines = new List<string>();

@@ -99,8 +99,7 @@ public class EditorTests
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nwidth = 1280\nheight = 720\nposX = 0\nposY = 0\nmode = \"Windowed\"\nantialiasing = \"MultisampleX4\"\n\n" +
             // The costly passes off: on lavapipe slow frames stretch every step of the building.
-            "[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            TestSettings.CheapGraphics +
             "[interface]\nwelcomePopup = false\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n" +
             "[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var lines = new List<string>();

@@ -34,8 +34,7 @@ public partial class ParachuteTests
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             // A small window and the costly passes off: on lavapipe slow frames hold the game's time
             // back from real speed (see the README), and this test's subject is the flight.
-            "[display]\nwidth = 640\nheight = 360\nantialiasing = \"Disabled\"\n\n[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[display]\nwidth = 640\nheight = 360\nantialiasing = \"Disabled\"\n\n" + TestSettings.CheapGraphics +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
             "[console]\nonLoad = [ \"empty Rocket\" ]\n");
         var info = new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true };

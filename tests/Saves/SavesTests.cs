@@ -102,8 +102,7 @@ public class SavesTests
         File.WriteAllText(Path.Combine(folder, "settings.toml"),
             "[display]\nantialiasing = \"MultisampleX4\"\n\n" +
             // The costly passes off: on lavapipe slow frames hold the game's time back from real time.
-            "[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            TestSettings.CheapGraphics +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n[console]\n" +
             $"onLoad = [{string.Join(", ", OnLoad.Select(line => $"\"{line}\""))}]\n");
 

@@ -31,8 +31,7 @@ public class TransferTests
         Directory.CreateDirectory(Constants.DocumentsFolderPath);
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             // The costly passes off: on lavapipe they take the cores the pork chop's workers need.
-            "[display]\nantialiasing = \"Disabled\"\n\n[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            "[display]\nantialiasing = \"Disabled\"\n\n" + TestSettings.CheapGraphics +
             "[interface]\nwelcomePopup = false\n\n" +
             "[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var lines = new List<string>();

@@ -26,8 +26,7 @@ public class UniverseTests
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
             // The costly passes off: on lavapipe slow frames hold the game's time back from its speed.
-            "[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            TestSettings.CheapGraphics +
             "[console]\nonLoad = [ \"celestial Rocket\" ]\n");
         var lines = new List<string>();
         using var game = Process.Start(new ProcessStartInfo("dotnet", "DORDEREN.dll") { WorkingDirectory = AppContext.BaseDirectory, RedirectStandardOutput = true })!;
@@ -87,8 +86,7 @@ public class UniverseTests
         File.WriteAllText(Path.Combine(Constants.DocumentsFolderPath, "settings.toml"),
             "[display]\nantialiasing = \"MultisampleX4\"\n\n[system]\nselectSystemOnStart = false\ndisplayChangelogOnChange = false\n\n[interface]\nwelcomePopup = false\n\n" +
             // The costly passes off: on lavapipe slow frames hold the game's time back from its speed.
-            "[graphics]\nambientOcclusion = false\nlightSystemShadows = false\nvesselCascadeShadows = false\nterrainShadows = false\n" +
-            "cascadedShadowMapSize = 1024\nterrainShadowMapSize = 1024\nLightAtlasShadowMapSize = 1024\nocean = false\natmosphere = false\nclouds = false\nglobalBloom = false\nthresholdBloom = false\n\n" +
+            TestSettings.CheapGraphics +
             "[console]\nonLoad = [ \"simspeed 1\" ]\n");
         var save = Path.Combine(Constants.DocumentsFolderPath, "saves", "staged", "universe.xml");
         if (File.Exists(save)) File.Delete(save);
