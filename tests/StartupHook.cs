@@ -355,7 +355,7 @@ internal static class StartupHook
     /// <summary>
     /// "planner" (tests/Transfer): twice a second in flight, whether the transfer planner's window
     /// shows, its calculation's progress, whether a pork chop is calculated, the selected
-    /// transfer's ΔV and departure, and the burns of the controlled vehicle's plan.
+    /// transfer's ΔV and departure, the burns of the controlled vehicle's plan and the game's time.
     /// </summary>
     private static void PrintPlanner()
     {
@@ -367,7 +367,7 @@ internal static class StartupHook
             var progress = Field("_transferWorker") is TransferTask task ? task.AmountComplete + task.WorkerEvents.Sum(worker => worker?.AmountComplete ?? 0) : 0;
             var selected = Field("_selectedEntry") is OrbitalTransfers.PorkChopEntry entry ? $"{entry.TransferData.TransferDvVlf.Length():F1} m/s at {entry.TransferData.Start.Seconds():F0} s" : "none";
             Console.WriteLine($"planner: shown {TransferPlanner.ShowPlanWindow}, calculating {Field("_transferBeingCalculated")} {progress}/{TransferTask.TOTAL_SIZE}, " +
-                              $"calculated {Field("_transferCalculated")}, selected {selected}, burns {vehicle.BurnPlan.BurnCount}");
+                              $"calculated {Field("_transferCalculated")}, selected {selected}, burns {vehicle.BurnPlan.BurnCount}, time {Universe.GetElapsedTime().Seconds():F0} s");
         }
     }
 

@@ -17,13 +17,12 @@ namespace Tests.Transfer;
 public class TransferTests
 {
     /// <summary>
-    /// The start vehicle burns and stages, its upper stage burning on for two minutes away from the
-    /// lower one (orbits far apart keep the search short: the pork chop's workers give up after
-    /// three minutes, which close orbits on a loaded machine can take); P
-    /// opens the planner from the controlled vehicle, the lower stage Rocket_1 is chosen as the
-    /// destination and CALCULATE fills the pork chop, selecting its best cell; a click on another
-    /// cell selects that cell's transfer, MAKE BURN puts its burn in the vehicle's plan, and P
-    /// closes the planner.
+    /// The start vehicle burns and stages, its upper stage burning on for fifty seconds of game time
+    /// away from the lower one (orbits far apart keep the search short: the pork chop's workers give
+    /// up after three minutes, which close orbits on a loaded machine can take); P opens the planner
+    /// from the controlled vehicle, the lower stage Rocket_1 is chosen as the destination and
+    /// CALCULATE fills the pork chop, selecting its best cell; a click on another cell selects that
+    /// cell's transfer, MAKE BURN puts its burn in the vehicle's plan, and P closes the planner.
     /// </summary>
     [ManyCoresFact]
     public void ThePlannerComputesAPorkChopForTheStagedStartVehicleAndACellGivesATransferBurn()
@@ -59,7 +58,10 @@ public class TransferTests
             Thread.Sleep(3000);
             Send(display, window, KEY_RELEASE, Keycode(display, "Shift_L"), SHIFT_MASK);
             SendKey(display, window, "space", 0);
-            Thread.Sleep(120000);
+            // Fifty seconds of the game's time, however slow its frames: longer, and the burn
+            // lowers the periapsis into the ground, where no later departure can be planned.
+            Assert.True(SpinWait.SpinUntil(() => int.Parse(Regex.Match(Latest(), @"time (\d+) s").Groups[1].Value) >= 50 || game.HasExited,
+                TimeSpan.FromMinutes(5)), Latest());
             SendKey(display, window, "x", 0);
 
             SendKey(display, window, "p", 0);
