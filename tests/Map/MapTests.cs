@@ -104,7 +104,10 @@ public class MapTests
             var burns = Burns(Save(game, lines, display, window, "mapchained"));
             Assert.Equal(2, burns.Length);
             Assert.Equal(burn.Time, burns[0].Time);
-            Assert.InRange(burns[1].Time - burns[0].Time, 0.49 * period, 0.51 * period);
+            // Within a fiftieth of the period: the drag's delta-v is not wholly prograde nor the
+            // start orbit wholly circular, which moves the apoapsis a little from the burn's
+            // opposite point.
+            Assert.InRange(burns[1].Time - burns[0].Time, 0.48 * period, 0.52 * period);
         }
         finally
         {
