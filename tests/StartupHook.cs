@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using DORDEREN;
 using Ellatix.Numerics;
@@ -18,7 +19,8 @@ using Ellatix.Numerics;
 /// frames, write "tests: ready" to the game's output, and three seconds later act, then write
 /// "tests: done": "physicsdebug": the physics debug
 /// window's bounding box, colliders and masses ticked; "antialiasing": the settings' anti-aliasing
-/// turned off and the renderer rebuilt, as the settings window's Apply and the rebuild it schedules do;
+/// turned off, on at 4× and off again, five times in all, the renderer rebuilt after each, as the
+/// settings window's Apply and the rebuild it schedules do;
 /// "crew": where the controlled vehicle's root part, the crew pod, is on the screen ("tests: crew pod
 /// at X,Y"), as the part window reckons it; "grid" (tests/Map): six seconds into the map "tests: grid on", three seconds later
 /// the interface's map grid setting turned off ("tests: grid off"), and once the map has been left,
@@ -89,8 +91,18 @@ internal static class StartupHook
             }
             else if (act == "antialiasing")
             {
-                GameSettings.Current.AntiAliasingMethod = GameSettings.AntiAliasing.Disabled;
-                Program.ScheduleRendererRebuild();
+                // Five changes in a row, each once the frames after the last rebuild are drawn; how
+                // long ten frames take before the first and after each rebuild's own frame.
+                Console.WriteLine($"tests: ten frames in {TenFrames():0.00} s");
+                foreach (var method in (GameSettings.AntiAliasing[])[GameSettings.AntiAliasing.Disabled, GameSettings.AntiAliasing.MultisampleX4,
+                             GameSettings.AntiAliasing.Disabled, GameSettings.AntiAliasing.MultisampleX4, GameSettings.AntiAliasing.Disabled])
+                {
+                    var frame = Program.FrameNumber;
+                    GameSettings.Current.AntiAliasingMethod = method;
+                    Program.ScheduleRendererRebuild();
+                    while (Program.FrameNumber < frame + 2) Thread.Sleep(10);
+                    Console.WriteLine($"tests: anti-aliasing {method}, ten frames in {TenFrames():0.00} s");
+                }
             }
             else if (act == "crew")
             {
@@ -338,6 +350,14 @@ internal static class StartupHook
     /// "deltav" (tests/DeltaV): twice a second in flight, the controlled vehicle's total delta-v,
     /// each sequence's, and each engine's vacuum specific impulse by its part's template.
     /// </summary>
+    /// <summary>How long, in seconds, the game takes to draw its next ten frames.</summary>
+    private static double TenFrames()
+    {
+        var (frame, start) = (Program.FrameNumber, Stopwatch.GetTimestamp());
+        while (Program.FrameNumber < frame + 10) Thread.Sleep(10);
+        return Stopwatch.GetElapsedTime(start).TotalSeconds;
+    }
+
     private static void PrintDeltaV()
     {
         while (true)

@@ -65,9 +65,11 @@ public class RenderTests
     }
 
     /// <summary>
-    /// The anti-aliasing turned off after some frames at 4× and the renderer rebuilt: the start
-    /// vehicle's part is still drawn at the window's centre as before; and the profiler capture the
-    /// game runs from its environment writes the GPU's frame timings once it has recorded them.
+    /// The anti-aliasing changed five times in a row after some frames at 4×, off, on and off again,
+    /// the renderer rebuilt after each: the game runs on, its frames after the rebuilds as fast as
+    /// before them, the start vehicle's part is still drawn at the window's centre as before; and the
+    /// profiler capture the game runs from its environment writes the GPU's frame timings once it
+    /// has recorded them.
     /// </summary>
     [Fact]
     public void AfterAnAntiAliasingChangeThePartIsStillDrawnAndTheGpuProfilerTimesFrames()
@@ -87,13 +89,19 @@ public class RenderTests
             Thread.Sleep(1000);
             var before = Centre(display, game, 9);
             Assert.All(before, pixel => Assert.NotEqual(0u, pixel));
-            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: done")); }, TimeSpan.FromMinutes(1)));
+            Assert.True(SpinWait.SpinUntil(() => { lock (lines) return lines.Any(line => line.StartsWith("tests: done")); }, TimeSpan.FromMinutes(5)));
             Thread.Sleep(3000);
 
             var after = Centre(display, game, 9);
             Assert.Equal(before, after);
+            // The frames after the rebuilds take about as long as those before them: the middle of
+            // the five timings within twice the one before the first change.
+            double[] times;
+            lock (lines) times = lines.Where(line => line.Contains("ten frames in")).Select(line => double.Parse(line.Split(' ')[^2])).ToArray();
+            Assert.Equal(6, times.Length);
+            Assert.InRange(times[1..].Order().ElementAt(2), 0, 2 * times[0]);
 
-            Assert.True(game.WaitForExit(TimeSpan.FromMinutes(5)));
+            Assert.True(game.WaitForExit(TimeSpan.FromMinutes(10)));
             Assert.Equal(0, game.ExitCode);
             var gpuFrames = File.ReadLines(Path.ChangeExtension(dump, null) + "_gpu.csv").Skip(1)
                 .Select(line => line.Split(',')).Where(row => row[4] == "GPU").ToList();

@@ -90,6 +90,7 @@ public abstract class SimplePipeline : SimpleShaderStages
     public void SetBuffer(int bindingIndex, VkBuffer buffer, ByteSize range, ByteSize offset = default, VkDescriptorType type = VkDescriptorType.UniformBuffer)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, VkShaderStageFlags.All);
+        DescriptorSetCreator.RemoveBinding(bindingIndex);
         DescriptorSetCreator.AddUniformBuffer(bindingIndex, buffer, range, offset, type);
     }
 
@@ -110,6 +111,7 @@ public abstract class SimplePipeline : SimpleShaderStages
     public void SetTransientBuffer(int bindingIndex, ITransientBuffer transientBuffer, ByteSize size, VkDescriptorType type = VkDescriptorType.UniformBufferDynamic)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, VkShaderStageFlags.All);
+        DescriptorSetCreator.RemoveBinding(bindingIndex);
         DescriptorSetCreator.AddUniformBuffer(
             bindingIndex,
             transientBuffer.Buffer,
@@ -131,17 +133,20 @@ public abstract class SimplePipeline : SimpleShaderStages
     public void SetTexture(int bindingIndex, VkImageView texture, VkSampler sampler, VkDescriptorType type = VkDescriptorType.CombinedImageSampler, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags stages = VkShaderStageFlags.All)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, stages);
+        DescriptorSetCreator.RemoveBinding(bindingIndex);
         DescriptorSetCreator.AddTexture(bindingIndex, texture, sampler, type, layout);
     }
     public void SetTextureSrc(int bindingIndex, IImageView textureSrc, VkSampler sampler, VkDescriptorType type = VkDescriptorType.CombinedImageSampler, VkImageLayout layout = VkImageLayout.ShaderReadOnlyOptimal, VkShaderStageFlags stages = VkShaderStageFlags.All)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, type, stages);
+        DescriptorSetCreator.RemoveBinding(bindingIndex);
         DescriptorSetCreator.AddTexture(bindingIndex, textureSrc, sampler, type, layout);
     }
 
     public void SetSampler(int bindingIndex, VkSampler sampler)
     {
         DescriptorLayoutCreator.SetBinding(bindingIndex, VkDescriptorType.Sampler, VkShaderStageFlags.All);
+        DescriptorSetCreator.RemoveBinding(bindingIndex);
         DescriptorSetCreator.AddSampler(bindingIndex, sampler);
     }
 

@@ -118,6 +118,40 @@ public class SimpleDescriptorSetCreator : IDisposable
         ImageProxies.Clear();
     }
 
+    /// <summary>
+    /// Drops the writes held for a binding, with the infos they point at, so that a binding that is
+    /// set again is written only with what it was set to last, not first with what may be destroyed.
+    /// </summary>
+    public unsafe void RemoveBinding(int bindingIndex)
+    {
+        var kept = 0;
+        for (int i = 0; i < (int)Writes.Count; i++)
+        {
+            var write = Writes[i];
+            if (write.DstBinding != bindingIndex)
+            {
+                Writes[kept++] = write;
+                continue;
+            }
+            for (int b = 0; b < Buffers.Count; b++)
+            {
+                if ((VkDescriptorBufferInfo*)Buffers[b] != write.BufferInfo) continue;
+                Buffers[b].Dispose();
+                Buffers.RemoveAt(b);
+                break;
+            }
+            for (int m = 0; m < Images.Count; m++)
+            {
+                if ((VkDescriptorImageInfo*)Images[m] != write.ImageInfo) continue;
+                Images[m].Dispose();
+                Images.RemoveAt(m);
+                ImageProxies.RemoveAt(m);
+                break;
+            }
+        }
+        Writes.Count = (ElementCount)kept;
+    }
+
     public unsafe void AddUniformBuffer(int bindingIndex, VkBuffer buffer, ByteSize range, ByteSize offset = default, VkDescriptorType type = VkDescriptorType.UniformBuffer)
     {
         var info = new PtrOwner<VkDescriptorBufferInfo>(new()
