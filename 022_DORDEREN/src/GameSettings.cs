@@ -1238,6 +1238,10 @@ public partial class GameSettings
     /// </summary>
     static void ApplyChanges()
     {
+        // The sample count is built into the renderer's targets and pipelines, so another
+        // anti-aliasing method rebuilds them; compared before SaveChanges makes the copy Current.
+        if (_temporary.AntiAliasingMethod != Current.AntiAliasingMethod)
+            Program.ScheduleRendererRebuild();
         SaveChanges();
         Current.Apply();
         _temporary = new GameSettings(Current, ModLibrary.Manifest);

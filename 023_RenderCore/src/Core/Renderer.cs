@@ -208,9 +208,10 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 		_syncObjectsIndex = (_syncObjectsIndex + 1) % _allSyncObjects.Length;
 		var fence = SyncObjects.Fence;
 		// The fence was created signaled, so the first wait on each set returns at once; resetting
-		// it only after the wait means the previous submission using this set has finished.
+		// it only after the wait means the previous submission using this set has finished. It is
+		// reset only once an image is acquired: a frame whose acquire fails submits nothing that
+		// would signal it again, and the next wait on this set would never return.
 		Device.WaitForFences([fence], true, ulong.MaxValue);
-		Device.ResetFences(new ReadOnlySpan<VkFence>(ref fence));
 		var currentIndex = _swapchainImageIndex;
 		try
 		{
@@ -219,7 +220,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 			// per-image present semaphores always refer to the image last handed out.
 			_swapchainImageIndex = currentIndex;
 
-			if (result == VkResult.Success) { FrameCount++; return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) }; }
+			if (result == VkResult.Success) { Device.ResetFences(new ReadOnlySpan<VkFence>(ref fence)); FrameCount++; return new() { Result = FrameResult.Success, Value = new(_frameResources[currentIndex], SyncObjects.CommandBuffer) }; }
 			if (result is VkResult.ErrorOutOfDateKHR or VkResult.SuboptimalKHR)
 			{
 				Rebuild(PresentMode);
