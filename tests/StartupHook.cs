@@ -346,10 +346,6 @@ internal static class StartupHook
         }) { IsBackground = true }.Start();
     }
 
-    /// <summary>
-    /// "deltav" (tests/DeltaV): twice a second in flight, the controlled vehicle's total delta-v,
-    /// each sequence's, and each engine's vacuum specific impulse by its part's template.
-    /// </summary>
     /// <summary>How long, in seconds, the game takes to draw its next ten frames.</summary>
     private static double TenFrames()
     {
@@ -358,6 +354,10 @@ internal static class StartupHook
         return Stopwatch.GetElapsedTime(start).TotalSeconds;
     }
 
+    /// <summary>
+    /// "deltav" (tests/DeltaV): twice a second in flight, the controlled vehicle's total delta-v,
+    /// each sequence's, and each engine's vacuum specific impulse by its part's template.
+    /// </summary>
     private static void PrintDeltaV()
     {
         while (true)
