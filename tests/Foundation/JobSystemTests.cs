@@ -15,6 +15,28 @@ public class JobSystemTests
         }
     }
 
+    private sealed class ThrowingJob : IJob
+    {
+        public void Run() => throw new InvalidOperationException("job failed");
+    }
+
+    [Fact]
+    public void AJobThatThrowsAbortsItsBatchAndTheRunnerTurnsIdle()
+    {
+        var runner = new JobRunner("throws");
+        var counts = new int[1];
+        runner.Queue(new ThrowingJob());
+        runner.Queue(new CountingJob(counts, 0));
+
+        var result = ExecutionResult.Success;
+        runner.ExecuteJobs((_, r, _) => result = r);
+        runner.Wait();
+
+        Assert.Equal(ExecutionResult.Aborted, result);
+        Assert.Equal([0], counts);
+        Assert.Equal(0, runner.GetMetrics().LastTickTimeMillis);
+    }
+
     [Fact]
     public void SchedulerRunsEveryQueuedJobOnceAndRecordsTimings()
     {

@@ -253,6 +253,9 @@ public class JobRunner
                 currentJob.Run();
             }
         }
+        catch {
+            executionResult = ExecutionResult.Aborted;
+        }
         finally {
             // Metrics are updated and the job list cleared before the handler runs and before Idle
             // is published, so a caller that sees Idle can queue a new batch.
