@@ -223,10 +223,10 @@ public static partial class Fmod
         return description;
     }
     [LibraryImport("fmod", EntryPoint = "FMOD5_System_RegisterCodec")]
-    public static unsafe partial Result TryRegisterCodec(this FmodSystem system, out CodecDescription description, out uint handle, uint priority);
-    public static void RegisterCodec(this FmodSystem system, out CodecDescription description, out uint handle, uint priority)
+    public static unsafe partial Result TryRegisterCodec(this FmodSystem system, in CodecDescription description, out uint handle, uint priority);
+    public static void RegisterCodec(this FmodSystem system, in CodecDescription description, out uint handle, uint priority)
     {
-        TryRegisterCodec(system, out description, out handle, priority).Check();
+        TryRegisterCodec(system, in description, out handle, priority).Check();
     }
     [LibraryImport("fmod", EntryPoint = "FMOD5_System_RegisterDSP")]
     public static unsafe partial Result TryRegisterDsp(this FmodSystem system, in DspDescription description, out uint handle);
