@@ -443,10 +443,18 @@ public static partial class Glfw
     }
     
     /// <inheritdoc cref="PInvoke.WaitEvents"/>
-    public static void WaitEvents() => PInvoke.WaitEvents();
+    public static void WaitEvents()
+    {
+        PInvoke.WaitEvents();
+        ExceptionAggregator.CheckExceptions();
+    }
 
     /// <inheritdoc cref="PInvoke.WaitEventsTimeout"/>
-    public static void WaitEventsTimeout(double timeout) => PInvoke.WaitEventsTimeout(timeout);
+    public static void WaitEventsTimeout(double timeout)
+    {
+        PInvoke.WaitEventsTimeout(timeout);
+        ExceptionAggregator.CheckExceptions();
+    }
 
     /// <inheritdoc cref="PInvoke.PostEmptyEvent"/>
     public static void PostEmptyEvent() => PInvoke.PostEmptyEvent();

@@ -50,6 +50,10 @@ public unsafe class GlfwWindowTests
             var thrown = WaitForException(() => Glfw.PollEvents());
             Assert.Equal("from OnSize", Assert.IsType<AggregateException>(thrown).InnerExceptions[0].InnerException!.Message);
             Assert.Equal(new int2(200, 100), window.Size);
+            // So it is from the waiting calls.
+            window.Size = new int2(240, 120);
+            thrown = WaitForException(() => Glfw.WaitEventsTimeout(0.01));
+            Assert.Equal("from OnSize", Assert.IsType<AggregateException>(thrown).InnerExceptions[0].InnerException!.Message);
 
             Assert.False(window.ShouldClose);
             window.ShouldClose = true;
