@@ -718,7 +718,7 @@ public sealed class GlfwWindow : IDisposable, INullable
     /// <param name="image">The image set that sets the icon.</param>
     public unsafe void SetIcon(int count, GlfwImage image)
     {
-        Glfw.PInvoke.SetWindowIcon(this, count, &image);
+        Glfw.PInvoke.SetWindowIcon(this, Math.Min(count, 1), &image);
     }
 
     /// <summary>
