@@ -29,8 +29,9 @@ public static partial class GltfLoaderExtensions
             throw new Exception("No bufferview assigned to accessor! Sparse accessors not supported");
         var view = loader.GltfJson.BufferViews![accessor.BufferView!.Value];
         var bufferSpan = loader.GetBufferView(accessor.BufferView!.Value);
-        var elementSize = view.ByteStride ?? (int)accessor.ElementSize();
-        return bufferSpan.Slice(accessor.ByteOffset, accessor.Count * elementSize);
+        var elementSize = (int)accessor.ElementSize();
+        var stride = view.ByteStride ?? elementSize;
+        return bufferSpan.Slice(accessor.ByteOffset, accessor.Count == 0 ? 0 : (accessor.Count - 1) * stride + elementSize);
     }
 
     #region Saving
@@ -137,9 +138,10 @@ public static partial class GltfLoaderExtensions
                 if (!AddToSet(scaled, posIdx)) continue;
 
                 var span = loader.GetAccessorBufferSpan(posIdx);
-                ScaleComponent(span, StrideFloat3, OffX, scale);
-                ScaleComponent(span, StrideFloat3, OffY, scale);
-                ScaleComponent(span, StrideFloat3, OffZ, scale);
+                var stride = GetAccessorStride(loader, posIdx, StrideFloat3);
+                ScaleComponent(span, stride, OffX, scale);
+                ScaleComponent(span, stride, OffY, scale);
+                ScaleComponent(span, stride, OffZ, scale);
             }
         }
 
@@ -247,15 +249,15 @@ public static partial class GltfLoaderExtensions
                 if (prim is null) continue;
 
                 if (prim.Attributes.TryGetValue("POSITION", out var posIdx) && AddToSet(flipped, posIdx))
-                    NegateComponent(loader.GetAccessorBufferSpan(posIdx), StrideFloat3, vecOff);
+                    NegateComponent(loader.GetAccessorBufferSpan(posIdx), GetAccessorStride(loader, posIdx, StrideFloat3), vecOff);
 
                 if (prim.Attributes.TryGetValue("NORMAL", out var nrmIdx) && AddToSet(flipped, nrmIdx))
-                    NegateComponent(loader.GetAccessorBufferSpan(nrmIdx), StrideFloat3, vecOff);
+                    NegateComponent(loader.GetAccessorBufferSpan(nrmIdx), GetAccessorStride(loader, nrmIdx, StrideFloat3), vecOff);
 
                 if (prim.Attributes.TryGetValue("TANGENT", out var tanIdx) && AddToSet(flipped, tanIdx))
                 {
-                    NegateComponent(loader.GetAccessorBufferSpan(tanIdx), StrideFloat4, vecOff);
-                    NegateComponent(loader.GetAccessorBufferSpan(tanIdx), StrideFloat4, OffW);
+                    NegateComponent(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), vecOff);
+                    NegateComponent(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), OffW);
                 }
 
                 if (prim.Indices.HasValue && AddToSet(flipped, prim.Indices.Value))
@@ -351,17 +353,17 @@ public static partial class GltfLoaderExtensions
                 if (prim is null) continue;
 
                 if (prim.Attributes.TryGetValue("POSITION", out var posIdx) && AddToSet(flipped, posIdx))
-                    SwapComponents(loader.GetAccessorBufferSpan(posIdx), StrideFloat3, vecOffA, vecOffB);
+                    SwapComponents(loader.GetAccessorBufferSpan(posIdx), GetAccessorStride(loader, posIdx, StrideFloat3), vecOffA, vecOffB);
 
                 if (prim.Attributes.TryGetValue("NORMAL", out var nrmIdx) && AddToSet(flipped, nrmIdx))
-                    SwapComponents(loader.GetAccessorBufferSpan(nrmIdx), StrideFloat3, vecOffA, vecOffB);
+                    SwapComponents(loader.GetAccessorBufferSpan(nrmIdx), GetAccessorStride(loader, nrmIdx, StrideFloat3), vecOffA, vecOffB);
 
                 if (prim.Attributes.TryGetValue("TANGENT", out var tanIdx) && AddToSet(flipped, tanIdx))
                 {
-                    SwapComponents(loader.GetAccessorBufferSpan(tanIdx), StrideFloat4, vecOffA, vecOffB);
+                    SwapComponents(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), vecOffA, vecOffB);
                     // Tangent .W encodes handedness. Swapping the axes is equivalent to
                     // reflecting the cross-product by an odd permutation, so W must flip.
-                    NegateComponent(loader.GetAccessorBufferSpan(tanIdx), StrideFloat4, OffW);
+                    NegateComponent(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), OffW);
                 }
 
                 if (prim.Indices.HasValue && AddToSet(flipped, prim.Indices.Value))
@@ -467,6 +469,12 @@ public static partial class GltfLoaderExtensions
                 }
             }
         }
+    }
+
+    static int GetAccessorStride(IGltfLoader loader, int accessorIndex, int packedStride)
+    {
+        var accessor = loader.GltfJson.Accessors![accessorIndex];
+        return loader.GltfJson.BufferViews![accessor.BufferView!.Value].ByteStride ?? packedStride;
     }
 
     static bool AddToSet(Span<bool> set, int index)

@@ -116,4 +116,37 @@ public sealed class GltfLoaderTests : IDisposable
         Assert.Equal([0, 2, 1], MemoryMarshal.Cast<byte, ushort>(loader.GetAccessorBufferSpan(primitive.Indices!.Value)).ToArray());
         Assert.Equal(new float3(5, 6, -7), loader.GltfJson.Nodes![0].Translation);
     }
+
+    [Fact]
+    public void FlippingZNegatesOnlyTheZOfInterleavedPositionsAndNormals()
+    {
+        // Each vertex holds its position then its normal, 24 bytes apart, in one view.
+        float[] vertices = [0, 0, 1, 0, 0, 1, 1, 0, 2, 0, 1, 0, 0, 1, 3, 1, 0, 0];
+        var buffer = new List<byte>(MemoryMarshal.AsBytes(vertices.AsSpan()).ToArray());
+        buffer.AddRange(MemoryMarshal.AsBytes(Indices.AsSpan()).ToArray());
+        buffer.AddRange(new byte[2]);
+        var path = Path.Combine(_dir, "interleaved.glb");
+        GltfUtility.SaveBinaryModel(new Gltf
+        {
+            Asset = new Asset { Version = "2.0" },
+            Scene = 0,
+            Scenes = [new Scene { Nodes = [0] }],
+            Nodes = [new Node { Mesh = 0 }],
+            Meshes = [new Mesh { Primitives = [new MeshPrimitive { Attributes = new() { ["POSITION"] = 0, ["NORMAL"] = 1 }, Indices = 2 }] }],
+            Accessors =
+            [
+                new Accessor { BufferView = 0, ComponentType = Accessor.ComponentTypeEnum.Float, Count = 3, Type = Accessor.TypeEnum.Vec3, Min = [0, 0, 1], Max = [1, 1, 3] },
+                new Accessor { BufferView = 0, ByteOffset = 12, ComponentType = Accessor.ComponentTypeEnum.Float, Count = 3, Type = Accessor.TypeEnum.Vec3 },
+                new Accessor { BufferView = 1, ComponentType = Accessor.ComponentTypeEnum.UnsignedShort, Count = 3, Type = Accessor.TypeEnum.Scalar },
+            ],
+            BufferViews = [new BufferView { Buffer = 0, ByteLength = 72, ByteStride = 24 }, new BufferView { Buffer = 0, ByteOffset = 72, ByteLength = 6 }],
+            Buffers = [new Ellatix.GltfApi.Buffer { ByteLength = buffer.Count }],
+        }, buffer.ToArray(), path);
+
+        using var loader = new GltfLoader(path);
+        loader.FlipZAxis();
+
+        Assert.Equal([0, 0, -1, 0, 0, -1, 1, 0, -2, 0, 1, 0, 0, 1, -3, 1, 0, 0],
+            MemoryMarshal.Cast<byte, float>(loader.GetBufferView(0)).ToArray());
+    }
 }
