@@ -236,23 +236,35 @@ namespace Ellatix.ImGuiApi.Internal
         [FieldOffset(112)]
         public byte CannotSkipItemsQueue;
 
+        [FieldOffset(113)]
+        private byte _sortDirectionBits;
+
         /// <summary>
         /// ImGuiSortDirection_Ascending or ImGuiSortDirection_Descending
         /// </summary>
-        [FieldOffset(113)]
-        public byte SortDirection;
+        public byte SortDirection
+        {
+            get => (byte)(_sortDirectionBits & 0x03);
+            set => _sortDirectionBits = (byte)((_sortDirectionBits & ~0x03) | (value & 0x03));
+        }
 
         /// <summary>
         /// Number of available sort directions (`0` to 3)
         /// </summary>
-        [FieldOffset(113)]
-        public byte SortDirectionsAvailCount;
+        public byte SortDirectionsAvailCount
+        {
+            get => (byte)((_sortDirectionBits >> 2) & 0x03);
+            set => _sortDirectionBits = (byte)((_sortDirectionBits & ~0x0C) | ((value & 0x03) << 2));
+        }
 
         /// <summary>
         /// Mask of available sort directions (1-bit each)
         /// </summary>
-        [FieldOffset(113)]
-        public byte SortDirectionsAvailMask;
+        public byte SortDirectionsAvailMask
+        {
+            get => (byte)((_sortDirectionBits >> 4) & 0x0F);
+            set => _sortDirectionBits = (byte)((_sortDirectionBits & 0x0F) | ((value & 0x0F) << 4));
+        }
 
         /// <summary>
         /// Ordered list of available sort directions (2-bits each)
@@ -261,9 +273,9 @@ namespace Ellatix.ImGuiApi.Internal
         public byte SortDirectionsAvailList;
 
         /// <summary>
-        /// Declared at offset 113, SortDirection, SortDirectionsAvailCount and
-        /// SortDirectionsAvailMask share the same byte, so writing any one of them changes what the
-        /// others read. The constructor writes 0 to all three, which leaves that byte zero.
+        /// SortDirection, SortDirectionsAvailCount and SortDirectionsAvailMask are separate
+        /// bitfields (2, 2 and 4 bits) of the same byte at offset 113. The constructor writes 0 to
+        /// all three, which leaves that byte zero.
         /// </summary>
         public ImGuiTableColumn()
         {
@@ -309,11 +321,12 @@ namespace Ellatix.ImGuiApi.Internal
             NavLayerCurrent = 0;
             AutoFitQueue = 0;
             CannotSkipItemsQueue = 0;
-            // These three assignments write the same byte at 113.
+            _sortDirectionBits = 0;
+            SortDirectionsAvailList = 0;
+            // These three assignments write separate bitfields of the same byte at 113.
             SortDirection = 0;
             SortDirectionsAvailCount = 0;
             SortDirectionsAvailMask = 0;
-            SortDirectionsAvailList = 0;
         }
     }
 
