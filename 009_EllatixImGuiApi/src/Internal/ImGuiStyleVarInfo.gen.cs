@@ -15,9 +15,13 @@ namespace Ellatix.ImGuiApi.Internal;
 [StructLayout(LayoutKind.Explicit, Size = 4), System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "InconsistentNaming")]
 public struct ImGuiStyleVarInfo
 {
-    [FieldOffset(0)] public uint Count;
-    [FieldOffset(1)] public ImGuiDataType DataType;
-    [FieldOffset(2)] public uint Offset;
+    [FieldOffset(0)] private byte _count;
+    [FieldOffset(1)] private byte _dataType;
+    [FieldOffset(2)] private ushort _offset;
+
+    public uint Count { readonly get => _count; set => _count = (byte)value; }
+    public ImGuiDataType DataType { readonly get => (ImGuiDataType)_dataType; set => _dataType = (byte)value; }
+    public uint Offset { readonly get => _offset; set => _offset = (ushort)value; }
 
     /// <summary>
     /// The default data type is S8, and Count and Offset start at 0.
