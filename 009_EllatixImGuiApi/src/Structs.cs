@@ -47,14 +47,31 @@ public struct ImFontBaked
     /// <summary>
     ///     // out // Total surface in pixels to get an idea of the font rasterization/texture cost (not exact, we approximate the cost of padding between glyphs)
     /// </summary>
-    [FieldOffset(76)] public uint MetricsTotalSurface;
+    public uint MetricsTotalSurface
+    {
+        get => _metricsAndFlags & 0x03FFFFFFu;
+        set => _metricsAndFlags = (_metricsAndFlags & ~0x03FFFFFFu) | (value & 0x03FFFFFFu);
+    }
     /// <summary>
-    /// These three fields share offset 79 and overlap the last byte of MetricsTotalSurface, so a
-    /// write through any of them changes the other three.
+    /// MetricsTotalSurface (26 bits), WantDestroy, LoadNoFallback and LoadNoRenderOnLayout (one bit
+    /// each) are bitfields of the same word at offset 76.
     /// </summary>
-    [FieldOffset(79)] public uint WantDestroy;
-    [FieldOffset(79)] public uint LoadNoFallback;
-    [FieldOffset(79)] public uint LoadNoRenderOnLayout;
+    [FieldOffset(76)] private uint _metricsAndFlags;
+    public uint WantDestroy
+    {
+        get => (_metricsAndFlags >> 26) & 1u;
+        set => _metricsAndFlags = (_metricsAndFlags & ~(1u << 26)) | ((value & 1u) << 26);
+    }
+    public uint LoadNoFallback
+    {
+        get => (_metricsAndFlags >> 27) & 1u;
+        set => _metricsAndFlags = (_metricsAndFlags & ~(1u << 27)) | ((value & 1u) << 27);
+    }
+    public uint LoadNoRenderOnLayout
+    {
+        get => (_metricsAndFlags >> 28) & 1u;
+        set => _metricsAndFlags = (_metricsAndFlags & ~(1u << 28)) | ((value & 1u) << 28);
+    }
     [FieldOffset(80)] public int LastUsedFrame;
     [FieldOffset(84)] public ImGuiID BakedId;
     [FieldOffset(88)] public ImFontPtr ContainerFont;
