@@ -529,6 +529,8 @@ public abstract partial class ImPlot
                 System.Runtime.InteropServices.Marshal.GetFunctionPointerForDelegate(getter2), (void*) data2,
                 count, 
                 flags);
+            GC.KeepAlive(getter1);
+            GC.KeepAlive(getter2);
         }
     }
     

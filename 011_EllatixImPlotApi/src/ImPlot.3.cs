@@ -142,6 +142,7 @@ namespace Ellatix.ImPlotApi
                 // data is passed through untouched and reaches the getter as its own argument, so
                 // it must stay valid for the whole call.
                 PInvoke.PlotBarsG(labelIdPtr, Marshal.GetFunctionPointerForDelegate(getter), (void*)data, count, barSize, flags);
+                GC.KeepAlive(getter);
             }
         }
 

@@ -607,8 +607,8 @@ public abstract unsafe partial class ImPlot
     }
     
     /// <summary>
-    /// The getter also crosses as a bare function pointer, so it must stay reachable at least until
-    /// this call returns. count is the number of points requested from it, with indexes 0 to count
+    /// The getter also crosses as a bare function pointer and is kept reachable until this call
+    /// returns. count is the number of points requested from it, with indexes 0 to count
     /// - 1.
     /// </summary>
     public static void PlotLineG(ImString labelId, ImPlotGetter getter, Ptr data, int count, ImPlotLineFlags flags = ImPlotLineFlags.None)
@@ -616,6 +616,7 @@ public abstract unsafe partial class ImPlot
         fixed (byte* labelId0 = &labelId.GetPinnableReference())
         {
             PInvoke.PlotLineG(labelId0, Marshal.GetFunctionPointerForDelegate(getter), data, count, flags);
+            GC.KeepAlive(getter);
         }
     }
     

@@ -271,6 +271,7 @@ public abstract unsafe partial class ImPlot
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
             PInvoke.PlotScatterG(labelIdPtr, Marshal.GetFunctionPointerForDelegate(getter), (void*)data, count, flags);
+            GC.KeepAlive(getter);
         }
     }
 
