@@ -71,6 +71,7 @@ public abstract unsafe partial class ImPlot
             // The delegate is marshalled to an unmanaged function pointer, which stays callable
             // only while the delegate object is reachable.
             PInvoke.PlotDigitalG((byte*)labelId_ptr, Marshal.GetFunctionPointerForDelegate<ImPlotGetter>(getter), (void*)data, count, flags);
+            GC.KeepAlive(getter);
         }
     }
 
