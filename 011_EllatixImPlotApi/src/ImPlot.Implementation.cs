@@ -45,6 +45,7 @@ public abstract partial class ImPlot
                     vertical,
                     Marshal.GetFunctionPointerForDelegate(formatter),
                     formatterData);
+                System.GC.KeepAlive(formatter);
             }
         }
         /// <summary>
@@ -67,6 +68,7 @@ public abstract partial class ImPlot
                     vertical,
                     Marshal.GetFunctionPointerForDelegate(formatter),
                     formatterData);
+                System.GC.KeepAlive(formatter);
             }
         }
         public static unsafe void Locator_Log10(
@@ -86,6 +88,7 @@ public abstract partial class ImPlot
                     vertical,
                     Marshal.GetFunctionPointerForDelegate(formatter),
                     formatterData);
+                System.GC.KeepAlive(formatter);
             }
         }
         public static unsafe void Locator_SymLog(
@@ -105,6 +108,7 @@ public abstract partial class ImPlot
                     vertical,
                     Marshal.GetFunctionPointerForDelegate(formatter),
                     formatterData);
+                System.GC.KeepAlive(formatter);
             }
         }
 

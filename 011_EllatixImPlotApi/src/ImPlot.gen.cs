@@ -52,6 +52,7 @@ namespace Ellatix.ImPlotApi
             // length is never compared with count.
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_float((byte**)labelIdsPtr, (float*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -65,6 +66,7 @@ namespace Ellatix.ImPlotApi
             fixed(float* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_float((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -76,6 +78,7 @@ namespace Ellatix.ImPlotApi
             // alive and unmoved for count elements until the call returns.
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_double((byte**)labelIdsPtr, (double*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -86,6 +89,7 @@ namespace Ellatix.ImPlotApi
             fixed(double* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_double((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -97,6 +101,7 @@ namespace Ellatix.ImPlotApi
             // total like any other value, since nothing here checks the sign.
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_sbyte((byte**)labelIdsPtr, (sbyte*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -107,6 +112,7 @@ namespace Ellatix.ImPlotApi
             fixed(sbyte* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_sbyte((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -119,6 +125,7 @@ namespace Ellatix.ImPlotApi
             // call.
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_byte((byte**)labelIdsPtr, (byte*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -129,6 +136,7 @@ namespace Ellatix.ImPlotApi
             fixed(byte* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_byte((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -138,6 +146,7 @@ namespace Ellatix.ImPlotApi
         {
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_short((byte**)labelIdsPtr, (short*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -148,6 +157,7 @@ namespace Ellatix.ImPlotApi
             fixed(short* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_short((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -157,6 +167,7 @@ namespace Ellatix.ImPlotApi
         {
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_ushort((byte**)labelIdsPtr, (ushort*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -167,6 +178,7 @@ namespace Ellatix.ImPlotApi
             fixed(ushort* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_ushort((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -176,6 +188,7 @@ namespace Ellatix.ImPlotApi
         {
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_int((byte**)labelIdsPtr, (int*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -186,6 +199,7 @@ namespace Ellatix.ImPlotApi
             fixed(int* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_int((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -195,6 +209,7 @@ namespace Ellatix.ImPlotApi
         {
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_uint((byte**)labelIdsPtr, (uint*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -205,6 +220,7 @@ namespace Ellatix.ImPlotApi
             fixed(uint* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_uint((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -216,6 +232,7 @@ namespace Ellatix.ImPlotApi
             // above 2^53 lose their lowest digits in that conversion.
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_long((byte**)labelIdsPtr, (long*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -226,6 +243,7 @@ namespace Ellatix.ImPlotApi
             fixed(long* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_long((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
@@ -237,6 +255,7 @@ namespace Ellatix.ImPlotApi
             // exact. Slice proportions stay correct to double precision.
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_ulong((byte**)labelIdsPtr, (ulong*)values, count, x, y, radius, Marshal.GetFunctionPointerForDelegate(text), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(text);
         }
 
         /// <summary>
@@ -249,6 +268,7 @@ namespace Ellatix.ImPlotApi
             fixed(ulong* valuesPtr = &values.GetPinnableReference())
             fixed(Ptr<byte>* labelIdsPtr = &labelIds.GetPinnableReference())
                 PInvoke.PlotPieChart_0_ulong((byte**)labelIdsPtr, valuesPtr, values.Length, x, y, radius, Marshal.GetFunctionPointerForDelegate(fmt), (void*)fmtData, angle0, flags);
+            GC.KeepAlive(fmt);
         }
 
         /// <summary>
