@@ -251,6 +251,9 @@ public unsafe abstract partial class ImPlot
         // data is handed to getter unchanged as an opaque pointer. Its layout is whatever getter
         // expects.
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
+        {
             PInvoke.PlotStairsG(labelIdPtr, Marshal.GetFunctionPointerForDelegate<ImPlotGetter>(getter), (void*)data, count, flags);
+            System.GC.KeepAlive(getter);
+        }
     }
 }
