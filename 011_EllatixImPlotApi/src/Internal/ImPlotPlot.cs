@@ -95,7 +95,7 @@ public struct ImPlotPlot
         TextBuffer = default;
         Items = default;
         CurrentX = ImAxis.X1;
-        CurrentY = ImAxis.X1;
+        CurrentY = ImAxis.Y1;
         FrameRect = default;
         CanvasRect = default;
         PlotRect = default;
