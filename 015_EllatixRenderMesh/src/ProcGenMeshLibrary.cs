@@ -202,10 +202,10 @@ public static class ProcGenMeshLibrary
 
         posPtr[0] = p0;
         posPtr[1] = p1;
-        posPtr[2] = p2;
-        posPtr[3] = p3;
+        posPtr[2] = p3;
+        posPtr[3] = p2;
 
-        AddGridIndices(indices, (int)startVertexIndex, resolutionX: 2, resolutionY: 2, flip: false);
+        AddGridIndices(indices, (int)startVertexIndex, resolutionX: 1, resolutionY: 1, flip: false);
     }
 
     public static unsafe void AddTriangle(in ProcGenMesh output, float3 p0, float3 p1, float3 p2)
@@ -236,8 +236,8 @@ public static class ProcGenMeshLibrary
                 output.OutUVs.AddRange<float2>([
                     float2.Zero with { },
                     new float2(0, 1),
-                    new float2(1, 1),
                     new float2(1, 0),
+                    new float2(1, 1),
                 ]);
         }
         else
@@ -354,9 +354,9 @@ public static class ProcGenMeshLibrary
         {
             var normal = normals[i];
 
-            // For a normal along +GlobalUp the cross product below would be a zero vector, so a
-            // fixed X tangent is used instead.
-            if (normal.Y >= 1.0f)
+            // For a normal along +GlobalUp or -GlobalUp the cross product below would be a zero
+            // vector, so a fixed X tangent is used instead.
+            if (MathF.Abs(normal.Y) >= 1.0f)
             {
                 outData[i] = new float4(1.0f, 0.0f, 0.0f, 1.0f);
                 continue;
@@ -480,12 +480,12 @@ public static class ProcGenMeshLibrary
     /// </summary>
     private static void GetRightUp(float3 normal, out float3 right, out float3 up)
     {
-        right = float3.Cross(normal, GlobalUp);
+        right = float3.Normalize(float3.Cross(normal, GlobalUp));
         var dot = float3.Dot(normal, GlobalUp);
         if (MathF.Abs(dot) > 0.9999f)
             right = GlobalRight * MathF.Sign(dot);
 
-        up = float3.Cross(right, normal);
+        up = float3.Normalize(float3.Cross(right, normal));
     }
 
     /// <summary>
@@ -744,7 +744,8 @@ public static class ProcGenMeshLibrary
             for (int i = 0; i < (int)vertCount; i++)
             {
                 var p = vertBuffer[i];
-                var n = p - origin;
+                var d = p - origin;
+                var n = d - float3.Normalize(new float3(d.X, 0, d.Z)) * radiusA;
                 var n_n = float3.Normalize(n);
                 nrmPtr[posIndex++] = n_n;
             }
