@@ -25,7 +25,7 @@ public class GliTexture : ITexture
     {
         // Gli texture stores slices as part of face
         // So we have to account for slices and faces
-        var size = _impl.ImageSize(level) / Extent.Z;
+        var size = _impl.ImageSize(level) / Math.Max(1, Extent.Z >> level);
         // A 3D texture has a single face, so the slice is found by offsetting from face 0 by whole
         // slices.
         if (_impl.Target == Target.Target3d)
