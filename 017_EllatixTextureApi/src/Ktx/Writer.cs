@@ -11,16 +11,34 @@ public static class Writer
             ? ktxTex
             : Converter.ToV2KtxTexture(texture);
 
-        var status = ktxTexture.SaveToFile(filePath);
-        if (status != KtxErrorCode.KTX_SUCCESS)
+        try
         {
-            throw new KtxTextureException($"Failed to save texture KtxErrorCode:{status}", status);
+            var status = ktxTexture.SaveToFile(filePath);
+            if (status != KtxErrorCode.KTX_SUCCESS)
+            {
+                throw new KtxTextureException($"Failed to save texture KtxErrorCode:{status}", status);
+            }
+        }
+        finally
+        {
+            if (texture is not KtxTexture)
+            {
+                ktxTexture.Destroy();
+            }
         }
     }
 
     public static void SaveToFile(TextureDescriptor descriptor, string filePath)
     {
         var handle = Converter.ToKtxTexture2Handle(descriptor);
-        SaveToFile(new KtxTexture((KtxTextureHandle)handle), filePath);
+        var ktxTexture = new KtxTexture((KtxTextureHandle)handle);
+        try
+        {
+            SaveToFile(ktxTexture, filePath);
+        }
+        finally
+        {
+            ktxTexture.Destroy();
+        }
     }
 }
