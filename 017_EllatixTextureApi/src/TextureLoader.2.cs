@@ -111,16 +111,34 @@ public static partial class TextureLoader
             case Ktx.KtxTexture ktx:
                 // Counters and tracing are updated before Destroy, so a texture that fails while
                 // being destroyed is still counted as unloaded.
-                RecordUnloadedTexture(texture);
-                ktx.Destroy();
+                try
+                {
+                    RecordUnloadedTexture(texture);
+                }
+                finally
+                {
+                    ktx.Destroy();
+                }
                 break;
             case Stb.StbTexture stb:
-                RecordUnloadedTexture(texture);
-                stb.Destroy();
+                try
+                {
+                    RecordUnloadedTexture(texture);
+                }
+                finally
+                {
+                    stb.Destroy();
+                }
                 break;
             case Gli.GliTexture gli:
-                RecordUnloadedTexture(texture);
-                gli.Destroy();
+                try
+                {
+                    RecordUnloadedTexture(texture);
+                }
+                finally
+                {
+                    gli.Destroy();
+                }
                 break;
             default:
                 // Textures of any other type leave the counters untouched.
