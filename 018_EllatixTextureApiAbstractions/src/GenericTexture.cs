@@ -104,12 +104,6 @@ public class GenericTexture : ITexture
         _dataSize = ByteSize.Of(textureData);
         // Offsets are measured against the source's own Data. They stay valid for the copy because
         // the copy keeps the same layout.
-        _imageMemory = BuildImageMemoryRangesFromTextureMips(texture);
-
-        _rowPitches = new ByteSize[texture.LevelCount];
-        for (int l = 0; l < texture.LevelCount; l++)
-            _rowPitches[l] = texture.RowPitch(l);
-
         _info = new CreateInfo()
         {
             Format = texture.Format,
@@ -121,6 +115,11 @@ public class GenericTexture : ITexture
             IsArray = texture.IsArray,
             DimensionCount = texture.DimensionCount
         };
+        _imageMemory = BuildImageMemoryRangesFromTextureMips(texture);
+
+        _rowPitches = new ByteSize[texture.LevelCount];
+        for (int l = 0; l < texture.LevelCount; l++)
+            _rowPitches[l] = texture.RowPitch(l);
     }
 
     /// <summary>
@@ -260,8 +259,11 @@ public class GenericTexture : ITexture
             CreateInfo info = MakeInfo(format, extent);
             info.IsArray = layers > 1;
             // Only a face count of exactly 6 marks the texture as a cubemap. The level, layer and
-            // face arguments are not copied into info, and info keeps a count of 1 for each.
+            // face arguments are copied into info.
             info.IsCubemap = faces == 6;
+            info.LevelCount = levels;
+            info.LayerCount = layers;
+            info.FaceCount = faces;
 
             FormatDescriptor descriptor = format.Descriptor();
             if (descriptor.IsBlockCompressed)
@@ -269,22 +271,24 @@ public class GenericTexture : ITexture
 
             ByteSize totalSize = ByteSize.Zero;
             ByteSize offset = ByteSize.Zero;
-            var ranges = new CreateImageRange[levels];
+            var ranges = new CreateImageRange[levels * layers * faces];
             for (int l = 0; l < levels; l++)
             {
-                // The height is clamped to at least 1, but the width is not. A width that shifts
-                // down to 0 gives a level size of 0, which is then raised to 1 byte. For example,
+                // The width and height are each clamped to at least 1. For example,
                 // a 256x64 RGBA8 texture at level 2 gives 64 * 16 * 4 = 4096 bytes.
-                ByteSize levelSize = (ByteSize)Math.Max(1ul, (ulong)((info.Extent.X >> l) * Math.Max(1, info.Extent.Y >> l) * descriptor.BlockSizeInBytes));
-                totalSize += levelSize;
-
-                ranges[l] = new CreateImageRange()
+                ByteSize levelSize = (ByteSize)Math.Max(1ul, (ulong)(Math.Max(1, info.Extent.X >> l) * Math.Max(1, info.Extent.Y >> l) * descriptor.BlockSizeInBytes));
+                for (int i = 0; i < layers * faces; i++)
                 {
-                    StartByteOffset = offset,
-                    ByteLength = levelSize,
-                    RowPitch = levelSize
-                };
-                offset += levelSize;
+                    totalSize += levelSize;
+
+                    ranges[l * layers * faces + i] = new CreateImageRange()
+                    {
+                        StartByteOffset = offset,
+                        ByteLength = levelSize,
+                        RowPitch = (ByteSize)(ulong)(Math.Max(1, info.Extent.X >> l) * descriptor.BlockSizeInBytes)
+                    };
+                    offset += levelSize;
+                }
             }
 
             return new GenericTexture(info, totalSize, ranges);

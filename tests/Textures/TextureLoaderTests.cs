@@ -118,6 +118,33 @@ public sealed class TextureLoaderTests : IDisposable
     }
 
     [Fact]
+    public void GenericTextureCopyOfAKtx2KeepsEachLevelsImage()
+    {
+        var data = MipChain();
+        var path = PathOf("copy.ktx2");
+        Ellatix.TextureApi.Ktx.Writer.SaveToFile(Descriptor(data, TextureFormat.R8G8B8A8_SRGB, new(8, 4, 1), 2), path);
+
+        var texture = TextureLoader.LoadFromFile(path);
+        var copy = new Ellatix.TextureApi.Abstractions.GenericTexture(texture);
+        TextureLoader.Unload(texture);
+
+        Assert.Equal(data[128..], copy.ImageData(1, 0, 0).ToArray());
+        copy.Destroy();
+    }
+
+    [Fact]
+    public void UncompressedGenericTextureHasItsLevelsAndRowPitches()
+    {
+        var texture = Ellatix.TextureApi.Abstractions.GenericTexture.Defaults.Uncompressed(TextureFormat.R8G8B8A8_UNorm, new(8, 4), levels: 2);
+
+        Assert.Equal(2, texture.LevelCount);
+        Assert.Equal(32, (int)texture.RowPitch(0));
+        Assert.Equal(16, (int)texture.RowPitch(1));
+        Assert.Equal(4 * 2 * 4, texture.ImageData(1, 0, 0).Length);
+        texture.Destroy();
+    }
+
+    [Fact]
     public void Ktx1RowsOfThreeByteTexelsArePaddedToFourBytes()
     {
         // A 3x2 GL_RGB8 image: 9 bytes of texels per row, each row padded to 12.
