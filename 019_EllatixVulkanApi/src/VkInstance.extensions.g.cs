@@ -448,6 +448,7 @@ public static unsafe partial class VkInstanceExtensions
     public static VkQueueFamilyProperties2 GetQueueFamilyProperties2KHR(this VulkanHandleWrapper<VkPhysicalDevice, VkInstance.FunctionTable> handle, int* pQueueFamilyPropertyCount)
     {
         VkQueueFamilyProperties2 pQueueFamilyProperties = new VkQueueFamilyProperties2();
+        if (*pQueueFamilyPropertyCount > 1) *pQueueFamilyPropertyCount = 1;
         GetQueueFamilyProperties2KHR(handle, pQueueFamilyPropertyCount, ref pQueueFamilyProperties);
         return pQueueFamilyProperties;
     }
@@ -462,6 +463,7 @@ public static unsafe partial class VkInstanceExtensions
     public static VkSparseImageFormatProperties2 GetSparseImageFormatProperties2KHR(this VulkanHandleWrapper<VkPhysicalDevice, VkInstance.FunctionTable> handle, in VkPhysicalDeviceSparseImageFormatInfo2 pFormatInfo, int* pPropertyCount)
     {
         VkSparseImageFormatProperties2 pProperties = new VkSparseImageFormatProperties2();
+        if (*pPropertyCount > 1) *pPropertyCount = 1;
         GetSparseImageFormatProperties2KHR(handle, in pFormatInfo, pPropertyCount, ref pProperties);
         return pProperties;
     }
