@@ -141,8 +141,8 @@ public class Atlas2DPartitioner : IRecycleImageViewPartitioner, Memory.ISize2D
     {
         BackingPartition = info;
         AtlasSize = info.Image.Extent.Width;
-        // Rows are kept as they are, so their slot positions and used slots carry over to the new
-        // backing partition.
+        // Rows are cleared, so the whole new backing partition is available.
+        Rows.Clear();
         RemainingSpace = AtlasSize;
     }
 
