@@ -26,11 +26,11 @@ public class DeviceEx : Device, IImageAllocator, IAllocator, IBufferAllocator
 
     /// <summary>
     /// Dispose suppresses finalization, so this runs only for a device that was never disposed, and
-    /// it reports that by throwing.
+    /// it reports that through a debug message.
     /// </summary>
     ~DeviceEx()
     {
-        throw new InvalidOperationException("Device was not disposed. Please call Dispose() to free resources.");
+        System.Diagnostics.Debug.WriteLine("Device was not disposed. Please call Dispose() to free resources.");
     }
 
     public ImageAllocationInfo AllocateImage(in string name, in VkImageCreateInfo imageCreateInfo, in AllocationInfo.CreateInfo allocateCreateInfo)
@@ -41,7 +41,12 @@ public class DeviceEx : Device, IImageAllocator, IAllocator, IBufferAllocator
 
         var memoryTypeIndex = PhysicalDevice.FindMemoryType(memoryRequirements.MemoryTypeBits, allocateCreateInfo.RequiredProperties,
             allocateCreateInfo.PreferredProperties);
-        var memory = this.AllocateMemory(PhysicalDevice, image, allocateCreateInfo.RequiredProperties, VkAllocator);
+        var imageAllocateInfo = new VkMemoryAllocateInfo
+        {
+            AllocationSize = memoryRequirements.Size,
+            MemoryTypeIndex = memoryTypeIndex
+        };
+        var memory = this.AllocateMemory(in imageAllocateInfo, VkAllocator);
         this.BindImageMemory(image, memory, ByteSize.Zero);
 
         this.SetDebugName(image, name);
