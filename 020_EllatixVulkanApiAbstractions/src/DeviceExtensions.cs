@@ -8,7 +8,7 @@ namespace Ellatix.VulkanApi.Abstractions;
 public static class DeviceExtensions
 {
     /// <summary>
-    /// Attachment indices are fixed: color 0, depth 1, resolve 2. A resolve attachment is added
+    /// Attachments are packed in the order color, depth, resolve, skipping absent ones. A resolve attachment is added
     /// only when sampleCount is not E1.
     /// </summary>
     public static unsafe VkRenderPass CreateDefaultRenderPass(
@@ -89,8 +89,8 @@ public static class DeviceExtensions
             }
         }
 
-        // These indices must match the order in which attachments are written into ptrAttachments
-        // below.
+        // These indices are updated below to match the order in which attachments are written into
+        // ptrAttachments.
         var colorAttachmentRef = new VkAttachmentReference { Attachment = 0, Layout = VkImageLayout.ColorAttachmentOptimal };
         var depthAttachmentRef = new VkAttachmentReference { Attachment = 1, Layout = VkImageLayout.DepthStencilAttachmentOptimal };
         var resolveAttachmentRef = new VkAttachmentReference { Attachment = 2, Layout = VkImageLayout.ColorAttachmentOptimal };
@@ -164,13 +164,24 @@ public static class DeviceExtensions
         var attachmentCount = 0;
         var dependencyCount = 0;
 
-        // Both color and depth are read with .Value, which throws InvalidOperationException if
-        // sampleColor or sampleDepth is false.
-        ptrAttachments[attachmentCount++] = colorAttachment!.Value;
-        ptrAttachments[attachmentCount++] = depthAttachment!.Value;
+        // Only the attachments that were created are written, and each reference gets its slot.
+        if (colorAttachment.HasValue)
+        {
+            colorAttachmentRef.Attachment = attachmentCount;
+            ptrAttachments[attachmentCount++] = colorAttachment.Value;
+        }
+        if (depthAttachment.HasValue)
+        {
+            depthAttachmentRef.Attachment = attachmentCount;
+            ptrAttachments[attachmentCount++] = depthAttachment.Value;
+        }
         if (isMsaa)
         {
-            ptrAttachments[attachmentCount++] = resolveAttachment!.Value;
+            if (resolveAttachment.HasValue)
+            {
+                resolveAttachmentRef.Attachment = attachmentCount;
+                ptrAttachments[attachmentCount++] = resolveAttachment.Value;
+            }
             ptrDependencies[dependencyCount++] = incomingDependency;
             ptrDependencies[dependencyCount++] = selfDependency!.Value;
         }
