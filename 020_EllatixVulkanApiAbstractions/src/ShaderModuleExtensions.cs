@@ -14,11 +14,14 @@ public static class ShaderModuleExtensions
         ReadOnlySpan<byte> bytes,
         VkAllocator allocator)
     {
-        var createInfo = new VkShaderModuleCreateInfo
+        fixed (byte* pinned = bytes)
         {
-            Code = bytes.Cast<byte, int>().AsPointer(),
-            CodeSize = (ByteSize64)ByteSize.Of(bytes),
-        };
-        return device.CreateShaderModule(ref createInfo, allocator);
+            var createInfo = new VkShaderModuleCreateInfo
+            {
+                Code = bytes.Cast<byte, int>().AsPointer(),
+                CodeSize = (ByteSize64)ByteSize.Of(bytes),
+            };
+            return device.CreateShaderModule(ref createInfo, allocator);
+        }
     }
 }
