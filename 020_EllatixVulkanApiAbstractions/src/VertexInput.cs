@@ -122,8 +122,7 @@ public class VertexInput
         for (var i = 0; i < info.Num; i++)
         {
             AddAttribute(location, binding, format, offset);
-            // In Normalize or Scale mode the step is always four bytes, whatever size the source
-            // type has.
+            // The step is the size of the source type in every mode.
             offset += info.GetBehaviourStride(mode);
             location += 1;
         }
@@ -138,8 +137,8 @@ public class VertexInput
 
     public VertexInput AddAttributeBinding<T>(int location, int binding, VkVertexInputRate vertexInputRate = VkVertexInputRate.Vertex, Behavior mode = Behavior.None)
     {
-        // The binding stride always uses Behavior.None, while the attributes use mode, so a mode
-        // other than None can make the offsets disagree with the stride.
+        // The binding stride always uses Behavior.None, while the attributes use mode; the sizes
+        // are the same in every mode, so the offsets agree with the stride.
         return AddBinding<T>(binding, vertexInputRate).AddAttribute<T>(location, binding, ByteSize.Zero, mode);
     }
 
@@ -357,11 +356,11 @@ public class VertexInput
         /// <param name="mode">The behaviour to query.</param>
         public ByteSize GetBehaviourStride(Behavior mode)
         {
-            // Any mode other than None takes a four-byte float slot.
+            // Normalized and scaled formats read the same number of bytes as the source type.
             return mode switch
             {
                 Behavior.None => Stride,
-                _ => ByteSize.Of<float>(),
+                _ => Stride,
             };
         }
 
