@@ -135,6 +135,8 @@ public static partial class AmbientOcclusionRenderer
     private static int _lastHeight;
     private static SimpleVkTexture _lastDepthTexture;
     private static SimpleVkTexture _lastNormalTexture;
+    // Blur pass count the blur pipeline was last built with
+    private static int _builtBlurPasses;
 
     // Whether a SSAO pass has run since the last rebuild
     private static bool _outputValid;
@@ -425,7 +427,7 @@ public static partial class AmbientOcclusionRenderer
         ]);
 
         // 4. Edge-sensitive blur (multi-pass)
-        int numPasses = GameSettings.Current.Graphics.AmbientOcclusionBlurPasses;
+        int numPasses = _builtBlurPasses;
         // The blur tile shrinks by 2 texels per pass in each direction, for example 4 passes gives
         // 56 by 40 texels per group. This count must agree with CACAO_BLUR_PASS_COUNT compiled
         // into the blur shader.
@@ -757,6 +759,7 @@ public static partial class AmbientOcclusionRenderer
             _ => "4"u8,
         };
         compileOptions.AddMacroDefinition("CACAO_BLUR_PASS_COUNT"u8, blurPassCount);
+        _builtBlurPasses = numPasses;
 
         _edgeSensitiveBlurPipeline = new(device);
         _edgeSensitiveBlurPipeline.CompileOptions = compileOptions;
