@@ -24,6 +24,8 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
     public readonly MeshBucketHandle[] DepthMeshBucketHandles;
     public readonly MeshBucketHandle[] RaytracedMeshBucketHandles;
     protected readonly int[] MaterialIndices;
+    private readonly IMeshRenderer<InstanceData>?[] _overrideRenderers;
+    private readonly HashSet<int> _prePassRemovedIndices = new();
     public bool Visible { get; set; } = true;
     public bool Invisible { get; protected set; } = false;
     public float4x4 Transform = float4x4.Identity;
@@ -59,6 +61,7 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
             ? Program.Instance.SuperMeshRenderSystem.MeshRendererSkinnedPbrRaytraced : null;
         RaytracedMeshBucketHandles = raytracedRender is null ? [] : new MeshBucketHandle[GltfAssetRef.Meshes.Length];
         MaterialIndices = new int[GltfAssetRef.Meshes.Length];
+        _overrideRenderers = new IMeshRenderer<InstanceData>?[GltfAssetRef.Meshes.Length];
 
         var customMaterialsPropagated = customMaterials ?? GltfAssetRef.Materials;
 
@@ -173,7 +176,7 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
                     ? RaytracedMeshBucketHandles[i]
                     : MeshBucketHandles[i], instanceData);
 
-            if (MeshPrePassRenderer != null)
+            if (MeshPrePassRenderer != null && !_prePassRemovedIndices.Contains(i))
                 prePassBucketSystem.DrawMeshInstance(PrePassMeshBucketHandles[i], instanceData);
         }
 
@@ -209,7 +212,7 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
     public void OverrideMaterial(int meshIndex, IMeshRenderer<InstanceData> renderer, bool castShadows,
         bool includeInPrePass = true)
     {
-        var mainBucketSys = MeshMainRenderer.MeshBucketSystem;
+        var mainBucketSys = _overrideRenderers[meshIndex]?.MeshBucketSystem ?? MeshMainRenderer.MeshBucketSystem;
         mainBucketSys.UnregisterMesh(MeshBucketHandles[meshIndex]);
         MeshBucketHandles[meshIndex] = renderer.MeshBucketSystem.RegisterMesh(
             GltfAssetRef.Meshes[meshIndex], renderer);
@@ -221,14 +224,17 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
                 GltfAssetRef.Meshes[meshIndex], renderer);
         }
 
+        _overrideRenderers[meshIndex] = renderer;
+
         if (!castShadows)
             ShadowIgnoreIndicies.Add(meshIndex);
 
         // The prepass registration is dropped only when includeInPrePass is false.
-        if (includeInPrePass)
+        if (includeInPrePass || _prePassRemovedIndices.Contains(meshIndex))
             return;
         var prepassBucketSys = Program.Instance.SuperMeshRenderSystem.OpaquePrePassBucketSystem;
         prepassBucketSys.UnregisterMesh(PrePassMeshBucketHandles[meshIndex]);
+        _prePassRemovedIndices.Add(meshIndex);
     }
 
     public float3 GetBonePosition(int boneIdx)
@@ -288,21 +294,29 @@ public class AnimatedRenderable : IDisposable, IModelDrawer, IGuiEditable, IAnim
         var mainBucketSys = MeshMainRenderer.MeshBucketSystem;
         var prePassBucketSys = Program.Instance.SuperMeshRenderSystem.OpaquePrePassBucketSystem;
 
-        foreach (var meshHandle in MeshBucketHandles)
+        for (var i = 0; i < MeshBucketHandles.Length; i++)
         {
-            mainBucketSys.UnregisterMesh(meshHandle);
+            (_overrideRenderers[i]?.MeshBucketSystem ?? mainBucketSys).UnregisterMesh(MeshBucketHandles[i]);
         }
 
         for (var i = 0; i < RaytracedMeshBucketHandles.Length; i++)
         {
             // Null mesh slots were never registered for ray tracing, so they are skipped here.
             if (GltfAssetRef.Meshes[i] is not { } _) continue;
-            mainBucketSys.UnregisterMesh(RaytracedMeshBucketHandles[i]);
+            (_overrideRenderers[i]?.MeshBucketSystem ?? mainBucketSys).UnregisterMesh(RaytracedMeshBucketHandles[i]);
         }
 
-        foreach (var prePassMeshHandle in PrePassMeshBucketHandles)
+        for (var i = 0; i < PrePassMeshBucketHandles.Length; i++)
         {
-            prePassBucketSys.UnregisterMesh(prePassMeshHandle);
+            if (_prePassRemovedIndices.Contains(i)) continue;
+            prePassBucketSys.UnregisterMesh(PrePassMeshBucketHandles[i]);
+        }
+
+        var shadowBucketSys = Program.Instance.SuperMeshRenderSystem.ShadowBucketSystem;
+        for (var i = 0; i < DepthMeshBucketHandles.Length; i++)
+        {
+            if (GltfAssetRef.Meshes[i] is not { } _) continue;
+            shadowBucketSys.UnregisterMesh(DepthMeshBucketHandles[i]);
         }
     }
 
