@@ -81,9 +81,7 @@ public abstract class AssetManager<T> : IAssetManager<T>
     {
         if (!AssetMap.TryGetValue(name, out var asset)) return default;
 
-        AssetMap.TryRemove(name, out _);
-
-        return default;
+        return asset;
     }
 
     public T GetOrLoad(AssetName name)
@@ -95,6 +93,9 @@ public abstract class AssetManager<T> : IAssetManager<T>
         {
             try
             {
+                // Another thread may have finished loading before the flag was set.
+                if (AssetMap.TryGetValue(name, out asset)) return asset;
+
                 // Only the thread that set the loading flag creates the asset.
                 var loadedAsset = CreateAsset(name);
 
