@@ -376,7 +376,7 @@ namespace DORDEREN
             public UiContext(UiContext context, TrueAnomaly startTrueAnomaly, TrueAnomaly endTrueAnomaly)
             {
                 Astronomical = context.Astronomical;
-                Orbiter = context.Astronomical as Celestial;
+                Orbiter = context.Orbiter;
                 CelestialPositionEgo = context.CelestialPositionEgo;
                 CelestialPositionScreen = context.CelestialPositionScreen;
                 ShowEncounterWith = context.ShowEncounterWith;
