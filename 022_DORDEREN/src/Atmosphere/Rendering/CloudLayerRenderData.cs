@@ -189,9 +189,7 @@ namespace DORDEREN.Atmosphere.Rendering
             var twoDimensionalCloudColorMap = cloudLayerReference.TwoDimensionalCloud.Texture?.Get() ?? TextureReference.EmptyWhite;
             var twoDimensionalCloudNormalMap = cloudLayerReference.TwoDimensionalCloud.NormalMap?.Get();
             var detailMapTexture = volumetricCloud.Detail.Texture.Get();
-            // UpdateStaticData later recomputes only the volumetric, detail and selector flags.
-            // The two-dimensional flags and the volumetric color map flag keep the values computed
-            // here.
+            // UpdateStaticData later recomputes these flags from the new layer settings.
             var twoDimensionalCloudColorIsCubemap = IsCubemapTexture(twoDimensionalCloudColorMap);
             var twoDimensionalNormalMapIsCubemap = twoDimensionalCloudNormalMap != null && IsCubemapTexture(twoDimensionalCloudNormalMap);
             var volumetricCloudColorIsCubemap = IsCubemapTexture(staticLayerDataToCopyVolumetricColorMap);
@@ -369,6 +367,12 @@ namespace DORDEREN.Atmosphere.Rendering
             _volumetricTextureIsSingleChannel = IsSingleChannelTexture(volumetricsTextureReference);
             _detailTextureIsCubemap = IsCubemapTexture(cloudLayerReference.VolumetricCloud.Detail.Texture?.Get() ?? TextureReference.EmptyWhite);
             _detailSelectorTextureIsCubemap = IsCubemapTexture(cloudLayerReference.VolumetricCloud.Detail.DetailSelector?.Get() ?? TextureReference.EmptyBlack);
+            var twoDimensionalColorMap = cloudLayerReference.TwoDimensionalCloud.Texture?.Get() ?? TextureReference.EmptyWhite;
+            _twoDimensionalColorIsCubemap = IsCubemapTexture(twoDimensionalColorMap);
+            _twoDimensionalColorIsSingleChannel = IsSingleChannelTexture(twoDimensionalColorMap);
+            var twoDimensionalNormalMap = cloudLayerReference.TwoDimensionalCloud.NormalMap?.Get();
+            _twoDimensionalNormalMapIsCubemap = twoDimensionalNormalMap != null && IsCubemapTexture(twoDimensionalNormalMap);
+            _volumetricColorIsCubemap = IsCubemapTexture(cloudLayerReference.VolumetricCloud.VolumetricsColorMap?.Get() ?? TextureReference.EmptyWhite);
 
             var terrainColorTexture = TextureReference.EmptyCubemap;
             if (cloudLayerReference.MatchGroundColor.Value) {
