@@ -671,6 +671,9 @@ namespace DORDEREN.Atmosphere.Rendering
             {
                 foreach (var cloudLayerRenderData in layersRenderData)
                 {
+                    if (cloudLayerRenderData == null)
+                        continue;
+
                     // Existing pipelines are destroyed first so that a rebuild replaces them and
                     // does not leave the old ones alive.
                     cloudLayerRenderData.DestroyPipelines();
@@ -798,7 +801,7 @@ namespace DORDEREN.Atmosphere.Rendering
                 return;
 
             var layersRenderData = _planetToCloudRenderData[atmosphericBody.Hash];
-            if (layersRenderData == null)
+            if (layersRenderData == null || Array.TrueForAll(layersRenderData, layer => layer == null))
                 return;
 
             var camera = inViewport.GetCamera();
@@ -862,7 +865,7 @@ namespace DORDEREN.Atmosphere.Rendering
 
                 foreach (var layerRenderData in layersRenderData)
                 {
-                    var computePipelineWrapper = layerRenderData.TwoDimensionalCloudsPipeline;
+                    var computePipelineWrapper = layerRenderData?.TwoDimensionalCloudsPipeline;
 
                     if (computePipelineWrapper == null)
                     {
@@ -1226,7 +1229,7 @@ namespace DORDEREN.Atmosphere.Rendering
         {
             foreach (var cloudLayerRenderData in layersRenderData)
             {
-                cloudLayerRenderData.UpdateCommonFrameData(frameIndex, simulationDeltaTime, cameraEgoToPlanetCcf);
+                cloudLayerRenderData?.UpdateCommonFrameData(frameIndex, simulationDeltaTime, cameraEgoToPlanetCcf);
             }
         }
 
@@ -1234,7 +1237,7 @@ namespace DORDEREN.Atmosphere.Rendering
         {
             foreach (var cloudLayerRenderData in layersRenderData)
             {
-                cloudLayerRenderData.UpdateVolumetricsFrameData(planetRelativeCameraPosition, frameIndex, simulationDeltaTime, previousFrameViewProjection);
+                cloudLayerRenderData?.UpdateVolumetricsFrameData(planetRelativeCameraPosition, frameIndex, simulationDeltaTime, previousFrameViewProjection);
             }
         }
 
@@ -1254,6 +1257,9 @@ namespace DORDEREN.Atmosphere.Rendering
 
             foreach (var cloudLayerRenderInfo in layersRenderData)
             {
+                if (cloudLayerRenderInfo == null)
+                    continue;
+
                 // Camera inside the shell: the front pass is keyed at 0 and a back pass after it.
                 // Example with distance 6375, bottom 6371 and top 6381: keys 0 and 12746.
                 if (cameraDistanceFromPlanetCenter >= cloudLayerRenderInfo.BottomRadius &&
@@ -1385,7 +1391,7 @@ namespace DORDEREN.Atmosphere.Rendering
             {
                 foreach (var cloudLayerRenderData in layersRenderData)
                 {
-                    cloudLayerRenderData.Dispose();
+                    cloudLayerRenderData?.Dispose();
                 }
             }
 
@@ -1706,7 +1712,7 @@ namespace DORDEREN.Atmosphere.Rendering
                                 continue;
 
                             SelectedLayer.OnDataLoad(Mod.Empty);
-                            layersRenderData[i].UpdateStaticData(_renderer, SelectedPlanet, layers[i], orbitTransitionStart, orbitTransitionEnd, maxShadowsAltitude);
+                            layersRenderData[i]?.UpdateStaticData(_renderer, SelectedPlanet, layers[i], orbitTransitionStart, orbitTransitionEnd, maxShadowsAltitude);
                         }
 
                         _cloudShadowsRenderer.PopulatePlanets(_planetToCloudRenderData, _worleyNoise3dTarget);

@@ -52,7 +52,8 @@ public class CloudShadowRenderData : IDisposable
     {
         Span<VkWriteDescriptorSet> writeDescriptorSets = stackalloc VkWriteDescriptorSet[3];
         // Null layers count as zero, so the static data gets LayerCount 0 and the loop below is
-        // skipped.
+        // skipped. Null entries (layers without render data) are left out.
+        layers = layers == null ? null : Array.FindAll(layers, layer => layer != null);
         var numLayers = layers?.Length ?? 0;
         // Binding 0 - The Volumetric Cloud Noise 3D Texture
         var noiseImageInfo = new VkDescriptorImageInfo
@@ -175,11 +176,15 @@ public class CloudShadowRenderData : IDisposable
     {
         // Since the debug gui changes data at runtime, it makes it easier to make this a dynamic update, even though the data can probably be stored statically
         ref var dynamicData = ref _dynamicShadowDataMemory.Offset(frameIndex * DynamicUboStride).As<DynamicShadowDataArray>();
+        // Null entries are skipped, so the slots match the static data's layer order.
+        var slot = 0;
         for (var i = 0; i < activeLayerData.Length; i++)
         {
             var rd = activeLayerData[i];
+            if (rd == null)
+                continue;
             // Value copy; written back after the fields are filled.
-            var dynamicShadowData = dynamicData.DynamicLayerData[i];
+            var dynamicShadowData = dynamicData.DynamicLayerData[slot];
             dynamicShadowData.WorldToCloud = rd.GetWorldToCloud().Pack();
             dynamicShadowData.DetailMapFrame = rd.GetDetailMapFrame();
             // Only the fractional part is kept, so the offset stays in [0, 1) and keeps float
@@ -187,7 +192,7 @@ public class CloudShadowRenderData : IDisposable
             var noiseFrame = Utils.GetFractionalPart(rd.GetNoiseScroll() / rd.AverageNoiseScale);
             dynamicShadowData.AverageNoiseOffset = new float4(noiseFrame.Pack(), 0);
 
-            dynamicData.DynamicLayerData[i] = dynamicShadowData;
+            dynamicData.DynamicLayerData[slot++] = dynamicShadowData;
         }
     }
 

@@ -368,7 +368,7 @@ public partial class CloudShadowVolume : IDisposable
     }
 
     /// <summary>
-    /// Requires a non-empty array, because index 0 is read unconditionally. On equal speeds the
+    /// Requires at least one non-null entry; null entries are skipped. On equal speeds the
     /// earlier layer wins, since the comparison is strict.
     /// </summary>
     private static CloudLayerRenderData GetShadowVolumeAnchorLayer(CloudLayerRenderData[] layersRenderData)
@@ -379,7 +379,7 @@ public partial class CloudShadowVolume : IDisposable
         CloudLayerRenderData anchorLayer = layersRenderData[0];
         for (int i = 1; i < layersRenderData.Length; i++)
         {
-            if (layersRenderData[i].AngularRotationSpeedLength < anchorLayer.AngularRotationSpeedLength)
+            if (layersRenderData[i] != null && (anchorLayer == null || layersRenderData[i].AngularRotationSpeedLength < anchorLayer.AngularRotationSpeedLength))
             {
                 anchorLayer = layersRenderData[i];
             }
@@ -455,6 +455,8 @@ public partial class CloudShadowVolume : IDisposable
         float maxCloudRadius = float.NegativeInfinity;
         foreach (var layer in layersRenderData)
         {
+            if (layer == null)
+                continue;
             minCloudRadius = MathF.Min(layer.BottomRadius, minCloudRadius);
             maxCloudRadius = MathF.Max(layer.TopRadius, maxCloudRadius);
         }
@@ -594,6 +596,8 @@ public partial class CloudShadowVolume : IDisposable
         int2 threadGroupCount = Utils.GetComputeThreadGroups(new int2(SHADOW_VOLUME_HORIZONTAL_RESOLUTION, SHADOW_VOLUME_VERTICAL_RESOLUTION), SHADOW_VOLUME_THREAD_GROUP_SIZE);
         foreach (var renderData in layersRenderData)
         {
+            if (renderData == null)
+                continue;
             _shadowVolumePushConstants.FirstPass = firstPass ? 1 : 0;
             ComputePipelineWrapper directWrapper = _shadowVolumeUseFlip ? renderData.ShadowVolumeDirectFlipPipeline : renderData.ShadowVolumeDirectFlopPipeline;
             ComputePipelineWrapper ambientWrapper = _shadowVolumeUseFlip ? renderData.ShadowVolumeAmbientFlipPipeline : renderData.ShadowVolumeAmbientFlopPipeline;
