@@ -636,6 +636,14 @@ public partial class BiomeMapsExporter
             largest.Border.AddRange(region.Border);
             largest.Adjacent.UnionWith(region.Adjacent);
             largest.Adjacent.Remove(region);
+            largest.Adjacent.Remove(largest);
+            foreach (var neighbour in region.Adjacent)
+            {
+                if (neighbour == largest)
+                    continue;
+                neighbour.Adjacent.Remove(region);
+                neighbour.Adjacent.Add(largest);
+            }
 
             // Removal waits until after the loop so the index walk never skips an element.
             removed.Add(region);
@@ -1027,6 +1035,13 @@ public partial class BiomeMapsExporter
             }
 
             var runEnd = x - 1;
+            if (sp >= stack.Length)
+            {
+                var bigger = ArrayPool<Span>.Shared.Rent(stack.Length * 2);
+                Array.Copy(stack, 0, bigger, 0, sp);
+                ArrayPool<Span>.Shared.Return(stack);
+                stack = bigger;
+            }
             stack[sp++] = new Span(runStart, runEnd, ry);
         }
     }
@@ -1305,6 +1320,7 @@ public partial class BiomeMapsExporter
 
 
         _renderer.Device.DestroySampler(_pointClampSampler, null);
+        _pointClampSampler = default;
     }
     #region Break down Functions
 
