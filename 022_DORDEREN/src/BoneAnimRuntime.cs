@@ -96,13 +96,13 @@ namespace DORDEREN
 
         public void SampleCurrentAnimation()
         {
-            // Requires a current animation and a positive LoopPeriod. Update calls this only after
-            // its null check.
+            // Requires a current animation; a non-positive LoopPeriod samples time zero. Update calls
+            // this only after its null check.
             var period = CurrentAnimation!.LoopPeriod;
             var animTime = TimeSinceTransition / period;
             // Takes the fractional part of the time in periods. With time 5.3 and period 2,
             // animTime is 2.65 and the looped time is 0.65 * 2 = 1.3.
-            var looped = (animTime - MathF.Floor(animTime)) * period;
+            var looped = period > 0f ? (animTime - MathF.Floor(animTime)) * period : 0f;
             CurrentAnimation.Sample(looped, Transforms.AsSpan());
         }
 
