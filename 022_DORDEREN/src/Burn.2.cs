@@ -303,10 +303,11 @@ public class BurnPlan
         if (!(_burns.Count > 0))
             return null;
 
+        // The latest burn whose flight plan covers the time holds the newest patch.
         PatchedConic patch = null;
-        foreach (var burn in _burns)
+        for (int i = _burns.Count - 1; i >= 0 && patch == null; i--)
         {
-            patch = burn.FlightPlan.TryFindPatch(time);
+            patch = _burns[i].FlightPlan.TryFindPatch(time);
         }
 
         return patch;
