@@ -162,6 +162,7 @@ public partial class Burn : IDisposable, IEquatable<Burn>, ICursorTarget
         GC.SuppressFinalize(this);
         SphereGizmo.Dispose();
         ConeGizmo.Dispose();
+        ConeReverseGizmo.Dispose();
     }
 
     /// <summary>
