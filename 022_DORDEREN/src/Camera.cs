@@ -214,12 +214,12 @@ namespace DORDEREN
         }
 
         /// <summary>
-        /// The translation is given in ECL axes. While following, it is turned into the target's
-        /// body-fixed frame.
+        /// The translation is given in ECL axes. While following with NoRotation off, it is turned
+        /// into the target's body-fixed frame.
         /// </summary>
         public override void Translate(double3 translation)
         {
-            if (_following is IFollowable followable)
+            if (!NoRotation && _following is IFollowable followable)
             {
                 LocalPosition += translation.Transform(followable.GetBodyFixed2Ecl().Inverse());
             }
@@ -773,9 +773,9 @@ namespace DORDEREN
             var differentTargets = _following != target;
             // move camera relative to the target's size
             double3 offset = (float)target.MeanRadius * 2.5 * GetForwardEcl();
+            _following = target;
             PositionEcl = target.GetPositionEcl() + offset;
 
-            _following = target;
             _tidalLocking = tidalLocking;
             if (differentTargets && alert)
                 AlertFollowing();
