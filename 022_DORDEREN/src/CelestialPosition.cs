@@ -137,8 +137,8 @@ public readonly struct CelestialPosition
                 default:
                     // Open orbits have no period to wrap into, so the two times are combined
                     // directly.
-                    if (patchStartSincePe < 0) patchStartSincePe = patchStartSincePe.NegativeValue;
-                    gameTime += pointSincePe + patchStartSincePe;
+                    if (patchStartSincePe < 0) gameTime += pointSincePe + patchStartSincePe.NegativeValue;
+                    else gameTime += pointSincePe - patchStartSincePe;
                     break;
             }
         }
