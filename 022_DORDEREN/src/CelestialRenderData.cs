@@ -172,9 +172,9 @@ public readonly struct CelestialRenderData
         if (biomeControlRef == null || !biomeControlRef.TextureAsset.Texture.IsCubemap) biomeControlRef = TextureReference.EmptyCubemap;
         SetTextureRef(this, 6, biomeControlRef);
 
-        // This keeps heightRef as chosen above, not any replacement that SetTextureRef looks up
+        // This takes slot 0, which holds any replacement that SetTextureRef looks up
         // through ModLibrary.
-        _heightMapData = heightRef;
+        _heightMapData = _textures[0];
 
         // Static, so the struct is passed in explicitly. The copy shares the same arrays, so the
         // writes land in this instance.
