@@ -168,7 +168,7 @@ public class CelestialSystem : IListable, IKeyed
         for (var i = _all.Count - 1; i >= 0; --i)
         {
             if (_all.GetIndex(i) is not Vehicle vehicle) continue;
-            _all.Deregister(vehicle);
+            Deregister(vehicle);
             vehicle.Dispose();
         }
     }
