@@ -480,12 +480,12 @@ public class ChannelWrapper : IChannel
 
         var pitch = 1f;
 
-        // Speed 5 gives 1 + 5/5 = 2; speed 10 and above hits MaxPitch 3. Below speed 1, pitch
-        // follows speed, floored at 0.25.
+        // Speed 1 gives 1; speed 6 gives 1 + 5/5 = 2; speed 11 and above hits MaxPitch 3. Below
+        // speed 1, pitch follows speed, floored at 0.25.
         if (Universe.SimulationSpeed >= 1 &&
             SoundReference.SimSpeedRule is SimSpeedRule.All or SimSpeedRule.OnlyHigher)
         {
-            pitch = float.Min(1 + (float)Universe.SimulationSpeed / SimSpeedPitchFactor, MaxPitch);
+            pitch = float.Min(1 + ((float)Universe.SimulationSpeed - 1) / SimSpeedPitchFactor, MaxPitch);
         }
         else if (Universe.SimulationSpeed < 1 &&
                  SoundReference.SimSpeedRule is SimSpeedRule.All or SimSpeedRule.OnlyLower)
