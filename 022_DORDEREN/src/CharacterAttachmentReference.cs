@@ -39,7 +39,7 @@ public class CharacterAttachmentReference : SerializedId, IKeyed
         Source?.OnDataLoad(mod);
 
         // Null entries in Materials are skipped.
-        foreach (var materialSet in Materials)
+        foreach (var materialSet in Materials ?? new List<PbrMaterialReference>())
         {
             if (materialSet != null)
             materialSet.OnDataLoad(mod);
