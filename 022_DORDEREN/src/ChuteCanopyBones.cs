@@ -36,7 +36,7 @@ public static class ChuteCanopyBones
     {
         List<string>? names = skeleton.BoneNames;
 
-        if (names == null)
+        if (names == null || skeleton.DefaultLocalPose is not { } pose)
         {
             return 0;
         }
@@ -55,7 +55,7 @@ public static class ChuteCanopyBones
                 continue;
             }
 
-            float3 p = skeleton.DefaultLocalPose[i].Translation;
+            float3 p = pose[i].Translation;
             // Radius is taken in the XZ plane, so Y is the canopy axis; with no matching bone the
             // result stays 0.
             maxRadius = float.Max(maxRadius, MathF.Sqrt(p.X * p.X + p.Z * p.Z));
