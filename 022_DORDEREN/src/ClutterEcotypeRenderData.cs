@@ -254,9 +254,9 @@ public class ClutterEcotypeRenderData : IDisposable
             _boundingSphereRadii[i] = (float)boundingSphereRadius;
 
             ClutterObjectTemplate clutterObject = ecotypeReference.ClutterObjects[i];
-            // MinScreenSizePixels is read for every index up to MaxLodSplits, so each object's
-            // Lods list must have at least that many entries.
-            for (int lodIndex = 0; lodIndex < ClutterCubeCellGrid.MaxLodSplits; lodIndex++)
+            // MinScreenSizePixels is read for each LOD the object defines, up to MaxLodSplits.
+            // Splits beyond the object's Lods list keep their default value.
+            for (int lodIndex = 0; lodIndex < Math.Min(ClutterCubeCellGrid.MaxLodSplits, clutterObject.Lods.Count); lodIndex++)
             {
                 GroundClutterLodReference lod = clutterObject.Lods[lodIndex];
 
