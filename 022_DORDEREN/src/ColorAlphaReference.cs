@@ -30,6 +30,7 @@ public class ColorAlphaReference : IDataReference
         G = color.Y;
         B = color.Z;
         A = color.W;
+        Value = new float4(R, G, B, A); // Implicit conversion
     }
 
     /// <summary>
@@ -41,9 +42,10 @@ public class ColorAlphaReference : IDataReference
         G = g;
         B = b;
         A = a;
+        Value = new float4(R, G, B, A); // Implicit conversion
     }
     /// <summary>
-    /// Stays default until OnDataLoad runs, since no constructor calls it. Both conversions below
+    /// Set by the in-code constructors, and by OnDataLoad after XML deserialisation. Both conversions below
     /// read this rather than R, G, B and A.
     /// </summary>
     [XmlIgnore]

@@ -27,10 +27,11 @@ public class ColorRgbReference : IDataReference
         R = color.X;
         G = color.Y;
         B = color.Z;
+        Value = color; // Implicit conversion
     }
     
     /// <summary>
-    /// Stays default until OnDataLoad runs, because the float3 constructor does not call it.
+    /// Set by the float3 constructor, and by OnDataLoad after XML deserialisation.
     /// </summary>
     [XmlIgnore]
     public Color.Preset Value { get; protected set; } = default;

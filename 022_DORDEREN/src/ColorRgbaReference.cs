@@ -23,6 +23,7 @@ public class ColorRgbaReference : ColorRgbReference
     public ColorRgbaReference(float4 color) : base(new float3(color.X, color.Y, color.Z))
     {
         A = color.W;
+        Value = color; // Implicit conversion
     }
 
     /// <summary>
