@@ -179,7 +179,7 @@ public class CompoundChannelWrapper(CompoundSound compoundSound) : IChannel
     {
         if (ChannelStart is { } startChannel && startChannel.IsPaused()) return true;
         if (Channel is { } mainChannel && mainChannel.IsPaused()) return true;
-        if (ChannelStop is { } stopChannel && stopChannel.IsPaused()) return true;
+        if (ChannelStart == null && Channel == null && ChannelStop is { } stopChannel && stopChannel.IsPaused()) return true;
         return false;
     }
 }
