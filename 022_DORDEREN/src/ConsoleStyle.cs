@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Ellatix.ImGuiApi;
 using Ellatix.Numerics;
 
@@ -142,6 +143,8 @@ public static partial class ConsoleStyle
     private static int _windowDepth;
     private static int _modalDepth;
     private static bool _bodyActive;
+    // Body state of the enclosing window or modal, set aside while a modal is open
+    private static readonly Stack<bool> _modalOuterBodyActive = new();
 
     // Resolved-font cache keyed on the UI frame count - Fonts.TryGetValue runs once per frame, not once per Push/Measure call
     private static ImFontPtr _interfaceFont;
@@ -779,6 +782,8 @@ public static partial class ConsoleStyle
         }
 
         _modalDepth++;
+        _modalOuterBodyActive.Push(_bodyActive);
+        _bodyActive = false;
         _windowPos = GetWindowPos();
         _windowSize = GetWindowSize();
 
@@ -827,6 +832,7 @@ public static partial class ConsoleStyle
         PopStyleColor(2);
         PopStyleVar(3);
         _modalDepth--;
+        _bodyActive = _modalOuterBodyActive.Pop();
     }
 
     // Body = child region over the layout's body rect, inset by the content padding
