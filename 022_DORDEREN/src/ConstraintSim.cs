@@ -38,6 +38,7 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
     public CollidableProperty<float> BodyTerrainAccumulatedImpulse;
     public readonly Dictionary<BodyHandle, VehicleUpdateState> HandleToState = new(128);
     public bool IsAnyConstrained = false;
+    private readonly object _terrainContactLock = new();
 
     // Static-object colliders begin generating contacts only within this far of their owning body. Wholly arbitrary...
     private const double STATIC_OBJECT_COLLIDER_RANGE_METERS = 300.0;
@@ -685,7 +686,10 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
             }
         }
 
-        AccumulateTerrainContactNormal(sourceState, source, other, ref manifold, sourceIsA);
+        lock (_terrainContactLock)
+        {
+            AccumulateTerrainContactNormal(sourceState, source, other, ref manifold, sourceIsA);
+        }
 
         // New pairs may have no cache entry yet. For those the terrain contact is not recorded
         // this pass.
@@ -696,7 +700,10 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
 
         // This is the impulse already stored for this pair's constraint handle.
         var accumulatedImpulse = Simulation.Solver.GetAccumulatedImpulseMagnitude(cache.ConstraintHandle);
-        DetectTerrainContact(sourceState, source, other, pair, accumulatedImpulse, contactCenter, sourceSubShapeIdx);
+        lock (_terrainContactLock)
+        {
+            DetectTerrainContact(sourceState, source, other, pair, accumulatedImpulse, contactCenter, sourceSubShapeIdx);
+        }
     }
 
     // Sums the contact normals, pointing away from the source body, of a dynamic body's contacts with ground statics.
@@ -723,7 +730,7 @@ public sealed partial class ConstraintSim : IPooled, IDisposable
         }
     }
 
-    // Sets impact state and event. Shall be called from a single thread.
+    // Sets impact state and event. Shall be called while holding _terrainContactLock.
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     private void DetectTerrainContact(VehicleUpdateState sourceState, CollidableReference source, CollidableReference other, CollidablePair pair,
         float accumulatedImpulse, Vector3 contactCenter, int sourceSubShapeIdx)
