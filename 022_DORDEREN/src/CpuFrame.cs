@@ -48,9 +48,10 @@ namespace DORDEREN
         }
 
         /// <summary>
-        /// False when no array is rented, because a comparison against a null length is false.
+        /// False when no array is rented. A frame is also full once the next index would be
+        /// ushort.MaxValue, even when the rented array is larger.
         /// </summary>
-        public bool FrameSizeTooSmall => _pos >= _samples?.Length;
+        public bool FrameSizeTooSmall => _samples != null && _pos >= Math.Min(_samples.Length, ushort.MaxValue);
 
         public bool IsValid => _samples != null && !FrameSizeTooSmall;
 

@@ -114,9 +114,10 @@ public class ProfilerFrame {
 	}
 
 	/// <summary>
-	/// False while no array is rented, because comparing against a null length is false.
+	/// False while no array is rented. A frame is also full once the next index would be
+	/// ushort.MaxValue, even when the rented array is larger.
 	/// </summary>
-	public bool FrameSizeTooSmall => _pos >= _samples?.Length;
+	public bool FrameSizeTooSmall => _samples != null && _pos >= Math.Min(_samples.Length, ushort.MaxValue);
 	public bool IsValid => _samples != null && !FrameSizeTooSmall;
 
 	public void Clear() {
