@@ -364,6 +364,7 @@ public class CubeCellGrid : IDisposable
         ObjectSeparation = objectSeparation;
         GenerationRange = generationRange;
         UpdateGridProperties();
+        PreviousCell = new Cell(-1, -1, -1);
     }
 
     /// <summary>
