@@ -379,7 +379,7 @@ public class CubeMesh : SerializedId
             // Scale the snap distance by the subdivision ratios past the first snapped layer.
             for (int layer = Layers.Count - 1; layer > firstSnappedLayerIndex; layer--)
             {
-                SnapDistance *= subdivisions[layer].Ratio;
+                SnapDistance *= subdivisions[layer + 1].Ratio;
             }
 
             int snapRatio = 1;
