@@ -180,8 +180,9 @@ namespace DORDEREN
                 }
                 if (ImGui.IsMouseDragging(ImGuiMouseButton.Middle))
                 {
-                    // Panning only shifts Min. Drawing uses Min + DataSize.
+                    // Panning shifts Min and Max together. Drawing uses Min + DataSize.
                     plotState.Min += deltaData;
+                    plotState.Max += deltaData;
                 }
             }
         }
@@ -404,6 +405,8 @@ namespace DORDEREN
 
             var center = 0.5f * (max + min);
             var size = 1.2f * (max - min);
+            if (!(size.X > 0f)) size.X = 1f;
+            if (!(size.Y > 0f)) size.Y = 1f;
             state.Min = center - 0.5f * size;
             state.Max = center + 0.5f * size;
             state.DataSize = size;
