@@ -57,7 +57,12 @@ public class DeviceMeshInterleaved
             // With ray tracing enabled, both buffers come from a separate allocator created on the
             // renderer's device.
             if (GameSettings.Current.Graphics.IVARayTracing)
+            {
                 currentAllocator = new RaytraceAllocator(renderer.Device);
+                extraUsage = VkBufferUsageFlags.AccelerationStructureBuildInputReadOnlyKHR |
+                             VkBufferUsageFlags.ShaderDeviceAddress |
+                             VkBufferUsageFlags.StorageBuffer;
+            }
 
             VertexAllocation = currentAllocator.CreateBuffer(new BufferEx.CreateInfo
             {
@@ -109,10 +114,10 @@ public class DeviceMeshInterleaved
                 var cmd = pool.NextCommandBuffer();
                 cmd.Begin();
                 cmd.CopyBuffer(oldVertexBuffer.VkBuffer, VertexAllocation.VkBuffer,
-                    VertexAllocation.BufferSize);
+                    oldVertexBuffer.BufferSize);
                 cmd.CopyBuffer(
                     oldIndexBuffer.VkBuffer, IndexAllocation.VkBuffer,
-                    IndexAllocation.BufferSize);
+                    oldIndexBuffer.BufferSize);
                 cmd.End();
                 // The wait ensures the copies finish before the old buffers are disposed.
                 pool.Submit().Wait();
