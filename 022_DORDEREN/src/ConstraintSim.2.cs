@@ -288,7 +288,7 @@ public sealed partial class ConstraintSim
     /// <summary>
     /// Raises a docking event on the source when a docking port of each vehicle touches the other:
     /// the ports free, their connectors within the position and facing tolerances, and the closing
-    /// energy enough to latch.
+    /// energy below the latching limit.
     /// </summary>
     private void DetectDockingEvent(VehicleUpdateState sourceState, VehicleUpdateState otherState, CollidableReference source,
         CollidableReference other, int sourceSubShapeIdx, int otherSubShapeIdx)

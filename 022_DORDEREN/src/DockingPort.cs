@@ -151,6 +151,7 @@ public class DockingPort : Module<DockingPort>, IDisposable
         Program.Viewports[_cameraIndex].SetCameraMode(CameraMode.Orbit);
         Program.Viewports[_cameraIndex].SetResizeAllowed(true);
         Program.Viewports[_cameraIndex].FixedController.DockingConnector = null;
+        _cameraIndex = -1;
     }
 
     private void HighlightHovered(Part? part)
@@ -387,7 +388,7 @@ public class DockingPort : Module<DockingPort>, IDisposable
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     public bool WithinKineticEnergyTolerance(float contactKineticEnergy)
     {
-        return contactKineticEnergy >= LatchingKineticEnergy;
+        return contactKineticEnergy < LatchingKineticEnergy;
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
