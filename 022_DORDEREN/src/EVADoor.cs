@@ -74,11 +74,10 @@ public partial class EVADoor :
                 }
 
                 var seatTreeRoot = seat.Parent.FullPart;
-                // When the seat's full part has a tree parent, only that parent is compared with
-                // the door's full part. The seat's own full part is compared only when it has no
-                // tree parent.
+                // The seat's own full part is compared with the door's full part, and so is its
+                // tree parent when it has one.
                 var seatRoot = seatTreeRoot.TreeParent ?? seatTreeRoot;
-                if (!ReferenceEquals(seatRoot, doorTreeRoot))
+                if (!ReferenceEquals(seatRoot, doorTreeRoot) && !ReferenceEquals(seatTreeRoot, doorTreeRoot))
                 {
                     continue;
                 }
