@@ -334,4 +334,29 @@ public unsafe class ImGuiFrameTests
             ImGui.DestroyContext(ctx);
         }
     }
+
+    [Fact]
+    public void TheContentRegionWidthOfAWindowAwayFromTheOriginIsItsAvailableWidth()
+    {
+        var ctx = ImGui.CreateContext();
+        ImGui.SetCurrentContext(ctx);
+        try
+        {
+            ImGui.GetIO().Ptr->DisplaySize = new float2(800, 600);
+            ImGui.NewFrame();
+            ImGui.SetNextWindowPos(new float2(200, 100));
+            ImGui.SetNextWindowSize(new float2(300, 200));
+            ImGui.Begin("Settings");
+            var avail = ImGui.GetContentRegionAvail().X;
+            var width = DORDEREN.ImGuiHelper.GetWindowContentRegionWidth();
+            ImGui.End();
+            ImGui.Render();
+
+            Assert.Equal(avail, width, 2);
+        }
+        finally
+        {
+            ImGui.DestroyContext(ctx);
+        }
+    }
 }

@@ -91,10 +91,10 @@ internal abstract class ImGuiDorderenEx : ImGui
     public new static void RenderCheckMark(ImDrawListPtr draw_list, float2 pos, uint col, float sz) => ImGui.Internal.RenderCheckMark(draw_list, pos, col, sz);
 
     /// <summary>
-    /// Returns the cursor's screen position, not a window-relative minimum.
+    /// The cursor's screen position, shifted by the window origin.
     /// </summary>
     [Obsolete("Prefer using a combination of GetCursorScreenPos() and GetContentRegionAvail().", UrlFormat = "https://github.com/ocornut/imgui/issues/7838")]
-    public new static float2 GetWindowContentRegionMin() => GetCursorScreenPos();
+    public new static float2 GetWindowContentRegionMin() => GetCursorScreenPos() - GetWindowPos();
 
     /// <summary>
     /// The cursor screen position plus the available region, shifted by the window origin.
