@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Ellatix.GlfwApi;
@@ -94,7 +95,12 @@ public static class EnumCollections
         }
 
         // Commas count only as grouping and are dropped: "1,500.5 km" gives 1500.5 and "km".
-        var number = double.Parse(match.Groups[1].Value.Replace(",", ""));
+        if (!double.TryParse(match.Groups[1].Value.Replace(",", ""), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number))
+        {
+            value = default;
+            unit = default;
+            return false;
+        }
         // Converting to an integer type rounds to the nearest value, with halves going to even,
         // and throws if the value does not fit.
         value = (TValue)Convert.ChangeType(number, typeof(TValue));

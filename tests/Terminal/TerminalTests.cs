@@ -92,6 +92,7 @@ public class TerminalTests
     [InlineData("settarget Earth", "[Error] settarget: missing <targetId>; ")]
     [InlineData("celestial Earth Sun", "[Error] celestial: expected at most 1 argument(s), got 2; ")]
     [InlineData("help simspeed", "simspeed: set the speed of the simulation, with 1 being real speed")]
+    [InlineData("camspeed ,km", "[Error] invalid speed format, expected <number> <distance_unit>")]
     public void TheLineAfterTheNameParsesAsTheCommandsModeSays(string line, string shown)
     {
         _ = Terminal.Value;
