@@ -572,8 +572,9 @@ public class ExhaustHierarchy
 
         Profiler.MainThread.End();
 
-        // Drop a group whose members could not be combined.
-        if (!combined)
+        // Drop a group whose members could not be combined, or that has no member with both
+        // positive mass and a template.
+        if (!combined || dominantIndex == Int32.MaxValue)
         {
             group.Visibility = 0.0f;
             return;
@@ -593,8 +594,8 @@ public class ExhaustHierarchy
                           ShapeLutOf(groupId));
         Profiler.MainThread.End();
 
-        // dominantIndex stays Int32.MaxValue if no member had both positive mass and a template,
-        // so this indexing assumes at least one such member.
+        // dominantIndex stays Int32.MaxValue if no member had both positive mass and a template;
+        // such a group was dropped above, so this indexing has at least one such member.
         group.DominantInstance = _instances[dominantIndex];
 
         Profiler.MainThread.Begin(Profiler.Tag.ExhaustHierarchyGroupTemplates);
