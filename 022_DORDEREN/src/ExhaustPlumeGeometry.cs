@@ -59,16 +59,21 @@ public static class ExhaustGasDynamics
         }
 
         var radius = expansionRadius - nozzleRadius;
+        if (radius == 0f)
+        {
+            return 0f;
+        }
+
         float s;
         if (radius > 0f)
         {
             // The square-root slope factor uses |slope|, with the sign chosen so that the radius
             // difference stays positive as well.
-            s = MathF.Sqrt(expansionSlope);
+            s = MathF.Sqrt(MathF.Abs(expansionSlope));
         }
         else
         {
-            s = MathF.Sqrt(-expansionSlope);
+            s = MathF.Sqrt(MathF.Abs(expansionSlope));
             radius = -radius;
         }
 
