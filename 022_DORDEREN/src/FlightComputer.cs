@@ -330,6 +330,7 @@ public partial class FlightComputer
   {
     AttitudeTrackTarget = FlightComputerAttitudeTrackTarget.None;
     AttitudeFrame = attitudeFrame;
+    CustomAttitudeTarget = double3.Zero;
     AttitudeTarget = AttitudeTarget.Zero;
   }
 
@@ -1082,7 +1083,7 @@ public partial class FlightComputer
         }
 
         var thrusterMask = inputs.ThrusterCommandFlags;
-        var cmdRate = AttitudeTarget.RatesCci;
+        var cmdRate = AttitudeTarget.RatesCci.Transform(ctrl2Cci.Inverse());
         ApplyManualRateCommand(thrusterMask, ctrlRates.X, cmdRate.X, ref ErrorAngles.X, ref ErrorRates.X, ThrusterMapFlags.RollRight, ThrusterMapFlags.RollLeft, GameSettings.GetRollSensitivity());
         ApplyManualRateCommand(thrusterMask, ctrlRates.Y, cmdRate.Y, ref ErrorAngles.Y, ref ErrorRates.Y, ThrusterMapFlags.PitchUp, ThrusterMapFlags.PitchDown);
         ApplyManualRateCommand(thrusterMask, ctrlRates.Z, cmdRate.Z, ref ErrorAngles.Z, ref ErrorRates.Z, ThrusterMapFlags.YawRight, ThrusterMapFlags.YawLeft);
