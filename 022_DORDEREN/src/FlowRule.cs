@@ -29,7 +29,7 @@ public class PartResourceData: IDataReference
 
     public bool IsValid()
     {
-        var b = false;
+        var b = true;
 
         foreach (var mole in Moles) 
             b &= mole.IsValid();
@@ -54,7 +54,7 @@ public class VehicleResourceData: IDataReference
 
     public bool IsValid()
     {
-        var b = false;
+        var b = true;
 
         foreach (var partR in PartResources) 
             b &= partR.IsValid();
