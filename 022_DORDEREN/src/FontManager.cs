@@ -114,7 +114,7 @@ public partial class FontManager
             const float TOOLTIP_SCALE = 0.8f;
             // For example, size 20 gives a tooltip size of 16.
             var tooltipSize = fontSize * TOOLTIP_SCALE;
-            var fontFile = _fontFiles[idx];
+            var fontFile = _fontFiles[0];
             ImFontPtr tooltipFont = LoadFont(fontFile, fonts, tooltipSize, fontPixelSnap, fontDensity);
             SmallFont = tooltipFont;
             ImGuiHelper.SetTooltipFont(tooltipFont);
