@@ -1495,6 +1495,10 @@ public partial class GameSettings
         // A new dictionary, so rebinding or resetting an action in the panel does not change
         // Current.KeyBindings.
         KeyBindings = new Dictionary<InputAction, KeyBindingValue>(parent.KeyBindings);
+
+        GaugeContextOverrides = parent.GaugeContextOverrides.ToDictionary(
+            entry => entry.Key,
+            entry => new List<GaugeVisibilityFlag>(entry.Value));
     }
 
     /// <summary>

@@ -206,6 +206,31 @@ public class HudTests
     }
 
     /// <summary>
+    /// The settings window's editable copy, taken when the window opens, holds the canvases'
+    /// context overrides, so applying it keeps them (terrain tessellation off: with no renderer
+    /// there is no device to ask about it).
+    /// </summary>
+    [Fact]
+    public void TheSettingsWindowsCopyKeepsTheContextOverrides()
+    {
+        var tessellation = GameSettings.Current.Graphics.TerrainTessellation;
+        GameSettings.Current.Graphics.TerrainTessellation = false;
+        GameSettings.Current.GaugeContextOverrides["BurnCanvas"] = [GaugeVisibilityFlag.Target];
+        try
+        {
+            GameSettings.Show = true;
+            var copy = (GameSettings)typeof(GameSettings).GetField("_temporary", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+            Assert.Equal([GaugeVisibilityFlag.Target], copy.GaugeContextOverrides["BurnCanvas"]);
+        }
+        finally
+        {
+            GameSettings.Show = false;
+            GameSettings.Current.GaugeContextOverrides.Remove("BurnCanvas");
+            GameSettings.Current.Graphics.TerrainTessellation = tessellation;
+        }
+    }
+
+    /// <summary>
     /// The gauge font atlas made from the Core mod's font holds, in each digit's cell, the inside of
     /// a glyph (distances past the outline's 128) and no two digits alike.
     /// </summary>
