@@ -220,9 +220,7 @@ namespace DORDEREN
         public readonly float Compute99thPercentileSpeed(float temperature)
         {
             var p99Coefficient = 2.38169f;
-            // Ratio of the specific to the molar gas constant (J/(mol·K)).
-            var gasConstantRatio = (float)(SpecificGasConstant / 8.31446261815324);
-            var modeSpeed = MathF.Sqrt(2f * SpecificGasConstant * temperature / gasConstantRatio);
+            var modeSpeed = MathF.Sqrt(2f * SpecificGasConstant * temperature);
             return p99Coefficient * modeSpeed;
         }
     }
