@@ -23,7 +23,7 @@ public abstract class GaugeBase : SerializedId, IKeyed, ILibraryData, IListable
 
     [XmlElement("PivotPixels", typeof(PixelReference))]
     [XmlElement("PivotUv", typeof(UvReference))]
-    public PixelReference Pivot = new PixelReference(0.5f, 0.5f);
+    public PixelReference Pivot = new UvReference(0.5f, 0.5f);
 
     [XmlElement("OffsetPixels", typeof(PixelReference))]
     [XmlElement("OffsetUv", typeof(UvReference))]
