@@ -126,9 +126,11 @@ public class GaugeBundleProfiler : IDisposable
         if (_bundles is null) return;
 
         var firstSlot = frameIndex * SlotsPerFrame;
-        var slotCount = SlotsPerFrame;
+        // Only the slots of the current bundle set are written; the rest of the slab stays reset.
+        var slotCount = Math.Min(_bundles.Count, _capacityBundles) * 2;
+        if (slotCount == 0) return;
 
-        // Sized to the full slab at 8 bytes per slot. For example, 64 bundles need 1 KiB of stack.
+        // Sized at 8 bytes per slot. For example, 64 bundles need 1 KiB of stack.
         Span<ulong> timestamps = stackalloc ulong[slotCount];
         var bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(timestamps);
 
