@@ -171,7 +171,8 @@ public class GaugeComponent : GaugeBase
         if (IsReferenceable && !ModLibrary.Register(this))
             sc = true;
 
-        _components.Add(this);
+        if (!_components.Contains(this))
+            _components.Add(this);
     }
 
     public unsafe void Create(GaugeCanvas canvas, RendererContext gaugeContext)
