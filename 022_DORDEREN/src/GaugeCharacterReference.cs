@@ -41,7 +41,7 @@ namespace DORDEREN
         /// all four channels are zero and no indexed colour is set.
         /// </summary>
         public bool ShouldSerializeBackgroundColor() => !(BackgroundColor.A == 0.0 && BackgroundColor.R == 0.0 && BackgroundColor.G == 0.0 && BackgroundColor.B == 0.0) || BackgroundColor.IndexedColor != IndexedColor.Invalid;
-        public bool ShouldSerializeDisabledColor() => DisabledColor.R != 0.12f || DisabledColor.G != 0.12f || DisabledColor.B != 0.12f || DisabledColor.IndexedColor != IndexedColor.Invalid;
+        public bool ShouldSerializeDisabledColor() => DisabledColor.R != 0.10f || DisabledColor.G != 0.10f || DisabledColor.B != 0.10f || DisabledColor.IndexedColor != IndexedColor.Invalid;
 
         /// <summary>
         /// The disabled colour is split across two words: its R goes in the alpha byte of X, and

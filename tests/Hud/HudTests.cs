@@ -231,6 +231,21 @@ public class HudTests
     }
 
     /// <summary>
+    /// A character cell's disabled colour set to 0.12 grey is written and reads back as 0.12.
+    /// </summary>
+    [Fact]
+    public void ACharacterCellsDisabledColourReadsBackAsSaved()
+    {
+        var serializer = new System.Xml.Serialization.XmlSerializer(typeof(GaugeCharacterReference));
+        var cell = new GaugeCharacterReference { DisabledColor = new ColorRgbReference(new Ellatix.Numerics.float3(0.12f)) };
+        var text = new StringWriter();
+        serializer.Serialize(text, cell);
+
+        var read = (GaugeCharacterReference)serializer.Deserialize(new StringReader(text.ToString()))!;
+        Assert.Equal((0.12f, 0.12f, 0.12f), (read.DisabledColor.R, read.DisabledColor.G, read.DisabledColor.B));
+    }
+
+    /// <summary>
     /// The gauge font atlas made from the Core mod's font holds, in each digit's cell, the inside of
     /// a glyph (distances past the outline's 128) and no two digits alike.
     /// </summary>
