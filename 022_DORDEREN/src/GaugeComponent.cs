@@ -163,8 +163,8 @@ public class GaugeComponent : GaugeBase
         if (sc)
             return;
 
-        // A component that has an Id is never registered here.
-        if (!string.IsNullOrEmpty(Id))
+        // A component without an Id is never registered here.
+        if (string.IsNullOrEmpty(Id))
             IsReferenceable = false;
 
         // When registration is refused, the component is treated as a reference from then on.
