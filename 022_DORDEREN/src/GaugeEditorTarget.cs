@@ -78,8 +78,9 @@ namespace DORDEREN
             float2 oldPixelSize = Canvas.RenderResolution;
 
             // Write size first so the offset below is computed against the new size.
-            float2 newSizeUv = ScreenReference.PixelsToUv(newSize / GameSettings.GetGaugeScale());
-            SetReferencePixels(Canvas.Size, newSizeUv, newSize);
+            float2 newSizeUnscaled = newSize / GameSettings.GetGaugeScale();
+            float2 newSizeUv = ScreenReference.PixelsToUv(newSizeUnscaled);
+            SetReferencePixels(Canvas.Size, newSizeUv, newSizeUnscaled);
             Canvas.Size.OnDataLoad(Mod.Empty);
 
             // When ScaleChildrenOnResize is off, rebase each component's size and offset
