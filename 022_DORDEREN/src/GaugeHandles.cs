@@ -108,7 +108,7 @@ public static partial class GaugeHandles
 		GaugeComponent? comp = GaugeEditor.SelectedComponent;
 		GaugeRectReference? rect = GaugeEditor.SelectedRect;
 		if (canvas == null) return;
-		if (rect != null)
+		if (rect != null && comp != null)
 		{
 			_dragStartRectXYZW = new float4((float)rect.X, (float)rect.Y, (float)rect.Z, (float)rect.W);
 			return;
@@ -130,7 +130,7 @@ public static partial class GaugeHandles
 		GaugeComponent? comp = GaugeEditor.SelectedComponent;
 		GaugeRectReference? rect = GaugeEditor.SelectedRect;
 		if (canvas == null) return;
-		if (rect != null)
+		if (rect != null && comp != null)
 		{
 			_dragStartRectXYZW = new float4((float)rect.X, (float)rect.Y, (float)rect.Z, (float)rect.W);
 			return;
