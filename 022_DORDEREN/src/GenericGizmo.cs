@@ -41,6 +41,7 @@ public class GenericGizmo: IDisposable
 			for (int i = RenderDatas.Length; i-->0;) { RenderDatas[i].Dispose(); }
 
 			for (int i = GizmoParents.Count; i-->0;) { GizmoParents[i].Dispose(); }
+			GizmoParents.Clear();
 		}
 
 		public static void Register(GenericGizmo inGizmo)
@@ -268,6 +269,7 @@ public class GenericGizmo: IDisposable
 			if (dataNeedsResizing)
 			{
 				Array.Resize(ref segmentDatas, SegmentCount);
+				SegmentDataLookupByViewport[inViewport] = segmentDatas;
 				for (int i = length; i < SegmentCount;i++)
 				{
 					segmentDatas[i] = PerSegmentData.Default;
