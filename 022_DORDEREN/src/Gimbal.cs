@@ -100,8 +100,8 @@ public class Gimbal :
     {
         // Commands are clamped to [-1, 1], then scaled by the axis limit. Example: a command of
         // 0.5 with a limit of 0.1 gives 0.05.
-        var commandAngleY = Math.Clamp(command.CommandY, -1f, 1f) * AxisY.MaxAngle;
-        var commandAngleZ = Math.Clamp(command.CommandZ, -1f, 1f) * AxisZ.MaxAngle;
+        var commandAngleY = Math.Clamp(command.CommandY, -1f, 1f);
+        var commandAngleZ = Math.Clamp(command.CommandZ, -1f, 1f);
         if (ConstrainToCircle)
         {
             var sum = commandAngleY * commandAngleY + commandAngleZ * commandAngleZ;
@@ -113,7 +113,7 @@ public class Gimbal :
             }
         }
 
-        return new(commandAngleY, commandAngleZ);
+        return new(commandAngleY * AxisY.MaxAngle, commandAngleZ * AxisZ.MaxAngle);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
