@@ -101,7 +101,7 @@ public class GizmoParent : IDisposable
             var instanceExtent = perViewportData.InstanceVector[passIndex][frameIndex].VkDescriptorBufferInfo;
             var storageBufferWriteDescriptorSet = new VkWriteDescriptorSet
             {
-                DescriptorType = VkDescriptorType.StorageBufferDynamic,
+                DescriptorType = VkDescriptorType.StorageBuffer,
                 DstBinding = 0,
                 DescriptorCount = 1,
                 DstSet = perViewportData.InstanceDescriptorSets[passIndex][frameIndex],
@@ -214,7 +214,7 @@ public class GizmoParent : IDisposable
             }
 
             // With MaxFramesInFlight = 3, the pool allows 12 sets and 6 descriptors of each type.
-            // Build allocates 6 sets, each with one dynamic storage buffer.
+            // Build allocates 6 sets, each with one storage buffer.
             DescriptorPool = c.Device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
             {
                 MaxSets = 2 * c.MaxFramesInFlight * 2,
@@ -246,7 +246,7 @@ public class GizmoParent : IDisposable
                     var instanceExtent = InstanceVector[i][j].VkDescriptorBufferInfo;
                     var storageBufferWriteDescriptorSet = new VkWriteDescriptorSet
                     {
-                        DescriptorType = VkDescriptorType.StorageBufferDynamic,
+                        DescriptorType = VkDescriptorType.StorageBuffer,
                         DstBinding = 0,
                         DescriptorCount = 1,
                         DstSet = InstanceDescriptorSets[i][j],
