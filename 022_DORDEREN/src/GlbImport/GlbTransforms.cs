@@ -23,10 +23,10 @@ public static class GlbTransforms
         double3 rotation = QuatToEuler(node.Rotation);
         Vector3Reference? orientation = OmittableVector(rotation.X, rotation.Y, rotation.Z);
         // Scale is compared against 1, not 0, because identity scale is (1,1,1). A non-unit scale
-        // still goes through OmittableVector.
+        // keeps all three components, since a zero component is not the default scale.
         Vector3Reference? scale = IsUnitScale(node.Scale)
             ? null
-            : OmittableVector(node.Scale.X, node.Scale.Y, node.Scale.Z);
+            : FullVector(node.Scale.X, node.Scale.Y, node.Scale.Z);
 
         // Null means identity, so callers write no transform at all.
         if (position == null && orientation == null && scale == null)
