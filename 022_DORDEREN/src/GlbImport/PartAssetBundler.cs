@@ -271,8 +271,8 @@ public static partial class PartAssetBundler
 			// Other marker nodes and nodes without a mesh are no instances.
 			if (name.StartsWith('_') || node.Mesh is not { } meshIndex)
 				continue;
-			// The id is the mesh's name, not the node's, so two nodes sharing one mesh get the
-			// same id.
+			// The instance name is the mesh's name, so two nodes sharing one mesh point at the
+			// same asset. The id is the node's name.
 			var instanceName = meshes[meshIndex].Name ?? "";
 			WarnIfNonUniformScale(setPrefix, part.Id, instanceName, node.Scale);
 
@@ -280,7 +280,7 @@ public static partial class PartAssetBundler
 			{
 				// The id identifies one placement in the tree. The instance name is the shared
 				// asset every placement of the same part points at.
-				Id = instanceName,
+				Id = name,
 				InstanceOf = StripTrailingNumber(instanceName),
 				Transform = GlbTransforms.BuildTransform(node),
 			};
