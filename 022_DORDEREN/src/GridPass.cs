@@ -459,7 +459,7 @@ public static class GridPass
 
         double3 axisU = double3.UnitX;
         double3 axisV = double3.UnitY;
-        if (!AlignPlanes)
+        if (AlignPlanes)
         {
             doubleQuat inertialToBody = inBody.GetCci2Cce();
             axisU = axisU.Transform(inertialToBody);
