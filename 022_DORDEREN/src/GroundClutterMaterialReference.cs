@@ -227,6 +227,9 @@ public class GroundClutterMaterialReference : PbrMaterialReference
         DoubleSided?.OnDataLoad(mod);
         ReceiveShadows?.OnDataLoad(mod);
         CastShadows?.OnDataLoad(mod);
+        BiasNormalsUp?.OnDataLoad(mod);
+        ApplyExtraSpec?.OnDataLoad(mod);
+        DistanceFadeDither?.OnDataLoad(mod);
         
         // requires textures loaded to determine alpha pipeline
         ColorPipelineFlags = CreatePipelineFlags();
