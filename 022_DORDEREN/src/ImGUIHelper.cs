@@ -1115,7 +1115,7 @@ public static partial class ImGuiHelper
     /// <param name="count">Local count, increments since not constant</param>
     public static void PushStyle(ImGuiCol imguiCol, Color.Preset color, ref int count)
     {
-        ImGui.PushStyleColor(imguiCol, Color.Clear);
+        ImGui.PushStyleColor(imguiCol, color.AsFloat4);
         count++;
     }
 
