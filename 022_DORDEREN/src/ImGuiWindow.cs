@@ -314,11 +314,16 @@ public abstract unsafe class ImGuiWindow : IDisposable
         }
         else
         {
+            if (autohideByWindow)
+            {
+                ImGui.PopStyleVar(1);
+            }
+
             ImGuiHelper.PopStyleColors(nPushed);
 
-            _show = false;
             _hovered = false;
             _focused = false;
+            ImGui.End();
         }
 
         if (_noChrome)
@@ -409,7 +414,6 @@ public abstract unsafe class ImGuiWindow : IDisposable
         }
         else
         {
-            _show = false;
             _hovered = false;
             _focused = false;
         }
