@@ -169,19 +169,19 @@ public class KeyframeAnimationData
                             anim.PositionTimes = times;
                             // Output buffers are reinterpreted directly as float3 or floatQuat, so
                             // their element layout must match those types.
-                            anim.Positions = outputValues.Cast<byte, float3>().ToArray();
+                            anim.Positions = SplineValues(outputValues.Cast<byte, float3>().ToArray(), sampleType);
                             anim.PositionSampleType = sampleType;
                         }
                         else if (channel.Target.Path == AnimationChannelTarget.PathEnum.Rotation)
                         {
                             anim.RotationTimes = times;
-                            anim.Rotations = outputValues.Cast<byte, floatQuat>().ToArray();
+                            anim.Rotations = SplineValues(outputValues.Cast<byte, floatQuat>().ToArray(), sampleType);
                             anim.RotationSampleType = sampleType;
                         }
                         else if (channel.Target.Path == AnimationChannelTarget.PathEnum.Scale)
                         {
                             anim.ScaleTimes = times;
-                            anim.Scales = outputValues.Cast<byte, float3>().ToArray();
+                            anim.Scales = SplineValues(outputValues.Cast<byte, float3>().ToArray(), sampleType);
                             anim.ScaleSampleType = sampleType;
                         }
                     }
@@ -357,7 +357,7 @@ public class KeyframeAnimationData
         int i = FindKeyframeIndex(times, t);
         if (sampleType == SampleType.Step)
         {
-            return values[i];
+            return t >= times[times.Length - 1] ? values[values.Length - 1] : values[i];
         }
         int j = i + 1;
         if (j >= values.Length)
@@ -383,7 +383,7 @@ public class KeyframeAnimationData
         int i = FindKeyframeIndex(times, t);
         if (sampleType == SampleType.Step)
         {
-            return values[i];
+            return t >= times[times.Length - 1] ? values[values.Length - 1] : values[i];
         }
         int j = i + 1;
         if (j >= values.Length)
@@ -411,6 +411,23 @@ public class KeyframeAnimationData
         AnimationSampler.InterpolationEnum.CubicSpline => SampleType.CubicSpline,
         _ => SampleType.Linear,
     };
+
+    /// <summary>
+    /// Cubic-spline output stores in-tangent, value, out-tangent per key; this keeps only the values.
+    /// </summary>
+    private static T[] SplineValues<T>(T[] output, SampleType sampleType)
+    {
+        if (sampleType != SampleType.CubicSpline)
+        {
+            return output;
+        }
+        T[] values = new T[output.Length / 3];
+        for (int k = 0; k < values.Length; k++)
+        {
+            values[k] = output[k * 3 + 1];
+        }
+        return values;
+    }
 
     public float Duration = 0.0f;
     
