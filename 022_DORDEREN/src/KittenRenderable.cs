@@ -523,11 +523,11 @@ namespace DORDEREN
 
                 case LocomotionMode.Tumbling:
                     _characterAvatar.Core.State = CharacterAvatar.CharacterState.Walking;
-                    if (_groundWalkAnim != null)
-                        animatedRenderable.SetAnimation(_groundWalkAnim, tuning.AnimBlendTime);
-                    // The tuned walk nominal speed is used directly as the playback rate.
-                    if (tuning.WalkClipNominalSpeed > 0f)
-                        _groundAnimPlaybackRate = tuning.WalkClipNominalSpeed;
+                    if (_flailAnim != null)
+                        animatedRenderable.SetAnimation(_flailAnim, tuning.AnimBlendTime);
+                    // The tuned tumble nominal speed is used directly as the playback rate.
+                    if (tuning.TumbleNominalSpeed > 0f)
+                        _groundAnimPlaybackRate = tuning.TumbleNominalSpeed;
                     break;
 
                 case LocomotionMode.Ladder:
