@@ -39,8 +39,8 @@ public class LanguageFileReference : FileReference, IEquatable<LanguageFileRefer
         return Equals(obj as LanguageFileReference);
     }
 
-    public static bool operator ==(LanguageFileReference left, LanguageFileReference right) => left?.Equals(right) ?? false;
-    public static bool operator !=(LanguageFileReference left, LanguageFileReference right) => left?.Equals(right) == false;
+    public static bool operator ==(LanguageFileReference left, LanguageFileReference right) => ReferenceEquals(left, null) ? ReferenceEquals(right, null) : left.Equals(right);
+    public static bool operator !=(LanguageFileReference left, LanguageFileReference right) => !(left == right);
 
     internal override void DoLoad()
     {
