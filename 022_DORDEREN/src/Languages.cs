@@ -177,7 +177,7 @@ public static class Languages
     public static void AddOrAppend(LanguageFileReference newData)
     {
         // The first file for a locale creates the language; later files only append to it.
-        if (!All.TryGet(newData.Id, out var existing))
+        if (!All.TryGet(newData.Locale, out var existing))
             existing = Language.CreateUsing(newData);
         existing.Append(newData);
     }
