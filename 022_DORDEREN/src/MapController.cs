@@ -129,6 +129,7 @@ public class MapController(Camera camera, string name) : Controller(camera, name
             VehicleControlToggle = true;
             Program.ControlledVehicle = PreviouslyControlledVehicle;
             Program.IsControlledVehicleActive = true;
+            ClearFlags();
         }
     }
     public override void OnFrame(Viewport inViewport, double inDeltaTime)
@@ -341,7 +342,8 @@ public class MapController(Camera camera, string name) : Controller(camera, name
             }
 
             // Update scope to ensure it's big enough to contain target followable.
-            Scope = Math.Max(Scope, Camera.Following.MeanRadius);
+            if (!MathEx.IsNaNOrInf(Camera.Following.MeanRadius))
+                Scope = Math.Max(Scope, Camera.Following.MeanRadius);
 
             // Calculate offset position
             double3 xAxis = double3.UnitX;
