@@ -282,6 +282,14 @@ public struct MassGeometry
         radiusTop = MathF.Max(radiusTop, 0.0f);
         radiusBase = MathF.Max(radiusBase, radiusTop);
         height = MathF.Max(height, 0.0f);
+
+        // Equal radii make a cylinder. It is moved so that its base sits at x = 0.
+        if (radiusBase <= radiusTop)
+        {
+            var cylinder = MassGeometry.ComputeSolidCylinder(height, radiusBase, sweepAngle);
+            cylinder.CentroidPaf.X += 0.5f * height;
+            return cylinder;
+        }
         
         var slope = height 
                     / (radiusBase - radiusTop);

@@ -91,6 +91,15 @@ public class NumericsTests
     }
 
     [Fact]
+    public void AFrustumWithEqualRadiiIsTheCylinderWithItsBaseAtZero()
+    {
+        var frustum = DORDEREN.MassGeometry.ComputeSolidTruncatedCone(2f, 1f, 1f);
+        var cylinder = DORDEREN.MassGeometry.ComputeSolidCylinder(2f, 1f);
+        Assert.Equal(cylinder.Volume, frustum.Volume, 4);
+        Near(new float3(1f, 0f, 0f), frustum.CentroidPaf);
+    }
+
+    [Fact]
     public void NormalizingAZeroVectorGivesNaNOrStaysZero()
     {
         Near(float3.UnitY, float3.Normalize(new float3(0f, 3f, 0f)));
