@@ -1573,7 +1573,7 @@ public static class MathEx
             var tempU = u * k;
             var tempK = 1.0 / k;
             var temp = SnCnDn(tempU, tempK);
-            return new JacobiValues(temp.Sn * tempK, temp.Cn, temp.Dn);
+            return new JacobiValues(temp.Sn * tempK, temp.Dn, temp.Cn);
         }
 
         // sn(0) = 0 and cn(0) = dn(0) = 1 for every modulus.
@@ -1746,7 +1746,7 @@ public static class MathEx
         do
         {
             if (!fa.Equals(fc) && !fb.Equals(fc))
-                x0 = a * fb * fc / ((fa - fb) / (fa - fc)) + b * fa * fc / ((fb - fa) / (fb - fc)) + c * fa * fb / ((fc - fa) / (fc - fb));
+                x0 = a * fb * fc / ((fa - fb) * (fa - fc)) + b * fa * fc / ((fb - fa) * (fb - fc)) + c * fa * fb / ((fc - fa) * (fc - fb));
             else
                 x0 = b - fb * ((b - a) / (fb - fa));
 
