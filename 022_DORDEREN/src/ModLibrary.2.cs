@@ -167,7 +167,7 @@ public class ShaderReference : FileReference, IKeyed, IComboable
 
     /// <summary>
     /// Registers before compiling. If Compile throws, the old module is neither replaced nor
-    /// destroyed; after a compile that returns, the previous module is destroyed.
+    /// destroyed; after a compile that returns a module, the previous module is destroyed.
     /// </summary>
     internal override void DoLoad()
     {
@@ -181,7 +181,7 @@ public class ShaderReference : FileReference, IKeyed, IComboable
             Shader = newShader;
         }
         
-        if (backupShader != null)
+        if (newShader != null && backupShader != null)
         {
             Program.GetRenderer().Device.DestroyShaderModule(backupShader.Value);
         }
