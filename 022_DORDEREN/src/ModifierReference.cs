@@ -212,6 +212,7 @@ public class ModifierReference : IDataReference
         else
             DefaultCategory.Log.Error($"Failed to parse procedural Modifier type from string: {TypeString}");
 
+        Frequency?.OnDataLoad(mod);
         Amplitude?.OnDataLoad(mod);
         AmplitudeHeightCurve?.OnDataLoad(mod);
 
