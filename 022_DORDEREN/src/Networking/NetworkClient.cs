@@ -62,12 +62,14 @@ public class NetworkClient : NetworkPeer
                 return NetworkSession.StartNetworkResult.FailedToSend;
             }
 
-            while (_netNetStatus != NetStatus.InGame)
+            while (_netNetStatus == NetStatus.JoiningGame)
             {
                 await Task.Delay(100, waitToken);
             }
 
-            return NetworkSession.StartNetworkResult.Success;
+            return _netNetStatus == NetStatus.InGame
+                ? NetworkSession.StartNetworkResult.Success
+                : NetworkSession.StartNetworkResult.FailedToConnect;
         }
         catch (OperationCanceledException oCex)
         {
