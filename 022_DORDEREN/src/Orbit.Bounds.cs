@@ -75,7 +75,7 @@ namespace DORDEREN
             /// </summary>
             public override double GetMeanMotion() => double.Tau / Period;
             public override double GetAsymptoticVelocity() =>
-                Mu / double.Abs(SemiMajorAxis);
+                Math.Sqrt(Mu / double.Abs(SemiMajorAxis));
             /// <summary>
             /// Returns (along-track, radial, normal) offsets of the target from the chaser in this
             /// orbit's frame.
