@@ -72,8 +72,7 @@ namespace DORDEREN
 
             public static MeanAnomaly GetMeanAnomaly(EccentricAnomaly ea, double eccentricity)
             {
-                var value = ea.Value() - eccentricity * Math.Sin(ea.Value());
-                value = MathEx.ToOrbitAngle(value);
+                var value = eccentricity * Math.Sinh(ea.Value()) - ea.Value();
                 return new MeanAnomaly(value);
             }
 
