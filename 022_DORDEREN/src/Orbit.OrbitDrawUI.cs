@@ -439,6 +439,6 @@ public partial class Orbit
 
     public override int GetHashCode()
     {
-        return HashCode.Combine(Mu, _data, Parent);
+        return HashCode.Combine(Mu, _data.Apoapsis, _data.Periapsis, _data.SemiMajorAxis, _data.Eccentricity, _data.Inclination, _data.LongitudeOfAscendingNode, _data.ArgumentOfPeriapsis);
     }
 }
