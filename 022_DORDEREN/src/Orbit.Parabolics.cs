@@ -146,7 +146,7 @@ namespace DORDEREN
             {
                 var eAnomaly = ea.Value();
                 var cb = Math.Pow(eAnomaly, 3.0);
-                var tSince = Math.Sqrt(2.0 * Math.Pow(Periapsis, 3.0) / Mu) * 0.5 * (eAnomaly + cb / 3.0);
+                var tSince = Math.Sqrt(2.0 * Math.Pow(Periapsis, 3.0) / Mu) * (eAnomaly + cb / 3.0);
                 return new UniverseTime(tSince);
             }
 
