@@ -65,7 +65,7 @@ namespace DORDEREN
                 double u1 = yb * Math.Tan(0.5 * timeSincePeTA.Value());
 
                 // difference of the arc-length terms of chaser and target
-                double flipped = MathEx.ToDeviationAngle(cex(u0) - cex(u1));
+                double flipped = cex(u0) - cex(u1);
 
                 // Output specific arc lengths along each respective axis
                 var xDiff = semiLatusRectum * flipped / factor;
