@@ -744,7 +744,7 @@ namespace DORDEREN
         {
             // The phase is Ω + ω + ν for prograde orbits and Ω - ω - ν otherwise, then wrapped; Ω
             // = 1, ω = 0.5, ν = 1 gives 2.5 rad.
-            var directionality = Inclination < double.Pi ? 1 : -1;
+            var directionality = Inclination < double.Pi / 2 ? 1 : -1;
             var phase = LongitudeOfAscendingNode + ArgumentOfPeriapsis * directionality + GetTrueAnomaly(GetTimeSincePeriapsisThisOrbit(gameTime)).Value() * directionality;
             phase = MathEx.ToOrbitAngle(phase);
             return new Radians(phase);
@@ -918,7 +918,7 @@ namespace DORDEREN
         public UniverseTime GetGameTimeFor(TrueAnomaly ta)
         {
             UniverseTime timeUntil = GetRemainingTimeTo(ta);
-            timeUntil += TimeAtPeriapsis;
+            timeUntil += StateVectors.StateTime;
             return timeUntil;
         }
 
