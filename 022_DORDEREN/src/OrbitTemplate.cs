@@ -89,14 +89,12 @@ public class OrbitTemplate : IDataReference
         // If both distances are given, Periapsis wins and SemiMajorAxis is overwritten.
         if (Periapsis.IsValid())
         {
-            // Change the sign of the distance for these conic sections to make them parallel to their semimajor axis
-            double mult = -(double)Periapsis / (1.0 - (double)Eccentricity);
+            // a = q/(1 - e): positive for elliptic and negative for hyperbolic eccentricity.
+            double mult = (double)Periapsis / (1.0 - (double)Eccentricity);
             // At parabolic eccentricity the denominator 1 - e is zero, so the result is set to
-            // infinity explicitly. For hyperbolic eccentricity the sign is flipped back.
+            // infinity explicitly.
             if (Orbit.IsParabolic((double)Eccentricity))
                 mult = double.PositiveInfinity;
-            else if (Orbit.IsHyperbolic((double)Eccentricity))
-                mult = -mult;
 
             SemiMajorAxis = new DistanceReference(mod, mult);
         }

@@ -62,6 +62,24 @@ public class OrbitTests
         Assert.Equal(circularSpeed, arriving.Length(), 3);
     }
 
+    [Theory]
+    [InlineData(0.5, 1.4e7)]
+    [InlineData(2.0, -7e6)]
+    public void APeriapsisTemplateGivesTheSemiMajorAxisOfItsConic(double eccentricity, double semiMajorAxis)
+    {
+        // a = q/(1 - e): positive on an ellipse, negative on a hyperbola.
+        var template = new OrbitTemplate
+        {
+            Eccentricity = new DoubleReference(eccentricity),
+            Inclination = new RadianReference(0.0),
+            ArgumentOfPeriapsis = new RadianReference(0.0),
+            LongitudeOfAscendingNode = new RadianReference(0.0),
+            Periapsis = new DistanceReference(7e6),
+        };
+        template.OnDataLoad(Mod.Empty);
+        Assert.Equal(semiMajorAxis, (double)template.SemiMajorAxis, 3);
+    }
+
     [Fact]
     public void LambertRefusesAZeroFlightTime()
         => Assert.False(OrbitalTransfers.SuperiorLambert(EARTH_MU, new double3(7e6, 0, 0), new double3(0, 7e6, 0), UniverseTime.Zero, out _, out _));
