@@ -32,7 +32,7 @@ public class OrbitView
 
     public void CopyFrom(OrbitView other)
     {
-        other.Copy(this);
+        Copy(other);
     }   
 
     public OrbitCameraViewData SerializeSave()
