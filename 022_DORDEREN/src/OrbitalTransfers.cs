@@ -520,9 +520,9 @@ namespace DORDEREN
                 transferData.CorrectionStart = correctionStart;
 
                 var sv = transferOrbit.GetStateVectorsAt(transferData.CorrectionStart);
-                if (double.IsNaN(transferData.CorrectionDvVlf.X)
-                    || double.IsNaN(transferData.CorrectionDvVlf.Y)
-                    || double.IsNaN(transferData.CorrectionDvVlf.Z))
+                if (double.IsNaN(correctionDvCci.X)
+                    || double.IsNaN(correctionDvCci.Y)
+                    || double.IsNaN(correctionDvCci.Z))
                     return false;
 
                 transferData.CorrectionPoint = transferOrbit.GetPointAt(transferData.CorrectionStart);
@@ -545,7 +545,7 @@ namespace DORDEREN
             // burn is then re-aimed at an offset point so the flyby passes at targetPe.
             var deltaV = CourseCorrectCci(o, gameTime, target.Orbit, out burnTime);
             var state = o.GetStateVectorsAt(burnTime);
-            var b = Orbit.CreateFromStateCci(o.Parent, gameTime, state.PositionCci,
+            var b = Orbit.CreateFromStateCci(o.Parent, burnTime, state.PositionCci,
                 state.VelocityCci + deltaV, o.OrbitLineColor);
 
             var target_Sv_CA = (gameTime: NextClosestApproach(b, target.Orbit, burnTime), b: (orbit: b, sv: (StateVectors?)null), t: (orbit: target.Orbit, sv: (StateVectors?)null));
@@ -693,7 +693,7 @@ namespace DORDEREN
             if (startSim > endSim)
                 (endSim, startSim) = (startSim, endSim);
             var SimStep = 1.0;
-            var SimCt = (plusMinus * 2) - 1;
+            var SimCt = (Math.Abs(plusMinus) * 2) - 1;
             int SimIt = 0;
 
             for (double simulatedX = startSim; simulatedX < endSim && SimIt < SimCt; simulatedX += SimStep) //in ~1m/s intervals for 5% of the baseline Dv.
