@@ -361,6 +361,7 @@ namespace DORDEREN
                 PositionParentAsmb = transform.Position;
                 Asmb2ParentAsmb = transform.Rotation;
                 Scale = transform.Scale;
+                _positionedScale = new ScaleFactors(ScaleTotal).Scale;
                 PositionParentAsmbSafe = PositionParentAsmb;
                 Asmb2ParentAsmbSafe = Asmb2ParentAsmb;
             }
@@ -409,7 +410,7 @@ namespace DORDEREN
 
             // Only a part built without a parent rescales and announces itself here. RefreshScale
             // recurses into sub-parts, and the notice goes to every subtree module.
-            // RegenerateFromPartInstance sends the notice for non-root tree parts itself.
+            // RegenerateFromPartInstance rescales and sends the notice for non-root tree parts itself.
             if (parent == null)
             {
                 RefreshScale();
@@ -1965,11 +1966,12 @@ namespace DORDEREN
         private static Part RegenerateFromPartInstance(PartInstance? parentInstance, Part? parent, PartInstance newPartInstance)
         {
             // Here parent is the tree parent, so the constructor skips RefreshScale and the
-            // creation notice. The notice is sent just below.
+            // creation notice. Both are done just below.
             Part newPart = new(newPartInstance, parent);
 
             if (parent != null)
             {
+                newPart.RefreshScale();
                 newPart.NotifyModulesOfFullPartCreation();
             }
 
@@ -2093,6 +2095,11 @@ namespace DORDEREN
             if (dist > RadiusSquared + length * length)
             {
                 return false;
+            }
+
+            if (SubParts.Length == 0)
+            {
+                return true;
             }
 
             for (int i = SubParts.Length; i-- > 0;)
