@@ -371,7 +371,8 @@ public static class PartCloner
 	{
 		for (int record_index = PartCloner._recordStarts[partIndex]; record_index < PartCloner._recordStarts[partIndex + 1]; record_index++)
 		{
-			if (PartCloner._records[record_index].OtherIndex == otherIndex)
+			if (PartCloner._records[record_index].OtherIndex == otherIndex
+				&& _clones[partIndex].Connectors[PartCloner._records[record_index].ConnectorIndex].Connection == null)
 			{
 				return PartCloner._records[record_index].ConnectorIndex;
 			}
@@ -486,6 +487,11 @@ public static class PartCloner
 			// that now owns the clone.
 			PartCloner.ApplySaveData(tree);
 			Finish(tree);
+			// Bounds are updated only after derived data is recomputed for the whole tree.
+			for (int i = 0; i < _clones.Count; i++)
+			{
+				_clones[i].UpdateBoundsVehicleAsmb();
+			}
 			return clone;
 		}
 
