@@ -348,8 +348,8 @@ namespace DORDEREN
 				{
 					continue;
 				}
-				Vector3 otherVelocity = sim.Simulation.Bodies[otherBody].Velocity.Linear;
-				Vector3 ownVelocity = sim.Simulation.Bodies[_ordered[i].Body].Velocity.Linear;
+				Vector3 otherVelocity = _velocityBeforeStep.TryGetValue(otherBody.Value, out Vector3 otherBefore) ? otherBefore : sim.Simulation.Bodies[otherBody].Velocity.Linear;
+				Vector3 ownVelocity = _velocityBeforeStep.TryGetValue(_ordered[i].Body.Value, out Vector3 ownBefore) ? ownBefore : sim.Simulation.Bodies[_ordered[i].Body].Velocity.Linear;
 				if (ClosingSpeedArms(otherVelocity, ownVelocity))
 				{
 					if (PartContactLoadDebug.ShowDebugWindow)
