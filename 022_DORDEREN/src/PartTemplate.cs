@@ -219,8 +219,8 @@ namespace DORDEREN
             SymmetryGroups.AddRange(gameData.SymmetryGroups); 
             Grabs.AddRange(gameData.Grabs);
             if(gameData.Thumbnail != null) Thumbnail = gameData.Thumbnail;
-            // An empty DisplayName in game data keeps the current name.
-            if (!string.IsNullOrEmpty(gameData.DisplayName))
+            // An empty DisplayName in game data, or one that is only the Id fallback, keeps the current name.
+            if (!string.IsNullOrEmpty(gameData.DisplayName) && gameData.DisplayName != gameData.Id)
                 DisplayName = gameData.DisplayName;
             Components.AddRange(gameData.Components);
             // Runs after the merge so that groups and connectors added by game data are included.
