@@ -190,6 +190,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
         Orbit = Orbit.Create(patch.PrimaryBody, patch.Orbit.GetData(), patch.Orbit.OrbitLineColor, patch.Orbit.StateVectors);
         IdHash = patch.IdHash;
         _closestEncounterIndex = patch._closestEncounterIndex;
+        _closestApproachIndex = patch._closestApproachIndex;
         GameTimeSoiEncountered = patch.GameTimeSoiEncountered;
         EncounterBody = patch.EncounterBody;
         TargetData = patch.TargetData;
