@@ -591,7 +591,7 @@ public sealed partial class PhysicsBubble : IPooled
                 {
                     // This links only the joining vehicle into the other's chain. Its own chain,
                     // if any, was re-pointed above.
-                    otherState.NextClusterFollower = vehicleIdx;
+                    MoveVehicleToCluster(vehicleIdx, otherState.ClusterLeader);
                 }
 
                 state.ClusterLeader = otherState.ClusterLeader;
@@ -1686,6 +1686,7 @@ public sealed partial class PhysicsBubble : IPooled
     {
         // axis-angle rotation by |ω|·dt about the rate axis, followed by the prior body-to-CCE rotation
         double bodyRateMagnitude = bodyRates.Length();
+        if (bodyRateMagnitude == 0.0) return initialBody2Cce;
         // The rate axis is the unit rate vector; the angle is |ω|·dt. With rates (0, 0, 0.5) rad/s
         // and dt = 2 s, this is a 1 rad turn about Z.
         double3 bodyRateAxis = bodyRates / bodyRateMagnitude;
