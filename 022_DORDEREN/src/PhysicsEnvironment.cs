@@ -133,7 +133,7 @@ public struct PhysicsEnvironment
                 var oceanRenderer = Program.GetOceanRenderer();
                 OceanRadius = oceanRenderer != null
                     ? meanRadius + oceanRenderer.GetOceanHeightAtPositionCcf(celestial, positionDirCcf)
-                    : (double)oceanRef.Level;
+                    : meanRadius + (double)oceanRef.Level;
             }
             else
             {
