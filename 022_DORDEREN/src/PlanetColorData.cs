@@ -23,9 +23,9 @@ public class PlanetaryRingsReference : IDataReference
         InnerRadius.IsValid() &&
         OuterRadius.IsValid() &&
         Inclination.IsValid() &&
-        Volume.IsValid() &&
+        Volume?.IsValid() != false &&
         DetailScale.IsValid() &&
-        RingObjects.IsValid();
+        RingObjects?.IsValid() != false;
 
     public void OnDataLoad(Mod mod)
     {
@@ -33,11 +33,11 @@ public class PlanetaryRingsReference : IDataReference
         LongitudeOfAscendingNode.OnDataLoad(mod);
         InnerRadius.OnDataLoad(mod);
         OuterRadius.OnDataLoad(mod);
-        Texture.OnDataLoad(mod);
-        ControlTexture.OnDataLoad(mod);
+        Texture?.OnDataLoad(mod);
+        ControlTexture?.OnDataLoad(mod);
         DetailScale.OnDataLoad(mod);
-        Volume.OnDataLoad(mod);
-        RingObjects.OnDataLoad(mod);
+        Volume?.OnDataLoad(mod);
+        RingObjects?.OnDataLoad(mod);
 
         // Angles are converted only after their own OnDataLoad has run, and only when valid. An
         // invalid angle keeps the value as read.
