@@ -265,6 +265,8 @@ public class PlanetMeshCollection : SerializedId
 			Thread.Sleep(1);
 		}
 
+		asyncResult.GetAwaiter().GetResult();
+
 		// Compute max vertex and index counts
 		_maxVertexCount = 0;
 		_maxIndexCount = 0;
