@@ -782,6 +782,7 @@ public partial class PlanetRenderer : IDisposable
             if (_groundClutterRendererCreated)
             {
                 _groundClutterRenderer.Dispose();
+                _groundClutterRenderer = null;
                 _groundClutterRendererCreated = false;
             }
         }
