@@ -196,7 +196,10 @@ namespace DORDEREN
             _planetsWithTransparencies.Clear();
 
             if (Universe.CurrentSystem == null)
+            {
+                _bodiesSortedBackToFront = [];
                 return false;
+            }
 
             foreach (Celestial celestial in Universe.CurrentSystem.All.OfType<Celestial>())
             {
@@ -236,7 +239,7 @@ namespace DORDEREN
             {
                 if (body == null)
                     break;
-                if (body.Value.HasRings)
+                if (body.Value.HasRings && _ringRendererCreated)
                 {
                     if (_ringsRenderer.UpdateMeshes(body.Value.Celestial, inCommandBuffer, inViewport, frameIndex))
                     {
