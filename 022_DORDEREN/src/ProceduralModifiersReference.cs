@@ -124,10 +124,14 @@ public class ProceduralModifiersReference : IDataReference
     private static T Deserialize<T>(XmlElement element) where T : ModifierReference
     {
         // The root is overridden to "Modifier" so the element name matches whatever T's class name
-        // is. A new serializer is built for every element.
-        XmlRootAttribute root = new("Modifier");
-        XmlSerializer serializer = new(typeof(T), root);
+        // is. One serializer is built per modifier type and reused.
+        XmlSerializer serializer = ModifierSerializer<T>.Serializer;
         using XmlNodeReader reader = new(element);
         return (T)serializer.Deserialize(reader)!;
+    }
+
+    private static class ModifierSerializer<T> where T : ModifierReference
+    {
+        public static readonly XmlSerializer Serializer = new(typeof(T), new XmlRootAttribute("Modifier"));
     }
 }
