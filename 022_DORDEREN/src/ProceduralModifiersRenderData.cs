@@ -202,6 +202,10 @@ public class ProceduralModifiersRenderData
                     // Texture slots are packed back to back across modifiers. A modifier with two
                     // textures that follows one with three uses slots 3 and 4.
                     var actualTexIndex = currentTexIndex + texIndex;
+                    if (actualTexIndex >= NUM_TEXTURES)
+                    {
+                        break;
+                    }
                     ModifierTextures[actualTexIndex] = referencedTexture.Texture;
                     ModifierTexturesImageViews[actualTexIndex] = referencedTexture.ImageView;
                 }
