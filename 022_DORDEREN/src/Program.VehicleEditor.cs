@@ -37,18 +37,22 @@ public partial class VehicleEditor : IDisposable
         int symmetryStepsInsideGroup = baseConnectingPart == connectingToPart ? -1 : connectingToPart.SymmetryLink.Value.GetSymmetryPartIndex(connectingToPart);
 
         int countInNewGroups;
+        int flatNewPartsCount = 0;
         if (!newPart.SymmetryLink.HasValue)
         {
             countInNewGroups = 1;
         }
         else
         {
-            // When newPart has its own symmetry, the order of its first group sizes the scratch
-            // span; otherwise one slot holds newPart.
+            // When newPart has its own symmetry, the larger of its first group's order and the
+            // count of parts over all its groups sizes the scratch span; otherwise one slot holds
+            // newPart.
             countInNewGroups = newPart.SymmetryLink.Value.Symmetries[0].Order;
+            foreach (Part.SymmetryData symmetryData in newPart.SymmetryLink.Value.Symmetries)
+                flatNewPartsCount += symmetryData.Parts.Count;
         }
 
-        using SpanOwner<Part> newMirroredParts = SpanOwner<Part>.Allocate(countInNewGroups);
+        using SpanOwner<Part> newMirroredParts = SpanOwner<Part>.Allocate(Math.Max(countInNewGroups, flatNewPartsCount));
         {
             Span<Part> localNewMirroredParts = newMirroredParts.Span;
 
