@@ -104,7 +104,7 @@ public ref partial struct PhysicsStates
         var cce2Bub = bub2Cce.Inverse();
         // The offset between the two parents is taken in ecliptic coordinates, then rotated into
         // the bubble frame before being added.
-        var closestME2OriginMEbub_cce = (environment.ClosestParent.GetPositionEcl() - origin.Parent.GetPositionEcl());
+        var closestME2OriginMEbub_cce = (origin.Parent.GetPositionEcl() - environment.ClosestParent.GetPositionEcl());
         var closestME2OriginMEbub_bub = closestME2OriginMEbub_cce.Transform(cce2Bub);
         var positionClosestMEbub_bub = positionBub + closestME2OriginMEbub_bub;
         return positionClosestMEbub_bub;
@@ -297,10 +297,10 @@ public ref partial struct PhysicsStates
         
         var angularRateSqr = (float)kinematic.AngularVelocityPhys.LengthSquared();
         // Skipped for a nearly zero rate to avoid dividing by zero. A rate of 1 rad/s gives
-        // (pi/6)^2, about 0.27.
+        // pi/6, about 0.52.
         if (!MathEx.IsNearlyZero(angularRateSqr))
         {
-            var maxDtRotation = MAX_PER_STEP_ROTATION_ARC * MAX_PER_STEP_ROTATION_ARC / angularRateSqr;
+            var maxDtRotation = MAX_PER_STEP_ROTATION_ARC / MathF.Sqrt(angularRateSqr);
             maxDt = Math.Min(maxDt, maxDtRotation);
         }
         
