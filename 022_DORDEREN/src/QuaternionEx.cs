@@ -267,8 +267,8 @@ public static class QuaternionEx
     public static doubleQuat CreateFromRollYawPitchRadians(double3 angles) => CreateFromXzyRadians(angles);
 
     /// <summary>
-    /// Rotation taking fromDirection onto toDirection. Only the dot test uses normalised copies of
-    /// the inputs.
+    /// Rotation taking fromDirection onto toDirection. The dot test and the general-case cross
+    /// product use normalised copies of the inputs.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static doubleQuat FromToRotation(
@@ -305,13 +305,13 @@ public static class QuaternionEx
                     _ => double3.Cross(new double3(0, 0, 1), fromDirection),
                 };
             }
-            return AngleAxis(Math.PI, axis);
+            return AngleAxis(Math.PI, axis.Normalized());
         }
         else
         {
             // Vector part from×to with W = 1 + cos θ, once normalised, is the half-angle rotation
             // without trig. Example: X to Y gives (0,0,1,1), which normalises to 90° about Z.
-            var axis = double3.Cross(fromDirection, toDirection);
+            var axis = double3.Cross(fromDirection.Normalized(), toDirection.Normalized());
             var result = new doubleQuat(axis.X, axis.Y, axis.Z, 1.0 + dot);
             return result.Normalized();
         }

@@ -100,6 +100,14 @@ public class NumericsTests
     }
 
     [Fact]
+    public void FromToRotationTurnsLongVectorsByTheirAngle()
+    {
+        // Two perpendicular vectors of length 2 are a quarter turn apart, whatever their length.
+        var rotation = DORDEREN.QuaternionEx.FromToRotation(new double3(2, 0, 0), new double3(0, 2, 0));
+        Near(float3.UnitY, (rotation * double3.UnitX).Pack());
+    }
+
+    [Fact]
     public void NormalizingAZeroVectorGivesNaNOrStaysZero()
     {
         Near(float3.UnitY, float3.Normalize(new float3(0f, 3f, 0f)));
