@@ -25,9 +25,11 @@ public class RandomHeightmapCollection : SerializedId
     /// </summary>
     public HeightReference? GetRandom(KeyHash hash)
     {
+        if (Items.Count == 0)
+            return null;
+
         var key = hash.Code;
-        // For example, a code of 17 with five items gives index 2. An empty list makes the modulo
-        // throw.
+        // For example, a code of 17 with five items gives index 2. An empty list gives null.
         var index = (int) (key % (uint) Items.Count);
 
         var value = Items[index];

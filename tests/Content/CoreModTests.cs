@@ -158,6 +158,17 @@ public class CoreModTests
         }
     }
 
+    /// <summary>
+    /// A body's heightmap collection that names no loaded collection keeps no heightmaps; picking
+    /// from it leaves the body without one instead of failing the system's load.
+    /// </summary>
+    [Fact]
+    public void UnresolvedHeightmapCollectionPicksNoHeightmap()
+    {
+        var collection = new RandomHeightmapCollection("NoSuchHeightmaps").Populate();
+        Assert.Null(collection.GetRandom("Moon"));
+    }
+
     [Fact]
     public void ManifestEnablesCoreAndAsksAboutNewMods()
     {
