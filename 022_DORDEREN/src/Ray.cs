@@ -41,7 +41,7 @@ namespace DORDEREN
 
             // tmin is negative when the origin is inside the box. Strict: tmin == tmax, an edge
             // graze, is a miss.
-            return tmin < tmax;
+            return tmin < tmax && tmax >= 0;
         }
 
         /// <summary>
