@@ -92,7 +92,14 @@ namespace DORDEREN
             };
         }
 
-        public readonly float GetMinCriticalPressureRatio() => Properties[0].Gamma;
+        public readonly float GetMinCriticalPressureRatio()
+        {
+            // Critical pressure ratio (2 / (gamma + 1))^(gamma / (gamma - 1)), smallest over all entries.
+            var min = float.PositiveInfinity;
+            foreach (var p in Properties)
+                min = MathF.Min(min, MathF.Pow(2f / (p.Gamma + 1f), p.Gamma / (p.Gamma - 1f)));
+            return min;
+        }
     }
 
     /// <summary>
