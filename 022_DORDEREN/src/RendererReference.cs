@@ -30,7 +30,7 @@ public class RendererReference : SerializedId, IDataReference, IKeyed
         "Renderer",
         Id,
         Mesh?.Id ?? "null",
-        GetColorMap()?.Id ?? "null"
+        Material?.Get().DiffuseReference?.Get()?.Id ?? "null"
     ]);
 
     public void Prepare()
