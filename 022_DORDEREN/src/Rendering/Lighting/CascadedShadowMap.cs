@@ -291,7 +291,7 @@ public sealed class CascadedShadowMap : IDisposable
 
     /// <summary>
     /// Texture handles are freed before the targets that own those textures are disposed. The
-    /// layout is destroyed with the same allocator callbacks passed at construction.
+    /// layout is destroyed without allocation callbacks, matching how it was created.
     /// </summary>
     public void Dispose()
     {
@@ -300,7 +300,7 @@ public sealed class CascadedShadowMap : IDisposable
         _unshadowedTransientBuffer.Dispose();
         _textureSystem.Free(TextureHandle);
         _textureSystem.Free(UnshadowedTextureHandle);
-        _device.DestroyDescriptorSetLayout(DescriptorSetLayout, _allocator?.VkAllocator);
+        _device.DestroyDescriptorSetLayout(DescriptorSetLayout, null);
         ShadowTarget.Dispose();
         UnshadowedTarget.Dispose();
         _cascadeData.Dispose();
