@@ -64,8 +64,8 @@ namespace DORDEREN.Rendering.Lighting
         public CascadedShadowSystem(IGlobalRenderSystem inRenderSystem, GpuTextureSystem inTextureSystem, int inPointSamplerHandle, int inLinearSamplerHandle, Settings? inConfig = null)
         {
             // The count is clamped to 1..6 because the debug colour and label tables have six
-            // entries and the cascade arrays are sized from it here. Arrays are created only in
-            // this constructor, so a new count needs a new instance.
+            // entries and the cascade arrays are sized from it here. The settings panel only grows
+            // them, so a new count still needs a new instance.
             _settings = inConfig ?? new Settings();
 
             _settings.CascadeCount = Math.Clamp(_settings.CascadeCount, 1, 6);
@@ -130,7 +130,7 @@ namespace DORDEREN.Rendering.Lighting
             }
 
             // Replacing the array here changes only DepthSlices. CascadeData and CascadeSizeWs
-            // keep the length set in the constructor.
+            // keep their current length.
             if (DepthSlices.Length != expectedCount)
             {
                 DepthSlices = new float[expectedCount];
@@ -1176,8 +1176,12 @@ namespace DORDEREN.Rendering.Lighting
 
             if (tempCount != CascadeCount)
             {
-                // The cascade arrays are sized only in the constructor, so a new count takes
-                // effect through the scheduled rebuild.
+                // The cascade arrays are grown to cover the new count until the scheduled rebuild
+                // creates a new instance.
+                Array.Resize(ref CascadeData, Math.Max(CascadeData.Length, tempCount));
+                Array.Resize(ref CascadeSizeWs, Math.Max(CascadeSizeWs.Length, tempCount));
+                Array.Resize(ref DepthSlices, Math.Max(DepthSlices.Length, tempCount + 1));
+                Array.Resize(ref _settings.PreGeneratedDepthSlices, Math.Max(_settings.PreGeneratedDepthSlices?.Length ?? 0, tempCount + 1));
                 _settings.CascadeCount = tempCount;
                 Program.ScheduleShadowRendererRebuild();
             }
