@@ -56,8 +56,8 @@ public static class LightUtils
     private static readonly float3[] TETRAHEDRAL_UPS =
     [
         new(-0.83666f, 0.50709254f, -0.20701967f),
-        new(-0.5976143f, 0.50709254f, 0.621059f),
         new(0.23904572f, 0.50709254f, 0.8280787f),
+        new(0.5976143f, 0.50709254f, -0.621059f),
         new(0.8660254f, 0.0f, -0.5f),
     ];
 
