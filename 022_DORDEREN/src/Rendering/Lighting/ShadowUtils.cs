@@ -60,10 +60,12 @@ public static class ShadowUtils
     /// <summary>
     /// Reverse-Z comparison sampler (CompareOp = GreaterOrEqual), for reverse-Z projections
     /// (near plane → depth 1, far plane → depth 0).
-    /// Shares all other settings with <see cref="SamplerConfig"/>.
+    /// Edges are clamped to opaque black (depth 0, the reverse-Z far plane), so anything past the
+    /// map is treated as fully lit. Shares all other settings with <see cref="SamplerConfig"/>.
     /// </summary>
     public static readonly VkSamplerCreateInfo ReverseZSamplerConfig = SamplerConfig with
     {
+        BorderColor = VkBorderColor.FloatOpaqueBlack,
         CompareOp = VkCompareOp.GreaterOrEqual,
     };
 
