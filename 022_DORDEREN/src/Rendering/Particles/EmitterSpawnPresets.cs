@@ -178,15 +178,15 @@ public static class EmitterSpawnPresets
             if (float3.Dot(faceNormal, pos) < 0f)
                 faceNormal = -faceNormal;
 
-            // The rotation is about normal × +Y by the angle between them. A near-zero axis
+            // The rotation is about +Y × normal by the angle between them. A near-zero axis
             // (parallel vectors) uses identity instead.
             double angle = Math.Acos(Math.Clamp(float3.Dot(faceNormal, float3.UnitY), -1f, 1f));
-            float3 axisLX = float3.Cross(faceNormal, float3.UnitY);
+            float3 axisLX = float3.Cross(float3.UnitY, faceNormal);
             double3 axisL = double3.Unpack(axisLX);
 
             float4x4 rotMatrix = Double3Ex.IsNearlyZero(axisL)
                 ? float4x4.CreateFromQuaternion(floatQuat.Identity) * float4x4.CreateTranslation(pos)
-                : float4x4.CreateFromQuaternion(floatQuat.Pack(QuaternionEx.CreateFromAxisAngle(axisL, angle))) * float4x4.CreateTranslation(pos);
+                : float4x4.CreateFromQuaternion(floatQuat.Pack(QuaternionEx.CreateFromAxisAngle(double3.Unpack(float3.Normalize(axisLX)), angle))) * float4x4.CreateTranslation(pos);
 
             // Overwrites the second row so that basis is exactly the face normal.
             rotMatrix.M21 = faceNormal.X;
