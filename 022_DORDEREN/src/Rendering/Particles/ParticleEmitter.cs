@@ -107,13 +107,13 @@ public class ParticleEmitter<TUpdate, TRender> : IDisposable
             if (!value)
             {
                 // On unfreeze, the frozen span is added to the longest decay time and to each slot
-                // whose decay time has already passed, so those particles are not treated as
-                // expired. Example: frozen at 10 s and unfrozen at 14 s gives a delta of 4, so a
-                // decay time of 12 becomes 16 and one of 20 is left as it is.
+                // whose decay time was still ahead when the freeze began, so those particles are not
+                // treated as expired. Example: frozen at 10 s and unfrozen at 14 s gives a delta of
+                // 4, so a decay time of 12 becomes 16 and one of 20 becomes 24.
                 var delta = _simulationTimeElapsed - _frozenStartSimTime;
                 _longestParticleDecayTime += delta;
                 for (int i = 0; i < _particleDecayTimes.Length; i++)
-                    if (_particleDecayTimes[i] > 0.0 && _particleDecayTimes[i] <= _simulationTimeElapsed)
+                    if (_particleDecayTimes[i] > 0.0 && _particleDecayTimes[i] > _frozenStartSimTime)
                         _particleDecayTimes[i] += delta;
             }
             else
