@@ -128,8 +128,9 @@ public partial class ParticleUpdater<TUpdate, TRender> : IParticleUpdater<TUpdat
         var device = Program.GetRenderer().Device;
         
         // Rebuild the compute pipeline
-        device.DestroyPipeline(_pipeline);
+        var oldPipeline = _pipeline;
         BuildPipeline(device, ComputeShaderName);
+        device.DestroyPipeline(oldPipeline);
         
         OnRebuild(device);
     }
