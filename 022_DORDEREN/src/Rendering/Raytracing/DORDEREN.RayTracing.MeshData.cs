@@ -44,17 +44,17 @@ namespace DORDEREN.Rendering.Raytracing
             // storage buffer and one sampler).
             DescriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
             {
-                MaxSets = (int)(models.Count * renderer.MaxFramesInFlight * 2),
+                MaxSets = (int)(renderer.MaxFramesInFlight * 2),
                 PoolSizes = [
                     new Ellatix.VulkanApi.VkDescriptorPoolSize
                     {
                         Type = VkDescriptorType.StorageBuffer,
-                        DescriptorCount = models.Count * renderer.MaxFramesInFlight * 2
+                        DescriptorCount = renderer.MaxFramesInFlight * 2
                     },
                     new Ellatix.VulkanApi.VkDescriptorPoolSize
                     {
                         Type = VkDescriptorType.Sampler,
-                        DescriptorCount = models.Count * renderer.MaxFramesInFlight,
+                        DescriptorCount = renderer.MaxFramesInFlight,
                     }
                 ]
             });
