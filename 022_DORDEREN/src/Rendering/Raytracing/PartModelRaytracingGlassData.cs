@@ -69,17 +69,17 @@ public class PartModelRaytracingGlassData : IDisposable
         // loop below uses two sets, two storage buffers and one sampler per frame.
         var descriptorPoolCreateInfo = new DescriptorPoolEx.CreateInfo()
         {
-            MaxSets = modelTypeCount * renderer.MaxFramesInFlight * 2,
+            MaxSets = Math.Max(modelTypeCount, 1) * renderer.MaxFramesInFlight * 2,
             PoolSizes = [
                 new VkDescriptorPoolSize()
                 {
                     Type = VkDescriptorType.StorageBuffer,
-                    DescriptorCount = modelTypeCount * renderer.MaxFramesInFlight * 2,
+                    DescriptorCount = Math.Max(modelTypeCount, 1) * renderer.MaxFramesInFlight * 2,
                 },
                 new VkDescriptorPoolSize()
                 {
                     Type = VkDescriptorType.CombinedImageSampler,
-                    DescriptorCount = modelTypeCount * renderer.MaxFramesInFlight,
+                    DescriptorCount = Math.Max(modelTypeCount, 1) * renderer.MaxFramesInFlight,
                 }
             ],
         };
