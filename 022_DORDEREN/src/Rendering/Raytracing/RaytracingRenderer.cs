@@ -531,7 +531,12 @@ public class RaytracingRenderer : IDisposable
     private void CreateATrousDenoisePipeline(DeviceEx device, ShaderReference computeShader, int stepSize, int arrayIndexToStore)
     {
         var pipeline = new SimpleComputePipeline(device);
-        pipeline.CompileOptions = ShaderModuleUtils.CloneDefaultCompileOptions();
+        var options = ShaderModuleUtils.CloneDefaultCompileOptions();
+        if (GameSettings.GetSampleCount() > VkSampleCountFlags.Count1)
+        {
+            options.AddMacroDefinition("MSAA"u8, "1"u8);
+        }
+        pipeline.CompileOptions = options;
         pipeline.SetShaderFromFile(device, computeShader.ModPath, VkShaderStageFlags.Compute);
         
         // Specialization constant 0 holds the step size, so each pass is a separately compiled
