@@ -77,9 +77,14 @@ public static partial class RaytracingRendererUtils {
                 throw new ArgumentNullException($"Name cannot be null or empty. Name is {nameof(name)}");
             }
             
+            // The stride between handles is the handle size rounded up to the handle alignment.
+            // For example, size 32 with alignment 64 gives a stride of 64, and 3 handles give a
+            // region size of 192.
+            ByteSize handleSizeAligned = pipelineProperties.ShaderGroupHandleSize.AlignTo(pipelineProperties.ShaderGroupHandleAlignment);
+
             this.Buffer = allocator.CreateBuffer(new BufferEx.CreateInfo {
                 Name = name,
-                BufferSize = ByteSize.Of((int)(pipelineProperties.ShaderGroupHandleSize * handleCount)),
+                BufferSize = (handleCount * handleSizeAligned),
                 BufferUsage = VkBufferUsageFlags.ShaderBindingTableKHR | VkBufferUsageFlags.ShaderDeviceAddress,
                 AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
             });
@@ -87,11 +92,6 @@ public static partial class RaytracingRendererUtils {
             // The memory stays mapped for the table's lifetime, and HostCoherent means writes need
             // no explicit flush.
             this.MappedMemory = this.Buffer.Map();
-
-            // The stride between handles is the handle size rounded up to the handle alignment.
-            // For example, size 32 with alignment 64 gives a stride of 64, and 3 handles give a
-            // region size of 192.
-            ByteSize handleSizeAligned = pipelineProperties.ShaderGroupHandleSize.AlignTo(pipelineProperties.ShaderGroupHandleAlignment);
             
             this.StridedDeviceAddressRegion = new VkStridedDeviceAddressRegionKHR {
                 DeviceAddress = device.GetBufferDeviceAddress(new VkBufferDeviceAddressInfo {
