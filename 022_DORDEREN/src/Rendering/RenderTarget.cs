@@ -135,7 +135,8 @@ public sealed partial class RenderTarget : IDisposable, IRenderPassInfo
             Height = inExtent.Height,
             Format = inFormat,
             Usage = VkImageUsageFlags.DepthStencilAttachment
-                  | VkImageUsageFlags.Sampled,
+                  | VkImageUsageFlags.Sampled
+                  | VkImageUsageFlags.TransferDst,
             MipLevels = 1,
             ArrayLayers = 1,
             ViewMode = RenderImageViewMode.DefaultView,
