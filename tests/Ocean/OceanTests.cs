@@ -1,6 +1,9 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+using DORDEREN;
+using DORDEREN.Rendering.Water.Data;
 using Xunit;
 using static Tests.X11;
 
@@ -89,6 +92,19 @@ public class OceanTests
         {
             game.Kill();
         }
+    }
+
+    /// <summary>
+    /// An ocean whose data gives its density has that density once loaded, 1025 kg/m³ for
+    /// KgM3="1025".
+    /// </summary>
+    [Fact]
+    public void AnOceansDensityFromItsDataIsResolvedOnLoad()
+    {
+        var ocean = (OceanReference)new XmlSerializer(typeof(OceanReference), new XmlRootAttribute("Ocean"))
+            .Deserialize(new StringReader("<Ocean><Density KgM3=\"1025\" /></Ocean>"))!;
+        ocean.OnDataLoad(Mod.Empty);
+        Assert.Equal(1025.0, (double)ocean.Density);
     }
 
     /// <summary>The window's pixels, row by row, with its width and height.</summary>

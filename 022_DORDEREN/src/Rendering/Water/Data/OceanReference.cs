@@ -46,6 +46,7 @@ public class OceanReference : IDataReference
             return;
 
         Level.OnDataLoad(mod);
+        Density.OnDataLoad(mod);
         WindWaves.OnDataLoad(mod);
         GerstnerWaves.OnDataLoad(mod);
         ColorRgb.OnDataLoad(mod);
@@ -86,6 +87,7 @@ public class WindWavesReference : IDataReference
         MaxWindFetch.OnDataLoad(mod);
         Directionality.OnDataLoad(mod);
         Depth.OnDataLoad(mod);
+        FoamAmount.OnDataLoad(mod);
     }
 }
 
