@@ -81,6 +81,9 @@ namespace DORDEREN
         {
             _partsCache.Clear();
             _partsCached = true;
+            ContainsEngine = false;
+            ContainsDecoupler = false;
+            ContainsTank = false;
 
             foreach (var part in _partTree.Parts)
             {
