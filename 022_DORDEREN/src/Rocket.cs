@@ -260,10 +260,10 @@ namespace DORDEREN
 
         public virtual void UpdateState(double dt, ref RocketCoreState state, RocketCoreCommand command, ReadOnlySpan<MoleState> moleStates)
         {
-            // Math.Clamp throws when MinimumThrottle is above 1. A command throttle of 0 is raised
-            // to MinimumThrottle, so with a positive minimum only a zero burn time stops it. For
-            // example, a minimum of 0.2 turns 0 into 0.2.
-            command.Throttle = Math.Clamp(command.Throttle, MinimumThrottle, 1.0f);
+            // Math.Clamp throws when MinimumThrottle is above 1. A positive command throttle is
+            // raised to at least MinimumThrottle, while a throttle of 0 or less stays 0. For
+            // example, a minimum of 0.2 turns 0.1 into 0.2.
+            command.Throttle = command.Throttle <= 0.0f ? 0.0f : Math.Clamp(command.Throttle, MinimumThrottle, 1.0f);
             command.BurnTime = Math.Max(command.BurnTime, 0.0f);
 
             // Edge flags describe this update only.
