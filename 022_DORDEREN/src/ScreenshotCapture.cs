@@ -416,7 +416,14 @@ namespace DORDEREN
             if (!_copyRecordedThisFrame)
             {
                 // No command buffer was recorded (e.g., no rendering occurred this frame)
+                var wasRebuilt = _armedWithRebuild;
                 Abort();
+
+                // Abort clears the overrides but does not rebuild, so a rebuild is scheduled here.
+                if (wasRebuilt)
+                {
+                    Program.ScheduleRendererRebuild();
+                }
 
                 return;
             }
