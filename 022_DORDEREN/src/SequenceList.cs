@@ -203,7 +203,7 @@ namespace DORDEREN
                     parts[p].ActivateSubtreeInStage(vehicle, _sequences[activatedIndex].Number);
                 }
                 _updatingSequence = false;
-                if (_sequencesDirty) ResetCaches();
+                ResetCaches();
                 // Removes the empty sequences marked fired by the scan above, and any that this
                 // activation emptied.
                 RemoveSpentSequences();
@@ -373,6 +373,7 @@ namespace DORDEREN
         public bool Add(Sequence item)
         {
             _updatingSequence = true;
+            bool shifted = Contains(item.Number);
             // no dupes
             if (!Contains(item.Number))
             {
@@ -409,10 +410,10 @@ namespace DORDEREN
             ResetCaches();
 
             // if active sequence is affected, incr active sequence
-            if (ActiveSequence >= item.Number)
+            if (shifted && ActiveSequence >= item.Number)
             {
-                // This also runs when the number was free, so ActiveSequence moves up whenever it
-                // is at or above item.Number.
+                // This only runs when existing sequences were shifted up, so ActiveSequence moves
+                // with them when it is at or above item.Number.
                 SetActiveSequence(ActiveSequence + 1);
             }
 
