@@ -249,7 +249,6 @@ public class SimpleCratersModifierReference : ModifierReference
 
         // 2. Compute noise weighted crater radius.
         var craterDist = craterNoise.X / craterRadius;
-        // craterDist keeps the unclamped distance for the product-rule term below.
         var sdf = craterDist;
         // Chain rule: divide by the radius like the distance itself, and multiply by frequency
         // because sampleDir is Position * frequency.
@@ -269,7 +268,7 @@ public class SimpleCratersModifierReference : ModifierReference
         var sdfRadiusNoiseGrad = sdfRadiusNoise.YZW * noiseFreq * frequency;
         sdf = float.Max(0.0f, sdf * sdfRadiusNoise.X);
         // Product rule for craterDist * radiusFactor.
-        var sdfGrad = sdfRadiusNoise.X * craterGrad + craterDist * sdfRadiusNoiseGrad;
+        var sdfGrad = sdfRadiusNoise.X * craterGrad + float.Min(craterDist, 1.0f) * sdfRadiusNoiseGrad;
 
         // 3. Sample Shape Curve
         var shapeVal = ProceduralModifiersRenderData.EvaluateModifierLut(renderData.ModifierCurveData, renderData.LutTextureSize, modData.LutCurveStartIndex + 1, sdf, 0.0f, 1.0f);
