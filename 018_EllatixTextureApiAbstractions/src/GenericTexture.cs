@@ -277,6 +277,7 @@ public class GenericTexture : ITexture
                 // The width and height are each clamped to at least 1. For example,
                 // a 256x64 RGBA8 texture at level 2 gives 64 * 16 * 4 = 4096 bytes.
                 ByteSize levelSize = (ByteSize)Math.Max(1ul, (ulong)(Math.Max(1, info.Extent.X >> l) * Math.Max(1, info.Extent.Y >> l) * descriptor.BlockSizeInBytes));
+                var rowPitch = (ByteSize)(ulong)(Math.Max(1, info.Extent.X >> l) * descriptor.BlockSizeInBytes);
                 for (int i = 0; i < layers * faces; i++)
                 {
                     totalSize += levelSize;
@@ -285,7 +286,7 @@ public class GenericTexture : ITexture
                     {
                         StartByteOffset = offset,
                         ByteLength = levelSize,
-                        RowPitch = (ByteSize)(ulong)(Math.Max(1, info.Extent.X >> l) * descriptor.BlockSizeInBytes)
+                        RowPitch = rowPitch
                     };
                     offset += levelSize;
                 }

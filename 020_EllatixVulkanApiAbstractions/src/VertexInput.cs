@@ -357,11 +357,7 @@ public class VertexInput
         public ByteSize GetBehaviourStride(Behavior mode)
         {
             // Normalized and scaled formats read the same number of bytes as the source type.
-            return mode switch
-            {
-                Behavior.None => Stride,
-                _ => Stride,
-            };
+            return Stride;
         }
 
         public ByteSize GetTotalSize(Behavior mode)

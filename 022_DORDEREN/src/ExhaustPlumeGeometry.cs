@@ -64,16 +64,11 @@ public static class ExhaustGasDynamics
             return 0f;
         }
 
-        float s;
-        if (radius > 0f)
+        // The square-root slope factor uses |slope|, and the radius difference is made positive
+        // as well.
+        var s = MathF.Sqrt(MathF.Abs(expansionSlope));
+        if (radius < 0f)
         {
-            // The square-root slope factor uses |slope|, with the sign chosen so that the radius
-            // difference stays positive as well.
-            s = MathF.Sqrt(MathF.Abs(expansionSlope));
-        }
-        else
-        {
-            s = MathF.Sqrt(MathF.Abs(expansionSlope));
             radius = -radius;
         }
 

@@ -838,16 +838,11 @@ public partial class VolumetricExhaustRenderer : IDisposable
         if (vacuumInterp >= 1f) { return 0f; }
         float deltaR = expansionRadius - nozzleRadius;
         if (deltaR == 0f) { return 0f; }
-        float signMultiplier;
         // The square root takes |slope|. For a narrowing plume ΔR is negated so the same formula
         // applies.
-        if (deltaR > 0f)
+        float signMultiplier = MathF.Sqrt(MathF.Abs(expansionSlope));
+        if (deltaR < 0f)
         {
-            signMultiplier = MathF.Sqrt(MathF.Abs(expansionSlope));
-        }
-        else
-        {
-            signMultiplier = MathF.Sqrt(MathF.Abs(expansionSlope));
             deltaR = -deltaR;
         }
         // c = −(1 − v)·√|s|·s / (2√3·√|ΔR|). Example: s = 0.5, ΔR = 1, v = 0.5 gives c ≈ −0.051. A
