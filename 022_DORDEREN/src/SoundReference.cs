@@ -99,7 +99,7 @@ public class SoundReference : SoundBehavior
                     sound = SoundFiles[_lastPlayedIndex].Get();
                     break;
                 case CollectionSelectionRule.Random: 
-                    sound = SoundFiles[GameAudio.AudioRandom.Next(0, SoundFiles.Count - 1)].Get();
+                    sound = SoundFiles[GameAudio.AudioRandom.Next(0, SoundFiles.Count)].Get();
                     break;
                 case CollectionSelectionRule.Shuffle:
                     // The bag is built once, from the list as it stands at first use.

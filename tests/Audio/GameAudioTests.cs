@@ -35,4 +35,17 @@ public class GameAudioTests
         GameAudio.ApplySettings();
         Assert.Equal(0.4f, sfx.GetVolume());
     }
+
+    private sealed class Picked : SoundReference
+    {
+        public SoundFileReference Next() => GetNextSound();
+    }
+
+    /// <summary>A sound of two files under the Random rule (the default) plays the second too.</summary>
+    [Fact]
+    public void ARandomSoundPlaysItsLastFileToo()
+    {
+        var sound = new Picked { SoundFiles = [new SoundFileReference(), new SoundFileReference()] };
+        Assert.Contains(Enumerable.Range(0, 64).Select(_ => sound.Next()), file => file == sound.SoundFiles[1]);
+    }
 }
