@@ -119,11 +119,15 @@ public class StaticMeshRenderable : IModelDrawer, IDisposable
         IMeshBucketSystem<InstanceData> mainSystem = MeshMainRenderer.MeshBucketSystem;
         MeshBucketSystem<InstanceData> prepassSystem = IsOpaque ? Program.Instance.SuperMeshRenderSystem.OpaquePrePassBucketSystem : Program.Instance.SuperMeshRenderSystem.TranslucentPrePassBucketSystem;
         MeshBucketSystem<InstanceData> translucencySystem = Program.Instance.SuperMeshRenderSystem.TranslucencyBucketSystem;
+        ShadowBucketSystem<InstanceData> shadowSystem = Program.Instance.SuperMeshRenderSystem.ShadowBucketSystem;
         foreach (MeshBucketHandle handle in MeshBucketHandles)
             mainSystem.UnregisterMesh(handle);
         foreach (MeshBucketHandle handle in PrePassMeshBucketHandles)
             prepassSystem.UnregisterMesh(handle);
         foreach (MeshBucketHandle handle in TranslucencyMeshBucketHandles)
             translucencySystem.UnregisterMesh(handle);
+        // Null mesh slots were never registered for shadows, so they are skipped here.
+        for (int i = 0; i < ShadowDepthMeshBucketHandles.Length; i++)
+            if (GltfAssetRef.Meshes[i] != null) shadowSystem.UnregisterMesh(ShadowDepthMeshBucketHandles[i]);
     }
 }
