@@ -81,10 +81,10 @@ public class TableString
             {
                 // The plural, upper-cased name is written over the middle of the top separator.
                 var center = separator.Length / 2;
-                var start = center - typeName.Length / 2 - 1;
+                var start = Math.Max(0, center - typeName.Length / 2 - 1);
 
                 var result = new System.Text.StringBuilder(separator);
-                result.Remove(start, typeName.Length + 2);
+                result.Remove(start, Math.Min(typeName.Length + 2, separator.Length - start));
 
                 if (!typeName.EndsWith('s'))
                 {
