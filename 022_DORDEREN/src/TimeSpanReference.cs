@@ -28,7 +28,7 @@ public class TimeSpanReference : ContextReference
         OnDataLoad(Mod.Empty);
     }
     [XmlIgnore]
-    private double _value;
+    private double _value = double.NaN;
     [XmlAttribute("Years")]
     public double Years = double.NaN;
     [XmlAttribute("Months")]
