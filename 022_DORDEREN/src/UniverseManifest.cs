@@ -129,7 +129,7 @@ public static partial class UniverseManifest
                         if (window.GetKey(GlfwKey.LeftAlt) is GlfwKeyAction.Repeat or GlfwKeyAction.Press ||
                             window.GetKey(GlfwKey.RightAlt) is GlfwKeyAction.Repeat or GlfwKeyAction.Press)
                         {
-                            this._shownTypes ^= type;
+                            this._shownTypes = this._shownTypes == Type.All ? type : this._shownTypes ^ type;
                         }
                         else
                         {
@@ -308,7 +308,7 @@ public static partial class UniverseManifest
                 columns++;
             }
 
-            for (int i = 0; i < columns; i++)
+            for (int i = 1; i < columns; i++)
             {
                 ImGui.TableNextColumn();
             }
