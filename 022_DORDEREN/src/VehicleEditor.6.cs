@@ -490,7 +490,8 @@ public partial class VehicleEditor : IDisposable
                             && part.Tree == EditingSpace.Parts;
         if (isCurrentRoot)
             EditingSpace.Parts = null;
-        UnattachedPartTrees.Remove(part.Tree);
+        if (part.Tree.Root == part)
+            UnattachedPartTrees.Remove(part.Tree);
         DisconnectFromTree(part);
         IsChangeStartOrEnd = true;
         // Promotes the first remaining unattached tree. If there is none, the editor is left with
