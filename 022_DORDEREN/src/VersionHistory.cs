@@ -115,9 +115,9 @@ public static class VersionHistory
                 ImGui.TableSetupScrollFreeze(0, 1);
 
                 ImGui.TableSetupColumn("Info", ImGuiTableColumnFlags.WidthStretch);
-                ImGui.TableSetupColumn("Rev", ImGuiTableColumnFlags.WidthFixed, 0.1f);
-                ImGui.TableSetupColumn("Author", ImGuiTableColumnFlags.WidthFixed, 0.15f);
-                ImGui.TableSetupColumn("Date", ImGuiTableColumnFlags.WidthFixed, 0.15f);
+                ImGui.TableSetupColumn("Rev", ImGuiTableColumnFlags.WidthStretch, 0.1f);
+                ImGui.TableSetupColumn("Author", ImGuiTableColumnFlags.WidthStretch, 0.15f);
+                ImGui.TableSetupColumn("Date", ImGuiTableColumnFlags.WidthStretch, 0.15f);
                 ImGui.TableHeadersRow();
 
                 for (var index = 0; index < VersionHistory._changeLogs.Count; index++)
