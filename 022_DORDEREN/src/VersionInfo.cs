@@ -202,12 +202,18 @@ public partial class VersionInfo : IComparable<VersionInfo>
         if (other == null)
             return 1;
 
+        var cMajor = Major.CompareTo(other.Major);
+        if (cMajor != 0)
+            return cMajor;
+        var cMinor = Minor.CompareTo(other.Minor);
+        if (cMinor != 0)
+            return cMinor;
         var cBuild = Build.CompareTo(other.Build);
+        if (cBuild != 0)
+            return cBuild;
         var cRevision = Revision.CompareTo(other.Revision);
         if (cRevision != 0)
             return cRevision;
-        if (cBuild != 0)
-            return cBuild;
 
         return string.Compare(Suffix, other.Suffix, StringComparison.Ordinal);
     }

@@ -182,6 +182,11 @@ public class InputTests
         Assert.Equal("v2025.1.0.0", VersionInfo.Master!.VersionString);
     }
 
+    /// <summary>A version of a later month is newer than the running one, whatever their revisions.</summary>
+    [Fact]
+    public void AVersionOfALaterMonthIsNewer() =>
+        Assert.True(VersionInfo.Parse("2025.2.0.0").CompareTo(VersionInfo.Parse("2025.1.0.1")) > 0);
+
     /// <summary>The game as its own process, the system loaded at once, its output lines gathered.</summary>
     /// <summary>The game as its own process, its output gathered; with the tests' startup hook doing what "act" names when it is not null.</summary>
     private static Process StartGame(List<string> log, string settings = "", string? act = null)
