@@ -28,6 +28,7 @@ public static class ViewportRegistry
     private static readonly HashSet<ViewportId> LeasedSecondaryViewports = [];
     private static readonly Dictionary<IViewportOwner, IGameViewport> OwnedSecondaryViewports = new(ReferenceEqualityComparer.Instance);
     private static bool _allocationSealed;
+    private static bool _registerReleasedSlot;
     private static Core.Renderer? _creationRenderer;
     private static VkSampler _creationSampler;
     private static IGameViewport? _mainViewport;
@@ -52,6 +53,7 @@ public static class ViewportRegistry
         // Ids start at 1 and only go up until DisposeAll resets them. This keeps 0 free for
         // ViewportId.None, which IsValid rejects.
         var viewportId = new ViewportId(_nextViewportId++);
+        _registerReleasedSlot = false;
         return new ViewportAllocation(viewportId, shaderSlot);
     }
 
@@ -150,7 +152,7 @@ public static class ViewportRegistry
             lViewport?.Dispose();
             // After Register succeeds, Dispose leads to Unregister, which frees the slot.
             // CancelAllocation is only needed while the slot is still owned by the allocation.
-            if (!lRegistered)
+            if (!lRegistered && !_registerReleasedSlot)
             {
                 CancelAllocation(lAllocation);
             }
@@ -190,7 +192,7 @@ public static class ViewportRegistry
         catch
         {
             lViewport?.Dispose();
-            if (!lRegistered)
+            if (!lRegistered && !_registerReleasedSlot)
             {
                 CancelAllocation(lAllocation);
             }
@@ -379,6 +381,7 @@ public static class ViewportRegistry
             // By this point the viewport is fully registered, so a throwing ViewportRegistered
             // handler is undone through Unregister, which also gives back the shader slot.
             Unregister(inViewport);
+            _registerReleasedSlot = true;
             throw;
         }
     }
