@@ -57,6 +57,7 @@ namespace Core
         private bool _rayQueriesSupported = false;
         public bool RayQueriesSupported => _rayQueriesSupported;
         private bool _accelerationStructuresSupported;
+        private readonly bool _accelerationStructureExtensionsEnabled;
         public bool AccelerationStructuresSupported => _accelerationStructuresSupported;
         private bool _raytracingPipelinesSupported = false;
         public bool RaytracingPipelinesSupported => _raytracingPipelinesSupported;
@@ -232,7 +233,8 @@ namespace Core
                 var accelerationStructureExtensions = new HashSet<string>();
                 GetAccelerationStructureExtensions(accelerationStructureExtensions);
                 // All or nothing: the set is added only when every extension in it is supported.
-                if (accelerationStructureExtensions.All(PhysicalDevice.SupportsExtension))
+                _accelerationStructureExtensionsEnabled = accelerationStructureExtensions.All(PhysicalDevice.SupportsExtension);
+                if (_accelerationStructureExtensionsEnabled)
                 {
                     deviceExtensions.UnionWith(accelerationStructureExtensions);
                 }
@@ -387,6 +389,13 @@ namespace Core
                 _raytracingPipelinesSupported = GetRaytracingSupported();
                 _accelerationStructuresSupported = GetAccelerationStructureSupported();
 
+                // Without the acceleration structure extension set, the structs after buffer device
+                // address are left out of the chain passed to CreateDevice.
+                if (!_accelerationStructureExtensionsEnabled)
+                {
+                    ((VkPhysicalDeviceBufferDeviceAddressFeatures*)(void*)_bufferDeviceAddressFeatures)->Next = null;
+                }
+
                 // Scratch alignment is queried only with acceleration structure support. Otherwise
                 // it stays zero.
                 if (_accelerationStructuresSupported)
@@ -521,7 +530,8 @@ namespace Core
         /// </summary>
         private bool GetRayQuerySupported()
         {
-            return _rayQueryFeatures.Value.RayQuery &&
+            return _accelerationStructureExtensionsEnabled &&
+                   _rayQueryFeatures.Value.RayQuery &&
                    _accelerationStructureFeatures.Value.AccelerationStructure &&
                    _bufferDeviceAddressFeatures.Value.BufferDeviceAddress &&
                    PhysicalDevice.SupportsExtension("VK_KHR_ray_query") &&
@@ -532,7 +542,8 @@ namespace Core
 
         private bool GetAccelerationStructureSupported()
         {
-            return _accelerationStructureFeatures.Value.AccelerationStructure &&
+            return _accelerationStructureExtensionsEnabled &&
+                   _accelerationStructureFeatures.Value.AccelerationStructure &&
                    _bufferDeviceAddressFeatures.Value.BufferDeviceAddress &&
                    PhysicalDevice.SupportsExtension("VK_KHR_acceleration_structure") &&
                    PhysicalDevice.SupportsExtension("VK_KHR_buffer_device_address");
