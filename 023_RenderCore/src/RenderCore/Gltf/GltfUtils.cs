@@ -317,7 +317,11 @@ public static partial class GltfUtils
                 ref var mesh = ref gltf.Meshes[node.Mesh.Value];
                 var needed = scene.NodeInfoList.Count + mesh.Primitives.Length;
                 if(scene.Meshes.Count < needed) 
+                {
+                    var oldMeshCount = (int)scene.Meshes.Count;
                     scene.Meshes.Count = needed;
+                    scene.Meshes.AsSpan().Slice(oldMeshCount).Fill(-1);
+                }
                 
                 // Flat mesh when primitives amount = 1
                 if (mesh.Primitives.Length == 1)
@@ -327,6 +331,10 @@ public static partial class GltfUtils
                 else
                 {
                     var oldNodeCount = (int)scene.NodeInfoList.Count;
+                    var pb = scene.NodeInfoList[parentIdx];
+                    pb.ChildStartIndex = oldNodeCount;
+                    pb.ChildCount = mesh.Primitives.Length;
+                    scene.NodeInfoList[parentIdx] = pb;
                     for (var i = 0; i < mesh.Primitives.Length; i++)
                     {
                         scene.NodeInfoList.Add(new TransformNodeInfo { ParentIndex = parentIdx, ChildStartIndex = -1, ChildCount = 0 });
@@ -340,8 +348,9 @@ public static partial class GltfUtils
             {
                 var childStartIndex = scene.NodeInfoList.Count;
                 var b = scene.NodeInfoList[parentIdx];
-                b.ChildCount = node.Children.Length;
-                b.ChildStartIndex = childStartIndex;
+                if (b.ChildCount == 0)
+                    b.ChildStartIndex = childStartIndex;
+                b.ChildCount += node.Children.Length;
                 scene.NodeInfoList[parentIdx] = b;
 
                 for (var i = 0; i < node.Children.Length; i++)
@@ -359,7 +368,10 @@ public static partial class GltfUtils
             }
         }
 
+        var meshCount = (int)scene.Meshes.Count;
         scene.UpdateBoneCount();
+        // Mesh entries grown by UpdateBoneCount belong to meshless nodes.
+        scene.Meshes.AsSpan().Slice(Math.Min(meshCount, scene.NodeCount)).Fill(-1);
         scene.UpdateWorldTransforms(0, float4x4.Identity);
         return scene;
     }
@@ -531,14 +543,28 @@ public static partial class GltfUtils
         if (!GltfAttributeNames.TryGetValue(MeshAttribute.Position, out var attribName))
             return;
         
+        double[]? max = null, min = null;
         foreach (var prim in mesh.Primitives)
         {
             if (!prim.Attributes.TryGetValue(attribName, out var accessorIdx))
                 continue;
             
             var accessor = loader.GltfJson.Accessors[accessorIdx];
-            output.PositionMaximum = new double3(accessor.Max[0], accessor.Max[1], accessor.Max[2]);
-            output.PositionMinimum = new double3(accessor.Min[0], accessor.Min[1], accessor.Min[2]);
+            if (max == null || min == null)
+            {
+                max = new double[] { accessor.Max[0], accessor.Max[1], accessor.Max[2] };
+                min = new double[] { accessor.Min[0], accessor.Min[1], accessor.Min[2] };
+            }
+            else
+            {
+                for (var k = 0; k < 3; k++)
+                {
+                    max[k] = Math.Max(max[k], accessor.Max[k]);
+                    min[k] = Math.Min(min[k], accessor.Min[k]);
+                }
+            }
+            output.PositionMaximum = new double3(max[0], max[1], max[2]);
+            output.PositionMinimum = new double3(min[0], min[1], min[2]);
         }
     }
 }
