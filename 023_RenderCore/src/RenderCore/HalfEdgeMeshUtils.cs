@@ -199,9 +199,9 @@ public static class HalfEdgeMeshUtils
 			float3 nextDir = Normalize( nodePos - startEdgePosition );
 
 			// Directions are compared against the vector from the start node, so collinear split
-			// points along one straight side are passed over; only an exact dot of 1 counts as the
-			// same direction.
-			if( Dot( startDir, nextDir ) < 1.0f )
+			// points along one straight side are passed over; a dot within a small tolerance of 1
+			// counts as the same direction.
+			if( Dot( startDir, nextDir ) < 1.0f - 0.00001f )
 			{
 				return lastEdge;
 			}
@@ -246,7 +246,7 @@ public static class HalfEdgeMeshUtils
 				accumulated = 0.0f;
 			}
 
-			float step = accumulated + stepLength;
+			float step = accumulated > 0.0f ? accumulated : stepLength;
 
 			while( step < dirLength - 0.00001f )
 			{
