@@ -121,7 +121,7 @@ public class LayeredTexture : IDisposable
                     LayerCount = 1
                 },
                 ImageOffset = new VkOffset3D { X = 0, Y = 0, Z = 0 },
-                ImageExtent = Extents,
+                ImageExtent = new VkExtent3D { Width = textureAsset.Texture.Width, Height = textureAsset.Texture.Height, Depth = 1 },
             });
         }
 
