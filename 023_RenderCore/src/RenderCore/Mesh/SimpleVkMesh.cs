@@ -326,7 +326,10 @@ public class SimpleVkMesh : IDisposable
             if (bufferAttribute != MeshAttribute.Num)
                 _vertexData.Add(bufferAttribute, partition);
             else
+            {
+                if (_indexData != null) VkUtils.FreePartitionOrBuffer(_indexData.Value);
                 _indexData = partition;
+            }
         }
 
         // Index data lives outside the dictionary under the MeshAttribute.Num key, so this lookup
@@ -377,9 +380,9 @@ public class SimpleVkMesh : IDisposable
     public void FillVertices<T>(StagingPool stagingPool, MeshAttribute attribute, T value,
         CommandBuffer sharedCommandBuffer = default) where T : unmanaged
     {
-        // stackalloc places VertexCount elements of T on the stack, so a large mesh or a wide T
-        // can exhaust it.
-        Span<T> vertices = stackalloc T[VertexCount];
+        // VertexCount elements of T are allocated on the heap, so a large mesh or a wide T
+        // costs a large temporary array.
+        Span<T> vertices = new T[VertexCount];
         vertices.Fill(value);
 
         BuildBuffer(stagingPool, sharedCommandBuffer, attribute, VkBufferUsageFlags.VertexBuffer, vertices);
