@@ -808,8 +808,9 @@ public static class ProcGenMeshLibrary
                 var nxtAngle = (i + 1) * stride;
 
                 uvPtr[posIndex++] = uvOrigin + new float2(MathF.Cos(curAngle), MathF.Sin(curAngle)) * 0.5f;
-                uvPtr[posIndex++] = uvOrigin + new float2(MathF.Cos(nxtAngle), MathF.Sin(nxtAngle)) * 0.5f;
-                uvPtr[posIndex++] = uvOrigin;
+                uvPtr[posIndex + (flip ? 1 : 0)] = uvOrigin + new float2(MathF.Cos(nxtAngle), MathF.Sin(nxtAngle)) * 0.5f;
+                uvPtr[posIndex + (flip ? 0 : 1)] = uvOrigin;
+                posIndex += 2;
             }
         }
 

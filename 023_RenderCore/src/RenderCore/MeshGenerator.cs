@@ -813,7 +813,7 @@ public static class MeshGenerator
 
     /// <summary>
     /// Side walls give six vertices per segment, and caps add three per segment each. The bottom
-    /// cap faces -axis, and flip keeps both caps wound outward.
+    /// cap faces -axis, and both caps are wound outward.
     /// </summary>
     public static void GenerateCylinder(ref MeshOutput output, float3 origin, float3 axis, float radius, float height, int resolution, bool addCaps = true)
     {
@@ -898,7 +898,7 @@ public static class MeshGenerator
         if (addCaps)
         {
             GenerateCircle(ref output, origin, -axis, radius, resolution, false);
-            GenerateCircle(ref output, origin + axis * height, axis, radius, resolution, true);
+            GenerateCircle(ref output, origin + axis * height, axis, radius, resolution, false);
         }
     }
 
@@ -955,9 +955,18 @@ public static class MeshGenerator
                 var maxUV = origin2D + new float2(MathF.Cos(angleMax), MathF.Sin(angleMax)) * 0.5f;
                 var center = origin2D;
 
-                outUVs.Add(minUV);
-                outUVs.Add(maxUV);
-                outUVs.Add(center);
+                if (flip)
+                {
+                    outUVs.Add(minUV);
+                    outUVs.Add(center);
+                    outUVs.Add(maxUV);
+                }
+                else
+                {
+                    outUVs.Add(minUV);
+                    outUVs.Add(maxUV);
+                    outUVs.Add(center);
+                }
             }
         }
 
@@ -1044,7 +1053,7 @@ public static class MeshGenerator
             }
         }
         
-        AddOrderedIndices(output.OutIndices, startVertex, resolution * 6);
+        AddOrderedIndices(output.OutIndices, startVertex, resolution * 3);
         
         if (addCap)
         {
