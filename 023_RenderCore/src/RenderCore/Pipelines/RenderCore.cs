@@ -419,8 +419,13 @@ public class SimpleShaderStages : IDisposable
     }
 
 
-    public void ClearSpecializationConstants()
+    public unsafe void ClearSpecializationConstants()
     {
+        var stages = ShaderStages.AsSpan();
+        for (int index = 0; index < stages.Length; index++)
+        {
+            stages[index].SpecializationInfo = default;
+        }
         SpecConstSetup?.Dispose();
         SpecConstSetup = null;
     }
