@@ -112,8 +112,8 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
         GetImageAndViewTypes(TextureDescriptor.FromTexture(texture), out var layerNum, out var createFlags, out var type,
             out var viewType);
 
-        var maxMipLevels = CalculateMaxMipLevels(extent);
-        // Allocates the full mip chain for the extent, whatever number of levels the asset holds.
+        var maxMipLevels = texture.LevelCount > 1 ? texture.LevelCount : CalculateMaxMipLevels(extent);
+        // Allocates the asset's own levels, or the full mip chain for the extent when the asset holds one level.
         ImageEx = allocator.CreateImage(new ImageEx.CreateInfo()
         {
             Name = textureAsset.FilePath,
@@ -332,6 +332,7 @@ public partial class SimpleVkTexture : IDisposable, IImageView, IImageSubresourc
                         (int)(sizeInBlocks.X * formatDescriptor.BlockWidth),
                         (int)(sizeInBlocks.Y * formatDescriptor.BlockHeight),
                         texture.Depth);
+                    descriptor.MipLevels = Math.Min(descriptor.MipLevels, CalculateMaxMipLevels(descriptor.Extent));
                 }
                 break;
             }
