@@ -166,7 +166,7 @@ public class MeshBucketSystem<TInstance> : IMeshBucketSystem<TInstance> where TI
         if (bucket.UsageCount <= 0)
         {
             _bucketFreeList.Remove(handle.BucketId);
-            bucket.Instances.Dispose();
+            bucket.Instances.Clear();
             
             bucket.Pipeline.MeshIdDict.Remove(bucket.Mesh);
         } else {
