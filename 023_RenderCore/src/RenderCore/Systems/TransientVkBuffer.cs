@@ -74,7 +74,9 @@ public class TransientVkBuffer : IDisposable, ITransientBuffer, IFixedAllocator
     {
         // Nothing stops allocations from running past this image's region into the next one. Only
         // the end of the whole buffer is checked.
-        var sizePerSwapchain = TotalSize / imageCount;
+        var sizePerSwapchain = (TotalSize / imageCount).AlignTo(Alignment);
+        if (sizePerSwapchain > TotalSize / imageCount)
+            sizePerSwapchain -= Alignment;
         CurrentOffset = sizePerSwapchain * currentImage;
     }
 
