@@ -118,6 +118,18 @@ public sealed class TextureLoaderTests : IDisposable
     }
 
     [Fact]
+    public void TextureAssetLoadedFromAFileFreesItsTextureOnDispose()
+    {
+        var path = PathOf("owned.ktx2");
+        Ellatix.TextureApi.Ktx.Writer.SaveToFile(Descriptor(MipChain(), TextureFormat.R8G8B8A8_SRGB, new(8, 4, 1), 2), path);
+
+        var asset = new RenderCore.TextureAsset(path);
+        asset.Dispose();
+
+        Assert.True(((KtxTexture)asset.Texture).UnderlyingKtxTextureHandle.IsNull());
+    }
+
+    [Fact]
     public void GenericTextureCopyOfAKtx2KeepsEachLevelsImage()
     {
         var data = MipChain();

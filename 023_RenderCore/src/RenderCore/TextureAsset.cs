@@ -434,6 +434,7 @@ public class TextureAsset : IDisposable
 
     public void Dispose()
     {
-
+        if (_isTextureOwner)
+            TextureLoader.Unload(Texture);
     }
 }
