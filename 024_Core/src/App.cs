@@ -61,9 +61,9 @@ public abstract class App : IDisposable
 
 			if (FrameLimit > 0)
 			{
-				// This is compared against the previous frame's delta and not against this frame's
-				// work, so the cap only approximates FrameLimit.
-				var remainingTime = limit - deltaTime;
+				// This is compared against the time spent in this frame so far, and the sleep is
+				// truncated, so the cap only approximates FrameLimit.
+				var remainingTime = limit - (_watch.Elapsed.TotalSeconds - currentTime);
 				if (remainingTime > 0)
 				{
 					// Truncates to whole milliseconds, e.g. 4.9 ms sleeps 4 ms.
