@@ -375,7 +375,7 @@ namespace DORDEREN
             _updatingSequence = true;
             bool shifted = Contains(item.Number);
             // no dupes
-            if (!Contains(item.Number))
+            if (!shifted)
             {
                 _sequences.Add(item);
             }

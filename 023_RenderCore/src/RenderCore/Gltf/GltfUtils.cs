@@ -543,28 +543,19 @@ public static partial class GltfUtils
         if (!GltfAttributeNames.TryGetValue(MeshAttribute.Position, out var attribName))
             return;
         
-        double[]? max = null, min = null;
+        var first = true;
         foreach (var prim in mesh.Primitives)
         {
             if (!prim.Attributes.TryGetValue(attribName, out var accessorIdx))
                 continue;
             
             var accessor = loader.GltfJson.Accessors[accessorIdx];
-            if (max == null || min == null)
-            {
-                max = new double[] { accessor.Max[0], accessor.Max[1], accessor.Max[2] };
-                min = new double[] { accessor.Min[0], accessor.Min[1], accessor.Min[2] };
-            }
-            else
-            {
-                for (var k = 0; k < 3; k++)
-                {
-                    max[k] = Math.Max(max[k], accessor.Max[k]);
-                    min[k] = Math.Min(min[k], accessor.Min[k]);
-                }
-            }
-            output.PositionMaximum = new double3(max[0], max[1], max[2]);
-            output.PositionMinimum = new double3(min[0], min[1], min[2]);
+            var max = new double3(accessor.Max[0], accessor.Max[1], accessor.Max[2]);
+            var min = new double3(accessor.Min[0], accessor.Min[1], accessor.Min[2]);
+            // Each later primitive widens the bounds of the ones before it.
+            output.PositionMaximum = first ? max : double3.Max(output.PositionMaximum, max);
+            output.PositionMinimum = first ? min : double3.Min(output.PositionMinimum, min);
+            first = false;
         }
     }
 }
