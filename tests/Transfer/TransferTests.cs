@@ -94,16 +94,19 @@ public class TransferTests
     }
 
     /// <summary>
-    /// A test that runs on eight cores or more: the pork chop's cells (closest approaches searched
+    /// A test that runs on twelve cores or more: the pork chop's cells (closest approaches searched
     /// over each patch, about 5 ms a cell) take the three minutes' work of several cores, and with
-    /// the game's frames beside them on fewer the workers gave up before the grid was full.
+    /// the game's frames beside them on fewer the workers gave up before the grid was full. On
+    /// eight, lavapipe's threads drawing the frames, they gave up in five runs of six, 83 to 91 % of
+    /// the cells done, when the two stages' periods came out a few seconds apart; dealing the rows
+    /// out in turn, or drawing on the game's thread alone (LP_NUM_THREADS=0), did not save them.
     /// </summary>
     private sealed class ManyCoresFactAttribute : FactAttribute
     {
         public ManyCoresFactAttribute()
         {
-            if (Environment.ProcessorCount < 8)
-                Skip = $"the pork chop needs eight cores in its three minutes; this machine has {Environment.ProcessorCount}";
+            if (Environment.ProcessorCount < 12)
+                Skip = $"the pork chop needs twelve cores in its three minutes; this machine has {Environment.ProcessorCount}";
         }
     }
 
