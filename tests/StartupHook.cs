@@ -30,8 +30,8 @@ using Ellatix.Numerics;
 /// on, 1 rendering, canvas at X,Y size W,H"); "camera" (tests/Camera):
 /// twice a second where the main camera is ("tests: camera near ..."); "explode" and "glints" (tests/Camera):
 /// the controlled vehicle exploded, and the distant glints counted, as their branches say;
-/// "lights" (tests/Lights): for a minute and a half, as each frame starts, "tests: lights N at frame F, on
-/// B": the light system's lights and whether the controlled vehicle's lights are on; "shadows"
+/// "lights" (tests/Lights): for a minute and a half, as each frame ends, "tests: lights N at frame F, on
+/// B": the most lights the light system listed during it and whether the controlled vehicle's lights are on; "shadows"
 /// (tests/Lights): once the Sun is in sight of the main viewport (its lighting block says so) time
 /// stopped, three seconds later "tests: sunlit", five seconds later the vessels' cascade shadows
 /// turned off ("tests: shadows off"); "daylight" (tests/Sky): once the Sun rises high over the
@@ -195,13 +195,18 @@ internal static class StartupHook
             }
             else if (act == "lights")
             {
-                // Each frame as it starts (last frame's lights still listed) for a minute and a half.
+                // Each frame as the next starts, for a minute and a half: the most lights listed
+                // while it ran (the list is empty for a moment after the frame clears it, and a
+                // single look could fall there).
                 var until = Environment.TickCount64 + 90_000;
+                var most = 0;
                 for (var frame = Program.FrameNumber; Environment.TickCount64 < until; Thread.Sleep(1))
                 {
+                    most = Math.Max(most, Program.LightSystem.Lights.Length);
                     if (Program.FrameNumber == frame) continue;
+                    Console.WriteLine($"tests: lights {most} at frame {frame}, on {Program.ControlledVehicle?.LightsOn}");
                     frame = Program.FrameNumber;
-                    Console.WriteLine($"tests: lights {Program.LightSystem.Lights.Length} at frame {frame}, on {Program.ControlledVehicle?.LightsOn}");
+                    most = 0;
                 }
             }
             else if (act == "shadows")
