@@ -97,8 +97,8 @@ public class TransferTests
     /// A test that runs on twelve cores or more: the pork chop's cells (closest approaches searched
     /// over each patch, about 5 ms a cell) take the three minutes' work of several cores, and with
     /// the game's frames beside them on fewer the workers gave up before the grid was full. On
-    /// eight, lavapipe's threads drawing the frames, they gave up in five runs of six, 83 to 91 % of
-    /// the cells done, when the two stages' periods came out a few seconds apart; dealing the rows
+    /// eight, lavapipe's threads drawing the frames, they gave up in five runs of six, the planner's
+    /// progress at 83 to 91 %, when the two stages' periods came out a few seconds apart; dealing the rows
     /// out in turn, or drawing on the game's thread alone (LP_NUM_THREADS=0), did not save them.
     /// </summary>
     private sealed class ManyCoresFactAttribute : FactAttribute
