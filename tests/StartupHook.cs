@@ -80,8 +80,14 @@ internal static class StartupHook
                 var orbit = Orbit.CreateFromStateCci((Celestial)vehicle.Parent, Universe.GetElapsedTime(), -state.PositionCci, polar, lower.OrbitColor);
                 // Targeted once the teleport has put it on the polar orbit, across the vehicle's path;
                 // asked again every five seconds, as one made while the staged part is still being
-                // set up may not hold.
-                for (var wait = 0; Math.Abs(double3.Dot(lower.Orbit.StateVectors.VelocityCci, state.VelocityCci)) > 1.0; wait++)
+                // set up may not hold. The frame may be replacing its flight plan's patches while
+                // this thread reads them, and a read that meets an empty list waits on.
+                bool Across()
+                {
+                    try { return Math.Abs(double3.Dot(lower.Orbit.StateVectors.VelocityCci, state.VelocityCci)) <= 1.0; }
+                    catch (ArgumentOutOfRangeException) { return false; }
+                }
+                for (var wait = 0; !Across(); wait++)
                 {
                     if (wait % 50 == 0) InputEvents.TeleportInputBuffer.Add(new InputEvents.TeleportInputData { Vehicle = lower, Orbit = orbit });
                     Thread.Sleep(100);

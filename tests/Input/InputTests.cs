@@ -110,12 +110,13 @@ public class InputTests
 
             ToggleConsole(display, window);
             Assert.True(SpinWait.SpinUntil(() => Logged(log, "console opened"), TimeSpan.FromMinutes(1)));
+            // How much of x1000 the frames achieve depends on the machine's load, so `time` is asked
+            // again until it tells minutes; at x1 a minute of asking stays in seconds.
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 TypeInConsole(display, window, "time");
-                return SpinWait.SpinUntil(() => Logged(log, "have elapsed"), TimeSpan.FromSeconds(5));
+                return SpinWait.SpinUntil(() => Logged(log, " minutes have elapsed") || Logged(log, " hours have elapsed"), TimeSpan.FromSeconds(5));
             }, TimeSpan.FromMinutes(1)));
-            lock (log) Assert.Matches(@"[\d.]+ (minutes|hours) have elapsed", log.First(line => line.Contains("have elapsed")));
             Assert.False(Logged(log, "Unhandled exception"));
             Assert.False(game.HasExited);
         }
