@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using DORDEREN;
 using Ellatix.GlfwApi;
 using Xunit;
@@ -115,7 +116,7 @@ public class InputTests
             Assert.True(SpinWait.SpinUntil(() =>
             {
                 TypeInConsole(display, window, "time");
-                return SpinWait.SpinUntil(() => Logged(log, " minutes have elapsed") || Logged(log, " hours have elapsed"), TimeSpan.FromSeconds(5));
+                return SpinWait.SpinUntil(() => { lock (log) return log.Any(line => Regex.IsMatch(line, @"[\d.]+ (minutes|hours) have elapsed")); }, TimeSpan.FromSeconds(5));
             }, TimeSpan.FromMinutes(1)));
             Assert.False(Logged(log, "Unhandled exception"));
             Assert.False(game.HasExited);
