@@ -54,7 +54,7 @@ public abstract partial class ImPlot
             // Element i is read at byte (i × stride) from the start. The spans must therefore
             // cover (Length − 1) × stride + 8 bytes, which is exactly the span when stride is the
             // default 8.
-            PInvoke.PlotShaded_1_long(labelIdPtr, (long*) xsPtr, (long*) ysPtr, xs.Length, yref, flags, offset, stride);
+            PInvoke.PlotShaded_1_long(labelIdPtr, xsPtr, ysPtr, xs.Length, yref, flags, offset, stride);
         }
     }
     
@@ -94,7 +94,7 @@ public abstract partial class ImPlot
         fixed (ulong* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_1_ulong(labelIdPtr, (ulong*) xsPtr, (ulong*) ysPtr, xs.Length, yref, flags, offset, stride);
+            PInvoke.PlotShaded_1_ulong(labelIdPtr, xsPtr, ysPtr, xs.Length, yref, flags, offset, stride);
         }
     }
         
@@ -141,7 +141,7 @@ public abstract partial class ImPlot
         {
             // Each array is read at i × stride bytes. With stride 4 and 3 points, each array must
             // cover 12 bytes.
-            PInvoke.PlotShaded_2_float(labelIdPtr, (float*) xsPtr, (float*) ys1Ptr, (float*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_float(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -181,7 +181,7 @@ public abstract partial class ImPlot
         fixed (double* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_double(labelIdPtr, (double*) xsPtr, (double*) ys1Ptr, (double*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_double(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -222,7 +222,7 @@ public abstract partial class ImPlot
         fixed (sbyte* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_sbyte(labelIdPtr, (sbyte*) xsPtr, (sbyte*) ys1Ptr, (sbyte*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_sbyte(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -263,7 +263,7 @@ public abstract partial class ImPlot
         fixed (byte* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_byte(labelIdPtr, (byte*) xsPtr, (byte*) ys1Ptr, (byte*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_byte(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -303,7 +303,7 @@ public abstract partial class ImPlot
         fixed (short* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_short(labelIdPtr, (short*) xsPtr, (short*) ys1Ptr, (short*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_short(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -343,7 +343,7 @@ public abstract partial class ImPlot
         fixed (ushort* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_ushort(labelIdPtr, (ushort*) xsPtr, (ushort*) ys1Ptr, (ushort*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_ushort(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -383,7 +383,7 @@ public abstract partial class ImPlot
         fixed (int* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_int(labelIdPtr, (int*) xsPtr, (int*) ys1Ptr, (int*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_int(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -423,7 +423,7 @@ public abstract partial class ImPlot
         fixed (uint* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_uint(labelIdPtr, (uint*) xsPtr, (uint*) ys1Ptr, (uint*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_uint(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -463,7 +463,7 @@ public abstract partial class ImPlot
         fixed (long* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_long(labelIdPtr, (long*) xsPtr, (long*) ys1Ptr, (long*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_long(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -503,7 +503,7 @@ public abstract partial class ImPlot
         fixed (ulong* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotShaded_2_ulong(labelIdPtr, (ulong*) xsPtr, (ulong*) ys1Ptr, (ulong*) ys2Ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotShaded_2_ulong(labelIdPtr, xsPtr, ys1Ptr, ys2Ptr, xs.Length, flags, offset, stride);
         }
     }
     
@@ -571,7 +571,7 @@ public abstract partial class ImPlot
         fixed (float* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_float(labelIdPtr, (float*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_float(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -609,7 +609,7 @@ public abstract partial class ImPlot
         fixed (double* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_double(labelIdPtr, (double*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_double(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -647,7 +647,7 @@ public abstract partial class ImPlot
         fixed (sbyte* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_sbyte(labelIdPtr, (sbyte*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_sbyte(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -685,7 +685,7 @@ public abstract partial class ImPlot
         fixed (byte* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_byte(labelIdPtr, (byte*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_byte(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -723,7 +723,7 @@ public abstract partial class ImPlot
         fixed (short* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_short(labelIdPtr, (short*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_short(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -761,7 +761,7 @@ public abstract partial class ImPlot
         fixed (ushort* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_ushort(labelIdPtr, (ushort*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_ushort(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -799,7 +799,7 @@ public abstract partial class ImPlot
         fixed (int* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_int(labelIdPtr, (int*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_int(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -837,7 +837,7 @@ public abstract partial class ImPlot
         fixed (uint* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_uint(labelIdPtr, (uint*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_uint(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -875,7 +875,7 @@ public abstract partial class ImPlot
         fixed (long* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_long(labelIdPtr, (long*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_long(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -913,7 +913,7 @@ public abstract partial class ImPlot
         fixed (ulong* valuesPtr = &values.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_0_ulong(labelIdPtr, (ulong*) valuesPtr, values.Length, barSize, shift, flags, offset, stride);
+            PInvoke.PlotBars_0_ulong(labelIdPtr, valuesPtr, values.Length, barSize, shift, flags, offset, stride);
         }
     }
     
@@ -955,7 +955,7 @@ public abstract partial class ImPlot
         fixed (float* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_1_float(labelIdPtr, (float*) xsPtr, (float*) ysPtr, xs.Length, barSize, flags, offset, stride);
+            PInvoke.PlotBars_1_float(labelIdPtr, xsPtr, ysPtr, xs.Length, barSize, flags, offset, stride);
         }
     }
     
@@ -994,7 +994,7 @@ public abstract partial class ImPlot
         fixed (double* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_1_double(labelIdPtr, (double*) xsPtr, (double*) ysPtr, xs.Length, barSize, flags, offset, stride);
+            PInvoke.PlotBars_1_double(labelIdPtr, xsPtr, ysPtr, xs.Length, barSize, flags, offset, stride);
         }
     }
     
@@ -1033,7 +1033,7 @@ public abstract partial class ImPlot
         fixed (sbyte* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_1_sbyte(labelIdPtr, (sbyte*) xsPtr, (sbyte*) ysPtr, xs.Length, barSize, flags, offset, stride);
+            PInvoke.PlotBars_1_sbyte(labelIdPtr, xsPtr, ysPtr, xs.Length, barSize, flags, offset, stride);
         }
     }
     
@@ -1072,7 +1072,7 @@ public abstract partial class ImPlot
         fixed (byte* xsPtr = &xs.GetPinnableReference())
         fixed (byte* labelIdPtr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotBars_1_byte(labelIdPtr, (byte*) xsPtr, (byte*) ysPtr, xs.Length, barSize, flags, offset, stride);
+            PInvoke.PlotBars_1_byte(labelIdPtr, xsPtr, ysPtr, xs.Length, barSize, flags, offset, stride);
         }
     }
     

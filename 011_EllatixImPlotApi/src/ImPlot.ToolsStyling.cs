@@ -31,7 +31,7 @@ public abstract unsafe partial class ImPlot
             // The default stride of 8 is the byte size of one long, so elements are read back to
             // back. A larger stride skips interleaved data; 16, for example, reads every other
             // long.
-            PInvoke.PlotDigital_long((byte*)labelId_ptr, (long*)xs_ptr, (long*)ys_ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotDigital_long(labelId_ptr, xs_ptr, ys_ptr, xs.Length, flags, offset, stride);
         }
     }
 
@@ -42,7 +42,7 @@ public abstract unsafe partial class ImPlot
         // whole call, and each must cover count elements at the given stride.
         fixed (byte* labelId_ptr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotDigital_ulong((byte*)labelId_ptr, (ulong*)xs, (ulong*)ys, count, flags, offset, stride);
+            PInvoke.PlotDigital_ulong(labelId_ptr, (ulong*)xs, (ulong*)ys, count, flags, offset, stride);
         }
     }
 
@@ -55,7 +55,7 @@ public abstract unsafe partial class ImPlot
         fixed (ulong* xs_ptr = &xs.GetPinnableReference())
         fixed (byte* labelId_ptr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotDigital_ulong((byte*)labelId_ptr, (ulong*)xs_ptr, (ulong*)ys_ptr, xs.Length, flags, offset, stride);
+            PInvoke.PlotDigital_ulong(labelId_ptr, xs_ptr, ys_ptr, xs.Length, flags, offset, stride);
         }
     }
 
@@ -70,7 +70,7 @@ public abstract unsafe partial class ImPlot
         {
             // The delegate is marshalled to an unmanaged function pointer, which stays callable
             // only while the delegate object is reachable.
-            PInvoke.PlotDigitalG((byte*)labelId_ptr, Marshal.GetFunctionPointerForDelegate<ImPlotGetter>(getter), (void*)data, count, flags);
+            PInvoke.PlotDigitalG(labelId_ptr, Marshal.GetFunctionPointerForDelegate<ImPlotGetter>(getter), (void*)data, count, flags);
             GC.KeepAlive(getter);
         }
     }
@@ -91,7 +91,7 @@ public abstract unsafe partial class ImPlot
         fixed (double2* boundsMin_ptr = &boundsMin)
         fixed (byte* labelId_ptr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotImage((byte*)labelId_ptr, texRef, (double2*)boundsMin_ptr, (double2*)boundsMax_ptr, &uv0_with_default, &uv1_with_default, &tintCol_with_default, flags);
+            PInvoke.PlotImage(labelId_ptr, texRef, boundsMin_ptr, boundsMax_ptr, &uv0_with_default, &uv1_with_default, &tintCol_with_default, flags);
         }
     }
 
@@ -105,7 +105,7 @@ public abstract unsafe partial class ImPlot
 
         fixed (byte* text_ptr = &text.GetPinnableReference())
         {
-            PInvoke.PlotText((byte*)text_ptr, x, y, &pixOffset_with_default, flags);
+            PInvoke.PlotText(text_ptr, x, y, &pixOffset_with_default, flags);
         }
     }
 
@@ -114,7 +114,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* labelId_ptr = &labelId.GetPinnableReference())
         {
-            PInvoke.PlotDummy((byte*)labelId_ptr, flags);
+            PInvoke.PlotDummy(labelId_ptr, flags);
         }
     }
 
@@ -195,7 +195,7 @@ public abstract unsafe partial class ImPlot
         fixed (float4* col_ptr = &col)
         {
             // This overload takes the callout text in place of the round flag.
-            PInvoke.Annotation_1(x, y, col_ptr, pixOffset_ptr, (Bool8)clamp, (byte*)text_ptr);
+            PInvoke.Annotation_1(x, y, col_ptr, pixOffset_ptr, (Bool8)clamp, text_ptr);
         }
     }
 
@@ -220,7 +220,7 @@ public abstract unsafe partial class ImPlot
         {
             // Same tag as the overload above, but with caller-supplied text in place of the round
             // flag.
-            PInvoke.TagX_1(x, col_ptr, (byte*)text_ptr);
+            PInvoke.TagX_1(x, col_ptr, text_ptr);
         }
     }
 
@@ -239,7 +239,7 @@ public abstract unsafe partial class ImPlot
         fixed (byte* text_ptr = &text.GetPinnableReference())
         fixed (float4* col_ptr = &col)
         {
-            PInvoke.TagY_1(y, col_ptr, (byte*)text_ptr);
+            PInvoke.TagY_1(y, col_ptr, text_ptr);
         }
     }
 
@@ -370,7 +370,7 @@ public abstract unsafe partial class ImPlot
         {
             // The native result is a one-byte Bool8. Only a true result obliges the matching
             // EndAlignedPlots call.
-            return (bool)PInvoke.BeginAlignedPlots((byte*)groupId_ptr, (Bool8)vertical);
+            return (bool)PInvoke.BeginAlignedPlots(groupId_ptr, (Bool8)vertical);
         }
     }
 
@@ -389,7 +389,7 @@ public abstract unsafe partial class ImPlot
         {
             // Call EndLegendPopup only when this returns true. labelId must match the label the
             // item was plotted with.
-            return (bool)PInvoke.BeginLegendPopup((byte*)labelId_ptr, mouseButton);
+            return (bool)PInvoke.BeginLegendPopup(labelId_ptr, mouseButton);
         }
     }
 
@@ -404,7 +404,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* labelId_ptr = &labelId.GetPinnableReference())
         {
-            return (bool)PInvoke.IsLegendEntryHovered((byte*)labelId_ptr);
+            return (bool)PInvoke.IsLegendEntryHovered(labelId_ptr);
         }
     }
 
@@ -453,7 +453,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* labelId_ptr = &labelId.GetPinnableReference())
         {
-            return (bool)PInvoke.BeginDragDropSourceItem((byte*)labelId_ptr, flags);
+            return (bool)PInvoke.BeginDragDropSourceItem(labelId_ptr, flags);
         }
     }
 
@@ -630,7 +630,7 @@ public abstract unsafe partial class ImPlot
             // The count is cols.Length, and an empty span pins to a null pointer with a count of
             // zero. The native side copies the colors, so the span only needs to stay valid for
             // this call.
-            return PInvoke.AddColormap_0((byte*)name_ptr, (float4*)cols_ptr, cols.Length, (Bool8)qual);
+            return PInvoke.AddColormap_0(name_ptr, cols_ptr, cols.Length, (Bool8)qual);
         }
     }
 
@@ -643,7 +643,7 @@ public abstract unsafe partial class ImPlot
         {
             // Each uint is a packed 32-bit ImU32 color. The count again comes from the span
             // length.
-            return PInvoke.AddColormap_1((byte*)name_ptr, (uint*)cols_ptr, cols.Length, (Bool8)qual);
+            return PInvoke.AddColormap_1(name_ptr, cols_ptr, cols.Length, (Bool8)qual);
         }
     }
 
@@ -666,7 +666,7 @@ public abstract unsafe partial class ImPlot
         {
             // An unknown name comes back as -1 cast to the enum. Check for it before passing the
             // value to PushColormap or the other colormap calls.
-            return PInvoke.GetColormapIndex((byte*)name_ptr);
+            return PInvoke.GetColormapIndex(name_ptr);
         }
     }
 
@@ -678,7 +678,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* name_ptr = &name.GetPinnableReference())
         {
-            PInvoke.PushColormap_1((byte*)name_ptr);
+            PInvoke.PushColormap_1(name_ptr);
         }
     }
 
@@ -735,7 +735,7 @@ public abstract unsafe partial class ImPlot
         fixed (byte* format_ptr = &format.GetPinnableReference())
         fixed (byte* label_ptr = &label.GetPinnableReference())
         {
-            PInvoke.ColormapScale((byte*)label_ptr, scaleMin, scaleMax, &size_with_default, (byte*)format_ptr, flags, cmap);
+            PInvoke.ColormapScale(label_ptr, scaleMin, scaleMax, &size_with_default, format_ptr, flags, cmap);
         }
     }
 
@@ -748,7 +748,7 @@ public abstract unsafe partial class ImPlot
         {
             // t is read and written in place as the slider moves. @out receives the color sampled
             // at t.
-            return (bool)PInvoke.ColormapSlider((byte*)label_ptr, (float*)t, (float4*)@out, (byte*)format_ptr, cmap);
+            return (bool)PInvoke.ColormapSlider(label_ptr, (float*)t, (float4*)@out, format_ptr, cmap);
         }
     }
 
@@ -760,7 +760,7 @@ public abstract unsafe partial class ImPlot
 
         fixed (byte* label_ptr = &label.GetPinnableReference())
         {
-            return (bool)PInvoke.ColormapButton((byte*)label_ptr, &size_with_default, cmap);
+            return (bool)PInvoke.ColormapButton(label_ptr, &size_with_default, cmap);
         }
     }
 
@@ -777,7 +777,7 @@ public abstract unsafe partial class ImPlot
         {
             // Pass the same ID string the plot was begun with, from the same ImGui ID scope, or no
             // plot matches.
-            PInvoke.BustColorCache((byte*)plotTitleId_ptr);
+            PInvoke.BustColorCache(plotTitleId_ptr);
         }
     }
 
@@ -857,7 +857,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* label_ptr = &label.GetPinnableReference())
         {
-            return (bool)PInvoke.ShowStyleSelector((byte*)label_ptr);
+            return (bool)PInvoke.ShowStyleSelector(label_ptr);
         }
     }
 
@@ -866,7 +866,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* label_ptr = &label.GetPinnableReference())
         {
-            return (bool)PInvoke.ShowColormapSelector((byte*)label_ptr);
+            return (bool)PInvoke.ShowColormapSelector(label_ptr);
         }
     }
 
@@ -875,7 +875,7 @@ public abstract unsafe partial class ImPlot
     {
         fixed (byte* label_ptr = &label.GetPinnableReference())
         {
-            return (bool)PInvoke.ShowInputMapSelector((byte*)label_ptr);
+            return (bool)PInvoke.ShowInputMapSelector(label_ptr);
         }
     }
 
