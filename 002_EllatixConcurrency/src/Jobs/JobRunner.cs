@@ -169,13 +169,11 @@ public class JobRunner
     /// </summary>
     public JobRunnerMetrics GetMetricsUnsafe()
     {
-        var metrics = new JobRunnerMetrics {
+        return new JobRunnerMetrics {
             AverageTickTimeMillis = _metrics.AverageTickTimeMillis,
             MaxTickTimeMillis = _metrics.MaxTickTimeMillis,
             LastTickTimeMillis = _metrics.LastTickTimeMillis,
         };
-
-        return metrics;
     }
 
     /// <summary>
