@@ -505,7 +505,7 @@ namespace Ellatix.GliApi
 
             [LibraryImport("gli")]
             public static partial void release(
-                Texture data);
+                Texture texture);
 
             [LibraryImport("gli", StringMarshalling = StringMarshalling.Utf8)]
             public static partial nint load(
