@@ -336,8 +336,8 @@ public static partial class GltfLoaderExtensions
     static void SwapAxesImpl(GltfLoader loader, int vecOffA, int vecOffB, ReadOnlySpan<int> matSwapPairs)
     {
         var json = loader.GltfJson;
-        var flipped = ArrayPool<bool>.Shared.Rent(json.Accessors!.Length);
-        Array.Clear(flipped, 0, json.Accessors.Length);
+        var swapped = ArrayPool<bool>.Shared.Rent(json.Accessors!.Length);
+        Array.Clear(swapped, 0, json.Accessors.Length);
 
         foreach (var node in json.Nodes!)
         {
@@ -352,13 +352,13 @@ public static partial class GltfLoaderExtensions
             {
                 if (prim is null) continue;
 
-                if (prim.Attributes.TryGetValue("POSITION", out var posIdx) && AddToSet(flipped, posIdx))
+                if (prim.Attributes.TryGetValue("POSITION", out var posIdx) && AddToSet(swapped, posIdx))
                     SwapComponents(loader.GetAccessorBufferSpan(posIdx), GetAccessorStride(loader, posIdx, StrideFloat3), vecOffA, vecOffB);
 
-                if (prim.Attributes.TryGetValue("NORMAL", out var nrmIdx) && AddToSet(flipped, nrmIdx))
+                if (prim.Attributes.TryGetValue("NORMAL", out var nrmIdx) && AddToSet(swapped, nrmIdx))
                     SwapComponents(loader.GetAccessorBufferSpan(nrmIdx), GetAccessorStride(loader, nrmIdx, StrideFloat3), vecOffA, vecOffB);
 
-                if (prim.Attributes.TryGetValue("TANGENT", out var tanIdx) && AddToSet(flipped, tanIdx))
+                if (prim.Attributes.TryGetValue("TANGENT", out var tanIdx) && AddToSet(swapped, tanIdx))
                 {
                     SwapComponents(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), vecOffA, vecOffB);
                     // Tangent .W encodes handedness. Swapping the axes is equivalent to
@@ -366,7 +366,7 @@ public static partial class GltfLoaderExtensions
                     NegateComponent(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), OffW);
                 }
 
-                if (prim.Indices.HasValue && AddToSet(flipped, prim.Indices.Value))
+                if (prim.Indices.HasValue && AddToSet(swapped, prim.Indices.Value))
                     FlipTriangleWinding(loader.GetAccessorBufferSpan(prim.Indices.Value), json.Accessors[prim.Indices.Value].ComponentType);
             }
         }
@@ -377,7 +377,7 @@ public static partial class GltfLoaderExtensions
             foreach (var skin in json.Skins)
             {
                 if (!skin.InverseBindMatrices.HasValue) continue;
-                if (!AddToSet(flipped, skin.InverseBindMatrices.Value)) continue;
+                if (!AddToSet(swapped, skin.InverseBindMatrices.Value)) continue;
                 SwapMatrixElementsArray(loader.GetAccessorBufferSpan(skin.InverseBindMatrices.Value), matSwapPairs);
             }
         }
@@ -392,12 +392,12 @@ public static partial class GltfLoaderExtensions
                 var sampler = anim.Samplers![ch.Sampler];
 
                 if (ch.Target.Path == AnimationChannelTarget.PathEnum.Translation &&
-                    AddToSet(flipped, sampler.Output))
+                    AddToSet(swapped, sampler.Output))
                 {
                     SwapComponents(loader.GetAccessorBufferSpan(sampler.Output), StrideFloat3, vecOffA, vecOffB);
                 }
                 else if (ch.Target.Path == AnimationChannelTarget.PathEnum.Rotation &&
-                         AddToSet(flipped, sampler.Output))
+                         AddToSet(swapped, sampler.Output))
                 {
                     var s = loader.GetAccessorBufferSpan(sampler.Output);
                     SwapComponents(s, StrideFloat4, vecOffA, vecOffB);
@@ -406,7 +406,7 @@ public static partial class GltfLoaderExtensions
             }
         }
 
-        ArrayPool<bool>.Shared.Return(flipped);
+        ArrayPool<bool>.Shared.Return(swapped);
     }
     #endregion Binary Ops
 
