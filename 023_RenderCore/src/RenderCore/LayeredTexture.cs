@@ -21,7 +21,7 @@ public class LayeredTexture : IDisposable
 
     /// <summary>
     /// Will load all input textures as seperate layers.
-    /// They will automatically resize to the largest dimensions in the texture array.
+    /// A smaller texture is not resized: it is copied into the top-left corner of its layer.
     /// </summary>
     public LayeredTexture(string name, Renderer renderer, StagingPool stagingPool, TextureAsset[] inTextures, int inMipLevels, bool inEnforceSameDimensions = true)
     {
@@ -53,7 +53,7 @@ public class LayeredTexture : IDisposable
             BaseMipLevel = 0,
             BaseArrayLayer = 0,
             AspectMask = VkImageAspectFlags.Color,
-            LayerCount = (int)layers,
+            LayerCount = layers,
             LevelCount = inMipLevels,
         };
 
