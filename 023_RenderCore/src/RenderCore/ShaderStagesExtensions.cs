@@ -27,11 +27,11 @@ public static class ShaderStagesExtensions
     /// </summary>
     public static ShaderStages CreateShaderStages(this Device device, Span<string> inPaths, CompileOptions? customCompileOptions = null, VkAllocator? allocator = null)
     {
-        Span<VkPipelineShaderStageCreateInfo> zzShaderStages = stackalloc VkPipelineShaderStageCreateInfo[inPaths.Length];
+        Span<VkPipelineShaderStageCreateInfo> shaderStages = stackalloc VkPipelineShaderStageCreateInfo[inPaths.Length];
 
         for (var i = 0; i < inPaths.Length; i++)
-            zzShaderStages[i] = CreateShaderStage(device, inPaths[i], customCompileOptions);
+            shaderStages[i] = CreateShaderStage(device, inPaths[i], customCompileOptions);
 
-        return new ShaderStages(device, zzShaderStages, allocator);
+        return new ShaderStages(device, shaderStages, allocator);
     }
 }
