@@ -49,13 +49,13 @@ public static class Time
 			// Accumulates unscaled time, so TimeScale changes the step size but not how many steps
 			// run, e.g. 0.05 s with a fixed delta of 0.02 runs 2 steps and carries 0.01.
 			_accumulatedDeltaTime += deltaTime;
-			var time = 0;
+			var step = 0;
 			while (_accumulatedDeltaTime >= FixedDeltaTime)
 			{
 				_accumulatedDeltaTime -= FixedDeltaTime;
 				// Each step's time is offset from _elapsed by the unscaled step multiples.
-				FixedUpdateAction.Invoke(FixedDeltaTime * TimeScale, _elapsed + FixedDeltaTime * time);
-				time++;
+				FixedUpdateAction.Invoke(FixedDeltaTime * TimeScale, _elapsed + FixedDeltaTime * step);
+				step++;
 			}
 
 			_elapsed += scaledDeltaTime;
