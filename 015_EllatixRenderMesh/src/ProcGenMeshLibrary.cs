@@ -62,7 +62,7 @@ public static class ProcGenMeshLibrary
         {
             var entryStartIndex = i * entryCount;
             for (int j = 0; j < entryCount; j++)
-                tmpBuffer[j] = inPtr[(int)(entryStartIndex + offsets[j])];
+                tmpBuffer[j] = inPtr[entryStartIndex + offsets[j]];
 
             for (int j = 0; j < entryCount; j++)
                 inPtr[entryStartIndex + j] = tmpBuffer[j];

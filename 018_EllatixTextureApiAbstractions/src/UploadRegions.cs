@@ -203,7 +203,7 @@ public class UploadRegions
     /// Rounds up to a multiple of the lcm. For example, an offset of 13 with lcm 12 gives 24, and 0
     /// stays 0.
     /// </summary>
-    private ByteSize AlignOffsetToNextLcm(ByteSize offset) => ByteSize.Of((ulong)((nuint)(offset.Bytes + _lcm - 1) / _lcm * _lcm));
+    private ByteSize AlignOffsetToNextLcm(ByteSize offset) => ByteSize.Of((ulong)((offset.Bytes + _lcm - 1) / _lcm * _lcm));
 
     private ByteSize _stageBufferDestinationOffset;
     private uint _lcm;

@@ -173,7 +173,7 @@ public class StagingPool : IDisposable
             Flags = VkCommandPoolCreateFlags.Transient,
             QueueFamilyIndex = _queue.Family,
         });
-        _commandBuffers = _device.AllocateCommandBuffers(_commandPool, _level, (int)inInitialCommandBufferCount);
+        _commandBuffers = _device.AllocateCommandBuffers(_commandPool, _level, inInitialCommandBufferCount);
         _fences = [];
     }
 

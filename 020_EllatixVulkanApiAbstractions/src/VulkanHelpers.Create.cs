@@ -278,7 +278,7 @@ public static class Presets
         {
             // Keeps only the pointer, so the bytes must outlive the struct. A u8 literal is stored
             // in static data, which meets this.
-            Name = (byte*)name.AsPointer();
+            Name = name.AsPointer();
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ public ref partial struct Stream
     /// </summary>
     private Span<T> RemainingAs<T>() where T : unmanaged
     {
-        return ((Span<byte>)Remaining()).Cast<byte, T>();
+        return Remaining().Cast<byte, T>();
     }
 
     /// <summary>

@@ -323,7 +323,7 @@ public sealed class GpuProfiler : IProfilerSource, IDisposable
             frame.Add(r.ParentSampleIndex, r.Tag, _ticks[r.BeginQuery], 0);
         }
 
-        var frameTicks = (uint)(slot.EndQuery >= 0 ? _ticks[slot.EndQuery] : 0);
+        var frameTicks = slot.EndQuery >= 0 ? _ticks[slot.EndQuery] : 0;
         frame.Set(frame.Get(0).Finalize(frameTicks, 0));
 
         // Only samples that were actually added are finalized, which keeps Get(ix + 1) in range

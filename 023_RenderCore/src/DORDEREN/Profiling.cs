@@ -235,8 +235,8 @@ public static class ProfilerAverage {
 		for (var i = 0; i < n; i++) {
 			var v = counts[i];
 			// Integer division truncates: a total of 10 ticks over 3 frames averages to 3.
-			ticks[i] = v > 0 ? (uint)(ticks[i] / (uint)v) : 0;
-			alloc[i] = v > 0 ? (ulong)(alloc[i] / (uint)v) : 0;
+			ticks[i] = v > 0 ? ticks[i] / (uint)v : 0;
+			alloc[i] = v > 0 ? alloc[i] / (uint)v : 0;
 		}
 
 		// Lays children end to end inside their parent: each child starts where the previous

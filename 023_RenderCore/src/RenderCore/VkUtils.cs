@@ -321,8 +321,8 @@ public static class VkUtils
                         ImageSubresource = new VkImageSubresourceLayers
                         {
                             AspectMask = VkImageAspectFlags.Color,
-                            MipLevel = (int)level,
-                            BaseArrayLayer = (int)layer + i,
+                            MipLevel = level,
+                            BaseArrayLayer = layer + i,
                             LayerCount = 1,
                         },
                         ImageOffset = currentOffset,
@@ -339,7 +339,7 @@ public static class VkUtils
                     // Offsets advance by the unpadded mip sizes, so the source buffer must hold
                     // mips tightly packed in this order. Example: sizes [64, 16, 4] put layer 1
                     // level 0 at byte 84.
-                    offset += mipBufferSizes[(int)level];
+                    offset += mipBufferSizes[level];
                 }
             }
             
@@ -462,14 +462,14 @@ public static class VkUtils
             // A blit's second offset is an exclusive corner, so it equals the level size. Example:
             // a 256x128x1 image blits 128x64x1 into 64x32x1 for i = 2.
             blit.SrcOffsets[1] = new VkOffset3D {
-                X = Math.Max((int)extent.Width >> (i - 1), 1),
-                Y = Math.Max((int)extent.Height >> (i - 1), 1),
-                Z = Math.Max((int)extent.Depth >> (i - 1), 1)
+                X = Math.Max(extent.Width >> (i - 1), 1),
+                Y = Math.Max(extent.Height >> (i - 1), 1),
+                Z = Math.Max(extent.Depth >> (i - 1), 1)
             };
             blit.DstOffsets[1] = new VkOffset3D {
-                X = Math.Max((int)extent.Width >> i, 1),
-                Y = Math.Max((int)extent.Height >> i, 1),
-                Z = Math.Max((int)extent.Depth >> i, 1)
+                X = Math.Max(extent.Width >> i, 1),
+                Y = Math.Max(extent.Height >> i, 1),
+                Z = Math.Max(extent.Depth >> i, 1)
             };
 
             VkImageSubresourceRange mipSubRange = new VkImageSubresourceRange
