@@ -98,7 +98,7 @@ public class GenericTexture : ITexture
     {
         // Copies the source bytes into a new allocation, so this texture owns its memory apart
         // from the source.
-        Span<byte> textureData = textureData = texture.Data.AllocAndCopy();
+        Span<byte> textureData = texture.Data.AllocAndCopy();
 
         _data = textureData.AsPointer();
         _dataSize = ByteSize.Of(textureData);
