@@ -289,12 +289,12 @@ public static class ProcGenMeshLibrary
             var vertex1 = positions[index1]; var uv1 = uvs[index1];
             var vertex2 = positions[index2]; var uv2 = uvs[index2];
 
-            var edgeX1 = vertex1.X - vertex0.X;
-            var edgeY1 = vertex2.X - vertex0.X;
-            var edgeX2 = vertex1.Y - vertex0.Y;
-            var edgeY2 = vertex2.Y - vertex0.Y;
-            var edgeX3 = vertex1.Z - vertex0.Z;
-            var edgeY3 = vertex2.Z - vertex0.Z;
+            var edge1X = vertex1.X - vertex0.X;
+            var edge2X = vertex2.X - vertex0.X;
+            var edge1Y = vertex1.Y - vertex0.Y;
+            var edge2Y = vertex2.Y - vertex0.Y;
+            var edge1Z = vertex1.Z - vertex0.Z;
+            var edge2Z = vertex2.Z - vertex0.Z;
 
             var dUVx1 = uv1.X - uv0.X;
             var dUVx2 = uv2.X - uv0.X;
@@ -307,13 +307,13 @@ public static class ProcGenMeshLibrary
             var r = dUVx1 * dUVy2 - dUVx2 * dUVy1;
             var tan00 = r == 0 ? 0 : 1 / r;
 
-            var sdirX = (dUVy2 * edgeX1 - dUVy1 * edgeY1) * tan00;
-            var sdirY = (dUVy2 * edgeX2 - dUVy1 * edgeY2) * tan00;
-            var sdirZ = (dUVy2 * edgeX3 - dUVy1 * edgeY3) * tan00;
+            var sdirX = (dUVy2 * edge1X - dUVy1 * edge2X) * tan00;
+            var sdirY = (dUVy2 * edge1Y - dUVy1 * edge2Y) * tan00;
+            var sdirZ = (dUVy2 * edge1Z - dUVy1 * edge2Z) * tan00;
 
-            var tdirX = (dUVx1 * edgeY1 - dUVx2 * edgeX1) * tan00;
-            var tdirY = (dUVx1 * edgeY2 - dUVx2 * edgeX2) * tan00;
-            var tdirZ = (dUVx1 * edgeY3 - dUVx2 * edgeX3) * tan00;
+            var tdirX = (dUVx1 * edge2X - dUVx2 * edge1X) * tan00;
+            var tdirY = (dUVx1 * edge2Y - dUVx2 * edge1Y) * tan00;
+            var tdirZ = (dUVx1 * edge2Z - dUVx2 * edge1Z) * tan00;
 
             tan1[index0] += new float3(sdirX, sdirY, sdirZ);
             tan1[index1] += new float3(sdirX, sdirY, sdirZ);
