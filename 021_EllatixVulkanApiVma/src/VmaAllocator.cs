@@ -82,8 +82,7 @@ public class VmaAllocator : IVmaAllocator, IImageAllocator, IAllocator, IBufferA
         };
         // The buffer range starts at zero and spans the requested size, not AllocSize. AllocSize
         // can be larger, e.g. 1000 requested and 1024 allocated.
-        var alloc = new BufferAllocationInfo(vkBuffer, ByteSize.Zero, (ByteSize)bufferCreateInfo.Size, bufferCreateInfo.Usage, allocInfo);
-        return alloc;
+        return new BufferAllocationInfo(vkBuffer, ByteSize.Zero, (ByteSize)bufferCreateInfo.Size, bufferCreateInfo.Usage, allocInfo);
     }
 
     public void FreeAllocation(in BufferAllocationInfo inAllocation)

@@ -16,8 +16,7 @@ public static class VmaDeviceExtensions
             throw new System.Exception("Failed to create VmaAllocator");
         }
 
-        var allocator = new VmaAllocator(device, pAllocator);
-        return allocator;
+        return new VmaAllocator(device, pAllocator);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

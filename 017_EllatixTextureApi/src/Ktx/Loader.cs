@@ -74,7 +74,6 @@ public static class Loader
     private static KtxErrorCode Transcode(KtxTextureHandle textureHandle, KtxTranscodeFmt transcodeFormat)
     {
         KtxTexture2Handle texture2 = textureHandle.AsKtxTexture2Handle();
-        KtxErrorCode result = KtxTexture2.TranscodeBasis(texture2, transcodeFormat, KtxTranscodeFlagBits.KTX_TF_HIGH_QUALITY);
-        return result;
+        return KtxTexture2.TranscodeBasis(texture2, transcodeFormat, KtxTranscodeFlagBits.KTX_TF_HIGH_QUALITY);
     }
 }

@@ -323,8 +323,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 
 		// Compute pool is sized with the frames-in-flight count, so MaxFramesInFlight must be set
 		// before this runs.
-		CommandBufferPool pool = new(Device, poolInfo, 8, MaxFramesInFlight);
-		return pool;
+		return new CommandBufferPool(Device, poolInfo, 8, MaxFramesInFlight);
 	}
 
 	/// <summary>
@@ -656,8 +655,7 @@ public unsafe partial class Renderer : DORDERENDeviceContextEx, IRenderContext, 
 				Dependencies = pDependencies
 			};
 
-			var renderPass = Device.CreateRenderPass(renderPassInfo);
-			return renderPass;
+			return Device.CreateRenderPass(renderPassInfo);
 		}
 	}
 
