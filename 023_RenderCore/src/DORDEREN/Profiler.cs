@@ -110,14 +110,12 @@ public static class Profiler
     /// </summary>
     public static nint VramUserData(ProfilerTag tag, bool deviceLocal)
     {
-        // Same value as VRAM_HOST_FLAG (bit 30, 1073741824). Indices stay below MAX_TAGS (4096),
-        // so Index + 1 never reaches this bit and the two parts cannot collide. If either constant
-        // changes, the other must change with it, and RemoveVram must still decode the result.
-        const nint HOST_FLAG = 1 << 30;
+        // Indices stay below MAX_TAGS (4096), so Index + 1 never reaches VRAM_HOST_FLAG's bit and
+        // the two parts cannot collide; RemoveVram decodes the result with the same flag.
         // Bitwise OR binds looser than +, so this reads (Index + 1) | flag. For example, Index 5
         // gives 6 when device-local and 6 | 1073741824 = 1073741830 when host-visible. The + 1
         // keeps every encoded value nonzero, and RemoveVram treats zero as "no tag".
-        return tag.Index + 1 | (deviceLocal ? 0 : HOST_FLAG);
+        return tag.Index + 1 | (deviceLocal ? 0 : VRAM_HOST_FLAG);
     }
 
     /// <summary>
