@@ -266,9 +266,9 @@ public static class HalfEdgeGraphExtensions
         var enumerator = graph.EnumeratNodeEdges(nodeA);
         while (enumerator.MoveNext())
         {
-            var opp = graph.GetEdgeData(enumerator.Current).Next;
-            var oppData = graph.GetEdgeData(opp);
-            if (oppData.Node == nodeB)
+            var next = graph.GetEdgeData(enumerator.Current).Next;
+            var nextData = graph.GetEdgeData(next);
+            if (nextData.Node == nodeB)
                 return true;
         }
 
@@ -280,9 +280,9 @@ public static class HalfEdgeGraphExtensions
         var enumerator = graph.EnumeratNodeEdges(nodeA);
         while (enumerator.MoveNext())
         {
-            var opp = graph.GetEdgeData(enumerator.Current).Next;
-            var oppData = graph.GetEdgeData(opp);
-            if (oppData.Node == nodeB)
+            var next = graph.GetEdgeData(enumerator.Current).Next;
+            var nextData = graph.GetEdgeData(next);
+            if (nextData.Node == nodeB)
                 return enumerator.Current;
         }
 
