@@ -263,7 +263,7 @@ public static class HalfEdgeGraphExtensions
     /// </summary>
     public static bool IsConnected(this IHalfEdgeGraph graph, NodeId nodeA, NodeId nodeB)
     {
-        var enumerator = graph.EnumeratNodeEdges(nodeA);
+        var enumerator = graph.EnumerateNodeEdges(nodeA);
         while (enumerator.MoveNext())
         {
             var next = graph.GetEdgeData(enumerator.Current).Next;
@@ -277,7 +277,7 @@ public static class HalfEdgeGraphExtensions
     
     public static EdgeId? GetConnection(this IHalfEdgeGraph graph, NodeId nodeA, NodeId nodeB)
     {
-        var enumerator = graph.EnumeratNodeEdges(nodeA);
+        var enumerator = graph.EnumerateNodeEdges(nodeA);
         while (enumerator.MoveNext())
         {
             var next = graph.GetEdgeData(enumerator.Current).Next;
@@ -363,7 +363,7 @@ public static class HalfEdgeGraphExtensions
         return faceId;
     }
 
-    public static NodeEdgeEnumerator EnumeratNodeEdges(this IHalfEdgeGraph graph, NodeId node)
+    public static NodeEdgeEnumerator EnumerateNodeEdges(this IHalfEdgeGraph graph, NodeId node)
     {
         return new NodeEdgeEnumerator(graph, node);
     }
