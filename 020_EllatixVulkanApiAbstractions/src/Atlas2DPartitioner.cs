@@ -100,8 +100,7 @@ public class Atlas2DPartitioner : IRecycleImageViewPartitioner, Memory.ISize2D
         Rows.Add(new Row(AtlasSize - RemainingSpace, size, AtlasSize));
         RemainingSpace -= size;
 
-        var row2 = Rows;
-        if (AllocateRow(row2[^1], out var pos2) == false)
+        if (AllocateRow(Rows[^1], out var pos2) == false)
         {
             throw new Exception("AtlasAllocator: Internal error");
         }
@@ -125,8 +124,8 @@ public class Atlas2DPartitioner : IRecycleImageViewPartitioner, Memory.ISize2D
 
             // The X offset divided by the slot size gives back the slot index that AllocateRow
             // used.
-            var row2 = x / row.TexSize;
-            row.FreeListIndexPool.Remove(row2);
+            var slot = x / row.TexSize;
+            row.FreeListIndexPool.Remove(slot);
 
             return;
         }
