@@ -184,8 +184,8 @@ public static class PackedTransformExtensions
         var node = nodeInfo[index];
         for(int i = 0; i < node.ChildCount; ++i)
         {
-            var index2 = node.ChildStartIndex + i;
-            UpdateWorldTransforms(worldTransforms, localTransforms, nodeInfo, index2, worldTransform);
+            var childIndex = node.ChildStartIndex + i;
+            UpdateWorldTransforms(worldTransforms, localTransforms, nodeInfo, childIndex, worldTransform);
         }
     }
 }
