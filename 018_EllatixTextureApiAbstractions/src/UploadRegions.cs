@@ -71,8 +71,7 @@ public class UploadRegions
         var memoryLayout = new TextureMemoryLayout(texture);
         Span<byte> textureDataPtr = texture.Data;
 
-        // This block size is passed as the region's block size, not as an offset.
-        ByteSize memoryOffset = descriptor.BlockSizeInBytes;
+        ByteSize blockSizeBytes = descriptor.BlockSizeInBytes;
 
         for (int l = firstLevel; l < firstLevel + levelCount; ++l)
         {
@@ -97,7 +96,7 @@ public class UploadRegions
 
                     for (int n = 0; n < depthElements; ++n)
                     {
-                        AddImageData(sourceImageOffset, ByteSize.Of(imagePtr), rowWidthInBlocks, memoryOffset, rowPitch);
+                        AddImageData(sourceImageOffset, ByteSize.Of(imagePtr), rowWidthInBlocks, blockSizeBytes, rowPitch);
                         sourceImageOffset += ByteSize.Of(imagePtr);
                     }
 
