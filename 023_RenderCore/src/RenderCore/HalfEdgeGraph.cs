@@ -263,12 +263,12 @@ public static class HalfEdgeGraphExtensions
     /// </summary>
     public static bool IsConnected(this IHalfEdgeGraph graph, NodeId nodeA, NodeId nodeB)
     {
-        var enumerator = graph.EnumeratNodeEdges(nodeA);
+        var enumerator = graph.EnumerateNodeEdges(nodeA);
         while (enumerator.MoveNext())
         {
-            var opp = graph.GetEdgeData(enumerator.Current).Next;
-            var oppData = graph.GetEdgeData(opp);
-            if (oppData.Node == nodeB)
+            var next = graph.GetEdgeData(enumerator.Current).Next;
+            var nextData = graph.GetEdgeData(next);
+            if (nextData.Node == nodeB)
                 return true;
         }
 
@@ -277,12 +277,12 @@ public static class HalfEdgeGraphExtensions
     
     public static EdgeId? GetConnection(this IHalfEdgeGraph graph, NodeId nodeA, NodeId nodeB)
     {
-        var enumerator = graph.EnumeratNodeEdges(nodeA);
+        var enumerator = graph.EnumerateNodeEdges(nodeA);
         while (enumerator.MoveNext())
         {
-            var opp = graph.GetEdgeData(enumerator.Current).Next;
-            var oppData = graph.GetEdgeData(opp);
-            if (oppData.Node == nodeB)
+            var next = graph.GetEdgeData(enumerator.Current).Next;
+            var nextData = graph.GetEdgeData(next);
+            if (nextData.Node == nodeB)
                 return enumerator.Current;
         }
 
@@ -363,7 +363,7 @@ public static class HalfEdgeGraphExtensions
         return faceId;
     }
 
-    public static NodeEdgeEnumerator EnumeratNodeEdges(this IHalfEdgeGraph graph, NodeId node)
+    public static NodeEdgeEnumerator EnumerateNodeEdges(this IHalfEdgeGraph graph, NodeId node)
     {
         return new NodeEdgeEnumerator(graph, node);
     }
