@@ -52,10 +52,10 @@ public abstract class App : IDisposable
 
 			previous = play;
 
-			// This is a time cap despite the name: a 30 fps minimum gives 1/30 ≈ 0.033 s, so a
+			// The longest step passed on: a 30 fps minimum gives 1/30 ≈ 0.033 s, so a
 			// long stall never passes a bigger step to OnFrame.
-			var maxFrameRate = 1f / GameSettings.Current.Simulation.MinTargetFrameRate;
-			var smoothedDtPlay = double.Min(dtPlay, maxFrameRate);
+			var maxFrameTime = 1f / GameSettings.Current.Simulation.MinTargetFrameRate;
+			var smoothedDtPlay = double.Min(dtPlay, maxFrameTime);
 
 			// Performance profiling
 			// Assign the frame rate/frame time when a new second counter has elapsed

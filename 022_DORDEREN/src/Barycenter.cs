@@ -9,7 +9,7 @@ namespace DORDEREN;
 /// </summary>
 public class Barycenter : Astronomical, IIndependentRoot
 {
-    private readonly BarycenterTemplate tg;
+    private readonly BarycenterTemplate _template;
     private readonly double3 _positionEcl;
 
     public override OrbitUiMode OrbitLineMode => OrbitUiMode.Never;
@@ -18,7 +18,7 @@ public class Barycenter : Astronomical, IIndependentRoot
     /// <summary>
     /// The body's template.
     /// </summary>
-    public override BarycenterTemplate BodyTemplate => tg;
+    public override BarycenterTemplate BodyTemplate => _template;
 
     /// <summary>
     /// Initializer.
@@ -29,7 +29,7 @@ public class Barycenter : Astronomical, IIndependentRoot
     public Barycenter(CelestialSystem system, BarycenterTemplate bodyTemplate, string id = "")
         : base(system, bodyTemplate, id, true)
     {
-        tg = bodyTemplate;
+        _template = bodyTemplate;
         // The position is read once here and never updated, so later changes to the template do
         // not move an existing barycenter.
         _positionEcl = bodyTemplate.Position.Value;

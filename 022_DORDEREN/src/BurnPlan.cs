@@ -542,8 +542,8 @@ public class BurnPlan
             Burn burn = _burns[i];
             if (!(uiContext.Astronomical is Vehicle vehicle)) continue; // only burns with vehicles right now, but may change in future
 
-            bool foo = vehicle.ShouldForceMarkerLabels() || Program.ActiveBurn == burn;
-            anyDrawn |= burn.FlightPlan.DrawUi(inViewport, uiContext, i == idx, foo); // Show marker labels if activeBurn is non-null
+            bool forceMarkerLabels = vehicle.ShouldForceMarkerLabels() || Program.ActiveBurn == burn;
+            anyDrawn |= burn.FlightPlan.DrawUi(inViewport, uiContext, i == idx, forceMarkerLabels); // Show marker labels if activeBurn is non-null
             anyDrawn |= burn.DrawUi(flightComputer, vehicle, inViewport);
         }
         
@@ -806,15 +806,15 @@ public static class BurnCanvasHost
     private static bool DrawInputRow(float2 canvasMinPixels, float2 canvasSizePixels,
         float rowY, float rowH, ImString id, ref double value)
     {
-        // Despite its name, px is the row's top edge in screen Y.
-        float px = canvasMinPixels.Y + canvasSizePixels.Y * rowY;
+        // The row's top edge in screen Y.
+        float rowTopPx = canvasMinPixels.Y + canvasSizePixels.Y * rowY;
         float rowHpx = canvasSizePixels.Y * rowH;
         float inputX = canvasMinPixels.X + canvasSizePixels.X * INPUT_X;
         float inputW = canvasSizePixels.X * INPUT_W;
 
         // Centres the input frame vertically in the row: with a 30 px row and a 20 px frame, it is
         // offset 5 px.
-        ImGui.SetCursorScreenPos(new float2(inputX, px + (rowHpx - ImGui.GetFrameHeight()) * 0.5f));
+        ImGui.SetCursorScreenPos(new float2(inputX, rowTopPx + (rowHpx - ImGui.GetFrameHeight()) * 0.5f));
         ImGui.SetNextItemWidth(inputW);
         
         // Step 0 removes ImGui's +/- buttons. CharsDecimal limits typing to decimal characters.

@@ -102,17 +102,17 @@ public class ByteReference : ContextReference
         }
         else if (abs <= BYTES_IN_MB / 2) // Up to half a MB
         {
-            rq(ref sb, bytes / 1024.0f);
+            AppendRounded(ref sb, bytes / 1024.0f);
             sb.Append(" KB".AsSpan());
         }
         else if (abs <= BYTES_IN_GB / 2) // Up to half a GB
         {
-            rq(ref sb, bytes / (1024.0f * 1024));
+            AppendRounded(ref sb, bytes / (1024.0f * 1024));
             sb.Append(" MB".AsSpan());
         }
         else
         {
-            rq(ref sb, bytes / (1024.0f * 1024 * 1024));
+            AppendRounded(ref sb, bytes / (1024.0f * 1024 * 1024));
             sb.Append(" GB".AsSpan());
         }
     }
@@ -171,7 +171,7 @@ public class ByteReference : ContextReference
     /// <summary>
     /// Values under 1 keep one decimal, so 0.59 MB prints as 0.6 rather than 1.
     /// </summary>
-    internal static void rq(ref SpanBuilder sb, float value) =>
+    internal static void AppendRounded(ref SpanBuilder sb, float value) =>
         // Round to 1 decimal for values < 1, 0 decimals for values >= 1
         sb.Append(value, value < 1f ? "F1".AsSpan() : "F0".AsSpan());
 }

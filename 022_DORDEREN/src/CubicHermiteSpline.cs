@@ -225,7 +225,7 @@ public class CubicHermiteSpline : IDataReference
 
 
     // Helper function for Unorm 8-bit conversion
-    internal static byte ul( double v )
+    internal static byte ToUnorm8( double v )
     {
         // Values below 0 write 0 and values above 1 write 255; fractions truncate as in the LUT
         // writer.
@@ -275,7 +275,7 @@ public class CubicHermiteSpline : IDataReference
             switch ( format )
             {
                 case CurveTextureFormat.R8UNormValues:
-                    data[offset] = ul( y );
+                    data[offset] = ToUnorm8( y );
                     break;
 
                 case CurveTextureFormat.R16SFloatValues:
