@@ -329,7 +329,7 @@ public class CelestialSystem : IListable, IKeyed
         var nearestIsMarker = false;
 
         var camera = viewport.GetCamera();
-        var viewportPosition = (float2)viewport.Position;
+        var viewportPosition = viewport.Position;
         var mousePosScreen = ImGui.GetIO().MousePos - viewportPosition;
 
         // 1. Handle vehicle mode

@@ -28,7 +28,7 @@ public static class ChuteBepuClothSolver
             return;
         }
 
-        var bepu = state.Bepu as ChuteBepuClothState;
+        var bepu = state.Bepu;
         // Pin inverse mass is baked into the built simulation, so any change forces a rebuild.
         if (bepu is not null && bepu.BuiltPinInvMass != state.InvMass[topology.PinIndex])
         {

@@ -45,7 +45,7 @@ public static class ChuteCanopyBones
         // ArtistRings is 4.
         string prefix = RingPrefix + ArtistRings + SpokeSeparator;
         // BoneNames and BoneCount can disagree, so only bones present in both are scanned.
-        int boneCount = int.Min(names.Count, (int)skeleton.BoneCount);
+        int boneCount = int.Min(names.Count, skeleton.BoneCount);
         float maxRadius = 0;
 
         for (int i = 0; i < boneCount; i++)
@@ -76,7 +76,7 @@ public static class ChuteCanopyBones
         }
 
         string prefix = RingPrefix + ArtistRings + SpokeSeparator;
-        int boneCount = int.Min(names.Count, (int)skeleton.BoneCount);
+        int boneCount = int.Min(names.Count, skeleton.BoneCount);
         float sumY = 0;
         int sampleCount = 0;
 

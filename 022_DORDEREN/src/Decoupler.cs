@@ -157,7 +157,7 @@ public class Decoupler : Module<Decoupler>, ISequenced, IActivate, IPartParent, 
                 // gives 0. The cast below truncates.
                 var num = float.Clamp(emitter.MaximumParticleCount - from.PhysicsEnvironment.AtmosphericPressure,
                     0.0f, emitter.MaximumParticleCount);
-                emitter.LocalOffset = float4x4.Pack((double4x4)Connector.MatrixAsmb2VehicleAsmb);
+                emitter.LocalOffset = float4x4.Pack(Connector.MatrixAsmb2VehicleAsmb);
                 // Spawn radius, extents and particle size scale with the connector's R scale.
                 emitter.EmitterSpawnInfo.Radius *= (float)Connector.Scale.R;
                 emitter.EmitterSpawnInfo.Extents *= (float)Connector.Scale.R;
