@@ -54,7 +54,6 @@ public class CelestialSystem : IListable, IKeyed
             }
             catch (Exception ex)
             {
-                var message = ex.Message;
                 DefaultCategory.Log.Error(ex);
             }
         }
@@ -137,7 +136,6 @@ public class CelestialSystem : IListable, IKeyed
 
     public bool Rename(Vehicle vehicle, string newName)
     {
-        var newHash = KeyHash.Make(newName);
         // Names must be unique in the lookup. A taken name leaves the vehicle unchanged and
         // returns false.
         if (All.TryGet(newName, out _))

@@ -87,8 +87,6 @@ public class ClutterViewResources(Renderer renderer, ClutterViewType viewType, s
         // constant.
         _numViews = ViewType == ClutterViewType.SunShadow ? Program.GetCSMSystem().CascadeCount : 1; // each shadow cascade gets the same capacity
         
-        DeviceEx device = _renderer.Device;
-
         // Each clutter object takes 5 counters per view. For example, 10 objects and 4 cascades
         // give 200 uints, which is 800 bytes, shared in size by the counts, offsets and counters
         // buffers.
