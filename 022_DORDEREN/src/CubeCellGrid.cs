@@ -623,8 +623,7 @@ public class CubeCellGrid : IDisposable
     public double3 GetCellPosition(Cell cell)
     {
         // Scales the unit direction to length 0.5.
-        double3 sphereDir = GetCellSphereDirection(cell) / 2;
-        return sphereDir;
+        return GetCellSphereDirection(cell) / 2;
     }
 
     public void DrawCell(Cell cell, Camera camera, float4x4 meshMatrix, float4x4 localMeshMatrix, CubeMesh lowestLod, float4x4 textureMatrix, Celestial nearbyCelestial, float radius)

@@ -19,11 +19,10 @@ public partial struct DORDERENColor
                 // truncate to 0, and every channel below 255 would come out as 0. Here 193 / 255f
                 // ≈ 0.757, 198 / 255f ≈ 0.776 and 252 / 255f ≈ 0.988. Both operands are constants,
                 // so each quotient is worked out at compile time.
-                float3 rgb = float3.Rgb(193 / 255f, 198 / 255f, 252 / 255f);
-                // The local is a float3 but the property type is Color.Preset, so this return
+                // float3.Rgb gives a float3 but the property type is Color.Preset, so this return
                 // relies on an implicit conversion from float3. Every preset below depends on that
                 // conversion in the same way.
-                return rgb;
+                return float3.Rgb(193 / 255f, 198 / 255f, 252 / 255f);
             }
         }
         /// <summary>
@@ -36,8 +35,7 @@ public partial struct DORDERENColor
                 // If a preset changes, update the hex, the r, g and b in its summary, and the
                 // three numerators together, so that they keep agreeing. For example, #35 is 53,
                 // and 53 / 255f ≈ 0.208.
-                float3 rgb = float3.Rgb(53 / 255f, 173 / 255f, 107 / 255f);
-                return rgb;
+                return float3.Rgb(53 / 255f, 173 / 255f, 107 / 255f);
             }
         }
         /// <summary>
@@ -50,8 +48,7 @@ public partial struct DORDERENColor
                 // 255 / 255f is exactly 1.0, the top of the 0 to 1 range, so red is at full
                 // strength here. Blue is 55 / 255f ≈ 0.216. Only 0 and 255 map to exact values;
                 // every other numerator gives a rounded float.
-                float3 rgb = float3.Rgb(255 / 255f, 253 / 255f, 55 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 253 / 255f, 55 / 255f);
             }
         }
         /// <summary>
@@ -61,8 +58,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(164 / 255f, 66 / 255f, 160 / 255f);
-                return rgb;
+                return float3.Rgb(164 / 255f, 66 / 255f, 160 / 255f);
             }
         }
         /// <summary>
@@ -75,8 +71,7 @@ public partial struct DORDERENColor
                 // Multiplying a channel back by 255 may not give a whole number exactly, because n
                 // / 255f is rounded. Round, rather than truncate, when turning a channel back into
                 // a byte.
-                float3 rgb = float3.Rgb(243 / 255f, 97 / 255f, 150 / 255f);
-                return rgb;
+                return float3.Rgb(243 / 255f, 97 / 255f, 150 / 255f);
             }
         }
         /// <summary>
@@ -86,8 +81,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(148 / 255f, 119 / 255f, 6 / 255f);
-                return rgb;
+                return float3.Rgb(148 / 255f, 119 / 255f, 6 / 255f);
             }
         }
         /// <summary>
@@ -97,8 +91,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 244 / 255f, 242 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 244 / 255f, 242 / 255f);
             }
         }
         /// <summary>
@@ -108,8 +101,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(30 / 255f, 145 / 255f, 103 / 255f);
-                return rgb;
+                return float3.Rgb(30 / 255f, 145 / 255f, 103 / 255f);
             }
         }
         /// <summary>
@@ -119,8 +111,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(181 / 255f, 195 / 255f, 6 / 255f);
-                return rgb;
+                return float3.Rgb(181 / 255f, 195 / 255f, 6 / 255f);
             }
         }
         /// <summary>
@@ -130,8 +121,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(254 / 255f, 255 / 255f, 127 / 255f);
-                return rgb;
+                return float3.Rgb(254 / 255f, 255 / 255f, 127 / 255f);
             }
         }
         /// <summary>
@@ -141,8 +131,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(207 / 255f, 253 / 255f, 188 / 255f);
-                return rgb;
+                return float3.Rgb(207 / 255f, 253 / 255f, 188 / 255f);
             }
         }
         /// <summary>
@@ -152,8 +141,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(10 / 255f, 221 / 255f, 8 / 255f);
-                return rgb;
+                return float3.Rgb(10 / 255f, 221 / 255f, 8 / 255f);
             }
         }
         /// <summary>
@@ -163,8 +151,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(135 / 255f, 253 / 255f, 5 / 255f);
-                return rgb;
+                return float3.Rgb(135 / 255f, 253 / 255f, 5 / 255f);
             }
         }
         /// <summary>
@@ -174,8 +161,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(30 / 255f, 248 / 255f, 118 / 255f);
-                return rgb;
+                return float3.Rgb(30 / 255f, 248 / 255f, 118 / 255f);
             }
         }
         /// <summary>
@@ -185,8 +171,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(123 / 255f, 253 / 255f, 199 / 255f);
-                return rgb;
+                return float3.Rgb(123 / 255f, 253 / 255f, 199 / 255f);
             }
         }
         /// <summary>
@@ -196,8 +181,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(188 / 255f, 236 / 255f, 172 / 255f);
-                return rgb;
+                return float3.Rgb(188 / 255f, 236 / 255f, 172 / 255f);
             }
         }
         /// <summary>
@@ -210,8 +194,7 @@ public partial struct DORDERENColor
                 // Yellowgreen here and Yellow_Green (#c8fd3d) further down are two separate mixes
                 // whose names differ only in case and an underscore. Choose by value, not by name.
                 // Red here is 187 / 255f ≈ 0.733.
-                float3 rgb = float3.Rgb(187 / 255f, 249 / 255f, 15 / 255f);
-                return rgb;
+                return float3.Rgb(187 / 255f, 249 / 255f, 15 / 255f);
             }
         }
         /// <summary>
@@ -221,8 +204,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(171 / 255f, 144 / 255f, 4 / 255f);
-                return rgb;
+                return float3.Rgb(171 / 255f, 144 / 255f, 4 / 255f);
             }
         }
         /// <summary>
@@ -232,8 +214,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(31 / 255f, 181 / 255f, 122 / 255f);
-                return rgb;
+                return float3.Rgb(31 / 255f, 181 / 255f, 122 / 255f);
             }
         }
         /// <summary>
@@ -245,8 +226,7 @@ public partial struct DORDERENColor
             {
                 // 0 / 255f is exactly 0, so red is absent from this mix. The zero is still written
                 // as a division so that every preset keeps the same form.
-                float3 rgb = float3.Rgb(0 / 255f, 85 / 255f, 90 / 255f);
-                return rgb;
+                return float3.Rgb(0 / 255f, 85 / 255f, 90 / 255f);
             }
         }
         /// <summary>
@@ -256,8 +236,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(164 / 255f, 132 / 255f, 172 / 255f);
-                return rgb;
+                return float3.Rgb(164 / 255f, 132 / 255f, 172 / 255f);
             }
         }
         /// <summary>
@@ -269,8 +248,7 @@ public partial struct DORDERENColor
             {
                 // RustOrange is a different mix from RustyOrange (#cd5909). Red is 196 here
                 // against 205 there, and green is 85 against 89.
-                float3 rgb = float3.Rgb(196 / 255f, 85 / 255f, 8 / 255f);
-                return rgb;
+                return float3.Rgb(196 / 255f, 85 / 255f, 8 / 255f);
             }
         }
         /// <summary>
@@ -280,8 +258,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(63 / 255f, 130 / 255f, 157 / 255f);
-                return rgb;
+                return float3.Rgb(63 / 255f, 130 / 255f, 157 / 255f);
             }
         }
         /// <summary>
@@ -291,8 +268,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(84 / 255f, 141 / 255f, 68 / 255f);
-                return rgb;
+                return float3.Rgb(84 / 255f, 141 / 255f, 68 / 255f);
             }
         }
         /// <summary>
@@ -302,8 +278,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(201 / 255f, 94 / 255f, 251 / 255f);
-                return rgb;
+                return float3.Rgb(201 / 255f, 94 / 255f, 251 / 255f);
             }
         }
         /// <summary>
@@ -313,8 +288,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(58 / 255f, 229 / 255f, 127 / 255f);
-                return rgb;
+                return float3.Rgb(58 / 255f, 229 / 255f, 127 / 255f);
             }
         }
         /// <summary>
@@ -326,8 +300,7 @@ public partial struct DORDERENColor
             {
                 // 1 / 255f ≈ 0.0039 is the smallest non-zero step a channel can take here. The red
                 // of 1 is not the same as 0.
-                float3 rgb = float3.Rgb(1 / 255f, 103 / 255f, 149 / 255f);
-                return rgb;
+                return float3.Rgb(1 / 255f, 103 / 255f, 149 / 255f);
             }
         }
         /// <summary>
@@ -337,8 +310,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(135 / 255f, 169 / 255f, 34 / 255f);
-                return rgb;
+                return float3.Rgb(135 / 255f, 169 / 255f, 34 / 255f);
             }
         }
         /// <summary>
@@ -348,8 +320,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(240 / 255f, 148 / 255f, 77 / 255f);
-                return rgb;
+                return float3.Rgb(240 / 255f, 148 / 255f, 77 / 255f);
             }
         }
         /// <summary>
@@ -359,8 +330,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(93 / 255f, 20 / 255f, 81 / 255f);
-                return rgb;
+                return float3.Rgb(93 / 255f, 20 / 255f, 81 / 255f);
             }
         }
         /// <summary>
@@ -370,8 +340,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(37 / 255f, 255 / 255f, 41 / 255f);
-                return rgb;
+                return float3.Rgb(37 / 255f, 255 / 255f, 41 / 255f);
             }
         }
         /// <summary>
@@ -381,8 +350,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(208 / 255f, 254 / 255f, 29 / 255f);
-                return rgb;
+                return float3.Rgb(208 / 255f, 254 / 255f, 29 / 255f);
             }
         }
         /// <summary>
@@ -392,8 +360,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 166 / 255f, 43 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 166 / 255f, 43 / 255f);
             }
         }
         /// <summary>
@@ -405,8 +372,7 @@ public partial struct DORDERENColor
             {
                 // Shamrock's red is also 1 / 255f ≈ 0.0039, not zero. Keep it at 1 to keep the
                 // listed mix.
-                float3 rgb = float3.Rgb(1 / 255f, 180 / 255f, 76 / 255f);
-                return rgb;
+                return float3.Rgb(1 / 255f, 180 / 255f, 76 / 255f);
             }
         }
         /// <summary>
@@ -416,8 +382,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 108 / 255f, 181 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 108 / 255f, 181 / 255f);
             }
         }
         /// <summary>
@@ -427,8 +392,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(107 / 255f, 66 / 255f, 71 / 255f);
-                return rgb;
+                return float3.Rgb(107 / 255f, 66 / 255f, 71 / 255f);
             }
         }
         /// <summary>
@@ -438,8 +402,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(199 / 255f, 193 / 255f, 12 / 255f);
-                return rgb;
+                return float3.Rgb(199 / 255f, 193 / 255f, 12 / 255f);
             }
         }
         /// <summary>
@@ -449,8 +412,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(183 / 255f, 255 / 255f, 250 / 255f);
-                return rgb;
+                return float3.Rgb(183 / 255f, 255 / 255f, 250 / 255f);
             }
         }
         /// <summary>
@@ -460,8 +422,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(174 / 255f, 255 / 255f, 110 / 255f);
-                return rgb;
+                return float3.Rgb(174 / 255f, 255 / 255f, 110 / 255f);
             }
         }
         /// <summary>
@@ -473,8 +434,7 @@ public partial struct DORDERENColor
             {
                 // TomatoRed is 236, 45, 1 while Tomato is 239, 64, 38. The two presets are not
                 // interchangeable even though their names overlap.
-                float3 rgb = float3.Rgb(236 / 255f, 45 / 255f, 1 / 255f);
-                return rgb;
+                return float3.Rgb(236 / 255f, 45 / 255f, 1 / 255f);
             }
         }
         /// <summary>
@@ -484,8 +444,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(118 / 255f, 255 / 255f, 123 / 255f);
-                return rgb;
+                return float3.Rgb(118 / 255f, 255 / 255f, 123 / 255f);
             }
         }
         /// <summary>
@@ -497,8 +456,7 @@ public partial struct DORDERENColor
             {
                 // Merlot's green is exactly 0. Its red is 115 / 255f ≈ 0.451 and its blue is 57 /
                 // 255f ≈ 0.224.
-                float3 rgb = float3.Rgb(115 / 255f, 0 / 255f, 57 / 255f);
-                return rgb;
+                return float3.Rgb(115 / 255f, 0 / 255f, 57 / 255f);
             }
         }
         /// <summary>
@@ -510,8 +468,7 @@ public partial struct DORDERENColor
             {
                 // NightBlue's red and green are small but not zero: 4 / 255f ≈ 0.0157 and 3 / 255f
                 // ≈ 0.0118. Setting them to 0 would turn the mix into a different colour.
-                float3 rgb = float3.Rgb(4 / 255f, 3 / 255f, 72 / 255f);
-                return rgb;
+                return float3.Rgb(4 / 255f, 3 / 255f, 72 / 255f);
             }
         }
         /// <summary>
@@ -521,8 +478,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(223 / 255f, 78 / 255f, 200 / 255f);
-                return rgb;
+                return float3.Rgb(223 / 255f, 78 / 255f, 200 / 255f);
             }
         }
         /// <summary>
@@ -532,8 +488,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(110 / 255f, 203 / 255f, 60 / 255f);
-                return rgb;
+                return float3.Rgb(110 / 255f, 203 / 255f, 60 / 255f);
             }
         }
         /// <summary>
@@ -543,8 +498,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(143 / 255f, 152 / 255f, 5 / 255f);
-                return rgb;
+                return float3.Rgb(143 / 255f, 152 / 255f, 5 / 255f);
             }
         }
         /// <summary>
@@ -554,8 +508,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(94 / 255f, 220 / 255f, 31 / 255f);
-                return rgb;
+                return float3.Rgb(94 / 255f, 220 / 255f, 31 / 255f);
             }
         }
         /// <summary>
@@ -565,8 +518,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(217 / 255f, 79 / 255f, 245 / 255f);
-                return rgb;
+                return float3.Rgb(217 / 255f, 79 / 255f, 245 / 255f);
             }
         }
         /// <summary>
@@ -579,8 +531,7 @@ public partial struct DORDERENColor
                 // The identifier is Yellow_Green, with an underscore, although the summary writes
                 // YellowGreen. Callers must use the identifier as written. Red is 200 / 255f ≈
                 // 0.784, not the 0.733 of Yellowgreen.
-                float3 rgb = float3.Rgb(200 / 255f, 253 / 255f, 61 / 255f);
-                return rgb;
+                return float3.Rgb(200 / 255f, 253 / 255f, 61 / 255f);
             }
         }
         /// <summary>
@@ -592,8 +543,7 @@ public partial struct DORDERENColor
             {
                 // AlmostBlack is 7 / 255f ≈ 0.027 for red and 13 / 255f ≈ 0.051 for green and
                 // blue. It is not pure black, so don't substitute zeros.
-                float3 rgb = float3.Rgb(7 / 255f, 13 / 255f, 13 / 255f);
-                return rgb;
+                return float3.Rgb(7 / 255f, 13 / 255f, 13 / 255f);
             }
         }
         /// <summary>
@@ -603,8 +553,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(73 / 255f, 132 / 255f, 184 / 255f);
-                return rgb;
+                return float3.Rgb(73 / 255f, 132 / 255f, 184 / 255f);
             }
         }
         /// <summary>
@@ -614,8 +563,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(81 / 255f, 183 / 255f, 59 / 255f);
-                return rgb;
+                return float3.Rgb(81 / 255f, 183 / 255f, 59 / 255f);
             }
         }
         /// <summary>
@@ -625,8 +573,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(172 / 255f, 126 / 255f, 4 / 255f);
-                return rgb;
+                return float3.Rgb(172 / 255f, 126 / 255f, 4 / 255f);
             }
         }
         /// <summary>
@@ -636,8 +583,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(78 / 255f, 84 / 255f, 129 / 255f);
-                return rgb;
+                return float3.Rgb(78 / 255f, 84 / 255f, 129 / 255f);
             }
         }
         /// <summary>
@@ -647,8 +593,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(135 / 255f, 110 / 255f, 75 / 255f);
-                return rgb;
+                return float3.Rgb(135 / 255f, 110 / 255f, 75 / 255f);
             }
         }
         /// <summary>
@@ -658,8 +603,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(88 / 255f, 188 / 255f, 8 / 255f);
-                return rgb;
+                return float3.Rgb(88 / 255f, 188 / 255f, 8 / 255f);
             }
         }
         /// <summary>
@@ -669,8 +613,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(47 / 255f, 239 / 255f, 16 / 255f);
-                return rgb;
+                return float3.Rgb(47 / 255f, 239 / 255f, 16 / 255f);
             }
         }
         /// <summary>
@@ -680,8 +623,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(45 / 255f, 254 / 255f, 84 / 255f);
-                return rgb;
+                return float3.Rgb(45 / 255f, 254 / 255f, 84 / 255f);
             }
         }
         /// <summary>
@@ -691,8 +633,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(10 / 255f, 255 / 255f, 2 / 255f);
-                return rgb;
+                return float3.Rgb(10 / 255f, 255 / 255f, 2 / 255f);
             }
         }
         /// <summary>
@@ -702,8 +643,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(156 / 255f, 239 / 255f, 67 / 255f);
-                return rgb;
+                return float3.Rgb(156 / 255f, 239 / 255f, 67 / 255f);
             }
         }
         /// <summary>
@@ -715,8 +655,7 @@ public partial struct DORDERENColor
             {
                 // Seaweed (24, 209, 123) is a different mix from SeaweedGreen (53, 173, 107). Keep
                 // both when tidying names.
-                float3 rgb = float3.Rgb(24 / 255f, 209 / 255f, 123 / 255f);
-                return rgb;
+                return float3.Rgb(24 / 255f, 209 / 255f, 123 / 255f);
             }
         }
         /// <summary>
@@ -726,8 +665,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(53 / 255f, 83 / 255f, 10 / 255f);
-                return rgb;
+                return float3.Rgb(53 / 255f, 83 / 255f, 10 / 255f);
             }
         }
         /// <summary>
@@ -737,8 +675,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(24 / 255f, 5 / 255f, 219 / 255f);
-                return rgb;
+                return float3.Rgb(24 / 255f, 5 / 255f, 219 / 255f);
             }
         }
         /// <summary>
@@ -748,8 +685,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(98 / 255f, 88 / 255f, 196 / 255f);
-                return rgb;
+                return float3.Rgb(98 / 255f, 88 / 255f, 196 / 255f);
             }
         }
         /// <summary>
@@ -759,8 +695,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 150 / 255f, 79 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 150 / 255f, 79 / 255f);
             }
         }
         /// <summary>
@@ -773,8 +708,7 @@ public partial struct DORDERENColor
                 // All numerators stay within 0 to 255, so every channel lands in 0 to 1. Nothing
                 // in these getters clamps a channel, so a numerator above 255 would pass through
                 // as a value over 1.0.
-                float3 rgb = float3.Rgb(255 / 255f, 171 / 255f, 15 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 171 / 255f, 15 / 255f);
             }
         }
         /// <summary>
@@ -784,8 +718,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(143 / 255f, 140 / 255f, 231 / 255f);
-                return rgb;
+                return float3.Rgb(143 / 255f, 140 / 255f, 231 / 255f);
             }
         }
         /// <summary>
@@ -795,8 +728,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(36 / 255f, 188 / 255f, 168 / 255f);
-                return rgb;
+                return float3.Rgb(36 / 255f, 188 / 255f, 168 / 255f);
             }
         }
         /// <summary>
@@ -806,8 +738,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(63 / 255f, 1 / 255f, 44 / 255f);
-                return rgb;
+                return float3.Rgb(63 / 255f, 1 / 255f, 44 / 255f);
             }
         }
         /// <summary>
@@ -817,8 +748,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(203 / 255f, 248 / 255f, 95 / 255f);
-                return rgb;
+                return float3.Rgb(203 / 255f, 248 / 255f, 95 / 255f);
             }
         }
         /// <summary>
@@ -828,8 +758,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 114 / 255f, 76 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 114 / 255f, 76 / 255f);
             }
         }
         /// <summary>
@@ -839,8 +768,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(40 / 255f, 1 / 255f, 55 / 255f);
-                return rgb;
+                return float3.Rgb(40 / 255f, 1 / 255f, 55 / 255f);
             }
         }
         /// <summary>
@@ -850,8 +778,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(179 / 255f, 111 / 255f, 246 / 255f);
-                return rgb;
+                return float3.Rgb(179 / 255f, 111 / 255f, 246 / 255f);
             }
         }
         /// <summary>
@@ -861,8 +788,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(72 / 255f, 192 / 255f, 114 / 255f);
-                return rgb;
+                return float3.Rgb(72 / 255f, 192 / 255f, 114 / 255f);
             }
         }
         /// <summary>
@@ -872,8 +798,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(188 / 255f, 203 / 255f, 122 / 255f);
-                return rgb;
+                return float3.Rgb(188 / 255f, 203 / 255f, 122 / 255f);
             }
         }
         /// <summary>
@@ -883,8 +808,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(168 / 255f, 65 / 255f, 91 / 255f);
-                return rgb;
+                return float3.Rgb(168 / 255f, 65 / 255f, 91 / 255f);
             }
         }
         /// <summary>
@@ -894,8 +818,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(6 / 255f, 177 / 255f, 196 / 255f);
-                return rgb;
+                return float3.Rgb(6 / 255f, 177 / 255f, 196 / 255f);
             }
         }
         /// <summary>
@@ -905,8 +828,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(205 / 255f, 117 / 255f, 132 / 255f);
-                return rgb;
+                return float3.Rgb(205 / 255f, 117 / 255f, 132 / 255f);
             }
         }
         /// <summary>
@@ -916,8 +838,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(241 / 255f, 218 / 255f, 122 / 255f);
-                return rgb;
+                return float3.Rgb(241 / 255f, 218 / 255f, 122 / 255f);
             }
         }
         /// <summary>
@@ -927,8 +848,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 4 / 255f, 144 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 4 / 255f, 144 / 255f);
             }
         }
         /// <summary>
@@ -940,8 +860,7 @@ public partial struct DORDERENColor
             {
                 // 128 / 255f ≈ 0.502 is just over one half, while 127 / 255f ≈ 0.498, as in
                 // CarnationPink, is just under it.
-                float3 rgb = float3.Rgb(128 / 255f, 91 / 255f, 135 / 255f);
-                return rgb;
+                return float3.Rgb(128 / 255f, 91 / 255f, 135 / 255f);
             }
         }
         /// <summary>
@@ -951,8 +870,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(80 / 255f, 167 / 255f, 71 / 255f);
-                return rgb;
+                return float3.Rgb(80 / 255f, 167 / 255f, 71 / 255f);
             }
         }
         /// <summary>
@@ -962,8 +880,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(168 / 255f, 164 / 255f, 149 / 255f);
-                return rgb;
+                return float3.Rgb(168 / 255f, 164 / 255f, 149 / 255f);
             }
         }
         /// <summary>
@@ -973,8 +890,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(207 / 255f, 255 / 255f, 4 / 255f);
-                return rgb;
+                return float3.Rgb(207 / 255f, 255 / 255f, 4 / 255f);
             }
         }
         /// <summary>
@@ -985,8 +901,7 @@ public partial struct DORDERENColor
             get
             {
                 // Banana has red and green both exactly 1.0. Its blue is 126 / 255f ≈ 0.494.
-                float3 rgb = float3.Rgb(255 / 255f, 255 / 255f, 126 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 255 / 255f, 126 / 255f);
             }
         }
         /// <summary>
@@ -996,8 +911,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(255 / 255f, 127 / 255f, 167 / 255f);
-                return rgb;
+                return float3.Rgb(255 / 255f, 127 / 255f, 167 / 255f);
             }
         }
         /// <summary>
@@ -1007,8 +921,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(239 / 255f, 64 / 255f, 38 / 255f);
-                return rgb;
+                return float3.Rgb(239 / 255f, 64 / 255f, 38 / 255f);
             }
         }
         /// <summary>
@@ -1018,8 +931,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(60 / 255f, 153 / 255f, 146 / 255f);
-                return rgb;
+                return float3.Rgb(60 / 255f, 153 / 255f, 146 / 255f);
             }
         }
         /// <summary>
@@ -1029,8 +941,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(136 / 255f, 104 / 255f, 6 / 255f);
-                return rgb;
+                return float3.Rgb(136 / 255f, 104 / 255f, 6 / 255f);
             }
         }
         /// <summary>
@@ -1040,8 +951,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(4 / 255f, 244 / 255f, 137 / 255f);
-                return rgb;
+                return float3.Rgb(4 / 255f, 244 / 255f, 137 / 255f);
             }
         }
         /// <summary>
@@ -1051,8 +961,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(254 / 255f, 246 / 255f, 158 / 255f);
-                return rgb;
+                return float3.Rgb(254 / 255f, 246 / 255f, 158 / 255f);
             }
         }
         /// <summary>
@@ -1062,8 +971,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(207 / 255f, 175 / 255f, 123 / 255f);
-                return rgb;
+                return float3.Rgb(207 / 255f, 175 / 255f, 123 / 255f);
             }
         }
         /// <summary>
@@ -1073,8 +981,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(59 / 255f, 113 / 255f, 159 / 255f);
-                return rgb;
+                return float3.Rgb(59 / 255f, 113 / 255f, 159 / 255f);
             }
         }
         /// <summary>
@@ -1084,8 +991,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(253 / 255f, 193 / 255f, 197 / 255f);
-                return rgb;
+                return float3.Rgb(253 / 255f, 193 / 255f, 197 / 255f);
             }
         }
         /// <summary>
@@ -1095,8 +1001,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(32 / 255f, 192 / 255f, 115 / 255f);
-                return rgb;
+                return float3.Rgb(32 / 255f, 192 / 255f, 115 / 255f);
             }
         }
         /// <summary>
@@ -1106,8 +1011,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(155 / 255f, 95 / 255f, 192 / 255f);
-                return rgb;
+                return float3.Rgb(155 / 255f, 95 / 255f, 192 / 255f);
             }
         }
         /// <summary>
@@ -1119,8 +1023,7 @@ public partial struct DORDERENColor
             {
                 // The identifier is Blue_Green, with an underscore, although the summary writes
                 // BlueGreen. References must use the underscore form. Red is 15 / 255f ≈ 0.059.
-                float3 rgb = float3.Rgb(15 / 255f, 155 / 255f, 142 / 255f);
-                return rgb;
+                return float3.Rgb(15 / 255f, 155 / 255f, 142 / 255f);
             }
         }
         /// <summary>
@@ -1130,8 +1033,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(116 / 255f, 40 / 255f, 2 / 255f);
-                return rgb;
+                return float3.Rgb(116 / 255f, 40 / 255f, 2 / 255f);
             }
         }
         /// <summary>
@@ -1141,8 +1043,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(157 / 255f, 185 / 255f, 44 / 255f);
-                return rgb;
+                return float3.Rgb(157 / 255f, 185 / 255f, 44 / 255f);
             }
         }
         /// <summary>
@@ -1152,8 +1053,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(164 / 255f, 191 / 255f, 32 / 255f);
-                return rgb;
+                return float3.Rgb(164 / 255f, 191 / 255f, 32 / 255f);
             }
         }
         /// <summary>
@@ -1163,8 +1063,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(205 / 255f, 89 / 255f, 9 / 255f);
-                return rgb;
+                return float3.Rgb(205 / 255f, 89 / 255f, 9 / 255f);
             }
         }
         /// <summary>
@@ -1174,8 +1073,7 @@ public partial struct DORDERENColor
         {
             get
             {
-                float3 rgb = float3.Rgb(173 / 255f, 165 / 255f, 135 / 255f);
-                return rgb;
+                return float3.Rgb(173 / 255f, 165 / 255f, 135 / 255f);
             }
         }
         /// <summary>
@@ -1187,8 +1085,7 @@ public partial struct DORDERENColor
             {
                 // RoseRed's green is 1 / 255f ≈ 0.0039, not zero. Red is 190 / 255f ≈ 0.745 and
                 // blue is 60 / 255f ≈ 0.235.
-                float3 rgb = float3.Rgb(190 / 255f, 1 / 255f, 60 / 255f);
-                return rgb;
+                return float3.Rgb(190 / 255f, 1 / 255f, 60 / 255f);
             }
         }
         /// <summary>
@@ -1200,8 +1097,7 @@ public partial struct DORDERENColor
             {
                 // Green here is exactly 1.0. Red is 184 / 255f ≈ 0.722 and blue is 235 / 255f ≈
                 // 0.922. PaleCyan (183, 255, 250) sits close to this mix but is a separate preset.
-                float3 rgb = float3.Rgb(184 / 255f, 255 / 255f, 235 / 255f);
-                return rgb;
+                return float3.Rgb(184 / 255f, 255 / 255f, 235 / 255f);
             }
         }
     }
