@@ -105,7 +105,7 @@ public sealed class AntimatterRamCore : PlumbedCore
         var requestedThrust = throttle * 2.0 * jetPower / carriedExhaustVelocity;
         // This is twice the converted rest-mass energy per kilogram, so power divided by it gives
         // antimatter mass flow (P = ½·ṁ·2ηc²).
-        var antimatterPerUnitThrust = 2.0 * annihilationEfficiency * 299_792_458.0 * 299_792_458.0;
+        var antimatterPerUnitThrust = 2.0 * annihilationEfficiency * Constants.SPEED_OF_LIGHT * Constants.SPEED_OF_LIGHT;
         // With no scooped flow the drive runs purely on carried propellant: every newton comes
         // from mass leaving at the carried exhaust velocity.
         if (!(scoopedMassFlowRate > 0.0))

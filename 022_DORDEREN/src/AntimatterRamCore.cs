@@ -31,7 +31,7 @@ public class AntimatterRamCoreTemplate : RocketCoreTemplate
     [XmlElement] public TimeSpanReference MinimumPulseTime = new(0.001f);
 
     // Carried exhaust velocity in m/s.
-    public double CarriedExhaustVelocity => CarriedExhaustFractionOfLight * 299_792_458d;
+    public double CarriedExhaustVelocity => CarriedExhaustFractionOfLight * Constants.SPEED_OF_LIGHT;
 
     public override RocketCore Create(Part part)
     {

@@ -193,7 +193,7 @@ namespace DORDEREN
             // exceeds the sea-level value.
             var cameraAltitude = cameraDistFromCentre - camera.NearbyCelestial.MeanRadius;
 
-            return camera.NearbyCelestial.BodyTemplate.AtmosphereReference.Physical.GetAtmosphericPressureAtAltitude(cameraAltitude) * (1.0 / 101325.0);
+            return camera.NearbyCelestial.BodyTemplate.AtmosphereReference.Physical.GetAtmosphericPressureAtAltitude(cameraAltitude) * (1.0 / Constants.STANDARD_ATMOSPHERE_TO_PASCAL);
         }
         /// <summary>
         /// Anything that is not a Vehicle casts to null and yields 0.

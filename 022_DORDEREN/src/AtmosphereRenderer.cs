@@ -1358,7 +1358,7 @@ public partial class AtmosphereRenderer : RenderTechnique
                     // Atmospheres are converted to pascals at 101,325 Pa per atm, so 0.5 atm is
                     // stored as 50,662.5 Pa.
                     scatteringPhysicalProperties.SeaLevelPressure =
-                        new(seaLevelPressureAtm * 101_325d);
+                        new(seaLevelPressureAtm * Constants.STANDARD_ATMOSPHERE_TO_PASCAL);
                     scatteringPhysicalProperties.CalculateBoundaryHeight();
                 }
 

@@ -68,9 +68,9 @@ public partial class Burn : IDisposable, IEquatable<Burn>, ICursorTarget
         if (Vehicle.Parent is not Celestial planet)
             return 0d;
 
-        // 6.6743e-11 is the gravitational constant, so Mass times it is the planet's gravitational
+        // Mass times the gravitational constant is the planet's gravitational
         // parameter (mu).
-        return OrbitalTransfers.ComputeMinimumDepartureSpeed(planet.Mass * 6.6743e-11, planet.SphereOfInfluence);
+        return OrbitalTransfers.ComputeMinimumDepartureSpeed(planet.Mass * Constants.GRAVITATIONAL_CONSTANT, planet.SphereOfInfluence);
     }
     /// <summary>
     /// A non-zero request shorter than the minimum is never stored as is. If the current velocity

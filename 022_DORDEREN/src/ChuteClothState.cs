@@ -197,9 +197,9 @@ public sealed class ChuteClothState
             Velocities = new float3[nodeCount];
             AttractorTargets = new float3[nodeCount];
             InvMass = new float[nodeCount];
-            // The fixed 128 capacity is set only when the node count changes;
+            // The fixed capacity is set only when the node count changes;
             // EnvironmentEntryCount tracks the used part.
-            EnvironmentEntries = new ChuteEnvironmentEntry[128];
+            EnvironmentEntries = new ChuteEnvironmentEntry[ChuteEnvironmentSnapshot.MaxEnvironmentEntries];
         }
 
         if (RestLengths is null || RestLengths.Length != constraintCount)

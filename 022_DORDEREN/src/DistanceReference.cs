@@ -196,7 +196,7 @@ public class DistanceReference : ContextReference
             // Astronomical
             case <= 1000: sb.Append(au, "F2".AsSpan()); sb.Append(" AU".AsSpan()); return;
             // Light Years
-            case <= 63241077.084: sb.Append(au / 63241.077084, "F2".AsSpan()); sb.Append(" LY".AsSpan()); return;
+            case <= 63241077.084: sb.Append(au / Constants.LY_TO_AU, "F2".AsSpan()); sb.Append(" LY".AsSpan()); return;
             // Infinities
             case >= double.PositiveInfinity: sb.Append("Infinity".AsSpan()); return;
         };
@@ -252,7 +252,7 @@ public class DistanceReference : ContextReference
         DistanceUnit.Meters => distance * (1.0 / METERS_PER_AU),
         DistanceUnit.Kilometers => distance * 6.6845871222684464E-09,
         DistanceUnit.AstronomicalUnits => distance,
-        DistanceUnit.LightYears => distance * 63241.077084,
+        DistanceUnit.LightYears => distance * Constants.LY_TO_AU,
         _ => double.NaN
     };
 
