@@ -660,13 +660,13 @@ public class CharacterAvatar
         {
             if (GetGltf(attachmentReference.Get().Source, false) != null)
             {
-                var glft = GetGltf(attachmentReference.Get().Source, false)!;
+                var gltf = GetGltf(attachmentReference.Get().Source, false)!;
                 for (var i = 0; i < attachmentReference.Get().Materials.Count; i++)
-                    glft.Materials[i] = GetMaterial((attachmentReference.Get().Materials[i]));
+                    gltf.Materials[i] = GetMaterial((attachmentReference.Get().Materials[i]));
 
                 cosmeticAttachments.Add(new CosmeticAttachment
                 {
-                    Mesh = new StaticMeshRenderable((IMeshRenderer<InstanceData>)meshRendererStaticPbr, glft.Id,
+                    Mesh = new StaticMeshRenderable((IMeshRenderer<InstanceData>)meshRendererStaticPbr, gltf.Id,
                         meshPrePass, true),
                     SocketIndex = attachmentReference.Get().Socket.GetIndex(skeletonData),
                     Transform = TransformToFloat4x4(attachmentReference.Get().Transform?.Create()),
