@@ -543,7 +543,7 @@ public class BurnPlan
             if (!(uiContext.Astronomical is Vehicle vehicle)) continue; // only burns with vehicles right now, but may change in future
 
             bool forceMarkerLabels = vehicle.ShouldForceMarkerLabels() || Program.ActiveBurn == burn;
-            anyDrawn |= burn.FlightPlan.DrawUi(inViewport, uiContext, i == idx, forceMarkerLabels); // Show marker labels if activeBurn is non-null
+            anyDrawn |= burn.FlightPlan.DrawUi(inViewport, uiContext, i == idx, forceMarkerLabels); // Show marker labels when forced or this burn is the active one
             anyDrawn |= burn.DrawUi(flightComputer, vehicle, inViewport);
         }
         
