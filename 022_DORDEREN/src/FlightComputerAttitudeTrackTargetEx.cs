@@ -83,29 +83,29 @@ public static class FlightComputerAttitudeTrackTargetEx
         {
             // body/LVLH-derived pointing targets allZYX Euler
             FlightComputerAttitudeTrackTarget.Forward => (VehicleReferenceFrameEx.GetFlp2Cci(nav.Parent, nav.PositionCci, nav.VelocityCci), VehicleReferenceFrameEx.GetFlpFrameRatesCci(nav.Parent, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Backward => (VehicleReferenceFrameEx.GetFlp2Cci(nav.Parent, nav.PositionCci, nav.VelocityCci).rw(PITCH_FLIP), VehicleReferenceFrameEx.GetFlpFrameRatesCci(nav.Parent, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Backward => (VehicleReferenceFrameEx.GetFlp2Cci(nav.Parent, nav.PositionCci, nav.VelocityCci).RightMultiply(PITCH_FLIP), VehicleReferenceFrameEx.GetFlpFrameRatesCci(nav.Parent, nav.PositionCci, nav.VelocityCci)),
             FlightComputerAttitudeTrackTarget.Up => (VehicleReferenceFrameEx.GetTail2Cci(nav.Parent, nav.PositionCci, nav.VelocityCci), VehicleReferenceFrameEx.GetTailFrameRatesCci(nav.Parent, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Down => (VehicleReferenceFrameEx.GetTail2Cci(nav.Parent, nav.PositionCci, nav.VelocityCci).rw(PITCH_FLIP), VehicleReferenceFrameEx.GetTailFrameRatesCci(nav.Parent, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Down => (VehicleReferenceFrameEx.GetTail2Cci(nav.Parent, nav.PositionCci, nav.VelocityCci).RightMultiply(PITCH_FLIP), VehicleReferenceFrameEx.GetTailFrameRatesCci(nav.Parent, nav.PositionCci, nav.VelocityCci)),
             FlightComputerAttitudeTrackTarget.Ahead => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Behind => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci).rw(YAW_FLIP), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.RadialOut => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci).rw(PITCH_UP), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.RadialIn => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci).rw(PITCH_DOWN), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Behind => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(YAW_FLIP), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.RadialOut => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(PITCH_UP), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.RadialIn => (VehicleReferenceFrameEx.GetLvlh2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(PITCH_DOWN), VehicleReferenceFrameEx.GetLvlhFrameRatesCci(nav.PositionCci, nav.VelocityCci)),
             FlightComputerAttitudeTrackTarget.Prograde => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Retrograde => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).rw(YAW_FLIP), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Normal => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).rw(YAW_LEFT), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.AntiNormal => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).rw(YAW_RIGHT), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Outward => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).rw(PITCH_UP), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
-            FlightComputerAttitudeTrackTarget.Inward => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).rw(PITCH_DOWN), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Retrograde => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(YAW_FLIP), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Normal => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(YAW_LEFT), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.AntiNormal => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(YAW_RIGHT), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Outward => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(PITCH_UP), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
+            FlightComputerAttitudeTrackTarget.Inward => (VehicleReferenceFrameEx.GetVlfBody2Cci(nav.PositionCci, nav.VelocityCci).RightMultiply(PITCH_DOWN), VehicleReferenceFrameEx.GetVlfFrameRatesCci(nav.Parent.Mass, nav.PositionCci, nav.VelocityCci)),
 
             // just facing burn dv vector and no zoom focus because maneuver nodes don't rotate
             FlightComputerAttitudeTrackTarget.PositiveDv => (burn?.BurnBody2Cci, double3.Zero),
-            FlightComputerAttitudeTrackTarget.NegativeDv => ((burn?.BurnBody2Cci).rw(PITCH_FLIP), double3.Zero),
+            FlightComputerAttitudeTrackTarget.NegativeDv => ((burn?.BurnBody2Cci).RightMultiply(PITCH_FLIP), double3.Zero),
 
             // dock ports all ZYX Euler
             FlightComputerAttitudeTrackTarget.Toward => (VehicleReferenceFrameEx.GetTgt2Cci(nav.PositionCci, nav.Target), VehicleReferenceFrameEx.GetTgtFrameRatesCci(nav.PositionCci, nav.VelocityCci, nav.Target)),
-            FlightComputerAttitudeTrackTarget.Away => (VehicleReferenceFrameEx.GetTgt2Cci(nav.PositionCci, nav.Target).rw(PITCH_FLIP), VehicleReferenceFrameEx.GetTgtFrameRatesCci(nav.PositionCci, nav.VelocityCci, nav.Target)),
+            FlightComputerAttitudeTrackTarget.Away => (VehicleReferenceFrameEx.GetTgt2Cci(nav.PositionCci, nav.Target).RightMultiply(PITCH_FLIP), VehicleReferenceFrameEx.GetTgtFrameRatesCci(nav.PositionCci, nav.VelocityCci, nav.Target)),
             FlightComputerAttitudeTrackTarget.Align => (VehicleReferenceFrameEx.GetDock2Cci(nav.Target), VehicleReferenceFrameEx.GetDockFrameRatesCci(nav.Target)),
-            FlightComputerAttitudeTrackTarget.Antivel => (VehicleReferenceFrameEx.GetTvel2Cci(nav.PositionCci, nav.VelocityCci, nav.Target).rw(PITCH_FLIP), double3.Zero),
+            FlightComputerAttitudeTrackTarget.Antivel => (VehicleReferenceFrameEx.GetTvel2Cci(nav.PositionCci, nav.VelocityCci, nav.Target).RightMultiply(PITCH_FLIP), double3.Zero),
 
             // unmanaged targets
             FlightComputerAttitudeTrackTarget.None => (null, null),
@@ -169,6 +169,6 @@ public static class FlightComputerAttitudeTrackTargetEx
         /// <remarks>
         /// If the LHS is null then null is propagated. Else Concatenate is used.
         /// </remarks>
-        internal doubleQuat? rw(doubleQuat rhs) => self == null ? null : doubleQuat.Concatenate(rhs, self.Value);
+        internal doubleQuat? RightMultiply(doubleQuat rhs) => self == null ? null : doubleQuat.Concatenate(rhs, self.Value);
     }
 }

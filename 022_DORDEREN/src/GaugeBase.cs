@@ -7,7 +7,7 @@ namespace DORDEREN;
 public abstract class GaugeBase : SerializedId, IKeyed, ILibraryData, IListable
 {
     [XmlIgnore] public int LookupIndex { get; set; }
-    public override bool IsReference() => sc;
+    public override bool IsReference() => _isReference;
     public bool PinToWindow => !Detached;
 
     [XmlIgnore] public string DebugTitle { get; private set; } = string.Empty;
@@ -33,7 +33,7 @@ public abstract class GaugeBase : SerializedId, IKeyed, ILibraryData, IListable
     [XmlElement("SizeUv", typeof(UvReference))]
     public PixelReference Size = new UvReference(0.5f, 0.5f);
 
-    protected bool sc;
+    protected bool _isReference;
     protected ImGuiSizeCallback _aspectRatioConstraint;
     public abstract string GetNextTitle();
     public abstract void Recalculate();

@@ -130,7 +130,7 @@ public class GaugeComponent : GaugeBase
     /// <summary>
     /// True when both shaders were absent at load, or when registration was refused.
     /// </summary>
-    public override bool IsReference() => sc;
+    public override bool IsReference() => _isReference;
 
     /// <summary>
     /// A reference resolves from ModLibrary by Id. Otherwise this instance is cast to T, which
@@ -152,7 +152,7 @@ public class GaugeComponent : GaugeBase
 
         // Decided before the children load. Children load even for references, but only
         // non-references are registered and tracked.
-        sc = FragmentShader == null && VertexShader == null;
+        _isReference = FragmentShader == null && VertexShader == null;
 
         VertexShader?.OnDataLoad(mod);
         FragmentShader?.OnDataLoad(mod);
@@ -160,7 +160,7 @@ public class GaugeComponent : GaugeBase
         foreach (var rect in Rects)
             rect.OnDataLoad(mod);
 
-        if (sc)
+        if (_isReference)
             return;
 
         // A component without an Id is never registered here.
@@ -169,7 +169,7 @@ public class GaugeComponent : GaugeBase
 
         // When registration is refused, the component is treated as a reference from then on.
         if (IsReferenceable && !ModLibrary.Register(this))
-            sc = true;
+            _isReference = true;
 
         if (!_components.Contains(this))
             _components.Add(this);

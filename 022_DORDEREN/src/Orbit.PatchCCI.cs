@@ -4,7 +4,7 @@ namespace DORDEREN;
 
 public partial class Orbit
 {
-    internal static IParentBody ss(UniverseTime time, Celestial focus, ref doubleQuat originalCci2CurrentCci, ref double3 position, ref double3 velocity)
+    internal static IParentBody MoveStateToParentCci(UniverseTime time, Celestial focus, ref doubleQuat originalCci2CurrentCci, ref double3 position, ref double3 velocity)
     {
         // Moves a state from the focus' CCI frame into its parent's CCI frame.
         var nextBody = focus.Parent;

@@ -40,13 +40,13 @@ public partial class Orbit
             // side; only Celestial bodies can hop.
             if (currentFrameBody is Celestial currentFramCelestial && currentFrameBody.Rank >= otherFrameBody.Rank)
             {
-                currentFrameBody = ss(time, currentFramCelestial, ref currentFrameToAncestor, ref currentFrameToAncestorPosition, ref currentFrameToAncestorVelocity);
+                currentFrameBody = MoveStateToParentCci(time, currentFramCelestial, ref currentFrameToAncestor, ref currentFrameToAncestorPosition, ref currentFrameToAncestorVelocity);
                 continue;
             }
 
             if (otherFrameBody is Celestial otherFrameCelestial)
             {
-                otherFrameBody = ss(time, otherFrameCelestial, ref otherFrameToAncestor, ref otherFrameToAncestorPosition, ref otherFrameToAncestorVelocity);
+                otherFrameBody = MoveStateToParentCci(time, otherFrameCelestial, ref otherFrameToAncestor, ref otherFrameToAncestorPosition, ref otherFrameToAncestorVelocity);
                 continue;
             }
 
