@@ -121,7 +121,7 @@ public class GaugeButtonReference : GaugeCharacterReference, IGaugeInteractable,
         packed1.Z = PackRgba8(IdleColor); 
         // Only the binding's pressed, active and disabled bits are kept. An unbound button packs
         // 0.
-        packed1.W = PackScaleWithFlags((uint)(Binding?.PackData().X & 7 ?? 0));
+        packed1.W = PackScaleWithFlags(Binding?.PackData().X & 7 ?? 0);
         return packed1;
     }
 

@@ -94,9 +94,9 @@ public class InstancedStarTechnique : InstancedRenderTechnique<SpriteInstance>
         // The layout is B in bits 24–31, G in 16–23, R in 8–15 and scale in 0–7. For example,
         // R=0x12, G=0x34, B=0x56 and scale 3 pack to 0x56341203.
         uint packedColor = 0;
-        packedColor |= (uint)colorChannelB << 24;
-        packedColor |= (uint)colorChannelG << 16;
-        packedColor |= (uint)colorChannelR << 8;
+        packedColor |= colorChannelB << 24;
+        packedColor |= colorChannelG << 16;
+        packedColor |= colorChannelR << 8;
         packedColor |= scale;
         AddInstance(viewport, new SpriteInstance()
         {

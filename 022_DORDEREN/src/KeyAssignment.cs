@@ -295,7 +295,7 @@ public static class Input
         // Locks not required by the binding are masked out of the input. For binding {F, Shift},
         // input F+Shift+CapsLock gives effective Shift and matches, but F+Shift+Control does not.
         // For binding {F, CapsLock}, F alone does not match.
-        var ignored = (GlfwModifier)(LOCK_MASK & ~required);
+        var ignored = LOCK_MASK & ~required;
         var effective = inputModifiers & ~ignored;
         return inputKey == key && effective == required;
     }

@@ -248,8 +248,8 @@ public static class MeshDeformationEditor
             colors[index] = color;
         }
 
-        OrbitLinePass.AddLineVertices((Viewport)viewport, vertices, colors);
-        OrbitLinePass.AddLineEnd((Viewport)viewport);
+        OrbitLinePass.AddLineVertices(viewport, vertices, colors);
+        OrbitLinePass.AddLineEnd(viewport);
     }
 
     // Any orthonormal pair in the plane normal to n.
