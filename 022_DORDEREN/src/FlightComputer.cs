@@ -1703,8 +1703,7 @@ public partial class FlightComputer
       var detS = B.MultiplyAsRow(Ps);
       var cStat = detS.MultiplyAsRowWithColumn(B);
       // K = (R + BᵀPB)⁻¹·BᵀPA.
-      var K = 1.0 / (R + cStat) * detS.MultiplyAsRow(A);
-      return K;
+      return 1.0 / (R + cStat) * detS.MultiplyAsRow(A);
   }
 
   /// <summary>
@@ -1752,9 +1751,7 @@ public partial class FlightComputer
     var theta2 = SolveTvcRateDare(1.0, theta, R, Q);
     
     var detS = theta * theta2;
-    var N = 1.0 / (Q + detS * theta) * detS * 1.0;
-    
-    return N;
+    return 1.0 / (Q + detS * theta) * detS * 1.0;
   }
 
   /// <summary>
@@ -1800,8 +1797,7 @@ public partial class FlightComputer
       keepIterating = convergenceMagnitude > thresholdMagnitude && --maxIterations > 0;
     } while (keepIterating);
 
-    var ret = Pt;
-    return ret;
+    return Pt;
   }
 
   public static double SolveTvcRateDare(double A, double B, double Q, double R)
@@ -1839,8 +1835,7 @@ public partial class FlightComputer
       keepIterating = convergenceMagnitude > thresholdMagnitude && --maxIterations > 0;
     } while (keepIterating);
 
-    var ret = Pt;
-    return ret;
+    return Pt;
   }
 
 

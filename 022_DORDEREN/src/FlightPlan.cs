@@ -71,8 +71,7 @@ namespace DORDEREN
                     Vehicle? vehicle = Universe.CurrentSystem?.All.Get<Vehicle>(IdHash);
                     if (vehicle != null)
                     {
-                        PatchedConic firstPatch = new(Universe.GetElapsedTime(), UniverseTime.EndOfTime, PatchTransition.Initial, PatchTransition.Final, vehicle.Orbit, IdHash);
-                        return firstPatch;
+                        return new(Universe.GetElapsedTime(), UniverseTime.EndOfTime, PatchTransition.Initial, PatchTransition.Final, vehicle.Orbit, IdHash);
                     }
                     else
                         throw new NullReferenceException("Vehicle is null for flight plan first patch, and no patches in the flight plan.");

@@ -27,8 +27,7 @@ namespace DORDEREN
         public readonly float ComputeDensity(in GasConditions conditions)
         {
             // Ideal gas; e.g. p 100000, R 287, T 300 give about 1.161.
-            var density = conditions.Pressure / (SpecificGasConstant * conditions.Temperature);
-            return density;
+            return conditions.Pressure / (SpecificGasConstant * conditions.Temperature);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -39,8 +38,7 @@ namespace DORDEREN
             var gpOneRatio = gamma + 1f;
             // (2/(γ+1))^(γ/(γ-1)); γ 1.4 gives about 0.528. Gamma must exceed 1, or the exponent
             // divides by zero.
-            var pressureRatio = MathF.Pow(2f / gpOneRatio, gamma / gmOneRatio);
-            return pressureRatio;
+            return MathF.Pow(2f / gpOneRatio, gamma / gmOneRatio);
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -128,8 +126,7 @@ namespace DORDEREN
             var gm2p1_m2t1Slamp = MathF.Atan(MathF.Sqrt(gammaMinus1_Unsplit / gammaPlus1_Unsplit *
                                                         (finalMachSquaredMinus1_Unsplit)));
             var m2t1Slamp = MathF.Atan(MathF.Sqrt(finalMachSquaredMinus1_Unsplit));
-            var prandtlMeyer = (gamma2p1 * gm2p1_m2t1Slamp) - m2t1Slamp;
-            return prandtlMeyer;
+            return (gamma2p1 * gm2p1_m2t1Slamp) - m2t1Slamp;
         }
 
         [MethodImpl(MethodImplOptions.AggressiveInlining)]

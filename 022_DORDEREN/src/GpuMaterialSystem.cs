@@ -95,9 +95,7 @@ namespace DORDEREN
 			// the buffer.
 			var bufferIndex = SendToBuffer(materialData);
 
-			GpuObjectAssetRef objectRef = new GpuObjectAssetRef(id, this, bufferIndex);
-
-			return objectRef;
+			return new GpuObjectAssetRef(id, this, bufferIndex);
 		}
 		public override void Dispose()
 		{

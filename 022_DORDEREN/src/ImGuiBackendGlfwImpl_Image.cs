@@ -513,8 +513,7 @@ public partial class ImGuiBackendGlfwImpl
             return ImGuiViewportPtr.Null;
         }
 
-        var viewport = ImGui.FindViewportByPlatformHandle(data.PlatformHandle);
-        return viewport;
+        return ImGui.FindViewportByPlatformHandle(data.PlatformHandle);
     }
 
     public enum ClientApi

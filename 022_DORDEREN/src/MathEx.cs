@@ -1501,8 +1501,7 @@ public static class MathEx
         var z = 1;
 
         // E(k) = 2·RG(0, 1 − k², 1). Example: k = 0 gives 2·RG(0, 1, 1) = 2·π/4 = π/2.
-        var result = 2.0 * EllipRg(x, y, z);
-        return result;
+        return 2.0 * EllipRg(x, y, z);
     }
 
     /// <summary>

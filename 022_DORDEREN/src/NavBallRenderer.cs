@@ -148,8 +148,7 @@ public class NavBallRenderer
            -1, 0,  0, 0,
             0, 0,  0, 1);
 
-        var cp = body2Screen2 * float4x4.CreateFromQuaternion(QuaternionEx.Inverse(pitchYaw).Pack());
-        return cp;
+        return body2Screen2 * float4x4.CreateFromQuaternion(QuaternionEx.Inverse(pitchYaw).Pack());
     }
 
     public void Render(CommandBuffer commandBuffer, Viewport viewport, int frameIndex)

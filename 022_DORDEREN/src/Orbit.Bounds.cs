@@ -22,8 +22,7 @@ namespace DORDEREN
                 var a = SemiMajorAxis;
                 // Vis-viva. The root is NaN when r > 2a: a = 1e7 m and r = 2.5e7 m make 2/r - 1/a
                 // negative.
-                var tSpeed = Math.Sqrt(Mu * (2.0 / radiusMeters - 1.0 / a));
-                return tSpeed;
+                return Math.Sqrt(Mu * (2.0 / radiusMeters - 1.0 / a));
             }
 
             public static double GetPeriod(double parentMass, double semiMajorAxis)

@@ -35,8 +35,7 @@ public partial class Orbit
                 ccePosition.X * sine + ccePosition.Y * cosine,
                 ccePosition.Z);
 
-            var result = ccePosition.Transform(cci2Cce);
-            return result;
+            return ccePosition.Transform(cci2Cce);
         }
         else
         {

@@ -129,8 +129,7 @@ namespace DORDEREN
             public override double3 GetVelocityOrb(UniverseTime timeSincePe)
             {
                 var ta = GetTrueAnomaly(timeSincePe);
-                var velo = GetOrbitalVelocity(ta);
-                return velo;
+                return GetOrbitalVelocity(ta);
             }
 
             public override double3 GetVelocityOrb(TrueAnomaly ta) => GetOrbitalVelocity(ta);
@@ -145,8 +144,7 @@ namespace DORDEREN
                 var h = Math.Sqrt(Mu / p);
                 var x = -Math.Sin(trueAnomaly) * h;
                 var y = (Math.Cos(trueAnomaly) + Eccentricity) * h;
-                var result = new double3(x, y, 0f);
-                return result;
+                return new double3(x, y, 0f);
             }
 
             /// <summary>
@@ -244,8 +242,7 @@ namespace DORDEREN
                 var radius = semiLatusRectum / (1.0 + Eccentricity * cosNu);
                 var x = cosNu * radius;
                 var y = Math.Sin(trueAnomaly) * radius;
-                var result = new double3(x, y, 0f);
-                return result;
+                return new double3(x, y, 0f);
             }
             public override double3 GetPeriapsisPositionOrb() => GetPositionOrb(new TrueAnomaly(0.0));
             public override double3 GetApoapsisPositionOrb() => GetPositionOrb(new TrueAnomaly(double.Pi));

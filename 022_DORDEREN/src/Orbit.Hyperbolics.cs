@@ -323,8 +323,7 @@ namespace DORDEREN
                 var radius = radicand / (1.0 + Eccentricity * cosNu);
                 var x = cosNu * radius;
                 var y = sinNu * radius;
-                var result = new double3(x, y, 0f);
-                return result;
+                return new double3(x, y, 0f);
             }
         }
     }

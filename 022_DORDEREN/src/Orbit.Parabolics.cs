@@ -66,8 +66,7 @@ namespace DORDEREN
             public override double3 GetVelocityOrb(UniverseTime timeSincePe)
             {
                 var ta = GetTrueAnomaly(timeSincePe);
-                var velo = GetOrbitalVelocity(ta);
-                return velo;
+                return GetOrbitalVelocity(ta);
             }
             public override double3 GetVelocityOrb(TrueAnomaly ta) => GetOrbitalVelocity(ta);
             
@@ -195,8 +194,7 @@ namespace DORDEREN
                 var radius = semiLatusRectum / (1.0 + cosNu);
                 var x = cosNu * radius;
                 var y = Math.Sin(trueAnomaly) * radius;
-                var result = new double3(x, y, 0f);
-                return result;
+                return new double3(x, y, 0f);
             }
         }
     }

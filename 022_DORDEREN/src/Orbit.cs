@@ -702,8 +702,7 @@ namespace DORDEREN
         {
             var normalOtherCci = otherOrbit.GetOrbitNormalCci();
             var normalCci = GetOrbitNormalCci();
-            var inclination = MathEx.Angle(normalCci, normalOtherCci);
-            return inclination;
+            return MathEx.Angle(normalCci, normalOtherCci);
         }
 
         /// <summary>
@@ -820,8 +819,7 @@ namespace DORDEREN
             // Coplanar orbits make the cross product zero; NormalizeOrZero keeps it zero and the
             // projection then yields 0.
             var node = double3.Cross(otherNormal, thisNormal).NormalizeOrZero();
-            var ta = GetTrueAnomaly(node);
-            return ta;
+            return GetTrueAnomaly(node);
         }
 
         public TrueAnomaly GetDescendingNode(Orbit otherOrbit)
@@ -831,8 +829,7 @@ namespace DORDEREN
                 return TrueAnomaly.NaN;
             // The descending node is half a turn from the ascending node: 5 rad gives about 1.86
             // rad.
-            var ta = (node + double.Pi) % double.Tau;
-            return ta;
+            return (node + double.Pi) % double.Tau;
         }
 
         public TrueAnomaly GetFromVector(double3 vectorCci)
@@ -971,7 +968,7 @@ namespace DORDEREN
             // Adds enough whole periods to make the time non-negative: -250 s with a 100 s period
             // gets 3 periods, giving 50 s.
             var numberOfPeriodsSincePeriapsis = double.Ceiling(double.Abs(t.Seconds() / Period));
-            return t = t + numberOfPeriodsSincePeriapsis * Period;
+            return t + numberOfPeriodsSincePeriapsis * Period;
         }
 
         /// <summary>
@@ -1063,8 +1060,7 @@ namespace DORDEREN
             var current2Cci = GetOrb2ParentCci();
             // This overload leaves acceleration and jerk out; the true-anomaly overload below
             // fills them.
-            var sv = new StateVectors(simTime, GetPositionOrb(current).Transform(current2Cci), GetVelocityOrb(current).Transform(current2Cci), current);
-            return sv;
+            return new StateVectors(simTime, GetPositionOrb(current).Transform(current2Cci), GetVelocityOrb(current).Transform(current2Cci), current);
         }
         /// <summary>
         /// Only replaces the stored state; cached line points and danger ranges are left as they
@@ -1125,8 +1121,7 @@ namespace DORDEREN
             var accelerationCci = Double3Ex.Transform(accelerationVector, orb2Parent);
             var jerkCci = Double3Ex.Transform(jerkVector, orb2Parent);
 
-            var stateVectors = new StateVectors(gameTime, radiusCci, velocityCci, accelerationCci, jerkCci, tA);
-            return stateVectors;
+            return new StateVectors(gameTime, radiusCci, velocityCci, accelerationCci, jerkCci, tA);
         }
         #endregion
         #region Accessors

@@ -28,15 +28,13 @@ public readonly struct OrbitPointCce(double3 positionCce, UniverseTime timeSince
     public float2 GetPositionScreen(IParentBody parent, Camera camera)
     {
         var positionEcl = parent.GetPositionEclFromCce(PositionCce);
-        var screen = camera.EclToScreen(positionEcl);
-        return screen;
+        return camera.EclToScreen(positionEcl);
     }
 
     public double2 GetPositionScreenDouble(IParentBody parent, Camera camera)
     {
         var positionEcl = parent.GetPositionEclFromCce(PositionCce);
-        var screen = camera.EclToScreenDouble(positionEcl);
-        return screen;
+        return camera.EclToScreenDouble(positionEcl);
     }
 
     public float3 GetPositionNdc(IParentBody parent, Camera camera)

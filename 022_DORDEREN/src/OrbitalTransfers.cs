@@ -584,9 +584,7 @@ namespace DORDEREN
             // The flight time runs from the burn to the closest approach of trajectory b, so the
             // re-aimed arc arrives at the same moment.
             OrbitalTransfers.SuperiorLambert(o.Mu, lambertStart, renderPosition, dt, out var vt, out var _);
-            var result = vt - lambertStartVelocity;
-
-            return result;
+            return vt - lambertStartVelocity;
         }
 
         double3 CourseCorrectCci(Orbit o, UniverseTime gameTime, Orbit target, out UniverseTime burnTime)
@@ -603,8 +601,7 @@ namespace DORDEREN
                 return DeltaVToInterceptAt(o, new UniverseTime(testTime), target, closestApproachTime - testTime).Length();
             }, searchStartTime.Seconds(), searchEndTime.Seconds(), 1e-6, 50));
 
-            var deltaVToInterceptBurnTime = DeltaVToInterceptAt(o, burnTime, target, closestApproachTime - burnTime);
-            return deltaVToInterceptBurnTime;
+            return DeltaVToInterceptAt(o, burnTime, target, closestApproachTime - burnTime);
         }
 
         double3 DeltaVToInterceptAt(Orbit o, UniverseTime startTime, Orbit target, UniverseTime deltaTime)
@@ -614,7 +611,6 @@ namespace DORDEREN
             var lambertStart = start.o.PositionCci;
             var lambertStartVelocity = start.o.VelocityCci;
             var lambertEnd = start.t.PositionCci;
-            var lambertEndVelocity = start.t.VelocityCci;
 
             OrbitalTransfers.SuperiorLambert(o.Mu, lambertStart, lambertEnd, deltaTime, out var vt, out var _);
             return vt - lambertStartVelocity;
@@ -623,7 +619,6 @@ namespace DORDEREN
         UniverseTime NextClosestApproach(Orbit o, Orbit target, UniverseTime gameTime)
         {
             var lambertStart = gameTime;
-            var closestDist = double.MaxValue;
             var lambertEnd = gameTime;
             var searchDt = o.Period;
 
@@ -637,8 +632,7 @@ namespace DORDEREN
             {
                 var a = o.GetStateVectorsAt(new UniverseTime(testTime));
                 var b = target.GetStateVectorsAt(new UniverseTime(testTime));
-                var magDist = (a.PositionCci - b.PositionCci).Length();
-                return magDist;
+                return (a.PositionCci - b.PositionCci).Length();
             }, lambertEnd.Seconds(), searchEndTime.Seconds(), 1e-6, 50));
 
             return lambertEnd;
