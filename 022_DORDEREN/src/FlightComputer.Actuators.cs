@@ -275,12 +275,12 @@ public partial class FlightComputer
   /// <summary>
   /// Pulse mode: each held rotation key asks for the smallest angular impulse the jets can give
   /// about its axis, and each held translation key for the smallest linear impulse along its
-  /// axis (returned in <paramref name="torqueCmd"/>, the translation demand).
+  /// axis (returned in <paramref name="linearImpulseCmd"/>).
   /// </summary>
-  private void ComputeRcsPulseControl(ThrusterMapFlags flags, out float3 rotationalImpulseCmd, out float3 torqueCmd, in FlightComputerOutput outputs)
+  private void ComputeRcsPulseControl(ThrusterMapFlags flags, out float3 rotationalImpulseCmd, out float3 linearImpulseCmd, in FlightComputerOutput outputs)
   {
     rotationalImpulseCmd = float3.Zero;
-    torqueCmd = float3.Zero;
+    linearImpulseCmd = float3.Zero;
     if (outputs.Thrusters == null)
       return;
 
@@ -288,9 +288,9 @@ public partial class FlightComputer
     rotationalImpulseCmd.X = Signed(flags, ThrusterMapFlags.RollRight, ThrusterMapFlags.RollLeft) * authority.MinRotationalImpulse.X;
     rotationalImpulseCmd.Y = Signed(flags, ThrusterMapFlags.PitchUp, ThrusterMapFlags.PitchDown) * authority.MinRotationalImpulse.Y;
     rotationalImpulseCmd.Z = Signed(flags, ThrusterMapFlags.YawRight, ThrusterMapFlags.YawLeft) * authority.MinRotationalImpulse.Z;
-    torqueCmd.X = Signed(flags, ThrusterMapFlags.TranslateForward, ThrusterMapFlags.TranslateBackward) * authority.MinLinearImpulse.X;
-    torqueCmd.Y = Signed(flags, ThrusterMapFlags.TranslateRight, ThrusterMapFlags.TranslateLeft) * authority.MinLinearImpulse.Y;
-    torqueCmd.Z = Signed(flags, ThrusterMapFlags.TranslateDown, ThrusterMapFlags.TranslateUp) * authority.MinLinearImpulse.Z;
+    linearImpulseCmd.X = Signed(flags, ThrusterMapFlags.TranslateForward, ThrusterMapFlags.TranslateBackward) * authority.MinLinearImpulse.X;
+    linearImpulseCmd.Y = Signed(flags, ThrusterMapFlags.TranslateRight, ThrusterMapFlags.TranslateLeft) * authority.MinLinearImpulse.Y;
+    linearImpulseCmd.Z = Signed(flags, ThrusterMapFlags.TranslateDown, ThrusterMapFlags.TranslateUp) * authority.MinLinearImpulse.Z;
 
     static float Signed(ThrusterMapFlags flags, ThrusterMapFlags positive, ThrusterMapFlags negative)
       => flags.IsSet(positive) ? 1f : flags.IsSet(negative) ? -1f : 0f;

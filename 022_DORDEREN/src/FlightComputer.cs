@@ -557,17 +557,17 @@ public partial class FlightComputer
     }
 
     float3 rotationalImpulseCmd;
-    float3 torqueCmd;
+    float3 linearImpulseCmd;
     switch (ManualThrustMode)
     {
       case FlightComputerManualThrustMode.Pulse:
         if (nav.Time > LastThrusterPulseTime + THRUSTER_PULSE_INTERVAL)
         {
-          // In pulse mode the flags become a one-off impulse and torque, and are cleared below so
+          // In pulse mode the flags become a one-off angular and linear impulse, and are cleared below so
           // they do not also fire directly. The pulse timer restarts only when something was
           // actually commanded.
-          ComputeRcsPulseControl(thrusterCommandFlags, out rotationalImpulseCmd, out torqueCmd, in outputs);
-          if (!rotationalImpulseCmd.IsExactlyZero() || !torqueCmd.IsExactlyZero())
+          ComputeRcsPulseControl(thrusterCommandFlags, out rotationalImpulseCmd, out linearImpulseCmd, in outputs);
+          if (!rotationalImpulseCmd.IsExactlyZero() || !linearImpulseCmd.IsExactlyZero())
           {
             LastThrusterPulseTime = nav.Time;
           }
@@ -575,14 +575,14 @@ public partial class FlightComputer
         else
         {
           rotationalImpulseCmd = float3.Zero;
-          torqueCmd = float3.Zero;
+          linearImpulseCmd = float3.Zero;
         }
         thrusterCommandFlags = ThrusterMapFlags.None;
         break;
       case FlightComputerManualThrustMode.Direct:
       default:
         rotationalImpulseCmd = float3.Zero;
-        torqueCmd = float3.Zero;
+        linearImpulseCmd = float3.Zero;
         // Resetting the timer lets the first pulse after switching to Pulse mode fire at once.
         LastThrusterPulseTime = UniverseTime.BeginningOfTime;
         break;
@@ -632,7 +632,7 @@ public partial class FlightComputer
       thrusterCommandFlags = thrusterCommandFlags.WithNoYaw();
     }
 
-    wakeupDeltaTime = SelectJetsToFire(nav.Time, rotationalImpulseCmd, torqueCmd, thrusterCommandFlags, ref outputs);
+    wakeupDeltaTime = SelectJetsToFire(nav.Time, rotationalImpulseCmd, linearImpulseCmd, thrusterCommandFlags, ref outputs);
     outputs.NextWakeupDeltaTime = Math.Min(outputs.NextWakeupDeltaTime, wakeupDeltaTime);
   }
 
