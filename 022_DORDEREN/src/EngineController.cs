@@ -83,7 +83,7 @@ public class EngineController : ModuleStateful<EngineController, EngineControlle
             InstanceOf = TemplateId,
             ActiveInStage = IsActive,
             Sequence = Sequence,
-            FlowRule = Cores.Length > 0 && Cores[0] is Combustor comby ? comby.PersistedFlowRule : null,
+            FlowRule = Cores.Length > 0 && Cores[0] is Combustor combustor ? combustor.PersistedFlowRule : null,
         };
     }
 
@@ -101,8 +101,8 @@ public class EngineController : ModuleStateful<EngineController, EngineControlle
         // the first.
         foreach (var core in Cores)
         {
-            if (core is Combustor comby)
-                comby.PersistedFlowRule = sd.FlowRule;
+            if (core is Combustor combustor)
+                combustor.PersistedFlowRule = sd.FlowRule;
         }
     }
     

@@ -656,9 +656,9 @@ public partial class FlightComputer
     double kFilterCmd;
     if (trackAngle)
     {
-      var kaa = GenerateSingleAxisTvcTrackGains(BURN_WAKEUP_INTERVAL, authority);
-      var tvcTrackAngleCmd = -kaa.X * angleError;
-      var tvcTrackRateCmd = -kaa.Y * rateError;
+      var gains = GenerateSingleAxisTvcTrackGains(BURN_WAKEUP_INTERVAL, authority);
+      var tvcTrackAngleCmd = -gains.X * angleError;
+      var tvcTrackRateCmd = -gains.Y * rateError;
       kFilterCmd = tvcTrackAngleCmd + tvcTrackRateCmd;
     }
     else

@@ -58,19 +58,19 @@ public class KeyframeAnimationModule : ModuleStateful<KeyframeAnimationModule, K
     {
         foreach (ModuleBase.TemplateDataBase compTemplate in template.Components)
         {
-            if (compTemplate is not Template klwdt)
+            if (compTemplate is not Template typedTemplate)
             {
                 continue;
             }
-            KeyframeAnimationModule module = new KeyframeAnimationModule(klwdt.Id)
+            KeyframeAnimationModule module = new KeyframeAnimationModule(typedTemplate.Id)
             {
                 Parent = part,
-                Shared = klwdt.KeyframeAnimationTemplate.GetInstance(),
-                ShowDeployRetract = klwdt.ShowDeployRetract
+                Shared = typedTemplate.KeyframeAnimationTemplate.GetInstance(),
+                ShowDeployRetract = typedTemplate.ShowDeployRetract
             };
             // The extension and the exclusion set exist only when the template has a SolarTracking
             // element.
-            if (klwdt.SolarTracking is { } solarTracking)
+            if (typedTemplate.SolarTracking is { } solarTracking)
             {
                 module.Extension = new SolarTrackingExtension(new Degrees(solarTracking.DegreesPerSecond), solarTracking.SubPart);
                 if (solarTracking.ExcludeSubPartIds.Count > 0)
@@ -255,8 +255,8 @@ public class KeyframeAnimationModule : ModuleStateful<KeyframeAnimationModule, K
         // a supplemental rotation is never applied twice.
         foreach (Part part in this.Parent.SubParts)
         {
-            bool exclued = exclude != null && exclude.Count > 0 && exclude.Contains(part.Id);
-            bool applySupplemental = hasSupplemental && !exclued;
+            bool excluded = exclude != null && exclude.Count > 0 && exclude.Contains(part.Id);
+            bool applySupplemental = hasSupplemental && !excluded;
             if (!this.Shared.PartLookup.TryGetValue(part.Id, out KeyframeAnimationData.AnimatedPart animatedPart))
             {
                 if (applySupplemental)
