@@ -35,7 +35,7 @@ public static class Float3Ex
     /// epsilon is compared with the squared length.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static bool IsNearlyZero(this float3 v, float epsilon = 1.1920929e-07f) => v.LengthSquared() < epsilon;
+    public static bool IsNearlyZero(this float3 v, float epsilon = MathEx.FloatEpsilon) => v.LengthSquared() < epsilon;
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static bool IsNaN(this float3 v) => float.IsNaN(v.X) || float.IsNaN(v.Y) || float.IsNaN(v.Z);

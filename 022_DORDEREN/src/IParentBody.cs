@@ -15,7 +15,7 @@ public interface IParentBody : IFollowable, IObjectId, IPosition, IVelocity, IOr
     /// <summary>
     /// The gravitational parameter of this body.
     /// </summary>
-    public double Mu => Mass * 6.6743e-11;
+    public double Mu => Mass * MathEx.GRAVITATIONAL_CONSTANT;
 
     /// <summary>
     /// Gets the rotation from the body's CCF to CCE.

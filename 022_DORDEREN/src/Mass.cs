@@ -244,7 +244,7 @@ namespace DORDEREN
             double mass = magnitude;
             switch (mass)
             {
-                case <= 2.220446049250313e-16:
+                case <= MathEx.DoubleEpsilon:
                     sb.Append("0 kg/s".AsSpan()); break;
                 // Lower bounds descend and the first match wins, so 0.02 (≥ 1/60) prints "1.20
                 // kg/min".

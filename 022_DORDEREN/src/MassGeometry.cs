@@ -35,7 +35,7 @@ public struct MassGeometry
         var volume = a.Volume + b.Volume;
         // A total within float machine epsilon (2⁻²³) returns Zero instead of dividing by it.
         // Subtracting equal volumes ends here.
-        if (MathF.Abs(volume) <= 1.1920929e-07f)
+        if (MathF.Abs(volume) <= MathEx.FloatEpsilon)
             return Zero;
 
         var compositeCentroid = (a.CentroidPaf * a.Volume + b.CentroidPaf * b.Volume) / volume;
@@ -59,7 +59,7 @@ public struct MassGeometry
     public static MassGeometry operator -(MassGeometry a, MassGeometry b)
     {
         var volume = a.Volume - b.Volume;
-        if (MathF.Abs(volume) <= 1.1920929e-07f)
+        if (MathF.Abs(volume) <= MathEx.FloatEpsilon)
             return Zero;
 
         var compositeCentroid = (a.CentroidPaf * a.Volume - b.CentroidPaf * b.Volume) / volume;

@@ -48,7 +48,7 @@ public struct OffsetMassProperties
     {
         // A near-zero total returns Zero instead of dividing by almost nothing.
         var mass = a.Props.Mass + b.Props.Mass;
-        if (mass <= 1.1920929e-07f)
+        if (mass <= MathEx.FloatEpsilon)
             return Zero;
         // The weights sum to 1, so offset is the combined center of mass. Example: 1 kg at (0, 0,
         // 0) plus 3 kg at (4, 0, 0) gives a factor of 0.25 and an offset of (3, 0, 0).

@@ -28,7 +28,7 @@ namespace DORDEREN
             public static double GetPeriod(double parentMass, double semiMajorAxis)
             {
                 // Find the period of the orbit
-                var period = double.Tau * Math.Sqrt(Math.Pow(semiMajorAxis, 3.0) / (6.6743e-11 * parentMass));
+                var period = double.Tau * Math.Sqrt(Math.Pow(semiMajorAxis, 3.0) / (MathEx.GRAVITATIONAL_CONSTANT * parentMass));
                 // Uses G times the parent mass rather than Mu: a = 7e6 m around 5.972e24 kg gives
                 // about 5828 s.
                 return period;
