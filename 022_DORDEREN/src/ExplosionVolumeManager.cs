@@ -55,7 +55,7 @@ namespace DORDEREN
             // Falls back to a built-in template when no "FireballVolume" template is loaded.
             ExplosionVolumeTemplate template = ExplosionVolumeTemplate.Get("FireballVolume") ?? ExplosionVolumeTemplate.CreateDebugDefault();
             // Spawns at rest with a sea-level standard pressure of 101325 Pa.
-            Spawn(template, parent, positionCcfMeters, double3.Zero, _settings.TestSphereIntensity, 101325f);
+            Spawn(template, parent, positionCcfMeters, double3.Zero, _settings.TestSphereIntensity, ExplosionVolumeTemplate.SEA_LEVEL_PRESSURE_PA);
         }
 
         public void SubmitLights(IViewport viewport) => _lights.Submit(viewport, Look);
