@@ -29,10 +29,10 @@ public class HollowCuboidMassTemplate : AsmbGeometricMassTemplate
 
     public override MassGeometry GetMassGeometryPaf()
     {
-        var lengthX = (float)(double)(double)LengthX;
-        var lengthY = (float)(double)(double)LengthY;
-        var lengthZ = (float)(double)(double)LengthZ;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var lengthX = (float)(double)LengthX;
+        var lengthY = (float)(double)LengthY;
+        var lengthZ = (float)(double)LengthZ;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowCuboid(lengthX, lengthY, lengthZ, wallThickness);
     }
 }

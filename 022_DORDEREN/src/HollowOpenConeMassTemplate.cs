@@ -26,9 +26,9 @@ public class HollowOpenConeMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var height = (float)(double)(double)Height;
-        var radius = (float)(double)(double)Radius;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var height = (float)(double)Height;
+        var radius = (float)(double)Radius;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowOpenCone(height, radius, wallThickness, sweepAngle);
     }
 }

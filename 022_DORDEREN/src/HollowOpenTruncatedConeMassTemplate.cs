@@ -29,10 +29,10 @@ public class HollowOpenTruncatedConeMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var height = (float)(double)(double)Height;
-        var baseRadius = (float)(double)(double)BaseRadius;
-        var topRadius = (float)(double)(double)TopRadius;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var height = (float)(double)Height;
+        var baseRadius = (float)(double)BaseRadius;
+        var topRadius = (float)(double)TopRadius;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowOpenTruncatedCone(height, baseRadius, topRadius, wallThickness, sweepAngle);
     }
 }

@@ -763,13 +763,13 @@ public class CustomMassTemplate : AsmbMassTemplate
         var massSpecificInertia = MassSpecificInertia.GetInertiaTensor();
         // The inertia is the mass-specific moments times the mass. A zero offset puts the centroid
         // at LocationAsmb.
-        var inertia = massSpecificInertia.Scale((float)(double)(double)Mass);
+        var inertia = massSpecificInertia.Scale((float)(double)Mass);
         return new OffsetMassProperties
         {
             Offset = float3.Zero,
             Props = new MassProperties
             {
-                Mass = (float)(double)(double)Mass,
+                Mass = (float)(double)Mass,
                 Inertia = inertia
             }
         };
@@ -865,7 +865,7 @@ public class SolidSphereMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var radius = (float)(double)(double)Radius;
+        var radius = (float)(double)Radius;
         return MassGeometry.ComputeSolidSphere(radius, sweepAngle);
     }
 }
@@ -891,8 +891,8 @@ public class HollowSphereMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var radius = (float)(double)(double)Radius;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var radius = (float)(double)Radius;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowSphere(radius, wallThickness, sweepAngle);
     }
 }
@@ -918,8 +918,8 @@ public class SolidCylinderMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var length = (float)(double)(double)Length;
-        var radius = (float)(double)(double)Radius;
+        var length = (float)(double)Length;
+        var radius = (float)(double)Radius;
         return MassGeometry.ComputeSolidCylinder(length, radius, sweepAngle);
     }
 }
@@ -948,9 +948,9 @@ public class HollowOpenCylinderMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var length = (float)(double)(double)Length;
-        var outerRadius = (float)(double)(double)OuterRadius;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var length = (float)(double)Length;
+        var outerRadius = (float)(double)OuterRadius;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowOpenCylinder(length, outerRadius, wallThickness, sweepAngle);
     }
 }
@@ -979,9 +979,9 @@ public class HollowOpenSemiEllipsoidMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var length = (float)(double)(double)Length;
-        var radius = (float)(double)(double)Radius;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var length = (float)(double)Length;
+        var radius = (float)(double)Radius;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowOpenSemiEllipsoid(length, radius, wallThickness, sweepAngle);
     }
 }
@@ -1007,8 +1007,8 @@ public class SolidOgiveMassTemplate : AsmbRevolvedMassTemplate
     
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var height = (float)(double)(double)Height;
-        var radius = (float)(double)(double)Radius;
+        var height = (float)(double)Height;
+        var radius = (float)(double)Radius;
         return MassGeometry.ComputeSolidOgive(height, radius, sweepAngle);
     }
 }
@@ -1038,9 +1038,9 @@ public class HollowOpenOgiveMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var height = (float)(double)(double)Height;
-        var radius = (float)(double)(double)Radius;
-        var wallThickness = (float)(double)(double)WallThickness;
+        var height = (float)(double)Height;
+        var radius = (float)(double)Radius;
+        var wallThickness = (float)(double)WallThickness;
         return MassGeometry.ComputeHollowOpenOgive(height, radius, wallThickness, sweepAngle);
     }
 }
