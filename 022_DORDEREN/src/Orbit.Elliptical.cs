@@ -213,7 +213,7 @@ namespace DORDEREN
                 // The mean anomaly is wrapped to one turn, so angles up to τ give a time within
                 // one period.
                 var meanAnomaly = GetMeanAnomaly(ta, eccentricity).Value(); // this is some local radian angle normalized to Two Pi.
-                var radPerSecond = double.Tau / (double)period;
+                var radPerSecond = double.Tau / period;
                 var timeFromPe = meanAnomaly / radPerSecond + revolutionsCrossed * period;
                 return new UniverseTime(timeFromPe);
             }
