@@ -557,17 +557,17 @@ public partial class FlightComputer
     }
 
     float3 rotationalImpulseCmd;
-    float3 torqueCmd;
+    float3 linearImpulseCmd;
     switch (ManualThrustMode)
     {
       case FlightComputerManualThrustMode.Pulse:
         if (nav.Time > LastThrusterPulseTime + THRUSTER_PULSE_INTERVAL)
         {
-          // In pulse mode the flags become a one-off impulse and torque, and are cleared below so
+          // In pulse mode the flags become a one-off angular and linear impulse, and are cleared below so
           // they do not also fire directly. The pulse timer restarts only when something was
           // actually commanded.
-          ComputeRcsPulseControl(thrusterCommandFlags, out rotationalImpulseCmd, out torqueCmd, in outputs);
-          if (!rotationalImpulseCmd.IsExactlyZero() || !torqueCmd.IsExactlyZero())
+          ComputeRcsPulseControl(thrusterCommandFlags, out rotationalImpulseCmd, out linearImpulseCmd, in outputs);
+          if (!rotationalImpulseCmd.IsExactlyZero() || !linearImpulseCmd.IsExactlyZero())
           {
             LastThrusterPulseTime = nav.Time;
           }
@@ -575,14 +575,14 @@ public partial class FlightComputer
         else
         {
           rotationalImpulseCmd = float3.Zero;
-          torqueCmd = float3.Zero;
+          linearImpulseCmd = float3.Zero;
         }
         thrusterCommandFlags = ThrusterMapFlags.None;
         break;
       case FlightComputerManualThrustMode.Direct:
       default:
         rotationalImpulseCmd = float3.Zero;
-        torqueCmd = float3.Zero;
+        linearImpulseCmd = float3.Zero;
         // Resetting the timer lets the first pulse after switching to Pulse mode fire at once.
         LastThrusterPulseTime = UniverseTime.BeginningOfTime;
         break;
@@ -632,7 +632,7 @@ public partial class FlightComputer
       thrusterCommandFlags = thrusterCommandFlags.WithNoYaw();
     }
 
-    wakeupDeltaTime = SelectJetsToFire(nav.Time, rotationalImpulseCmd, torqueCmd, thrusterCommandFlags, ref outputs);
+    wakeupDeltaTime = SelectJetsToFire(nav.Time, rotationalImpulseCmd, linearImpulseCmd, thrusterCommandFlags, ref outputs);
     outputs.NextWakeupDeltaTime = Math.Min(outputs.NextWakeupDeltaTime, wakeupDeltaTime);
   }
 
@@ -656,9 +656,9 @@ public partial class FlightComputer
     double kFilterCmd;
     if (trackAngle)
     {
-      var kaa = GenerateSingleAxisTvcTrackGains(BURN_WAKEUP_INTERVAL, authority);
-      var tvcTrackAngleCmd = -kaa.X * angleError;
-      var tvcTrackRateCmd = -kaa.Y * rateError;
+      var gains = GenerateSingleAxisTvcTrackGains(BURN_WAKEUP_INTERVAL, authority);
+      var tvcTrackAngleCmd = -gains.X * angleError;
+      var tvcTrackRateCmd = -gains.Y * rateError;
       kFilterCmd = tvcTrackAngleCmd + tvcTrackRateCmd;
     }
     else
@@ -1703,8 +1703,7 @@ public partial class FlightComputer
       var detS = B.MultiplyAsRow(Ps);
       var cStat = detS.MultiplyAsRowWithColumn(B);
       // K = (R + BᵀPB)⁻¹·BᵀPA.
-      var K = 1.0 / (R + cStat) * detS.MultiplyAsRow(A);
-      return K;
+      return 1.0 / (R + cStat) * detS.MultiplyAsRow(A);
   }
 
   /// <summary>
@@ -1752,9 +1751,7 @@ public partial class FlightComputer
     var theta2 = SolveTvcRateDare(1.0, theta, R, Q);
     
     var detS = theta * theta2;
-    var N = 1.0 / (Q + detS * theta) * detS * 1.0;
-    
-    return N;
+    return 1.0 / (Q + detS * theta) * detS * 1.0;
   }
 
   /// <summary>
@@ -1800,8 +1797,7 @@ public partial class FlightComputer
       keepIterating = convergenceMagnitude > thresholdMagnitude && --maxIterations > 0;
     } while (keepIterating);
 
-    var ret = Pt;
-    return ret;
+    return Pt;
   }
 
   public static double SolveTvcRateDare(double A, double B, double Q, double R)
@@ -1839,8 +1835,7 @@ public partial class FlightComputer
       keepIterating = convergenceMagnitude > thresholdMagnitude && --maxIterations > 0;
     } while (keepIterating);
 
-    var ret = Pt;
-    return ret;
+    return Pt;
   }
 
 

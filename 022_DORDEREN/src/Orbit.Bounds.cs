@@ -22,14 +22,13 @@ namespace DORDEREN
                 var a = SemiMajorAxis;
                 // Vis-viva. The root is NaN when r > 2a: a = 1e7 m and r = 2.5e7 m make 2/r - 1/a
                 // negative.
-                var tSpeed = Math.Sqrt(Mu * (2.0 / radiusMeters - 1.0 / a));
-                return tSpeed;
+                return Math.Sqrt(Mu * (2.0 / radiusMeters - 1.0 / a));
             }
 
             public static double GetPeriod(double parentMass, double semiMajorAxis)
             {
                 // Find the period of the orbit
-                var period = double.Tau * Math.Sqrt(Math.Pow(semiMajorAxis, 3.0) / (6.6743e-11 * parentMass));
+                var period = double.Tau * Math.Sqrt(Math.Pow(semiMajorAxis, 3.0) / (MathEx.GRAVITATIONAL_CONSTANT * parentMass));
                 // Uses G times the parent mass rather than Mu: a = 7e6 m around 5.972e24 kg gives
                 // about 5828 s.
                 return period;
