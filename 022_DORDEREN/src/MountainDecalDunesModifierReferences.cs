@@ -603,7 +603,7 @@ namespace DORDEREN
 
             float3 inputPos = modData.Position * inFreq;
             float angle = rotation;
-            float3 direction = float3.Normalize(new float3((float)float.Cos(angle), (float)float.Sin(angle), 0.0f));
+            float3 direction = float3.Normalize(new float3(float.Cos(angle), float.Sin(angle), 0.0f));
 
             // Abs mirrors the dune bands across the plane through the origin perpendicular to the
             // wind direction.

@@ -1946,7 +1946,7 @@ public class PlanetMapExporter
 
                 if (ImGui.BeginMenu("Viewport Resolution"))
                 {
-                    for (var i = 0; i < (int)ViewportResolutions.Length; i++)
+                    for (var i = 0; i < ViewportResolutions.Length; i++)
                     {
                         var isSelected = (int)_viewportResolution == i;
                         if (ImGui.MenuItem(ViewportResolutions.Names[i], null, isSelected))
@@ -1960,7 +1960,7 @@ public class PlanetMapExporter
 
                 if (ImGui.BeginMenu("Export Resolution"))
                 {
-                    for (var i = 0; i < (int)ExportResolutions.Length; i++)
+                    for (var i = 0; i < ExportResolutions.Length; i++)
                     {
                         var isSelected = (int)_exportResolution == i;
                         if (ImGui.MenuItem(ExportResolutions.Names[i], null, isSelected))
@@ -1974,7 +1974,7 @@ public class PlanetMapExporter
 
             if (ImGui.BeginMenu("Map Type"))
             {
-                for (var i = 0; i < (int)PlanetMapTypes.Length; i++)
+                for (var i = 0; i < PlanetMapTypes.Length; i++)
                 {
                     var isSelected = (int)_mapType == i;
                     if (ImGui.MenuItem(PlanetMapTypes.Names[i], null, isSelected))

@@ -249,8 +249,8 @@ public class PlumeTrailUploadBuilder(PlumeSegmentStore store, PlumeTrailSettings
     {
         // The rotation and parent offset are applied in double and narrowed to float only as
         // camera-relative positions. This keeps precision near the viewer.
-        float3 start = (float3)(parentPositionEgo + (double3)ccf2Cce.RotateRef(in lodSegment.StartPositionCcf));
-        float3 end = (float3)(parentPositionEgo + (double3)ccf2Cce.RotateRef(in lodSegment.EndPositionCcf));
+        float3 start = (float3)(parentPositionEgo + ccf2Cce.RotateRef(in lodSegment.StartPositionCcf));
+        float3 end = (float3)(parentPositionEgo + ccf2Cce.RotateRef(in lodSegment.EndPositionCcf));
         // Age is floored at zero for endpoints stamped after Now. The start endpoint passes its
         // own radii as the "previous" ones, while the end uses the previous end radii.
         float2 startProfile = timingProfile.EvaluateEndpointProfile(

@@ -471,7 +471,7 @@ public struct RocketNozzleState
 
         var positionVehicleAsmb = vehicle.PosAsmbToBody(FxExhaustLocationVehicleAsmb); // meters
         var positionCameraEgo =
-            originPositionCameraEgo + (double3)Double3Ex.Transform(positionVehicleAsmb, vehicle.Body2Cce); // meters
+            originPositionCameraEgo + Double3Ex.Transform(positionVehicleAsmb, vehicle.Body2Cce); // meters
         // NormalizeOrZero keeps a zero direction, as in the Zero state, from producing NaN.
         var directionCameraEgo = Double3Ex.Transform(
             Double3Ex.NormalizeOrZero((double3)FxExhaustDirectionVehicleAsmb),
