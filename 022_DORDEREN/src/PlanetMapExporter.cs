@@ -1850,17 +1850,16 @@ public class PlanetMapExporter
         // beyond int range.
         var numPixels = (long)w * h;
 
-        var totalMb = 0.0f;
+        var totalBytes = 0.0f;
         switch (_mapType)
         {
-            case PlanetMapType.Height: totalMb = numPixels * sizeof(float); break;
-            case PlanetMapType.Normal: totalMb = numPixels * 4 + numPixels * 4; break;
-            case PlanetMapType.Gradient: totalMb = numPixels * 4 + numPixels * 4; break;
-            case PlanetMapType.Color: totalMb = numPixels * 4 + numPixels * 4; break;
-            case PlanetMapType.SurfaceMap: totalMb = numPixels * 4 + numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.Height: totalBytes = numPixels * sizeof(float); break;
+            case PlanetMapType.Normal: totalBytes = numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.Gradient: totalBytes = numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.Color: totalBytes = numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.SurfaceMap: totalBytes = numPixels * 4 + numPixels * 4 + numPixels * 4; break;
         }
-        var mb = totalMb / B_TO_MB;
-        return mb;
+        return totalBytes / B_TO_MB;
     }
 
     /// <summary>

@@ -64,14 +64,14 @@ namespace DORDEREN
 				, ref flowEfficiency
 				, critExhaustPressure);
 
-			var nozaleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
+			var nozzleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
 				, nozzleInletConditions
 				, ref expansionEfficiency
 				, critExhaustPressure);
 
 			var nozzleDesign = ComputeNozleConditionsByExhaustPressure(combustionGas
 				, nozzleInletConditions
-				, nozaleStagnationConditions
+				, nozzleStagnationConditions
 				, exhaustPressure);
 
 			// Area is pir^2
@@ -156,7 +156,7 @@ namespace DORDEREN
 				, ref flowEfficiency
 				, critExhaustPressure);
 
-			var nozaleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
+			var nozzleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
 				, nozzleInletConditions
 				, ref expansionEfficiency
 				, critExhaustPressure);
