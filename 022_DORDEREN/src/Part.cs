@@ -2401,8 +2401,7 @@ namespace DORDEREN
             {
                 doubleQuat thisRotation = GetSymmetryCorrectionRotation(symmetryPart);
                 doubleQuat otherRotation = GetSymmetryCorrectionRotation(relativeTo);
-                doubleQuat relative = doubleQuat.Inverse(thisRotation) * otherRotation;
-                return relative;
+                return doubleQuat.Inverse(thisRotation) * otherRotation;
             }
         }
 

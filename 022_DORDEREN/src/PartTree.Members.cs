@@ -107,8 +107,7 @@ namespace DORDEREN
         }
 
         public static PartTree InitializeWithRoot(Part rootPart) {
-            PartTree tree = new PartTree { _root = rootPart };
-            return tree;
+            return new PartTree { _root = rootPart };
         }
 
         public static PartTree CreateFromNewSinglePart(Part rootPart) {

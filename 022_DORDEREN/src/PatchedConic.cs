@@ -468,11 +468,6 @@ public partial class PatchedConic : IEquatable<PatchedConic>
     // Assumes at least one is unbounded. As these cases use different math. This calculates a cutoff time starting at the start of the orbit so that one if the orbit is unbound you are not looking for an encounter forever.
     private static double CalculateHyperbolicTimeLimit(Orbit firstOrbit, Orbit secondOrbit)
     {
-        double firstSemiMajorMagnitude = Math.Abs(firstOrbit.SemiMajorAxis);
-        double secondSemiMajorMagnitude = Math.Abs(secondOrbit.SemiMajorAxis);
-
-        double largestOrbitalScale = Math.Max(firstSemiMajorMagnitude, secondSemiMajorMagnitude);
-
         double firstAsymptoticVelocity = firstOrbit.GetAsymptoticVelocity();
         double secondAsymptoticVelocity = secondOrbit.GetAsymptoticVelocity();
 
@@ -489,9 +484,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
 
         double minimumSearchSeconds = 24.0 * 3600.0; // minimum 1 day 
 
-        double searchSeconds = Math.Max(estimatedTravelTimeSeconds, minimumSearchSeconds);
-
-        return searchSeconds;
+        return Math.Max(estimatedTravelTimeSeconds, minimumSearchSeconds);
     }
 
     // Calculates the time range for when it is possible to go from start True Anomaly to provided True Anomaly
@@ -651,8 +644,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
         TrueAnomaly ta = orbit.GetTrueAnomaly(timeSincePe);
         double3 positionCci = orbit.GetPositionCci(ta);
         double3 velocityCci = orbit.GetVelocityCci(ta);
-        var sv = new StateVectors(gameTime, positionCci, velocityCci, ta);
-        return sv;
+        return new StateVectors(gameTime, positionCci, velocityCci, ta);
     }
 
     public static double GetRelativeStateAt(Orbit firstOrbit, Orbit secondOrbit, UniverseTime gameTime, out StateVectors firstState, out StateVectors secondState, out StateVectors relativeState)

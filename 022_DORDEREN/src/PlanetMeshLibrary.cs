@@ -140,7 +140,6 @@ public static class PlanetMeshLibrary
     public static void Create(Renderer renderer, StagingPool stagingPool)
     {
         _renderer = renderer;
-        var device = renderer.Device;
         var commandBuffer = stagingPool.NextCommandBuffer();
         commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
         GenerateInUse(renderer, stagingPool, commandBuffer);

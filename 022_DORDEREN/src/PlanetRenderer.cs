@@ -296,7 +296,6 @@ public partial class PlanetRenderer : IDisposable
     {
         _renderer = renderer;
         _textureSystem = Program.Instance.TextureSystem;
-        const uint size = 2048;
         var textures = new List<string>
         {
             "ad765337-448f-4d86-8c7f-af39a6df144a", // Grass01 Albedo
@@ -1079,8 +1078,7 @@ public partial class PlanetRenderer : IDisposable
             return Float4x4.Identity;
 
         var celQ = nearbyCelestial.GetCce2Ccf();
-        var textureMatrix = Float4x4.CreateFromQuaternion(Quat.Pack(celQ));
-        return textureMatrix;
+        return Float4x4.CreateFromQuaternion(Quat.Pack(celQ));
     }
 
     /// <summary>

@@ -216,8 +216,7 @@ public static class Radiation
   {
     double y2 = sinLatitude * sinLatitude;
     double c = 1 - y2;
-    double g = System.Math.Pow(c * c * c / System.Math.Sqrt(1 + 3 * y2), TRAPPED_PITCH_ANGLE_INDEX);
-    return g;
+    return System.Math.Pow(c * c * c / System.Math.Sqrt(1 + 3 * y2), TRAPPED_PITCH_ANGLE_INDEX);
   }
 
   /// <summary>

@@ -32,9 +32,7 @@ public class RandomHeightmapCollection : SerializedId
         // For example, a code of 17 with five items gives index 2. An empty list gives null.
         var index = (int) (key % (uint) Items.Count);
 
-        var value = Items[index];
-        
-        return value;
+        return Items[index];
     }
     
     public bool IsLoaded => Items.All(x => x.IsLoaded());

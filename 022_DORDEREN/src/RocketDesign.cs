@@ -426,9 +426,7 @@ namespace DORDEREN
 			double base3 = Math.Pow(2.0, base1 - 0.5);
 			double base4 = Math.Pow(base2 / k2, base1);
 			double base5 = Math.Sqrt(oneOverK1 * (base2 - 1.0));
-			double base8 = base3 * base4 / base5;
-
-			return base8;
+			return base3 * base4 / base5;
 		}
 
 		/// <summary>
