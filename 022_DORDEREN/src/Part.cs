@@ -2201,8 +2201,8 @@ namespace DORDEREN
             if (!ray.Raycast(sphere, out _, out _)) return false;
 
             var mesh = model.PositionCompare;
-            var matrixEgo2Parent = MatrixAsmb2Ego(in matrixVehicleAsmb2Ego);
-            if (!ray.RaycastWatertight(mesh, in matrixEgo2Parent, out double nearT, out int nearTriangle, out double farT,
+            var matrixAsmb2Ego = MatrixAsmb2Ego(in matrixVehicleAsmb2Ego);
+            if (!ray.RaycastWatertight(mesh, in matrixAsmb2Ego, out double nearT, out int nearTriangle, out double farT,
                     out int farTriangle))
             {
                 return false;
@@ -2212,16 +2212,16 @@ namespace DORDEREN
             maxDistance = farT;
 
             // Note nuance: we use PositionCompare for precise calculation, but we do not pass them indices.
-            double4x4.Invert(matrixEgo2Parent, out double4x4 matrixParent2Ego);
+            double4x4.Invert(matrixAsmb2Ego, out double4x4 matrixEgo2Asmb);
 
             // Hit points are mapped back from ego into this part's assembly frame by the inverse
             // matrix.
-            nearIntersectionPositionAsmb = (ray.Origin + ray.Direction * nearT).Transform(matrixParent2Ego);
+            nearIntersectionPositionAsmb = (ray.Origin + ray.Direction * nearT).Transform(matrixEgo2Asmb);
             Span<float3> nearNormals = ((Mesh<RenderCore.MeshAttribute>)model.HostMesh).GetVertexSpan<float3>(RenderCore.MeshAttribute.Normal);
             nearIntersectionNormalAsmb = double3.Unpack(
                 ref nearNormals[((Mesh<RenderCore.MeshAttribute>)model.HostMesh).IndexBuffer.ToSpan<int>()[nearTriangle]], default);
 
-            farIntersectionPositionAsmb = (ray.Origin + ray.Direction * farT).Transform(matrixParent2Ego);
+            farIntersectionPositionAsmb = (ray.Origin + ray.Direction * farT).Transform(matrixEgo2Asmb);
             Span<float3> farNormals = ((Mesh<RenderCore.MeshAttribute>)model.HostMesh).GetVertexSpan<float3>(RenderCore.MeshAttribute.Normal);
             farIntersectionNormalAsmb = double3.Unpack(
                 ref farNormals[((Mesh<RenderCore.MeshAttribute>)model.HostMesh).IndexBuffer.ToSpan<int>()[farTriangle]], default);

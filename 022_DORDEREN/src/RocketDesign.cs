@@ -69,7 +69,7 @@ namespace DORDEREN
 				, ref expansionEfficiency
 				, critExhaustPressure);
 
-			var nozzleDesign = ComputeNozleConditionsByExhaustPressure(combustionGas
+			var nozzleDesign = ComputeNozzleConditionsByExhaustPressure(combustionGas
 				, nozzleInletConditions
 				, nozzleStagnationConditions
 				, exhaustPressure);
@@ -245,7 +245,7 @@ namespace DORDEREN
 		/// conditions based on constraints and adjusts exit pressure accordingly. This routine
 		/// computes the same but uses the specified exhaust pressure directly.
 		/// </summary>
-		public static NozzleDesignConditions ComputeNozleConditionsByExhaustPressure(GasProperties gas
+		public static NozzleDesignConditions ComputeNozzleConditionsByExhaustPressure(GasProperties gas
 			, GasConditions inletConditions
 			, GasConditions stagnationConditions
 			, float exhaustPressure)
