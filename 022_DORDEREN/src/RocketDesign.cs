@@ -201,11 +201,9 @@ namespace DORDEREN
 				, combustionConditions.Pressure
 				, exitPressureMin);
 
-			var coreConditions = CombustorConfig.ComputeConditions(combustionGas
+			return CombustorConfig.ComputeConditions(combustionGas
 				, combustionConditions
 				, thermalEfficiency);
-
-			return coreConditions;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -217,10 +215,8 @@ namespace DORDEREN
 				, upstreamConditions.Pressure
 				, exitPressureMin);
 
-			var inletConditions = DeLavalNozzleConfig.ComputeInletConditions(upstreamConditions
+			return DeLavalNozzleConfig.ComputeInletConditions(upstreamConditions
 				, flowEfficiency);
-
-			return inletConditions;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -233,11 +229,9 @@ namespace DORDEREN
 				, inletConditions.Pressure
 				, exitPressureMin);
 
-			var stagnationConditions = DeLavalNozzleConfig.ComputeStagnationConditions(gas
+			return DeLavalNozzleConfig.ComputeStagnationConditions(gas
 				, inletConditions
 				, expansionEfficiency);
-
-			return stagnationConditions;
 		}
 
 		/// <summary>
