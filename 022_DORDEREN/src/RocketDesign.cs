@@ -134,17 +134,16 @@ namespace DORDEREN
 			reaction.Lookup(chamberPressure, out var combustionGas, out var combustionConditions);
 
 			var criticalPressureRatio = 1f;
-			var combutionMachNumber = SolveMachNumberFromAreaRatio(combustionGas, areaRatio);
-			var combutionMachNumberSquared = combutionMachNumber * combutionMachNumber;
+			var combustionMachNumber = SolveMachNumberFromAreaRatio(combustionGas, areaRatio);
+			var combustionMachNumberSquared = combustionMachNumber * combustionMachNumber;
 
 			var combustionGamma = combustionGas.Gamma;
-			// Here gamma holds γ − 1.
-			var gamma = combustionGamma - 1f;
+			var gammaMinus1 = combustionGamma - 1f;
 			// This is (1 + (γ−1)M²/2)^(γ/(γ−1)), the isentropic stagnation-to-exit pressure ratio.
 			// For γ 1.4 and M 2 it is about 7.82. It is passed as the minimum pressure to every
 			// stage.
-			var base1 = criticalPressureRatio * MathF.Pow(1f + gamma * combutionMachNumberSquared / 2f
-				, combustionGamma / gamma);
+			var base1 = criticalPressureRatio * MathF.Pow(1f + gammaMinus1 * combustionMachNumberSquared / 2f
+				, combustionGamma / gammaMinus1);
 			var critExhaustPressure = base1;
 
 			var coreConditions = ComputeCombustorConditions(combustionGas
@@ -461,12 +460,12 @@ namespace DORDEREN
 			// Exhaust pressure stays between 1 and the choked limit. For p0 7e6 and a ratio of
 			// 0.56, that is 1 to 3.92e6, with a start of 7e5 and steps capped at 1.75e6.
 			var maxExhaustPressure = stagnationPressure * minCriticalPressureRatio;
-			var loadHalfGuess = 0.25 * stagnationPressure;
-			var loadOfTenGuess = 0.1 * stagnationPressure;
+			var maxPressureStep = 0.25 * stagnationPressure;
+			var startPressure = 0.1 * stagnationPressure;
 
 			// Start at some reasonable number to avoid convergence issues or
 			// ridiculously bad guesses that require the step limit below.
-			var exhaustPressure = loadOfTenGuess;
+			var exhaustPressure = startPressure;
 			exhaustPressure = Math.Clamp(exhaustPressure, minExhaustPressure, maxExhaustPressure);
 
 			for (var remaining = 20; remaining > 0; remaining--)
@@ -490,7 +489,7 @@ namespace DORDEREN
 
 				// Newton step, limited to a quarter of the stagnation pressure per iteration.
 				var candidateOffsetPressure = -delta / partialExhaustPressure;
-				exhaustPressure += Math.Clamp(candidateOffsetPressure, -loadHalfGuess, loadHalfGuess);
+				exhaustPressure += Math.Clamp(candidateOffsetPressure, -maxPressureStep, maxPressureStep);
 				exhaustPressure = Math.Clamp(exhaustPressure, minExhaustPressure, maxExhaustPressure);
 			}
 
