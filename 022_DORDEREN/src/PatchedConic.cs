@@ -507,8 +507,8 @@ public partial class PatchedConic : IEquatable<PatchedConic>
     public void AddEncounter(IOrbiter secondBody, UniverseTime encounterTime, double closestDistance)
     {
         // True anomaly is derived from the encounter time on this patch's orbit, not passed in.
-        var truranom = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
-		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, truranom);
+        var trueAnomaly = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
+		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, trueAnomaly);
         _encounters.Add(encounter_new);
         // The index tracks the smallest distance. A tie keeps the earlier entry.
         if (_closestEncounterIndex == -1 || closestDistance < Encounters[_closestEncounterIndex].ClosestDistance)
@@ -537,8 +537,8 @@ public partial class PatchedConic : IEquatable<PatchedConic>
 
     public void AddClosestApproach(IOrbiter secondBody, UniverseTime encounterTime, double closestDistance)
     {
-        var truranom = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
-		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, truranom);
+        var trueAnomaly = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
+		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, trueAnomaly);
 
         _closestApproaches.Add(encounter_new);
         if (_closestApproachIndex == -1 || closestDistance < ClosestApproaches[_closestApproachIndex].ClosestDistance)

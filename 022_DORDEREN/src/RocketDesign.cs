@@ -247,11 +247,11 @@ namespace DORDEREN
 				, stagnationConditions
 				, exhaustPressure);
 
-			var upR = stagnationConditions.Temperature;
-			var deltaR = exhaustPressure / stagnationConditions.Pressure;
+			var stagnationTemperature = stagnationConditions.Temperature;
+			var pressureRatio = exhaustPressure / stagnationConditions.Pressure;
 			// T = T0 (p/p0)^((γ−1)/γ). For T0 3000 K, a ratio of 0.01 and γ 1.2, this gives about
 			// 1393 K.
-			var exduscT = upR * MathF.Pow(deltaR, (gas.Gamma - 1f) / gas.Gamma);
+			var exhaustTemperature = stagnationTemperature * MathF.Pow(pressureRatio, (gas.Gamma - 1f) / gas.Gamma);
 
 			// It's easier to just compute the exhaust temperature ourselves using the pressure
 			// ratio between stagnation and exhaust.
@@ -266,7 +266,7 @@ namespace DORDEREN
 				Exhaust = new GasConditions
 				{
 					Pressure = exhaustPressure,
-					Temperature = exduscT
+					Temperature = exhaustTemperature
 				},
 				Expansion = expansion,
 			};
@@ -281,11 +281,11 @@ namespace DORDEREN
 		{
 			// If valueMin exceeds value the result is 1. If value is zero the ratio is not finite
 			// and the coefficient passes through unchanged.
-			var upperbound = valueMin / value;
+			var lowerBound = valueMin / value;
 
-			if (float.IsFinite(upperbound))
+			if (float.IsFinite(lowerBound))
 			{
-				return Math.Min(1f, Math.Max(coefficient, upperbound));
+				return Math.Min(1f, Math.Max(coefficient, lowerBound));
 			}
 
 			return coefficient;
@@ -308,28 +308,26 @@ namespace DORDEREN
 
 			// Expansion area ratio
 			float AR, Ve;
-			var inverseGammaPlus1Over2 = 1f / (2f * gammaMinus1);
-			var og = gamma * inverseGammaPlus1Over2;
+			var halfInverseGammaMinus1 = 1f / (2f * gammaMinus1);
+			var og = gamma * halfInverseGammaMinus1;
 			// This is (p0/p1)^((γ−1)/γ). It must exceed 1, so p1 below p0, for the square root in
 			// the area ratio to be real.
 			var pressureRatio = MathF.Pow(p0 / p1, 1f - 1f / gamma);
 
 			var inverseGammaMinus1 = 1f / gammaMinus1;
-			AR = MathF.Pow(2f, og + inverseGammaPlus1Over2 - 0.5f)
-				* MathF.Pow(pressureRatio / gammaPlus1, og + inverseGammaPlus1Over2)
+			AR = MathF.Pow(2f, og + halfInverseGammaMinus1 - 0.5f)
+				* MathF.Pow(pressureRatio / gammaPlus1, og + halfInverseGammaMinus1)
 				/ MathF.Sqrt(inverseGammaMinus1 * pressureRatio - inverseGammaMinus1);
 
 			// Exhaust velocity
 			Ve = MathF.Sqrt(2f * gamma / gammaMinus1 * Rm * T0
 				* (1f - MathF.Pow(p1 / p0, gammaMinus1 / gamma)));
 
-			var expansion = new ExpansionProperties
+			return new ExpansionProperties
 			{
 				AreaRatio = AR,
 				ExhaustVelocity = Ve,
 			};
-
-			return expansion;
 		}
 
 		/// <summary>
