@@ -292,7 +292,7 @@ public sealed class PartArchetypes : IDisposable
     /// </summary>
     /// <param name="performance">Thrust [N] and propellant mass flow [kg/s].</param>
     /// <returns>Specific impulse [s].</returns>
-    private static float ComputeIsp((float Thrust, float MassFlow) performance) => performance.MassFlow > 0f ? performance.Thrust / (performance.MassFlow * 9.80665f) : 0f;
+    private static float ComputeIsp((float Thrust, float MassFlow) performance) => performance.MassFlow > 0f ? performance.Thrust / (performance.MassFlow * (float)Constants.STANDARD_GRAVITY) : 0f;
 
     /// <summary>
     /// Sums <see cref="RocketControllerData.ThrustMax"/> and <see cref="RocketControllerData.MassFlowRateMax"/> across every <see cref="EngineController"/>, evaluated at the given ambient pressure.

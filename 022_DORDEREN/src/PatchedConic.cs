@@ -482,7 +482,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
         // gives 1e7 s, about 116 days. Never shorter than a day.
         double estimatedTravelTimeSeconds = influenceDistance / slowestAsymptoticVelocity;
 
-        double minimumSearchSeconds = 24.0 * 3600.0; // minimum 1 day 
+        double minimumSearchSeconds = Constants.DAY_TO_SECOND; // minimum 1 day 
 
         return Math.Max(estimatedTravelTimeSeconds, minimumSearchSeconds);
     }

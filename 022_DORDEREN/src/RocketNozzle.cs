@@ -498,7 +498,7 @@ public struct RocketNozzleState
             // Dividing by standard gravity, 9.80665 m/s², converts exhaust velocity to specific
             // impulse; 3000 m/s shows as 305.92 s.
             ImGuiHelper.Draw2ColumnTextWidget("Specific Impulse"u8,
-                $"{Performance.EffectiveExhaustVelocity / 9.80665:F2} s");
+                $"{Performance.EffectiveExhaustVelocity / Constants.STANDARD_GRAVITY:F2} s");
 
             sb = new Core.SpanBuilder(buf);
             MassRateReference.ToNearest(Performance.MassFlowRate, ref sb);
