@@ -308,8 +308,8 @@ namespace DORDEREN
             needsUpdate |= ImGuiHelper.DrawCheckbox("Additive", ref Additive.Value);
             needsUpdate |= ImGuiHelper.DrawCheckbox("No Curvature", ref NoCurvature.Value);
 
-            Location.Latitude.Radians = (float)(latitude * (Math.PI / 180.0));
-            Location.Longitude.Radians = (float)(longitude * (Math.PI / 180.0));
+            Location.Latitude.Radians = (float)(latitude * Constants.DEGREES_TO_RADIANS);
+            Location.Longitude.Radians = (float)(longitude * Constants.DEGREES_TO_RADIANS);
             Radius.Value = radius;
             Rotation.Radians = (float)(rotation * (Math.PI / 180.0));
             AltitudeOffset.Km = altitude;

@@ -434,7 +434,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
 
         // Degrees. SafeAcos keeps a rounded dot just past ±1 in range. Perpendicular normals give
         // 90.
-        double relativeInclination = MathEx.SafeAcos(double3.Dot(Double3Ex.Normalized(targetOrbitPlaneNormal), Double3Ex.Normalized(firstOrbitPlaneNormal))) * (180.0 / Math.PI);
+        double relativeInclination = MathEx.SafeAcos(double3.Dot(Double3Ex.Normalized(targetOrbitPlaneNormal), Double3Ex.Normalized(firstOrbitPlaneNormal))) * Constants.RADIANS_TO_DEGREES;
 
         TrueAnomaly ascendingNodeAnomaly = this.Orbit.GetTrueAnomaly(sharedNodeDirection);
         TrueAnomaly targetAscendingNodeAnomaly = target.Orbit.GetTrueAnomaly(sharedNodeDirection);

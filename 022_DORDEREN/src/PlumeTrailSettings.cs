@@ -19,7 +19,7 @@ public class PlumeTrailSettings
     /// Seeded from the same constant as _angleThresholdDegrees, so the cached cosine matches the
     /// default before the setter is ever used.
     /// </summary>
-    public double AngleThresholdDot { get; private set; } = Math.Cos(DEFAULT_ANGLE_THRESHOLD_DEGREES * (Math.PI / 180.0));
+    public double AngleThresholdDot { get; private set; } = Math.Cos(DEFAULT_ANGLE_THRESHOLD_DEGREES * Constants.DEGREES_TO_RADIANS);
     public float GroupPlumeHandoffExpansionFraction = 0.333f;
     public float GroupPlumeHandoffOverlapFraction = 0.1f;
     public int MaintenanceJunctionsPerFrame = 256;
@@ -42,7 +42,7 @@ public class PlumeTrailSettings
             // Clamping keeps the cosine within 1..-1. For example, 1° gives about 0.99985, 90°
             // gives 0 and 180° gives -1.
             _angleThresholdDegrees = Math.Clamp(value, 0f, 180f);
-            AngleThresholdDot = Math.Cos(_angleThresholdDegrees * (Math.PI / 180.0));
+            AngleThresholdDot = Math.Cos(_angleThresholdDegrees * Constants.DEGREES_TO_RADIANS);
         }
     }
 
