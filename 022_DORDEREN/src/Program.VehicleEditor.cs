@@ -557,7 +557,7 @@ public partial class VehicleEditor : IDisposable
         if (Connecting && Highlighted is { Grabbed: true })
         {
             // Check whether the grabbed part has any connector that is not surface mounted.
-            bool haveSurfaceMount = false;
+            bool haveNonSurfaceConnector = false;
 
             foreach (Part.Connector connector in Highlighted.Connectors)
             {
@@ -565,13 +565,13 @@ public partial class VehicleEditor : IDisposable
                 if ((connector.Flags & Part.Connector.Flag.ToSurface) != 0)
                     continue;
                 
-                haveSurfaceMount = true;
+                haveNonSurfaceConnector = true;
 
                 break;
             }
             
             // Only draw if we actually have a connector, I see no reason to stack surface mounted parts.
-            if (haveSurfaceMount)
+            if (haveNonSurfaceConnector)
             {
                 // Render compatible connectors
                 foreach (Part.Connector connector in Highlighted.Connectors)
