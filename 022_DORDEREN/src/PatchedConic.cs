@@ -434,7 +434,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
 
         // Degrees. SafeAcos keeps a rounded dot just past ±1 in range. Perpendicular normals give
         // 90.
-        double relativeInclination = MathEx.SafeAcos(double3.Dot(Double3Ex.Normalized(targetOrbitPlaneNormal), Double3Ex.Normalized(firstOrbitPlaneNormal))) * (180.0 / Math.PI);
+        double relativeInclination = MathEx.SafeAcos(double3.Dot(Double3Ex.Normalized(targetOrbitPlaneNormal), Double3Ex.Normalized(firstOrbitPlaneNormal))) * Constants.RADIANS_TO_DEGREES;
 
         TrueAnomaly ascendingNodeAnomaly = this.Orbit.GetTrueAnomaly(sharedNodeDirection);
         TrueAnomaly targetAscendingNodeAnomaly = target.Orbit.GetTrueAnomaly(sharedNodeDirection);
@@ -468,11 +468,6 @@ public partial class PatchedConic : IEquatable<PatchedConic>
     // Assumes at least one is unbounded. As these cases use different math. This calculates a cutoff time starting at the start of the orbit so that one if the orbit is unbound you are not looking for an encounter forever.
     private static double CalculateHyperbolicTimeLimit(Orbit firstOrbit, Orbit secondOrbit)
     {
-        double firstSemiMajorMagnitude = Math.Abs(firstOrbit.SemiMajorAxis);
-        double secondSemiMajorMagnitude = Math.Abs(secondOrbit.SemiMajorAxis);
-
-        double largestOrbitalScale = Math.Max(firstSemiMajorMagnitude, secondSemiMajorMagnitude);
-
         double firstAsymptoticVelocity = firstOrbit.GetAsymptoticVelocity();
         double secondAsymptoticVelocity = secondOrbit.GetAsymptoticVelocity();
 
@@ -487,11 +482,9 @@ public partial class PatchedConic : IEquatable<PatchedConic>
         // gives 1e7 s, about 116 days. Never shorter than a day.
         double estimatedTravelTimeSeconds = influenceDistance / slowestAsymptoticVelocity;
 
-        double minimumSearchSeconds = 24.0 * 3600.0; // minimum 1 day 
+        double minimumSearchSeconds = Constants.DAY_TO_SECOND; // minimum 1 day 
 
-        double searchSeconds = Math.Max(estimatedTravelTimeSeconds, minimumSearchSeconds);
-
-        return searchSeconds;
+        return Math.Max(estimatedTravelTimeSeconds, minimumSearchSeconds);
     }
 
     // Calculates the time range for when it is possible to go from start True Anomaly to provided True Anomaly
@@ -514,8 +507,8 @@ public partial class PatchedConic : IEquatable<PatchedConic>
     public void AddEncounter(IOrbiter secondBody, UniverseTime encounterTime, double closestDistance)
     {
         // True anomaly is derived from the encounter time on this patch's orbit, not passed in.
-        var truranom = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
-		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, truranom);
+        var trueAnomaly = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
+		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, trueAnomaly);
         _encounters.Add(encounter_new);
         // The index tracks the smallest distance. A tie keeps the earlier entry.
         if (_closestEncounterIndex == -1 || closestDistance < Encounters[_closestEncounterIndex].ClosestDistance)
@@ -544,8 +537,8 @@ public partial class PatchedConic : IEquatable<PatchedConic>
 
     public void AddClosestApproach(IOrbiter secondBody, UniverseTime encounterTime, double closestDistance)
     {
-        var truranom = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
-		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, truranom);
+        var trueAnomaly = Orbit.GetTrueAnomaly(this.Orbit.GetTimeSincePeriapsisThisOrbit(encounterTime));
+		var encounter_new = new Encounter(secondBody, encounterTime, closestDistance, trueAnomaly);
 
         _closestApproaches.Add(encounter_new);
         if (_closestApproachIndex == -1 || closestDistance < ClosestApproaches[_closestApproachIndex].ClosestDistance)
@@ -651,8 +644,7 @@ public partial class PatchedConic : IEquatable<PatchedConic>
         TrueAnomaly ta = orbit.GetTrueAnomaly(timeSincePe);
         double3 positionCci = orbit.GetPositionCci(ta);
         double3 velocityCci = orbit.GetVelocityCci(ta);
-        var sv = new StateVectors(gameTime, positionCci, velocityCci, ta);
-        return sv;
+        return new StateVectors(gameTime, positionCci, velocityCci, ta);
     }
 
     public static double GetRelativeStateAt(Orbit firstOrbit, Orbit secondOrbit, UniverseTime gameTime, out StateVectors firstState, out StateVectors secondState, out StateVectors relativeState)

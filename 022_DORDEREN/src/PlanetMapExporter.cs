@@ -1850,17 +1850,16 @@ public class PlanetMapExporter
         // beyond int range.
         var numPixels = (long)w * h;
 
-        var totalMb = 0.0f;
+        var totalBytes = 0.0f;
         switch (_mapType)
         {
-            case PlanetMapType.Height: totalMb = numPixels * sizeof(float); break;
-            case PlanetMapType.Normal: totalMb = numPixels * 4 + numPixels * 4; break;
-            case PlanetMapType.Gradient: totalMb = numPixels * 4 + numPixels * 4; break;
-            case PlanetMapType.Color: totalMb = numPixels * 4 + numPixels * 4; break;
-            case PlanetMapType.SurfaceMap: totalMb = numPixels * 4 + numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.Height: totalBytes = numPixels * sizeof(float); break;
+            case PlanetMapType.Normal: totalBytes = numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.Gradient: totalBytes = numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.Color: totalBytes = numPixels * 4 + numPixels * 4; break;
+            case PlanetMapType.SurfaceMap: totalBytes = numPixels * 4 + numPixels * 4 + numPixels * 4; break;
         }
-        var mb = totalMb / B_TO_MB;
-        return mb;
+        return totalBytes / B_TO_MB;
     }
 
     /// <summary>
@@ -1946,7 +1945,7 @@ public class PlanetMapExporter
 
                 if (ImGui.BeginMenu("Viewport Resolution"))
                 {
-                    for (var i = 0; i < (int)ViewportResolutions.Length; i++)
+                    for (var i = 0; i < ViewportResolutions.Length; i++)
                     {
                         var isSelected = (int)_viewportResolution == i;
                         if (ImGui.MenuItem(ViewportResolutions.Names[i], null, isSelected))
@@ -1960,7 +1959,7 @@ public class PlanetMapExporter
 
                 if (ImGui.BeginMenu("Export Resolution"))
                 {
-                    for (var i = 0; i < (int)ExportResolutions.Length; i++)
+                    for (var i = 0; i < ExportResolutions.Length; i++)
                     {
                         var isSelected = (int)_exportResolution == i;
                         if (ImGui.MenuItem(ExportResolutions.Names[i], null, isSelected))
@@ -1974,7 +1973,7 @@ public class PlanetMapExporter
 
             if (ImGui.BeginMenu("Map Type"))
             {
-                for (var i = 0; i < (int)PlanetMapTypes.Length; i++)
+                for (var i = 0; i < PlanetMapTypes.Length; i++)
                 {
                     var isSelected = (int)_mapType == i;
                     if (ImGui.MenuItem(PlanetMapTypes.Names[i], null, isSelected))

@@ -64,14 +64,14 @@ namespace DORDEREN
 				, ref flowEfficiency
 				, critExhaustPressure);
 
-			var nozaleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
+			var nozzleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
 				, nozzleInletConditions
 				, ref expansionEfficiency
 				, critExhaustPressure);
 
-			var nozzleDesign = ComputeNozleConditionsByExhaustPressure(combustionGas
+			var nozzleDesign = ComputeNozzleConditionsByExhaustPressure(combustionGas
 				, nozzleInletConditions
-				, nozaleStagnationConditions
+				, nozzleStagnationConditions
 				, exhaustPressure);
 
 			// Area is pir^2
@@ -134,17 +134,16 @@ namespace DORDEREN
 			reaction.Lookup(chamberPressure, out var combustionGas, out var combustionConditions);
 
 			var criticalPressureRatio = 1f;
-			var combutionMachNumber = SolveMachNumberFromAreaRatio(combustionGas, areaRatio);
-			var combutionMachNumberSquared = combutionMachNumber * combutionMachNumber;
+			var combustionMachNumber = SolveMachNumberFromAreaRatio(combustionGas, areaRatio);
+			var combustionMachNumberSquared = combustionMachNumber * combustionMachNumber;
 
 			var combustionGamma = combustionGas.Gamma;
-			// Here gamma holds γ − 1.
-			var gamma = combustionGamma - 1f;
+			var gammaMinus1 = combustionGamma - 1f;
 			// This is (1 + (γ−1)M²/2)^(γ/(γ−1)), the isentropic stagnation-to-exit pressure ratio.
 			// For γ 1.4 and M 2 it is about 7.82. It is passed as the minimum pressure to every
 			// stage.
-			var base1 = criticalPressureRatio * MathF.Pow(1f + gamma * combutionMachNumberSquared / 2f
-				, combustionGamma / gamma);
+			var base1 = criticalPressureRatio * MathF.Pow(1f + gammaMinus1 * combustionMachNumberSquared / 2f
+				, combustionGamma / gammaMinus1);
 			var critExhaustPressure = base1;
 
 			var coreConditions = ComputeCombustorConditions(combustionGas
@@ -156,7 +155,7 @@ namespace DORDEREN
 				, ref flowEfficiency
 				, critExhaustPressure);
 
-			var nozaleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
+			var nozzleStagnationConditions = ComputeNozzleStagnationConditions(combustionGas
 				, nozzleInletConditions
 				, ref expansionEfficiency
 				, critExhaustPressure);
@@ -201,11 +200,9 @@ namespace DORDEREN
 				, combustionConditions.Pressure
 				, exitPressureMin);
 
-			var coreConditions = CombustorConfig.ComputeConditions(combustionGas
+			return CombustorConfig.ComputeConditions(combustionGas
 				, combustionConditions
 				, thermalEfficiency);
-
-			return coreConditions;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -217,10 +214,8 @@ namespace DORDEREN
 				, upstreamConditions.Pressure
 				, exitPressureMin);
 
-			var inletConditions = DeLavalNozzleConfig.ComputeInletConditions(upstreamConditions
+			return DeLavalNozzleConfig.ComputeInletConditions(upstreamConditions
 				, flowEfficiency);
-
-			return inletConditions;
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -233,11 +228,9 @@ namespace DORDEREN
 				, inletConditions.Pressure
 				, exitPressureMin);
 
-			var stagnationConditions = DeLavalNozzleConfig.ComputeStagnationConditions(gas
+			return DeLavalNozzleConfig.ComputeStagnationConditions(gas
 				, inletConditions
 				, expansionEfficiency);
-
-			return stagnationConditions;
 		}
 
 		/// <summary>
@@ -245,7 +238,7 @@ namespace DORDEREN
 		/// conditions based on constraints and adjusts exit pressure accordingly. This routine
 		/// computes the same but uses the specified exhaust pressure directly.
 		/// </summary>
-		public static NozzleDesignConditions ComputeNozleConditionsByExhaustPressure(GasProperties gas
+		public static NozzleDesignConditions ComputeNozzleConditionsByExhaustPressure(GasProperties gas
 			, GasConditions inletConditions
 			, GasConditions stagnationConditions
 			, float exhaustPressure)
@@ -254,11 +247,11 @@ namespace DORDEREN
 				, stagnationConditions
 				, exhaustPressure);
 
-			var upR = stagnationConditions.Temperature;
-			var deltaR = exhaustPressure / stagnationConditions.Pressure;
+			var stagnationTemperature = stagnationConditions.Temperature;
+			var pressureRatio = exhaustPressure / stagnationConditions.Pressure;
 			// T = T0 (p/p0)^((γ−1)/γ). For T0 3000 K, a ratio of 0.01 and γ 1.2, this gives about
 			// 1393 K.
-			var exduscT = upR * MathF.Pow(deltaR, (gas.Gamma - 1f) / gas.Gamma);
+			var exhaustTemperature = stagnationTemperature * MathF.Pow(pressureRatio, (gas.Gamma - 1f) / gas.Gamma);
 
 			// It's easier to just compute the exhaust temperature ourselves using the pressure
 			// ratio between stagnation and exhaust.
@@ -273,7 +266,7 @@ namespace DORDEREN
 				Exhaust = new GasConditions
 				{
 					Pressure = exhaustPressure,
-					Temperature = exduscT
+					Temperature = exhaustTemperature
 				},
 				Expansion = expansion,
 			};
@@ -288,11 +281,11 @@ namespace DORDEREN
 		{
 			// If valueMin exceeds value the result is 1. If value is zero the ratio is not finite
 			// and the coefficient passes through unchanged.
-			var upperbound = valueMin / value;
+			var lowerBound = valueMin / value;
 
-			if (float.IsFinite(upperbound))
+			if (float.IsFinite(lowerBound))
 			{
-				return Math.Min(1f, Math.Max(coefficient, upperbound));
+				return Math.Min(1f, Math.Max(coefficient, lowerBound));
 			}
 
 			return coefficient;
@@ -315,28 +308,26 @@ namespace DORDEREN
 
 			// Expansion area ratio
 			float AR, Ve;
-			var inverseGammaPlus1Over2 = 1f / (2f * gammaMinus1);
-			var og = gamma * inverseGammaPlus1Over2;
+			var halfInverseGammaMinus1 = 1f / (2f * gammaMinus1);
+			var og = gamma * halfInverseGammaMinus1;
 			// This is (p0/p1)^((γ−1)/γ). It must exceed 1, so p1 below p0, for the square root in
 			// the area ratio to be real.
 			var pressureRatio = MathF.Pow(p0 / p1, 1f - 1f / gamma);
 
 			var inverseGammaMinus1 = 1f / gammaMinus1;
-			AR = MathF.Pow(2f, og + inverseGammaPlus1Over2 - 0.5f)
-				* MathF.Pow(pressureRatio / gammaPlus1, og + inverseGammaPlus1Over2)
+			AR = MathF.Pow(2f, og + halfInverseGammaMinus1 - 0.5f)
+				* MathF.Pow(pressureRatio / gammaPlus1, og + halfInverseGammaMinus1)
 				/ MathF.Sqrt(inverseGammaMinus1 * pressureRatio - inverseGammaMinus1);
 
 			// Exhaust velocity
 			Ve = MathF.Sqrt(2f * gamma / gammaMinus1 * Rm * T0
 				* (1f - MathF.Pow(p1 / p0, gammaMinus1 / gamma)));
 
-			var expansion = new ExpansionProperties
+			return new ExpansionProperties
 			{
 				AreaRatio = AR,
 				ExhaustVelocity = Ve,
 			};
-
-			return expansion;
 		}
 
 		/// <summary>
@@ -426,9 +417,7 @@ namespace DORDEREN
 			double base3 = Math.Pow(2.0, base1 - 0.5);
 			double base4 = Math.Pow(base2 / k2, base1);
 			double base5 = Math.Sqrt(oneOverK1 * (base2 - 1.0));
-			double base8 = base3 * base4 / base5;
-
-			return base8;
+			return base3 * base4 / base5;
 		}
 
 		/// <summary>
@@ -469,12 +458,12 @@ namespace DORDEREN
 			// Exhaust pressure stays between 1 and the choked limit. For p0 7e6 and a ratio of
 			// 0.56, that is 1 to 3.92e6, with a start of 7e5 and steps capped at 1.75e6.
 			var maxExhaustPressure = stagnationPressure * minCriticalPressureRatio;
-			var loadHalfGuess = 0.25 * stagnationPressure;
-			var loadOfTenGuess = 0.1 * stagnationPressure;
+			var maxPressureStep = 0.25 * stagnationPressure;
+			var startPressure = 0.1 * stagnationPressure;
 
 			// Start at some reasonable number to avoid convergence issues or
 			// ridiculously bad guesses that require the step limit below.
-			var exhaustPressure = loadOfTenGuess;
+			var exhaustPressure = startPressure;
 			exhaustPressure = Math.Clamp(exhaustPressure, minExhaustPressure, maxExhaustPressure);
 
 			for (var remaining = 20; remaining > 0; remaining--)
@@ -498,7 +487,7 @@ namespace DORDEREN
 
 				// Newton step, limited to a quarter of the stagnation pressure per iteration.
 				var candidateOffsetPressure = -delta / partialExhaustPressure;
-				exhaustPressure += Math.Clamp(candidateOffsetPressure, -loadHalfGuess, loadHalfGuess);
+				exhaustPressure += Math.Clamp(candidateOffsetPressure, -maxPressureStep, maxPressureStep);
 				exhaustPressure = Math.Clamp(exhaustPressure, minExhaustPressure, maxExhaustPressure);
 			}
 

@@ -308,8 +308,8 @@ namespace DORDEREN
             needsUpdate |= ImGuiHelper.DrawCheckbox("Additive", ref Additive.Value);
             needsUpdate |= ImGuiHelper.DrawCheckbox("No Curvature", ref NoCurvature.Value);
 
-            Location.Latitude.Radians = (float)(latitude * (Math.PI / 180.0));
-            Location.Longitude.Radians = (float)(longitude * (Math.PI / 180.0));
+            Location.Latitude.Radians = (float)(latitude * Constants.DEGREES_TO_RADIANS);
+            Location.Longitude.Radians = (float)(longitude * Constants.DEGREES_TO_RADIANS);
             Radius.Value = radius;
             Rotation.Radians = (float)(rotation * (Math.PI / 180.0));
             AltitudeOffset.Km = altitude;
@@ -603,7 +603,7 @@ namespace DORDEREN
 
             float3 inputPos = modData.Position * inFreq;
             float angle = rotation;
-            float3 direction = float3.Normalize(new float3((float)float.Cos(angle), (float)float.Sin(angle), 0.0f));
+            float3 direction = float3.Normalize(new float3(float.Cos(angle), float.Sin(angle), 0.0f));
 
             // Abs mirrors the dune bands across the plane through the origin perpendicular to the
             // wind direction.
