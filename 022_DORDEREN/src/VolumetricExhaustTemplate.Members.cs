@@ -160,8 +160,6 @@ public class MachDiamonds : IDataReference
         LeadIn.OnDataLoad(mod);
         LeadOut.OnDataLoad(mod);
         MiddleRadius.OnDataLoad(mod);
-
-        var incidentShockParametersValid = MiddleRadius.IsValid() && IncidentShockHeight.IsValid() && IncidentShockCurve.IsValid();
     }
 }
 
