@@ -55,7 +55,7 @@ public class SystemTemplate : SerializedId, IListable
 
         if (!mod.Preload && GameSettings.Current.System.StartGameType != GameSettings.GameType.Testing)
         {
-            // remove all vehicles except for the start vehicle
+            // remove every vehicle, the start vehicle too,
             // because all the game systems reference the vehicle's template/highlights
             // not sure if it's a good idea in the long term.
             var iBody = Bodies.Count;
