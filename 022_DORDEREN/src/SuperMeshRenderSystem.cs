@@ -13,13 +13,13 @@ public partial class SuperMeshRenderSystem : IDisposable, IMeshRendererProvider,
     private class SecondaryLightDescriptorWrapper(Rendering.Lighting.ILightSystem system)
         : IDescriptorSetWrapper, IDescriptorSetLayoutWrapper
     {
-        private readonly Rendering.Lighting.ILightSystem dap = system;
+        private readonly Rendering.Lighting.ILightSystem lightSystem = system;
 
         /// <summary>
         /// Read on each access rather than cached, so a layout or set the light system replaces is
         /// picked up.
         /// </summary>
-        public VkDescriptorSetLayout DescriptorSetLayout => dap.SecondaryDescriptorSetLayout;
-        public VkDescriptorSet DescriptorSet => dap.SecondaryDescriptorSet;
+        public VkDescriptorSetLayout DescriptorSetLayout => lightSystem.SecondaryDescriptorSetLayout;
+        public VkDescriptorSet DescriptorSet => lightSystem.SecondaryDescriptorSet;
     };
 }
