@@ -386,11 +386,11 @@ namespace DORDEREN
 				}
 
 				var tt = thumbnail.GetOrCreateImGuiTexture(Program.LinearClampedSampler);
-				var nullableFloat2 = default(float2?);
-				var nullableFloat3 = default(float2?);
-				var nullableFloat4 = default(float4?);
-				var nullableFloat5 = default(float4?);
-				ImGui.ImageButton(popupId, tt, in inSize, in nullableFloat2, in nullableFloat3, in nullableFloat4, in nullableFloat5);
+				var uv0 = default(float2?);
+				var uv1 = default(float2?);
+				var bgColor = default(float4?);
+				var tintColor = default(float4?);
+				ImGui.ImageButton(popupId, tt, in inSize, in uv0, in uv1, in bgColor, in tintColor);
 
 				if (inDynamicThumbnail == null)
 					return;
@@ -414,9 +414,9 @@ namespace DORDEREN
 				// The fill is drawn before the image so it hides the static thumbnail under the
 				// dynamic one.
 				drawList.AddRectFilled(in tintMin, in tintMax, fill);
-				var nullableFloat6 = default(float2?);
-				var nullableFloat7 = default(float2?);
-				drawList.AddImage(atlasTex, in tintMin, in tintMax, in nullableFloat6, in nullableFloat7);
+				var uvMin = default(float2?);
+				var uvMax = default(float2?);
+				drawList.AddImage(atlasTex, in tintMin, in tintMax, in uvMin, in uvMax);
 			}
 
 			/// <summary>

@@ -133,19 +133,18 @@ public partial class VehicleEditor : IDisposable
                 {
                     continue;
                 }
-                var part1 = new Part(child.Id, child,
+                var internalPart = new Part(child.Id, child,
                     null,
                     null);
                 // The internal's offset is turned into the parent's frame, and its rotation is
                 // composed with the parent's. The safe copies start equal to these values.
-                part1.PositionParentAsmb = part.PositionParentAsmb + Double3Ex.Transform(attachedInternal.PositionParentAsmb,
+                internalPart.PositionParentAsmb = part.PositionParentAsmb + Double3Ex.Transform(attachedInternal.PositionParentAsmb,
                     part.Asmb2ParentAsmb);
-                part1.Asmb2ParentAsmb = attachedInternal.Asmb2ParentAsmb * part.Asmb2ParentAsmb;
-                var newPart2 = part1;
-                newPart2.PositionParentAsmbSafe = newPart2.PositionParentAsmb;
-                newPart2.Asmb2ParentAsmbSafe = newPart2.Asmb2ParentAsmb;
-                part.AddChild(newPart2);
-                Part.Connection.Connect(part, newPart2);
+                internalPart.Asmb2ParentAsmb = attachedInternal.Asmb2ParentAsmb * part.Asmb2ParentAsmb;
+                internalPart.PositionParentAsmbSafe = internalPart.PositionParentAsmb;
+                internalPart.Asmb2ParentAsmbSafe = internalPart.Asmb2ParentAsmb;
+                part.AddChild(internalPart);
+                Part.Connection.Connect(part, internalPart);
             }
         }
 
