@@ -69,7 +69,7 @@ public class TextureReference : FileReference, IKeyed, IBinder
             Manifest = TomletMain.To<TextureManifest>(File.ReadAllText(manifestPath));
         
         // With no manifest values, the texture loads as R8G8B8A8Srgb and transcodes to Rgba32.
-        TextureAsset = new TextureAsset(ModPath, TextureAsset.LoadOptions((VkFormat?)Manifest?.Format ?? VkFormat.R8G8B8A8Srgb, Manifest?.SuperCompressionBlockFormatFamily ?? KtxTranscodeFmt.Rgba32));
+        TextureAsset = new TextureAsset(ModPath, TextureAsset.LoadOptions(Manifest?.Format ?? VkFormat.R8G8B8A8Srgb, Manifest?.SuperCompressionBlockFormatFamily ?? KtxTranscodeFmt.Rgba32));
         Width = TextureAsset.Texture.Width;
         Height = TextureAsset.Texture.Height;
         BucketType = new(Width, Height);

@@ -299,7 +299,7 @@ namespace DORDEREN
 			{
 				sb.Clear();
 				editor.Archetypes.AppendTooltip(partTemplate, ref sb);
-				var written = (System.ReadOnlySpan<char>)sb.Written;
+				var written = sb.Written;
 
 				int nl = written.IndexOf('\n');
 				var name = nl >= 0 ? written.Slice(0, nl) : written;

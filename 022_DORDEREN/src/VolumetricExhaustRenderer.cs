@@ -694,7 +694,7 @@ public partial class VolumetricExhaustRenderer : IDisposable
             (float)volumetricExhaustInstance.Template.LengthWeights.ExitMachNumberWeight.Value * lastPlumeData.MachNumber);
 
         // Visual-only cone shrink: vacuumInterp = sqrt(1 - clamp(1 - (expansionRatio / pressureFactor)^(1/3), 0, 1))
-        float vacuumBlend = (float)lastPlumeData.Exhaust.Pressure / 0.0001f;
+        float vacuumBlend = lastPlumeData.Exhaust.Pressure / 0.0001f;
         // Example: expansion ratio 0.125 with blend 1 gives cbrt 0.5, then sqrt(1 − 0.5) ≈ 0.707.
         // Any ratio ≥ blend clamps to 1, which means no curvature.
         float vacuumInterp = MathF.Sqrt(1f - Math.Clamp(1f - MathF.Cbrt(lastPlumeData.JetExpansionRatio / vacuumBlend), 0f, 1f));
