@@ -923,15 +923,12 @@ namespace DORDEREN
                 _selectedEntry = new OrbitalTransfers.PorkChopEntry(_transferInfo.PorkChopData[_selectedTransferIndex.X, _selectedTransferIndex.Y]);
                 _lambertPatch = null;
                 var transferHasEncounter = false;
-                var transferApproachDistance = double.MaxValue;
                 for (var patchIndex = 0; patchIndex < _selectedEntry.FlightPlan.Patches.Count; patchIndex++)
                 {
                     var patch = _selectedEntry.FlightPlan.Patches[patchIndex];
-                    // If several patches encounter the destination, the last one wins.
                     if (patch.EndTransition == PatchTransition.Encounter && patch.EncounterBody?.Id == Destination?.Id)
                     {
                         transferHasEncounter = true;
-                        transferApproachDistance = patch.ClosestDistance;
                     }
                 }
 

@@ -1997,7 +1997,7 @@ public partial class Vehicle : Astronomical, IRenderer, IDisposable, IPatchedCon
             case FlightComputerAttitudeMode:
                 FlightComputer.ToggleAttitudeMode();
                 return;
-            case FlightComputerBurnMode burnMode:
+            case FlightComputerBurnMode:
                 // The toggle goes through SetEnum, so the auto-burn control lockout applies. Any
                 // other current mode toggles to Manual.
                 var newAutoMode = FlightComputer.BurnMode switch
