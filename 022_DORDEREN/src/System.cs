@@ -92,16 +92,14 @@ public struct DeLavalNozzleConfig
     public static GasConditions ComputeInletConditions(GasConditions upstreamConditions, float flowEfficiency)
     {
         // flowEfficiency is passed as the pressure argument of an isothermal step.
-        var state = GasProperties.IsothermalProcessByPressure(upstreamConditions, flowEfficiency);
-        return state;
+        return GasProperties.IsothermalProcessByPressure(upstreamConditions, flowEfficiency);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static GasConditions ComputeStagnationConditions(GasProperties gas, GasConditions inletConditions, float expansionEfficiency)
     {
         // The efficiency is passed where ComputePerformance passes an exit pressure ratio.
-        var state = gas.IsentropicProcessByPressure(inletConditions, expansionEfficiency);
-        return state;
+        return gas.IsentropicProcessByPressure(inletConditions, expansionEfficiency);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

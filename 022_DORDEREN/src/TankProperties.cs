@@ -258,8 +258,7 @@ public class SphericalTankTemplate : AsmbTankTemplate
         var radius = (float)(double)OuterRadius;
         var wallThickness = (float)(double)WallThickness;
 
-        var geometry = TankGeometry.ComputeSphericalTank(radius, wallThickness);
-        return geometry;
+        return TankGeometry.ComputeSphericalTank(radius, wallThickness);
     }
 }
 

@@ -166,8 +166,7 @@ public partial class VersionInfo : IComparable<VersionInfo>
         try
         {
             var json = await httpClient.GetStringAsync(uri);
-            var info = JsonSerializer.Deserialize<VersionMetaInfo>(json);
-            return info;
+            return JsonSerializer.Deserialize<VersionMetaInfo>(json);
         }
         catch (TaskCanceledException tc) when (!tc.CancellationToken.IsCancellationRequested)
         {
