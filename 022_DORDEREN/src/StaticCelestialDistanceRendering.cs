@@ -115,12 +115,12 @@ namespace DORDEREN
 
         public unsafe static void BuildPipeline()
         {
-            ShaderReference shaderReference0 = ModLibrary.Get<ShaderReference>("StaticCelestialDistanceVert");
-            ShaderReference shaderReference1 = ModLibrary.Get<ShaderReference>("StaticCelestialDistanceFrag");
+            ShaderReference vertexShader = ModLibrary.Get<ShaderReference>("StaticCelestialDistanceVert");
+            ShaderReference fragmentShader = ModLibrary.Get<ShaderReference>("StaticCelestialDistanceFrag");
             var shaderStageInfos = stackalloc VkPipelineShaderStageCreateInfo[]
             {
-                new() { Name = "main"u8.AsPointer(), Module = shaderReference0.Shader.Value, Stage = shaderReference0.Stage },
-                new() { Name = "main"u8.AsPointer(), Module = shaderReference1.Shader.Value, Stage = shaderReference1.Stage },
+                new() { Name = "main"u8.AsPointer(), Module = vertexShader.Shader.Value, Stage = vertexShader.Stage },
+                new() { Name = "main"u8.AsPointer(), Module = fragmentShader.Shader.Value, Stage = fragmentShader.Stage },
             };
 
             var shaderStages = new Span<VkPipelineShaderStageCreateInfo>(shaderStageInfos, 2);
