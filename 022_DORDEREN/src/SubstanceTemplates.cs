@@ -92,7 +92,7 @@ public class Gas : SubstancePhase
     {
         // E.g. MolarMass 0.004 gives about 2078.6.
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
-        get => (float)(8.31446261815324 / MolarMass);
+        get => (float)(Constants.UNIVERSAL_GAS_CONSTANT / MolarMass);
     }
 
     /// <summary>

@@ -32,5 +32,5 @@ public static class VehicleStructuralLimits
     /// ladder-follow owns the body.
     /// </summary>
     public static double ComputeLoadFactor(bool ladderFollowOwnsBody, double accelerationBodyMagnitude) =>
-        ladderFollowOwnsBody ? 0.0 : accelerationBodyMagnitude / 9.80665;
+        ladderFollowOwnsBody ? 0.0 : accelerationBodyMagnitude / Constants.STANDARD_GRAVITY;
 }
