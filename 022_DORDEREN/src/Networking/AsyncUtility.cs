@@ -12,7 +12,6 @@ public static class AsyncUtility
     public static CancellationTokenSource AddTimeoutTokenSource(CancellationToken token, int millisecondTimeout)
     {
         var timeoutTokenSource = new CancellationTokenSource(TimeSpan.FromMilliseconds(millisecondTimeout));
-        var combinedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(token, timeoutTokenSource.Token);
-        return combinedTokenSource;
+        return CancellationTokenSource.CreateLinkedTokenSource(token, timeoutTokenSource.Token);
     }
 }

@@ -50,9 +50,7 @@ public static class Network
 		// _peer.
 		_peer.OnPeerShuttingDown += PeerShuttingDown;
 
-		NetworkSession.StartNetworkResult result = server.Start(options, null);
-
-		return result;
+		return server.Start(options, null);
 	}
 
 	public static NetworkSession.StartNetworkResult StartHost(ServeOptions options, PlayerInfo hostPlayer)
@@ -63,9 +61,7 @@ public static class Network
 		_peer = server;
 		_peer.OnPeerShuttingDown += PeerShuttingDown;
 
-		NetworkSession.StartNetworkResult result = server.Start(options, hostPlayer);
-
-		return result;
+		return server.Start(options, hostPlayer);
 	}
 
 	public static async Task<NetworkSession.StartNetworkResult> JoinGame(ConnectOptions options, PlayerInfo player, CancellationToken token = default)

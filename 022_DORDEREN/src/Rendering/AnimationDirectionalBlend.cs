@@ -192,9 +192,8 @@ public class AnimationDirectionalBlend
         {
             // the associated equation for barycentric to world space,
             // interpolating positions based on weights
-            var fw = baryCentric[0] * this.Vertices[0].Position + baryCentric[1] * this.Vertices[1].Position
-                     + baryCentric[2] * this.Vertices[2].Position + baryCentric[3] * this.Vertices[3].Position;
-            return fw;
+            return baryCentric[0] * this.Vertices[0].Position + baryCentric[1] * this.Vertices[1].Position
+                   + baryCentric[2] * this.Vertices[2].Position + baryCentric[3] * this.Vertices[3].Position;
         }
 
         /// <summary>

@@ -282,9 +282,7 @@ public sealed class RenderImage : IRenderImage, IImageView, IImageSubresourceRan
 			SubresourceRange = inRange,
 		};
 
-		var view = _device.CreateImageView(in createInfo);
-
-		return view;
+		return _device.CreateImageView(in createInfo);
 	}
 
 	public void Rebuild(int inWidth, int inHeight)

@@ -81,9 +81,7 @@ public class Tetrahedron
 
     public static float3 BarycentricToPosition(float lambda0, float lambda1, float lambda2, float lambda3, float3 v0, float3 v1, float3 v2, float3 v3)
     {
-        var xyz = lambda0 * v0 + lambda1 * v1 + lambda2 * v2 + lambda3 * v3;
-
-        return xyz;
+        return lambda0 * v0 + lambda1 * v1 + lambda2 * v2 + lambda3 * v3;
     }
 
     /// <summary>

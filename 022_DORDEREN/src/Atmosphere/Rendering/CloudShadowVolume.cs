@@ -420,8 +420,7 @@ public partial class CloudShadowVolume : IDisposable
         double planetToCamSin = renderDistance_ / cameraDistanceFromPlanet; // Irrelevant if planetRadius > cameraDistanceFromPlanet as long as caller made sure these invariants were held
         double capAheadDistance = renderDistance_ + double.Sqrt(double.Max(maxCloudRadius * maxCloudRadius - planetRadius * planetRadius, 0d));
         double renderRadius = planetToCamSin * capAheadDistance; // Orthogonal distance from anchor centerline to farthest point of physical cloud mesh (edge of disk, not end of renderDistance of cloud shadow projector)
-        double desiredShadowVolumeDistance = cameraDistanceFromPlanet - renderRadius;
-        return desiredShadowVolumeDistance;
+        return cameraDistanceFromPlanet - renderRadius;
     }
 
     // Optionally done before or after frame workload cmd buffer submit

@@ -109,8 +109,7 @@ public class HableFilmicToneCurve
                     : 2));
 
             var segment = Segments[index];
-            float ret = segment.Eval(normX);
-            return ret;
+            return segment.Eval(normX);
         }
 
         public float EvalInv(float y)
@@ -196,8 +195,7 @@ public class HableFilmicToneCurve
     private static float EvalDerivativeLinearGamma(float m, float b, float g, float x)
     {
         // Derivative of (m*x + b)^g.
-        float ret = g * m * MathF.Pow(m * x + b, g - 1f);
-        return ret;
+        return g * m * MathF.Pow(m * x + b, g - 1f);
     }
 
     public static FullCurve CreateCurve(UserCurveParams userCurveParams)

@@ -1161,9 +1161,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             renderPassInfo.SetupGraphicsPipeline(ref desc);
 
             // Create & return the pipeline
-            var pipeline = _renderer.Device.CreateGraphicsPipeline(default, desc);
-            
-            return pipeline;
+            return _renderer.Device.CreateGraphicsPipeline(default, desc);
         }
 
         protected VertexInput? MakeMeshesVertexInput()
@@ -1215,8 +1213,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             };
             
             renderPassInfo.SetupGraphicsPipeline(ref desc);
-            var pipeline = _renderer.Device.CreateGraphicsPipeline(default, desc);
-            return pipeline;
+            return _renderer.Device.CreateGraphicsPipeline(default, desc);
         }
         
         protected VertexInput? MakeImpostorVertexInput()

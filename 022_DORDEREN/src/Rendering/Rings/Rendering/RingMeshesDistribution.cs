@@ -203,8 +203,7 @@ public class RingMeshesDistribution
         double pixelSizeInProjection = pixelSize / screenHalfHeight;
 
         // Using the pinhole camera model: Radius = Distance x PixelSizeInProjection / FocalLength
-        double r = distance * pixelSizeInProjection / focalLength;
-        return r;
+        return distance * pixelSizeInProjection / focalLength;
     }
     
     /// <summary>
@@ -272,8 +271,7 @@ public class RingMeshesDistribution
             double y = Math.Sqrt(Math.Max(0, radiusSquared - halfWeff * halfWeff));
             // Circle clipped to the band |x| <= a with a = halfWeff: 2·(a·sqrt(r² − a²) +
             // r²·asin(a/r)). With a = r this is π·r².
-            double area = 2.0 * (halfWeff * y + radiusSquared * SafeAsin(halfWeff / r));
-            return area;
+            return 2.0 * (halfWeff * y + radiusSquared * SafeAsin(halfWeff / r));
         }
         else
         {

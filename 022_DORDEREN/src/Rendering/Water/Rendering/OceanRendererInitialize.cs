@@ -59,8 +59,6 @@ public partial class OceanRenderer
 
         // Lets the target add its attachment formats before creation.
         _target.SetupGraphicsPipeline(ref createInfo);
-        var result = _renderer.Device.CreateGraphicsPipeline(default, createInfo, null);
-
-        return result;
+        return _renderer.Device.CreateGraphicsPipeline(default, createInfo, null);
     }
 }
