@@ -47,7 +47,7 @@ public static partial class TextTests
     public static void IncludePathsResolveBesideTheirSource()
     {
         var dir = Utf8.Path.GetDirectoryName("shaders/lit/mesh.frag"u8);
-        Assert.Equal("shaders/lit/common.glsl", ((String8)Utf8.Path.Combine(dir, "common.glsl"u8)).ToString());
+        Assert.Equal("shaders/lit/common.glsl", Utf8.Path.Combine(dir, "common.glsl"u8).ToString());
         Assert.Equal("/abs/x.glsl", Utf8.Path.Combine(dir, "/abs/x.glsl"u8).ToString());
         Assert.Equal("x.glsl", Utf8.Path.Combine(Utf8.Path.GetDirectoryName("mesh.frag"u8), "x.glsl"u8).ToString());
     }

@@ -217,7 +217,7 @@ public class ComputePipelineWrapper
         {
             Module = shaderReference.Shader.Value,
             Stage = VkShaderStageFlags.Compute,
-            Name = (byte*)"main"u8.AsPointer(),
+            Name = "main"u8.AsPointer(),
             SpecializationInfo = null,
         };
 

@@ -79,7 +79,7 @@ internal sealed class ViewportRenderSurface : IDisposable
             EnsureInitialized();
             IRenderPassInfo? target = _mainTarget;
             // A shared surface has no main target, so compositing falls back to the renderer.
-            return target as IRenderPassInfo ?? _renderer;
+            return target ?? _renderer;
         }
     }
 

@@ -43,8 +43,8 @@ public unsafe partial class ParticleRenderer<TUpdate, TRender>
         var fragmentShader = ModLibrary.Get<ShaderReference>(_fragmentShader);
         Span<VkPipelineShaderStageCreateInfo> stages =
         [
-            new VkPipelineShaderStageCreateInfo { Name = (byte*)"main"u8.AsPointer(), Module = vertexShader.Shader.Value, Stage = vertexShader.Stage },
-            new VkPipelineShaderStageCreateInfo { Name = (byte*)"main"u8.AsPointer(), Module = fragmentShader.Shader.Value, Stage = fragmentShader.Stage },
+            new VkPipelineShaderStageCreateInfo { Name = "main"u8.AsPointer(), Module = vertexShader.Shader.Value, Stage = vertexShader.Stage },
+            new VkPipelineShaderStageCreateInfo { Name = "main"u8.AsPointer(), Module = fragmentShader.Shader.Value, Stage = fragmentShader.Stage },
         ];
 
         VkPipelineInputAssemblyStateCreateInfo inputAssembly = new() { Topology = VkPrimitiveTopology.TriangleList };

@@ -154,8 +154,8 @@ public partial class ScreenspaceParticleRenderer<TUpdate, TRender>
         var fragmentShader = ModLibrary.Get<ShaderReference>("VolumetricParticlesCompositeFrag");
         Span<VkPipelineShaderStageCreateInfo> stages =
         [
-            new VkPipelineShaderStageCreateInfo { Name = (byte*)"main"u8.AsPointer(), Module = vertexShader.Shader.Value, Stage = vertexShader.Stage },
-            new VkPipelineShaderStageCreateInfo { Name = (byte*)"main"u8.AsPointer(), Module = fragmentShader.Shader.Value, Stage = fragmentShader.Stage },
+            new VkPipelineShaderStageCreateInfo { Name = "main"u8.AsPointer(), Module = vertexShader.Shader.Value, Stage = vertexShader.Stage },
+            new VkPipelineShaderStageCreateInfo { Name = "main"u8.AsPointer(), Module = fragmentShader.Shader.Value, Stage = fragmentShader.Stage },
         ];
 
         VkPipelineVertexInputStateCreateInfo vertexInput = new();

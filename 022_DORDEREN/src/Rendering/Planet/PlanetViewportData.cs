@@ -77,12 +77,12 @@ public class PlanetViewportData : IDisposable
         // camera-relative position.
         MeshMatrix = (tilt * localScale * rotationMatrix * translation).Pack();
         RotationMatrix = rotationMatrix.Pack();
-        TextureRotation = float4x4.CreateFromQuaternion(((doubleQuat)qCCE2CCF).Pack());
+        TextureRotation = float4x4.CreateFromQuaternion(qCCE2CCF.Pack());
         TextureMatrix = TextureRotation;
 
         var localMeshMatrix = surface2Mean * rotationMatrix;
         LocalMeshMatrix = localMeshMatrix.Pack();
-        _meshGenerationTextureRotationExact = rotationMatrix * double4x4.CreateFromQuaternion((doubleQuat)qCCE2CCF);
+        _meshGenerationTextureRotationExact = rotationMatrix * double4x4.CreateFromQuaternion(qCCE2CCF);
         _meshGenerationTextureRotation = _meshGenerationTextureRotationExact.Pack();
         
         var localMeshRotation = double4x4.Identity;

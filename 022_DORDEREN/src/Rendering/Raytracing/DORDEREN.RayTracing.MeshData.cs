@@ -44,7 +44,7 @@ namespace DORDEREN.Rendering.Raytracing
             // storage buffer and one sampler).
             DescriptorPool = device.CreateDescriptorPool(new DescriptorPoolEx.CreateInfo
             {
-                MaxSets = (int)(renderer.MaxFramesInFlight * 2),
+                MaxSets = renderer.MaxFramesInFlight * 2,
                 PoolSizes = [
                     new Ellatix.VulkanApi.VkDescriptorPoolSize
                     {

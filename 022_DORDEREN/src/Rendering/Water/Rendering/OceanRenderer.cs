@@ -306,7 +306,7 @@ public partial class OceanRenderer : IDisposable
         var width = textureAsset.Texture.Width;
         var height = textureAsset.Texture.Height;
 
-        var data = (Span<byte>)textureAsset.Texture.Data;
+        var data = textureAsset.Texture.Data;
         var format = VkUtils.ToVkFormat(textureAsset.Texture.Format);
 
         var px = uv.X * width - 0.5f;
@@ -347,10 +347,10 @@ public partial class OceanRenderer : IDisposable
             var rowPitch = (int)textureAsset.Texture.RowPitch(0);
             var bpp = (int)TextureAsset.BytesPerTexel(format);
 
-            s00 = data[(int)(y0 * rowPitch + x0 * bpp)] / 255f;
-            s10 = data[(int)(y0 * rowPitch + x1 * bpp)] / 255f;
-            s01 = data[(int)(y1 * rowPitch + x0 * bpp)] / 255f;
-            s11 = data[(int)(y1 * rowPitch + x1 * bpp)] / 255f;
+            s00 = data[y0 * rowPitch + x0 * bpp] / 255f;
+            s10 = data[y0 * rowPitch + x1 * bpp] / 255f;
+            s01 = data[y1 * rowPitch + x0 * bpp] / 255f;
+            s11 = data[y1 * rowPitch + x1 * bpp] / 255f;
         }
 
         var top = s00 + fx * (s10 - s00);
