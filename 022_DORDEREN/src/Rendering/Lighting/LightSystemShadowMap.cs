@@ -91,7 +91,6 @@ public class LightSystemShadowMap : IDisposable
         AtlasSize = inAtlasSize;
 
         var frameCtx = _renderSystem.DeviceContext;
-        var device = frameCtx.Device;
         _framesInFlight =  frameCtx.RenderContext.FramesInFlight;
 
         var maxCount = (int)_maxShadowCasters;
@@ -155,7 +154,6 @@ public class LightSystemShadowMap : IDisposable
     /// </summary>
     private void CreateStorageBuffer(out ByteSize outInstanceStride, out TransientVkBuffer outBuffer)
     {
-        var device = _renderSystem.DeviceContext.Device;
         var srcAlign = Utils.MinUniformBufferOffsetAlignment;
 
         // One float4x4 slot per shadow face.
