@@ -8,7 +8,7 @@ namespace DORDEREN.Networking;
 
 public class NetworkClient : NetworkPeer
 {
-    private NetStatus _netNetStatus;
+    private NetStatus _netStatus;
 
     public async Task<NetworkSession.StartNetworkResult> JoinGame(ConnectOptions options, PlayerInfo playerInfo,
         CancellationToken token = default)
@@ -24,7 +24,7 @@ public class NetworkClient : NetworkPeer
     public override void Shutdown()
     {
         base.Shutdown();
-        _netNetStatus = NetStatus.NotInGame;
+        _netStatus = NetStatus.NotInGame;
     }
 
 
@@ -49,7 +49,7 @@ public class NetworkClient : NetworkPeer
         var waitToken = waitTokenSource.Token;
         try
         {
-            _netNetStatus = NetStatus.JoiningGame;
+            _netStatus = NetStatus.JoiningGame;
             JoinGameResponseMessage.MessageExecutionHandler += ExecuteJoinGameResponse;
             try
             {
@@ -62,25 +62,25 @@ public class NetworkClient : NetworkPeer
                 return NetworkSession.StartNetworkResult.FailedToSend;
             }
 
-            while (_netNetStatus == NetStatus.JoiningGame)
+            while (_netStatus == NetStatus.JoiningGame)
             {
                 await Task.Delay(100, waitToken);
             }
 
-            return _netNetStatus == NetStatus.InGame
+            return _netStatus == NetStatus.InGame
                 ? NetworkSession.StartNetworkResult.Success
                 : NetworkSession.StartNetworkResult.FailedToConnect;
         }
-        catch (OperationCanceledException oCex)
+        catch (OperationCanceledException)
         {
             Shutdown();
-            _netNetStatus = NetStatus.NotInGame;
+            _netStatus = NetStatus.NotInGame;
             return token.IsCancellationRequested ? NetworkSession.StartNetworkResult.Cancelled : NetworkSession.StartNetworkResult.TimedOut;
         }
         catch (Exception otherE)
         {
             Shutdown();
-            _netNetStatus = NetStatus.NotInGame;
+            _netStatus = NetStatus.NotInGame;
             Log.Error(otherE.Message);
             return NetworkSession.StartNetworkResult.FailedToConnect;
         }
@@ -102,7 +102,7 @@ public class NetworkClient : NetworkPeer
 
         Players.Set(message.Players);
         Universe.DeserializeSave(message.UniverseData);
-        _netNetStatus = NetStatus.InGame;
+        _netStatus = NetStatus.InGame;
     }
 
     private bool IsGameServer(ClientId clientId) => clientId == GameAuthorityId;
