@@ -22,7 +22,7 @@ public class OceanRenderData(Device device)
     // Ocean renderer matrices and data
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private Device vx = device;
+    private Device _device = device;
 
     public VkDescriptorSet[] OceanDataDescriptorSets = null!;
 
@@ -82,7 +82,7 @@ public class OceanRenderData(Device device)
         _oceanDynamicDataMemory.Unmap();
         _oceanDynamicDataBuffer.Dispose();
 
-        vx.DestroyDescriptorPool(_oceanDataDescriptorPool, VkAllocator.Null);
+        _device.DestroyDescriptorPool(_oceanDataDescriptorPool, VkAllocator.Null);
     }
 
     public static OceanRenderData Create(AtmosphericBody body,
