@@ -156,7 +156,7 @@ public static class ShadowUtils
     {
         // Exactly FRUSTUM_CORNER_COUNT entries are written, so a longer span keeps its extra
         // contents.
-        if (outFrustumCorners.Length < 8)
+        if (outFrustumCorners.Length < FRUSTUM_CORNER_COUNT)
         {
             throw new ArgumentException("outFrustumCorners must have length >= 8");
         }
@@ -201,7 +201,7 @@ public static class ShadowUtils
 
     public static void ComputeFrustumSliceCornersWs(Camera inCamera, float inSliceNear, float inSliceFar, Span<float3> outFrustumCorners)
     {
-        if (outFrustumCorners.Length < 8)
+        if (outFrustumCorners.Length < FRUSTUM_CORNER_COUNT)
         {
             throw new ArgumentException("outFrustumCorners must have length >= 8");
         }
@@ -243,7 +243,7 @@ public static class ShadowUtils
     /// </summary>
     public static void ComputeFrustumSliceCornersVs(Camera inCamera, float inSliceNear, float inSliceFar, Span<float3> outCorners)
     {
-        if (outCorners.Length < 8)
+        if (outCorners.Length < FRUSTUM_CORNER_COUNT)
         {
             throw new ArgumentException("outCorners must have length >= 8");
         }
