@@ -1538,14 +1538,14 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
                 // Registration follows influence order, so the strongest lights claim shadow slots
                 // first. uint.MaxValue means the light got no slot.
                 light.ShadowIndex = ShadowMap.Register(light, tileSize, out var shadowData);
-                if (light.ShadowIndex != uint.MaxValue)
+                if (light.ShadowIndex != Light.INVALID_SHADOW_INDEX)
                 {
                     _shadowData[light.ShadowIndex] = shadowData;
                     _shadowCastingLights[_shadowCastingLightCount++] = light;
                 }
             }
             else
-                light.ShadowIndex = uint.MaxValue;
+                light.ShadowIndex = Light.INVALID_SHADOW_INDEX;
 
             // Signed depth along the camera forward axis; negative for lights behind the camera.
             var viewZ = (float)double3.Dot(light.Position, cameraForward);
@@ -2152,7 +2152,7 @@ public class ClusteredLightSystem : ILightSystem, IDisposable, IDescriptorSetWra
             var light = lights[i];
             if (light.Type != inType)
                 continue;
-            if (inShadowCastersOnly && light.ShadowIndex == uint.MaxValue)
+            if (inShadowCastersOnly && light.ShadowIndex == Light.INVALID_SHADOW_INDEX)
                 continue;
 
             if (inType == ELightType.Point)

@@ -349,7 +349,7 @@ public class LightSystemShadowMap : IDisposable
         // four buffer slots.
         if ((inLight.Flags & ELightFlags.CastsShadows) == 0 || _tileRects.Count >= _maxShadowCasters)
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         // Use allocated tile region (which must accomodate 4 corner viewport sub-tiles)
@@ -359,7 +359,7 @@ public class LightSystemShadowMap : IDisposable
         // to the buffer.
         if (tileSize < 16 || !_rectPacker.TryPack(tileSize, tileSize, out var packRect))
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         // One uniquely made projection, but 4 view projection matrices for each corner
@@ -403,14 +403,14 @@ public class LightSystemShadowMap : IDisposable
         if ((inLight.Flags & ELightFlags.CastsShadows) == 0 ||
             _tileRects.Count >= _maxShadowCasters)
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         var tileSize = ShrinkTileToFit(inTileSize);
 
         if (tileSize < 16 || !_rectPacker.TryPack(tileSize, tileSize, out var packRect))
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         float3 pos = float3.Pack(ref inLight.Position);
