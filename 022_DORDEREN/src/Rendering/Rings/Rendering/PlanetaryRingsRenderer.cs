@@ -433,10 +433,10 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // Orbital rings give their angles against the Cce frame, so the rotation is chained
             // through the parent's Cce-to-Cci rotation and the plane angles are then read back
             // out.
-            var Orb2CciQuat_as_Cci2Cce = doubleQuat.Concatenate(orb2CceQuat, celestial.Parent.GetCce2Cci());
+            var orb2CciQuat = doubleQuat.Concatenate(orb2CceQuat, celestial.Parent.GetCce2Cci());
             
             Orbit.GetPlaneAnglesFromOrb2Reference(
-                Orb2CciQuat_as_Cci2Cce,
+                orb2CciQuat,
                 out var ascNodeFromMapping,
                 out var inclinationFromMapping,
                 out var argP
