@@ -65,13 +65,12 @@ public static partial class StaticObjectAssetBundler
 
     private static T Texture<T>(FileInfo png) where T : TextureReference, new()
     {
-        T texture = new()
+        return new()
         {
             Id = null,
             Category = TextureCategory.Vessel,
             LocalPath = "Textures/" + Path.GetFileNameWithoutExtension(png.Name) + ".ktx2"
         };
-        return texture;
     }
 
     /// <summary>One sub-object of this model set's mesh-atlas - a single mesh its bundles place as a unit.</summary>

@@ -453,12 +453,10 @@ public static class Utils
 
         WriteBindings(bindings, shaderStageFlags, bindingCounts);
 
-        var layout = renderer.Device.CreateDescriptorSetLayout(new Ellatix.VulkanApi.Abstractions.DescriptorSetLayoutEx.CreateInfo
+        return renderer.Device.CreateDescriptorSetLayout(new Ellatix.VulkanApi.Abstractions.DescriptorSetLayoutEx.CreateInfo
         {
             Bindings = bindings
         });
-
-        return layout;
     }
 
     public static VkImageMemoryBarrier CreateBarrier(VkImage image, VkImageLayout oldLayout, VkImageLayout newLayout, 

@@ -218,14 +218,12 @@ public class OceanRenderData(Device device)
 
     private static VkDescriptorImageInfo GetHeightMapImageInfo(VkImageView heightView, VkSampler sampler)
     {
-        var heightMapImageInfo = new VkDescriptorImageInfo()
+        return new VkDescriptorImageInfo()
         {
             ImageView = heightView,
             ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
             Sampler = sampler,
         };
-
-        return heightMapImageInfo;
     }
 
     private void WriteDescriptorSet(Core.Renderer renderer, int frameIndex)
@@ -255,7 +253,7 @@ public class OceanRenderData(Device device)
             terrainMaxHeight = (float)heightReference.Maximum;
         }
 
-        var oceanData = new StaticOceanData()
+        return new StaticOceanData()
         {
             OceanRadius = (float)oceanRadius,
             OceanLevel = (float)oceanLevel,
@@ -275,8 +273,6 @@ public class OceanRenderData(Device device)
             TerrainMinHeight = terrainMinHeight,
             TerrainMaxHeight = terrainMaxHeight,
         };
-
-        return oceanData;
     }
 
     // Calculate and Update Ocean Tangent Frame.

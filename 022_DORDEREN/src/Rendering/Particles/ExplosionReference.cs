@@ -203,7 +203,7 @@ public sealed class ExplosionReference : SerializedId, IKeyed
             return null;
         }
 
-        var stage = new ExplosionEmitterRef
+        return new ExplosionEmitterRef
         {
             Id               = volumeRef.FallbackEmitterId,
             Delay            = volumeRef.Delay,
@@ -212,8 +212,6 @@ public sealed class ExplosionReference : SerializedId, IKeyed
             MaxPressurePa    = volumeRef.MaxPressurePa,
             Resolved         = resolved,
         };
-
-        return stage;
     }
 
     /// <summary>

@@ -208,15 +208,13 @@ public class Cmaa2Renderer : IDisposable
     private BufferEx CreateStorageBuffer(string name, ByteSize size,
         VkBufferUsageFlags extraUsage = default)
     {
-        var buffer = _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
+        return _renderer.Allocator.CreateBuffer(new BufferEx.CreateInfo
         {
             Name = name,
             BufferSize = size,
             BufferUsage = VkBufferUsageFlags.StorageBuffer | extraUsage,
             AllocRequiredProperties = VkMemoryPropertyFlags.DeviceLocal,
         });
-
-        return buffer;
     }
 
     private void InitializeControlData()
