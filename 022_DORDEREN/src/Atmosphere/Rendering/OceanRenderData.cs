@@ -22,7 +22,7 @@ public class OceanRenderData(Device device)
     // Ocean renderer matrices and data
 
     [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-    private Device vx = device;
+    private Device _device = device;
 
     public VkDescriptorSet[] OceanDataDescriptorSets = null!;
 
@@ -82,7 +82,7 @@ public class OceanRenderData(Device device)
         _oceanDynamicDataMemory.Unmap();
         _oceanDynamicDataBuffer.Dispose();
 
-        vx.DestroyDescriptorPool(_oceanDataDescriptorPool, VkAllocator.Null);
+        _device.DestroyDescriptorPool(_oceanDataDescriptorPool, VkAllocator.Null);
     }
 
     public static OceanRenderData Create(AtmosphericBody body,
@@ -218,14 +218,12 @@ public class OceanRenderData(Device device)
 
     private static VkDescriptorImageInfo GetHeightMapImageInfo(VkImageView heightView, VkSampler sampler)
     {
-        var heightMapImageInfo = new VkDescriptorImageInfo()
+        return new VkDescriptorImageInfo()
         {
             ImageView = heightView,
             ImageLayout = VkImageLayout.ShaderReadOnlyOptimal,
             Sampler = sampler,
         };
-
-        return heightMapImageInfo;
     }
 
     private void WriteDescriptorSet(Core.Renderer renderer, int frameIndex)
@@ -255,7 +253,7 @@ public class OceanRenderData(Device device)
             terrainMaxHeight = (float)heightReference.Maximum;
         }
 
-        var oceanData = new StaticOceanData()
+        return new StaticOceanData()
         {
             OceanRadius = (float)oceanRadius,
             OceanLevel = (float)oceanLevel,
@@ -275,8 +273,6 @@ public class OceanRenderData(Device device)
             TerrainMinHeight = terrainMinHeight,
             TerrainMaxHeight = terrainMaxHeight,
         };
-
-        return oceanData;
     }
 
     // Calculate and Update Ocean Tangent Frame.

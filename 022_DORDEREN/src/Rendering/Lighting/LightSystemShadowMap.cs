@@ -91,7 +91,6 @@ public class LightSystemShadowMap : IDisposable
         AtlasSize = inAtlasSize;
 
         var frameCtx = _renderSystem.DeviceContext;
-        var device = frameCtx.Device;
         _framesInFlight =  frameCtx.RenderContext.FramesInFlight;
 
         var maxCount = (int)_maxShadowCasters;
@@ -155,7 +154,6 @@ public class LightSystemShadowMap : IDisposable
     /// </summary>
     private void CreateStorageBuffer(out ByteSize outInstanceStride, out TransientVkBuffer outBuffer)
     {
-        var device = _renderSystem.DeviceContext.Device;
         var srcAlign = Utils.MinUniformBufferOffsetAlignment;
 
         // One float4x4 slot per shadow face.
@@ -351,7 +349,7 @@ public class LightSystemShadowMap : IDisposable
         // four buffer slots.
         if ((inLight.Flags & ELightFlags.CastsShadows) == 0 || _tileRects.Count >= _maxShadowCasters)
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         // Use allocated tile region (which must accomodate 4 corner viewport sub-tiles)
@@ -361,7 +359,7 @@ public class LightSystemShadowMap : IDisposable
         // to the buffer.
         if (tileSize < 16 || !_rectPacker.TryPack(tileSize, tileSize, out var packRect))
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         // One uniquely made projection, but 4 view projection matrices for each corner
@@ -405,14 +403,14 @@ public class LightSystemShadowMap : IDisposable
         if ((inLight.Flags & ELightFlags.CastsShadows) == 0 ||
             _tileRects.Count >= _maxShadowCasters)
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         var tileSize = ShrinkTileToFit(inTileSize);
 
         if (tileSize < 16 || !_rectPacker.TryPack(tileSize, tileSize, out var packRect))
         {
-            return uint.MaxValue;
+            return Light.INVALID_SHADOW_INDEX;
         }
 
         float3 pos = float3.Pack(ref inLight.Position);
