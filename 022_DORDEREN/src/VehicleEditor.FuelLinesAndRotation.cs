@@ -908,7 +908,7 @@ namespace DORDEREN
             var ray = new Ray(partWorld, dir);
             Part? hitPart = null;
             double distance = double.MaxValue;
-            double3 hitDirectionOnPart = default;
+            double3 hitNormalOnPart = default;
             // The nearest hit among the parent's SubParts is kept.
             foreach (Part other in parent.SubParts)
             {
@@ -918,7 +918,7 @@ namespace DORDEREN
                         out double hitDistanceEgo,
                         out _,
                         out _,
-                        out double3 hitDirection,
+                        out double3 hitNormal,
                         out _,
                         out _))
                 {
@@ -926,7 +926,7 @@ namespace DORDEREN
                     {
                         hitPart = other;
                         distance = hitDistanceEgo;
-                        hitDirectionOnPart = hitDirection;
+                        hitNormalOnPart = hitNormal;
                     }
                 }
             }
@@ -939,7 +939,7 @@ namespace DORDEREN
             // Maps vehicle-asmb values into the part's parent frame.
             doubleQuat parentVehicleAsmb2Parent = doubleQuat.Inverse(part.ParentAsmb2VehicleAsmb);
             double3 surfaceNormalInPartFrame = Double3Ex.NormalizeOrZero(Double3Ex.Transform(
-                Double3Ex.Transform(hitDirectionOnPart, hitPart.Asmb2VehicleAsmb),
+                Double3Ex.Transform(hitNormalOnPart, hitPart.Asmb2VehicleAsmb),
                 parentVehicleAsmb2Parent));
             if (surfaceNormalInPartFrame.LengthSquared() < 1e-10)
             {

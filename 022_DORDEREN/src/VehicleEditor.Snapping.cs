@@ -394,13 +394,13 @@ namespace DORDEREN
                     if (ReferenceEquals(subPart, Highlighted))
                         continue;
 
-                    if (!subPart.RayCastEgoSubPart(in matrixVehicleAsmb2Ego, ray, out var t, out var _, out var _, out var hitDirection, out var _, out var _))
+                    if (!subPart.RayCastEgoSubPart(in matrixVehicleAsmb2Ego, ray, out var t, out var _, out var _, out var hitNormal, out var _, out var _))
                         continue;
                     if (distance > t)
                     {
                         target = subPart;
                         distance = t;
-                        direction = hitDirection;
+                        direction = hitNormal;
                     }
                 }
             }
