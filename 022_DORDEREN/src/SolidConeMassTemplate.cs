@@ -23,8 +23,8 @@ public class SolidConeMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var height = (float)(double)(double)Height;
-        var radius = (float)(double)(double)Radius;
+        var height = (float)(double)Height;
+        var radius = (float)(double)Radius;
         return MassGeometry.ComputeSolidCone(height, radius, sweepAngle);
     }
 }

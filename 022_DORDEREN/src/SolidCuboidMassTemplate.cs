@@ -26,9 +26,9 @@ public class SolidCuboidMassTemplate : AsmbGeometricMassTemplate
 
     public override MassGeometry GetMassGeometryPaf()
     {
-        var lengthX = (float)(double)(double)LengthX;
-        var lengthY = (float)(double)(double)LengthY;
-        var lengthZ = (float)(double)(double)LengthZ;
+        var lengthX = (float)(double)LengthX;
+        var lengthY = (float)(double)LengthY;
+        var lengthZ = (float)(double)LengthZ;
         return MassGeometry.ComputeSolidCuboid(lengthX, lengthY, lengthZ);
     }
 }

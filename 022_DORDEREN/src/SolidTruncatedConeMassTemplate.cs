@@ -26,9 +26,9 @@ public class SolidTruncatedConeMassTemplate : AsmbRevolvedMassTemplate
 
     protected override MassGeometry GetRevolvedGeometryPaf(float sweepAngle)
     {
-        var height = (float)(double)(double)Height;
-        var baseRadius = (float)(double)(double)BaseRadius;
-        var topRadius = (float)(double)(double)TopRadius;
+        var height = (float)(double)Height;
+        var baseRadius = (float)(double)BaseRadius;
+        var topRadius = (float)(double)TopRadius;
         return MassGeometry.ComputeSolidTruncatedCone(height, baseRadius, topRadius, sweepAngle);
     }
 }
