@@ -100,12 +100,16 @@ public unsafe struct ImGuiWindow
     [FieldOffset(294)] public sbyte HiddenFramesForRenderOnly;
     [FieldOffset(295)] public sbyte DisableInputsFrames;
     /// <summary>
-    /// These four condition fields each take a single byte, at offsets 296 to 299.
+    /// These four condition fields are 8-bit bitfields, each a single byte at offsets 296 to 299.
     /// </summary>
-    [FieldOffset(296)] public ImGuiCond SetWindowPosAllowFlags;
-    [FieldOffset(297)] public ImGuiCond SetWindowSizeAllowFlags;
-    [FieldOffset(298)] public ImGuiCond SetWindowCollapsedAllowFlags;
-    [FieldOffset(299)] public ImGuiCond SetWindowDockAllowFlags;
+    [FieldOffset(296)] private byte _setWindowPosAllowFlags;
+    [FieldOffset(297)] private byte _setWindowSizeAllowFlags;
+    [FieldOffset(298)] private byte _setWindowCollapsedAllowFlags;
+    [FieldOffset(299)] private byte _setWindowDockAllowFlags;
+    public ImGuiCond SetWindowPosAllowFlags { readonly get => (ImGuiCond)_setWindowPosAllowFlags; set => _setWindowPosAllowFlags = (byte)value; }
+    public ImGuiCond SetWindowSizeAllowFlags { readonly get => (ImGuiCond)_setWindowSizeAllowFlags; set => _setWindowSizeAllowFlags = (byte)value; }
+    public ImGuiCond SetWindowCollapsedAllowFlags { readonly get => (ImGuiCond)_setWindowCollapsedAllowFlags; set => _setWindowCollapsedAllowFlags = (byte)value; }
+    public ImGuiCond SetWindowDockAllowFlags { readonly get => (ImGuiCond)_setWindowDockAllowFlags; set => _setWindowDockAllowFlags = (byte)value; }
     [FieldOffset(300)] public Ellatix.Numerics.float2 SetWindowPosVal;
     [FieldOffset(308)] public Ellatix.Numerics.float2 SetWindowPosPivot;
     /// <summary>
@@ -162,14 +166,30 @@ public unsafe struct ImGuiWindow
     [FieldOffset(1160)] public int MemoryDrawListVtxCapacity;
     [FieldOffset(1164)] public Bool8 MemoryCompacted;
     /// <summary>
-    /// DockIsActive, DockNodeIsVisible, DockTabIsVisible and DockTabWantClose all share offset
-    /// 1165. They overlap in this layout, so writing any one of them changes what the other three
-    /// read.
+    /// DockIsActive, DockNodeIsVisible, DockTabIsVisible and DockTabWantClose are one-bit
+    /// bitfields (bits 0 to 3) of the byte at 1165.
     /// </summary>
-    [FieldOffset(1165)] public Bool8 DockIsActive;
-    [FieldOffset(1165)] public Bool8 DockNodeIsVisible;
-    [FieldOffset(1165)] public Bool8 DockTabIsVisible;
-    [FieldOffset(1165)] public Bool8 DockTabWantClose;
+    [FieldOffset(1165)] private byte _dockBits;
+    public Bool8 DockIsActive
+    {
+        get => (_dockBits & 0x01) != 0;
+        set => _dockBits = (byte)((_dockBits & ~0x01) | (value ? 0x01 : 0));
+    }
+    public Bool8 DockNodeIsVisible
+    {
+        get => (_dockBits & 0x02) != 0;
+        set => _dockBits = (byte)((_dockBits & ~0x02) | (value ? 0x02 : 0));
+    }
+    public Bool8 DockTabIsVisible
+    {
+        get => (_dockBits & 0x04) != 0;
+        set => _dockBits = (byte)((_dockBits & ~0x04) | (value ? 0x04 : 0));
+    }
+    public Bool8 DockTabWantClose
+    {
+        get => (_dockBits & 0x08) != 0;
+        set => _dockBits = (byte)((_dockBits & ~0x08) | (value ? 0x08 : 0));
+    }
     /// <summary>
     /// DockOrder is a short at 1166, immediately after the shared byte at 1165.
     /// </summary>
