@@ -15,10 +15,9 @@ public unsafe struct ImGuiTextBuffer
     public ImVector<byte> Buf;
 
     /// <summary>
-    /// The <c>EmptyString</c> field.
+    /// The static <c>EmptyString</c> field: shared by all buffers, not part of the native layout.
     /// </summary>
-    [FieldOffset(0x0000)]
-    public fixed byte EmptyString[1];
+    public static readonly byte[] EmptyString = new byte[1];
 
     /// <summary>
     /// Creates a new instance of <see cref="ImGuiTextBuffer"/>.
@@ -43,10 +42,7 @@ public unsafe struct ImGuiTextBufferPtr(ImGuiTextBuffer* ptr) : INullable
     /// </summary>
     public bool IsNull()
     {
-        // Buf and EmptyString share offset 0, so EmptyString reads the first byte of the ImVector
-        // header rather than any separate storage. The null check below covers only the wrapper's
-        // own pointer; EmptyString dereferences Ptr without checking it, so IsNull should be
-        // consulted first.
+        // The null check below covers only the wrapper's own pointer.
         return (nint)Ptr == nint.Zero;
     }
 
@@ -64,5 +60,5 @@ public unsafe struct ImGuiTextBufferPtr(ImGuiTextBuffer* ptr) : INullable
     /// See <see cref="ImGuiTextBuffer.EmptyString"/>.
     /// <remarks>This is an empty string.</remarks>
     /// </summary>
-    public Span<byte> EmptyString => MemoryMarshal.CreateSpan(ref Ptr->EmptyString[0], 1);
+    public Span<byte> EmptyString => ImGuiTextBuffer.EmptyString;
 }
