@@ -257,19 +257,36 @@ public struct ImFontConfigPtr : INullable
 public struct ImFontGlyph
 {
     /// <summary>
-    /// These four fields overlay the same 4 bytes at offset 0, so each reads or writes the whole
-    /// word rather than a separate value. Writing any one of them replaces what the others read.
+    /// Colored (1 bit), Visible (1 bit), SourceIdx (4 bits) and Codepoint (26 bits) are bitfields
+    /// of the same word at offset 0.
     /// </summary>
-    [FieldOffset(0)] public uint Colored;
-    [FieldOffset(0)] public uint Visible;
+    [FieldOffset(0)] private uint _flagsAndCodepoint;
+    public uint Colored
+    {
+        get => _flagsAndCodepoint & 1u;
+        set => _flagsAndCodepoint = (_flagsAndCodepoint & ~1u) | (value & 1u);
+    }
+    public uint Visible
+    {
+        get => (_flagsAndCodepoint >> 1) & 1u;
+        set => _flagsAndCodepoint = (_flagsAndCodepoint & ~(1u << 1)) | ((value & 1u) << 1);
+    }
     /// <summary>
     ///     Index of source in parent font
     /// </summary>
-    [FieldOffset(0)] public uint SourceIdx;
+    public uint SourceIdx
+    {
+        get => (_flagsAndCodepoint >> 2) & 0xFu;
+        set => _flagsAndCodepoint = (_flagsAndCodepoint & ~(0xFu << 2)) | ((value & 0xFu) << 2);
+    }
     /// <summary>
     ///     0x0000..0x10FFFF // Codepoint represented by this glyph.
     /// </summary>
-    [FieldOffset(0)] public uint Codepoint;
+    public uint Codepoint
+    {
+        get => _flagsAndCodepoint >> 6;
+        set => _flagsAndCodepoint = (_flagsAndCodepoint & 0x3Fu) | ((value & 0x03FFFFFFu) << 6);
+    }
     /// <summary>
     ///     // Distance to next character (= data from font + ImFontConfig::GlyphExtraAdvanceX)
     /// </summary>
