@@ -154,6 +154,8 @@ public static class AccelerationStructureUtils
                 default,
                 default);
             commandBuffer.End();
+            // The build must finish before the scratch buffer is disposed below.
+            stagingPool.Submit().Wait();
 
         }       
         
@@ -285,6 +287,8 @@ public static class AccelerationStructureUtils
             commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
             commandBuffer.BuildAccelerationStructuresKHR([buildInfo], [pRangeInfo]);
             commandBuffer.End();
+            // The build must finish before the scratch and instance buffers are disposed below.
+            stagingPool.Submit().Wait();
         }
 
         // Get DeviceAddress
