@@ -237,6 +237,13 @@ public partial class PlanetaryRingsRenderer : IDisposable
         // zero-length, even with no current system or no ringed bodies.
         _maxMeshCount = 1;
         _maxImpostorCount = 1;
+
+        // All existing per-planet data is released before the map is rebuilt, so bodies missing
+        // from the current system leave no entry behind.
+        foreach (var renderData in PlanetToRingsRenderData.Values)
+            renderData.Dispose();
+
+        PlanetToRingsRenderData.Clear();
         
         // PopulatePlanets
         if( Universe.CurrentSystem is null ) return;           
