@@ -86,7 +86,7 @@ namespace DORDEREN
 			// registered with.
 			materialData.Sampler = TextureSystem.SamplerRepeatHandle;
 			materialData.AlbedoColor = float4.One;
-			materialData.NormalTexture = (materialRef.NormalReference != null)? materialRef.NormalReference.Get().BindlessHandle : TextureSystem.DefaultWhiteTexture.BindlessHandle;
+			materialData.NormalTexture = (materialRef.NormalReference != null)? materialRef.NormalReference.Get().BindlessHandle : TextureReference.EmptyNormal.BindlessHandle;
 			materialData.RoughMetallicAOTexture = (materialRef.PBRMap != null) ? materialRef.PBRMap.Get().BindlessHandle : TextureSystem.DefaultWhiteTexture.BindlessHandle;
 			materialData.RoughnessMetalScale = float4.One;
 			materialData.EmissiveTexture = (materialRef.EmissiveMap != null)? materialRef.EmissiveMap.Get().BindlessHandle : TextureSystem.DefaultBlackTexture.BindlessHandle;
