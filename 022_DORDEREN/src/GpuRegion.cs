@@ -42,6 +42,7 @@ public readonly struct GpuRegion : IDisposable
 		// Paired with Profiler.Gpu.End in Dispose. Nested regions must end in reverse order, which
 		// a using declaration gives.
 		Profiler.Gpu.Begin(tag, commandBuffer);
+		BeginDebugLabel(commandBuffer, tag.RawBytes, tag.ColorF4);
 	}
 
 	/// <summary>
@@ -54,6 +55,7 @@ public readonly struct GpuRegion : IDisposable
 	{
 		_commandBuffer = commandBuffer;
 		Profiler.Gpu.Begin(tag, commandBuffer);
+		BeginDebugLabelWithDetail(commandBuffer, tag.RawBytes, detail, tag.ColorF4);
 	}
 
 	/// <summary>
@@ -138,6 +140,7 @@ public readonly struct GpuRegion : IDisposable
 	public void Dispose()
 	{
 		// Ends the region opened by the constructor on the stored buffer.
+		EndDebugLabel(_commandBuffer);
 		Profiler.Gpu.End(_commandBuffer);
 	}
 }
