@@ -48,6 +48,7 @@ public class CharacterReference : SerializedId, IKeyed
 
     [XmlIgnore]
     private bool _isReference;
+    public override bool IsReference() => _isReference;
 
     public override SerializedId Populate() => throw new NotImplementedException();
 
@@ -57,12 +58,13 @@ public class CharacterReference : SerializedId, IKeyed
     { }
 
     /// <summary>
-    /// Creates a reference-only instance for an Id. The hash is set here rather than during a data
-    /// load.
+    /// Creates a reference-only instance for an Id. The hash and referenceable flag are set here
+    /// rather than during a data load.
     /// </summary>
     public CharacterReference(string characterId)
     {
         Id = characterId;
+        IsReferenceable = !string.IsNullOrEmpty(Id);
         SetHash();
         _isReference = true;
     }

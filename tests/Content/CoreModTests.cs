@@ -57,6 +57,18 @@ public class CoreModTests
     }
 
     /// <summary>
+    /// A character named only by Id, as a vehicle's default save names its kitten, resolves to the
+    /// character the mod registered.
+    /// </summary>
+    [Fact]
+    public void CharacterNamedByIdResolvesToTheRegisteredOne()
+    {
+        _ = Loaded.Value;
+
+        Assert.Same(ModLibrary.Get<CharacterReference>("HunterKitten"), new CharacterReference("HunterKitten").Get());
+    }
+
+    /// <summary>
     /// A shader compiled on the start's renderer lists each file it includes, however deep, by its
     /// mod path, resolved beside the file that includes it, as hot reload looks them up.
     /// </summary>
