@@ -314,10 +314,11 @@ namespace DORDEREN
             Rotation.Radians = (float)(rotation * (Math.PI / 180.0));
             AltitudeOffset.Km = altitude;
             SmoothFactor.Value = smoothFactor;
-            // This runs on every editor draw, so the cached frame follows the sliders.
-            BuildFrame();
             Location.OnDataLoad(Mod.Empty);
             Rotation.OnDataLoad(Mod.Empty);
+            // This runs on every editor draw, after Location reloads its normal, so the cached
+            // frame follows the sliders.
+            BuildFrame();
         }
 
         protected override void DrawPlanetMaps(Celestial celestial, ref bool needsUpdate)
