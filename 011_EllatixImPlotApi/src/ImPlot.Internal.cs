@@ -687,7 +687,8 @@ public abstract partial class ImPlot
         /// </summary>
         public static unsafe ImPlotApi.Internal.ImPlotTime MkGmtTime(Ptr<DateTime> ptm)
         {
-            return ImPlotApi.Internal.PInvoke.MkGmtTime_internal((DateTime*)ptm);
+            var tm = ImPlotApi.Internal.Tm.From(ptm.Value);
+            return ImPlotApi.Internal.PInvoke.MkGmtTime_internal(&tm);
         }
 
         /// <summary>
@@ -695,10 +696,14 @@ public abstract partial class ImPlot
         /// </summary>
         public static unsafe Ptr<DateTime> GetGmtTime(in ImPlotApi.Internal.ImPlotTime t, Ptr<DateTime> ptm)
         {
+            ImPlotApi.Internal.Tm tm;
             fixed (ImPlotApi.Internal.ImPlotTime* tPtr = &t)
             {
-                return (Ptr<DateTime>)ImPlotApi.Internal.PInvoke.GetGmtTime_internal(tPtr, (DateTime*)ptm);
+                if (ImPlotApi.Internal.PInvoke.GetGmtTime_internal(tPtr, &tm) == null)
+                    return Ptr<DateTime>.Null;
             }
+            ptm.Value = tm.ToDateTime(DateTimeKind.Utc);
+            return ptm;
         }
 
         /// <summary>
@@ -706,7 +711,8 @@ public abstract partial class ImPlot
         /// </summary>
         public static unsafe ImPlotApi.Internal.ImPlotTime MkLocTime(Ptr<DateTime> ptm)
         {
-            return ImPlotApi.Internal.PInvoke.MkLocTime_internal((DateTime*)ptm);
+            var tm = ImPlotApi.Internal.Tm.From(ptm.Value);
+            return ImPlotApi.Internal.PInvoke.MkLocTime_internal(&tm);
         }
 
         /// <summary>
@@ -714,10 +720,14 @@ public abstract partial class ImPlot
         /// </summary>
         public static unsafe Ptr<DateTime> GetLocTime(in ImPlotApi.Internal.ImPlotTime t, Ptr<DateTime> ptm)
         {
+            ImPlotApi.Internal.Tm tm;
             fixed (ImPlotApi.Internal.ImPlotTime* tPtr = &t)
             {
-                return (Ptr<DateTime>)ImPlotApi.Internal.PInvoke.GetLocTime_internal(tPtr, (DateTime*)ptm);
+                if (ImPlotApi.Internal.PInvoke.GetLocTime_internal(tPtr, &tm) == null)
+                    return Ptr<DateTime>.Null;
             }
+            ptm.Value = tm.ToDateTime(DateTimeKind.Local);
+            return ptm;
         }
 
         /// <summary>
@@ -725,7 +735,8 @@ public abstract partial class ImPlot
         /// </summary>
         public static unsafe ImPlotApi.Internal.ImPlotTime MkTime(Ptr<DateTime> ptm)
         {
-            return ImPlotApi.Internal.PInvoke.MkTime_internal((DateTime*)ptm);
+            var tm = ImPlotApi.Internal.Tm.From(ptm.Value);
+            return ImPlotApi.Internal.PInvoke.MkTime_internal(&tm);
         }
 
         /// <summary>
@@ -733,10 +744,14 @@ public abstract partial class ImPlot
         /// </summary>
         public static unsafe Ptr<DateTime> GetTime(in ImPlotApi.Internal.ImPlotTime t, Ptr<DateTime> ptm)
         {
+            ImPlotApi.Internal.Tm tm;
             fixed (ImPlotApi.Internal.ImPlotTime* tPtr = &t)
             {
-                return (Ptr<DateTime>)ImPlotApi.Internal.PInvoke.GetTime_internal(tPtr, (DateTime*)ptm);
+                if (ImPlotApi.Internal.PInvoke.GetTime_internal(tPtr, &tm) == null)
+                    return Ptr<DateTime>.Null;
             }
+            ptm.Value = tm.ToDateTime(DateTimeKind.Unspecified);
+            return ptm;
         }
 
         /// <summary>

@@ -1,9 +1,10 @@
 /*
  * Stand-in for the native ImPlot library that 011_EllatixImPlotApi binds as
  * "implot"; no package registry serves it (nor the ImGui 1.92 build it sits on).
- * It exports only the functions the game's plots reach and keeps the state they
- * read back: the context with its ImPlotStyle at 011's offsets, the style
- * variable stack, each plot's axis limits across frames (set, or fitted to the
+ * It exports only the functions the game's plots reach (plus ImPlot's UTC time
+ * calls, between ImPlotTime and C's struct tm) and keeps the state they read
+ * back: the context with its ImPlotStyle at 011's offsets, the style variable
+ * stack, each plot's axis limits across frames (set, or fitted to the
  * plotted data), the plot's place in the ImGui window as an item, its hover
  * state and the mouse position in plot coordinates. It draws nothing. Layout
  * and input go through the ImGui stand-in (libimgui), as ImPlot goes through
@@ -14,6 +15,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <time.h>
 
 #define API __attribute__((visibility("default")))
 
@@ -22,6 +24,7 @@ typedef struct { float x, y, z, w; } vec4;
 typedef struct { double x, y; } dvec2;
 typedef struct { double min, max; } Range;
 typedef uint8_t b8;
+typedef struct { int64_t s; int32_t us; } PlotTime;
 
 /* From the ImGui stand-in. */
 extern uint32_t igGetID_Str(const char *s);
@@ -332,4 +335,18 @@ API double PlotHistogram_double(const char *label_id, const double *values, int 
     fit(Y1, max_count);
     item_done();
     return max_count;
+}
+
+/* ImPlot's GetGmtTime and MkGmtTime: seconds since the epoch to UTC fields and back. */
+API struct tm *GetGmtTime_internal(const PlotTime *t, struct tm *ptm)
+{
+    time_t s = (time_t)t->s;
+    return gmtime_r(&s, ptm);
+}
+
+API PlotTime MkGmtTime_internal(struct tm *ptm)
+{
+    PlotTime t = { (int64_t)timegm(ptm), 0 };
+    if (t.s < 0) t.s = 0;
+    return t;
 }

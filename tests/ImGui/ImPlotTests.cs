@@ -83,4 +83,15 @@ public class ImPlotTests
         });
         Assert.Equal(4, largest);
     }
+
+    [Fact]
+    public unsafe void GmtTimeBreaksDownIntoADateTimeAndBack()
+    {
+        var when = new DateTime(2024, 3, 5, 6, 7, 8, DateTimeKind.Utc);
+        var t = new Ellatix.ImPlotApi.Internal.ImPlotTime { S = new DateTimeOffset(when).ToUnixTimeSeconds() };
+        DateTime broken;
+        ImPlot.Internal.GetGmtTime(t, &broken);
+        Assert.Equal(when, broken);
+        Assert.Equal(t.S, ImPlot.Internal.MkGmtTime(&when).S);
+    }
 }

@@ -172,11 +172,11 @@ public abstract unsafe partial class PInvoke : ImPlot.PInvoke
   public static partial int GetDaysInMonth_internal(int year, int month);
 
   /// <summary>
-  /// The time conversion calls take a caller-provided System.DateTime pointer as the output struct
-  /// and return a pointer, so that struct's layout must match what the native side writes.
+  /// The time conversion calls take a caller-provided Tm pointer as the output struct and return
+  /// a pointer, so that struct's layout must match the C struct tm the native side writes.
   /// </summary>
   [LibraryImport("implot", EntryPoint = "GetGmtTime_internal")]
-  public static partial System.DateTime* GetGmtTime_internal(ImPlotTime* t, System.DateTime* ptm);
+  public static partial Tm* GetGmtTime_internal(ImPlotTime* t, Tm* ptm);
 
   [LibraryImport("implot", EntryPoint = "GetItemData_internal")]
   public static partial ImPlotNextItemData* GetItemData_internal();
@@ -188,7 +188,7 @@ public abstract unsafe partial class PInvoke : ImPlot.PInvoke
   public static partial Ellatix.Numerics.float2 GetLocationPos_internal(Ellatix.Numerics.floatRect* outer_rect, Ellatix.Numerics.float2* inner_size, ImPlotLocation location, Ellatix.Numerics.float2* pad);
 
   [LibraryImport("implot", EntryPoint = "GetLocTime_internal")]
-  public static partial System.DateTime* GetLocTime_internal(ImPlotTime* t, System.DateTime* ptm);
+  public static partial Tm* GetLocTime_internal(ImPlotTime* t, Tm* ptm);
 
   [LibraryImport("implot", EntryPoint = "GetMonth_internal")]
   public static partial int GetMonth_internal(ImPlotTime* t);
@@ -203,7 +203,7 @@ public abstract unsafe partial class PInvoke : ImPlot.PInvoke
   public static partial Ellatix.Numerics.float4 GetStyleColorVec4_internal(ImPlotCol idx);
 
   [LibraryImport("implot", EntryPoint = "GetTime_internal")]
-  public static partial System.DateTime* GetTime_internal(ImPlotTime* t, System.DateTime* ptm);
+  public static partial Tm* GetTime_internal(ImPlotTime* t, Tm* ptm);
 
   [LibraryImport("implot", EntryPoint = "GetYear_internal")]
   public static partial int GetYear_internal(ImPlotTime* t);
@@ -578,13 +578,13 @@ public abstract unsafe partial class PInvoke : ImPlot.PInvoke
   public static partial ImPlotTime MakeTime_internal(int year, int month, int day, int hour, int min, int sec, int us);
 
   [LibraryImport("implot", EntryPoint = "MkGmtTime_internal")]
-  public static partial ImPlotTime MkGmtTime_internal(System.DateTime* ptm);
+  public static partial ImPlotTime MkGmtTime_internal(Tm* ptm);
 
   [LibraryImport("implot", EntryPoint = "MkLocTime_internal")]
-  public static partial ImPlotTime MkLocTime_internal(System.DateTime* ptm);
+  public static partial ImPlotTime MkLocTime_internal(Tm* ptm);
 
   [LibraryImport("implot", EntryPoint = "MkTime_internal")]
-  public static partial ImPlotTime MkTime_internal(System.DateTime* ptm);
+  public static partial ImPlotTime MkTime_internal(Tm* ptm);
 
   [LibraryImport("implot", EntryPoint = "NextColormapColorU32_internal")]
   public static partial uint NextColormapColorU32_internal();
