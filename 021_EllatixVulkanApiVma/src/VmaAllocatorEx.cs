@@ -233,9 +233,17 @@ public static unsafe class VmaAllocatorEx
 
     /// <inheritdoc cref="Vma.PInvoke.vmaAllocateDedicatedMemory"/>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static VkResult AllocateDedicatedMemory<T>(this T allocator, VkMemoryRequirements pVkMemoryRequirements, VmaAllocationCreateInfo pCreateInfo, Ptr pMemoryAllocateNext, VmaAllocation pAllocation, VmaAllocationInfo pAllocationInfo) where T : IVmaAllocator
+    public static VkResult AllocateDedicatedMemory<T>(this T allocator, VkMemoryRequirements pVkMemoryRequirements, VmaAllocationCreateInfo pCreateInfo, Ptr pMemoryAllocateNext, out VmaAllocation pAllocation, out VmaAllocationInfo pAllocationInfo) where T : IVmaAllocator
     {
-        return PInvoke.vmaAllocateDedicatedMemory(allocator.VkHandle, &pVkMemoryRequirements, &pCreateInfo, pMemoryAllocateNext, &pAllocation, &pAllocationInfo);
+        {
+            fixed (VmaAllocationInfo* ptr = &pAllocationInfo)
+            {
+                fixed (VmaAllocation* ptr2 = &pAllocation)
+                {
+                    return PInvoke.vmaAllocateDedicatedMemory(allocator.VkHandle, &pVkMemoryRequirements, &pCreateInfo, pMemoryAllocateNext, ptr2, ptr);
+                }
+            }
+        }
     }
 
     /// <inheritdoc cref="Vma.PInvoke.vmaAllocateMemoryPages"/>
@@ -359,9 +367,14 @@ public static unsafe class VmaAllocatorEx
 
     /// <inheritdoc cref="Vma.PInvoke.vmaGetAllocationMemoryProperties"/>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static void GetAllocationMemoryProperties<T>(this T allocator, VmaAllocation allocation, VkMemoryPropertyFlags pFlags) where T : IVmaAllocator
+    public static void GetAllocationMemoryProperties<T>(this T allocator, VmaAllocation allocation, out VkMemoryPropertyFlags pFlags) where T : IVmaAllocator
     {
-        PInvoke.vmaGetAllocationMemoryProperties(allocator.VkHandle, allocation, &pFlags);
+        {
+            fixed (VkMemoryPropertyFlags* ptr = &pFlags)
+            {
+                PInvoke.vmaGetAllocationMemoryProperties(allocator.VkHandle, allocation, ptr);
+            }
+        }
     }
 
     /// <inheritdoc cref="Vma.PInvoke.vmaMapMemory"/>
@@ -572,16 +585,38 @@ public static unsafe class VmaAllocatorEx
 
     /// <inheritdoc cref="Vma.PInvoke.vmaCreateBufferWithAlignment"/>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static VkResult CreateBufferWithAlignment<T>(this T allocator, VkBufferCreateInfo pBufferCreateInfo, VmaAllocationCreateInfo pAllocationCreateInfo, ByteSize minAlignment, VkBuffer pBuffer, VmaAllocation pAllocation, VmaAllocationInfo pAllocationInfo) where T : IVmaAllocator
+    public static VkResult CreateBufferWithAlignment<T>(this T allocator, VkBufferCreateInfo pBufferCreateInfo, VmaAllocationCreateInfo pAllocationCreateInfo, ByteSize minAlignment, out VkBuffer pBuffer, out VmaAllocation pAllocation, out VmaAllocationInfo pAllocationInfo) where T : IVmaAllocator
     {
-        return PInvoke.vmaCreateBufferWithAlignment(allocator.VkHandle, &pBufferCreateInfo, &pAllocationCreateInfo, minAlignment, &pBuffer, &pAllocation, &pAllocationInfo);
+        {
+            fixed (VmaAllocationInfo* ptr = &pAllocationInfo)
+            {
+                fixed (VmaAllocation* ptr2 = &pAllocation)
+                {
+                    fixed (VkBuffer* ptr3 = &pBuffer)
+                    {
+                        return PInvoke.vmaCreateBufferWithAlignment(allocator.VkHandle, &pBufferCreateInfo, &pAllocationCreateInfo, minAlignment, ptr3, ptr2, ptr);
+                    }
+                }
+            }
+        }
     }
 
     /// <inheritdoc cref="Vma.PInvoke.vmaCreateDedicatedBuffer"/>
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static VkResult CreateDedicatedBuffer<T>(this T allocator, VkBufferCreateInfo pBufferCreateInfo, VmaAllocationCreateInfo pAllocationCreateInfo, Ptr pMemoryAllocateNext, VkBuffer pBuffer, VmaAllocation pAllocation, VmaAllocationInfo pAllocationInfo) where T : IVmaAllocator
+    public static VkResult CreateDedicatedBuffer<T>(this T allocator, VkBufferCreateInfo pBufferCreateInfo, VmaAllocationCreateInfo pAllocationCreateInfo, Ptr pMemoryAllocateNext, out VkBuffer pBuffer, out VmaAllocation pAllocation, out VmaAllocationInfo pAllocationInfo) where T : IVmaAllocator
     {
-        return PInvoke.vmaCreateDedicatedBuffer(allocator.VkHandle, &pBufferCreateInfo, &pAllocationCreateInfo, pMemoryAllocateNext, &pBuffer, &pAllocation, &pAllocationInfo);
+        {
+            fixed (VmaAllocationInfo* ptr = &pAllocationInfo)
+            {
+                fixed (VmaAllocation* ptr2 = &pAllocation)
+                {
+                    fixed (VkBuffer* ptr3 = &pBuffer)
+                    {
+                        return PInvoke.vmaCreateDedicatedBuffer(allocator.VkHandle, &pBufferCreateInfo, &pAllocationCreateInfo, pMemoryAllocateNext, ptr3, ptr2, ptr);
+                    }
+                }
+            }
+        }
     }
 
     /// <inheritdoc cref="Vma.PInvoke.vmaCreateAliasingBuffer"/>

@@ -351,6 +351,14 @@ VkResult vmaCreateBuffer(VmaAllocator a, const void *pBufferCreateInfo, const Vm
     return VK_SUCCESS;
 }
 
+/* Every allocation is a memory block of its own, bound at offset zero, so any alignment is met. */
+VkResult vmaCreateBufferWithAlignment(VmaAllocator a, const void *pBufferCreateInfo, const VmaAllocationCreateInfo *pAllocationCreateInfo,
+                                      VkDeviceSize minAlignment, VkBuffer *pBuffer, VmaAllocation *pAllocation, VmaAllocationInfo *pAllocationInfo)
+{
+    (void)minAlignment;
+    return vmaCreateBuffer(a, pBufferCreateInfo, pAllocationCreateInfo, pBuffer, pAllocation, pAllocationInfo);
+}
+
 void vmaDestroyBuffer(VmaAllocator a, VkBuffer buffer, VmaAllocation allocation)
 {
     if (buffer)

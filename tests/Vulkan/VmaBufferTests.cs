@@ -66,6 +66,14 @@ public class VmaBufferTests
             }
         }
 
+        // The buffer, allocation and info come back through the outs, so the caller can free them.
+        Assert.Equal(Vortice.Vulkan.VkResult.Success, allocator.CreateBufferWithAlignment(
+            new VkBufferCreateInfo { Size = 64, Usage = Vortice.Vulkan.VkBufferUsageFlags.StorageBuffer },
+            new VmaAllocationCreateInfo { Usage = VmaMemoryUsage.Auto }, 256u, out var aligned, out var alignedAllocation, out var alignedInfo));
+        Assert.False(aligned.IsNull());
+        Assert.False(alignedInfo.DeviceMemory.IsNull());
+        allocator.DestroyBuffer(aligned, alignedAllocation);
+
         allocator.FreeAllocation(buffer);
         device.DestroyVmaAllocator(allocator);
     }
