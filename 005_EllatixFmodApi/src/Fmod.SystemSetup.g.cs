@@ -136,10 +136,11 @@ public static partial class Fmod
         TrySetAdvancedSettings(system, in settings).Check();
     }
     [LibraryImport("fmod", EntryPoint = "FMOD5_System_GetAdvancedSettings")]
-    public static unsafe partial Result TryGetAdvancedSettings(this FmodSystem system, out AdvancedSettings settings);
-    public static AdvancedSettings GetAdvancedSettings(this FmodSystem system)
+    public static unsafe partial Result TryGetAdvancedSettings(this FmodSystem system, ref AdvancedSettings settings);
+    public static unsafe AdvancedSettings GetAdvancedSettings(this FmodSystem system)
     {
-        TryGetAdvancedSettings(system, out var settings).Check();
+        var settings = new AdvancedSettings { CbSize = sizeof(AdvancedSettings) };
+        TryGetAdvancedSettings(system, ref settings).Check();
         return settings;
     }
     public static void SetCallback(this FmodSystem system, SystemCallbackPtr callback, SystemCallbackType callbackMask)

@@ -13,6 +13,7 @@
  *     groups, DSPs and the DSP count of each channel and group;
  *   - the integer parameters of DSPs, a return DSP's ID (numbered from 0 as returns are created)
  *     among them.
+ * It also answers GetAdvancedSettings, which keeps nothing but checks the struct's size field.
  * A group's volume is only kept to be read back. Channel volumes, 3D attributes, priorities,
  * fades, other DSP parameters and the listener change nothing audible here, so those calls only
  * check their handle.
@@ -149,6 +150,16 @@ int FMOD5_System_GetSoftwareFormat(System *system, int *sampleRate, int *speaker
     *speakerMode = SPEAKERMODE_STEREO;
     *numRawSpeakers = MIX_SPEAKERS;
     return OK;
+}
+
+/* Only the leading size field of FMOD_ADVANCEDSETTINGS is mapped (Ellatix.FmodApi.AdvancedSettings);
+ * as the real library, reject a struct whose cbSize the caller did not set to its size. */
+typedef struct { int cbSize; } AdvancedSettings;
+
+int FMOD5_System_GetAdvancedSettings(System *system, AdvancedSettings *settings)
+{
+    HANDLE(System, sys, system, KIND_SYSTEM);
+    return settings && settings->cbSize == (int)sizeof *settings ? OK : ERR_INVALID_PARAM;
 }
 
 int FMOD5_System_Set3DListenerAttributes(System *system, int listener, const float3 *pos, const float3 *vel,

@@ -61,6 +61,24 @@ public class PlaybackTests
     }
 
     /// <summary>
+    /// Reading the advanced settings back passes the struct in with its size field set, which the
+    /// native side requires.
+    /// </summary>
+    [Fact]
+    public void AdvancedSettingsCanBeReadBack()
+    {
+        var system = Ellatix.FmodApi.Fmod.SystemCreate((uint)Ellatix.FmodApi.Fmod.VERSION);
+        try
+        {
+            Assert.Equal(sizeof(int), system.GetAdvancedSettings().CbSize);
+        }
+        finally
+        {
+            system.TryRelease();
+        }
+    }
+
+    /// <summary>
     /// A mono 16-bit PCM WAV file of silence.
     /// </summary>
     private static void WriteWav(string path, int rate, int frames)
