@@ -68,15 +68,13 @@ public static partial class FmodStudio
     }
 
     [LibraryImport("fmodstudio", EntryPoint = "FMOD_Studio_System_SetAdvancedSettings")]
-    public static partial Result TrySetAdvancedSettings(this FmodStudioSystem system, out StudioAdvancedSettings settings);
+    public static partial Result TrySetAdvancedSettings(this FmodStudioSystem system, in StudioAdvancedSettings settings);
 
-    public static StudioAdvancedSettings SetAdvancedSettings(this FmodStudioSystem system)
+    public static void SetAdvancedSettings(this FmodStudioSystem system, in StudioAdvancedSettings settings)
     {
         Result __result;
-        StudioAdvancedSettings settings;
-        __result = TrySetAdvancedSettings(system, out settings);
+        __result = TrySetAdvancedSettings(system, in settings);
         __result.Check();
-        return settings;
     }
 
     [LibraryImport("fmodstudio", EntryPoint = "FMOD_Studio_System_GetAdvancedSettings")]
@@ -1265,15 +1263,13 @@ public static partial class FmodStudio
     }
 
     [LibraryImport("fmodstudio", EntryPoint = "FMOD_Studio_EventInstance_Set3DAttributes")]
-    public static partial Result TrySet3dAttributes(this EventInstance eventInstance, out Attributes3d attributes);
+    public static partial Result TrySet3dAttributes(this EventInstance eventInstance, in Attributes3d attributes);
 
-    public static Attributes3d Set3dAttributes(this EventInstance eventInstance)
+    public static void Set3dAttributes(this EventInstance eventInstance, in Attributes3d attributes)
     {
         Result __result;
-        Attributes3d attributes;
-        __result = TrySet3dAttributes(eventInstance, out attributes);
+        __result = TrySet3dAttributes(eventInstance, in attributes);
         __result.Check();
-        return attributes;
     }
 
     [LibraryImport("fmodstudio", EntryPoint = "FMOD_Studio_EventInstance_GetListenerMask")]
