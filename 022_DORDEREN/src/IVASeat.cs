@@ -207,8 +207,8 @@ public class IVASeat : Module<IVASeat>, IDisposable
         var down = -up;
         return doubleQuat.CreateFromRotationMatrix(
             new double4x4(
-                right.X, right.Y, right.Z, 0,
                 forward.X, forward.Y, forward.Z, 0,
+                right.X, right.Y, right.Z, 0,
                 down.X, down.Y, down.Z, 0,
                 0, 0, 0, 1));
     }

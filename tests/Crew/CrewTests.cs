@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DORDEREN;
+using Ellatix.Numerics;
 using Xunit;
 using static Tests.X11;
 
@@ -146,6 +147,20 @@ public class CrewTests
             XCloseDisplay(display);
             game.Kill();
         }
+    }
+
+    /// <summary>
+    /// A seat's rotation turns the kitten's body axes (forward +X, up -Z, as its physics body) onto
+    /// the seat's: with the default axes it turns nothing.
+    /// </summary>
+    [Fact]
+    public void ASeatWithTheDefaultAxesSeatsTheKittenUnturned()
+    {
+        var seat = (IVASeat)System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(typeof(IVASeat));
+        seat.ForwardAxisAsmb = new double3(1, 0, 0);
+        seat.UpAxisAsmb = new double3(0, 0, -1);
+        var rotation = (doubleQuat)typeof(IVASeat).GetMethod("SeatToAsmbRotation", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(seat, null)!;
+        Assert.Equal(1.0, Math.Abs(rotation.W), 6);
     }
 
     /// <summary>The colour of one pixel of the window.</summary>
