@@ -74,7 +74,7 @@ public class Transform3D
             // Next rotation, not changing the objects size, but orienting, rotating the object in local space.
             * float4x4.CreateFromQuaternion(floatQuat.Pack(in LocalRotation))
             // Final step translate object from local origin to intended position in world space.
-            * float4x4.CreateTranslation(float3.Zero)
+            * float4x4.CreateTranslation(float3.Pack(in LocalPosition))
             ;
         // The parent matrix goes on the right, so the child's local transform is applied before
         // the parent's.
@@ -90,7 +90,7 @@ public class Transform3D
             // Next rotation, not changing the objects size, but orienting, rotating the object in local space.
             * double4x4.CreateFromQuaternion(LocalRotation)
             // Final step translate object from local origin to intended position in world space.
-            * double4x4.CreateTranslation(double3.Zero)
+            * double4x4.CreateTranslation(LocalPosition)
             ;
         if (Parent != null) matrix = matrix * Parent.GetMatrixD();
         return matrix;

@@ -108,6 +108,14 @@ public class NumericsTests
     }
 
     [Fact]
+    public void AChildsWorldPositionAddsItsParentsPosition()
+    {
+        var parent = new DORDEREN.Transform3D { LocalPosition = new double3(10, 0, 0) };
+        var child = new DORDEREN.Transform3D { Parent = parent, LocalPosition = new double3(0, 2, 0) };
+        Near(new float3(10f, 2f, 0f), child.PositionEcl.Pack());
+    }
+
+    [Fact]
     public void NormalizingAZeroVectorGivesNaNOrStaysZero()
     {
         Near(float3.UnitY, float3.Normalize(new float3(0f, 3f, 0f)));
