@@ -116,6 +116,13 @@ public class NumericsTests
     }
 
     [Fact]
+    public void ScaledAxisAngleOfARotationIsItsAxisTimesItsAngle()
+    {
+        var rotation = floatQuat.CreateFromAxisAngle(float3.UnitZ, 1f);
+        Near(new float3(0f, 0f, 1f), RenderCore.Animation.AnimationUtils.QuatToScaledAxisAngle(rotation));
+    }
+
+    [Fact]
     public void NormalizingAZeroVectorGivesNaNOrStaysZero()
     {
         Near(float3.UnitY, float3.Normalize(new float3(0f, 3f, 0f)));

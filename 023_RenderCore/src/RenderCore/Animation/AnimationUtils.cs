@@ -211,7 +211,7 @@ public static class AnimationUtils
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static float3 QuatLog(floatQuat q, float eps = 1e-8f)
     {
-        float length = q.Length();
+        float length = new float3(q.X, q.Y, q.Z).Length();
 
         if (length < eps)
         {
