@@ -100,6 +100,13 @@ public abstract class NetworkPeer : NetworkSessionMessageHandler
             return;
         }
 
+        if (gameMessage is PlayersUpdateMessage && sendingPeer.ClientId != GameAuthorityId)
+        {
+            Log.Error(
+                $"Players update from peer {sendingPeer.ToString()}, which is not the game authority; ignoring it.");
+            return;
+        }
+
         gameMessage.Execute();
     }
 }
