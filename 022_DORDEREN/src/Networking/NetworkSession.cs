@@ -321,6 +321,7 @@ public sealed class NetworkSession
         switch (messageType)
         {
             case DefaultMessageIDTypes.DisconnectionNotification:
+            case DefaultMessageIDTypes.ConnectionLost:
             case DefaultMessageIDTypes.RemoteDisconnectionNotification:
                 {
                     PeerDisconnected(packet);
