@@ -73,8 +73,8 @@ public struct InterstellarBurnFlight {
         // Speed at the burn start, relative to the stop's reference body when there is one.
         var velocity = patch.Orbit.GetStateVectorsAt(start).VelocityCci;
 
-        // Without a stop the inertial speed is used and residualV is set, so the plan treats
-        // leftover velocity differently.
+        // Without a stop the inertial speed is used and the plan speeds up; with one, the burn
+        // brakes against the stop's reference body.
         if (stop is { } finite) {
             Orbit.CciToCci(
                 start,
@@ -92,7 +92,7 @@ public struct InterstellarBurnFlight {
             in _drive,
             mass,
             velocity.Length(),
-            residualV: !stop.HasValue,
+            speedingUp: !stop.HasValue,
             seconds,
             _antimatter,
             _hydrogen + _scoopedBeforeBurn,
