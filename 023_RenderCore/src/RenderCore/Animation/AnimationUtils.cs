@@ -267,21 +267,21 @@ public static class AnimationUtils
     }
 
     /// <summary>
-    /// Power iteration for the dominant eigenvector. The eigenvalue estimate is the X-component
-    /// ratio. If v0 makes it non-finite, v0 is returned unchanged. On early exit the previous v is
-    /// returned.
+    /// Power iteration for the dominant eigenvector. The eigenvalue estimate is the Rayleigh
+    /// quotient v·Mv / v·v. If v0 makes it non-finite, v0 is returned unchanged. On early exit the
+    /// previous v is returned.
     /// </summary>
     public static float4 mat4_svd_dominant_eigen(float4x4 matrix, float4 v0, int iterations, float eps)
     {
         float4 v = v0;
-        float currentEigenvalue = (float4x4.Transform(matrix, v) / v).X;
+        float currentEigenvalue = float4.Dot(float4x4.Transform(matrix, v), v) / float4.Dot(v, v);
         if (!float.IsFinite(currentEigenvalue)) return v;
 
         for (int i = 0; i < iterations; i++)
         {
             var oldEigenvalue = currentEigenvalue;
             float4 currentV = float4.Normalize(float4x4.Transform(matrix, v));
-            currentEigenvalue = (float4x4.Transform(matrix, currentV) / currentV).X;
+            currentEigenvalue = float4.Dot(float4x4.Transform(matrix, currentV), currentV);
 
             if (float.Abs(oldEigenvalue - currentEigenvalue) < eps)
                 break;
