@@ -1,6 +1,8 @@
 using Ellatix.Maths;
 using Ellatix.Numerics;
 using Xunit;
+using AnimationUtils = RenderCore.Animation.AnimationUtils;
+using TransformTRS = RenderCore.TransformTRS;
 
 namespace Tests.Numerics;
 
@@ -120,6 +122,15 @@ public class NumericsTests
     {
         var rotation = floatQuat.CreateFromAxisAngle(float3.UnitZ, 1f);
         Near(new float3(0f, 0f, 1f), RenderCore.Animation.AnimationUtils.QuatToScaledAxisAngle(rotation));
+    }
+
+    [Fact]
+    public void AveragingTwoTurnsAboutOneAxisGivesTheTurnBetweenThem()
+    {
+        TransformTRS[] Turn(float angle) => new[] { new TransformTRS { Rotation = floatQuat.CreateFromAxisAngle(float3.UnitZ, angle) } };
+        var average = new TransformTRS[1];
+        AnimationUtils.weighted_average_rotations(average, new float4x4[1], new[] { Turn(0.5f), Turn(1.5f) }, new[] { 0.5f, 0.5f });
+        Near(new float3(0f, 0f, 1f), AnimationUtils.QuatToScaledAxisAngle(average[0].Rotation), 1e-4f);
     }
 
     [Fact]

@@ -385,10 +385,10 @@ public static class AnimationUtils
             {
                 var rot = samples[j].Rotation;
                 accumRotations[j] += new float4x4(
-                     rot.W * rot.W, rot.W * rot.X, rot.W * rot.Y, rot.W * rot.Z,
-                     rot.X * rot.W, rot.X * rot.X, rot.X * rot.Y, rot.X * rot.Z,
-                     rot.Y * rot.W, rot.Y * rot.X, rot.Y * rot.Y, rot.Y * rot.Z,
-                     rot.Z * rot.W, rot.Z * rot.X, rot.Z * rot.Y, rot.Z * rot.Z) * blendWeights[i];
+                     rot.X * rot.X, rot.X * rot.Y, rot.X * rot.Z, rot.X * rot.W,
+                     rot.Y * rot.X, rot.Y * rot.Y, rot.Y * rot.Z, rot.Y * rot.W,
+                     rot.Z * rot.X, rot.Z * rot.Y, rot.Z * rot.Z, rot.Z * rot.W,
+                     rot.W * rot.X, rot.W * rot.Y, rot.W * rot.Z, rot.W * rot.W) * blendWeights[i];
             }
         }
 
