@@ -258,7 +258,7 @@ public static class AnimationUtils
 
         float s = halflife_to_damping(halflife, 1e-5f) / 2.0f;
         // The offset of current from target, taken in target's frame, is damped toward zero.
-        float3 j0 = QuatToScaledAxisAngle(floatQuat.Inverse(g) * x);
+        float3 j0 = QuatToScaledAxisAngle(QuatAbs(floatQuat.Inverse(g) * x));
         float3 j1 = v + j0 * s;
         float eydt = fast_negexp(s * dt);
 
