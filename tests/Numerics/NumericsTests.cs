@@ -134,6 +134,21 @@ public class NumericsTests
     }
 
     [Fact]
+    public void IntegratingADiffedVelocityReachesTheTargetAndSpringsTurnTheShortWay()
+    {
+        var prev = floatQuat.CreateFromAxisAngle(float3.UnitX, 0.5f);
+        var next = floatQuat.CreateFromAxisAngle(float3.UnitZ, 0.3f) * prev;
+        var velocity = AnimationUtils.QuatDiffAngularVelocity(prev, next, 0.5f);
+        Assert.Equal(1f, MathF.Abs(floatQuat.Dot(next, AnimationUtils.QuatIntegrateAngularVelocity(prev, velocity, 0.5f))), 5);
+
+        // The target is the identity with its sign flipped, so the spring turns back from 0.2, not onward.
+        var current = floatQuat.CreateFromAxisAngle(float3.UnitZ, 0.2f);
+        var spin = float3.Zero;
+        AnimationUtils.SimpleSpringDamperExact(ref current, ref spin, -floatQuat.Identity, 0.1f, 0.1f);
+        Assert.InRange(AnimationUtils.QuatToScaledAxisAngle(AnimationUtils.QuatAbs(current)).Z, 0f, 0.2f);
+    }
+
+    [Fact]
     public void NormalizingAZeroVectorGivesNaNOrStaysZero()
     {
         Near(float3.UnitY, float3.Normalize(new float3(0f, 3f, 0f)));

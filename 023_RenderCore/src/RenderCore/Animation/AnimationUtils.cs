@@ -244,7 +244,7 @@ public static class AnimationUtils
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static floatQuat QuatIntegrateAngularVelocity(floatQuat prev, float3 velocity, float dt, float eps = 1e-8f)
     {
-        return QuatFromScaledAxisAngle(velocity * dt, eps) * prev;
+        return prev * QuatFromScaledAxisAngle(velocity * dt, eps);
     }
 
     /// Discrete damper spring implementation.
