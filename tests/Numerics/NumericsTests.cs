@@ -1,6 +1,8 @@
 using Ellatix.Maths;
 using Ellatix.Numerics;
 using Xunit;
+using AnimationUtils = RenderCore.Animation.AnimationUtils;
+using TransformTRS = RenderCore.TransformTRS;
 
 namespace Tests.Numerics;
 
@@ -120,6 +122,30 @@ public class NumericsTests
     {
         var rotation = floatQuat.CreateFromAxisAngle(float3.UnitZ, 1f);
         Near(new float3(0f, 0f, 1f), RenderCore.Animation.AnimationUtils.QuatToScaledAxisAngle(rotation));
+    }
+
+    [Fact]
+    public void AveragingTwoTurnsAboutOneAxisGivesTheTurnBetweenThem()
+    {
+        TransformTRS[] Turn(float angle) => new[] { new TransformTRS { Rotation = floatQuat.CreateFromAxisAngle(float3.UnitZ, angle) } };
+        var average = new TransformTRS[1];
+        AnimationUtils.weighted_average_rotations(average, new float4x4[1], new[] { Turn(0.5f), Turn(1.5f) }, new[] { 0.5f, 0.5f });
+        Near(new float3(0f, 0f, 1f), AnimationUtils.QuatToScaledAxisAngle(average[0].Rotation), 1e-4f);
+    }
+
+    [Fact]
+    public void IntegratingADiffedVelocityReachesTheTargetAndSpringsTurnTheShortWay()
+    {
+        var prev = floatQuat.CreateFromAxisAngle(float3.UnitX, 0.5f);
+        var next = floatQuat.CreateFromAxisAngle(float3.UnitZ, 0.3f) * prev;
+        var velocity = AnimationUtils.QuatDiffAngularVelocity(prev, next, 0.5f);
+        Assert.Equal(1f, MathF.Abs(floatQuat.Dot(next, AnimationUtils.QuatIntegrateAngularVelocity(prev, velocity, 0.5f))), 5);
+
+        // The target is the identity with its sign flipped, so the spring turns back from 0.2, not onward.
+        var current = floatQuat.CreateFromAxisAngle(float3.UnitZ, 0.2f);
+        var spin = float3.Zero;
+        AnimationUtils.SimpleSpringDamperExact(ref current, ref spin, -floatQuat.Identity, 0.1f, 0.1f);
+        Assert.InRange(AnimationUtils.QuatToScaledAxisAngle(AnimationUtils.QuatAbs(current)).Z, 0f, 0.2f);
     }
 
     [Fact]

@@ -244,7 +244,7 @@ public static class AnimationUtils
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static floatQuat QuatIntegrateAngularVelocity(floatQuat prev, float3 velocity, float dt, float eps = 1e-8f)
     {
-        return QuatFromScaledAxisAngle(velocity * dt, eps) * prev;
+        return prev * QuatFromScaledAxisAngle(velocity * dt, eps);
     }
 
     /// Discrete damper spring implementation.
@@ -258,7 +258,7 @@ public static class AnimationUtils
 
         float s = halflife_to_damping(halflife, 1e-5f) / 2.0f;
         // The offset of current from target, taken in target's frame, is damped toward zero.
-        float3 j0 = QuatToScaledAxisAngle(floatQuat.Inverse(g) * x);
+        float3 j0 = QuatToScaledAxisAngle(QuatAbs(floatQuat.Inverse(g) * x));
         float3 j1 = v + j0 * s;
         float eydt = fast_negexp(s * dt);
 
@@ -267,21 +267,21 @@ public static class AnimationUtils
     }
 
     /// <summary>
-    /// Power iteration for the dominant eigenvector. The eigenvalue estimate is the X-component
-    /// ratio. If v0 makes it non-finite, v0 is returned unchanged. On early exit the previous v is
-    /// returned.
+    /// Power iteration for the dominant eigenvector. The eigenvalue estimate is the Rayleigh
+    /// quotient v·Mv / v·v. If v0 makes it non-finite, v0 is returned unchanged. On early exit the
+    /// previous v is returned.
     /// </summary>
     public static float4 mat4_svd_dominant_eigen(float4x4 matrix, float4 v0, int iterations, float eps)
     {
         float4 v = v0;
-        float currentEigenvalue = (float4x4.Transform(matrix, v) / v).X;
+        float currentEigenvalue = float4.Dot(float4x4.Transform(matrix, v), v) / float4.Dot(v, v);
         if (!float.IsFinite(currentEigenvalue)) return v;
 
         for (int i = 0; i < iterations; i++)
         {
             var oldEigenvalue = currentEigenvalue;
             float4 currentV = float4.Normalize(float4x4.Transform(matrix, v));
-            currentEigenvalue = (float4x4.Transform(matrix, currentV) / currentV).X;
+            currentEigenvalue = float4.Dot(float4x4.Transform(matrix, currentV), currentV);
 
             if (float.Abs(oldEigenvalue - currentEigenvalue) < eps)
                 break;
@@ -385,10 +385,10 @@ public static class AnimationUtils
             {
                 var rot = samples[j].Rotation;
                 accumRotations[j] += new float4x4(
-                     rot.W * rot.W, rot.W * rot.X, rot.W * rot.Y, rot.W * rot.Z,
-                     rot.X * rot.W, rot.X * rot.X, rot.X * rot.Y, rot.X * rot.Z,
-                     rot.Y * rot.W, rot.Y * rot.X, rot.Y * rot.Y, rot.Y * rot.Z,
-                     rot.Z * rot.W, rot.Z * rot.X, rot.Z * rot.Y, rot.Z * rot.Z) * blendWeights[i];
+                     rot.X * rot.X, rot.X * rot.Y, rot.X * rot.Z, rot.X * rot.W,
+                     rot.Y * rot.X, rot.Y * rot.Y, rot.Y * rot.Z, rot.Y * rot.W,
+                     rot.Z * rot.X, rot.Z * rot.Y, rot.Z * rot.Z, rot.Z * rot.W,
+                     rot.W * rot.X, rot.W * rot.Y, rot.W * rot.Z, rot.W * rot.W) * blendWeights[i];
             }
         }
 
