@@ -326,7 +326,7 @@ public sealed class GlfwWindow : IDisposable, INullable
             {
                 try
                 {
-                    OnChar?.Invoke(this, (ushort)point);
+                    OnChar?.Invoke(this, point);
                 }
                 catch (Exception e)
                 {
@@ -340,7 +340,7 @@ public sealed class GlfwWindow : IDisposable, INullable
             {
                 try
                 {
-                    OnCharMods?.Invoke(this, (ushort)point, (GlfwModifier)mods);
+                    OnCharMods?.Invoke(this, point, (GlfwModifier)mods);
                 }
                 catch (Exception e)
                 {

@@ -55,6 +55,15 @@ public unsafe class GlfwWindowTests
             thrown = WaitForException(() => Glfw.WaitEventsTimeout(0.01));
             Assert.Equal("from OnSize", Assert.IsType<AggregateException>(thrown).InnerExceptions[0].InnerException!.Message);
 
+            // A character beyond the 16-bit range reaches the handlers whole: GLFW hands back the
+            // window's own callback, which is called as typing U+1F600 calls it.
+            uint typed = 0;
+            window.OnChar += (_, codepoint) => typed = codepoint;
+            var charCallback = Glfw.PInvoke.SetCharCallback(window, null!);
+            Glfw.PInvoke.SetCharCallback(window, charCallback);
+            charCallback(null, 0x1F600);
+            Assert.Equal(0x1F600u, typed);
+
             Assert.False(window.ShouldClose);
             window.ShouldClose = true;
             Assert.True(window.ShouldClose);
