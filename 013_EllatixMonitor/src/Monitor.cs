@@ -291,8 +291,10 @@ public class Monitor : IDisposable
             else
             {
                 _monitorLog.Info($"Monitor process {_monitorProcess.Id} exit timeout. Force termination.");
-                // Kills the whole process tree when the helper does not exit within TimeOut.
+                // Kills the whole process tree when the helper does not exit within TimeOut, and
+                // waits for the kill to end it, so its exit code can be read.
                 _monitorProcess.Kill(true);
+                _monitorProcess.WaitForExit();
             }
 
             if (_monitorProcess.ExitCode != 0)

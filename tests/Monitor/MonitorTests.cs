@@ -162,6 +162,31 @@ public class MonitorTests : IDisposable
         }
     }
 
+    /// <summary>
+    /// A helper that does not exit on Stop in time (here held stopped with SIGSTOP) is killed, and
+    /// Stop reads and logs the exit code the kill gave it.
+    /// </summary>
+    [Fact]
+    public void StopKillsAHelperThatDoesNotExitAndLogsItsExitCode()
+    {
+        var previous = LogCategory.Factory;
+        var captured = new Tests.Logging.CapturingProvider(LogLevel.Trace);
+        try
+        {
+            using var monitor = new Ellatix.Monitor.Monitor();
+            LogCategory.Factory = LoggerFactory.Create(builder => builder.AddProvider(captured));
+            var helper = ((System.Diagnostics.Process)typeof(Ellatix.Monitor.Monitor).GetField("_monitorProcess", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(monitor)!).Id;
+            System.Diagnostics.Process.Start("kill", $"-STOP {helper}")!.WaitForExit();
+
+            monitor.Stop();
+            Assert.Contains(captured.Entries, entry => entry.Message == $"Monitor process {helper} exited with error 137");
+        }
+        finally
+        {
+            LogCategory.Factory = previous;
+        }
+    }
+
     [Fact]
     public void LogMessagesCrossThePipeAsHeaderThreeAndTheFormattedText()
     {
