@@ -260,7 +260,7 @@ public static partial class GltfLoaderExtensions
                     NegateComponent(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), OffW);
                 }
 
-                if (prim.Indices.HasValue && AddToSet(flipped, prim.Indices.Value))
+                if (prim.Mode == MeshPrimitive.ModeEnum.Triangles && prim.Indices.HasValue && AddToSet(flipped, prim.Indices.Value))
                     FlipTriangleWinding(loader.GetAccessorBufferSpan(prim.Indices.Value), json.Accessors[prim.Indices.Value].ComponentType);
             }
         }
@@ -366,7 +366,7 @@ public static partial class GltfLoaderExtensions
                     NegateComponent(loader.GetAccessorBufferSpan(tanIdx), GetAccessorStride(loader, tanIdx, StrideFloat4), OffW);
                 }
 
-                if (prim.Indices.HasValue && AddToSet(swapped, prim.Indices.Value))
+                if (prim.Mode == MeshPrimitive.ModeEnum.Triangles && prim.Indices.HasValue && AddToSet(swapped, prim.Indices.Value))
                     FlipTriangleWinding(loader.GetAccessorBufferSpan(prim.Indices.Value), json.Accessors[prim.Indices.Value].ComponentType);
             }
         }

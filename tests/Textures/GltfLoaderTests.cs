@@ -118,6 +118,17 @@ public sealed class GltfLoaderTests : IDisposable
     }
 
     [Fact]
+    public void FlippingZLeavesTheIndicesOfALineStripInOrder()
+    {
+        using var loader = new GltfLoader(WriteModel());
+        var primitive = loader.GltfJson.Meshes![0].Primitives[0];
+        primitive.Mode = MeshPrimitive.ModeEnum.LineStrip;
+        loader.FlipZAxis();
+
+        Assert.Equal([0, 1, 2], MemoryMarshal.Cast<byte, ushort>(loader.GetAccessorBufferSpan(primitive.Indices!.Value)).ToArray());
+    }
+
+    [Fact]
     public void FlippingZNegatesOnlyTheZOfInterleavedPositionsAndNormals()
     {
         // Each vertex holds its position then its normal, 24 bytes apart, in one view.
