@@ -1090,7 +1090,9 @@ public class ClutterEcotypeRenderData : IDisposable
         depthPipeline.CreationSettings.AlphaToCoverageEnable = false;
         depthPipeline.CreationSettings.DepthStencilState.Value.DepthCompareOp = VkCompareOp.Less;
         depthPipeline.CreationSettings.RasterizationState.Value.CullMode = EnumEx.IsSet((int)pipelineFlags, (int)GroundClutterMaterialReference.PipelineFlags.DoubleSided) ? VkCullModeFlags.None : VkCullModeFlags.Back;
-        depthPipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor];
+        // The bias values come from the CSM settings, set in BindCsmDescriptorSets.
+        depthPipeline.CreationSettings.RasterizationState.Value.DepthBiasEnable = true;
+        depthPipeline.CreationSettings.DynamicStates = [VkDynamicState.Viewport, VkDynamicState.Scissor, VkDynamicState.DepthBias];
 
         depthPipeline.CreateLayoutsAndSets(_descriptorPool);
         depthPipeline.RecreatePipeline(csmSystem, null);
