@@ -20,6 +20,7 @@ using Ellatix.VulkanApi.Abstractions;
 using CommunityToolkit.HighPerformance;
 using JetBrains.Annotations;
 using DORDEREN.AssetReloader;
+using DORDEREN.Rendering;
 using RenderCore;
 using RenderCore.Shaders;
 using Tomlet.Attributes;
@@ -403,10 +404,15 @@ public class CubemapTextureReference : TextureReference
         // need to copy each mipmap from sourceImage to destinationImage's array position
         contextPair.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
 
+        // The new image starts undefined, and each face was left shader-readable by its upload;
+        // the copies need transfer layouts, and all go back to shader-readable afterwards.
+        contextPair.TransitionImages2([new(Texture.Image, ImageBarrierInfo.Presets.Undefined, ImageBarrierInfo.Presets.TransferDst, Texture.SubresourceRange)]);
+
         // Go over each cubemap image
         for(int i = 0; i < 6; i++)
         {
             var sourceTextureReference = this._textures[i];
+            contextPair.TransitionImages2([new(sourceTextureReference.Texture.Image, ImageBarrierInfo.Presets.SampledReadF, ImageBarrierInfo.Presets.TransferSrc, sourceTextureReference.Texture.SubresourceRange)]);
 
             // Go over each mipmap
             for(int j = 0; j < sourceTextureReference.Texture.MipMapCount; j++)
@@ -435,11 +441,13 @@ public class CubemapTextureReference : TextureReference
 
                 // Record.
                 contextPair.CopyImage(
-                    sourceTextureReference.Texture.Image, VkImageLayout.ReadOnlyOptimal,
-                    Texture.Image, VkImageLayout.ReadOnlyOptimal,
+                    sourceTextureReference.Texture.Image, VkImageLayout.TransferSrcOptimal,
+                    Texture.Image, VkImageLayout.TransferDstOptimal,
                     region);
             }
+            contextPair.TransitionImages2([new(sourceTextureReference.Texture.Image, ImageBarrierInfo.Presets.TransferSrc, ImageBarrierInfo.Presets.SampledReadF, sourceTextureReference.Texture.SubresourceRange)]);
         }
+        contextPair.TransitionImages2([new(Texture.Image, ImageBarrierInfo.Presets.TransferDst, ImageBarrierInfo.Presets.SampledReadF, Texture.SubresourceRange)]);
         // End command buffer
         contextPair.End();
     }
