@@ -618,7 +618,7 @@ public partial class PlanetaryRingsRenderer : IDisposable
             // these buffers as vertex input.
             inCommandBuffer.PipelineBarrier(
                 VkPipelineStageFlags.ComputeShader, 
-                VkPipelineStageFlags.DrawIndirect, 
+                VkPipelineStageFlags.DrawIndirect | VkPipelineStageFlags.VertexInput | VkPipelineStageFlags.VertexShader, 
                 memoryBarriers: [], 
                 bufferMemoryBarriers: [_transformsReadBarrier[0], _transformsReadBarrier[1], _transformsReadBarrier[2], _transformsReadBarrier[3]]
             );
@@ -1079,21 +1079,21 @@ public partial class PlanetaryRingsRenderer : IDisposable
             Utils.CreateBarrier(
                 buffer: _meshTransformsBuffer.VkBuffer,
                 srcAccessFlags: VkAccessFlags.ShaderWrite,
-                dstAccessFlags: VkAccessFlags.IndirectCommandRead,
+                dstAccessFlags: VkAccessFlags.VertexAttributeRead | VkAccessFlags.ShaderRead,
                 bufferSize: VK.WHOLE_SIZE,
                 bufferOffset: ByteSize.Zero
             ),
             Utils.CreateBarrier(
                 buffer: _impostorTransformsBuffer.VkBuffer,
                 srcAccessFlags: VkAccessFlags.ShaderWrite,
-                dstAccessFlags: VkAccessFlags.IndirectCommandRead,
+                dstAccessFlags: VkAccessFlags.VertexAttributeRead | VkAccessFlags.ShaderRead,
                 bufferSize: VK.WHOLE_SIZE,
                 bufferOffset: ByteSize.Zero
             ),
             Utils.CreateBarrier(
                 buffer: _meshTransformReorderedIndexesBuffer.VkBuffer,
                 srcAccessFlags: VkAccessFlags.ShaderWrite,
-                dstAccessFlags: VkAccessFlags.IndirectCommandRead,
+                dstAccessFlags: VkAccessFlags.VertexAttributeRead | VkAccessFlags.ShaderRead,
                 bufferSize: VK.WHOLE_SIZE,
                 bufferOffset: ByteSize.Zero
             )
