@@ -1,13 +1,24 @@
 using Ellatix;
+using Ellatix.GlfwApi;
+using Ellatix.Numerics;
+using Ellatix.TextureApi;
+using Ellatix.TextureApi.Abstractions;
 using Ellatix.VulkanApi;
 using Ellatix.VulkanApi.Abstractions;
 using Vortice.Vulkan;
 using VkApplicationInfo = Ellatix.VulkanApi.VkApplicationInfo;
 using VkDeviceQueueCreateInfo = Ellatix.VulkanApi.VkDeviceQueueCreateInfo;
 using VkMemoryBarrier = Ellatix.VulkanApi.VkMemoryBarrier;
+using VkImageMemoryBarrier = Ellatix.VulkanApi.VkImageMemoryBarrier;
+using VkImageSubresourceRange = Ellatix.VulkanApi.VkImageSubresourceRange;
+using VkImageSubresourceLayers = Ellatix.VulkanApi.VkImageSubresourceLayers;
+using VkBufferImageCopy = Ellatix.VulkanApi.VkBufferImageCopy;
+using VkExtent3D = Ellatix.VulkanApi.VkExtent3D;
 using Xunit;
 
 namespace Tests.Vulkan;
+
+using Glfw = Ellatix.GlfwApi.Glfw;
 
 public class StagingUploadTests
 {
@@ -70,5 +81,56 @@ public class StagingUploadTests
 
         using var mapped = readback.Map();
         Assert.Equal(data, mapped.AsSpan<int>().ToArray());
+    }
+
+    [Fact]
+    public unsafe void ALayeredTexturesSecondLevelHoldsEachLayersColour()
+    {
+        Assert.True(Glfw.Init());
+        Glfw.WindowHint(GlfwWindowHint.ClientApi, GlfwConstants.NoApi);
+        var window = Glfw.CreateWindow(new GlfwWindow.CreateInfo { Title = "layers", Size = new int2(64, 64) });
+        var renderer = new Core.Renderer(window, VkFormat.D32Sfloat, VkPresentModeKHR.Fifo, RenderCore.VkUtils.ApiVersion);
+        // Two 4x4 layers of one byte value each; level 1 (2x2) of each should keep that value.
+        var assets = new byte[] { 40, 200 }.Select(value =>
+        {
+            var texture = GenericTexture.Defaults.Uncompressed(TextureFormat.R8G8B8A8_UNorm, new(4, 4), levels: 1);
+            texture.Data.Fill(value);
+            return new RenderCore.TextureAsset(texture);
+        }).ToArray();
+        var readback = renderer.Device.CreateBuffer(new BufferEx.CreateInfo
+        {
+            Name = "Readback",
+            BufferSize = (ByteSize)32u,
+            BufferUsage = VkBufferUsageFlags.TransferDst,
+            AllocRequiredProperties = VkMemoryPropertyFlags.HostVisible | VkMemoryPropertyFlags.HostCoherent
+        });
+        using (var pool = renderer.Allocator.CreateStagingPool(renderer.GraphicsAndCompute))
+        using (var layered = new RenderCore.LayeredTexture("layers", renderer, pool, assets, 2))
+        {
+            var commandBuffer = pool.NextCommandBuffer();
+            commandBuffer.Begin(VkCommandBufferUsageFlags.OneTimeSubmit);
+            var level1 = new VkImageSubresourceRange { AspectMask = VkImageAspectFlags.Color, BaseMipLevel = 1, LevelCount = 1, LayerCount = 2 };
+            commandBuffer.PipelineBarrier(VkPipelineStageFlags.FragmentShader, VkPipelineStageFlags.Transfer, default, imageMemoryBarriers: new VkImageMemoryBarrier
+            {
+                SrcAccessMask = VkAccessFlags.ShaderRead, DstAccessMask = VkAccessFlags.TransferRead,
+                OldLayout = VkImageLayout.ShaderReadOnlyOptimal, NewLayout = VkImageLayout.TransferSrcOptimal,
+                SrcQueueFamilyIndex = Vk.QueueFamilyIgnored, DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
+                Image = layered.Image, SubresourceRange = level1
+            });
+            commandBuffer.CopyImageToBuffer(layered.Image, VkImageLayout.TransferSrcOptimal, readback.VkBuffer, new VkBufferImageCopy
+            {
+                ImageSubresource = new VkImageSubresourceLayers { AspectMask = VkImageAspectFlags.Color, MipLevel = 1, LayerCount = 2 },
+                ImageExtent = new VkExtent3D(2, 2, 1)
+            });
+            commandBuffer.End();
+            pool.Submit().Wait();
+        }
+
+        using (var mapped = readback.Map())
+            Assert.Equal(Enumerable.Repeat((byte)40, 16).Concat(Enumerable.Repeat((byte)200, 16)), mapped.AsSpan<byte>().ToArray());
+        readback.Dispose();
+        renderer.Dispose();
+        window.Dispose();
+        Glfw.Terminate();
     }
 }

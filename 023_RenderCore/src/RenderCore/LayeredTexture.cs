@@ -125,13 +125,40 @@ public class LayeredTexture : IDisposable
             });
         }
 
-        // Only fragment-shader reads are ordered after the copies. Every mip and layer moves to
-        // ShaderReadOnlyOptimal.
+        // Each level, once written, moves to TransferSrcOptimal and is blitted into the next one
+        // down, for all layers at once, so every mip is filled from mip 0.
+        for (int level = 0; level < inMipLevels; level++)
+        {
+            commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer, default, imageMemoryBarriers: new VkImageMemoryBarrier
+            {
+                SrcAccessMask = VkAccessFlags.TransferWrite,
+                DstAccessMask = VkAccessFlags.TransferRead,
+                OldLayout = VkImageLayout.TransferDstOptimal,
+                NewLayout = VkImageLayout.TransferSrcOptimal,
+                SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
+                DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
+                Image = Image,
+                SubresourceRange = subResourceRange with { BaseMipLevel = level, LevelCount = 1 }
+            });
+            if (level + 1 == inMipLevels) break;
+
+            VkImageBlit blit = new VkImageBlit
+            {
+                SrcSubresource = { AspectMask = VkImageAspectFlags.Color, MipLevel = level, LayerCount = layers },
+                DstSubresource = { AspectMask = VkImageAspectFlags.Color, MipLevel = level + 1, LayerCount = layers }
+            };
+            blit.SrcOffsets[1] = new VkOffset3D { X = Math.Max(maxWidth >> level, 1), Y = Math.Max(maxHeight >> level, 1), Z = 1 };
+            blit.DstOffsets[1] = new VkOffset3D { X = Math.Max(maxWidth >> (level + 1), 1), Y = Math.Max(maxHeight >> (level + 1), 1), Z = 1 };
+            commandBuffer.BlitImage(Image, VkImageLayout.TransferSrcOptimal, Image, VkImageLayout.TransferDstOptimal, regions: [blit], filter: VkFilter.Linear);
+        }
+
+        // Only fragment-shader reads are ordered after the copies and blits. Every mip and layer
+        // moves to ShaderReadOnlyOptimal.
         commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.FragmentShader, default, imageMemoryBarriers: new VkImageMemoryBarrier
         {
             SrcAccessMask = VkAccessFlags.TransferWrite,
             DstAccessMask = VkAccessFlags.ShaderRead,
-            OldLayout = VkImageLayout.TransferDstOptimal,
+            OldLayout = VkImageLayout.TransferSrcOptimal,
             NewLayout = VkImageLayout.ShaderReadOnlyOptimal,
             SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
             DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
