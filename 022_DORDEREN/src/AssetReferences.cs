@@ -394,7 +394,7 @@ public class CubemapTextureReference : TextureReference
 
         // Allocate texture and use flags to state it's a cubemap
         Texture = new RenderCore.SimpleVkTexture("ModLibrary - Cubemap base texture", renderer.Allocator,
-            Width, Height, 1, baseTexAsset.Texture.Format, baseTexAsset.Texture.MipMapCount, arrayLayers: 6, cubeMap: true);
+            Width, Height, 1, baseTexAsset.Texture.Format, baseTexAsset.Texture.MipMapCount, arrayLayers: 1, cubeMap: true);
 
         ImageView = Texture.ImageViewEx.VkImageView;
 
