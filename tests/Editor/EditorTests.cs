@@ -85,6 +85,23 @@ public class EditorTests
     }
 
     /// <summary>
+    /// A part prefab's collider marker 2 m along the X of a node raised 5 m and turned a quarter
+    /// about Z sits where the file shows it: 2 m up, 5 m forward.
+    /// </summary>
+    [Fact]
+    public void APrefabsColliderMarkerUnderATurnedNodeTakesItsParentsPlace()
+    {
+        var prefab = new FileInfo(Path.Combine(Directory.CreateTempSubdirectory("prefab").FullName, "Box_Prefab.gltf"));
+        File.WriteAllText(prefab.FullName, """{"asset":{"version":"2.0"},"nodes":[{"name":"Frame","translation":[0,0,5],"rotation":[0,0,0.70710678,0.70710678],"children":[1]},{"name":"_ColPrim_Box","translation":[2,0,0]}]}""");
+        var set = new DORDEREN.GlbImport.PartInputSet { Stem = "Box" };
+        set.PrefabGlbs.Add(prefab);
+
+        var part = DORDEREN.GlbImport.PartAssetBundler.Build("", set).Assets.OfType<PartTemplate>().Single();
+        var box = part.Components.OfType<ColliderModule.Template>().Single().Colliders.Single();
+        Assert.Equal((0.0, 2.0, 5.0), (Math.Round(box.LocationAsmb.X, 4), Math.Round(box.LocationAsmb.Y, 4), Math.Round(box.LocationAsmb.Z, 4)));
+    }
+
+    /// <summary>
     /// Ctrl+E, the pod from Capsules, then the first tank from Tanks and the second engine (the
     /// lower stage's, which lifts it) from Engines, each held part dropped where the hook says it
     /// seats; Ctrl+E and CANCEL, SAVE; LAUNCH VEHICLE and the no-crew

@@ -241,8 +241,8 @@ public static partial class PartAssetBundler
 
 		// Every collider marker in the prefab belongs to the part.
 		var colliderNodeIndices = new List<int>();
-		// Markers are gathered from the whole file at any depth. Build gets no relativeTo, so each
-		// marker uses its own node transform without its parents'.
+		// Markers are gathered from the whole file at any depth. Each is composed with all its
+		// parents, so it lands where the file shows it.
 		for (var i = 0; i < nodes.Length; i++)
 			if ((nodes[i].Name ?? "").StartsWith(GlbColliders.MarkerPrefix))
 				colliderNodeIndices.Add(i);
@@ -305,10 +305,18 @@ public static partial class PartAssetBundler
 			part.SubPartInstances.Add(instance);
 		}
 
-		// Collider markers are read with their own transforms.
-		var collider = GlbColliders.Build(setPrefix, nodes, meshes, colliderNodeIndices);
-		if (collider != null)
+		// Collider markers are composed up to a stand-in root, appended after the file's nodes, whose
+		// children are the nodes no other node lists as a child: the file's top-level nodes.
+		var childNodes = nodes.SelectMany(n => n.Children ?? []).ToHashSet();
+		var root = new Node { Children = [.. Enumerable.Range(0, nodes.Length).Where(i => !childNodes.Contains(i))] };
+		var colliders = GlbColliders.BuildList(setPrefix, [.. nodes, root], meshes, colliderNodeIndices, nodes.Length);
+		// The module as GlbColliders.Build makes it, added only when a collider was made.
+		if (colliders.Count > 0)
+		{
+			var collider = new ColliderModule.Template { Id = "Collider1" };
+			collider.Colliders.AddRange(colliders);
 			part.Components.Add(collider);
+		}
 		return part;
 	}
 
