@@ -3,6 +3,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using DORDEREN;
+using Ellatix.RakNetApi;
+using Ellatix.RakNetApi.Abstractions;
 using Xunit;
 using static Tests.X11;
 
@@ -39,6 +41,29 @@ public class NetworkTests
         host.Type("netstop");
         host.WaitFor("Stopped network game");
         client.WaitFor("Server/Host shutting down");
+    }
+
+    /// <summary>
+    /// A peer that sends the host a message id the game has none for is refused as a message that
+    /// failed to deserialise, not thrown out of the host's packet loop.
+    /// </summary>
+    [Fact]
+    public unsafe void AHostRefusesAMessageOfAnUnknownId()
+    {
+        ushort port;
+        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            port = (ushort)((IPEndPoint)probe.Client.LocalEndPoint!).Port;
+
+        using var host = new Game($"nethost 127.0.0.1 {port} 2");
+        host.WaitFor("Game started");
+        using var peer = RakNetLibrary.CreateInstance();
+        peer.Startup(1, [new SocketDescriptor(AddressFamily.InterNetwork)], 0);
+        peer.Connect("127.0.0.1\0"u8, port, default, null);
+        Packet* accepted = null;
+        Assert.True(SpinWait.SpinUntil(() => (accepted = peer.Receive()) != null, TimeSpan.FromMinutes(1)));
+        peer.Send([200], PacketPriority.HighPriority, PacketReliability.ReliableOrdered, 0, new AddressOrGUID(accepted->Guid), false);
+        peer.DeallocatePacket(accepted);
+        host.WaitFor("Failed to deserialise message type 200");
     }
 
     private sealed class Game : IDisposable

@@ -84,7 +84,18 @@ public abstract class NetworkPeer : NetworkSessionMessageHandler
 
     protected internal sealed override unsafe void OnPeerPacket(ConnectedPeer sendingPeer, Packet* packet)
     {
-        var gameMessage = MessageSerialisation.Deserialise(new DecodedPacket(packet));
+        // Deserialise throws on an unknown message id or a payload that does not decode; such a
+        // packet is handled as one that failed to deserialise.
+        GameMessage? gameMessage;
+        try
+        {
+            gameMessage = MessageSerialisation.Deserialise(new DecodedPacket(packet));
+        }
+        catch (Exception)
+        {
+            gameMessage = null;
+        }
+
         if (gameMessage == null)
         {
             Log.Error(
