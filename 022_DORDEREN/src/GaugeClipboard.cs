@@ -142,6 +142,7 @@ public static class GaugeClipboard
     {
         "GaugeBoxReference" => typeof(GaugeBoxReference),
         "GaugeButtonReference" => typeof(GaugeButtonReference),
+        "GaugeCharacterReference" => typeof(GaugeCharacterReference),
         "GaugeLabelReference" => typeof(GaugeLabelReference),
         "GaugeDigitReference" => typeof(GaugeDigitReference),
         "GaugeRectReference" => typeof(GaugeRectReference),

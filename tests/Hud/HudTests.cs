@@ -231,6 +231,31 @@ public class HudTests
     }
 
     /// <summary>
+    /// A character cell put on the clipboard as the gauge editor copies it pastes into a component
+    /// as a character cell.
+    /// </summary>
+    [Fact]
+    public void ACopiedCharacterCellPastesIntoAComponent()
+    {
+        var context = Ellatix.ImGuiApi.ImGui.CreateContext();
+        Ellatix.ImGuiApi.ImGui.SetCurrentContext(context);
+        try
+        {
+            var text = new StringWriter();
+            new System.Xml.Serialization.XmlSerializer(typeof(GaugeCharacterReference)).Serialize(text, new GaugeCharacterReference());
+            Ellatix.ImGuiApi.ImGui.SetClipboardText(text.ToString());
+            var component = new GaugeComponent();
+
+            Assert.True(GaugeClipboard.TryPasteRect(component));
+            Assert.IsType<GaugeCharacterReference>(Assert.Single(component.Rects));
+        }
+        finally
+        {
+            Ellatix.ImGuiApi.ImGui.DestroyContext(context);
+        }
+    }
+
+    /// <summary>
     /// A character cell's disabled colour set to 0.12 grey is written and reads back as 0.12.
     /// </summary>
     [Fact]
