@@ -2850,17 +2850,17 @@ public partial class GameSettings
             MapGridToggle = source.MapGridToggle;
             CrewPortraitCameras = source.CrewPortraitCameras;
             CameraJumpTime = source.CameraJumpTime;
-            MouseHoverHighlightColor = source.MouseHoverHighlightColor;
+            MouseHoverHighlightColor = new TomlColor { R = source.MouseHoverHighlightColor.R, G = source.MouseHoverHighlightColor.G, B = source.MouseHoverHighlightColor.B };
             Scale = source.Scale;
             HudScale = source.HudScale;
             FontName = source.FontName;
             FontPixelSnap = source.FontPixelSnap;
             FontDensity = source.FontDensity;
             SdfSharpness = source.SdfSharpness;
-            OrbitTrackColor = source.OrbitTrackColor;
-            OrbitPatchColor = source.OrbitPatchColor;
-            BurnLineColor = source.BurnLineColor;
-            OrbitInactiveColor = source.OrbitInactiveColor;
+            OrbitTrackColor = new TomlColor { R = source.OrbitTrackColor.R, G = source.OrbitTrackColor.G, B = source.OrbitTrackColor.B };
+            OrbitPatchColor = new TomlColor { R = source.OrbitPatchColor.R, G = source.OrbitPatchColor.G, B = source.OrbitPatchColor.B };
+            BurnLineColor = new TomlColor { R = source.BurnLineColor.R, G = source.BurnLineColor.G, B = source.BurnLineColor.B };
+            OrbitInactiveColor = new TomlColor { R = source.OrbitInactiveColor.R, G = source.OrbitInactiveColor.G, B = source.OrbitInactiveColor.B };
         }
 
         /// <summary>

@@ -231,6 +231,32 @@ public class HudTests
     }
 
     /// <summary>
+    /// A colour edited in the settings window's copy, as its colour row writes it, shows as a
+    /// pending change and leaves Current's colour as it was.
+    /// </summary>
+    [Fact]
+    public void AColourEditedInTheSettingsWindowsCopyIsPending()
+    {
+        var tessellation = GameSettings.Current.Graphics.TerrainTessellation;
+        GameSettings.Current.Graphics.TerrainTessellation = false;
+        var red = GameSettings.Current.Interface.OrbitTrackColor.R;
+        try
+        {
+            GameSettings.Show = true;
+            var copy = (GameSettings)typeof(GameSettings).GetField("_temporary", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+            copy.Interface.OrbitTrackColor.R = red ^ 1;
+            Assert.True(copy.Interface.IsChanged());
+            Assert.Equal(red, GameSettings.Current.Interface.OrbitTrackColor.R);
+        }
+        finally
+        {
+            GameSettings.Show = false;
+            GameSettings.Current.Interface.OrbitTrackColor.R = red;
+            GameSettings.Current.Graphics.TerrainTessellation = tessellation;
+        }
+    }
+
+    /// <summary>
     /// A character cell put on the clipboard as the gauge editor copies it pastes into a component
     /// as a character cell.
     /// </summary>
