@@ -20,6 +20,8 @@ namespace Tests.Vulkan;
 
 using Glfw = Ellatix.GlfwApi.Glfw;
 
+// GLFW is process-wide, so the layered texture's window runs with the start's tests, not beside them.
+[Collection("Start")]
 public class StagingUploadTests
 {
     static StagingUploadTests()
