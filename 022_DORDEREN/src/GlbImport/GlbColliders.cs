@@ -25,14 +25,16 @@ public static class GlbColliders
 	/// warning rather than imported wrong.
 	const double RadialSymmetryTolerance = 0.01;
 
-	/// The ColliderModule for a list of collider markers, or null when there are none.
+	/// The ColliderModule for a list of collider markers, or null when there are none. relativeTo
+	/// is passed on to BuildList.
 	public static ColliderModule.Template? Build(
 		string setPrefix,
 		Node[] nodes,
 		Mesh[] meshes,
-		List<int> colliderNodeIndices)
+		List<int> colliderNodeIndices,
+		int relativeTo = -1)
 	{
-		var colliders = BuildList(setPrefix, nodes, meshes, colliderNodeIndices);
+		var colliders = BuildList(setPrefix, nodes, meshes, colliderNodeIndices, relativeTo);
 		if (colliders.Count == 0)
 			return null;
 

@@ -309,14 +309,9 @@ public static partial class PartAssetBundler
 		// children are the nodes no other node lists as a child: the file's top-level nodes.
 		var childNodes = nodes.SelectMany(n => n.Children ?? []).ToHashSet();
 		var root = new Node { Children = [.. Enumerable.Range(0, nodes.Length).Where(i => !childNodes.Contains(i))] };
-		var colliders = GlbColliders.BuildList(setPrefix, [.. nodes, root], meshes, colliderNodeIndices, nodes.Length);
-		// The module as GlbColliders.Build makes it, added only when a collider was made.
-		if (colliders.Count > 0)
-		{
-			var collider = new ColliderModule.Template { Id = "Collider1" };
-			collider.Colliders.AddRange(colliders);
+		var collider = GlbColliders.Build(setPrefix, [.. nodes, root], meshes, colliderNodeIndices, nodes.Length);
+		if (collider != null)
 			part.Components.Add(collider);
-		}
 		return part;
 	}
 
