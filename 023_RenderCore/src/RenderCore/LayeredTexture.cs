@@ -125,46 +125,23 @@ public class LayeredTexture : IDisposable
             });
         }
 
-        // Each level, once written, moves to TransferSrcOptimal and is blitted into the next one
-        // down, for all layers at once, so every mip is filled from mip 0.
-        for (int level = 0; level < inMipLevels; level++)
-        {
-            commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer, default, imageMemoryBarriers: new VkImageMemoryBarrier
-            {
-                SrcAccessMask = VkAccessFlags.TransferWrite,
-                DstAccessMask = VkAccessFlags.TransferRead,
-                OldLayout = VkImageLayout.TransferDstOptimal,
-                NewLayout = VkImageLayout.TransferSrcOptimal,
-                SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
-                DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
-                Image = Image,
-                SubresourceRange = subResourceRange with { BaseMipLevel = level, LevelCount = 1 }
-            });
-            if (level + 1 == inMipLevels) break;
-
-            VkImageBlit blit = new VkImageBlit
-            {
-                SrcSubresource = { AspectMask = VkImageAspectFlags.Color, MipLevel = level, LayerCount = layers },
-                DstSubresource = { AspectMask = VkImageAspectFlags.Color, MipLevel = level + 1, LayerCount = layers }
-            };
-            blit.SrcOffsets[1] = new VkOffset3D { X = Math.Max(maxWidth >> level, 1), Y = Math.Max(maxHeight >> level, 1), Z = 1 };
-            blit.DstOffsets[1] = new VkOffset3D { X = Math.Max(maxWidth >> (level + 1), 1), Y = Math.Max(maxHeight >> (level + 1), 1), Z = 1 };
-            commandBuffer.BlitImage(Image, VkImageLayout.TransferSrcOptimal, Image, VkImageLayout.TransferDstOptimal, regions: [blit], filter: VkFilter.Linear);
-        }
-
-        // Only fragment-shader reads are ordered after the copies and blits. Every mip and layer
-        // moves to ShaderReadOnlyOptimal.
+        // Only fragment-shader reads are ordered after the copies. Every mip and layer moves to
+        // ShaderReadOnlyOptimal.
         commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.FragmentShader, default, imageMemoryBarriers: new VkImageMemoryBarrier
         {
             SrcAccessMask = VkAccessFlags.TransferWrite,
             DstAccessMask = VkAccessFlags.ShaderRead,
-            OldLayout = VkImageLayout.TransferSrcOptimal,
+            OldLayout = VkImageLayout.TransferDstOptimal,
             NewLayout = VkImageLayout.ShaderReadOnlyOptimal,
             SrcQueueFamilyIndex = Vk.QueueFamilyIgnored,
             DstQueueFamilyIndex = Vk.QueueFamilyIgnored,
             Image = Image,
             SubresourceRange = subResourceRange
         });
+
+        // Only mip 0 was copied; the smaller levels of every layer are blitted from it.
+        if (inMipLevels > 1)
+            VkUtils.GenerateMipmaps(commandBuffer, _imageEx.AllocationInfo);
 
         // The view spans all layers and mips as a 2D array, matching the image format.
         ImageView = renderer.Device.CreateImageView(new VkImageViewCreateInfo

@@ -445,17 +445,17 @@ public static class VkUtils
         var extent = targetImage.Extent;
         // Each level is built from the one before it, so the loop must run in order. After each
         // blit, the new level is moved to TransferSrcOptimal so it can serve as the source on the
-        // next pass.
+        // next pass. Every array layer is blitted and moved together.
         for (int i = 1; i < mipCounts; i++) {
             VkImageBlit blit = new VkImageBlit {
                 SrcSubresource = {
                     AspectMask = VkImageAspectFlags.Color,
-                    LayerCount = 1,
+                    LayerCount = targetImage.ArrayLayers,
                     MipLevel = i - 1
                 },
                 DstSubresource = {
                     AspectMask = VkImageAspectFlags.Color,
-                    LayerCount = 1,
+                    LayerCount = targetImage.ArrayLayers,
                     MipLevel = i
                 }
             };
@@ -476,7 +476,7 @@ public static class VkUtils
             {
                 AspectMask = VkImageAspectFlags.Color,
                 BaseMipLevel = i,
-                LayerCount = 1,
+                LayerCount = targetImage.ArrayLayers,
                 LevelCount = 1
             };
             commandBuffer.PipelineBarrier(VkPipelineStageFlags.Transfer, VkPipelineStageFlags.Transfer, VkDependencyFlags.None,
