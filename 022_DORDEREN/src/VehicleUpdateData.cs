@@ -39,8 +39,7 @@ public sealed class VehicleUpdateData(Vehicle vehicle, int terrainPatchQuadResol
     public UniverseTime? NewImpactSearchFrontier;
     public UniverseTime? NewEventVerifiedUntil;
     /// <summary>
-    /// Field initializers run in textual order, so Updaters must stay above the typed updaters that
-    /// are built from it.
+    /// The updaters that the typed updaters below are built from.
     /// </summary>
     public ModuleStateUpdaters Updaters = updaters;
     public ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.StateUpdater Moles = ModuleStateful<Mole, MoleState, MoleGlobalState, EmptyStruct>.InitializeHotPathUpdater(updaters);
